@@ -1,0 +1,12 @@
+namespace Talberen.Central.Documents
+{
+    /// <summary>
+    /// Groups the three documents handled together as one eShuttle set.
+    /// </summary>
+    public struct EshuttleStructure
+    {
+        public ShuttleFileDoc ShuttleFileDoc;
+        public TxDataFileDoc TxDataFileDoc;
+        public TxTemplateDoc TxTemplateDoc;
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace ZenteVex.Core
+{
+	public class SVException : Exception
+	{
+		public SVException( string theMessage ) : base( theMessage )
+		{
+		}
+	}
+}

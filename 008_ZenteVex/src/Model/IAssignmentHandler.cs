@@ -1,0 +1,26 @@
+using ZenteVex.Core.Utility;
+using ZenteVex.Core.DataAccessLayer.Client;
+using ZenteVex.WorkFlow;
+using Microsoft.SharePoint;
+using System.Security;
+
+
+
+namespace ZenteVex.Model
+{
+	/// <summary>
+	/// Handles one assignment identified by its reference id.
+	/// </summary>
+	public interface IAssignmentHandler
+	{
+		/// <summary>
+		/// Runs the assignment's handling.
+		/// </summary>
+		void ProcessAssignment();
+
+        string ReferenceId
+        {
+            get;
+        }
+	}
+}

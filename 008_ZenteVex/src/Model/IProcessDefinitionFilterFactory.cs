@@ -1,0 +1,10 @@
+namespace ZenteVex.Model
+{
+	/// <summary>
+	/// Filter chosen by a type string.
+	/// </summary>
+	public interface IProcessDefinitionFilterFactory
+	{
+		IProcessDefinitionFilter GetFilter(string theType);
+	}
+}

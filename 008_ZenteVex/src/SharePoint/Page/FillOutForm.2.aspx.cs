@@ -1,0 +1,227 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Web;
+using System.Xml;
+using Microsoft.SharePoint;
+using ZenteVex.Core;
+using ZenteVex.SharePoint.Impl;
+
+namespace ZenteVex.SharePoint.Page
+{
+	public partial class FillOutFormPage : AssignmentPageCommon
+	{
+		private sealed partial class lf
+		{
+			public void CopyAttachments()
+			{
+				for (int i = 0; i < theFiles.Count; i++)
+				{
+					if (theFiles[i].FileName != null && theFiles[i].FileName.Length > 0)
+					{
+						string fileName = new FileInfo(theFiles[i].FileName).Name;
+						string text = amk.theTempDirectory + "\\" + fileName;
+						theFiles[i].SaveAs(text);
+						theAttachmentFiles.Add(text);
+					}
+				}
+				logger.Info("About to copy existing attachments in the copy form case.");
+				if (amk.ami.Request["ReferenceId"] == null || amk.ami.Request["ReferenceId"].Length == 0)
+				{
+					logger.Info("About to process the external form state to get the attachment information.");
+					IEnumerator enumerator = amk.ami.Request.Params.Keys.GetEnumerator();
+					try
+					{
+						while (enumerator.MoveNext())
+						{
+							string text2 = (string)enumerator.Current;
+							if (text2 == null || !text2.EndsWith("_externalformxml"))
+							{
+								continue;
+							}
+							logger.Info("Found the external form state.");
+							if (logger.IsDebugEnabled)
+							{
+								logger.Debug("Form state key: {0}", text2);
+							}
+							logger.Info("About to process the attachments.");
+							if (amk.ami.Request[text2] == null || amk.ami.Request[text2].Length <= 0)
+							{
+								break;
+							}
+							XmlDocument xmlDocument = new XmlDocument();
+							xmlDocument.LoadXml(amk.ami.Request[text2]);
+							XmlNode xmlNode = xmlDocument.SelectSingleNode("/ExternalFormState/AttachmentUrlPrefix");
+							if (xmlNode == null)
+							{
+								break;
+							}
+							string value = xmlNode.Attributes["url"].Value;
+							XmlNodeList xmlNodeList = xmlDocument.SelectNodes("/ExternalFormState/Attachments/Attachment");
+							if (xmlNodeList == null)
+							{
+								break;
+							}
+							int num = 0;
+							Hashtable hashtable = new Hashtable();
+							Hashtable hashtable2 = new Hashtable();
+							foreach (XmlNode item in xmlNodeList)
+							{
+								int num2 = 0;
+								string value2 = item.Attributes["Binding"].Value;
+								if (hashtable[value2] != null)
+								{
+									num2 = (int)hashtable[value2];
+								}
+								else
+								{
+									hashtable[value2] = num;
+									num2 = num;
+									num++;
+								}
+								int num3 = 0;
+								if (hashtable2[value2] != null)
+								{
+									num3 = (int)hashtable2[value2];
+								}
+								hashtable2[value2] = num3 + 1;
+								theNewKeyValuePairs["SVExistingIndex_" + num3 + "_" + num2] = num3.ToString();
+								theNewKeyValuePairs["SVExistingBinding_" + num3 + "_" + num2] = value2;
+								string text3 = amk.theTempDirectory + "\\" + Path.GetFileName(item.Attributes["Name"].Value);
+								SPFile file = amk.theWeb.GetFile(value + item.Attributes["Name"].Value);
+								byte[] buffer = file.OpenBinary();
+								SVUtility.WriteFileBinary(text3, buffer);
+								theAttachmentFiles.Add(text3);
+								theNewKeyValuePairs["SVExistingFilename_" + num3 + "_" + num2] = text3;
+							}
+							if (!logger.IsDebugEnabled)
+							{
+								break;
+							}
+							logger.Debug("New Hashtable: {0}", LogUtility.GetString(theNewKeyValuePairs));
+							break;
+						}
+					}
+					finally
+					{
+						IDisposable disposable = enumerator as IDisposable;
+						if (disposable != null)
+						{
+							disposable.Dispose();
+						}
+					}
+				}
+				logger.Info("Copied existing attachments in the copy form case.");
+			}
+		}
+
+		private sealed class ExistingAttachmentCopier
+		{
+			public le pageScope;
+
+			public Hashtable theNewKeyValuePairs;
+
+			public ArrayList theAttachmentFiles;
+
+			public void CopyExistingAttachments()
+			{
+				logger.Info("About to copy existing attachments in the copy form case.");
+				if (pageScope.ami.Request["ReferenceId"] == null || pageScope.ami.Request["ReferenceId"].Length == 0)
+				{
+					logger.Info("About to process the external form state to get the attachment information.");
+					IEnumerator enumerator = pageScope.ami.Request.Params.Keys.GetEnumerator();
+					try
+					{
+						while (enumerator.MoveNext())
+						{
+							string text2 = (string)enumerator.Current;
+							if (text2 == null || !text2.EndsWith("_externalformxml"))
+							{
+								continue;
+							}
+							logger.Info("Found the external form state.");
+							if (logger.IsDebugEnabled)
+							{
+								logger.Debug("Form state key: {0}", text2);
+							}
+							logger.Info("About to process the attachments.");
+							if (pageScope.ami.Request[text2] == null || pageScope.ami.Request[text2].Length <= 0)
+							{
+								break;
+							}
+							XmlDocument xmlDocument = new XmlDocument();
+							xmlDocument.LoadXml(pageScope.ami.Request[text2]);
+							XmlNode xmlNode = xmlDocument.SelectSingleNode("/ExternalFormState/AttachmentUrlPrefix");
+							if (xmlNode == null)
+							{
+								break;
+							}
+							string value = xmlNode.Attributes["url"].Value;
+							XmlNodeList xmlNodeList = xmlDocument.SelectNodes("/ExternalFormState/Attachments/Attachment");
+							if (xmlNodeList == null)
+							{
+								break;
+							}
+							int num = 0;
+							Hashtable hashtable = new Hashtable();
+							Hashtable hashtable2 = new Hashtable();
+							foreach (XmlNode item in xmlNodeList)
+							{
+								int num2 = 0;
+								string value2 = item.Attributes["Binding"].Value;
+								if (hashtable[value2] != null)
+								{
+									num2 = (int)hashtable[value2];
+								}
+								else
+								{
+									hashtable[value2] = num;
+									num2 = num;
+									num++;
+								}
+								int num3 = 0;
+								if (hashtable2[value2] != null)
+								{
+									num3 = (int)hashtable2[value2];
+								}
+								hashtable2[value2] = num3 + 1;
+								theNewKeyValuePairs["SVExistingIndex_" + num3 + "_" + num2] = num3.ToString();
+								theNewKeyValuePairs["SVExistingBinding_" + num3 + "_" + num2] = value2;
+								string text3 = pageScope.theTempDirectory + "\\" + Path.GetFileName(item.Attributes["Name"].Value);
+								SPFile file = pageScope.theWeb.GetFile(value + item.Attributes["Name"].Value);
+								byte[] buffer = file.OpenBinary();
+								SVUtility.WriteFileBinary(text3, buffer);
+								theAttachmentFiles.Add(text3);
+								theNewKeyValuePairs["SVExistingFilename_" + num3 + "_" + num2] = text3;
+							}
+							if (!logger.IsDebugEnabled)
+							{
+								break;
+							}
+							logger.Debug("New Hashtable: {0}", LogUtility.GetString(theNewKeyValuePairs));
+							break;
+						}
+					}
+					finally
+					{
+						IDisposable disposable = enumerator as IDisposable;
+						if (disposable != null)
+						{
+							disposable.Dispose();
+						}
+					}
+				}
+				logger.Info("Copied existing attachments in the copy form case.");
+			}
+		}
+
+		private enum FillOutFormType : short
+		{
+			Pre,
+			Assignment,
+			Post,
+			Status,
+			Resubmit
+		}
+	}
+}

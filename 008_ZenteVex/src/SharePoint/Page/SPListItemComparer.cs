@@ -1,0 +1,28 @@
+using Microsoft.SharePoint;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace ZenteVex.SharePoint.Page
+{
+    public class SPListItemComparer : IComparer
+    {
+        private String title;
+        private bool ascending = false;
+
+        public SPListItemComparer(String theTitle, bool theAscending)
+        {
+            title = theTitle;
+            ascending = theAscending;
+        }
+        public int Compare(Object x, Object y)
+        {
+            SPListItem item1 = (SPListItem)x;
+            SPListItem item2 = (SPListItem)y;
+            if (ascending)
+                return ((IComparable)item1[title]).CompareTo(item2[title]);
+            else
+                return -((IComparable)item1[title]).CompareTo(item2[title]);
+        }
+    }
+}

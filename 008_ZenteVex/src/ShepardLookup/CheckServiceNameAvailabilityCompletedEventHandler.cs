@@ -1,0 +1,6 @@
+namespace ZenteVex.ShepardLookup
+{
+	/// <remarks/>
+	[System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.0.30319.1")]
+    public delegate void CheckServiceNameAvailabilityCompletedEventHandler(object sender, ZenteVex.ShepardLookup.CheckServiceNameAvailabilityCompletedEventArgs e);
+}

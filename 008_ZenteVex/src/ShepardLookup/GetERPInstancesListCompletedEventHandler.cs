@@ -1,0 +1,5 @@
+namespace ZenteVex.ShepardLookup
+{
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.0.30319.1")]
+    public delegate void GetERPInstancesListCompletedEventHandler(object sender, ZenteVex.ShepardLookup.GetERPInstancesListCompletedEventArgs e);
+}

@@ -1,0 +1,18 @@
+namespace ZenteVex.View
+{
+	using ZenteVex.Core;
+	using ZenteVex.View;
+	using ZenteVex.SharePoint.Impl;
+
+	/// <summary>
+	/// Description of IFormMarkup.
+	/// </summary>
+	public interface IFormMarkup
+	{
+		/// <summary>
+		/// Builds markup within the given transaction context.
+		/// </summary>
+		MarkupInfo GetMarkup(SVTransactionContext theTransactionContext);
+		MarkupInfo Markup {get;}
+	}
+}

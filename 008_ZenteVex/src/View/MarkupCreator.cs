@@ -1,0 +1,21 @@
+using System.Xml.Xsl;
+using System.Web;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.Administration;
+using ZenteVex.SVCore;
+using ZenteVex.SVException;
+using ZenteVex.SharePoint.Impl;
+using ZenteVex.SharePoint.Proxy;
+using ZenteVex.Form;
+
+namespace ZenteVex.View
+{
+	public class MarkupCreator
+	{
+        public static string CreateMarkup(string theXml, string theXslFilename)
+        {
+            return XSLTransformationHelper.TransformToString(theXml, theXslFilename);
+        }
+    }
+}
