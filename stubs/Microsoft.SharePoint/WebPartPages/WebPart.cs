@@ -1,0 +1,40 @@
+// Stand-in for SharePoint: web part base classes, their storage attribute and tool parts.
+using System;
+using System.Web.UI;
+
+namespace Microsoft.SharePoint.WebPartPages
+{
+    public enum Storage { None = 0, Personal = 1, Shared = 2 }
+
+    [AttributeUsage(AttributeTargets.Property)]
+    public sealed class WebPartStorageAttribute : Attribute
+    {
+        public WebPartStorageAttribute(Storage storage) { Storage = storage; }
+        public Storage Storage { get; private set; }
+    }
+
+    public class WebPart : System.Web.UI.WebControls.WebParts.WebPart
+    {
+        public virtual ToolPart[] GetToolParts() { return new ToolPart[] { new WebPartToolPart(), new CustomPropertyToolPart() }; }
+        public Storage WebPartStorage { get { return Storage.Shared; } }
+        protected virtual void RenderWebPart(HtmlTextWriter output) { base.RenderContents(output); }
+        protected override void RenderContents(HtmlTextWriter writer) { RenderWebPart(writer); }
+        public string ReplaceTokens(string input) { return input; }
+        public SPWeb Web { get { return WebControls.SPControl.GetContextWeb(Context); } }
+    }
+
+    public class WebPartPage : System.Web.UI.Page { }
+
+    public class ToolPart : System.Web.UI.WebControls.WebParts.EditorPart
+    {
+        public override bool ApplyChanges() { return true; }
+        public override void SyncChanges() { }
+    }
+
+    public class WebPartToolPart : ToolPart { }
+
+    public class CustomPropertyToolPart : ToolPart
+    {
+        public bool Expand(string category) { return true; }
+    }
+}
