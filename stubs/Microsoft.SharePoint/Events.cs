@@ -199,8 +199,32 @@ namespace Microsoft.SharePoint
         public int Count { get { return Items.Count; } }
         public SPFeatureDefinition this[Guid id] { get { return Items.FirstOrDefault(d => d.Id == id); } }
         public SPFeatureDefinition this[string name] { get { return Items.FirstOrDefault(d => string.Equals(d.DisplayName, name, StringComparison.OrdinalIgnoreCase)); } }
-        public void Add(string relativePathToFeatureManifest, Guid solutionId, bool force) { throw new NotSupportedException("Feature manifests are not read by the SharePoint stand-in."); }
+        /// <summary>Installs a feature from its Feature.xml under the hive's TEMPLATE/FEATURES folder (Id, Title, Scope, ReceiverAssembly, ReceiverClass).</summary>
+        public void Add(string relativePathToFeatureManifest, Guid solutionId, bool force)
+        {
+            string path = System.IO.Path.Combine(Utilities.SPUtility.GetGenericSetupPath("TEMPLATE/FEATURES"), relativePathToFeatureManifest.Replace('\\', '/'));
+            SPFeatureDefinition d = new SPFeatureDefinition { Id = solutionId, DisplayName = System.IO.Path.GetDirectoryName(relativePathToFeatureManifest.Replace('\\', '/')), RootDirectory = System.IO.Path.GetDirectoryName(path) };
+            if (System.IO.File.Exists(path))
+            {
+                System.Xml.Linq.XElement x = System.Xml.Linq.XElement.Load(path);
+                string id = (string)x.Attribute("Id");
+                if (!string.IsNullOrEmpty(id)) d.Id = new Guid(id);
+                d.ReceiverAssembly = (string)x.Attribute("ReceiverAssembly");
+                d.ReceiverClass = (string)x.Attribute("ReceiverClass");
+                if (Enum.TryParse((string)x.Attribute("Scope"), out SPFeatureScope scope)) d.Scope = scope;
+            }
+            SPFeatureDefinition old = this[d.Id];
+            if (old != null)
+            {
+                if (!force) throw new SPException("A feature with ID " + d.Id + " has already been installed in this farm.");
+                Items.Remove(old);
+            }
+            Items.Add(d);
+            FarmStore.Save();
+        }
+        public void Add(string relativePathToFeatureManifest, int compatibilityLevel, Guid solutionId, bool force) { Add(relativePathToFeatureManifest, solutionId, force); }
         public void Remove(Guid featureId, bool force) { Items.RemoveAll(d => d.Id == featureId); }
+        public void Remove(string relativePath, int compatibilityLevel, bool force) { Remove(relativePath, force); }
         public void Remove(string relativePath, bool force) { Items.RemoveAll(d => d.DisplayName == relativePath); }
         public IEnumerator GetEnumerator() { return Items.ToList().GetEnumerator(); }
     }

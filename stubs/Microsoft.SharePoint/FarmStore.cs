@@ -48,6 +48,8 @@ namespace Microsoft.SharePoint
                 XElement x = new XElement("Farm", new XAttribute("Id", farm.Id),
                     PropertiesToXml(farm.Properties),
                     farm.Solutions.Cast<SPSolution>().Select(s => new XElement("Solution", new XAttribute("Name", s.Name), new XAttribute("Deployed", s.Deployed))),
+                    farm.FeatureDefinitions.Items.Select(d => new XElement("FeatureDefinition", new XAttribute("Id", d.Id), new XAttribute("Name", d.DisplayName ?? ""),
+                        new XAttribute("Scope", d.Scope), new XAttribute("ReceiverAssembly", d.ReceiverAssembly ?? ""), new XAttribute("ReceiverClass", d.ReceiverClass ?? ""))),
                     farm.WebApplicationsList.Select(WebAppToXml));
                 string path = FilePath;
                 string dir = Path.GetDirectoryName(path);
@@ -65,6 +67,12 @@ namespace Microsoft.SharePoint
             PropertiesFromXml(x, f.Properties);
             foreach (XElement s in x.Elements("Solution"))
                 f.Solutions.Add(new SPSolution { Name = (string)s.Attribute("Name"), Deployed = (bool?)s.Attribute("Deployed") ?? false });
+            foreach (XElement d in x.Elements("FeatureDefinition"))
+                f.FeatureDefinitions.Items.Add(new SPFeatureDefinition
+                {
+                    Id = GuidOf(d, "Id"), DisplayName = (string)d.Attribute("Name"), ReceiverAssembly = (string)d.Attribute("ReceiverAssembly"), ReceiverClass = (string)d.Attribute("ReceiverClass"),
+                    Scope = (SPFeatureScope)Enum.Parse(typeof(SPFeatureScope), (string)d.Attribute("Scope") ?? "Web")
+                });
             foreach (XElement wa in x.Elements("WebApplication"))
                 f.WebApplicationsList.Add(WebAppFromXml(wa, f));
             return f;

@@ -46,11 +46,11 @@ namespace Microsoft.SharePoint.Utilities
             }
             return b.ToString();
         }
-        public static void WriteHtmlEncodeWithQuote(TextWriter output, string value, char quoteChar)
+        public static void WriteHtmlEncodeWithQuote(HttpResponse output, string value, char quoteChar)
         {
             output.Write(quoteChar); output.Write(HtmlEncode(value)); output.Write(quoteChar);
         }
-        public static void WriteUrlEncodeAsUrlWithQuote(TextWriter output, string value, char quoteChar)
+        public static void WriteUrlEncodeAsUrlWithQuote(HttpResponse output, string value, char quoteChar)
         {
             output.Write(quoteChar); output.Write(UrlEncodeAsUrl(value)); output.Write(quoteChar);
         }
@@ -156,6 +156,10 @@ namespace Microsoft.SharePoint.Utilities
         {
             StringDictionary h = new StringDictionary { { "to", to }, { "subject", subject }, { "content-type", "text/html" } };
             return SendEmail(web, h, htmlBody);
+        }
+        public static bool SendEmail(SPWeb web, bool fAppendHtmlTag, bool fHtmlEncode, string to, string subject, string htmlBody, bool appendFooter)
+        {
+            return SendEmail(web, fAppendHtmlTag, fHtmlEncode, to, subject, htmlBody);
         }
         public static bool SendEmail(SPWeb web, StringDictionary messageHeaders, string messageBody)
         {
