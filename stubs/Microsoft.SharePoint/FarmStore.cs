@@ -1,5 +1,5 @@
 // Stand-in for SharePoint: the one farm of this machine, kept in memory and in the XML file named by SHAREPOINT_FARM
-// (default farm.xml in the working directory). Loaded at first use, saved on each Update.
+// (default farm.xml in the working directory). Loaded at first use (again when SHAREPOINT_FARM names another file), saved on each Update.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,6 +14,7 @@ namespace Microsoft.SharePoint
     internal static class FarmStore
     {
         static SPFarm farm;
+        static string loadedPath;
         internal static readonly object Lock = new object();
 
         internal static string FilePath
@@ -31,14 +32,12 @@ namespace Microsoft.SharePoint
             {
                 lock (Lock)
                 {
-                    if (farm == null) farm = Load(FilePath);
+                    string path = FilePath;
+                    if (farm == null || path != loadedPath) { farm = Load(path); loadedPath = path; }
                     return farm;
                 }
             }
         }
-
-        /// <summary>Drops the farm in memory; the next use loads the file again.</summary>
-        internal static void Reset() { lock (Lock) farm = null; }
 
         internal static void Save()
         {
@@ -51,7 +50,7 @@ namespace Microsoft.SharePoint
                     farm.FeatureDefinitions.Items.Select(d => new XElement("FeatureDefinition", new XAttribute("Id", d.Id), new XAttribute("Name", d.DisplayName ?? ""),
                         new XAttribute("Scope", d.Scope), new XAttribute("ReceiverAssembly", d.ReceiverAssembly ?? ""), new XAttribute("ReceiverClass", d.ReceiverClass ?? ""))),
                     farm.WebApplicationsList.Select(WebAppToXml));
-                string path = FilePath;
+                string path = loadedPath;
                 string dir = Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 x.Save(path);

@@ -41,6 +41,7 @@ namespace Microsoft.SharePoint
             if (src == null) throw new FileNotFoundException("The Web application at " + requestUrl + " could not be found. Verify that you have typed the URL correctly.");
             openedUrl = requestUrl;
             token = userToken;
+            if (token != null) Acting.Add(this);
         }
         public SPSite(Guid id) : this(id, (SPUserToken)null) { }
         public SPSite(Guid id, SPUserToken userToken)
@@ -49,6 +50,7 @@ namespace Microsoft.SharePoint
             if (src == null) throw new FileNotFoundException("The site with the id " + id + " could not be found.");
             openedUrl = src.url;
             token = userToken;
+            if (token != null) Acting.Add(this);
         }
         public SPSite(Guid id, SPUrlZone zone) : this(id) { }
 
@@ -62,7 +64,7 @@ namespace Microsoft.SharePoint
         public SPWebApplication WebApplication { get { return src.webApp; } }
         public SPContentDatabase ContentDatabase { get { return new SPContentDatabase(src.webApp); } }
         public SPUserToken UserToken { get { return token ?? (SPSecurity.Elevated ? SystemAccount.UserToken : null); } }
-        public SPUser SystemAccount { get { return RootWeb.EnsureUser("SHAREPOINT\\system"); } }
+        public SPUser SystemAccount { get { return SPUser.System(RootWeb); } }
         public SPUser Owner { get { return RootWeb.SiteUsers.Cast<SPUser>().FirstOrDefault(u => u.IsSiteAdmin); } set { value.IsSiteAdmin = true; } }
         public bool AllowUnsafeUpdates { get; set; }
         public bool CatchAccessDeniedException { get; set; }
@@ -86,7 +88,7 @@ namespace Microsoft.SharePoint
                 string wp = w.ServerRelativeUrl.TrimEnd('/');
                 if ((path.Equals(wp, StringComparison.OrdinalIgnoreCase) || path.StartsWith(wp + "/", StringComparison.OrdinalIgnoreCase)) && wp.Length > best.ServerRelativeUrl.TrimEnd('/').Length) best = w;
             }
-            return best.OpenedBy(this);
+            return best;
         }
         public SPWeb OpenWeb(string strUrl) { return OpenWeb(strUrl, false); }
         public SPWeb OpenWeb(string strUrl, bool requireExactUrl)
@@ -96,20 +98,25 @@ namespace Microsoft.SharePoint
             if (Uri.IsWellFormedUriString(strUrl, UriKind.Absolute)) rel = new Uri(strUrl).AbsolutePath;
             string path = rel.StartsWith("/") ? rel.TrimEnd('/') : (ServerRelativeUrl.TrimEnd('/') + "/" + rel.Trim('/')).TrimEnd('/');
             foreach (SPWeb w in src.rootWeb.SelfAndDescendants())
-                if (w.ServerRelativeUrl.TrimEnd('/').Equals(path, StringComparison.OrdinalIgnoreCase)) return w.OpenedBy(this);
+                if (w.ServerRelativeUrl.TrimEnd('/').Equals(path, StringComparison.OrdinalIgnoreCase)) return w;
             throw new FileNotFoundException("There is no Web named \"" + strUrl + "\".");
         }
         public SPWeb OpenWeb(Guid gWebId)
         {
             SPWeb w = src.rootWeb.SelfAndDescendants().FirstOrDefault(x => x.ID == gWebId);
             if (w == null) throw new FileNotFoundException("There is no Web with the id " + gWebId + ".");
-            return w.OpenedBy(this);
+            return w;
         }
         public string MakeFullUrl(string strUrl) { return strUrl.StartsWith("/") ? new Uri(new Uri(src.url), strUrl).ToString() : strUrl; }
         public void Delete() { src.webApp.SitesList.Remove(src); FarmStore.Save(); }
-        public void Close() { }
-        public void Dispose() { }
+        public void Close() { Acting.Remove(this); }
+        public void Dispose() { Acting.Remove(this); }
         public override string ToString() { return Url; }
+
+        /// <summary>Sites opened with a user token on this thread and not yet disposed; the last one's user acts (SPWeb.CurrentUser).</summary>
+        [ThreadStatic] static List<SPSite> acting;
+        static List<SPSite> Acting { get { return acting ?? (acting = new List<SPSite>()); } }
+        internal static SPUserToken ActingToken { get { return acting == null || acting.Count == 0 ? null : acting[acting.Count - 1].token; } }
     }
 
     /// <summary>Name/value pairs kept by a web; writes go through to the web's AllProperties.</summary>
@@ -126,7 +133,6 @@ namespace Microsoft.SharePoint
     public class SPWeb : SPSecurableObject, IDisposable
     {
         internal SPSite site;
-        SPSite openedBy;
         SPWeb parent;
         internal List<Guid> FeaturesList = new List<Guid>();
         internal bool RoleDefinitionsOwn;
@@ -149,8 +155,6 @@ namespace Microsoft.SharePoint
             Created = DateTime.Now;
         }
 
-        /// <summary>The web as seen through one opened site (its user token).</summary>
-        internal SPWeb OpenedBy(SPSite s) { openedBy = s; return this; }
         internal IEnumerable<SPWeb> SelfAndDescendants() { yield return this; foreach (SPWeb w in Webs.Items) foreach (SPWeb d in w.SelfAndDescendants()) yield return d; }
         internal override SPSecurableObject SecurityParent { get { return parent; } }
         internal override SPWeb SecurityWeb { get { return this; } }
@@ -163,7 +167,7 @@ namespace Microsoft.SharePoint
         public uint Language { get { return (uint)Locale.LCID; } }
         public DateTime Created { get; internal set; }
         public DateTime LastItemModifiedDate { get { return DateTime.Now; } }
-        public SPSite Site { get { return openedBy ?? site; } }
+        public SPSite Site { get { return site; } }
         public SPWeb ParentWeb { get { return parent; } }
         public Guid ParentWebId { get { return parent == null ? Guid.Empty : parent.ID; } }
         public bool IsRootWeb { get { return parent == null; } }
@@ -215,14 +219,14 @@ namespace Microsoft.SharePoint
         public SPFieldCollection Fields { get { return new SPFieldCollection(null); } }
         public SPFieldCollection AvailableFields { get { return Fields; } }
 
-        /// <summary>The user of the token the site was opened with, else the user of the current HTTP request, else the process's user.</summary>
+        /// <summary>The system account when elevated, else the user of the token of the site last opened with one, else the user of the current HTTP request, else the process's user.</summary>
         public SPUser CurrentUser
         {
             get
             {
                 string login = null;
-                if (Site.token != null) login = Site.token.LoginName;
-                else if (SPSecurity.Elevated) login = "SHAREPOINT\\system";
+                if (SPSecurity.Elevated) login = SPUser.SystemLogin;
+                else if (SPSite.ActingToken != null) login = SPSite.ActingToken.LoginName;
                 else if (HttpContext.Current != null && HttpContext.Current.User != null && !string.IsNullOrEmpty(HttpContext.Current.User.Identity.Name)) login = HttpContext.Current.User.Identity.Name;
                 else login = (string.IsNullOrEmpty(Environment.UserDomainName) ? "" : Environment.UserDomainName + "\\") + Environment.UserName;
                 return EnsureUser(login);

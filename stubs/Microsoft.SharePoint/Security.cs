@@ -46,6 +46,10 @@ namespace Microsoft.SharePoint
         {
             this.web = web; ID = id; LoginName = login; Name = string.IsNullOrEmpty(name) ? login : name; Email = email ?? "";
         }
+        internal const int SystemId = 1073741823;
+        internal const string SystemLogin = "SHAREPOINT\\system";
+        /// <summary>The system account: the acting user of elevated code; it is no stored user of the site.</summary>
+        internal static SPUser System(SPWeb web) { return new SPUser(web, SystemId, SystemLogin, "System Account", "") { IsSiteAdmin = true }; }
         public string Email { get; set; }
         public string Notes { get; set; }
         public bool IsSiteAdmin { get; set; }
@@ -95,8 +99,12 @@ namespace Microsoft.SharePoint
         internal SPUserCollection(SPWeb web) { this.web = web; }
         internal void AddLoaded(SPUser u) { users.Add(u); }
         internal void RemoveLoaded(SPUser u) { users.RemoveAll(x => x.ID == u.ID); }
-        internal SPUser FindById(int id) { return users.FirstOrDefault(u => u.ID == id); }
-        internal SPUser FindByLogin(string login) { return users.FirstOrDefault(u => string.Equals(u.LoginName, login, StringComparison.OrdinalIgnoreCase)); }
+        internal SPUser FindById(int id) { return id == SPUser.SystemId ? SPUser.System(web) : users.FirstOrDefault(u => u.ID == id); }
+        internal SPUser FindByLogin(string login)
+        {
+            if (string.Equals(login, SPUser.SystemLogin, StringComparison.OrdinalIgnoreCase)) return SPUser.System(web);
+            return users.FirstOrDefault(u => string.Equals(u.LoginName, login, StringComparison.OrdinalIgnoreCase));
+        }
         public int Count { get { return users.Count; } }
         public SPUser this[int index] { get { return users[index]; } }
         public SPUser this[string loginName] { get { SPUser u = FindByLogin(loginName); if (u == null) throw new SPException("User cannot be found."); return u; } }
@@ -286,7 +294,7 @@ namespace Microsoft.SharePoint
         internal SPBasePermissions PermissionsOf(SPUser user)
         {
             if (user == null) return SPBasePermissions.EmptyMask;
-            if (user.IsSiteAdmin || SPSecurity.Elevated) return SPBasePermissions.FullMask;
+            if (user.IsSiteAdmin) return SPBasePermissions.FullMask;
             SPBasePermissions p = SPBasePermissions.EmptyMask;
             foreach (SPRoleAssignment a in RoleAssignments.All)
             {
