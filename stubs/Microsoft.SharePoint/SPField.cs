@@ -83,13 +83,17 @@ namespace Microsoft.SharePoint
         public virtual string GetFieldValueForEdit(object value) { return GetFieldValueAsText(value); }
         public override string ToString() { return Title; }
 
-        /// <summary>A value as SharePoint hands it out for this field type: dates as DateTime, numbers as double, yes/no as bool, else text.</summary>
+        /// <summary>A value as SharePoint hands it out for this field type: dates as DateTime, numbers as double, yes/no as bool, else text (a user or lookup as "id;#text").</summary>
         internal object Normalize(object value)
         {
             if (value == null || value is DBNull) return null;
             if (value is string s) return Parse(s);
             switch (Type)
             {
+                case SPFieldType.User: case SPFieldType.Lookup:
+                    if (value is SPPrincipal p) return p.ID + ";#" + p.Name;
+                    if (value is int id) return id + ";#";
+                    return value.ToString();
                 case SPFieldType.Number: case SPFieldType.Currency: return value is double ? value : Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 case SPFieldType.Integer: case SPFieldType.Counter: return value is int ? value : Convert.ToInt32(value, CultureInfo.InvariantCulture);
                 case SPFieldType.Boolean: return value is bool ? value : Convert.ToBoolean(value, CultureInfo.InvariantCulture);
@@ -271,6 +275,11 @@ namespace Microsoft.SharePoint
         public bool AllowMultipleValues { get; set; }
         public bool CountRelated { get; set; }
         public bool IsRelationship { get; set; }
+        public override string GetFieldValueAsText(object value)
+        {
+            if (value == null) return "";
+            return string.Join("; ", new SPFieldLookupValueCollection(value.ToString().Contains(";#") ? value.ToString() : value + ";#" + value).Select(x => x.LookupValue));
+        }
         internal override void AddXml(XElement x) { x.Add(new XAttribute("List", LookupList ?? ""), new XAttribute("ShowField", LookupField ?? "Title"), new XAttribute("Mult", AllowMultipleValues ? "TRUE" : "FALSE")); }
         internal override void ReadXml(XElement x)
         {
@@ -286,12 +295,6 @@ namespace Microsoft.SharePoint
         public SPFieldUserSelectionMode SelectionMode { get; set; }
         public int SelectionGroup { get; set; }
         public bool Presence { get; set; }
-        public override string GetFieldValueAsText(object value)
-        {
-            if (value is SPFieldUserValue u) return u.LookupValue;
-            if (value is SPFieldUserValueCollection c) return string.Join("; ", c.Select(x => x.LookupValue));
-            return base.GetFieldValueAsText(value);
-        }
         public override object GetFieldValue(string value)
         {
             if (string.IsNullOrEmpty(value)) return null;

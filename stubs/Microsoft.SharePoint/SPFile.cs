@@ -65,7 +65,7 @@ namespace Microsoft.SharePoint
 
         SPUser UserOf(string field)
         {
-            if (ItemRef != null && ItemRef.Values.TryGetValue(field, out object v) && v is SPFieldUserValue u) return u.User;
+            if (ItemRef != null && ItemRef.Values.TryGetValue(field, out object v) && v != null) return new SPFieldUserValue(ItemRef.ParentList.ParentWeb, v.ToString()).User;
             return null;
         }
 

@@ -169,13 +169,13 @@ namespace Microsoft.SharePoint
             if (stamp || adding)
             {
                 Values["Modified"] = DateTime.Now;
-                Values["Editor"] = new SPFieldUserValue(list.ParentWeb, user.ID, user.Name);
+                Values["Editor"] = new SPFieldUserValue(list.ParentWeb, user.ID, user.Name).ToString();
             }
             if (adding)
             {
                 id = list.NextItemId++;
                 if (!Values.ContainsKey("Created")) Values["Created"] = DateTime.Now;
-                if (!Values.ContainsKey("Author")) Values["Author"] = new SPFieldUserValue(list.ParentWeb, user.ID, user.Name);
+                if (!Values.ContainsKey("Author")) Values["Author"] = new SPFieldUserValue(list.ParentWeb, user.ID, user.Name).ToString();
                 if (list.EnableModeration && !Values.ContainsKey("_ModerationStatus")) Values["_ModerationStatus"] = (int)SPModerationStatusType.Pending;
                 list.AllItems.Add(this);
                 stored = true;
@@ -268,7 +268,7 @@ namespace Microsoft.SharePoint
         public string VersionLabel { get; private set; }
         public int VersionId { get { return (int)(double.Parse(VersionLabel, System.Globalization.CultureInfo.InvariantCulture) * 512); } }
         public DateTime Created { get; private set; }
-        public SPUser CreatedBy { get { return Values.TryGetValue("Editor", out object o) && o is SPFieldUserValue u ? u.User : null; } }
+        public SPUser CreatedBy { get { return Values.TryGetValue("Editor", out object o) && o != null ? new SPFieldUserValue(item.ParentList.ParentWeb, o.ToString()).User : null; } }
         public bool IsCurrentVersion { get { return item.VersionList.LastOrDefault() == this; } }
         public SPListItem ListItem { get { return item; } }
         public SPFieldCollection Fields { get { return item.Fields; } }

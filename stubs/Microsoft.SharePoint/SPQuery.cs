@@ -86,6 +86,7 @@ namespace Microsoft.SharePoint
         internal static object SortKey(object v)
         {
             if (v is SPFieldLookupValue l) return l.LookupValue;
+            if (v is string s && s.Contains(";#")) return new SPFieldLookupValue(s).LookupValue;
             return v;
         }
 
@@ -130,8 +131,11 @@ namespace Microsoft.SharePoint
         /// <summary>The item's value as the CAML compares it: a lookup or user value by its id with LookupId="TRUE", else by its text.</summary>
         static object ItemSide(SPListItem item, XElement fieldRef, out bool byId)
         {
-            object v = Value(item, (string)fieldRef.Attribute("Name"));
+            string name = (string)fieldRef.Attribute("Name");
+            object v = Value(item, name);
             byId = "TRUE".Equals((string)fieldRef.Attribute("LookupId"), StringComparison.OrdinalIgnoreCase);
+            SPField f = item.ParentList.Fields.Find(name);
+            if (v is string s && f != null && (f.Type == SPFieldType.User || f.Type == SPFieldType.Lookup)) v = new SPFieldLookupValue(s);
             if (v is SPFieldLookupValue l) return byId ? (object)l.LookupId : l.LookupValue;
             if (v is SPFieldUserValueCollection uc) return byId ? (object)(uc.Count > 0 ? uc[0].LookupId : 0) : uc.Count > 0 ? uc[0].LookupValue : null;
             if (v is bool b) return b;
@@ -161,7 +165,7 @@ namespace Microsoft.SharePoint
             {
                 SPUser me = item.ParentList.ParentWeb.CurrentUser;
                 object u = Value(item, (string)fieldRef.Attribute("Name"));
-                int uid = u is SPFieldLookupValue lv ? lv.LookupId : -1;
+                int uid = u == null ? -1 : new SPFieldLookupValue(u.ToString()).LookupId;
                 bool eq = uid == me.ID;
                 return op == "Neq" ? !eq : eq;
             }
