@@ -260,7 +260,7 @@ namespace Microsoft.SharePoint
             if (file != null)
             {
                 XElement fx = new XElement("File", new XAttribute("Name", file.Name), new XAttribute("CheckedOutBy", file.CheckedOutById),
-                    new XAttribute("Level", file.Level), Convert.ToBase64String(file.Content ?? new byte[0]));
+                    new XAttribute("Level", file.StoredLevel), Convert.ToBase64String(file.Content ?? new byte[0]));
                 foreach (SPFileVersion v in file.Versions)
                     fx.Add(new XElement("Version", new XAttribute("Label", v.VersionLabel), new XAttribute("Comment", v.CheckInComment ?? ""), new XAttribute("Created", v.Created.ToString("o")),
                         Convert.ToBase64String(v.Content ?? new byte[0])));

@@ -44,7 +44,10 @@ namespace Microsoft.SharePoint
         public int TotalLength { get { return Content == null ? 0 : Content.Length; } }
         public DateTime TimeCreated { get; internal set; }
         public DateTime TimeLastModified { get; internal set; }
-        public SPFileLevel Level { get; internal set; }
+        SPFileLevel level;
+        internal SPFileLevel StoredLevel { get { return level; } }
+        /// <summary>Checkout while the file is checked out, else the level it was published or saved at.</summary>
+        public SPFileLevel Level { get { return CheckedOutById != 0 ? SPFileLevel.Checkout : level; } internal set { level = value; } }
         public SPFileVersionCollection Versions { get; private set; }
         public int MajorVersion { get { return Versions.Count + 1; } }
         public int MinorVersion { get { return 0; } }
