@@ -19,8 +19,6 @@ namespace Microsoft.Office.Server.UserProfiles
         readonly SPServiceContext context;
         public UserProfileManager(SPServiceContext serviceContext) { context = serviceContext; }
 
-        public bool UserExists(string accountName) { return Find(accountName) != null; }
-
         public UserProfile GetUserProfile(string accountName)
         {
             UserProfile p = Find(accountName);
@@ -77,7 +75,6 @@ namespace Microsoft.Office.Server.UserProfiles
         readonly Dictionary<string, object> values;
         internal UserProfile(Dictionary<string, object> values) { this.values = values; }
         public string DisplayName { get { return values.TryGetValue("PreferredName", out object v) ? Convert.ToString(v) : null; } }
-        public long RecordId { get { return 0; } }
         /// <summary>The values of one property; a property the profile does not hold has none.</summary>
         public UserProfileValueCollection this[string propertyName] { get { return new UserProfileValueCollection(values.TryGetValue(propertyName, out object v) ? v : null); } }
         public IDictionaryEnumerator GetEnumerator() { return new Hashtable(values.ToDictionary(p => p.Key, p => (object)new UserProfileValueCollection(p.Value))).GetEnumerator(); }

@@ -40,16 +40,9 @@ namespace Microsoft.SharePoint
         public virtual void ItemCheckedIn(SPItemEventProperties properties) { }
         public virtual void ItemCheckingOut(SPItemEventProperties properties) { }
         public virtual void ItemCheckedOut(SPItemEventProperties properties) { }
-        public virtual void ItemUncheckingOut(SPItemEventProperties properties) { }
         public virtual void ItemUncheckedOut(SPItemEventProperties properties) { }
-        public virtual void ItemAttachmentAdding(SPItemEventProperties properties) { }
         public virtual void ItemAttachmentAdded(SPItemEventProperties properties) { }
-        public virtual void ItemAttachmentDeleting(SPItemEventProperties properties) { }
-        public virtual void ItemAttachmentDeleted(SPItemEventProperties properties) { }
-        public virtual void ItemFileMoving(SPItemEventProperties properties) { }
         public virtual void ItemFileMoved(SPItemEventProperties properties) { }
-        public virtual void ItemFileConverted(SPItemEventProperties properties) { }
-        public virtual void ContextEvent(SPItemEventProperties properties) { }
     }
 
     /// <summary>Field values handed to a receiver (AfterProperties/BeforeProperties).</summary>
@@ -58,7 +51,6 @@ namespace Microsoft.SharePoint
         readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         public object this[string key] { get { return values.TryGetValue(key, out object v) ? v : null; } set { values[key] = value; } }
         public int Count { get { return values.Count; } }
-        public void ChangedProperties() { }
         public IEnumerator GetEnumerator() { return values.Select(p => new DictionaryEntry(p.Key, p.Value)).ToList().GetEnumerator(); }
     }
 
@@ -77,29 +69,23 @@ namespace Microsoft.SharePoint
         public SPEventReceiverType EventType { get; private set; }
         public SPListItem ListItem { get { return item; } }
         public int ListItemId { get { return item == null ? 0 : item.ID; } }
-        public Guid ListItemUniqueId { get { return item == null ? Guid.Empty : item.UniqueId; } }
         public SPList List { get { return list; } }
         public Guid ListId { get { return list.ID; } }
         public string ListTitle { get { return list.Title; } }
         public SPWeb Web { get { return list.ParentWeb; } }
         public SPWeb OpenWeb() { return list.ParentWeb; }
-        public SPSite OpenSite() { return list.ParentWeb.Site; }
         public Guid WebId { get { return list.ParentWeb.ID; } }
         public Guid SiteId { get { return list.ParentWeb.Site.ID; } }
         public string WebUrl { get { return list.ParentWeb.Url; } }
-        public string RelativeWebUrl { get { return list.ParentWeb.ServerRelativeUrl; } }
         public string AfterUrl { get { return item == null ? null : item.Url; } }
-        public string BeforeUrl { get { return item == null ? null : item.Url; } }
         public SPItemEventDataCollection AfterProperties { get; private set; }
         public SPItemEventDataCollection BeforeProperties { get; private set; }
         public string UserLoginName { get; private set; }
         public string UserDisplayName { get; private set; }
         public int CurrentUserId { get; private set; }
-        public SPUserToken OriginatingUserToken { get { return new SPUserToken(UserLoginName); } }
         public string ReceiverData { get; private set; }
         public bool Cancel { get; set; }
         public string ErrorMessage { get; set; }
-        public string RedirectUrl { get; set; }
         public SPEventReceiverStatus Status { get { return Cancel ? SPEventReceiverStatus.CancelWithError : SPEventReceiverStatus.Continue; } set { Cancel = value != SPEventReceiverStatus.Continue; } }
         public void Dispose() { }
     }
@@ -114,7 +100,6 @@ namespace Microsoft.SharePoint
         public string Class { get; set; }
         public string Data { get; set; }
         public int SequenceNumber { get; set; }
-        public SPEventReceiverSynchronization Synchronization { get; set; }
         public void Update() { if (!owner.Items.Contains(this)) owner.Items.Add(this); FarmStore.Save(); }
         public void Delete() { owner.Items.Remove(this); FarmStore.Save(); }
 
@@ -141,7 +126,6 @@ namespace Microsoft.SharePoint
             Items.Add(new SPEventReceiverDefinition { owner = this, Type = type, Assembly = assembly, Class = className });
             FarmStore.Save();
         }
-        public bool EventReceiverDefinitionExist(Guid id) { return Items.Any(d => d.Id == id); }
         public IEnumerator GetEnumerator() { return Items.ToList().GetEnumerator(); }
     }
 
@@ -159,9 +143,6 @@ namespace Microsoft.SharePoint
         public string PlainTextBody { get; set; }
         public string HtmlBody { get; set; }
         public SPEmailAttachmentCollection Attachments { get; private set; }
-        public string GetHeader(string name) { return headers.TryGetValue(name, out string v) ? v : null; }
-        public void SetHeader(string name, string value) { headers[name] = value; }
-        public System.IO.Stream GetMessageStream() { return new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(PlainTextBody ?? "")); }
         public SPEmailHeaderCollection Headers { get { SPEmailHeaderCollection c = new SPEmailHeaderCollection(); foreach (var h in headers) c.Add(new SPEmailHeader { Name = h.Key, Value = h.Value }); return c; } }
     }
 
@@ -310,7 +291,6 @@ namespace Microsoft.SharePoint
         internal SPFeatureReceiverProperties(SPFeature f) { Feature = f; }
         public SPFeature Feature { get; set; }
         public SPFeatureDefinition Definition { get { return Feature == null ? null : Feature.Definition; } }
-        public SPSite UserCodeSite { get { return Feature == null ? null : Feature.Parent as SPSite; } }
     }
 
     // WSS2 list events.
@@ -336,7 +316,6 @@ namespace Microsoft.SharePoint
         public string UrlAfter { get; set; }
         public string UrlBefore { get; set; }
         public Hashtable PropertiesAfter { get; set; } = new Hashtable();
-        public Hashtable PropertiesBefore { get; set; } = new Hashtable();
         public string UserLoginName { get; set; }
         public string UserDisplayName { get; set; }
         public int UserID { get; set; }

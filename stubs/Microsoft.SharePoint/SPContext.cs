@@ -13,7 +13,6 @@ namespace Microsoft.SharePoint
         public SPException(string message, Exception inner) : base(message, inner) { }
         protected SPException(SerializationInfo info, StreamingContext context) : base(info, context) { }
         public int ErrorCode { get { return HResult; } }
-        public string NativeErrorMessage { get { return Message; } }
     }
 
     public sealed class SPSecurity
@@ -31,9 +30,6 @@ namespace Microsoft.SharePoint
             finally { elevated--; }
         }
         public static bool CatchAccessDeniedException { get; set; }
-        public static SPUserToken SystemToken { get { return new SPUserToken("SHAREPOINT\\system"); } }
-        public static bool WebConfigAllowsAnonymous { get { return false; } }
-        public static SPAuthenticationMode AuthenticationMode { get { return SPAuthenticationMode.Windows; } }
     }
 
     public enum SPAuthenticationMode { None = 0, Windows = 1, Forms = 2, Passport = 3 }
@@ -65,7 +61,6 @@ namespace Microsoft.SharePoint
 
         public SPWeb Web { get { return web; } }
         public SPSite Site { get { return web.Site; } }
-        public SPSite ElevatedSite { get { return web.Site; } }
         public SPList List
         {
             get
@@ -79,10 +74,7 @@ namespace Microsoft.SharePoint
         public int ItemId { get { int.TryParse(http == null ? null : http.Request.QueryString["ID"], out int id); return id; } }
         public SPListItem ListItem { get { SPList l = List; return l == null || ItemId == 0 ? null : l.GetItemById(ItemId); } }
         public SPItem Item { get { return ListItem; } }
-        public string RootFolderUrl { get { return http == null ? null : http.Request.QueryString["RootFolder"]; } }
-        public bool IsPopUI { get { return http != null && http.Request.QueryString["IsDlg"] == "1"; } }
         public SPRegionalSettings RegionalSettings { get { return web.RegionalSettings; } }
-        public WebControls.SPControlMode FormContext { get { return WebControls.SPControlMode.Display; } }
     }
 }
 

@@ -42,45 +42,23 @@ namespace Microsoft.SharePoint
         public string Title { get; set; }
         public string InternalName { get; internal set; }
         public string StaticName { get; set; }
-        public string EntityPropertyName { get { return InternalName; } }
         public SPFieldType Type { get; set; }
         public string TypeAsString { get { return Type.ToString(); } }
-        public string TypeDisplayName { get { return Type.ToString(); } }
-        public string TypeShortDescription { get { return Type.ToString(); } }
-        public Type FieldValueType { get { return typeof(string); } }
         public string Description { get; set; }
         public bool Required { get; set; }
         public bool Hidden { get; set; }
         public bool ReadOnlyField { get; set; }
-        public bool Sealed { get; set; }
-        public bool Sortable { get { return true; } }
-        public bool Filterable { get { return true; } }
-        public bool CanBeDeleted { get { return !BuiltIn; } }
         public bool FromBaseType { get { return BuiltIn; } }
-        public bool ShowInEditForm { get; set; } = true;
-        public bool ShowInNewForm { get; set; } = true;
-        public bool ShowInDisplayForm { get; set; } = true;
-        public bool EnforceUniqueValues { get; set; }
         public string DefaultValue { get; set; }
         public string DefaultFormula { get; set; }
         public string Group { get; set; }
-        public string Scope { get; set; }
-        public string JSLink { get; set; }
-        public string ValidationFormula { get; set; }
         public SPList ParentList { get { return fields == null ? null : fields.list; } }
         public string SchemaXml { get { return ToXml().ToString(SaveOptions.DisableFormatting); } set { } }
-        public string SourceId { get { return ParentList == null ? "" : ParentList.ID.ToString("B"); } }
-        public bool NoCrawl { get; set; }
 
         public virtual void Update() { FarmStore.Save(); }
         public virtual void Update(bool pushChanges) { Update(); }
         public void Delete() { fields.Delete(InternalName); }
-
-        public virtual object GetFieldValue(string value) { return Parse(value); }
         public virtual string GetFieldValueAsText(object value) { return value == null ? "" : value is DateTime d ? d.ToString(CultureInfo.CurrentCulture) : ValueToString(value); }
-        public virtual string GetFieldValueAsHtml(object value) { return System.Web.HttpUtility.HtmlEncode(GetFieldValueAsText(value)); }
-        public virtual string GetValidatedString(object value) { return ValueToString(value); }
-        public virtual string GetFieldValueForEdit(object value) { return GetFieldValueAsText(value); }
         public override string ToString() { return Title; }
 
         /// <summary>A value as SharePoint hands it out for this field type: dates as DateTime, numbers as double, yes/no as bool, else text (a user or lookup as "id;#text").</summary>
@@ -178,8 +156,6 @@ namespace Microsoft.SharePoint
         public SPFieldMultiLineText(SPFieldCollection fields, string typeName, string displayName) : base(fields, typeName, displayName) { }
         public int NumberOfLines { get; set; } = 6;
         public bool RichText { get; set; }
-        public SPRichTextMode RichTextMode { get; set; }
-        public bool AppendOnly { get; set; }
         public bool UnlimitedLengthInDocumentLibrary { get; set; }
         internal override void AddXml(XElement x) { x.Add(new XAttribute("NumLines", NumberOfLines), new XAttribute("RichText", RichText ? "TRUE" : "FALSE")); }
         internal override void ReadXml(XElement x) { NumberOfLines = (int?)x.Attribute("NumLines") ?? 6; RichText = "TRUE".Equals((string)x.Attribute("RichText"), StringComparison.OrdinalIgnoreCase); }
@@ -192,14 +168,11 @@ namespace Microsoft.SharePoint
         public double MinimumValue { get; set; } = double.MinValue;
         public double MaximumValue { get; set; } = double.MaxValue;
         public SPNumberFormatTypes DisplayFormat { get; set; }
-        public bool ShowAsPercentage { get; set; }
     }
 
     public class SPFieldCurrency : SPFieldNumber
     {
-        public SPFieldCurrency(SPFieldCollection fields, string fieldName) : base(fields, "Currency", fieldName) { }
         public SPFieldCurrency(SPFieldCollection fields, string typeName, string displayName) : base(fields, typeName, displayName) { }
-        public int CurrencyLocaleId { get; set; } = 1033;
     }
 
     public class SPFieldBoolean : SPField
@@ -214,7 +187,6 @@ namespace Microsoft.SharePoint
         public SPFieldDateTime(SPFieldCollection fields, string fieldName) : base(fields, "DateTime", fieldName) { }
         public SPFieldDateTime(SPFieldCollection fields, string typeName, string displayName) : base(fields, typeName, displayName) { }
         public SPDateTimeFieldFormatType DisplayFormat { get; set; } = SPDateTimeFieldFormatType.DateTime;
-        public SPCalendarType CalendarType { get; set; }
         public override string GetFieldValueAsText(object value)
         {
             if (!(value is DateTime d)) return Convert.ToString(value);
@@ -226,7 +198,6 @@ namespace Microsoft.SharePoint
 
     public class SPFieldUrl : SPField
     {
-        public SPFieldUrl(SPFieldCollection fields, string fieldName) : base(fields, "URL", fieldName) { }
         public SPFieldUrl(SPFieldCollection fields, string typeName, string displayName) : base(fields, typeName, displayName) { }
         public SPUrlFieldFormatType DisplayFormat { get; set; }
     }
@@ -237,7 +208,6 @@ namespace Microsoft.SharePoint
         public SPFieldMultiChoice(SPFieldCollection fields, string typeName, string displayName) : base(fields, typeName, displayName) { Choices = new StringCollection(); }
         public StringCollection Choices { get; private set; }
         public bool FillInChoice { get; set; }
-        public string Mappings { get { return null; } }
         internal override void AddXml(XElement x) { x.Add(new XElement("CHOICES", Choices.Cast<string>().Select(c => new XElement("CHOICE", c)))); }
         internal override void ReadXml(XElement x)
         {
@@ -270,11 +240,8 @@ namespace Microsoft.SharePoint
         public SPFieldLookup(SPFieldCollection fields, string fieldName) : base(fields, "Lookup", fieldName) { }
         public SPFieldLookup(SPFieldCollection fields, string typeName, string displayName) : base(fields, typeName, displayName) { }
         public string LookupList { get; set; }
-        public Guid LookupWebId { get; set; }
         public string LookupField { get; set; } = "Title";
         public bool AllowMultipleValues { get; set; }
-        public bool CountRelated { get; set; }
-        public bool IsRelationship { get; set; }
         public override string GetFieldValueAsText(object value)
         {
             if (value == null) return "";
@@ -292,15 +259,7 @@ namespace Microsoft.SharePoint
     {
         public SPFieldUser(SPFieldCollection fields, string fieldName) : base(fields, "User", fieldName) { }
         public SPFieldUser(SPFieldCollection fields, string typeName, string displayName) : base(fields, typeName, displayName) { }
-        public SPFieldUserSelectionMode SelectionMode { get; set; }
         public int SelectionGroup { get; set; }
-        public bool Presence { get; set; }
-        public override object GetFieldValue(string value)
-        {
-            if (string.IsNullOrEmpty(value)) return null;
-            SPWeb web = ParentList == null ? null : ParentList.ParentWeb;
-            return AllowMultipleValues ? (object)new SPFieldUserValueCollection(web, value) : new SPFieldUserValue(web, value);
-        }
     }
 
     /// <summary>"id;#text" as SharePoint stores a lookup value.</summary>
@@ -323,7 +282,6 @@ namespace Microsoft.SharePoint
 
     public class SPFieldLookupValueCollection : List<SPFieldLookupValue>
     {
-        public SPFieldLookupValueCollection() { }
         public SPFieldLookupValueCollection(string fieldValue)
         {
             if (string.IsNullOrEmpty(fieldValue)) return;
@@ -340,7 +298,6 @@ namespace Microsoft.SharePoint
         public SPFieldUserValue(SPWeb web, int lookupId, string lookupValue) : base(lookupId, lookupValue) { this.web = web; }
         public SPFieldUserValue(SPWeb web, string fieldValue) : base(fieldValue) { this.web = web; }
         public SPUser User { get { return web == null ? null : web.SiteUsers.FindById(LookupId); } }
-        public string Sip { get { return null; } }
     }
 
     public class SPFieldUserValueCollection : List<SPFieldUserValue>
@@ -353,20 +310,6 @@ namespace Microsoft.SharePoint
             for (int i = 0; i + 1 < p.Length; i += 2) { int.TryParse(p[i], out int id); Add(new SPFieldUserValue(web, id, p[i + 1])); }
         }
         public override string ToString() { return string.Join(";#", this.Select(v => v.ToString())); }
-    }
-
-    public class SPFieldMultiChoiceValue
-    {
-        readonly List<string> values = new List<string>();
-        public SPFieldMultiChoiceValue() { }
-        public SPFieldMultiChoiceValue(string value)
-        {
-            if (value != null) values.AddRange(value.Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries));
-        }
-        public int Count { get { return values.Count; } }
-        public string this[int index] { get { return values[index]; } }
-        public void Add(string value) { values.Add(value); }
-        public override string ToString() { return values.Count == 0 ? "" : ";#" + string.Join(";#", values) + ";#"; }
     }
 
     public class SPFieldCollection : SPBaseCollection
@@ -465,7 +408,6 @@ namespace Microsoft.SharePoint
         }
         public SPField TryGetFieldByStaticName(string name) { return fields.FirstOrDefault(x => string.Equals(x.StaticName, name, StringComparison.OrdinalIgnoreCase)); }
         public bool ContainsField(string name) { return Find(name) != null; }
-        public bool ContainsFieldWithStaticName(string name) { return TryGetFieldByStaticName(name) != null; }
 
         public string Add(string strDisplayName, SPFieldType type, bool bRequired)
         {
@@ -489,11 +431,6 @@ namespace Microsoft.SharePoint
             return field.InternalName;
         }
         public string AddFieldAsXml(string strSchemaXml) { return Add(SPField.FromXml(this, XElement.Parse(strSchemaXml))); }
-        public string AddFieldAsXml(string strSchemaXml, bool addToDefaultView, SPAddFieldOptions op) { return AddFieldAsXml(strSchemaXml); }
-        public string AddLookup(string displayName, Guid lookupListId, bool bRequired)
-        {
-            return Add(new SPFieldLookup(this, displayName) { LookupList = lookupListId.ToString("B"), Required = bRequired });
-        }
         public void Delete(string strName)
         {
             SPField f = Find(strName);

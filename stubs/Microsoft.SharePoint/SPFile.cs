@@ -35,13 +35,11 @@ namespace Microsoft.SharePoint
         public string ServerRelativeUrl { get { SPWeb w = folder == null ? missingWeb : folder.web; return w.ServerRelativeUrl.TrimEnd('/') + "/" + Url; } }
         public Guid UniqueId { get { return ItemRef == null ? Guid.Empty : ItemRef.UniqueId; } }
         public SPListItem Item { get { if (ItemRef == null) throw new SPException("The file is not in a list."); return ItemRef; } }
-        public SPListItem ListItemAllFields { get { return ItemRef; } }
         public SPFolder ParentFolder { get { return Folder; } }
         public SPWeb Web { get { return folder == null ? missingWeb : folder.web; } }
         public bool InDocumentLibrary { get { return folder != null && folder.list is SPDocumentLibrary; } }
         public SPDocumentLibrary DocumentLibrary { get { return folder == null ? null : folder.list as SPDocumentLibrary; } }
         public long Length { get { return Folder.Files.Items.Contains(this) ? Content.LongLength : 0; } }
-        public int TotalLength { get { return Content == null ? 0 : Content.Length; } }
         public DateTime TimeCreated { get; internal set; }
         public DateTime TimeLastModified { get; internal set; }
         SPFileLevel level;
@@ -50,7 +48,6 @@ namespace Microsoft.SharePoint
         public SPFileLevel Level { get { return CheckedOutById != 0 ? SPFileLevel.Checkout : level; } internal set { level = value; } }
         public SPFileVersionCollection Versions { get; private set; }
         public int MajorVersion { get { return Versions.Count + 1; } }
-        public int MinorVersion { get { return 0; } }
         public int UIVersion { get { return MajorVersion * 512; } }
         public string UIVersionLabel { get { return MajorVersion + ".0"; } }
         public string CheckInComment { get; internal set; }
@@ -59,7 +56,6 @@ namespace Microsoft.SharePoint
         public SPUser ModifiedBy { get { return UserOf("Editor"); } }
         public SPUser CheckedOutBy { get { return CheckedOutByUser; } }
         public SPUser CheckedOutByUser { get { return CheckedOutById == 0 ? null : Folder.web.SiteUsers.FindById(CheckedOutById); } }
-        public SPUser LockedByUser { get { return CheckedOutByUser; } }
         public SPCheckOutType CheckOutType { get { return CheckedOutById == 0 ? SPCheckOutType.None : SPCheckOutType.Online; } }
         public DateTime CheckedOutDate { get; internal set; }
         public string IconUrl { get { return "/_layouts/images/ic" + Path.GetExtension(Name).TrimStart('.') + ".gif"; } }
@@ -75,7 +71,6 @@ namespace Microsoft.SharePoint
         public byte[] OpenBinary() { return (byte[])Folder.Files.Items.First(f => f == this).Content.Clone(); }
         public byte[] OpenBinary(SPOpenBinaryOptions options) { return OpenBinary(); }
         public Stream OpenBinaryStream() { return new MemoryStream(OpenBinary()); }
-        public Stream OpenBinaryStream(SPOpenBinaryOptions options) { return OpenBinaryStream(); }
 
         /// <summary>Replaces the content; in a library with versioning the old content becomes a version.</summary>
         public void SaveBinary(byte[] file) { SaveBinary(file, true); }
@@ -112,9 +107,6 @@ namespace Microsoft.SharePoint
             CheckedOutById = 0; FarmStore.Save();
             if (List != null) List.Fire(SPEventReceiverType.ItemUncheckedOut, ItemRef, ItemRef == null ? null : ItemRef.Snapshot());
         }
-        public void ReleaseLock(string lockId) { }
-        public void Publish(string comment) { Level = SPFileLevel.Published; CheckInComment = comment; FarmStore.Save(); }
-        public void UnPublish(string comment) { Level = SPFileLevel.Draft; FarmStore.Save(); }
         public void Approve(string comment) { SetModeration(SPModerationStatusType.Approved, comment); }
         public void Deny(string comment) { SetModeration(SPModerationStatusType.Denied, comment); }
         void SetModeration(SPModerationStatusType s, string comment)
@@ -167,14 +159,12 @@ namespace Microsoft.SharePoint
         public string CheckInComment { get; private set; }
         public DateTime Created { get; private set; }
         public SPUser CreatedBy { get { return file.Author; } }
-        public bool IsCurrentVersion { get { return false; } }
         public SPFile File { get { return file; } }
         public string Url { get { return "_vti_history/" + ID + "/" + file.Url; } }
         public long Size { get { return Content == null ? 0 : Content.LongLength; } }
         public SPFileLevel Level { get { return SPFileLevel.Published; } }
         public Hashtable Properties { get { return new Hashtable(); } }
         public byte[] OpenBinary() { return (byte[])Content.Clone(); }
-        public Stream OpenBinaryStream() { return new MemoryStream(OpenBinary()); }
         public void Delete() { file.Versions.Remove(this); FarmStore.Save(); }
     }
 
@@ -189,13 +179,9 @@ namespace Microsoft.SharePoint
         public SPFileVersion this[int index] { get { return versions[index]; } }
         public SPFileVersion GetVersionFromID(int id) { return versions.FirstOrDefault(v => v.ID == id); }
         public SPFileVersion GetVersionFromLabel(string label) { return versions.FirstOrDefault(v => v.VersionLabel == label); }
-        public void Restore(int index) { file.SaveBinary(versions[index].Content); }
-        public void RestoreByLabel(string label) { file.SaveBinary(GetVersionFromLabel(label).Content); }
         public void Delete(int index) { versions.RemoveAt(index); FarmStore.Save(); }
         public void DeleteByID(int vid) { versions.RemoveAll(v => v.ID == vid); FarmStore.Save(); }
         public void RestoreByID(int vid) { file.SaveBinary(GetVersionFromID(vid).Content); }
-        public void DeleteAll() { versions.Clear(); FarmStore.Save(); }
-        public void DeleteByLabel(string label) { versions.RemoveAll(v => v.VersionLabel == label); FarmStore.Save(); }
         public IEnumerator GetEnumerator() { return versions.ToList().GetEnumerator(); }
     }
 
@@ -318,9 +304,6 @@ namespace Microsoft.SharePoint
         public SPFolderCollection SubFolders { get; private set; }
         public SPListItem Item { get { return EnsureItem(); } }
         public Hashtable Properties { get; private set; }
-        public int ItemCount { get { return Files.Count + SubFolders.Count; } }
-        public string WelcomePage { get; set; }
-        public SPFolder[] UniqueContentTypeOrder { get; set; }
         public void Update() { FarmStore.Save(); }
         public void Delete()
         {

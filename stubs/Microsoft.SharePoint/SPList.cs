@@ -50,36 +50,22 @@ namespace Microsoft.SharePoint
         public SPBaseType BaseType { get; internal set; }
         public SPListTemplateType BaseTemplate { get; internal set; }
         public bool EnableVersioning { get; set; }
-        public bool EnableMinorVersions { get; set; }
         public bool EnableModeration { get; set; }
         public bool ForceCheckout { get; set; }
         public bool Hidden { get; set; }
         public bool OnQuickLaunch { get; set; }
         public bool EnableAttachments { get; set; } = true;
-        public bool EnableFolderCreation { get; set; } = true;
-        public bool ContentTypesEnabled { get; set; }
-        public bool AllowDeletion { get; set; } = true;
-        public bool AllowEveryoneViewItems { get; set; }
-        public bool EnableAssignToEmail { get; set; }
-        public string EmailAlias { get; set; }
-        public int MajorVersionLimit { get; set; }
-        public int MajorWithMinorVersionsLimit { get; set; }
         public DateTime Created { get; internal set; }
         public DateTime LastItemModifiedDate { get { return AllItems.Count == 0 ? Created : AllItems.Max(i => i.Modified); } }
         public SPUser Author { get { return web.Author; } }
         public SPWeb ParentWeb { get { return web; } }
-        public string ParentWebUrl { get { return web.ServerRelativeUrl; } }
         public SPWeb Lists { get { return web; } }
         public SPFieldCollection Fields { get; private set; }
         public SPViewCollection Views { get; private set; }
         public SPView DefaultView { get { return Views.Count > 0 ? Views[0] : Views.Add("All Items", null, null, 100, true, true); } }
         public string DefaultViewUrl { get { return RootFolder.ServerRelativeUrl + (this is SPDocumentLibrary ? "/Forms/AllItems.aspx" : "/AllItems.aspx"); } }
-        public string DefaultEditFormUrl { get { return RootFolder.ServerRelativeUrl + "/EditForm.aspx"; } }
-        public string DefaultDisplayFormUrl { get { return RootFolder.ServerRelativeUrl + "/DispForm.aspx"; } }
-        public string DefaultNewFormUrl { get { return RootFolder.ServerRelativeUrl + "/NewForm.aspx"; } }
         public SPFolder RootFolder { get { return rootFolder; } }
         public SPEventReceiverDefinitionCollection EventReceivers { get; private set; }
-        public int ItemCount { get { return AllItems.Count; } }
         public SPListItemCollection Items { get { return new SPListItemCollection(this, AllItems.Where(i => i.FileSystemObjectType != SPFileSystemObjectType.Folder).ToList()); } }
         public SPListItemCollection Folders { get { return new SPListItemCollection(this, AllItems.Where(i => i.FileSystemObjectType == SPFileSystemObjectType.Folder).ToList()); } }
         public string SchemaXml { get { return "<List ID=\"{" + ID + "}\" Title=\"" + System.Security.SecurityElement.Escape(Title) + "\" />"; } }
@@ -139,13 +125,9 @@ namespace Microsoft.SharePoint
             if (i == null) throw new ArgumentException("Item does not exist. It may have been deleted by another user.");
             return i;
         }
-        public SPListItem GetItemByIdSelectedFields(int id, params string[] fields) { return GetItemById(id); }
-        public SPListItem GetItemByIdAllFields(int id) { return GetItemById(id); }
         public SPListItemCollection GetItems(SPQuery query) { return new SPListItemCollection(this, query.Run(this)); }
         public SPListItemCollection GetItems(SPView view) { return Items; }
         public SPListItemCollection GetItems(params string[] fields) { return Items; }
-        public SPListItem AddItem() { return Items.Add(); }
-        public SPListItem AddItem(string folderUrl, SPFileSystemObjectType type, string leafName) { return Items.Add(folderUrl, type, leafName); }
 
         public void Update() { Update(false); }
         public void Update(bool bFromMigration) { FarmStore.Save(); }
@@ -219,7 +201,6 @@ namespace Microsoft.SharePoint
             return new SPListItemCollection(this, AllItems.Where(i => string.Equals(i.FolderUrl, folder.ListRelativeUrl, StringComparison.OrdinalIgnoreCase)).ToList());
         }
         public bool IsCatalog { get { return false; } }
-        public SPListItemCollection CheckedOutFiles { get { return new SPListItemCollection(this, AllItems.Where(i => i.FileIfAny != null && i.FileIfAny.CheckedOutById != 0).ToList()); } }
     }
 
     public class SPListCollection : IEnumerable
@@ -228,7 +209,6 @@ namespace Microsoft.SharePoint
         readonly SPWeb web;
         internal SPListCollection(SPWeb web) { this.web = web; }
         public bool IncludeRootFolder { get; set; }
-        public bool ListsForCurrentUser { get; set; }
         internal void AddLoaded(SPList l) { Items.Add(l); }
         internal SPList Find(string title) { return Items.FirstOrDefault(l => string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase)); }
         public int Count { get { return Items.Count; } }
@@ -292,16 +272,13 @@ namespace Microsoft.SharePoint
     {
         public string Name { get; set; }
         public SPListTemplateType Type { get; set; }
-        public int Type_Client { get { return (int)Type; } }
         public string Description { get; set; }
         public string ImageUrl { get; set; }
         public bool Hidden { get; set; }
         public bool Unique { get; set; }
         public bool OnQuickLaunch { get; set; }
         public SPBaseType BaseType { get; set; }
-        public bool IsCustomTemplate { get; set; }
         public string InternalName { get { return Name; } }
-        public Guid FeatureId { get; set; }
     }
 
     public class SPListTemplateCollection : IEnumerable
@@ -334,14 +311,11 @@ namespace Microsoft.SharePoint
         public bool Paged { get; set; }
         public bool DefaultView { get; set; }
         public bool Hidden { get; set; }
-        public string Scope { get; set; }
         public SPViewFieldCollection ViewFields { get; private set; }
         public SPList ParentList { get { return list; } }
         public string Url { get { return list.RootFolder.Url + "/" + (Title ?? "View").Replace(" ", "") + ".aspx"; } }
         public string ServerRelativeUrl { get { return list.ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/" + Url; } }
-        public string HtmlSchemaXml { get { return "<View />"; } }
         public string SchemaXml { get { return "<View />"; } }
-        public string RenderAsHtml() { return ""; }
         public void Update() { FarmStore.Save(); }
     }
 
@@ -353,9 +327,7 @@ namespace Microsoft.SharePoint
         public void Add(string name) { names.Add(name); }
         public void Add(SPField field) { names.Add(field.InternalName); }
         public void Delete(string name) { names.Remove(name); }
-        public void DeleteAll() { names.Clear(); }
         public bool Exists(string name) { return names.Contains(name); }
-        public System.Collections.Specialized.StringCollection ToStringCollection() { System.Collections.Specialized.StringCollection s = new System.Collections.Specialized.StringCollection(); s.AddRange(names.ToArray()); return s; }
         public IEnumerator GetEnumerator() { return names.GetEnumerator(); }
     }
 

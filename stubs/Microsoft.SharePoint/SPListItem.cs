@@ -100,7 +100,6 @@ namespace Microsoft.SharePoint
             }
         }
         public string ContentType { get { return FileSystemObjectType == SPFileSystemObjectType.Folder ? "Folder" : list is SPDocumentLibrary ? "Document" : "Item"; } }
-        public bool HasPublishedVersion { get { return true; } }
         public int Level { get { return 1; } }
         internal DateTime Modified { get { return Values.TryGetValue("Modified", out object o) && o is DateTime d ? d : DateTime.MinValue; } }
 
@@ -159,7 +158,6 @@ namespace Microsoft.SharePoint
         public override void Update() { Save(true, true); }
         public void SystemUpdate() { Save(false, false); }
         public void SystemUpdate(bool incrementListItemVersion) { Save(incrementListItemVersion, false); }
-        public void UpdateOverwriteVersion() { Save(false, true); }
 
         internal void Save(bool newVersion, bool stamp)
         {
@@ -215,7 +213,6 @@ namespace Microsoft.SharePoint
         public SPListItem this[int index] { get { return items[index]; } }
         public SPListItem this[Guid uniqueId] { get { return items.First(i => i.UniqueId == uniqueId); } }
         public SPListItem GetItemById(int id) { SPListItem i = items.FirstOrDefault(x => x.ID == id); if (i == null) throw new ArgumentException("Item does not exist."); return i; }
-        public SPListItemCollectionPosition ListItemCollectionPosition { get { return null; } }
         public SPFieldCollection Fields { get { return list.Fields; } }
         public System.Data.DataTable GetDataTable()
         {
@@ -256,7 +253,6 @@ namespace Microsoft.SharePoint
 
     public class SPListItemCollectionPosition
     {
-        public SPListItemCollectionPosition(string pagingInfo) { PagingInfo = pagingInfo; }
         public string PagingInfo { get; private set; }
     }
 
@@ -266,10 +262,8 @@ namespace Microsoft.SharePoint
         readonly SPListItem item;
         internal SPListItemVersion(SPListItem item, string label, DateTime created) { this.item = item; VersionLabel = label; Created = created; }
         public string VersionLabel { get; private set; }
-        public int VersionId { get { return (int)(double.Parse(VersionLabel, System.Globalization.CultureInfo.InvariantCulture) * 512); } }
         public DateTime Created { get; private set; }
         public SPUser CreatedBy { get { return Values.TryGetValue("Editor", out object o) && o != null ? new SPFieldUserValue(item.ParentList.ParentWeb, o.ToString()).User : null; } }
-        public bool IsCurrentVersion { get { return item.VersionList.LastOrDefault() == this; } }
         public SPListItem ListItem { get { return item; } }
         public SPFieldCollection Fields { get { return item.Fields; } }
         public object this[string fieldName] { get { SPField f = item.Fields.Find(fieldName); return Values.TryGetValue(f != null ? f.InternalName : fieldName, out object v) ? v : null; } }
@@ -283,7 +277,6 @@ namespace Microsoft.SharePoint
         internal SPListItemVersionCollection(SPListItem item) { versions = item.VersionList.AsEnumerable().Reverse().ToList(); }
         public int Count { get { return versions.Count; } }
         public SPListItemVersion this[int index] { get { return versions[index]; } }
-        public SPListItemVersion GetVersionFromLabel(string label) { return versions.FirstOrDefault(v => v.VersionLabel == label); }
         public IEnumerator GetEnumerator() { return versions.GetEnumerator(); }
     }
 
@@ -295,9 +288,7 @@ namespace Microsoft.SharePoint
         public string this[int index] { get { return item.AttachmentContents.Keys.ElementAt(index); } }
         public string UrlPrefix { get { return item.ParentList.ParentWeb.Url + "/" + item.ParentList.RootFolder.Url + "/Attachments/" + item.ID + "/"; } }
         public void Add(string leafName, byte[] data) { item.AttachmentContents[leafName] = data; }
-        public void AddNow(string leafName, byte[] data) { Add(leafName, data); FarmStore.Save(); }
         public void Delete(string leafName) { item.AttachmentContents.Remove(leafName); }
-        public void DeleteNow(string leafName) { Delete(leafName); FarmStore.Save(); }
         public IEnumerator GetEnumerator() { return item.AttachmentContents.Keys.ToList().GetEnumerator(); }
     }
 }

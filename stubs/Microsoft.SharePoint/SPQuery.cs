@@ -14,22 +14,9 @@ namespace Microsoft.SharePoint
         public SPQuery(SPQuery query) { Query = query.Query; ViewFields = query.ViewFields; RowLimit = query.RowLimit; Folder = query.Folder; ViewAttributes = query.ViewAttributes; }
         public string Query { get; set; }
         public string ViewFields { get; set; }
-        public string ViewFieldsOnly { get; set; }
         public string ViewAttributes { get; set; }
-        public string Joins { get; set; }
-        public string ProjectedFields { get; set; }
         public uint RowLimit { get; set; }
         public SPFolder Folder { get; set; }
-        public bool ExpandRecurrence { get; set; }
-        public bool IncludeMandatoryColumns { get; set; }
-        public bool IncludePermissions { get; set; }
-        public bool IncludeAttachmentUrls { get; set; }
-        public bool IncludeAllUserPermissions { get; set; }
-        public bool DatesInUtc { get; set; }
-        public bool ItemIdQuery { get; set; }
-        public bool RecurrenceOrderBy { get; set; }
-        public string MeetingInstanceId { get; set; }
-        public SPListItemCollectionPosition ListItemCollectionPosition { get; set; }
 
         /// <summary>The items of the list that the query selects: in its folder (all folders with Scope="Recursive"), passing Where, sorted by OrderBy, up to RowLimit.</summary>
         internal List<SPListItem> Run(SPList list)

@@ -59,7 +59,6 @@ namespace Microsoft.SharePoint
         public string ServerRelativeUrl { get { string p = new Uri(src.url + "/").AbsolutePath.TrimEnd('/'); return p.Length == 0 ? "/" : p; } }
         public string HostName { get { return new Uri(src.url).Host; } }
         public int Port { get { return new Uri(src.url).Port; } }
-        public string Protocol { get { return new Uri(src.url).Scheme + ":"; } }
         public SPWeb RootWeb { get { return src.rootWeb; } }
         public SPWebApplication WebApplication { get { return src.webApp; } }
         public SPContentDatabase ContentDatabase { get { return new SPContentDatabase(src.webApp); } }
@@ -69,9 +68,7 @@ namespace Microsoft.SharePoint
         public bool AllowUnsafeUpdates { get; set; }
         public bool CatchAccessDeniedException { get; set; }
         public SPUrlZone Zone { get { return SPUrlZone.Default; } }
-        public bool IsReadLocked { get; set; }
         public bool ReadOnly { get; set; }
-        public DateTime LastContentModifiedDate { get { return DateTime.Now; } }
         public SPFeatureCollection Features { get { return new SPFeatureCollection(src.FeaturesList, this, null); } }
         public SPWebCollection AllWebs { get { return new SPWebCollection(src.rootWeb.SelfAndDescendants().ToList(), null); } }
         public SPSiteCollection Parent { get { return src.webApp.Sites; } }
@@ -164,21 +161,14 @@ namespace Microsoft.SharePoint
         public string Title { get; set; }
         public string Description { get; set; }
         public CultureInfo Locale { get; set; }
-        public uint Language { get { return (uint)Locale.LCID; } }
         public DateTime Created { get; internal set; }
         public DateTime LastItemModifiedDate { get { return DateTime.Now; } }
         public SPSite Site { get { return site; } }
         public SPWeb ParentWeb { get { return parent; } }
-        public Guid ParentWebId { get { return parent == null ? Guid.Empty : parent.ID; } }
         public bool IsRootWeb { get { return parent == null; } }
         public bool Exists { get { return true; } }
         public bool AllowUnsafeUpdates { get; set; }
-        public bool IsADAccountCreationMode { get { return false; } }
         public string WebTemplate { get { return "STS"; } }
-        public int WebTemplateId { get { return 1; } }
-        public string Theme { get { return ""; } }
-        public string MasterUrl { get; set; }
-        public string CustomMasterUrl { get; set; }
         public Hashtable AllProperties { get; private set; }
         public SPPropertyBag Properties { get; private set; }
         public SPListCollection Lists { get; private set; }
@@ -211,13 +201,8 @@ namespace Microsoft.SharePoint
         public SPUserCollection Users { get { return SiteUsers; } }
         public SPGroupCollection SiteGroups { get { return parent == null ? siteGroups : site.RootWeb.SiteGroups; } }
         public SPGroupCollection Groups { get { return SiteGroups; } }
-        public SPGroup AssociatedOwnerGroup { get; set; }
-        public SPGroup AssociatedMemberGroup { get; set; }
-        public SPGroup AssociatedVisitorGroup { get; set; }
-        public SPList SiteUserInfoList { get { return null; } }
         public SPUser Author { get { return SiteUsers.Cast<SPUser>().FirstOrDefault(u => u.IsSiteAdmin); } }
         public SPFieldCollection Fields { get { return new SPFieldCollection(null); } }
-        public SPFieldCollection AvailableFields { get { return Fields; } }
 
         /// <summary>The system account when elevated, else the user of the token of the site last opened with one, else the user of the current HTTP request, else the process's user.</summary>
         public SPUser CurrentUser
@@ -264,8 +249,6 @@ namespace Microsoft.SharePoint
                 }
             throw new FileNotFoundException("The list " + strUrl + " does not exist.");
         }
-        public SPList GetListFromUrl(string pageUrl) { return GetList(pageUrl); }
-        public SPList GetListFromWebPartPageUrl(string pageUrl) { return GetList(pageUrl); }
 
         /// <summary>Web-relative path of a URL (absolute, server-relative or web-relative).</summary>
         internal string WebRelative(string strUrl)
@@ -338,14 +321,11 @@ namespace Microsoft.SharePoint
         public SPEventReceiverDefinitionCollection EventReceivers { get; } = new SPEventReceiverDefinitionCollection();
 
         public SPWebCollection GetSubwebsForCurrentUser() { return new SPWebCollection(Webs.Items.ToList(), this); }
-        public SPUser GetSiteUserFromLogin(string login) { return SiteUsers[login]; }
-        public string GetServerRelativeUrlFromUrl(string url) { return Uri.IsWellFormedUriString(url, UriKind.Absolute) ? new Uri(url).AbsolutePath : url; }
 
         public void Update() { FarmStore.Save(); }
         public void Delete() { if (parent != null) { parent.Webs.Items.Remove(this); FarmStore.Save(); } }
         public void Close() { }
         public void Dispose() { }
-        public void ApplyTheme(string name) { }
         public override string ToString() { return Url; }
     }
 
@@ -369,14 +349,22 @@ namespace Microsoft.SharePoint
         }
         public string[] Names { get { return Items.Select(w => w.Name).ToArray(); } }
         public SPWeb Add(string strWebUrl) { return Add(strWebUrl, strWebUrl, "", 1033, "STS#0", false, false); }
+        /// <summary>A new web below the parent web, or (in SPSite.AllWebs) at a site-relative URL below the web that holds its parent path.</summary>
         public SPWeb Add(string strWebUrl, string title, string description, uint lcid, string template, bool uniquePermissions, bool convertIfThere)
         {
-            if (parent == null) throw new NotSupportedException("Add webs to SPWeb.Webs.");
             string name = strWebUrl.Trim('/');
+            SPWeb under = parent;
+            if (under == null)
+            {
+                SPSite site = Items[0].Site;
+                string parentPath = name.Contains("/") ? name.Substring(0, name.LastIndexOf('/')) : "";
+                under = parentPath.Length == 0 ? site.RootWeb : site.OpenWeb(parentPath);
+            }
             if (name.Contains("/")) name = name.Substring(name.LastIndexOf('/') + 1);
-            SPWeb w = new SPWeb(parent.site, parent, name, title) { Description = description, Locale = CultureInfo.GetCultureInfo((int)lcid) };
+            SPWeb w = new SPWeb(under.site, under, name, title) { Description = description, Locale = CultureInfo.GetCultureInfo((int)lcid) };
             if (uniquePermissions) w.BreakRoleInheritance(true);
-            Items.Add(w);
+            under.Webs.Items.Add(w);
+            if (Items != under.Webs.Items) Items.Add(w);
             FarmStore.Save();
             return w;
         }
@@ -400,12 +388,8 @@ namespace Microsoft.SharePoint
         internal SPRegionalSettings(SPWeb web) { this.web = web; TimeZone = new SPTimeZone(); }
         public SPRegionalSettings(SPWeb web, bool b) : this(web) { }
         public uint LocaleId { get { return (uint)(web == null ? 1033 : web.Locale.LCID); } }
-        public uint Collation { get { return 25; } }
         public string DecimalSeparator { get { return web == null ? "." : web.Locale.NumberFormat.NumberDecimalSeparator; } }
         public string ThousandSeparator { get { return web == null ? "," : web.Locale.NumberFormat.NumberGroupSeparator; } }
-        public bool Time24 { get { return true; } }
-        public short FirstDayOfWeek { get { return 1; } }
-        public short CalendarType { get { return 1; } }
         public SPTimeZone TimeZone { get; set; }
     }
 
@@ -413,7 +397,6 @@ namespace Microsoft.SharePoint
     public class SPTimeZone
     {
         public DateTime UTCToLocalTime(DateTime date) { return date.Kind == DateTimeKind.Local ? date : DateTime.SpecifyKind(date, DateTimeKind.Utc).ToLocalTime(); }
-        public DateTime LocalTimeToUTC(DateTime date) { return date.ToUniversalTime(); }
         public ushort ID { get { return 0; } }
         public string Description { get { return TimeZoneInfo.Local.DisplayName; } }
     }

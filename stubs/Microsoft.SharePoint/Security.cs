@@ -51,11 +51,8 @@ namespace Microsoft.SharePoint
         /// <summary>The system account: the acting user of elevated code; it is no stored user of the site.</summary>
         internal static SPUser System(SPWeb web) { return new SPUser(web, SystemId, SystemLogin, "System Account", "") { IsSiteAdmin = true }; }
         public string Email { get; set; }
-        public string Notes { get; set; }
         public bool IsSiteAdmin { get; set; }
         public bool IsDomainGroup { get; set; }
-        public bool IsSiteAuditor { get { return false; } }
-        public string Sid { get { return ""; } }
         public SPRegionalSettings RegionalSettings { get { return null; } }
         public SPUserToken UserToken { get { return new SPUserToken(LoginName); } }
         public SPGroupCollection Groups
@@ -76,12 +73,9 @@ namespace Microsoft.SharePoint
         public string Description { get; set; }
         public SPPrincipal Owner { get; set; }
         public SPUserCollection Users { get; private set; }
-        public bool OnlyAllowMembersViewMembership { get; set; }
-        public bool AllowMembersEditMembership { get; set; }
         public bool ContainsCurrentUser { get { SPUser u = web.CurrentUser; return u != null && Users.FindById(u.ID) != null; } }
         public void AddUser(SPUser user) { if (Users.FindById(user.ID) == null) Users.AddLoaded(user); }
         public void AddUser(string login, string email, string name, string notes) { AddUser(web.EnsureUser(login)); }
-        public void RemoveUser(SPUser user) { Users.RemoveLoaded(user); }
     }
 
     public class SPUserToken
@@ -89,7 +83,6 @@ namespace Microsoft.SharePoint
         internal string LoginName;
         internal SPUserToken(string login) { LoginName = login; }
         public SPUserToken(byte[] token) { LoginName = System.Text.Encoding.UTF8.GetString(token); }
-        public byte[] BinaryToken { get { return System.Text.Encoding.UTF8.GetBytes(LoginName); } }
     }
 
     public class SPUserCollection : IEnumerable
@@ -125,7 +118,6 @@ namespace Microsoft.SharePoint
             FarmStore.Save();
         }
         public void Remove(string login) { SPUser u = FindByLogin(login); if (u != null) users.Remove(u); FarmStore.Save(); }
-        public void RemoveByID(int id) { users.RemoveAll(u => u.ID == id); FarmStore.Save(); }
         public IEnumerator GetEnumerator() { return users.ToList().GetEnumerator(); }
     }
 
@@ -141,7 +133,6 @@ namespace Microsoft.SharePoint
         public SPGroup this[int index] { get { return groups[index]; } }
         public SPGroup this[string name] { get { SPGroup g = FindByName(name); if (g == null) throw new SPException("Group cannot be found."); return g; } }
         public SPGroup GetByID(int id) { SPGroup g = FindById(id); if (g == null) throw new SPException("Group cannot be found."); return g; }
-        public SPGroup GetByName(string name) { return this[name]; }
         public SPGroupCollection GetCollection(string[] names)
         {
             SPGroupCollection c = new SPGroupCollection(web);
@@ -158,7 +149,6 @@ namespace Microsoft.SharePoint
         }
         public void Remove(string name) { groups.RemoveAll(g => string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase)); FarmStore.Save(); }
         public void Remove(int index) { groups.RemoveAt(index); FarmStore.Save(); }
-        public void RemoveByID(int id) { groups.RemoveAll(g => g.ID == id); FarmStore.Save(); }
         public IEnumerator GetEnumerator() { return groups.ToList().GetEnumerator(); }
     }
 
@@ -195,11 +185,9 @@ namespace Microsoft.SharePoint
         public int Count { get { return defs.Count; } }
         public SPRoleDefinition this[int index] { get { return defs[index]; } }
         public SPRoleDefinition this[string name] { get { SPRoleDefinition d = Find(name); if (d == null) throw new SPException("Permission level cannot be found."); return d; } }
-        public SPRoleDefinition GetById(int id) { return defs.First(d => d.Id == id); }
         public SPRoleDefinition GetByType(SPRoleType type) { SPRoleDefinition d = defs.FirstOrDefault(x => x.Type == type); if (d == null) throw new SPException("Permission level cannot be found."); return d; }
         public void Add(SPRoleDefinition d) { if (Find(d.Name) != null) throw new SPException("The role definition already exists."); AddLoaded(d); FarmStore.Save(); }
         public void Delete(string name) { defs.RemoveAll(d => d.Name == name); FarmStore.Save(); }
-        public void BreakInheritance(bool copy, bool keep) { }
         public IEnumerator GetEnumerator() { return defs.ToList().GetEnumerator(); }
     }
 
@@ -247,15 +235,8 @@ namespace Microsoft.SharePoint
             else AddLoaded(a);
             FarmStore.Save();
         }
-        public SPRoleAssignment GetAssignmentByPrincipal(SPPrincipal p)
-        {
-            SPRoleAssignment a = list.FirstOrDefault(x => x.Member.ID == p.ID);
-            if (a == null) throw new ArgumentException("The principal has no role assignment here.");
-            return a;
-        }
         public void Remove(SPPrincipal p) { list.RemoveAll(x => x.Member.ID == p.ID); FarmStore.Save(); }
         public void Remove(int index) { list.RemoveAt(index); FarmStore.Save(); }
-        public void RemoveById(int id) { list.RemoveAll(x => x.Member.ID == id); FarmStore.Save(); }
         public IEnumerator GetEnumerator() { return list.ToList().GetEnumerator(); }
     }
 
@@ -310,9 +291,5 @@ namespace Microsoft.SharePoint
             return (PermissionsOf(u) & permissionMask) == permissionMask;
         }
         public SPBasePermissions GetUserEffectivePermissions(string login) { return PermissionsOf(SecurityWeb.SiteUsers.FindByLogin(login)); }
-        public void CheckPermissions(SPBasePermissions permissionMask)
-        {
-            if (!DoesUserHavePermissions(permissionMask)) throw new UnauthorizedAccessException("Access denied.");
-        }
     }
 }

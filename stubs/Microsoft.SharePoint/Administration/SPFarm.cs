@@ -28,8 +28,6 @@ namespace Microsoft.SharePoint.Administration
         public virtual void Update() { FarmStore.Save(); }
         public virtual void Update(bool ensure) { Update(); }
         public virtual void Delete() { FarmStore.Save(); }
-        public virtual void Provision() { }
-        public virtual void Unprovision() { }
         public override string ToString() { return Name; }
     }
 
@@ -46,10 +44,8 @@ namespace Microsoft.SharePoint.Administration
         public SPServiceCollection Services { get { return new SPServiceCollection(new List<SPService> { SPWebService.ContentService, SPWebService.AdministrationService, TimerService }); } }
         public SPServerCollection Servers { get { return new SPServerCollection(new List<SPServer> { SPServer.Local }); } }
         public SPTimerService TimerService { get; } = new SPTimerService();
-        public Version BuildVersion { get { return new Version(14, 0, 0, 0); } }
         public bool CurrentUserIsAdministrator() { return true; }
         public bool CurrentUserIsAdministrator(bool allowContentApplicationAccess) { return true; }
-        public T GetObject<T>(string name, Guid parentId, Type type) where T : class { return null; }
         public SPPersistedObject GetObject(Guid id) { return WebApplicationsList.FirstOrDefault(w => w.Id == id); }
         public override void Update() { FarmStore.Save(); }
     }
@@ -58,9 +54,7 @@ namespace Microsoft.SharePoint.Administration
     {
         static readonly SPServer local = new SPServer { Name = Environment.MachineName, Role = SPServerRole.SingleServer };
         public static SPServer Local { get { return local; } }
-        public string Address { get { return Name; } }
         public SPServerRole Role { get; set; }
-        public SPServiceInstanceCollection ServiceInstances { get { return new SPServiceInstanceCollection(FarmStore.Farm.Services.Cast<SPService>().SelectMany(s => s.Instances.Cast<SPServiceInstance>()).ToList()); } }
     }
 
     public class SPServerCollection : IEnumerable
@@ -91,7 +85,6 @@ namespace Microsoft.SharePoint.Administration
     {
         public SPService Service { get; internal set; }
         public SPServer Server { get { return SPServer.Local; } }
-        public string TypeName { get { return Service == null ? Name : Service.TypeName; } }
     }
 
     public class SPServiceInstanceCollection : IEnumerable
@@ -117,7 +110,6 @@ namespace Microsoft.SharePoint.Administration
         public int Count { get { return items.Count; } }
         public SPService this[string name] { get { return items.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)); } }
         public T GetValue<T>() where T : SPService { return items.OfType<T>().FirstOrDefault(); }
-        public T GetValue<T>(string name) where T : SPService { return items.OfType<T>().FirstOrDefault(s => s.Name == name); }
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
@@ -155,12 +147,9 @@ namespace Microsoft.SharePoint.Administration
         internal SPIisSettings(string path) { Path = new DirectoryInfo(path); }
         public DirectoryInfo Path { get; set; }
         public string ServerComment { get; set; }
-        public bool AllowAnonymous { get; set; }
         public bool UseClaimsAuthentication { get { return false; } }
-        public bool UseWindowsIntegratedAuthentication { get { return true; } }
         public Collection<SPServerBinding> ServerBindings { get { Uri u = new Uri(Url ?? "http://localhost/"); return new Collection<SPServerBinding> { new SPServerBinding { HostHeader = u.Host, Port = u.Port } }; } }
         internal string Url;
-        public AuthenticationMode AuthenticationMode { get { return AuthenticationMode.Windows; } }
     }
 
     public enum AuthenticationMode { None = 0, Windows = 1, Forms = 2, Passport = 3 }
@@ -176,7 +165,6 @@ namespace Microsoft.SharePoint.Administration
     {
         public SPAlternateUrl(Uri uri, SPUrlZone zone) { Uri = uri; UrlZone = zone; }
         public Uri Uri { get; private set; }
-        public string IncomingUrl { get { return Uri.ToString().TrimEnd('/'); } }
         public SPUrlZone UrlZone { get; private set; }
     }
 
@@ -225,11 +213,7 @@ namespace Microsoft.SharePoint.Administration
         public SPWebService WebService { get { return IsAdministrationWebApplication ? SPWebService.AdministrationService : SPWebService.ContentService; } }
         public bool IsAdministrationWebApplication { get { return "true".Equals(Properties["IsAdministrationWebApplication"] as string, StringComparison.OrdinalIgnoreCase); } }
         public bool UseClaimsAuthentication { get; set; }
-        public string DisplayNameWebApp { get { return Name; } }
         public SPJobDefinitionCollection JobDefinitions { get; } = new SPJobDefinitionCollection();
-        public SPJobDefinitionCollection RunningJobs { get { return new SPJobDefinitionCollection(); } }
-        public SPContentDatabaseCollection ContentDatabases { get { return new SPContentDatabaseCollection(new List<SPContentDatabase> { new SPContentDatabase(this) }); } }
-        public SPAlternateUrlCollection AlternateUrls { get { return new SPAlternateUrlCollection { new SPAlternateUrl(new Uri(Url + "/"), SPUrlZone.Default) }; } }
         public SPFeatureCollection Features { get { return new SPFeatureCollection(FeaturesList, this); } }
         public SPPolicyCollection Policies { get; } = new SPPolicyCollection();
         public SPApplicationPool ApplicationPool { get { return new SPApplicationPool { Name = Name, Username = Properties["ApplicationPoolUsername"] as string ?? Environment.UserName }; } }
@@ -324,7 +308,6 @@ namespace Microsoft.SharePoint.Administration
         internal SPContentDatabase(SPWebApplication wa) { this.wa = wa; Id = wa == null ? Guid.Empty : wa.Id; Name = "WSS_Content"; }
         public SPWebApplication WebApplication { get { return wa; } }
         public SPSiteCollection Sites { get { return wa.Sites; } }
-        public string DatabaseConnectionString { get { return ""; } }
         public string Server { get { return SPServer.Local.Name; } }
     }
 
@@ -348,7 +331,6 @@ namespace Microsoft.SharePoint.Administration
         public string Owner { get; set; }
         public uint Sequence { get; set; }
         public SPWebConfigModificationType Type { get; set; }
-        public bool UpgradePersistedProperties { get { return false; } }
     }
 
     // Solutions.
@@ -358,21 +340,13 @@ namespace Microsoft.SharePoint.Administration
     public class SPSolution : SPPersistedObject
     {
         public bool Deployed { get; set; }
-        public bool DeploymentState { get { return Deployed; } }
         public bool JobExists { get { return false; } }
-        public SPRunningJobStatus JobStatus { get { return SPRunningJobStatus.Succeeded; } }
         public SPSolutionOperationResult LastOperationResult { get; internal set; }
         public string LastOperationDetails { get { return LastOperationResult.ToString(); } }
-        public bool ContainsWebApplicationResource { get { return true; } }
-        public bool ContainsGlobalAssembly { get { return true; } }
-        public Collection<SPWebApplication> DeployedWebApplications { get { return new Collection<SPWebApplication>(Deployed ? FarmStore.Farm.WebApplicationsList : new List<SPWebApplication>()); } }
         public Guid SolutionId { get { return Id; } }
         public void Deploy(DateTime time, bool globalInstallWPPackDlls, Collection<SPWebApplication> webApplications, bool force) { Deployed = true; LastOperationResult = SPSolutionOperationResult.DeploymentSucceeded; FarmStore.Save(); }
-        public void Deploy(DateTime time, bool globalInstallWPPackDlls, bool force) { Deploy(time, globalInstallWPPackDlls, null, force); }
         public void Retract(DateTime time) { Deployed = false; LastOperationResult = SPSolutionOperationResult.RetractionSucceeded; FarmStore.Save(); }
-        public void Retract(DateTime time, Collection<SPWebApplication> webApplications) { Retract(time); }
         public override void Delete() { FarmStore.Farm.Solutions.Items.Remove(this); FarmStore.Save(); }
-        public SPSolutionLanguagePackCollection LanguagePacks { get { return new SPSolutionLanguagePackCollection(); } }
         public SPSolutionLanguagePack GetLanguagePack(uint lcid) { return new SPSolutionLanguagePack { LanguageId = (int)lcid }; }
     }
 
@@ -423,23 +397,6 @@ namespace Microsoft.SharePoint.Administration
         internal override DateTime NextRun(DateTime now) { return Time; }
     }
 
-    public class SPMinuteSchedule : SPSchedule
-    {
-        public int BeginSecond { get; set; }
-        public int EndSecond { get; set; }
-        public int Interval { get; set; } = 1;
-        internal override DateTime NextRun(DateTime now) { return DateTime.MaxValue; }
-    }
-
-    public class SPDailySchedule : SPSchedule
-    {
-        public int BeginHour { get; set; }
-        public int BeginMinute { get; set; }
-        public int EndHour { get; set; }
-        public int EndMinute { get; set; }
-        internal override DateTime NextRun(DateTime now) { return DateTime.MaxValue; }
-    }
-
     /// <summary>A timer job. A job scheduled once runs its Execute when its time comes (at Update if the time has passed).</summary>
     public class SPJobDefinition : SPPersistedObject
     {
@@ -460,7 +417,6 @@ namespace Microsoft.SharePoint.Administration
         public SPJobLockType LockType { get; private set; }
         public DateTime LastRunTime { get; private set; }
         public bool IsDisabled { get; set; }
-        public bool Retry { get; set; }
 
         public virtual void Execute(Guid targetInstanceId) { }
         public virtual void Execute(SPJobState jobState) { }
@@ -479,7 +435,6 @@ namespace Microsoft.SharePoint.Administration
             }
         }
         public override void Delete() { SPJobDefinitionCollection owner = Owner; if (owner != null) owner.Items.Remove(this); if (timer != null) timer.Dispose(); timer = null; }
-        public void RunNow() { Run(); }
 
         void Run()
         {
@@ -501,7 +456,6 @@ namespace Microsoft.SharePoint.Administration
         internal List<SPJobDefinition> Items = new List<SPJobDefinition>();
         public int Count { get { return Items.Count; } }
         public SPJobDefinition this[Guid id] { get { return Items.FirstOrDefault(j => j.Id == id); } }
-        public SPJobDefinition GetValue<T>(string name) { return Items.FirstOrDefault(j => j.Name == name); }
         public void Remove(Guid id) { Items.RemoveAll(j => j.Id == id); }
         public IEnumerator GetEnumerator() { return Items.ToList().GetEnumerator(); }
     }

@@ -16,7 +16,6 @@ namespace Microsoft.SharePoint.Utilities
     {
         public static string HtmlEncode(string s) { return HttpUtility.HtmlEncode(s); }
         public static string HtmlDecode(string s) { return HttpUtility.HtmlDecode(s); }
-        public static string HtmlEncodePreserveSpaces(string s) { return HtmlEncode(s).Replace("  ", "&nbsp; "); }
         public static string UrlEncode(string s) { return HttpUtility.UrlEncode(s); }
         public static string UrlDecodeAsUrl(string s) { return s == null ? null : Uri.UnescapeDataString(s); }
         /// <summary>Escapes the characters of a URL that are not allowed in it, leaving its / : ? = & in place.</summary>
@@ -54,7 +53,6 @@ namespace Microsoft.SharePoint.Utilities
         {
             output.Write(quoteChar); output.Write(UrlEncodeAsUrl(value)); output.Write(quoteChar);
         }
-        public static bool IsLegalCharInUrl(char c) { return UrlEncodeAsUrl(c.ToString()) == c.ToString(); }
     }
 
     public sealed class SPHttpUtility
@@ -62,21 +60,13 @@ namespace Microsoft.SharePoint.Utilities
         public static string HtmlEncode(string s) { return HttpUtility.HtmlEncode(s); }
         public static void HtmlEncode(string s, TextWriter output) { output.Write(HttpUtility.HtmlEncode(s)); }
         public static string HtmlDecode(string s) { return HttpUtility.HtmlDecode(s); }
-        public static string HtmlEncodeAllowSimpleTextFormatting(string s) { return HtmlEncode(s); }
-        public static string UrlKeyValueEncode(string s) { return HttpUtility.UrlEncode(s); }
-        public static string UrlKeyValueDecode(string s) { return HttpUtility.UrlDecode(s); }
-        public static string UrlPathEncode(string s, bool allowHashParameter) { return SPEncode.UrlEncodeAsUrl(s); }
-        public static string UrlPathDecode(string s) { return SPEncode.UrlDecodeAsUrl(s); }
         public static string EcmaScriptStringLiteralEncode(string s) { return SPEncode.ScriptEncode(s); }
-        public static string NoEncode(string s) { return s; }
-        public static string NoEncode(object o) { return Convert.ToString(o); }
     }
 
     public sealed class SPUrlUtility
     {
         public static string CombineUrl(string baseUrlPath, string additionalNodes) { return (baseUrlPath ?? "").TrimEnd('/') + "/" + (additionalNodes ?? "").TrimStart('/'); }
         public static bool IsUrlFull(string url) { return Uri.IsWellFormedUriString(url, UriKind.Absolute); }
-        public static bool IsUrlRelative(string url) { return !IsUrlFull(url) && !url.StartsWith("/"); }
     }
 
     [Flags]
@@ -90,10 +80,6 @@ namespace Microsoft.SharePoint.Utilities
         public string Email { get; private set; }
         public int PrincipalId { get; private set; }
         public SPPrincipalType PrincipalType { get; private set; }
-        public bool IsSharePointGroup { get { return PrincipalType == SPPrincipalType.SharePointGroup; } }
-        public string SIPAddress { get { return null; } }
-        public string Department { get { return null; } }
-        public string JobTitle { get { return null; } }
     }
 
     public enum SPPrincipalSource { None = 0, UserInfoList = 1, Windows = 2, MembershipProvider = 4, RoleProvider = 8, All = 15 }
@@ -110,15 +96,7 @@ namespace Microsoft.SharePoint.Utilities
         public static string GetVersionedGenericSetupPath(string subDir, int version) { return GetGenericSetupPath(subDir); }
         public static int CompatibilityLevel { get { return 14; } }
         public static string GetGenerateVersionFromUrl(string url) { return "14"; }
-        public static string GetFullUrl(SPSite site, string webUrl) { return site.MakeFullUrl(webUrl); }
-        public static string GetServerRelativeUrlFromPrefixedUrl(string url) { return url.Replace("~sitecollection", "").Replace("~site", ""); }
-        public static string ConcatUrls(string a, string b) { return SPUrlUtility.CombineUrl(a, b); }
         public static string CreateISO8601DateTimeFromSystemDateTime(DateTime dt) { return dt.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture); }
-        public static DateTime CreateSystemDateTimeFromXmlDataDateTimeFormat(string s) { return DateTime.Parse(s, CultureInfo.InvariantCulture); }
-        public static string FormatDate(SPWeb web, DateTime date, SPDateFormat format) { return format == SPDateFormat.DateOnly ? date.ToShortDateString() : date.ToShortDateString() + " " + date.ToShortTimeString(); }
-        public static bool IsLoginValid(SPSite site, string login) { return !string.IsNullOrEmpty(login); }
-        public static string GetLocalizedString(string source, string defaultResourceFile, uint language) { return source; }
-        public static string GetAccountName(string input) { return input; }
 
         /// <summary>A user or group of the web by login, name or e-mail; an unknown Windows login is taken as a new user of the web.</summary>
         public static SPPrincipalInfo ResolvePrincipal(SPWeb web, string input, SPPrincipalType scopes, SPPrincipalSource sources, SPUserCollection usersContainer, bool inputIsEmailOnly)
@@ -187,12 +165,6 @@ namespace Microsoft.SharePoint.Utilities
             context.Response.Redirect(target, (flags & SPRedirectFlags.DoNotEndResponse) == 0);
             return true;
         }
-        public static void TransferToErrorPage(string message) { throw new SPException(message); }
-        public static void TransferToErrorPage(string message, string linkText, string linkUrl) { throw new SPException(message); }
-        public static void HandleAccessDenied(Exception ex) { throw new UnauthorizedAccessException(ex == null ? "Access denied." : ex.Message, ex); }
-        public static void EnsureSiteAdminAccess(SPWeb web) { if (!web.UserIsSiteAdmin) throw new UnauthorizedAccessException("Access denied."); }
-        public static void EnsureAuthentication() { }
-        public static string AccessDeniedPage { get { return "/_layouts/AccessDenied.aspx"; } }
     }
 
     public enum SPDateFormat { DateOnly = 0, DateTime = 1, TimeOnly = 2, ISO8601 = 3, MonthDayOnly = 4, MonthYearOnly = 5, ISO8601Basic = 6, ISO8601Date = 7 }

@@ -46,23 +46,16 @@ namespace Microsoft.SharePoint.WebControls
             return w;
         }
         public static SPSite GetContextSite(HttpContext context) { return GetContextWeb(context).Site; }
-        public static string GetContextWebUrl(HttpContext context) { return GetContextWeb(context).Url; }
     }
 
     public class UnsecuredLayoutsPageBase : Page
     {
         public SPWeb Web { get { return SPControl.GetContextWeb(Context); } }
         public SPSite Site { get { return Web.Site; } }
-        protected virtual bool AllowAnonymousAccess { get { return false; } }
-        protected virtual bool AllowNullWeb { get { return false; } }
-        public string PageToRedirectOnCancel { get; set; }
     }
 
     public class LayoutsPageBase : UnsecuredLayoutsPageBase
     {
-        protected virtual SPBasePermissions RightsRequired { get { return SPBasePermissions.EmptyMask; } }
-        protected virtual bool RequireSiteAdministrator { get { return false; } }
-        protected virtual bool RequireDefaultLayoutsRights { get { return true; } }
         protected override void OnPreInit(EventArgs e) { base.OnPreInit(e); }
     }
 
@@ -73,11 +66,8 @@ namespace Microsoft.SharePoint.WebControls
         public string Key { get; set; }
         public string DisplayText { get; set; }
         public string Description { get; set; }
-        public string EntityType { get; set; }
-        public string EntityGroupName { get; set; }
         public bool IsResolved { get; set; }
         public Hashtable EntityData { get; set; }
-        public object MultipleMatches { get; set; }
         public object GetValue(string key) { return EntityData[key]; }
     }
 
@@ -93,11 +83,8 @@ namespace Microsoft.SharePoint.WebControls
         public bool ValidatorEnabled { get; set; }
         public bool ShowCreateButtonInActiveDirectoryAccountCreationMode { get; set; }
         public string SelectionSet { get; set; }
-        public string PrincipalSource { get; set; }
-        public int MaximumEntities { get; set; }
         public string ErrorMessage { get; set; }
         public bool IsValid { get { return Entities.Count > 0 || AllowEmpty; } }
-        public bool PlaceButtonsUnderEntityEditor { get; set; }
         public int Rows { get; set; } = 1;
 
         /// <summary>The accounts, comma separated; setting them resolves each against the context web.</summary>
@@ -110,7 +97,6 @@ namespace Microsoft.SharePoint.WebControls
                 foreach (string a in (value ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries)) Entities.Add(Resolve(a.Trim()));
             }
         }
-        public void UpdateEntities(IList entities) { Entities.Clear(); foreach (object o in entities) Entities.Add(o); }
         public void Validate() { }
         static PickerEntity Resolve(string account)
         {

@@ -16,10 +16,8 @@ namespace Microsoft.SharePoint.WebPartPages
     public class WebPart : System.Web.UI.WebControls.WebParts.WebPart
     {
         public virtual ToolPart[] GetToolParts() { return new ToolPart[] { new WebPartToolPart(), new CustomPropertyToolPart() }; }
-        public Storage WebPartStorage { get { return Storage.Shared; } }
         protected virtual void RenderWebPart(HtmlTextWriter output) { base.RenderContents(output); }
         protected override void RenderContents(HtmlTextWriter writer) { RenderWebPart(writer); }
-        public string ReplaceTokens(string input) { return input; }
         public SPWeb Web { get { return WebControls.SPControl.GetContextWeb(Context); } }
     }
 
@@ -35,6 +33,5 @@ namespace Microsoft.SharePoint.WebPartPages
 
     public class CustomPropertyToolPart : ToolPart
     {
-        public bool Expand(string category) { return true; }
     }
 }

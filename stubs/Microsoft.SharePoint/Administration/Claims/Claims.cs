@@ -9,8 +9,6 @@ namespace Microsoft.SharePoint.Administration.Claims
     public static class SPClaimTypes
     {
         public const string UserLogonName = "http://schemas.microsoft.com/sharepoint/2009/08/claims/userlogonname";
-        public const string UserIdentifier = "http://schemas.microsoft.com/sharepoint/2009/08/claims/userid";
-        public const string IdentityProvider = "http://schemas.microsoft.com/sharepoint/2009/08/claims/identityprovider";
         public const string EmailAddress = "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress";
     }
 
@@ -42,13 +40,11 @@ namespace Microsoft.SharePoint.Administration.Claims
         static readonly SPClaimProviderManager local = new SPClaimProviderManager();
         public static SPClaimProviderManager Local { get { return local; } }
         public static bool IsEncodedClaim(string value) { return value != null && value.Length > 4 && (value.StartsWith("i:", StringComparison.Ordinal) || value.StartsWith("c:", StringComparison.Ordinal)) && value.Contains("|"); }
-        public static bool IsUserIdentifierClaim(SPClaim claim) { return claim != null && claim.ClaimType == SPClaimTypes.UserLogonName; }
         public SPClaim DecodeClaim(string encodedClaim)
         {
             if (!IsEncodedClaim(encodedClaim)) throw new ArgumentException("The value is not an encoded claim.", "encodedClaim");
             return new SPClaim(SPClaimTypes.UserLogonName, encodedClaim.Substring(encodedClaim.IndexOf('|') + 1), "http://www.w3.org/2001/XMLSchema#string", SPOriginalIssuers.Format(SPOriginalIssuerType.Windows));
         }
-        public SPClaim DecodeClaimFromFormsSuffix(string suffix) { return DecodeClaim(suffix); }
         public string EncodeClaim(SPClaim claim) { return claim.ToEncodedString(); }
         public SPClaim ConvertIdentifierToClaim(string identifier, SPIdentifierTypes type) { return new SPClaim(SPClaimTypes.UserLogonName, identifier, "http://www.w3.org/2001/XMLSchema#string", SPOriginalIssuers.Format(SPOriginalIssuerType.Windows)); }
         public SPClaim ConvertSPUserToClaim(SPUser user) { return ConvertIdentifierToClaim(user.LoginName, SPIdentifierTypes.WindowsSamAccountName); }
