@@ -202,11 +202,27 @@ namespace Microsoft.SharePoint
             }
             Items.Add(d);
             FarmStore.Save();
+            SPFeatureReceiver r = SPFeatureCollection.Receiver(d);
+            if (r != null) r.FeatureInstalled(new SPFeatureReceiverProperties(d));
         }
         public void Add(string relativePathToFeatureManifest, int compatibilityLevel, Guid solutionId, bool force) { Add(relativePathToFeatureManifest, solutionId, force); }
-        public void Remove(Guid featureId, bool force) { Items.RemoveAll(d => d.Id == featureId); }
+        public void Remove(Guid featureId, bool force) { Uninstall(Items.Where(d => d.Id == featureId).ToList()); }
         public void Remove(string relativePath, int compatibilityLevel, bool force) { Remove(relativePath, force); }
-        public void Remove(string relativePath, bool force) { Items.RemoveAll(d => d.DisplayName == relativePath); }
+        public void Remove(string relativePath, bool force)
+        {
+            string name = System.IO.Path.GetDirectoryName(relativePath.Replace('\\', '/'));
+            Uninstall(Items.Where(d => string.Equals(d.DisplayName, name, StringComparison.OrdinalIgnoreCase)).ToList());
+        }
+        void Uninstall(List<SPFeatureDefinition> defs)
+        {
+            foreach (SPFeatureDefinition d in defs)
+            {
+                SPFeatureReceiver r = SPFeatureCollection.Receiver(d);
+                if (r != null) r.FeatureUninstalling(new SPFeatureReceiverProperties(d));
+                Items.Remove(d);
+            }
+            FarmStore.Save();
+        }
         public IEnumerator GetEnumerator() { return Items.ToList().GetEnumerator(); }
     }
 
@@ -264,9 +280,9 @@ namespace Microsoft.SharePoint
             ids.Remove(featureId);
             FarmStore.Save();
         }
-        static SPFeatureReceiver Receiver(SPFeature f)
+        static SPFeatureReceiver Receiver(SPFeature f) { return Receiver(FarmStore.Farm.FeatureDefinitions[f.DefinitionId]); }
+        internal static SPFeatureReceiver Receiver(SPFeatureDefinition d)
         {
-            SPFeatureDefinition d = FarmStore.Farm.FeatureDefinitions[f.DefinitionId];
             if (d == null || string.IsNullOrEmpty(d.ReceiverClass)) return null;
             Type t = null;
             try { t = System.Reflection.Assembly.Load(d.ReceiverAssembly).GetType(d.ReceiverClass); } catch (Exception) { }
@@ -289,8 +305,10 @@ namespace Microsoft.SharePoint
     {
         public SPFeatureReceiverProperties() { }
         internal SPFeatureReceiverProperties(SPFeature f) { Feature = f; }
+        internal SPFeatureReceiverProperties(SPFeatureDefinition d) { definition = d; }
+        readonly SPFeatureDefinition definition;
         public SPFeature Feature { get; set; }
-        public SPFeatureDefinition Definition { get { return Feature == null ? null : Feature.Definition; } }
+        public SPFeatureDefinition Definition { get { return definition ?? (Feature == null ? null : Feature.Definition); } }
     }
 
     // WSS2 list events.
