@@ -34,6 +34,7 @@ namespace {ns} {{ public class Fail : System.Web.IHttpHandler {{ public bool IsR
                 using (var response = host.Get("/other.ashx"))
                     Assert.Equal(500, (int)response.StatusCode);
             }
+            Directory.Delete(root, true);
         }
     }
 }
