@@ -5,7 +5,6 @@ using System.Security.Principal;
 
 using Microsoft.SharePoint;
 
-using WorkflowServices = RaltaFen.WorkflowServices;
 using DataAccessLayer = RaltaFen.DataAccessLayer;
 
 namespace ZenteVex.SVCore

@@ -3,7 +3,6 @@ using System.Reflection;
 
 using Microsoft.SharePoint;
 
-using WorkflowServices = RaltaFen.WorkflowServices;
 using DataAccessLayer = RaltaFen.DataAccessLayer;
 
 namespace ZenteVex.SVCore

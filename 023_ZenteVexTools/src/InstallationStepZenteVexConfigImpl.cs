@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security;
 using System.Xml;
+using ZenteVex.SVCore;
 
 namespace ZenteVex.Tools {
 	/// <summary>

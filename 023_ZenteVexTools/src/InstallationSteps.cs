@@ -10,6 +10,7 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
 using System.Diagnostics;
 using Microsoft.Win32;
+using ZenteVex.SVCore;
 
 namespace ZenteVex.Tools
 {

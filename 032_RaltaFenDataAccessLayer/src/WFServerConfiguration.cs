@@ -110,7 +110,7 @@ namespace RaltaFen.DataAccessLayer
         {
             // Id 0 asks the procedure to insert a new row. New plugins always start with Active
             // status.
-            InsertUpdateServerConfiguration(0, strMetaData, strName, (int)WFServerConfigurationTypes.Plugin, (int)WFServerConfigurationStatusTypes.Active);
+            InsertUpdateServerConfiguration(0, strMetaData, strName, (int)WFServerConfigurationTypes.Plugin, (int)WFServerConfigurationStatusTypes.Enable);
         }
 
         /// <summary>
@@ -293,7 +293,7 @@ namespace RaltaFen.DataAccessLayer
         {
             // Form controls are stored in the shared server-configuration table under the
             // InfoPathControl type. They start as Active.
-            InsertUpdateServerConfiguration(0, strMetaData, strName, (int)WFServerConfigurationTypes.InfoPathControl, (int)WFServerConfigurationStatusTypes.Active);
+            InsertUpdateServerConfiguration(0, strMetaData, strName, (int)WFServerConfigurationTypes.InfoPathControl, (int)WFServerConfigurationStatusTypes.Enable);
         }
 
         public void UpdateInfoPathControl(int intId, string strMetaData, string strName, WFServerConfigurationStatusTypes oStatus)
@@ -402,7 +402,7 @@ namespace RaltaFen.DataAccessLayer
 
         public void InsertParticipantResolver(string strMetaData, string strName)
         {
-            InsertUpdateServerConfiguration(0, strMetaData, strName, (int)WFServerConfigurationTypes.ParticipantResolver, (int)WFServerConfigurationStatusTypes.Active);
+            InsertUpdateServerConfiguration(0, strMetaData, strName, (int)WFServerConfigurationTypes.ParticipantResolver, (int)WFServerConfigurationStatusTypes.Enable);
         }
 
         public void UpdateParticipantResolver(int intId, string strMetaData, string strName, WFServerConfigurationStatusTypes oStatus)
@@ -503,7 +503,7 @@ namespace RaltaFen.DataAccessLayer
             sqlGuid.Value = strWebAppGuid;
 
             SqlParameter sqlStatus = new SqlParameter("@Status", SqlDbType.Int);
-            sqlStatus.Value = (int)WFServerConfigurationStatusTypes.Active;
+            sqlStatus.Value = (int)WFServerConfigurationStatusTypes.Enable;
 
             String connectionString = RaltaFen.SQL.DBConnection.GetConnectionString(strWebAppGuid);
             if (WFUtility.IsWindowsAuthentication(connectionString))
@@ -540,7 +540,7 @@ namespace RaltaFen.DataAccessLayer
 
             SqlParameter sqlStatus = new SqlParameter("@Status", SqlDbType.Int);
             // Status is fixed to Active, so deactivated entries never appear in these lists.
-            sqlStatus.Value = (int)WFServerConfigurationStatusTypes.Active;
+            sqlStatus.Value = (int)WFServerConfigurationStatusTypes.Enable;
 
             String connectionString = RaltaFen.SQL.DBConnection.GetConnectionString(strWebAppGuid);
             if (WFUtility.IsWindowsAuthentication(connectionString))

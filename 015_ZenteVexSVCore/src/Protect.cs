@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;    
 using System.Text;
 
-namespace ZenteVex.Tools
+namespace ZenteVex.SVCore
 {
     /// <summary>
     /// Wraps DPAPI with machine scope, so any account on the same machine can unprotect a value,
