@@ -1,0 +1,5 @@
+==ZenteVexBeginScript==
+
+
+
+==ZenteVexEndScript==
