@@ -533,15 +533,15 @@ namespace BrineRio.Description
         private Dictionary<QSDataTypes, string> GetQueryDataTypes()
         {
             Dictionary<QSDataTypes, string> queryDataTypes = new Dictionary<QSDataTypes, string>();
-            queryDataTypes.Add(QSDataTypes.BOOL, "s:boolean");
-            queryDataTypes.Add(QSDataTypes.BYTE, "s:unsignedByte");
-            queryDataTypes.Add(QSDataTypes.DATE, "s:date");
-            queryDataTypes.Add(QSDataTypes.DEC, "s:decimal");
-            queryDataTypes.Add(QSDataTypes.FLOAT, "s:double");
-            queryDataTypes.Add(QSDataTypes.INT, "s:int");
-            queryDataTypes.Add(QSDataTypes.STR, "s:string");
-            queryDataTypes.Add(QSDataTypes.TEXT, "s:string");
-            queryDataTypes.Add(QSDataTypes.TIME, "s:time");
+            queryDataTypes.Add(QSDataTypes.Bool, "s:boolean");
+            queryDataTypes.Add(QSDataTypes.Byte, "s:unsignedByte");
+            queryDataTypes.Add(QSDataTypes.Date, "s:date");
+            queryDataTypes.Add(QSDataTypes.Decimal, "s:decimal");
+            queryDataTypes.Add(QSDataTypes.Double, "s:double");
+            queryDataTypes.Add(QSDataTypes.Int32, "s:int");
+            queryDataTypes.Add(QSDataTypes.String, "s:string");
+            queryDataTypes.Add(QSDataTypes.None, "s:string");
+            queryDataTypes.Add(QSDataTypes.Time, "s:time");
             return queryDataTypes;
         }
 
