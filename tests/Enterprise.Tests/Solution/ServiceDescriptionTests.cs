@@ -71,7 +71,9 @@ namespace Enterprise.Tests.Solution
             query.MobjFieldList.ListOfFields = FieldBindingList.ToBindingList(new List<FieldDetail> { company, name });
             string file = Path.GetTempFileName();
             query.Save(file);
-            return File.ReadAllBytes(file);
+            byte[] script = File.ReadAllBytes(file);
+            File.Delete(file);
+            return script;
         }
 
         [Fact]

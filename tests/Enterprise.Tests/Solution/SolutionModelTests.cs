@@ -9,11 +9,15 @@ using Xunit;
 
 namespace Enterprise.Tests.Solution
 {
-    public class SolutionModelTests
+    public class SolutionModelTests : IDisposable
     {
-        static string TempDir() => Path.Combine(Path.GetTempPath(), "sln-" + Path.GetRandomFileName());
+        readonly string root = Path.Combine(Path.GetTempPath(), "sln-" + Path.GetRandomFileName());
 
-        static ISolutionModel NewSolution()
+        public void Dispose() => Directory.Delete(root, true);
+
+        string TempDir() => Path.Combine(root, Path.GetRandomFileName());
+
+        ISolutionModel NewSolution()
         {
             var replacements = new Hashtable { ["PublishUrl"] = "http://127.0.0.1/sites/dev" };
             return SolutionFactory.Create(new SolutionVersion(1, 0, 0), TempDir(), replacements);
