@@ -13,8 +13,6 @@ using log4net;
 using Talberen.Athena.AthenaEngine.AppOptions;
 using Talberen.Athena.AthenaEngine.AthenaDataTypes;
 using Talberen.Athena.AthenaEngine.Component;
-using Talberen.Athena.AthenaEngine.Crypto;
-using Talberen.Athena.AthenaEngine.Encryption;
 using Talberen.Athena.AthenaEngine.Extractor;
 using Talberen.Athena.AthenaEngine.QueryFieldList;
 using Talberen.Athena.AthenaEngine.QueryResultWriter;
@@ -663,7 +661,7 @@ namespace Talberen.Athena.AthenaEngine
 
             // With no handler attached, nobody is asked for values and the call counts as
             // successful.
-            if (fr != null)
+            if (OnRunTimeVariables != null)
             {
                 RuntimeVariableEventArgs objRuntimeVariableEventArgs = new RuntimeVariableEventArgs();
 
@@ -688,7 +686,7 @@ namespace Talberen.Athena.AthenaEngine
                 //across linked and single query scenarios.
                 pLinkedQueryObject = objRuntimeVariableEventArgs.LinkedQueryObject;
                 objRuntimeVariableEventArgs.TypeOfRun = pTypeOfRun;
-                fr(this, objRuntimeVariableEventArgs);
+                OnRunTimeVariables(this, objRuntimeVariableEventArgs);
                 // A scheduler run counts as success whatever the dialog returned. Otherwise the
                 // result must read "OK" in any case.
                 if(objRuntimeVariableEventArgs.RunByScheduler)
@@ -867,7 +865,7 @@ namespace Talberen.Athena.AthenaEngine
             }
 
             //Raise event to get user acceptance about left join null values
-            if (gb != null && objSapDataExtractor is WFMDataExtractor)
+            if (OnAthenaEngineWarnings != null && objSapDataExtractor is WFMDataExtractor)
             {
                 //120 – For LeftTableNullValues
                 //Don't allow to execute Preview and keep showing warning
@@ -876,7 +874,7 @@ namespace Talberen.Athena.AthenaEngine
                 {
                     // If the handler declines the left-join warning, the preview is aborted. With
                     // no handler attached, the warning is not raised at all.
-                    if (!gb(this, new AthenEngineWarningsEventArgs(strWarningMsg, WarningType.LeftJoinNullValue)))
+                    if (!OnAthenaEngineWarnings(this, new AthenEngineWarningsEventArgs(strWarningMsg, WarningType.LeftJoinNullValue)))
                     {
                         throw new Exception(AthenaEngineResource.IDM_RunAborted);
                     }

@@ -15,7 +15,6 @@ using Talberen.Athena.AthenaEngine.ShuttleQuery;
 using Talberen.Athena.AthenaEngine.Resource;
 using Talberen.Athena.AthenaEngine.QueryResultWriter;
 using Talberen.Athena.AthenaEngine.LogMngr;
-using Talberen.Athena.AthenaEngine.DataMgr;
 using Talberen.Athena.AthenaEngine.QueryFieldList;
 using Talberen.Athena.AthenaEngine.Component;
 using System.Data;
@@ -82,7 +81,7 @@ namespace Talberen.Athena.AthenaEngine
             DataOverwriteOptions pobjOverwriteDataOption;
 
             bool blnLastChunk = false;
-            this.StopDataExtraction = false;
+            StopDataExtraction = false;
             string pstrQueryWFMID = string.Empty;
             QueryResultDetail pobjQryResultDetail = null;
 
@@ -227,7 +226,7 @@ namespace Talberen.Athena.AthenaEngine
                             numberOfRecords = MobjRunInfo.NoOfRecordsFetched = ServerRunner.NumberOfRecordsToFetch.Value;
                         }
                     }
-                    if (MobjResultWriter is XmlWriter || MobjResultWriter is SharePointListWriter)
+                    if (MobjResultWriter is QueryResultWriter.XmlWriter || MobjResultWriter is SharePointListWriter)
                     {
                         // Sorting is turned off for all-records runs, chunked runs and runs above
                         // 450000 rows. XML and list writers only sort a single in-memory batch of
@@ -330,7 +329,7 @@ namespace Talberen.Athena.AthenaEngine
                                    pobjSPOutputDest .DomainName = username[0];
                                     pobjSPOutputDest.UserName = username[1];
                                 }
-                                pobjSPOutputDest.Password = Talberen.UtilityFunctions.EncryptionDecryption.EncryptionHandler.DecryptString(ServerRunner.ADCredentials.Password);
+                                pobjSPOutputDest.Password = EncryptionHandler.DecryptString(ServerRunner.ADCredentials.Password);
                                 pobjSPOutputDest.UseWinAuthentication = false;
                             }
                             else
@@ -419,11 +418,11 @@ namespace Talberen.Athena.AthenaEngine
                         _mobjRunFormType = GetRunFormType(pobjFMsapConnector);
                         if (pobjFMsapConnector != null)
                         {
-                            if (OnPreRunProcessWarning != null)
+                            if (OnFMWarnings != null)
                             {
                                 // A false return from the pre-run warning handler aborts the run
                                 // before any extraction starts.
-                                if (OnPreRunProcessWarning(null, new FMWarningsEventArgs(pobjFMsapConnector)) == false)
+                                if (OnFMWarnings(null, new FMWarningsEventArgs(pobjFMsapConnector)) == false)
                                 {
                                     OnRunTaskStatus(RunTaskStatus.info, AthenaEngineResource.IDM_RunAborted);
                                     return false;
@@ -434,14 +433,14 @@ namespace Talberen.Athena.AthenaEngine
 
                     // Enterprise-app policy check. The handler can veto the run and can also
                     // change the record count, which is why the count is read again afterwards.
-                    if (ApplicationOptions.Instance.ApplicationDefault.LastRunAsAppType == RunAsAppType.EnterpriseApp && OnEadPolicyCheck!=null)
+                    if (ApplicationOptions.Instance.ApplicationDefault.LastRunAsAppType == RunAsAppType.EnterpriseApp && OnEshuttleEvent!=null)
                     {
                         EshuttleEventArgs eadPolicyCheck = new EshuttleEventArgs(EshuttleEventType.CheckPolicy);
                         // This dereferences the connector, which can be null if the ALF load
                         // produced none. A null connector throws, and the catch block reports it.
                         eadPolicyCheck.Client = pobjFMsapConnector.Client;
                         eadPolicyCheck.SapSystemName = pobjFMsapConnector.SystemName;
-                        OnEadPolicyCheck(this, eadPolicyCheck);
+                        OnEshuttleEvent(this, eadPolicyCheck);
                         if (!eadPolicyCheck.ContinueRun)
                         {
                              OnRunTaskStatus(RunTaskStatus.info, AthenaEngineResource.IDM_RunAborted);
@@ -485,9 +484,9 @@ namespace Talberen.Athena.AthenaEngine
                             return false;
                         }
                         //2. Handling no FM error
-                        if (OnNoFMError != null && pobjFMsapConnector.FMExistence == false)
+                        if (OnCustomWarning != null && pobjFMsapConnector.FMExistence == false)
                         {
-                            OnNoFMError();
+                            OnCustomWarning();
                         }
                     }
                 }
@@ -500,7 +499,7 @@ namespace Talberen.Athena.AthenaEngine
 
                 // Background four-table runs of multi-table queries need client version 10300 or
                 // later. For example, 10200 is shown as "10.2" against the required "10.3".
-                if (MobjHeader.QueryType == QueryType.FourTables && pobjFMsapConnector.ExpectedClientVersion < 10300 && !MobjRunInfo.IsSingleTableQuery && MobjAdvanceRunInfo.WFMBackgroundRun)
+                if (MobjHeader.QueryType == ShuttleQuery.QueryDatasourceType.FourTables && pobjFMsapConnector.ExpectedClientVersion < 10300 && !MobjRunInfo.IsSingleTableQuery && MobjAdvanceRunInfo.WFMBackgroundRun)
                 {
                     throw new AthenaQueryException(string.Format(AthenaEngineResource.AQ_IDM_WFMBackgroundRun, Convert.ToString(pobjFMsapConnector.ExpectedClientVersion / 1000.0), "10.3"));
                 }
@@ -747,9 +746,9 @@ namespace Talberen.Athena.AthenaEngine
                             // notified, and no run log is written.
                             if (lblnSubmitDataSuccessful == false)
                             {
-                                if (OnAgregateResult != null)
+                                if (RunTaskStatusEvent != null)
                                 {
-                                    OnAgregateResult(this, new RunTaskStatusEventArgs(RunTaskStatus.info, string.Empty));
+                                    RunTaskStatusEvent(this, new RunTaskStatusEventArgs(RunTaskStatus.info, string.Empty));
                                 }
 
                                 return false;
@@ -929,9 +928,9 @@ namespace Talberen.Athena.AthenaEngine
 
                             if (lblnSubmitDataSuccessful == false)
                             {
-                                if (OnAgregateResult != null)
+                                if (RunTaskStatusEvent != null)
                                 {
-                                    OnAgregateResult(this, new RunTaskStatusEventArgs(RunTaskStatus.info, string.Empty));
+                                    RunTaskStatusEvent(this, new RunTaskStatusEventArgs(RunTaskStatus.info, string.Empty));
                                 }
 
                                 return false;
@@ -999,9 +998,9 @@ namespace Talberen.Athena.AthenaEngine
 
                         if (lblnSubmitDataSuccessful1 == false)
                         {
-                            if (OnAgregateResult != null)
+                            if (RunTaskStatusEvent != null)
                             {
-                                OnAgregateResult(this, new RunTaskStatusEventArgs(RunTaskStatus.info, string.Empty));
+                                RunTaskStatusEvent(this, new RunTaskStatusEventArgs(RunTaskStatus.info, string.Empty));
                             }
 
                             return false;
@@ -1101,12 +1100,12 @@ namespace Talberen.Athena.AthenaEngine
                         OnRunTaskStatus(RunTaskStatus.infoextraction, AthenaEngineResource.IDS_ExtractDataiFromSAP);
                         // The null-row check in the left-join table needs version 10300 or later.
                         // A false return from the handler aborts the run.
-                        if (OnLeftJoinNullWarning!=null && pobjFMsapConnector!=null && pobjFMsapConnector.FMExistence && pobjFMsapConnector.ExpectedClientVersion >= 10300)
+                        if (OnAthenaEngineWarnings!=null && pobjFMsapConnector!=null && pobjFMsapConnector.FMExistence && pobjFMsapConnector.ExpectedClientVersion >= 10300)
                         {
                             string pstrNullRowLeftTable = CheckNullinLeftTable(pobjSAPDataExtractor, clientTimeout);
                             if (!string.IsNullOrEmpty(pstrNullRowLeftTable))
                             {
-                                if (OnLeftJoinNullWarning(this, new AthenEngineWarningsEventArgs(pstrNullRowLeftTable, WarningType.LeftJoinNullValue)) == false)
+                                if (OnAthenaEngineWarnings(this, new AthenEngineWarningsEventArgs(pstrNullRowLeftTable, WarningType.LeftJoinNullValue)) == false)
                                 {
                                     OnRunTaskStatus(RunTaskStatus.info, AthenaEngineResource.IDM_RunAborted);
                                     return false;
@@ -1307,14 +1306,14 @@ namespace Talberen.Athena.AthenaEngine
                 // to the caller. Otherwise it is only reported as a status. Out-of-memory errors
                 // get a dedicated message.
                 if (exp.InnerException != null && exp.InnerException is OutOfMemoryException)
-                    if (OnAgregateResult == null)
+                    if (RunTaskStatusEvent == null)
                         throw new AthenaQueryException(AthenaEngineResource.IDM_OutOfMemoryException + "\n\n" + exp.InnerException.Message);
                     else if (MenumAppEdition.Equals(AppEdition.querySHUTTLEServer))
                         throw new AthenaQueryException(exp.Message);
                     else
                         OnRunTaskStatus(RunTaskStatus.error, AthenaEngineResource.IDM_OutOfMemoryException + "\n\n" + exp.InnerException.Message);
                 else
-                    if (OnAgregateResult == null)
+                    if (RunTaskStatusEvent == null)
                     throw new AthenaQueryException(exp.Message);
                 else if (MenumAppEdition.Equals(AppEdition.querySHUTTLEServer))
                     throw new AthenaQueryException(exp.Message);
@@ -1361,9 +1360,9 @@ namespace Talberen.Athena.AthenaEngine
                 // a new run starts empty.
                 if (queryIsLinked)
                 {
-                    if (OnOpenFromEngine != null)
+                    if (OnQryOpenFromEngine != null)
                     {
-                        OnOpenFromEngine(this, new OpenFromEngineEventArgs(_mobjLinkedQryInfo.LinkedQueries[0], false));
+                        OnQryOpenFromEngine(this, new OpenFromEngineEventArgs(_mobjLinkedQryInfo.LinkedQueries[0], false));
                     }
                     if (linkingSucesful && _linkRunFail == false)
                     {                        

@@ -13,14 +13,12 @@ namespace Talberen.Athena.AthenaEngine
 
 
     using Talberen.Athena.AthenaEngine;
-    using Talberen.Athena.AthenaEngine.TaskRunner;
     using Talberen.Athena.AthenaEngine.Resource;
     using Talberen.Athena.AthenaEngine.QueryResultWriter;
     using Talberen.Athena.AthenaEngine.Extractor;
     using Talberen.Athena.AthenaEngine.LogMngr;
     using Talberen.Athena.AthenaEngine.ShuttleQuery;
     using Talberen.Athena.AthenaEngine.QueryFieldList;
-    using Talberen.Athena.AthenaEngine.ToolBox;
     using Talberen.Athena.AthenaEngine.WSQueryFieldList;
     using Talberen.Athena.AthenaEngine.Component;
 
@@ -31,12 +29,9 @@ namespace Talberen.Athena.AthenaEngine
     using Talberen.Athena.AthenaEngine.AthenaDataTypes;
 
     using System.Linq;
-    using Utilities;
     using AppOptions;
     using System.Xml.Linq;
 
-    using Xml = Talberen.Athena.AthenaEngine.Extractor.Xml;
-    using ExtractorFactory;
 
 
     /// <summary>
@@ -73,15 +68,15 @@ namespace Talberen.Athena.AthenaEngine
 
                 // Path of the next level query to open
                 string linedQryPath = _mobjAdvanceRunInfo.LinkedQryPath;
-                // In the enterprise app, a handler of fx may replace the linked query path; an
+                // In the enterprise app, a handler of OnEshuttleEvent may replace the linked query path; an
                 // empty reply keeps the path saved with the query. In the server edition no linked
                 // query is opened from here, because the server walks its script list in
                 // QueryAutopostRun instead.
                 if (ApplicationOptions.Instance.ApplicationDefault.LastRunAsAppType == RunAsAppType.EnterpriseApp
-                && fx != null)
+                && OnEshuttleEvent != null)
                 {
                     EshuttleEventArgs eShuttleEventArgs = new EshuttleEventArgs(EshuttleEventType.GetLinkedQryPath);
-                    fx(this, eShuttleEventArgs);
+                    OnEshuttleEvent(this, eShuttleEventArgs);
                     if (!string.IsNullOrEmpty(eShuttleEventArgs.LinkQryPath))
                         linedQryPath = eShuttleEventArgs.LinkQryPath;
                 }
@@ -94,7 +89,7 @@ namespace Talberen.Athena.AthenaEngine
                 if (!string.IsNullOrEmpty(linedQryPath))
                 {
                     OpenFromEngineEventArgs objLinkedQryEventArgs = new OpenFromEngineEventArgs(linedQryPath, true);
-                    fs(this, objLinkedQryEventArgs);
+                    OnQryOpenFromEngine(this, objLinkedQryEventArgs);
                     // A failed linked run sets _linkRunFail. It reports "aborted" only when the
                     // engine has not already reported its own error, so the status is not raised
                     // twice.

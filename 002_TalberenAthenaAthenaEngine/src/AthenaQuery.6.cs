@@ -24,7 +24,7 @@ namespace Talberen.Athena.AthenaEngine
             // This callback runs on a thread-pool thread, so the application's language is set
             // again here before anything culture-dependent happens, such as resource strings in
             // the log.
-            string applicationDefaultCulture = ApplicationOptions.Instance.ApplicationDefault.DefaultLaunguage.GetLocale();
+            string applicationDefaultCulture = AppDefaultsOptions.GetLocale(ApplicationOptions.Instance.ApplicationDefault.DefaultLaunguage);
             Thread.CurrentThread.CurrentCulture = new CultureInfo(applicationDefaultCulture);
             Thread.CurrentThread.CurrentUICulture = new CultureInfo(applicationDefaultCulture);
 
@@ -638,12 +638,12 @@ namespace Talberen.Athena.AthenaEngine
 
             // Before counting, WFM runs check the left join table for null values. If a warning
             // handler is attached and declines, the run is aborted by throwing.
-            if (this.gb != null && objExtractor is WFMDataExtractor)
+            if (this.OnAthenaEngineWarnings != null && objExtractor is WFMDataExtractor)
             {
                 string talbeName = CheckNullinLeftTable(objExtractor,120);
                 if (!string.IsNullOrEmpty(talbeName))
                 {
-                    if (!gb(this, new AthenEngineWarningsEventArgs(talbeName, WarningType.LeftJoinNullValue)))
+                    if (!OnAthenaEngineWarnings(this, new AthenEngineWarningsEventArgs(talbeName, WarningType.LeftJoinNullValue)))
                     {
                         throw new Exception(AthenaEngineResource.IDM_RunAborted);
                     }
@@ -775,8 +775,8 @@ namespace Talberen.Athena.AthenaEngine
                 MobjResultWriter.DataExistenceWarning(MdtMapperData, pintTotalRowCount))
             {
                 DataOverwriteEventArgs objEventArgs = new DataOverwriteEventArgs();
-                if (ft != null)
-                    ft(this, objEventArgs);
+                if (OnDataExistenceWarning != null)
+                    OnDataExistenceWarning(this, objEventArgs);
 
                 if (objEventArgs.DataOverwrite == DataOverwriteOptions.NewFile)
                 {
@@ -862,7 +862,7 @@ namespace Talberen.Athena.AthenaEngine
         {
             // This runs on a delegate thread, so the application culture is set here as well. The
             // cast assumes that the extractor is a NonFMMultiTableExtractor.
-            string applicationDefaultCulture = ApplicationOptions.Instance.ApplicationDefault.DefaultLaunguage.GetLocale();
+            string applicationDefaultCulture = AppDefaultsOptions.GetLocale(ApplicationOptions.Instance.ApplicationDefault.DefaultLaunguage);
             Thread.CurrentThread.CurrentCulture = new CultureInfo(applicationDefaultCulture);
             Thread.CurrentThread.CurrentUICulture = new CultureInfo(applicationDefaultCulture);
 

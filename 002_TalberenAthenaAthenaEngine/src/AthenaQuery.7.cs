@@ -10,21 +10,14 @@ namespace Talberen.Athena.AthenaEngine
 	using System.Xml.XPath;
 	using System.Xml.Linq;
 	using Talberen.Athena.AthenaEngine.ShuttleQuery;
-	using Talberen.Athena.Ext.DataBean.Local;
 	using Talberen.Athena.AthenaEngine.Component;
 	using Talberen.Athena.AthenaEngine.QueryFieldList;
 	using Talberen.Athena.AthenaEngine.Extractor;
-	using Talberen.Athena.AthenaEngine.Extractor.ERPConnectExtractor;
 	using Talberen.Athena.AthenaEngine.QueryResultWriter;
 	using Talberen.Athena.AthenaEngine.Resource;
-	using Talberen.Athena.AthenaEngine.AthenaLicenseProvider;
 	using Talberen.Athena.AthenaEngine.AppOptions;
-	using Talberen.Athena.AthenaEngine.FormulaParser;
-	using Talberen.Athena.AthenaEngine.Exceptions;
 	using Talberen.Common.SapConnectorApi;
 	using Talberen.Common.SapConnectorApi.AutoLogon;
-	using Talberen.Common.SapConnectorApi.Properties;
-	using Talberen.Common.Utility;
 	using log4net;
 
 	#region --------Custom Events---------
@@ -74,9 +67,9 @@ namespace Talberen.Athena.AthenaEngine
 			{
 				ProductionServerTasksEventArgs objLastTask = new ProductionServerTasksEventArgs();
 				objLastTask.ProdSvrDialogOptions = ProdSvrWarningDialogOptions.ProdSvr_NotDefined;
-				if (fw != null)
+				if (OnCheckProductionServer != null)
 				{
-					fw(this, objLastTask);
+					OnCheckProductionServer(this, objLastTask);
 				}
 
 				if (!(objLastTask.DialogBoxResult))
@@ -123,9 +116,9 @@ namespace Talberen.Athena.AthenaEngine
 					{
 						ProductionServerTasksEventArgs objLastTask = new ProductionServerTasksEventArgs();
 						objLastTask.ProdSvrDialogOptions = ProdSvrWarningDialogOptions.ProdSvr_Warning;
-						if (fw != null)
+						if (OnCheckProductionServer != null)
 						{
-							fw(this, objLastTask);
+							OnCheckProductionServer(this, objLastTask);
 						}
 
 						// Declining the warning closes the connection before returning false, so
@@ -317,9 +310,9 @@ namespace Talberen.Athena.AthenaEngine
 						StartShowRunningIcon(this, ShowRunningIconOptions.Hide);
 						ExcelNoOfRowsEventArgs eventArgs = new ExcelNoOfRowsEventArgs();
 						eventArgs.NoOfRowsWarningOptions = ExcelNoOfRowsWarningOptions.ExcelWriteFail;
-						if (fu != null)
+						if (OnExcelNoOfRowsWarning != null)
 						{
-							fu(this, eventArgs);
+							OnExcelNoOfRowsWarning(this, eventArgs);
 						}
 						return ExcelRowCountExceedOptions.ExceededFail;
 					}
@@ -337,9 +330,9 @@ namespace Talberen.Athena.AthenaEngine
 				StartShowRunningIcon(this, ShowRunningIconOptions.Hide);
 
 				ExcelNoOfRowsEventArgs eventArgs = new ExcelNoOfRowsEventArgs();
-				if (fu != null)
+				if (OnExcelNoOfRowsWarning != null)
 				{
-					fu(this, eventArgs);
+					OnExcelNoOfRowsWarning(this, eventArgs);
 				}
 				// Any answer other than TruncateData, including an event left unhandled, is
 				// treated as a failure.

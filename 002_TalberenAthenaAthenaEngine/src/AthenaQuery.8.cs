@@ -5,15 +5,9 @@ using System.Data;
 using System.Windows.Forms;
 using System.IO;
 using System.IO.Compression;
-using Microsoft.SharePoint.Client;
 
-using Desktop = Talberen.Athena.AthenaEngine.Desktop;
-using WDXML = Talberen.Athena.AthenaEngine.DigitalSignature.Desktop.DigitalSignatures.DigitalSignXML;
 using AppOptionDefaults = Talberen.Athena.AthenaEngine.AppOptions.ApplicationOptions;
 using log4net;
-using Talberen.Common;
-using Talberen.Common.ConnectionManager;
-using Talberen.Common.ConnectionService;
 
 namespace Talberen.Athena.AthenaEngine
 {
@@ -432,7 +426,7 @@ namespace Talberen.Athena.AthenaEngine
                     // Without JoinInfo, joins are extracted from visual data only in the listed
                     // editions, only when the last run mode was QUERY, and only when a file name
                     // is known.
-                    if (AppOptions.ApplicationOptions.Instance.ApplicationDefault.LastRunAsAppType == AppOptions.DatapageRunMode.QUERY && !string.IsNullOrEmpty(_qryFileName))
+                    if (AppOptions.ApplicationOptions.Instance.ApplicationDefault.LastRunAsAppType == RunAsAppType.QUERY && !string.IsNullOrEmpty(_qryFileName))
                     {
                         OnExtractJoinInfoFromVisualData(MobjVisualData.QBMetaDataInfo, MobjVisualData.SqlLayout);
                         // The file is saved with the extracted joins and then signed. Signing

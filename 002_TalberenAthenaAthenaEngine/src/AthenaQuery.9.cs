@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using System.Xml;
 using SpreadsheetGear;
 using Talberen.Common.SapConnectorApi;
-using Talberen.UtilityFunctions;
 using Talberen.Athena.AthenaEngine.Component;
 using Talberen.Athena.AthenaEngine.Extractor;
 using Talberen.Athena.AthenaEngine.QueryResultWriter;
@@ -19,7 +18,6 @@ using System.Linq;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.Versioning;
-using Talberen.Common;
 
 namespace Talberen.Athena.AthenaEngine
 {
@@ -108,8 +106,6 @@ namespace Talberen.Athena.AthenaEngine
 
         public static readonly string StrKeyValue = "StartOfYear,StartOfMonth,StartOfWeek,Today,EndOfYear,EndOfMonth,EndOfWeek";
 
-        //Create log object
-        private static readonly ILog log = LogManager.GetLogger(typeof(AthenaQuery));
 
         #endregion
 
@@ -272,10 +268,10 @@ namespace Talberen.Athena.AthenaEngine
         {
             // The shared event args object is changed and then raised again; with no handler
             // attached, the method only waits 100 ms.
-            if (fv != null)
+            if (OnShowRunningIcon != null)
             {
                 mobjShowRunningIconEventArgs.RunningIconOptions = pRunningIconOption;
-                this.fv(this, mobjShowRunningIconEventArgs);
+                this.OnShowRunningIcon(this, mobjShowRunningIconEventArgs);
             }
             else
             {
@@ -293,10 +289,10 @@ namespace Talberen.Athena.AthenaEngine
         /// </summary>
         private void OnRunTaskStatus( RunTaskStatus pRunStatusTask, string pstrMessage)
         {
-            if (ga != null)
+            if (RunTaskStatusEvent != null)
             {
                 RunTaskStatusEventArgs e = new RunTaskStatusEventArgs(pRunStatusTask, pstrMessage);
-                ga(this, e);
+                RunTaskStatusEvent(this, e);
             }
         }
 
@@ -306,9 +302,9 @@ namespace Talberen.Athena.AthenaEngine
         /// </summary>
         private void OnConvertVisualDataIntoFieldList(string pstrVisualData, string pstrLayout)
         {
-            if (gc != null)
+            if (ConvertVisualDataIntoFieldList != null)
             {
-                gc(new StringParameter(pstrVisualData, pstrLayout, this));
+                ConvertVisualDataIntoFieldList(new StringParameter(pstrVisualData, pstrLayout, this));
             }
         }
 
@@ -317,9 +313,9 @@ namespace Talberen.Athena.AthenaEngine
         /// </summary>
         private void OnExtractJoinInfoFromVisualData(string pstrVisualData, string pstrLayout)
         {
-            if (gd != null)
+            if (ExtractJoinInfoFromVisualData != null)
             {
-                gd(new StringParameter(pstrVisualData, pstrLayout, this));
+                ExtractJoinInfoFromVisualData(new StringParameter(pstrVisualData, pstrLayout, this));
             }
         }
         #endregion

@@ -19,14 +19,11 @@ using Talberen.Athena.AthenaEngine.Resource;
 using Talberen.Athena.AthenaEngine.ShuttleQuery;
 using Talberen.Athena.AthenaEngine.WSQueryFieldList;
 using Talberen.Common.SapConnectorApi;
-using Talberen.Athena.AthenaEngine.TalberenVuella;
 using log4net;
 using System.Security.Cryptography;
 using Talberen.Athena.AthenaEngine.AthenaDataTypes;
 using System.Diagnostics;
 using System.Reflection;
-using Talberen.Athena.AthenaEngine.VuellaWidgets;
-using Talberen.Athena.AthenaEngine.AthenaSecurity;
 #endregion
 
 namespace Talberen.Athena.AthenaEngine
@@ -146,7 +143,6 @@ namespace Talberen.Athena.AthenaEngine
 
         AthenaEngineVersion _enumAthenaEnginerVer = AthenaEngineVersion.qs10000;
 
-        public enum MailSendingState { EmailIdEmpty, NotSent, AllMailSent, MailSendingFails };
         private MailSendingState _isMailSent;
 
         private bool _linkQryRun;

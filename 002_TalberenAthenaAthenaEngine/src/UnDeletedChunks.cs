@@ -5,7 +5,6 @@ using System.Data;
 using System.Windows;
 using System.IO;
 using Talberen.Athena.AthenaEngine.Extractor;
-using Talberen.Athena.AthenaEngine.SapCommunication;
 using System.Diagnostics;
 using System.Globalization;
 using Talberen.Athena.AthenaEngine.DigitalSignature;

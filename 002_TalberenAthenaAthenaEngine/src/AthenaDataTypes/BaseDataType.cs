@@ -101,6 +101,11 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
       set { this._endRow = value; }
     }
 
+    /// <summary>
+    /// Name of the input file a file value is read from.
+    /// </summary>
+    public string FileName { get; set; }
+
     public byte[] ValueByteArray     //Related to XP - Load File as Base64
     {
         get { return _valueByteArray; }

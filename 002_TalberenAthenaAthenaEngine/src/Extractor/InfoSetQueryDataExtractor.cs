@@ -3,7 +3,6 @@ using ERPConnect.Utils;
 
 using log4net;
 
-using Talberen.Athena.AthenaEngine.AppLogging;
 using Talberen.Athena.AthenaEngine.AppOptions;
 using Talberen.Athena.AthenaEngine.Component;
 using Talberen.Athena.AthenaEngine.QueryFieldList;
@@ -1056,7 +1055,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 				log.Debug(string.Format("Work space area = {0}", string.IsNullOrEmpty(pstrWorkspace) ? "Standard" : "Global"));
                 
                 // "*" asks for all groups. The user name and workspace are sent in upper case.
-                contextProgram._WINSHTLQ_QIQR_GET_USRGRP("*", pstrusername.ToUpperInvariant(), pstrWorkspace.ToUpperInvariant(), objQUSERGRP);
+                contextProgram._ELVITRO_QIQR_GET_USRGRP("*", pstrusername.ToUpperInvariant(), pstrWorkspace.ToUpperInvariant(), objQUSERGRP);
 
 				// Success only means the call returned without error. An empty group list still
 				// counts as the module being present, and the fallback is then skipped.

@@ -8,7 +8,6 @@ using Talberen.Athena.AthenaEngine.Component;
 using Talberen.Athena.AthenaEngine.Extractor;
 using Talberen.Athena.AthenaEngine.QueryFieldList;
 using Talberen.Athena.AthenaEngine.AppOptions;
-using Talberen.Athena.AthenaEngine.Exceptions;
 using Talberen.Athena.AthenaEngine.Resource;
 
 namespace Talberen.Athena.AthenaEngine.Extractor
@@ -31,6 +30,16 @@ namespace Talberen.Athena.AthenaEngine.Extractor
         /// Intialise object with an object of Sap connector, field collection and WFM execution criteria
         /// </summary>
         /// <param name="pobjSapConnector">Object of SAP connector which is availble in main form</param>
+        /// <summary>
+        /// The nodes of a logical database are dictionary tables, so their values are read as for a
+        /// table query through the query function modules.
+        /// </summary>
+        public override DataTable GetFieldValues(string pstrTableName, string pstrFieldName, int pintRecordCount, string pstrFieldType)
+        {
+            SapConnector objSapConnector = MobjSapConnector;
+            return new WFMDataExtractor(ref objSapConnector).GetFieldValues(pstrTableName, pstrFieldName, pintRecordCount, pstrFieldType);
+        }
+
         public LDBDataExtractor(ref SapConnector pobjSapConnector)
             : base(ref pobjSapConnector)
         {
@@ -79,7 +88,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
             InitializeTables();
             try
             {
-                ProxyLDB._SYDERENQ_QRL_LDB_PROCESS(MstrSapResultSeprator, MintF4nspTimeOut, pstrLDBName, "Y", "", "", "", 0, 0, ref mobjDifferentDataTableCollection, mOptionCollection, mWhereClauseTable, "");
+                ProxyLDB._WINSHTLQ_QRL_LDB_PROCESS(MstrSapResultSeprator, MintF4nspTimeOut, pstrLDBName, "Y", "", "", "", 0, 0, ref mobjDifferentDataTableCollection, mOptionCollection, mWhereClauseTable, "");
                 string strLanguage = string.Empty;
 
                 if (MobjSapConnector.Language.Trim().Length == 0)
@@ -94,7 +103,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                 string strSelectStatement = @"SELECT LDBT~LDBTEXT FROM LDBT WHERE (LDBT~LDBNAME = '" + pstrLDBName.Replace("'", "''") + "') AND (LDBT~SPRAS = '" + strLanguage + "')";
 
                 InitializeTables();
-                ProxyLDB._SYDERENQ_QRE_RFC_SELECT(MstrSapResultSeprator, "", MintF4nspTimeOut, "F", "", strSelectStatement,
+                ProxyLDB._WINSHTLQ_QRE_RFC_SELECT(MstrSapResultSeprator, "", MintF4nspTimeOut, "F", "", strSelectStatement,
                     "", MobjSapConnector.UserName.ToUpper(), 0, 0, 0, ref mobjDifferentDataTableCollection, MFieldCollection, mOptionCollection);
 
                 CreateColumnsInLDBInfo(ref ldbMatadataTable);
@@ -126,7 +135,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                 " WHERE (LDBN~LDBNAME = '" + pstrLDBName.Replace("'", "''") + "')";
 
                 InitializeTables();
-                ProxyLDB._SYDERENQ_QRE_RFC_SELECT(MstrSapResultSeprator, "", MintF4nspTimeOut, "F", "", strQueryStatement,
+                ProxyLDB._WINSHTLQ_QRE_RFC_SELECT(MstrSapResultSeprator, "", MintF4nspTimeOut, "F", "", strQueryStatement,
                     "", MobjSapConnector.UserName.ToUpper(), 0, 0, 0, ref mobjDifferentDataTableCollection, MFieldCollection, mOptionCollection);
 
                 if (mobjDifferentDataTableCollection.RowCount > 0)
@@ -153,7 +162,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 
                     if (!string.IsNullOrEmpty(refTableName))
                     {
-                        ProxyLDB._SYDERENQ_QRE_RFC_SELECT(MstrSapResultSeprator, "", 0, "X", "", refTableName, "", 
+                        ProxyLDB._WINSHTLQ_QRE_RFC_SELECT(MstrSapResultSeprator, "", 0, "X", "", refTableName, "", 
                             MobjSapConnector.UserName.ToString().ToUpper(), 0, 0, 0, ref mobjDifferentDataTableCollection, MFieldCollection, mOptionCollection);
 
                         if (mobjDifferentDataTableCollection.RowCount > 0)
@@ -181,7 +190,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 
                 //Get LDB selection screen field... selection table
                 InitializeTables();
-                ProxyLDB._SYDERENQ_QRL_LDB_PROCESS(MstrSapResultSeprator, MintF4nspTimeOut, pstrLDBName, "X", "", "", "", 0, 0,
+                ProxyLDB._WINSHTLQ_QRL_LDB_PROCESS(MstrSapResultSeprator, MintF4nspTimeOut, pstrLDBName, "X", "", "", "", 0, 0,
                     ref mobjDifferentDataTableCollection, mOptionCollection, new ProxyLDB.QWHERETable(MintUnicodeFactor), "");
 
                 if (mobjDifferentDataTableCollection.RowCount > 0)
@@ -337,13 +346,13 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                     switch (pobjQueryRunnableData.QueryResult)
                     {
                         case QueryResult.QueryPreviewRun:
-                            intQueryRecordCount = ProxyLDB._SYDERENQ_QRL_LDB_PROCESS(MstrSapResultSeprator, pobjQueryRunnableData.ExecutionTimeout, strLDBName,
+                            intQueryRecordCount = ProxyLDB._WINSHTLQ_QRL_LDB_PROCESS(MstrSapResultSeprator, pobjQueryRunnableData.ExecutionTimeout, strLDBName,
                             strWFMQueryType, "", strLDBFields, pobjQueryRunnableData.QueryID, 0, pobjQueryRunnableData.RowCount,
                             ref mobjDifferentDataTableCollection, mOptionCollection, mWhereClauseTable, "");
                             break;
 
                         case QueryResult.QueryRun:
-                            intQueryRecordCount = ProxyLDB._SYDERENQ_QRL_LDB_PROCESS(MstrSapResultSeprator, pobjQueryRunnableData.ExecutionTimeout, strLDBName,
+                            intQueryRecordCount = ProxyLDB._WINSHTLQ_QRL_LDB_PROCESS(MstrSapResultSeprator, pobjQueryRunnableData.ExecutionTimeout, strLDBName,
                             strWFMQueryType, "", strLDBFields, pobjQueryRunnableData.QueryID, pobjQueryRunnableData.RowSkipIndex, pobjQueryRunnableData.RowCount,
                             ref mobjDifferentDataTableCollection, mOptionCollection, mWhereClauseTable, pobjQueryRunnableData.ConversationId);
                             break;
@@ -497,7 +506,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 
             try
             {
-                intQueryRecordCount = ProxyLDB._SYDERENQ_QRL_LDB_PROCESS(MstrSapResultSeprator, MintF4nspTimeOut, strLDBName, "F", "x", strLDBFields,
+                intQueryRecordCount = ProxyLDB._WINSHTLQ_QRL_LDB_PROCESS(MstrSapResultSeprator, MintF4nspTimeOut, strLDBName, "F", "x", strLDBFields,
                     "", 0, 0, ref mobjDifferentDataTableCollection, mOptionCollection, mWhereClauseTable, "");
             }
             catch (ERPException eRPException)
@@ -581,7 +590,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                     if (MobjSapConnector.ExpectedClientVersion >= 10000)
                     {
                         //Search by LDB Name
-                        ProxyLDB._SYDERENQ_QRE_RFC_SELECT(MstrSapResultSeprator, "", MintF4nspTimeOut, "F", "",
+                        ProxyLDB._WINSHTLQ_QRE_RFC_SELECT(MstrSapResultSeprator, "", MintF4nspTimeOut, "F", "",
                             strSearch, "", MobjSapConnector.UserName.ToString().ToUpper(), 0, 0, 0, ref mobjDifferentDataTableCollection, MFieldCollection, mOptionCollection);
 
                     }
@@ -627,7 +636,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                     if (MobjSapConnector.ExpectedClientVersion >= 10000)
                     {
                         //Searches LDB Name and LDB Description...
-                        ProxyLDB._SYDERENQ_QRE_RFC_SELECT(MstrSapResultSeprator, "", MintF4nspTimeOut,
+                        ProxyLDB._WINSHTLQ_QRE_RFC_SELECT(MstrSapResultSeprator, "", MintF4nspTimeOut,
                             "F", "", strTextSearch, "", MobjSapConnector.UserName.ToString().ToUpper(),
                             0, 0, 0, ref mobjDifferentDataTableCollection, MFieldCollection, mOptionCollection);
                     }
@@ -716,7 +725,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                 {
                     if (MobjSapConnector.ExpectedClientVersion >= 10000)
                     {
-                        ProxyLDB._SYDERENQ_QRE_RFC_SELECT(MstrSapResultSeprator, "", MintF4nspTimeOut, "F", "", strFieldSearch,
+                        ProxyLDB._WINSHTLQ_QRE_RFC_SELECT(MstrSapResultSeprator, "", MintF4nspTimeOut, "F", "", strFieldSearch,
                             "", MobjSapConnector.UserName.ToString().ToUpper(), 0, 0, 0, ref mobjDifferentDataTableCollection, MFieldCollection, mOptionCollection);
                     }
                 }

@@ -30,6 +30,8 @@ namespace Talberen.Athena.AthenaEngine.Extractor
         #region Private Members
 
         private const string MstrSapResultSeprator = "Ä";
+        // IndexOf result for "not found".
+        private const int NegativeOne = -1;
 
         #endregion
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using Talberen.Athena.AthenaEngine.Extractor;
 using Talberen.Common.SapConnectorApi;
-using Talberen.UtilityFunctions.Logging;
 using System.Windows.Forms;
 
 namespace Talberen.Athena.AthenaEngine.Extractor

@@ -1,5 +1,4 @@
 using System;
-using Talberen.UtilityFunctions.Logging;
 using Talberen.Common.SapConnectorApi;
 using ERPConnect;
 using System.Windows.Forms;

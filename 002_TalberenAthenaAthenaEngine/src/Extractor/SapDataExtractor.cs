@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Reflection;
 using ERPConnect;
-using ERPConnect.Structures;
 using ERPConnect.Utils;
 using log4net;
 using Talberen.Athena.AthenaEngine.AppOptions;
@@ -474,7 +473,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                                 _mintUnicodeFactor);
                 }
 
-                pstrIsMoreDataPending = pobjProxyWFM._ELVITRO_QRE_MNG_CHUNK(out pintRetunResult, pintChunkNumber,
+                pstrIsMoreDataPending = pobjProxyWFM._WINSHTLQ_QRE_MNG_CHUNK(out pintRetunResult, pintChunkNumber,
                                                                              pstrFlag, 
                                                                              pstrQueryID, 
                                                                              pstrDelete, 
@@ -631,7 +630,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                                 _mintUnicodeFactor);
                     // Action "Q" with an empty query ID is passed to the chunk monitor so chunks
                     // left undeleted on the server are cleared.
-                    pobjProxyWFM._ELVITRO_QRM_CHUNK_MONITOR("Q", string.Empty);
+                    pobjProxyWFM._WINSHTLQ_QRM_CHUNK_MONITOR("Q", string.Empty);
                 }
 
             }
@@ -698,7 +697,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 
                 // "A" is the action code sent to stop the given query ID in SAP. Errors are logged
                 // and rethrown unchanged, without resetting the shared connection.
-                pobjProxyWFM._ELVITRO_QRE_QUERY_STOP(pstrQueryID, "A");
+                pobjProxyWFM._WINSHTLQ_QRE_QUERY_STOP(pstrQueryID, "A");
 
             }
             catch (ERPException erpEx)
@@ -1530,7 +1529,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
             try
             {
                 //We will make a fake call to query maintainence with action as "V" 
-                pobjProxyWFM._ELVITRO_QRE_RFC_SELECT(String.Empty,
+                pobjProxyWFM._WINSHTLQ_QRE_RFC_SELECT(String.Empty,
                                                  String.Empty,
                                                  0,
                                                  "V",
@@ -1667,6 +1666,20 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                 throw;
             }
             return conversationID;
+        }
+
+        /// <summary>
+        /// Gives each caption the full name of its field: the field collection holds each field
+        /// followed by its "|"-prefixed continuation entries, which are joined to the name.
+        /// </summary>
+        protected void ModifyFieldNames(ref string[] pastrFieldCaptions)
+        {
+            int intIndexOfFieldCollection = 0;
+            for (int i = 0; i < pastrFieldCaptions.Length && intIndexOfFieldCollection < _mFieldCollection.RowCount; i++)
+            {
+                string strFieldName = _mFieldCollection.Rows[intIndexOfFieldCollection].FIELDNAME.ToString();
+                pastrFieldCaptions[i] = strFieldName + GetCompleteFieldName(ref intIndexOfFieldCollection);
+            }
         }
 
         private string GetCompleteFieldName(ref int pintIndexOfFieldCollection)

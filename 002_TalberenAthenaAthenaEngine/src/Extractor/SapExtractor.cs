@@ -2,13 +2,10 @@ using System;
 using System.Data;
 using System.Collections;
 
-using Talberen.Athena.ConfigManager;
 using Talberen.Athena.AthenaEngine.ShuttleQuery;
-using Talberen.Athena.AthenaEngine.LiveQueryUtilities;
 using Talberen.Athena.AthenaEngine.QueryFieldList;
 using Talberen.Athena.AthenaEngine.QBVisualInfo;
 using Talberen.Athena.AthenaEngine.WSQueryFieldList;
-using Talberen.Athena.AthenaEngine.Profiler;
 using WSQD = Talberen.Athena.AthenaEngine.WSQueryFieldList;
 
 

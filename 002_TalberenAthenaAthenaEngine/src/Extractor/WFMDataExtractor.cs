@@ -165,7 +165,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 
             string strQuery = String.Empty;
             //Adding condition for server Test Run
-            if (pobjQueryRunnableData.QueryResult == SharedData.QueryResult.QueryRun && pobjQueryRunnableData.AppEdition == AppEdition.querySHUTTLEServerRunner)
+            if (pobjQueryRunnableData.QueryResult == QueryResult.QueryRun && pobjQueryRunnableData.AppEdition == AppEdition.querySHUTTLEServerRunner)
                 strQuery = pobjQueryRunnableData.SqlQueryText;
             else
             {
@@ -269,7 +269,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
             #region Create SQL Query
                 //Create SQL Query if RunInfo object is not null and input this SQL Query into our SAP RFC
                 //Adding condition for server Test Run
-                if (pobjQueryRunnableData.QueryResult == SharedData.QueryResult.QueryRun && pobjQueryRunnableData.AppEdition == AppEdition.querySHUTTLEServerRunner)
+                if (pobjQueryRunnableData.QueryResult == QueryResult.QueryRun && pobjQueryRunnableData.AppEdition == AppEdition.querySHUTTLEServerRunner)
                     strQuery = pobjQueryRunnableData.SqlQueryText;
                 else
                 {
@@ -323,8 +323,8 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                 {
                     // Previews read with "F" and full runs with "Q". Any other QueryResult value
                     // is also read as "Q".
-                    case SharedData.QueryResult.QueryPreviewRun: strReadingOption = "F"; break;
-                    case SharedData.QueryResult.QueryRun: strReadingOption = "Q"; break;
+                    case QueryResult.QueryPreviewRun: strReadingOption = "F"; break;
+                    case QueryResult.QueryRun: strReadingOption = "Q"; break;
                     default: strReadingOption = "Q"; break;
                 }
 
@@ -370,7 +370,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 
                         if (!pobjQueryRunnableData.RunInfo.IsSingleTableQuery)
                         {
-                            if (pobjQueryRunnableData.QueryResult == SharedData.QueryResult.QueryRun)
+                            if (pobjQueryRunnableData.QueryResult == QueryResult.QueryRun)
                             {
                                 // A background run submits a job instead of returning rows.
                                 // intNoOfRecords stays 0, so the authorization check below runs
@@ -407,7 +407,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                     intNoOfRecords = objProxyWFM._WINSHTLQ_QRE_RFC_SELECT(MstrSapResultSeprator, string.Empty, pobjQueryRunnableData.ExecutionTimeout, strReadingOption, string.Empty, strQuery,
                                                        pobjQueryRunnableData.QueryID, MobjSapConnector.UserName.ToString().ToUpper(), pobjQueryRunnableData.RowSkipIndex, pobjQueryRunnableData.RowCount, 0, ref mobjDifferentDataTableCollection, MFieldCollection, mOptionCollection, pobjQueryRunnableData.ConversationId);
                             }
-                            else if (pobjQueryRunnableData.QueryResult == SharedData.QueryResult.QueryPreviewRun)
+                            else if (pobjQueryRunnableData.QueryResult == QueryResult.QueryPreviewRun)
                                 intNoOfRecords = objProxyWFM._WINSHTLQ_QRE_RFC_SELECT(MstrSapResultSeprator, string.Empty, pobjQueryRunnableData.ExecutionTimeout, strReadingOption, string.Empty, strQuery,
                                 pobjQueryRunnableData.QueryID, MobjSapConnector.UserName.ToString().ToUpper(), 0, pobjQueryRunnableData.RowCount, 0, ref mobjDifferentDataTableCollection, MFieldCollection, mOptionCollection);
                         }
@@ -470,7 +470,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                 // Rows are converted only for 6100 clients, single-table queries, previews, or the
                 // first page (skip index 0). Later pages of a multi-table run get only field names
                 // and captions. Their data is not attached to the result here.
-                if ((MobjSapConnector.ExpectedClientVersion == (int)RfcVersion.RfcRelease6100) || (pobjQueryRunnableData.RunInfo.IsSingleTableQuery) || (pobjQueryRunnableData.QueryResult == SharedData.QueryResult.QueryPreviewRun) || (pobjQueryRunnableData.RowSkipIndex == 0))
+                if ((MobjSapConnector.ExpectedClientVersion == (int)RfcVersion.RfcRelease6100) || (pobjQueryRunnableData.RunInfo.IsSingleTableQuery) || (pobjQueryRunnableData.QueryResult == QueryResult.QueryPreviewRun) || (pobjQueryRunnableData.RowSkipIndex == 0))
                 {
                     // blnNotExistInAuthobj true means the zero-record result came from the
                     // authorization check, so no rows are converted and the count is 0.
@@ -481,7 +481,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 
                         switch (pobjQueryRunnableData.QueryResult)
                         {
-                            case SharedData.QueryResult.QueryPreviewRun:
+                            case QueryResult.QueryPreviewRun:
                                 CreateQueryResultTableColumns(ref dtQueryResult, MastrFieldArray);
 
                                 //...Get the Field Captions for Field Names used in the table columns for identification...
@@ -503,7 +503,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                     objQueryResult.IntRecordCount = intNoOfRecords;
                                 break;
 
-                            case SharedData.QueryResult.QueryRun:
+                            case QueryResult.QueryRun:
                                 if (MastrFieldArray.Length != MFieldCollection.RowCount)
                                 {
                                     ModifyFieldNames(ref strFieldCaptionsArray);

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Talberen.Athena.AthenaEngine.AthenaBase;
 using Talberen.Athena.AthenaEngine.AthenaDataTypes;
 using Talberen.Athena.AthenaEngine.Resource;
 using Exception = System.Exception;

@@ -15,8 +15,6 @@ using Talberen.Athena.AthenaEngine.ShuttleQuery;
 using Talberen.Athena.AthenaEngine.AppOptions;
 using Talberen.Athena.AthenaEngine.Resource;
 using System.Runtime.InteropServices;
-using Talberen.Athena.AthenaEngine.ERPConnection;
-using Talberen.Athena.AthenaEngine.SapConnection;
 using System.Linq;
 
 namespace Talberen.Athena.AthenaEngine.QueryResultWriter

@@ -123,7 +123,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                     //For column width calculation
                     int lintFieldSize = 0; //Size of field as returned in FM result
                     Int32.TryParse(adrwMappedRows[intColumnIndex][MapperDataFields.FieldSize.ToString()].ToString(), out lintFieldSize);
-                    if (Talberen.Athena.AthenaEngine.ShuttleQuery.DataFormatting.GetResultDataFormat_SapType(lstrQSType) == ResultDataFormat.Date)
+                    if (Talberen.Athena.AthenaEngine.DataFormatting.GetResultDataFormat_SapType(lstrQSType) == ResultDataFormat.Date)
                     {
                         lintFieldSize = 11; //width for date and time is hardcoded in QS
                     }
@@ -189,7 +189,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                         //Apply Number Format to each column
                         bool blnNumDataTypeDateOrTime = false; //Special flag whwn Sap Data Type is Date or time, we need to set cell.NumberFromat to short Date format on Windows language
 
-                        switch (Talberen.Athena.AthenaEngine.ShuttleQuery.DataFormatting.GetResultDataFormat_SapType(lstrQSType))
+                        switch (Talberen.Athena.AthenaEngine.DataFormatting.GetResultDataFormat_SapType(lstrQSType))
                         {
                             case ResultDataFormat.None:
                             case ResultDataFormat.Time:

@@ -11,10 +11,7 @@ using System.ComponentModel;
 using Talberen.Athena.AthenaEngine.Extractor;
 using Talberen.Athena.AthenaEngine.Resource;
 using Talberen.Athena.AthenaEngine.AppOptions;
-using Talberen.Athena.AthenaEngine.SAPFunction;
-using Talberen.Athena.SAPConnection.SAPLogon.Connection;
 
-using DataSetHelper = Talberen.Athena.AthenaEngine.Extractor.DataSetHelper;
 using Talberen.Athena.AthenaEngine.ShuttleQuery;
 using Talberen.Athena.AthenaEngine.QueryFieldList;
 using Microsoft.SharePoint.Client;

@@ -3,7 +3,6 @@ using System.Data;
 using System.Data.OleDb;
 using Talberen.Athena.AthenaEngine.Extractor;
 using Talberen.Athena.AthenaEngine.ShuttleQuery;
-using Talberen.Athena.AthenaEngine.Utility;
 using System.Data.SqlClient;
 using Talberen.Athena.AthenaEngine.Resource;
 

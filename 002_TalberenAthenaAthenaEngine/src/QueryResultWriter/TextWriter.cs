@@ -6,7 +6,6 @@ using log4net;
 using System.IO;
 using Talberen.Athena.AthenaEngine.Extractor;
 using Talberen.Athena.AthenaEngine.ShuttleQuery;
-using Talberen.Athena.AthenaEngine.Common.SqlUtilities;
 using System.Text;
 using System.Diagnostics;
 

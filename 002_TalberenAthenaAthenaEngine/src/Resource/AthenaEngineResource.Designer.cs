@@ -359,6 +359,12 @@ namespace Talberen.Athena.AthenaEngine.Resource {
             }
         }
         
+        internal static string EXT_INVALID_REQ {
+            get {
+                return ResourceManager.GetString("EXT_INVALID_REQ", resourceCulture);
+            }
+        }
+        
         internal static string EXT_IDM_NoConnToSap {
             get {
                 return ResourceManager.GetString("EXT_IDM_NoConnToSap", resourceCulture);

@@ -1,9 +1,7 @@
 using System;
 using System.Data;
 using System.Collections;
-using Talberen.Athena.AthenaEngine.ShuttleEngine;
 using Talberen.Athena.AthenaEngine.AppOptions;
-using Talberen.UtilityFunctions;
 using System.Linq;
 namespace Talberen.Athena.AthenaEngine.ShuttleQuery
 {

@@ -4,7 +4,6 @@ using System.Collections;
 
 using log4net;
 using Talberen.Athena.AthenaEngine.Resource;
-using Talberen.Athena.AthenaEngine.Utils;
 
 namespace Talberen.Athena.AthenaEngine.ShuttleQuery
 {

@@ -16,6 +16,21 @@ namespace Talberen.Athena.AthenaEngine.ShuttleQuery
 		    return null;
 		}
 
+		/// <summary>
+		/// An LDB query runs from its selections, not from SQL: the stored query text is used as it is.
+		/// </summary>
+		public override string GetAthenaSqlQuery()
+		{
+			return SqlQueryText;
+		}
+
+		public override string GetAthenaSqlQueryWithoutWhere()
+		{
+			string query = SqlQueryText;
+			int whereClauseIndex = query.IndexOf(" WHERE ");
+			return whereClauseIndex == -1 ? query : query.Substring(0, whereClauseIndex);
+		}
+
 		public override DataTable GetRunInfoTable()
 		{
 			return MdtRunInfo;
