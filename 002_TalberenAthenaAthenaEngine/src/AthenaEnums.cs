@@ -25,7 +25,7 @@ namespace Talberen.Athena.AthenaEngine
     public enum RowType { Field, DatabaseRow, MapperRow, RunRow }
     public enum ProdSvrWarningDialogOptions { ProdSvr_NotDefined, ProdSvr_Warning }
     public enum NumberFormatTypes { Decimal_Comma, Comma_Decimal, Space_Comma, None_Decimal }
-    public enum ExcelNoOfRowsWarningOptions { TruncateData, ExcelWriteFail }
+    public enum ExcelNoOfRowsWarningOptions { ExcelWriteFail, TruncateData }
     public enum ExcelRowCountExceedOptions { NotExceeded, ExceededTruncated, ExceededFail }
     public enum ValueSign { I, E }
     public enum Operators { EqualTo, NotEqualTo, GreaterThan, GreaterThanEqualTo, LessThan, LessThanEqualTo, NotGreaterThan, NotGreaterThanEqualTo, NotLessThan, NotLessThanEqualTo, Between, NotBetween, Like, NotLike, In, NotIn, IsNull, IsNotNull }
@@ -39,7 +39,7 @@ namespace Talberen.Athena.AthenaEngine
 namespace Talberen.Athena.AthenaEngine.QueryFieldList
 {
     public enum DataValueType { Constant, UserDefined, FileValue }
-    public enum FileValueType { Text, Excel }
+    public enum FileValueType { Excel, Text }
     public enum ConditionJoinType { None, Or }
     public enum SortType { None, Ascending, Descending }
     public enum LookupType { List }

@@ -460,7 +460,16 @@ namespace Talberen.Athena.AthenaEngine
                 _isReadOnly = true;
 
             }
-            oFileSecurity = System.IO.File.GetAccessControl(pstrQueryFilePath);
+            try
+            {
+                oFileSecurity = System.IO.File.GetAccessControl(pstrQueryFilePath);
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // Windows access rules are not there to read on other systems: the file's
+                // read-only attribute alone decides.
+                return;
+            }
             // Inherited and explicit rules are both read, with identities turned into account
             // names so they can be compared with the current user's name.
             oAuthorizationRuleCollection = oFileSecurity.GetAccessRules(true, true, typeof(System.Security.Principal.NTAccount));

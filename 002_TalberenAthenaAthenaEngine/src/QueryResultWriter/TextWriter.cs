@@ -529,10 +529,10 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                             strColumnValue = string.Empty;
                             break;
                     }
-                    strResult = strResult.Append(strColumnValue + RecordDelimeter);
+                    strResult = strResult.Append(strColumnValue + FieldDelimeter);
                 }// loop for columns in a line
 
-                // remove the extra record delimeter at the end
+                // remove the extra field delimeter at the end
                 if (strResult.Length > 0)
                     strResult = strResult.Remove(strResult.Length - 1, 1);
 
@@ -627,10 +627,10 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                                     strColumnValue = string.Empty;
                                     break;
                             }
-                            strResult = strResult.Append(strColumnValue + RecordDelimeter);
+                            strResult = strResult.Append(strColumnValue + FieldDelimeter);
                         }// loop for columns in a line
 
-                        // remove the extra record delimeter at the end
+                        // remove the extra field delimeter at the end
                         if (strResult.Length > 0)
                             strResult = strResult.Remove(strResult.Length - 1, 1);
 
