@@ -183,6 +183,7 @@ namespace ERPConnect
             Exports = new RFCParameterCollection();
             Imports = new RFCParameterCollection();
             Tables = new RFCTableCollection();
+            SapSystem.Describe(this);
         }
         public string Name { get; private set; }
         public RFCParameterCollection Exports { get; private set; }

@@ -1,7 +1,8 @@
 // Stand-in for the SAP system behind ERPConnect: its tables come from a DataSet XML file (with schema)
 // named by the environment variable SAP_SYSTEM (default sap.xml in the working directory). It runs
-// RFC_READ_TABLE and RFC_GET_FUNCTION_INTERFACE on those tables and describes them in its dictionary
-// tables DD02L, DD02T and DD03L; any other function module is not found.
+// RFC_READ_TABLE, EM_GET_NUMBER_OF_ENTRIES, CATT_GET_TABLE_ENTRIES and RFC_GET_FUNCTION_INTERFACE on
+// those tables and describes them in its dictionary tables DD02L, DD02T and DD03L; any other function
+// module is not found.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -34,6 +35,16 @@ namespace ERPConnect
                 case "RFC_READ_TABLE":
                     ReadTable(function);
                     break;
+                case "EM_GET_NUMBER_OF_ENTRIES":
+                    foreach (RFCStructure row in function.Tables["IT_TABLES"].Rows)
+                    {
+                        DataTable counted = Table(Convert.ToString(row["TABNAME"]));
+                        row["TABROWS"] = counted == null ? 0 : counted.Rows.Count;
+                    }
+                    break;
+                case "CATT_GET_TABLE_ENTRIES":
+                    function.Imports["ANZAHL"].ParamValue = Select(function.Exports.Text("TABLE"), function.Exports.Text("WHERE1")).Length;
+                    break;
                 case "RFC_GET_FUNCTION_INTERFACE":
                     if (!Implements(function.Exports.Text("FUNCNAME")))
                         throw new ERPException("Function module " + function.Exports.Text("FUNCNAME") + " not found", "FU_NOT_FOUND");
@@ -46,7 +57,30 @@ namespace ERPConnect
         private static bool Implements(string name)
         {
             string n = (name ?? string.Empty).Trim().ToUpperInvariant();
-            return n == "RFC_READ_TABLE" || n == "RFC_GET_FUNCTION_INTERFACE";
+            return n == "RFC_READ_TABLE" || n == "EM_GET_NUMBER_OF_ENTRIES" || n == "CATT_GET_TABLE_ENTRIES" || n == "RFC_GET_FUNCTION_INTERFACE";
+        }
+
+        /// <summary>Lays out the tables of a function module's interface, as SAP hands them to a new call.</summary>
+        internal static void Describe(RFCFunction function)
+        {
+            if (function.Name.ToUpperInvariant() == "EM_GET_NUMBER_OF_ENTRIES")
+            {
+                AddColumns(function.Tables["IT_TABLES"], "TABNAME", 30, "TABROWS", 10);
+            }
+        }
+
+        private DataRow[] Select(string name, string where)
+        {
+            DataTable table = Table(name);
+            if (table == null) throw new ERPException("Table " + name + " is not available", "TABLE_NOT_AVAILABLE");
+            try
+            {
+                return table.Select(RowFilter(where));
+            }
+            catch (Exception e)
+            {
+                throw new ERPException("Option not valid: " + e.Message, "OPTION_NOT_VALID");
+            }
         }
 
         private DataTable Table(string name)
@@ -141,16 +175,8 @@ namespace ERPConnect
             }
 
             StringBuilder where = new StringBuilder();
-            foreach (RFCStructure line in function.Tables["OPTIONS"].Rows) where.Append(Convert.ToString(line["TEXT"])).Append(' ');
-            DataRow[] rows;
-            try
-            {
-                rows = table.Select(RowFilter(where.ToString()));
-            }
-            catch (Exception e)
-            {
-                throw new ERPException("Option not valid: " + e.Message, "OPTION_NOT_VALID");
-            }
+            foreach (RFCStructure line in function.Tables["OPTIONS"].Rows) where.Append(Convert.ToString(line["TEXT"]));
+            DataRow[] rows = Select(name, where.ToString());
 
             RFCTable data = function.Tables["DATA"];
             if (data.Columns.Count == 0) AddColumns(data, "WA", 512);
