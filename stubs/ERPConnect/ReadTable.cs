@@ -62,8 +62,18 @@ namespace ERPConnect.Utils
             function.Exports["ROWSKIPS"].ParamValue = RowSkip;
             RFCTable options = function.Tables["OPTIONS"];
             options.Columns.Add("TEXT", 72, 0, RFCTYPE.CHAR, 0);
-            string where = WhereClause ?? string.Empty;
-            for (int i = 0; i < where.Length; i += 72) options.AddRow()["TEXT"] = where.Substring(i, Math.Min(72, where.Length - i));
+            // The clause goes over in lines of up to 72 characters, broken between words.
+            string line = string.Empty;
+            foreach (string word in (WhereClause ?? string.Empty).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (line.Length > 0 && line.Length + 1 + word.Length > 72)
+                {
+                    options.AddRow()["TEXT"] = line;
+                    line = string.Empty;
+                }
+                line = line.Length == 0 ? word : line + " " + word;
+            }
+            if (line.Length > 0) options.AddRow()["TEXT"] = line;
             RFCTable fields = function.Tables["FIELDS"];
             fields.Columns.Add("FIELDNAME", 30, 0, RFCTYPE.CHAR, 0);
             fields.Columns.Add("OFFSET", 6, 0, RFCTYPE.NUM, 30);

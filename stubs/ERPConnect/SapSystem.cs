@@ -73,6 +73,11 @@ namespace ERPConnect
         {
             DataTable table = Table(name);
             if (table == null) throw new ERPException("Table " + name + " is not available", "TABLE_NOT_AVAILABLE");
+            return Select(table, where);
+        }
+
+        private static DataRow[] Select(DataTable table, string where)
+        {
             try
             {
                 return table.Select(RowFilter(where));
@@ -175,8 +180,8 @@ namespace ERPConnect
             }
 
             StringBuilder where = new StringBuilder();
-            foreach (RFCStructure line in function.Tables["OPTIONS"].Rows) where.Append(Convert.ToString(line["TEXT"]));
-            DataRow[] rows = Select(name, where.ToString());
+            foreach (RFCStructure line in function.Tables["OPTIONS"].Rows) where.Append(Convert.ToString(line["TEXT"])).Append(' ');
+            DataRow[] rows = Select(table, where.ToString());
 
             RFCTable data = function.Tables["DATA"];
             if (data.Columns.Count == 0) AddColumns(data, "WA", 512);
