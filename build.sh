@@ -5,5 +5,7 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build Enterprise.sln -v q -nologo
 if [ "${1:-}" = "test" ]; then
-  dotnet test Enterprise.sln --no-build -nologo
+  # WinForms tests need a display: without one, run them under Xvfb.
+  x=""; if [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null; then x="xvfb-run -a"; fi
+  $x dotnet test Enterprise.sln --no-build -nologo
 fi
