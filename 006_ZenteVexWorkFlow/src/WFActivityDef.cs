@@ -80,7 +80,7 @@ namespace ZenteVex.WorkFlow
 		private Boolean _teamActivity = false;
 		private Boolean _approvalActivity = false;
 		private Boolean _emailApproval = false;
-		private WFEmailFormattingType _emailFormattingType = WFEmailFormattingType.Disabled;
+		private WFEmailFormattingType _emailFormattingType = WFEmailFormattingType.Html;
 		private Boolean _includeItem = false;
 		private LoopType _loopType = LoopType.None;
 		private DispositionType _disposition = DispositionType.Completed;

@@ -1810,7 +1810,7 @@ namespace ZenteVex.WorkFlow
 			WFPerformerDef thePerformerDef = getProcess().getDefinition().getPerformerDef(context, getProcess().getDefinition().getActivityDef(getInternalTag()).getPerformer());
 			if (thePerformerDef == null)
 			{
-				theEvent = new WFEvent(this, getInternalTag(), WFEventType.Terminate, GetEmailFormattingType(), _svDT);
+				theEvent = new WFEvent(this, getInternalTag(), WFEventType.NoPerformer, GetEmailFormattingType(), _svDT);
 				context.addEvent(theEvent);
 			}
 			else
@@ -1824,7 +1824,7 @@ namespace ZenteVex.WorkFlow
 
 				if (performers == null || performers.Length == 0)
 				{
-					theEvent = new WFEvent(this, getInternalTag(), WFEventType.Terminate, GetEmailFormattingType(), _svDT);
+					theEvent = new WFEvent(this, getInternalTag(), WFEventType.NoPerformer, GetEmailFormattingType(), _svDT);
 					context.addEvent(theEvent);
 				}
 				else
@@ -2152,7 +2152,7 @@ namespace ZenteVex.WorkFlow
 						break;
 					case WFActivityType.Notification:
 						setStatus(WFAssignmentState.Active);
-						WFEvent _event1 = new WFEvent(this, getInternalTag(), WFEventType.Notification, GetEmailFormattingType(), _svDT);
+						WFEvent _event1 = new WFEvent(this, getInternalTag(), WFEventType.Notify, GetEmailFormattingType(), _svDT);
 						context.addEvent(_event1);
 						complete(context, false);
 						break;
@@ -2272,7 +2272,7 @@ namespace ZenteVex.WorkFlow
 						break;
 					case WFActivityType.Notification:
 						setStatus(WFAssignmentState.Active);
-						WFEvent _event1 = new WFEvent(this, getInternalTag(), WFEventType.Notification, GetEmailFormattingType(), _svDT);
+						WFEvent _event1 = new WFEvent(this, getInternalTag(), WFEventType.Notify, GetEmailFormattingType(), _svDT);
 						context.addEvent(_event1);
 						complete(context, false);
 						break;
@@ -2495,7 +2495,7 @@ namespace ZenteVex.WorkFlow
 						{
 							if (!sparrowBlockage) 
 							{
-								WFEvent _event = new WFEvent(this, getInternalTag(), WFEventType.Block, GetEmailFormattingType(), _svDT);
+								WFEvent _event = new WFEvent(this, getInternalTag(), WFEventType.Blocked, GetEmailFormattingType(), _svDT);
 								context.addEvent(_event);
 								setStatus(WFAssignmentState.Blocked);
 								String msg = String.Format(rm.GetString("WFAssignment.Blocked"), getProcess().getDefinition().getActivityDef(getInternalTag()).getName());

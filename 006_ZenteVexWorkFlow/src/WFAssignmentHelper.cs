@@ -127,7 +127,7 @@ namespace ZenteVex.WorkFlow {
 
             SqlConnection conn = theContext.getConn();
             string myQuery = "select distinct AssignmentActor from AssignmentView where HistoryFlag = 0 AND (AssignmentStatusCode = " +
-                                (int)WFAssignmentStatus.WFSTATUS_ACCEPTED + " OR AssignmentStatusCode = " + (int)WFAssignmentStatus.WFSTATUS_OPEN + ")";
+                                (int)WFAssignmentState.Active + " OR AssignmentStatusCode = " + (int)WFAssignmentState.Assigned + ")";
 
             SqlCommand myCommand = new SqlCommand(myQuery, conn);
             if (theContext.getTransaction() != null) {
@@ -229,15 +229,15 @@ namespace ZenteVex.WorkFlow {
 
             if (exp != null && exp.Length > 0) {
                 whereNeeded = true;
-                myQuery = myQuery + "(" + exp + ")" + "  AND (AssignmentType =" + ((int)WFAssignmentType.WFATYPE_AUTOMATIC).ToString() +
-                                  " OR AssignmentType =" + ((int)WFAssignmentType.WFATYPE_CONTROLLED).ToString();
+                myQuery = myQuery + "(" + exp + ")" + "  AND (AssignmentType =" + ((int)WFActivityType.Activity).ToString() +
+                                  " OR AssignmentType =" + ((int)WFActivityType.Approval).ToString();
 
                 if (!isOpen) {
-                    myQuery = myQuery + " OR (AssignmentType =" + ((int)WFAssignmentType.WFATYPE_NOTIFICATION).ToString() + " AND LoopOwner=-1) ";
+                    myQuery = myQuery + " OR (AssignmentType =" + ((int)WFActivityType.Notification).ToString() + " AND LoopOwner=-1) ";
                 }
                 if (includePlugins) {
                     // All plugins regardless of status are included
-                    myQuery = myQuery + " OR AssignmentType =" + ((int)WFAssignmentType.WFATYPE_PLUGIN).ToString();
+                    myQuery = myQuery + " OR AssignmentType =" + ((int)WFActivityType.Action).ToString();
                 }
                 myQuery = myQuery + ") ";
             }
@@ -247,13 +247,13 @@ namespace ZenteVex.WorkFlow {
                     myQuery = myQuery + " AND ";
                 }
                 myQuery = myQuery + " HistoryFlag = 0 AND (AssignmentStatusCode="
-                        + ((int)WFAssignmentStatus.WFSTATUS_OPEN) + " OR AssignmentStatusCode="
-                        + ((int)WFAssignmentStatus.WFSTATUS_ACCEPTED);
+                        + ((int)WFAssignmentState.Assigned) + " OR AssignmentStatusCode="
+                        + ((int)WFAssignmentState.Active);
 
                 if (includePlugins) {
                     // Only "pending" plugins are included.
                     myQuery = myQuery + " OR AssignmentStatusCode ="
-                            + (int)WFPluginAssignmentStatus.WFSTATUS_PLUGIN_PENDING;
+                            + (int)WFAssignmentState.Pending;
                 }
                 myQuery = myQuery + ") ";
 
@@ -322,10 +322,10 @@ namespace ZenteVex.WorkFlow {
 
             if (exp != null) {
                 whereNeeded = true;
-                myQuery = myQuery + "(" + exp + ")" + "  AND (AssignmentType =" + ((int)WFAssignmentType.WFATYPE_AUTOMATIC).ToString() +
-                                  " OR AssignmentType =" + ((int)WFAssignmentType.WFATYPE_CONTROLLED).ToString();
+                myQuery = myQuery + "(" + exp + ")" + "  AND (AssignmentType =" + ((int)WFActivityType.Activity).ToString() +
+                                  " OR AssignmentType =" + ((int)WFActivityType.Approval).ToString();
                 if (!isOpen) {
-                    myQuery = myQuery + " OR (AssignmentType =" + ((int)WFAssignmentType.WFATYPE_NOTIFICATION).ToString() + " AND LoopOwner=-1) ";
+                    myQuery = myQuery + " OR (AssignmentType =" + ((int)WFActivityType.Notification).ToString() + " AND LoopOwner=-1) ";
                 }
 
                 myQuery = myQuery + ") ";
@@ -337,8 +337,8 @@ namespace ZenteVex.WorkFlow {
                     myQuery = myQuery + " AND ";
                 }
                 myQuery = myQuery + " HistoryFlag = 0 AND (AssignmentStatusCode="
-                        + ((int)WFAssignmentStatus.WFSTATUS_OPEN) + " OR AssignmentStatusCode="
-                        + ((int)WFAssignmentStatus.WFSTATUS_ACCEPTED) + ") ";
+                        + ((int)WFAssignmentState.Assigned) + " OR AssignmentStatusCode="
+                        + ((int)WFAssignmentState.Active) + ") ";
             }
 
             if (context.getContainer() != null && context.getContainer() != "%") {
@@ -587,16 +587,16 @@ namespace ZenteVex.WorkFlow {
                     myQuery = myQuery + " WHERE ";
                 }
                 myQuery = myQuery + "(" + exp + ")"
-                            + "  AND (AssignmentType =" + ((int)WFAssignmentType.WFATYPE_AUTOMATIC).ToString()
-                            + " OR AssignmentType =" + ((int)WFAssignmentType.WFATYPE_CONTROLLED).ToString();
+                            + "  AND (AssignmentType =" + ((int)WFActivityType.Activity).ToString()
+                            + " OR AssignmentType =" + ((int)WFActivityType.Approval).ToString();
                 if (includePlugins) {
-                    myQuery = myQuery + " OR AssignmentType =" + ((int)WFAssignmentType.WFATYPE_PLUGIN).ToString();
+                    myQuery = myQuery + " OR AssignmentType =" + ((int)WFActivityType.Action).ToString();
                 }
                 if (includeNotifications) {
-                    myQuery = myQuery + " OR AssignmentType =" + ((int)WFAssignmentType.WFATYPE_NOTIFICATION).ToString();
+                    myQuery = myQuery + " OR AssignmentType =" + ((int)WFActivityType.Notification).ToString();
                 }
                 if (!isOpen) {
-                    myQuery = myQuery + " OR (AssignmentType =" + ((int)WFAssignmentType.WFATYPE_NOTIFICATION).ToString()
+                    myQuery = myQuery + " OR (AssignmentType =" + ((int)WFActivityType.Notification).ToString()
                                 + " AND LoopOwner=-1) ";
                 }
                 myQuery = myQuery + ")";
@@ -611,8 +611,8 @@ namespace ZenteVex.WorkFlow {
                     myQuery = myQuery + " AND ";
                 }
                 myQuery = myQuery + " HistoryFlag = 0 AND (AssignmentStatusCode="
-                        + ((int)WFAssignmentStatus.WFSTATUS_OPEN) + " OR AssignmentStatusCode="
-                        + ((int)WFAssignmentStatus.WFSTATUS_ACCEPTED) + ")";
+                        + ((int)WFAssignmentState.Assigned) + " OR AssignmentStatusCode="
+                        + ((int)WFAssignmentState.Active) + ")";
             }
 
             myQuery += " ORDER BY AssignmentId DESC";

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using ZenteVex.SVCore;
-using ZenteVex.WorkFlow.Logger;
 using System.Data.SqlClient;
 using System.Reflection;
 

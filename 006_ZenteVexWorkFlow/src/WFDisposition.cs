@@ -1,5 +1,4 @@
 using System.Web;
-using NameGen;
 
 namespace ZenteVex.WorkFlow
 {

@@ -3034,7 +3034,7 @@ namespace ZenteVex.WorkFlow
 			if (getActiveAssignmentCount() == 0 && getStatus() == WFProcessState.Running)
 			{
 				//frozen.error
-				WFEvent theEvent = new WFEvent(assignment, assignment.getInternalTag(), WFEventType.Error, assignment.GetEmailFormattingType(),_svDT);
+				WFEvent theEvent = new WFEvent(assignment, assignment.getInternalTag(), WFEventType.Blocked, assignment.GetEmailFormattingType(),_svDT);
 				context.addEvent(theEvent);
 				//CORE-5534 : Blocked the current Assignment for this sub-process
 				assignment.setStatus(WFAssignmentState.Blocked);
@@ -3058,7 +3058,7 @@ namespace ZenteVex.WorkFlow
 				//send an email that we have had a failure 
 				if(assignment.getActor().Length.Equals(0))
 				{
-					WFEvent theEvent = new WFEvent(assignment, assignment.getInternalTag(), WFEventType.Error, assignment.GetEmailFormattingType(), _svDT);
+					WFEvent theEvent = new WFEvent(assignment, assignment.getInternalTag(), WFEventType.Blocked, assignment.GetEmailFormattingType(), _svDT);
 					context.addEvent(theEvent);
 					assignment.setStatus(WFAssignmentState.Blocked);
 					serviceFail = true;
@@ -3286,7 +3286,7 @@ namespace ZenteVex.WorkFlow
 					{
 						context.getWorkflowListener().AssignmentStarted(context, newAssgmt);
 					}
-					WFEvent theEvent = new WFEvent(newAssgmt, newAssgmt.getInternalTag(), WFEventType.Assigned, newAssgmt.GetEmailFormattingType(), _svDT);
+					WFEvent theEvent = new WFEvent(newAssgmt, newAssgmt.getInternalTag(), WFEventType.Assignment, newAssgmt.GetEmailFormattingType(), _svDT);
 					context.addEvent(theEvent);
 					addAssignment(newAssgmt);
 					updateProcess(context);
@@ -3343,7 +3343,7 @@ namespace ZenteVex.WorkFlow
 					WFAssignment gonnaCloseShop = (WFAssignment)o;
 					if (!gonnaCloseShop.isCompletedAssignment())
 					{
-						WFEvent theEvent = new WFEvent(gonnaCloseShop, gonnaCloseShop.getInternalTag(), WFEventType.AssignmentClosed, WFEmailFormattingType.Html,_svDT);
+						WFEvent theEvent = new WFEvent(gonnaCloseShop, gonnaCloseShop.getInternalTag(), WFEventType.AssignmentCancellation, WFEmailFormattingType.Html,_svDT);
 						context.addEvent(theEvent);
 					}
 				}
@@ -3354,7 +3354,7 @@ namespace ZenteVex.WorkFlow
 				// Complete sets the status to Rejected, so Cancelled has to be set again after it
 				// for the stored status to be Cancelled.
 				setStatus(WFProcessState.Cancelled);
-				WFEvent cancelMessage = new WFEvent(this, WFEventType.ProcessCancelled, WFEmailFormattingType.Html,_svDT);
+				WFEvent cancelMessage = new WFEvent(this, WFEventType.Cancellation, WFEmailFormattingType.Html,_svDT);
 				context.addEvent(cancelMessage);
 				updateProcess(context);
 				WFEvent.fireEvents(context);
@@ -3410,12 +3410,12 @@ namespace ZenteVex.WorkFlow
 				WFEvent forceclose = null;
 				if (!isApproved)
 				{
-					forceclose = new WFEvent(this, WFEventType.ForceRejected, WFEmailFormattingType.Html,_svDT);
+					forceclose = new WFEvent(this, WFEventType.ForcedRejetion, WFEmailFormattingType.Html,_svDT);
 					disp = DispositionType.Rejected;
 				}
 				else
 				{
-					forceclose = new WFEvent(this, WFEventType.ForceCompleted, WFEmailFormattingType.Html,_svDT);
+					forceclose = new WFEvent(this, WFEventType.ForcedApproval, WFEmailFormattingType.Html,_svDT);
 				}
 				//the assignments need the call to tell the associated actors to stop rubbing their palms...
 				foreach (object o in assignments)
@@ -3423,7 +3423,7 @@ namespace ZenteVex.WorkFlow
 					WFAssignment l2lAssignment = (WFAssignment)o;
 					if (!l2lAssignment.isCompletedAssignment())
 					{
-						WFEvent theEvent = new WFEvent(l2lAssignment, l2lAssignment.getInternalTag(), WFEventType.AssignmentClosed, WFEmailFormattingType.Html,_svDT);
+						WFEvent theEvent = new WFEvent(l2lAssignment, l2lAssignment.getInternalTag(), WFEventType.AssignmentCancellation, WFEmailFormattingType.Html,_svDT);
 						context.addEvent(theEvent);
 					}
 				}

@@ -725,7 +725,7 @@ namespace ZenteVex.WorkFlow
 			string selExp = " Name=@ProcName and Status=" + ((short) this.getStatus()).ToString() + 
                             " and DocOrForm=@DocOrForm";
 
-            if (this.getProcessType() == WFDefinitionType.Procedure) selExp += " AND ProcessType = 0";
+            if (this.getProcessType() == WFDefinitionType.Process) selExp += " AND ProcessType = 0";
             else selExp +=" AND ProcessType = 1";
 			
 			Hashtable args = new Hashtable();
@@ -756,7 +756,7 @@ namespace ZenteVex.WorkFlow
 			// definition is released unless it is an AdhocRoute.
 			if(this.getStatus() != WFDefinitionState.AdhocRoute && 
                 this.getProcessType() == WFDefinitionType.AdHoc
-				|| this.getProcessType() == WFDefinitionType.Procedure)
+				|| this.getProcessType() == WFDefinitionType.Process)
 			{
 				setStatus(WFDefinitionState.Released);
 			}
@@ -837,7 +837,7 @@ namespace ZenteVex.WorkFlow
 			if(type == WFDefinitionType.AdHoc)
 				args["@ProcessType"] = Convert.ToInt32(WFDefinitionType.AdHoc);
 			else
-				args["@ProcessType"] = Convert.ToInt32(WFDefinitionType.Procedure);
+				args["@ProcessType"] = Convert.ToInt32(WFDefinitionType.Process);
 
             object[] def = WFProcessDef.Query(context, args, svDT);
 			if(def == null || def.Length == 0)

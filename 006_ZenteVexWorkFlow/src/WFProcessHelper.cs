@@ -11,10 +11,8 @@ using System.IO;
 using System.Resources;
 using System.Runtime.CompilerServices;
 
-using ZenteVex.SVNameGen;
 using ZenteVex.SVRemotable;
 using ZenteVex.SVCore;
-using WFLogger;
 using RaltaFen.DataAccessLayer;
 
 namespace ZenteVex.WorkFlow
@@ -109,7 +107,7 @@ namespace ZenteVex.WorkFlow
             
             if(isOpen) 
             {
-                strQuery = strQuery + " ProcessStatusCode=" + (int) WFProcessState.Open + " AND ";
+                strQuery = strQuery + " ProcessStatusCode=" + (int) WFProcessState.Running + " AND ";
             }
             strQuery = strQuery + " Context = '" + EscapeSqlLiteral(Convert.ToString(context.getContainer())) + "'";
 			SqlCommand cmd = new SqlCommand(strQuery, conn);
@@ -357,7 +355,7 @@ namespace ZenteVex.WorkFlow
                     strQuery += " WHERE ";
                 else
                     strQuery += " AND ";
-                strQuery = strQuery + " ProcessStatusCode = " + (int)WFProcessState.Open;
+                strQuery = strQuery + " ProcessStatusCode = " + (int)WFProcessState.Running;
             }
 
             if(logger.IsDebugEnabled)
@@ -711,7 +709,7 @@ namespace ZenteVex.WorkFlow
                 // Step 5:
                 // Set field in the archival status.
                 int intStatus = 2;
-                string strBaseTemplate = SVCoreUtility.GetListBaseTemplate(guidWebGuid, guidListGuid, guidItemUniqueId);
+                int strBaseTemplate = SVCoreUtility.GetListBaseTemplate(guidWebGuid, guidListGuid, guidItemUniqueId);
                 if (strBaseTemplate == SVConstants.SPLISTTYPE_FORMS)
                 {
                     logger.Info("Its a formex workflow.");

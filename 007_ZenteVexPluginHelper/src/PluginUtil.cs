@@ -209,9 +209,7 @@ namespace ZenteVex.PluginHelper
                 catch (Exception)
                 {
                     logger.Error(value + ": Invalid data for column - " + fieldName);
-                    // The column name is part of the resource key, so this lookup will most likely
-                    // return null.
-                    throw new Exception(value + ": " + rm.GetString("Plugin.PluginHelper.Invalid data for column: " + fieldName));
+                    throw new Exception(value + ": " + String.Format(rm.GetString("Plugin.PluginHelper.Invalid data for column"), fieldName));
                 }
                 updated = true;
             }

@@ -1,7 +1,6 @@
 using System;
 using ZenteVex;
 using ZenteVex.PluginHelper;
-using ZenteVex.PluginHelper.DataAccessLayer;
 using ZenteVex.SVCore;
 using System.Collections;
 using System.Xml;

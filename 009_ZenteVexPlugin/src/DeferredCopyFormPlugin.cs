@@ -1,5 +1,4 @@
 using ZenteVex.Service;
-using ZenteVex.Service.SpWebService;
 using ZenteVex.SVCore;
 using System;
 using System.Collections;

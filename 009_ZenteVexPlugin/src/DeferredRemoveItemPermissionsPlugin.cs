@@ -10,11 +10,6 @@ using Microsoft.SharePoint.Workflow;
 using ZenteVex.PluginHelper;
 using ZenteVex.Service;
 using ZenteVex.SVCore;
-using ZenteVex.SVCore.ListItems;
-using ZenteVex.SVCore.ListItems.Diff;
-using ZenteVex.SVCore.ListItems.Ser;
-using ZenteVex.WFProcessCore;
-using ZenteVex.WFProcessCore.NetFx40;
 
 namespace ZenteVex.Plugin {
 	/// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ZenteVex;
 using ZenteVex.PluginHelper;
-using ZenteVex.PluginHelper.DataAccessLayer;
 using ZenteVex.SVCore;
 using System.Collections;
 using System.Xml;

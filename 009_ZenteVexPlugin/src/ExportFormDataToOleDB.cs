@@ -17,7 +17,6 @@ using ZenteVex.PluginHelper;
 using ZenteVex.SVCore;
 
 using System.Reflection;
-using HNWF = EvvoVoWorkFlow;
 
 using System.Resources;
 

@@ -13,7 +13,6 @@ using System.Xml;
 
 using System.Reflection;
 
-using HNWF = EvvoVoWorkFlow;
 
 namespace ZenteVex.Plugin
 {

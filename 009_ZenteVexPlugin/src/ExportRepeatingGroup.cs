@@ -7,7 +7,6 @@ using Microsoft.SharePoint.Security;
 using System.Collections;
 using System.Xml;
 using ZenteVex.PluginHelper;
-using Talberen.Data.Dao;
 using System.Reflection;
 using System.Resources;
 using System.Data.OleDb;

@@ -10,14 +10,11 @@ using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.WebControls;
 using Thinktecture.Tools.Web.Services.DynamicProxy;
 using ZenteVex.PluginHelper;
-using Talberen.Data.Dao;
 using System.Reflection;
 using System.Resources;
-using HomeNetProvider;
 using System.Web;
 using ZenteVex.Service;
 using System.Web.Services;
-using WFLogger;
 using ZenteVex.SVCore;
 
 namespace ZenteVex.Plugin

@@ -8,11 +8,12 @@ using System.Reflection;
 using System.Web;
 using System.Threading;
 using System.Security.Principal;
+using System.IO;
+using System.Xml;
 using Microsoft.SharePoint;
 using ZenteVex.SVCore;
 using ZenteVex.WorkFlow.Eval;
 using ZenteVex.PluginHelper;
-using HomeNetWorkFlow;
 using Microsoft.SharePoint.SoapServer;
 using SPSite = Microsoft.SharePoint.SPSite;
 
@@ -344,6 +345,179 @@ namespace ZenteVex.Plugin
 
             trace_logger.Exiting();
             return true;
+        }
+
+        /// <summary>
+        /// Queues one "formprocesslaunch" entry for the FormProcessLaunchExecutor per group of
+        /// participants. The participants are the users named in the user column (and the numbered
+        /// user columns, for the numbered swim lanes) of the user list items that the query selects,
+        /// or else the members of the site group. Items with the same group column value share one
+        /// process; with singleprocess all of them do; otherwise each item starts its own.
+        /// Static so it can serve as a ThreadPool WaitCallback.
+        /// </summary>
+        private static void InsertListItems(Object o)
+        {
+            trace_logger.Entering();
+
+            FormProcessLaunchPlugin theThis = (FormProcessLaunchPlugin)o;
+            int theLaneCount = theThis.swimLanes == null ? 0 : theThis.swimLanes.Count;
+
+            // Each group: the participant lists, [0] for the swim lane and [1 + i] for swimLanes[i].
+            ArrayList theGroupKeys = new ArrayList();
+            Hashtable theGroups = new Hashtable();
+
+            SVCoreUtility.RunWithElevatedPrivileges
+            (
+                delegate()
+                {
+                    if (theThis.userSite != null && theThis.userSite.Length > 0)
+                    {
+                        using (SiteWebPair theUserPair = SVCoreUtility.GetSiteWebPair(theThis.userSite))
+                        {
+                            SPWeb theUserWeb = theUserPair.Web;
+                            SPList theUserList = theUserWeb.Lists[theThis.userList];
+                            SPQuery theQuery = new SPQuery();
+                            if (theThis.query != null && theThis.query.Length > 0)
+                                theQuery.Query = theThis.query;
+                            int theRow = 0;
+                            foreach (SPListItem theItem in theUserList.GetItems(theQuery))
+                            {
+                                string theKey = theThis.singleProcess ? "" :
+                                    (theThis.groupColumn != null && theThis.groupColumn.Length > 0) ? Convert.ToString(theItem[theThis.groupColumn]) : (theRow++).ToString();
+                                ArrayList[] theGroup = GetGroup(theGroups, theGroupKeys, theKey, theLaneCount);
+                                AddUsers(theGroup[0], theUserWeb, theItem[theThis.userColumn]);
+                                for (int i = 0; i < theLaneCount; i++)
+                                    AddUsers(theGroup[i + 1], theUserWeb, theItem[(string)theThis.userColumns[i]]);
+                            }
+                        }
+                    }
+                    else
+                    {
+                        using (SiteWebPair thePair = SVCoreUtility.GetSiteWebPair(theThis.site))
+                        {
+                            ArrayList[] theGroup = GetGroup(theGroups, theGroupKeys, "", theLaneCount);
+                            if (theThis.siteGroup != null && theThis.siteGroup.Length > 0)
+                            {
+                                foreach (SPUser theUser in thePair.Web.SiteGroups[theThis.siteGroup].Users)
+                                    theGroup[0].Add(theUser);
+                            }
+                        }
+                    }
+
+                    using (SiteWebPair thePair = SVCoreUtility.GetSiteWebPair(theThis.site))
+                    {
+                        SPUser theLauncher = thePair.Web.EnsureUser(theThis.identity.Name);
+                        foreach (string theKey in theGroupKeys)
+                        {
+                            ArrayList[] theGroup = (ArrayList[])theGroups[theKey];
+                            StringWriter theStringWriter = new StringWriter();
+                            XmlTextWriter theWriter = new XmlTextWriter(theStringWriter);
+                            theWriter.WriteStartDocument();
+                            theWriter.WriteStartElement("FormProcessLaunchExecutor");
+                            theWriter.WriteAttributeString("xmlns:xsd", "http://www.w3.org/2001/XMLSchema");
+                            theWriter.WriteAttributeString("xmlns:xsi", "http://www.w3.org/2001/XMLSchema-instance");
+                            theWriter.WriteElementString("ParticipantLoginName", JoinUsers(theGroup[0], "LoginName"));
+                            theWriter.WriteElementString("ParticipantEmail", JoinUsers(theGroup[0], "Email"));
+                            theWriter.WriteElementString("ParticipantName", JoinUsers(theGroup[0], "Name"));
+                            theWriter.WriteElementString("FormName", theThis.formName);
+                            theWriter.WriteElementString("SwimLane", theThis.swimLane);
+                            theWriter.WriteElementString("Site", thePair.Web.Url);
+                            theWriter.WriteElementString("LoginName", theLauncher.LoginName);
+                            theWriter.WriteElementString("Email", theLauncher.Email);
+                            theWriter.WriteElementString("UserId", theLauncher.ID.ToString());
+                            theWriter.WriteElementString("Name", theLauncher.Name);
+                            theWriter.WriteElementString("ProcessName", theThis.processName);
+                            theWriter.WriteElementString("ProcessDefinitionName", theThis.processDefinitionName);
+                            theWriter.WriteElementString("ParentProcessId", theThis.processId.ToString());
+                            if (theLaneCount > 0)
+                            {
+                                string[][] theLanes = new string[4][];
+                                for (int f = 0; f < 4; f++)
+                                    theLanes[f] = new string[theLaneCount];
+                                for (int i = 0; i < theLaneCount; i++)
+                                {
+                                    theLanes[0][i] = (string)theThis.swimLanes[i];
+                                    theLanes[1][i] = JoinUsers(theGroup[i + 1], "LoginName");
+                                    theLanes[2][i] = JoinUsers(theGroup[i + 1], "Email");
+                                    theLanes[3][i] = JoinUsers(theGroup[i + 1], "Name");
+                                }
+                                WriteArray(theWriter, "SwimLanes", theLanes[0]);
+                                WriteArray(theWriter, "ParticipantLoginNames", theLanes[1]);
+                                WriteArray(theWriter, "ParticipantEmails", theLanes[2]);
+                                WriteArray(theWriter, "ParticipantNames", theLanes[3]);
+                            }
+                            WriteArray(theWriter, "SourceFields", theThis.sourceFields);
+                            WriteArray(theWriter, "DestinationFields", theThis.destinationFields);
+                            WriteArray(theWriter, "SourceRepeatingSectionFieldValue", (string[])theThis.repeatingSectionSourceFields.ToArray(typeof(string)));
+                            WriteArray(theWriter, "RepeatingSectionValueDestinationXpath", (string[])theThis.repeatingsectionDestinationFields.ToArray(typeof(string)));
+                            theWriter.WriteElementString("SourceReferenceId", theThis.originalReferenceId);
+                            theWriter.WriteElementString("CreateItem", "true");
+                            theWriter.WriteElementString("AutoSync", theThis.autoSync.ToString().ToLower());
+                            theWriter.WriteElementString("ResolveSwimlanes", theThis.bRunChildParticipantResolvers.ToString().ToLower());
+                            theWriter.WriteEndElement();
+                            theWriter.WriteEndDocument();
+                            theWriter.Close();
+
+                            string theXml = theStringWriter.ToString();
+                            if (logger.IsDebugEnabled)
+                                logger.Debug("XML: {0}", theXml);
+
+                            WFPluginUtil.InsertServiceEntry(DateTime.Now, "formprocesslaunch", theXml, SVCoreUtility.ZenteVexAssemblyName,
+                                "ZenteVex.Service.FormProcessLaunchExecutor", theThis.hostName + theThis.relativeURL);
+                        }
+                    }
+                }
+            );
+
+            trace_logger.Exiting();
+        }
+
+        private static ArrayList[] GetGroup(Hashtable theGroups, ArrayList theGroupKeys, string theKey, int theLaneCount)
+        {
+            ArrayList[] theGroup = (ArrayList[])theGroups[theKey];
+            if (theGroup == null)
+            {
+                theGroup = new ArrayList[theLaneCount + 1];
+                for (int i = 0; i <= theLaneCount; i++)
+                    theGroup[i] = new ArrayList();
+                theGroups[theKey] = theGroup;
+                theGroupKeys.Add(theKey);
+            }
+            return theGroup;
+        }
+
+        /// <summary>Adds the users a user column value names (one user or several).</summary>
+        private static void AddUsers(ArrayList theUsers, SPWeb theWeb, object theValue)
+        {
+            if (theValue == null || theValue.ToString().Length == 0)
+                return;
+            foreach (SPFieldUserValue theUserValue in new SPFieldUserValueCollection(theWeb, theValue.ToString()))
+            {
+                if (theUserValue.User != null)
+                    theUsers.Add(theUserValue.User);
+            }
+        }
+
+        private static string JoinUsers(ArrayList theUsers, string theProperty)
+        {
+            StringBuilder theBuilder = new StringBuilder();
+            foreach (SPUser theUser in theUsers)
+            {
+                if (theBuilder.Length > 0)
+                    theBuilder.Append(",");
+                theBuilder.Append(theProperty == "LoginName" ? theUser.LoginName : theProperty == "Email" ? theUser.Email : theUser.Name);
+            }
+            return theBuilder.ToString();
+        }
+
+        private static void WriteArray(XmlTextWriter theWriter, string theName, string[] theValues)
+        {
+            if (theValues == null || theValues.Length == 0)
+                return;
+            theWriter.WriteStartElement(theName);
+            foreach (string theValue in theValues)
+                theWriter.WriteElementString("string", theValue);
+            theWriter.WriteEndElement();
         }
     }
 }

@@ -8,7 +8,6 @@ using System.Reflection;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
-using SVNameGen;
 using System.Data.Odbc;
 
 using ZenteVex.SVCore;

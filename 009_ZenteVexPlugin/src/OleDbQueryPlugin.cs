@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
-using SVNameGen;
 
 using ZenteVex.SVCore;
 using ZenteVex.PluginHelper;
@@ -136,7 +135,7 @@ namespace ZenteVex.Plugin
 					}
 					if(isStoredProcedure)
 					{
-						theCommand.CommandType = CommandType.StoredProcedure;
+						theCommand.CommandType = System.Data.CommandType.StoredProcedure;
 					}
 					for(j=0; j<iSqlStatmentArray.Length; j++)
 					{

@@ -23,7 +23,6 @@ using Microsoft.SharePoint.Administration;
 using ZenteVex.SVCore;
 using ZenteVex.WorkFlow;
 using ZenteVex.WorkFlow.Eval;
-using ZenteVex.Plugin.Interface;
 
 namespace ZenteVex.Plugin
 {

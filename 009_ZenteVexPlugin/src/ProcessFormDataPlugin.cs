@@ -10,7 +10,6 @@ using System.Reflection;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
-using SVNameGen;
 
 using ZenteVex.SVCore;
 using ZenteVex.PluginHelper;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using ZenteVex;
 using ZenteVex.PluginHelper;
-using ZenteVex.PluginHelper.DataAccessLayer;
 using ZenteVex.SVCore;
 using System.Collections;
 using Microsoft.SharePoint;

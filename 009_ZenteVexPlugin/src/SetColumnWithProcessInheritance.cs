@@ -9,6 +9,7 @@ using Microsoft.SharePoint;
 using ZenteVex.PluginHelper;
 using ZenteVex.SVCore;
 using ZenteVex.WorkFlow;
+using WFParms = ZenteVex.PluginHelper.WFParms ;
 
 namespace ZenteVex.Plugin
 {

@@ -11,14 +11,11 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 
-using RaltaFen.DataAccess;
 using RaltaFen.DataAccessLayer;
 
 using ZenteVex.PluginHelper;
-using ZenteVex.WorkFlow.Internal;
 using ZenteVex.SVCore;
 
-using WFLogger;
 
 namespace ZenteVex.Plugin
 {

@@ -2,7 +2,6 @@ using System.Web.Services;
 using Microsoft.SharePoint;
 using System.Resources;
 
-using RaltaFen.DataAccess;
 using RaltaFen.DataAccessLayer;
 
 using ZenteVex.PluginHelper;
