@@ -16,7 +16,6 @@ using System.Xml.XPath;
 using Microsoft.SharePoint;
 
 using ZenteVex.Core;
-using ZenteVex.Remotable;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
 

@@ -6,35 +6,21 @@ using System.Xml;
 using System.Xml.XPath;
 using System.Resources;
 
-using com.talberen.LoggingUtility.Impl;
-using com.talberen.ModuleDalsaLin.Impl;
 
 using ZenteVex.SVCore;
 
 using Microsoft.SharePoint;
 
-using ZenteVex.FormDisplay.Wizard;
-using ZenteVex.Form.Sequence;
-using ZenteVex.Form.XSockSequence;
 using ZenteVex.Admin;
-using ZenteVex.Identifier;
 using ZenteVex.Core;
 using ZenteVex.Model;
-using ZenteVex.Enumerators;
-using svc;
-using ZenteVex.Plug_In.Impl;
 
-using ZenteVex.RemoteInterfaces;
 using ZenteVex.SharePoint.Impl;
 
 using ZenteVex.WorkFlow;
 
-using ZenteVex.WorkFlowControls;
-using ZenteVex.FormDisplayControls;
 using ZenteVex.NameGen;
 
-using com.talberen.ResourceConstantsPlugin.Impl;
-using RaltaFen.DAL;
 
 namespace ZenteVex.Form
 {

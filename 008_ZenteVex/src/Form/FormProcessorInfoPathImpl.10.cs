@@ -17,13 +17,8 @@ namespace ZenteVex.Form {
   using System.Xml.Xsl;
   using CabinetFile;
   using ZenteVex.Core;
-  using ZenteVex.Hub;
-  using ZenteVex.HubImpl;
-  using ZenteVex.iFilter;
   using ZenteVex.SharePoint.Impl;
   using ZenteVex.SVCore;
-  using ZenteVex.SVDev;
-  using ZenteVex.SVRemotable;
   using StructureMap;
   using Talberen.Solution;
 

@@ -12,15 +12,10 @@ using Microsoft.SharePoint.Utilities;
 
 using ZenteVex.SVCore;
 
-using ZenteVex.SVRemotable;
-using ZenteVex.Authentication;
-using ZenteVex.Communication;
-using ZenteVex.Integration;
 using ZenteVex.WorkFlow;
 using ZenteVex.Form;
 using ZenteVex.SharePoint;
 using ZenteVex.SharePoint.Impl;
-using ZenteVex.Navigation;
 using System.Reflection;
 using System.Diagnostics;
 namespace ZenteVex.Form

@@ -10,13 +10,8 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using ZenteVex.SVCore;
 using ZenteVex.SVConfig;
-using ZenteVex.Lookup;
-using ZenteVex.SVRemotable;
 using ZenteVex.SharePoint.Impl;
 using StructureMap;
-using ZenteVex.Crm;
-using RaltaFenDataAccessLayer;
-using ZenteVex.DataAccess;
 
 namespace ZenteVex.Form
 {

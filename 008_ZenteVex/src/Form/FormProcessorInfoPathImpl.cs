@@ -13,10 +13,7 @@ using Microsoft.SharePoint;
 
 using StructureMap;
 
-using ZenteVex.Common;
 using ZenteVex.Core;
-using ZenteVex.Forms.Helpers;
-using ZenteVex.FormSettings;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 

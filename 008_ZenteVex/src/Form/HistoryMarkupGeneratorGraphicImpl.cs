@@ -9,8 +9,6 @@ using ZenteVex.Package;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
 using ZenteVex.WorkFlow;
-using Talberen.ZenteVex;
-using RaltaFen.Core;
 using RaltaFen.DataAccessLayer;
 
 namespace ZenteVex.Form

@@ -1,7 +1,5 @@
 using System;
 using ZenteVex.Core;
-using ZenteVex.Core.Utility;
-using ZenteVex.Config;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
 using System.Collections;

@@ -14,7 +14,6 @@ using Microsoft.SharePoint.WebControls;
 using System.Web;
 using Microsoft.SharePoint;
 using System.Net;
-using ZenteVex.TalberenF4Help;
 using SVRemotable;
 
 namespace ZenteVex.Form

@@ -1,5 +1,3 @@
-using ZenteVex.Core.Utility;
-using ZenteVex.Core.DataAccessLayer.Client;
 using ZenteVex.WorkFlow;
 using Microsoft.SharePoint;
 using System.Security;

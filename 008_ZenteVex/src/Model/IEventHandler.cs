@@ -1,4 +1,3 @@
-using ZenteVex.Core.Utility;
 using ZenteVex.SharePoint;
 using ZenteVex.WorkFlow;
 using ZenteVex.SharePoint.Impl;

@@ -18,7 +18,6 @@ using ZenteVex.WorkFlow;
 using SVCore = ZenteVex.SVCore;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
-using ZenteVex.BusinessObjectModel;
 using StructureMap;
 
 namespace ZenteVex.Package

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using RaltaFen.DataAccessLayer.AuditWorld;
 using RaltaFen.SQL;
 using System.Xml.Serialization;
 using ZenteVex.SVCore;

@@ -11,14 +11,12 @@ using System.Web.Services;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
-using ZenteVex.BusinessObjectModel;
 using ZenteVex.Core;
 using ZenteVex.Item;
 using ZenteVex.Model;
 using ZenteVex.WorkFlow;
 using SVCore = ZenteVex.SVCore;
 using ZenteVex.SVCore;
-using ZenteVex.SharePoint.Core;
 using ZenteVex.SharePoint.Impl;
 
 namespace ZenteVex.Package

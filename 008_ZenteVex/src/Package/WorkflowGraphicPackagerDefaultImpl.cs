@@ -19,7 +19,6 @@ using ZenteVex.Core;
 using ZenteVex.SVCore;
 using ZenteVex.WorkFlow;
 using ZenteVex.SharePoint.Impl;
-using ZenteVex.SharePoint.Impl.Extensions;
 using ZenteVex.Model;
 
 	public class WorkflowGraphicPackagerDefaultImpl : WorkflowGraphicPackagerCommon, ZenteVex.WorkFlow.IWorkflowGraphicPackager

@@ -15,10 +15,7 @@ using System.Reflection;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 
-using Talberen.Solution.DataAccess;
-using ZenteVex.Feature.VisioProcessRepository;
 using ZenteVex.Core;
-using ZenteVex.Interface;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.Plugin;

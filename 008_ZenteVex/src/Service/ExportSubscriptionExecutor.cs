@@ -4,12 +4,8 @@ using ZenteVex.WorkFlow;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.Form;
 using ZenteVex.Core;
-using ZenteVex.Exceptions;
-using ZenteVex.SVNameGen;
-using ZenteVex.Interface.FormManager;
 using System.Security.Principal;
 using Microsoft.SharePoint;
-using SVCore;
 using System.Resources;
 
 namespace ZenteVex.Service

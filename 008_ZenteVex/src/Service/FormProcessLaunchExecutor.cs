@@ -8,7 +8,6 @@ using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.WorkFlow;
 using ZenteVex.Crypto;
-using ZenteVex.Remotable;
 using ZenteVex.Model;
 using ZenteVex.Form;
 using Microsoft.SharePoint;

@@ -22,7 +22,6 @@ using ZenteVex.SharePoint;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SharePoint.Page;
 using ZenteVex.SVCore;
-using ZenteVex.SVRemotable;
 
 namespace ZenteVex.Service
 {

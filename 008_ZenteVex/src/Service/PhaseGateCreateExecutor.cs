@@ -7,7 +7,6 @@ using NWWorkFlow = RaltaFen;
 using Microsoft.SharePoint;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
-using ZenteVex.WSIntf;
 using ZenteVex.WorkFlow;
 using ZenteVex.Package;
 

@@ -16,10 +16,7 @@ using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls;
 using System.Reflection;
 
-using Talberen.Solution.DataAccess;
-using ZenteVex.Feature.VisioProcessRepository;
 using ZenteVex.Core;
-using ZenteVex.Interface;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.Plugin;

@@ -9,7 +9,6 @@ using System.Resources;
 using ZenteVex.Core;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
-using ZenteVex.Workflow.Configuration;
 using ZenteVex.WorkFlow;
 
 using Microsoft.SharePoint;

@@ -10,7 +10,6 @@ using System.Management;
 using Microsoft.SharePoint;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
-using ZenteVex.WSIntf;
 using ZenteVex.WorkFlow;
 using Chilkat;
 using ZenteVex.Package;

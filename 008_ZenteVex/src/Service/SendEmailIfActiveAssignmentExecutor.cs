@@ -7,7 +7,6 @@ using Microsoft.SharePoint;
 using System.Reflection;
 using ZenteVex.SVCore;
 using System.Net.Mail;
-using ZenteVex.WSIntf;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.WorkFlow;
 

@@ -4,9 +4,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Administration;
 using ZenteVex.SVCore;
-using ZenteVex.SVException;
 using ZenteVex.SharePoint.Impl;
-using ZenteVex.SharePoint.Proxy;
 using ZenteVex.Form;
 
 namespace ZenteVex.View

@@ -5,7 +5,6 @@ using ZenteVex.Core;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
 using ZenteVex.Model;
-using ZenteVex.WorkFlow.Impl;
 using ZenteVex.WorkFlow;
 
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZenteVex.SharePoint.Domain;
 using Microsoft.SharePoint;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;

@@ -4,7 +4,6 @@ using ZenteVex.Core;
 using ZenteVex.WorkFlow;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
-using ZenteVex.Utilities;
 
 using System.IO;
 

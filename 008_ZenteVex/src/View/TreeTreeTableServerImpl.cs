@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using ZenteVex.TreeTable;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
 using ZenteVex.Core;

@@ -1,4 +1,3 @@
-using ZenteVex.SharePoint.Web;
 using StructureMap;
 
 namespace ZenteVex.View
