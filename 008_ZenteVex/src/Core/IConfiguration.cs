@@ -9,5 +9,11 @@ namespace ZenteVex.Core
 	public interface IConfiguration : IGlobalConfiguration
 	{
 		SVConfigurationContext GetConfigurationContext();
+
+		/// <summary>
+		/// The value set for the list, else for the web or one of its parents, else the global
+		/// one, else theDefault.
+		/// </summary>
+		string GetValue(string theKey, string theDefault, string theSiteGuid, string theWebGuid, string theListGuid);
 	}
 }

@@ -19,6 +19,7 @@ namespace ZenteVex.Form {
   using ZenteVex.Core;
   using ZenteVex.SharePoint.Impl;
   using ZenteVex.SVCore;
+  using ZenteVex.SVRemotable;
   using StructureMap;
   using Talberen.Solution;
 

@@ -10,6 +10,7 @@ using System.Xml.Xsl;
 using System.Text.RegularExpressions;
 using Microsoft.SharePoint.Utilities;
 
+using ZenteVex.SVRemotable;
 using ZenteVex.SVCore;
 
 using ZenteVex.WorkFlow;

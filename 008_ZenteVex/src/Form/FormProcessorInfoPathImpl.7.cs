@@ -10,6 +10,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using ZenteVex.SVCore;
 using ZenteVex.SVConfig;
+using ZenteVex.SVRemotable;
 using ZenteVex.SharePoint.Impl;
 using StructureMap;
 

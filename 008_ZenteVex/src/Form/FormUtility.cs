@@ -11,6 +11,7 @@ using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCache;
 using ZenteVex.SVConfig;
 using ZenteVex.SVCore;
+using ZenteVex.SVRemotable;
 using ZenteVex.WorkFlow;
 using ZenteVex.WorkFlow.Eval;
 using Talberen.Solution;

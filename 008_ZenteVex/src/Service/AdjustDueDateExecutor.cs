@@ -242,7 +242,7 @@ namespace ZenteVex.Service
                                 targetAssignment.store(context);
                                 retVal = new
                                     ServiceExecutorReturn
-                                    (ServiceExecutorReturnResult.Success);
+                                    (ServiceExecutorReturnResult.OK);
                             }
                         }
 
@@ -311,7 +311,7 @@ namespace ZenteVex.Service
 
                         retVal = new
                             ServiceExecutorReturn
-                            (ServiceExecutorReturnResult.Success);
+                            (ServiceExecutorReturnResult.OK);
                     }
                 }
                 else
@@ -322,7 +322,7 @@ namespace ZenteVex.Service
                         ("BRANCH: GUIDs could not be found.");
                     retVal = new
                         ServiceExecutorReturn
-                        (ServiceExecutorReturnResult.Success);
+                        (ServiceExecutorReturnResult.OK);
                 }
             }
             catch (Exception e)

@@ -149,7 +149,7 @@ namespace ZenteVex.Service
 
                     // Else no reschedule is to be done.
                     objServiceExecutorReturn = new ServiceExecutorReturn(
-                                        ServiceExecutorReturnResult.Success,
+                                        ServiceExecutorReturnResult.OK,
                                         null,
                                         null,
                                         DateTime.MinValue,
@@ -165,7 +165,7 @@ namespace ZenteVex.Service
                     logger.Info("Reschedule date is set to minimum value.");
 
                     objServiceExecutorReturn = new ServiceExecutorReturn(
-                                        ServiceExecutorReturnResult.Success,
+                                        ServiceExecutorReturnResult.OK,
                                         null,
                                         objResourceManager.GetString("Service.ScheduleJobReschedulingError"),
                                         DateTime.MinValue,
@@ -201,7 +201,7 @@ namespace ZenteVex.Service
                 strSummary = String.Format(objResourceManager.GetString("ArchiveObsoleteSolutions.JobError"), new object[] { strSourceSite, strDestinationSite, strDestinationLibrary });
 
                 objServiceExecutorReturn = new ServiceExecutorReturn(
-                                        ServiceExecutorReturnResult.Failure,
+                                        ServiceExecutorReturnResult.Error,
                                         null,
                                         ex.ToString(),
                                         DateTime.MinValue,
@@ -227,7 +227,7 @@ namespace ZenteVex.Service
                     if (!String.IsNullOrEmpty(strUsersToNotify.Trim()))
                     {
                         SVUtility.SendEmail(context, strUsersToNotify, "Archive Obsolete Workflow Solution job summary",
-                            "Result: " + ((objServiceExecutorReturn.Type == ServiceExecutorReturnResult.Failure) ? "Failure" : "Success") +
+                            "Result: " + ((objServiceExecutorReturn.Type == ServiceExecutorReturnResult.Error) ? "Failure" : "Success") +
                             Environment.NewLine + "Comments: " + strSummary);
                     }
                 }

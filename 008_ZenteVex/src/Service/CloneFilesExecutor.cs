@@ -200,7 +200,7 @@ namespace ZenteVex.Service
                                 ZenteVex.WorkFlow.WFProcess theProcess = ZenteVex.WorkFlow.WFProcess.fetch(context, ProcessId, theConfig.ConfigurationContext.svDT);
                                 CompleteAssignment(context, ProcessId, Tag);
                             }
-                            theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.EXECUTOR_RETURN_COMPLETE);
+                            theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                         }
                     };
                 }

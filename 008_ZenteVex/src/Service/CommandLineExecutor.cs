@@ -207,7 +207,7 @@ namespace ZenteVex.Service
 					}
 				}
 
-				serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.EXECUTOR_RETURN_COMPLETE);
+				serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 			}
 			catch (Exception e)
 			{

@@ -83,7 +83,7 @@ namespace ZenteVex.Service
 						theProcess.CompleteAssignment(context, 0, theAssignmentId, true, "", "");
 					}
 				}
-				serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.EXECUTOR_RETURN_COMPLETE);
+				serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 			}
 			catch (Exception e)
 			{

@@ -115,13 +115,13 @@ namespace ZenteVex.Service
 						serviceExecutorReturn = new ServiceExecutorReturn(newRequestTime);
 						return serviceExecutorReturn;
 					}
-					serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.EXECUTOR_RETURN_ERROR, "Conversion Error - SourceFile");
+					serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.Error, "Conversion Error - SourceFile");
 					return serviceExecutorReturn;
 				}
 			}
 			else
 			{
-				serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.EXECUTOR_RETURN_ERROR, "UnSupported Conversion");
+				serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.Error, "UnSupported Conversion");
 				return serviceExecutorReturn;
 			}
 			try
@@ -247,7 +247,7 @@ namespace ZenteVex.Service
 			catch (Exception)
 			{
 			}
-			serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.EXECUTOR_RETURN_COMPLETE);
+			serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 			return serviceExecutorReturn;
 		}
 		

@@ -208,7 +208,7 @@ namespace ZenteVex.Service
 
                         }
 
-                        ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.Leave);
+                        ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 
                     }
                     else

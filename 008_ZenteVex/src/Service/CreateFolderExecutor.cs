@@ -110,7 +110,7 @@ namespace ZenteVex.Service
 
                             CompleteAssignment(context, ProcessId, Tag);
 
-                            retValue = new ServiceExecutorReturn(ServiceExecutorReturnResult.EXECUTOR_RESULT_OKAY);
+                            retValue = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                         }
                     }
                 }));

@@ -154,7 +154,7 @@ namespace ZenteVex.Service
 
                             // Set inside the delegate, so it is only SUCCESS if the whole elevated
                             // block finished.
-                            theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.SUCCESS);
+                            theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                         }
                     };
                 }

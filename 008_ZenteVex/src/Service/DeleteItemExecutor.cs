@@ -140,7 +140,7 @@ namespace ZenteVex.Service
 								// Commit the updates
 								theList.Update();
 
-								theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.End);
+								theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 							}
 							else
 							{
@@ -194,7 +194,7 @@ namespace ZenteVex.Service
 								// Commit the updates
 								theList.Update();
 
-								theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.End);
+								theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 							}
 							else
 							{

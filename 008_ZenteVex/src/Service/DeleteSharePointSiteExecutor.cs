@@ -129,7 +129,7 @@ namespace ZenteVex.Service
                             logger.Info("Branch: Web for initiating process DELETED or SiteId is null or WebId is null. Not attempting CompleteAssignment");
                         }
 
-                        theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.SUCCESS);
+                        theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                     };
                 }
                    

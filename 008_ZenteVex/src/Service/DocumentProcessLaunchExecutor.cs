@@ -150,7 +150,7 @@ namespace ZenteVex.Service
 		public ServiceExecutorReturn Execute(ServiceExecutorConfig theConfig)
 		{
 			this.StartProcess();
-            return new ServiceExecutorReturn(ServiceExecutorReturnResult.EXECUTOR_RESULT_OKAY);
+            return new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 		}
 	}
 }

@@ -127,7 +127,7 @@ namespace ZenteVex.Service
 								theResult = theService.AddFile(theWeb.Url + "/" + theFile.Url, ReferenceId, theVersion, theConvert, theDataCopy, true);
 							}
 							
-							theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.End);
+							theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 						}
 						else
 						{

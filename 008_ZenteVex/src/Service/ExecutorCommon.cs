@@ -499,7 +499,7 @@ namespace ZenteVex.Service
 
             int intSVSchdulerJobSummaryID = -1;
             // Every result type other than Failure, Reschedule included, is recorded as "Success".
-            string strCompletionStatus = (pobjServiceExecutorReturn.Type == ServiceExecutorReturnResult.Failure) ? "Failure" : "Success";
+            string strCompletionStatus = (pobjServiceExecutorReturn.Type == ServiceExecutorReturnResult.Error) ? "Failure" : "Success";
 
             if (logger.IsInfoEnabled)
             {

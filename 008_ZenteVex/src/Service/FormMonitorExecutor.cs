@@ -401,7 +401,7 @@ namespace ZenteVex.Service
 			ProcessExpiredForm();
 
 			trace_logger.Info("Exit");
-			return new ServiceExecutorReturn(ServiceExecutorReturnResult.Success);
+			return new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 		}
 		#endregion
 	}

@@ -1619,7 +1619,7 @@ namespace ZenteVex.Service
         public ServiceExecutorReturn Execute(ServiceExecutorConfig theConfig)
         {
             StartFormProcess();
-            return new ServiceExecutorReturn(ServiceExecutorReturnResult.SUCCESS);
+            return new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
         }
         #endregion
     }

@@ -291,11 +291,11 @@ namespace ZenteVex.Service
 
                 if (!nullableScheduleTime.HasValue)
                 {
-                    retVal = new ServiceExecutorReturn(ServiceExecutorReturnResult.Success, null, null, DateTime.MinValue, null, "MarkInactiveProcesses", dtStartTime, DateTime.Now, strRes, pobjConfiguration.ID);
+                    retVal = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK, null, null, DateTime.MinValue, null, "MarkInactiveProcesses", dtStartTime, DateTime.Now, strRes, pobjConfiguration.ID);
                 }
                 else if (nullableScheduleTime == DateTime.MinValue)
                 {
-                    retVal = new ServiceExecutorReturn(ServiceExecutorReturnResult.Success, null, objResourceManager.GetString("Service.ScheduleJobReschedulingError"), DateTime.MinValue, null, "MarkInactiveProcesses", dtStartTime, DateTime.Now, strRes, pobjConfiguration.ID);
+                    retVal = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK, null, objResourceManager.GetString("Service.ScheduleJobReschedulingError"), DateTime.MinValue, null, "MarkInactiveProcesses", dtStartTime, DateTime.Now, strRes, pobjConfiguration.ID);
                 }
                 else
                 {
@@ -307,7 +307,7 @@ namespace ZenteVex.Service
             {
                 MarkInactiveProcessesExecutor.logger.Error(ex.ToString());
                 strResult = "Error occurred while marking inactive processes.";
-                retVal = new ServiceExecutorReturn(ServiceExecutorReturnResult.Failure, null, ex.ToString(), DateTime.MinValue, null, "MarkInactiveProcesses", dtStartTime, DateTime.Now, strResult, pobjConfiguration.ID);
+                retVal = new ServiceExecutorReturn(ServiceExecutorReturnResult.Error, null, ex.ToString(), DateTime.MinValue, null, "MarkInactiveProcesses", dtStartTime, DateTime.Now, strResult, pobjConfiguration.ID);
             }
             finally
             {
@@ -319,7 +319,7 @@ namespace ZenteVex.Service
                     MarkInactiveProcessesExecutor.logger.Info("About to create send email svservice entry.");
 
                     if (!(string.IsNullOrEmpty(this.UsersToNotify.Trim()))) {
-                        SVUtility.SendEmail(wfContext, this.UsersToNotify, "Mark Inactive Processes job summary", string.Format("Result: {0}{1}Comments: {2}", retVal.Type == ServiceExecutorReturnResult.Failure ? "Failure" : "Success", Environment.NewLine, strResult));
+                        SVUtility.SendEmail(wfContext, this.UsersToNotify, "Mark Inactive Processes job summary", string.Format("Result: {0}{1}Comments: {2}", retVal.Type == ServiceExecutorReturnResult.Error ? "Failure" : "Success", Environment.NewLine, strResult));
                     }
                 }
 

@@ -320,7 +320,7 @@ namespace ZenteVex.Service
                        }
                        else
                        {
-                           ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.CancelTimer);
+                           ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                        }
                    }
 

@@ -22,6 +22,7 @@ using ZenteVex.SharePoint;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SharePoint.Page;
 using ZenteVex.SVCore;
+using ZenteVex.SVRemotable;
 
 namespace ZenteVex.Service
 {
@@ -234,7 +235,7 @@ namespace ZenteVex.Service
                 logger.Error("Exception thrown (sending reschedule): {0}", e.ToString());
                 DateTime theReschedule = DateTime.Now;
                 theReschedule = theReschedule.Add(reschedule);
-                result = new ServiceExecutorReturn(ServiceExecutorReturnResult.RESCHEDULE, e.ToString(), theReschedule);
+                result = new ServiceExecutorReturn(ServiceExecutorReturnResult.Reschedule, e.ToString(), theReschedule);
             }
 
             trace_logger.Exiting();

@@ -276,7 +276,7 @@ namespace ZenteVex.Service
                     }
                 }
 
-                retValue = new ServiceExecutorReturn(ServiceExecutorReturnResult.EXECUTOR_RESULT_OKAY);
+                retValue = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
             }
             catch (Exception ex)
             {

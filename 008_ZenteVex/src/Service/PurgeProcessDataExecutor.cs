@@ -161,7 +161,7 @@ namespace ZenteVex.Service
                 if (reschedTime == null)
                 {
                     retVal = new ServiceExecutorReturn(
-                                        ServiceExecutorReturnResult.Success,
+                                        ServiceExecutorReturnResult.OK,
                                         null,
                                         null,
                                         DateTime.MinValue,
@@ -175,7 +175,7 @@ namespace ZenteVex.Service
                 else if (reschedTime == DateTime.MinValue)
                 {
                     retVal = new ServiceExecutorReturn(
-                                        ServiceExecutorReturnResult.Success,
+                                        ServiceExecutorReturnResult.OK,
                                         null,
                                         objResourceManager.GetString("Service.ScheduleJobReschedulingError"),
                                         DateTime.MinValue,
@@ -219,7 +219,7 @@ namespace ZenteVex.Service
                 }
 
                 retVal = new ServiceExecutorReturn(
-                                        ServiceExecutorReturnResult.Failure,
+                                        ServiceExecutorReturnResult.Error,
                                         null,
                                         ex.ToString(),
                                         DateTime.MinValue,
@@ -247,7 +247,7 @@ namespace ZenteVex.Service
                     if (usersList != null && String.IsNullOrEmpty((usersList.Trim())) == false)
                     {
                         String strSubject = "Purge Process Data job summary";
-                        String strBody = "Result: " + (((retVal.Type == ServiceExecutorReturnResult.Failure) ? "Failure" : "Success") + Environment.NewLine + "Comments: " + sDescription);
+                        String strBody = "Result: " + (((retVal.Type == ServiceExecutorReturnResult.Error) ? "Failure" : "Success") + Environment.NewLine + "Comments: " + sDescription);
 
                         SVUtility.SendEmail(context, usersList, strSubject, strBody);
                     }

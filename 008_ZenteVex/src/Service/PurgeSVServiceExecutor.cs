@@ -186,11 +186,11 @@ namespace ZenteVex.Service
 
                 if (!nullableScheduleTime.HasValue)
                 {
-                    retVal = new ServiceExecutorReturn(ServiceExecutorReturnResult.Success, null, null, DateTime.MinValue, null, "PurgeBackgroundJobs", dtStartTime, DateTime.Now, strResult, pobjConfiguration.ID);
+                    retVal = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK, null, null, DateTime.MinValue, null, "PurgeBackgroundJobs", dtStartTime, DateTime.Now, strResult, pobjConfiguration.ID);
                 }
                 else if (nullableScheduleTime == DateTime.MinValue)
                 {
-                    retVal = new ServiceExecutorReturn(ServiceExecutorReturnResult.Success, null, objResourceManager.GetString("Service.ScheduleJobReschedulingError"), DateTime.MinValue, null, "PurgeBackgroundJobs", dtStartTime, DateTime.Now, strResult, pobjConfiguration.ID);
+                    retVal = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK, null, objResourceManager.GetString("Service.ScheduleJobReschedulingError"), DateTime.MinValue, null, "PurgeBackgroundJobs", dtStartTime, DateTime.Now, strResult, pobjConfiguration.ID);
                 }
                 else
                 {
@@ -202,7 +202,7 @@ namespace ZenteVex.Service
             {
                 PurgeSVServiceExecutor.logger.Error(ex.ToString());
                 strResult = "Error occurred while purging background jobs.";
-                retVal = new ServiceExecutorReturn(ServiceExecutorReturnResult.Failure, null, ex.ToString(), DateTime.MinValue, null, "PurgeBackgroundJobs", dtStartTime, DateTime.Now, strResult, pobjConfiguration.ID);
+                retVal = new ServiceExecutorReturn(ServiceExecutorReturnResult.Error, null, ex.ToString(), DateTime.MinValue, null, "PurgeBackgroundJobs", dtStartTime, DateTime.Now, strResult, pobjConfiguration.ID);
             }
             finally
             {
@@ -214,7 +214,7 @@ namespace ZenteVex.Service
                     PurgeSVServiceExecutor.logger.Info("About to create send email svservice entry.");
                     if (string.IsNullOrEmpty(this.UsersToNotify.Trim()) == false)
                     {
-                        SVUtility.SendEmail(wfContext, this.UsersToNotify, "Purge Background job summary", string.Format("Result: {0}{1}Comments: {2}", retVal.Type == ServiceExecutorReturnResult.Failure ? "Failure" : "Success", Environment.NewLine, strResult));
+                        SVUtility.SendEmail(wfContext, this.UsersToNotify, "Purge Background job summary", string.Format("Result: {0}{1}Comments: {2}", retVal.Type == ServiceExecutorReturnResult.Error ? "Failure" : "Success", Environment.NewLine, strResult));
                     }
                 }
 

@@ -74,7 +74,7 @@ namespace ZenteVex.Service
                             // Success is set before the assignment is completed, but the catch
                             // below replaces it with the exception if completing or committing
                             // fails.
-                            ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.Success);
+                            ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                             this.CompleteAssignment(context, ProcessId, Tag);
                             context.commitTransaction();
                         }

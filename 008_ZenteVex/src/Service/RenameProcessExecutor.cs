@@ -116,7 +116,7 @@ namespace ZenteVex.Service
                         }
                     }
 
-                    result = new ServiceExecutorReturn(ServiceExecutorReturnResult.Success);
+                    result = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                 }
             }
             catch (Exception ex)

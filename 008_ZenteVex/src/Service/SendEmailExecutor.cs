@@ -775,7 +775,7 @@ namespace ZenteVex.Service
                                     }
                                 }
                                 
-                                ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.Success);
+                                ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                             }
                         }
                         else
@@ -868,7 +868,7 @@ namespace ZenteVex.Service
                                         this.CompleteAssignment(context, this.ProcessId, this.Tag);
                                     }
                                 }
-                                ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.Success);
+                                ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                             }
                         }
                     }
@@ -925,7 +925,7 @@ namespace ZenteVex.Service
                         }
                     }
 
-                    ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.Success);
+                    ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                 }
             }
             catch (Exception ex)

@@ -408,7 +408,7 @@ namespace ZenteVex.Service
 						    serviceExecutorReturn = new ServiceExecutorReturn(errorText);
 						} else {
 							logger.Info("Sent the message.");
-						    serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.SUCCESS);
+						    serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 						}
 					}
 					catch(Exception e)
@@ -443,7 +443,7 @@ namespace ZenteVex.Service
 				else
 				{
 					logger.Warn("The SVService entry for sending email does not have a valid 'to' field.");
-					serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.SUCCESS);
+					serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 				}
 			}
 			catch (Exception e)

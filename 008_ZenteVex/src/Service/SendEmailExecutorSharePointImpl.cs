@@ -26,7 +26,7 @@ namespace ZenteVex.Service
             trace_logger.Entering();
 
             // Starts as FAILED so a missing To or Body returns failure without any send attempt.
-            ServiceExecutorReturn theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.FAILED, "SharePoint email send not attempted.");
+            ServiceExecutorReturn theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.Error, "SharePoint email send not attempted.");
 
             if (this.To != null && this.To.Length > 0 && this.Body != null && this.Body.Length > 0)
             {
@@ -60,12 +60,12 @@ namespace ZenteVex.Service
                     if (sendSuccessful)
                     {
                         logger.Info("BRANCH: SharePoint email send succeeded.");
-                        theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.SUCCESS);
+                        theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                     }
                     else
                     {
                         logger.Info("BRANCH: SharePoint email send failed.");
-                        theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.FAILED, "SharePoint send email failed.");
+                        theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.Error, "SharePoint send email failed.");
                     }
                 }
             }

@@ -101,7 +101,7 @@ namespace ZenteVex.Service
 								theWFAssignment.store(workFlowContext);
 								
 								//If successful and late notification, update reminder time
-								if(serviceExecutorReturn != null && serviceExecutorReturn.Type == ServiceExecutorReturnResult.SUCCESS && type == 4)
+								if(serviceExecutorReturn != null && serviceExecutorReturn.Type == ServiceExecutorReturnResult.OK && type == 4)
 								{
 									ZenteVex.WorkFlow.WFActivityDef activityDef = SVUtility.GetActivityDef(workFlowContext, theWFAssignment.getId(), theConfig.ConfigurationContext.svDT);
 									if(activityDef.getOverdueReminderFrequency() > 0)
@@ -120,7 +120,7 @@ namespace ZenteVex.Service
 				
 				if(serviceExecutorReturn == null)
 				{
-					serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.SUCCESS);
+					serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 				}
 			}
 			catch(Exception e)

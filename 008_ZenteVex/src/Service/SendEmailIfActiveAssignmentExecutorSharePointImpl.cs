@@ -95,7 +95,7 @@ namespace ZenteVex.Service
                                     assignment.store(context);
                                     
                                     //Add for overdue email repeat
-                                    if (theReturn != null && theReturn.Type == ServiceExecutorReturnResult.SUCCESS && type == 4)
+                                    if (theReturn != null && theReturn.Type == ServiceExecutorReturnResult.OK && type == 4)
                                     {
                                         WFActivityDef activitydef = ZenteVex.SharePoint.Impl.SVUtility.GetActivityDef(context, assignment.getId(), theConfig.ConfigurationContext.svDT);
 
@@ -116,7 +116,7 @@ namespace ZenteVex.Service
                 // A null here means no e-mail path ran, which counts as success.
                 if (theReturn == null)
                 {
-                    theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.SUCCESS);
+                    theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                 }
             }
             catch (Exception ex)

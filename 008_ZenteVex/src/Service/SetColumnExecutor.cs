@@ -68,7 +68,7 @@ namespace ZenteVex.Service
                                 aSetColumnAction.OnWorkFlowEvent();
 
                                 // mark the return as complete
-                                aReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.COMPLETED);
+                                aReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 
                                 // Close the assignment
                                 this.CompleteAssignment(aContext, this.ProcessId, this.Tag);

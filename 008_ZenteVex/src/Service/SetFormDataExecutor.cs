@@ -69,7 +69,7 @@ namespace ZenteVex.Service
                             aSetFormDataPlugin.OnWorkFlowEvent();
 
                             // mark the return as complete
-                            aReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.COMPLETED);
+                            aReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 
                             // Close the assignment
                             this.CompleteAssignment(aContext, this.ProcessId, this.Tag);

@@ -696,7 +696,7 @@ namespace ZenteVex.Service
                 this.StartFormProcesses();
             }
 
-            return new ServiceExecutorReturn(ServiceExecutorReturnResult.COMPLETED);
+            return new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
         }
 
         #endregion

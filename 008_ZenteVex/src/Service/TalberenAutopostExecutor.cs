@@ -142,7 +142,7 @@ namespace ZenteVex.Service
                                 // it is not picked up again.
                                 PluginUtil.RemoveRowFromSVSERVICESANITY(sHostName + sRelativeUrl, ProcessId, Tag);
 
-								theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.completed,"The autopost entry for ProcessID=" + ProcessId + " and internalTag=" + Tag + " is invalid.");
+								theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK,"The autopost entry for ProcessID=" + ProcessId + " and internalTag=" + Tag + " is invalid.");
 								logger.Info("The autopost entry for ProcessID={0} and internalTag={1} is invalid.", ProcessId, Tag);
 							}
 							else
@@ -189,7 +189,7 @@ namespace ZenteVex.Service
                                 
                                         CompleteAssignment(theContext, ProcessId, Tag);
                                 
-                                        theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.completed);
+                                        theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 
                                         PluginUtil.RemoveRowFromSVSERVICESANITY(sHostName + sRelativeUrl, ProcessId, Tag);      
                                     }
@@ -226,7 +226,7 @@ namespace ZenteVex.Service
 
                                         CompleteAssignment(theContext,ProcessId,Tag);
                                     
-                                        theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.completed);                         
+                                        theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);                         
                                     
                                         PluginUtil.RemoveRowFromSVSERVICESANITY(sHostName + sRelativeUrl, ProcessId, Tag);
                                     }

@@ -132,7 +132,7 @@ namespace ZenteVex.Service
                                 if (deleteassignment)
                                 {
                                     PluginUtil.RemoveRowFromSVSERVICESANITY(this.ControlSiteUrl + this.Path, this.ProcessId, this.Tag);
-                                    theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.Success, "The Talberen update entry for ProcessID=" + this.ProcessId + " and internalTag=" + this.Tag + " is invalid.");
+                                    theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK, "The Talberen update entry for ProcessID=" + this.ProcessId + " and internalTag=" + this.Tag + " is invalid.");
                                     logger.Info("The Talberen update entry for ProcessID={0} and internalTag={1} is invalid.", this.ProcessId, this.Tag);
                                 }
                                 else
@@ -841,7 +841,7 @@ namespace ZenteVex.Service
                 // a normal run removes its sanity row.
                 if (theReturn == null)
                 {
-                    theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.Success);
+                    theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                     PluginUtil.RemoveRowFromSVSERVICESANITY(this.ControlSiteUrl + this.Path, this.ProcessId, this.Tag);
                 }
             }

@@ -255,7 +255,7 @@ namespace ZenteVex.Service
 
                     logger.Info("Attempted to complete the assignment.");
 
-                    theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.SUCCESS);
+                    theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                 }
 
             }

@@ -67,7 +67,7 @@ namespace ZenteVex.Service
 
                         CompleteAssignment(context, this.ProcessId, this.Tag);
 
-                        theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.SUCCESS);
+                        theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                     }
                     else
                     {
