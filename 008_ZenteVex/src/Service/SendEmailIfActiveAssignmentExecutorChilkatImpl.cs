@@ -7,7 +7,6 @@ using Microsoft.SharePoint;
 using System.Reflection;
 using ZenteVex.SVCore;
 using System.Net.Mail;
-using ZenteVex.WSIntf;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.WorkFlow;
 
@@ -102,7 +101,7 @@ namespace ZenteVex.Service
 								theWFAssignment.store(workFlowContext);
 								
 								//If successful and late notification, update reminder time
-								if(serviceExecutorReturn != null && serviceExecutorReturn.Type == ServiceExecutorReturnResult.SUCCESS && type == 4)
+								if(serviceExecutorReturn != null && serviceExecutorReturn.Type == ServiceExecutorReturnResult.OK && type == 4)
 								{
 									ZenteVex.WorkFlow.WFActivityDef activityDef = SVUtility.GetActivityDef(workFlowContext, theWFAssignment.getId(), theConfig.ConfigurationContext.svDT);
 									if(activityDef.getOverdueReminderFrequency() > 0)
@@ -121,7 +120,7 @@ namespace ZenteVex.Service
 				
 				if(serviceExecutorReturn == null)
 				{
-					serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.SUCCESS);
+					serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 				}
 			}
 			catch(Exception e)
