@@ -3,7 +3,11 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
+# Stand-ins for the Windows programs the code runs by name (makecab.exe, expand.exe), found on PATH as in System32.
+export PATH="$PWD/stubs/WindowsPrograms:$PATH"
 dotnet build Enterprise.sln -v q -nologo
 if [ "${1:-}" = "test" ]; then
-  dotnet test Enterprise.sln --no-build -nologo
+  # WinForms tests need a display: without one, run them under Xvfb.
+  x=""; if [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null; then x="xvfb-run -a"; fi
+  $x dotnet test Enterprise.sln --no-build -nologo
 fi

@@ -10,17 +10,13 @@ using System.Xml.Xsl;
 using System.Text.RegularExpressions;
 using Microsoft.SharePoint.Utilities;
 
+using ZenteVex.SVRemotable;
 using ZenteVex.SVCore;
 
-using ZenteVex.SVRemotable;
-using ZenteVex.Authentication;
-using ZenteVex.Communication;
-using ZenteVex.Integration;
 using ZenteVex.WorkFlow;
 using ZenteVex.Form;
 using ZenteVex.SharePoint;
 using ZenteVex.SharePoint.Impl;
-using ZenteVex.Navigation;
 using System.Reflection;
 using System.Diagnostics;
 namespace ZenteVex.Form

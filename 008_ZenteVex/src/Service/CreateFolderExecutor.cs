@@ -13,10 +13,7 @@ using System.Reflection;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 
-using Talberen.Solution.DataAccess;
-using ZenteVex.Feature.VisioProcessRepository;
 using ZenteVex.Core;
-using ZenteVex.Interface;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.Plugin;
@@ -113,7 +110,7 @@ namespace ZenteVex.Service
 
                             CompleteAssignment(context, ProcessId, Tag);
 
-                            retValue = new ServiceExecutorReturn(ServiceExecutorReturnResult.EXECUTOR_RESULT_OKAY);
+                            retValue = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                         }
                     }
                 }));

@@ -9,7 +9,6 @@ using System.Resources;
 using ZenteVex.Core;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
-using ZenteVex.Workflow.Configuration;
 using ZenteVex.WorkFlow;
 using ZenteVex.Plugin;
 
@@ -75,7 +74,7 @@ namespace ZenteVex.Service
                             // Success is set before the assignment is completed, but the catch
                             // below replaces it with the exception if completing or committing
                             // fails.
-                            ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.Success);
+                            ret = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                             this.CompleteAssignment(context, ProcessId, Tag);
                             context.commitTransaction();
                         }
