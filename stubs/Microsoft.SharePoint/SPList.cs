@@ -144,21 +144,29 @@ namespace Microsoft.SharePoint
                 Type t = d.ResolveType();
                 if (t == null || !(Activator.CreateInstance(t) is SPItemEventReceiver r)) continue;
                 SPItemEventProperties p = new SPItemEventProperties(type, this, item, after, d.Data);
-                switch (type)
+                try
                 {
-                    case SPEventReceiverType.ItemAdding: r.ItemAdding(p); break;
-                    case SPEventReceiverType.ItemAdded: r.ItemAdded(p); break;
-                    case SPEventReceiverType.ItemUpdating: r.ItemUpdating(p); break;
-                    case SPEventReceiverType.ItemUpdated: r.ItemUpdated(p); break;
-                    case SPEventReceiverType.ItemDeleting: r.ItemDeleting(p); break;
-                    case SPEventReceiverType.ItemDeleted: r.ItemDeleted(p); break;
-                    case SPEventReceiverType.ItemCheckingIn: r.ItemCheckingIn(p); break;
-                    case SPEventReceiverType.ItemCheckedIn: r.ItemCheckedIn(p); break;
-                    case SPEventReceiverType.ItemCheckingOut: r.ItemCheckingOut(p); break;
-                    case SPEventReceiverType.ItemCheckedOut: r.ItemCheckedOut(p); break;
-                    case SPEventReceiverType.ItemUncheckedOut: r.ItemUncheckedOut(p); break;
-                    case SPEventReceiverType.ItemFileMoved: r.ItemFileMoved(p); break;
-                    case SPEventReceiverType.ItemAttachmentAdded: r.ItemAttachmentAdded(p); break;
+                    switch (type)
+                    {
+                        case SPEventReceiverType.ItemAdding: r.ItemAdding(p); break;
+                        case SPEventReceiverType.ItemAdded: r.ItemAdded(p); break;
+                        case SPEventReceiverType.ItemUpdating: r.ItemUpdating(p); break;
+                        case SPEventReceiverType.ItemUpdated: r.ItemUpdated(p); break;
+                        case SPEventReceiverType.ItemDeleting: r.ItemDeleting(p); break;
+                        case SPEventReceiverType.ItemDeleted: r.ItemDeleted(p); break;
+                        case SPEventReceiverType.ItemCheckingIn: r.ItemCheckingIn(p); break;
+                        case SPEventReceiverType.ItemCheckedIn: r.ItemCheckedIn(p); break;
+                        case SPEventReceiverType.ItemCheckingOut: r.ItemCheckingOut(p); break;
+                        case SPEventReceiverType.ItemCheckedOut: r.ItemCheckedOut(p); break;
+                        case SPEventReceiverType.ItemUncheckedOut: r.ItemUncheckedOut(p); break;
+                        case SPEventReceiverType.ItemFileMoved: r.ItemFileMoved(p); break;
+                        case SPEventReceiverType.ItemAttachmentAdded: r.ItemAttachmentAdded(p); break;
+                    }
+                }
+                catch (Exception e) when ((int)type >= 10000)
+                {
+                    // After-events run apart from the change, as SharePoint runs them: a failing receiver is logged, the change stands.
+                    System.Diagnostics.Trace.TraceError("Event receiver " + d.Class + " failed on " + type + ": " + e);
                 }
                 if (p.Cancel) throw new SPException(string.IsNullOrEmpty(p.ErrorMessage) ? "The operation was cancelled by an event receiver." : p.ErrorMessage);
             }
@@ -187,7 +195,8 @@ namespace Microsoft.SharePoint
                 UserLoginName = u.LoginName, UserDisplayName = u.Name, UserID = u.ID, SinkData = EventSinkData
             };
             foreach (KeyValuePair<string, object> v in item.Values) e.PropertiesAfter[v.Key] = v.Value;
-            sink.OnEvent(e);
+            try { sink.OnEvent(e); }
+            catch (Exception x) { System.Diagnostics.Trace.TraceError("List event sink " + EventSinkClass + " failed on " + t + ": " + x); }
         }
 
         public override string ToString() { return Title; }
