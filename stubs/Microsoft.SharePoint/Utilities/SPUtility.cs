@@ -160,7 +160,11 @@ namespace Microsoft.SharePoint.Utilities
         public static bool Redirect(string url, SPRedirectFlags flags, HttpContext context, string queryString)
         {
             string target = url;
-            if ((flags & (SPRedirectFlags.RelativeToLayoutsPage | SPRedirectFlags.RelativeToLocalizedLayoutsPage)) != 0) target = "/_layouts/" + url.TrimStart('/');
+            if ((flags & (SPRedirectFlags.RelativeToLayoutsPage | SPRedirectFlags.RelativeToLocalizedLayoutsPage)) != 0)
+            {
+                SPContext c = SPContext.Current;
+                target = (c == null ? "" : c.Web.ServerRelativeUrl.TrimEnd('/')) + "/_layouts/" + url.TrimStart('/');
+            }
             if (!string.IsNullOrEmpty(queryString)) target += (target.Contains("?") ? "&" : "?") + queryString;
             context.Response.Redirect(target, (flags & SPRedirectFlags.DoNotEndResponse) == 0);
             return true;
