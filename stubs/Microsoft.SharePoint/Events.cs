@@ -17,7 +17,6 @@ namespace Microsoft.SharePoint
     }
 
     public enum SPEventReceiverStatus { Continue = 0, CancelNoError = 1, CancelWithError = 2, CancelWithRedirectUrl = 3 }
-    public enum SPEventReceiverSynchronization { Default = 0, Synchronous = 1, Asynchronous = 2 }
 
     public class SPEventReceiverBase
     {
@@ -137,13 +136,11 @@ namespace Microsoft.SharePoint
 
     public class SPEmailMessage
     {
-        readonly Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        public SPEmailMessage() { Attachments = new SPEmailAttachmentCollection(); }
+        public SPEmailMessage() { Attachments = new SPEmailAttachmentCollection(); Headers = new SPEmailHeaderCollection(); }
         public string Sender { get; set; }
-        public string PlainTextBody { get; set; }
         public string HtmlBody { get; set; }
         public SPEmailAttachmentCollection Attachments { get; private set; }
-        public SPEmailHeaderCollection Headers { get { SPEmailHeaderCollection c = new SPEmailHeaderCollection(); foreach (var h in headers) c.Add(new SPEmailHeader { Name = h.Key, Value = h.Value }); return c; } }
+        public SPEmailHeaderCollection Headers { get; private set; }
     }
 
     public class SPEmailHeader { public string Name { get; set; } public string Value { get; set; } }

@@ -32,8 +32,6 @@ namespace Microsoft.SharePoint
         public static bool CatchAccessDeniedException { get; set; }
     }
 
-    public enum SPAuthenticationMode { None = 0, Windows = 1, Forms = 2, Passport = 3 }
-
     /// <summary>The web (and list/item named by the query string's List and ID) of the current HTTP request.</summary>
     public sealed class SPContext
     {

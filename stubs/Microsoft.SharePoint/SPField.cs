@@ -20,10 +20,7 @@ namespace Microsoft.SharePoint
     public enum SPDateTimeFieldFormatType { DateOnly = 0, DateTime = 1 }
     public enum SPChoiceFormatType { Dropdown = 0, RadioButtons = 1 }
     public enum SPNumberFormatTypes { Automatic = 0, NoDecimal = 1, OneDecimal = 2, TwoDecimals = 3, ThreeDecimals = 4, FourDecimals = 5, FiveDecimals = 6 }
-    public enum SPFieldUserSelectionMode { PeopleOnly = 0, PeopleAndGroups = 1 }
-    public enum SPRichTextMode { Compatible = 0, FullHtml = 1, HtmlAsXml = 2, ThemeHtml = 3 }
     public enum SPUrlFieldFormatType { Hyperlink = 0, Image = 1 }
-    public enum SPCalendarType { None = 0, Gregorian = 1 }
 
     public class SPField
     {
@@ -406,7 +403,6 @@ namespace Microsoft.SharePoint
             if (f == null) throw new ArgumentException("Value does not fall within the expected range.");
             return f;
         }
-        public SPField TryGetFieldByStaticName(string name) { return fields.FirstOrDefault(x => string.Equals(x.StaticName, name, StringComparison.OrdinalIgnoreCase)); }
         public bool ContainsField(string name) { return Find(name) != null; }
 
         public string Add(string strDisplayName, SPFieldType type, bool bRequired)
@@ -430,7 +426,6 @@ namespace Microsoft.SharePoint
             FarmStore.Save();
             return field.InternalName;
         }
-        public string AddFieldAsXml(string strSchemaXml) { return Add(SPField.FromXml(this, XElement.Parse(strSchemaXml))); }
         public void Delete(string strName)
         {
             SPField f = Find(strName);
@@ -440,7 +435,4 @@ namespace Microsoft.SharePoint
         }
         public override IEnumerator GetEnumerator() { return fields.ToList().GetEnumerator(); }
     }
-
-    [Flags]
-    public enum SPAddFieldOptions { Default = 0, AddToDefaultContentType = 1, AddToNoContentType = 2, AddToAllContentTypes = 4, AddFieldInternalNameHint = 8, AddFieldToDefaultView = 16, AddFieldCheckDisplayName = 32 }
 }

@@ -70,7 +70,6 @@ namespace Microsoft.SharePoint
 
         public byte[] OpenBinary() { return (byte[])Folder.Files.Items.First(f => f == this).Content.Clone(); }
         public byte[] OpenBinary(SPOpenBinaryOptions options) { return OpenBinary(); }
-        public Stream OpenBinaryStream() { return new MemoryStream(OpenBinary()); }
 
         /// <summary>Replaces the content; in a library with versioning the old content becomes a version.</summary>
         public void SaveBinary(byte[] file) { SaveBinary(file, true); }
@@ -178,7 +177,6 @@ namespace Microsoft.SharePoint
         public int Count { get { return versions.Count; } }
         public SPFileVersion this[int index] { get { return versions[index]; } }
         public SPFileVersion GetVersionFromID(int id) { return versions.FirstOrDefault(v => v.ID == id); }
-        public SPFileVersion GetVersionFromLabel(string label) { return versions.FirstOrDefault(v => v.VersionLabel == label); }
         public void Delete(int index) { versions.RemoveAt(index); FarmStore.Save(); }
         public void DeleteByID(int vid) { versions.RemoveAll(v => v.ID == vid); FarmStore.Save(); }
         public void RestoreByID(int vid) { file.SaveBinary(GetVersionFromID(vid).Content); }

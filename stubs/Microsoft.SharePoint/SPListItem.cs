@@ -251,11 +251,6 @@ namespace Microsoft.SharePoint
         public override IEnumerator GetEnumerator() { return items.ToList().GetEnumerator(); }
     }
 
-    public class SPListItemCollectionPosition
-    {
-        public string PagingInfo { get; private set; }
-    }
-
     public class SPListItemVersion
     {
         internal Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);

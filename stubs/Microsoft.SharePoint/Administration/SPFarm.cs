@@ -71,7 +71,6 @@ namespace Microsoft.SharePoint.Administration
     {
         public SPService() { }
         protected SPService(string name, SPFarm farm) : base(name, farm) { }
-        public string TypeName { get { return GetType().Name; } }
         public SPJobDefinitionCollection JobDefinitions { get; } = new SPJobDefinitionCollection();
         public SPServiceInstanceDependencyCollection Instances { get { return new SPServiceInstanceDependencyCollection(new List<SPServiceInstance> { new SPServiceInstance { Name = Name, Service = this } }); } }
     }
@@ -85,14 +84,6 @@ namespace Microsoft.SharePoint.Administration
     {
         public SPService Service { get; internal set; }
         public SPServer Server { get { return SPServer.Local; } }
-    }
-
-    public class SPServiceInstanceCollection : IEnumerable
-    {
-        readonly List<SPServiceInstance> items;
-        internal SPServiceInstanceCollection(List<SPServiceInstance> items) { this.items = items; }
-        public int Count { get { return items.Count; } }
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
     public class SPServiceInstanceDependencyCollection : IEnumerable
@@ -152,8 +143,6 @@ namespace Microsoft.SharePoint.Administration
         internal string Url;
     }
 
-    public enum AuthenticationMode { None = 0, Windows = 1, Forms = 2, Passport = 3 }
-
     public class SPServerBinding
     {
         public string HostHeader { get; set; }
@@ -163,12 +152,9 @@ namespace Microsoft.SharePoint.Administration
 
     public class SPAlternateUrl
     {
-        public SPAlternateUrl(Uri uri, SPUrlZone zone) { Uri = uri; UrlZone = zone; }
         public Uri Uri { get; private set; }
         public SPUrlZone UrlZone { get; private set; }
     }
-
-    public class SPAlternateUrlCollection : List<SPAlternateUrl> { }
 
     /// <summary>A web application: its URL, its site collections, properties, web.config changes and the IIS folder (Path) of its site.</summary>
     public class SPWebApplication : SPPersistedObject
@@ -311,15 +297,6 @@ namespace Microsoft.SharePoint.Administration
         public string Server { get { return SPServer.Local.Name; } }
     }
 
-    public class SPContentDatabaseCollection : IEnumerable
-    {
-        readonly List<SPContentDatabase> items;
-        internal SPContentDatabaseCollection(List<SPContentDatabase> items) { this.items = items; }
-        public int Count { get { return items.Count; } }
-        public SPContentDatabase this[Guid id] { get { return items.FirstOrDefault(d => d.Id == id); } }
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
-    }
-
     public class SPWebConfigModification
     {
         public enum SPWebConfigModificationType { EnsureChildNode = 0, EnsureAttribute = 1, EnsureSection = 2 }
@@ -344,13 +321,9 @@ namespace Microsoft.SharePoint.Administration
         public SPSolutionOperationResult LastOperationResult { get; internal set; }
         public string LastOperationDetails { get { return LastOperationResult.ToString(); } }
         public Guid SolutionId { get { return Id; } }
-        public void Deploy(DateTime time, bool globalInstallWPPackDlls, Collection<SPWebApplication> webApplications, bool force) { Deployed = true; LastOperationResult = SPSolutionOperationResult.DeploymentSucceeded; FarmStore.Save(); }
-        public void Retract(DateTime time) { Deployed = false; LastOperationResult = SPSolutionOperationResult.RetractionSucceeded; FarmStore.Save(); }
         public override void Delete() { FarmStore.Farm.Solutions.Items.Remove(this); FarmStore.Save(); }
         public SPSolutionLanguagePack GetLanguagePack(uint lcid) { return new SPSolutionLanguagePack { LanguageId = (int)lcid }; }
     }
-
-    public enum SPRunningJobStatus { Initialized = 0, Failed = 1, Succeeded = 2, Aborted = 3, Paused = 4, Scheduled = 5 }
 
     public class SPSolutionLanguagePack { public int LanguageId { get; set; } }
 
@@ -360,7 +333,6 @@ namespace Microsoft.SharePoint.Administration
         public int MinCompatibilityLevel { get; private set; }
         public int MaxCompatibilityLevel { get; private set; }
     }
-    public class SPSolutionLanguagePackCollection : List<SPSolutionLanguagePack> { }
 
     public class SPSolutionCollection : IEnumerable
     {

@@ -66,7 +66,6 @@ namespace Microsoft.SharePoint.Utilities
     public sealed class SPUrlUtility
     {
         public static string CombineUrl(string baseUrlPath, string additionalNodes) { return (baseUrlPath ?? "").TrimEnd('/') + "/" + (additionalNodes ?? "").TrimStart('/'); }
-        public static bool IsUrlFull(string url) { return Uri.IsWellFormedUriString(url, UriKind.Absolute); }
     }
 
     [Flags]
@@ -170,6 +169,4 @@ namespace Microsoft.SharePoint.Utilities
             return true;
         }
     }
-
-    public enum SPDateFormat { DateOnly = 0, DateTime = 1, TimeOnly = 2, ISO8601 = 3, MonthDayOnly = 4, MonthYearOnly = 5, ISO8601Basic = 6, ISO8601Date = 7 }
 }

@@ -10,7 +10,6 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint.WebControls
 {
-    public enum SPControlMode { Invalid = 0, Display = 1, Edit = 2, New = 3 }
 
     public class SPControl : Control
     {
