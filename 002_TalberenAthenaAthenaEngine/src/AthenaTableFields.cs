@@ -45,6 +45,7 @@ namespace Talberen.Athena.AthenaEngine
     public enum UnattendedLogInfo { ID, Message, TimeOfOccurence }
     public enum UserGroupSearchResults { UserGroupName, UserGroupText }
     public enum VisualDataFields { QueryTableInfo, TableList, SqlLayout }
+    public enum SPWriterRunDataColumns { SPSiteURL, SPSiteList }
     public enum XMLWriterRunDataColumns { ResultFilePath }
 
     public enum SQLConstructStage { LeftTableConstruction, LeftTableNullValues }

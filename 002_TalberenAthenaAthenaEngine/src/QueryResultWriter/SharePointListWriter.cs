@@ -1079,6 +1079,54 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
         }
 
         /// <summary>
+        /// Finds the list field each mapped column is written to: the column's expression with every
+        /// character other than a letter, digit or underscore made an underscore, cut to 32
+        /// characters, as the list's field internal names were made. A mapped column without its
+        /// field in the list stops the run.
+        /// </summary>
+        /// <param name="pdtMapperData">Mapper datatable</param>
+        private void ValidateMappedColExistence(System.Data.DataTable pdtMapperData)
+        {
+            Uri spSiteURL = new Uri(this.ResultFileName);
+            using (clientContext = new ClientContext(spSiteURL))
+            {
+                clientContext.Credentials = CredentialCache.DefaultCredentials;
+                if (this.UseWinAuthentication == false)
+                {
+                    clientContext.Credentials = new NetworkCredential(this.UserName, this.Password, this.DomainName);
+                }
+                List spList = clientContext.Web.Lists.GetByTitle(this.ResultDestination);
+                FieldCollection listFields = spList.Fields;
+                clientContext.Load(listFields);
+                clientContext.ExecuteQuery();
+
+                this.mfieldDictionary = new Dictionary<string, string>();
+                string strMissingColumns = string.Empty;
+                foreach (DataRow dataRow in pdtMapperData.Rows)
+                {
+                    string strExpression = dataRow[MapperDataFields.Expression.ToString()].ToString();
+                    string strListColumnName = this.GetValidSPListFieldName(strExpression);
+                    if (strListColumnName.Length > 32)
+                    {
+                        strListColumnName = strListColumnName.Substring(0, 32);
+                    }
+                    if (listFields.Any(x => x.InternalName.Equals(strListColumnName)))
+                    {
+                        this.mfieldDictionary[strListColumnName] = strExpression;
+                    }
+                    else
+                    {
+                        strMissingColumns += (strMissingColumns.Length == 0 ? string.Empty : ", ") + strExpression;
+                    }
+                }
+                if (strMissingColumns.Length > 0)
+                {
+                    throw new ResultWriterException(string.Format(AthenaEngineResource.QR_IDM_ValidateMappedColumn, strMissingColumns));
+                }
+            }
+        }
+
+        /// <summary>
         /// Validates passed fieldname as SP List accpted field name to add in list column. if not it changes as per the
         /// necessary standards
         /// </summary>
