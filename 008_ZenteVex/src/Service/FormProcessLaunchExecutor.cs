@@ -8,7 +8,6 @@ using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.WorkFlow;
 using ZenteVex.Crypto;
-using ZenteVex.Remotable;
 using ZenteVex.Model;
 using ZenteVex.Form;
 using Microsoft.SharePoint;
@@ -1620,7 +1619,7 @@ namespace ZenteVex.Service
         public ServiceExecutorReturn Execute(ServiceExecutorConfig theConfig)
         {
             StartFormProcess();
-            return new ServiceExecutorReturn(ServiceExecutorReturnResult.SUCCESS);
+            return new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
         }
         #endregion
     }
