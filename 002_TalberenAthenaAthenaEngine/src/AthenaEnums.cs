@@ -22,7 +22,7 @@ namespace Talberen.Athena.AthenaEngine
     public enum EshuttleFilePathReplace { BeforeRun, AfterRun, Submit }
     public enum DataOverwriteOptions { Yes, No, NewFile }
     public enum SelectionType { UsingCriteria, RunTime }
-    public enum RowType { Field, DatabaseRow, MapperRow, RunRow }
+    public enum RowType { DatabaseRow, MapperRow, RunRow }
     public enum ProdSvrWarningDialogOptions { ProdSvr_NotDefined, ProdSvr_Warning }
     public enum NumberFormatTypes { Decimal_Comma, Comma_Decimal, Space_Comma, None_Decimal }
     public enum ExcelNoOfRowsWarningOptions { ExcelWriteFail, TruncateData }

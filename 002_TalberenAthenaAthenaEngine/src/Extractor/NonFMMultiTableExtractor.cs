@@ -828,7 +828,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 
             //Initialize mlstWhereClauseInfo
             IEnumerable<FieldDetail> usedFieldList = from e in pobjQueryRunnableData.FieldList.RunTimeListOfFields
-                                                     where e.TypeOfRow == RowType.Field && e.Criteria == true
+                                                     where e.TypeOfRow == RowType.DatabaseRow && e.Criteria == true
                                                      select e;
 
             WhereClauseInfo objTempWhereClause = null;

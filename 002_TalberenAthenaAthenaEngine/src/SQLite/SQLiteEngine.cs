@@ -465,8 +465,7 @@ namespace Talberen.Athena.AthenaEngine.SQLite
                     mobjSQLiteConn.Close();
                 }
             }
-            // Disposes the connection after counting. Any later call on this instance needs a
-            // connection that is still usable, so callers should make this the last query.
+            // Closes the connection after counting; the next read opens it again.
             CloseSQLLiteConnection();
             return returnValue;
         }
@@ -600,7 +599,7 @@ namespace Talberen.Athena.AthenaEngine.SQLite
         }
 
         /// <summary>
-        /// Disposes the connection but keeps the database file on disk.
+        /// Closes the connection and keeps the database file on disk; later reads open it again.
         /// </summary>
         public void CloseSQLLiteConnection()
         {
@@ -610,7 +609,6 @@ namespace Talberen.Athena.AthenaEngine.SQLite
                 {
                     if (mobjSQLiteConn.State == ConnectionState.Open)
                         mobjSQLiteConn.Close();
-                    mobjSQLiteConn.Dispose();
                 }
             }
         }

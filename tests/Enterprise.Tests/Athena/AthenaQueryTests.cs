@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml;
 using Talberen.Athena.AthenaEngine;
 using Talberen.Athena.AthenaEngine.DigitalSignature;
+using Talberen.Athena.AthenaEngine.QBVisualInfo;
 using Talberen.Athena.AthenaEngine.QueryFieldList;
 using Talberen.Athena.AthenaEngine.QueryResultWriter;
 using Talberen.Athena.AthenaEngine.ShuttleQuery;
@@ -34,6 +35,12 @@ namespace Enterprise.Tests.Athena
             kna1.Rows.Add("0000001001", "Lyon Textiles", "FR", "");
             kna1.Rows.Add("0000001002", "Hansa Hamburg", "DE", "");
             kna1.Rows.Add("0000001003", "Main Frankfurt", "DE", "");
+            DataTable vbak = sap.Tables.Add("VBAK");
+            vbak.Columns.Add("VBELN", typeof(string)).MaxLength = 10;
+            vbak.Columns.Add("KUNNR", typeof(string)).MaxLength = 10;
+            vbak.Rows.Add("0000004711", "0000001002");
+            vbak.Rows.Add("0000004712", "0000001001");
+            vbak.Rows.Add("0000004713", "0000001002");
             string sapFile = Path.Combine(_folder, "sap.xml");
             sap.WriteXml(sapFile, XmlWriteMode.WriteSchema);
             Environment.SetEnvironmentVariable("SAP_SYSTEM", sapFile);
@@ -129,6 +136,36 @@ namespace Enterprise.Tests.Athena
             string text = Path.Combine(_folder, "customers-fr.txt");
             Assert.True(NewQuery("FR", ResultWriterType.Text, text).Run(Connector()));
             Assert.Equal(new[] { "KUNNR;NAME1", "0000001001;Lyon Textiles" }, File.ReadAllLines(text));
+        }
+
+        [Fact]
+        public void JoinRunStagesBothTablesAndWritesTheMatchingPairs()
+        {
+            string xml = Path.Combine(_folder, "orders.xml");
+            AthenaQuery query = NewQuery("DE", ResultWriterType.XML, xml);
+            query.MobjRunInfo.SqlQueryText = "SELECT KNA1~KUNNR, KNA1~NAME1, VBAK~VBELN FROM KNA1 INNER JOIN VBAK ON KNA1~KUNNR = VBAK~KUNNR";
+            query.MobjRunInfo.IsSingleTableQuery = false;
+            query.MobjRunInfo.TablesUsed = "KNA1,VBAK";
+            FieldDetail order = Field("VBELN", 10, true);
+            order.TableActualName = order.TableDisplayName = "VBAK";
+            query.MobjFieldList.ListOfFields.Add(order);
+            query.MobjFieldList.PopulateMapperDataTable(query.MdtMapperData);
+            query.MobjVisualInfo.ListOfJoin = new System.Collections.Generic.List<TableJoinInfo>
+            {
+                new TableJoinInfo
+                {
+                    LeftTableName = "KNA1", LeftTableAliasName = "KNA1", LeftFieldName = "KUNNR", FullyQualifiedLeftFieldName = "KNA1.KUNNR", LeftFieldSize = 10,
+                    RightTableName = "VBAK", RightTableAliasName = "VBAK", RightFieldName = "KUNNR", FullyQualifiedRightFieldName = "VBAK.KUNNR", RightFieldSize = 10,
+                    JoinType = JoinTypeEngine.Inner, Operator = Operator.EQ
+                }
+            };
+
+            Assert.True(query.Run(Connector()));
+
+            DataSet written = new DataSet();
+            written.ReadXml(xml);
+            Assert.Equal(new[] { "0000004711", "0000004713" },
+                written.Tables[0].Rows.Cast<DataRow>().Select(r => (string)r["VBAK.VBELN"]).OrderBy(v => v).ToArray());
         }
 
         [Fact]
