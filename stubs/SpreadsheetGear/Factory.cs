@@ -131,11 +131,10 @@ namespace SpreadsheetGear
         public byte[] SaveToMemory(FileFormat format)
         {
             if (_book.Worksheets.Count == 0) _book.Worksheets.Add("Sheet1");
-            using (MemoryStream stream = new MemoryStream())
-            {
-                _book.SaveAs(stream);
-                return stream.ToArray();
-            }
+            // Not disposed: ClosedXML keeps the stream it last saved to and reads it on the next save.
+            MemoryStream stream = new MemoryStream();
+            _book.SaveAs(stream);
+            return stream.ToArray();
         }
     }
 

@@ -169,6 +169,27 @@ namespace Enterprise.Tests.Athena
         }
 
         [Fact]
+        public void SpreadsheetRunFillsTheMappedColumnsFromTheStartRow()
+        {
+            AthenaQuery query = NewQuery("DE", ResultWriterType.ExcelSpreadSheet, Path.Combine(_folder, "customers.xlsx"));
+            ExcelSpreadSheet sheet = (ExcelSpreadSheet)query.MobjResultWriter;
+            sheet.ResultDestination = "Customers";
+            sheet.StartRow = 2;
+            query.MdtMapperData.Rows[0][MapperDataFields.MappedColumn.ToString()] = "A";
+            query.MdtMapperData.Rows[1][MapperDataFields.MappedColumn.ToString()] = "B";
+
+            Assert.True(query.Run(Connector()));
+
+            using (var book = new ClosedXML.Excel.XLWorkbook(new MemoryStream(sheet.DataSourceStream)))
+            {
+                var customers = book.Worksheet("Customers");
+                Assert.Equal(new[] { "Becker Berlin", "Hansa Hamburg", "Main Frankfurt" },
+                    Enumerable.Range(2, 3).Select(row => customers.Cell(row, 2).GetString()).ToArray());
+                Assert.True(customers.Cell(1, 1).IsEmpty());
+            }
+        }
+
+        [Fact]
         public void LicensedRecordCapLimitsTheRowsExtracted()
         {
             string xml = Path.Combine(_folder, "capped.xml");
