@@ -67,10 +67,15 @@ namespace Talberen.Common.SapConnectorApi
         public CallingProduct enuCallingProduct { get; set; }
         public AdvanceProperties AdvanceProperties { get; private set; }
 
-        /// <summary>Data dictionary language key: the first letter of the logon language.</summary>
+        /// <summary>One-letter data dictionary language key of the logon language (EN gives E, DE gives D, ES gives S).</summary>
         public string DefaultLanguage
         {
-            get { return string.IsNullOrEmpty(Language) ? "E" : Language.Substring(0, 1).ToUpperInvariant(); }
+            get
+            {
+                if (string.IsNullOrEmpty(Language)) return "E";
+                string language = Language.ToUpperInvariant();
+                return language == "ES" ? "S" : language.Substring(0, 1);
+            }
         }
 
         public R3Connection SapConnectionObj { get; private set; }
