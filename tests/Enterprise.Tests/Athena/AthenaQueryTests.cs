@@ -126,8 +126,14 @@ namespace Enterprise.Tests.Athena
         [Fact]
         public void RunWritesTheRowsMeetingTheConditionToXmlAndText()
         {
+            // As the host does: the query file is opened, then run.
+            string file = Path.Combine(_folder, "customers.xml");
             string xml = Path.Combine(_folder, "customers-de.xml");
-            Assert.True(NewQuery("DE", ResultWriterType.XML, xml).Run(Connector()));
+            NewQuery("DE", ResultWriterType.XML, xml).Save(file);
+            Signatures.SigningXML(file);
+            AthenaQuery opened = new AthenaQuery(AppEdition.querySHUTTLE);
+            opened.Open(file);
+            Assert.True(opened.Run(Connector()));
             DataSet written = new DataSet();
             written.ReadXml(xml);
             Assert.Equal(new[] { "Becker Berlin", "Hansa Hamburg", "Main Frankfurt" },
