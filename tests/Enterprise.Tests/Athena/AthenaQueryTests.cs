@@ -15,8 +15,8 @@ using Xunit;
 namespace Enterprise.Tests.Athena
 {
     /// <summary>
-    /// The query engine as its host drives it: a query on table KNA1 of the SAP stand-in, saved,
-    /// opened and run into the XML and text writers.
+    /// The query engine as its host drives it: queries on tables KNA1 and VBAK of the SAP stand-in,
+    /// saved, opened and run into the XML, text and spreadsheet writers.
     /// </summary>
     public class AthenaQueryTests : IDisposable
     {
