@@ -540,6 +540,7 @@ namespace BrineRio.Description
             queryDataTypes.Add(QSDataTypes.Double, "s:double");
             queryDataTypes.Add(QSDataTypes.Int32, "s:int");
             queryDataTypes.Add(QSDataTypes.String, "s:string");
+            // The engine has no separate text type; a field without a type is sent as a string.
             queryDataTypes.Add(QSDataTypes.None, "s:string");
             queryDataTypes.Add(QSDataTypes.Time, "s:time");
             return queryDataTypes;
