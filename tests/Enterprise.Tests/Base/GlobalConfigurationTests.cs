@@ -1,5 +1,7 @@
 using System.IO;
 using Xunit;
+using System.Xml;
+using ZenteVex.SVConfig;
 using ZenteVex.SVCore;
 
 namespace Enterprise.Tests.Base
@@ -37,6 +39,25 @@ namespace Enterprise.Tests.Base
             Assert.Same(configuration, GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(path));
             configuration.Invalidate();
             Assert.Equal("http://127.0.0.1:8080/", GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(path).GetValue("LocalUrl"));
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void ConfiguratorSavesTheGlobalConfigurationToItsFileWithABackup()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "zentevex-" + Path.GetRandomFileName() + ".config");
+            WriteConfig(path, "http://127.0.0.1/", "plain");
+            SVConfiguration svConfig = new SVConfiguration(GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(path));
+
+            XmlDocument doc = svConfig.LoadZenteVexConfig();
+            ((XmlElement)doc.SelectSingleNode("/configuration/appSettings/add[@key='LocalUrl']")).SetAttribute("value", "http://127.0.0.1:8080/");
+            svConfig.UpdateZenteVexConfig(doc);
+
+            string[] backups = Directory.GetFiles(Path.GetDirectoryName(path), Path.GetFileName(path) + ".*.zentevex");
+            Assert.Single(backups);
+            Assert.Contains("value=\"http://127.0.0.1/\"", File.ReadAllText(backups[0]));
+            Assert.Equal("http://127.0.0.1:8080/", GlobalConfigurationImpl.LoadFromFile(path).GetValue("LocalUrl"));
+            File.Delete(backups[0]);
             File.Delete(path);
         }
     }
