@@ -30,7 +30,26 @@ namespace ZenteVex.SVCore
             AfterProcess                =    1,
             DuringProcess               =   2,
             AfterAndDuringProcess       =   3
-        }        
+        }
+
+        /// <summary>
+        /// Process status codes as WFPROCESS.Status and ProcessView.ProcessStatusCode hold them
+        /// (the workflow engine's WFProcessState values).
+        /// </summary>
+        public enum ProcessStatus : short
+        {
+            Running                     =   2
+        }
+
+        /// <summary>
+        /// The status codes a process ends with when approved or rejected, used to find the last
+        /// process of either kind.
+        /// </summary>
+        public enum ProcessType : short
+        {
+            ApprovalProcess             =   5,
+            RejectionProcess            =   6
+        }
     }
 
 }
