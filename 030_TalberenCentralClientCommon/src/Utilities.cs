@@ -252,7 +252,12 @@ namespace Talberen.Central.Client.Common
         /// The high
         /// </summary>
         [System.ComponentModel.Description("High")]
-        High = 3
+        High = 3,
+        // Names of the same levels used by the policy bit mask (1, 2, 4) and as the default.
+        Normal = NotDefined,
+        Trial = Low,
+        Test = Medium,
+        Production = High
     }
 
     /// <summary>
@@ -265,7 +270,16 @@ namespace Talberen.Central.Client.Common
         [System.ComponentModel.Description("14.0.0.0")]
         V14 = 2,
         [System.ComponentModel.Description("15.0.0.0")]
-        V15 = 3
+        V15 = 3,
+        SP2013Client = 4,
+        SPOnline = 5,
+        WSS = 6,
+        Generic = 0,
+        SharePoint2007 = V12,
+        SharePoint2010 = V14,
+        SP2010 = V14,
+        SharePoint2013 = V15,
+        SP2013 = V15
     }
 
     /// <summary>
@@ -294,6 +308,33 @@ namespace Talberen.Central.Client.Common
         V105 = 7,
         [System.ComponentModel.Description("10.6")]
         V106 = 8,
+        V108 = 9,
+        V10_0 = V100,
+        V10_1 = V101,
+        V10_2 = V102,
+        V10_3 = V103,
+        V10_3_1 = V1031,
+        V1032 = V1031,
+        V10_4 = V104,
+        V10_5 = V105,
+        V10_6 = V106,
+        // Servers older than 10.0.
+        SV30 = -9,
+        V5_0 = -8,
+        V5_0_1_6 = -7,
+        SERVERV6 = -6,
+        V6_x = SERVERV6,
+        Version2009 = -5,
+        // The first server release of a feature.
+        ExecutionAttachments = V103,
+        PublishUrl = V104,
+        Enterprise = V105,
+        MultiTenant = V106,
+        Version2014SP1 = 10,
+        // SharePoint generations of the Central site.
+        SPNONE = -20,
+        SHAREPOINTVERSION2007 = -19,
+        SHAREPOINT_2019ONLINE = 11,
     }
 
     /// <summary>
@@ -417,7 +458,11 @@ namespace Talberen.Central.Client.Common
         /// <summary>
         /// Gets non-Production value
         /// </summary>
-        NonProduction = 3
+        NonProduction = 3,
+        Offline = 4,
+        Non_Production = NonProduction,
+        Productive = Production,
+        NonProductive = NonProduction
     }
 
     /// <summary>

@@ -14,6 +14,8 @@ namespace Microsoft.SharePoint.Client
 
         public ClientRuntimeContext Context { get; private set; }
 
+        internal readonly List<Func<object, object>> Retrievals = new List<Func<object, object>>();
+
         /// <summary>Run by ExecuteQuery for a loaded object: reads it from the server, throwing a ServerException when it does not exist.</summary>
         protected internal virtual void Retrieve()
         {
@@ -41,6 +43,11 @@ namespace Microsoft.SharePoint.Client
         protected internal override void Retrieve()
         {
             items = new List<T>(ReadItems());
+            foreach (Func<object, object> retrieval in Retrievals)
+            {
+                var selected = retrieval(this) as IEnumerable<T>;
+                if (selected != null) items = new List<T>(selected);
+            }
         }
 
         private List<T> Items

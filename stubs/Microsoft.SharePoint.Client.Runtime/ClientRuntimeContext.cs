@@ -24,10 +24,16 @@ namespace Microsoft.SharePoint.Client
 
         public ICredentials Credentials { get; set; }
 
-        /// <summary>Queues the retrieval of the object; the named properties are read from the model on use.</summary>
+        /// <summary>Queues the retrieval of the object; the named properties are read from the model on use.
+        /// A retrieval that filters a collection (c => c.Where(...)) keeps only the members it selects.</summary>
         public void Load<T>(T clientObject, params Expression<Func<T, object>>[] retrievals) where T : ClientObject
         {
             if (clientObject == null) throw new ArgumentNullException("clientObject");
+            foreach (Expression<Func<T, object>> retrieval in retrievals)
+            {
+                Func<T, object> select = retrieval.Compile();
+                clientObject.Retrievals.Add(o => select((T)o));
+            }
             Pending.Add(clientObject.Retrieve);
         }
 

@@ -11,7 +11,6 @@ using Talberen.Central.Components;
 using System.Data;
 using Microsoft.SharePoint.Client;
 using System.Xml;
-using HubKey.Net.FrontPageRPC;
 using Talberen.Central.WebProxy;
 using BrineRio.ClientTools.WcfProxies;
 using System.IO;
@@ -369,12 +368,12 @@ namespace Talberen.Central.Client
         public void UploadDocument(string localZipPath)
         {
             IAuthentication objSession = Authentication;
-            SharePointProxy spProxy = new SharePointProxy(objSession);            
-            string strFolderToUploadFile = CommonFunctions.CombineUrl(objSession.ApplicationUrl.ToString(), "CENTRALZipFiles");
+            SharePointAdapter spProxy = new SharePointAdapter(objSession);            
+            string strFolderToUploadFile = Talberen.Central.Utilities.CommonFunctions.CombineUrl(objSession.ApplicationUrl.ToString(), "CENTRALZipFiles");
             // The file name is the current local tick count, e.g. "<ticks>.zip". Two uploads in
             // the same tick get the same name, and the replace argument lets the second overwrite
             // the first.
-            string strServerUrl = CommonFunctions.CombineUrl(strFolderToUploadFile, DateTime.Now.Ticks.ToString() + ".zip");
+            string strServerUrl = Talberen.Central.Utilities.CommonFunctions.CombineUrl(strFolderToUploadFile, DateTime.Now.Ticks.ToString() + ".zip");
             Dictionary<string, object> mdictDocProps = new Dictionary<string, object>();
             string pstrReplaceDocument = "1";
             mdictDocProps.Add("Title", "");
@@ -722,7 +721,7 @@ namespace Talberen.Central.Client
                         // The author check is an exact match after escape-sequence conversion,
                         // ignoring case. The creator and reviewer checks below use containment
                         // instead.
-                        bool isCurrentUserAuthor = CommonFunctions.RemoveEscSeqs(authorForInput).Equals(strCurrentUser, StringComparison.InvariantCultureIgnoreCase);
+                        bool isCurrentUserAuthor = Talberen.Central.Utilities.CommonFunctions.RemoveEscSeqs(authorForInput).Equals(strCurrentUser, StringComparison.InvariantCultureIgnoreCase);
                         if (runnerIsRequired || !isCurrentUserAuthor || runLaterScheduled)
                         {
                             versioningAllowed = false;
@@ -847,7 +846,7 @@ namespace Talberen.Central.Client
             {
                 string strFormattedUserId = userID.Split(';')[0];
 
-                return CommonFunctions.GetFullUserName(strFormattedUserId, (IWindowsAuthentication)this.Authentication);
+                return Talberen.Central.Utilities.CommonFunctions.GetFullUserName(strFormattedUserId, (IWindowsAuthentication)this.Authentication);
 
             }
             catch (Exception ex)
@@ -911,7 +910,7 @@ namespace Talberen.Central.Client
         {
             try
             {
-                return CommonFunctions.CheckWorkFlowInProgress(pstrFileName, (IWindowsAuthentication)Authentication);
+                return Talberen.Central.Utilities.CommonFunctions.CheckWorkFlowInProgress(pstrFileName, (IWindowsAuthentication)Authentication);
             }
             catch (Exception ex)
             {
@@ -944,7 +943,7 @@ namespace Talberen.Central.Client
             {
                 // Values are appended as given, without encoding. The Guids use their default
                 // hyphenated form.
-                string runLaterWebService = CommonFunctions.CombineUrl(this.Authentication.ApplicationUrl.ToString(), "_layouts/Talberen.eShuttle/RunLaterOnServer.aspx");
+                string runLaterWebService = Talberen.Central.Utilities.CommonFunctions.CombineUrl(this.Authentication.ApplicationUrl.ToString(), "_layouts/Talberen.eShuttle/RunLaterOnServer.aspx");
                 runLaterWebService = runLaterWebService + "?fileURL=" + fileUrl + "&FileUniqueID=" + fileGuid + "&ListID=" + docLibGuid;
                 return runLaterWebService;
             }
@@ -1048,7 +1047,7 @@ namespace Talberen.Central.Client
                 bool blnRetVal = false;
                 // The web service proxy is created and disposed per call. Its URL is built from
                 // the application URL, and its credentials come from the Windows authentication.
-                using (WSFiles.WSFiles objWSFiles = new WSFiles.WSFiles() { Credentials = ((IWindowsAuthentication)this.Authentication).ClientCredentials, Url = Utils.CombineUrl(this.Authentication.ApplicationUrl.ToString(), WSUrl.FileService) })
+                using (WSFiles.WSFiles objWSFiles = new WSFiles.WSFiles() { Credentials = ((IWindowsAuthentication)this.Authentication).ClientCredentials, Url = Talberen.Central.Utilities.CommonFunctions.CombineUrl(this.Authentication.ApplicationUrl.ToString(), WSUrl.FileService) })
                 {
                     blnRetVal = objWSFiles.UpdateUploadedFileAccessInformation(Authentication.ApplicationUrl.ToString(), Authentication.UserName, pstrFileURL, pblnCanCheckOut, pblnIsFileCheckedOut);
                 }
@@ -1069,12 +1068,12 @@ namespace Talberen.Central.Client
         }
         #endregion
 
-        public bool IsElvotraServerConiguredTx()
+        public bool IsWinshutleServerConiguredTx()
         {
             try
             {
                 SiteConfigurationAdapter proxy = new SiteConfigurationAdapter(this.Authentication);
-                return proxy.IsElvotraServerConiguredTx();
+                return proxy.IsWinshutleServerConiguredTx();
             }
             catch (Exception ex)
             {
@@ -1084,12 +1083,12 @@ namespace Talberen.Central.Client
 
         }
 
-        public bool IsElvotraServerConiguredQs()
+        public bool IsWinshutleServerConiguredQs()
         {
             try
             {
                 SiteConfigurationAdapter proxy = new SiteConfigurationAdapter(this.Authentication);
-                return proxy.IsElvotraServerConiguredQs();
+                return proxy.IsWinshutleServerConiguredQs();
             }
             catch (Exception ex)
             {

@@ -44,7 +44,7 @@ namespace Talberen.Central.Client
 
             // The reader is created over the full table, so mapping sees every row; an empty table
             // yields an empty sequence.
-            iEnumFeature = Mapper.Map<IDataReader, IEnumerable<ClientFeature>>(dt.CreateDataReader());
+            iEnumFeature = Helpers.Global.MapRows<ClientFeature>(dt.CreateDataReader());
             return iEnumFeature;
         }
 
@@ -64,7 +64,7 @@ namespace Talberen.Central.Client
 
             DataTable dt = clientfeatureservice.GetAuthorizationTable();
 
-            objAuthFields = Mapper.Map<IDataReader, IEnumerable<AuthorizationFields>>(dt.CreateDataReader());
+            objAuthFields = Helpers.Global.MapRows<AuthorizationFields>(dt.CreateDataReader());
             return objAuthFields;
 
         }

@@ -8,7 +8,6 @@ using Talberen.Central.Utilities;
 using System.Reflection;
 using System.ServiceModel;
 using System.Security.Cryptography;
-using Talberen.Central.WSUser;
 using Talberen.Central.Documents;
 using log4net;
 

@@ -38,7 +38,7 @@ namespace Talberen.Central.Client
             IEnumerable<SapServerConfiguration> iEnumSapServers = new List<SapServerConfiguration>();
             ConfigurationService sapSrviceConfigurationList = new ConfigurationService(mauthentication);
             DataTable dt = sapSrviceConfigurationList.GetSAPServers();
-            iEnumSapServers = Mapper.Map<IDataReader, IEnumerable<SapServerConfiguration>>(dt.CreateDataReader());
+            iEnumSapServers = Helpers.Global.MapRows<SapServerConfiguration>(dt.CreateDataReader());
 
             log.Debug("Exiting.");
             return iEnumSapServers;
@@ -76,7 +76,7 @@ namespace Talberen.Central.Client
             DataTable dt = sapSrviceConfigurationList.GetUserSAPCredentials(((IAuthentication)mauthentication).UserName);
           
 
-            iEnumSapCredential = Mapper.Map<IDataReader, IEnumerable<SapCredential>>(dt.CreateDataReader());
+            iEnumSapCredential = Helpers.Global.MapRows<SapCredential>(dt.CreateDataReader());
 
             log.Debug("Exiting.");
             return iEnumSapCredential;
@@ -100,7 +100,7 @@ namespace Talberen.Central.Client
             DataTable dt = objerun.GetUsersOfRoleHavingRoleAndCredential(server.SystemId, server.Client);
             if (dt != null)
             {
-                iEnumPostUsers = Mapper.Map<IDataReader, IEnumerable<User>>(dt.CreateDataReader());
+                iEnumPostUsers = Helpers.Global.MapRows<User>(dt.CreateDataReader());
             }
             log.Debug("Exiting.");
             return iEnumPostUsers;

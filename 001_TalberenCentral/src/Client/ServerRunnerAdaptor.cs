@@ -38,7 +38,7 @@ namespace Talberen.Central.Client
             ConfigurationService sapSrviceConfigurationList = new ConfigurationService(mauthentication);
 
             DataTable dt = sapSrviceConfigurationList.GetSAPServers();
-            iEnumSapServers = Mapper.Map<IDataReader, IEnumerable<SapServerConfiguration>>(dt.CreateDataReader());
+            iEnumSapServers = Helpers.Global.MapRows<SapServerConfiguration>(dt.CreateDataReader());
 
             log.Debug("Exiting.");
             return iEnumSapServers;
@@ -78,7 +78,7 @@ namespace Talberen.Central.Client
             // Credentials are looked up by the user name of the authentication this adaptor was
             // built with, not by any value the caller passes in.
             DataTable dt = sapSrviceConfigurationList.GetUserSAPCredentials(((IAuthentication)mauthentication).UserName);
-            iEnumSapCredential = Mapper.Map<IDataReader, IEnumerable<SapCredential>>(dt.CreateDataReader());
+            iEnumSapCredential = Helpers.Global.MapRows<SapCredential>(dt.CreateDataReader());
 
             log.Debug("Exiting.");
             return iEnumSapCredential;

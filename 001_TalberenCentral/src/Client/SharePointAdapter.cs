@@ -137,7 +137,7 @@ namespace Talberen.Central.Client
             // DocumentLibrary members.
             DataTable dtLibraries = spProxy.GetDocumentLibararies(mauthentication.ApplicationUrl.ToString());
             IEnumerable<DocumentLibrary> lstLibraryes = new List<DocumentLibrary>();
-            lstLibraryes = AutoMapper.Mapper.Map<IDataReader, IEnumerable<DocumentLibrary>>(dtLibraries.CreateDataReader());
+            lstLibraryes = Helpers.Global.MapRows<DocumentLibrary>(dtLibraries.CreateDataReader());
             return lstLibraryes;
         }
 

@@ -63,7 +63,7 @@ namespace Talberen.Central.Client
                 objLoggeInUser.ServerVersion = CommonFunctions.PopulateServerVerion(strServerVersion);
 
                 DataTable dtUserRole = dsAuthent.Tables["UserRoles"];
-                IEnumerable<Role> lstUserRoles = AutoMapper.Mapper.Map<IDataReader, IEnumerable<Role>>(dtUserRole.CreateDataReader());
+                IEnumerable<Role> lstUserRoles = Helpers.Global.MapRows<Role>(dtUserRole.CreateDataReader());
                 objLoggeInUser.RoleCollection = (IEnumerable<IRole>)lstUserRoles;
 
                 //Check SharePoint version and get the Appropriate ISPProxy object SPClient/SPRpc
@@ -354,6 +354,21 @@ namespace Talberen.Central.Client
         {
             Preference objPreferences = new Preference();
             return objPreferences;
+        }
+
+        /// <summary>
+        /// The BrineRio server configured for the product ("TRANSACTION" or "QUERY"); null when
+        /// none is configured.
+        /// </summary>
+        internal IServerConfiguration GetServerConfiguration(string productName)
+        {
+            ConfigurationService objConfigService = new ConfigurationService(mauthentication);
+            string strConfigurationUrl = productName.Equals(Product.QUERY, StringComparison.InvariantCultureIgnoreCase)
+                ? objConfigService.GetQSServerRunnerConfiguration()
+                : objConfigService.GetTxServerRunnerConfiguration();
+            if (string.IsNullOrEmpty(strConfigurationUrl))
+                return null;
+            return new ServerConfiguration { ConfigurationUrl = strConfigurationUrl };
         }
 
         /// <summary>

@@ -77,7 +77,7 @@ namespace Talberen.Central.Client
 
             if (dt != null)
             {
-                iEnumTask = Mapper.Map<IDataReader, IEnumerable<Task>>(dt.CreateDataReader());
+                iEnumTask = Helpers.Global.MapRows<Task>(dt.CreateDataReader());
             }
 
             return iEnumTask;

@@ -460,7 +460,8 @@ namespace Talberen.Central.Components
             ZipFile = 512,
             QueryInputFiles = 1024,
             MultipleQueryFile = 2048,
-            WorkflowPackages = 4096
+            WorkflowPackages = 4096,
+            WorkflowDoc = WorkflowPackages
 
         }
 

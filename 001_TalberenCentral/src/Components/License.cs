@@ -442,7 +442,8 @@ namespace Talberen.Central.Components
             QsRunnerAddIn2010 = 21,
             Direct = 30,
             Workflow = 40,
-            others = 50
+            others = 50,
+            None = -1
         }
         public enum EnuCallingProduct
         {

@@ -105,6 +105,25 @@ namespace Talberen.Central.Components
 
         }
 
+        private DataTable GetSAPServers()
+        {
+            try
+            {
+                objLog.Debug("CENTRAL: Get the SAP servers Started");
+                IWindowsAuthentication authentication = null;
+
+                ConfigurationService objConfigService = new ConfigurationService(authentication);
+                DataTable dtblSAPServers = objConfigService.GetSAPServers();
+                objLog.Debug("CENTRAL: Get the SAP servers Success");
+                return dtblSAPServers;
+            }
+            catch (Exception ex)
+            {
+                objLog.Error("CENTRAL: " + ex.Message, ex);
+                throw new BubbleUiException(ex.Message, ex);
+            }
+        }
+
         private DataTable GetUserSAPCredentials()
         {
             try

@@ -75,6 +75,15 @@ namespace Talberen.Central.Components
             return dtResult;
         }
 
+        /// <summary>
+        /// The server runner rows (ProductID, SERVERRUNNERURL) configured on the site.
+        /// </summary>
+        private DataTable GetServerRunnerConfig()
+        {
+            ConfigurationService objConfigService = new ConfigurationService(mAthentication);
+            return objConfigService.GetServerRunnerConfiguration();
+        }
+
         public void ShowManageTimerJobs()
         {
         }

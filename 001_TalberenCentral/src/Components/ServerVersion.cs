@@ -18,6 +18,14 @@ namespace Talberen.Central.Components
         /// "0.1" or "10" do not.
         /// </summary>
         private const string SupportedServerVersions = ",10.0,10.1,10.2,10.3,";
+
+        /// <summary>
+        /// Server versions by their minor number (10.2, 10.3, 10.6), for comparison with
+        /// License.ServerVersion.
+        /// </summary>
+        public const EnumServerVersion Version2 = EnumServerVersion.V102;
+        public const EnumServerVersion Version3 = EnumServerVersion.V103;
+        public const EnumServerVersion Version6 = EnumServerVersion.V106;
         private static readonly ILog objLog = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         /// <summary>
         /// Get the server version.

@@ -11,11 +11,7 @@ using Talberen.Central.Utilities;
 using Talberen.Central.WebProxy;
 using Talberen.Central.Components;
 using System.IO;
-using Talberen.Central.ServerLogic;
 using log4net;
-using Talberen.Central.ServerLogic.LightSpeed;
-using Talberen.Central.Server.Utils;
-using Talberen.Central.MS;
 
 namespace Talberen.Central.Documents
 {

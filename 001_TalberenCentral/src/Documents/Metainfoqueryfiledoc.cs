@@ -6,10 +6,8 @@ using System.IO;
 using Talberen.Central.WebProxy;
 using Talberen.Central.Utilities;
 using Talberen.Central.Components;
-using Talberen.Central.MS;
 using log4net;
 using Talberen.Central.Client.Common;
-using Talberen.Central.ServerLogic.LightSpeed;
 
 
 namespace Talberen.Central.Documents

@@ -7,7 +7,6 @@ using Talberen.Central.WebProxy;
 using Talberen.Central.Utilities;
 using Talberen.Central.Components;
 using System.IO;
-using Talberen.Central.MS;
 using Talberen.Central.Client.Common;
 
 

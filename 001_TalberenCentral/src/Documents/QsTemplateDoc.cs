@@ -6,7 +6,6 @@ using System.Reflection;
 using Talberen.Central.Client.Common;
 
 using Talberen.Central.Components;
-using Talberen.Central.Configuration;
 
 using Talberen.Central.Utilities;
 using Talberen.Central.WebProxy;

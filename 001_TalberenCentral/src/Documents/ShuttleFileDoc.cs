@@ -12,7 +12,7 @@ using Talberen.Central.Utilities;
 using Talberen.Central.WebProxy;
 
 using Talberen.Central.Components;
-using Talberen.Central.Components.Roles;
+using static Talberen.Central.Components.Roles;
 using EnuFileType = Talberen.Central.Components.DocLib.EnuFileType;
 
 using log4net;
@@ -730,6 +730,12 @@ namespace Talberen.Central.Documents
                 objLog.Error("CENTRAL: " + objException.Message, objException);
                 throw new BubbleUiException(objException.Message, objException);
             }
+        }
+
+        public override EnuStepToDoAfterPublish Publish()
+        {
+            objLog.Debug("CENTRAL:Inside  Publish ");
+            return EnuStepToDoAfterPublish.KeepLocalFileOpen;
         }
 
         /// <summary>

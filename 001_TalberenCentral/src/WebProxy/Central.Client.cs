@@ -341,20 +341,13 @@ namespace Talberen.Central.Client
     using System.Text;
     using System.ServiceModel;
     using System.ComponentModel;
-    using Talberen.Central.Client.HubListService;
     using Talberen.Central.Utilities;
     using System.Net;
     using log4net;
     using System.Reflection;
     using Talberen.Central.Client.Helpers;
-    using Talberen.Central.Client.Services;
     using Talberen.Central.Client.Common;
-    using Talberen.Central.Client.WSUserProfile;
     using Talberen.Central.Client.WSWorkflow;
-    using Talberen.Central.Client.WSCoreFunctions;
-    using Talberen.Central.Client.WSFeatureList;
-    using Talberen.Central.Client.WSClientActivation;
-    using Talberen.Central.Client.WSActivationService;
     using System.Data.SqlClient;
     using System.Data;
     using BrineRio.ClientTools.WcfProxies;
@@ -376,9 +369,7 @@ namespace Talberen.Central.Client
     using System.Linq;
     using System.Text;
     using Talberen.Central.Utilities;
-    using Talberen.Central.Client.Services;
     using Talberen.Central.Client.Common;
-    using Talberen.Central.Client.WSCoreFunctions;
 
     public class ClientFeature : IClientFeature
     {

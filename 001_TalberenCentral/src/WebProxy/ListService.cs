@@ -271,7 +271,7 @@ namespace Talberen.Central.WebProxy
                 using (WSFiles objWsFiles = new WSFiles())
                 {
                     objWsFiles.Credentials = authentication.ClientCredentials;
-                    objWsFiles.Url = Utils.CombineUrl(authentication.ApplicationUrl.ToString(), WSUrl.FileService);
+                    objWsFiles.Url = CommonFunctions.CombineUrl(authentication.ApplicationUrl.ToString(), WSUrl.FileService);
 
                     XmlNode objQueryOptions = objWsFiles.GetFileList(listDisplayName, pstrFolderUrl, authentication.ApplicationUrl.ToString());
                     XmlNodeReader objXmlReader = new XmlNodeReader(objQueryOptions);
@@ -305,7 +305,7 @@ namespace Talberen.Central.WebProxy
                 using (WSFiles objWsFiles = new WSFiles())
                 {
                     objWsFiles.Credentials = mAuthentication.ClientCredentials;
-                    objWsFiles.Url = Utils.CombineUrl(mAuthentication.ApplicationUrl.ToString(), WSUrl.FileService);
+                    objWsFiles.Url = CommonFunctions.CombineUrl(mAuthentication.ApplicationUrl.ToString(), WSUrl.FileService);
 
                     objTable = objWsFiles.GetTasksList(mAuthentication.ApplicationUrl.ToString(), pstrUserName);
 
@@ -413,7 +413,7 @@ namespace Talberen.Central.WebProxy
                 if (this._viewSvc == null)
                 {
                     this._viewSvc = new Views();
-                    _viewSvc.Url = Utils.CombineUrl(_siteUrl, WSUrl.ViewService);
+                    _viewSvc.Url = CommonFunctions.CombineUrl(_siteUrl, WSUrl.ViewService);
                     _viewSvc.Credentials = winAuth.ClientCredentials;
                 }
                 objLog.Debug("CENTRAL: Get View Service Success" );
@@ -436,7 +436,7 @@ namespace Talberen.Central.WebProxy
                 if (this._listSvc == null)
                 {
                     _listSvc = new Lists();
-                    _listSvc.Url = Utils.CombineUrl(_siteUrl, WSUrl.ListService);
+                    _listSvc.Url = CommonFunctions.CombineUrl(_siteUrl, WSUrl.ListService);
                     _listSvc.Credentials = winAuth.ClientCredentials;
                 }
                 objLog.Debug("CENTRAL: Get List Service Success" );

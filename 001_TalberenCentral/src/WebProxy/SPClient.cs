@@ -416,6 +416,30 @@ namespace Talberen.Central.WebProxy
         /// <summary>
         /// Get Document Libraries
         /// </summary>
+        public DataTable GetDocumentLibararies(string pstrWebURL)
+        {
+            try
+            {
+                objLog.Debug("CENTRAL: GetDocumentLibararies . parameter pstrWebURL: " + pstrWebURL);
+                using (ClientContext ctx = new ClientContext(pstrWebURL))
+                {
+                    ctx.Credentials = mAuthentication.ClientCredentials;
+                    Web website = ctx.Web;
+                    ListCollection lists = website.Lists;
+                    ctx.Load(website, website1 => website1.ServerRelativeUrl);
+                    ctx.Load(lists, libraries => libraries.Where(list => list.BaseType == BaseType.DocumentLibrary && !list.Hidden));
+                    ctx.ExecuteQuery();
+                    objLog.Debug("CENTRAL: GetDocumentLibararies Success. ");
+                    return FillDataTable(lists, website.ServerRelativeUrl);
+                }
+            }
+            catch (System.Exception ex)
+            {
+                objLog.Error("CENTRAL :" + ex.Message, ex);
+                throw new BubbleUiException(ex.Message, ex);
+            }
+        }
+
 
         private DataTable FillDataTable(ListCollection pcollList, string pstrwebServerRelativeURL)
         {

@@ -250,7 +250,7 @@ namespace Talberen.Central.WebProxy
                 using (Client.WSFiles.WSFiles _fileSvc = new Client.WSFiles.WSFiles())
                 {
                     _fileSvc.Credentials = mAuthentication.ClientCredentials;
-                    _fileSvc.Url = Utils.CombineUrl(mAuthentication.ApplicationUrl.ToString(), WSUrl.FileService);     //user might have selected another site to connect, so get the recent value to base url
+                    _fileSvc.Url = Talberen.Central.Utilities.CommonFunctions.CombineUrl(mAuthentication.ApplicationUrl.ToString(), WSUrl.FileService);     //user might have selected another site to connect, so get the recent value to base url
                     dtFilemetaInfo = _fileSvc.GetFileMataInfo(mAuthentication.ApplicationUrl.ToString(), documentUrl);
                     foreach (DataRow drow in dtFilemetaInfo.Rows)
                     {
@@ -371,7 +371,7 @@ namespace Talberen.Central.WebProxy
                 using (Client.WSFiles.WSFiles _fileSvc = new Client.WSFiles.WSFiles())
                 {
                     _fileSvc.Credentials = mAuthentication.ClientCredentials;
-                    _fileSvc.Url = Utils.CombineUrl(mAuthentication.ApplicationUrl.ToString(), WSUrl.FileService);
+                    _fileSvc.Url = Talberen.Central.Utilities.CommonFunctions.CombineUrl(mAuthentication.ApplicationUrl.ToString(), WSUrl.FileService);
                     resultDataTable = _fileSvc.GetDoclib(pstrWebURL);
 
                     resultDataTable.Columns[0].ColumnName = "Title";
@@ -402,7 +402,7 @@ namespace Talberen.Central.WebProxy
                 if (_viewSvc == null)
                 {
                     _viewSvc = new SPViewRef.Views();
-                    _viewSvc.Url = Utils.CombineUrl(_siteUrl, WSUrl.ViewService);
+                    _viewSvc.Url = Talberen.Central.Utilities.CommonFunctions.CombineUrl(_siteUrl, WSUrl.ViewService);
                     _viewSvc.Credentials = mAuthentication.ClientCredentials;
                 }
                 objLog.Debug("CENTRAL: Get View Service Success");
@@ -422,7 +422,7 @@ namespace Talberen.Central.WebProxy
                 if (_listSvc == null)
                 {
                     _listSvc = new SPListRef.Lists();
-                    _listSvc.Url = Utils.CombineUrl(_siteUrl, WSUrl.ListService);
+                    _listSvc.Url = Talberen.Central.Utilities.CommonFunctions.CombineUrl(_siteUrl, WSUrl.ListService);
                     _listSvc.Credentials = mAuthentication.ClientCredentials;
                 }
                 objLog.Debug("CENTRAL: Get List Service Success");

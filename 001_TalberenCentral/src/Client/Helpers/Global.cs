@@ -14,25 +14,31 @@ namespace Talberen.Central.Client.Helpers
     /// </summary>
     public static class Global
     {
+        private static bool mblnMapped;
+
         /// <summary>
         /// Sql configuration Model mapper
         /// </summary>
         public static void AutoMap()
         {
-            // Maps are registered only when the static mapper holds none, so repeated calls do not
-            // add duplicates; if any map was registered elsewhere first, none of these are added.
-            if (Mapper.GetAllTypeMaps().Count() == 0)
+            // The static mapper is configured once, through Initialize; repeated calls add nothing.
+            if (!mblnMapped)
             {
+                mblnMapped = true;
+                Mapper.Initialize(cfg => {
                 ///Role
-                Mapper.CreateMap<IDataReader, Role>().ForMember(dest => dest.RoleName, opt => opt.MapFrom(src => src["DisplayName"]));
+                cfg.CreateMap<IDataReader, Role>().ForMember(dest => dest.RoleName, opt => opt.MapFrom(src => src["DisplayName"])).
+                    ForAllOtherMembers(opt => opt.ReadByName());
                 ///User
-                Mapper.CreateMap<IDataReader, User>().ForMember(dest => dest.Name, opt => opt.MapFrom(src => src["CREATEDBY"]));
+                cfg.CreateMap<IDataReader, User>().ForMember(dest => dest.Name, opt => opt.MapFrom(src => src["CREATEDBY"])).
+                    ForAllOtherMembers(opt => opt.ReadByName());
                 ///Document Libraries
-                Mapper.CreateMap<IDataReader, DocumentLibrary>().ForMember(dest => dest.ServerRelativeUrl, opt => opt.MapFrom(src => src["Url"]));
+                cfg.CreateMap<IDataReader, DocumentLibrary>().ForMember(dest => dest.ServerRelativeUrl, opt => opt.MapFrom(src => src["Url"])).
+                    ForAllOtherMembers(opt => opt.ReadByName());
                 ///Document Libraries Content Types
-                Mapper.CreateMap<IDataReader, IEnumerable<ContentType>>().ForMember(dest => dest, opt => opt.MapFrom(src => src["ContentTypes"].ToString().Split(';').OfType<ContentType>().ToList()));
+                cfg.CreateMap<IDataReader, IEnumerable<ContentType>>().ConvertUsing(src => src["ContentTypes"].ToString().Split(';').OfType<ContentType>().ToList());
                 ///Task informnation
-                Mapper.CreateMap<IDataReader, Task>().
+                cfg.CreateMap<IDataReader, Task>().
                     ForMember(dest => dest.Status, opt => opt.MapFrom(src => src["ows_Status"])).
                     ForMember(dest => dest.Title, opt => opt.MapFrom(src => src["ows_Title"])).
                     ForMember(dest => dest.PercentComplete, opt => opt.MapFrom(src => src["ows_PercentComplete"])).
@@ -40,10 +46,11 @@ namespace Talberen.Central.Client.Helpers
                     ForMember(dest => dest.UniqueId, opt => opt.MapFrom(src => src["ows_UniqueId"])).
                     ForMember(dest => dest.CreatedDate, opt => opt.MapFrom(src => src["ows_Created Date"])).
                     ForMember(dest => dest.WorkflowLink, opt => opt.MapFrom(src => src["ows_WorkflowLink"])).
-                    ForMember(dest => dest.Id, opt => opt.MapFrom(src => src["ows_Id"]));
+                    ForMember(dest => dest.Id, opt => opt.MapFrom(src => src["ows_Id"])).
+                    ForAllOtherMembers(opt => opt.ReadByName());
                               
                 //Sap Configuration
-                Mapper.CreateMap<IDataReader, SapServerConfiguration>().
+                cfg.CreateMap<IDataReader, SapServerConfiguration>().
                     ForMember(dest => dest.Client, opt => opt.MapFrom(src => src["Client"])).
                     ForMember(dest => dest.SystemId, opt => opt.MapFrom(src => src["SystemId"])).
                     ForMember(dest => dest.SapServerConfigurationId, opt => opt.MapFrom(src => src["ID"])).
@@ -62,11 +69,12 @@ namespace Talberen.Central.Client.Helpers
                     ForMember(dest => dest.SncMyName, opt => opt.MapFrom(src => src["SNCMyName"])).
                     ForMember(dest => dest.SncQop, opt => opt.MapFrom(src => src["SNCQop"])).
                     ForMember(dest => dest.EpLogonUsing, opt => opt.MapFrom(src => src["EPLogonUsing"])).
-                    ForMember(dest => dest.ServerTypeId, opt => opt.MapFrom(src => src["ServerTypeId"]));
+                    ForMember(dest => dest.ServerTypeId, opt => opt.MapFrom(src => src["ServerTypeId"])).
+                    ForAllOtherMembers(opt => opt.ReadByName());
                  
 
                 //SAP users
-                Mapper.CreateMap<IDataReader, SapCredential>().
+                cfg.CreateMap<IDataReader, SapCredential>().
                      ForMember(dest => dest.Password, opt => opt.MapFrom(src => src["PASSWORD"])).
                      ForMember(dest => dest.SapServer, opt => opt.MapFrom(src => src["SAPSERVER"])).
                      ForMember(dest => dest.ServerType, opt => opt.MapFrom(src => src["SERVERTYPE"])).
@@ -75,33 +83,38 @@ namespace Talberen.Central.Client.Helpers
                      ForMember(dest => dest.SystemId, opt => opt.MapFrom(src => src["SYSTEMID"])).
                      ForMember(dest => dest.Client, opt => opt.MapFrom(src => src["CLIENT"])).
                      ForMember(dest => dest.UserLoginName, opt => opt.MapFrom(src => src["USERNAME"])).
-                     ForMember(dest => dest.ConnectionString, opt => opt.MapFrom(src => src["CONNECTIONSTRING"]));
+                     ForMember(dest => dest.ConnectionString, opt => opt.MapFrom(src => src["CONNECTIONSTRING"])).
+                    ForAllOtherMembers(opt => opt.ReadByName());
                 
  
                 //Feature flag
-                Mapper.CreateMap<IDataReader, ClientFeature>().
+                cfg.CreateMap<IDataReader, ClientFeature>().
                     ForMember(dest => dest.ClientFeatureMasterId, opt => opt.MapFrom(src => src["CLIENTFEATUREID"])).
                     ForMember(dest => dest.Category, opt => opt.MapFrom(src => src["CATEGORY"])).
                     ForMember(dest => dest.ControlledByServer, opt => opt.MapFrom(src => src["CONTROLLEDBYSERVER"])).
                     ForMember(dest => dest.DefaultValue, opt => opt.MapFrom(src => src["DEFAULTVALUE"])).
-                    ForMember(dest => dest.FeatureKey, opt => opt.MapFrom(src => src["FEATUREKEY"]));
+                    ForMember(dest => dest.FeatureKey, opt => opt.MapFrom(src => src["FEATUREKEY"])).
+                    ForAllOtherMembers(opt => opt.ReadByName());
 
                 //Authorization object
-                Mapper.CreateMap<IDataReader, AuthorizationFields>().
+                cfg.CreateMap<IDataReader, AuthorizationFields>().
                     ForMember(dest => dest.TableName, opt => opt.MapFrom(src => src["TABLENAME"])).
                     ForMember(dest => dest.ObjectName, opt => opt.MapFrom(src => src["OBJECTNAME"])).
                     ForMember(dest => dest.FieldName, opt => opt.MapFrom(src => src["FIELDNAME"])).
                     ForMember(dest => dest.FieldText, opt => opt.MapFrom(src => src["FIELDTEXT"])).
-                    ForMember(dest => dest.AuthoText, opt => opt.MapFrom(src => src["AUTHOTEXT"]));
+                    ForMember(dest => dest.AuthoText, opt => opt.MapFrom(src => src["AUTHOTEXT"])).
+                    ForAllOtherMembers(opt => opt.ReadByName());
 
                 ///Default Options Map related object
-                Mapper.CreateMap<IDataReader, Default>().
+                cfg.CreateMap<IDataReader, Default>().
                     ForMember(dest => dest.Type, opt => opt.MapFrom(src => src["Type"])).
                     ForMember(dest => dest.Url, opt => opt.MapFrom(src => src["Url"])).
                     ForMember(dest => dest.ParentLibId, opt => opt.MapFrom(src => src["ParentLibId"])).
-                    ForMember(dest => dest.ParentLibTitle, opt => opt.MapFrom(src => src["ParentLibTitle"]));
+                    ForMember(dest => dest.ParentLibTitle, opt => opt.MapFrom(src => src["ParentLibTitle"])).
+                    ForAllOtherMembers(opt => opt.ReadByName());
 
                
+                });
             }
         }
 
@@ -109,12 +122,46 @@ namespace Talberen.Central.Client.Helpers
         /// Extension helper for member configuration: maps the destination to true when the named
         /// column holds text of at least one character, false when it is an empty string.
         /// </summary>
-        public static void ReadAsBoolean(this IMemberConfigurationExpression<IDataReader> opt, string fieldName)
+        public static void ReadAsBoolean<TDestination, TMember>(this IMemberConfigurationExpression<IDataReader, TDestination, TMember> opt, string fieldName)
         {
             // The column is looked up by name on every row, so a missing column throws from
             // GetOrdinal; GetString throws on a database null rather than yielding false, so such
             // rows must store an empty string instead. Example: "ABC" gives true, "" gives false.
             opt.MapFrom(reader => reader.GetString(reader.GetOrdinal(fieldName)).Length > 0);
+        }
+
+        /// <summary>
+        /// Maps a destination member from the reader column of the same name (case ignored), as
+        /// the mapper did for readers before it left them to a separate package; a missing column
+        /// or a database null gives null.
+        /// </summary>
+        public static void ReadByName<TDestination>(this IMemberConfigurationExpression<IDataReader, TDestination, object> opt)
+        {
+            string name = opt.DestinationMember.Name;
+            opt.MapFrom(reader => ReadColumn(reader, name));
+        }
+
+        private static object ReadColumn(IDataReader reader, string name)
+        {
+            for (int i = 0; i < reader.FieldCount; i++)
+            {
+                if (string.Equals(reader.GetName(i), name, StringComparison.OrdinalIgnoreCase))
+                    return reader.IsDBNull(i) ? null : reader.GetValue(i);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Maps each row of the reader with the reader's map for T.
+        /// </summary>
+        public static IEnumerable<T> MapRows<T>(IDataReader reader)
+        {
+            List<T> rows = new List<T>();
+            while (reader.Read())
+            {
+                rows.Add(Mapper.Map<IDataReader, T>(reader));
+            }
+            return rows;
         }
     }
 }
