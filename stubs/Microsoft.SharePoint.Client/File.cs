@@ -43,6 +43,16 @@ namespace Microsoft.SharePoint.Client
             get { return Find() != null; }
         }
 
+        /// <summary>The user the file is checked out to; null when it is not checked out.</summary>
+        public User CheckedOutByUser
+        {
+            get
+            {
+                string login = Model.CheckedOutBy;
+                return login == null ? null : new User(web, login);
+            }
+        }
+
         public ListItem ListItemAllFields
         {
             get

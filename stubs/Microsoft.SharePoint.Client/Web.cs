@@ -73,15 +73,17 @@ namespace Microsoft.SharePoint.Client
     public class User : ClientObject
     {
         private readonly Web web;
+        private readonly string loginName;
 
-        internal User(Web web) : base(web.Context)
+        internal User(Web web, string loginName = null) : base(web.Context)
         {
             this.web = web;
+            this.loginName = loginName;
         }
 
         private FarmUser Model
         {
-            get { return web.Model.EnsureUser(web.ClientContext.LoginName); }
+            get { return web.Model.EnsureUser(loginName ?? web.ClientContext.LoginName); }
         }
 
         public string LoginName

@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using CentralContext = Talberen.Central.Client.CentralContext;
+using WindowsAuthentication = Talberen.Central.Client.WindowsAuthentication;
+using Talberen.Central.Components;
+using Xunit;
+
+namespace Enterprise.Tests.Central
+{
+    /// <summary>The Central site stand-in on WebHost, over a site held by the SharePoint client object model stand-in.</summary>
+    public sealed class CentralSite : IDisposable
+    {
+        public readonly SiteHost Host;
+        public readonly string Url;
+
+        public CentralSite()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "central-" + Path.GetRandomFileName());
+            CopyFolder(Path.Combine(SiteHost.RootBin, "../stubs/CentralSite/site"), root);
+            string farm = Path.Combine(root, "clientfarm.xml");
+            Environment.SetEnvironmentVariable("SHAREPOINT_CLIENT_FARM", farm);
+            Host = new SiteHost(root, "CentralSite.dll", "Microsoft.SharePoint.Client.dll", "Microsoft.SharePoint.Client.Runtime.dll");
+            Url = "http://127.0.0.1:" + Host.Port;
+            File.WriteAllText(farm, $@"<Farm><Web Url=""{Url}"" Title=""Central"">
+  <List Title=""Shuttle Files"" Url=""ShuttleFiles"" BaseType=""DocumentLibrary""><ContentType>ShuttleFileDoc</ContentType>
+    <Field InternalName=""Title"" Type=""Text""/><Field InternalName=""Reviewer"" Type=""User""/></List>
+  <List Title=""Run Logs"" Url=""Lists/RunLogs"" BaseType=""GenericList""/></Web></Farm>");
+        }
+
+        static void CopyFolder(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string folder in Directory.GetDirectories(from))
+                CopyFolder(folder, Path.Combine(to, Path.GetFileName(folder)));
+        }
+
+        public void Dispose()
+        {
+            Host.Dispose();
+        }
+    }
+
+    public class CentralTests : IClassFixture<CentralSite>
+    {
+        readonly CentralSite site;
+
+        public CentralTests(CentralSite site)
+        {
+            this.site = site;
+        }
+
+        [Fact]
+        public void SignInIsRefusedWhenTheLicenceServiceGrantsNoSeat()
+        {
+            License.Instance.SetProductInfo("Workflow", License.EnuCallingApp.Workflow, "10.8");
+            Connection.Instance.SiteUrl = site.Url;
+            string connection = Connection.Instance.GetEshuttleCredentialString("CENTRAL\\ann", "secret");
+
+            Assert.False(Connection.Instance.Open(connection, true));
+            Assert.Equal(string.Empty, Connection.Instance.UserName ?? string.Empty);
+        }
+
+        [Fact]
+        public void DocumentSavedToALibraryComesBackWithItsMetadata()
+        {
+            var context = new CentralContext();
+            context.Login(new WindowsAuthentication
+            {
+                ApplicationUrl = new Uri(site.Url),
+                UserName = "CENTRAL\\ann",
+                ClientCredentials = new NetworkCredential("ann", "secret", "CENTRAL")
+            }, 1001);
+            Assert.Equal(new[] { "Shuttle Files" }, context.GetDocumentLibraries().Select(library => library.Title));
+
+            string local = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".txr");
+            File.WriteAllText(local, "MM01 vendor master");
+            string documentUrl = site.Url + "/ShuttleFiles/vendor.txr";
+            context.SaveDocument(documentUrl, local, new Dictionary<string, object>(), Guid.Empty, "Shuttle Files");
+            context.SetDocumentMetaInfo(documentUrl, new Dictionary<string, object> { { "Title", "Vendor master upload" }, { "Unknown", "x" } });
+
+            Dictionary<string, object> metadata = context.GetDocumentMetaInfo(documentUrl);
+            Assert.Equal("Vendor master upload", metadata["Title"]);
+            Assert.Equal("/ShuttleFiles/vendor.txr", metadata["FileRef"]);
+            Assert.False(metadata.ContainsKey("Unknown"));
+        }
+    }
+}
