@@ -13,10 +13,7 @@ using System.Reflection;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 
-using Talberen.Solution.DataAccess;
-using ZenteVex.Feature.VisioProcessRepository;
 using ZenteVex.Core;
-using ZenteVex.Interface;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.View;
@@ -153,7 +150,7 @@ namespace ZenteVex.Service
 		public ServiceExecutorReturn Execute(ServiceExecutorConfig theConfig)
 		{
 			this.StartProcess();
-            return new ServiceExecutorReturn(ServiceExecutorReturnResult.EXECUTOR_RESULT_OKAY);
+            return new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 		}
 	}
 }

@@ -6,11 +6,8 @@ using System.Security.Principal;
 using System.Reflection;
 using System.Resources;
 using Microsoft.SharePoint;
-using SVCore;
 using ZenteVex.Core;
 using ZenteVex.SVCore;
-using ZenteVex.SVNameGen;
-using ZenteVex.Exceptions;
 using ZenteVex.PluginHelper;
 using ZenteVex.Form;
 using ZenteVex.SharePoint.Impl;
@@ -404,7 +401,7 @@ namespace ZenteVex.Service
 			ProcessExpiredForm();
 
 			trace_logger.Info("Exit");
-			return new ServiceExecutorReturn(ServiceExecutorReturnResult.Success);
+			return new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 		}
 		#endregion
 	}

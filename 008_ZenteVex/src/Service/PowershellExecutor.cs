@@ -16,10 +16,7 @@ using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls;
 using System.Reflection;
 
-using Talberen.Solution.DataAccess;
-using ZenteVex.Feature.VisioProcessRepository;
 using ZenteVex.Core;
-using ZenteVex.Interface;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.Plugin;
@@ -279,7 +276,7 @@ namespace ZenteVex.Service
                     }
                 }
 
-                retValue = new ServiceExecutorReturn(ServiceExecutorReturnResult.EXECUTOR_RESULT_OKAY);
+                retValue = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
             }
             catch (Exception ex)
             {

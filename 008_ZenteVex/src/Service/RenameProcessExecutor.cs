@@ -9,7 +9,6 @@ using System.Resources;
 using ZenteVex.Core;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
-using ZenteVex.Workflow.Configuration;
 using ZenteVex.WorkFlow;
 
 using Microsoft.SharePoint;
@@ -117,7 +116,7 @@ namespace ZenteVex.Service
                         }
                     }
 
-                    result = new ServiceExecutorReturn(ServiceExecutorReturnResult.Success);
+                    result = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
                 }
             }
             catch (Exception ex)
