@@ -1116,7 +1116,8 @@ namespace Talberen.Central.Client
 
         public string PublishWebService(IScriptPublish scriptPublish)
         {
-            throw new NotImplementedException();
+            BrineRioProxy proxy = new BrineRioProxy(this.Authentication);
+            return proxy.PublishWebService(scriptPublish);
         }
 
 
@@ -1137,7 +1138,8 @@ namespace Talberen.Central.Client
 
         public IWorkflowTasks GetItemWorkflowAndTasks(string fileUrl)
         {
-            throw new NotImplementedException();
+            WorkflowAdaptor proxy = new WorkflowAdaptor(this.Authentication);
+            return proxy.GetItemWorkflowAndTasks(fileUrl);
         }
 
         public bool UrlExist(string strUrl)

@@ -1,20 +1,26 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using CentralContext = Talberen.Central.Client.CentralContext;
 using WindowsAuthentication = Talberen.Central.Client.WindowsAuthentication;
+using BrineRio.ClientTools.WcfProxies.MetaServiceReference;
 using Talberen.Central.Components;
+using ScriptPublish = Talberen.Central.Client.ScriptPublish;
 using Xunit;
 
 namespace Enterprise.Tests.Central
 {
-    /// <summary>The Central site stand-in on WebHost, over a site held by the SharePoint client object model stand-in.</summary>
+    /// <summary>The Central site stand-in on WebHost, over a site held by the SharePoint client object model stand-in,
+    /// with the BrineRio server stand-in configured as the site's transaction server.</summary>
     public sealed class CentralSite : IDisposable
     {
         public readonly SiteHost Host;
         public readonly string Url;
+        public readonly string BrineRioUrl;
+        readonly Process brineRio;
 
         public CentralSite()
         {
@@ -24,10 +30,19 @@ namespace Enterprise.Tests.Central
             Environment.SetEnvironmentVariable("SHAREPOINT_CLIENT_FARM", farm);
             Host = new SiteHost(root, "CentralSite.dll", "Microsoft.SharePoint.Client.dll", "Microsoft.SharePoint.Client.Runtime.dll");
             Url = "http://127.0.0.1:" + Host.Port;
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            brineRio = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(SiteHost.RootBin, "BrineRioServer.exe")}\" --port {port} --store \"{Path.Combine(root, "brinerio")}\"")
+            { UseShellExecute = false, RedirectStandardOutput = true });
+            brineRio.StandardOutput.ReadLine();
+            BrineRioUrl = $"http://127.0.0.1:{port}/BrineRio";
             File.WriteAllText(farm, $@"<Farm><Web Url=""{Url}"" Title=""Central"">
   <List Title=""Shuttle Files"" Url=""ShuttleFiles"" BaseType=""DocumentLibrary""><ContentType>ShuttleFileDoc</ContentType>
     <Field InternalName=""Title"" Type=""Text""/><Field InternalName=""Reviewer"" Type=""User""/></List>
-  <List Title=""Run Logs"" Url=""Lists/RunLogs"" BaseType=""GenericList""/></Web></Farm>");
+  <List Title=""Server Runner Configuration"" Url=""Lists/ServerRunnerConfiguration"" BaseType=""GenericList"" Hidden=""true"">
+    <Item Id=""1""><Value Name=""ProductID"">1001</Value><Value Name=""SERVERRUNNERURL"">{BrineRioUrl}</Value></Item></List></Web></Farm>");
         }
 
         static void CopyFolder(string from, string to)
@@ -42,6 +57,7 @@ namespace Enterprise.Tests.Central
         public void Dispose()
         {
             Host.Dispose();
+            try { brineRio.Kill(); } catch (InvalidOperationException) { }
         }
     }
 
@@ -65,8 +81,7 @@ namespace Enterprise.Tests.Central
             Assert.Equal(string.Empty, Connection.Instance.UserName ?? string.Empty);
         }
 
-        [Fact]
-        public void DocumentSavedToALibraryComesBackWithItsMetadata()
+        CentralContext SignIn()
         {
             var context = new CentralContext();
             context.Login(new WindowsAuthentication
@@ -75,6 +90,13 @@ namespace Enterprise.Tests.Central
                 UserName = "CENTRAL\\ann",
                 ClientCredentials = new NetworkCredential("ann", "secret", "CENTRAL")
             }, 1001);
+            return context;
+        }
+
+        [Fact]
+        public void DocumentSavedToALibraryComesBackWithItsMetadata()
+        {
+            CentralContext context = SignIn();
             Assert.Equal(new[] { "Shuttle Files" }, context.GetDocumentLibraries().Select(library => library.Title));
 
             string local = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".txr");
@@ -87,6 +109,24 @@ namespace Enterprise.Tests.Central
             Assert.Equal("Vendor master upload", metadata["Title"]);
             Assert.Equal("/ShuttleFiles/vendor.txr", metadata["FileRef"]);
             Assert.False(metadata.ContainsKey("Unknown"));
+        }
+    
+        [Fact]
+        public void TransactionScriptPublishedToTheSiteServerIsListedThere()
+        {
+            CentralContext context = SignIn();
+            var script = new ScriptPublish
+            {
+                ProductName = "TRANSACTION", ServiceName = "VendorCreate", ServiceDescription = "Creates vendors",
+                SapSystem = "PRD", SapClient = "100", FilePath = "vendor.txr", FileStream = new byte[] { 1, 2, 3 }
+            };
+
+            Assert.Equal(site.BrineRioUrl + "/Services/VendorCreate.svc?wsdl", context.PublishWebService(script));
+            PublishedServiceData[] published = context.GetMetaServiceObject(ProductEnum.Transaction)
+                .GetSpecificServices(new[] { new ServiceSearchInfo { ServiceName = "VendorCreate", ProductId = ProductEnum.Transaction } });
+            Assert.Equal("Creates vendors", Assert.Single(published).ServiceDescription);
+            // Without overwrite, a second publish of the same name is refused.
+            Assert.ThrowsAny<Exception>(() => context.PublishWebService(script));
         }
     }
 }
