@@ -35,7 +35,6 @@ using SPListItemCollection = Microsoft.SharePoint.SPListItemCollection ;
 
 using SPQuery = Microsoft.SharePoint.SPQuery ;
 
-using UrlBuilder = ZenteVex.SVCore.UrlBuilder ;
 
 using Evaluator = ZenteVex.WorkFlow.Eval.Evaluator ;
 using EvalSPField = ZenteVex.WorkFlow.Eval.EvalSPField ;

@@ -2,7 +2,6 @@ using System;
 
 
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Workflow;
 using ZenteVex.PluginHelper;
 using System.IO;
 using System.Xml;

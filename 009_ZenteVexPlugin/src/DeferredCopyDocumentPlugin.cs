@@ -2,7 +2,6 @@ using System;
 
 using System.Web;
 using System.Security.Principal;
-using Microsoft.SharePoint.Workflow;
 
 using Microsoft.SharePoint;
 

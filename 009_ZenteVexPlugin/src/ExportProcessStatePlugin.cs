@@ -6,7 +6,6 @@ using ZenteVex.SVCore;
 using ZenteVex.PluginHelper;
 
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls;
 
 using System.Xml;

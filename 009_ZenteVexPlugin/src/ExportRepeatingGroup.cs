@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Security;
 using System.Collections;
 using System.Xml;
 using ZenteVex.PluginHelper;

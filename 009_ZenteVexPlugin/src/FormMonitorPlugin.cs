@@ -6,7 +6,6 @@ using System.IO;
 using System.Xml;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.WebControls;
 using Thinktecture.Tools.Web.Services.DynamicProxy;
 using ZenteVex.PluginHelper;

@@ -14,7 +14,6 @@ using Microsoft.SharePoint;
 using ZenteVex.SVCore;
 using ZenteVex.WorkFlow.Eval;
 using ZenteVex.PluginHelper;
-using Microsoft.SharePoint.SoapServer;
 using SPSite = Microsoft.SharePoint.SPSite;
 
 namespace ZenteVex.Plugin

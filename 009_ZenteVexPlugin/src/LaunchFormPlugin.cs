@@ -13,7 +13,6 @@ using Thinktecture.Tools.Web.Services.DynamicProxy;
 using System.Data.SqlClient;
 using System.Data.Odbc;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Workflow;
 
 using ZenteVex.SVCore;
 using ZenteVex.PluginHelper;

@@ -9,7 +9,6 @@ using System.Reflection;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 
 using ZenteVex.SVCore;
 using ZenteVex.PluginHelper;

@@ -16,7 +16,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using System.Resources;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Administration;
 

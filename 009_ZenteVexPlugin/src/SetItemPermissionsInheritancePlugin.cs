@@ -6,7 +6,6 @@ using System.Security.Principal;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 
 using ZenteVex.PluginHelper;
 using ZenteVex.Service;

@@ -7,7 +7,6 @@ using System.Linq;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 
 using ZenteVex.PluginHelper;
 using ZenteVex.Service;

@@ -5,7 +5,6 @@ using System.Reflection;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls;
 
 using ZenteVex.SVCore;

@@ -11,6 +11,17 @@ using System.Web.Services.Description;
 using System.Web.Services.Protocols;
 using Microsoft.CSharp;
 
+namespace Thinktecture.Tools.Web.Services
+{
+    /// <summary>The client generated from the WSDL does not compile.</summary>
+    public class DynamicCompilationException : Exception
+    {
+        public DynamicCompilationException(string message) : base(message)
+        {
+        }
+    }
+}
+
 namespace Thinktecture.Tools.Web.Services.DynamicProxy
 {
     /// <summary>Rewrites the generated client source before it is compiled.</summary>
@@ -141,7 +152,7 @@ namespace Thinktecture.Tools.Web.Services.DynamicProxy
             }
             CompilerResults results = provider.CompileAssemblyFromSource(options, code);
             if (results.Errors.HasErrors)
-                throw new InvalidOperationException("The client for " + Wsdl + " does not compile: " + results.Errors[0]);
+                throw new DynamicCompilationException("The client for " + Wsdl + " does not compile: " + results.Errors[0]);
             return results.CompiledAssembly;
         }
     }
