@@ -44,15 +44,28 @@ namespace Enterprise.Tests.Engine
                 + "</appSettings></configuration>");
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
             {
-                key.SetValue("CurrentVersion", "5");
-                using (RegistryKey version = key.CreateSubKey("5"))
+                previousVersion = key.GetValue("CurrentVersion");
+                key.SetValue("CurrentVersion", Version);
+                using (RegistryKey version = key.CreateSubKey(Version))
                     version.SetValue("ConfigFile0", config);
             }
             GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
         }
 
+        const string Version = "engine-tests";
+        readonly object previousVersion;
+
         public void Dispose()
         {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
+            {
+                key.DeleteSubKeyTree(Version, false);
+                if (previousVersion != null)
+                    key.SetValue("CurrentVersion", previousVersion);
+                else
+                    key.DeleteValue("CurrentVersion", false);
+            }
+            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
             Directory.Delete(folder, true);
         }
 
