@@ -1,0 +1,123 @@
+// Stand-in for Chilkat.MailMan: sends through SMTP and reads a POP3 mailbox with MailKit.
+using System;
+using System.Collections.Generic;
+using System.Net;
+using MailKit.Net.Pop3;
+using MailKit.Net.Smtp;
+using MailKit.Security;
+
+namespace Chilkat
+{
+    public class MailMan
+    {
+        public string SmtpHost { get; set; }
+        public int SmtpPort { get; set; } = 25;
+        public string SmtpUsername { get; set; }
+        public string SmtpPassword { get; set; }
+        public string SmtpLoginDomain { get; set; }
+        public string SmtpAuthMethod { get; set; }
+        public string MailHost { get; set; }
+        public int MailPort { get; set; } = 110;
+        public bool PopSsl { get; set; }
+        public string PopUsername { get; set; }
+        public string PopPassword { get; set; }
+        public bool ImmediateDelete { get; set; }
+        public string LastErrorText { get; private set; }
+
+        /// <summary>The stand-in carries no licensing of its own.</summary>
+        public bool UnlockComponent(string theCode)
+        {
+            return true;
+        }
+
+        public bool SendEmail(Email theEmail)
+        {
+            try
+            {
+                using (SmtpClient client = new SmtpClient())
+                {
+                    client.Connect(SmtpHost, SmtpPort, SecureSocketOptions.Auto);
+                    if (!string.IsNullOrEmpty(SmtpUsername))
+                    {
+                        client.Authenticate(new NetworkCredential(SmtpUsername, SmtpPassword, SmtpLoginDomain));
+                    }
+                    client.Send(theEmail.ToMimeMessage());
+                    client.Disconnect(true);
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                LastErrorText = e.ToString();
+                return false;
+            }
+        }
+
+        /// <summary>Each send opens its own connection, so there is nothing left open.</summary>
+        public bool CloseSmtpConnection()
+        {
+            return true;
+        }
+
+        private Pop3Client OpenPop3()
+        {
+            Pop3Client client = new Pop3Client();
+            client.Connect(MailHost, MailPort, PopSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.None);
+            client.Authenticate(PopUsername, PopPassword);
+            return client;
+        }
+
+        /// <summary>All messages of the mailbox; null when it cannot be read.</summary>
+        public EmailBundle TransferMail()
+        {
+            try
+            {
+                using (Pop3Client client = OpenPop3())
+                {
+                    EmailBundle bundle = new EmailBundle();
+                    IList<string> uids = client.GetMessageUids();
+                    for (int i = 0; i < client.Count; i++)
+                    {
+                        bundle.Add(new Email(client.GetMessage(i), uids[i]));
+                    }
+                    if (ImmediateDelete && client.Count > 0)
+                    {
+                        client.DeleteMessages(0, client.Count);
+                    }
+                    client.Disconnect(true);
+                    return bundle;
+                }
+            }
+            catch (Exception e)
+            {
+                LastErrorText = e.ToString();
+                return null;
+            }
+        }
+
+        public bool DeleteMultiple(StringArray theUidls)
+        {
+            try
+            {
+                using (Pop3Client client = OpenPop3())
+                {
+                    IList<string> uids = client.GetMessageUids();
+                    for (int i = 0; i < uids.Count; i++)
+                    {
+                        if (theUidls.Contains(uids[i]))
+                        {
+                            client.DeleteMessage(i);
+                        }
+                    }
+                    client.Disconnect(true);
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                LastErrorText = e.ToString();
+                return false;
+            }
+        }
+    }
+}
