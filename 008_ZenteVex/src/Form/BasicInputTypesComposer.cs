@@ -3,7 +3,7 @@ using System.Reflection;
 using System.Xml;
 using System.Xml.Serialization;
 using ZenteVex.SVCore;
-using SVRemotable;
+using ZenteVex.SVRemotable;
 
 namespace ZenteVex.Form
 {

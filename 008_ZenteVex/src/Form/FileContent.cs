@@ -10,7 +10,7 @@ using ZenteVex.Package;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 
-using SVRemotable;
+using ZenteVex.SVRemotable;
 
 using System.Net;
 using System.IO; 

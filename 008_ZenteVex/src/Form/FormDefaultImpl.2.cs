@@ -15,7 +15,7 @@ using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
 using ZenteVex.SVWebServiceExtension;
 using ZenteVex.WorkFlow;
-using SVRemotable;
+using ZenteVex.SVRemotable;
 using Thinktecture.Tools.Web.Services.DynamicProxy;
 
 namespace ZenteVex.Form

@@ -14,7 +14,7 @@ using Microsoft.SharePoint.WebControls;
 using System.Web;
 using Microsoft.SharePoint;
 using System.Net;
-using SVRemotable;
+using ZenteVex.SVRemotable;
 
 namespace ZenteVex.Form
 {

@@ -1,5 +1,5 @@
 using System;
-using SVRemotable;
+using ZenteVex.SVRemotable;
 using System.Xml;
 using System.Collections;
 using ZenteVex.SVCore;

@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using System.Xml;
-using SVRemotable;
+using ZenteVex.SVRemotable;
 using System.Collections;
 using ZenteVex.SVCore;
 

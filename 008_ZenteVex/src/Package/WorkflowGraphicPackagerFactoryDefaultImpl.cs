@@ -3,7 +3,7 @@ using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
 using ZenteVex.SVConfig;
 
-using Constants = ZenteVex.SVConfig.Constants;
+using Constants = ZenteVex.Core.Constants;
 
 namespace ZenteVex.Package
 {

@@ -401,6 +401,138 @@ namespace ZenteVex.Service
 		}
 
 		/// <summary>
+		/// Builds the project: a web at Site (created under its parent, named by Title), the
+		/// project items in the web's properties, a Phases list with one item per step (its
+		/// phase-key columns typed by PhaseKeyItemTypes), each step's form and support forms in the
+		/// Forms library with a form list of their names, and each step's process and support
+		/// processes loaded into the workflow database after their [$PhaseGate.Name] tokens are
+		/// filled from the project items, Title, Description, Site and StartDate.
+		/// </summary>
+		public ServiceExecutorReturn Execute(ServiceExecutorConfig theConfig)
+		{
+			trace_logger.Entering();
+			ServiceExecutorReturn theReturn = null;
+			try
+			{
+				Hashtable variables = new Hashtable();
+				variables["Title"] = Title;
+				variables["Description"] = Description;
+				variables["Site"] = Site;
+				variables["StartDate"] = StartDate;
+				for (int i = 0; keys != null && i < keys.Length; i++)
+				{
+					variables[keys[i]] = values != null && i < values.Length ? values[i] : "";
+				}
+
+				string siteUrl = Site.TrimEnd('/');
+				string parentUrl = siteUrl.Substring(0, siteUrl.LastIndexOf('/'));
+				string leafName = siteUrl.Substring(siteUrl.LastIndexOf('/') + 1);
+
+				SVCoreUtility.RunWithElevatedPrivileges(delegate()
+				{
+					using (SiteWebPair parentPair = SVCoreUtility.GetSiteWebPair(parentUrl))
+					{
+						SPWeb parent = parentPair.Web;
+						parent.AllowUnsafeUpdates = true;
+						using (SPWeb web = parent.Webs.Add(leafName, Title, Description, parent.Language, "STS#0", false, false))
+						{
+							web.AllowUnsafeUpdates = true;
+							foreach (string key in variables.Keys)
+							{
+								web.AllProperties["PhaseGate." + key] = variables[key];
+							}
+							web.Update();
+
+							Guid phasesId = web.Lists.Add("Phases", Description, SPListTemplateType.GenericList);
+							SPList phases = web.Lists[phasesId];
+							phases.Fields.Add("LinkDescription", SPFieldType.Note, false);
+							for (int k = 0; phaseKeys != null && k < phaseKeys.Length; k++)
+							{
+								phases.Fields.Add(phaseKeys[k], GetFieldType(phaseKeyItemTypes[k]), false);
+							}
+							phases.Update();
+
+							for (int i = 0; i < stepNames.Length; i++)
+							{
+								SPListItem phase = phases.Items.Add();
+								phase["Title"] = stepNames[i];
+								phase["LinkDescription"] = linkDescriptions != null ? linkDescriptions[i] : null;
+								phase.Update();
+
+								if (forms != null && forms[i] != null && forms[i].Length > 0)
+								{
+									PublishForm(web, formNames[i], formFilenames[i], forms[i]);
+								}
+								for (int j = 0; supportForms != null && supportForms[i] != null && j < supportForms[i].Length; j++)
+								{
+									if (supportForms[i][j] != null && supportForms[i][j].Length > 0)
+									{
+										PublishForm(web, supportFormNames[i][j], supportFormFilenames[i][j], supportForms[i][j]);
+									}
+								}
+							}
+
+							using (ContextWrapper contextWrapper = SVUtility.GetContextWrapper(web.Url))
+							{
+								WFContext context = contextWrapper.GetContext();
+								for (int i = 0; i < stepNames.Length; i++)
+								{
+									LoadProcess(context, web.ServerRelativeUrl, processes[i], variables, theConfig);
+									for (int j = 0; supportProcesses != null && supportProcesses[i] != null && j < supportProcesses[i].Length; j++)
+									{
+										LoadProcess(context, web.ServerRelativeUrl, supportProcesses[i][j], variables, theConfig);
+									}
+								}
+							}
+						}
+					}
+				});
+				theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
+			}
+			catch (Exception e)
+			{
+				logger.Error("Exception thrown: {0}", e.ToString());
+				theReturn = new ServiceExecutorReturn(e);
+			}
+			trace_logger.Exiting();
+			return theReturn;
+		}
+
+		/// <summary>
+		/// Puts the form template into the web's Forms library (made if missing) and makes the
+		/// form list that takes its name.
+		/// </summary>
+		private void PublishForm(SPWeb theWeb, string theFormName, string theFilename, byte[] theForm)
+		{
+			SPList library = null;
+			foreach (SPList list in theWeb.Lists)
+			{
+				if (list.Title == SVConstants.FORMSLIBRARY_NAME)
+				{
+					library = list;
+				}
+			}
+			if (library == null)
+			{
+				library = theWeb.Lists[theWeb.Lists.Add(SVConstants.FORMSLIBRARY_NAME, "", SPListTemplateType.DocumentLibrary)];
+			}
+			library.RootFolder.Files.Add(theFilename, theForm, true);
+			theWeb.Lists.Add(theFormName, "", (SPListTemplateType)SVConstants.SPLISTTYPE_FORMS);
+		}
+
+		private void LoadProcess(WFContext theContext, string theWebUrl, string theProcess, Hashtable theVariables, ServiceExecutorConfig theConfig)
+		{
+			if (theProcess == null || theProcess.Length == 0)
+			{
+				return;
+			}
+			using (System.IO.MemoryStream stream = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(ReplaceVariables(theProcess, theVariables))))
+			{
+				WFXML.loadFromDesignXML(theContext, stream, null, theWebUrl, null, theConfig.ConfigurationContext.svDT);
+			}
+		}
+
+		/// <summary>
 		/// This maps a numeric data type code to a SharePoint field type. Codes 0 and 2 both give
 		/// Text, 1 gives DateTime and 3 gives URL, and any other code falls back to Text.
 		/// </summary>

@@ -14,7 +14,7 @@ using ZenteVex.SVCore;
 using ZenteVex.WorkFlow;
 using Microsoft.SharePoint;
 using Thinktecture.Tools.Web.Services.DynamicProxy;
-using SVRemotable;
+using ZenteVex.SVRemotable;
 using ZenteVex.PluginHelper;
 
 namespace ZenteVex.Service
