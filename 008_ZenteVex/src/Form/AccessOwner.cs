@@ -9,7 +9,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Data.SqlClient;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
-using System.DirectoryServices.AccountManagement;
 using System.DirectoryServices;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;

@@ -4,7 +4,6 @@ using System.Xml;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 
 using ZenteVex.Package;
 using ZenteVex.SVCore;

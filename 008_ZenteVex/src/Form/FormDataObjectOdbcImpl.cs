@@ -12,7 +12,6 @@ using System.Xml;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Workflow;
 
 using ADODB;
 

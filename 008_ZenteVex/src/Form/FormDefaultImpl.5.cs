@@ -11,7 +11,6 @@ using ZenteVex.SVCore;
 
 using Microsoft.SharePoint;
 
-using ZenteVex.Admin;
 using ZenteVex.Core;
 using ZenteVex.Model;
 

@@ -15,7 +15,6 @@ using System.Diagnostics;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.WebControls;
 

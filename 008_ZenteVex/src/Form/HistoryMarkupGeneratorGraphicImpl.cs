@@ -1,9 +1,7 @@
 using System;
-using System.DirectoryServices.AccountManagement;
 using System.Drawing;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.Workflow;
 using ZenteVex.Core;
 using ZenteVex.Package;
 using ZenteVex.SharePoint.Impl;

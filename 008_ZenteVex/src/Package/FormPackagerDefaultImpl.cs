@@ -7,7 +7,6 @@ using System.Xml;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 
 using ZenteVex.Form;
 using ZenteVex.MIME;

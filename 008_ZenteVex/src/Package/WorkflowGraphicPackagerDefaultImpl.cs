@@ -21,7 +21,7 @@ using ZenteVex.WorkFlow;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.Model;
 
-	public class WorkflowGraphicPackagerDefaultImpl : WorkflowGraphicPackagerCommon, ZenteVex.WorkFlow.IWorkflowGraphicPackager
+	public class WorkflowGraphicPackagerDefaultImpl : WorkflowGraphicPackagerCommon, ZenteVex.Package.IWorkflowGraphicPackager
 	{
 		private static SVLogger logger = SVLogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType.ToString());
 

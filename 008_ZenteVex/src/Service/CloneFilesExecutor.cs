@@ -112,12 +112,12 @@ namespace ZenteVex.Service
             trace_logger.Entering();
             if (logger.IsDebugEnabled)
             {
-                logger.Debug("Site Url: " + siteUrl);
-                logger.Debug("Host: " + hostUrl);
-                logger.Debug("Web Guid: " + webUrl);
-                logger.Debug("List Name: " + listName);
-                logger.Debug("List Guid: " + listGuid);
-                logger.Debug("Item Id: " + itemId);
+                logger.Debug("Site Url: " + RelativeUrl);
+                logger.Debug("Host: " + HostName);
+                logger.Debug("Web Guid: " + WebId);
+                logger.Debug("List Name: " + ListName);
+                logger.Debug("List Guid: " + ListId);
+                logger.Debug("Item Id: " + ItemId);
             }
 
 			ServiceExecutorReturn theReturn = null;
@@ -131,7 +131,7 @@ namespace ZenteVex.Service
 
                     elevatedCode = delegate()
                     {
-                        using (ZenteVex.SVCore.SiteWebPair webInfo = ZenteVex.SVCore.SVCoreUtility.GetSiteWebPair(hostUrl + siteUrl))
+                        using (ZenteVex.SVCore.SiteWebPair webInfo = ZenteVex.SVCore.SVCoreUtility.GetSiteWebPair(HostName + RelativeUrl))
                         {
                             Microsoft.SharePoint.SPWeb srcWeb = webInfo.Web;
 
@@ -194,7 +194,7 @@ namespace ZenteVex.Service
                                 }
                             }
 
-                            using (ZenteVex.SharePoint.Impl.ContextWrapper theWrapper = ZenteVex.SharePoint.Impl.SVUtility.GetContextWrapper(hostUrl + siteUrl))
+                            using (ZenteVex.SharePoint.Impl.ContextWrapper theWrapper = ZenteVex.SharePoint.Impl.SVUtility.GetContextWrapper(HostName + RelativeUrl))
                             {
                                 ZenteVex.WorkFlow.WFContext context = theWrapper.GetContext();
                                 ZenteVex.WorkFlow.WFProcess theProcess = ZenteVex.WorkFlow.WFProcess.fetch(context, ProcessId, theConfig.ConfigurationContext.svDT);

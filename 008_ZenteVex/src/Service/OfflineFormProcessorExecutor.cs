@@ -10,7 +10,6 @@ using System.Threading;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Security;
 
 using ZenteVex.Core;
 using ZenteVex.Form;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.ObjectModel; 
-using System.DirectoryServices.AccountManagement;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Resources;
@@ -12,7 +11,6 @@ using System.Xml.Serialization;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls;
 using System.Reflection;
 

@@ -4,7 +4,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Utilities;
 using System.Web;
 

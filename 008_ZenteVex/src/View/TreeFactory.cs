@@ -1,7 +1,6 @@
 using StructureMap;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.Security;
 using System;
 using System.Collections;
 using System.Collections.Generic;
