@@ -13,11 +13,29 @@ namespace Microsoft.SharePoint.WebPartPages
         public Storage Storage { get; private set; }
     }
 
+    [AttributeUsage(AttributeTargets.Property)]
+    public sealed class FriendlyNameAttribute : Attribute
+    {
+        public FriendlyNameAttribute(string name) { Name = name; }
+        public string Name { get; private set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Property)]
+    public sealed class ResourcesAttribute : Attribute
+    {
+        public ResourcesAttribute(string nameKey, string categoryKey, string descriptionKey)
+        { NameKey = nameKey; CategoryKey = categoryKey; DescriptionKey = descriptionKey; }
+        public string NameKey { get; private set; }
+        public string CategoryKey { get; private set; }
+        public string DescriptionKey { get; private set; }
+    }
+
     public class WebPart : System.Web.UI.WebControls.WebParts.WebPart
     {
         public virtual ToolPart[] GetToolParts() { return new ToolPart[] { new WebPartToolPart(), new CustomPropertyToolPart() }; }
         protected virtual void RenderWebPart(HtmlTextWriter output) { base.RenderContents(output); }
         protected override void RenderContents(HtmlTextWriter writer) { RenderWebPart(writer); }
+        public virtual string LoadResource(string id) { return id; }
         public SPWeb Web { get { return WebControls.SPControl.GetContextWeb(Context); } }
     }
 

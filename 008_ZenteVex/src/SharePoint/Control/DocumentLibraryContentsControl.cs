@@ -12,7 +12,6 @@ using System.Reflection;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Client;
 
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;

@@ -4,7 +4,6 @@ using System.Security.Permissions;
 using System.Runtime.InteropServices;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Navigation;
 using System.Reflection;
 using ZenteVex.SVCore;
 

@@ -13,8 +13,6 @@ namespace ZenteVex.SharePoint.Impl {
 	using ZenteVex.WorkFlow;
 	using Microsoft.SharePoint;
 	using Microsoft.SharePoint.Administration;
-	using Microsoft.SharePoint.Security;
-	using Microsoft.SharePoint.Workflow;
 	using ZenteVex.Model;
 
 	public class DataSource {

@@ -11,7 +11,6 @@ using System.DirectoryServices.AccountManagement;
 using System.Threading;
 
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Workflow;
 
 using ZenteVex.Core;
 using ZenteVex.SVCore;

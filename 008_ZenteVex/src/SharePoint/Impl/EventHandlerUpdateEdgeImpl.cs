@@ -5,13 +5,9 @@ using System.Net;
 using System.IO;
 
 using ZenteVex.SVCore;
-using ZenteVex.User;
-using ZenteVex.Event;
 using ZenteVex.EdgeSupport;
 using ZenteVex.WorkFlow;
 using ZenteVex.Edge;
-using ZenteVex.Labels;
-using ZenteVex.ADSupport;
 using ZenteVex.Service;
 using ZenteVex.Model;
 using ZenteVex.Core;

@@ -9,7 +9,6 @@ using System.Collections.Specialized;
 using ZenteVex.SVCore;
 using ZenteVex.WorkFlow;
 
-using ZenteVex.Remotable;
 using ZenteVex.Core;
 using ZenteVex.View;
 

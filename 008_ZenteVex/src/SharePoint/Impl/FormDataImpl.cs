@@ -9,14 +9,12 @@ using System.Windows.Forms;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 
 using System.Xml;
 using ZenteVex.SVCore;
 using ZenteVex.Core;
 using ZenteVex.WorkFlow;
 using ZenteVex.Form;
-using ZenteVex.Remotable;
 
 namespace ZenteVex.SharePoint.Impl
 {

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -11,15 +10,10 @@ using System.Runtime.InteropServices;
 using ZenteVex.Core;
 using ZenteVex.SVCore;
 using ZenteVex.Form;
-using ZenteVex.FormFactory;
-using ZenteVex.Miscellaneous;
 using ZenteVex.Model;
 using ZenteVex.NameGen;
-using ZenteVex.WFService;
-using ZenteVex.Workflow;
 using ZenteVex.WorkFlow;
 
-using ZenteVex.UI;
 
 namespace ZenteVex.SharePoint.Impl
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Web;
 using System.Web.Caching;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 

@@ -2,15 +2,10 @@ using System;
 
 using ZenteVex.Core;
 using ZenteVex.SVCore;
-using ZenteVex.FormFactory;
-using ZenteVex.Miscellaneous;
 using ZenteVex.Model;
 using ZenteVex.NameGen;
-using ZenteVex.WFService;
-using ZenteVex.Workflow;
 using ZenteVex.WorkFlow;
 
-using ZenteVex.UI;
 
 namespace ZenteVex.SharePoint.Impl
 {

@@ -1,11 +1,8 @@
 using System;
 using System.Web;
 using System.Collections;
-using Talberen.ServerLib.optimizecs.platform.kernel;
 using RaltaFen;
-using RaltaFen.Engine;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.Utilities;
 using System.Text;
 using ZenteVex.Model;

@@ -17,15 +17,11 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Ajax.Utilities;
-using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.UserProfiles;
 using Microsoft.SharePoint.Utilities;
 using System.DirectoryServices.AccountManagement;
 using ZenteVex.Core;
 using ZenteVex.SVCore;
 using ZenteVex.View;
-using ZenteVex.SVDev;
 using ZenteVex.WorkFlow;
 using ZenteVex.Model;
 

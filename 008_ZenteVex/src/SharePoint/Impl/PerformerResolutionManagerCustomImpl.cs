@@ -5,7 +5,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Utilities;
-using WFLogger;
 using ZenteVex.Core;
 using ZenteVex.Dev;
 using ZenteVex.Model;

@@ -2,9 +2,6 @@ using System;
 using System.Collections;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Ajax.Utilities;
-using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.UserProfiles;
 using Microsoft.SharePoint.Utilities;
 using System.IO;
 using System.Reflection;
@@ -16,12 +13,10 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Xml;
-using ZenteVex.Configuration;
 using ZenteVex.Model;
 using ZenteVex.SVCore;
 using ZenteVex.View;
 using ZenteVex.WorkFlow;
-using ZenteVex.Impl;
 
 namespace ZenteVex.SharePoint.Impl {
 	/// <summary>

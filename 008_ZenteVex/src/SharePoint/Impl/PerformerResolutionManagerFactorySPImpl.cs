@@ -5,7 +5,6 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Utilities;
 using StructureMap;
-using WFLogger;
 using ZenteVex.Core;
 using ZenteVex.Model;
 using ZenteVex.WorkFlow;

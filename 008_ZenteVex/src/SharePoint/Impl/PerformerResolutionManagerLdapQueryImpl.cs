@@ -8,7 +8,6 @@ namespace ZenteVex.SharePoint.Impl {
 	using Microsoft.SharePoint.WebControls;
 	using ZenteVex.Model;
 	using ZenteVex.SVCore;
-	using ZenteVex.Utility;
 	using ZenteVex.View;
 	using ZenteVex.WorkFlow;
 

@@ -2,9 +2,7 @@ namespace ZenteVex.SharePoint.Impl {
 	using System.Reflection;
 	using Microsoft.SharePoint;
 	using ZenteVex.Model;
-	using ZenteVex.Security;
 	using ZenteVex.SVCore;
-	using ZenteVex.Utility;
 	using ZenteVex.View;
 	using ZenteVex.WorkFlow;
 

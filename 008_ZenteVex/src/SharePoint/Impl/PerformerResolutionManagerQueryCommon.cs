@@ -8,9 +8,7 @@ namespace ZenteVex.SharePoint.Impl {
 	using Microsoft.SharePoint.Utilities;
 	using ZenteVex.SVCore;
 	using ISVUser = ZenteVex.Model.ISVUser;
-	using SVUtility = ZenteVex.SVCore.SVUtility;
 	using SVTransactionContext = ZenteVex.SVCore.SVTransactionContext;
-	using SVUserCollection = ZenteVex.Model.SVUserCollection;
 	using WFProcess = ZenteVex.WorkFlow.WFProcess;
 	using WFProcessDef = ZenteVex.WorkFlow.WFProcessDef;
 	using WFPerformer = ZenteVex.WorkFlow.WFPerformer;

@@ -3,7 +3,6 @@ namespace ZenteVex.SharePoint.Impl {
 	using Microsoft.SharePoint;
 	using Microsoft.SharePoint.Utilities;
 	using ZenteVex.Model;
-	using ZenteVex.Utility;
 	using ZenteVex.WorkFlow;
 	using ZenteVex.View;
 	using ZenteVex.SVCore;

@@ -10,7 +10,6 @@ using ZenteVex.View;
 using ZenteVex.SVCore;
 using ZenteVex.Model;
 using System.Reflection;
-using ZenteVex.DataAccess.WFServices;
 using Microsoft.SharePoint.WebControls;
 
 namespace ZenteVex.SharePoint.Impl

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Microsoft.SharePoint;
 using ZenteVex.SVCore;
-using ZenteVex.ActiveExWeb;
-using ZenteVex.ActiveExWeb.Query;
 using ZenteVex.View;
 
 namespace ZenteVex.SharePoint.Impl

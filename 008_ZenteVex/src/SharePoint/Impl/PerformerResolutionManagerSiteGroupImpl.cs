@@ -7,15 +7,9 @@ using System.Reflection;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 
-using TTSS2003;
 
 using ZenteVex;
-using ZenteVex.AccessManagement;
-using ZenteVex.Instantiation;
-using ZenteVex.ManagedView;
-using ZenteVex.Remotable;
 using ZenteVex.SharePoint;
 using ZenteVex.SVCore;
 using ZenteVex.View;

@@ -15,7 +15,6 @@ using Thinktecture.Tools.Web.Services.DynamicProxy;
 using ZenteVex.Core;
 using ZenteVex.Model;
 using ZenteVex.SharePoint;
-using ZenteVex.SharePoint.Core;
 using ZenteVex.SVCore;
 using ZenteVex.View;
 using ZenteVex.WorkFlow;

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Resources;
 using Microsoft.SharePoint;
 using ZenteVex.Core;
-using ZenteVex.SmartForms.Triple;
 using ZenteVex.SVCore;
 using ZenteVex.WorkFlow;
 

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Microsoft.SharePoint;
 using ZenteVex.Model;
-using ZenteVex.Common;
 using ZenteVex.SVCore;
 using ZenteVex.WorkFlow;
 

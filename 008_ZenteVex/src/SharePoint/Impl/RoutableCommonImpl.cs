@@ -5,14 +5,12 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using ZenteVex.SVCore;
 
 using ZenteVex.WorkFlow;
 using ZenteVex.Model;
-using ZenteVex.EmailProcessor;
 using ZenteVex.Core;
 using ZenteVex.View;
 

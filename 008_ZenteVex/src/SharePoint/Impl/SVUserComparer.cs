@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZenteVex.SSO;
 using ZenteVex.Model;
 
 using Microsoft.SharePoint;
@@ -11,7 +10,6 @@ using System.Collections;
 using System.Data.SqlTypes;
 using RaltaFen.DataAccessLayer;
 using ZenteVex.SVConfig;
-using WorkflowDALWebService = RaltaFen.DataAccessLayerWSProxy.WorkflowDALWebService;
 
 
 namespace ZenteVex.SharePoint.Impl

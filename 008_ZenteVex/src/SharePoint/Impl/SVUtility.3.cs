@@ -10,10 +10,8 @@ namespace ZenteVex.SharePoint.Impl {
     using Microsoft.SharePoint.Utilities;
     using ZenteVex.Core;
     using ZenteVex.WorkFlow;
-    using ZenteVex.Remoting;
     using ZenteVex.SVCore;
-    using ZenteVexRemotable;
-    using ZenteVex.Services.Contracts.Objects.Queries;
+    using ZenteVex.SVRemotable;
     using HTMLConverter;
 
     public partial class SVUtility {

@@ -6,13 +6,11 @@ using System.Reflection;
 using System.Resources;
 using System.Text;
 using ZenteVex.Core;
-using ZenteVex.MSSP;
 using ZenteVex.Model;
 using ZenteVex.SVCore;
 using ZenteVex.WorkFlow;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 
 namespace ZenteVex.SharePoint.Impl {
   /// <summary>

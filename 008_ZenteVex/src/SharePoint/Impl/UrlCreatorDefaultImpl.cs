@@ -5,7 +5,6 @@ using ZenteVex.WorkFlow;
 using ZenteVex.SVCore;
 
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Security;
 
 using SVLogManager = ZenteVex.SVCore.SVLogManager;
 using SVLogger = ZenteVex.SVCore.SVLogger;

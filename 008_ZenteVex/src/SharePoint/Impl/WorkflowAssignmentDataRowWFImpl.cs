@@ -3,7 +3,6 @@ using System.Collections;
 using System.Data;
 using System.Reflection;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.Utilities;
 using ZenteVex.Core;
 using ZenteVex.Model;

@@ -13,7 +13,6 @@ using ZenteVex.SVCore;
 using ZenteVex.SVRemotable;
 using ZenteVex.Model;
 using ZenteVex.WorkFlow;
-using com.talberen.repackaged;
 
     [Pluggable("ZenteVex.SharePoint.Impl.WorkflowDataSourceWFImpl", "")]
     public class WorkflowDataSourceWFImpl : IWorkflowDataSource

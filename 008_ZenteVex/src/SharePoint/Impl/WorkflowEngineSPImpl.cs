@@ -7,7 +7,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using ZenteVex.Core;
 using ZenteVex.Model;
-using ZenteVex.Remotable;
 using ZenteVex.SVCore;
 using ZenteVex.View;
 using ZenteVex.WorkFlow;

@@ -11,7 +11,6 @@ using Microsoft.SharePoint.WebPartPages;
 using ZenteVex.Core;
 using ZenteVex.SVConfig;
 using ZenteVex.SVCore;
-using ZenteVex.SVPluginHelper;
 
 using ZenteVex.SharePoint.Impl;
 
@@ -39,12 +38,12 @@ namespace ZenteVex.SharePoint.Page {
         protected int count = 0; // indicate the total number of images
         protected string ids = "";
 
-        protected Control RecursiveFindControl(string theId) {
+        protected System.Web.UI.Control RecursiveFindControl(string theId) {
             return RecursiveFindControl(theId, (Control) this);
         }
 
         // Control.FindControl() does not work recursively; write a recursive version myself
-        protected Control RecursiveFindControl(string theId, Control theRoot) {
+        protected System.Web.UI.Control RecursiveFindControl(string theId, System.Web.UI.Control theRoot) {
             trace_logger.Entering();
             Control result = null;
             if (theRoot.ID == theId) {

@@ -14,7 +14,6 @@ using ZenteVex.Model;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.Core;
 using ZenteVex.SVCore;
-using ZenteVex.Exception;
 
 namespace ZenteVex.SharePoint.Page {
 	public class AdminPage : AdminCommon {

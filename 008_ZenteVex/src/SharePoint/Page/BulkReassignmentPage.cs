@@ -9,7 +9,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using ZenteVex.Model;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
@@ -101,7 +100,7 @@ namespace ZenteVex.SharePoint.Page
 			this.Load += new System.EventHandler (Page_Load);
 		}
 
-		protected Control RecursiveFindControl (string theId, Control theRoot)
+		protected System.Web.UI.Control RecursiveFindControl (string theId, System.Web.UI.Control theRoot)
 		{
 			trace_logger.Entering ();
 			Control returnMe = null;

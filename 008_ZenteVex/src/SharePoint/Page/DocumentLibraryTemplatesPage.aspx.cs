@@ -17,7 +17,6 @@ namespace ZenteVex.SharePoint.Page
 	using Microsoft.SharePoint.WebControls;
 
 	using ZenteVex.Core;
-	using ZenteVex.Core.Schema;
 	using ZenteVex.SharePoint.Impl;
 	using ZenteVex.SVCore;
 	using ZenteVex.View;

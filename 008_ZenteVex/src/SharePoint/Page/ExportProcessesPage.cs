@@ -9,7 +9,6 @@ using System.Resources;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebParts;
 using Microsoft.SharePoint.Utilities;
 using ZenteVex.WorkFlow;
 using ZenteVex.SVCore;

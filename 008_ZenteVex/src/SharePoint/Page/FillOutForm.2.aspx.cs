@@ -115,6 +115,28 @@ namespace ZenteVex.SharePoint.Page
 			}
 		}
 
+		// The load's state that the attachment copiers share: the page, its temporary
+		// directory and its web.
+		private sealed class le
+		{
+			public FillOutFormPage ami;
+
+			public string theTempDirectory;
+
+			public SPWeb theWeb;
+		}
+
+		private sealed partial class lf
+		{
+			public le amk;
+
+			public HttpFileCollection theFiles;
+
+			public ArrayList theAttachmentFiles;
+
+			public Hashtable theNewKeyValuePairs;
+		}
+
 		private sealed class ExistingAttachmentCopier
 		{
 			public le pageScope;
@@ -221,7 +243,9 @@ namespace ZenteVex.SharePoint.Page
 			Assignment,
 			Post,
 			Status,
-			Resubmit
+			Resubmit,
+			New,
+			Unknown
 		}
 	}
 }

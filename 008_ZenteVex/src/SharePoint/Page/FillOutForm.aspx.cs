@@ -9,13 +9,8 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Utilities;
 using ZenteVex.SVCore;
 using ZenteVex.Core;
-using RaltaFen.SL;
 using Microsoft.SharePoint.WebPartPages;
-using PluginHelper;
-using ZenteVex.SharePoint.Common;
-using ZenteVex.NameGeneration;
 using RaltaFen.SQL;
-using MacroDesignerControl.Common;
 
 namespace ZenteVex.SharePoint.Page
 {

@@ -14,11 +14,8 @@ using Microsoft.SharePoint.WebPartPages;
 using ZenteVex.Core;
 using ZenteVex.Form;
 using ZenteVex.SharePoint.Impl;
-using ZenteVex.SharePoint.Page.Common;
 using ZenteVex.SVCore;
-using ZenteVex.SVNameGen;
 using ZenteVex.WorkFlow;
-using SharePointWorkflow = Microsoft.SharePoint.Workflow;
 
 namespace ZenteVex.SharePoint.Page
 {

@@ -5,10 +5,8 @@ using Microsoft.SharePoint;
 using ZenteVex.Core;
 using ZenteVex.Form;
 using ZenteVex.Model;
-using ZenteVex.Security;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
-using ZenteVex.Task;
 using ZenteVex.WorkFlow;
 
 namespace ZenteVex.SharePoint.Page

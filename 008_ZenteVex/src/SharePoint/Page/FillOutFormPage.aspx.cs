@@ -9,12 +9,8 @@ using System.Text;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Xml;
-using ZenteVex.Configuration;
 using ZenteVex.Core;
 using ZenteVex.Form;
-using ZenteVex.FormatProviders;
-using ZenteVex.FormattingObjects;
-using ZenteVex.FormDesigner;
 using ZenteVex.Model;
 using ZenteVex.PluginHelper;
 using ZenteVex.SharePoint.Impl;
@@ -24,8 +20,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.Workflow;
-using SVConfiguration = ZenteVex.Configuration;
  
 namespace ZenteVex.SharePoint.Page
 {

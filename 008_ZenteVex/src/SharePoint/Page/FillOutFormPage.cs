@@ -18,7 +18,6 @@ namespace ZenteVex.SharePoint.Page
 	using ZenteVex.Item;
 	using ZenteVex.Model;
 	using ZenteVex.SharePoint.Impl;
-	using ZenteVex.SharePoint.Model;
 	using ZenteVex.SVCore;
 	using ZenteVex.View;
 	using ZenteVex.WorkFlow;

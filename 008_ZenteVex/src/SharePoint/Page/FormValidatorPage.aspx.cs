@@ -10,7 +10,6 @@ using System.Reflection;
 using System.IO;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls;
 using ZenteVex.Core;
 using ZenteVex.SVCore;

@@ -11,7 +11,6 @@ namespace ZenteVex.SharePoint.Page
 	using Microsoft.SharePoint;
 	using Microsoft.SharePoint.Administration;
 	using Microsoft.SharePoint.WebControls;
-	using Microsoft.SharePoint.Workflow;
 
 	using ZenteVex.Core;
 	using ZenteVex.Model;

@@ -38,7 +38,7 @@ namespace ZenteVex.SharePoint.Page
         /// The method instantiate the control specified in the select statement.
         /// </summary>
         /// <param name="container">Container Control</param>
-        void ITemplate.InstantiateIn(Control container)
+        void ITemplate.InstantiateIn(System.Web.UI.Control container)
         {
             switch (_templateType)
             {

@@ -4,7 +4,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using System.IO;
 using ZenteVex.SVCore;
-using ZenteVex.SVCore.Utility;
 using System.Reflection;
 using System.Web.UI.WebControls;
 using ZenteVex.SharePoint.Impl;

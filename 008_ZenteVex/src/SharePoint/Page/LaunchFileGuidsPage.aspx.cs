@@ -9,7 +9,6 @@ using System.Resources;
 using System.Reflection;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls;
 using ZenteVex.Core;
 using ZenteVex.SVCore;

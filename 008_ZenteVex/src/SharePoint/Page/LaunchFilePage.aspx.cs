@@ -14,7 +14,6 @@ using System.Web.Hosting;
 using System.IO;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls;
 using ZenteVex.Core;
 using ZenteVex.SVCore;

@@ -12,7 +12,6 @@ using Microsoft.SharePoint.Utilities;
 
 using System.Reflection;
 using ZenteVex.SVCore;
-using ZenteVex.SVCore.Utility;
 using ZenteVex.Core;
 using System.Xml;
 using ZenteVex.Form;

@@ -12,11 +12,9 @@ using Microsoft.SharePoint.Utilities;
 using ZenteVex.Core;
 using ZenteVex.Form;
 using ZenteVex.SVCore;
-using ZenteVex.SVCore.Utility;
 using ZenteVex.SharePoint.Impl;
 using System.Reflection;
 using System.IO;
-using ZenteVex.SharePoint.Impl.Database;
 #endregion
 
 namespace ZenteVex.SharePoint.Page

@@ -10,12 +10,10 @@ using System.Web.UI.HtmlControls;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.Utilities;
 
 using ZenteVex.Form;
 using ZenteVex.Core;
-using ZenteVex.Remotable;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 

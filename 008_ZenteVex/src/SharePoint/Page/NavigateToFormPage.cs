@@ -7,11 +7,9 @@ using System.Web;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.Utilities;
 
 using ZenteVex.Core;
-using ZenteVex.Remotable;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.Form;

@@ -5,11 +5,9 @@ using System.IO;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.Utilities;
 
 using ZenteVex.Core;
-using ZenteVex.Remotable;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.Form;

@@ -6,12 +6,10 @@ namespace ZenteVex.SharePoint.Page
 	using System.IO;
 	
 	using ZenteVex.Core;
-	using ZenteVex.SearchIntelligence;
 	using ZenteVex.SVCore;
 	using ZenteVex.WorkFlow;
 	
 	using Microsoft.SharePoint;
-	using Microsoft.SharePoint.Navigation;
 	using Microsoft.SharePoint.WebControls;
 	using Microsoft.SharePoint.Utilities;
 	using ZenteVex.SharePoint.Impl;

@@ -13,8 +13,6 @@ using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
 using ZenteVex.Core;
 using ZenteVex.Package;
-using ZenteVex.SVReport;
-using ZenteVex.Template;
 using ZenteVex.Model;
 using RaltaFen;
 

@@ -23,10 +23,6 @@ using System.Xml.Xsl;
 
 // Windows Workflow
 using System.Workflow.ComponentModel;
-using RaltaFen.Designer;
-using RaltaFen.Designer.Layout;
-using RaltaFen.Designer.Layout.Rendering;
-using RaltaFen.Processes;
 
 using Nwc.XmlRpc;
 

@@ -16,10 +16,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.WebControls.GettingStarted;
-using Microsoft.SharePoint.WebPartPages.Communication;
 
-using log4net;
 
 using Thinktecture.Tools.Web.Services.DynamicProxy;
 

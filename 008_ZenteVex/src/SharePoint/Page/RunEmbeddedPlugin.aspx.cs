@@ -10,7 +10,6 @@ using System.IO;
 using System.Reflection;
 using System.Xml;
 using ZenteVex.SVCore;
-using ZenteVex.SVLookup;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
@@ -22,7 +21,7 @@ using ZenteVex.SharePoint.Impl;
 
 namespace ZenteVex.SharePoint.Page
 {
-    public class RunEmbeddedPluginPage : ZenteVex.SharePoint.Impl.WorkflowPageBase
+    public class RunEmbeddedPluginPage : ZenteVex.SharePoint.Page.WorkflowPageBase
     {
         private static SVLogger logger       = SVLogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType.ToString());
         private static SVLogger trace_logger = SVLogManager.GetLogger("Trace." + MethodBase.GetCurrentMethod().DeclaringType.ToString());

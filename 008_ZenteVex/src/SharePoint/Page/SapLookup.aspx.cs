@@ -8,13 +8,11 @@ using System.ComponentModel;
 using System.Data;
 using ZenteVex.SVCore;
 
-using ZenteVex.SVLookup;
 
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.Security;
 
 using System.Web;
 using System.Web.UI;
@@ -28,7 +26,7 @@ using ZenteVex.SharePoint.Impl;
 
 namespace ZenteVex.SharePoint.Page
 {
-    public class SapLookupPage : ZenteVex.SharePoint.Impl.WorkflowPageBase
+    public class SapLookupPage : ZenteVex.SharePoint.Page.WorkflowPageBase
     {
 
         private static SVLogger logger       = SVLogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType.ToString());

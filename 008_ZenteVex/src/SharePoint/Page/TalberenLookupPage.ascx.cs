@@ -22,7 +22,7 @@ using ZenteVex.Form;
 using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 
-using SVRemotable;
+using ZenteVex.SVRemotable;
 
 using Thinktecture.Tools.Web.Services.DynamicProxy;
 

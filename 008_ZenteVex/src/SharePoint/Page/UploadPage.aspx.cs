@@ -29,7 +29,6 @@ namespace ZenteVex.SharePoint.Page
 
     using ZenteVex.SharePoint.Impl;
 
-    using PluginHelper_NameSpace;
 
     public class UploadPage : Microsoft.SharePoint.ApplicationPages.UploadPage
     {

@@ -8,16 +8,13 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls;
 using System.Reflection;
 using System.Text;
 using System.IO;
 
 using logger = ZenteVex.SVCore.SVLogManager;
-using svu = ZenteVex.SVCore.SVUserSecurityHelper;
 using ZenteVex.SVCore;
 using ZenteVex.Core;
 using ZenteVex.SharePoint.Impl;

@@ -3279,7 +3279,7 @@ namespace ZenteVex.SharePoint.WebPart
 				_viewState = ViewState;
 			}
     
-			void ITemplate.InstantiateIn(Control container)
+			void ITemplate.InstantiateIn(System.Web.UI.Control container)
 			{
 				trace_logger.Entering();
 				

@@ -33,7 +33,7 @@ namespace ZenteVex.SharePoint.WebPart
             _viewState = ViewState;
         }
 
-        void System.Web.UI.ITemplate.InstantiateIn(Control container)
+        void System.Web.UI.ITemplate.InstantiateIn(System.Web.UI.Control container)
         {
             trace_logger.Entering();
             System.Web.UI.WebControls.Label l;

@@ -13,7 +13,6 @@ namespace ZenteVex.SharePoint.WebPart
     using ZenteVex.Core;
     using ZenteVex.SVCore;
     using System.Web.UI.WebControls.WebParts;
-    using ZenteVex.Config;
     using ZenteVex.WorkFlow;
     using ZenteVex.Model;
     using ZenteVex.SharePoint.Impl;

@@ -15,7 +15,6 @@ using ZenteVex.Form;
 using ZenteVex.SVCore;
 using ZenteVex.View;
 using ZenteVex.WorkFlow;
-using ZenteVex.WorkFlow.Data;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SharePoint.Page;
 
