@@ -1,0 +1,663 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Web;
+using System.Xml;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebControls;
+
+using ZenteVex.Core;
+using ZenteVex.Model;
+using ZenteVex.SVCore;
+using ZenteVex.WorkFlow;
+
+namespace ZenteVex.SharePoint.Impl
+{
+    public partial class SVUtility
+    {
+        /// <summary>
+        /// How DoSPRedirect reads its URL: as given, or relative to the layouts folder of the current web.
+        /// </summary>
+        public enum SVSPRedirectFlag
+        {
+            Default = 0,
+            RelativeToLayoutPage = 1
+        }
+
+        #region List items and files
+
+        /// <summary>
+        /// The list item that a reference id ("listGuid;itemId") names in the given web; null when
+        /// the id has no semicolon.
+        /// </summary>
+        public static SPListItem GetListItem(string theReferenceId, SPWeb theWeb)
+        {
+            ReferenceId id = ParseReferenceId(theReferenceId);
+            if (id == null)
+            {
+                return null;
+            }
+            return GetListItem(theReferenceId, theWeb, theWeb.Lists[new Guid(id.GetListGuid())]);
+        }
+
+        /// <summary>
+        /// The list item that a reference id names in the given list.
+        /// </summary>
+        public static SPListItem GetListItem(string theReferenceId, SPWeb theWeb, SPList theList)
+        {
+            ReferenceId id = ParseReferenceId(theReferenceId);
+            if (id == null || theList == null)
+            {
+                return null;
+            }
+            return theList.GetItemById(id.GetItemId());
+        }
+
+        /// <summary>
+        /// The list item that a reference id names in the web of the current request.
+        /// </summary>
+        public static SPListItem GetListItem(string theReferenceId)
+        {
+            return GetListItem(theReferenceId, SPControl.GetContextWeb(HttpContext.Current));
+        }
+
+        private static ReferenceId ParseReferenceId(string theReferenceId)
+        {
+            if (theReferenceId == null || theReferenceId.IndexOf(";") == -1)
+            {
+                return null;
+            }
+            return new ReferenceId(theReferenceId);
+        }
+
+        /// <summary>
+        /// The file of the document library item that a reference id names; null when there is no
+        /// such item or it holds no file.
+        /// </summary>
+        public static SPFile GetFile(string theReferenceId, SPWeb theWeb)
+        {
+            SPListItem item = GetListItem(theReferenceId, theWeb);
+            return item == null ? null : item.File;
+        }
+
+        /// <summary>
+        /// The file at a full URL, opened in the web that holds it.
+        /// </summary>
+        public static SPFile GetFileFromFullUrl(string theFullUrl)
+        {
+            using (SiteWebPair pair = SVCoreUtility.GetSiteWebPair(theFullUrl))
+            {
+                return GetFileFromFullUrl(pair.Web, theFullUrl);
+            }
+        }
+
+        /// <summary>
+        /// The file at a full URL in the given web.
+        /// </summary>
+        public static SPFile GetFileFromFullUrl(SPWeb theWeb, string theFullUrl)
+        {
+            string url = theFullUrl;
+            if (url.StartsWith(theWeb.Url, StringComparison.OrdinalIgnoreCase))
+            {
+                url = url.Substring(theWeb.Url.Length).TrimStart('/');
+            }
+            return theWeb.GetFile(url);
+        }
+
+        /// <summary>
+        /// Splits a file URL relative to its web ("Library/Folder/Sub/File.docx") into the library
+        /// name, the path of the file's folder, the file name and the folders below the library
+        /// ("Folder/Sub", empty for a file at the library root).
+        /// </summary>
+        public static string[] ParseDocumentLibraryFile(string theFileUrl)
+        {
+            string url = theFileUrl.Replace('\\', '/').Trim('/');
+            int firstSlash = url.IndexOf('/');
+            int lastSlash = url.LastIndexOf('/');
+            string[] result = new string[4];
+            result[0] = firstSlash == -1 ? "" : url.Substring(0, firstSlash);
+            result[1] = lastSlash == -1 ? "" : url.Substring(0, lastSlash);
+            result[2] = url.Substring(lastSlash + 1);
+            result[3] = firstSlash == lastSlash ? "" : url.Substring(firstSlash + 1, lastSlash - firstSlash - 1);
+            return result;
+        }
+
+        /// <summary>
+        /// ParseDocumentLibraryFile for a full URL, read relative to the web it lies under.
+        /// </summary>
+        public static string[] ParseDocumentLibraryFileFromFullUrl(string theFullUrl)
+        {
+            using (SiteWebPair pair = SVCoreUtility.GetSiteWebPair(theFullUrl))
+            {
+                string url = theFullUrl;
+                int query = url.IndexOf('?');
+                if (query != -1)
+                {
+                    url = url.Substring(0, query);
+                }
+                if (url.StartsWith(pair.Web.Url, StringComparison.OrdinalIgnoreCase))
+                {
+                    url = url.Substring(pair.Web.Url.Length);
+                }
+                return ParseDocumentLibraryFile(HttpUtility.UrlDecode(url));
+            }
+        }
+
+        /// <summary>
+        /// Adds the files saved under the temporary names as attachments of the item, under the
+        /// names given beside them. An attachment already there is replaced when theReplace is set;
+        /// otherwise the file is left out and its name returned among the duplicates.
+        /// </summary>
+        public static IList AddAttachments(SPListItem theListItem, IList theFilenames, IList theTempFilenames, bool theReplace)
+        {
+            trace_logger.Entering();
+            ArrayList duplicates = new ArrayList();
+            for (int i = 0; i < theFilenames.Count; i++)
+            {
+                string name = Path.GetFileName(((string)theFilenames[i]).Replace('\\', '/'));
+                bool exists = false;
+                foreach (string attachment in theListItem.Attachments)
+                {
+                    exists |= string.Equals(attachment, name, StringComparison.OrdinalIgnoreCase);
+                }
+                if (exists && !theReplace)
+                {
+                    duplicates.Add(name);
+                    continue;
+                }
+                if (exists)
+                {
+                    theListItem.Attachments.Delete(name);
+                }
+                theListItem.Attachments.Add(name, ReadFileBinary((string)theTempFilenames[i]));
+            }
+            trace_logger.Exiting();
+            return duplicates;
+        }
+
+        /// <summary>
+        /// The last disposition recorded in the item's archived process history (TalberenHistory),
+        /// 0 when none is recorded.
+        /// </summary>
+        public static int GetDispositionFromHistoryXml(SPListItem theListItem)
+        {
+            XmlElement details = GetLastHistoryDetails(theListItem);
+            return details == null ? 0 : Convert.ToInt32(details.GetAttribute("Disposition"));
+        }
+
+        /// <summary>
+        /// The creation date of the last process recorded in the item's archived history.
+        /// </summary>
+        public static DateTime GetCreationDateFromHistoryXml(SPListItem theListItem)
+        {
+            XmlElement details = GetLastHistoryDetails(theListItem);
+            if (details == null)
+            {
+                throw new ArgumentException("The item has no archived process history.");
+            }
+            return DateTime.ParseExact(details.GetAttribute("ProcessCreationDate"), "MM/dd/yyyy hh:mm:ss tt",
+                System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        private static XmlElement GetLastHistoryDetails(SPListItem theListItem)
+        {
+            if (theListItem == null || !theListItem.Fields.ContainsField("TalberenArchivedHistory"))
+            {
+                return null;
+            }
+            object value = theListItem["TalberenArchivedHistory"];
+            if (value == null || value.ToString().Trim().Length == 0)
+            {
+                return null;
+            }
+            XmlDocument history = new XmlDocument();
+            history.XmlResolver = null;
+            history.LoadXml(value.ToString());
+            XmlNodeList details = history.SelectNodes("//ProcessDetails");
+            return details.Count == 0 ? null : (XmlElement)details[details.Count - 1];
+        }
+
+        /// <summary>
+        /// Marks a list item as changed for the list item caches of every server
+        /// (ListItemDataRetrieverCacheImpl reads the marks back): "delete" drops the item there,
+        /// any other disposition reloads it.
+        /// </summary>
+        public static void InsertDirtyItem(WFContext theContext, string theReferenceId, string theDisposition)
+        {
+            trace_logger.Entering();
+            ReferenceId id = new ReferenceId(theReferenceId);
+            new ItemProperty(Constants.ITEM_PROPERTY_CACHE_TYPE, id.GetListGuid(), id.GetItemId().ToString(),
+                theDisposition, DateTime.Now, "").Store(theContext);
+            trace_logger.Exiting();
+        }
+
+        /// <summary>
+        /// The list-level counterpart of InsertDirtyItem. The caches read the item marks only, so
+        /// nothing is stored for the list itself.
+        /// </summary>
+        public static void InsertDirtyList(WFContext theContext, string theReferenceId)
+        {
+            trace_logger.Entering();
+            trace_logger.Exiting();
+        }
+
+        #endregion
+
+        #region Users and privileges
+
+        public static SVUserCollection GetUserCollection(SPWeb theWeb)
+        {
+            return GetUserCollection(theWeb, false);
+        }
+
+        public static SVUserCollection GetUserCollection(SPWeb theWeb, bool theIncludeSiteGroupUsers)
+        {
+            return new SVUserCollection(theWeb, theIncludeSiteGroupUsers);
+        }
+
+        public static SVUserCollection GetUserCollection(SPSite theSite)
+        {
+            return GetUserCollection(theSite.RootWeb, false);
+        }
+
+        /// <summary>
+        /// Whether the user may see a process: a super user, a user with manage-lists rights on the
+        /// web, its originator or one of its assignees.
+        /// </summary>
+        public static bool IsUserPrivilegedForProcess(SPWeb theWeb, string theLoginName, long theProcessId)
+        {
+            trace_logger.Entering();
+            bool result = IsSuperUser(theLoginName) ||
+                HasManageListsRights(theLoginName, theWeb.Site.ID, theWeb.ID) ||
+                IsUserAssignedOrOriginator(theLoginName, theProcessId, new SVConfigurationContext(theWeb.Url));
+            trace_logger.Exiting();
+            return result;
+        }
+
+        /// <summary>
+        /// Whether the user started the process or holds (or held) one of its assignments.
+        /// </summary>
+        public static bool IsUserAssignedOrOriginator(string theLoginName, long theProcessId, SVConfigurationContext theConfigurationContext)
+        {
+            trace_logger.Entering();
+            bool result = false;
+            using (ContextWrapper wrapper = GetContextWrapper(theConfigurationContext))
+            {
+                WFContext context = wrapper.GetContext();
+                WFProcess process = WFProcess.fetch(context, theProcessId, theConfigurationContext.svDT);
+                if (process != null)
+                {
+                    result = string.Equals(process.getOriginator(), theLoginName, StringComparison.OrdinalIgnoreCase);
+                    foreach (WFAssignment assignment in WFAssignment.QueryByProcessId(context, theProcessId, false, theConfigurationContext.svDT))
+                    {
+                        result |= string.Equals(assignment.getActor(), theLoginName, StringComparison.OrdinalIgnoreCase);
+                    }
+                }
+            }
+            trace_logger.Exiting();
+            return result;
+        }
+
+        #endregion
+
+        #region Process definitions
+
+        /// <summary>
+        /// The released process definitions of a list (or form) in the web at the URL.
+        /// </summary>
+        public static WFProcessDef[] GetProcessDefs(string theWebUrl, string theListName)
+        {
+            using (ContextWrapper wrapper = GetContextWrapper(theWebUrl))
+            {
+                return GetProcessDefs(wrapper.GetContext(), theWebUrl, theListName);
+            }
+        }
+
+        public static WFProcessDef[] GetProcessDefs(WFContext theContext, string theWebUrl, string theListName)
+        {
+            trace_logger.Entering();
+            Hashtable args = new Hashtable();
+            args["@Status"] = Convert.ToInt32(WFDefinitionState.Released);
+            args["@DocOrForm"] = theListName;
+            object[] defs = WFProcessDef.Query(theContext, args, new SVConfigurationContext(theWebUrl).svDT);
+            WFProcessDef[] result = new WFProcessDef[defs == null ? 0 : defs.Length];
+            if (defs != null)
+            {
+                Array.Copy(defs, result, defs.Length);
+            }
+            trace_logger.Exiting();
+            return result;
+        }
+
+        /// <summary>
+        /// GetProcessDefs for an existing item of the list; the definitions do not depend on the
+        /// item, whose filtering the caller applies afterwards.
+        /// </summary>
+        public static WFProcessDef[] GetProcessDefsWithFilter(string theWebUrl, string theListName, int theItemId)
+        {
+            return GetProcessDefs(theWebUrl, theListName);
+        }
+
+        #endregion
+
+        #region Redirects and URLs
+
+        /// <summary>
+        /// Sends the browser of the current request to the URL and ends the request.
+        /// </summary>
+        public static void DoRedirect(string theUrl)
+        {
+            if (logger.IsDebugEnabled)
+            {
+                logger.Debug("Redirect: {0}", theUrl);
+            }
+            HttpContext.Current.Response.Redirect(theUrl, true);
+        }
+
+        public static void DoSPRedirect(string theUrl, SVSPRedirectFlag theFlag, HttpContext theContext)
+        {
+            string url = theUrl;
+            if (theFlag == SVSPRedirectFlag.RelativeToLayoutPage)
+            {
+                url = StripTrailingSlash(SPControl.GetContextWeb(theContext).Url) + "/_layouts/" + theUrl;
+            }
+            theContext.Response.Redirect(url, true);
+        }
+
+        /// <summary>
+        /// "scheme://host[:port]" of a URL, without a trailing slash; a text that is not an absolute
+        /// URL comes back unchanged.
+        /// </summary>
+        public static string GetHostName(string theUrl)
+        {
+            Uri uri;
+            if (theUrl != null && Uri.TryCreate(theUrl, UriKind.Absolute, out uri))
+            {
+                return uri.GetLeftPart(UriPartial.Authority);
+            }
+            return theUrl;
+        }
+
+        public static string GetHostName(HttpRequest theRequest)
+        {
+            return theRequest.Url.GetLeftPart(UriPartial.Authority);
+        }
+
+        public static string GetHostName(SPWeb theWeb)
+        {
+            return GetHostName(theWeb.Url);
+        }
+
+        /// <summary>
+        /// The URL with its scheme and authority replaced by those the current request came in on,
+        /// so that links follow the address the user used.
+        /// </summary>
+        public static string GetUrlForRequest(string theUrl)
+        {
+            if (HttpContext.Current == null || theUrl == null || !theUrl.ToLower().StartsWith("http"))
+            {
+                return theUrl;
+            }
+            Uri uri = new Uri(theUrl);
+            return GetHostName(HttpContext.Current.Request) + uri.PathAndQuery;
+        }
+
+        /// <summary>
+        /// A server-relative URL made absolute with the host of the current request.
+        /// </summary>
+        public static string GetFullyQualifiedUrl(string theUrl)
+        {
+            if (theUrl == null || theUrl.ToLower().StartsWith("http") || HttpContext.Current == null)
+            {
+                return theUrl;
+            }
+            return AddPathToUrl(GetHostName(HttpContext.Current.Request), theUrl);
+        }
+
+        /// <summary>
+        /// Joins a host (or any URL) and a path with exactly one slash between them.
+        /// </summary>
+        public static string AddPathToUrl(string theUrl, string thePath)
+        {
+            if (thePath == null || thePath.Length == 0)
+            {
+                return theUrl;
+            }
+            return StripTrailingSlash(theUrl) + "/" + thePath.TrimStart('/');
+        }
+
+        #endregion
+
+        #region Files and paths
+
+        public static string ReadFile(string theFilename)
+        {
+            return SVCoreUtility.ReadFile(theFilename);
+        }
+
+        public static void WriteFile(string theFilename, string theContents)
+        {
+            SVCoreUtility.WriteFile(theFilename, theContents);
+        }
+
+        public static byte[] ReadFileBinary(string theFilename)
+        {
+            return SVCoreUtility.ReadFileBinary(theFilename);
+        }
+
+        public static void WriteFileBinary(string theFilename, byte[] theContents)
+        {
+            SVCoreUtility.WriteFileBinary(theFilename, theContents);
+        }
+
+        public static string Serialize(Type theType, object o)
+        {
+            return SVCoreUtility.Serialize(theType, o);
+        }
+
+        public static object Deserialize(Type theType, string theXml)
+        {
+            return SVCoreUtility.Deserialize(theType, theXml);
+        }
+
+        /// <summary>
+        /// A file in a directory, in the backslash form of the other paths of the product.
+        /// </summary>
+        public static string MakePath(string theDirectory, string theFilename)
+        {
+            if (theDirectory == null || theDirectory.Length == 0)
+            {
+                return theFilename;
+            }
+            return theDirectory.TrimEnd('\\', '/') + "\\" + theFilename.TrimStart('\\', '/');
+        }
+
+        /// <summary>
+        /// The name with every character that a file name may not hold replaced by an underscore.
+        /// </summary>
+        public static string MakeFileSystemSafe(string theName)
+        {
+            StringBuilder result = new StringBuilder(theName);
+            foreach (char c in "\\/:*?\"<>|")
+            {
+                result.Replace(c, '_');
+            }
+            for (int i = 0; i < result.Length; i++)
+            {
+                if (char.IsControl(result[i]))
+                {
+                    result[i] = '_';
+                }
+            }
+            return result.ToString();
+        }
+
+        #endregion
+
+        #region Text
+
+        /// <summary>
+        /// Splits a comma-separated text, leaving quoted items whole (without their quotes).
+        /// </summary>
+        public static string[] SplitQuoted(string theText)
+        {
+            return SplitQuoted(theText, ",", "\"", false);
+        }
+
+        public static string[] SplitQuoted(string theText, bool theIncludeQuotes)
+        {
+            return SplitQuoted(theText, ",", "\"", theIncludeQuotes);
+        }
+
+        public static string[] SplitQuoted(string theText, string theSeparator, string theQuotes)
+        {
+            return SplitQuoted(theText, theSeparator, theQuotes, false);
+        }
+
+        /// <summary>
+        /// Splits the text at each separator character outside quotes; theQuotes gives the opening
+        /// and closing quote as its first and last character. With theIncludeQuotes a quoted item
+        /// keeps its quotes. Whitespace around items is dropped and empty items are skipped.
+        /// </summary>
+        public static string[] SplitQuoted(string theText, string theSeparator, string theQuotes, bool theIncludeQuotes)
+        {
+            ArrayList items = new ArrayList();
+            string open = Regex.Escape(theQuotes.Substring(0, 1));
+            string close = Regex.Escape(theQuotes.Substring(theQuotes.Length - 1, 1));
+            string separators = Regex.Escape(theSeparator).Replace("]", "\\]");
+            string pattern = @"\s*(" + open + "([^" + close + "]*)" + close + "|([^" + separators + "]+))\\s*";
+            foreach (Match m in Regex.Matches(theText, pattern))
+            {
+                if (m.Groups[3].Success)
+                {
+                    string item = m.Groups[3].Value.Trim();
+                    if (item.Length > 0)
+                    {
+                        items.Add(item);
+                    }
+                }
+                else
+                {
+                    items.Add(theIncludeQuotes ? m.Groups[1].Value : m.Groups[2].Value);
+                }
+            }
+            return (string[])items.ToArray(typeof(string));
+        }
+
+        /// <summary>
+        /// Reads name=value items (comma separated, values may be quoted) into a table keyed by
+        /// the lower-cased name. An item without "=" is refused.
+        /// </summary>
+        public static Hashtable ParseArguments(string theArguments)
+        {
+            Hashtable result = new Hashtable();
+            if (theArguments == null)
+            {
+                return result;
+            }
+            foreach (string item in SplitQuoted(theArguments, true))
+            {
+                int equals = item.IndexOf('=');
+                if (equals == -1)
+                {
+                    throw new ArgumentException("Invalid argument (expected name=value): " + item);
+                }
+                string value = item.Substring(equals + 1).Trim();
+                if (value.Length > 1 && value.StartsWith("\"") && value.EndsWith("\""))
+                {
+                    value = value.Substring(1, value.Length - 2);
+                }
+                result[item.Substring(0, equals).Trim().ToLower()] = value;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Replaces the [$CurrentUser.*] and [$Site.*] tokens from the current request, and every
+        /// other [Name] token that the field values hold with its value. With theResolve a
+        /// substituted value is itself substituted once more. Tokens with no value stay.
+        /// </summary>
+        public static string ProcessArgumentSubstitutions(string theArguments, IKeyValuePairCollection theFieldValues, bool theResolve)
+        {
+            if (theArguments == null)
+            {
+                return null;
+            }
+            string result = theArguments;
+            if (HttpContext.Current != null)
+            {
+                SPWeb web = SPControl.GetContextWeb(HttpContext.Current);
+                if (web != null)
+                {
+                    SPUser user = web.CurrentUser;
+                    if (user != null)
+                    {
+                        result = result.Replace("[$CurrentUser.LoginName]", user.LoginName);
+                        result = result.Replace("[$CurrentUser.Email]", user.Email);
+                        result = result.Replace("[$CurrentUser.Name]", user.Name);
+                    }
+                    result = result.Replace("[$Site.Url]", web.Url);
+                    result = result.Replace("[$Site.ServerRelativeUrl]", web.ServerRelativeUrl);
+                }
+            }
+            if (theFieldValues != null)
+            {
+                result = Regex.Replace(result, @"\[([^\]\$]+)\]", delegate(Match m)
+                {
+                    string value = theFieldValues.GetValue(m.Groups[1].Value);
+                    if (value == null)
+                    {
+                        return m.Value;
+                    }
+                    return theResolve ? ProcessArgumentSubstitutions(value, theFieldValues, false) : value;
+                });
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The text made usable as an HTML id and JavaScript name: every character other than a
+        /// letter, digit or underscore becomes an underscore.
+        /// </summary>
+        public static string MakeIdentifier(string theText)
+        {
+            return Regex.Replace(theText ?? "", "[^A-Za-z0-9_]", "_");
+        }
+
+        public static string GetIdentifier(string theText)
+        {
+            return MakeIdentifier(theText);
+        }
+
+        /// <summary>
+        /// The text escaped for a single- or double-quoted JavaScript string literal.
+        /// </summary>
+        public static string EscapeJavascriptString(string theText)
+        {
+            if (theText == null)
+            {
+                return "";
+            }
+            return theText.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"")
+                .Replace("\r", "\\r").Replace("\n", "\\n").Replace("</", "<\\/");
+        }
+
+        /// <summary>
+        /// Every form parameter of the current request, one "name: value" a line.
+        /// </summary>
+        public static string GetFormParameters()
+        {
+            StringBuilder result = new StringBuilder();
+            HttpRequest request = HttpContext.Current.Request;
+            foreach (string key in request.Form.AllKeys)
+            {
+                result.Append(key).Append(": ").Append(request.Form[key]).Append("\r\n");
+            }
+            return result.ToString();
+        }
+
+        #endregion
+    }
+}
