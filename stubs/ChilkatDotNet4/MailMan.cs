@@ -59,6 +59,12 @@ namespace Chilkat
             return true;
         }
 
+        /// <summary>Each POP3 call opens and ends its own session, so none is left open.</summary>
+        public bool Pop3EndSession()
+        {
+            return true;
+        }
+
         private Pop3Client OpenPop3()
         {
             Pop3Client client = new Pop3Client();

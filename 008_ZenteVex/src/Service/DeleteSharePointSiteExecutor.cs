@@ -68,7 +68,7 @@ namespace ZenteVex.Service
                         {
                             logger.Debug("URL: {0}, Of site to be deleted", url);
                             logger.Debug("SiteId: {0}, Of calling process", this.siteId);
-                            logger.Debug("WebId: {0}, Of calling process", this.webId);
+                            logger.Debug("WebId: {0}, Of calling process", this.WebId);
                         }
 
                         using (SiteWebPair theSiteWebPair = SVCoreUtility.GetSiteWebPair(url))
@@ -88,9 +88,9 @@ namespace ZenteVex.Service
 
                                 // Web ids are compared as strings from Guid.ToString, so webId
                                 // must be in that same lowercase hyphenated form to match.
-                                if (!webDeleted && this.webId != null)
+                                if (!webDeleted && this.WebId != null)
                                 {
-                                    if (theWeb.ID.ToString().Equals(this.webId)) {
+                                    if (theWeb.ID.ToString().Equals(this.WebId)) {
                                         webDeleted = true;
                                         logger.Info("Requesting process containing site is going to be deleted!!!!");
                                     }
@@ -114,10 +114,10 @@ namespace ZenteVex.Service
 
                         // SiteId, WebId and ListId must all be GUID strings to build the context
                         // of the calling process.
-                        if (!webDeleted && this.siteId != null && this.webId != null)
+                        if (!webDeleted && this.siteId != null && this.WebId != null)
                         {
                             logger.Info("Branch: Web for process initiating call is not deleted and webid is not null and siteId is not null. Performing CompleteAssignment"); 
-                            using (ContextWrapper theContextWrapper = SVUtility.GetContextWrapper(new Guid(this.siteId), new Guid(this.webId), new Guid(this.ListId)))
+                            using (ContextWrapper theContextWrapper = SVUtility.GetContextWrapper(new Guid(this.siteId), new Guid(this.WebId), new Guid(this.ListId)))
                             {
                                 WFContext context = theContextWrapper.GetContext();
 
@@ -163,9 +163,9 @@ namespace ZenteVex.Service
                 i += DeleteWeb(subWeb);
             }
 
-            if (!webDeleted && this.webId!=null)
+            if (!webDeleted && this.WebId!=null)
             {
-                if (web.ID.ToString().Equals(this.webId))
+                if (web.ID.ToString().Equals(this.WebId))
                 {
                     webDeleted = true;
                     logger.Info("Requesting process containing site is going to be deleted!!!!");

@@ -204,7 +204,7 @@ namespace ZenteVex.Service
                        SPWeb web = opener.Web;
 
                        SPList list = web.Lists[new Guid(listGuid)];
-                       SPListItem item = list.GetItemById(itemId);
+                       SPListItem item = list.GetItemById(ItemId);
 
                        // Form XML is read only from FormEx lists. A null xml turns off form-field
                        // substitution in the later ProcessArgumentSubstitutions calls.
@@ -217,7 +217,7 @@ namespace ZenteVex.Service
 
                        WFContext wfContext = context.GetContext();
 
-                       WFProcess proc = WFProcess.fetch(wfContext, wfmProcessId, theConfig.ConfigurationContext.svDT);
+                       WFProcess proc = WFProcess.fetch(wfContext, ProcessId, theConfig.ConfigurationContext.svDT);
                        int dayIncrement = 0;
                        // Only a running process gets reminders. Any other state cancels the timer,
                        // so no further runs happen.
@@ -615,7 +615,7 @@ namespace ZenteVex.Service
 
                        SPList list = web.Lists[new Guid(listGuid)];
 
-                       SPListItem item = list.GetItemById(itemId);
+                       SPListItem item = list.GetItemById(ItemId);
                        // A missing (null) column value becomes an empty string. An unknown column
                        // name throws and keeps "[name]".
                        object value = item[columnName];
@@ -693,32 +693,32 @@ namespace ZenteVex.Service
            if (theUseAtSign)
            {
                // This one is for the deprecated ZENTEVEX LANGUAGE ONLY:
-               result = result.Replace("@[$svprocessid]", wfmProcessId.ToString());
+               result = result.Replace("@[$svprocessid]", ProcessId.ToString());
 
                // This one is for LORLATEC after we changed to the new standards:
-               result = result.Replace("@[$Process.Id]", wfmProcessId.ToString());
+               result = result.Replace("@[$Process.Id]", ProcessId.ToString());
 
                // This one is for the deprecated ZENTEVEX LANGUAGE ONLY:
-               result = result.Replace("@[$svassignmentid]", wfmAssignmentId.ToString());
+               result = result.Replace("@[$svassignmentid]", AssignmentId.ToString());
 
                // This one is for LORLATEC after we changed to the new standards:
-               result = result.Replace("@[$Assignment.Id]", wfmAssignmentId.ToString());
+               result = result.Replace("@[$Assignment.Id]", AssignmentId.ToString());
            }
 
            // Replace "[$svprocessid]" with the process ID:
-           result = result.Replace("[$svprocessid]", wfmProcessId.ToString());
+           result = result.Replace("[$svprocessid]", ProcessId.ToString());
 
            // Replace "$svprocessid" (without the brackets) with the process ID:
-           result = result.Replace("$svprocessid", wfmProcessId.ToString());
+           result = result.Replace("$svprocessid", ProcessId.ToString());
 
            // This is for LORLATEC, compliant with the new standards:
-           result = result.Replace("[$Process.Id]", wfmProcessId.ToString());
+           result = result.Replace("[$Process.Id]", ProcessId.ToString());
 
            // This one is for the deprecated ZENTEVEX LANGUAGE ONLY:
-           result = result.Replace("[$svassignmentid]", wfmAssignmentId.ToString());
+           result = result.Replace("[$svassignmentid]", AssignmentId.ToString());
 
            // This one is for LORLATEC after we changed to the new standards:
-           result = result.Replace("[$Assignment.Id]", wfmAssignmentId.ToString());
+           result = result.Replace("[$Assignment.Id]", AssignmentId.ToString());
 
            // The entities are decoded before the pattern stages run, so quotes taken from
            // XML-encoded settings behave as literal characters.

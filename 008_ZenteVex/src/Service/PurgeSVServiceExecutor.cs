@@ -124,7 +124,7 @@ namespace ZenteVex.Service
                         {
                             purgeOutput = SVService.DeleteByStatus
                                 (connectionString,
-                                    (int) WFProcess.Process_Status.complete,
+                                    SVService.STATUS_COMPLETE,
                                     this.purgeDuration);
                             this.purgeDuration =
                                 this.purgeDuration -
@@ -140,7 +140,7 @@ namespace ZenteVex.Service
                         {
                             purgeOutput = SVService.DeleteByStatus
                                 (connectionString,
-                                    (int) WFProcess.Process_Status.error,
+                                    SVService.STATUS_ERROR,
                                     this.purgeDuration);
                             this.purgeDuration =
                                 this.purgeDuration -
@@ -156,7 +156,7 @@ namespace ZenteVex.Service
                             // whatever budget remains. It does not reduce the budget further.
                             purgeOutput = SVService.DeleteByStatus
                                 (connectionString,
-                                    (int) WFProcess.Process_Status.active,
+                                    SVService.STATUS_PENDING,
                                     this.purgeDuration);
                             strResult += purgeOutput.GetSummary();
                         }

@@ -43,7 +43,7 @@ namespace ZenteVex.Service
             {
                 // Opens the site and web named by svDT followed by Arguments; both are disposed
                 // when the block ends, including on failure.
-                using (SiteWebPair sw = SVCoreUtility.GetSiteWebPair(this.svDT + this.Arguments))
+                using (SiteWebPair sw = SVCoreUtility.GetSiteWebPair(this.HostName + this.Arguments))
                 {
                     SPSite site = sw.Site;
                     SPWeb web = sw.Web;

@@ -764,11 +764,11 @@ namespace ZenteVex.Service
                                 // The task is completed only when svDT and Arguments are both
                                 // present and both ItemId and Tag are non-negative; otherwise a
                                 // send still returns Success.
-                                if (!string.IsNullOrEmpty(this.svDT) &&
+                                if (!string.IsNullOrEmpty(this.HostName) &&
                                     !string.IsNullOrEmpty(this.Arguments) &&
                                     (ItemId >= 0 && Tag >= 0))
                                 {
-                                    using (ContextWrapper wrapper = SVUtility.GetContextWrapper(this.svDT + this.Arguments))
+                                    using (ContextWrapper wrapper = SVUtility.GetContextWrapper(this.HostName + this.Arguments))
                                     {
                                         WFContext context = wrapper.GetContext();
                                         this.CompleteAssignment(context, this.ProcessId, this.Tag);
@@ -858,11 +858,11 @@ namespace ZenteVex.Service
                             if (sent)
                             {
                                 logger.Info("Sent the message.");
-                                if (!string.IsNullOrEmpty(this.svDT) &&
+                                if (!string.IsNullOrEmpty(this.HostName) &&
                                     !string.IsNullOrEmpty(this.Arguments) &&
                                     (ItemId >= 0 && Tag >= 0))
                                 {
-                                    using (ContextWrapper wrapper = SVUtility.GetContextWrapper(this.svDT + this.Arguments))
+                                    using (ContextWrapper wrapper = SVUtility.GetContextWrapper(this.HostName + this.Arguments))
                                     {
                                         WFContext context = wrapper.GetContext();
                                         this.CompleteAssignment(context, this.ProcessId, this.Tag);
@@ -914,11 +914,11 @@ namespace ZenteVex.Service
                 else
                 {
                     logger.Warn("The SVService entry for sending email does not have a valid 'to' field.");
-                    if (!string.IsNullOrEmpty(this.svDT) &&
+                    if (!string.IsNullOrEmpty(this.HostName) &&
                         !string.IsNullOrEmpty(this.Arguments) &&
                         (ItemId >= 0 && Tag >= 0))
                     {
-                        using (ContextWrapper wrapper = SVUtility.GetContextWrapper(this.svDT + this.Arguments))
+                        using (ContextWrapper wrapper = SVUtility.GetContextWrapper(this.HostName + this.Arguments))
                         {
                             WFContext context = wrapper.GetContext();
                             this.CompleteAssignment(context, this.ProcessId, this.Tag);

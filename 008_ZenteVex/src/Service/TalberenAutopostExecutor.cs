@@ -94,7 +94,7 @@ namespace ZenteVex.Service
 					WSServerRunner	theAutoPostSvc = GetAutoPostService(CentralSiteUrl,Username,Password,Domain);
 					IGlobalConfiguration gc = GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration();
 
-					using (SiteWebPair swp = SVCoreUtility.GetSiteWebPair(sHostName + sRelativeUrl))
+					using (SiteWebPair swp = SVCoreUtility.GetSiteWebPair(HostName + RelativeUrl))
 					{
 						logger.Info("web opened.");
 						
@@ -140,17 +140,17 @@ namespace ZenteVex.Service
 							{
                                 // The sanity row is removed on every path that ends the step, so
                                 // it is not picked up again.
-                                PluginUtil.RemoveRowFromSVSERVICESANITY(sHostName + sRelativeUrl, ProcessId, Tag);
+                                PluginUtil.RemoveRowFromSVSERVICESANITY(HostName + RelativeUrl, ProcessId, Tag);
 
 								theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK,"The autopost entry for ProcessID=" + ProcessId + " and internalTag=" + Tag + " is invalid.");
 								logger.Info("The autopost entry for ProcessID={0} and internalTag={1} is invalid.", ProcessId, Tag);
 							}
 							else
 							{
-								SPList theList = theWeb.Lists[gListId];
+								SPList theList = theWeb.Lists[new Guid(ListId)];
 								
 								logger.Info("Got the List.");
-								SPListItem theListItem = theList.GetItemById(iItemId);
+								SPListItem theListItem = theList.GetItemById(ItemId);
 								logger.Info("Got the List Item.");
 
 								// Stays true when neither branch sets it, for example an item with
@@ -191,7 +191,7 @@ namespace ZenteVex.Service
                                 
                                         theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 
-                                        PluginUtil.RemoveRowFromSVSERVICESANITY(sHostName + sRelativeUrl, ProcessId, Tag);      
+                                        PluginUtil.RemoveRowFromSVSERVICESANITY(HostName + RelativeUrl, ProcessId, Tag);      
                                     }
                                     else
                                     {
@@ -211,7 +211,7 @@ namespace ZenteVex.Service
                                             logger.Info("Completing assignment with error.");
                                             CompleteAssignment(theContext, ProcessId, Tag, "Error: " + ex.ToString()); 
                                             theReturn = new ServiceExecutorReturn(ex);
-                                            PluginUtil.RemoveRowFromSVSERVICESANITY(sHostName + sRelativeUrl, ProcessId, Tag);      
+                                            PluginUtil.RemoveRowFromSVSERVICESANITY(HostName + RelativeUrl, ProcessId, Tag);      
                                         }
                                     }
                                 }
@@ -228,7 +228,7 @@ namespace ZenteVex.Service
                                     
                                         theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);                         
                                     
-                                        PluginUtil.RemoveRowFromSVSERVICESANITY(sHostName + sRelativeUrl, ProcessId, Tag);
+                                        PluginUtil.RemoveRowFromSVSERVICESANITY(HostName + RelativeUrl, ProcessId, Tag);
                                     }
 									catch(Exception ex)
 									{
@@ -531,7 +531,7 @@ namespace ZenteVex.Service
 				h["FormXml"] = formxml;
 				
 				using(RemoteInterfaceFactory factory = new RemoteInterfaceFactory())
-					factory.Loader.UpdateFieldsSimple(h, sListId + ";" + iItemId,theSite.ID,theWeb.ID);
+					factory.Loader.UpdateFieldsSimple(h, ListId + ";" + ItemId,theSite.ID,theWeb.ID);
 			}
 			
 
@@ -552,7 +552,7 @@ namespace ZenteVex.Service
 			h[Column] = theText;
 
 			using(RemoteInterfaceFactory factory = new RemoteInterfaceFactory())
-				factory.Loader.UpdateFieldsSimple(h, sListId + ";" + iItemId,theSite.ID,theWeb.ID);
+				factory.Loader.UpdateFieldsSimple(h, ListId + ";" + ItemId,theSite.ID,theWeb.ID);
 			trace_logger.Exiting();
 		}
 
