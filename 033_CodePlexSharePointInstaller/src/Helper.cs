@@ -10,7 +10,6 @@ using System.Security.Principal;
 using Microsoft.SharePoint.Administration;
 using CodePlex.SharePointInstaller.Resources;
 using ZenteVex.WFDatabaseConfigurator;
-using WFCommon;
 using System.Collections.Generic;
 using System.IO;
 using System.ServiceProcess;

@@ -1,7 +1,6 @@
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Administration.Claims;
-using Microsoft.SharePoint.Administration.Health;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using ZenteVex.SVCore;
