@@ -104,6 +104,7 @@ namespace Enterprise.Tests.Tools
             Assert.NotNull(plugins[1].SelectSingleNode("Parameters/New"));
             Assert.Null(plugins[1].SelectSingleNode("Parameters/Old"));
             Assert.Equal("kept", plugins[2].Attributes["Description"].Value);
+            Directory.Delete(dir, true);
         }
 
         [Fact]
@@ -124,6 +125,7 @@ namespace Enterprise.Tests.Tools
             installer.Uninstall(TextWriter.Null);
             Assert.False(Directory.Exists(target));
             Assert.True(File.Exists(source));
+            Directory.Delete(dir, true);
         }
     }
 }
