@@ -50,7 +50,15 @@ namespace Microsoft.SharePoint.Administration
     {
         readonly SPWebApplication wa;
         internal SPVirtualServerConfig(SPWebApplication wa) { this.wa = wa; }
-        public Hashtable Properties { get { return wa.Properties; } }
+        public SPPropertyBag Properties
+        {
+            get
+            {
+                var bag = new SPPropertyBag { target = wa.Properties };
+                foreach (DictionaryEntry entry in wa.Properties) bag.Load((string)entry.Key, entry.Value as string);
+                return bag;
+            }
+        }
         public bool EventHandlersEnabled
         {
             get { return !"false".Equals(wa.Properties["EventHandlersEnabled"] as string, StringComparison.OrdinalIgnoreCase); }
