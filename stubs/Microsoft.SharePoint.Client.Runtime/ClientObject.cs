@@ -26,6 +26,13 @@ namespace Microsoft.SharePoint.Client
         {
             Context.AddQuery(action);
         }
+
+        /// <summary>Queues a call that changes the server's data.</summary>
+        protected void QueueChange(Action action)
+        {
+            Context.AddQuery(action);
+            Context.HasChanges = true;
+        }
     }
 
     /// <summary>A collection that holds the objects read when it was retrieved.</summary>

@@ -45,6 +45,9 @@ namespace Microsoft.SharePoint.Client
             return result;
         }
 
+        /// <summary>Whether a queued call changes the server's data.</summary>
+        protected internal bool HasChanges { get; internal set; }
+
         internal void AddQuery(Action action)
         {
             Pending.Add(action);
@@ -54,6 +57,7 @@ namespace Microsoft.SharePoint.Client
         {
             Action[] actions = Pending.ToArray();
             Pending.Clear();
+            HasChanges = false;
             foreach (Action action in actions)
             {
                 action();

@@ -28,19 +28,20 @@ namespace Microsoft.SharePoint.Client
             get { return site ?? (site = new Site(this)); }
         }
 
-        /// <summary>Runs the queued calls against the farm and saves it; a URL that names no web answers 404.</summary>
+        /// <summary>Runs the queued calls against the farm and saves it when they change it; a URL that names no web answers 404.</summary>
         public override void ExecuteQuery()
         {
             lock (ClientFarm.Sync)
             {
                 FarmWeb();
+                bool changes = HasChanges;
                 try
                 {
                     base.ExecuteQuery();
                 }
                 finally
                 {
-                    ClientFarm.Save();
+                    if (changes) ClientFarm.Save();
                 }
             }
         }

@@ -30,7 +30,7 @@ namespace Microsoft.SharePoint.Client
         public void Update()
         {
             string value = title;
-            Queue(() => model.Title = value);
+            QueueChange(() => model.Title = value);
         }
     }
 

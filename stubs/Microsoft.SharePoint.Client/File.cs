@@ -66,7 +66,7 @@ namespace Microsoft.SharePoint.Client
 
         public void CheckOut()
         {
-            Queue(() =>
+            QueueChange(() =>
             {
                 FarmItem item = Model;
                 if (item.CheckedOutBy != null)
@@ -77,7 +77,7 @@ namespace Microsoft.SharePoint.Client
 
         public void CheckIn(string comment, CheckinType checkInType)
         {
-            Queue(() =>
+            QueueChange(() =>
             {
                 FarmItem item = CheckedOutToCurrentUser();
                 item.CheckedOutBy = null;
@@ -87,7 +87,7 @@ namespace Microsoft.SharePoint.Client
 
         public void UndoCheckOut()
         {
-            Queue(() => CheckedOutToCurrentUser().CheckedOutBy = null);
+            QueueChange(() => CheckedOutToCurrentUser().CheckedOutBy = null);
         }
 
         private FarmItem CheckedOutToCurrentUser()

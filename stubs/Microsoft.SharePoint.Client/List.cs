@@ -230,7 +230,7 @@ namespace Microsoft.SharePoint.Client
         {
             var pending = new Dictionary<string, object>(changes);
             changes.Clear();
-            Queue(() =>
+            QueueChange(() =>
             {
                 FarmList target = list.Model;
                 if (model == null && resolve == null)
@@ -250,7 +250,7 @@ namespace Microsoft.SharePoint.Client
         public void DeleteObject()
         {
             if (collection != null) collection.RemoveRetrieved(this);
-            Queue(() => list.Model.Items.Remove(Model));
+            QueueChange(() => list.Model.Items.Remove(Model));
         }
 
         internal static int NextId(FarmList list)

@@ -134,7 +134,7 @@ namespace Microsoft.SharePoint.Client
             if (Uri.TryCreate(url, UriKind.Absolute, out absolute) && absolute.Scheme.StartsWith("http")) path = Uri.UnescapeDataString(absolute.AbsolutePath);
             else if (!url.StartsWith("/")) path = null;
             var folder = new Folder(Context, path ?? url);
-            Queue(() =>
+            QueueChange(() =>
             {
                 FarmWeb model = web.Model;
                 string target = (path ?? ClientFarm.Combine(model.ServerRelativeUrl, url)).TrimEnd('/');
