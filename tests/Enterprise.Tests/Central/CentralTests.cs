@@ -9,6 +9,7 @@ using WindowsAuthentication = Talberen.Central.Client.WindowsAuthentication;
 using BrineRio.ClientTools.WcfProxies.MetaServiceReference;
 using Talberen.Central.Components;
 using ScriptPublish = Talberen.Central.Client.ScriptPublish;
+using SapServerConfiguration = Talberen.Central.Client.SapServerConfiguration;
 using Xunit;
 
 namespace Enterprise.Tests.Central
@@ -41,6 +42,7 @@ namespace Enterprise.Tests.Central
             File.WriteAllText(farm, $@"<Farm><Web Url=""{Url}"" Title=""Central"">
   <List Title=""Shuttle Files"" Url=""ShuttleFiles"" BaseType=""DocumentLibrary""><ContentType>ShuttleFileDoc</ContentType>
     <Field InternalName=""Title"" Type=""Text""/><Field InternalName=""Reviewer"" Type=""User""/></List>
+  <List Title=""SAP Servers"" Url=""Lists/SAPServers"" BaseType=""GenericList"" Hidden=""true""/>
   <List Title=""Server Runner Configuration"" Url=""Lists/ServerRunnerConfiguration"" BaseType=""GenericList"" Hidden=""true"">
     <Item Id=""1""><Value Name=""ProductID"">1001</Value><Value Name=""SERVERRUNNERURL"">{BrineRioUrl}</Value></Item></List></Web></Farm>");
         }
@@ -127,6 +129,21 @@ namespace Enterprise.Tests.Central
             Assert.Equal("Creates vendors", Assert.Single(published).ServiceDescription);
             // Without overwrite, a second publish of the same name is refused.
             Assert.ThrowsAny<Exception>(() => context.PublishWebService(script));
+        }
+    
+        [Fact]
+        public void SapServerSavedOnTheSiteIsListedUntilDeleted()
+        {
+            CentralContext context = SignIn();
+            context.SaveSapServer(new SapServerConfiguration { SystemId = "PRD", SystemName = "ERP production", Client = "100", SncPartnerName = "" });
+
+            var server = Assert.Single(context.GetSapServers());
+            Assert.Equal(new[] { "PRD", "ERP production", "100" }, new[] { server.SystemId, server.SystemName, server.Client });
+            Assert.NotEqual(0, server.SapServerConfigurationId);
+            Assert.False(server.SncMode);
+
+            context.DeleteSapServer(server);
+            Assert.Empty(context.GetSapServers());
         }
     }
 }
