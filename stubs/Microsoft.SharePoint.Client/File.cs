@@ -43,6 +43,16 @@ namespace Microsoft.SharePoint.Client
             get { return Find() != null; }
         }
 
+        /// <summary>The user the file is checked out to; null when it is not checked out.</summary>
+        public User CheckedOutByUser
+        {
+            get
+            {
+                string login = Model.CheckedOutBy;
+                return login == null ? null : new User(web, login);
+            }
+        }
+
         public ListItem ListItemAllFields
         {
             get
@@ -56,7 +66,7 @@ namespace Microsoft.SharePoint.Client
 
         public void CheckOut()
         {
-            Queue(() =>
+            QueueChange(() =>
             {
                 FarmItem item = Model;
                 if (item.CheckedOutBy != null)
@@ -67,7 +77,7 @@ namespace Microsoft.SharePoint.Client
 
         public void CheckIn(string comment, CheckinType checkInType)
         {
-            Queue(() =>
+            QueueChange(() =>
             {
                 FarmItem item = CheckedOutToCurrentUser();
                 item.CheckedOutBy = null;
@@ -77,7 +87,7 @@ namespace Microsoft.SharePoint.Client
 
         public void UndoCheckOut()
         {
-            Queue(() => CheckedOutToCurrentUser().CheckedOutBy = null);
+            QueueChange(() => CheckedOutToCurrentUser().CheckedOutBy = null);
         }
 
         private FarmItem CheckedOutToCurrentUser()

@@ -1,5 +1,5 @@
 // Stand-in for SharePoint: the one farm of this machine, kept in memory and in the XML file named by SHAREPOINT_FARM
-// (default farm.xml in the working directory). Loaded at first use, saved on each Update.
+// (default farm.xml in the working directory). Loaded at first use (again when SHAREPOINT_FARM names another file), saved on each Update.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,6 +14,7 @@ namespace Microsoft.SharePoint
     internal static class FarmStore
     {
         static SPFarm farm;
+        static string loadedPath;
         internal static readonly object Lock = new object();
 
         internal static string FilePath
@@ -31,14 +32,12 @@ namespace Microsoft.SharePoint
             {
                 lock (Lock)
                 {
-                    if (farm == null) farm = Load(FilePath);
+                    string path = FilePath;
+                    if (farm == null || path != loadedPath) { farm = Load(path); loadedPath = path; }
                     return farm;
                 }
             }
         }
-
-        /// <summary>Drops the farm in memory; the next use loads the file again.</summary>
-        internal static void Reset() { lock (Lock) farm = null; }
 
         internal static void Save()
         {
@@ -48,8 +47,10 @@ namespace Microsoft.SharePoint
                 XElement x = new XElement("Farm", new XAttribute("Id", farm.Id),
                     PropertiesToXml(farm.Properties),
                     farm.Solutions.Cast<SPSolution>().Select(s => new XElement("Solution", new XAttribute("Name", s.Name), new XAttribute("Deployed", s.Deployed))),
+                    farm.FeatureDefinitions.Items.Select(d => new XElement("FeatureDefinition", new XAttribute("Id", d.Id), new XAttribute("Name", d.DisplayName ?? ""),
+                        new XAttribute("Scope", d.Scope), new XAttribute("ReceiverAssembly", d.ReceiverAssembly ?? ""), new XAttribute("ReceiverClass", d.ReceiverClass ?? ""))),
                     farm.WebApplicationsList.Select(WebAppToXml));
-                string path = FilePath;
+                string path = loadedPath;
                 string dir = Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 x.Save(path);
@@ -65,6 +66,12 @@ namespace Microsoft.SharePoint
             PropertiesFromXml(x, f.Properties);
             foreach (XElement s in x.Elements("Solution"))
                 f.Solutions.Add(new SPSolution { Name = (string)s.Attribute("Name"), Deployed = (bool?)s.Attribute("Deployed") ?? false });
+            foreach (XElement d in x.Elements("FeatureDefinition"))
+                f.FeatureDefinitions.Items.Add(new SPFeatureDefinition
+                {
+                    Id = GuidOf(d, "Id"), DisplayName = (string)d.Attribute("Name"), ReceiverAssembly = (string)d.Attribute("ReceiverAssembly"), ReceiverClass = (string)d.Attribute("ReceiverClass"),
+                    Scope = (SPFeatureScope)Enum.Parse(typeof(SPFeatureScope), (string)d.Attribute("Scope") ?? "Web")
+                });
             foreach (XElement wa in x.Elements("WebApplication"))
                 f.WebApplicationsList.Add(WebAppFromXml(wa, f));
             return f;
@@ -253,7 +260,7 @@ namespace Microsoft.SharePoint
             if (file != null)
             {
                 XElement fx = new XElement("File", new XAttribute("Name", file.Name), new XAttribute("CheckedOutBy", file.CheckedOutById),
-                    new XAttribute("Level", file.Level), Convert.ToBase64String(file.Content ?? new byte[0]));
+                    new XAttribute("Level", file.StoredLevel), Convert.ToBase64String(file.Content ?? new byte[0]));
                 foreach (SPFileVersion v in file.Versions)
                     fx.Add(new XElement("Version", new XAttribute("Label", v.VersionLabel), new XAttribute("Comment", v.CheckInComment ?? ""), new XAttribute("Created", v.Created.ToString("o")),
                         Convert.ToBase64String(v.Content ?? new byte[0])));

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml;
 using Talberen.Athena.AthenaEngine;
 using Talberen.Athena.AthenaEngine.DigitalSignature;
+using Talberen.Athena.AthenaEngine.QBVisualInfo;
 using Talberen.Athena.AthenaEngine.QueryFieldList;
 using Talberen.Athena.AthenaEngine.QueryResultWriter;
 using Talberen.Athena.AthenaEngine.ShuttleQuery;
@@ -14,8 +15,8 @@ using Xunit;
 namespace Enterprise.Tests.Athena
 {
     /// <summary>
-    /// The query engine as its host drives it: a query on table KNA1 of the SAP stand-in, saved,
-    /// opened and run into the XML and text writers.
+    /// The query engine as its host drives it: queries on tables KNA1 and VBAK of the SAP stand-in,
+    /// saved, opened and run into the XML, text and spreadsheet writers.
     /// </summary>
     public class AthenaQueryTests : IDisposable
     {
@@ -34,6 +35,12 @@ namespace Enterprise.Tests.Athena
             kna1.Rows.Add("0000001001", "Lyon Textiles", "FR", "");
             kna1.Rows.Add("0000001002", "Hansa Hamburg", "DE", "");
             kna1.Rows.Add("0000001003", "Main Frankfurt", "DE", "");
+            DataTable vbak = sap.Tables.Add("VBAK");
+            vbak.Columns.Add("VBELN", typeof(string)).MaxLength = 10;
+            vbak.Columns.Add("KUNNR", typeof(string)).MaxLength = 10;
+            vbak.Rows.Add("0000004711", "0000001002");
+            vbak.Rows.Add("0000004712", "0000001001");
+            vbak.Rows.Add("0000004713", "0000001002");
             string sapFile = Path.Combine(_folder, "sap.xml");
             sap.WriteXml(sapFile, XmlWriteMode.WriteSchema);
             Environment.SetEnvironmentVariable("SAP_SYSTEM", sapFile);
@@ -119,8 +126,14 @@ namespace Enterprise.Tests.Athena
         [Fact]
         public void RunWritesTheRowsMeetingTheConditionToXmlAndText()
         {
+            // As the host does: the query file is opened, then run.
+            string file = Path.Combine(_folder, "customers.xml");
             string xml = Path.Combine(_folder, "customers-de.xml");
-            Assert.True(NewQuery("DE", ResultWriterType.XML, xml).Run(Connector()));
+            NewQuery("DE", ResultWriterType.XML, xml).Save(file);
+            Signatures.SigningXML(file);
+            AthenaQuery opened = new AthenaQuery(AppEdition.querySHUTTLE);
+            opened.Open(file);
+            Assert.True(opened.Run(Connector()));
             DataSet written = new DataSet();
             written.ReadXml(xml);
             Assert.Equal(new[] { "Becker Berlin", "Hansa Hamburg", "Main Frankfurt" },
@@ -129,6 +142,57 @@ namespace Enterprise.Tests.Athena
             string text = Path.Combine(_folder, "customers-fr.txt");
             Assert.True(NewQuery("FR", ResultWriterType.Text, text).Run(Connector()));
             Assert.Equal(new[] { "KUNNR;NAME1", "0000001001;Lyon Textiles" }, File.ReadAllLines(text));
+        }
+
+        [Fact]
+        public void JoinRunStagesBothTablesAndWritesTheMatchingPairs()
+        {
+            string xml = Path.Combine(_folder, "orders.xml");
+            AthenaQuery query = NewQuery("DE", ResultWriterType.XML, xml);
+            query.MobjRunInfo.SqlQueryText = "SELECT KNA1~KUNNR, KNA1~NAME1, VBAK~VBELN FROM KNA1 INNER JOIN VBAK ON KNA1~KUNNR = VBAK~KUNNR";
+            query.MobjRunInfo.IsSingleTableQuery = false;
+            query.MobjRunInfo.TablesUsed = "KNA1,VBAK";
+            FieldDetail order = Field("VBELN", 10, true);
+            order.TableActualName = order.TableDisplayName = "VBAK";
+            query.MobjFieldList.ListOfFields.Add(order);
+            query.MobjFieldList.PopulateMapperDataTable(query.MdtMapperData);
+            query.MobjVisualInfo.ListOfJoin = new System.Collections.Generic.List<TableJoinInfo>
+            {
+                new TableJoinInfo
+                {
+                    LeftTableName = "KNA1", LeftTableAliasName = "KNA1", LeftFieldName = "KUNNR", FullyQualifiedLeftFieldName = "KNA1.KUNNR", LeftFieldSize = 10,
+                    RightTableName = "VBAK", RightTableAliasName = "VBAK", RightFieldName = "KUNNR", FullyQualifiedRightFieldName = "VBAK.KUNNR", RightFieldSize = 10,
+                    JoinType = JoinTypeEngine.Inner, Operator = Operator.EQ
+                }
+            };
+
+            Assert.True(query.Run(Connector()));
+
+            DataSet written = new DataSet();
+            written.ReadXml(xml);
+            Assert.Equal(new[] { "0000004711", "0000004713" },
+                written.Tables[0].Rows.Cast<DataRow>().Select(r => (string)r["VBAK.VBELN"]).OrderBy(v => v).ToArray());
+        }
+
+        [Fact]
+        public void SpreadsheetRunFillsTheMappedColumnsFromTheStartRow()
+        {
+            AthenaQuery query = NewQuery("DE", ResultWriterType.ExcelSpreadSheet, Path.Combine(_folder, "customers.xlsx"));
+            ExcelSpreadSheet sheet = (ExcelSpreadSheet)query.MobjResultWriter;
+            sheet.ResultDestination = "Customers";
+            sheet.StartRow = 2;
+            query.MdtMapperData.Rows[0][MapperDataFields.MappedColumn.ToString()] = "A";
+            query.MdtMapperData.Rows[1][MapperDataFields.MappedColumn.ToString()] = "B";
+
+            Assert.True(query.Run(Connector()));
+
+            using (var book = new ClosedXML.Excel.XLWorkbook(new MemoryStream(sheet.DataSourceStream)))
+            {
+                var customers = book.Worksheet("Customers");
+                Assert.Equal(new[] { "Becker Berlin", "Hansa Hamburg", "Main Frankfurt" },
+                    Enumerable.Range(2, 3).Select(row => customers.Cell(row, 2).GetString()).ToArray());
+                Assert.True(customers.Cell(1, 1).IsEmpty());
+            }
         }
 
         [Fact]
