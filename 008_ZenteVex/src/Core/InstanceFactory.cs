@@ -12,7 +12,7 @@ namespace ZenteVex.Core
 	/// PluginFamily gives the interface (Type, Assembly) and its DefaultKey names the Instance whose
 	/// Type is the [Pluggable] key of the class to create. A new object is made on every call.
 	/// The file is read once, from the application's base directory or, failing that, from the
-	/// folder of this assembly.
+	/// folder of this assembly; each class is looked up when it is first asked for.
 	/// </summary>
 	public class InstanceFactory
 	{
@@ -24,7 +24,7 @@ namespace ZenteVex.Core
 		private static InstanceFactory instance = null;
 		private static object lockObject = new object();
 
-		// interface full name -> concrete Type
+		// interface full name -> its default Instance element, then the concrete Type found for it
 		private Hashtable plugins = new Hashtable();
 
 		private InstanceFactory( string thePath )
@@ -40,8 +40,11 @@ namespace ZenteVex.Core
 					logger.Error( "No default instance for plugin family {0}.", family.GetAttribute( "Type" ) );
 					continue;
 				}
-				string assemblyName = defaultInstance.HasAttribute( "Assembly" ) ? defaultInstance.GetAttribute( "Assembly" ) : family.GetAttribute( "Assembly" );
-				plugins[family.GetAttribute( "Type" )] = FindPluggable( Assembly.Load( assemblyName ), defaultInstance.GetAttribute( "Type" ) );
+				if ( ! defaultInstance.HasAttribute( "Assembly" ) )
+				{
+					defaultInstance.SetAttribute( "Assembly", family.GetAttribute( "Assembly" ) );
+				}
+				plugins[family.GetAttribute( "Type" )] = defaultInstance;
 			}
 		}
 
@@ -86,10 +89,21 @@ namespace ZenteVex.Core
 		public object GetClassInstance( Type theType )
 		{
 			trace_logger.Entering();
-			Type concrete = (Type) plugins[theType.FullName];
-			if ( concrete == null )
+			Type concrete;
+			lock ( plugins )
 			{
-				throw new SVException( "StructureMap.config names no implementation of " + theType.FullName + "." );
+				object plugin = plugins[theType.FullName];
+				if ( plugin == null )
+				{
+					throw new SVException( "StructureMap.config names no implementation of " + theType.FullName + "." );
+				}
+				concrete = plugin as Type;
+				if ( concrete == null )
+				{
+					XmlElement instance = (XmlElement) plugin;
+					concrete = FindPluggable( Assembly.Load( instance.GetAttribute( "Assembly" ) ), instance.GetAttribute( "Type" ) );
+					plugins[theType.FullName] = concrete;
+				}
 			}
 			object theReturn = Activator.CreateInstance( concrete, true );
 			trace_logger.Exiting();

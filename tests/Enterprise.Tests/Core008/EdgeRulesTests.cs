@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Web;
+using Microsoft.Win32;
+using Xunit;
+using ZenteVex.Core;
+using ZenteVex.EdgeSupport;
+using ZenteVex.SVCore;
+
+namespace Enterprise.Tests.Core008
+{
+    /// <summary>
+    /// The edge server rules file named by the EdgeConfiguration setting, read through the
+    /// implementation that StructureMap.config names.
+    /// </summary>
+    public class EdgeRulesTests : IDisposable
+    {
+        const string Version = "core008-tests";
+        readonly string folder = Path.Combine(Path.GetTempPath(), "core008-" + Path.GetRandomFileName());
+        readonly object previousVersion;
+
+        public EdgeRulesTests()
+        {
+            Directory.CreateDirectory(folder);
+            string rules = Path.Combine(folder, "edge.xml");
+            File.WriteAllText(rules, "<Edge><Rules>"
+                + "<Rule IPAddress='10.1.0.0' SubnetMask='255.255.0.0' Host='http://127.0.0.1:8081' />"
+                + "<Rule IPAddress='192.168.7.0' SubnetMask='255.255.255.0' Host='http://127.0.0.1:8082' />"
+                + "</Rules><Hosts><Host Url='http://127.0.0.1:8081' Username='edge' Password='pw' Domain='DEMO' /></Hosts></Edge>");
+            string config = Path.Combine(folder, "zentevex.config");
+            File.WriteAllText(config, "<configuration><appSettings><add key='EdgeConfiguration' value='" + rules + "' /></appSettings></configuration>");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
+            {
+                previousVersion = key.GetValue("CurrentVersion");
+                key.SetValue("CurrentVersion", Version);
+                using (RegistryKey version = key.CreateSubKey(Version))
+                    version.SetValue("ConfigFile0", config);
+            }
+            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
+        }
+
+        public void Dispose()
+        {
+            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
+            {
+                key.DeleteSubKeyTree(Version, false);
+                if (previousVersion != null)
+                    key.SetValue("CurrentVersion", previousVersion);
+                else
+                    key.DeleteValue("CurrentVersion", false);
+            }
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>A request from one client address.</summary>
+        class ClientRequest : HttpWorkerRequest
+        {
+            readonly string address;
+            public ClientRequest(string theAddress) { address = theAddress; }
+            public override string GetRemoteAddress() { return address; }
+            public override string GetUriPath() { return "/"; }
+            public override string GetQueryString() { return ""; }
+            public override string GetRawUrl() { return "/"; }
+            public override string GetHttpVerbName() { return "GET"; }
+            public override string GetHttpVersion() { return "HTTP/1.1"; }
+            public override int GetRemotePort() { return 40000; }
+            public override string GetLocalAddress() { return "127.0.0.1"; }
+            public override int GetLocalPort() { return 80; }
+            public override void SendStatus(int statusCode, string statusDescription) { }
+            public override void SendKnownResponseHeader(int index, string value) { }
+            public override void SendUnknownResponseHeader(string name, string value) { }
+            public override void SendResponseFromMemory(byte[] data, int length) { }
+            public override void SendResponseFromFile(string filename, long offset, long length) { }
+            public override void SendResponseFromFile(IntPtr handle, long offset, long length) { }
+            public override void FlushResponse(bool finalFlush) { }
+            public override void EndOfRequest() { }
+        }
+
+        static string[] HostsFor(IEdgeConfiguration theConfiguration, string theAddress)
+        {
+            return theConfiguration.GetEdgeHosts(new HttpContext(new ClientRequest(theAddress)).Request);
+        }
+
+        [Fact]
+        public void ClientAddressPicksTheEdgeServersWhoseNetworkItIsIn()
+        {
+            IEdgeConfiguration edge = (IEdgeConfiguration)InstanceFactory.GetInstance().GetClassInstance(typeof(IEdgeConfiguration));
+
+            Assert.Equal(new[] { "http://127.0.0.1:8081" }, HostsFor(edge, "10.1.200.3"));
+            Assert.Equal(new[] { "http://127.0.0.1:8082" }, HostsFor(edge, "192.168.7.40"));
+            Assert.Empty(HostsFor(edge, "10.2.0.1"));
+            Assert.Empty(HostsFor(edge, "192.168.8.40"));
+
+            Assert.Equal(new[] { "edge", "pw", "DEMO" }, edge.GetCredentials("http://127.0.0.1:8081"));
+            Assert.Null(edge.GetCredentials("http://127.0.0.1:8082"));
+        }
+    }
+}
