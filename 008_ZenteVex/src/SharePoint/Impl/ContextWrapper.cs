@@ -4,9 +4,10 @@ using ZenteVex.WorkFlow;
 namespace ZenteVex.SharePoint.Impl
 {
 	/// <summary>
-	/// Carries an open workflow context from the SVUtility.GetContextWrapper calls to the code
-	/// that uses it; disposing the wrapper closes the context's database connection.
+	/// Holds an open workflow context (see SVUtility.GetContextWrapper) for a using block: Dispose
+	/// closes its connection.
 	/// </summary>
+	[Serializable]
 	public class ContextWrapper : IDisposable
 	{
 		private WFContext context;
