@@ -1,7 +1,9 @@
 // Stand-in for the xsp4 web server: Debian's xsp4 does not start on Mono 6.8 (it needs TLS types
 // that Mono.Security no longer has). It serves one ASP.NET application folder on 127.0.0.1 through
 // System.Web's own hosting (ApplicationHost), as xsp4 does.
-// Usage: mono WebHost.exe --port 8080 --root <site folder>   (the folder's bin/ must hold WebHost.exe)
+// Usage: mono WebHost.exe --port 8080 --root <site folder> [--shared _layouts,_vti_bin]   (the folder's bin/ must hold WebHost.exe)
+// --shared names folders of the site that answer under every path, as SharePoint's _layouts and _vti_bin answer
+// under each web: /sites/demo/_layouts/x.aspx runs <site folder>/_layouts/x.aspx, and the request's URL stays as asked.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,10 +20,12 @@ namespace WebHost
         {
             int port = 8080;
             string root = Directory.GetCurrentDirectory();
+            string[] shared = new string[0];
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 if (args[i] == "--port") port = int.Parse(args[i + 1]);
                 else if (args[i] == "--root") root = Path.GetFullPath(args[i + 1]);
+                else if (args[i] == "--shared") shared = args[i + 1].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             }
             var app = (Application)ApplicationHost.CreateApplicationHost(typeof(Application), "/", root);
             var listener = new HttpListener();
@@ -33,7 +37,7 @@ namespace WebHost
                 HttpListenerContext context = listener.GetContext();
                 try
                 {
-                    Serve(app, context);
+                    Serve(app, context, shared);
                 }
                 catch (Exception e)
                 {
@@ -43,7 +47,7 @@ namespace WebHost
             }
         }
 
-        static void Serve(Application app, HttpListenerContext context)
+        static void Serve(Application app, HttpListenerContext context, string[] shared)
         {
             HttpListenerRequest request = context.Request;
             var headers = new List<string>();
@@ -54,7 +58,13 @@ namespace WebHost
                 using (var buffer = new MemoryStream()) { request.InputStream.CopyTo(buffer); body = buffer.ToArray(); }
             string path = request.Url.AbsolutePath;
             string query = request.Url.Query.TrimStart('?');
-            Answer answer = app.Process(request.HttpMethod, path, query, headers.ToArray(), body);
+            string served = path;
+            foreach (string folder in shared)
+            {
+                int i = path.IndexOf("/" + folder + "/", StringComparison.OrdinalIgnoreCase);
+                if (i > 0) served = path.Substring(i);
+            }
+            Answer answer = app.Process(request.HttpMethod, path, served, query, headers.ToArray(), body);
             HttpListenerResponse response = context.Response;
             response.StatusCode = answer.Status;
             foreach (string header in answer.Headers)
@@ -85,10 +95,10 @@ namespace WebHost
     {
         public override object InitializeLifetimeService() { return null; }
 
-        public Answer Process(string verb, string path, string query, string[] headers, byte[] body)
+        public Answer Process(string verb, string path, string served, string query, string[] headers, byte[] body)
         {
             var output = new MemoryStream();
-            var request = new WorkerRequest(verb, path, query, headers, body, output);
+            var request = new WorkerRequest(verb, path, served, query, headers, body, output);
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne();
             request.Answer.Body = output.ToArray();
@@ -98,17 +108,19 @@ namespace WebHost
 
     class WorkerRequest : SimpleWorkerRequest
     {
-        readonly string verb, path, query;
+        readonly string verb, path, served, query;
         readonly Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly byte[] body;
         readonly Stream output;
         public readonly Answer Answer = new Answer();
         public readonly System.Threading.ManualResetEvent Done = new System.Threading.ManualResetEvent(false);
 
-        public WorkerRequest(string verb, string path, string query, string[] headerLines, byte[] body, Stream output)
-            : base(path.TrimStart('/'), query, null)
+        /// <param name="path">the path asked for (the request's URL)</param>
+        /// <param name="served">the path of the file that answers it (path info included)</param>
+        public WorkerRequest(string verb, string path, string served, string query, string[] headerLines, byte[] body, Stream output)
+            : base(served.TrimStart('/'), query, null)
         {
-            this.verb = verb; this.path = path; this.query = query; this.body = body; this.output = output;
+            this.verb = verb; this.path = path; this.served = served; this.query = query; this.body = body; this.output = output;
             foreach (string line in headerLines)
             {
                 int colon = line.IndexOf(':');
@@ -122,7 +134,7 @@ namespace WebHost
         public override string GetFilePath()
         {
             // The path up to and including the file name of a page or service (.aspx, .asmx, ...); the rest is path info.
-            string[] parts = path.Split('/');
+            string[] parts = served.Split('/');
             var file = new StringBuilder();
             foreach (string part in parts)
             {
@@ -132,7 +144,7 @@ namespace WebHost
             }
             return file.Length == 0 ? "/" : file.ToString();
         }
-        public override string GetPathInfo() { return path.Substring(GetFilePath().Length == 1 ? path.Length : GetFilePath().Length); }
+        public override string GetPathInfo() { return served.Substring(GetFilePath().Length == 1 ? served.Length : GetFilePath().Length); }
         public override string GetKnownRequestHeader(int index)
         {
             string value;
@@ -152,6 +164,10 @@ namespace WebHost
         }
         public override byte[] GetPreloadedEntityBody() { return body; }
         public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+        // The request's URL names the host and port that the client asked for (Host header), as in IIS.
+        Uri Host { get { string host; return new Uri("http://" + (headers.TryGetValue("Host", out host) ? host : "127.0.0.1") + "/"); } }
+        public override string GetServerName() { return Host.Host; }
+        public override int GetLocalPort() { return Host.Port; }
         public override string GetRemoteAddress() { return "127.0.0.1"; }
         public override string GetLocalAddress() { return "127.0.0.1"; }
         public override void SendStatus(int statusCode, string statusDescription) { Answer.Status = statusCode; }

@@ -15,6 +15,9 @@ namespace Enterprise.Tests
         public readonly int Port;
         public readonly string Root;
 
+        /// <summary>The SharePoint web application's site (site/ at the repository root), started by its start script on the farm file given.</summary>
+        public static readonly string SharePointSite = Path.Combine(Path.GetDirectoryName(RootBin), "site");
+
         public SiteHost(string root, params string[] assemblies)
         {
             Root = root;
@@ -22,13 +25,37 @@ namespace Enterprise.Tests
             foreach (string name in assemblies)
                 File.Copy(Path.Combine(RootBin, name), Path.Combine(root, "bin", name), true);
             File.Copy(Path.Combine(RootBin, "WebHost.exe"), Path.Combine(root, "bin", "WebHost.exe"), true);
+            Port = FreePort();
+            process = Start(new ProcessStartInfo("mono", $"\"{Path.Combine(root, "bin", "WebHost.exe")}\" --port {Port} --root \"{root}\"") { WorkingDirectory = root });
+        }
+
+        SiteHost(string farm)
+        {
+            Root = SharePointSite;
+            Port = FreePort();
+            var start = new ProcessStartInfo("bash", $"\"{Path.Combine(Root, "start.sh")}\" {Port}");
+            start.EnvironmentVariables["SHAREPOINT_FARM"] = farm;
+            process = Start(start);
+        }
+
+        public static SiteHost SharePoint(string farm) { return new SiteHost(farm); }
+
+        static int FreePort()
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            process = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(root, "bin", "WebHost.exe")}\" --port {Port} --root \"{root}\"")
-            { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = root });
-            process.StandardOutput.ReadLine();
+            return port;
+        }
+
+        static Process Start(ProcessStartInfo start)
+        {
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            Process p = Process.Start(start);
+            p.StandardOutput.ReadLine();
+            return p;
         }
 
         public HttpWebResponse Get(string path)
@@ -36,6 +63,23 @@ namespace Enterprise.Tests
             var request = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{Port}{path}");
             request.AllowAutoRedirect = false;
             request.Timeout = 60000;
+            try { return (HttpWebResponse)request.GetResponse(); }
+            catch (WebException e) when (e.Response != null) { return (HttpWebResponse)e.Response; }
+        }
+
+        /// <summary>Posts a form (name=value pairs, URL-encoded here).</summary>
+        public HttpWebResponse Post(string path, params string[] form)
+        {
+            var request = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{Port}{path}");
+            request.AllowAutoRedirect = false;
+            request.Timeout = 60000;
+            request.Method = "POST";
+            request.ContentType = "application/x-www-form-urlencoded";
+            var body = new System.Text.StringBuilder();
+            for (int i = 0; i + 1 < form.Length; i += 2)
+                body.Append(body.Length == 0 ? "" : "&").Append(Uri.EscapeDataString(form[i])).Append('=').Append(Uri.EscapeDataString(form[i + 1]));
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body.ToString());
+            using (Stream s = request.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
             try { return (HttpWebResponse)request.GetResponse(); }
             catch (WebException e) when (e.Response != null) { return (HttpWebResponse)e.Response; }
         }

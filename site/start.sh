@@ -1,0 +1,27 @@
+#!/usr/bin/env bash
+# Starts the SharePoint web application's stand-in on WebHost, on 127.0.0.1:
+#   bash build.sh && bash site/start.sh [port]          (port 8080 by default)
+# The site is this folder: its web.config, bin/ (the root bin/), _layouts/ and _vti_bin/ (each part's Layouts/ and ISAPI/
+# folders, SharePoint's TEMPLATE\LAYOUTS and ISAPI). Both answer under every web of the farm, as in SharePoint:
+# http://127.0.0.1:8080/sites/demo/_layouts/WFHistoryViewer.aspx runs for the web /sites/demo.
+# The farm is the file SHAREPOINT_FARM names; by default site/farm.xml, a copy of the stand-in's example farm.
+set -euo pipefail
+cd "$(dirname "$0")"
+ln -sfn ../bin bin
+rm -rf _layouts _vti_bin
+for pair in Layouts:_layouts ISAPI:_vti_bin; do
+  from=${pair%%:*} to=${pair##*:}
+  mkdir -p "$to"
+  for part in ../[0-9][0-9][0-9]_*/"$from"; do
+    [ -d "$part" ] || continue
+    (cd "$part" && find . -type f) | while read -r f; do
+      mkdir -p "$to/$(dirname "$f")"
+      ln -sfn "$(realpath "$part/$f")" "$to/$f"
+    done
+  done
+done
+if [ -z "${SHAREPOINT_FARM:-}" ]; then
+  [ -f farm.xml ] || cp ../stubs/Microsoft.SharePoint/farm.xml farm.xml
+  export SHAREPOINT_FARM="$PWD/farm.xml"
+fi
+exec mono bin/WebHost.exe --port "${1:-8080}" --root . --shared _layouts,_vti_bin
