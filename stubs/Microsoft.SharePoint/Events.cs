@@ -17,7 +17,6 @@ namespace Microsoft.SharePoint
     }
 
     public enum SPEventReceiverStatus { Continue = 0, CancelNoError = 1, CancelWithError = 2, CancelWithRedirectUrl = 3 }
-    public enum SPEventReceiverSynchronization { Default = 0, Synchronous = 1, Asynchronous = 2 }
 
     public class SPEventReceiverBase
     {
@@ -40,16 +39,9 @@ namespace Microsoft.SharePoint
         public virtual void ItemCheckedIn(SPItemEventProperties properties) { }
         public virtual void ItemCheckingOut(SPItemEventProperties properties) { }
         public virtual void ItemCheckedOut(SPItemEventProperties properties) { }
-        public virtual void ItemUncheckingOut(SPItemEventProperties properties) { }
         public virtual void ItemUncheckedOut(SPItemEventProperties properties) { }
-        public virtual void ItemAttachmentAdding(SPItemEventProperties properties) { }
         public virtual void ItemAttachmentAdded(SPItemEventProperties properties) { }
-        public virtual void ItemAttachmentDeleting(SPItemEventProperties properties) { }
-        public virtual void ItemAttachmentDeleted(SPItemEventProperties properties) { }
-        public virtual void ItemFileMoving(SPItemEventProperties properties) { }
         public virtual void ItemFileMoved(SPItemEventProperties properties) { }
-        public virtual void ItemFileConverted(SPItemEventProperties properties) { }
-        public virtual void ContextEvent(SPItemEventProperties properties) { }
     }
 
     /// <summary>Field values handed to a receiver (AfterProperties/BeforeProperties).</summary>
@@ -58,7 +50,6 @@ namespace Microsoft.SharePoint
         readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         public object this[string key] { get { return values.TryGetValue(key, out object v) ? v : null; } set { values[key] = value; } }
         public int Count { get { return values.Count; } }
-        public void ChangedProperties() { }
         public IEnumerator GetEnumerator() { return values.Select(p => new DictionaryEntry(p.Key, p.Value)).ToList().GetEnumerator(); }
     }
 
@@ -77,29 +68,23 @@ namespace Microsoft.SharePoint
         public SPEventReceiverType EventType { get; private set; }
         public SPListItem ListItem { get { return item; } }
         public int ListItemId { get { return item == null ? 0 : item.ID; } }
-        public Guid ListItemUniqueId { get { return item == null ? Guid.Empty : item.UniqueId; } }
         public SPList List { get { return list; } }
         public Guid ListId { get { return list.ID; } }
         public string ListTitle { get { return list.Title; } }
         public SPWeb Web { get { return list.ParentWeb; } }
         public SPWeb OpenWeb() { return list.ParentWeb; }
-        public SPSite OpenSite() { return list.ParentWeb.Site; }
         public Guid WebId { get { return list.ParentWeb.ID; } }
         public Guid SiteId { get { return list.ParentWeb.Site.ID; } }
         public string WebUrl { get { return list.ParentWeb.Url; } }
-        public string RelativeWebUrl { get { return list.ParentWeb.ServerRelativeUrl; } }
         public string AfterUrl { get { return item == null ? null : item.Url; } }
-        public string BeforeUrl { get { return item == null ? null : item.Url; } }
         public SPItemEventDataCollection AfterProperties { get; private set; }
         public SPItemEventDataCollection BeforeProperties { get; private set; }
         public string UserLoginName { get; private set; }
         public string UserDisplayName { get; private set; }
         public int CurrentUserId { get; private set; }
-        public SPUserToken OriginatingUserToken { get { return new SPUserToken(UserLoginName); } }
         public string ReceiverData { get; private set; }
         public bool Cancel { get; set; }
         public string ErrorMessage { get; set; }
-        public string RedirectUrl { get; set; }
         public SPEventReceiverStatus Status { get { return Cancel ? SPEventReceiverStatus.CancelWithError : SPEventReceiverStatus.Continue; } set { Cancel = value != SPEventReceiverStatus.Continue; } }
         public void Dispose() { }
     }
@@ -114,7 +99,6 @@ namespace Microsoft.SharePoint
         public string Class { get; set; }
         public string Data { get; set; }
         public int SequenceNumber { get; set; }
-        public SPEventReceiverSynchronization Synchronization { get; set; }
         public void Update() { if (!owner.Items.Contains(this)) owner.Items.Add(this); FarmStore.Save(); }
         public void Delete() { owner.Items.Remove(this); FarmStore.Save(); }
 
@@ -141,7 +125,6 @@ namespace Microsoft.SharePoint
             Items.Add(new SPEventReceiverDefinition { owner = this, Type = type, Assembly = assembly, Class = className });
             FarmStore.Save();
         }
-        public bool EventReceiverDefinitionExist(Guid id) { return Items.Any(d => d.Id == id); }
         public IEnumerator GetEnumerator() { return Items.ToList().GetEnumerator(); }
     }
 
@@ -153,16 +136,11 @@ namespace Microsoft.SharePoint
 
     public class SPEmailMessage
     {
-        readonly Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        public SPEmailMessage() { Attachments = new SPEmailAttachmentCollection(); }
+        public SPEmailMessage() { Attachments = new SPEmailAttachmentCollection(); Headers = new SPEmailHeaderCollection(); }
         public string Sender { get; set; }
-        public string PlainTextBody { get; set; }
         public string HtmlBody { get; set; }
         public SPEmailAttachmentCollection Attachments { get; private set; }
-        public string GetHeader(string name) { return headers.TryGetValue(name, out string v) ? v : null; }
-        public void SetHeader(string name, string value) { headers[name] = value; }
-        public System.IO.Stream GetMessageStream() { return new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(PlainTextBody ?? "")); }
-        public SPEmailHeaderCollection Headers { get { SPEmailHeaderCollection c = new SPEmailHeaderCollection(); foreach (var h in headers) c.Add(new SPEmailHeader { Name = h.Key, Value = h.Value }); return c; } }
+        public SPEmailHeaderCollection Headers { get; private set; }
     }
 
     public class SPEmailHeader { public string Name { get; set; } public string Value { get; set; } }
@@ -199,9 +177,49 @@ namespace Microsoft.SharePoint
         public int Count { get { return Items.Count; } }
         public SPFeatureDefinition this[Guid id] { get { return Items.FirstOrDefault(d => d.Id == id); } }
         public SPFeatureDefinition this[string name] { get { return Items.FirstOrDefault(d => string.Equals(d.DisplayName, name, StringComparison.OrdinalIgnoreCase)); } }
-        public void Add(string relativePathToFeatureManifest, Guid solutionId, bool force) { throw new NotSupportedException("Feature manifests are not read by the SharePoint stand-in."); }
-        public void Remove(Guid featureId, bool force) { Items.RemoveAll(d => d.Id == featureId); }
-        public void Remove(string relativePath, bool force) { Items.RemoveAll(d => d.DisplayName == relativePath); }
+        /// <summary>Installs a feature from its Feature.xml under the hive's TEMPLATE/FEATURES folder (Id, Title, Scope, ReceiverAssembly, ReceiverClass).</summary>
+        public void Add(string relativePathToFeatureManifest, Guid solutionId, bool force)
+        {
+            string path = System.IO.Path.Combine(Utilities.SPUtility.GetGenericSetupPath("TEMPLATE/FEATURES"), relativePathToFeatureManifest.Replace('\\', '/'));
+            SPFeatureDefinition d = new SPFeatureDefinition { Id = solutionId, DisplayName = System.IO.Path.GetDirectoryName(relativePathToFeatureManifest.Replace('\\', '/')), RootDirectory = System.IO.Path.GetDirectoryName(path) };
+            if (System.IO.File.Exists(path))
+            {
+                System.Xml.Linq.XElement x = System.Xml.Linq.XElement.Load(path);
+                string id = (string)x.Attribute("Id");
+                if (!string.IsNullOrEmpty(id)) d.Id = new Guid(id);
+                d.ReceiverAssembly = (string)x.Attribute("ReceiverAssembly");
+                d.ReceiverClass = (string)x.Attribute("ReceiverClass");
+                if (Enum.TryParse((string)x.Attribute("Scope"), out SPFeatureScope scope)) d.Scope = scope;
+            }
+            SPFeatureDefinition old = this[d.Id];
+            if (old != null)
+            {
+                if (!force) throw new SPException("A feature with ID " + d.Id + " has already been installed in this farm.");
+                Items.Remove(old);
+            }
+            Items.Add(d);
+            FarmStore.Save();
+            SPFeatureReceiver r = SPFeatureCollection.Receiver(d);
+            if (r != null) r.FeatureInstalled(new SPFeatureReceiverProperties(d));
+        }
+        public void Add(string relativePathToFeatureManifest, int compatibilityLevel, Guid solutionId, bool force) { Add(relativePathToFeatureManifest, solutionId, force); }
+        public void Remove(Guid featureId, bool force) { Uninstall(Items.Where(d => d.Id == featureId).ToList()); }
+        public void Remove(string relativePath, int compatibilityLevel, bool force) { Remove(relativePath, force); }
+        public void Remove(string relativePath, bool force)
+        {
+            string name = System.IO.Path.GetDirectoryName(relativePath.Replace('\\', '/'));
+            Uninstall(Items.Where(d => string.Equals(d.DisplayName, name, StringComparison.OrdinalIgnoreCase)).ToList());
+        }
+        void Uninstall(List<SPFeatureDefinition> defs)
+        {
+            foreach (SPFeatureDefinition d in defs)
+            {
+                SPFeatureReceiver r = SPFeatureCollection.Receiver(d);
+                if (r != null) r.FeatureUninstalling(new SPFeatureReceiverProperties(d));
+                Items.Remove(d);
+            }
+            FarmStore.Save();
+        }
         public IEnumerator GetEnumerator() { return Items.ToList().GetEnumerator(); }
     }
 
@@ -259,9 +277,9 @@ namespace Microsoft.SharePoint
             ids.Remove(featureId);
             FarmStore.Save();
         }
-        static SPFeatureReceiver Receiver(SPFeature f)
+        static SPFeatureReceiver Receiver(SPFeature f) { return Receiver(FarmStore.Farm.FeatureDefinitions[f.DefinitionId]); }
+        internal static SPFeatureReceiver Receiver(SPFeatureDefinition d)
         {
-            SPFeatureDefinition d = FarmStore.Farm.FeatureDefinitions[f.DefinitionId];
             if (d == null || string.IsNullOrEmpty(d.ReceiverClass)) return null;
             Type t = null;
             try { t = System.Reflection.Assembly.Load(d.ReceiverAssembly).GetType(d.ReceiverClass); } catch (Exception) { }
@@ -284,9 +302,10 @@ namespace Microsoft.SharePoint
     {
         public SPFeatureReceiverProperties() { }
         internal SPFeatureReceiverProperties(SPFeature f) { Feature = f; }
+        internal SPFeatureReceiverProperties(SPFeatureDefinition d) { definition = d; }
+        readonly SPFeatureDefinition definition;
         public SPFeature Feature { get; set; }
-        public SPFeatureDefinition Definition { get { return Feature == null ? null : Feature.Definition; } }
-        public SPSite UserCodeSite { get { return Feature == null ? null : Feature.Parent as SPSite; } }
+        public SPFeatureDefinition Definition { get { return definition ?? (Feature == null ? null : Feature.Definition); } }
     }
 
     // WSS2 list events.
@@ -312,7 +331,6 @@ namespace Microsoft.SharePoint
         public string UrlAfter { get; set; }
         public string UrlBefore { get; set; }
         public Hashtable PropertiesAfter { get; set; } = new Hashtable();
-        public Hashtable PropertiesBefore { get; set; } = new Hashtable();
         public string UserLoginName { get; set; }
         public string UserDisplayName { get; set; }
         public int UserID { get; set; }
