@@ -6,6 +6,7 @@
 # http://127.0.0.1:8080/sites/demo/_layouts/WFHistoryViewer.aspx runs for the web /sites/demo.
 # The farm is the file SHAREPOINT_FARM names; by default site/farm.xml, a copy of the stand-in's example farm.
 set -euo pipefail
+if [ -n "${SHAREPOINT_FARM:-}" ]; then export SHAREPOINT_FARM="$(realpath -m "$SHAREPOINT_FARM")"; fi
 cd "$(dirname "$0")"
 ln -sfn ../bin bin
 rm -rf _layouts _vti_bin
