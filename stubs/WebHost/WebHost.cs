@@ -35,15 +35,19 @@ namespace WebHost
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
-                try
+                // Each request on its own thread, so a page may call a service of the same site.
+                System.Threading.ThreadPool.QueueUserWorkItem(_ =>
                 {
-                    Serve(app, context, shared);
-                }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine(e);
-                    try { context.Response.StatusCode = 500; context.Response.Close(); } catch { }
-                }
+                    try
+                    {
+                        Serve(app, context, shared);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.Error.WriteLine(e);
+                        try { context.Response.StatusCode = 500; context.Response.Close(); } catch { }
+                    }
+                });
             }
         }
 
