@@ -42,6 +42,7 @@ namespace Enterprise.Tests.Central
             File.WriteAllText(farm, $@"<Farm><Web Url=""{Url}"" Title=""Central"">
   <List Title=""Shuttle Files"" Url=""ShuttleFiles"" BaseType=""DocumentLibrary""><ContentType>ShuttleFileDoc</ContentType>
     <Field InternalName=""Title"" Type=""Text""/><Field InternalName=""Reviewer"" Type=""User""/></List>
+  <List Title=""Run Logs"" Url=""Lists/RunLogs"" BaseType=""GenericList"" Hidden=""true""/>
   <List Title=""SAP Servers"" Url=""Lists/SAPServers"" BaseType=""GenericList"" Hidden=""true""/>
   <List Title=""Server Runner Configuration"" Url=""Lists/ServerRunnerConfiguration"" BaseType=""GenericList"" Hidden=""true"">
     <Item Id=""1""><Value Name=""ProductID"">1001</Value><Value Name=""SERVERRUNNERURL"">{BrineRioUrl}</Value></Item></List></Web></Farm>");
@@ -144,6 +145,22 @@ namespace Enterprise.Tests.Central
 
             context.DeleteSapServer(server);
             Assert.Empty(context.GetSapServers());
+        }
+    
+        [Fact]
+        public void TransactionRunLogIsReadBackForTheUser()
+        {
+            CentralContext context = SignIn();
+            var log = new System.Data.DataSet();
+            System.Data.DataTable runs = log.Tables.Add("RunLog");
+            runs.Columns.Add("FileName");
+            runs.Columns.Add("RecordsPosted");
+            runs.Rows.Add("vendor.txr", "12");
+
+            Assert.Equal(true, Assert.Single(context.SaveTransactionLog(log)));
+            System.Data.DataTable read = context.ReadLog(1001).Tables["RunLog"];
+            Assert.Equal("vendor.txr", read.Rows[0]["FileName"]);
+            Assert.Equal("12", read.Rows[0]["RecordsPosted"]);
         }
     }
 }
