@@ -10,6 +10,7 @@ using BrineRio.ClientTools.WcfProxies.MetaServiceReference;
 using Talberen.Central.Components;
 using ScriptPublish = Talberen.Central.Client.ScriptPublish;
 using SapServerConfiguration = Talberen.Central.Client.SapServerConfiguration;
+using Default = Talberen.Central.Client.Default;
 using Xunit;
 
 namespace Enterprise.Tests.Central
@@ -43,6 +44,7 @@ namespace Enterprise.Tests.Central
   <List Title=""Shuttle Files"" Url=""ShuttleFiles"" BaseType=""DocumentLibrary""><ContentType>ShuttleFileDoc</ContentType>
     <Field InternalName=""Title"" Type=""Text""/><Field InternalName=""Reviewer"" Type=""User""/></List>
   <List Title=""Run Logs"" Url=""Lists/RunLogs"" BaseType=""GenericList"" Hidden=""true""/>
+  <List Title=""User Defaults"" Url=""Lists/UserDefaults"" BaseType=""GenericList"" Hidden=""true""/>
   <List Title=""SAP Servers"" Url=""Lists/SAPServers"" BaseType=""GenericList"" Hidden=""true""/>
   <List Title=""Server Runner Configuration"" Url=""Lists/ServerRunnerConfiguration"" BaseType=""GenericList"" Hidden=""true"">
     <Item Id=""1""><Value Name=""ProductID"">1001</Value><Value Name=""SERVERRUNNERURL"">{BrineRioUrl}</Value></Item></List></Web></Farm>");
@@ -161,6 +163,18 @@ namespace Enterprise.Tests.Central
             System.Data.DataTable read = context.ReadLog(1001).Tables["RunLog"];
             Assert.Equal("vendor.txr", read.Rows[0]["FileName"]);
             Assert.Equal("12", read.Rows[0]["RecordsPosted"]);
+        }
+    
+        [Fact]
+        public void DefaultPathSavedForTheUserComesBackWithItsLibrary()
+        {
+            CentralContext context = SignIn();
+            string path = site.Url + "/ShuttleFiles/Vendors";
+            // The runner's defaults (1002) are the transaction product's (1001).
+            context.SaveUserDefaults(new[] { new Default { Type = "ShuttleFile", Url = path } }, 1002);
+
+            var saved = Assert.Single(context.GetUserDefaults(1001));
+            Assert.Equal(new[] { "ShuttleFile", path, "Shuttle Files" }, new[] { saved.Type, saved.Url, saved.ParentLibTitle });
         }
     }
 }
