@@ -15,5 +15,7 @@ namespace ZenteVex.Core
 		/// one, else theDefault.
 		/// </summary>
 		string GetValue(string theKey, string theDefault, string theSiteGuid, string theWebGuid, string theListGuid);
+
+		string GetValue(string theKey, string theDefault, System.Guid theSiteGuid, System.Guid theWebGuid, System.Guid theListGuid);
 	}
 }

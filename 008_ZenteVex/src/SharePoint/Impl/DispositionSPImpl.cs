@@ -414,7 +414,7 @@ namespace ZenteVex.SharePoint.Impl {
 			}
 
 			// Rejection passes 1, so the file is denied.
-			this.SetStatus(theContext, process, container, referenceId, 1, WFProcessState.REJECTED);
+			this.SetStatus(theContext, process, container, referenceId, 1, WFProcessState.Rejected);
 			
 			// Invalidate our cache.
 			this.InvalidateCache(theContext, referenceId);
@@ -428,7 +428,7 @@ namespace ZenteVex.SharePoint.Impl {
 		public void completed(WFContext theContext, WFProcess process, String container, String referenceId) {
 			logger.Info("Entering");
 			
-			this.ApprovedOrCompleted(theContext, process, container, referenceId, WFProcessState.COMPLETED);
+			this.ApprovedOrCompleted(theContext, process, container, referenceId, WFProcessState.Completed);
 
 			// Invoke events.
 			InvokeEvents(theContext, process, 2);
@@ -439,7 +439,7 @@ namespace ZenteVex.SharePoint.Impl {
 		public void approved(WFContext theContext, WFProcess process, String container, String referenceId) {
 			logger.Info("Entering");
 			
-			this.ApprovedOrCompleted(theContext, process, container, referenceId, WFProcessState.APPROVED);
+			this.ApprovedOrCompleted(theContext, process, container, referenceId, WFProcessState.Approved);
 			
 			// Invoke events.
 			InvokeEvents(theContext, process, 1);
@@ -454,7 +454,7 @@ namespace ZenteVex.SharePoint.Impl {
 				logger.Debug("Canceled: Container = '" + container + "', ReferenceId = '" + referenceId + "'");
 			}
 
-			this.SetStatus(theContext, process, container, referenceId, 1, WFProcessState.CANCELED);
+			this.SetStatus(theContext, process, container, referenceId, 1, WFProcessState.Cancelled);
 			
 			// Invalidate our cache.
 			this.InvalidateCache(theContext, referenceId);

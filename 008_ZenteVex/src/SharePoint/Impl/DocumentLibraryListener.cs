@@ -609,7 +609,7 @@ namespace ZenteVex.SharePoint.Impl
                                                     }
 
                                                     logger.Info("About to update the ZenteVex Process Status column if one exists.");
-                                                    SVUtility.SetZenteVexProcessStatus(web, theListItem, WFProcessState.STARTED);
+                                                    SVUtility.SetZenteVexProcessStatus(web, theListItem, WFProcessState.Running);
                                                     logger.Info("Updated the ZenteVex Process Status.");
 
                                                     // The status is written back as Pending so the item

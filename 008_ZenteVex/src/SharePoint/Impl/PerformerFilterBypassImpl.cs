@@ -77,7 +77,7 @@ namespace ZenteVex.SharePoint.Impl
                                 // Only assignments that were finished by hand count; auto-approved
                                 // ones are ignored, so a performer is never dropped for a step
                                 // they did not act on.
-                                if (innerAssignment.getStatus() == WFAssignmentState.COMPLETE || innerAssignment.getStatus() == WFAssignmentState.APPROVED)
+                                if (innerAssignment.getStatus() == WFAssignmentState.Completed || innerAssignment.getStatus() == WFAssignmentState.Approved)
                                 {
                                     if (innerAssignment.getAutoApproved() == false)
                                     {

@@ -251,7 +251,7 @@ namespace ZenteVex.SharePoint.Impl
                 string performerId = performerDef.getUniqueIdentifier().ToString();
                 string performerName = performerDef.getName();
 
-                if (performerDef.getType() == WFPerformerType.TEAM_FROM_ROLE)
+                if (performerDef.getType() == WFPerformerType.TeamFromRole)
                 {
                     logger.Info("TeamFromRole - assigning to all group members");
                     foreach (var member in members)
@@ -273,7 +273,7 @@ namespace ZenteVex.SharePoint.Impl
                         logger.Info("Stored the actor.");
                     }
                 }
-                else if (performerDef.getType() == WFPerformerType.PERSON_FROM_ROLE)
+                else if (performerDef.getType() == WFPerformerType.PersonFromRole)
                 {
                     logger.Info("PersonFromRole - assigning to first group member");
                     var member = members.First();

@@ -234,11 +234,11 @@ namespace ZenteVex.SharePoint.Impl
 						String[] participants = cwppr.Participants;
 						if (participants != null && participants.Length > 0)
 						{
-							if (theContext.PerformerDef.getType() == WFPerformerType.PerformerUser)
+							if (theContext.PerformerDef.getType() == WFPerformerType.Person)
 							{
 								InsertUser(theContext, participants[0]);
 							}
-							else if (theContext.PerformerDef.getType() == WFPerformerType.PerformerGroup)
+							else if (theContext.PerformerDef.getType() == WFPerformerType.TeamFromRole)
 							{
 								for (int j = 0; j < participants.Length; j ++)
 								{

@@ -335,7 +335,7 @@ namespace ZenteVex.SharePoint.Impl {
 			trace_logger.Entering();
 
 			IWFPerformerDef theDef = theContext.PerformerDef;
-			bool theSwimlaneIsTeam = theDef.getType() == WFPerformerType.WFTEAM;
+			bool theSwimlaneIsTeam = theDef.getType() == WFPerformerType.TeamFromRole;
 			System.Collections.Hashtable theUserIdTable = theContext.UserIdTable;
 			WFProcessDef theProcessDef = theContext.ProcessDef;
 			string theCurrentUser = theContext.CurrentUserName;

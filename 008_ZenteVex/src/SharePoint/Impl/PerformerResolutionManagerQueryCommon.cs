@@ -486,7 +486,7 @@ namespace ZenteVex.SharePoint.Impl {
 
 							// multichoicegroups are not supported yet in the API
 							// so don't iterate over all of them
-							if ( thePerformerDef.getType() == ZenteVex.WorkFlow.WFPerformerType.MultichoiceGroup)
+							if ( thePerformerDef.getType() == ZenteVex.WorkFlow.WFPerformerType.TeamFromRole)
 								break;
 						}
 						

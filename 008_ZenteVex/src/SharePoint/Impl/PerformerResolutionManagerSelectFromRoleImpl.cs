@@ -32,7 +32,7 @@ namespace ZenteVex.SharePoint.Impl
 
 			// Only plain user performers are stored here. "Originator" and "ProcessOwner" are also
 			// of type User, but they go to the base class, which resolves them from the process.
-			if (WFPerformerType.User == theContext.PerformerDef.getType() &&
+			if (WFPerformerType.Person == theContext.PerformerDef.getType() &&
 					!"Originator".Equals(theContext.PerformerDef.getName()) &&
 					!"ProcessOwner".Equals(theContext.PerformerDef.getName()))
 			{

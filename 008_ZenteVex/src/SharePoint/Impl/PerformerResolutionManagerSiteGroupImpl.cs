@@ -88,7 +88,7 @@ namespace ZenteVex.SharePoint.Impl
 			{
 				IList theUsers = null;
 				// Is the user stored directly in the database?
-				if (performerDef.getType() == WFPerformerType.PERSON)
+				if (performerDef.getType() == WFPerformerType.Person)
 				{
 					logger.Info("The type is person.");
 					theUsers = new ArrayList();
@@ -167,7 +167,7 @@ namespace ZenteVex.SharePoint.Impl
 						}
 					}
 
-					if (performerDef.getType() == WFPerformerType.PERSONFROMROLE)
+					if (performerDef.getType() == WFPerformerType.PersonFromRole)
 					{
 						logger.Info("Type is PersonFromRole.");
 						// With an empty list there is no one to pick, and theUsers stays empty.
@@ -388,7 +388,7 @@ namespace ZenteVex.SharePoint.Impl
 				{
 					IList theUsers = null;
 					// Is the user stored directly in the database?
-					if (thePerformer.getType() == WFPerformerType.PERSON)
+					if (thePerformer.getType() == WFPerformerType.Person)
 					{
 						theUsers = new ArrayList();
 						String tempName = thePerformer.getUser();
@@ -444,7 +444,7 @@ namespace ZenteVex.SharePoint.Impl
 							}
 						}
 
-						if (thePerformer.getType() == WFPerformerType.PERSONFROMROLE)
+						if (thePerformer.getType() == WFPerformerType.PersonFromRole)
 						{
 							ArrayList newList = new ArrayList();
 							int index = 0;
@@ -520,7 +520,7 @@ namespace ZenteVex.SharePoint.Impl
 		private IList GetPerformerUsers(IWFPerformerDef performerDef, Guid siteGuid, Guid webGuid)
 		{
 			IList theUsers = new ArrayList();
-			if (performerDef.getType() == WFPerformerType.PERSON)
+			if (performerDef.getType() == WFPerformerType.Person)
 			{
 				String userName = performerDef.getUser();
 				if ((userName != null) && (userName.Length > 0))

@@ -309,7 +309,7 @@ namespace ZenteVex.SharePoint.Impl
                 {
                     logger.Info("BRANCH: AllowNone is not true.");
 
-                    if (swimlane.getType() == WFPerformerType.Group)
+                    if (swimlane.getType() == WFPerformerType.TeamFromRole)
 				    {
                         sw.WriteLine("SVAddValidator(SVValidators, new SVTeamValidator('" + swimlane.getName() + "', '" + "Team_RecipientId_" + swimlaneUniqueId.ToString() + "_" + pd.getId().ToString() + "'));");
 				    }
@@ -362,7 +362,7 @@ namespace ZenteVex.SharePoint.Impl
                 sw.WriteLine("html += \"</td></tr></table></td>\";");
                 sw.WriteLine("html += \"<td class=\\\"ms-authoringcontrols\\\" style=\\\"width: 80%\\\">\";");
 
-                if (swimlane.getType() == WFPerformerType.Group)
+                if (swimlane.getType() == WFPerformerType.TeamFromRole)
 				{
                     SVConfigurationContext        svcc = new SVConfigurationContext(theContext.SiteId, theContext.WebId);
 					IGlobalConfiguration          gc   = GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(svcc);
@@ -371,7 +371,7 @@ namespace ZenteVex.SharePoint.Impl
 				}
 				else
 				{
-                    sw.WriteLine("html += SVCreatePersonFromRoleSelector(users, \"RecipientId_" + swimlaneUniqueId.ToString() + "_" + pd.getId().ToString() + "\", " + (theContext.AllowNone ? "true" : "false") + ", \"" + SPEncode.ScriptEncode(selectedUser) + "\", " + (((theContext.Process != null) && (theContext.Process.getStatus() == WFProcessState.Created)) ? "true" : "false") + ");");
+                    sw.WriteLine("html += SVCreatePersonFromRoleSelector(users, \"RecipientId_" + swimlaneUniqueId.ToString() + "_" + pd.getId().ToString() + "\", " + (theContext.AllowNone ? "true" : "false") + ", \"" + SPEncode.ScriptEncode(selectedUser) + "\", " + (((theContext.Process != null) && (theContext.Process.getStatus() == WFProcessState.Draft)) ? "true" : "false") + ");");
 				}
 
 				sw.WriteLine("html += \"</td></tr>\";");
@@ -1071,7 +1071,7 @@ namespace ZenteVex.SharePoint.Impl
                                                 }
                                                 else if (o is String[])
                                                 {
-                                                    resultList = ProcessResult((string[])o, site.ID, web.ID, ((swimlane.getType() == WFPerformerType.Group) ? true : false));
+                                                    resultList = ProcessResult((string[])o, site.ID, web.ID, ((swimlane.getType() == WFPerformerType.TeamFromRole) ? true : false));
                                                 }
                                                 else if (o is String[][] )
                                                 {
@@ -1091,7 +1091,7 @@ namespace ZenteVex.SharePoint.Impl
                                                     throw new Exception(string.Format(rm.GetString("SharePoint.Impl.PerformerResolutionManagerWebServiceQueryImpl.InsufficientResults"), wsdl, method));
                                                 }
 
-                                                bool single = (swimlane.getType() == WFPerformerType.Group) ? false : true;
+                                                bool single = (swimlane.getType() == WFPerformerType.TeamFromRole) ? false : true;
 
 												for(int j = 0, jSize = resultList.Count; j < jSize; j++)
                                                 {

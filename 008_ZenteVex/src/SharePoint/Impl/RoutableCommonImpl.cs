@@ -168,7 +168,7 @@ namespace ZenteVex.SharePoint.Impl
                                 // Those three states appear only when they carry a note.
                                 if (assignment.getNote() != null && assignment.getNote().Length > 0
                                     || (assignment.getActor() != null && assignment.getActor().Length > 0
-                                        && assignment.getStatus() != WFAssignmentState.Reassigned
+                                        && assignment.getStatus() != WFAssignmentState.ReAssigned
                                         && assignment.getStatus() != WFAssignmentState.Responsible
                                         && assignment.getStatus() != WFAssignmentState.Consulted))
                                 {
@@ -210,7 +210,7 @@ namespace ZenteVex.SharePoint.Impl
                                         WFActivityDef activityDef = SVUtility.GetActivityDef(theTransactionContext, linkWFActivityDefId, this.configurationContext);
                                         // Attachments added on condition activities are filed
                                         // under key 0, so the lookup is redirected there.
-                                        if (WFActivityType.ConditionActivity == activityDef.getType())
+                                        if (WFActivityType.Decision == activityDef.getType())
                                         {
                                             linkWFActivityDefId = 0;
                                         }

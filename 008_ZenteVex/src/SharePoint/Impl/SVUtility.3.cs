@@ -242,7 +242,7 @@ namespace ZenteVex.SharePoint.Impl {
                 foreach (WFProcessDef theProcessDef in theProcessDefs) {
                     string theGroup = null;
                     if (isRoute || exclusionFieldsArray.BinarySearch(theProcessDef.getActorGroupName()) >= 0) {
-                        if (theProcessDef.getAssignmentStyle() == WFAssignmentStyle.Constant && theProcessDef.getActorGroupName() != null && theProcessDef.getActorGroupName().Length > 0) {
+                        if (theProcessDef.getAssignmentStyle() == WFAssignmentStyle.Predefined && theProcessDef.getActorGroupName() != null && theProcessDef.getActorGroupName().Length > 0) {
                             SPSecurity.CodeToRunElevated theDelegate = null;
                             {
                                 logger.Info("About to set the group name to a constant value because either the user cannot edit the group name or this is a route.");
@@ -278,7 +278,7 @@ namespace ZenteVex.SharePoint.Impl {
                     if (initFirstFunction.Length == 0) {
                         initFirstFunction = functionName + "()";
                     }
-                    if (theProcessDef.getAssignmentStyle() == WFAssignmentStyle.Constant && theProcessDef.getActorGroupName() != null && theProcessDef.getActorGroupName().Length > 0) {
+                    if (theProcessDef.getAssignmentStyle() == WFAssignmentStyle.Predefined && theProcessDef.getActorGroupName() != null && theProcessDef.getActorGroupName().Length > 0) {
                         scriptBuffer.WriteLine("var SVLabeledAssignmentColumn_" + theProcessDef.getId().ToString() + " = '" + theProcessDef.getActorGroupName() + "';");
                     }
                     else {

@@ -475,7 +475,7 @@ namespace ZenteVex.SharePoint.Impl
 		/// <summary>
 		/// Same key format as the string overload. A null item yields an empty string.
 		/// </summary>
-		public static string GetReferenceId( SPListItem theListItem )
+		public static string GetReferenceId( this SPListItem theListItem )
 		{
 			trace_logger.Entering();
 			string aReferenceId = "";

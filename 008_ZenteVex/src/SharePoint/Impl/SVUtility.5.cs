@@ -411,7 +411,7 @@ namespace ZenteVex.SharePoint.Impl
             return theReturn;
         }
 
-        public static bool IsAffirmative(string s)
+        public static bool IsAffirmative(this string s)
         {
             return SVCoreUtility.IsAffirmative(s);
         }
@@ -440,7 +440,7 @@ namespace ZenteVex.SharePoint.Impl
         /// </summary>
         /// <param name="o"></param>
         /// <returns></returns>
-        public static string SafeToString(object o)
+        public static string SafeToString(this object o)
         {
             if (o == null)
             {

@@ -334,7 +334,7 @@ namespace ZenteVex.SharePoint.Impl
             return GetTimeSpan(aTimeSpan);
         }
 
-        public static string TruncateComments(string theComments)
+        public static string TruncateComments(this string theComments)
         {
             string theString = SafeToString(theComments);
             // Keeps at most the first 4000 characters.

@@ -452,6 +452,24 @@ namespace ZenteVex.SharePoint.Impl
             SVCoreUtility.WriteFileBinary(theFilename, theContents);
         }
 
+        /// <summary>
+        /// The XML of a node (a whole document, say) as text, unindented unless asked.
+        /// </summary>
+        public static string GetString(this XmlNode theNode)
+        {
+            return SVCoreUtility.GetString(theNode, false);
+        }
+
+        public static string GetString(XmlNode theNode, bool theIndent)
+        {
+            return SVCoreUtility.GetString(theNode, theIndent);
+        }
+
+        public static void SetListItemValue(this SPListItem theListItem, string theColName, object theValue)
+        {
+            SVCoreUtility.SetListItemValue(theListItem, theColName, theValue);
+        }
+
         public static string Serialize(Type theType, object o)
         {
             return SVCoreUtility.Serialize(theType, o);

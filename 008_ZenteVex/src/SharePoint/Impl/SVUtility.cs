@@ -30,7 +30,7 @@ namespace ZenteVex.SharePoint.Impl
     /// contained within for setting up SharePoint contexts, confirming clearance levels and
     /// other basic calls.
     /// </summary>
-    public partial class SVUtility
+    public static partial class SVUtility
     {
         private static SVLogger logger = SVLogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType.ToString());
         private static SVLogger trace_logger = SVLogManager.GetLogger("Trace." + MethodBase.GetCurrentMethod().DeclaringType.ToString ());
@@ -203,7 +203,7 @@ namespace ZenteVex.SharePoint.Impl
         /// A WFContext based on the specified site, web, and list parameters as derived from the
         /// SPList parameter passed in.
         /// </returns>
-        public static ContextWrapper GetContextWrapper(SPList theList)
+        public static ContextWrapper GetContextWrapper(this SPList theList)
         {
             if (theList == null)
             {

@@ -777,7 +777,7 @@ using ZenteVex.WorkFlow;
                 string selectString = @"SELECT ProcessView.ProcessId, WFPERFORMER.PerformerDefName, ProcessView.CreationDate, ProcessView.ProcessName
 					FROM ProcessView INNER JOIN
                     WFPERFORMER ON ProcessView.ProcessId = WFPERFORMER.ProcId
-					WHERE " + (theState != WFProcessState.None ? "(ProcessView.ProcessStatusCode = " + (int)theState + ") AND " : "") +
+					WHERE " + (theState != WFProcessState.Undefined ? "(ProcessView.ProcessStatusCode = " + (int)theState + ") AND " : "") +
                     "(WFPERFORMER.LookupKey = @LookupKey)" +
                     (thePerformerDefName != null && thePerformerDefName.Length > 0 ? " AND (WFPERFORMER.PerformerDefName = @PerformerDefName)" : "");
 

@@ -472,7 +472,7 @@ namespace ZenteVex.SharePoint.Impl
         SVCoreUtility.RunWithElevatedPrivileges(delegate()
         {
           IList lUserList = null;
-          using(ZenteVex.Remotable.RemoteInterfaceFactory lFactory = new ZenteVex.Remotable.RemoteInterfaceFactory())
+          using(RemoteInterfaceFactory lFactory = new RemoteInterfaceFactory())
           {
             lUserList = lFactory.Loader.GetUsersForRole(lRoleName, SPControl.GetContextSite(context).ID, SPControl.GetContextWeb(context).ID);
           }

@@ -838,7 +838,7 @@ namespace ZenteVex.SharePoint.Page
                 // Bail out if the assignment is not active.
                 //
                 if (theAssignment.getStatus () !=
-                    WFAssignmentState.WF_ASSIGNMENT_ACTIVE)
+                    WFAssignmentState.Active)
                 {
                   throw new System.Exception (rm.GetString ("Common.AssignmentNotActive"));
                 }
@@ -1094,7 +1094,7 @@ namespace ZenteVex.SharePoint.Page
               if (theAssignment != null)
               {
                 if (theAssignment.getStatus () !=
-                    WFAssignmentState.WF_ASSIGNMENT_ACTIVE)
+                    WFAssignmentState.Active)
                 {
                   throw new System.Exception (rm.GetString ("Common.AssignmentNotActive"));
                 }
@@ -1130,7 +1130,7 @@ namespace ZenteVex.SharePoint.Page
                 {
                   WFActivityDef theActDef = (WFActivityDef) theActDefs[0];
                   isApproval = (theActDef.getType () ==
-                                WFActivityType.WF_ACT_TYPE_APPROVAL);
+                                WFActivityType.Approval);
 
                   if (logger.IsDebugEnabled)
                   {

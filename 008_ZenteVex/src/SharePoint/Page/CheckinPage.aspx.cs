@@ -820,7 +820,7 @@ namespace ZenteVex.SharePoint.Page
                                                         try
                                                         {
                                                             theListItem = GetListItem( theType, theWeb );
-                                                            ZenteVex.SharePoint.Impl.SVUtility.SetZenteVexProcessStatus( theWeb, theListItem, ZenteVex.WorkFlow.WFProcessState.Active );
+                                                            ZenteVex.SharePoint.Impl.SVUtility.SetZenteVexProcessStatus( theWeb, theListItem, ZenteVex.WorkFlow.WFProcessState.Running );
                                                             theListItem.Update();
                                                         }
                                                         catch ( Exception e )

@@ -97,7 +97,7 @@ namespace ZenteVex.SharePoint.Page
                     WFProcess process = WFProcess.fetch(context, assignment.getProcessId(), configurationContext.svDT);
                     WFProcessDef processDef = WFProcessDef.fetch(context, process.getDefinitionId(), configurationContext.svDT);
                     WFActivityDef actDefin = process.getDefinition().getActivityDef(assignment.getInternalTag());
-                    isApproval = actDefin.getType().Equals(WFActivityType.HumanTask);
+                    isApproval = actDefin.getType().Equals(WFActivityType.Activity);
                 }
             }
             trace_logger.Exiting();

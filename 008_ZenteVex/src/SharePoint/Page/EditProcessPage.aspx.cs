@@ -531,7 +531,7 @@ namespace ZenteVex.SharePoint.Page
                     peopleEditor.SelectionSet = "User,SPGroup";
                     // Only Role performers allow several people. Any other performer type is
                     // limited to one account.
-                    if (performerInfo.PerformerType != WFPerformerType.Role)
+                    if (performerInfo.PerformerType != WFPerformerType.TeamFromRole)
                         peopleEditor.MultiSelect = false;
                     StringWriter sw = new StringWriter();
                     bool needsComma = false;
@@ -548,7 +548,7 @@ namespace ZenteVex.SharePoint.Page
                         }
                         // For a non-Role performer, only the first actor is examined. If that
                         // actor is not selected, the picker starts out empty.
-                        if (performerInfo.PerformerType != WFPerformerType.Role)
+                        if (performerInfo.PerformerType != WFPerformerType.TeamFromRole)
                         {
                             break;
                         }

@@ -854,7 +854,7 @@ namespace ZenteVex.SharePoint.Page
                                             // A lane that is not parallel takes only the first
                                             // person newly stored. Parallel lanes take everyone in
                                             // the list.
-                                            if (aEvaluteParallel && aDef.getType() != WFPerformerType.Parallel)
+                                            if (aEvaluteParallel && aDef.getType() != WFPerformerType.TeamFromRole)
                                                 break;
 
                                             logger.Info("Iterated through the items.");

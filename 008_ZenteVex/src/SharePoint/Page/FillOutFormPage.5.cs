@@ -1196,7 +1196,7 @@ namespace ZenteVex.SharePoint.Page
                                                 {
                                                     SVCoreUtility.RunWithElevatedPrivileges(delegate ()
                                                     {
-                                                        SVUtility.SetZenteVexProcessStatusRemote(theWeb.Site.ID, theWeb.ID, theReferenceId, WFProcessState.ACTIVE);
+                                                        SVUtility.SetZenteVexProcessStatusRemote(theWeb.Site.ID, theWeb.ID, theReferenceId, WFProcessState.Running);
                                                     });
                                                 }
                                                 catch (Exception theException)
@@ -1996,7 +1996,7 @@ namespace ZenteVex.SharePoint.Page
 
                                 if (theActivityDef != null)
                                 {
-                                    this.isApproval = theActivityDef.getType() == WFActivityType.APPROVAL;
+                                    this.isApproval = theActivityDef.getType() == WFActivityType.Approval;
 
                                     if (logger.IsDebugEnabled)
                                     {

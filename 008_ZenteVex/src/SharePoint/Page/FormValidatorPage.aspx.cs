@@ -205,7 +205,7 @@ namespace ZenteVex.SharePoint.Page
                 if (result != null)
                 {
                   errorFieldXPaths = result.ErrorFieldXPaths;
-                  if (result.Status == FormValidatorStatus.ERROR)
+                  if (result.Status == FormValidatorStatus.Error)
                   {
                     if (errorMessage == null)
                     {
@@ -214,7 +214,7 @@ namespace ZenteVex.SharePoint.Page
                     errorMessage += result.Message;
                     errorMessage += "\r\n";
                   }
-                  else if (result.Status == FormValidatorStatus.WARNING)
+                  else if (result.Status == FormValidatorStatus.Warn)
                   {
                     if (warnMessage == null)
                     {

@@ -438,7 +438,7 @@ namespace ZenteVex.SharePoint.Page
                     FilterCompoundImpl filter =
                         new FilterCompoundImpl(
                             new ArrayList(
-                                new IWorkflowFilter[] { new FilterStringImpl("ReferenceId", theReferenceId), new FilterIntImpl("ProcessStatusCode", (long)WFProcessState.Started, true) }));
+                                new IWorkflowFilter[] { new FilterStringImpl("ReferenceId", theReferenceId), new FilterIntImpl("ProcessStatusCode", (long)WFProcessState.Running, true) }));
                     IList processes = null;
                     if (blnSortByCompletionDate)
                     {
@@ -471,7 +471,7 @@ namespace ZenteVex.SharePoint.Page
                         {
                             ZenteVex.WorkFlow.WFContext ctx = contextWrapper.GetContext();
                             processIds1 = SVUtility.GetProcessIds(SPControl.GetContextWeb(this.Context),
-                                theReferenceId, WFProcessState.Started, configurationContext);
+                                theReferenceId, WFProcessState.Running, configurationContext);
 
                             processRows = new ArrayList();
                             IWorkflowDataSource theDataSource =
@@ -607,7 +607,7 @@ namespace ZenteVex.SharePoint.Page
                         for (int i = 0; i < coll.Count; i++)
                         {
                             if ((view != "Completed" && view != "Running") || (view == "Completed" && int.Parse(coll[i].ProcessStatusCode) == (int)WFProcessState.Completed)
-                                || (view == "Running" && int.Parse(coll[i].ProcessStatusCode) == (int)WFProcessState.Started))
+                                || (view == "Running" && int.Parse(coll[i].ProcessStatusCode) == (int)WFProcessState.Running))
                             {
                                 processRows.Add(coll[i]);
 

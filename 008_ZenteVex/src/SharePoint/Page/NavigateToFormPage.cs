@@ -307,7 +307,7 @@ namespace ZenteVex.SharePoint.Page
 				                // Copying is refused while a process for this item is running.
 				                if (theCopyFormFlag)
                                 {
-					                long[] theProcessIds = SVUtility.GetProcessIds(ctx, theWeb, theReferenceId, WFProcessState.WF_PROCESS_STATE_RUNNING);
+					                long[] theProcessIds = SVUtility.GetProcessIds(ctx, theWeb, theReferenceId, WFProcessState.Running);
 					                if (theProcessIds != null && theProcessIds.Length > 0)
                                     {
                                         theCopyFormFlag = false;

@@ -103,11 +103,11 @@ namespace ZenteVex.SharePoint.Page
               if (!allowNone)
               {
                 logger.Info("BRANCH: Allow None is false.");
-                if (performerDef.getType() == WFPerformerType.USER)
+                if (performerDef.getType() == WFPerformerType.Person)
                 {
                   writer.WriteLine("window.parent.SVAddValidator(window.parent.SVValidators, new window.parent.SVPersonValidator('" + swimLaneName + "', 'RecipientId_" + uniqueIdentifier + "_" + processDefId.ToString() + "'));");
                 }
-                else if (performerDef.getType() == WFPerformerType.GROUP)
+                else if (performerDef.getType() == WFPerformerType.TeamFromRole)
                 {
                   writer.WriteLine("window.parent.SVAddValidator(window.parent.SVValidators, new window.parent.SVTeamValidator('" + swimLaneName + "', 'Team_RecipientId_" + uniqueIdentifier + "_" + processDefId.ToString() + "'));");
                 }
@@ -142,7 +142,7 @@ namespace ZenteVex.SharePoint.Page
               writer.WriteLine("user.loginName = \"" + loginName + "\";");
               writer.WriteLine("users.push(user);");
 
-              if (isPredefined && performerDef.getType() == WFPerformerType.USER)
+              if (isPredefined && performerDef.getType() == WFPerformerType.Person)
                 break;  // We only need the first user.
             }
 
@@ -154,11 +154,11 @@ namespace ZenteVex.SharePoint.Page
             else
             {
               logger.Info("BRANCH: Is Predefined is false.");
-              if (performerDef.getType() == WFPerformerType.USER)
+              if (performerDef.getType() == WFPerformerType.Person)
               {
                 writer.WriteLine("newHtml += window.parent.SVCreatePersonFromRoleSelector(users, \"RecipientId_" + uniqueIdentifier + "_" + processDefId + "\", false, \"\", false);");
               }
-              else if (performerDef.getType() == WFPerformerType.GROUP)
+              else if (performerDef.getType() == WFPerformerType.TeamFromRole)
               {
                 IGlobalConfiguration globalConfig = GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(svCfgCtx);
                 string teamAssgnHeight = globalConfig.GetValue("TeamAssignmentListBoxHeight", "5");

@@ -243,23 +243,23 @@ namespace ZenteVex.SharePoint.Page
 														string.Format(stepnamebase, (i + 1).ToString()),
 														(string) theCommentsList[i],
 														string.Format(resnamebase, (i + 1).ToString()),
-														WFPerformerType.quickselect,
+														WFPerformerType.Person,
 														i.ToString(), (int) theDueInList[i],
                                                         (bool) theAllowReplacementList[i]);
 													break;
 												case SVRouterStepTypeApproval:
 													// Add an approval.
-													ApprovalType approvalType = ApprovalType.unanimous;
+													ApprovalType approvalType = ApprovalType.Unanimous;
 													switch ((int) theApprovalTypeList[i])
 													{
 														case SVRouterApprovalTypeUnanimous:
-															approvalType = ApprovalType.unanimous;
+															approvalType = ApprovalType.Unanimous;
 															break;
 														case SVRouterApprovalTypeSingleApproval:
-															approvalType = ApprovalType.singleapproval;
+															approvalType = ApprovalType.SingleApproval;
 															break;
 														case SVRouterApprovalTypeSingleRejection:
-															approvalType = ApprovalType.singlerejection;
+															approvalType = ApprovalType.SingleRejection;
 															break;
 														case SVRouterApprovalTypeApprovedVote:
 														case SVRouterApprovalTypeRejectedVote:
@@ -272,7 +272,7 @@ namespace ZenteVex.SharePoint.Page
 														(string) theCommentsList[i],
 														approvalType, (int) theApprovalAmountList[i],
 														string.Format(resnamebase, (i + 1).ToString()),
-														WFPerformerType.quickselect,
+														WFPerformerType.Person,
 														"Step" + i.ToString(),
 														(int) theDueInList[i],
                                                         (bool) theAllowReplacementList[i]);
@@ -286,7 +286,7 @@ namespace ZenteVex.SharePoint.Page
 														(i + 1).ToString()),
 														null, theMessageList[i].ToString(),
 														string.Format(resnamebase, (i + 1).ToString()),
-														WFPerformerType.quickselect,
+														WFPerformerType.Person,
 														i.ToString());
 													break;
 											}
@@ -480,7 +480,7 @@ namespace ZenteVex.SharePoint.Page
 									try
 									{
 										SVUtility.SetZenteVexProcessStatusRemote(theWeb.Site.ID, theWeb.ID,
-											referenceId, WFProcessState.running);
+											referenceId, WFProcessState.Running);
 									}
 									catch (Exception ex)
 									{

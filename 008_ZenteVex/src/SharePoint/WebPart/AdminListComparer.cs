@@ -16,7 +16,7 @@ namespace ZenteVex.SharePoint.WebPart
     {
         private WFContext context = null;
         private int sortColumn = 0;
-        private SortDirectionType sortDirection = SortDirectionType.ASCENDING;
+        private SortDirectionType sortDirection = SortDirectionType.Ascending;
         private string[] columnIndexes = null;
         private Hashtable referenceIdToListItem = null;
         private Microsoft.SharePoint.SPWeb web = null;
@@ -266,7 +266,7 @@ namespace ZenteVex.SharePoint.WebPart
             }
 
             // Descending order negates the result, so -1 becomes 1.
-            return compareResult * ( sortDirection == SortDirectionType.ASCENDING ? 1 : -1 );
+            return compareResult * ( sortDirection == SortDirectionType.Ascending ? 1 : -1 );
         }
     }
 }

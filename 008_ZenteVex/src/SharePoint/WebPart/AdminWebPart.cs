@@ -1501,7 +1501,7 @@ namespace ZenteVex.SharePoint.WebPart
 
 											theAssignmentStatus = (Int32)theAssignmentRow["AssignmentStatusCode"];
 
-											if (theAssignmentStatus.Equals((Int32)WF.WFAssignmentState.Reassigned))
+											if (theAssignmentStatus.Equals((Int32)WF.WFAssignmentState.ReAssigned))
 											{
 												break;
 											}
@@ -1510,7 +1510,7 @@ namespace ZenteVex.SharePoint.WebPart
 										String theProcessTimeStyle = config.GetValue("ProcessStyleNormal", "sv-task-list-normal");
 										if (showColorWarnings)
 										{
-											if (theAssignmentStatus.Equals((Int32)WF.WFAssignmentState.Reassigned))
+											if (theAssignmentStatus.Equals((Int32)WF.WFAssignmentState.ReAssigned))
 											{
 												theProcessTimeStyle = config.GetValue("AssignmentStyleBlocked", "sv-task-list-blocked");
 											}
@@ -1920,7 +1920,7 @@ namespace ZenteVex.SharePoint.WebPart
 
 									theAssignmentStatus = (Int32)theAssignmentRow["AssignmentStatusCode"];
 
-									if (theAssignmentStatus.Equals((Int32)WF.WFAssignmentState.Reassigned))
+									if (theAssignmentStatus.Equals((Int32)WF.WFAssignmentState.ReAssigned))
 									{
 										break;
 									}
@@ -1928,7 +1928,7 @@ namespace ZenteVex.SharePoint.WebPart
 
 								if (showColorWarnings)
 								{
-									if (theAssignmentStatus.Equals((Int32)WF.WFAssignmentState.Reassigned))
+									if (theAssignmentStatus.Equals((Int32)WF.WFAssignmentState.ReAssigned))
 									{
 										theProcessTimeStyle = config.GetValue("AssignmentStyleBlocked", "sv-task-list-blocked");
 									}

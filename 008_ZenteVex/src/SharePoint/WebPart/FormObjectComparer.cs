@@ -1,5 +1,6 @@
 namespace ZenteVex.SharePoint.WebPart
 {
+    using System;
     using System.Collections;
     using System.Reflection;
 

@@ -838,8 +838,8 @@ namespace ZenteVex.SharePoint.WebPart
                 SQL += " AND (p.ParentProcessId = 0)";
             }
 
-            SQL += " AND (WFASSIGNMENT.Status=" + (short)(Status.WS_NEW);
-            SQL += " OR WFASSIGNMENT.Status=" + (short)(Status.WS_BLOCKED);
+            SQL += " AND (WFASSIGNMENT.Status=" + (short)(WFAssignmentState.Active);
+            SQL += " OR WFASSIGNMENT.Status=" + (short)(WFAssignmentState.Blocked);
             SQL += " )";
             if (!manageLists)
             {
@@ -932,8 +932,8 @@ namespace ZenteVex.SharePoint.WebPart
             SQL += " WHERE (p.Inactive = 0)";
             SQL += " AND (p.ParentProcessId = " + parentProcessId + ")";
 
-            SQL += " AND (WFASSIGNMENT.Status=" + (short)(Status.WS_NEW);
-            SQL += " OR WFASSIGNMENT.Status=" + (short)(Status.WS_BLOCKED);
+            SQL += " AND (WFASSIGNMENT.Status=" + (short)(WFAssignmentState.Active);
+            SQL += " OR WFASSIGNMENT.Status=" + (short)(WFAssignmentState.Blocked);
             SQL += " )";
             if (!manageLists)
             {
@@ -1534,7 +1534,7 @@ namespace ZenteVex.SharePoint.WebPart
 
             if (_showColorWarnings)
             {
-                if (theAssignmentStatus.Equals((int)Status.WS_BLOCKED))
+                if (theAssignmentStatus.Equals((int)WFAssignmentState.Blocked))
                 {
                     logger.Info("Blocked.");
                     theAssignmentClass = theConfiguration.GetValue("AssignmentStyleBlocked", "sv-task-list-blocked");
