@@ -144,7 +144,18 @@ namespace Microsoft.SharePoint
     }
 
     public class SPEmailHeader { public string Name { get; set; } public string Value { get; set; } }
-    public class SPEmailHeaderCollection : List<SPEmailHeader> { }
+    public class SPEmailHeaderCollection : List<SPEmailHeader>
+    {
+        // The value of the first header of that name (case ignored), or null.
+        public string this[string name]
+        {
+            get
+            {
+                SPEmailHeader h = Find(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+                return h == null ? null : h.Value;
+            }
+        }
+    }
 
     public class SPEmailAttachment
     {

@@ -29,6 +29,7 @@ namespace System.DirectoryServices.AccountManagement
         protected Principal(PrincipalContext context) { Context = context; }
         public PrincipalContext Context { get; private set; }
         public string Name { get; set; }
+        public string DisplayName { get; set; }
         public string SamAccountName { get; set; }
     }
 

@@ -41,6 +41,12 @@ namespace Microsoft.SharePoint.WebPartPages
 
     public class WebPartPage : System.Web.UI.Page { }
 
+    // The exception a web part throws to show its message to the user instead of the part.
+    public class WebPartPageUserException : Exception
+    {
+        public WebPartPageUserException(string message) : base(message) { }
+    }
+
     public class ToolPart : System.Web.UI.WebControls.WebParts.EditorPart
     {
         public override bool ApplyChanges() { return true; }

@@ -11,6 +11,7 @@ using System.Resources;
 using RaltaFen.DataAccessLayer;
 using System.Data;
 using ZenteVex.View;
+using ZenteVex.Model;
 
 
 

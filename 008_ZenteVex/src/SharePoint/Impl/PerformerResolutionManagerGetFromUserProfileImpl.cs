@@ -94,7 +94,7 @@ namespace ZenteVex.SharePoint.Impl
 			WFProcessDef processDef = theContext.ProcessDef;
 			Guid siteId = theContext.SiteId;
 			Guid webId = theContext.WebId;
-			String options = theContext.Options;
+			Hashtable options = theContext.Options;
 			String currentUser = theContext.CurrentUserName;
 			StringWriter s = new StringWriter();
 			String returnval = null;
@@ -211,7 +211,7 @@ namespace ZenteVex.SharePoint.Impl
 			if (!returnval)
 			{
 				IWFPerformerDef performerDef = theContext.PerformerDef;
-				String options = theContext.Options;
+				Hashtable options = theContext.Options;
 				Guid siteGuid = theContext.SiteGuid;
 				Guid webGuid = theContext.WebGuid;
 				String currentUser = theContext.CurrentUserName;

@@ -587,7 +587,7 @@ namespace ZenteVex.SharePoint.Impl {
 				if (!bool_contains) {
 
 					IWFPerformerDef theDef = theContext.PerformerDef;
-					string theOptions = theContext.Options;
+					System.Collections.Hashtable theOptions = theContext.Options;
 					System.Guid theSiteGuid = theContext.SiteGuid;
 					System.Guid theWebGuid = theContext.WebGuid;
 					string theCurrentUserName = theContext.CurrentUserName;

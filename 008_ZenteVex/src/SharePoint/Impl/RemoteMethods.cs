@@ -654,7 +654,7 @@ namespace ZenteVex.SharePoint.Impl
                 {
                     String referenceId = (String)theReferenceIds[i];
                     SPListItem item = SVUtility.GetListItem(referenceId, web);
-                    IList attributeValues = new ArrayList();
+                    ArrayList attributeValues = new ArrayList();
                     if (theAttribute != null && theAttribute.Length > 0)
                     {
                         XmlDocument document = new XmlDocument();
@@ -726,7 +726,7 @@ namespace ZenteVex.SharePoint.Impl
                                 logger.Debug("List Item XML: {0}", item.Xml);
                             }
                         }
-                        IList attributeValues = new ArrayList();
+                        ArrayList attributeValues = new ArrayList();
                         if (theFieldName != null && theFieldName.Length > 0)
                         {
                             try

@@ -370,7 +370,7 @@ namespace ZenteVex.SharePoint.Impl {
             String theReturn = theSource;
             if (theSource != null && theProcessDef != null) {
                 StringManipulator buf = new StringManipulator(theSource);
-                while (buf.Find("[.", StringManipulator.FindType.Next, StringManipulator.PositionType.Value).Position != -1) {
+                while (buf.Find("[.", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd).Position != -1) {
                     int aPosition = buf.Position - 2;
                     if (buf.SubstringUntil("]").Result != null) {
                         String aColumnName = buf.Result;

@@ -367,7 +367,7 @@ namespace ZenteVex.SharePoint.Impl
 			trace_logger.Entering();
 			ArrayList aGroupNameList = new ArrayList();
 
-			if ( theProcessDef.getAssignmentStyle() == WFAssignmentStyle.FOR_GROUP )
+			if ( theProcessDef.getAssignmentStyle() == WFAssignmentStyle.Predefined )
 			{
 				WFActorGroup[] actorGroupArray =
 					WFActorGroup.query( theContext, "ProcessDefId=" + theProcessDef.getId() );

@@ -552,7 +552,7 @@ namespace ZenteVex.SharePoint.Impl
                         // they can be embedded in the query string.
                         object[] pd = ZenteVex.WorkFlow.WFProcessDef.query(context,
                             "name = '" + SafeToString(theArguments.ProcessDefinitionName).Replace("'", "''") + "' and " +
-                            "status = " + (int)DWStatus.Current + " and " +
+                            "status = " + (int)ZenteVex.WorkFlow.WFDefinitionState.Released + " and " +
                             "DocOrForm = '" + SafeToString(parentList.Title).Replace("'", "''") + "'", dt);
 
                         // If no current definition matches the name and the list title, the method

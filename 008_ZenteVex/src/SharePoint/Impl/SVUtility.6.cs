@@ -442,7 +442,7 @@ namespace ZenteVex.SharePoint.Impl
                 String aWebGuidString = aRow.Context;
                 if (logger.IsDebugEnabled)
                 {
-                    logger.Debug("Process ID: {0}", ((long)aRow.ProcessId));
+                    logger.Debug("Process ID: {0}", aRow.ProcessId);
                     logger.Debug("Searching '{0}', '{1}' in the hashtable.", aSiteGuidString, aWebGuidString);
                 }
 

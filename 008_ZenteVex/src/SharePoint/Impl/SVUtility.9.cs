@@ -56,6 +56,21 @@ namespace ZenteVex.SharePoint.Impl
         }
 
         /// <summary>
+        /// GetListItem through a table of the web's lists keyed by list GUID text, which the caller
+        /// fills so that many items of one list share one lookup.
+        /// </summary>
+        public static SPListItem GetListItem(string theReferenceId, SPWeb theWeb, Hashtable theLists)
+        {
+            ReferenceId id = ParseReferenceId(theReferenceId);
+            if (id == null)
+            {
+                return null;
+            }
+            SPList list = theLists == null ? null : (SPList)theLists[id.GetListGuid()];
+            return list == null ? GetListItem(theReferenceId, theWeb) : GetListItem(theReferenceId, theWeb, list);
+        }
+
+        /// <summary>
         /// The list item that a reference id names in the web of the current request.
         /// </summary>
         public static SPListItem GetListItem(string theReferenceId)
@@ -113,7 +128,7 @@ namespace ZenteVex.SharePoint.Impl
         /// </summary>
         public static string[] ParseDocumentLibraryFile(string theFileUrl)
         {
-            string url = theFileUrl.Replace('\\', '/').Trim('/');
+            string url = theFileUrl.Replace('\\', '/').TrimStart('/');
             int firstSlash = url.IndexOf('/');
             int lastSlash = url.LastIndexOf('/');
             string[] result = new string[4];
@@ -131,18 +146,46 @@ namespace ZenteVex.SharePoint.Impl
         {
             using (SiteWebPair pair = SVCoreUtility.GetSiteWebPair(theFullUrl))
             {
-                string url = theFullUrl;
-                int query = url.IndexOf('?');
-                if (query != -1)
-                {
-                    url = url.Substring(0, query);
-                }
-                if (url.StartsWith(pair.Web.Url, StringComparison.OrdinalIgnoreCase))
-                {
-                    url = url.Substring(pair.Web.Url.Length);
-                }
-                return ParseDocumentLibraryFile(HttpUtility.UrlDecode(url));
+                return ParseDocumentLibraryFileFromFullUrl(theFullUrl, pair.Web.Url);
             }
+        }
+
+        /// <summary>
+        /// ParseDocumentLibraryFile for a full URL (its query left out) under the given web URL.
+        /// </summary>
+        public static string[] ParseDocumentLibraryFileFromFullUrl(string theFullUrl, string theWebUrl)
+        {
+            string url = theFullUrl;
+            int query = url.IndexOf('?');
+            if (query != -1)
+            {
+                url = url.Substring(0, query);
+            }
+            if (url.StartsWith(theWebUrl, StringComparison.OrdinalIgnoreCase))
+            {
+                url = url.Substring(theWebUrl.Length);
+            }
+            return ParseDocumentLibraryFile(HttpUtility.UrlDecode(url));
+        }
+
+        public static SPListItem GetListItemByID(SPList theList, int theId)
+        {
+            return theList.GetItemById(theId);
+        }
+
+        /// <summary>
+        /// The activity definition of an assignment, or null for an unknown assignment id.
+        /// </summary>
+        public static WFActivityDef GetActivityDef(WFContext theContext, long theAssignmentId, SVDateTime svDT)
+        {
+            System.Data.DataTable assignments = WFAssignmentHelper.QueryAllSites(theContext, "AssignmentId = " + theAssignmentId);
+            if (assignments.Rows.Count == 0)
+            {
+                return null;
+            }
+            System.Data.DataRow data = assignments.Rows[0];
+            WFProcess process = WFProcess.fetch(theContext, Convert.ToInt64(data["ProcessId"].ToString()), svDT);
+            return process.getDefinition().getActivityDef((int)data["AssignmentTag"]);
         }
 
         /// <summary>
@@ -244,6 +287,14 @@ namespace ZenteVex.SharePoint.Impl
         }
 
         #endregion
+
+        /// <summary>
+        /// IsAdHocRouterEnabled for a list of the web, found by its title.
+        /// </summary>
+        public static bool IsAdHocRouterEnabled(SPList theList)
+        {
+            return IsAdHocRouterEnabled(theList.ParentWeb.Url + "/" + theList.Title + "/", theList.ParentWeb);
+        }
 
         #region Users and privileges
 

@@ -69,7 +69,7 @@ namespace ZenteVex.SharePoint.Impl
 
                     // Only an ADD_ITEM activity gets the plain item address; every other activity
                     // type gets an address that also carries the assignment id.
-                    if (definition.getType().Equals(WFActivityType.ADD_ITEM))
+                    if (definition.getType().Equals(WFActivityType.Start))
                     {
                         theReturn = SVUtility.ReplaceWithPreferredHostname(SVUtility.GetItemUrl(currentItem));
                     }

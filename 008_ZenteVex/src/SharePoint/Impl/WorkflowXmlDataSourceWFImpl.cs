@@ -1091,7 +1091,7 @@ namespace ZenteVex.SharePoint.Impl
                         for (int i = 0; i < processes.Length; i++)
                         {
                             WFProcess processTemp = (WFProcess)processes[i];
-                            if (processTemp.getStatus() == (short)theType)
+                            if ((short)processTemp.getStatus() == (short)theType)
                             {
                                 thePassedProcesses.Add(processTemp);
                             }

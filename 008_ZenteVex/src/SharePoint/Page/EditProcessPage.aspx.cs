@@ -219,7 +219,7 @@ namespace ZenteVex.SharePoint.Page
                 {
                     string markup = ITEM_MARKUP;
                     IWorkflowAssignmentDataRow drow = Rows[row];
-                    long referenceId = drow.ReferenceId;
+                    string referenceId = drow.ReferenceId;
                     string context = drow.Context;
                     string contextPath = drow.ContextPath;
                     string assignmentStatus = drow.AssignmentStatus;

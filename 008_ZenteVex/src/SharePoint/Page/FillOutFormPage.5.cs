@@ -368,7 +368,7 @@ namespace ZenteVex.SharePoint.Page
                                 timer_logger.Debug("Point {1}: {0}", DateTime.Now.Subtract(timerNow), "Before ProcessExportedFields()");
                             }
 
-                            this.ProcessExportedFields(theHashtable, theForm, theFormXml, theExcludeFields);
+                            ProcessExportedFields(theHashtable, theForm, theFormXml, theExcludeFields);
 
                             if (timer_logger.IsDebugEnabled)
                             {
@@ -667,7 +667,7 @@ namespace ZenteVex.SharePoint.Page
 
                                                     SVCoreUtility.RunWithElevatedPrivileges(delegate ()
                                                     {
-                                                        using (RemoteInterfaceFactory theRemoteInterfaceFactory = new RemoteInterfaceFactory())
+                                                        using (Impl.RemoteInterfaceFactory theRemoteInterfaceFactory = new Impl.RemoteInterfaceFactory())
                                                         {
                                                             ArrayList theReferenceIdArrayList = new ArrayList();
                                                             theReferenceIdArrayList.Add(theParentReferenceId2);
@@ -727,7 +727,7 @@ namespace ZenteVex.SharePoint.Page
 
                                         SVCoreUtility.RunWithElevatedPrivileges(delegate ()
                                         {
-                                            using (RemoteInterfaceFactory theRemoteInterfaceFactory = new RemoteInterfaceFactory())
+                                            using (Impl.RemoteInterfaceFactory theRemoteInterfaceFactory = new Impl.RemoteInterfaceFactory())
                                             {
                                                 FormZombie theFormZombie = this.form.GetFormZombie(viewName);
 
@@ -777,7 +777,7 @@ namespace ZenteVex.SharePoint.Page
                                                         logger.Info("Updated the form reference with the new version.");
                                                     }
 
-                                                    this.ProcessExportedFields(theHashtable, theForm, (string)theHashtable["FormXml"], theExcludeFields);
+                                                    ProcessExportedFields(theHashtable, theForm, (string)theHashtable["FormXml"], theExcludeFields);
                                                 }
 
                                                 if (timer_logger.IsDebugEnabled)
@@ -1447,7 +1447,7 @@ namespace ZenteVex.SharePoint.Page
                                                         {
                                                             logger.Info("BRANCH: Checking to see if swimlane assignees are missing.");
 
-                                                            WFPerformer[] thePerformers = WFPerformer.queryByPerformerName(theContextX, thePerformerDef.getName(), theProcess.getId());
+                                                            WFPerformer[] thePerformers = Array.ConvertAll(WFPerformer.queryByPerformerName(theContextX, thePerformerDef.getName(), theProcess.getId()), p => (WFPerformer)p);
 
                                                             if (thePerformers == null || thePerformers.Length == 0)
                                                             {
@@ -1727,7 +1727,7 @@ namespace ZenteVex.SharePoint.Page
 
                                         SVCoreUtility.RunWithElevatedPrivileges(delegate ()
                                         {
-                                            using (RemoteInterfaceFactory theRemoteInterfaceFactory = new RemoteInterfaceFactory())
+                                            using (Impl.RemoteInterfaceFactory theRemoteInterfaceFactory = new Impl.RemoteInterfaceFactory())
                                             {
                                                 ArrayList theReferenceIdArrayList = new ArrayList();
                                                 theHashtable = new Hashtable();

@@ -438,7 +438,7 @@ namespace ZenteVex.SharePoint.Page
                     FilterCompoundImpl filter =
                         new FilterCompoundImpl(
                             new ArrayList(
-                                new IWorkflowFilter[] { new FilterStringImpl("ReferenceId", theReferenceId), new FilterIntImpl("ProcessStatusCode", (long)WFProcessState.Running, true) }));
+                                new IWorkflowFilter[] { new FilterStringImpl("ReferenceId", theReferenceId), new FilterIntImpl("ProcessStatusCode", (int)WFProcessState.Running, true) }));
                     IList processes = null;
                     if (blnSortByCompletionDate)
                     {

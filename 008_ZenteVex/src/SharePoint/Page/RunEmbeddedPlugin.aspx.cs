@@ -375,7 +375,7 @@ namespace ZenteVex.SharePoint.Page
                     Microsoft.SharePoint.SPSecurity.CodeToRunElevated securewriteback = new SPSecurity.CodeToRunElevated(
                         delegate 
                         {
-                            using ( Impl.RemoteInterfaceFactory factory = new RemoteInterfaceFactory() )
+                            using ( Impl.RemoteInterfaceFactory factory = new Impl.RemoteInterfaceFactory() )
                             {
                                 Hashtable fields = new Hashtable();
                                 fields["FormXml"] = theFormXml;
