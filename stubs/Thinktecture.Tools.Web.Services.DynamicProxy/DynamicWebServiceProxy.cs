@@ -43,6 +43,9 @@ namespace Thinktecture.Tools.Web.Services.DynamicProxy
         public ICredentials WsdlCredentials { get; set; }
         public IProxyModifier ProxyModifier { get; set; }
 
+        /// <summary>The values of the out and ref parameters after the last call, in their order.</summary>
+        public ArrayList OutParameters { get; private set; } = new ArrayList();
+
         public void AddParameter(object value)
         {
             parameters.Add(value);
@@ -84,7 +87,14 @@ namespace Thinktecture.Tools.Web.Services.DynamicProxy
                 }
                 try
                 {
-                    return method.Invoke(client, args);
+                    object result = method.Invoke(client, args);
+                    OutParameters = new ArrayList();
+                    for (int i = 0; i < declared.Length; i++)
+                    {
+                        if (declared[i].ParameterType.IsByRef)
+                            OutParameters.Add(args[i]);
+                    }
+                    return result;
                 }
                 catch (TargetInvocationException e)
                 {

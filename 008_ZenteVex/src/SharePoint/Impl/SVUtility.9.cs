@@ -296,6 +296,55 @@ namespace ZenteVex.SharePoint.Impl
             return IsAdHocRouterEnabled(theList.ParentWeb.Url + "/" + theList.Title + "/", theList.ParentWeb);
         }
 
+        /// <summary>
+        /// Writes the out and ref parameters of the web service's last call into the XML through
+        /// the service's output mappings, as the call's return value is written.
+        /// </summary>
+        public static void ComposeOutRef(ZenteVex.SVRemotable.TalberenWebServiceData theData, XmlNode theNode,
+            Thinktecture.Tools.Web.Services.DynamicProxy.DynamicWebServiceProxy theProxy, XmlNamespaceManager theNamespaceManager)
+        {
+            foreach (object outParameter in theProxy.OutParameters)
+            {
+                new ZenteVex.Form.ObjectToXmlComposer(outParameter, theNode, theData.OutputMappingItems, theNamespaceManager).Compose();
+            }
+        }
+
+        public static void ComposeOutRef(ZenteVex.SVRemotable.TalberenWebServiceData theData, XmlDocument theDocument,
+            Thinktecture.Tools.Web.Services.DynamicProxy.DynamicWebServiceProxy theProxy)
+        {
+            foreach (object outParameter in theProxy.OutParameters)
+            {
+                new ZenteVex.Form.ObjectToXmlComposer(outParameter, theDocument, theData.OutputMappingItems).Compose();
+            }
+        }
+
+        /// <summary>
+        /// The name of the web's list template of the given type ("Document Library", say), or the
+        /// type number when the web has no such template.
+        /// </summary>
+        public static string GetListTypeName(int theTemplateType, SPWeb theWeb)
+        {
+            foreach (SPListTemplate template in theWeb.ListTemplates)
+            {
+                if ((int)template.Type == theTemplateType)
+                {
+                    return template.Name;
+                }
+            }
+            return theTemplateType.ToString();
+        }
+
+        /// <summary>
+        /// A variable of a process, read through the variables of its list item, with the extended
+        /// attributes of the process definition ([.Name]) substituted.
+        /// </summary>
+        public static string GetProcessVariableWithSubstitution(WFContext theContext, WFProcess theProcess, WFProcessDef theProcessDef, string theVariableName)
+        {
+            theProcess.setVariableImpl(new VariablesSPImpl(new Guid(theProcessDef.getContext2()), new Guid(theProcessDef.getContext()),
+                new Guid(new ReferenceId(theProcess.getReferenceId()).GetListGuid()), theContext));
+            return ReplaceExtendedAttributes(SafeToString(theProcess.getVariable(theVariableName)), theProcessDef);
+        }
+
         #region Users and privileges
 
         public static SVUserCollection GetUserCollection(SPWeb theWeb)
