@@ -1051,7 +1051,7 @@ namespace ZenteVex.Form
 											{
 												// Check the state for complete.
 												WFProcessState theProcessState = thePreviousWorkflowProcess.getStatus();
-												if(theProcessState == WFProcessState.STATE_COMPLETE)
+												if(theProcessState == WFProcessState.Completed)
 												{
 													theImageUrl = "zentevex_completed_process.gif";
 												}
@@ -1293,7 +1293,7 @@ namespace ZenteVex.Form
 				switch(theActivityDef.getHiddenFieldType())
 				{
 					// Auto
-					case WFHiddenFieldType.TYPE_AUTO:
+					case WFHiddenFieldType.Auto:
 						// Retrieve an ArrayList of fields referenced in the XSL.
 						ArrayList theReferencedFields = GetReferencedFields(theFormZombie.MyPrefix, theXsl0);
 						
@@ -1314,7 +1314,7 @@ namespace ZenteVex.Form
 
 						break;
 					// Custom
-					case WFHiddenFieldType.TYPE_CUSTOM:
+					case WFHiddenFieldType.List:
 						if(theActivityDef.getHiddenFields().Length > 0)
 						{
 							String[] theHiddenFieldNames = theActivityDef.getHiddenFields().Split(',');
@@ -1334,7 +1334,7 @@ namespace ZenteVex.Form
 
 						break;
 					// None
-					case WFHiddenFieldType.TYPE_NONE:
+					case WFHiddenFieldType.None:
 						// Do nothing, as nothing needs to be replaced.
 						break;
 				}

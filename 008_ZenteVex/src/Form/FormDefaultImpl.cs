@@ -788,13 +788,13 @@ namespace ZenteVex.Form
 										// behind.
 										if
 										(
-											assignment.getStatus() == WFAssignmentState.CLOSED
+											assignment.getStatus() == WFAssignmentState.Completed
 											||
-											assignment.getStatus() == WFAssignmentState.APPROVED
+											assignment.getStatus() == WFAssignmentState.Approved
 											||
-											assignment.getStatus() == WFAssignmentState.REJECTED
+											assignment.getStatus() == WFAssignmentState.Rejected
 											||
-											assignment.getStatus() == WFAssignmentState.ASSIGNED
+											assignment.getStatus() == WFAssignmentState.Assigned
 										)
 										{
 											logger.Info("Assignment status was Completed, Rejected, Approved, or Assigned.");

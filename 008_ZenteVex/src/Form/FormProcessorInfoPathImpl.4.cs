@@ -147,13 +147,13 @@ namespace ZenteVex.Form
 			// after its ">", and a closing anchor before the next "<", so the existing insert text
 			// becomes clickable; a table can hold several instances, so every occurrence is
 			// wrapped.
-			while(sm.Find("xCollection::insert", StringManipulator.FindType.Forward, StringManipulator.PositionType.After).Position != -1)
+			while(sm.Find("xCollection::insert", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd).Position != -1)
 			{
-				if (sm.Find(">", StringManipulator.FindType.Forward, StringManipulator.PositionType.After).Position != -1)
+				if (sm.Find(">", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd).Position != -1)
 				{
 					string replace_string = "<a onmouseover=\"this.style.cursor='pointer'\" onclick=\"javascript:SVFormHandleInsertItem(this);\"><img border=\"0\" src=\"/_layouts/images/zentevex_repeating_table_control_small.png\"/></a>&#160;&#160;<a onmouseover=\"this.style.cursor='pointer'\" onclick=\"javascript:SVFormHandleInsertItem(this);\">";
 					sm.Insert(replace_string);
-					if (sm.Find("<", StringManipulator.FindType.Forward, StringManipulator.PositionType.Before).Position != -1)
+					if (sm.Find("<", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart).Position != -1)
 					{
 						sm.Insert("</a>");
 					}

@@ -638,14 +638,14 @@ namespace ZenteVex.Form
                     // serialized text, then the document is reparsed.
                     string aDocumentString = SVUtility.GetString(theDestinationXmlDocument);
                     StringManipulator aSM = new StringManipulator(aDocumentString);
-                    int aRootPos = aSM.Find(">", StringManipulator.FindType.First, StringManipulator.PositionType.Start).Position;
-                    int aXmlnsLocation = aSM.Find("xmlns:", StringManipulator.FindType.First, StringManipulator.PositionType.First).Position;
+                    int aRootPos = aSM.Find(">", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart).Position;
+                    int aXmlnsLocation = aSM.Find("xmlns:", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart).Position;
                     while (aXmlnsLocation != -1)
                     {
                         // Find the beginning of the value.
-                        aSM.Find("\"", StringManipulator.FindType.First, StringManipulator.PositionType.Start);
+                        aSM.Find("\"", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart);
                         // Find the ending of the value.
-                        aSM.Find("\"", StringManipulator.FindType.First, StringManipulator.PositionType.Start);
+                        aSM.Find("\"", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart);
                         int aLength = aSM.Position - aXmlnsLocation;
                         // Reset the position to the beginning of the xmlns result.
                         aSM.Position = aXmlnsLocation;
@@ -653,7 +653,7 @@ namespace ZenteVex.Form
                         // After each removal the search restarts from the end of the root start
                         // tag, so declarations on the root element are never touched.
                         aSM.Position = aRootPos;
-                        aXmlnsLocation = aSM.Find("xmlns:", StringManipulator.FindType.First, StringManipulator.PositionType.First).Position;
+                        aXmlnsLocation = aSM.Find("xmlns:", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart).Position;
                     }
                     // This reload happens once per copied node, so a map with n copy nodes
                     // reparses the destination n times.

@@ -55,15 +55,15 @@ namespace ZenteVex.Form
 
 			if (theUserAgent.Contains("IPHONE"))
 			{
-				theReturn = SolutionConstants.FormFactor.iPhone.ToString();
+				theReturn = SolutionConstants.FormFactor.Small.ToString();
 			}
 			else if (theUserAgent.Contains("IPAD"))
 			{
-				theReturn = SolutionConstants.FormFactor.iPad.ToString();
+				theReturn = SolutionConstants.FormFactor.Medium.ToString();
 			}
 			else
 			{
-				theReturn = SolutionConstants.FormFactor.Normal.ToString();
+				theReturn = SolutionConstants.FormFactor.Large.ToString();
 			}
 
 			if (logger.IsDebugEnabled) logger.Debug("Result: '{0}'", theReturn);

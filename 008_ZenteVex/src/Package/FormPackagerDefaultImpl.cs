@@ -1194,13 +1194,13 @@ namespace ZenteVex.Package
             // TRICKY: strip out the onclick handlers that set the attachment review
             StringManipulator manipulator = new StringManipulator(results);
             int end;
-            while (manipulator.Find("SVFormInternalSetAttachmentReview", StringManipulator.FindType.DONT_WRAP, StringManipulator.PositionType.BEGIN_MATCH_PLUS_LENGTH).Position != -1)
+            while (manipulator.Find("SVFormInternalSetAttachmentReview", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd).Position != -1)
             {
-                if (manipulator.ReverseFind("onclick", StringManipulator.FindType.WRAPS, StringManipulator.PositionType.BEGIN_MATCH).Position != -1)
+                if (manipulator.ReverseFind("onclick", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart).Position != -1)
                 {
                     int start = manipulator.Position;
-                    if ((manipulator.Find("\"", StringManipulator.FindType.WRAPS, StringManipulator.PositionType.BEGIN_MATCH_PLUS_LENGTH).Position != -1)
-                        && (manipulator.Find("\"", StringManipulator.FindType.WRAPS, StringManipulator.PositionType.BEGIN_MATCH_PLUS_LENGTH).Position != -1))
+                    if ((manipulator.Find("\"", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd).Position != -1)
+                        && (manipulator.Find("\"", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd).Position != -1))
                     {
                         end = manipulator.Position;
                         manipulator.Position = start;

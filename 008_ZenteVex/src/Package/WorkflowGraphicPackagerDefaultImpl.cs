@@ -628,7 +628,7 @@ margin-top: {4}px;
 						{
 							// Only open_started assignments count as active; their activity names
 							// are passed to the image renderer.
-							if (theCurrentAssignment.getStatus() == WFAssignmentState.open_started)
+							if (theCurrentAssignment.getStatus() == WFAssignmentState.Active)
 							{
 								logger.Info("Found an active assignment.");
 
@@ -694,7 +694,7 @@ margin-top: {4}px;
 						
 							// Only these four states add history; started and other assignments
 							// get neither a tooltip entry nor a lightbox panel.
-							if (theAssignment.getStatus() == WFAssignmentState.open_completed
+							if (theAssignment.getStatus() == WFAssignmentState.Completed
 							||  theAssignment.getStatus() == WFAssignmentState.open_notified
 							||  theAssignment.getStatus() == WFAssignmentState.open_submitted
 							||  theAssignment.getStatus() == WFAssignmentState.open_failed)

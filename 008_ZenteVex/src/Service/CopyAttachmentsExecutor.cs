@@ -122,7 +122,7 @@ namespace ZenteVex.Service
 
                     // When waiting is required, work goes ahead only once the process is Complete
                     // or Rejected; any other status reaches the else branch and schedules a retry.
-                    if (!waitForProcessend || (process.getStatus() == WFProcessState.Complete || process.getStatus() == WFProcessState.Rejected))
+                    if (!waitForProcessend || (process.getStatus() == WFProcessState.Completed || process.getStatus() == WFProcessState.Rejected))
                     {
 
                         logger.Info("About to process the plug-in.");

@@ -103,7 +103,7 @@ namespace ZenteVex.Service
 
                     // Unless waiting is disabled, work proceeds only when the process status is
                     // Complete or Rejected; any other status schedules a retry.
-                    if (!waitForProcessend || (process.getStatus() == WFProcessState.Complete || process.getStatus() == WFProcessState.Rejected)) 
+                    if (!waitForProcessend || (process.getStatus() == WFProcessState.Completed || process.getStatus() == WFProcessState.Rejected)) 
                     {
 
                         logger.Info("BRANCH: About to process.");

@@ -1584,7 +1584,7 @@ namespace ZenteVex.Service
                         // launch still counts as successful.
                         try
                         {
-                            SVUtility.SetZenteVexProcessStatusRemote(theWeb.Site.ID, theWeb.ID, theReferenceId, WFProcessState.RUNNING);
+                            SVUtility.SetZenteVexProcessStatusRemote(theWeb.Site.ID, theWeb.ID, theReferenceId, WFProcessState.Running);
                         }
                         catch (Exception ex)
                         {

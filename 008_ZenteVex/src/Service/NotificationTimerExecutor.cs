@@ -221,7 +221,7 @@ namespace ZenteVex.Service
                        int dayIncrement = 0;
                        // Only a running process gets reminders. Any other state cancels the timer,
                        // so no further runs happen.
-                       if (proc.getStatus() == WFProcessState.WFOpen_Running)
+                       if (proc.getStatus() == WFProcessState.Running)
                        {
                            // The substituted date overwrites the configured TheDate on this
                            // instance, so later runs of the same object see the resolved text.

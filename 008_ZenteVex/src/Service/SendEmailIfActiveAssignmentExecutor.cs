@@ -71,7 +71,7 @@ namespace ZenteVex.Service
 				
 						if(theWFAssignment != null)
 						{
-							if(((ZenteVex.WorkFlow.WFAssignmentState)theWFAssignment.getStatus() == WFAssignmentState.WF_ASSIGNMENT_ACTIVE) || ((ZenteVex.WorkFlow.WFAssignmentState)theWFAssignment.getStatus() == WFAssignmentState.WF_ASSIGNMENT_PENDING))
+							if(((ZenteVex.WorkFlow.WFAssignmentState)theWFAssignment.getStatus() == WFAssignmentState.Active) || ((ZenteVex.WorkFlow.WFAssignmentState)theWFAssignment.getStatus() == WFAssignmentState.Pending))
 							{
 								WFProcess theProcess = WFProcess.fetch(workFlowContext, theWFAssignment.getProcessId(),theConfig.ConfigurationContext.svDT);
 								WFProcessDef wfProcessDef = WFProcessDef.fetch(workFlowContext, theProcess.getDefinitionId(),theConfig.ConfigurationContext.svDT);

@@ -61,7 +61,7 @@ namespace ZenteVex.Service
                         if (assignment != null)
                         {
                             // If assignment is active or complete
-                            if (assignment.getStatus() == WFAssignmentState.ACTIVE || assignment.getStatus() == WFAssignmentState.INACTIVE)
+                            if (assignment.getStatus() == WFAssignmentState.Active || assignment.getStatus() == WFAssignmentState.INACTIVE)
                             {
                                 WFProcess process = WFProcess.fetch(context, assignment.getProcessId(), theConfig.ConfigurationContext.svDT);
 

@@ -47,7 +47,7 @@ namespace ZenteVex.Service
                             this.GetAssignment(aContext, this.ProcessId, this.Tag, theConfig.ConfigurationContext.svDT);
 
                             // if the process is running or complete, or the plug-in does not require synchronization
-                            if ((aProcess.getStatus() == WorkFlow.WFProcessState.RUNNING) || (aProcess.getStatus() == WorkFlow.WFProcessState.COMPLETE)
+                            if ((aProcess.getStatus() == WorkFlow.WFProcessState.Running) || (aProcess.getStatus() == WorkFlow.WFProcessState.Completed)
                                 || ((aPluginDef != null) && (aPluginDef.getPlugInSync() == false)))
                             {
                                 // do the work

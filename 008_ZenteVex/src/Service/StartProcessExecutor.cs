@@ -638,7 +638,7 @@ namespace ZenteVex.Service
                             // already started.
                             try
                             {
-                                SharePoint.Impl.SVUtility.SetZenteVexProcessStatusRemote(aSite.ID, aWeb.ID, theReferenceId, WorkFlow.WFProcessState.STARTED);
+                                SharePoint.Impl.SVUtility.SetZenteVexProcessStatusRemote(aSite.ID, aWeb.ID, theReferenceId, WorkFlow.WFProcessState.Running);
                             }
                             catch (Exception exc)
                             {

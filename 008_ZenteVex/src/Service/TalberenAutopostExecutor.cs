@@ -127,7 +127,7 @@ namespace ZenteVex.Service
                                 shouldComplete = true;
                                 foreach (WFAssignment asn in asns)
                                 {
-                                    if (asn.getStatus() != WFAssignmentState.completed)
+                                    if (asn.getStatus() != WFAssignmentState.Completed)
                                     {
                                         shouldComplete = false;
                                         logger.Debug("An autopost entry with WFAssignmentId={0} found for execution.", asn.getId());

@@ -13,6 +13,7 @@ namespace Enterprise.Tests.Core008
     /// The edge server rules file named by the EdgeConfiguration setting, read through the
     /// implementation that StructureMap.config names.
     /// </summary>
+    [Collection("SharePoint farm")]
     public class EdgeRulesTests : IDisposable
     {
         const string Version = "core008-tests";
