@@ -38,7 +38,19 @@ namespace ADODB
                 odbc += ";UID=" + UserID + ";PWD=" + Password;
             }
             connection = new OdbcConnection(odbc);
-            connection.Open();
+            errors.Clear();
+            try
+            {
+                connection.Open();
+            }
+            catch (OdbcException e)
+            {
+                foreach (OdbcError error in e.Errors)
+                {
+                    errors.Add(error.Message);
+                }
+                throw;
+            }
         }
 
         public void Close()
@@ -83,10 +95,29 @@ namespace ADODB
     {
     }
 
+    /// <summary>The driver's messages from the last failed Open.</summary>
     public class Errors
     {
+        private readonly System.Collections.Generic.List<string> messages = new System.Collections.Generic.List<string>();
+
         public void Clear()
         {
+            messages.Clear();
+        }
+
+        internal void Add(string theMessage)
+        {
+            messages.Add(theMessage);
+        }
+
+        public int Count
+        {
+            get { return messages.Count; }
+        }
+
+        public string this[int index]
+        {
+            get { return messages[index]; }
         }
     }
 }

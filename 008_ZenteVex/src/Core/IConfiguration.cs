@@ -1,3 +1,4 @@
+using System;
 using ZenteVex.SVCore;
 
 namespace ZenteVex.Core
@@ -15,5 +16,7 @@ namespace ZenteVex.Core
 		/// one, else theDefault.
 		/// </summary>
 		string GetValue(string theKey, string theDefault, string theSiteGuid, string theWebGuid, string theListGuid);
+
+		string GetValue(string theKey, string theDefault, Guid theSiteGuid, Guid theWebGuid, Guid theListGuid);
 	}
 }

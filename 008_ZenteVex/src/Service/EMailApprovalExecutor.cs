@@ -425,7 +425,7 @@ namespace ZenteVex.Service {
 
             if ((a != null) && (p != null)) {
               retval = "Completed:";
-              if (p.getDefinition().getActivityDef(a.getInternalTag()).getType() == WFActivityType.HUMAN_APPROVAL) {
+              if (p.getDefinition().getActivityDef(a.getInternalTag()).getType() == WFActivityType.Approval) {
                 if (command == "yes" ||
                   command == "approved" ||
                   command == "ja" ||

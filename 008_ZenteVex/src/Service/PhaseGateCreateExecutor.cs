@@ -434,7 +434,7 @@ namespace ZenteVex.Service
 					{
 						SPWeb parent = parentPair.Web;
 						parent.AllowUnsafeUpdates = true;
-						using (SPWeb web = parent.Webs.Add(leafName, Title, Description, parent.Language, "STS#0", false, false))
+						using (SPWeb web = parent.Webs.Add(leafName, Title, Description, 1033, "STS#0", false, false))
 						{
 							web.AllowUnsafeUpdates = true;
 							foreach (string key in variables.Keys)

@@ -52,6 +52,11 @@ namespace ZenteVex.SharePoint.Impl
 			return value == null || value.Length == 0 ? theDefault : value;
 		}
 
+		public string GetValue(string theKey, string theDefault, Guid theSiteGuid, Guid theWebGuid, Guid theListGuid)
+		{
+			return GetValue(theKey, theDefault, theSiteGuid.ToString(), theWebGuid.ToString(), theListGuid == Guid.Empty ? null : theListGuid.ToString());
+		}
+
 		public Hashtable GetHashtable() { return global.GetHashtable(); }
 		public String GetPath() { return global.GetPath(); }
 		public String GetInstallDirectory() { return global.GetInstallDirectory(); }
