@@ -622,7 +622,7 @@ namespace ZenteVex.Form
 					
 				// The XSL path is a full path built from the config directory and the
 				// culture-specific file name.
-				string output = XSLTransformationHelper.TransformToString(xml, xslFilename);
+				string output = ZenteVex.Plugin.XslTransformationHelper.TransformToString(xml, xslFilename);
 
 				// The whole XML and HTML are written only at debug level, because they can be
 				// large.

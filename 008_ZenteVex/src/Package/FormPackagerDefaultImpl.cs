@@ -309,7 +309,7 @@ namespace ZenteVex.Package
 
 
                             logger.Info("About to transform the XML.");
-                            string results2 = ZenteVex.Form.XSLTransformationHelper.TransformToString(theAttachmentXml, tempFilenameOnServer);
+                            string results2 = ZenteVex.Plugin.XslTransformationHelper.TransformToString(theAttachmentXml, tempFilenameOnServer);
                             logger.Info("Transformed the XML.");
 
                             logger.Info("About to delete the temp file.");
@@ -956,7 +956,7 @@ namespace ZenteVex.Package
 
 
             // Transform the form XML using the appropriate XSL.
-            string results = ZenteVex.Form.XSLTransformationHelper.TransformToString(theFormXml, theXslFilename);
+            string results = ZenteVex.Plugin.XslTransformationHelper.TransformToString(theFormXml, theXslFilename);
 
 
 
@@ -1063,7 +1063,7 @@ namespace ZenteVex.Package
 
             if ((theProcessXml != null) && (theProcessXml.Length > 0) && (theProcessXslFilename != null) && (theProcessXslFilename.Length > 0))
             {
-                String processMarkup = ZenteVex.Form.XSLTransformationHelper.TransformToString(theProcessXml, theProcessXslFilename);
+                String processMarkup = ZenteVex.Plugin.XslTransformationHelper.TransformToString(theProcessXml, theProcessXslFilename);
 
 
                 if (logger.IsDebugEnabled)

@@ -211,7 +211,7 @@ namespace ZenteVex.Service
           SVUtility.WriteFile(xslFilename, Xsl);
 
           //Transform the XML into a report/HTML:
-          string body = XSLTransformationHelper.TransformToString(xml, xslFilename);
+          string body = ZenteVex.Plugin.XslTransformationHelper.TransformToString(xml, xslFilename);
 
           //Delete the XSL temp file:
           File.Delete(xslFilename);

@@ -13,7 +13,7 @@ namespace ZenteVex.View
 	{
         public static string CreateMarkup(string theXml, string theXslFilename)
         {
-            return XSLTransformationHelper.TransformToString(theXml, theXslFilename);
+            return ZenteVex.Plugin.XslTransformationHelper.TransformToString(theXml, theXslFilename);
         }
     }
 }

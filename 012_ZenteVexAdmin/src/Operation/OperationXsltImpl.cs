@@ -40,7 +40,7 @@ namespace ZenteVex.Admin.Operation
             string theXml = SVUtility.ReadFile(this.xml);
 
             //Transform XML.
-            string theOutputXml = XSLTransformationHelper.TransformToString(theXml, this.xsl);
+            string theOutputXml = ZenteVex.Plugin.XslTransformationHelper.TransformToString(theXml, this.xsl);
 
             //Write to Output file name
             SVUtility.WriteFile(outFile, theOutputXml);
