@@ -10,18 +10,11 @@ using Microsoft.SharePoint.WebControls;
 using ZenteVex.WorkFlow;
 using ZenteVex.SVCore;
 using ZenteVex.Core;
-using ZenteVex.API;
-using ZenteVex.SP;
 using ZenteVex.View;
 
 namespace ZenteVex.SharePoint.Impl {
-    public class SVUtility
+    public partial class SVUtility
     {
-
-        private static SVLogger logger = SVLogger.GetLogger("ZenteVex.SharePoint.Impl.SVUtility");
-        private static SVLogger trace_logger = SVLogger.GetLogger("Trace." + "ZenteVex.SharePoint.Impl.SVUtility");
-        
-        private static string smtpServer;
 
         public static WFContext GetContext(String theUrl)
         {

@@ -10,10 +10,7 @@ namespace ZenteVex.SharePoint.Impl {
     using Microsoft.SharePoint.Utilities;
     using ZenteVex.Core;
     using ZenteVex.WorkFlow;
-    using ZenteVex.Remoting;
     using ZenteVex.SVCore;
-    using ZenteVexRemotable;
-    using ZenteVex.Services.Contracts.Objects.Queries;
     using HTMLConverter;
 
     public partial class SVUtility {

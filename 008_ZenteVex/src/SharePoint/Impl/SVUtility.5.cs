@@ -12,7 +12,6 @@ using System.ServiceModel;
 using System.Web.Services;
 
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.WebControls;

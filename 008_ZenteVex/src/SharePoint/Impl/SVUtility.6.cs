@@ -11,8 +11,7 @@ using ZenteVex.Core;
 using ZenteVex.SVCore;
 using ZenteVex.WorkFlow;
 using ZenteVex.WorkFlow.Eval;
-using SVRemotable;
-using SVService;
+using ZenteVex.SVRemotable;
 using ZenteVex.Model;
 using Microsoft.SharePoint;
 

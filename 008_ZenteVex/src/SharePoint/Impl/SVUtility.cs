@@ -8,7 +8,6 @@ using System.Reflection;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Security;
 using System.Security.Principal;
 
 using ZenteVex.Core;
