@@ -11,6 +11,7 @@ using ZenteVex.Core;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
 using ZenteVex.SVRemotable;
+using ZenteVex.NameGen;
 using ZenteVex.View;
 using ZenteVex.WorkFlow;
 
@@ -37,6 +38,10 @@ namespace ZenteVex.Form
 		private FormIdentifier formId;
 		private IList updatedXPaths = new ArrayList();
 		private Hashtable zombies = new Hashtable();
+		// Signed manifests: the signature XML given to, and the form ids handed back by,
+		// SVUtility.GetManifest.
+		private string signatureXml;
+		private string[] formIdentifiers;
 
 		/// <summary>
 		/// theDirectory is the form cache directory and ends with a separator; the template and
@@ -328,6 +333,128 @@ namespace ZenteVex.Form
 			script.WriteLine("}");
 			trace_logger.Exiting();
 			return new string[] { functionName, spanName, script.ToString() };
+		}
+		/// <summary>
+		/// The next name of the web's name template theTemplateName.
+		/// </summary>
+		private string GenerateNameTemplate(SPWeb theWeb, string theTemplateName)
+		{
+			return new SVNameGen(theWeb.Site.ID.ToString(), theWeb.ID.ToString(), new SVDateTime(theWeb)).MakeNameFromTemplate(theTemplateName);
+		}
+
+		private static IConfiguration GetGlobalConfiguration()
+		{
+			IConfigurationFactory factory = (IConfigurationFactory)InstanceFactory.GetInstance().GetClassInstance(typeof(IConfigurationFactory));
+			return factory.GetConfiguration(null);
+		}
+
+		/// <summary>
+		/// The data connection's answer for one lookup field of the form (theKey) and search key.
+		/// </summary>
+		private LookupInfo GetLookupInfo(IFormDataObject theDataObject, string theSearchKey, string theFormReference, string theKey)
+		{
+			return theDataObject.ProcessLookup(defaultViewName, theFormReference, theKey, theSearchKey, null, null, null, GetGlobalConfiguration());
+		}
+
+		/// <summary>
+		/// Fills the data connection's node of the form from its source.
+		/// </summary>
+		private void RetrieveDataObject(IFormDataObject theDataObject, XmlNode theDataConnectionNode)
+		{
+			XmlDocument document = theDataConnectionNode.OwnerDocument;
+			XmlNamespaceManager manager = FormUtility.LoadXmlNamespace(document);
+			manager.AddNamespace("xd", "http://schemas.microsoft.com/office/infopath/2003");
+			theDataObject.Retrieve(document, theDataConnectionNode, manager, GetGlobalConfiguration());
+		}
+
+		/// <summary>
+		/// Runs a query control's query, its [/xpath] references filled from the form, and writes
+		/// the columns of the first row into the fields theDatabaseColumnToXPath maps them to.
+		/// </summary>
+		private void RunQueryControl(Hashtable theControl, string theConnectionString, string theQuery, string[] theQueries, Hashtable theDatabaseColumnToXPath, XmlDocument theXmlDocument, XmlNamespaceManager theNamespaceManager)
+		{
+			string query = new ArgumentProcessor(theXmlDocument.OuterXml).ProcessArgumentSubstitutions(theQuery);
+			ArrayList rows = theQueries.Length > 0 ? QueryHelper.DoQuery(theConnectionString, theQueries) : QueryHelper.DoQuery(theConnectionString, query);
+			if (rows.Count == 0)
+			{
+				return;
+			}
+			Hashtable row = (Hashtable)rows[0];
+			foreach (string column in theDatabaseColumnToXPath.Keys)
+			{
+				XmlNode target = theXmlDocument.SelectSingleNode((string)theDatabaseColumnToXPath[column], theNamespaceManager);
+				if (target != null)
+				{
+					target.InnerText = SVUtility.SafeToString(row[column]);
+					updatedXPaths.Add(FormUtility.GetXPath(target, false));
+				}
+			}
+		}
+
+		/// <summary>
+		/// The files attached to the item that a Talberen web service sends.
+		/// </summary>
+		private FileContent GetAttachments(SPWeb theWeb, string theReferenceId, TalberenWebServiceData theData)
+		{
+			return new FileContent(SVUtility.GetListItem(theReferenceId, theWeb), theData);
+		}
+
+		/// <summary>
+		/// As above, for one row (1-based) of a repeating web service section.
+		/// </summary>
+		private FileContent GetAttachments(SPWeb theWeb, string theReferenceId, TalberenWebServiceData theData, int theRow)
+		{
+			return new FileContent(SVUtility.GetListItem(theReferenceId, theWeb), theData, theRow);
+		}
+
+		/// <summary>
+		/// Fills each SharePoint Users control with the members of its site groups (Site,
+		/// SiteGroups): one row per user, holding login, name, e-mail and group in the fields the
+		/// control names. The control's first row is the pattern for the others.
+		/// </summary>
+		private void ProcessSharePointUsersControls(SPWeb theWeb, ArrayList theControls, XmlDocument theXmlDocument, XmlNamespaceManager theNamespaceManager)
+		{
+			foreach (Hashtable control in theControls)
+			{
+				XmlNode pattern = theXmlDocument.SelectSingleNode((string)control["LoginName"], theNamespaceManager);
+				if (pattern == null || control["SiteGroups"] == null)
+				{
+					continue;
+				}
+				XmlNode row = pattern.ParentNode;
+				XmlNode parent = row.ParentNode;
+				string siteUrl = (string)control["Site"];
+				using (SiteWebPair pair = SVCoreUtility.GetSiteWebPair(siteUrl != null && siteUrl.Length > 0 ? siteUrl : theWeb.Url))
+				{
+					bool first = true;
+					foreach (string groupName in ((string)control["SiteGroups"]).Split(','))
+					{
+						foreach (SPUser user in pair.Web.SiteGroups[groupName.Trim()].Users)
+						{
+							XmlNode current = first ? row : parent.AppendChild(row.CloneNode(true));
+							first = false;
+							SetRowValue(current, (string)control["LoginName"], user.LoginName, theNamespaceManager);
+							SetRowValue(current, (string)control["FullName"], user.Name, theNamespaceManager);
+							SetRowValue(current, (string)control["Email"], user.Email, theNamespaceManager);
+							SetRowValue(current, (string)control["GroupName"], groupName.Trim(), theNamespaceManager);
+						}
+					}
+				}
+				updatedXPaths.Add(FormUtility.GetXPath(parent, false));
+			}
+		}
+
+		private static void SetRowValue(XmlNode theRow, string theXPath, string theValue, XmlNamespaceManager theNamespaceManager)
+		{
+			if (theXPath == null)
+			{
+				return;
+			}
+			XmlNode node = theRow.SelectSingleNode("my:" + theXPath.Substring(theXPath.LastIndexOf(':') + 1), theNamespaceManager);
+			if (node != null)
+			{
+				node.InnerText = theValue;
+			}
 		}
 	}
 }
