@@ -134,7 +134,7 @@ namespace ZenteVex.Form
 									// "my:NameApprover". It holds the performer name that is
 									// looked up within this process.
 									string performerRootName = participantNode.Attributes[attributePrefix + "Name" + performerAttributeName].Value;
-									WFPerformer[] query = ZenteVex.WorkFlow.WFPerformer.queryByPerformerName(context, performerRootName, processId);
+									object[] query = ZenteVex.WorkFlow.WFPerformer.queryByPerformerName(context, performerRootName, processId);
 									StringWriter outputWriter = new StringWriter();
 
 									// Several performers with the same name are joined as "A, B".

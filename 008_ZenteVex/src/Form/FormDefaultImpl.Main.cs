@@ -36,7 +36,7 @@ namespace ZenteVex.Form
 		private WFProcessDef[] processDefs;
 		private int version;
 		private FormIdentifier formId;
-		private IList updatedXPaths = new ArrayList();
+		private ArrayList updatedXPaths = new ArrayList();
 		private Hashtable zombies = new Hashtable();
 		// Signed manifests: the signature XML given to, and the form ids handed back by,
 		// SVUtility.GetManifest.

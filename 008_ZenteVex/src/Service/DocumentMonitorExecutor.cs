@@ -217,7 +217,7 @@ namespace ZenteVex.Service
                     processDef.setLicenseHook(licenseHook);
 
                     // Set the implementations on the context
-                    ZenteVex.SVCore.SVDateTime theDateTime = SVUtility.AddDefaultContextImplementations(context);
+                    SVUtility.AddDefaultContextImplementations(context);
 
                     WFProcess process = processDef.createInstance(
                         context,

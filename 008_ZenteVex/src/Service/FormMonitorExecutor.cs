@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -256,7 +257,7 @@ namespace ZenteVex.Service
 
 					// Verify swimlane name
 					WFPerformerDef swimlaneDef = null;
-					WFPerformerDef[] swimLaneDefs = theProcDef.getPerformerDefs();
+					IList swimLaneDefs = theProcDef.getPerformerDefs();
 					foreach (WFPerformerDef def in swimLaneDefs)
 					{
 						// If no performer definition matches SwimLane, swimlaneDef stays null and

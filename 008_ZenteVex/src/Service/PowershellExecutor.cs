@@ -265,7 +265,7 @@ namespace ZenteVex.Service
 
                             // Set the implementations on the context
                             //
-                            ZenteVex.SVCore.SVDateTime theDateTime = SVUtility.AddDefaultContextImplementations(context);
+                            SVUtility.AddDefaultContextImplementations(context);
 
                             process.CompleteAssignment(context, 0, wfAssignment.getId(), true, "", "");
 

@@ -391,7 +391,7 @@ namespace ZenteVex.Service
                         // Single quotes are doubled so the name can be placed inside the quoted
                         // filter string. A null name becomes empty.
                         string theEscapedDefinitionName = (this.ProcessDefinitionName ?? "").Replace("'", "''");
-                        object[] anArray = WorkFlow.WFProcessDef.query(theContext, "name = '" + theEscapedDefinitionName + "' and status = " + ((int)(WorkFlow.WFProcessDefState.ACTIVE)), aSVDateTime);
+                        object[] anArray = WorkFlow.WFProcessDef.query(theContext, "name = '" + theEscapedDefinitionName + "' and status = " + ((int)(WorkFlow.WFDefinitionState.Released)), aSVDateTime);
 
                         if ((anArray == null) || (anArray.Length == 0))
                         {

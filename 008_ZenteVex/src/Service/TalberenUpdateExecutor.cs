@@ -82,7 +82,7 @@ namespace ZenteVex.Service
                 // without an error.
                 SPSecurity.CodeToRunElevated elevatedSecurity = new SPSecurity.CodeToRunElevated(delegate()
                 {
-                    using (SiteWebPair sitePair = SVCoreUtility.GetSiteWebPair(this.ControlSiteUrl + this.Path))
+                    using (SiteWebPair sitePair = SVCoreUtility.GetSiteWebPair(this.HostName + this.RelativeUrl))
                     {
                         SPWeb web = sitePair.Web;
                         SPSite site = sitePair.Site;
@@ -131,7 +131,7 @@ namespace ZenteVex.Service
                                 // call does not remove the row a second time.
                                 if (deleteassignment)
                                 {
-                                    PluginUtil.RemoveRowFromSVSERVICESANITY(this.ControlSiteUrl + this.Path, this.ProcessId, this.Tag);
+                                    PluginUtil.RemoveRowFromSVSERVICESANITY(this.HostName + this.RelativeUrl, this.ProcessId, this.Tag);
                                     theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK, "The Talberen update entry for ProcessID=" + this.ProcessId + " and internalTag=" + this.Tag + " is invalid.");
                                     logger.Info("The Talberen update entry for ProcessID={0} and internalTag={1} is invalid.", this.ProcessId, this.Tag);
                                 }
@@ -842,7 +842,7 @@ namespace ZenteVex.Service
                 if (theReturn == null)
                 {
                     theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
-                    PluginUtil.RemoveRowFromSVSERVICESANITY(this.ControlSiteUrl + this.Path, this.ProcessId, this.Tag);
+                    PluginUtil.RemoveRowFromSVSERVICESANITY(this.HostName + this.RelativeUrl, this.ProcessId, this.Tag);
                 }
             }
             catch (System.Exception e)

@@ -160,7 +160,7 @@ namespace ZenteVex.View
                 // retrieve the last process data
                 long[] lastProcessData = SVUtility.GetLastProcessData(theReferenceId, theConfigurationContext);
 
-                bool isProcessRunning = lastProcessData[1] == (long)WFProcess.ProcessStatus.RUNNING;
+                bool isProcessRunning = lastProcessData[1] == (long)WFProcessState.Running;
 
                 int lastApprovedVersion = SVUtility.GetLastApprovedVersion(theReferenceId, theConfigurationContext);
 

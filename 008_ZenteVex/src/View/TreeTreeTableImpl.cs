@@ -102,7 +102,7 @@ namespace ZenteVex.View
 				
 				for ( int i = 0 ; i < theNode.ChildCount ; i++ ) 
 				{
-					count += GetCount(theNode.Children[i]);
+					count += GetCount((INode)theNode.Children[i]);
 				}
 			}
 			return count;
