@@ -144,7 +144,7 @@ namespace ZenteVex.Form
                     // get webservice details for the specified WebServiceName
                     WFContext aWFC = cw.GetContext();
                     Hashtable htArguments = new Hashtable();
-                    htArguments["@Status"] = ((int)WFProcessStatus.Activated).ToString();
+                    htArguments["@Status"] = ((int)WFDefinitionState.Released).ToString();
                     htArguments["@DocOrForm"] = pstrLibrary;
                     Object[] resultSet = WFProcessDef.Query(aWFC, htArguments, aContext.svDT);
                     if (resultSet != null && resultSet.Length > 0)
@@ -1040,7 +1040,7 @@ namespace ZenteVex.Form
             {
                 WFContext aWFC = cw.GetContext();
                 Hashtable htArguments = new Hashtable();
-                htArguments["@Status"] = ((int)WFProcessStatus.Activated).ToString();
+                htArguments["@Status"] = ((int)WFDefinitionState.Released).ToString();
                 htArguments["@DocOrForm"] = pstrLibrary;
                 Object[] resultSet = WFProcessDef.Query(aWFC, htArguments, aContext.svDT);
                 if (resultSet != null && resultSet.Length > 0)
