@@ -14,8 +14,6 @@ namespace ZenteVex.SharePoint.Impl {
 	using ZenteVex.WorkFlow;
 	using Microsoft.SharePoint;
 	using Microsoft.SharePoint.Administration;
-	using Microsoft.SharePoint.Security;
-	using Microsoft.SharePoint.Workflow;
 
 	/// <summary>
 	/// Workflow disposition handler. The approval type decides whether moderation status is touched
