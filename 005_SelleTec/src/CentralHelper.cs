@@ -3,13 +3,14 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Windows.Forms;
-using Talberen.eShuttle;
-using Talberen.eShuttle.Components;
-using Talberen.eShuttle.Documents;
-using Talberen.eShuttle.Utilities;
+using Talberen.Central;
+using Talberen.Central.Components;
+using Talberen.Central.Documents;
+using Talberen.Central.Utilities;
+using Talberen.Central.Client.Common;
 using BrineRio.ClientTools.WcfProxies;
 using System.Collections;
-using Talberen.eShuttle.WebProxy;
+using Talberen.Central.WebProxy;
 using System.Reflection;
 using System.ComponentModel;
 using BrineRio.ClientTools.WcfProxies.TransactionServiceReference;
@@ -51,12 +52,12 @@ namespace SelleTec
             _password = password;
             _isWindowsAuthentication = isWindowsAuthentication;
 
-            Talberen.eShuttle.Components.License.Instance.SetProductInfo("Workflow",
-                            Talberen.eShuttle.Components.License.EnuCallingApp.Workflow, "10.8");
+            Talberen.Central.Components.License.Instance.SetProductInfo("Workflow",
+                            Talberen.Central.Components.License.EnuCallingApp.Workflow, "10.8");
 
             // Connection is a shared instance, so creating another helper changes the site URL for
             // every user of that instance.
-            Talberen.eShuttle.Components.Connection.Instance.SiteUrl = siteUrl;
+            Talberen.Central.Components.Connection.Instance.SiteUrl = siteUrl;
         }
 
         public bool IsRunnable
@@ -88,7 +89,7 @@ namespace SelleTec
                 // The document library path comes from the user defaults of the open connection,
                 // so it is only read after a successful Login.
                 if (_isLoggedIn)
-                    return Talberen.eShuttle.Components.Connection.Instance.UserDefaultsInstance.WorkflowPkgPath.Path;
+                    return Talberen.Central.Components.Connection.Instance.UserDefaultsInstance.WorkflowPkgPath.Path;
                 else
                     throw new Exception("User is not logged in to CENTRAL.");
             }
@@ -100,24 +101,24 @@ namespace SelleTec
 
             if (_isWindowsAuthentication)
             {
-                connectionString = Talberen.eShuttle.Components.Connection.Instance.GetEshuttleCredentialString();
+                connectionString = Talberen.Central.Components.Connection.Instance.GetEshuttleCredentialString();
             }
             else
             {
-                connectionString = Talberen.eShuttle.Components.Connection.Instance.GetEshuttleCredentialString(_username, _password);
+                connectionString = Talberen.Central.Components.Connection.Instance.GetEshuttleCredentialString(_username, _password);
             }
 
             // If the connection does not open, the method returns false without throwing. If it
             // opens against a server older than V6, the method throws instead of returning.
-            if (Talberen.eShuttle.Components.Connection.Instance.Open(connectionString, true))
+            if (Talberen.Central.Components.Connection.Instance.Open(connectionString, true))
             {
                 //If version is Greater then 5 then  Go Ahead.
-                if (Talberen.eShuttle.Components.License.Instance.ServerVersion >= EnumServerVersion.SERVERV6)
+                if (Talberen.Central.Components.License.Instance.ServerVersion >= EnumServerVersion.SERVERV6)
                 {
                     // The drafts folder is set up before the user is marked logged in. A workflow
                     // document is created so that IsRunnable and BrowseCentral have something to
                     // work on.
-                    Talberen.eShuttle.Components.DocLib.InitializeCurrentInstanceDraft(AppOptionsPath + "\\");
+                    Talberen.Central.Components.DocLib.InitializeCurrentInstanceDraft(AppOptionsPath + "\\");
                     _isLoggedIn = true;
                     _objWorkflowDoc = new WorkflowFileDoc();
                 }
@@ -126,7 +127,7 @@ namespace SelleTec
                     // This is set explicitly so that a caller who catches the exception still sees
                     // the user as not logged in.
                     _isLoggedIn = false;
-                    string serverVersion = GetEnumDescription(Talberen.eShuttle.Components.License.Instance.ServerVersion);
+                    string serverVersion = GetEnumDescription(Talberen.Central.Components.License.Instance.ServerVersion);
                     string expectedVersion = GetEnumDescription(EnumServerVersion.SERVERV6);
                     throw new Exception("The Workflow Desginer is compatible with CENTRAL version " + expectedVersion + " but the current version of CENTRAL " + _siteUrl + "  is " + serverVersion);
 
@@ -142,8 +143,8 @@ namespace SelleTec
             // the draft folder is removed.
             if (_isLoggedIn)
             {
-                Talberen.eShuttle.Components.Connection.Instance.Close();
-                Talberen.eShuttle.Components.DocLib.DeleteCurrentInstanceDraft();
+                Talberen.Central.Components.Connection.Instance.Close();
+                Talberen.Central.Components.DocLib.DeleteCurrentInstanceDraft();
             }
         }
         #endregion
@@ -206,7 +207,7 @@ namespace SelleTec
                     string strLoggedInUserName = Connection.Instance.UserName;
                     if (Connection.Instance.SpVersion == EnumSPVersion.SP2013)
                     {
-                        SPClient objSPClient = new SPClient();
+                        SPClient objSPClient = new SPClient(SignedInAuthentication());
                         string spUserName = objSPClient.GetCurrentUserName();
 
                     }
@@ -262,7 +263,7 @@ namespace SelleTec
             bool blnIsError = false;
             List<string> objErrorList = new List<string>();
             List<MetaServiceReference.ServiceSearchInfo> lstServiceSearchInfo = new List<MetaServiceReference.ServiceSearchInfo>();
-            ServerRunner objServerRunner = new ServerRunner();
+            ServerRunner objServerRunner = new ServerRunner(SignedInAuthentication());
             MetaService objTransactionMetaService = objServerRunner.GetMetaServiceObject(MetaServiceReference.ProductEnum.Transaction);
             // This throws only if there are transaction scripts to look up. An empty list skips
             // the service entirely.
@@ -503,7 +504,7 @@ namespace SelleTec
             // script, so a batch can be partly published.
             if (objErrorList.Count == 0)
             {
-                ServerRunner objServerRunner = new ServerRunner();
+                ServerRunner objServerRunner = new ServerRunner(SignedInAuthentication());
                 TransactionService objTransService = objServerRunner.GetTransactionServiceObject();
 
 
@@ -599,7 +600,7 @@ namespace SelleTec
         }
         public DataTable GetUserList(string strServerId, string strClientId)
         {
-            ServerRunner objServerRunner = new ServerRunner();
+            ServerRunner objServerRunner = new ServerRunner(SignedInAuthentication());
             DataTable dtUsers = objServerRunner.GetUsersOfRoleHavingRoleAndCredential(strServerId, strClientId);
             return dtUsers;
         }
@@ -672,7 +673,7 @@ namespace SelleTec
             List<string> objErrorList = new List<string>();
 
             List<MetaServiceReference.ServiceSearchInfo> lstServiceSearchInfo = new List<MetaServiceReference.ServiceSearchInfo>();
-            ServerRunner objServerRunner = new ServerRunner();
+            ServerRunner objServerRunner = new ServerRunner(SignedInAuthentication());
             MetaService objTransactionMetaService = objServerRunner.GetMetaServiceObject(MetaServiceReference.ProductEnum.Transaction);
 
             // This throws only when there is something to check. With an empty list, a missing
@@ -715,7 +716,7 @@ namespace SelleTec
         {
             List<string> objErrorList = new List<string>();
             List<MetaServiceReference.ServiceSearchInfo> lstServiceSearchInfo = new List<MetaServiceReference.ServiceSearchInfo>();
-            ServerRunner objServerRunner = new ServerRunner();
+            ServerRunner objServerRunner = new ServerRunner(SignedInAuthentication());
             MetaService objQueryMetaService = objServerRunner.GetMetaServiceObject(MetaServiceReference.ProductEnum.Query);
 
             if (objQueryMetaService == null && pobjTalberenQueryScripts.Count > 0)
@@ -752,6 +753,16 @@ namespace SelleTec
         #endregion
 
         #region "Helper Methods"
+        // The server runner and SharePoint client act for the user of the open connection.
+        private IWindowsAuthentication SignedInAuthentication()
+        {
+            return new Talberen.Central.Client.WindowsAuthentication
+            {
+                ApplicationUrl = new Uri(Connection.Instance.SiteUrl),
+                UserName = Connection.Instance.UserName,
+                ClientCredentials = (System.Net.NetworkCredential)Connection.Instance.Credentials
+            };
+        }
         private string RemoveEscSeqs(string pstrValue)
         {
             pstrValue = pstrValue.Replace("\a", @"\a");
