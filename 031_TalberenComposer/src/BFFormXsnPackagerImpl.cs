@@ -542,7 +542,7 @@ namespace Talberen.Composer
             }
         }
 
-        private List<FormDataSchema> getFormDataBindings(List<FormDataSchema> fd)
+        private List<FormDataSchema> getFormDataBindings(IList<FormDataSchema> fd)
         {
             List<FormDataSchema> output = new List<FormDataSchema>();
 

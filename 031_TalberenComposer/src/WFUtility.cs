@@ -6,6 +6,7 @@ using System.Text;
 using System.Web;
 using System.Xml;
 using System.Xml.XPath;
+using SVRemotable = ZenteVex.SVRemotable;
 
 namespace Talberen.Composer
 {
