@@ -16,7 +16,6 @@ using System.Data.SqlClient;
 using NLog;
 using ZenteVex;
 using ZenteVex.SVCore;
-using ZenteVex.Common;
 using Microsoft.SharePoint.Administration;
 
 namespace ZenteVex.Service
@@ -215,7 +214,7 @@ namespace ZenteVex.Service
 								SVService.Update(ctx, (long) dr["ID"], 2, (serviceResult.Error == null) ? "" : serviceResult.Error , DateTime.Now);
 								logger.Info("Updated the entry with OK.");
 							}
-							else if (serviceResult.Type == ServiceExecutorReturnResult.ERROR)
+							else if (serviceResult.Type == ServiceExecutorReturnResult.Error)
 							{
 								logger.Info("About to update the entry with an error.");
 
@@ -531,6 +530,10 @@ namespace ZenteVex.Service
 								int iisInstanceId = virtualServer.IISInstanceId;
 							}
 						}
+					}
+					else
+					{
+						subSitePath = configPath;
 					}
 
 					logger.Info("About to get the IGlobalConfiguration.");
