@@ -691,7 +691,7 @@ namespace SVConfigurator
                 {
                     SPVirtualServer selectServer = admin.OpenVirtualServer(new Uri(siteURL.Text));
                     webAppId = selectServer.WebApplication.Id.ToString(); 
-                    String iisInstanceId = selectServer.IISInstanceId;
+                    String iisInstanceId = selectServer.IISInstanceId.ToString();
                     // A zentevex.config file in the IIS site folder takes precedence. Without one,
                     // the configuration is loaded from SharePoint by web application ID.
                     file = selectServer.IisWebSiteSettings.Path + @"\zentevex.config";
