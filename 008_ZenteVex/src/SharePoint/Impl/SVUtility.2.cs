@@ -15,7 +15,6 @@ using ZenteVex.View;
 namespace ZenteVex.SharePoint.Impl {
     public partial class SVUtility
     {
-
         public static WFContext GetContext(String theUrl)
         {
             trace_logger.Entering();

@@ -11,6 +11,7 @@ namespace ZenteVex.SharePoint.Impl {
     using ZenteVex.Core;
     using ZenteVex.WorkFlow;
     using ZenteVex.SVCore;
+    using ZenteVex.SVRemotable;
     using HTMLConverter;
 
     public partial class SVUtility {
