@@ -1320,8 +1320,8 @@ namespace ZenteVex.Service {
                 logger.Info("Got the assignment.");
 
                 if (assignment != null) {
-                  if (assignment.getStatus() == WFAssignmentState.CREATED ||
-                      assignment.getStatus() == WFAssignmentState.OPEN) {
+                  if (assignment.getStatus() == WFAssignmentState.Assigned ||
+                      assignment.getStatus() == WFAssignmentState.Active) {
                     logger.Info("BRANCH: Assignment was non-null and has the correct status.");
                     WFProcess proc = WFProcess.fetch(wfContext, assignment.getProcessId(), theConfig.ConfigurationContext.svDT);
                     ReferenceId refId = new ReferenceId(proc.getReferenceId());
@@ -1337,8 +1337,8 @@ namespace ZenteVex.Service {
                   WFAssignment assignment = WFAssignment.fetch(wfContext, assignmentId, theConfig.ConfigurationContext.svDT);
 
                   if (assignment != null) {
-                    if (assignment.getStatus() == WFAssignmentState.CREATED ||
-                        assignment.getStatus() == WFAssignmentState.OPEN) {
+                    if (assignment.getStatus() == WFAssignmentState.Assigned ||
+                        assignment.getStatus() == WFAssignmentState.Active) {
                       logger.Info("BRANCH: About to process the assignment.");
                       string disposition = userComments + "\n\r*** Disposition was rendered via Email ***";
 

@@ -60,8 +60,8 @@ namespace ZenteVex.Service
 
                         if (assignment != null)
                         {
-                            // If assignment is active or complete
-                            if (assignment.getStatus() == WFAssignmentState.Active || assignment.getStatus() == WFAssignmentState.INACTIVE)
+                            // If assignment is active or pending
+                            if (assignment.getStatus() == WFAssignmentState.Active || assignment.getStatus() == WFAssignmentState.Pending)
                             {
                                 WFProcess process = WFProcess.fetch(context, assignment.getProcessId(), theConfig.ConfigurationContext.svDT);
 
