@@ -16,42 +16,20 @@ namespace Enterprise.Tests.Core008
     [Collection("SharePoint farm")]
     public class EdgeRulesTests : IDisposable
     {
-        const string Version = "core008-tests";
-        readonly string folder = Path.Combine(Path.GetTempPath(), "core008-" + Path.GetRandomFileName());
-        readonly object previousVersion;
+        readonly ZenteVexConfiguration configuration;
 
         public EdgeRulesTests()
         {
-            Directory.CreateDirectory(folder);
-            string rules = Path.Combine(folder, "edge.xml");
-            File.WriteAllText(rules, "<Edge><Rules>"
+            configuration = new ZenteVexConfiguration("<add key='EdgeConfiguration' value='{folder}/edge.xml' />");
+            File.WriteAllText(Path.Combine(configuration.Folder, "edge.xml"), "<Edge><Rules>"
                 + "<Rule IPAddress='10.1.0.0' SubnetMask='255.255.0.0' Host='http://127.0.0.1:8081' />"
                 + "<Rule IPAddress='192.168.7.0' SubnetMask='255.255.255.0' Host='http://127.0.0.1:8082' />"
                 + "</Rules><Hosts><Host Url='http://127.0.0.1:8081' Username='edge' Password='pw' Domain='DEMO' /></Hosts></Edge>");
-            string config = Path.Combine(folder, "zentevex.config");
-            File.WriteAllText(config, "<configuration><appSettings><add key='EdgeConfiguration' value='" + rules + "' /></appSettings></configuration>");
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
-            {
-                previousVersion = key.GetValue("CurrentVersion");
-                key.SetValue("CurrentVersion", Version);
-                using (RegistryKey version = key.CreateSubKey(Version))
-                    version.SetValue("ConfigFile0", config);
-            }
-            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
         }
 
         public void Dispose()
         {
-            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
-            {
-                key.DeleteSubKeyTree(Version, false);
-                if (previousVersion != null)
-                    key.SetValue("CurrentVersion", previousVersion);
-                else
-                    key.DeleteValue("CurrentVersion", false);
-            }
-            Directory.Delete(folder, true);
+            configuration.Dispose();
         }
 
         /// <summary>A request from one client address.</summary>
