@@ -1,11 +1,9 @@
 using System;
 using System.IO;
 using System.Web;
-using Microsoft.Win32;
 using Xunit;
 using ZenteVex.Core;
 using ZenteVex.EdgeSupport;
-using ZenteVex.SVCore;
 
 namespace Enterprise.Tests.Core008
 {
