@@ -1,3 +1,4 @@
+using System;
 using ZenteVex.SVCore;
 
 namespace ZenteVex.Core
@@ -16,6 +17,6 @@ namespace ZenteVex.Core
 		/// </summary>
 		string GetValue(string theKey, string theDefault, string theSiteGuid, string theWebGuid, string theListGuid);
 
-		string GetValue(string theKey, string theDefault, System.Guid theSiteGuid, System.Guid theWebGuid, System.Guid theListGuid);
+		string GetValue(string theKey, string theDefault, Guid theSiteGuid, Guid theWebGuid, Guid theListGuid);
 	}
 }
