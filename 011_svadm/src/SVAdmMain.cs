@@ -13,11 +13,8 @@ using Microsoft.Win32;
 using System.Security.Principal;
 
 // ZenteVex Interfaces
-using global::ZenteVex.Workflow;
 using global::ZenteVex.Util;
-using global::ZenteVex.Activity;
 using global::ZenteVex.SVCore;
-using global::ZenteVex.Admin.XsltForms;
 using global::ZenteVex.Admin.Operation;
 
 namespace svadm

@@ -54,5 +54,17 @@ namespace ZenteVex.WFServices
         {
             return (int)Invoke("publishForm", new object[] { context, formName, xsnFile, readOnly, formMapKeys, formMapValues, asyncPreProcess })[0];
         }
+
+        [SoapDocumentMethod(NS + "getContextSites", RequestNamespace = NS, ResponseNamespace = NS)]
+        public DataSet getContextSites(string[] theAuxiliarySites)
+        {
+            return (DataSet)Invoke("getContextSites", new object[] { theAuxiliarySites })[0];
+        }
+
+        [SoapDocumentMethod(NS + "publishSolution", RequestNamespace = NS, ResponseNamespace = NS)]
+        public int publishSolution(string context, string solutionName, [System.Xml.Serialization.XmlElement(DataType = "base64Binary")] byte[] solutionFile, bool readOnly, bool asyncPreProcess, string theWorkflowGraphicPackage)
+        {
+            return (int)Invoke("publishSolution", new object[] { context, solutionName, solutionFile, readOnly, asyncPreProcess, theWorkflowGraphicPackage })[0];
+        }
     }
 }

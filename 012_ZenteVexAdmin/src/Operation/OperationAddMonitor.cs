@@ -6,9 +6,7 @@ namespace ZenteVex.Admin.Operation
 	using System.Data.SqlClient;
 	using System.IO;
 	using System.Xml;
-	using CultureUtility = ZenteVex.SVCore.CultureUtility;
 	using SVCoreUtility = ZenteVex.SVCore.SVCoreUtility;
-	using Util = ZenteVex.SVCore.Util;
 	using IGlobalConfiguration = ZenteVex.SVCore.IGlobalConfiguration;
 	using SiteWebPair = ZenteVex.SVCore.SiteWebPair;
 

@@ -248,7 +248,7 @@ namespace ZenteVex.Admin.Operation
                 cmd.Transaction = trans;
                 cmd.Parameters.Add("@StartDate", theStartDateTime);
                 cmd.Parameters.Add("@Type", theType);
-                cmd.Parameters.Add("@Status", (int)ServiceStatus.NOT_STARTED);
+                cmd.Parameters.Add("@Status", ZenteVex.Service.SVService.STATUS_PENDING);
                 cmd.Parameters.Add("@Xml", theXml);
                 cmd.Parameters.Add("@AssemblyName", theAssemblyName);
                 cmd.Parameters.Add("@ClassName", theClassName);

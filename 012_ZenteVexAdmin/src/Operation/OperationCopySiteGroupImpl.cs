@@ -1,16 +1,11 @@
 using System;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebPartPages;
 
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.WorkFlow;
-using ZenteVex.SupportFile;
 using ZenteVex.SVCore;
-using ZenteVex.ContentType;
-using ZenteVex.WorkFlow.Impl;
-using ZenteVex.ContentType.Impl;
 
 using CabLib;
 

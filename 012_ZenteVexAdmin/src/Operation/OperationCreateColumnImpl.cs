@@ -1,12 +1,10 @@
 using System;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebPartPages;
 
 using System.Collections.Specialized;
 
-using SVCoreList;
 
 using ZenteVex.SVCore;
 

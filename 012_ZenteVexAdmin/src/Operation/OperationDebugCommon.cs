@@ -4,7 +4,6 @@ using System.Resources;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebPartPages;
 using System.Xml;
 

@@ -1,6 +1,5 @@
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebPartPages;
 
 using ZenteVex.SVCore;

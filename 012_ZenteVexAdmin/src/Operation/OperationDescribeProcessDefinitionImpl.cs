@@ -2,20 +2,14 @@ using System;
 using System.Data.SqlClient;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebPartPages;
 using System.Xml;
 using System.IO;
 
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.WorkFlow;
-using ZenteVex.SupportFile;
 using ZenteVex.SVCore;
-using ZenteVex.ContentType;
-using ZenteVex.WorkFlow.Impl;
-using ZenteVex.ContentType.Impl;
 
-using SelroBex;
 
 namespace ZenteVex.Admin.Operation
 {

@@ -11,7 +11,6 @@ namespace ZenteVex.Admin.Operation {
 	using ZenteVex.SharePoint.Impl;
 	using ZenteVex.WorkFlow;
 	using ZenteVex.SharePoint;
-	using ZenteVex.SharePoint.Client;
 
 	/// <summary>
 	/// Writes every database row tied to one process reference id, plus its SharePoint list item

@@ -6,7 +6,6 @@ namespace ZenteVex.Admin.Operation {
 	using ZenteVex.SharePoint.Impl;
 	using ZenteVex.WorkFlow;
 	using ZenteVex.SharePoint;
-	using ZenteVex.SharePoint.Client;
 
 	/// <summary>
 	/// Force-completes each process whose id is listed in a CSV file, all with the same approved

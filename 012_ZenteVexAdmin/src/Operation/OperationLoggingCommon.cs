@@ -655,7 +655,7 @@ namespace ZenteVex.Admin.Operation
 					// Each pass removes one logger element: from "<logger " up to the next ">",
 					// then that closing character. The loop repeats until no logger remains. The
 					// appenders are kept, so the file still loads but has no rules.
-					while(sm.Find("<logger ", StringManipulator.FindType.eFirstOccurrence,StringManipulator.PositionType.eBeginning).Position!=-1)
+					while(sm.Find("<logger ", StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtStart).Position!=-1)
 					{
 						sm.ReplaceUntil("", ">");
 						sm.Replace("", 1);
@@ -671,7 +671,7 @@ namespace ZenteVex.Admin.Operation
 				{
 					string nlogContent = SVUtility.ReadFile(webDirectories[i] + "\\web.nlog");
 					var sm = new StringManipulator(nlogContent);
-					while(sm.Find("<logger ", StringManipulator.FindType.eFirstOccurrence,StringManipulator.PositionType.eBeginning).Position!=-1)
+					while(sm.Find("<logger ", StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtStart).Position!=-1)
 					{
 						sm.ReplaceUntil("", ">");
 						sm.Replace("", 1);
@@ -687,7 +687,7 @@ namespace ZenteVex.Admin.Operation
 				{
 					string nlogContent = SVUtility.ReadFile(w3wpDirectories[i] + "\\w3wp.exe.nlog");
 					var sm = new StringManipulator(nlogContent);
-					while(sm.Find("<logger ", StringManipulator.FindType.eFirstOccurrence,StringManipulator.PositionType.eBeginning).Position!=-1)
+					while(sm.Find("<logger ", StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtStart).Position!=-1)
 					{
 						sm.ReplaceUntil("", ">");
 						sm.Replace("", 1);
@@ -703,7 +703,7 @@ namespace ZenteVex.Admin.Operation
 			{
 				string nlogContent = SVUtility.ReadFile(installDirectory + "\\bin\\svservice.exe.nlog");
 				var sm = new StringManipulator(nlogContent);
-				while(sm.Find("<logger ", StringManipulator.FindType.eFirstOccurrence,StringManipulator.PositionType.eBeginning).Position!=-1)
+				while(sm.Find("<logger ", StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtStart).Position!=-1)
 				{
 					sm.ReplaceUntil("", ">");
 					sm.Replace("", 1);
@@ -716,7 +716,7 @@ namespace ZenteVex.Admin.Operation
 			{
 				string nlogContent = SVUtility.ReadFile(installDirectory + "\\bin\\svservice.nlog");
 				var sm = new StringManipulator(nlogContent);
-				while(sm.Find("<logger ", StringManipulator.FindType.eFirstOccurrence,StringManipulator.PositionType.eBeginning).Position!=-1)
+				while(sm.Find("<logger ", StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtStart).Position!=-1)
 				{
 					sm.ReplaceUntil("", ">");
 					sm.Replace("", 1);
@@ -729,7 +729,7 @@ namespace ZenteVex.Admin.Operation
 			{
 				string nlogContent = SVUtility.ReadFile(installDirectory + "\\bin\\svadm.exe.nlog");
 				var sm = new StringManipulator(nlogContent);
-				while(sm.Find("<logger ", StringManipulator.FindType.eFirstOccurrence,StringManipulator.PositionType.eBeginning).Position!=-1)
+				while(sm.Find("<logger ", StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtStart).Position!=-1)
 				{
 					sm.ReplaceUntil("", ">");
 					sm.Replace("", 1);
@@ -742,7 +742,7 @@ namespace ZenteVex.Admin.Operation
 			{
 				string nlogContent = SVUtility.ReadFile(installDirectory + "\\bin\\svadm.nlog");
 				var sm = new StringManipulator(nlogContent);
-				while(sm.Find("<logger ", StringManipulator.FindType.eFirstOccurrence,StringManipulator.PositionType.eBeginning).Position!=-1)
+				while(sm.Find("<logger ", StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtStart).Position!=-1)
 				{
 					sm.ReplaceUntil("", ">");
 					sm.Replace("", 1);
@@ -755,7 +755,7 @@ namespace ZenteVex.Admin.Operation
 			{
 				string nlogContent = SVUtility.ReadFile(installDirectory + "\\admin\\web.nlog");
 				var sm = new StringManipulator(nlogContent);
-				while(sm.Find("<logger ", StringManipulator.FindType.eFirstOccurrence,StringManipulator.PositionType.eBeginning).Position!=-1)
+				while(sm.Find("<logger ", StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtStart).Position!=-1)
 				{
 					sm.ReplaceUntil("", ">");
 					sm.Replace("", 1);

@@ -60,7 +60,7 @@ namespace ZenteVex.Admin.Operation
 			// The loop keeps finding the next case-insensitive match and overwriting
 			// oldLogin.Length characters with the new login, until Find reports -1.
 			StringManipulator sm = new StringManipulator(theString);
-			while (sm.Find(theOldDomain, StringManipulator.FindType.CaseInsentitive, StringManipulator.PositionType.Forward)
+			while (sm.Find(theOldDomain, StringManipulator.FindType.CaseInsensitive, StringManipulator.PositionType.PositionAtStart)
 				.Position != -1)
 			{
 				// If the new login contains the old one, a later Find could match inside text just

@@ -135,7 +135,7 @@ namespace ZenteVex.Admin.Operation
                                 // overwrite the caller's solution file.
                                 File.Copy(slnPath, tmpWSsnlnFullPath, true);
 
-                                SVAdmin.ZenteVex_2010.WFServices ws = new SVAdmin.ZenteVex_2010.WFServices();
+                                ZenteVex.WFServices.WFServices ws = new ZenteVex.WFServices.WFServices();
                                 ws.Credentials = slnCreds;
 
                                 Talberen.Solution.IDeploymentProfile activeProfile =
@@ -150,13 +150,13 @@ namespace ZenteVex.Admin.Operation
                                 // package.
                                 if (forceUpdateNameTemplate && nameTemplateCount > 0)
                                 {
-                                    sm.GetNameTemplateModel().OverwriteBehavior = Talberen.Solution.NameTemplateOverwriteBehavior.AlwaysOverwrite;
+                                    sm.GetNameTemplateModel().OverwriteBehavior = Talberen.Solution.NameTemplateOverwriteBehavior.PublishAll;
                                     sm.Update();
                                     sm.Save(sm.ActiveDeploymentProfileId, tmpWSsnlnFullPath);
                                 }
                                 else
                                 {
-                                    sm.GetNameTemplateModel().OverwriteBehavior = Talberen.Solution.NameTemplateOverwriteBehavior.UpdateIfNew;
+                                    sm.GetNameTemplateModel().OverwriteBehavior = Talberen.Solution.NameTemplateOverwriteBehavior.PublishOnlyNew;
                                     sm.Update();
                                     sm.Save(sm.ActiveDeploymentProfileId, tmpWSsnlnFullPath);
                                 }
@@ -381,7 +381,7 @@ namespace ZenteVex.Admin.Operation
         /// </summary>
         private bool IsSiteAdmin(string spSite, NetworkCredential theCreds)
         {
-            SVAdmin.ZenteVex_2010.WFServices sp2K10Services = new SVAdmin.ZenteVex_2010.WFServices();
+            ZenteVex.WFServices.WFServices sp2K10Services = new ZenteVex.WFServices.WFServices();
             sp2K10Services.Credentials = theCreds;
             sp2K10Services.Url = spSite + "_vti_bin/WFServices.asmx";
 

@@ -5,7 +5,6 @@ using System.Xml.Serialization;
 using System.Net.Mail;
 using System.Data.OleDb;
 using RaltaFen.DataAccessLayer;
-using RaltaFen.SQL.LocalConfigurationWorkflow;
 using ZenteVex.SVCore;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;

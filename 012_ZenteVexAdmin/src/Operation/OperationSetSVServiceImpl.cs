@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 using System.Net.Mail;
 using System.Data.OleDb;
 using RaltaFen.DataAccessLayer;
-using RaltaFen.SQL.LocalConfigurationWorkflow;
 using ZenteVex.WorkFlow;
 using ZenteVex.SharePoint;
 using ZenteVex.SharePoint.Impl;

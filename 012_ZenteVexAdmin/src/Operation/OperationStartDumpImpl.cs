@@ -11,7 +11,6 @@ using System.Net.Mail;
 using System.IO;
 using System.Data.OleDb;
 using RaltaFen.DataAccessLayer;
-using RaltaFen.SQL.LocalConfigurationWorkflow;
 using ZenteVex.WorkFlow;
 using ZenteVex.SharePoint;
 using ZenteVex.SharePoint.Impl;

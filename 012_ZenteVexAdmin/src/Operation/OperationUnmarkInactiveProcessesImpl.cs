@@ -6,7 +6,6 @@ using System.Security.Principal;
 using System.Xml.Serialization;
 using System.Net.Mail;
 using RaltaFen.DataAccessLayer;
-using RaltaFen.SQL.LocalConfigurationWorkflow;
 using ZenteVex.WorkFlow;
 using ZenteVex.SharePoint;
 using ZenteVex.SharePoint.Impl;

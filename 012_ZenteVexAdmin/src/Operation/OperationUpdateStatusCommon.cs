@@ -6,10 +6,7 @@ using System.Data.SqlClient;
 using System.Security.Principal;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls;
-using RaltaFen.SQL.LocalConfigurationWorkflow;
-using WFLogger;
 using Microsoft.SharePoint.Administration;
 using ZenteVex.SVCore;
 

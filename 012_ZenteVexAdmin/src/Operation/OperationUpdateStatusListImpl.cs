@@ -15,8 +15,6 @@ using System.Data;
 using System.Resources;
 using System.Reflection;
 
-using ZenteVex.Workflow;
-using ZenteVex.Workflow.Instrumentation;
 
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
