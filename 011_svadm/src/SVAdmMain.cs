@@ -52,7 +52,7 @@ namespace svadm
       Console.WriteLine("\tclearcache");
       Console.WriteLine("\tadddocmonitor");
       Console.WriteLine("\tremovedocmonitor");
-      Console.WriteLine("\tadddformreport");
+      Console.WriteLine("\taddformreport");
       Console.WriteLine("\tremoveformreport");
       Console.WriteLine("\tcreatecolumn");
       Console.WriteLine("\tcreatelistitem");
@@ -70,7 +70,7 @@ namespace svadm
       Console.WriteLine("\tsetapprovedversions");
       Console.WriteLine("\tencryptvalue");
       Console.WriteLine("\taddlist");
-      Console.WriteLine("\tremovelist");
+      Console.WriteLine("\tdeletelist");
       Console.WriteLine("\tuploaddocument");
       Console.WriteLine("\tdumpprocess");
       Console.WriteLine("");
