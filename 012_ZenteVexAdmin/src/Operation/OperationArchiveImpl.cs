@@ -1041,7 +1041,7 @@ namespace ZenteVex.Admin.Operation
 
 
                 WFContext context = wrapper.GetContext();
-                WFContainer container = context.getContainer();
+                string container = context.getContainer();
 
                 string refId = ZenteVex.SharePoint.Impl.SVUtility.GetReferenceId(theItem);
 
@@ -1112,7 +1112,7 @@ namespace ZenteVex.Admin.Operation
                     context = wrapper.GetContext();
                     context.openConnection();
                     context.beginTransaction();
-                    WFContainer container = context.getContainer();
+                    string container = context.getContainer();
 
                     // The reference id here is built from the item's ToString rather than through
                     // GetReferenceId, so it matches only where those produce the same text.
@@ -1347,7 +1347,7 @@ namespace ZenteVex.Admin.Operation
             {
                 logger.Info("About to query the processes.");
                 WFContext context = wrapper.GetContext();
-                WFContainer container = context.getContainer();
+                string container = context.getContainer();
                 string refId = ZenteVex.SharePoint.Impl.SVUtility.GetReferenceId(sourceItem);
                 System.Data.DataTable res =
                     WFProcessHelper.queryByReferenceId(context, refId, true);
