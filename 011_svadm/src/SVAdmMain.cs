@@ -8,7 +8,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.SoapServer;
 using Microsoft.Win32;
 using System.Security.Principal;
 
