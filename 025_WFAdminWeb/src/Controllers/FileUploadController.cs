@@ -59,10 +59,10 @@ namespace WFAdminWeb.Controllers
                     logger.Info("File name resolves outside the temporary folder. Returning from here.");
                     return;
                 }
-                if(File.Exists(strCompleteFileName))
+                if(System.IO.File.Exists(strCompleteFileName))
                 {
                     logger.Info("Deleting file at path: {0}", strCompleteFileName);
-                    File.Delete(strCompleteFileName);
+                    System.IO.File.Delete(strCompleteFileName);
                 }
             }
             catch (Exception ex)

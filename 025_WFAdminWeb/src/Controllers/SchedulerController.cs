@@ -11,7 +11,6 @@ using System.Reflection;
 using System.Web;
 using System.Web.Mvc;
 using WFAdminWeb.Models;
-using RaltaFen;
 
 namespace WFAdminWeb.Controllers
 {

@@ -85,7 +85,7 @@ namespace WFAdminWeb.Controllers
                 m_oServiceManager = new ServiceManager(url);
 
                 // Change status of service to 'Pending'
-                m_oServiceManager.ChangeStatus(id, ServiceInfo.ServiceStatus.Pending);
+                m_oServiceManager.ChangeStatus(id, ZenteVex.Service.SVService.STATUS_PENDING);
             }
             catch (Exception exp)
             {

@@ -5,7 +5,7 @@ using ZenteVex.SVCore;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using WFAdminWeb.Resources;
+using Resources;
 
 namespace WFAdminWeb.Models
 {

@@ -576,7 +576,7 @@ namespace WFAdminWeb.Models
                 using (SVServiceContext m_Service = SVService.GetContext(m_oConfiguration))
                 {
                     //success status
-                    SVService.Update(m_Service, id, (int)SVServicetatus.Complete, strHistorySummary, DateTime.Now);
+                    SVService.Update(m_Service, id, SVService.STATUS_COMPLETE, strHistorySummary, DateTime.Now);
                     logger.Info("Updated the SVService status to complete.");
                 }
 

@@ -13,16 +13,7 @@ using Microsoft.SharePoint.Administration;
 using System.Xml;
 using System.Xml.Schema;
 using System.IO;
-using Talberen.Base.Wf.Common;
-using Talberen.Configuration.WFConfigurator;
-using Talberen.Configuration.WFConfigurator.ConfigModules;
-using Talberen.Configuration.WFConfigurator.ConfigModules.CustomAttributes;
-using Talberen.Base.Wf.Common.Configuration;
-using Talberen.Configuration.WFConfigurator.Utilities;
-using RaltaFen.SQL.Messages;
 using System.Text;
-using Talberen.SQLManagement;
-using ZenteVex.SVAdmin;
 using Microsoft.SharePoint.Utilities;
 using System.Diagnostics;
 
@@ -72,7 +63,7 @@ namespace WFAdminWeb.Models
                         case (int)WFServerConfigurationTypes.ParticipantResolver:
                             sType = Resources.Resource.SVAdminWeb_Page_ServerConfig_PR;
                             break;
-                        case (int)WFServerConfigurationTypes.InfopathControl:
+                        case (int)WFServerConfigurationTypes.InfoPathControl:
                             sType = Resources.Resource.SVAdminWeb_Page_ServerConfig_FormControl;
                             break;
                         // Any type value not listed here is labelled as a plugin.
@@ -254,7 +245,7 @@ namespace WFAdminWeb.Models
                     logger.Info("Updating plugin id: {0}", id);
                     // Plugins are always re-enabled on update. Unlike the resolver and control
                     // updates, no status is taken from the caller.
-                    objServerConfiguration.UpdatePlugin(id, strMetaData, strName, WFServerConfigurationStatusTypes.Enabled);
+                    objServerConfiguration.UpdatePlugin(id, strMetaData, strName, WFServerConfigurationStatusTypes.Enable);
                     blnResult = true;
                 }
             }
@@ -713,7 +704,7 @@ namespace WFAdminWeb.Models
             if (oWebApp != null)
             {
                 WFServerConfiguration objServerConfiguration = new WFServerConfiguration(oWebApp.Id.ToString());
-                if (!ValidateNewEntry(objServerConfiguration, name, metadata, WFServerConfigurationTypes.InfopathControl, out strMessage))
+                if (!ValidateNewEntry(objServerConfiguration, name, metadata, WFServerConfigurationTypes.InfoPathControl, out strMessage))
                 {
                     logger.Info("Validation failed. Validation Message: {0}", strMessage);
                     return false;
@@ -750,7 +741,7 @@ namespace WFAdminWeb.Models
             if (oWebApp != null)
             {
                 WFServerConfiguration objServerConfiguration = new WFServerConfiguration(oWebApp.Id.ToString());
-                if (!ValidateExistingEntry(objServerConfiguration, strMetaData, WFServerConfigurationTypes.InfopathControl, out strMessage))
+                if (!ValidateExistingEntry(objServerConfiguration, strMetaData, WFServerConfigurationTypes.InfoPathControl, out strMessage))
                 {
                     logger.Info("Validation failed. Validation Message: {0}", strMessage);
                     return false;
@@ -821,7 +812,7 @@ namespace WFAdminWeb.Models
                     dt = objServerConfiguration.GetParticipantResolver(strName);
                     strType = "Participant Resolver ";
                     break;
-                case WFServerConfigurationTypes.InfopathControl:
+                case WFServerConfigurationTypes.InfoPathControl:
                     dt = objServerConfiguration.GetInfoPathControl(strName);
                     strType = "Form Control ";
                     break;

@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using ZenteVex.SVCore;
 using ZenteVex.Service;
-using SVConfiguration;
 
 namespace WFAdminWeb.Models
 {
@@ -47,7 +46,7 @@ namespace WFAdminWeb.Models
             {
                 if (string.IsNullOrEmpty(strId))
                 {
-                    throw new Exception(WFAdminWeb.Resources.Resource.WFAdminWeb_Page_SVService_EmptyIdMessage);
+                    throw new Exception(Resources.Resource.WFAdminWeb_Page_SVService_EmptyIdMessage);
                 }
 
                 // create condition for criteria
@@ -110,7 +109,7 @@ namespace WFAdminWeb.Models
             {
                 if (string.IsNullOrEmpty(strId))
                 {
-                    throw new Exception(WFAdminWeb.Resources.Resource.WFAdminWeb_Page_SVService_EmptyIdMessage);
+                    throw new Exception(Resources.Resource.WFAdminWeb_Page_SVService_EmptyIdMessage);
                 }
 
                 using (SVServiceContext m_Service = SVService.GetContext(m_oConfiguration))

@@ -14,7 +14,6 @@ namespace WFAdminWeb.Models
   using Newtonsoft.Json;
   using Newtonsoft.Json.Converters;
 
-  using WFAdminWeb.Admin;
 
   public class Utility
   {

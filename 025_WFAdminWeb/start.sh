@@ -1,0 +1,11 @@
+#!/usr/bin/env bash
+# Starts WFAdminWeb on WebHost (the stand-in for xsp4), on 127.0.0.1:
+#   bash build.sh && bash 025_WFAdminWeb/start.sh [port]          (port 8080 by default)
+# The site is this folder (Web.config, Global.asax, Views/, App_GlobalResources/, App_Data/); bin/ is the root bin/.
+# The farm is the file SHAREPOINT_FARM names; by default the SharePoint stand-in's example farm.
+set -euo pipefail
+if [ -n "${SHAREPOINT_FARM:-}" ]; then export SHAREPOINT_FARM="$(realpath -m "$SHAREPOINT_FARM")"; fi
+cd "$(dirname "$0")"
+ln -sfn ../bin bin
+export SHAREPOINT_FARM="${SHAREPOINT_FARM:-$(realpath ../stubs/Microsoft.SharePoint/farm.xml)}"
+exec mono bin/WebHost.exe --port "${1:-8080}" --root .
