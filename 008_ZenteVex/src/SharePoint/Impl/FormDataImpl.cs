@@ -553,7 +553,7 @@ namespace ZenteVex.SharePoint.Impl
                                                              {
                                                                  using(RemoteInterfaceFactory theRemoteInterfaceFactory = new RemoteInterfaceFactory())
                                                                  {
-                                                                     IRemoteLoader theRemoteLoader =
+                                                                     IRemoteMethods theRemoteLoader =
                                                                      theRemoteInterfaceFactory.Loader;
                                                                      IList theRoles;
                                                                      theRoles = theRemoteLoader.GetRolesForUser(theLoginName,

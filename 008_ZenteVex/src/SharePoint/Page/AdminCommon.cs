@@ -39,13 +39,13 @@ namespace ZenteVex.SharePoint.Page {
         protected string ids = "";
 
         protected System.Web.UI.Control RecursiveFindControl(string theId) {
-            return RecursiveFindControl(theId, (Control) this);
+            return RecursiveFindControl(theId, (System.Web.UI.Control) this);
         }
 
         // Control.FindControl() does not work recursively; write a recursive version myself
         protected System.Web.UI.Control RecursiveFindControl(string theId, System.Web.UI.Control theRoot) {
             trace_logger.Entering();
-            Control result = null;
+            System.Web.UI.Control result = null;
             if (theRoot.ID == theId) {
                 result = theRoot;
             } else {

@@ -103,7 +103,7 @@ namespace ZenteVex.SharePoint.Page
 		protected System.Web.UI.Control RecursiveFindControl (string theId, System.Web.UI.Control theRoot)
 		{
 			trace_logger.Entering ();
-			Control returnMe = null;
+			System.Web.UI.Control returnMe = null;
 			if (theRoot.ID == theId) {
 				returnMe = theRoot;
 			} else {

@@ -312,8 +312,8 @@ namespace ZenteVex.SharePoint.Page
 					    string theLoginName = ((SPPrincipal)theWeb.CurrentUser).LoginName;
 					    theContext.setContainer(theWeb.ID.ToString());
 					    Hashtable searchHash = new Hashtable();
-					    searchHash["@Status"] = (int)WFProcessDef.enumStatus.PUBLISHED;
-					    searchHash["@ProcessType"] = (int)WFProcessDef.enumProcessType.WORKFLOW;
+					    searchHash["@Status"] = (int)WFDefinitionState.Released;
+					    searchHash["@ProcessType"] = (int)WFDefinitionType.Process;
 
 					    searchHash["@DocOrForm"] = libraryName;
 

@@ -364,7 +364,7 @@ namespace ZenteVex.SharePoint.Page
                                         else
                                         {
                                             processes = theDataSource.QueryProcesses(SPControl.GetContextWeb(this.Context),
-                                                WorkflowConstants.Column.StartDate, WorkflowConstants.OrderDirection.Descending, filter, configurationContext).GetList();
+                                                WorkflowConstants.Column.CreationDate, WorkflowConstants.OrderDirection.Descending, filter, configurationContext).GetList();
                                         }
                                         processRows = new ArrayList(processes);
 
@@ -448,7 +448,7 @@ namespace ZenteVex.SharePoint.Page
                     else
                     {
                         processes = theDataSource.QueryProcesses(SPControl.GetContextWeb(this.Context),
-                            WorkflowConstants.Column.StartDate, WorkflowConstants.OrderDirection.Descending, filter, configurationContext).GetList();
+                            WorkflowConstants.Column.CreationDate, WorkflowConstants.OrderDirection.Descending, filter, configurationContext).GetList();
                     }
 
                     if (logger.IsDebugEnabled)

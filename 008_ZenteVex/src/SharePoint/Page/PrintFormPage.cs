@@ -355,13 +355,13 @@ namespace ZenteVex.SharePoint.Page
 							
 							mhtmlManipulator.Find("<body", 
 										StringManipulator.FindType.CaseInsensitive, 
-										StringManipulator.PositionType.End);
+										StringManipulator.PositionType.PositionAtEnd);
 								
 							if (mhtmlManipulator.Position != -1)
 							{
 								mhtmlManipulator.Find(">", 
 											StringManipulator.FindType.CaseInsensitive, 
-											StringManipulator.PositionType.End);
+											StringManipulator.PositionType.PositionAtEnd);
 
 								mhtmlManipulator.Insert("<table cellspacing=\"0\" cellpadding=\"0\" border=\"0\" width=\"100%\">" + 
                                                         printFormHeader + 
@@ -370,7 +370,7 @@ namespace ZenteVex.SharePoint.Page
 								
 								mhtmlManipulator.Find("</body>", 
 											StringManipulator.FindType.CaseInsensitive, 
-											StringManipulator.PositionType.Beginning);
+											StringManipulator.PositionType.PositionAtStart);
 
 								if (mhtmlManipulator.Position != -1)
 								{
@@ -380,7 +380,7 @@ namespace ZenteVex.SharePoint.Page
 
 									mhtmlManipulator.Find("</head>", 
                                         StringManipulator.FindType.CaseInsensitive, 
-                                        StringManipulator.PositionType.Beginning);
+                                        StringManipulator.PositionType.PositionAtStart);
 
 									if (mhtmlManipulator.Position != -1)
 									{

@@ -48,7 +48,7 @@ namespace ZenteVex.SharePoint.Page
                 XmlDocument designXmlDoc = new XmlDocument();
                 designXmlDoc.LoadXml(designXml);
 
-                IWorkflowAssignmentDataRowCollection cols = workflowDataSource.QueryProcessAssignments(theProcessId, WorkflowConstants.Column.ActivityName, WorkflowConstants.OrderDirection.Ascend, null, configurationContext);
+                IWorkflowAssignmentDataRowCollection cols = workflowDataSource.QueryProcessAssignments(theProcessId, WorkflowConstants.Column.ActivityName, WorkflowConstants.OrderDirection.Ascending, null, configurationContext);
 
                 XmlNodeList nList = designXmlDoc.SelectNodes("/HomeNet/Node/FillColor");
                 if (nList != null)

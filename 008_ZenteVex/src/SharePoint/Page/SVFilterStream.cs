@@ -130,12 +130,12 @@ namespace ZenteVex.SharePoint.Page
 		{
 			trace_logger.Entering();
 			sm.Position = 0;
-			sm.Find(theFragment,StringManipulator.FindType.Exact,StringManipulator.PositionType.None);
+			sm.Find(theFragment,StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtStart);
 			if(sm.Position != -1)
 			{
 				sm.ReverseFind("<ie:menuitem",
-					StringManipulator.FindType.Exact,
-					StringManipulator.PositionType.None);
+					StringManipulator.FindType.CaseSensitive,
+					StringManipulator.PositionType.PositionAtStart);
 				string menuItemEndTag = "</ie:menuitem>";
 				sm.ReplaceUntil(string.Empty, menuItemEndTag);
 				sm.Replace(string.Empty, menuItemEndTag.Length);
@@ -196,11 +196,11 @@ namespace ZenteVex.SharePoint.Page
 				{
 					sm.Position = lastKnownCursorPosition;
 					sm.Find(" Url=\"",
-						StringManipulator.FindType.Exact,
-						StringManipulator.PositionType.After);
+						StringManipulator.FindType.CaseSensitive,
+						StringManipulator.PositionType.PositionAtEnd);
 					if (sm.Position == -1)
 						break;
-					sm.Find("OType=\"", StringManipulator.FindType.Exact, StringManipulator.PositionType.After);
+					sm.Find("OType=\"", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd);
 					string objectType = sm.SubstringUntil("\"").Result;
 					if (objectType == "1") // 1 = Folder
 					{
@@ -210,7 +210,7 @@ namespace ZenteVex.SharePoint.Page
 					}
 					else
 					{
-						sm.ReverseFind(" HREF=\"",StringManipulator.FindType.Exact,StringManipulator.PositionType.After);
+						sm.ReverseFind(" HREF=\"",StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtEnd);
 						var refIdEntry = fileidarray[currPositionInArray];
 						string refId = (string)refIdEntry;
 						//according to 2.0 generator in V2008sp1 this path should be changed to /_layouts/15/LaunchFile.zentevex.aspx for V2013 support
@@ -222,12 +222,12 @@ namespace ZenteVex.SharePoint.Page
 						sm.Insert(" target=\"_blank\"");
 
 						sm.Find(" Url=\"",
-							StringManipulator.FindType.Exact,
-							StringManipulator.PositionType.After);
+							StringManipulator.FindType.CaseSensitive,
+							StringManipulator.PositionType.PositionAtEnd);
 						lastKnownCursorPosition = sm.Position;
 						sm.Find(" HREF=\"",
-							StringManipulator.FindType.Exact,
-							StringManipulator.PositionType.After);
+							StringManipulator.FindType.CaseSensitive,
+							StringManipulator.PositionType.PositionAtEnd);
 						sm.ReplaceUntil(launchFileUrl, "\"");
 						sm.Forward(1);
 						sm.Insert(" onmouseup=\"javascript:SVOnAnchorUp();\" onmousedown=\"javacript:SVOnAnchorDown();\" onmouseout=\"javascript:SVOnAnchorOut();\" target=\"_blank\"");
@@ -236,8 +236,8 @@ namespace ZenteVex.SharePoint.Page
 						if (objectType == "0") // 0 = File
 						{
 							sm.ReverseFind(" Id=\"",
-								StringManipulator.FindType.Exact,
-								StringManipulator.PositionType.After);
+								StringManipulator.FindType.CaseSensitive,
+								StringManipulator.PositionType.PositionAtEnd);
 							if (sm.Position == -1)
 								break;
 							string domItemTableTdId = sm.SubstringUntil("\"").Result;
@@ -255,8 +255,8 @@ namespace ZenteVex.SharePoint.Page
 							sm.Insert(referenceIdAttribute);
 
 							sm.ReverseFind(" onmouseover=\"",
-							              StringManipulator.FindType.Exact,
-							              StringManipulator.PositionType.None);
+							              StringManipulator.FindType.CaseSensitive,
+							              StringManipulator.PositionType.PositionAtStart);
 							sm.ReplaceUntil(string.Empty, "\"");
 							sm.Replace(string.Empty, 1);
 							sm.ReplaceUntil(string.Empty, "\"");
@@ -268,65 +268,65 @@ namespace ZenteVex.SharePoint.Page
 
 							string hiddenStyle = " style=\"visibility:hidden\"";
 							sm.Find(hiddenStyle,
-							        StringManipulator.FindType.Exact,
-							        StringManipulator.PositionType.None);
+							        StringManipulator.FindType.CaseSensitive,
+							        StringManipulator.PositionType.PositionAtStart);
 							sm.Replace(string.Empty, hiddenStyle.Length);
 							sm.ReverseFind("<img ",
-							              StringManipulator.FindType.Exact,
-							              StringManipulator.PositionType.After);
+							              StringManipulator.FindType.CaseSensitive,
+							              StringManipulator.PositionType.PositionAtEnd);
 							sm.Insert("id=\"root-" + domItemTableTdId + "_img\" ");
 							sm.ReverseFind("<table",
-							              StringManipulator.FindType.Exact,
-							              StringManipulator.PositionType.None);
+							              StringManipulator.FindType.CaseSensitive,
+							              StringManipulator.PositionType.PositionAtStart);
 							sm.ReverseFind("<TD",
-							              StringManipulator.FindType.Exact,
-							              StringManipulator.PositionType.After);
+							              StringManipulator.FindType.CaseSensitive,
+							              StringManipulator.PositionType.PositionAtEnd);
 							string mouseOverHandlers = " onmouseover=\"javascript:SVOnMouseOver(this, 'root-" + domItemTableTdId + "');\" onmouseout=\"javascript:SVOnMouseOut(this, 'root-" + domItemTableTdId + "');\"";
 							sm.Insert(mouseOverHandlers);
 
 							sm.Find(" Url=\"",
-							        StringManipulator.FindType.Exact,
-							        StringManipulator.PositionType.After);
+							        StringManipulator.FindType.CaseSensitive,
+							        StringManipulator.PositionType.PositionAtEnd);
 							sm.Find("onfocus=\"",
-							        StringManipulator.FindType.Exact,
-							        StringManipulator.PositionType.None);
+							        StringManipulator.FindType.CaseSensitive,
+							        StringManipulator.PositionType.PositionAtStart);
 							sm.ReplaceUntil(string.Empty, "\"");
 							sm.Replace(string.Empty, 1);
 							sm.ReplaceUntil(string.Empty, "\"");
 							sm.Replace(string.Empty, 1);
 							sm.Find("onclick=\"",
-							        StringManipulator.FindType.Exact,
-							        StringManipulator.PositionType.None);
+							        StringManipulator.FindType.CaseSensitive,
+							        StringManipulator.PositionType.PositionAtStart);
 							sm.ReplaceUntil(string.Empty, "\"");
 							sm.Replace(string.Empty, 1);
 							sm.ReplaceUntil(string.Empty, "\"");
 							sm.Replace(string.Empty, 1);
 							sm.ReverseFind("onclick=\"",
-							              StringManipulator.FindType.Exact,
-							              StringManipulator.PositionType.None);
+							              StringManipulator.FindType.CaseSensitive,
+							              StringManipulator.PositionType.PositionAtStart);
 							sm.ReplaceUntil(string.Empty, "\"");
 							sm.Replace(string.Empty, 1);
 							sm.ReplaceUntil(string.Empty, "\"");
 							sm.Replace(string.Empty, 1);
 
 							sm.Find(" Url=\"",
-							        StringManipulator.FindType.Exact,
-							        StringManipulator.PositionType.After);
+							        StringManipulator.FindType.CaseSensitive,
+							        StringManipulator.PositionType.PositionAtEnd);
 							lastKnownCursorPosition = sm.Position;
 						}
 						else if (!manageLists)
 						{
 							sm.ReverseFind(" onmouseover=\"",
-							              StringManipulator.FindType.Exact,
-							              StringManipulator.PositionType.None);
+							              StringManipulator.FindType.CaseSensitive,
+							              StringManipulator.PositionType.PositionAtStart);
 							sm.ReplaceUntil(string.Empty, "\"");
 							sm.Replace(string.Empty, 1);
 							sm.ReplaceUntil(string.Empty, "\"");
 							sm.Replace(string.Empty, 1);
 
 							sm.Find(" onfocus=\"",
-								StringManipulator.FindType.Exact,
-								StringManipulator.PositionType.None); 
+								StringManipulator.FindType.CaseSensitive,
+								StringManipulator.PositionType.PositionAtStart); 
 							sm.ReplaceUntil(string.Empty, "\"");
 							sm.Replace(string.Empty, 1);
 							sm.ReplaceUntil(string.Empty, "\"");
@@ -362,28 +362,28 @@ namespace ZenteVex.SharePoint.Page
 			{
 				//increase perfomance for excessive lists (more the 150 in our case)
 				sm.Position = 0;
-				sm.Find("javaScript:ExportHailStorm",StringManipulator.FindType.Exact, StringManipulator.PositionType.After);
+				sm.Find("javaScript:ExportHailStorm",StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd);
 				if (sm.Position != -1)
 				{
 					//inplace of : javaScript:ExportHailStorm('addmenu_7544543b44604a5bab72f379ace44d0b','','201')
 					String sListNamed = string.Empty;
 					for (int i = 0; i < 9; i++)
-						sm.Find("'", StringManipulator.FindType.Exact, StringManipulator.PositionType.After);
+						sm.Find("'", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd);
 					//inplace of 201
 					sListNamed = sm.SubstringUntil("'").Result;
 				
 					sm.Position = 0;
 					string path = "/_layouts";
 					path = SVCoreUtility.GetLayoutsPath(web.Site.CompatibilityLevel);
-					sm.Find(path + "/upload.zentevex.aspx",StringManipulator.FindType.Exact,StringManipulator.PositionType.None);
+					sm.Find(path + "/upload.zentevex.aspx",StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtStart);
 					if (sm.Position != -1)
 					{
-						sm.Find("!GetMultipleUploadEnabled()",StringManipulator.FindType.Exact,StringManipulator.PositionType.None);
+						sm.Find("!GetMultipleUploadEnabled()",StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtStart);
 						if (sm.Position != -1)
 						{
 							//task: UDX-1182
 							//add ZenteVex 8.8 menuitem for importing DocumentLibrary
-							sm.Find("</ie:menuitem>",StringManipulator.FindType.Exact,StringManipulator.PositionType.After);
+							sm.Find("</ie:menuitem>",StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtEnd);
 							if (sm.Position != -1)
 							{
 								String urlImportDocumentLibrary = SPEncode.ScriptEncode(web.Url + path + "/import_document_library.zentevex.aspx");
@@ -413,12 +413,12 @@ namespace ZenteVex.SharePoint.Page
 			}
 
 			sm.Position = 0;
-			sm.Find("DRef=\"", StringManipulator.FindType.Exact, StringManipulator.PositionType.After);
+			sm.Find("DRef=\"", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd);
 			if (sm.Position != -1)
 			{
 				int posDRef = sm.Position;
 				sm.Position = 0;
-				sm.Find("ctx.isModerated", StringManipulator.FindType.Exact, StringManipulator.PositionType.None);
+				sm.Find("ctx.isModerated", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart);
 				if (sm.Position != -1)
 				{
 					sm.Position = posDRef;	
@@ -439,17 +439,17 @@ namespace ZenteVex.SharePoint.Page
 							break;
 						}
 					}
-					sm.Find("ctx.listUrlDir", StringManipulator.FindType.Exact, StringManipulator.PositionType.None);
+					sm.Find("ctx.listUrlDir", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart);
 					sm.Insert("ctx.view = \"{" + formNameStr + "}\";\r\n");
-					sm.Find("ctx.isModerated", StringManipulator.FindType.Exact, StringManipulator.PositionType.None);
+					sm.Find("ctx.isModerated", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart);
 					sm.Insert("g_ViewIdToViewCounterMap[ \"{" + formNameStr + "}\" ]= 1;\r\n");
 
 					//start for all
-					sm.Find("<TABLE ID=\"onetidDoclibViewTbl0\"", StringManipulator.FindType.Exact, StringManipulator.PositionType.After);
-					sm.Find("rules=rows", StringManipulator.FindType.Exact, StringManipulator.PositionType.None);
+					sm.Find("<TABLE ID=\"onetidDoclibViewTbl0\"", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd);
+					sm.Find("rules=rows", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart);
 					sm.ReplaceUntil("class=\"ms-listviewtable\" dir=\"None\"", ">");
 
-					sm.Find("<TR VALIGN=TOP", StringManipulator.FindType.Exact, StringManipulator.PositionType.After);
+					sm.Find("<TR VALIGN=TOP", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd);
 					sm.Insert(" class=\"ms-viewheadertr\"");
 					//end for all
 					sm.Position = 0;
@@ -458,8 +458,8 @@ namespace ZenteVex.SharePoint.Page
 					string lnkFilterFiller = "";
 					string[] sortFilterFieldPair = null;
 					string[] sortFilterDirPair = null;
-					sm.Find("<form ", StringManipulator.FindType.Exact, StringManipulator.PositionType.After);
-					sm.Find(" action=\"AllItems.aspx?", StringManipulator.FindType.Exact, StringManipulator.PositionType.After);
+					sm.Find("<form ", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd);
+					sm.Find(" action=\"AllItems.aspx?", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd);
 					if (sm.Position != -1)
 					{	
 						action = sm.SubstringUntil("\"").Result;
@@ -485,7 +485,7 @@ namespace ZenteVex.SharePoint.Page
 					{
 						lnkFilter += "View=" + viewParam;
 					}
-					sm.Find("<TH nowrap", StringManipulator.FindType.Exact, StringManipulator.PositionType.None);
+					sm.Find("<TH nowrap", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart);
 					sm.Insert("<IFRAME src=\"javascript:false;\" id=\"FilterIframe1\" " +
 						"name=\"FilterIframe1\" " + 
 						"style=\"display:none\" height=\"0\" width=\"0\" title=\"Hidden frame to filter list\" " +
@@ -497,7 +497,7 @@ namespace ZenteVex.SharePoint.Page
 					{
 						string fieldName = sortedFields[j];
 						action = "";
-						sm.Find("<A ID=\"diidSort" + sortedFields[j], StringManipulator.FindType.Exact, StringManipulator.PositionType.None);
+						sm.Find("<A ID=\"diidSort" + sortedFields[j], StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart);
 						action += (lnkFilterFiller != "") ? lnkFilterFiller + "&amp;" : lnkFilterFiller;
 						action += "SortField=" + fieldName + "&amp;SortDir=";
 						if (sortFilterFieldPair != null && fieldName == sortFilterFieldPair[1])
@@ -505,18 +505,18 @@ namespace ZenteVex.SharePoint.Page
 						else
 							action += "Asc";
 					    action += "&amp;View=" + viewParam;
-						sm.Find("SORTINGFIELDS=\"", StringManipulator.FindType.Exact, StringManipulator.PositionType.After);
+						sm.Find("SORTINGFIELDS=\"", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd);
 						sm.ReplaceUntil(action, "\"");
-						sm.Find(">", StringManipulator.FindType.Exact, StringManipulator.PositionType.After);
+						sm.Find(">", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd);
 						string title = sm.SubstringUntil("<").Result;
 
 						//start for all
-						sm.ReverseFind("<TH nowrap ", StringManipulator.FindType.Exact, StringManipulator.PositionType.After);
+						sm.ReverseFind("<TH nowrap ", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd);
 						sm.Insert("scope=\"col\" ");
 
 						//temp decision for FileLeafName only, replace on code below,
 						//which typed field has in it's filed list required "Filterable" == TRUE property
-						sm.Find(">", StringManipulator.FindType.Exact, StringManipulator.PositionType.After);
+						sm.Find(">", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtEnd);
 						string filterable = (fieldName == SVConstants.SPFIELD_DOCLIBFILENAME) ? "FALSE" : "";
 						string insertTypedFilter = "<div style=\"width:100%;position:relative;left:0;top:0;\">" +
 							"<TABLE style=\"width:100%;\" Sortable=\"\" " +
@@ -532,7 +532,7 @@ namespace ZenteVex.SharePoint.Page
 							"><TR><TD width=\"100%\" Class=\"ms-vb\" nowrap>";
 						sm.Insert(insertTypedFilter);
 						
-						sm.Find("</TH>", StringManipulator.FindType.Exact, StringManipulator.PositionType.None);
+						sm.Find("</TH>", StringManipulator.FindType.CaseSensitive, StringManipulator.PositionType.PositionAtStart);
 						string insertTableClosure = "</TD><TD style=\"position:absolute;\">" +
 							"<IMG src=\"/_layouts/images/blank.gif\" width=13px style=\"visibility: hidden\" alt=\"\">" +
 							"</TD></TR></TABLE>" +
@@ -544,7 +544,7 @@ namespace ZenteVex.SharePoint.Page
 
 			//start for all, rarely used
 			sm.Position = 0;
-			sm.Find("</BODY>",StringManipulator.FindType.Exact,StringManipulator.PositionType.None);
+			sm.Find("</BODY>",StringManipulator.FindType.CaseSensitive,StringManipulator.PositionType.PositionAtStart);
 			sm.Insert("\r\n" + extraHTML_SVDisableCopyAndMove + "\r\n");
 			//end for all
 			string replaced_result = sm.Value;

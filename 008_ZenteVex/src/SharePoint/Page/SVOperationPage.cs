@@ -68,7 +68,7 @@ namespace ZenteVex.SharePoint.Page
 						IWorkflowProcessDataRowCollection runningProcesses =
 							wfds.QueryProcesses(
 							web,
-							WorkflowConstants.Column.CreateDate,
+							WorkflowConstants.Column.CreationDate,
 							WorkflowConstants.OrderDirection.Descending,
 							filter,
 							new SVConfigurationContext(site.ID, web.ID));

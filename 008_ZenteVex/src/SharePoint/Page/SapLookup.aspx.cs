@@ -123,9 +123,9 @@ namespace ZenteVex.SharePoint.Page
                     this.windowTitle        = Request["SVWindowTitle"];
                     this.tableTitle         = Request["SVTableTitle"];
 
-                    form.GetForm(   configurationContext: this.configurationContext,
-                                    form_identifier: new FormIdentifier(formReference.Replace("\\",";")),
-                                    runEventHandlers: true);
+                    form.GetForm(   this.configurationContext,
+                                    new FormIdentifier(formReference.Replace("\\",";")),
+                                    true);
 
                     try
                     {

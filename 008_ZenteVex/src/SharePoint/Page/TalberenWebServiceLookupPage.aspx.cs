@@ -1884,7 +1884,7 @@ namespace ZenteVex.SharePoint.Page
 
                         foreach (TableCell cell in e.Row.Cells)
                         {
-                            foreach (Control ctrl in cell.Controls)
+                            foreach (System.Web.UI.Control ctrl in cell.Controls)
                             {
                                 if (ctrl is HyperLink)
                                 {

@@ -2294,7 +2294,7 @@ namespace ZenteVex.SharePoint.WebPart
                 //-------------------------------------------------------------------
                 // Expander Image
                 //-------------------------------------------------------------------
-                Control imgB = e.Row.FindControl("imgExpandParent");
+                System.Web.UI.Control imgB = e.Row.FindControl("imgExpandParent");
 				if(imgB != null)
 				{
 					imgB.Visible = (_showHierarchy && (this.RowFieldInt(theRow, "ChildCount") > 0));

@@ -1584,9 +1584,9 @@ namespace ZenteVex.SharePoint.WebPart
 
             string SRC = "";
             string ALT = "";
-            bool isRunningProcess = theProcessStatusCode == (int)(ProcessStatus.Running);
-            bool isProcessCompleted = theProcessStatusCode == (int)(ProcessStatus.Completed) || theProcessStatusCode == (int)(ProcessStatus.CompletedEx);
-            bool isProcessRejected = theProcessStatusCode == (int)(ProcessStatus.Zombie) || theProcessStatusCode == (int)(ProcessStatus.Rejected);
+            bool isRunningProcess = theProcessStatusCode == (int)(WFProcessState.Running);
+            bool isProcessCompleted = theProcessStatusCode == (int)(WFProcessState.Completed) || theProcessStatusCode == (int)(WFProcessState.Approved);
+            bool isProcessRejected = theProcessStatusCode == (int)(WFProcessState.Cancelled) || theProcessStatusCode == (int)(WFProcessState.Rejected);
             bool isProcessNew = !isRunningProcess && !isProcessCompleted && !isProcessRejected;
 
             if (isProcessCompleted)
