@@ -243,7 +243,7 @@ namespace ZenteVex.SharePoint.Control
 			GraphPane pane = mPane[0];
 
 			// axis
-			pane.AxisFill.Type = FillType.None;
+			pane.Chart.Fill.Type = FillType.None;
 
 			// title and date range
 
@@ -264,10 +264,10 @@ namespace ZenteVex.SharePoint.Control
 			temp += "\nReport Period: " + startDate.ToShortDateString() + " - "
 					+ endDate.ToShortDateString();
 
-			pane.Title = chartTitle + temp;
-			pane.FontSpec.IsItalic = true;
-			pane.FontSpec.Size = 16;
-			pane.FontSpec.Family = "Times";
+			pane.Title.Text = chartTitle + temp;
+			pane.Title.FontSpec.IsItalic = true;
+			pane.Title.FontSpec.Size = 16;
+			pane.Title.FontSpec.Family = "Times";
 
 			// With no data only the title and date range are rendered, and AxisChange is not
 			// called.
@@ -278,8 +278,8 @@ namespace ZenteVex.SharePoint.Control
 			{
 				// The bar chart expects axisLabels to hold at least two entries. Index 0 is the X
 				// title and index 1 the Y title.
-				pane.YAxis.Title = axisLabels[1];
-				pane.XAxis.Title = axisLabels[0];
+				pane.YAxis.Title.Text = axisLabels[1];
+				pane.XAxis.Title.Text = axisLabels[0];
 
 				// In the single-series case each value gets its own series of length dimY. Only
 				// slot i is filled, so each bar sits in its own group. dimY must therefore be at
@@ -307,13 +307,13 @@ namespace ZenteVex.SharePoint.Control
 
 				// Bars grow along X from a Y base, so the group labels belong on the Y axis as
 				// text labels.
-				pane.YAxis.IsTicsBetweenLabels = true;
-				pane.YAxis.TextLabels = groupLabels;
+				pane.YAxis.MajorTic.IsBetweenLabels = true;
+				pane.YAxis.Scale.TextLabels = groupLabels;
 				pane.YAxis.Type = AxisType.Text;
-				pane.BarType = BarType.Cluster;
-				pane.BarBase = BarBase.Y;
+				pane.BarSettings.Type = BarType.Cluster;
+				pane.BarSettings.Base = BarBase.Y;
 
-				pane.AxisFill = new Fill(System.Drawing.Color.White, System.Drawing.Color.FromArgb(255, 255, 166), 45.0f);
+				pane.Chart.Fill = new Fill(System.Drawing.Color.White, System.Drawing.Color.FromArgb(255, 255, 166), 45.0f);
 			}
 			else
 			{
