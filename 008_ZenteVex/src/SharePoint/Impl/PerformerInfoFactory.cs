@@ -74,7 +74,7 @@ namespace ZenteVex.SharePoint.Impl {
 			// ===============================
 			PerformerDefInfo performerDefInfo = null;
 			string swimLane = "";
-			WFPerformerType performerType = WFPerformerType.NA;
+			WFPerformerType performerType = default(WFPerformerType);
 
 			ArrayList actorInfoList = new ArrayList();
 
@@ -315,7 +315,7 @@ namespace ZenteVex.SharePoint.Impl {
 							foreach (WFPerformerDef performerDef in performerDefs)
 							{
 								// do not return "Originator" for Discover or "Human Resource" for Discover Access
-								if (performerDef.getName() != "Originator" && performerDef.getName() != "ProcessOwner" && performerDef.getType() != WFPerformerType.HumanResource)
+								if (performerDef.getName() != "Originator" && performerDef.getName() != "ProcessOwner" && performerDef.getType() != WFPerformerType.Person)
 								{
 									ArrayList participantsList = new ArrayList();
 
@@ -378,7 +378,7 @@ namespace ZenteVex.SharePoint.Impl {
 									elevatedOperations = delegate() {
 										foreach (WFPerformerDef performerDef in thePerformerDefs) {
 											// do not return "Originator" for Discover
-											if (performerDef.getName() != "Originator" && performerDef.getName() != "ProcessOwner" && performerDef.getType() != WFPerformerType.HumanResource) {
+											if (performerDef.getName() != "Originator" && performerDef.getName() != "ProcessOwner" && performerDef.getType() != WFPerformerType.Person) {
 												object[] performers = WFPerformer.query(theContext, "PerformerDefName = '" + performerDef.getName().Replace("'", "''") + "'", theProcess.getId());
 												ArrayList participantsList = new ArrayList();
 												foreach (WFPerformer performer in performers) {

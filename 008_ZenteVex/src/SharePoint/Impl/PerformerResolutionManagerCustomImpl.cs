@@ -103,7 +103,7 @@ namespace ZenteVex.SharePoint.Impl
 						{
 							logger.Debug("GetMarkup() returned: {0}", cwpgmr);
 						}
-						if (cwpgmr.Directive == CustomWorkflowParticipantDirective.ShortCircuit)
+						if (cwpgmr.Directive == CustomWorkflowParticipantDirective.Continue)
 						{
 							returnval = cwpgmr.Markup;
 							customPerformerResolutionProcessed = true;
@@ -229,7 +229,7 @@ namespace ZenteVex.SharePoint.Impl
 					{
 						logger.Debug("Process() returned: {0}", cwppr);
 					}
-					if (cwppr.Directive == CustomWorkflowParticipantDirective.ShortCircuit)
+					if (cwppr.Directive == CustomWorkflowParticipantDirective.Continue)
 					{
 						String[] participants = cwppr.Participants;
 						if (participants != null && participants.Length > 0)

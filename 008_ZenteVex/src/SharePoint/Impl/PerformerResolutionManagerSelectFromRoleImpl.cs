@@ -151,7 +151,7 @@ namespace ZenteVex.SharePoint.Impl
 
 						// In state machine processes the pool is every web user except the current
 						// one, and the swimlane's role is not consulted.
-						if (theProcessDef.getProcessType() == WFDefinitionType.STATEMACHINE)
+						if (theProcessDef.getProcessType() == WFDefinitionType.AdHoc)
 						{
 							// The login is read before elevation, because inside the elevated
 							// delegate CurrentUser would be the elevated account instead of the

@@ -345,6 +345,27 @@ namespace ZenteVex.SharePoint.Impl
             return ReplaceExtendedAttributes(SafeToString(theProcess.getVariable(theVariableName)), theProcessDef);
         }
 
+        /// <summary>
+        /// How the last process of the item ended, from its status in the workflow database.
+        /// </summary>
+        public static ZenteVexVersionStatus GetLastZenteVexVersionStatus(string theReferenceId, SVConfigurationContext theConfigurationContext)
+        {
+            long[] last = GetLastProcessData(theReferenceId, theConfigurationContext);
+            if (last[0] == 0)
+            {
+                return ZenteVexVersionStatus.None;
+            }
+            switch ((WFProcessState)last[1])
+            {
+                case WFProcessState.Approved:
+                    return ZenteVexVersionStatus.Approved;
+                case WFProcessState.Rejected:
+                    return ZenteVexVersionStatus.Rejected;
+                default:
+                    return ZenteVexVersionStatus.Pending;
+            }
+        }
+
         #region Users and privileges
 
         public static SVUserCollection GetUserCollection(SPWeb theWeb)

@@ -49,7 +49,7 @@ namespace ZenteVex.SharePoint.Page
 					string newReferenceId = handler.ReferenceId;
 					theURL = theURL.Replace(originalReferenceId, newReferenceId);
 
-					assignment.Status = (int)Model.AssignmentStatusEnum.Completed;
+					assignment.Status = (int)Model.AssignmentStatus.Completed;
 					assignment.CompletedDate = DateTime.Now;
 					assignment.Update(ctx);
 				}
