@@ -29,16 +29,21 @@ namespace Enterprise.Tests
             process = Start(new ProcessStartInfo("mono", $"\"{Path.Combine(root, "bin", "WebHost.exe")}\" --port {Port} --root \"{root}\"") { WorkingDirectory = root });
         }
 
-        SiteHost(string farm)
+        /// <summary>The MVC admin site (025_WFAdminWeb), started by its start script on the farm file given.</summary>
+        public static readonly string AdminWebSite = Path.Combine(Path.GetDirectoryName(RootBin), "025_WFAdminWeb");
+
+        SiteHost(string farm, string root)
         {
-            Root = SharePointSite;
+            Root = root;
             Port = FreePort();
             var start = new ProcessStartInfo("bash", $"\"{Path.Combine(Root, "start.sh")}\" {Port}");
             start.EnvironmentVariables["SHAREPOINT_FARM"] = farm;
             process = Start(start);
         }
 
-        public static SiteHost SharePoint(string farm) { return new SiteHost(farm); }
+        public static SiteHost SharePoint(string farm) { return new SiteHost(farm, SharePointSite); }
+
+        public static SiteHost AdminWeb(string farm) { return new SiteHost(farm, AdminWebSite); }
 
         static int FreePort()
         {

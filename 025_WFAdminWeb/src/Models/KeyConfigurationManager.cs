@@ -1132,7 +1132,7 @@ namespace WFAdminWeb.Models
                         #endregion
                         // HttpContext.Current must be present. Calling this outside a request
                         // throws here.
-                        string theOptionsFilePath = System.Web.HttpContext.Current.Server.MapPath("~/App_data/SVOptions.xml");
+                        string theOptionsFilePath = System.Web.HttpContext.Current.Server.MapPath("~/App_Data/SVOptions.xml");
                         #region Traces
                         logger.Debug("SVOptions.xml path is: {0}.", theOptionsFilePath);
                         #endregion

@@ -1,0 +1,3 @@
+<%@ Page Language="C#" MasterPageFile="~/Views/Shared/Site.Master" Inherits="System.Web.Mvc.ViewPage" %>
+<asp:Content ContentPlaceHolderID="TitleContent" runat="server">Farm Configuration</asp:Content>
+<asp:Content ContentPlaceHolderID="MainContent" runat="server"><h2>Farm Configuration</h2></asp:Content>

@@ -1,0 +1,3 @@
+<%@ Page Language="C#" MasterPageFile="~/Views/Shared/Site.Master" Inherits="System.Web.Mvc.ViewPage" %>
+<asp:Content ContentPlaceHolderID="TitleContent" runat="server">Logging</asp:Content>
+<asp:Content ContentPlaceHolderID="MainContent" runat="server"><h2>Logging</h2></asp:Content>

@@ -1,0 +1,3 @@
+<%@ Page Language="C#" MasterPageFile="~/Views/Shared/Site.Master" Inherits="System.Web.Mvc.ViewPage" %>
+<asp:Content ContentPlaceHolderID="TitleContent" runat="server">Edit Form Control (server config)</asp:Content>
+<asp:Content ContentPlaceHolderID="MainContent" runat="server"><h2>Edit Form Control (server config)</h2></asp:Content>

@@ -1,0 +1,137 @@
+using System;
+using System.IO;
+using System.Net;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Enterprise.Tests.AdminWeb
+{
+    /// <summary>
+    /// The admin site (025) on WebHost, run by its start script in the farm's Central Administration (the root site of the
+    /// administration web application, so SPContext is found). The workflow is installed on web application "SharePoint - 80"
+    /// (its database connection in the farm properties, a SQL Server that is not there); "SharePoint - 81" has none.
+    /// </summary>
+    public sealed class AdminSite : IDisposable
+    {
+        const string Version = "adminweb-tests";
+        readonly object previousVersion;
+        readonly string folder = Path.Combine(Path.GetTempPath(), "adminweb-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly SiteHost Host;
+
+        public AdminSite()
+        {
+            Directory.CreateDirectory(folder);
+            string farm = Path.Combine(folder, "farm.xml");
+            File.WriteAllText(farm, @"<Farm>
+  <Properties>
+    <Property Key=""RaltaFenID"" Value=""7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90"" />
+    <Property Key=""RaltaFenConnectionString_7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90"" Value=""server=127.0.0.1,1;database=WF;Connect Timeout=2"" />
+  </Properties>
+  <WebApplication Id=""22222222-0a4f-4e7b-8f13-2c5d6e7f8a90"" Name=""SharePoint Central Administration v4"" Url=""http://localhost:2222"" Path=""/tmp/wss/2222"">
+    <Properties><Property Key=""IsAdministrationWebApplication"" Value=""true"" /></Properties>
+    <Site Url=""http://localhost:2222""><Web Name="""" Title=""Central Administration"" /></Site>
+  </WebApplication>
+  <WebApplication Id=""7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90"" Name=""SharePoint - 80"" Url=""http://localhost"" Path=""/tmp/wss/80"">
+    <Site Url=""http://localhost/sites/demo"">
+      <Web Name="""" Title=""Demo"">
+        <List Title=""Tasks"" Url=""Lists/Tasks"" Template=""107"" />
+        <List Title=""Shared Documents"" Url=""Shared Documents"" Template=""101"" />
+        <Web Name=""team"" Title=""Team"" />
+      </Web>
+    </Site>
+  </WebApplication>
+  <WebApplication Id=""11111111-0a4f-4e7b-8f13-2c5d6e7f8a90"" Name=""SharePoint - 81"" Url=""http://localhost:81"" Path=""/tmp/wss/81"" />
+</Farm>");
+            // The product's configuration file, named in the registry as the installer does.
+            string config = Path.Combine(folder, "zentevex.config");
+            File.WriteAllText(config, "<configuration><appSettings><add key='UseSharePointToken' value='false' /></appSettings></configuration>");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
+            {
+                previousVersion = key.GetValue("CurrentVersion");
+                key.SetValue("CurrentVersion", Version);
+                using (RegistryKey version = key.CreateSubKey(Version))
+                    version.SetValue("ConfigFile0", config);
+            }
+            Host = SiteHost.AdminWeb(farm);
+        }
+
+        public string Text(string path, out HttpStatusCode status)
+        {
+            using (HttpWebResponse response = Host.Get(path))
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                status = response.StatusCode;
+                return reader.ReadToEnd();
+            }
+        }
+
+        public void Dispose()
+        {
+            Host.Dispose();
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
+            {
+                key.DeleteSubKeyTree(Version, false);
+                if (previousVersion != null)
+                    key.SetValue("CurrentVersion", previousVersion);
+                else
+                    key.DeleteValue("CurrentVersion", false);
+            }
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Collection("SharePoint farm")]
+    public class AdminWebTests : IClassFixture<AdminSite>
+    {
+        readonly AdminSite site;
+        public AdminWebTests(AdminSite site) { this.site = site; }
+
+        [Fact]
+        public void HomePageRendersThroughItsView()
+        {
+            string html = site.Text("/", out HttpStatusCode status);
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Contains("<h2>Workflow administration</h2>", html);
+        }
+
+        [Fact]
+        public void FarmBrowsingListsTheFarmsWebApplicationsSitesAndLists()
+        {
+            HttpStatusCode status;
+            Assert.Equal(@"[{""Text"":""SharePoint - 80"",""Value"":""7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90"",""Url"":""http://localhost/""}]",
+                site.Text("/Admin/GetAllWebApp", out status));
+            Assert.Equal(@"[{""Text"":""SharePoint - 81"",""Value"":""11111111-0a4f-4e7b-8f13-2c5d6e7f8a90"",""Url"":""http://localhost:81/""}]",
+                site.Text("/Admin/GetNonWFWebApps", out status));
+
+            string sites = site.Text("/Admin/GetAllSites?server=http://localhost", out status);
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Contains(@"""Value"":""http://localhost/sites/demo""", sites);
+            Assert.Contains(@"""Value"":""http://localhost/sites/demo/team""", sites);
+
+            string lists = site.Text("/Admin/GetAllLists?site=http://localhost/sites/demo", out status);
+            Assert.Contains(@"""Text"":""Tasks""", lists);
+            Assert.Contains(@"""Text"":""Shared Documents""", lists);
+            // Libraries alone.
+            string libraries = site.Text("/Admin/GetAllDocLib?site=http://localhost/sites/demo", out status);
+            Assert.Contains(@"""Text"":""Shared Documents""", libraries);
+            Assert.DoesNotContain("Tasks", libraries);
+        }
+
+        [Fact]
+        public void LicenceListNeedsTheDatabaseAndGivesItsConnectionError()
+        {
+            string text = site.Text("/License/GetAll", out HttpStatusCode status);
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Contains("SNI_ERROR_40", text);
+        }
+
+        [Fact]
+        public void NoLicenceKeyIsAccepted()
+        {
+            HttpStatusCode status;
+            Assert.Equal("Error message: Invalid license key", site.Text("/License/Add?key=0123-4567-89AB", out status));
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("Error message: Empty license key message", site.Text("/License/Add?key=", out status));
+        }
+    }
+}
