@@ -1,0 +1,11 @@
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="ZenteVex.SharePoint.Page.ApproveRejectPage, ZenteVex" %>
+<html>
+<head><title>Approve or reject</title></head>
+<body>
+<form id="SVForm" method="post" runat="server">
+<%= GetMarkup() %>
+<%= GetButtonMarkup(IsApproval ? SVButtonType.Approval : SVButtonType.Activity, ListGuid) %>
+<%= GetDebuggingMarkup() %>
+</form>
+</body>
+</html>

@@ -1,0 +1,2 @@
+<%@ Page Language="C#" AutoEventWireup="false" ContentType="text/javascript" Inherits="ZenteVex.SharePoint.Page.BuildAdminMenuPage, ZenteVex" %>
+<%= GetJavascript() %>

@@ -1,0 +1,11 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="ZenteVex.SharePoint.Page.NewFolderPage, ZenteVex" %>
+<html>
+<head><title>New folder</title></head>
+<body>
+<form id="SVForm" method="post" runat="server">
+<p>Name <input type="text" name="SVFolderName"></p>
+<input type="submit" name="Action" value="OK">
+<input type="submit" name="Action" value="Cancel">
+</form>
+</body>
+</html>
