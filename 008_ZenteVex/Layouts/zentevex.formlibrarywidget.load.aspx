@@ -5,7 +5,7 @@
 <form id="SVForm" method="post" runat="server">
 <asp:Label ID="LabelExpireNotice" runat="server" />
 <asp:DropDownList ID="DropDownListForms" runat="server" />
-<asp:ImageButton ID="ImageButtonDisplayForm" runat="server" ImageUrl="/_layouts/images/zentevex_new_form.png" />
+<asp:ImageButton ID="ImageButtonDisplayForm" runat="server" AlternateText="New form" />
 <asp:ImageButton ID="ImageButtonRunning" runat="server" ImageUrl="/_layouts/images/zentevex_running_process_filter_unselected.png" OnClick="ImageButtonRunning_Click" />
 <asp:ImageButton ID="ImageButtonCompleted" runat="server" ImageUrl="/_layouts/images/zentevex_completed_process_filter_unselected.png" OnClick="ImageButtonCompleted_Click" />
 <asp:ImageButton ID="ImageButtonRejected" runat="server" ImageUrl="/_layouts/images/zentevex_rejected_process_filter_unselected.png" OnClick="ImageButtonRejected_Click" />
