@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the SharePoint web application's stand-in on WebHost, on 127.0.0.1:
 #   bash build.sh && bash site/start.sh [port]          (port 8080 by default)
-# The site is this folder: its web.config, bin/ (the root bin/), _layouts/ and _vti_bin/ (each part's Layouts/ and ISAPI/
+# The site is this folder: its web.config, bin/ (the root bin/), StructureMap.config, _layouts/ and _vti_bin/ (each part's Layouts/ and ISAPI/
 # folders, SharePoint's TEMPLATE\LAYOUTS and ISAPI). Both answer under every web of the farm, as in SharePoint:
 # http://127.0.0.1:8080/sites/demo/_layouts/WFHistoryViewer.aspx runs for the web /sites/demo.
 # The farm is the file SHAREPOINT_FARM names; by default site/farm.xml, a copy of the stand-in's example farm.
@@ -9,6 +9,8 @@ set -euo pipefail
 if [ -n "${SHAREPOINT_FARM:-}" ]; then export SHAREPOINT_FARM="$(realpath -m "$SHAREPOINT_FARM")"; fi
 cd "$(dirname "$0")"
 ln -sfn ../bin bin
+# The web application's root holds StructureMap.config, as 008's activation timer job copies it there.
+ln -sfn bin/StructureMap.config StructureMap.config
 rm -rf _layouts _vti_bin
 for pair in Layouts:_layouts ISAPI:_vti_bin; do
   from=${pair%%:*} to=${pair##*:}
