@@ -13,11 +13,8 @@ using Microsoft.Win32;
 using System.Security.Principal;
 
 // ZenteVex Interfaces
-using global::ZenteVex.Workflow;
 using global::ZenteVex.Util;
-using global::ZenteVex.Activity;
 using global::ZenteVex.SVCore;
-using global::ZenteVex.Admin.XsltForms;
 using global::ZenteVex.Admin.Operation;
 
 namespace svadm
@@ -55,7 +52,7 @@ namespace svadm
       Console.WriteLine("\tclearcache");
       Console.WriteLine("\tadddocmonitor");
       Console.WriteLine("\tremovedocmonitor");
-      Console.WriteLine("\tadddformreport");
+      Console.WriteLine("\taddformreport");
       Console.WriteLine("\tremoveformreport");
       Console.WriteLine("\tcreatecolumn");
       Console.WriteLine("\tcreatelistitem");
@@ -73,7 +70,7 @@ namespace svadm
       Console.WriteLine("\tsetapprovedversions");
       Console.WriteLine("\tencryptvalue");
       Console.WriteLine("\taddlist");
-      Console.WriteLine("\tremovelist");
+      Console.WriteLine("\tdeletelist");
       Console.WriteLine("\tuploaddocument");
       Console.WriteLine("\tdumpprocess");
       Console.WriteLine("");
