@@ -1,4 +1,5 @@
 <%@ Page Language="C#" AutoEventWireup="false" Inherits="ZenteVex.SharePoint.Page.ApproveRejectPage, ZenteVex" %>
+<%@ Import Namespace="ZenteVex.SharePoint.Page" %>
 <html>
 <head><title>Approve or reject</title></head>
 <body>

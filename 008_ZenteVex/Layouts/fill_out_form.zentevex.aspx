@@ -1,18 +1,15 @@
 <%@ Page Language="C#" AutoEventWireup="false" Inherits="ZenteVex.SharePoint.Page.FillOutFormPage, ZenteVex" %>
-<html>
-<head><title>Form</title>
+<%@ Import Namespace="ZenteVex.SharePoint.Page" %>
+<asp:Content ContentPlaceHolderID="PlaceHolderAdditionalPageHead" runat="server">
 <%= GetCss() %>
 <%= GetCustomFormCSS(GetDirectory()) %>
 <%= GetJavascriptInclude() %>
-</head>
-<body>
-<form id="SVForm" method="post" runat="server">
+</asp:Content>
+<asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
 <%= GetMarkup() %>
 <%= GetControlMarkup() %>
 <%= GetFileUploadRequiredMapJavaScript() %>
 <%= GetButtonMarkup(RunningProcess ? (IsApproval ? SVButtonType.ApprovalForForm : SVButtonType.ActivityForForm) : SVButtonType.StartProcessForForm, ListGuid, ViewName) %>
 <%= GetCustomFormJS(GetDirectory()) %>
 <%= GetDebuggingMarkup() %>
-</form>
-</body>
-</html>
+</asp:Content>

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" AutoEventWireup="true" Inherits="ZenteVex.SharePoint.Page.NewFolderPage, ZenteVex" %>
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="ZenteVex.SharePoint.Page.NewFolderPage, ZenteVex" %>
 <html>
 <head><title>New folder</title></head>
 <body>

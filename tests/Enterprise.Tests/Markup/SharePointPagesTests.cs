@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Enterprise.Tests.Markup
 {
-    /// <summary>008's _layouts pages through their markup on the site that site/start.sh runs, over a farm file written here
+    /// <summary>008's and 012's _layouts pages through their markup on the site that site/start.sh runs, over a farm file written here
     /// (a root site, where the error module sends its redirect, and a site with a form library). start.sh rebuilds the
     /// site's _layouts, so the tests that start it run one at a time.</summary>
     [Collection("SharePoint site")]
@@ -68,6 +68,17 @@ namespace Enterprise.Tests.Markup
                 string report = Text(host.Get("/_layouts/errorreport.zentevex.aspx"));
                 Assert.Contains("SqlConnection.Open", report);
                 Assert.Contains("ZenteVex.SharePoint.Page.AutoSavePage.Page_Load", report);
+            });
+        }
+
+        [Fact]
+        public void AdminMainPageListsTheSectionsAndModulesOfItsAdminXml()
+        {
+            WithSite(host =>
+            {
+                string html = Text(host.Get("/_layouts/SVAdmin/main.aspx"));
+                Assert.Contains("Projects", html);
+                Assert.Contains("<a class=\"sv-linktext\" href=\"./phase_gate_list.aspx\">Phase Gates</a>", html);
             });
         }
     }
