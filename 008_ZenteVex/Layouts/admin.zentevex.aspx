@@ -10,7 +10,6 @@
 <%= GetDistinctValuesMarkup() %>
 <%= GetMarkup() %>
 <ZenteVex:AdminContentsControl ID="SVAdminContents" runat="server" />
-<input type="hidden" name="SVIds" value="<%= GetIds() %>">
 <%= GetPageMarkup() %>
 </form>
 </body>
