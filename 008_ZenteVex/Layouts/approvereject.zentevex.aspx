@@ -3,7 +3,7 @@
 <html>
 <head><title>Approve or reject</title></head>
 <body>
-<form id="SVForm" method="post" runat="server">
+<form id="SVForm" method="post" enctype="multipart/form-data" runat="server">
 <%= GetMarkup() %>
 <%= GetButtonMarkup(IsApproval ? SVButtonType.Approval : SVButtonType.Activity, ListGuid) %>
 <%= GetDebuggingMarkup() %>

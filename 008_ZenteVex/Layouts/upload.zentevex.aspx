@@ -3,7 +3,7 @@
 <html>
 <head><title>Upload document</title></head>
 <body>
-<form id="SVForm" method="post" runat="server">
+<form id="SVForm" method="post" enctype="multipart/form-data" runat="server">
 <script language="javascript">var SVUploadTimeout = <%= GetUploadTimeout() %>;</script>
 <%= GetWebInfoMarkup() %>
 <input type="file" id="InputFile" name="InputFile" runat="server" />
@@ -13,7 +13,6 @@
 <%= GetExcludeFieldMarkup() %>
 <asp:Button ID="SVSubmit" runat="server" Text="OK" OnClick="OnSVSubmit" />
 <%= GetEdgeUploadMarkup() %>
-<ZenteVex:UploadContentsControl ID="SVUploadContents" runat="server" />
 <%= GetDebuggingMarkup() %>
 </form>
 </body>
