@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls;
 using System.Reflection;
 
@@ -218,7 +217,7 @@ namespace ZenteVex.Service
                     processDef.setLicenseHook(licenseHook);
 
                     // Set the implementations on the context
-                    ZenteVex.SVCore.SVDateTime theDateTime = SVUtility.AddDefaultContextImplementations(context);
+                    SVUtility.AddDefaultContextImplementations(context);
 
                     WFProcess process = processDef.createInstance(
                         context,

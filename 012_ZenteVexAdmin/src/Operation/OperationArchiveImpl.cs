@@ -5,7 +5,6 @@ using System.Text;
 using Microsoft.SharePoint;
 using ZenteVex.SVCore;
 using ZenteVex.Model;
-using ZenteVex.Schema;
 using ZenteVex.WorkFlow;
 using ZenteVex.Admin;
 using System.Collections;
@@ -14,7 +13,6 @@ using System.Reflection;
 using System.Resources;
 using System.Xml;
 using System.IO;
-using ZenteVex.SharePoint.Schema;
 using ZenteVex.Core;
 using ZenteVex.Package;
 using System.Data;
@@ -1043,7 +1041,7 @@ namespace ZenteVex.Admin.Operation
 
 
                 WFContext context = wrapper.GetContext();
-                WFContainer container = context.getContainer();
+                string container = context.getContainer();
 
                 string refId = ZenteVex.SharePoint.Impl.SVUtility.GetReferenceId(theItem);
 
@@ -1114,7 +1112,7 @@ namespace ZenteVex.Admin.Operation
                     context = wrapper.GetContext();
                     context.openConnection();
                     context.beginTransaction();
-                    WFContainer container = context.getContainer();
+                    string container = context.getContainer();
 
                     // The reference id here is built from the item's ToString rather than through
                     // GetReferenceId, so it matches only where those produce the same text.
@@ -1349,7 +1347,7 @@ namespace ZenteVex.Admin.Operation
             {
                 logger.Info("About to query the processes.");
                 WFContext context = wrapper.GetContext();
-                WFContainer container = context.getContainer();
+                string container = context.getContainer();
                 string refId = ZenteVex.SharePoint.Impl.SVUtility.GetReferenceId(sourceItem);
                 System.Data.DataTable res =
                     WFProcessHelper.queryByReferenceId(context, refId, true);
