@@ -23,7 +23,7 @@ namespace WFAdminWeb.Models
             SPWebApplication oWebApp = SharePointClient.GetWebApplication(url);
             if (oWebApp == null)
             {
-                return new HttpStatusCodeResult(HttpStatusCode.BadRequest, Resource.WFAdminWeb_Page_NoResultFound);
+                return new HttpStatusCodeResult(HttpStatusCode.BadRequest, string.Format(Resource.WFAdminWeb_Models_SharepointClient_WebAppNotFound, url));
             }
             string strWebAppGuid = oWebApp.Id.ToString();
             if (!string.IsNullOrEmpty(RaltaFen.SQL.DBConnection.GetConnectionString(strWebAppGuid)))
