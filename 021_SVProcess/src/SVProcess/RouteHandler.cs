@@ -7,13 +7,9 @@ using Microsoft.SharePoint;
 using System.Reflection;
 using ZenteVex.Core;
 using ZenteVex.SharePoint.Impl;
-using ZenteVex.Localization;
 using ZenteVex.Model;
-using ZenteVex.Model.POCO;
-using ZenteVex.Holidays;
 using System.Collections;
 using System.IO;
-using ZenteVex.Activation;
 using ZenteVex.Crypto;
 
 namespace SVProcess
@@ -175,18 +171,18 @@ namespace SVProcess
                         {
                             // Approval steps use approve/reject with the value 100. Participants
                             // come from the role's performer set.
-                            route.addRouteApprovalStep(stepName, stepDescription, ApprovalType.ApproveReject, 100, stepParticipantRole, WFPerformerType.PerformerSet, "", Int32.Parse(stepDuration), true);
+                            route.addRouteApprovalStep(stepName, stepDescription, ApprovalType.ApprovedVote, 100, stepParticipantRole, WFPerformerType.TeamFromRole, "", Int32.Parse(stepDuration), true);
                         }
                         else if (stepType == "Activity")
                         {  
-                            route.addRouteTaskStep(stepName, stepDescription, stepParticipantRole, WFPerformerType.PerformerSet, "", Int32.Parse(stepDuration), true);
+                            route.addRouteTaskStep(stepName, stepDescription, stepParticipantRole, WFPerformerType.TeamFromRole, "", Int32.Parse(stepDuration), true);
                         }
                         else if (stepType == "Notification")
                         {
                             // A notification step reads its text from a Message child element.
                             XmlNode notificationNode = currSteps.SelectSingleNode("Message");
                             string notificationMessage = notificationNode.InnerText;
-                            route.addRouteNotificationStep(stepName, stepDescription, notificationMessage, stepParticipantRole, WFPerformerType.PerformerSet, "");
+                            route.addRouteNotificationStep(stepName, stepDescription, notificationMessage, stepParticipantRole, WFPerformerType.TeamFromRole, "");
                         }
                         else
                         {
@@ -230,7 +226,7 @@ namespace SVProcess
                     {
                         WFContext wfContext = context.GetContext();
                         //Check whether the already process is running.
-                        Int64[] processIds = SVUtility.GetProcessIds(wfContext, _web, SVUtility.GetReferenceId(listItem), WFProcessState.RUNNING);
+                        Int64[] processIds = SVUtility.GetProcessIds(wfContext, _web, SVUtility.GetReferenceId(listItem), WFProcessState.Running);
                         if (processIds != null && processIds.Length > 0)
                         {
                             throw new WFException("startRoute -> Item '" + listItem.ID.ToString() + "' already has a running process.");
@@ -372,7 +368,7 @@ namespace SVProcess
                             // was not updated.
                             try
                             {
-                                SVUtility.SetZenteVexProcessStatusRemote(_web.Site.ID, _web.ID, refId, WFProcessState.RUNNING);
+                                SVUtility.SetZenteVexProcessStatusRemote(_web.Site.ID, _web.ID, refId, WFProcessState.Running);
                             }
                             catch (Exception e1)
                             {

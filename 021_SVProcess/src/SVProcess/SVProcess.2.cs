@@ -8,7 +8,6 @@ using System.Collections;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 
 using CabinetFile;
 

@@ -17,7 +17,6 @@ using System.Xml.XPath;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.Security;
 using System.ComponentModel;
 using Microsoft.SharePoint.Administration;
 using System.Web.Services.Protocols;
@@ -28,7 +27,6 @@ using ZenteVex.SharePoint.Impl;
 using ZenteVex.Core;
 using ZenteVex.Model;
 using ZenteVex.Form;
-using ZenteVex.SharePoint.EventHandler;
 using srvhandler = ZenteVex.SharePoint.Impl;
 
 namespace SVProcess
@@ -422,7 +420,7 @@ namespace SVProcess
                     string referenceId = ZenteVex.SharePoint.Impl.SVUtility.GetReferenceId(list.ID.ToString(), itemId.ToString());
 
                     ZenteVex.Model.IWorkflowXmlDataSource dataSource = (ZenteVex.Model.IWorkflowXmlDataSource)ZenteVex.Core.InstanceFactory.GetInstance().GetClassInstance(typeof(ZenteVex.Model.IWorkflowXmlDataSource));
-                    string xml = dataSource.GetXml(context, referenceId, null, null, ZenteVex.Model.WorkflowXmlDataSourceReturnType.ALL, this.configurationContext.svDT);
+                    string xml = dataSource.GetXml(context, referenceId, null, null, ZenteVex.Model.WorkflowXmlDataSourceReturnType.All, this.configurationContext.svDT);
                
                     #endregion LogCode
 
@@ -439,6 +437,35 @@ namespace SVProcess
                 throw exc;
             }
             #endregion LogCode
+        }
+
+        /// <summary>
+        /// The running processes of the web's workflows, as the data source gives them, for the
+        /// mobile metadata methods (GetProcessInfoXML, FillDataForRunningProcessesXMl).
+        /// </summary>
+        [WebMethod]
+        public string getRunningProcessData()
+        {
+            trace_logger.Entering();
+            try
+            {
+                SPWeb curWeb = SPControl.GetContextWeb(Context);
+
+                using (ZenteVex.SharePoint.Impl.ContextWrapper contextWrapper = ZenteVex.SharePoint.Impl.SVUtility.GetContextWrapper(curWeb.Url))
+                {
+                    ZenteVex.WorkFlow.WFContext context = contextWrapper.GetContext();
+                    ZenteVex.Model.IWorkflowXmlDataSource dataSource = (ZenteVex.Model.IWorkflowXmlDataSource)ZenteVex.Core.InstanceFactory.GetInstance().GetClassInstance(typeof(ZenteVex.Model.IWorkflowXmlDataSource));
+                    string xml = dataSource.GetProcessDataXml(context, null, null, new ZenteVex.Model.WorkflowXmlDataSourceReturnType[] { ZenteVex.Model.WorkflowXmlDataSourceReturnType.Running }, this.configurationContext.svDT);
+
+                    trace_logger.Exiting();
+                    return xml;
+                }
+            }
+            catch (Exception exc)
+            {
+                logger.Error("Exception thrown: {0}", exc.ToString());
+                throw exc;
+            }
         }
         [WebMethod]
         public void startRoute(XmlDocument xmlDoc)
@@ -561,7 +588,7 @@ namespace SVProcess
                     context = wrapper.GetContext();
                     VariablesSPImpl variables = new VariablesSPImpl(curWeb.Site.ID, curWeb.ID, list.ID, context);
 
-                    long[] runningProcesses = SVUtility.GetProcessIds(context, curWeb, SVUtility.GetReferenceId(item), WFProcessState.RUNNING);
+                    long[] runningProcesses = SVUtility.GetProcessIds(context, curWeb, SVUtility.GetReferenceId(item), WFProcessState.Running);
 
                     if ((runningProcesses != null) && (runningProcesses.Length > 0))
                         throw new WFException("startProcess -> Item '" + item.ID + "' already has a running process.");
@@ -633,7 +660,7 @@ namespace SVProcess
                     newProc.setVariableImpl(variables);
 
                     logger.Info("About to set the disposition impl.");
-                    newProc.setDispositionInterface(new DispositionSPImpl(ProcessUpdateType.USER));
+                    newProc.setDispositionInterface(new DispositionSPImpl(DispositionSPImpl.APPROVAL_TYPE));
                     logger.Info("Set the disposition impl.");
                     ZenteVex.SharePoint.Impl.SVUserCollection userInfoCollection = SVUtility.GetUserCollection(curWeb, true);
 
@@ -709,7 +736,7 @@ namespace SVProcess
                     logger.Info("About to set the ZenteVex Process Status in the SharePoint column, if applicable.");
                     try
                     {
-                        ZenteVex.SharePoint.Impl.SVUtility.SetZenteVexProcessStatusRemote(curWeb.Site.ID, curWeb.ID, containerId, WFProcessState.RUNNING);
+                        ZenteVex.SharePoint.Impl.SVUtility.SetZenteVexProcessStatusRemote(curWeb.Site.ID, curWeb.ID, containerId, WFProcessState.Running);
                     }
                     catch (Exception exc)
                     {
@@ -1373,7 +1400,7 @@ namespace SVProcess
                     WFContext context = contextWrapper.GetContext();
                     try
                     {
-                        long[] processes = SVUtility.GetProcessIds(context, curWeb, SVUtility.GetReferenceId(item), WFProcessState.RUNNING);
+                        long[] processes = SVUtility.GetProcessIds(context, curWeb, SVUtility.GetReferenceId(item), WFProcessState.Running);
                         if (processes == null || processes.Length == 0)
                             throw new WFException("completeFormProcess -> Item '" + item.ID.ToString() + "' has no running process");
 
@@ -1819,7 +1846,7 @@ namespace SVProcess
 
                     try
                     {
-                        long[] processes = SVUtility.GetProcessIds(context, curWeb, SVUtility.GetReferenceId(item), WFProcessState.RUNNING);
+                        long[] processes = SVUtility.GetProcessIds(context, curWeb, SVUtility.GetReferenceId(item), WFProcessState.Running);
                         if (processes == null || processes.Length == 0)
                             throw new WFException("cancelProcess -> Item '" + item.ID.ToString() + "' has no running process");
 
@@ -1910,7 +1937,7 @@ namespace SVProcess
 
                     try
                     {
-                        long[] processes = SVUtility.GetProcessIds(context, curWeb, SVUtility.GetReferenceId(item), WFProcessState.RUNNING);
+                        long[] processes = SVUtility.GetProcessIds(context, curWeb, SVUtility.GetReferenceId(item), WFProcessState.Running);
                         if (processes == null || processes.Length == 0)
                             throw new WFException("completeProcess -> Item '" + item.ID.ToString() + "' has no running process");
 
@@ -2186,7 +2213,7 @@ namespace SVProcess
                             IConfigurationFactory factory = (IConfigurationFactory)InstanceFactory.GetInstance().GetClassInstance(typeof(IConfigurationFactory));
                             SVConfigurationContext theConf = new SVConfigurationContext(theWeb.Url);
                             IConfiguration config = factory.GetConfiguration(theConf);
-                            string permSets = config.GetValue("PublisherPermissionSets", "", theWeb.Site.ID.ToString(), theWeb.ID.ToString());
+                            string permSets = config.GetValue("PublisherPermissionSets", "", theWeb.Site.ID.ToString(), theWeb.ID.ToString(), null);
 
                             #region LogCode
 
@@ -2661,7 +2688,7 @@ namespace SVProcess
 
                                         IWorkflowXmlDataSource dataSource = (IWorkflowXmlDataSource)InstanceFactory.GetInstance().GetClassInstance(typeof(IWorkflowXmlDataSource));
 
-                                        documentContent = dataSource.GetXml(context, ReferenceId, null, null, WorkflowXmlDataSourceReturnType.ALL, this.configurationContext.svDT);
+                                        documentContent = dataSource.GetXml(context, ReferenceId, null, null, WorkflowXmlDataSourceReturnType.All, this.configurationContext.svDT);
                                     }
 
                                     if (documentContent != null && documentContent.Length > 0)

@@ -138,7 +138,7 @@ namespace WFServices
 							// Get the current version, if there is one.
 							// Collect actor group info for later.
 							logger.Info("About to query the process definition's current version.");
-							ZenteVex.WorkFlow.WFProcessDef procDefCurrent = ZenteVex.WorkFlow.WFProcessDef.queryCurrentVersion(context, listName, procName, WFDefinitionType.graphical, svDT);
+							ZenteVex.WorkFlow.WFProcessDef procDefCurrent = ZenteVex.WorkFlow.WFProcessDef.queryCurrentVersion(context, listName, procName, WFDefinitionType.Process, svDT);
 							logger.Info("Queried the process definition's current version.");
 							if (procDefCurrent != null)
 							{

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 
-using HomeNetworkWorkFlow;
 
 using System.Security.Principal;
 using System.Runtime.InteropServices;
@@ -23,7 +22,6 @@ using ZenteVex.WorkFlow;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
 using ZenteVex.FieldPack;
-using ZenteVex.Solution.Impl.SharePoint;
 using System.Reflection;
 using System.IO;
 using System.Security;

@@ -18,10 +18,8 @@ using Microsoft.SharePoint.Administration;
 using ZenteVex.WorkFlow;
 using ZenteVex.Core;
 using System.Security;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.Utilities;
 using System.Data.SqlClient;
-using SVNameGen;
 using ZenteVex.SVCore;
 
 namespace WFServices
@@ -490,7 +488,7 @@ namespace WFServices
                             // (InfoPath only), then the package name without ".wssln". For
                             // example, "Orders.wssln" becomes "Orders". Each attribute must exist,
                             // or Value throws.
-                            if (objSolutionModel.SolutionType == SolutionType.InfoPathForm)
+                            if (objSolutionModel.SolutionType == SolutionType.Forms)
                             {
                                 processName = Process.Attributes["SPDoc"].Value;
 
@@ -503,7 +501,7 @@ namespace WFServices
                                     }
                                 }
                             }
-                            else if (objSolutionModel.SolutionType == SolutionType.WebForm)
+                            else if (objSolutionModel.SolutionType == SolutionType.Documents)
                             {
                                 processName = Process.Attributes["SPDoc"].Value;
                                 if (string.IsNullOrEmpty(processName))
@@ -514,7 +512,7 @@ namespace WFServices
 
                             String zenteVexOfflineFormReference = "";
 
-                            if (objSolutionModel.SolutionType.Equals(SolutionType.InfoPathForm))
+                            if (objSolutionModel.SolutionType.Equals(SolutionType.Forms))
                             {
 
                                 String ifOutputFile = processName + ".xsn";
@@ -557,7 +555,7 @@ namespace WFServices
                                 throw new Exception(string.Format("An error occurred while accessing the list '{0}' at the site with URL '{1}'.\nError: {2}", processName, web.Url, e.Message));
                             }
                             Process.Attributes["SPListType"].Value = ((int)list.BaseTemplate).ToString();
-                            Process.Attributes["Status"].Value = WFDefinitionState.Published.ToString();
+                            Process.Attributes["Status"].Value = WFDefinitionState.Released.ToString();
                             String spSiteExtensions = Process.Attributes["SPSiteExtensions"].Value;
 
                             PublishSiteExtensions(nDoc, theWorkflowGraphicPackage, spSiteExtensions, web.Url, processName);
@@ -575,13 +573,13 @@ namespace WFServices
                             NameTemplateOverwriteBehavior nameTemplateOverWrite = objSolutionModel.GetNameTemplateModel().OverwriteBehavior;
                             switch (nameTemplateOverWrite)
                             {
-                                case NameTemplateOverwriteBehavior.OverWriteAll:
+                                case NameTemplateOverwriteBehavior.PublishAll:
                                     foreach (NameTemplate objNameTemplate in objSolutionModel.GetNameTemplateModel().NameTemplates)
                                     {
                                         this.updateNameTemplate(0, objNameTemplate.Name, objNameTemplate.Template, objNameTemplate.SeedValue);
                                     }
                                     break;
-                                case NameTemplateOverwriteBehavior.NoChanges:
+                                case NameTemplateOverwriteBehavior.None:
                                     break;
                                 // Only name templates whose Name is not already stored are added.
                                 // Doubling single quotes keeps a name like "O'Neil" valid inside
@@ -610,7 +608,7 @@ namespace WFServices
 
                             #region
                             //SAVE WEBSERVICE INFORMATION INTO DB
-                            if (objSolutionModel.SolutionType == SolutionType.InfoPathForm)
+                            if (objSolutionModel.SolutionType == SolutionType.Forms)
                             {
                                 string searchConfigText = string.Empty;
                                 if (Process.Attributes["Name"] != null)

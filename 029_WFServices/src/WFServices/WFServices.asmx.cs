@@ -10,8 +10,6 @@ using System.Xml;
  
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Workflow;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.WebControls;
 
 using System.Collections.Generic;
@@ -24,7 +22,6 @@ using System.Security.Cryptography;
  
 
 
-using HomeNetWorkFlow;
 
 using ZenteVex.Core;
 using ZenteVex.WorkFlow;
@@ -364,7 +361,7 @@ namespace WFServices
 				def = WFProcessDef.fetch(dbContext, id,svDT);
 				// Only Active designs are retired. Any other status returns silently with no
 				// change, so repeating the call does nothing.
-				if (def.getStatus() != WFDefinitionState.Active)
+				if (def.getStatus() != WFDefinitionState.Released)
 				{
 					return;
 				}
@@ -669,7 +666,7 @@ namespace WFServices
 				Hashtable parameters = new Hashtable();
 
 				parameters["@Name"] = processName;
-				parameters["@Status"] = (int)WFDefinitionState.Active;
+				parameters["@Status"] = (int)WFDefinitionState.Released;
 				parameters["@DocOrForm"] = listName;
 				parameters["@ProcessType"] = (int)WFDefinitionType.Process;
 
