@@ -56,6 +56,21 @@ namespace ZenteVex.SharePoint.Impl
         }
 
         /// <summary>
+        /// GetListItem through a table of the web's lists keyed by list GUID text, which the caller
+        /// fills so that many items of one list share one lookup.
+        /// </summary>
+        public static SPListItem GetListItem(string theReferenceId, SPWeb theWeb, Hashtable theLists)
+        {
+            ReferenceId id = ParseReferenceId(theReferenceId);
+            if (id == null)
+            {
+                return null;
+            }
+            SPList list = theLists == null ? null : (SPList)theLists[id.GetListGuid()];
+            return list == null ? GetListItem(theReferenceId, theWeb) : GetListItem(theReferenceId, theWeb, list);
+        }
+
+        /// <summary>
         /// The list item that a reference id names in the web of the current request.
         /// </summary>
         public static SPListItem GetListItem(string theReferenceId)
@@ -113,7 +128,7 @@ namespace ZenteVex.SharePoint.Impl
         /// </summary>
         public static string[] ParseDocumentLibraryFile(string theFileUrl)
         {
-            string url = theFileUrl.Replace('\\', '/').Trim('/');
+            string url = theFileUrl.Replace('\\', '/').TrimStart('/');
             int firstSlash = url.IndexOf('/');
             int lastSlash = url.LastIndexOf('/');
             string[] result = new string[4];
@@ -131,18 +146,46 @@ namespace ZenteVex.SharePoint.Impl
         {
             using (SiteWebPair pair = SVCoreUtility.GetSiteWebPair(theFullUrl))
             {
-                string url = theFullUrl;
-                int query = url.IndexOf('?');
-                if (query != -1)
-                {
-                    url = url.Substring(0, query);
-                }
-                if (url.StartsWith(pair.Web.Url, StringComparison.OrdinalIgnoreCase))
-                {
-                    url = url.Substring(pair.Web.Url.Length);
-                }
-                return ParseDocumentLibraryFile(HttpUtility.UrlDecode(url));
+                return ParseDocumentLibraryFileFromFullUrl(theFullUrl, pair.Web.Url);
             }
+        }
+
+        /// <summary>
+        /// ParseDocumentLibraryFile for a full URL (its query left out) under the given web URL.
+        /// </summary>
+        public static string[] ParseDocumentLibraryFileFromFullUrl(string theFullUrl, string theWebUrl)
+        {
+            string url = theFullUrl;
+            int query = url.IndexOf('?');
+            if (query != -1)
+            {
+                url = url.Substring(0, query);
+            }
+            if (url.StartsWith(theWebUrl, StringComparison.OrdinalIgnoreCase))
+            {
+                url = url.Substring(theWebUrl.Length);
+            }
+            return ParseDocumentLibraryFile(HttpUtility.UrlDecode(url));
+        }
+
+        public static SPListItem GetListItemByID(SPList theList, int theId)
+        {
+            return theList.GetItemById(theId);
+        }
+
+        /// <summary>
+        /// The activity definition of an assignment, or null for an unknown assignment id.
+        /// </summary>
+        public static WFActivityDef GetActivityDef(WFContext theContext, long theAssignmentId, SVDateTime svDT)
+        {
+            System.Data.DataTable assignments = WFAssignmentHelper.QueryAllSites(theContext, "AssignmentId = " + theAssignmentId);
+            if (assignments.Rows.Count == 0)
+            {
+                return null;
+            }
+            System.Data.DataRow data = assignments.Rows[0];
+            WFProcess process = WFProcess.fetch(theContext, Convert.ToInt64(data["ProcessId"].ToString()), svDT);
+            return process.getDefinition().getActivityDef((int)data["AssignmentTag"]);
         }
 
         /// <summary>
@@ -244,6 +287,63 @@ namespace ZenteVex.SharePoint.Impl
         }
 
         #endregion
+
+        /// <summary>
+        /// IsAdHocRouterEnabled for a list of the web, found by its title.
+        /// </summary>
+        public static bool IsAdHocRouterEnabled(SPList theList)
+        {
+            return IsAdHocRouterEnabled(theList.ParentWeb.Url + "/" + theList.Title + "/", theList.ParentWeb);
+        }
+
+        /// <summary>
+        /// Writes the out and ref parameters of the web service's last call into the XML through
+        /// the service's output mappings, as the call's return value is written.
+        /// </summary>
+        public static void ComposeOutRef(ZenteVex.SVRemotable.TalberenWebServiceData theData, XmlNode theNode,
+            Thinktecture.Tools.Web.Services.DynamicProxy.DynamicWebServiceProxy theProxy, XmlNamespaceManager theNamespaceManager)
+        {
+            foreach (object outParameter in theProxy.OutParameters)
+            {
+                new ZenteVex.Form.ObjectToXmlComposer(outParameter, theNode, theData.OutputMappingItems, theNamespaceManager).Compose();
+            }
+        }
+
+        public static void ComposeOutRef(ZenteVex.SVRemotable.TalberenWebServiceData theData, XmlDocument theDocument,
+            Thinktecture.Tools.Web.Services.DynamicProxy.DynamicWebServiceProxy theProxy)
+        {
+            foreach (object outParameter in theProxy.OutParameters)
+            {
+                new ZenteVex.Form.ObjectToXmlComposer(outParameter, theDocument, theData.OutputMappingItems).Compose();
+            }
+        }
+
+        /// <summary>
+        /// The name of the web's list template of the given type ("Document Library", say), or the
+        /// type number when the web has no such template.
+        /// </summary>
+        public static string GetListTypeName(int theTemplateType, SPWeb theWeb)
+        {
+            foreach (SPListTemplate template in theWeb.ListTemplates)
+            {
+                if ((int)template.Type == theTemplateType)
+                {
+                    return template.Name;
+                }
+            }
+            return theTemplateType.ToString();
+        }
+
+        /// <summary>
+        /// A variable of a process, read through the variables of its list item, with the extended
+        /// attributes of the process definition ([.Name]) substituted.
+        /// </summary>
+        public static string GetProcessVariableWithSubstitution(WFContext theContext, WFProcess theProcess, WFProcessDef theProcessDef, string theVariableName)
+        {
+            theProcess.setVariableImpl(new VariablesSPImpl(new Guid(theProcessDef.getContext2()), new Guid(theProcessDef.getContext()),
+                new Guid(new ReferenceId(theProcess.getReferenceId()).GetListGuid()), theContext));
+            return ReplaceExtendedAttributes(SafeToString(theProcess.getVariable(theVariableName)), theProcessDef);
+        }
 
         #region Users and privileges
 
@@ -450,6 +550,24 @@ namespace ZenteVex.SharePoint.Impl
         public static void WriteFileBinary(string theFilename, byte[] theContents)
         {
             SVCoreUtility.WriteFileBinary(theFilename, theContents);
+        }
+
+        /// <summary>
+        /// The XML of a node (a whole document, say) as text, unindented unless asked.
+        /// </summary>
+        public static string GetString(this XmlNode theNode)
+        {
+            return SVCoreUtility.GetString(theNode, false);
+        }
+
+        public static string GetString(XmlNode theNode, bool theIndent)
+        {
+            return SVCoreUtility.GetString(theNode, theIndent);
+        }
+
+        public static void SetListItemValue(this SPListItem theListItem, string theColName, object theValue)
+        {
+            SVCoreUtility.SetListItemValue(theListItem, theColName, theValue);
         }
 
         public static string Serialize(Type theType, object o)
