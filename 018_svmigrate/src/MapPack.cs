@@ -5,7 +5,6 @@ using System.Xml.Serialization;
 
 using ZenteVex.Core;
 
-using TeamInformation;
 
 namespace svmigrate
 {

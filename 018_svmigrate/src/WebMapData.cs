@@ -1,6 +1,5 @@
 using Microsoft.SharePoint;
 
-using TeamInformation;
 
 namespace svmigrate
 {

@@ -267,7 +267,7 @@ namespace svwss2to3
 
             // The registry is read under the application pool identity, and that identity is
             // restored when the using block ends.
-            using (RevertToAppPool revertObject = SVCoreUtility.AssumeAppPoolIdentity())
+            using (ZenteVex.SVCore.RevertToAppPool revertObject = SVCoreUtility.AssumeAppPoolIdentity())
             {
                 RegistryKey zenteVexParentKey = Registry.LocalMachine.OpenSubKey(@"Software\ZenteVex");
                 if (zenteVexParentKey != null)
