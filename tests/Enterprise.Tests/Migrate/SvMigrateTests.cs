@@ -47,7 +47,7 @@ namespace Enterprise.Tests.Migrate
             {
                 Main("-w", "http://127.0.0.1/sites/mig", "-f", backup);
 
-                XElement[] sites = XDocument.Load(backup).Descendants("SiteInfos").Elements().ToArray();
+                XElement[] sites = XDocument.Parse(File.ReadAllText(backup)).Descendants("SiteInfos").Elements().ToArray();
                 XElement site = Assert.Single(sites);
                 Assert.Equal(Site, (string)site.Element("Guid"));
                 Assert.Equal("http://127.0.0.1/sites/mig", (string)site.Element("Url"));
