@@ -1,0 +1,180 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Microsoft.SharePoint;
+using Microsoft.Win32;
+using Xunit;
+using ZenteVex.SVCore;
+
+namespace Enterprise.Tests.Admin
+{
+    /// <summary>
+    /// svadm as an administrator runs it: Main parses the switches, the operation factory builds
+    /// the operation from the arguments and runs it on the SharePoint farm named by -c.
+    /// </summary>
+    [Collection("SharePoint farm")]
+    public class SvAdmTests : IDisposable
+    {
+        const string Site = "http://localhost/sites/admin";
+        const string Version = "svadm-tests";
+        const string WebApp = "5a1e0000-0000-4000-8000-0000000000ad";
+        readonly string folder = Path.Combine(Path.GetTempPath(), "svadm-tests-" + Guid.NewGuid().ToString("N"));
+        readonly object previousVersion;
+
+        public SvAdmTests()
+        {
+            Directory.CreateDirectory(folder);
+            string farm = Path.Combine(folder, "farm.xml");
+            File.WriteAllText(farm,
+                "<Farm><WebApplication Id='" + WebApp + "' Name='SharePoint - 80' Url='http://localhost' Path='" + folder + "'>"
+                + "<Site Id='5a1e0000-0000-4000-8000-0000000000ae' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-0000000000af' Name='' Title='Admin'>"
+                + "<User Id='1' LoginName='DEMO\\admin' Name='Admin' Email='admin@localhost' IsSiteAdmin='true' />"
+                + "<List Title='Shared Documents' Url='Shared Documents' Template='101' />"
+                + "</Web></Site></WebApplication></Farm>");
+            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+
+            // The web application's configuration file, in its folder and named in the registry, as installed.
+            string config = Path.Combine(folder, "zentevex.config");
+            File.WriteAllText(config, "<configuration><appSettings>"
+                + "<add key='LocalUrl' value='http://localhost' />"
+                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />"
+                + "</appSettings></configuration>");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
+            {
+                previousVersion = key.GetValue("CurrentVersion");
+                key.SetValue("CurrentVersion", Version);
+                using (RegistryKey version = key.CreateSubKey(Version))
+                    version.SetValue("ConfigFile0", config);
+            }
+            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
+        }
+
+        public void Dispose()
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
+            {
+                key.DeleteSubKeyTree(Version, false);
+                if (previousVersion != null)
+                    key.SetValue("CurrentVersion", previousVersion);
+                else
+                    key.DeleteValue("CurrentVersion", false);
+            }
+            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>svadm.exe with these arguments; what it writes to the console.</summary>
+        static string SvAdm(params string[] args)
+        {
+            TextWriter previous = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Assembly.Load("svadm").GetType("svadm.SVAdmMain")
+                    .GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)
+                    .Invoke(null, new object[] { args });
+            }
+            finally
+            {
+                Console.SetOut(previous);
+            }
+            return output.ToString();
+        }
+
+        [Fact]
+        public void UnknownOperationShowsTheUsageAndMissingArgumentsAreNamed()
+        {
+            Assert.Contains("svadm.exe -o <operation>", SvAdm("-o", "nosuchoperation", "-c", Site));
+            string output = SvAdm("-o", "addlist", "-c", Site, "-url", Site, "-name", "Expenses");
+            Assert.Contains("Argument addlist not valid", output);
+            Assert.DoesNotContain("Usage:", output);
+        }
+
+        [Fact]
+        public void ListColumnAndItemAreCreatedOnTheSite()
+        {
+            Assert.Equal("", SvAdm("-o", "addlist", "-c", Site, "-url", Site, "-name", "Expenses", "-description", "Travel", "-template", "100"));
+            Assert.Equal("", SvAdm("-o", "createcolumn", "-c", Site, "-url", Site, "-list", "Expenses", "-name", "Amount", "-type", "single-text", "-values", "0"));
+            Assert.Equal("", SvAdm("-o", "createlistitem", "-c", Site, "-url", Site, "-list", "Expenses", "-fielddata", "Title=Lunch,Amount=12"));
+
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPList list = web.Lists["Expenses"];
+                Assert.Equal("Travel", list.Description);
+                Assert.Equal("0", list.Fields["Amount"].DefaultValue);
+                SPListItem item = list.Items[0];
+                Assert.Equal("Lunch", item["Title"]);
+                Assert.Equal("12", item["Amount"]);
+            }
+        }
+
+        [Fact]
+        public void DocumentIsUploadedIntoTheLibraryFolder()
+        {
+            string file = Path.Combine(folder, "report.txt");
+            File.WriteAllText(file, "quarterly");
+            Assert.Equal("", SvAdm("-o", "uploaddocument", "-c", Site, "-url", Site, "-list", "Shared Documents", "-file", file, "-folder", "2024", "-name", "q1.txt"));
+
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPFile uploaded = web.GetFile("Shared Documents/2024/q1.txt");
+                Assert.True(uploaded.Exists);
+                Assert.Equal("quarterly", System.Text.Encoding.UTF8.GetString(uploaded.OpenBinary()));
+            }
+        }
+
+        [Fact]
+        public void CopySiteGroupSaysItIsNotAvailableOnThisSharePoint()
+        {
+            Assert.Contains("This operation is not implemented for WSS3 or SharePoint 2010.",
+                SvAdm("-o", "copysitegroup", "-c", Site, "-url", Site, "-source", "Contributor", "-destination", "Manager", "-description", "Level 1"));
+        }
+
+        [Fact]
+        public void SetApprovedVersionsWalksTheSiteWithoutFormLibraries()
+        {
+            Assert.Equal("", SvAdm("-o", "setapprovedversions", "-c", Site, "-url", Site, "-recurse"));
+        }
+
+        [Fact]
+        public void EncryptValueRefusesAnEncryptedValueAndStoresAPlainOneInTheDatabase()
+        {
+            // The web application's workflow database, as the installer keeps it in the farm: nothing listens there.
+            RaltaFen.SQL.DBConnection.SetConnectionString("Data Source=127.0.0.1,1;Initial Catalog=Workflow;User ID=sv;Password=sv;Connect Timeout=2", WebApp);
+            Assert.Contains("Argument encryptvalue not valid", SvAdm("-o", "encryptvalue", "-c", Site, "-key", "SharePointImpersonationPassword", "-password", "!~@/abc"));
+            // SQL Server is not here: the encrypted value goes as far as the connection to the workflow database.
+            Assert.Contains("SqlException", SvAdm("-o", "encryptvalue", "-c", Site, "-key", "SharePointImpersonationPassword", "-password", "zentevex"));
+        }
+
+        [Fact]
+        public void XsltTransformsTheXmlFileIntoTheOutputFile()
+        {
+            string xml = Path.Combine(folder, "in.xml"), xsl = Path.Combine(folder, "t.xsl"), output = Path.Combine(folder, "out.txt");
+            File.WriteAllText(xml, "<orders><order id='1'/><order id='2'/></orders>");
+            File.WriteAllText(xsl, "<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'><xsl:output method='text'/>"
+                + "<xsl:template match='/'>count=<xsl:value-of select='count(orders/order)'/></xsl:template></xsl:stylesheet>");
+            Assert.Equal("", SvAdm("-o", "xslt", "-c", Site, "-xsl", xsl, "-xml", xml, "-out", output));
+            Assert.Equal("count=2", File.ReadAllText(output));
+        }
+
+        [Fact]
+        public void IndentLogIndentsOneThreadsCallsByDepth()
+        {
+            string log = Path.Combine(folder, "svadm.log");
+            File.WriteAllLines(log, new[] {
+                "2024-01-01 10:00:00.0001|7|Orders.Run|Entering",
+                "2024-01-01 10:00:00.0002|8|Other.Work|Entering",
+                "2024-01-01 10:00:00.0003|7|Orders.Run|Reading",
+                "2024-01-01 10:00:00.0004|7|Orders.Run|Exiting",
+            });
+            Assert.Equal(string.Join(Environment.NewLine,
+                "    2024-01-01 10:00:00.0001|7|Orders.Run|Entering",
+                "        2024-01-01 10:00:00.0003|7|Orders.Run|Reading",
+                "    2024-01-01 10:00:00.0004|7|Orders.Run|Exiting", ""),
+                SvAdm("-o", "indentlog", "-c", Site, "-path", log));
+        }
+    }
+}
