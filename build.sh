@@ -11,6 +11,8 @@ gcc -shared -fPIC -o bin/libadvapi32.so stubs/advapi32/advapi32.c
 cp bin/libadvapi32.so bin/libkernel32.so
 dotnet build Enterprise.sln -v q -nologo
 if [ "${1:-}" = "test" ]; then
+  # The tests write the machine registry (HKLM) as the installer does: give each run its own, empty one.
+  export MONO_REGISTRY_PATH="$(mktemp -d)"
   # WinForms tests need a display: without one, run them under Xvfb.
   x=""; if [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null; then x="xvfb-run -a"; fi
   $x dotnet test Enterprise.sln --no-build -nologo

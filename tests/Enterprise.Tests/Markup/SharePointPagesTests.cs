@@ -11,7 +11,12 @@ namespace Enterprise.Tests.Markup
     [Collection("SharePoint site")]
     public class SharePointPagesTests
     {
+        // The default web application's configuration is kept in the workflow database (none on this machine).
         const string Farm = @"<Farm Id=""0f0e5b1c-8c3a-4c52-9d8e-6a2f4a1b7c01"">
+  <Properties>
+    <Property Key=""RaltaFenID"" Value=""7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90"" />
+    <Property Key=""RaltaFenConnectionString_7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90"" Value=""server=127.0.0.1,1;database=WF;Connect Timeout=2"" />
+  </Properties>
   <WebApplication Id=""7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90"" Name=""SharePoint - 80"" Url=""http://localhost"" Path=""/tmp/wss/80"">
     <Site Id=""1c4d5e6f-7a8b-4c9d-8e0f-1a2b3c4d5e6f"" Url=""http://localhost""><Web Name="""" Title=""Root"" /></Site>
     <Site Id=""3c4d5e6f-7a8b-4c9d-8e0f-1a2b3c4d5e6f"" Url=""http://localhost/sites/demo"">
@@ -74,6 +79,7 @@ namespace Enterprise.Tests.Markup
         [Fact]
         public void AdminMainPageListsTheSectionsAndModulesOfItsAdminXml()
         {
+            using (new Core008.ZenteVexConfiguration(""))
             WithSite(host =>
             {
                 string html = Text(host.Get("/_layouts/SVAdmin/main.aspx"));
