@@ -1020,7 +1020,7 @@ namespace ZenteVex.SharePoint.WebPart
                     }
                     tfield.HeaderText = theColumnQueries[count];
 
-                    tfield.ItemTemplate = new TaskListGridViewTemplate(ListItemType.Item,
+                    tfield.ItemTemplate = new ProcessListGridViewTemplate(ListItemType.Item,
                         theColumnQueries[count],
                         theColumnIndexes[count], 
                         _columns_sortable,
