@@ -419,10 +419,10 @@ namespace ZenteVex.View
             using (ContextWrapper contextWrapper = SVUtility.GetContextWrapper(theConfigurationContext))
             {
                 WFContext wFContext = contextWrapper.GetContext();
-                // The state moves Void -> Contents -> Footer. The query runs only on the first
+                // The state moves Query -> Contents -> Footer. The query runs only on the first
                 // call. Later calls keep using the stored dataTable, which is why the handler
                 // holds its state between calls.
-                if (StateType.Void == state)
+                if (StateType.Query == state)
                 {
                     Query(wFContext, theAjaxContext);
                     state = StateType.Contents;

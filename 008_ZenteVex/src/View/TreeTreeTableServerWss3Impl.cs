@@ -455,7 +455,7 @@ namespace ZenteVex.View
 			string footerString = "";
 			if( numPages > 1 )
 			{
-				if( overflowBehavior == OverflowBehaviorType.PageSelector )
+				if( overflowBehavior == OverflowBehaviorType.AllPages )
 				{
 					for( int i = 0 ; i < numPages ; i++ )
 					{
