@@ -177,7 +177,7 @@ namespace ZenteVex.SharePoint.Page
 								{
 									SPListItem theListItem = null;
 
-									IFormVariables theFormVariables = new FormVariablesImpl(theListItem, theXmlDocument);
+									FormVariablesImpl theFormVariables = new FormVariablesImpl(theListItem, theXmlDocument);
 
 									// replace vars with user values
 									//
