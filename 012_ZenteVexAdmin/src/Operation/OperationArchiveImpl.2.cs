@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Web;
 using Microsoft.SharePoint;
 using ZenteVex.Core;
-using ZenteVex.Form;
 using ZenteVex.Model;
 using ZenteVex.SharePoint.Impl;
 using ZenteVex.SVCore;
@@ -187,7 +186,7 @@ namespace ZenteVex.Admin.Operation
             IWorkflowXmlDataSource source = (IWorkflowXmlDataSource)InstanceFactory.GetInstance().GetClassInstance(typeof(IWorkflowXmlDataSource));
             string xml = source.GetProcessDataXml(theContext, theReferenceId, theVersion, null, null,
                 new WorkflowXmlDataSourceReturnType[] { WorkflowXmlDataSourceReturnType.All }, svDT);
-            return XSLTransformationHelper.TransformToString(xml, theHistoryXslFilename);
+            return ZenteVex.Plugin.XslTransformationHelper.TransformToString(xml, theHistoryXslFilename);
         }
 
         /// <summary>
@@ -198,7 +197,7 @@ namespace ZenteVex.Admin.Operation
             IWorkflowXmlDataSource source = (IWorkflowXmlDataSource)InstanceFactory.GetInstance().GetClassInstance(typeof(IWorkflowXmlDataSource));
             string xml = source.GetProcessDataXml(theContext, theReferenceId, null, null,
                 new WorkflowXmlDataSourceReturnType[] { WorkflowXmlDataSourceReturnType.All }, svDT);
-            return XSLTransformationHelper.TransformToString(xml, theHistoryXslFilename);
+            return ZenteVex.Plugin.XslTransformationHelper.TransformToString(xml, theHistoryXslFilename);
         }
     }
 }
