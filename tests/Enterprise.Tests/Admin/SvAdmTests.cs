@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using Microsoft.SharePoint;
 using Microsoft.Win32;
@@ -20,16 +22,20 @@ namespace Enterprise.Tests.Admin
         const string WebApp = "5a1e0000-0000-4000-8000-0000000000ad";
         readonly string folder = Path.Combine(Path.GetTempPath(), "svadm-tests-" + Guid.NewGuid().ToString("N"));
         readonly object previousVersion;
+        // Stands where the workflow database would be: it takes a connection and hangs up.
+        readonly TcpListener database = new TcpListener(IPAddress.Loopback, 0);
 
         public SvAdmTests()
         {
             Directory.CreateDirectory(folder);
+            database.Start();
             string farm = Path.Combine(folder, "farm.xml");
             File.WriteAllText(farm,
                 "<Farm><WebApplication Id='" + WebApp + "' Name='SharePoint - 80' Url='http://localhost' Path='" + folder + "'>"
                 + "<Site Id='5a1e0000-0000-4000-8000-0000000000ae' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-0000000000af' Name='' Title='Admin'>"
                 + "<User Id='1' LoginName='DEMO\\admin' Name='Admin' Email='admin@localhost' IsSiteAdmin='true' />"
-                + "<List Title='Shared Documents' Url='Shared Documents' Template='101' />"
+                + "<List Title='Shared Documents' Url='Shared Documents' Template='101'><Folder Url='2024' /></List>"
+                + "<List Title='Process Documents' Url='Process Documents' Template='32109'><Item Id='1'><Value Name='Title'>Plan</Value></Item></List>"
                 + "</Web></Site></WebApplication></Farm>");
             Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
 
@@ -38,6 +44,7 @@ namespace Enterprise.Tests.Admin
             File.WriteAllText(config, "<configuration><appSettings>"
                 + "<add key='LocalUrl' value='http://localhost' />"
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />"
+                + "<add key='SqlConnection' value='Data Source=127.0.0.1," + ((IPEndPoint)database.LocalEndpoint).Port + ";Initial Catalog=Workflow;User ID=sv;Password=sv;Connect Timeout=5' />"
                 + "</appSettings></configuration>");
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
             {
@@ -51,6 +58,7 @@ namespace Enterprise.Tests.Admin
 
         public void Dispose()
         {
+            database.Stop();
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
             {
                 key.DeleteSubKeyTree(Version, false);
@@ -134,9 +142,11 @@ namespace Enterprise.Tests.Admin
         }
 
         [Fact]
-        public void SetApprovedVersionsWalksTheSiteWithoutFormLibraries()
+        public void SetApprovedVersionsLooksUpTheProcessLibrarysItemsInTheDatabase()
         {
-            Assert.Equal("", SvAdm("-o", "setapprovedversions", "-c", Site, "-url", Site, "-recurse"));
+            IAsyncResult accepted = database.BeginAcceptTcpClient(a => database.EndAcceptTcpClient(a).Close(), null);
+            SvAdm("-o", "setapprovedversions", "-c", Site, "-url", Site, "-recurse");
+            Assert.True(accepted.IsCompleted);
         }
 
         [Fact]
