@@ -1271,8 +1271,7 @@ namespace ZenteVex.Admin.Operation
                 string fields = null;
                 for (int i = 0; i < theArgs.Length; i++)
                 {
-                    // This branch reads the site URL from "-site", not "-url".
-                    if (theArgs[i] == "-site")
+                    if (theArgs[i] == "-url")
                     {
                         url = theArgs[++i];
                     }
