@@ -304,7 +304,7 @@ namespace svadm
       Console.WriteLine("          [-status pending|complete|error]");
       Console.WriteLine("");
       Console.WriteLine("svadm.exe -o queryprocesses");
-      Console.WriteLine("          [-before or -after]");
+      Console.WriteLine("          [-comparison before|after]");
       Console.WriteLine("          [-date 2010-01-01T11:00:00]");
       Console.WriteLine("");
       Console.WriteLine("svadm.exe -o setapprovedversions");
