@@ -335,7 +335,7 @@ namespace ZenteVex.SharePoint.Impl {
 			trace_logger.Entering();
 
 			IWFPerformerDef theDef = theContext.PerformerDef;
-			bool theSwimlaneIsTeam = theDef.getType() == WFPerformerType.WFTEAM;
+			bool theSwimlaneIsTeam = theDef.getType() == WFPerformerType.TeamFromRole;
 			System.Collections.Hashtable theUserIdTable = theContext.UserIdTable;
 			WFProcessDef theProcessDef = theContext.ProcessDef;
 			string theCurrentUser = theContext.CurrentUserName;
@@ -587,7 +587,7 @@ namespace ZenteVex.SharePoint.Impl {
 				if (!bool_contains) {
 
 					IWFPerformerDef theDef = theContext.PerformerDef;
-					string theOptions = theContext.Options;
+					System.Collections.Hashtable theOptions = theContext.Options;
 					System.Guid theSiteGuid = theContext.SiteGuid;
 					System.Guid theWebGuid = theContext.WebGuid;
 					string theCurrentUserName = theContext.CurrentUserName;

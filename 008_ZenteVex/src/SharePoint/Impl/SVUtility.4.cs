@@ -367,7 +367,7 @@ namespace ZenteVex.SharePoint.Impl
 			trace_logger.Entering();
 			ArrayList aGroupNameList = new ArrayList();
 
-			if ( theProcessDef.getAssignmentStyle() == WFAssignmentStyle.FOR_GROUP )
+			if ( theProcessDef.getAssignmentStyle() == WFAssignmentStyle.Predefined )
 			{
 				WFActorGroup[] actorGroupArray =
 					WFActorGroup.query( theContext, "ProcessDefId=" + theProcessDef.getId() );
@@ -475,7 +475,7 @@ namespace ZenteVex.SharePoint.Impl
 		/// <summary>
 		/// Same key format as the string overload. A null item yields an empty string.
 		/// </summary>
-		public static string GetReferenceId( SPListItem theListItem )
+		public static string GetReferenceId( this SPListItem theListItem )
 		{
 			trace_logger.Entering();
 			string aReferenceId = "";

@@ -411,7 +411,7 @@ namespace ZenteVex.SharePoint.Impl
             return theReturn;
         }
 
-        public static bool IsAffirmative(string s)
+        public static bool IsAffirmative(this string s)
         {
             return SVCoreUtility.IsAffirmative(s);
         }
@@ -440,7 +440,7 @@ namespace ZenteVex.SharePoint.Impl
         /// </summary>
         /// <param name="o"></param>
         /// <returns></returns>
-        public static string SafeToString(object o)
+        public static string SafeToString(this object o)
         {
             if (o == null)
             {
@@ -552,7 +552,7 @@ namespace ZenteVex.SharePoint.Impl
                         // they can be embedded in the query string.
                         object[] pd = ZenteVex.WorkFlow.WFProcessDef.query(context,
                             "name = '" + SafeToString(theArguments.ProcessDefinitionName).Replace("'", "''") + "' and " +
-                            "status = " + (int)DWStatus.Current + " and " +
+                            "status = " + (int)ZenteVex.WorkFlow.WFDefinitionState.Released + " and " +
                             "DocOrForm = '" + SafeToString(parentList.Title).Replace("'", "''") + "'", dt);
 
                         // If no current definition matches the name and the list title, the method
