@@ -6,7 +6,7 @@ using Xunit;
 namespace Enterprise.Tests.Host
 {
     /// <summary>The SharePoint-hosted pages and services on the site that site/start.sh runs, over a farm file written here.</summary>
-    [Collection("SharePoint site")]
+    [Collection("SharePoint farm")]
     public class SharePointSiteTests
     {
         const string ListId = "11111111-2222-3333-4444-555555555555";

@@ -1,18 +1,23 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Enterprise.Tests.Markup
 {
-    /// <summary>008's and 012's _layouts pages through their markup on the site that site/start.sh runs, over a farm file written here
-    /// (a root site, where the error module sends its redirect, and a site with a form library). start.sh rebuilds the
-    /// site's _layouts, so the tests that start it run one at a time.</summary>
-    [Collection("SharePoint site")]
+    /// <summary>008's and 012's _layouts pages through their markup on the site that site/start.sh runs, over a farm file
+    /// written here (a root site, where the error module sends its redirect, and a site with a form library). start.sh
+    /// rebuilds the site's _layouts and the admin page reads the machine's registry, so these run with the farm tests.</summary>
+    [Collection("SharePoint farm")]
     public class SharePointPagesTests
     {
-        const string Farm = @"<Farm Id=""0f0e5b1c-8c3a-4c52-9d8e-6a2f4a1b7c01"">
-  <WebApplication Id=""7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90"" Name=""SharePoint - 80"" Url=""http://localhost"" Path=""/tmp/wss/80"">
+        const string WebApplication = "7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90";
+
+        static string Farm(string path, string properties) => @"<Farm Id=""0f0e5b1c-8c3a-4c52-9d8e-6a2f4a1b7c01"">
+  <Properties>" + properties + @"</Properties>
+  <WebApplication Id=""" + WebApplication + @""" Name=""SharePoint - 80"" Url=""http://localhost"" Path=""" + path + @""">
     <Site Id=""1c4d5e6f-7a8b-4c9d-8e0f-1a2b3c4d5e6f"" Url=""http://localhost""><Web Name="""" Title=""Root"" /></Site>
     <Site Id=""3c4d5e6f-7a8b-4c9d-8e0f-1a2b3c4d5e6f"" Url=""http://localhost/sites/demo"">
       <Web Name="""" Title=""Demo"">
@@ -29,21 +34,22 @@ namespace Enterprise.Tests.Markup
                 return WebUtility.HtmlDecode(reader.ReadToEnd());
         }
 
-        static void WithSite(Action<SiteHost> test)
+        /// <summary>Runs the site over a farm whose web application's folder is a new directory, handed to the test.</summary>
+        static void WithSite(string properties, Action<SiteHost, string> test)
         {
             string dir = Path.Combine(Path.GetTempPath(), "sppages-" + Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
             string farm = Path.Combine(dir, "farm.xml");
-            File.WriteAllText(farm, Farm);
+            File.WriteAllText(farm, Farm(dir, properties));
             using (var host = SiteHost.SharePoint(farm))
-                test(host);
+                test(host, dir);
             Directory.Delete(dir, true);
         }
 
         [Fact]
         public void DatePickerDaysSetTheOpenersFieldInTheFormatAsked()
         {
-            WithSite(host =>
+            WithSite("", (host, dir) =>
             {
                 string html = Text(host.Get("/sites/demo/_layouts/datepicker.zentevex.aspx?field=SVIDdue&SVDateFormat=yyyy-MM-dd"));
                 // A form's old SVID client id names the field SV.
@@ -55,11 +61,20 @@ namespace Enterprise.Tests.Markup
         [Fact]
         public void PageThatReachesTheDatabaseStopsWithTheErrorReportAtTheRootSite()
         {
-            WithSite(host =>
+            // No database server listens on the port that the connection string names.
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            // The farm properties the installer writes: the default web application and its database.
+            string properties = @"<Property Key=""RaltaFenID"" Value=""" + WebApplication + @""" />
+    <Property Key=""RaltaFenConnectionString_" + WebApplication + @""" Value=""Data Source=127.0.0.1," + port
+                + @";Initial Catalog=ZenteVex;User ID=sv;Password=sv;Connect Timeout=5"" />";
+            WithSite(properties, (host, dir) =>
             {
                 Assert.Contains("<p>Not available</p>", Text(host.Get("/_layouts/errorreport.zentevex.aspx")));
 
-                // The auto-save page reads the list's configuration, which is kept in the workflow database.
+                // The auto-save page reads the web application's configuration, which is kept in the database.
                 using (var response = host.Get("/sites/demo/_layouts/zentevex.autosave.aspx?SVLibraryName=Expenses"))
                 {
                     Assert.Equal(302, (int)response.StatusCode);
@@ -74,11 +89,37 @@ namespace Enterprise.Tests.Markup
         [Fact]
         public void AdminMainPageListsTheSectionsAndModulesOfItsAdminXml()
         {
-            WithSite(host =>
+            const string Version = "markup-tests";
+            WithSite("", (host, dir) =>
             {
-                string html = Text(host.Get("/_layouts/SVAdmin/main.aspx"));
-                Assert.Contains("Projects", html);
-                Assert.Contains("<a class=\"sv-linktext\" href=\"./phase_gate_list.aspx\">Phase Gates</a>", html);
+                // The installer's registry entry names the web application's zentevex.config.
+                string config = Path.Combine(dir, "zentevex.config");
+                File.WriteAllText(config, "<configuration><appSettings /></configuration>");
+                object previousVersion;
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
+                {
+                    previousVersion = key.GetValue("CurrentVersion");
+                    key.SetValue("CurrentVersion", Version);
+                    using (RegistryKey version = key.CreateSubKey(Version))
+                        version.SetValue("ConfigFile0", config);
+                }
+                try
+                {
+                    string html = Text(host.Get("/_layouts/SVAdmin/main.aspx"));
+                    Assert.Contains("Projects", html);
+                    Assert.Contains("<a class=\"sv-linktext\" href=\"./phase_gate_list.aspx\">Phase Gates</a>", html);
+                }
+                finally
+                {
+                    using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
+                    {
+                        key.DeleteSubKeyTree(Version, false);
+                        if (previousVersion != null)
+                            key.SetValue("CurrentVersion", previousVersion);
+                        else
+                            key.DeleteValue("CurrentVersion", false);
+                    }
+                }
             });
         }
     }
