@@ -334,7 +334,7 @@ namespace ZenteVex.SharePoint.Impl
             return GetTimeSpan(aTimeSpan);
         }
 
-        public static string TruncateComments(string theComments)
+        public static string TruncateComments(this string theComments)
         {
             string theString = SafeToString(theComments);
             // Keeps at most the first 4000 characters.
@@ -442,7 +442,7 @@ namespace ZenteVex.SharePoint.Impl
                 String aWebGuidString = aRow.Context;
                 if (logger.IsDebugEnabled)
                 {
-                    logger.Debug("Process ID: {0}", ((long)aRow.ProcessId));
+                    logger.Debug("Process ID: {0}", aRow.ProcessId);
                     logger.Debug("Searching '{0}', '{1}' in the hashtable.", aSiteGuidString, aWebGuidString);
                 }
 
