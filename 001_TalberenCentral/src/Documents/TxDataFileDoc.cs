@@ -1,30 +1,21 @@
 namespace Talberen.Central.Documents
 {
     using System;
-    using System.Collections.Generic;
-    using System.Data;
-    using System.IO;
     using System.Reflection;
     using log4net;
     using Talberen.Central.Client.Common;
     using Talberen.Central.Components;
     using Talberen.Central.Utilities;
-    using Talberen.Central.WebProxy;
 
     /// <summary>
     /// Transaction data file (the data a transaction script runs on). Its metadata links it to its script and records who created, reviews and runs it.
     /// </summary>
-    public class TxDataFileDoc : Document
+    public class TxDataFileDoc : SiteFileDoc
     {
-        private IWindowsAuthentication mAthentication;
         private static readonly ILog objLog = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         #region Local Variables
 
-        private string _createdBy = string.Empty;
-        private string _title = string.Empty;
-        private string _version = "V1.0";
-        private string _filePath = string.Empty;
         private string _contentType = "DataFileDoc";
         private string _shuttleFilePath = string.Empty;
         private string _shuttleFileVersion = string.Empty;
@@ -41,26 +32,6 @@ namespace Talberen.Central.Documents
 
         #region properties
 
-        public string CreatedBy
-        {
-            get { return _createdBy; }
-            set { _createdBy = value; }
-        }
-        public string Title
-        {
-            get { return _title; }
-            set { _title = value; }
-        }
-        public string Version
-        {
-            get { return _version; }
-            set { _version = value; }
-        }
-        public string FilePath
-        {
-            get { return _filePath; }
-            set { _filePath = value; }
-        }
         public string ContentType
         {
             get { return _contentType; }
@@ -117,16 +88,30 @@ namespace Talberen.Central.Documents
             set { _saveToEshuttle = value; }
         }
 
+        protected override string[] MetaKeys
+        {
+            get { return new[] { "ShuttleFilePath", "ShuttleFileVersion", "TCode", "SheetName", "Reviewer", "Runner", "RunnerId", "IsFileScheduled", "MarkRunAsComplete" }; }
+        }
+
+        /// <summary>
+        /// Open also reads the content type, which UploadDoc writes as "DataFileDoc".
+        /// </summary>
+        protected override string[] OpenKeys
+        {
+            get { return new[] { "ContentType", "ShuttleFilePath", "ShuttleFileVersion", "TCode", "SheetName", "Reviewer", "Runner", "RunnerId", "IsFileScheduled", "MarkRunAsComplete" }; }
+        }
+
         #endregion
 
         #region Constructor
         public TxDataFileDoc()
+            : this(null)
         {
         }
 
         public TxDataFileDoc(IWindowsAuthentication winAuth)
+            : base(winAuth, DocLib.EnuFileType.DataFile, "DataFileDoc", "DataFiles", "Data File")
         {
-            mAthentication = winAuth;
         }
         #endregion
 
@@ -150,204 +135,43 @@ namespace Talberen.Central.Documents
             }
         }
 
-        /// <summary>
-        /// Opens the file; for a file of the site its metadata is read into this object. Errors
-        /// reading the metadata are only logged.
-        /// </summary>
-        public override void Open(string pstrFileName)
-        {
-            objLog.Debug("CENTRAL: open Started. parameters pstrFileName: " + pstrFileName);
-            FileName = pstrFileName;
-            _filePath = pstrFileName;
-
-            if (CommonFunctions.IsServerFile(pstrFileName))
-            {
-                try
-                {
-                    if (CommonFunctions.IsFileOfCurrentSite(FileName, DocLib.EnuFileType.DataFile, ""))
-                    {
-                        FileService objFile = new FileService();
-                        Dictionary<string, object> metaInfo = objFile.GetDocumentMetaInfo(FileName);
-                        if (metaInfo == null)
-                            return;
-
-                        if (metaInfo.Count > 1)
-                        {
-                            if (metaInfo.ContainsKey("vti_author") && metaInfo["vti_author"] != null && metaInfo["vti_author"].ToString().Length > 0)
-                            {
-                                _createdBy = CommonFunctions.RemoveEscSeqs(metaInfo["vti_author"].ToString());
-                            }
-                            if (metaInfo.ContainsKey("vti_title") && metaInfo["vti_title"] != null && metaInfo["vti_title"].ToString().Length > 0)
-                            {
-                                _title = metaInfo["vti_title"].ToString();
-                            }
-                            if (metaInfo.ContainsKey("vti_sourcecontrolversion") && metaInfo["vti_sourcecontrolversion"] != null && metaInfo["vti_sourcecontrolversion"].ToString().Length > 0)
-                            {
-                                _version = metaInfo["vti_sourcecontrolversion"].ToString();
-                            }
-                            if (metaInfo.ContainsKey("ContentType") && metaInfo["ContentType"] != null && metaInfo["ContentType"].ToString().Length > 0)
-                            {
-                                _contentType = metaInfo["ContentType"].ToString();
-                            }
-                            if (metaInfo.ContainsKey("ShuttleFilePath") && metaInfo["ShuttleFilePath"] != null && metaInfo["ShuttleFilePath"].ToString().Length > 0)
-                            {
-                                _shuttleFilePath = metaInfo["ShuttleFilePath"].ToString();
-                            }
-                            if (metaInfo.ContainsKey("ShuttleFileVersion") && metaInfo["ShuttleFileVersion"] != null && metaInfo["ShuttleFileVersion"].ToString().Length > 0)
-                            {
-                                _shuttleFileVersion = metaInfo["ShuttleFileVersion"].ToString();
-                            }
-                            if (metaInfo.ContainsKey("TCode") && metaInfo["TCode"] != null && metaInfo["TCode"].ToString().Length > 0)
-                            {
-                                _sAPObject = metaInfo["TCode"].ToString();
-                            }
-                            if (metaInfo.ContainsKey("SheetName") && metaInfo["SheetName"] != null && metaInfo["SheetName"].ToString().Length > 0)
-                            {
-                                _sheetName = metaInfo["SheetName"].ToString();
-                            }
-                            if (metaInfo.ContainsKey("Reviewer") && metaInfo["Reviewer"] != null && metaInfo["Reviewer"].ToString().Length > 0)
-                            {
-                                _reviewer = CommonFunctions.RemoveEscSeqs(metaInfo["Reviewer"].ToString());
-                            }
-                            if (metaInfo.ContainsKey("Runner") && metaInfo["Runner"] != null && metaInfo["Runner"].ToString().Length > 0)
-                            {
-                                _runner = CommonFunctions.RemoveEscSeqs(metaInfo["Runner"].ToString());
-                            }
-                            if (metaInfo.ContainsKey("RunnerId") && metaInfo["RunnerId"] != null && metaInfo["RunnerId"].ToString().Length > 0)
-                            {
-                                _runnerId = Convert.ToInt32(metaInfo["RunnerId"].ToString());
-                            }
-                            if (metaInfo.ContainsKey("IsFileScheduled") && metaInfo["IsFileScheduled"] != null && metaInfo["IsFileScheduled"].ToString().Length > 0)
-                            {
-                                _isFileScheduled = Convert.ToBoolean(metaInfo["IsFileScheduled"].ToString());
-                            }
-                            if (metaInfo.ContainsKey("MarkRunAsComplete") && metaInfo["MarkRunAsComplete"] != null && metaInfo["MarkRunAsComplete"].ToString().Length > 0)
-                            {
-                                _markRunAsComplete = Convert.ToBoolean(metaInfo["MarkRunAsComplete"].ToString());
-                            }
-                            if (metaInfo.ContainsKey("UniqueId") && metaInfo["UniqueId"] != null)
-                            {
-                                base.UniqueID = new Guid(metaInfo["UniqueId"].ToString());
-                            }
-                            if (metaInfo.ContainsKey("ListID") && metaInfo["ListID"] != null)
-                            {
-                                base.ParentLib.Populate(new Guid(metaInfo["ListID"].ToString()));
-                            }
-                        }
-                    }
-                }
-                catch (Exception ex)
-                {
-                    objLog.Error("CENTRAL :" + ex.Message, ex);
-                }
-            }
-            objLog.Debug("CENTRAL: open Success");
-        }
-
         public override EnuStepToDoAfterPublish Publish()
         {
             objLog.Debug("CENTRAL:Inside  Publish ");
             return EnuStepToDoAfterPublish.None;
         }
 
-        /// <summary>
-        /// Uploads the local file to FileDestination with its metadata and checks it in; an
-        /// existing file is checked out first so the new content replaces it.
-        /// </summary>
-        public override void UploadDoc()
+        protected override string GetMetaValue(string key)
         {
-            objLog.Debug("CENTRAL: Upload Document Started");
-            string strFileExists = "1";
-            try
+            switch (key)
             {
-                FileService fs = new FileService();
-                Dictionary<string, object> metaInfo = fs.GetDocumentMetaInfo(FileDestination);
-                if (metaInfo.Count > 1)
-                {
-                    fs.UpdateUploadedFileInformation(FileDestination, true, false);
-                    fs.CheckOutDocument(FileDestination);
-                }
-                else
-                {
-                    fs.SaveUploadedFileInformation(Connection.Instance.SiteUrl, FileDestination);
-                }
-                metaInfo.Clear();
-
-                metaInfo.Add("vti_title", _title);
-                metaInfo.Add("ShuttleFilePath", _shuttleFilePath);
-                metaInfo.Add("ShuttleFileVersion", _shuttleFileVersion);
-                metaInfo.Add("TCode", _sAPObject);
-                metaInfo.Add("SheetName", _sheetName);
-                metaInfo.Add("Reviewer", _reviewer);
-                metaInfo.Add("Runner", _runner);
-                metaInfo.Add("RunnerId", _runnerId.ToString());
-                metaInfo.Add("IsFileScheduled", _isFileScheduled.ToString());
-                metaInfo.Add("MarkRunAsComplete", _markRunAsComplete.ToString());
-                metaInfo.Add("ContentType", "DataFileDoc");
-
-                fs.SaveDocument(FileDestination, FileName, metaInfo, false, strFileExists, ParentLib.Id, ParentLib.Title);
-                fs.SetDocumentMetaInfo(FileDestination, metaInfo);
-                fs.CheckInDocument(FileDestination, "nothing", strFileExists);
+                case "ShuttleFilePath": return _shuttleFilePath;
+                case "ShuttleFileVersion": return _shuttleFileVersion;
+                case "TCode": return _sAPObject;
+                case "SheetName": return _sheetName;
+                case "Reviewer": return _reviewer;
+                case "Runner": return _runner;
+                case "RunnerId": return _runnerId.ToString();
+                case "IsFileScheduled": return _isFileScheduled.ToString();
+                default: return _markRunAsComplete.ToString();
             }
-            catch (Exception ex)
-            {
-                objLog.Error("CENTRAL: " + ex.Message, ex);
-                throw new BubbleUiException(ex.Message, ex);
-            }
-            objLog.Debug("CENTRAL: Upload Document Success");
         }
 
-        /// <summary>
-        /// Builds a one-row table from the values in memory.
-        /// </summary>
-        public DataTable GetFileMetaInfo()
+        protected override void SetMetaValue(string key, string value)
         {
-            objLog.Debug("CENTRAL: Get meta info Started");
-            DataTable metaInfoTable = null;
-            try
+            switch (key)
             {
-                metaInfoTable = new DataTable("DataFiles");
-                metaInfoTable.Columns.Add("vti_author", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("vti_title", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("vti_sourcecontrolversion", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("ShuttleFilePath", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("ShuttleFileVersion", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("TCode", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("SheetName", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("Reviewer", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("Runner", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("RunnerId", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("IsFileScheduled", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("MarkRunAsComplete", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("ContentType", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("Url", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("Status", Type.GetType("System.String"));
-
-                DataRow metaDataRow = metaInfoTable.NewRow();
-                metaDataRow["vti_author"] = _createdBy;
-                metaDataRow["vti_title"] = _title;
-                metaDataRow["vti_sourcecontrolversion"] = _version;
-                metaDataRow["ShuttleFilePath"] = _shuttleFilePath;
-                metaDataRow["ShuttleFileVersion"] = _shuttleFileVersion;
-                metaDataRow["TCode"] = _sAPObject;
-                metaDataRow["SheetName"] = _sheetName;
-                metaDataRow["Reviewer"] = _reviewer;
-                metaDataRow["Runner"] = _runner;
-                metaDataRow["RunnerId"] = _runnerId.ToString();
-                metaDataRow["IsFileScheduled"] = _isFileScheduled.ToString();
-                metaDataRow["MarkRunAsComplete"] = _markRunAsComplete.ToString();
-                metaDataRow["ContentType"] = "DataFileDoc";
-                metaDataRow["Url"] = FileDestination;
-                metaDataRow["Status"] = "Data File";
-                metaInfoTable.Rows.Add(metaDataRow);
+                case "ContentType": _contentType = value; break;
+                case "ShuttleFilePath": _shuttleFilePath = value; break;
+                case "ShuttleFileVersion": _shuttleFileVersion = value; break;
+                case "TCode": _sAPObject = value; break;
+                case "SheetName": _sheetName = value; break;
+                case "Reviewer": _reviewer = CommonFunctions.RemoveEscSeqs(value); break;
+                case "Runner": _runner = CommonFunctions.RemoveEscSeqs(value); break;
+                case "RunnerId": _runnerId = Convert.ToInt32(value); break;
+                case "IsFileScheduled": _isFileScheduled = Convert.ToBoolean(value); break;
+                default: _markRunAsComplete = Convert.ToBoolean(value); break;
             }
-            catch (Exception ex)
-            {
-                objLog.Error("CENTRAL: " + ex.Message, ex);
-                throw new BubbleUiException(ex.Message, ex);
-            }
-            objLog.Debug("CENTRAL: Get meta info Success");
-            return metaInfoTable;
         }
     }
 }

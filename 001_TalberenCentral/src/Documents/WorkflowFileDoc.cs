@@ -1,30 +1,16 @@
 namespace Talberen.Central.Documents
 {
     using System;
-    using System.Collections.Generic;
-    using System.Data;
-    using System.IO;
-    using System.Reflection;
-    using log4net;
-    using Talberen.Central.Client.Common;
     using Talberen.Central.Components;
-    using Talberen.Central.Utilities;
-    using Talberen.Central.WebProxy;
+    using Talberen.Central.Client.Common;
 
     /// <summary>
     /// Workflow package (.wssln) published to the site's workflow package library.
     /// </summary>
-    public class WorkflowFileDoc : Document
+    public class WorkflowFileDoc : SiteFileDoc
     {
-        private IWindowsAuthentication mAthentication;
-        private static readonly ILog objLog = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-
         #region Local Variables
 
-        private string _createdBy = string.Empty;
-        private string _title = string.Empty;
-        private string _version = "V1.0";
-        private string _filePath = string.Empty;
         private string _localPath = string.Empty;
         private bool _runable;
 
@@ -32,26 +18,6 @@ namespace Talberen.Central.Documents
 
         #region properties
 
-        public string CreatedBy
-        {
-            get { return _createdBy; }
-            set { _createdBy = value; }
-        }
-        public string Title
-        {
-            get { return _title; }
-            set { _title = value; }
-        }
-        public string Version
-        {
-            get { return _version; }
-            set { _version = value; }
-        }
-        public string FilePath
-        {
-            get { return _filePath; }
-            set { _filePath = value; }
-        }
         public string LocalPath
         {
             get { return _localPath; }
@@ -63,158 +29,33 @@ namespace Talberen.Central.Documents
             set { _runable = value; }
         }
 
+        protected override string[] MetaKeys
+        {
+            get { return new[] { "Runable" }; }
+        }
+
         #endregion
 
         #region Constructor
         public WorkflowFileDoc()
+            : this(null)
         {
         }
 
         public WorkflowFileDoc(IWindowsAuthentication winAuth)
+            : base(winAuth, DocLib.EnuFileType.WorkflowPackages, "WorkflowFileDoc", "WorkflowPackages", "Workflow Package")
         {
-            mAthentication = winAuth;
         }
         #endregion
 
-        /// <summary>
-        /// Opens the file; for a file of the site its metadata is read into this object. Errors
-        /// reading the metadata are only logged.
-        /// </summary>
-        public override void Open(string pstrFileName)
+        protected override string GetMetaValue(string key)
         {
-            objLog.Debug("CENTRAL: open Started. parameters pstrFileName: " + pstrFileName);
-            FileName = pstrFileName;
-            _filePath = pstrFileName;
-
-            if (CommonFunctions.IsServerFile(pstrFileName))
-            {
-                try
-                {
-                    if (CommonFunctions.IsFileOfCurrentSite(FileName, DocLib.EnuFileType.WorkflowPackages, ""))
-                    {
-                        FileService objFile = new FileService();
-                        Dictionary<string, object> metaInfo = objFile.GetDocumentMetaInfo(FileName);
-                        if (metaInfo == null)
-                            return;
-
-                        if (metaInfo.Count > 1)
-                        {
-                            if (metaInfo.ContainsKey("vti_author") && metaInfo["vti_author"] != null && metaInfo["vti_author"].ToString().Length > 0)
-                            {
-                                _createdBy = CommonFunctions.RemoveEscSeqs(metaInfo["vti_author"].ToString());
-                            }
-                            if (metaInfo.ContainsKey("vti_title") && metaInfo["vti_title"] != null && metaInfo["vti_title"].ToString().Length > 0)
-                            {
-                                _title = metaInfo["vti_title"].ToString();
-                            }
-                            if (metaInfo.ContainsKey("vti_sourcecontrolversion") && metaInfo["vti_sourcecontrolversion"] != null && metaInfo["vti_sourcecontrolversion"].ToString().Length > 0)
-                            {
-                                _version = metaInfo["vti_sourcecontrolversion"].ToString();
-                            }
-                            if (metaInfo.ContainsKey("Runable") && metaInfo["Runable"] != null && metaInfo["Runable"].ToString().Length > 0)
-                            {
-                                _runable = Convert.ToBoolean(metaInfo["Runable"].ToString());
-                            }
-                            if (metaInfo.ContainsKey("UniqueId") && metaInfo["UniqueId"] != null)
-                            {
-                                base.UniqueID = new Guid(metaInfo["UniqueId"].ToString());
-                            }
-                            if (metaInfo.ContainsKey("ListID") && metaInfo["ListID"] != null)
-                            {
-                                base.ParentLib.Populate(new Guid(metaInfo["ListID"].ToString()));
-                            }
-                        }
-                    }
-                }
-                catch (Exception ex)
-                {
-                    objLog.Error("CENTRAL :" + ex.Message, ex);
-                }
-            }
-            objLog.Debug("CENTRAL: open Success");
+            return _runable.ToString();
         }
 
-        public override EnuStepToDoAfterPublish Publish()
+        protected override void SetMetaValue(string key, string value)
         {
-            objLog.Debug("CENTRAL:Inside  Publish ");
-            UploadDoc();
-            return EnuStepToDoAfterPublish.None;
-        }
-
-        /// <summary>
-        /// Uploads the local file to FileDestination with its metadata and checks it in; an
-        /// existing file is checked out first so the new content replaces it.
-        /// </summary>
-        public override void UploadDoc()
-        {
-            objLog.Debug("CENTRAL: Upload Document Started");
-            string strFileExists = "1";
-            try
-            {
-                FileService fs = new FileService();
-                Dictionary<string, object> metaInfo = fs.GetDocumentMetaInfo(FileDestination);
-                if (metaInfo.Count > 1)
-                {
-                    fs.UpdateUploadedFileInformation(FileDestination, true, false);
-                    fs.CheckOutDocument(FileDestination);
-                }
-                else
-                {
-                    fs.SaveUploadedFileInformation(Connection.Instance.SiteUrl, FileDestination);
-                }
-                metaInfo.Clear();
-
-                metaInfo.Add("vti_title", _title);
-                metaInfo.Add("Runable", _runable.ToString());
-                metaInfo.Add("ContentType", "WorkflowFileDoc");
-
-                fs.SaveDocument(FileDestination, FileName, metaInfo, false, strFileExists, ParentLib.Id, ParentLib.Title);
-                fs.SetDocumentMetaInfo(FileDestination, metaInfo);
-                fs.CheckInDocument(FileDestination, "nothing", strFileExists);
-            }
-            catch (Exception ex)
-            {
-                objLog.Error("CENTRAL: " + ex.Message, ex);
-                throw new BubbleUiException(ex.Message, ex);
-            }
-            objLog.Debug("CENTRAL: Upload Document Success");
-        }
-
-        /// <summary>
-        /// Builds a one-row table from the values in memory.
-        /// </summary>
-        public DataTable GetFileMetaInfo()
-        {
-            objLog.Debug("CENTRAL: Get meta info Started");
-            DataTable metaInfoTable = null;
-            try
-            {
-                metaInfoTable = new DataTable("WorkflowPackages");
-                metaInfoTable.Columns.Add("vti_author", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("vti_title", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("vti_sourcecontrolversion", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("Runable", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("ContentType", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("Url", Type.GetType("System.String"));
-                metaInfoTable.Columns.Add("Status", Type.GetType("System.String"));
-
-                DataRow metaDataRow = metaInfoTable.NewRow();
-                metaDataRow["vti_author"] = _createdBy;
-                metaDataRow["vti_title"] = _title;
-                metaDataRow["vti_sourcecontrolversion"] = _version;
-                metaDataRow["Runable"] = _runable.ToString();
-                metaDataRow["ContentType"] = "WorkflowFileDoc";
-                metaDataRow["Url"] = FileDestination;
-                metaDataRow["Status"] = "Workflow Package";
-                metaInfoTable.Rows.Add(metaDataRow);
-            }
-            catch (Exception ex)
-            {
-                objLog.Error("CENTRAL: " + ex.Message, ex);
-                throw new BubbleUiException(ex.Message, ex);
-            }
-            objLog.Debug("CENTRAL: Get meta info Success");
-            return metaInfoTable;
+            _runable = Convert.ToBoolean(value);
         }
     }
 }
