@@ -64,10 +64,7 @@ namespace CentralSite
             var result = new DataSet("RunLog");
             using (var ctx = new ClientContext(siteUrl))
             {
-                ListItemCollection items = ctx.Web.Lists.GetByTitle(LogList).GetItems(CamlQuery.CreateAllItemsQuery());
-                ctx.Load(items);
-                ctx.ExecuteQuery();
-                foreach (ListItem item in items.Where(i => Convert.ToString(i[Product]) == LogOf(productId)
+                foreach (ListItem item in WSServer.Items(ctx, ctx.Web.Lists.GetByTitle(LogList)).Where(i => Convert.ToString(i[Product]) == LogOf(productId)
                     && string.Equals(Convert.ToString(i[User]), userName, StringComparison.OrdinalIgnoreCase)))
                 {
                     string name = Convert.ToString(item[Table]);

@@ -21,7 +21,13 @@ namespace CentralSite
 
         static ListItemCollection Servers(ClientContext ctx)
         {
-            ListItemCollection items = ServersList(ctx).GetItems(CamlQuery.CreateAllItemsQuery());
+            return Items(ctx, ServersList(ctx));
+        }
+
+        /// <summary>All items of the list, loaded.</summary>
+        internal static ListItemCollection Items(ClientContext ctx, List list)
+        {
+            ListItemCollection items = list.GetItems(CamlQuery.CreateAllItemsQuery());
             ctx.Load(items);
             ctx.ExecuteQuery();
             return items;

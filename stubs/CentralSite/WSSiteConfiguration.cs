@@ -27,11 +27,8 @@ namespace CentralSite
                 ctx.ExecuteQuery();
                 if (lists.Count == 0)
                     return result;
-                ListItemCollection items = lists[0].GetItems(CamlQuery.CreateAllItemsQuery());
-                ctx.Load(items);
-                ctx.ExecuteQuery();
                 DataTable table = null;
-                foreach (ListItem item in items.Where(i => Convert.ToString(i["ProductID"]) == productId.ToString()))
+                foreach (ListItem item in WSServer.Items(ctx, lists[0]).Where(i => Convert.ToString(i["ProductID"]) == productId.ToString()))
                 {
                     if (table == null)
                     {
@@ -48,10 +45,7 @@ namespace CentralSite
 
         static IEnumerable<ListItem> Defaults(ClientContext ctx, string userName, int productId)
         {
-            ListItemCollection items = ctx.Web.Lists.GetByTitle(DefaultsList).GetItems(CamlQuery.CreateAllItemsQuery());
-            ctx.Load(items);
-            ctx.ExecuteQuery();
-            return items.Where(i => string.Equals(Convert.ToString(i["UserName"]), userName, StringComparison.OrdinalIgnoreCase)
+            return WSServer.Items(ctx, ctx.Web.Lists.GetByTitle(DefaultsList)).Where(i => string.Equals(Convert.ToString(i["UserName"]), userName, StringComparison.OrdinalIgnoreCase)
                 && Convert.ToString(i["ProductId"]) == productId.ToString()).ToList();
         }
 
