@@ -1,0 +1,117 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Security;
+using System.Text;
+using Enterprise.Tests.Core008;
+using Xunit;
+
+namespace Enterprise.Tests.Services
+{
+    /// <summary>
+    /// The site's web services, SVProcess (021) and WFServices (029), called as their clients call them: SOAP 1.1 over
+    /// HTTP to the site that site/start.sh runs, on a farm whose web application folder holds the global configuration.
+    /// </summary>
+    [Collection("SharePoint farm")]
+    public class ServicesTests : IDisposable
+    {
+        // The account WebHost runs as is the request's user (no sign-in here); it administers the site.
+        static readonly string Account = (string.IsNullOrEmpty(Environment.UserDomainName) ? "" : Environment.UserDomainName + "\\") + Environment.UserName;
+
+        const string Farm = @"<Farm Id=""0f0e5b1c-8c3a-4c52-9d8e-6a2f4a1b7c01"">
+  <WebApplication Id=""7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90"" Name=""SharePoint - 80"" Url=""http://localhost"" Path=""{folder}"">
+    <Site Id=""3c4d5e6f-7a8b-4c9d-8e0f-1a2b3c4d5e6f"" Url=""http://localhost/sites/demo"">
+      <Web Name="""" Title=""Demo"">
+        <User Id=""1"" LoginName=""{account}"" Name=""Admin"" Email=""admin@localhost"" IsSiteAdmin=""true"" />
+        <User Id=""2"" LoginName=""DEMO\anna"" Name=""Anna"" Email=""anna@localhost"" />
+        <List Title=""Tasks"" Url=""Lists/Tasks"" Template=""107"">
+          <Field Name=""Status"" DisplayName=""Status"" Type=""Text"" />
+          <Item Id=""1""><Value Name=""Title"">Review the offer</Value><Value Name=""Status"">Open</Value></Item>
+          <Item Id=""2""><Value Name=""Title"">Sign the contract</Value><Value Name=""Status"">Done</Value></Item>
+        </List>
+      </Web>
+    </Site>
+  </WebApplication>
+</Farm>";
+
+        readonly ZenteVexConfiguration configuration;
+        readonly SiteHost host;
+
+        public ServicesTests()
+        {
+            // The workflow database is named but not here: a closed loopback port.
+            configuration = new ZenteVexConfiguration("<add key='SqlConnection' value='Data Source=127.0.0.1,1;Initial Catalog=WF;User ID=wf;Password=wf;Connect Timeout=2' />");
+            string farm = Path.Combine(configuration.Folder, "farm.xml");
+            File.WriteAllText(farm, Farm.Replace("{folder}", configuration.Folder).Replace("{account}", SecurityElement.Escape(Account)));
+            host = SiteHost.SharePoint(farm);
+        }
+
+        public void Dispose()
+        {
+            host.Dispose();
+            configuration.Dispose();
+        }
+
+        /// <summary>Posts a SOAP 1.1 call of the method to the service under the demo web; the response text.</summary>
+        string Soap(string service, string ns, string method, string parameters)
+        {
+            var request = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{host.Port}/sites/demo/_vti_bin/{service}");
+            request.Method = "POST";
+            request.Timeout = 60000;
+            request.ContentType = "text/xml; charset=utf-8";
+            request.Headers["SOAPAction"] = "\"" + ns + method + "\"";
+            byte[] body = Encoding.UTF8.GetBytes("<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><" + method
+                + " xmlns=\"" + ns + "\">" + parameters + "</" + method + "></soap:Body></soap:Envelope>");
+            using (Stream s = request.GetRequestStream()) s.Write(body, 0, body.Length);
+            HttpWebResponse response;
+            try { response = (HttpWebResponse)request.GetResponse(); }
+            catch (WebException e) when (e.Response != null) { response = (HttpWebResponse)e.Response; }
+            using (response)
+            using (var reader = new StreamReader(response.GetResponseStream()))
+                return reader.ReadToEnd();
+        }
+
+        const string SVProcess = "http:/workflow-host.example/SVProcess/";
+        const string WFServices = "http:/homeserver/WFServices/";
+
+        [Fact]
+        public void SVProcessFindsTheItemsOfAListByAFieldsValue()
+        {
+            string xml = Soap("SVProcess.asmx", SVProcess, "getSharePointItem",
+                "<xmlDoc><SVProcess xmlns=\"\"><SearchInfo ListName=\"Tasks\" FieldName=\"Status\" Key=\"Done\" ReturnType=\"Task\" /></SVProcess></xmlDoc>");
+            Assert.Contains("<Tasks", xml);
+            Assert.Contains("<ItemId>2</ItemId>", xml);
+            Assert.Contains("<Title>Sign the contract</Title>", xml);
+            Assert.DoesNotContain("Review the offer", xml);
+
+            string missing = Soap("SVProcess.asmx", SVProcess, "getSharePointItem",
+                "<xmlDoc><SVProcess xmlns=\"\"><SearchInfo ListName=\"Expenses\" FieldName=\"Title\" Key=\"x\" ReturnType=\"Item\" /></SVProcess></xmlDoc>");
+            Assert.Contains("soap:Fault", missing);
+            Assert.Contains("getSharePointItem -&gt; ListName/fieldName/searchKey not found", missing);
+        }
+
+        [Fact]
+        public void SVProcessProcessDataStopsAtTheWorkflowDatabase()
+        {
+            string xml = Soap("SVProcess.asmx", SVProcess, "getProcessData", "<listName>Tasks</listName><itemId>1</itemId>");
+            Assert.Contains("soap:Fault", xml);
+            Assert.Contains("SqlException", xml);
+        }
+
+        [Fact]
+        public void WFServicesListsTheWebsUsersButTheExcluded()
+        {
+            string xml = Soap("WFServices.asmx", WFServices, "getAllUsers", "<theExclude>DEMO\\Anna</theExclude>");
+            Assert.Contains("<LoginName>" + SecurityElement.Escape(Account) + "</LoginName>", xml);
+            Assert.DoesNotContain("anna", xml, StringComparison.OrdinalIgnoreCase);
+        }
+
+        [Fact]
+        public void WFServicesNameTemplatesStopAtTheWorkflowDatabase()
+        {
+            string xml = Soap("WFServices.asmx", WFServices, "retrieveNameTemplates", "");
+            Assert.Contains("soap:Fault", xml);
+            Assert.Contains("SqlException", xml);
+        }
+    }
+}
