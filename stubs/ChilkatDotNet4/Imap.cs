@@ -17,14 +17,18 @@ namespace Chilkat
         public string LastErrorText { get; private set; }
         public string LastResponse { get; private set; }
 
-        /// <summary>The stand-in carries no licensing of its own.</summary>
+        /// <summary>No unlock code can be checked here: the component stays locked, and so refuses to work.</summary>
         public bool UnlockComponent(string theCode)
         {
-            return true;
+            LastErrorText = MailMan.NotUnlocked;
+            return false;
         }
+
+        readonly bool unlocked = false;
 
         private bool Run(Action theAction)
         {
+            if (!unlocked) { LastErrorText = MailMan.NotUnlocked; return false; }
             try
             {
                 theAction();

@@ -1,4 +1,4 @@
-// Stand-in for Chilkat.MailMan: sends through SMTP and reads a POP3 mailbox with MailKit.
+// Stand-in for Chilkat.MailMan: sends through SMTP and reads a POP3 mailbox with MailKit, once unlocked; no unlock code can be checked here, so it stays locked.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -24,14 +24,19 @@ namespace Chilkat
         public bool ImmediateDelete { get; set; }
         public string LastErrorText { get; private set; }
 
-        /// <summary>The stand-in carries no licensing of its own.</summary>
+        /// <summary>No unlock code can be checked here: the component stays locked, and so refuses to work.</summary>
         public bool UnlockComponent(string theCode)
         {
-            return true;
+            LastErrorText = NotUnlocked;
+            return false;
         }
+
+        internal const string NotUnlocked = "The component is not unlocked: its unlock code can't be checked here.";
+        readonly bool unlocked = false;
 
         public bool SendEmail(Email theEmail)
         {
+            if (!unlocked) { LastErrorText = NotUnlocked; return false; }
             try
             {
                 using (SmtpClient client = new SmtpClient())
@@ -76,6 +81,7 @@ namespace Chilkat
         /// <summary>All messages of the mailbox; null when it cannot be read.</summary>
         public EmailBundle TransferMail()
         {
+            if (!unlocked) { LastErrorText = NotUnlocked; return null; }
             try
             {
                 using (Pop3Client client = OpenPop3())
@@ -103,6 +109,7 @@ namespace Chilkat
 
         public bool DeleteMultiple(StringArray theUidls)
         {
+            if (!unlocked) { LastErrorText = NotUnlocked; return false; }
             try
             {
                 using (Pop3Client client = OpenPop3())
