@@ -99,7 +99,7 @@ namespace Microsoft.SharePoint
                 return list.RootFolder.Url + "/" + id + "_.000";
             }
         }
-        public string ContentType { get { return FileSystemObjectType == SPFileSystemObjectType.Folder ? "Folder" : list is SPDocumentLibrary ? "Document" : "Item"; } }
+        public SPContentType ContentType { get { return new SPContentType { Name = FileSystemObjectType == SPFileSystemObjectType.Folder ? "Folder" : list is SPDocumentLibrary ? "Document" : "Item" }; } }
         public int Level { get { return 1; } }
         internal DateTime Modified { get { return Values.TryGetValue("Modified", out object o) && o is DateTime d ? d : DateTime.MinValue; } }
 
@@ -125,7 +125,7 @@ namespace Microsoft.SharePoint
                     case "CheckoutUser": return FileIfAny == null || FileIfAny.CheckedOutById == 0 ? null : FileIfAny.CheckedOutById + ";#" + FileIfAny.CheckedOutByUser.Name;
                     case "LinkFilename": case "LinkFilenameNoMenu": case "BaseName": return FileIfAny != null ? (key == "BaseName" ? Path.GetFileNameWithoutExtension(Name) : Name) : Name;
                     case "LinkTitle": case "LinkTitleNoMenu": return Values.TryGetValue("Title", out object t) ? t : null;
-                    case "ContentType": return ContentType;
+                    case "ContentType": return ContentType.Name;
                 }
                 if (f == null && !Values.ContainsKey(key)) throw new ArgumentException("Value does not fall within the expected range.");
                 return Values.TryGetValue(key, out object v) ? v : null;
@@ -285,5 +285,11 @@ namespace Microsoft.SharePoint
         public void Add(string leafName, byte[] data) { item.AttachmentContents[leafName] = data; }
         public void Delete(string leafName) { item.AttachmentContents.Remove(leafName); }
         public IEnumerator GetEnumerator() { return item.AttachmentContents.Keys.ToList().GetEnumerator(); }
+    }
+
+    /// <summary>An item's content type; only its name is kept.</summary>
+    public class SPContentType
+    {
+        public string Name { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using ZenteVex.Core;
+using ZenteVex.SVCore;
 using ZenteVex.SharePoint.Impl;
 
 namespace ZenteVex.Model

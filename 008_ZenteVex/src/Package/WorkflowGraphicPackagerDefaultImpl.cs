@@ -818,7 +818,7 @@ margin-top: {4}px;
 
 					// Folders and files are created under the SharePoint impersonator, so the
 					// write rights are those of that identity rather than the request user.
-					using (SVImpersonator theImpersonator = SVUtility.GetSharePointImpersonator())
+					using (IDisposable theImpersonator = SVUtility.GetSharePointImpersonator())
 					{
 
 						if (!Directory.Exists(theCachePath))

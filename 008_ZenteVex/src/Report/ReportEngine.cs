@@ -325,7 +325,7 @@ namespace ZenteVex.Report
             lContext.setSqlConnection(connectionString);
             // Only opening the connection runs under the database impersonator. The query and fill
             // below run after the impersonation has ended.
-            using (SVImpersonator c = SVCoreUtility.GetDatabaseImpersonator(globalConfiguration))
+            using (ISVCoreImpersonator c = SVCoreUtility.GetDatabaseImpersonator(globalConfiguration))
             {
                 lContext.openConnection();
             }

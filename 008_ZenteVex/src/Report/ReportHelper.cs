@@ -60,7 +60,7 @@ namespace ZenteVex.Report
             _reportXmlFile = globalConfiguration.GetValue("ReportXml");
             // The SharePoint impersonator is needed only to read the web. The web's ID becomes the
             // context that scopes every query and list in this class.
-            using (SVImpersonator imp = SVUtility.GetSharePointImpersonator())
+            using (IDisposable imp = SVUtility.GetSharePointImpersonator())
             {
                 using (SiteWebPair theSiteWebPair = SVCoreUtility.GetSiteWebPair(theSite))
                 {
@@ -110,7 +110,7 @@ namespace ZenteVex.Report
             WFContext lContext = new WFContext();
             lContext.setSqlConnection(_sqlString);
             IGlobalConfiguration globalConfiguration = GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration();
-            using (SVImpersonator c = SVCoreUtility.GetDatabaseImpersonator(globalConfiguration))
+            using (ISVCoreImpersonator c = SVCoreUtility.GetDatabaseImpersonator(globalConfiguration))
             {
                 lContext.openConnection();
             }
@@ -158,7 +158,7 @@ namespace ZenteVex.Report
             WFContext lContext = new WFContext();
             lContext.setSqlConnection(_sqlString);
             IGlobalConfiguration globalConfiguration = GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration();
-            using (SVImpersonator c = SVCoreUtility.GetDatabaseImpersonator(globalConfiguration))
+            using (ISVCoreImpersonator c = SVCoreUtility.GetDatabaseImpersonator(globalConfiguration))
             {
                 lContext.openConnection();
             }

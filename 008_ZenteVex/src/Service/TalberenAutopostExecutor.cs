@@ -530,7 +530,7 @@ namespace ZenteVex.Service
 				Hashtable h = new Hashtable();
 				h["FormXml"] = formxml;
 				
-				using(RemoteInterfaceFactory factory = new RemoteInterfaceFactory())
+				using(ZenteVex.SharePoint.Impl.RemoteInterfaceFactory factory = new ZenteVex.SharePoint.Impl.RemoteInterfaceFactory())
 					factory.Loader.UpdateFieldsSimple(h, ListId + ";" + ItemId,theSite.ID,theWeb.ID);
 			}
 			
@@ -551,7 +551,7 @@ namespace ZenteVex.Service
 			Hashtable h = new Hashtable();
 			h[Column] = theText;
 
-			using(RemoteInterfaceFactory factory = new RemoteInterfaceFactory())
+			using(ZenteVex.SharePoint.Impl.RemoteInterfaceFactory factory = new ZenteVex.SharePoint.Impl.RemoteInterfaceFactory())
 				factory.Loader.UpdateFieldsSimple(h, ListId + ";" + ItemId,theSite.ID,theWeb.ID);
 			trace_logger.Exiting();
 		}

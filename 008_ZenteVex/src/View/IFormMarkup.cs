@@ -1,6 +1,7 @@
 namespace ZenteVex.View
 {
 	using ZenteVex.Core;
+	using ZenteVex.SVCore;
 	using ZenteVex.View;
 	using ZenteVex.SharePoint.Impl;
 

@@ -164,13 +164,12 @@ namespace ZenteVex.SharePoint.Impl
                                     logger.Debug("Assignment StatusText: {0}", assignment.getStatusText());
                                 }
                                 // An assignment is shown if it has a note, or if it has an actor
-                                // and is not in the Reassigned, Responsible or Consulted state.
-                                // Those three states appear only when they carry a note.
+                                // and is not in the Reassigned state (the engine has no
+                                // Responsible or Consulted state). A reassigned one appears only
+                                // when it carries a note.
                                 if (assignment.getNote() != null && assignment.getNote().Length > 0
                                     || (assignment.getActor() != null && assignment.getActor().Length > 0
-                                        && assignment.getStatus() != WFAssignmentState.ReAssigned
-                                        && assignment.getStatus() != WFAssignmentState.Responsible
-                                        && assignment.getStatus() != WFAssignmentState.Consulted))
+                                        && assignment.getStatus() != WFAssignmentState.ReAssigned))
                                 {
                                     writer.WriteLine("<tr><td class=\"sv-approvalcommentheader\">");
                                     bool isResolved = false;

@@ -398,6 +398,50 @@ namespace ZenteVex.SharePoint.Impl
         }
 
         /// <summary>
+        /// The manifest (manifest.xsf) of the form template theFormName.xsn in the web's forms
+        /// library, read from the template's cabinet; the form identifiers are the manifest's
+        /// document class names (its xsf:xDocumentClass name).
+        /// </summary>
+        public static string GetManifest(int theCompatibilityLevel, SPWeb theWeb, string theSiteUrl, string theLayoutsFolderName, string theFormName, string theSignatureXml, out string[] theFormIdentifiers)
+        {
+            trace_logger.Entering();
+            SPDocumentLibrary formsLibrary = (SPDocumentLibrary)theWeb.Lists[SVConstants.FORMSLIBRARY_NAME];
+            SPFile formFile = formsLibrary.RootFolder.Files[theFormName + ".xsn"];
+            string directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            try
+            {
+                string cabinet = Path.Combine(directory, theFormName + ".xsn");
+                File.WriteAllBytes(cabinet, formFile.OpenBinary());
+                CabinetFile.TCabinetFile cab = new CabinetFile.TCabinetFile();
+                cab.OutputDirectory = directory;
+                cab.IgnoreInsidePath = true;
+                cab.Name = cabinet;
+                cab.Extract("manifest.xsf");
+                string manifestXml = File.ReadAllText(Path.Combine(directory, "manifest.xsf"));
+                XmlDocument manifest = new XmlDocument();
+                manifest.LoadXml(manifestXml);
+                theFormIdentifiers = new string[] { manifest.DocumentElement.GetAttribute("name") };
+                trace_logger.Exiting();
+                return manifestXml;
+            }
+            finally
+            {
+                Directory.Delete(directory, true);
+            }
+        }
+
+        /// <summary>
+        /// As above, for a caller that already holds a transaction context.
+        /// </summary>
+        public static bool IsUserPrivilegedForProcess(SVTransactionContext theTransactionContext, SPWeb theWeb, string theLoginName, long theProcessId, SVConfigurationContext theConfigurationContext)
+        {
+            return IsSuperUser(theLoginName) ||
+                HasManageListsRights(theLoginName, theWeb.Site.ID, theWeb.ID) ||
+                IsUserAssignedOrOriginator(theLoginName, theProcessId, theConfigurationContext);
+        }
+
+        /// <summary>
         /// Whether the user started the process or holds (or held) one of its assignments.
         /// </summary>
         public static bool IsUserAssignedOrOriginator(string theLoginName, long theProcessId, SVConfigurationContext theConfigurationContext)

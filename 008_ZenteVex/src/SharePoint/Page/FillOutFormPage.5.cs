@@ -156,7 +156,7 @@ namespace ZenteVex.SharePoint.Page
                         WFContext theContext = theContextWrapper.GetContext();
                         WFAssignment theAssignment = WFAssignment.fetch(theContext, theAssignmentId, this.configurationContext.svDT);
 
-                        if (theAssignment.getStatus() != WFAssignmentState.INACTIVE)
+                        if (theAssignment.getStatus() != WFAssignmentState.Active)
                         {
                             throw new Exception(rm.GetString("Common.AssignmentNotActive"));
                         }
@@ -1579,7 +1579,7 @@ namespace ZenteVex.SharePoint.Page
                                                         timer_logger.Debug("Point {1}: {0}", DateTime.Now.Subtract(timerNow), "G");
                                                     }
 
-                                                    if (theWFAssignment.getStatus() != WFAssignmentState.INACTIVE)
+                                                    if (theWFAssignment.getStatus() != WFAssignmentState.Active)
                                                     {
                                                         throw new Exception(rm.GetString("Common.AssignmentNotActive"));
                                                     }
