@@ -24,7 +24,8 @@ namespace Enterprise.Tests.SharePoint008
         {
             // The workflow database: nothing listens on port 1 of this machine.
             configuration = new ZenteVexConfiguration(
-                "<add key='SqlConnection' value='Server=127.0.0.1,1;Database=WF;Integrated Security=false;User ID=wf;Password=wf;Connect Timeout=1' />");
+                "<add key='SqlConnection' value='Server=127.0.0.1,1;Database=WF;Integrated Security=false;User ID=wf;Password=wf;Connect Timeout=1' />"
+                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
             string farm = Path.Combine(configuration.Folder, "farm.xml");
             File.WriteAllText(farm,
                 "<Farm><WebApplication Name='SharePoint - 80' Url='http://localhost'>"
@@ -64,7 +65,7 @@ namespace Enterprise.Tests.SharePoint008
         {
             string formLibrary = AddItem("Requests");
             Assert.Contains("FormLibraryListListener failed on ItemAdded", formLibrary);
-            Assert.Contains("SqlException", formLibrary);
+            Assert.Contains("System.Data.SqlClient", formLibrary);
 
             string otherList = AddItem("Notes").Substring(formLibrary.Length);
             Assert.DoesNotContain("FormLibraryListListener failed", otherList);
