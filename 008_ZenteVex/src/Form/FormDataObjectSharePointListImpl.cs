@@ -383,7 +383,7 @@ namespace ZenteVex.Form
 
             //Web Service
             //-------------
-            Lists service = new Lists();
+            ZenteVex.Plugin.SharePointLists.Lists service = new ZenteVex.Plugin.SharePointLists.Lists();
             service.Url = SVUtility.StripTrailingSlash(url) + "/_vti_bin/Lists.asmx";
 
             if (logger.IsDebugEnabled)
@@ -409,7 +409,7 @@ namespace ZenteVex.Form
             try
             {
                 //trying to get list by GUID
-                node = service.GetListItems(list, null, null, null, "9999999", null);
+                node = service.GetListItems(list, null, null, null, "9999999", null, null);
             }
             catch (Exception e)
             {
@@ -426,7 +426,7 @@ namespace ZenteVex.Form
                         logger.Debug("List Name: {0}", ListName);
                     }
 
-                    node = service.GetListItems(ListName, null, null, null, "9999999", null);
+                    node = service.GetListItems(ListName, null, null, null, "9999999", null, null);
                 }
             }
 

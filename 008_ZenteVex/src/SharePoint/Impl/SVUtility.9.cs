@@ -432,6 +432,29 @@ namespace ZenteVex.SharePoint.Impl
         }
 
         /// <summary>
+        /// The named attributes of each item as the items' XML gives them (an "ows_" prefix on the
+        /// field's internal name), keyed by the item's unique id; theElements receives each id's
+        /// index in the collection.
+        /// </summary>
+        public static Hashtable GetAttributeValues(SPListItemCollection theItems, SPWeb theWeb, Hashtable theElements, params string[] theAttributeNames)
+        {
+            Hashtable result = new Hashtable();
+            for (int i = 0; i < theItems.Count; i++)
+            {
+                SPListItem item = theItems[i];
+                string guid = item.UniqueId.ToString();
+                Hashtable fields = new Hashtable();
+                foreach (string attribute in theAttributeNames)
+                {
+                    fields[attribute] = Convert.ToString(item[attribute.Substring("ows_".Length)]);
+                }
+                result[guid] = fields;
+                theElements[guid] = i;
+            }
+            return result;
+        }
+
+        /// <summary>
         /// As above, for a caller that already holds a transaction context.
         /// </summary>
         public static bool IsUserPrivilegedForProcess(SVTransactionContext theTransactionContext, SPWeb theWeb, string theLoginName, long theProcessId, SVConfigurationContext theConfigurationContext)
