@@ -41,7 +41,7 @@ namespace ZenteVex.SharePoint.Page
                 AjaxChunkHandlerContextSPImpl ajaxChunkHandlerContext = new AjaxChunkHandlerContextSPImpl(web, blobEntryIdStr);
                 AjaxChunkHandlerResults results = ajaxChunkHandler.Handle(ajaxChunkHandlerContext);
                 Response.Output.Write(results.Output);
-                if (results.Directive == HandlerDirective.WantAnotherCall)
+                if (results.Directive == DirectiveType.SaveState)
                 {
                     byte[] entry = SVCoreUtility.Serialize(ajaxChunkHandler);
                     cacheEntry.Entry = entry;
