@@ -28,7 +28,7 @@ namespace Enterprise.Tests.SharePoint008
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
             string farm = Path.Combine(configuration.Folder, "farm.xml");
             File.WriteAllText(farm,
-                "<Farm><WebApplication Name='SharePoint - 80' Url='http://localhost'>"
+                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
                 + "<Site Url='" + Site + "'><Web Name='' Title='Forms'>"
                 + "<User Id='1' LoginName='DEMO\\admin' Name='Admin' Email='admin@localhost' IsSiteAdmin='true' />"
                 + "<List Title='Requests' Url='Requests' Template='32111' Id='5a1e0000-0000-4000-8000-000000000011' />"
@@ -65,7 +65,7 @@ namespace Enterprise.Tests.SharePoint008
         {
             string formLibrary = AddItem("Requests");
             Assert.Contains("FormLibraryListListener failed on ItemAdded", formLibrary);
-            Assert.Contains("System.Data.SqlClient", formLibrary);
+            Assert.Contains("SqlException", formLibrary);
 
             string otherList = AddItem("Notes").Substring(formLibrary.Length);
             Assert.DoesNotContain("FormLibraryListListener failed", otherList);
