@@ -35,7 +35,9 @@ namespace Enterprise.Tests.Migrate
             File.WriteAllText(farm, "<Farm><WebApplication Name='SharePoint - 80' Url='http://localhost' Path='" + folder + "'>"
                 + "<Site Url='http://localhost/sites/wss'><Web Name='' Title='Wss' /></Site></WebApplication></Farm>");
             string config = Path.Combine(folder, "zentevex.config");
+            // The installer's SharePoint account: the program opens each site as that account.
             File.WriteAllText(config, "<configuration><appSettings><add key=\"LocalUrl\" value=\"http://localhost/sites/wss\" />"
+                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />"
                 + "<add key=\"SqlConnection\" value=\"Data Source=127.0.0.1," + port + ";Initial Catalog=ZenteVex;User ID=sv;Password=sv;Connect Timeout=5\" />"
                 + "</appSettings></configuration>");
             string previousFarm = Environment.GetEnvironmentVariable("SHAREPOINT_FARM");
