@@ -27,4 +27,6 @@ if [ -z "${SHAREPOINT_FARM:-}" ]; then
   [ -f farm.xml ] || cp ../stubs/Microsoft.SharePoint/farm.xml farm.xml
   export SHAREPOINT_FARM="$PWD/farm.xml"
 fi
+# The logon stand-in (libadvapi32.so, built by build.sh into bin/), found from the shadow-copied assemblies too.
+export LD_LIBRARY_PATH="$PWD/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 exec mono bin/WebHost.exe --port "${1:-8080}" --root . --shared _layouts,_vti_bin

@@ -26,8 +26,8 @@ namespace Enterprise.Tests.Services
         <User Id=""2"" LoginName=""DEMO\anna"" Name=""Anna"" Email=""anna@localhost"" />
         <List Title=""Tasks"" Url=""Lists/Tasks"" Template=""107"">
           <Field Name=""Status"" DisplayName=""Status"" Type=""Text"" />
-          <Item Id=""1""><Value Name=""Title"">Review the offer</Value><Value Name=""Status"">Open</Value></Item>
-          <Item Id=""2""><Value Name=""Title"">Sign the contract</Value><Value Name=""Status"">Done</Value></Item>
+          <Item Id=""1""><Value Name=""Modified"">2026-01-05T10:00:00</Value><Value Name=""Title"">Review the offer</Value><Value Name=""Status"">Open</Value></Item>
+          <Item Id=""2""><Value Name=""Modified"">2026-01-06T10:00:00</Value><Value Name=""Title"">Sign the contract</Value><Value Name=""Status"">Done</Value></Item>
         </List>
       </Web>
     </Site>
@@ -39,8 +39,9 @@ namespace Enterprise.Tests.Services
 
         public ServicesTests()
         {
-            // The workflow database is named but not here: a closed loopback port.
-            configuration = new ZenteVexConfiguration("<add key='SqlConnection' value='Data Source=127.0.0.1,1;Initial Catalog=WF;User ID=wf;Password=wf;Connect Timeout=2' />");
+            // The workflow database is named but not here: a closed loopback port; the services open the workflow context as the SharePoint account.
+            configuration = new ZenteVexConfiguration("<add key='SqlConnection' value='Data Source=127.0.0.1,1;Initial Catalog=WF;User ID=wf;Password=wf;Connect Timeout=2' />"
+                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
             string farm = Path.Combine(configuration.Folder, "farm.xml");
             File.WriteAllText(farm, Farm.Replace("{folder}", configuration.Folder).Replace("{account}", SecurityElement.Escape(Account)));
             host = SiteHost.SharePoint(farm);
@@ -81,8 +82,8 @@ namespace Enterprise.Tests.Services
                 "<xmlDoc><SVProcess xmlns=\"\"><SearchInfo ListName=\"Tasks\" FieldName=\"Status\" Key=\"Done\" ReturnType=\"Task\" /></SVProcess></xmlDoc>");
             Assert.Contains("<Tasks", xml);
             Assert.Contains("<ItemId>2</ItemId>", xml);
-            Assert.Contains("<Title>Sign the contract</Title>", xml);
-            Assert.DoesNotContain("Review the offer", xml);
+            Assert.Contains("<Status>Done</Status>", xml);
+            Assert.DoesNotContain("<ItemId>1</ItemId>", xml);
 
             string missing = Soap("SVProcess.asmx", SVProcess, "getSharePointItem",
                 "<xmlDoc><SVProcess xmlns=\"\"><SearchInfo ListName=\"Expenses\" FieldName=\"Title\" Key=\"x\" ReturnType=\"Item\" /></SVProcess></xmlDoc>");
@@ -95,7 +96,7 @@ namespace Enterprise.Tests.Services
         {
             string xml = Soap("SVProcess.asmx", SVProcess, "getProcessData", "<listName>Tasks</listName><itemId>1</itemId>");
             Assert.Contains("soap:Fault", xml);
-            Assert.Contains("SqlException", xml);
+            Assert.Contains("SNI_ERROR_40", xml);
         }
 
         [Fact]
@@ -111,7 +112,7 @@ namespace Enterprise.Tests.Services
         {
             string xml = Soap("WFServices.asmx", WFServices, "retrieveNameTemplates", "");
             Assert.Contains("soap:Fault", xml);
-            Assert.Contains("SqlException", xml);
+            Assert.Contains("SNI_ERROR_40", xml);
         }
     }
 }
