@@ -146,7 +146,7 @@ namespace Enterprise.Tests.Admin
         {
             IAsyncResult accepted = database.BeginAcceptTcpClient(a => database.EndAcceptTcpClient(a).Close(), null);
             SvAdm("-o", "setapprovedversions", "-c", Site, "-url", Site, "-recurse");
-            Assert.True(accepted.IsCompleted);
+            Assert.True(accepted.AsyncWaitHandle.WaitOne(5000));
         }
 
         [Fact]

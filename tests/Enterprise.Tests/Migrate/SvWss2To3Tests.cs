@@ -67,7 +67,7 @@ namespace Enterprise.Tests.Migrate
                 IAsyncResult accepted = database.BeginAcceptTcpClient(a => database.EndAcceptTcpClient(a).Close(), null);
                 Exception e = Assert.Throws<TargetInvocationException>(() => Main("-sharepointonly"));
                 Assert.Contains("INFO: Processing configuration file at '" + config + "'...", output.ToString());
-                Assert.True(accepted.IsCompleted);
+                Assert.True(accepted.AsyncWaitHandle.WaitOne(5000));
                 Assert.IsType<System.Data.SqlClient.SqlException>(e.GetBaseException());
             }
             finally

@@ -50,7 +50,7 @@ namespace Enterprise.Tests.Programs
                 // The server accepts the connection and hangs up: the first database call fails and Main ends.
                 IAsyncResult accepted = database.BeginAcceptTcpClient(a => database.EndAcceptTcpClient(a).Close(), null);
                 Main("-configpath", config, "-id", "42", "-type", "sendemail,autoapprove", "-exit");
-                Assert.True(accepted.IsCompleted);
+                Assert.True(accepted.AsyncWaitHandle.WaitOne(5000));
                 Assert.Contains(log.Logs, l => l.StartsWith("Debug|Return: ") && l.EndsWith(" and Status = 1 and ID = 42 and (Type = 'sendemail' or Type = 'autoapprove')"));
                 Assert.Contains(log.Logs, l => l.StartsWith("Error|Exception thrown: System.Data.SqlClient.SqlException"));
             }
