@@ -68,7 +68,10 @@ namespace Enterprise.Tests.Migrate
                 Exception e = Assert.Throws<TargetInvocationException>(() => Main("-sharepointonly"));
                 Assert.Contains("INFO: Processing configuration file at '" + config + "'...", output.ToString());
                 Assert.True(accepted.AsyncWaitHandle.WaitOne(5000));
-                Assert.IsType<System.Data.SqlClient.SqlException>(e.GetBaseException());
+                // The hang-up reaches the program as a SqlException (over the socket's own error, when that comes first).
+                Exception failure = e;
+                while (failure != null && !(failure is System.Data.SqlClient.SqlException)) failure = failure.InnerException;
+                Assert.NotNull(failure);
             }
             finally
             {
