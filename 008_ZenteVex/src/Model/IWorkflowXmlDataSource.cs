@@ -85,6 +85,21 @@ namespace ZenteVex.Model
 		Cancelled = 4,
 		Approved = 5,
 		Rejected = 6,
-		All = 32767
+		All = 32767,
+		// The XML kinds that the print, copy and archive jobs ask for: GetXml returns them all
+		// only under All, so each names All.
+		asForm = All,
+		ProcessXml = All,
+		ActivityXml = All,
+		TransitionXml = All,
+		SiteReferenceXml = All,
+		SiteVariableXml = All,
+		CommentXml = All,
+		FormData = All,
+		DataFields = All,
+		Process = All,
+		ProcessHistory = All,
+		ProcessAttachments = All,
+		ProcessUserData = All
 	}
 }

@@ -10,6 +10,7 @@ namespace ZenteVex.Report
 		ActorReport = 2,
 		ProcessTasksReport = 3,
 		ProcessActorsReport = 4,
-      SiteProcessReport = 5
+      SiteProcessReport = 5,
+		ACTOR_OVERDUE = 6
 	};
 }
