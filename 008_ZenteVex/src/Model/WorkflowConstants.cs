@@ -86,7 +86,12 @@ namespace ZenteVex.Model
             /// <summary>
             /// The short item name: either itemName (without slashes) or, if missing, fileName. 
             /// </summary>
-            ShortItemName = 17
+            ShortItemName = 17,
+
+            /// <summary>
+            /// The name of the assignment's activity.
+            /// </summary>
+            ActivityName = 18
         }
 
         public enum OrderDirection : short

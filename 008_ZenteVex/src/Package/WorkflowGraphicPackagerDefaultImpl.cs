@@ -695,9 +695,9 @@ margin-top: {4}px;
 							// Only these four states add history; started and other assignments
 							// get neither a tooltip entry nor a lightbox panel.
 							if (theAssignment.getStatus() == WFAssignmentState.Completed
-							||  theAssignment.getStatus() == WFAssignmentState.open_notified
-							||  theAssignment.getStatus() == WFAssignmentState.open_submitted
-							||  theAssignment.getStatus() == WFAssignmentState.open_failed)
+							||  theAssignment.getStatus() == WFAssignmentState.Assigned
+							||  theAssignment.getStatus() == WFAssignmentState.Approved
+							||  theAssignment.getStatus() == WFAssignmentState.Rejected)
 							{
 								if (directive.ShowHistoryInTooltips)
 								{

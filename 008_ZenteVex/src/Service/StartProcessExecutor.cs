@@ -610,7 +610,7 @@ namespace ZenteVex.Service
                             aNewProcess.setVariableImpl(aVariables);
 
                             logger.Info("About to set the disposition impl.");
-                            aNewProcess.setDispositionInterface(new SharePoint.Impl.DispositionSPImpl((int)WorkFlow.WFDisposition.CHECKIN));
+                            aNewProcess.setDispositionInterface(new SharePoint.Impl.DispositionSPImpl(SharePoint.Impl.DispositionSPImpl.APPROVAL_TYPE));
                             logger.Info("Set the disposition impl.");
 
                             // create the default performer

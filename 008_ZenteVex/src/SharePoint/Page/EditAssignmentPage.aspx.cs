@@ -222,7 +222,7 @@ namespace ZenteVex.SharePoint.Page
                         process.setVariableImpl(vari);
                         logger.Info("Set the variables implementation.");
                         logger.Info("About to set the disposition impl.");
-                        process.setDispositionInterface(new DispositionSPImpl(WFProcessDispositionOption.CreateNewImplementation));
+                        process.setDispositionInterface(new DispositionSPImpl(DispositionSPImpl.APPROVAL_TYPE));
                         logger.Info("Set the disposition impl.");
 
                         SVUtility.AddDefaultContextImplementations(context);
@@ -359,7 +359,7 @@ namespace ZenteVex.SharePoint.Page
                                 process.setVariableImpl(vari);
                                 logger.Info("Set the variables implementation.");
                                 logger.Info("About to set the disposition impl.");
-                                process.setDispositionInterface(new DispositionSPImpl(WFProcessDispositionOption.CreateNewImplementation));
+                                process.setDispositionInterface(new DispositionSPImpl(DispositionSPImpl.APPROVAL_TYPE));
                                 logger.Info("Set the disposition impl.");
 
                                 SVUtility.AddDefaultContextImplementations(context);

@@ -59,7 +59,7 @@ namespace ZenteVex.SharePoint.Page
 
                 IWorkflowProcessDataRow prevProcessData = null;
 
-                prevProcessData = dataSource.GetLastProcess(theReferenceId, WFState.COMPLETING, this.configurationContext);
+                prevProcessData = dataSource.GetLastProcess(theReferenceId, (int)WFProcessState.Completed, this.configurationContext);
 
                 SPWeb theWeb = SPControl.GetContextWeb(Context);
 
@@ -80,7 +80,7 @@ namespace ZenteVex.SharePoint.Page
 
                 if (prevProcessData == null)
                 {
-                    prevProcessData = dataSource.GetLastProcess(theReferenceId, WFState.UPDATING, this.configurationContext);
+                    prevProcessData = dataSource.GetLastProcess(theReferenceId, (int)WFProcessState.Running, this.configurationContext);
 
                     if (prevProcessData != null)
                     {

@@ -262,8 +262,10 @@ namespace ZenteVex.SharePoint.Page
 															approvalType = ApprovalType.SingleRejection;
 															break;
 														case SVRouterApprovalTypeApprovedVote:
+															approvalType = ApprovalType.ApprovedVote;
+															break;
 														case SVRouterApprovalTypeRejectedVote:
-															approvalType = ApprovalType.voting;
+															approvalType = ApprovalType.RejectedVote;
 															break;
 													}
 

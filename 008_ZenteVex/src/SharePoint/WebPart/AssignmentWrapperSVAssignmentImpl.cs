@@ -96,7 +96,7 @@ namespace ZenteVex.SharePoint.WebPart
 
         public int getActivityDefType()
         {
-            return (int)AssignmentType.SharePoint;
+            return (int)ZenteVex.WorkFlow.WFActivityType.Activity;
         }
 
         public bool getRequireReview()
