@@ -1,4 +1,6 @@
 using System;
+using System.Web;
+using StructureMap;
 using Microsoft.SharePoint;
 using ZenteVex.Model;
 using ZenteVex.SVCore;
@@ -10,9 +12,18 @@ namespace ZenteVex.SharePoint.Impl
 	/// by its full URL (UploadValid) or by site, web and file URL (IsUploadValid); a file that is
 	/// not there yet may always be uploaded.
 	/// </summary>
+	[PluggableAttribute("ZenteVex.SharePoint.Impl.UploadValidatorSPWithArgsImpl", "")]
 	public class UploadValidatorSPWithArgsImpl : IUploadValidator
 	{
 		private string fullFileUrl;
+
+		/// <summary>
+		/// As InstanceFactory makes it: UploadValid then checks the file that the request names by
+		/// SiteGuid, WebGuid and FileUrl, as the pre-upload page's route info reads them.
+		/// </summary>
+		public UploadValidatorSPWithArgsImpl()
+		{
+		}
 
 		public UploadValidatorSPWithArgsImpl(string theFullFileUrl)
 		{
@@ -23,6 +34,11 @@ namespace ZenteVex.SharePoint.Impl
 		{
 			get
 			{
+				if (fullFileUrl == null)
+				{
+					HttpRequest request = HttpContext.Current.Request;
+					return IsUploadValid(request["SiteGuid"], request["WebGuid"], request["FileUrl"]);
+				}
 				using (SiteWebPair pair = SVCoreUtility.GetSiteWebPair(fullFileUrl))
 				{
 					return IsUploadValid(pair.Web, SVUtility.GetFileFromFullUrl(pair.Web, fullFileUrl));
