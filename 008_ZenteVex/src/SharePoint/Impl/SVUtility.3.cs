@@ -391,5 +391,37 @@ namespace ZenteVex.SharePoint.Impl {
             trace_logger.Exiting();
             return theReturn;
         }
+
+        /// <summary>
+        /// The SVChangeGroup script that the participant markup tries first (SVInit and a change
+        /// of process): it loads the participants of the chosen process definition for the group
+        /// named by the value of its labeled assignment column (SVLabeledAssignmentColumn_id) in
+        /// the page's field form (svform_column). Without a process choice on the page it throws,
+        /// and the participant markup loads the default group itself. theUrl is the page's web
+        /// and query, logged.
+        /// </summary>
+        public static string GetGroupMarkup(string theUrl) {
+            trace_logger.Entering();
+            if (logger.IsDebugEnabled) {
+                logger.Debug("URL: {0}", theUrl);
+            }
+            string theReturn = @"<script language=""javascript"">
+function SVChangeGroup()
+{
+var o = document.getElementById(""ProcessDefinitionId"");
+var theProcessDefId = (o.options != null) ? o.options[o.selectedIndex].value : o.value;
+var theGroupName = null;
+var theColumn = eval(""SVLabeledAssignmentColumn_"" + theProcessDefId);
+if(theColumn != null && theColumn.length > 0) {
+var e = document.getElementById(""svform_"" + theColumn);
+if(e != null) { theGroupName = e.value; }
+}
+var f = eval(""SVLoadWF"" + theProcessDefId);
+f(theGroupName);
+}
+</script>";
+            trace_logger.Exiting();
+            return theReturn;
+        }
     }
 }

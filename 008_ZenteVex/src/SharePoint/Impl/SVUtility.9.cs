@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Data.SqlClient;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -862,6 +863,149 @@ namespace ZenteVex.SharePoint.Impl
                 result.Append(key).Append(": ").Append(request.Form[key]).Append("\r\n");
             }
             return result.ToString();
+        }
+
+        #endregion
+        #region Offline history and purge
+
+        /// <summary>
+        /// The ids of the finished processes (completed, cancelled, approved or rejected) whose
+        /// ArchivalStatus is theArchivalStatus: 2 until the history is copied to the item, then 1
+        /// for a form that still waits for its MHT copy, 0 when all is done (WFProcessHelper.SetofflineHistory).
+        /// </summary>
+        private static ArrayList GetFinishedProcessIds(WFContext theContext, int theArchivalStatus)
+        {
+            ArrayList ids = new ArrayList();
+            SqlCommand command = new SqlCommand("SELECT ID FROM WFPROCESS WHERE ArchivalStatus = @ArchivalStatus"
+                + " AND Status IN (@Completed, @Cancelled, @Approved, @Rejected) ORDER BY ID", theContext.getConn());
+            command.Parameters.AddWithValue("@ArchivalStatus", theArchivalStatus);
+            command.Parameters.AddWithValue("@Completed", (int)WFProcessState.Completed);
+            command.Parameters.AddWithValue("@Cancelled", (int)WFProcessState.Cancelled);
+            command.Parameters.AddWithValue("@Approved", (int)WFProcessState.Approved);
+            command.Parameters.AddWithValue("@Rejected", (int)WFProcessState.Rejected);
+            using (SqlDataReader reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    ids.Add(Convert.ToInt64(reader[0]));
+                }
+            }
+            return ids;
+        }
+
+        /// <summary>
+        /// Copies the history of every finished process whose history is not on its item yet into
+        /// the item's TalberenArchivedHistory column, as a process does when it completes.
+        /// </summary>
+        public static void CopyOfflineHistory(SVConfigurationContext theConfigurationContext)
+        {
+            trace_logger.Entering();
+            using (ContextWrapper wrapper = GetContextWrapper(theConfigurationContext))
+            {
+                WFContext context = wrapper.GetContext();
+                foreach (long id in GetFinishedProcessIds(context, 2))
+                {
+                    logger.Info("Copying the history of process " + id + ".");
+                    WFProcessHelper.SetofflineHistory(context, GetProcess(context, id, theConfigurationContext.svDT), true);
+                }
+            }
+            trace_logger.Exiting();
+        }
+
+        /// <summary>
+        /// Attaches an MHT copy of the form (its default view, with attachments) to each form item
+        /// whose history was copied, then marks its offline history ready and the process archived.
+        /// </summary>
+        public static void AttachMhtToListItems(SVConfigurationContext theConfigurationContext)
+        {
+            trace_logger.Entering();
+            IGlobalConfiguration configuration = GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(theConfigurationContext);
+            using (ContextWrapper wrapper = GetContextWrapper(theConfigurationContext))
+            {
+                WFContext context = wrapper.GetContext();
+                foreach (long id in GetFinishedProcessIds(context, 1))
+                {
+                    WFProcess process = GetProcess(context, id, theConfigurationContext.svDT);
+                    string referenceId = process.getReferenceId();
+                    ReferenceId itemId = new ReferenceId(referenceId);
+                    // The definition holds the site (context2) and web (context) of its list.
+                    Guid siteGuid = new Guid(process.getDefinition().getContext2());
+                    Guid webGuid = new Guid(process.getDefinition().getContext());
+                    SVCoreUtility.RunWithElevatedPrivileges(delegate()
+                    {
+                        using (SiteWebPair pair = SVCoreUtility.GetSiteWebPair(siteGuid, webGuid))
+                        {
+                            SPListItem item = GetListItem(referenceId, pair.Web);
+                            ZenteVex.Form.IForm form = ZenteVex.Form.FormUtility.GetForm(siteGuid.ToString(), webGuid.ToString(), referenceId);
+                            ZenteVex.Package.FormPackagerResults results = ZenteVex.Package.FormPackagerFactory.GetInstance().GetFormPackager("mhtml").CreatePackageFromXml(
+                                pair.Web.Url, (string)item["FormXml"], form.GetAttachmentXml(referenceId, pair.Web.Url), null, null,
+                                referenceId, form.GetDefaultViewName(), true, true, true);
+                            pair.Web.AllowUnsafeUpdates = true;
+                            item.Attachments.Add(process.getName() + " " + id + ".mht", ReadFileBinary(results.MainFile));
+                            item.SystemUpdate();
+                        }
+                    });
+                    SVCoreUtility.SetOfflineHistoryReadyStatus(siteGuid, webGuid, new Guid(itemId.GetListGuid()), itemId.GetItemId(), true);
+                    WFProcessHelper.SetArchivalStatus(configuration, id, 0);
+                }
+            }
+            trace_logger.Exiting();
+        }
+
+        /// <summary>
+        /// Purges the workflow data of the processes finished before thePriorTo on the list named
+        /// theListName of the web at theSiteUrl, or on each of its lists but theIgnoreLists when no
+        /// list is named. Returns the ids of the processes purged, as a JSON array.
+        /// </summary>
+        public static string PurgeProcesses(SVConfigurationContext theConfigurationContext, string theSiteUrl, string theListName, DateTime thePriorTo, ArrayList theIgnoreLists)
+        {
+            trace_logger.Entering();
+            IGlobalConfiguration configuration = GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(theConfigurationContext);
+            ArrayList listGuids = new ArrayList();
+            SVCoreUtility.RunWithElevatedPrivileges(delegate()
+            {
+                using (SiteWebPair pair = SVCoreUtility.GetSiteWebPair(theSiteUrl))
+                {
+                    foreach (SPList list in pair.Web.Lists)
+                    {
+                        if (String.IsNullOrEmpty(theListName) ? !theIgnoreLists.Contains(list.Title) : list.Title == theListName)
+                        {
+                            listGuids.Add(list.ID.ToString());
+                        }
+                    }
+                }
+            });
+            ArrayList purged = new ArrayList();
+            using (ContextWrapper wrapper = GetContextWrapper(theConfigurationContext))
+            {
+                WFContext context = wrapper.GetContext();
+                foreach (string listGuid in listGuids)
+                {
+                    SqlCommand command = new SqlCommand("SELECT ID FROM WFPROCESS WHERE ReferenceId LIKE @ListGuid"
+                        + " AND CompletionDate < @PurgeBefore AND Status IN (@Completed, @Cancelled, @Approved, @Rejected) ORDER BY ID", context.getConn());
+                    command.Parameters.AddWithValue("@ListGuid", listGuid + ";%");
+                    command.Parameters.AddWithValue("@PurgeBefore", thePriorTo);
+                    command.Parameters.AddWithValue("@Completed", (int)WFProcessState.Completed);
+                    command.Parameters.AddWithValue("@Cancelled", (int)WFProcessState.Cancelled);
+                    command.Parameters.AddWithValue("@Approved", (int)WFProcessState.Approved);
+                    command.Parameters.AddWithValue("@Rejected", (int)WFProcessState.Rejected);
+                    using (SqlDataReader reader = command.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            purged.Add(Convert.ToInt64(reader[0]));
+                        }
+                    }
+                    WFProcessHelper.RemoveWorkflowDetails(configuration, listGuid, thePriorTo);
+                }
+            }
+            string theReturn = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(purged);
+            if (logger.IsDebugEnabled)
+            {
+                logger.Debug("Return: {0}", theReturn);
+            }
+            trace_logger.Exiting();
+            return theReturn;
         }
 
         #endregion
