@@ -59,6 +59,8 @@ namespace Enterprise.Tests.Admin
         public void Dispose()
         {
             database.Stop();
+            // The operations load the web application's configuration by its id, cached apart from the default.
+            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(WebApp).Invalidate();
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
             {
                 key.DeleteSubKeyTree(Version, false);
