@@ -4,6 +4,9 @@
 # The site is this folder: its web.config, bin/ (the root bin/), StructureMap.config, _layouts/ and _vti_bin/ (each part's Layouts/ and ISAPI/
 # folders, SharePoint's TEMPLATE\LAYOUTS and ISAPI). Both answer under every web of the farm, as in SharePoint:
 # http://127.0.0.1:8080/sites/demo/_layouts/WFHistoryViewer.aspx runs for the web /sites/demo.
+# Forms/ and SitePages/ hold SharePoint's own pages that carry the product's controls and web parts: a library's view
+# and edit form (<library>/Forms/AllItems.aspx, EditForm.aspx) and web part pages (SitePages/); they answer under every
+# library and web in the same way.
 # The farm is the file SHAREPOINT_FARM names; by default site/farm.xml, a copy of the stand-in's example farm.
 set -euo pipefail
 if [ -n "${SHAREPOINT_FARM:-}" ]; then export SHAREPOINT_FARM="$(realpath -m "$SHAREPOINT_FARM")"; fi
@@ -29,4 +32,4 @@ if [ -z "${SHAREPOINT_FARM:-}" ]; then
 fi
 # The logon stand-in (libadvapi32.so, built by build.sh into bin/), found from the shadow-copied assemblies too.
 export LD_LIBRARY_PATH="$PWD/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
-exec mono bin/WebHost.exe --port "${1:-8080}" --root . --shared _layouts,_vti_bin
+exec mono bin/WebHost.exe --port "${1:-8080}" --root . --shared _layouts,_vti_bin,Forms,SitePages

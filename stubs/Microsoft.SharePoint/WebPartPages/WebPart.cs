@@ -37,6 +37,8 @@ namespace Microsoft.SharePoint.WebPartPages
         protected override void RenderContents(HtmlTextWriter writer) { RenderWebPart(writer); }
         public virtual string LoadResource(string id) { return id; }
         public SPWeb Web { get { return WebControls.SPControl.GetContextWeb(Context); } }
+        // Read when the part renders its frame; Mono's WebPart leaves it unimplemented.
+        public override System.Web.UI.WebControls.ContentDirection Direction { get; set; }
     }
 
     public class WebPartPage : System.Web.UI.Page { }

@@ -15,13 +15,13 @@ namespace Enterprise.Tests.Markup
     {
         const string WebApplication = "7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90";
 
-        static string Farm(string path, string properties) => @"<Farm Id=""0f0e5b1c-8c3a-4c52-9d8e-6a2f4a1b7c01"">
+        static string Farm(string path, string properties, string lists = "") => @"<Farm Id=""0f0e5b1c-8c3a-4c52-9d8e-6a2f4a1b7c01"">
   <Properties>" + properties + @"</Properties>
   <WebApplication Id=""" + WebApplication + @""" Name=""SharePoint - 80"" Url=""http://localhost"" Path=""" + path + @""">
     <Site Id=""1c4d5e6f-7a8b-4c9d-8e0f-1a2b3c4d5e6f"" Url=""http://localhost""><Web Name="""" Title=""Root"" /></Site>
     <Site Id=""3c4d5e6f-7a8b-4c9d-8e0f-1a2b3c4d5e6f"" Url=""http://localhost/sites/demo"">
       <Web Name="""" Title=""Demo"">
-        <List Id=""11111111-2222-3333-4444-555555555555"" Title=""Expenses"" Url=""Expenses"" Template=""115"" />
+        <List Id=""11111111-2222-3333-4444-555555555555"" Title=""Expenses"" Url=""Expenses"" Template=""115"" />" + lists + @"
       </Web>
     </Site>
   </WebApplication>
@@ -35,12 +35,12 @@ namespace Enterprise.Tests.Markup
         }
 
         /// <summary>Runs the site over a farm whose web application's folder is a new directory, handed to the test.</summary>
-        static void WithSite(string properties, Action<SiteHost, string> test)
+        static void WithSite(string properties, Action<SiteHost, string> test, string lists = "")
         {
             string dir = Path.Combine(Path.GetTempPath(), "sppages-" + Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
             string farm = Path.Combine(dir, "farm.xml");
-            File.WriteAllText(farm, Farm(dir, properties));
+            File.WriteAllText(farm, Farm(dir, properties, lists));
             using (var host = SiteHost.SharePoint(farm))
                 test(host, dir);
             Directory.Delete(dir, true);
@@ -56,6 +56,27 @@ namespace Enterprise.Tests.Markup
                 Assert.Contains("window.opener.document.getElementById('SVdue').value = '" + DateTime.Today.ToString("yyyy-MM-dd") + "';", html);
                 Assert.DoesNotContain("getElementById('SVIDdue')", html);
             });
+        }
+
+        [Fact]
+        public void ProjectSummaryWebPartOnAWebPartPageShowsTheFirstProjectItem()
+        {
+            // The list with every field the web part's default columns and summary name.
+            string fields = "";
+            foreach (string name in "Description,Owner,Program Manager,Marketing Manager,Current Phase,TO Date,MP Date,RD Cost,Project Cost,Total Sales,Average ASP,Average GM,Net Present Value".Split(','))
+                fields += "<Field Name=\"" + name.Replace(" ", "") + "\" DisplayName=\"" + name + "\" Type=\"Text\" />";
+            string list = "<List Title=\"Project Summary\" Url=\"Lists/Project Summary\" Template=\"100\">" + fields
+                + "<Item Id=\"1\"><Value Name=\"Title\">Apollo</Value><Value Name=\"Owner\">Anna</Value><Value Name=\"ProjectCost\">1200</Value></Item>"
+                + "<Item Id=\"2\"><Value Name=\"Title\">Gemini</Value></Item></List>";
+            WithSite("", (host, dir) =>
+            {
+                string html = Text(host.Get("/sites/demo/SitePages/ProjectSummary.aspx"));
+                Assert.Contains("<td class='ms-formlabel'>Title</td><td class='ms-formbody'>Apollo</td>", html);
+                Assert.Contains("<td class='ms-formlabel'>Owner</td><td class='ms-formbody'>Anna</td>", html);
+                Assert.Contains("<td class='ms-formbody'  width=100 nowrap >1200</td>", html);
+                Assert.DoesNotContain("Gemini", html);
+                Assert.DoesNotContain("Error:", html);
+            }, list);
         }
 
         [Fact]
