@@ -4,8 +4,6 @@
 <head><title>Route document</title></head>
 <body>
 <form id="SVForm" method="post" runat="server">
-<p>Process name <input type="text" name="SVRouterProcessName"></p>
-<p>When done <select name="SVRouterProcessDispositionType"><option value="1">Do nothing</option><option value="2">Set approved</option></select></p>
 <p>Comments<br><textarea name="SVRouterProcessComments" rows="3" cols="60"></textarea></p>
 <table>
 <tr><td>Step</td><td><select name="SVRouterStepType0"><option value="1">Activity</option><option value="2">Approval</option><option value="3">Notification</option></select></td></tr>
