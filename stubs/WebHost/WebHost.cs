@@ -60,7 +60,7 @@ namespace WebHost
             byte[] body = new byte[0];
             if (request.HasEntityBody)
                 using (var buffer = new MemoryStream()) { request.InputStream.CopyTo(buffer); body = buffer.ToArray(); }
-            string path = request.Url.AbsolutePath;
+            string path = Uri.UnescapeDataString(request.Url.AbsolutePath);
             string query = request.Url.Query.TrimStart('?');
             string served = path;
             foreach (string folder in shared)

@@ -21,7 +21,7 @@ namespace Enterprise.Tests.Programs
         [Fact]
         public void TheQueuedJobLoadsByNameAndReachesTheWorkflowDatabase()
         {
-            const string Site = "http://localhost/sites/forms";
+            const string Site = "http://localhost/sites/approvals";
             using (ZenteVexConfiguration configuration = new ZenteVexConfiguration(
                 "<add key='SqlConnection' value='Server=127.0.0.1,1;Database=WF;Integrated Security=false;User ID=wf;Password=wf;Connect Timeout=1' />"
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />"))
@@ -29,7 +29,7 @@ namespace Enterprise.Tests.Programs
                 string farm = Path.Combine(configuration.Folder, "farm.xml");
                 File.WriteAllText(farm,
                     "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                    + "<Site Url='" + Site + "'><Web Name='' Title='Forms' /></Site></WebApplication></Farm>");
+                    + "<Site Url='" + Site + "'><Web Name='' Title='Approvals' /></Site></WebApplication></Farm>");
                 Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
 
                 string xml = "<?xml version='1.0' encoding='utf-16'?><AutoApproveExecutor xmlns:xsd='http://www.w3.org/2001/XMLSchema' xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'>"
