@@ -124,7 +124,7 @@ namespace WFAdminWeb.Models
             trace_logger.Entering();
             GraphPane g = mPane[0];
 
-            g.AxisFill.Type = FillType.None;
+            g.Chart.Fill.Type = FillType.None;
 
             string strTitle = string.Empty;
 
@@ -138,10 +138,10 @@ namespace WFAdminWeb.Models
             }
 
             strTitle = strTitle + "\nReport Period: " + m_oStartDate.ToShortDateString() + " - " + m_oEndDate.ToShortDateString();
-            g.Title = this.m_strChartTitle + strTitle;
-            g.FontSpec.IsItalic = true;
-            g.FontSpec.Size = 16;
-            g.FontSpec.Family = "Times";
+            g.Title.Text = this.m_strChartTitle + strTitle;
+            g.Title.FontSpec.IsItalic = true;
+            g.Title.FontSpec.Size = 16;
+            g.Title.FontSpec.Family = "Times";
 
             if (chartData == null)
             {
@@ -149,8 +149,8 @@ namespace WFAdminWeb.Models
             }
             if ("BAR".Equals(m_strChartType))
             {
-                g.YAxis.Title = m_strAxisLabels[1];
-                g.XAxis.Title = m_strAxisLabels[0];
+                g.YAxis.Title.Text = m_strAxisLabels[1];
+                g.XAxis.Title.Text = m_strAxisLabels[0];
 
                 //-- To get different colors.  Do not use with MULTIPLE BARS.
                 if (dimX == 1)
@@ -172,13 +172,13 @@ namespace WFAdminWeb.Models
                         curve.Bar.Fill = new Fill(colors[d], Color.White, colors[d], 90.0f);
                     }
                 }
-                g.YAxis.IsTicsBetweenLabels = true;
-                g.YAxis.TextLabels = m_strGroupLabels;
+                g.YAxis.MajorTic.IsBetweenLabels = true;
+                g.YAxis.Scale.TextLabels = m_strGroupLabels;
                 g.YAxis.Type = AxisType.Text;
-                g.BarType = BarType.Cluster;
-                g.BarBase = BarBase.Y;
+                g.BarSettings.Type = BarType.Cluster;
+                g.BarSettings.Base = BarBase.Y;
 
-                g.AxisFill = new Fill(Color.White, Color.FromArgb(255, 255, 166), 45);
+                g.Chart.Fill = new Fill(Color.White, Color.FromArgb(255, 255, 166), 45);
             }
             else
             {
