@@ -118,6 +118,21 @@ namespace Enterprise.Tests.AdminWeb
         }
 
         [Fact]
+        public void CommandCatalogueListsTheSvadmOperations()
+        {
+            HttpStatusCode status;
+            string all = site.Text("/Command/GetAll", out status);
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Contains(@"""operationID"": ""publishprocess""", all);
+            Assert.Contains(@"""operationID"": ""setconfig""", all);
+            // One operation by its key, whatever its case, as an array of one.
+            string one = site.Text("/Command/Get?commandKey=SetConfig", out status);
+            Assert.StartsWith(@"{""availableOperations"":[{""operationID"":""setconfig""", one);
+            Assert.Contains(@"""name"":""listtype""", one);
+            Assert.DoesNotContain("publishprocess", one);
+        }
+
+        [Fact]
         public void LicenceListNeedsTheDatabaseAndGivesItsConnectionError()
         {
             string text = site.Text("/License/GetAll", out HttpStatusCode status);
