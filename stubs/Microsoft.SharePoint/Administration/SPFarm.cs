@@ -369,7 +369,7 @@ namespace Microsoft.SharePoint.Administration
         internal override DateTime NextRun(DateTime now) { return Time; }
     }
 
-    /// <summary>A timer job. A job scheduled once runs its Execute when its time comes (at Update if the time has passed).</summary>
+    /// <summary>A timer job. A job scheduled once runs its Execute when its time comes (at Update if the time has passed); a failure is traced.</summary>
     public class SPJobDefinition : SPPersistedObject
     {
         Timer timer;
@@ -413,6 +413,8 @@ namespace Microsoft.SharePoint.Administration
             LastRunTime = DateTime.Now;
             Guid target = WebApplication != null ? WebApplication.Id : Guid.Empty;
             try { Execute(target); }
+            // The timer service records a failed run in the job's history; the scheduler and the timer thread go on.
+            catch (Exception e) { System.Diagnostics.Trace.TraceError("Timer job " + Name + " failed: " + e); }
             finally
             {
                 if (Schedule is SPOneTimeSchedule) { SPJobDefinitionCollection owner = Owner; if (owner != null) owner.Items.Remove(this); }

@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Linq;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Xunit;
+using ZenteVex.SVCore;
+
+namespace Enterprise.Tests.SharePoint008
+{
+    /// <summary>
+    /// The product's feature receivers as SharePoint calls them when a feature is activated: the web
+    /// application feature turns the site collection feature on in every site collection, records its
+    /// web.config changes and schedules the activation timer job; the site collection feature refuses
+    /// the central administration web application.
+    /// </summary>
+    [Collection("SharePoint farm")]
+    public class FeatureActivationTests : IDisposable
+    {
+        const string WebApplicationId = "5a1e0000-0000-4000-8000-0000000000f1";
+        readonly string folder = Path.Combine(Path.GetTempPath(), "spfeatures-" + Path.GetRandomFileName());
+
+        public FeatureActivationTests()
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "hive", "WorkflowRoot", "wwwRoot"));
+            string farm = Path.Combine(folder, "farm.xml");
+            File.WriteAllText(farm,
+                "<Farm><Properties><Property Key='RaltaFenConnectionString_" + WebApplicationId + "' Value='Data Source=127.0.0.1,1;Initial Catalog=ZenteVex' /></Properties>"
+                + "<FeatureDefinition Id='" + SVCoreUtility.WORKFLOWWEBAPPLICATIONFEATUREGUID + "' Name='RaltaFenParent' Scope='WebApplication' ReceiverAssembly='ZenteVex' ReceiverClass='ZenteVex.SharePoint.Features.RaltaFenParentFeatureEventReceiver' />"
+                + "<FeatureDefinition Id='" + SVCoreUtility.WORKFLOWSITECOLLECTIONFEATUREGUID + "' Name='RaltaFen' Scope='Site' ReceiverAssembly='ZenteVex' ReceiverClass='ZenteVex.SharePoint.Features.RaltaFenFeatureEventReceiver' />"
+                + "<WebApplication Id='" + WebApplicationId + "' Name='SharePoint - 80' Url='http://localhost' Path='" + Path.Combine(folder, "80") + "'>"
+                + "<Site Url='http://localhost/sites/features-a'><Web Name='' Title='A' /></Site>"
+                + "<Site Url='http://localhost/sites/features-b'><Web Name='' Title='B' /></Site></WebApplication>"
+                + "<WebApplication Id='5a1e0000-0000-4000-8000-0000000000f2' Name='SharePoint Central Administration v4' Url='http://localhost:2010' Path='" + Path.Combine(folder, "2010") + "'>"
+                + "<Properties><Property Key='IsAdministrationWebApplication' Value='true' /></Properties>"
+                + "<Site Url='http://localhost:2010'><Web Name='' Title='Central Administration' /></Site></WebApplication></Farm>");
+            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void WebApplicationFeatureTurnsOnTheSiteFeatureEverywhereAndSchedulesTheActivationJob()
+        {
+            SPWebApplication webApp = SPWebService.ContentService.WebApplications[new Guid(WebApplicationId)];
+
+            webApp.Features.Add(new Guid(SVCoreUtility.WORKFLOWWEBAPPLICATIONFEATUREGUID));
+
+            Guid siteFeature = new Guid(SVCoreUtility.WORKFLOWSITECOLLECTIONFEATUREGUID);
+            foreach (string url in new[] { "http://localhost/sites/features-a", "http://localhost/sites/features-b" })
+                using (SPSite site = new SPSite(url))
+                    Assert.NotNull(site.Features[siteFeature]);
+            Assert.Contains(webApp.WebConfigModifications, m => m.Path == "/configuration/SharePoint/SafeControls" && m.Value.Contains("Namespace=\"ZenteVex.SharePoint.WebPart\""));
+            SPJobDefinition job = webApp.JobDefinitions.Cast<SPJobDefinition>().Single();
+            Assert.Equal("Talberen Workflow Timer Job- Feature activation(SharePoint - 80)", job.Name);
+            Assert.IsType<SPOneTimeSchedule>(job.Schedule);
+            // The job runs ten seconds later; its work is ActivationTimerJobTests'.
+            job.Delete();
+        }
+
+        [Fact]
+        public void SiteFeatureIsRefusedInCentralAdministration()
+        {
+            Guid siteFeature = new Guid(SVCoreUtility.WORKFLOWSITECOLLECTIONFEATUREGUID);
+            using (SPSite site = new SPSite("http://localhost:2010"))
+            {
+                Exception refused = Assert.ThrowsAny<Exception>(() => site.Features.Add(siteFeature));
+                Assert.Contains("Central Administration", refused.Message);
+                Assert.Null(site.Features[siteFeature]);
+            }
+        }
+    }
+}
