@@ -36,6 +36,8 @@ namespace Microsoft.SharePoint
             l.Fields.AddBuiltIns();
             l.rootFolder = new SPFolder(web, l, null, url);
             l.Views = new SPViewCollection(l);
+            // A new list comes with its default view, as SharePoint's list templates make it.
+            l.Views.Add(lib ? "All Documents" : "All Items", null, null, 100, true, true);
             l.EventReceivers = new SPEventReceiverDefinitionCollection();
             l.Created = DateTime.Now;
             return l;
