@@ -285,6 +285,7 @@ namespace Microsoft.SharePoint
             foreach (XElement e in x.Elements("EventReceiver"))
             {
                 SPEventReceiverDefinition d = l.EventReceivers.Add();
+                l.EventReceivers.Items.Add(d);
                 d.Type = (SPEventReceiverType)Enum.Parse(typeof(SPEventReceiverType), (string)e.Attribute("Type"));
                 d.Assembly = (string)e.Attribute("Assembly"); d.Class = (string)e.Attribute("Class"); d.Data = (string)e.Attribute("Data");
             }

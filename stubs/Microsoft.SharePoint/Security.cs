@@ -96,7 +96,10 @@ namespace Microsoft.SharePoint
         internal SPUser FindByLogin(string login)
         {
             if (string.Equals(login, SPUser.SystemLogin, StringComparison.OrdinalIgnoreCase)) return SPUser.System(web);
-            return users.FirstOrDefault(u => string.Equals(u.LoginName, login, StringComparison.OrdinalIgnoreCase));
+            SPUser found = users.FirstOrDefault(u => string.Equals(u.LoginName, login, StringComparison.OrdinalIgnoreCase));
+            // An identity claim (i:0#.w|DEMO\user) names the user of the login it encodes, as on a claims web application.
+            if (found == null && Administration.Claims.SPClaimProviderManager.IsEncodedClaim(login)) found = FindByLogin(login.Substring(login.IndexOf('|') + 1));
+            return found;
         }
         public int Count { get { return users.Count; } }
         public SPUser this[int index] { get { return users[index]; } }
