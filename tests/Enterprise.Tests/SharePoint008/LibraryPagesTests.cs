@@ -35,7 +35,8 @@ namespace Enterprise.Tests.SharePoint008
                 + "<Site Url='http://localhost/sites/library-source'><Web Name='' Title='Source'>"
                 + "<List Title='Policies' Url='Policies' Template='101' Id='5a1e0000-0000-4000-8000-0000000000a2'>" + Department + "</List></Web></Site>"
                 + "<Site Url='http://localhost/sites/library-target'><Web Name='' Title='Target'>"
-                + "<List Title='Imported' Url='Imported' Template='101' Id='5a1e0000-0000-4000-8000-0000000000a3'>" + Department + "</List></Web></Site>"
+                + "<List Title='Imported' Url='Imported' Template='101' Id='5a1e0000-0000-4000-8000-0000000000a3'>" + Department
+                + "<Item Id='4' UniqueId='5a1e0000-0000-4000-8000-0000000000a4'><File Name='terms.txt'>dGVybXM=</File></Item></List></Web></Site>"
                 + "</WebApplication></Farm>");
             Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
         }
@@ -115,6 +116,19 @@ namespace Enterprise.Tests.SharePoint008
             {
                 SPFolderCollection folders = web.Lists["Imported"].RootFolder.SubFolders;
                 Assert.Equal(new[] { "Contracts" }, folders.Cast<SPFolder>().Select(f => f.Name).Where(n => n != "Forms").ToArray());
+            }
+        }
+
+        [Fact]
+        public void LaunchByGuidsOpensTheDocumentOrItsProperties()
+        {
+            const string Page = "/sites/library-target/_layouts/launch_file_guids.zentevex.aspx?ListGuid=5a1e0000-0000-4000-8000-0000000000a3&ItemGuid=5a1e0000-0000-4000-8000-0000000000a4";
+            using (SiteHost host = SiteHost.SharePoint(farm))
+            {
+                using (HttpWebResponse document = host.Get(Page))
+                    Assert.Equal("/sites/library-target/Imported/terms.txt", document.Headers["Location"]);
+                using (HttpWebResponse properties = host.Get(Page + "&Display=Properties"))
+                    Assert.Equal("/sites/library-target/Imported/Forms/DispForm.aspx?ID=4", properties.Headers["Location"]);
             }
         }
     }
