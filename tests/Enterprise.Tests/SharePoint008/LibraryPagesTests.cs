@@ -34,9 +34,9 @@ namespace Enterprise.Tests.SharePoint008
                 "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000a1' Name='SharePoint - 80' Url='http://localhost' Path='" + folder + "'>"
                 + "<Site Url='http://localhost/sites/library-source'><Web Name='' Title='Source'>"
                 + "<List Title='Policies' Url='Policies' Template='101' Id='5a1e0000-0000-4000-8000-0000000000a2'>" + Department + "</List></Web></Site>"
-                + "<Site Url='http://localhost/sites/library-target'><Web Name='' Title='Target'>"
+                + "<Site Url='http://localhost/sites/library-target'><Web Name='' Title='Target'><User Id='3' LoginName='DEMO\\anna' Name='Anna' />"
                 + "<List Title='Imported' Url='Imported' Template='101' Id='5a1e0000-0000-4000-8000-0000000000a3'>" + Department
-                + "<Item Id='4' UniqueId='5a1e0000-0000-4000-8000-0000000000a4'><File Name='terms.txt'>dGVybXM=</File></Item></List></Web></Site>"
+                + "<Item Id='4' UniqueId='5a1e0000-0000-4000-8000-0000000000a4'><File Name='terms.txt' CheckedOutBy='3'>dGVybXM=</File></Item></List></Web></Site>"
                 + "</WebApplication></Farm>");
             Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
         }
@@ -130,6 +130,17 @@ namespace Enterprise.Tests.SharePoint008
                 using (HttpWebResponse properties = host.Get(Page + "&Display=Properties"))
                     Assert.Equal("/sites/library-target/Imported/Forms/DispForm.aspx?ID=4", properties.Headers["Location"]);
             }
+        }
+
+        [Fact]
+        public void EditFormAfterAnUploadChecksTheDocumentInAndGoesBack()
+        {
+            using (SiteHost host = SiteHost.SharePoint(farm))
+            using (HttpWebResponse response = host.Get("/sites/library-target/Imported/Forms/EditForm.aspx?Mode=Upload&RootFolder=/sites/library-target/Imported&ID=4&Source=/sites/library-target/Imported"))
+                Assert.Equal("/sites/library-target/Imported", response.Headers["Location"]);
+
+            using (SPWeb web = SavedWeb("http://localhost/sites/library-target"))
+                Assert.Null(web.Lists["Imported"].RootFolder.Files["terms.txt"].CheckedOutBy);
         }
     }
 }
