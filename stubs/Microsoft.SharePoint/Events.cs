@@ -21,7 +21,7 @@ namespace Microsoft.SharePoint
     public class SPEventReceiverBase
     {
         [ThreadStatic] static int disabled;
-        internal static bool FiringEnabled { get { return disabled == 0; } }
+        internal static bool FiringEnabled { get { return disabled == 0; } set { disabled = value ? 0 : 1; } }
         protected void DisableEventFiring() { disabled = 1; }
         protected void EnableEventFiring() { disabled = 0; }
         protected bool EventFiringEnabled { get { return disabled == 0; } set { disabled = value ? 0 : 1; } }

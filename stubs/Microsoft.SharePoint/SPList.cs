@@ -170,6 +170,11 @@ namespace Microsoft.SharePoint
                     // After-events run apart from the change, as SharePoint runs them: a failing receiver is logged, the change stands.
                     System.Diagnostics.Trace.TraceError("Event receiver " + d.Class + " failed on " + type + ": " + e);
                 }
+                finally
+                {
+                    // ... and on a thread of their own: firing that the receiver turned off is not left off for the caller.
+                    if ((int)type >= 10000) SPEventReceiverBase.FiringEnabled = true;
+                }
                 if (p.Cancel) throw new SPException(string.IsNullOrEmpty(p.ErrorMessage) ? "The operation was cancelled by an event receiver." : p.ErrorMessage);
             }
         }

@@ -29,7 +29,7 @@ namespace Enterprise.Tests.SharePoint008
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
             string farm = Path.Combine(configuration.Folder, "farm.xml");
             File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
+                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c7' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
                 + "<Site Url='" + Site + "'><Web Name='' Title='Documents'>"
                 + "<List Title='Contracts' Url='Contracts' Template='101'>"
                 + "<EventReceiver Type='ItemAdded' Assembly='ZenteVex' Class='ZenteVex.SharePoint.Impl.DocumentLibraryListener' /></List>"
