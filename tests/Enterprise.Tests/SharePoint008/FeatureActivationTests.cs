@@ -3,29 +3,37 @@ using System.IO;
 using System.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.Win32;
 using Xunit;
+using Enterprise.Tests.Core008;
 using ZenteVex.SVCore;
 
 namespace Enterprise.Tests.SharePoint008
 {
     /// <summary>
-    /// The product's feature receivers as SharePoint calls them when a feature is activated: the web
-    /// application feature turns the site collection feature on in every site collection, records its
-    /// web.config changes and schedules the activation timer job; the site collection feature refuses
-    /// the central administration web application.
+    /// The product's feature receivers as SharePoint calls them when a feature is installed or activated:
+    /// installing the web application feature registers the list features and runs the installation
+    /// timer job on the default web application; activating it turns the site collection feature on in
+    /// every site collection, records its web.config changes and schedules the activation timer job; the
+    /// site collection feature refuses the central administration web application.
     /// </summary>
     [Collection("SharePoint farm")]
     public class FeatureActivationTests : IDisposable
     {
         const string WebApplicationId = "5a1e0000-0000-4000-8000-0000000000f1";
-        readonly string folder = Path.Combine(Path.GetTempPath(), "spfeatures-" + Path.GetRandomFileName());
+        readonly ZenteVexConfiguration configuration;
+        readonly string folder;
 
         public FeatureActivationTests()
         {
+            configuration = new ZenteVexConfiguration(
+                "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
+            folder = configuration.Folder;
             Directory.CreateDirectory(Path.Combine(folder, "hive", "WorkflowRoot", "wwwRoot"));
             string farm = Path.Combine(folder, "farm.xml");
             File.WriteAllText(farm,
-                "<Farm><Properties><Property Key='RaltaFenConnectionString_" + WebApplicationId + "' Value='Data Source=127.0.0.1,1;Initial Catalog=ZenteVex' /></Properties>"
+                "<Farm><Properties><Property Key='RaltaFenConnectionString_" + WebApplicationId + "' Value='Data Source=127.0.0.1,1;Initial Catalog=ZenteVex' />"
+                + "<Property Key='RaltaFenID' Value='" + WebApplicationId + "' /></Properties>"
                 + "<FeatureDefinition Id='" + SVCoreUtility.WORKFLOWWEBAPPLICATIONFEATUREGUID + "' Name='RaltaFenParent' Scope='WebApplication' ReceiverAssembly='ZenteVex' ReceiverClass='ZenteVex.SharePoint.Features.RaltaFenParentFeatureEventReceiver' />"
                 + "<FeatureDefinition Id='" + SVCoreUtility.WORKFLOWSITECOLLECTIONFEATUREGUID + "' Name='RaltaFen' Scope='Site' ReceiverAssembly='ZenteVex' ReceiverClass='ZenteVex.SharePoint.Features.RaltaFenFeatureEventReceiver' />"
                 + "<WebApplication Id='" + WebApplicationId + "' Name='SharePoint - 80' Url='http://localhost' Path='" + Path.Combine(folder, "80") + "'>"
@@ -39,7 +47,7 @@ namespace Enterprise.Tests.SharePoint008
 
         public void Dispose()
         {
-            Directory.Delete(folder, true);
+            configuration.Dispose();
         }
 
         [Fact]
@@ -71,6 +79,38 @@ namespace Enterprise.Tests.SharePoint008
                 Assert.Contains("Central Administration", refused.Message);
                 Assert.Null(site.Features[siteFeature]);
             }
+        }
+
+        [Fact]
+        public void InstallingTheFeatureRegistersTheListFeaturesAndPutsTheLoggingFilesInPlace()
+        {
+            // The feature's manifest in the hive, and the hive's logging files and folders, as the solution deploys them.
+            string hive = Path.Combine(folder, "hive");
+            Directory.CreateDirectory(Path.Combine(hive, "TEMPLATE", "FEATURES", "RaltaFenParent"));
+            File.WriteAllText(Path.Combine(hive, "TEMPLATE", "FEATURES", "RaltaFenParent", "Feature.xml"),
+                "<Feature Id='" + SVCoreUtility.WORKFLOWWEBAPPLICATIONFEATUREGUID + "' Scope='WebApplication' ReceiverAssembly='ZenteVex' ReceiverClass='ZenteVex.SharePoint.Features.RaltaFenParentFeatureEventReceiver' />");
+            Directory.CreateDirectory(Path.Combine(hive, "WorkflowRoot", "NlogFiles"));
+            foreach (string name in new[] { "OWSTIMER.exe.nlog", "web.nlog", "w3wp.exe.nlog" })
+                File.WriteAllText(Path.Combine(hive, "WorkflowRoot", "NlogFiles", name), "<nlog />");
+            foreach (string dir in new[] { "BIN", "ISAPI", Path.Combine("TEMPLATE", "LAYOUTS"), "inetsrv" })
+                Directory.CreateDirectory(Path.Combine(hive, dir));
+            using (RegistryKey iis = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\InetStp"))
+                iis.SetValue("InstallPath", Path.Combine(hive, "inetsrv"));
+            try
+            {
+                SPFarm.Local.FeatureDefinitions.Add("RaltaFenParent\\Feature.xml", new Guid(SVCoreUtility.WORKFLOWWEBAPPLICATIONFEATUREGUID), true);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\InetStp", false);
+            }
+
+            foreach (string feature in new[] { SVCoreUtility.PROCESSCONTROLLEDFORMLISTFEATUREGUID, SVCoreUtility.PROCESSCONTROLLEDDOCUMENTLIBRARYFEATUREGUID,
+                SVCoreUtility.PROCESSSTATUSLISTFEATUREGUID, SVCoreUtility.ASSIGNMENTSTATUSLISTFEATUREGUID })
+                Assert.NotNull(SPFarm.Local.FeatureDefinitions[new Guid(feature)]);
+            foreach (string copy in new[] { Path.Combine("BIN", "OWSTIMER.exe.nlog"), Path.Combine("ISAPI", "web.nlog"),
+                Path.Combine("TEMPLATE", "LAYOUTS", "web.nlog"), Path.Combine("TEMPLATE", "LAYOUTS", "w3wp.exe.nlog"), Path.Combine("inetsrv", "w3wp.exe.nlog") })
+                Assert.True(File.Exists(Path.Combine(hive, copy)), copy);
         }
     }
 }
