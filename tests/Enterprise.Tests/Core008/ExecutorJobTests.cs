@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Linq;
+using Microsoft.SharePoint;
+using Xunit;
+using ZenteVex.Service;
+using ZenteVex.SVCore;
+
+namespace Enterprise.Tests.Core008
+{
+    /// <summary>
+    /// Jobs that svservice runs which do their work on SharePoint and the machine before they reach
+    /// the workflow database (nothing listens there) to complete the waiting task.
+    /// </summary>
+    [Collection("SharePoint farm")]
+    public class ExecutorJobTests : IDisposable
+    {
+        const string Host = "http://localhost", Web = "/sites/executors", ListId = "5a1e0000-0000-4000-8000-000000000031";
+        readonly ZenteVexConfiguration configuration;
+
+        public ExecutorJobTests()
+        {
+            configuration = new ZenteVexConfiguration(
+                "<add key='SqlConnection' value='Server=127.0.0.1,1;Database=WF;Integrated Security=false;User ID=wf;Password=wf;Connect Timeout=1' />"
+                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
+            string farm = Path.Combine(configuration.Folder, "farm.xml");
+            File.WriteAllText(farm,
+                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
+                + "<Site Id='5a1e0000-0000-4000-8000-000000000030' Url='" + Host + Web + "'><Web Id='5a1e0000-0000-4000-8000-000000000032' Name='' Title='Executors'>"
+                + "<User Id='7' LoginName='DEMO\\ann' Name='Ann' Email='ann@localhost' />"
+                + "<List Title='Jobs' Url='Lists/Jobs' Template='100' Id='" + ListId + "'><Field Name='Output' Type='Note' /><Field Name='ExitCode' Type='Text' /></List>"
+                + "</Web></Site></WebApplication></Farm>");
+            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+            using (SPSite site = new SPSite(Host + Web))
+            using (SPWeb web = site.OpenWeb())
+                web.Lists["Jobs"].Items.Add().Update();
+        }
+
+        public void Dispose()
+        {
+            configuration.Dispose();
+        }
+
+        static ServiceExecutorReturn Run(IServiceExecutor theExecutor)
+        {
+            return theExecutor.Execute(new ServiceExecutorConfig(1, null, null,
+                GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(), new SVConfigurationContext(Host + Web)));
+        }
+
+        static object Column(string theName)
+        {
+            using (SPSite site = new SPSite(Host + Web))
+            using (SPWeb web = site.OpenWeb())
+                return web.Lists["Jobs"].GetItemById(1)[theName];
+        }
+
+        static void AssertReachedTheWorkflowDatabase(ServiceExecutorReturn theResult)
+        {
+            Assert.Equal(ServiceExecutorReturnResult.Error, theResult.Type);
+            Assert.True(theResult.Error.Contains("SqlException"), theResult.Error);
+        }
+
+        [Fact]
+        public void CommandLineOutputAndExitCodeGoToTheItem()
+        {
+            string script = Path.Combine(configuration.Folder, "job.sh");
+            File.WriteAllText(script, "echo done $1\nexit 3\n");
+            CommandLineExecutor executor = new CommandLineExecutor
+            {
+                HostName = Host, RelativeUrl = Web, ListName = "Jobs", ListId = ListId, ItemId = 1, ProcessId = 3, Tag = 2,
+                Arguments = "command=/bin/sh,arguments=" + script + " well,outputcolumn=Output,exitcodecolumn=ExitCode"
+            };
+
+            AssertReachedTheWorkflowDatabase(Run(executor));
+            Assert.Equal("done well", ((string)Column("Output")).Trim());
+            Assert.Equal("3", Column("ExitCode").ToString());
+        }
+
+        [Fact]
+        public void CommandLineWithoutACommandFailsBeforeRunningAnything()
+        {
+            CommandLineExecutor executor = new CommandLineExecutor
+            {
+                HostName = Host, RelativeUrl = Web, ListName = "Jobs", ListId = ListId, ItemId = 1, Arguments = "outputcolumn=Output"
+            };
+
+            ServiceExecutorReturn result = Run(executor);
+            Assert.Equal(ServiceExecutorReturnResult.Error, result.Type);
+            Assert.StartsWith("System.Exception: Missing command", result.Error);
+            Assert.Null(Column("Output"));
+        }
+
+        [Fact]
+        public void PowershellFailureTextIsWhatTheItemGets()
+        {
+            // No PowerShell engine here: the script's failure is reported in the output column and the job goes on.
+            PowershellExecutor executor = new PowershellExecutor
+            {
+                HostName = Host, RelativeUrl = Web, ListName = "Jobs", ListId = ListId, ItemId = 1, ProcessId = 3, Tag = 2,
+                Arguments = "command=Get-Date,arguments=-Format yyyy,outputcolumn=Output"
+            };
+
+            AssertReachedTheWorkflowDatabase(Run(executor));
+            Assert.Contains("Get-Date -Format yyyy", (string)Column("Output"));
+        }
+
+        [Fact]
+        public void NewSiteGetsItsOwnPermissionsForTheNamedUsers()
+        {
+            CreateSharePointSiteExecutor executor = new CreateSharePointSiteExecutor
+            {
+                HostName = Host, RelativeUrl = Web, ListId = ListId, ProcessId = 3, Tag = 2,
+                SiteCollectionUrl = Host + Web, Path = "bids", Title = "Bids", Description = "Bid team", Template = "STS#0",
+                LoginNames = new[] { "DEMO\\ann", "", "DEMO\\ann" }, Permissions = new[] { "Contribute", "Read", "Read" }
+            };
+
+            AssertReachedTheWorkflowDatabase(Run(executor));
+            using (SPSite site = new SPSite(Host + Web))
+            using (SPWeb web = site.OpenWeb("bids"))
+            {
+                Assert.Equal("Bids", web.Title);
+                Assert.True(web.HasUniqueRoleAssignments);
+                SPRoleAssignment ann = web.RoleAssignments.Cast<SPRoleAssignment>().Single(a => a.Member.ID == 7);
+                Assert.Equal(new[] { "Contribute", "Read" }, ann.RoleDefinitionBindings.Cast<SPRoleDefinition>().Select(r => r.Name).OrderBy(n => n).ToArray());
+            }
+        }
+    }
+}
