@@ -65,7 +65,7 @@ namespace Microsoft.SharePoint
         public SPFileSystemObjectType FileSystemObjectType { get; internal set; }
         public SPList ParentList { get { return list; } }
         public SPWeb Web { get { return list.ParentWeb; } }
-        /// <summary>The item as a z:row element, its field values as ows_ attributes.</summary>
+        /// <summary>The item as a z:row element (declaring its z prefix), its field values as ows_ attributes.</summary>
         public string Xml
         {
             get
@@ -76,7 +76,7 @@ namespace Microsoft.SharePoint
                     object v = Caml.Value(this, f.InternalName);
                     if (v != null) x.Add(new System.Xml.Linq.XAttribute("ows_" + f.InternalName, SPField.ValueToString(v)));
                 }
-                return x.ToString().Replace("<row", "<z:row");
+                return x.ToString().Replace("<row", "<z:row xmlns:z=\"#RowsetSchema\"");
             }
         }
         public SPListItemCollection ListItems { get { return list.Items; } }

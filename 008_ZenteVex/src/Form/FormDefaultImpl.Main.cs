@@ -364,6 +364,8 @@ namespace ZenteVex.Form
 			XmlDocument document = theDataConnectionNode.OwnerDocument;
 			XmlNamespaceManager manager = FormUtility.LoadXmlNamespace(document);
 			manager.AddNamespace("xd", "http://schemas.microsoft.com/office/infopath/2003");
+			manager.AddNamespace("dfs", "http://schemas.microsoft.com/office/infopath/2003/dataFormSolution");
+			manager.AddNamespace("d", "http://schemas.microsoft.com/office/infopath/2009/WSSList/dataFields");
 			theDataObject.Retrieve(document, theDataConnectionNode, manager, GetGlobalConfiguration());
 		}
 
