@@ -57,7 +57,7 @@ namespace Enterprise.Tests.Core008
         static void AssertReachedTheWorkflowDatabase(ServiceExecutorReturn theResult)
         {
             Assert.Equal(ServiceExecutorReturnResult.Error, theResult.Type);
-            Assert.True(theResult.Error.Contains("SqlException"), theResult.Error);
+            Assert.Contains("System.Data.SqlClient.SqlConnection.Open", theResult.Error);
         }
 
         [Fact]

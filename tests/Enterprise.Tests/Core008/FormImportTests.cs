@@ -55,8 +55,9 @@ namespace Enterprise.Tests.Core008
             IFormProcessor processor = (IFormProcessor)InstanceFactory.GetInstance().GetClassInstance(typeof(IFormProcessor));
             Exception failure = Assert.ThrowsAny<Exception>(() => processor.Process(xsn, publicFolder, true, solution, new SVConfigurationContext(Site), null));
 
-            // Expanded, then stopped at the form's settings in the workflow database: the cache is left empty for the next try.
-            Assert.IsType<SqlException>(failure);
+            // Expanded, then stopped at the form's settings in the workflow database (its connection is refused, or left
+            // unnamed where an earlier lookup in this process read the settings without one): the cache is left empty for the next try.
+            Assert.True(failure is SqlException || failure.Message == "The ConnectionString property has not been initialized.", failure.ToString());
             Assert.Empty(Directory.GetFileSystemEntries(cache));
         }
     }
