@@ -209,7 +209,8 @@ namespace Microsoft.SharePoint
         internal SPListItemCollection(SPList list, List<SPListItem> items) { this.list = list; this.items = items; }
         public override int Count { get { return items.Count; } }
         public SPList List { get { return list; } }
-        public string Xml { get { return "<rs:data ItemCount=\"" + items.Count + "\">" + string.Concat(items.Select(i => i.Xml)) + "</rs:data>"; } }
+        /// <summary>The items as the rows of a rowset document.</summary>
+        public string Xml { get { return "<xml xmlns:rs=\"urn:schemas-microsoft-com:rowset\" xmlns:z=\"#RowsetSchema\"><rs:data ItemCount=\"" + items.Count + "\">" + string.Concat(items.Select(i => i.Xml)) + "</rs:data></xml>"; } }
         public SPListItem this[int index] { get { return items[index]; } }
         public SPListItem this[Guid uniqueId] { get { return items.First(i => i.UniqueId == uniqueId); } }
         public SPListItem GetItemById(int id) { SPListItem i = items.FirstOrDefault(x => x.ID == id); if (i == null) throw new ArgumentException("Item does not exist."); return i; }

@@ -28,7 +28,7 @@ namespace Enterprise.Tests.Core008
                 "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
                 + "<Site Id='5a1e0000-0000-4000-8000-000000000030' Url='" + Host + Web + "'><Web Id='5a1e0000-0000-4000-8000-000000000032' Name='' Title='Executors'>"
                 + "<User Id='7' LoginName='DEMO\\ann' Name='Ann' Email='ann@localhost' />"
-                + "<List Title='Jobs' Url='Lists/Jobs' Template='100' Id='" + ListId + "'><Field Name='Output' Type='Note' /><Field Name='ExitCode' Type='Text' /></List>"
+                + "<List Title='Jobs' Url='Lists/Jobs' Template='100' Id='" + ListId + "'><Field Name='Output' Type='Note' /><Field Name='ExitCode' Type='Text' /><Field Name='Due' Type='DateTime' /></List>"
                 + "</Web></Site></WebApplication></Farm>");
             Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
             using (SPSite site = new SPSite(Host + Web))
@@ -102,6 +102,23 @@ namespace Enterprise.Tests.Core008
 
             AssertReachedTheWorkflowDatabase(Run(executor));
             Assert.Contains("Get-Date -Format yyyy", (string)Column("Output"));
+        }
+
+        [Fact]
+        public void ReportOfTheQueriedItemsIsQueuedForMailing()
+        {
+            FormReportExecutor executor = new FormReportExecutor
+            {
+                SiteId = "5a1e0000-0000-4000-8000-000000000030", WebId = "5a1e0000-0000-4000-8000-000000000032", ListId = ListId, Interval = "7",
+                Query = "<Where><Geq><FieldRef Name='Due' /><Value Type='DateTime'>$Date(-7)</Value></Geq></Where>",
+                Xsl = "<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform' xmlns:z='#RowsetSchema'>"
+                    + "<xsl:template match='/'><ul><xsl:for-each select='//z:row'><li><xsl:value-of select='@ows_Title' /></li></xsl:for-each></ul></xsl:template></xsl:stylesheet>",
+                Subject = "Weekly", Recipient = "ann@localhost"
+            };
+
+            // The items are read and the report made; queuing its mail reaches the workflow database.
+            Exception failure = Assert.ThrowsAny<Exception>(() => Run(executor));
+            Assert.Contains("System.Data.SqlClient.SqlConnection.Open", failure.ToString());
         }
 
         [Fact]
