@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Microsoft.SharePoint;
 using Xunit;
 using ZenteVex.Service;
@@ -29,6 +30,8 @@ namespace Enterprise.Tests.Core008
                 + "<Site Id='5a1e0000-0000-4000-8000-000000000030' Url='" + Host + Web + "'><Web Id='5a1e0000-0000-4000-8000-000000000032' Name='' Title='Executors'>"
                 + "<User Id='7' LoginName='DEMO\\ann' Name='Ann' Email='ann@localhost' />"
                 + "<List Title='Jobs' Url='Lists/Jobs' Template='100' Id='" + ListId + "'><Field Name='Output' Type='Note' /><Field Name='ExitCode' Type='Text' /><Field Name='Due' Type='DateTime' /></List>"
+                + "<List Title='Drafts' Url='Drafts' Template='101' Id='5a1e0000-0000-4000-8000-000000000033'><Field Name='Status' Type='Text' /></List>"
+                + "<List Title='Archive' Url='Archive' Template='101' Id='5a1e0000-0000-4000-8000-000000000034'><Field Name='Status' Type='Text' /></List>"
                 + "</Web></Site></WebApplication></Farm>");
             Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
             using (SPSite site = new SPSite(Host + Web))
@@ -119,6 +122,36 @@ namespace Enterprise.Tests.Core008
             // The items are read and the report made; queuing its mail reaches the workflow database.
             Exception failure = Assert.ThrowsAny<Exception>(() => Run(executor));
             Assert.Contains("System.Data.SqlClient.SqlConnection.Open", failure.ToString());
+        }
+
+        [Fact]
+        public void FolderFilesAreClonedWithTheirColumns()
+        {
+            using (SPSite site = new SPSite(Host + Web))
+            using (SPWeb web = site.OpenWeb())
+            {
+                foreach (string name in new[] { "a.txt", "b.txt" })
+                {
+                    SPListItem item = web.Lists["Drafts"].RootFolder.Files.Add(name, Encoding.ASCII.GetBytes("text of " + name)).Item;
+                    item["Status"] = "Final " + name;
+                    item.Update();
+                }
+            }
+            CloneFilesExecutor executor = new CloneFilesExecutor
+            {
+                HostName = Host, RelativeUrl = Web, ProcessId = 3, Tag = 2, ListId = ListId,
+                SourceFolder = Host + Web + "/Drafts", DestinationFolder = Host + Web + "/Archive"
+            };
+
+            AssertReachedTheWorkflowDatabase(Run(executor));
+            using (SPSite site = new SPSite(Host + Web))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPFile copy = web.GetFile(Host + Web + "/Archive/b.txt");
+                Assert.Equal("text of b.txt", Encoding.ASCII.GetString(copy.OpenBinary()));
+                Assert.Equal("Final b.txt", copy.Item["Status"]);
+                Assert.Equal(2, web.Lists["Archive"].RootFolder.Files.Count);
+            }
         }
 
         [Fact]
