@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Xml.Serialization;
 using Microsoft.SharePoint;
 using Xunit;
 using ZenteVex.Service;
@@ -152,6 +153,44 @@ namespace Enterprise.Tests.Core008
                 Assert.Equal("Final b.txt", copy.Item["Status"]);
                 Assert.Equal(2, web.Lists["Archive"].RootFolder.Files.Count);
             }
+        }
+
+        [Fact]
+        public void ConvertedDocumentIsAwaitedThenFiledWithTheOriginalsColumns()
+        {
+            using (SPSite site = new SPSite(Host + Web))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPListItem original = web.Lists["Drafts"].RootFolder.Files.Add("offer.doc", Encoding.ASCII.GetBytes("offer")).Item;
+                original["Status"] = "Signed";
+                original.Update();
+            }
+            string source = Path.Combine(configuration.Folder, "offer.doc"), converted = Path.Combine(configuration.Folder, "offer.pdf");
+            File.WriteAllText(source, "offer");
+            // The row the copy-document plug-in queues for the outside converter's result.
+            string xml = "<?xml version='1.0' encoding='utf-16'?><ConvertDocExecutor xmlns:xsd='http://www.w3.org/2001/XMLSchema' xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'>"
+                + "<HostName>" + Host + "</HostName><ListId>5a1e0000-0000-4000-8000-000000000033</ListId><ListName>Drafts</ListName><RelativeUrl>" + Web + "</RelativeUrl>"
+                + "<DestSite>" + Host + Web + "</DestSite><DestFolder>Archive</DestFolder><ItemId>1</ItemId><ProcessId>3</ProcessId><ConvertTo>DefaultConv</ConvertTo>"
+                + "<SourceFile>" + source + "</SourceFile><DestFile>" + converted + "</DestFile></ConvertDocExecutor>";
+            IServiceExecutor executor = (IServiceExecutor)new XmlSerializer(typeof(ConvertDocExecutor)).Deserialize(new StringReader(xml));
+
+            // Not converted yet: asked again a minute later.
+            ServiceExecutorReturn waiting = Run(executor);
+            Assert.Equal(ServiceExecutorReturnResult.Reschedule, waiting.Type);
+
+            File.WriteAllText(converted, "converted offer");
+            Assert.Equal(ServiceExecutorReturnResult.OK, Run(executor).Type);
+            Assert.False(File.Exists(source) || File.Exists(converted));
+            using (SPSite site = new SPSite(Host + Web))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPFile filed = web.GetFile(Host + Web + "/Archive/offer.pdf");
+                Assert.Equal("converted offer", Encoding.ASCII.GetString(filed.OpenBinary()));
+                Assert.Equal("Signed", filed.Item["Status"]);
+            }
+
+            // Neither the document nor its conversion: the job fails.
+            Assert.Equal(ServiceExecutorReturnResult.Error, Run(executor).Type);
         }
 
         [Fact]
