@@ -114,12 +114,13 @@ namespace ZenteVex.Service
 									// back.
 									String theTempDirectory = Path.GetTempPath() + Guid.NewGuid().ToString();
 									String theTempURL = theTempDirectory + "\\" + Guid.NewGuid().ToString();
+									Directory.CreateDirectory(theTempDirectory);
 									SVUtility.WriteFileBinary(theTempURL, theDataCopy);
 
 									String theTempFileName = Guid.NewGuid().ToString() + ".cab";
 									SVUtility.MakeCab(theTempDirectory, theTempFileName);
 
-									theDataCopy = SVUtility.ReadFileBinary(theTempDirectory + "\\" + theTempFileName);
+									theDataCopy = SVUtility.ReadFileBinary(theTempDirectory + "\\CAB\\" + theTempFileName);
 									Directory.Delete(theTempDirectory, true);
 								}
 								// The hash sent with the upload is still that of the uncompressed

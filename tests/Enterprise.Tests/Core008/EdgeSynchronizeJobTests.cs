@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using System.Xml.Serialization;
+using Microsoft.SharePoint;
+using Xunit;
+using ZenteVex.Service;
+using ZenteVex.SVCore;
+
+namespace Enterprise.Tests.Core008
+{
+    /// <summary>
+    /// The "edgesynchronize" row that a document change queues, run as svservice runs it: the
+    /// document goes to the edge server (here a SOAP endpoint on this machine) named by the edge
+    /// rules file, first by its hash, then, as the edge server holds no copy, packed in a cabinet.
+    /// </summary>
+    [Collection("SharePoint farm")]
+    public class EdgeSynchronizeJobTests : IDisposable
+    {
+        const string Site = "http://localhost/sites/edgesync", LibraryId = "5a1e0000-0000-4000-8000-000000000081";
+        readonly ZenteVexConfiguration configuration;
+        readonly HttpListener edge = new HttpListener();
+        readonly string edgeUrl;
+        readonly List<XmlElement> calls = new List<XmlElement>();
+
+        public EdgeSynchronizeJobTests()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            edgeUrl = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            configuration = new ZenteVexConfiguration("<add key='EdgeConfiguration' value='{folder}/edge.xml' />"
+                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
+            File.WriteAllText(Path.Combine(configuration.Folder, "edge.xml"), "<Edge><Rules /><Hosts><Host Url='" + edgeUrl + "' Username='edge' Password='pw' Domain='DEMO' /></Hosts></Edge>");
+            string farm = Path.Combine(configuration.Folder, "farm.xml");
+            File.WriteAllText(farm,
+                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
+                + "<Site Id='5a1e0000-0000-4000-8000-000000000080' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-000000000082' Name='' Title='Edge'>"
+                + "<List Title='Manuals' Url='Manuals' Template='101' Id='" + LibraryId + "' />"
+                + "</Web></Site></WebApplication></Farm>");
+            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+            edge.Prefixes.Add(edgeUrl + "/Server/");
+            edge.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            edge.Close();
+            configuration.Dispose();
+        }
+
+        /// <summary>An edge server that holds no copies: CopyFile answers false, AddFile true.</summary>
+        void Serve()
+        {
+            try
+            {
+                while (true)
+                {
+                    HttpListenerContext context = edge.GetContext();
+                    XmlDocument request = new XmlDocument();
+                    request.Load(context.Request.InputStream);
+                    XmlElement call = (XmlElement)request.DocumentElement.FirstChild.FirstChild;
+                    lock (calls) calls.Add(call);
+                    byte[] answer = Encoding.UTF8.GetBytes("<?xml version='1.0' encoding='utf-8'?><soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body>"
+                        + "<" + call.LocalName + "Response xmlns='http://tempuri.org/'><" + call.LocalName + "Result>" + (call.LocalName == "AddFile" ? "true" : "false")
+                        + "</" + call.LocalName + "Result></" + call.LocalName + "Response></soap:Body></soap:Envelope>");
+                    context.Response.ContentType = "text/xml; charset=utf-8";
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+            }
+            catch (HttpListenerException) { }
+            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
+        }
+
+        [Fact]
+        public void TheDocumentIsSentPackedWhenTheEdgeServerHasNoCopy()
+        {
+            byte[] content = Encoding.ASCII.GetBytes("Manual, edition 2");
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+                web.Lists["Manuals"].RootFolder.Files.Add("manual.txt", content);
+            string xml = "<?xml version='1.0' encoding='utf-16'?><EdgeSynchronizeExecutor xmlns:xsd='http://www.w3.org/2001/XMLSchema' xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'>"
+                + "<Url>" + Site + "</Url><ReferenceId>" + LibraryId + ";1</ReferenceId><Server>" + edgeUrl + "</Server></EdgeSynchronizeExecutor>";
+            IServiceExecutor executor = (IServiceExecutor)new XmlSerializer(typeof(EdgeSynchronizeExecutor)).Deserialize(new StringReader(xml));
+
+            ServiceExecutorReturn result = executor.Execute(new ServiceExecutorConfig(1, xml, null,
+                GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(), new SVConfigurationContext(Site)));
+
+            Assert.Equal(ServiceExecutorReturnResult.OK, result.Type);
+            Assert.Equal(new[] { "CopyFile", "AddFile" }, calls.ConvertAll(c => c.LocalName).ToArray());
+            string hash = Convert.ToBase64String(MD5.Create().ComputeHash(content));
+            Assert.Equal(hash, calls[0]["theHash"].InnerText);
+            Assert.Equal(Site + "/Manuals/manual.txt", calls[1]["theUrl"].InnerText);
+            Assert.Equal(hash, calls[1]["theHash"].InnerText);
+            Assert.Equal("true", calls[1]["theCabinet"].InnerText);
+            string cabinet = Path.Combine(configuration.Folder, "sent.cab");
+            File.WriteAllBytes(cabinet, Convert.FromBase64String(calls[1]["theData"].InnerText));
+            using (Process unpack = Process.Start(new ProcessStartInfo("cabextract", "-q -p \"" + cabinet + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                Assert.Equal("Manual, edition 2", unpack.StandardOutput.ReadToEnd());
+                unpack.WaitForExit();
+            }
+        }
+    }
+}
