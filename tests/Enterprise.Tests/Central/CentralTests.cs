@@ -47,7 +47,8 @@ namespace Enterprise.Tests.Central
   <List Title=""User Defaults"" Url=""Lists/UserDefaults"" BaseType=""GenericList"" Hidden=""true""/>
   <List Title=""SAP Servers"" Url=""Lists/SAPServers"" BaseType=""GenericList"" Hidden=""true""/>
   <List Title=""Server Runner Configuration"" Url=""Lists/ServerRunnerConfiguration"" BaseType=""GenericList"" Hidden=""true"">
-    <Item Id=""1""><Value Name=""ProductID"">1001</Value><Value Name=""SERVERRUNNERURL"">{BrineRioUrl}</Value></Item></List></Web></Farm>");
+    <Item Id=""1""><Value Name=""ProductID"">1001</Value><Value Name=""SERVERRUNNERURL"">{BrineRioUrl}</Value></Item>
+    <Item Id=""2""><Value Name=""ProductID"">1003</Value><Value Name=""SERVERRUNNERURL"">{BrineRioUrl}</Value></Item></List></Web></Farm>");
         }
 
         static void CopyFolder(string from, string to)

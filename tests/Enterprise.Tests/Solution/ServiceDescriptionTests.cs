@@ -54,7 +54,7 @@ namespace Enterprise.Tests.Solution
 
         // A table query on T001 asking for the company (twice "=" and once "between") at run time, as the
         // designer saves it; the result goes to the writer named.
-        static byte[] CompanyQuery(string writerType, ResultWriter writer)
+        internal static byte[] CompanyQuery(string writerType, ResultWriter writer)
         {
             var query = new AthenaQuery(AppEdition.querySHUTTLE);
             query.InitalizeRunInfo(QueryDatasourceType.Table);
