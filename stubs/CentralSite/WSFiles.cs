@@ -53,8 +53,12 @@ namespace CentralSite
                 ctx.ExecuteQuery();
                 if (file.Exists)
                 {
-                    foreach (KeyValuePair<string, object> value in file.ListItemAllFields.FieldValues)
+                    ListItem item = file.ListItemAllFields;
+                    foreach (KeyValuePair<string, object> value in item.FieldValues)
                         table.Rows.Add(value.Key, Convert.ToString(value.Value));
+                    // The item's content type is its library's first one.
+                    if (!item.FieldValues.ContainsKey("ContentType"))
+                        table.Rows.Add("ContentType", item.ParentList.ContentTypes.Select(c => c.Name).FirstOrDefault());
                 }
             }
             return table;

@@ -42,7 +42,8 @@ namespace Enterprise.Tests.Central
             BrineRioUrl = $"http://127.0.0.1:{port}/BrineRio";
             File.WriteAllText(farm, $@"<Farm><Web Url=""{Url}"" Title=""Central"">
   <List Title=""Shuttle Files"" Url=""ShuttleFiles"" BaseType=""DocumentLibrary""><ContentType>ShuttleFileDoc</ContentType>
-    <Field InternalName=""Title"" Type=""Text""/><Field InternalName=""Reviewer"" Type=""User""/></List>
+    <Field InternalName=""Title"" Type=""Text""/><Field InternalName=""Reviewer"" Type=""User""/>
+    <Field InternalName=""ShuttleFilePath"" Type=""Text""/><Field InternalName=""RunnerRequired"" Type=""Text""/></List>
   <List Title=""Run Logs"" Url=""Lists/RunLogs"" BaseType=""GenericList"" Hidden=""true""/>
   <List Title=""User Defaults"" Url=""Lists/UserDefaults"" BaseType=""GenericList"" Hidden=""true""/>
   <List Title=""SAP Servers"" Url=""Lists/SAPServers"" BaseType=""GenericList"" Hidden=""true""/>

@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using CentralContext = Talberen.Central.Client.CentralContext;
+using WindowsAuthentication = Talberen.Central.Client.WindowsAuthentication;
+using Xunit;
+
+namespace Enterprise.Tests.Central
+{
+    /// <summary>Documents of the Central site's libraries: check-out and check-in, and whether a file may get a new version.</summary>
+    public class DocumentTests : IClassFixture<CentralSite>
+    {
+        readonly CentralSite site;
+        readonly CentralContext context = new CentralContext();
+
+        public DocumentTests(CentralSite site)
+        {
+            this.site = site;
+            context.Login(new WindowsAuthentication { ApplicationUrl = new Uri(site.Url), UserName = "CENTRAL\\ann",
+                ClientCredentials = new NetworkCredential("ann", "secret", "CENTRAL") }, 1001);
+        }
+
+        string Save(string name, Dictionary<string, object> metadata)
+        {
+            string local = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            File.WriteAllText(local, name);
+            string url = site.Url + "/ShuttleFiles/" + name;
+            context.SaveDocument(url, local, new Dictionary<string, object>(), Guid.Empty, "Shuttle Files");
+            context.SetDocumentMetaInfo(url, metadata);
+            File.Delete(local);
+            return url;
+        }
+
+        [Fact]
+        public void DocumentCheckedOutIsLockedUntilCheckedIn()
+        {
+            string url = Save("customer.txr", new Dictionary<string, object>());
+            context.CheckOutDocument(url);
+            Assert.Contains("checked out", Assert.ThrowsAny<Exception>(() => context.CheckOutDocument(url)).Message);
+
+            context.CheckInDocument(url);
+            context.CheckOutDocument(url);
+            context.CheckInDocument(url);
+        }
+
+        [Fact]
+        public void NewVersionIsAllowedOnlyForAFileWhoseShuttleFileNeedsNoRunner()
+        {
+            Assert.False(context.FileExists(site.Url + "/ShuttleFiles/missing.xls", out bool versioning));
+            Assert.True(versioning);
+
+            string shuttle = Save("material.txr", new Dictionary<string, object>());
+            Assert.Equal("The document has no ShuttleFilePath metadata property.", Assert.ThrowsAny<Exception>(() => context.FileExists(shuttle, out versioning)).Message);
+
+            string input = Save("material.xls", new Dictionary<string, object> { { "ShuttleFilePath", shuttle } });
+            Assert.True(context.FileExists(input, out versioning));
+            Assert.False(versioning);
+        }
+    }
+}
