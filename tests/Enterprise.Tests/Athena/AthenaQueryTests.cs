@@ -59,7 +59,7 @@ namespace Enterprise.Tests.Athena
             Directory.Delete(_folder, true);
         }
 
-        private static SapConnector Connector()
+        internal static SapConnector Connector()
         {
             SapConnector connector = new SapConnector { SystemName = "DEV", ApplicationServer = "localhost", SystemNumber = "00", Client = "800", UserName = "TESTER", Password = "secret" };
             connector.OpenConnection();
@@ -73,7 +73,7 @@ namespace Enterprise.Tests.Athena
         }
 
         /// <summary>A query on KNA1 for customers of one country, written by the given writer.</summary>
-        private AthenaQuery NewQuery(string country, ResultWriterType writerType, string resultFile)
+        internal AthenaQuery NewQuery(string country, ResultWriterType writerType, string resultFile)
         {
             AthenaQuery query = new AthenaQuery(AppEdition.querySHUTTLE);
             query.MobjHeader.QueryType = QueryDatasourceType.Table;
