@@ -1,0 +1,137 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Security;
+using System.Text;
+using Enterprise.Tests.Core008;
+using Microsoft.SharePoint;
+using Xunit;
+
+namespace Enterprise.Tests.Engine
+{
+    /// <summary>
+    /// Action steps that work on files and on the item's form XML, dispatched as the engine does: DalsaLin by the
+    /// name the engine asks for, its WFPluginFactory finding the class by name in the plug-in directory's plugindesc.xml.
+    /// </summary>
+    [Collection("SharePoint farm")]
+    public class PluginJobTests : IDisposable
+    {
+        const string Site = "http://localhost/sites/pluginjobs";
+        const string ListId = "5a1e0000-0000-4000-8000-0000000000f1";
+        const string Form = "<my:myFields xmlns:my='http://schemas.example/order'><my:customer>Acme</my:customer>"
+            + "<my:line><my:item>Pen</my:item><my:qty>2</my:qty></my:line><my:line><my:item>Ink \"blue\"</my:item><my:qty>3</my:qty></my:line></my:myFields>";
+        const string Xsl = "<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform' xmlns:my='http://schemas.example/order'>"
+            + "<xsl:output method='text'/><xsl:template match='/'>total=<xsl:value-of select='sum(//my:qty)'/></xsl:template></xsl:stylesheet>";
+        readonly ZenteVexConfiguration configuration;
+
+        static string File64(string name, string text)
+        {
+            return "<File Name='" + name + "'>" + Convert.ToBase64String(Encoding.UTF8.GetBytes(text)) + "</File>";
+        }
+
+        public PluginJobTests()
+        {
+            configuration = new ZenteVexConfiguration("<add key='PluginDirectory' value='" + AppDomain.CurrentDomain.BaseDirectory + "' />"
+                + "<add key='UseSharePointToken' value='false' />"
+                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
+            string farm = Path.Combine(configuration.Folder, "farm.xml");
+            File.WriteAllText(farm,
+                "<Farm><WebApplication Name='SharePoint - 80' Url='http://localhost'>"
+                + "<Site Url='" + Site + "'><Web Name='' Title='Plugins'>"
+                + "<List Title='Orders' Url='Lists/Orders' Template='100' Id='" + ListId + "'>"
+                + "<Field Name='FormXml' DisplayName='FormXml' Type='Note' /><Field Name='Summary' DisplayName='Summary' Type='Note' />"
+                + "<Item Id='1'><Value Name='Title'>First</Value><Value Name='FormXml'>" + SecurityElement.Escape(Form) + "</Value></Item>"
+                + "</List>"
+                + "<List Title='Styles' Url='Styles' Template='101'><Item Id='1'>" + File64("total.xsl", Xsl) + "</Item></List>"
+                + "<List Title='Templates' Url='Templates' Template='101'><Item Id='1'>" + File64("letter.txt", "Dear NAME, your order NUMBER ships.") + "</Item></List>"
+                + "</Web></Site></WebApplication></Farm>");
+            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+        }
+
+        public void Dispose()
+        {
+            configuration.Dispose();
+        }
+
+        /// <summary>
+        /// What WFAssignment hands the factory for an action step on item 1 of Orders, outside a web request (as when
+        /// svservice completes the assignment before it).
+        /// </summary>
+        static bool RaiseEvent(string pluginName, string arguments)
+        {
+            Assembly plugins = Assembly.Load("DalsaLin, Version=5.0.0.0, Culture=neutral, PublicKeyToken=404db1d4cac98e68");
+            Type factoryType = plugins.GetType("ZenteVex.Plugin.WFPluginFactory");
+            object factory = Activator.CreateInstance(factoryType, false);
+            object[] definition = { "/sites/pluginjobs", Guid.Empty.ToString(), "Orders", ListId + ";1", "http://localhost" };
+            object[] step = { 7L, 8L, arguments, null, null, 3 };
+            try
+            {
+                return (bool)factoryType.GetMethod("EventRaised").Invoke(factory,
+                    new object[] { "DalsaLin", "", pluginName, definition, step, null });
+            }
+            catch (TargetInvocationException e)
+            {
+                throw e.InnerException;
+            }
+        }
+
+        static SPListItem Order(SPWeb web)
+        {
+            return web.Lists["Orders"].GetItemById(1);
+        }
+
+        [Fact]
+        public void XslTransformationWritesTheTransformedColumnToTheFileAndTheColumn()
+        {
+            string file = Path.Combine(configuration.Folder, "out", "total.xml");
+            Assert.True(RaiseEvent("XslTransformation", "xmlcolumn=FormXml,xslsite=" + Site + ",xsldocumentlibrary=Styles,xslfile=total.xsl,file=" + file + ",column=Summary"));
+
+            const string Declared = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\" ?>\r\ntotal=5";
+            Assert.Equal(Declared, File.ReadAllText(file));
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+                Assert.Equal(Declared, Order(web)["Summary"]);
+
+            // Without the declaration, to the column alone.
+            Assert.True(RaiseEvent("XslTransformation", "xmlcolumn=FormXml,xslsite=" + Site + "/,xsldocumentlibrary=Styles,xslfile=total.xsl,column=Summary,omitxmldeclaration=yes"));
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+                Assert.Equal("total=5", Order(web)["Summary"]);
+        }
+
+        [Fact]
+        public void XslTransformationNeedsAFileOrAColumnAndTheStyleSheet()
+        {
+            Assert.Equal("[XslTransformationPlugin] Missing Parameters, please review your workflow.xml file",
+                Assert.ThrowsAny<Exception>(() => RaiseEvent("XslTransformation", "xmlcolumn=FormXml,xslsite=" + Site + ",xsldocumentlibrary=Styles,xslfile=total.xsl")).Message);
+            Assert.Contains("xslfile", Assert.ThrowsAny<Exception>(() => RaiseEvent("XslTransformation", "xmlcolumn=FormXml,xslsite=" + Site + ",xsldocumentlibrary=Styles,column=Summary")).Message);
+        }
+
+        [Fact]
+        public void ReplaceStringFillsTheTemplateIntoAFileOrALibrary()
+        {
+            // The template from the library, to the file system.
+            string file = Path.Combine(configuration.Folder, "letter.txt");
+            Assert.True(RaiseEvent("ReplaceString", "sourcepath=" + Site + "/Templates/letter.txt,destinationpath=" + file
+                + ",search0=NAME,replace0=Acme,search1=NUMBER,replace1=42,search3=ships,replace3=waits"));
+            // The numbered pairs end at the first one missing.
+            Assert.Equal("Dear Acme, your order 42 ships.", File.ReadAllText(file));
+
+            // The template from the file system, into a library.
+            Assert.True(RaiseEvent("ReplaceString", "sourcepath=" + file + ",destinationsite=" + Site + ",destinationfolder=Templates,destinationname=acme.txt,search0=Acme,replace0=Beta"));
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+                Assert.Equal("Dear Beta, your order 42 ships.", Encoding.UTF8.GetString(web.GetFile("Templates/acme.txt").OpenBinary()));
+        }
+
+        [Fact]
+        public void ExportRepeatingGroupToFileWritesTheFormsRowsAsCsv()
+        {
+            string file = Path.Combine(configuration.Folder, "lines.csv");
+            Assert.True(RaiseEvent("ExportRepeatingGroupToFile", "filepath=" + file + ",repeatingelement=//my:line,merge=/my:myFields/my:customer"));
+
+            Assert.Equal(string.Join(Environment.NewLine, "\"item\",\"qty\",\"customer\"", "\"Pen\",\"2\",\"Acme\"", "\"Ink \"\"blue\"\"\",\"3\",\"Acme\"", ""),
+                File.ReadAllText(file));
+        }
+    }
+}
