@@ -37,7 +37,7 @@ namespace Enterprise.Tests.Engine
             string farm = Path.Combine(configuration.Folder, "farm.xml");
             File.WriteAllText(farm,
                 "<Farm><WebApplication Name='SharePoint - 80' Url='http://localhost'>"
-                + "<Site Url='" + Site + "'><Web Name='' Title='Plugins'>"
+                + "<Site Id='5a1e0000-0000-4000-8000-0000000000f2' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-0000000000f3' Name='' Title='Plugins'>"
                 + "<List Title='Orders' Url='Lists/Orders' Template='100' Id='" + ListId + "'>"
                 + "<Field Name='FormXml' DisplayName='FormXml' Type='Note' /><Field Name='Summary' DisplayName='Summary' Type='Note' />"
                 + "<Item Id='1'><Value Name='Title'>First</Value><Value Name='FormXml'>" + SecurityElement.Escape(Form) + "</Value></Item>"

@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Security;
+using Enterprise.Tests.Core008;
+using Microsoft.SharePoint;
+using Xunit;
+
+namespace Enterprise.Tests.Admin
+{
+    /// <summary>
+    /// svadm operations that work on a site's lists alone, run through its Main as an administrator runs them.
+    /// </summary>
+    [Collection("SharePoint farm")]
+    public class SvAdmListJobTests : IDisposable
+    {
+        const string Site = "http://localhost/sites/adminlists";
+        const string Form = "<my:myFields xmlns:my='http://schemas.example/leave'><my:due>2010-03-04 2:05 PM</my:due>"
+            + "<my:start>4 March 2010</my:start><my:note>soon</my:note></my:myFields>";
+        readonly ZenteVexConfiguration configuration;
+
+        public SvAdmListJobTests()
+        {
+            configuration = new ZenteVexConfiguration("<add key='LocalUrl' value='http://localhost' />"
+                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
+            string farm = Path.Combine(configuration.Folder, "farm.xml");
+            File.WriteAllText(farm,
+                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000b1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
+                + "<Site Id='5a1e0000-0000-4000-8000-0000000000b2' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-0000000000b3' Name='' Title='Lists'>"
+                + "<User Id='1' LoginName='DEMO\\admin' Name='Admin' Email='admin@localhost' IsSiteAdmin='true' />"
+                + "<List Title='Leave' Url='Leave' Template='101'><Field Name='FormXml' DisplayName='FormXml' Type='Note' />"
+                + "<Item Id='1'><Value Name='FormXml'>" + SecurityElement.Escape(Form) + "</Value></Item>"
+                + "<Item Id='2'><Value Name='FormXml'>" + SecurityElement.Escape("<my:myFields xmlns:my='http://schemas.example/leave'><my:note>later</my:note></my:myFields>") + "</Value></Item>"
+                + "</List>"
+                + "<List Title='Expenses' Url='Lists/Expenses' Template='100' />"
+                + "</Web></Site></WebApplication></Farm>");
+            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+        }
+
+        public void Dispose()
+        {
+            configuration.Dispose();
+        }
+
+        static string SvAdm(params string[] args)
+        {
+            TextWriter previous = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Assembly.Load("svadm").GetType("svadm.SVAdmMain")
+                    .GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)
+                    .Invoke(null, new object[] { args });
+            }
+            finally
+            {
+                Console.SetOut(previous);
+            }
+            return output.ToString();
+        }
+
+        [Fact]
+        public void UpdateDateFormatRewritesTheFormsDatesAsIso()
+        {
+            Assert.Equal("", SvAdm("-o", "updatedateformat", "-c", Site, "-url", Site, "-list", "Leave", "-fields", "my:due,my:start,my:note,my:missing"));
+
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPList list = web.Lists["Leave"];
+                string form = (string)list.GetItemById(1)["FormXml"];
+                // A time of day is kept, a date alone stays a date; what is no date stays as it was.
+                Assert.Contains("<my:due>2010-03-04 14:05:00</my:due>", form);
+                Assert.Contains("<my:start>2010-03-04</my:start>", form);
+                Assert.Contains("<my:note>soon</my:note>", form);
+                Assert.Equal("<my:myFields xmlns:my='http://schemas.example/leave'><my:note>later</my:note></my:myFields>", list.GetItemById(2)["FormXml"]);
+            }
+        }
+
+        [Fact]
+        public void DeleteListRemovesTheListByItsTitle()
+        {
+            Assert.Equal("", SvAdm("-o", "deletelist", "-c", Site, "-url", Site, "-name", "Expenses"));
+
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+            {
+                Assert.Null(web.Lists.TryGetList("Expenses"));
+                Assert.NotNull(web.Lists.TryGetList("Leave"));
+            }
+        }
+    }
+}
