@@ -40,9 +40,11 @@ namespace Enterprise.Tests.Engine
                 + "<Site Id='5a1e0000-0000-4000-8000-0000000000f2' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-0000000000f3' Name='' Title='Plugins'>"
                 + "<List Title='Orders' Url='Lists/Orders' Template='100' Id='" + ListId + "'>"
                 + "<Field Name='FormXml' DisplayName='FormXml' Type='Note' /><Field Name='Summary' DisplayName='Summary' Type='Note' />"
+                + "<Field Name='ExitCode' DisplayName='ExitCode' Type='Number' /><Field Name='Output' DisplayName='Output' Type='Note' />"
                 + "<Item Id='1'><Value Name='Title'>First</Value><Value Name='FormXml'>" + SecurityElement.Escape(Form) + "</Value></Item>"
                 + "</List>"
                 + "<List Title='Styles' Url='Styles' Template='101'><Item Id='1'>" + File64("total.xsl", Xsl) + "</Item></List>"
+                + "<List Title='Reports' Url='Reports' Template='101'><Folder Url='2024' /></List>"
                 + "<List Title='Templates' Url='Templates' Template='101'><Item Id='1'>" + File64("letter.txt", "Dear NAME, your order NUMBER ships.") + "</Item></List>"
                 + "</Web></Site></WebApplication></Farm>");
             Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
@@ -132,6 +134,36 @@ namespace Enterprise.Tests.Engine
 
             Assert.Equal(string.Join(Environment.NewLine, "\"item\",\"qty\",\"customer\"", "\"Pen\",\"2\",\"Acme\"", "\"Ink \"\"blue\"\"\",\"3\",\"Acme\"", ""),
                 File.ReadAllText(file));
+        }
+    
+        [Fact]
+        public void CommandLineRunsTheProgramAndKeepsItsExitCodeAndOutputOnTheItem()
+        {
+            Assert.True(RaiseEvent("CommandLine", "command=/bin/sh,\"arguments=-c 'echo exported; exit 3'\",exitcodecolumn=ExitCode,outputcolumn=Output"));
+
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPListItem item = Order(web);
+                Assert.Equal(3, Convert.ToInt32(item["ExitCode"]));
+                Assert.Equal("exported\n", item["Output"]);
+            }
+        }
+
+        [Fact]
+        public void UploadDocumentPutsTheFileIntoTheLibraryFolderAndReplacesItOnlyWhenAsked()
+        {
+            string file = Path.Combine(configuration.Folder, "q1.txt");
+            File.WriteAllText(file, "first");
+            Assert.True(RaiseEvent("UploadDocument", "site=" + Site + "/,list=Reports,folder=/2024/,file=" + file));
+
+            File.WriteAllText(file, "second");
+            Assert.Contains("already exists", Assert.ThrowsAny<Exception>(() => RaiseEvent("UploadDocument", "site=" + Site + ",list=Reports,folder=2024,file=" + file)).Message);
+            Assert.True(RaiseEvent("UploadDocument", "site=" + Site + ",list=Reports,folder=2024,file=" + file + ",replace=yes"));
+
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+                Assert.Equal("second", Encoding.UTF8.GetString(web.GetFile("Reports/2024/q1.txt").OpenBinary()));
         }
     }
 }
