@@ -6,14 +6,14 @@ using Xunit;
 namespace Enterprise.Tests.AdminWeb
 {
     /// <summary>
-    /// Extending a web application with the workflow, from the admin site: the database configurator creates the
-    /// database on the instance given, as far as the SQL Server that is not here.
+    /// The admin site's farm jobs: extending a web application with the workflow (the database configurator creates
+    /// the database on the instance given, as far as the SQL Server that is not here) and the farm's workflow keys.
     /// </summary>
     [Collection("SharePoint farm")]
-    public class ExtendWorkflowTests : IClassFixture<AdminSite>
+    public class AdminWebJobTests : IClassFixture<AdminSite>
     {
         readonly AdminSite site;
-        public ExtendWorkflowTests(AdminSite site) { this.site = site; }
+        public AdminWebJobTests(AdminSite site) { this.site = site; }
 
         static string Query(string url, string instance)
         {
@@ -48,6 +48,21 @@ namespace Enterprise.Tests.AdminWeb
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Contains("Workflow already installed", site.Text(Query("http://localhost", "127.0.0.1,1"), out status));
             Assert.Equal(HttpStatusCode.BadRequest, status);
+        }
+    
+        [Fact]
+        public void FarmKeyIsUpdatedAndShownForItsWebApplication()
+        {
+            const string WebApp = "7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90";
+            HttpStatusCode status;
+            Assert.Contains("DatabaseImpersonationDomain", site.Text("/FarmConfiguration/UpdateFarmKey?webapp=" + WebApp + "&key=DatabaseImpersonationDomain&value=DEMO", out status));
+            Assert.Equal(HttpStatusCode.OK, status);
+
+            string keys = site.Text("/FarmConfiguration/GetFarmKeyValue?webapp=" + WebApp, out status);
+            Assert.Contains(@"{""Name"":""RaltaFenConnectionString"",""Value"":""server=127.0.0.1,1;database=WF;Connect Timeout=2""}", keys);
+            Assert.Contains(@"{""Name"":""DatabaseImpersonationDomain"",""Value"":""DEMO""}", keys);
+            // The other web application's keys stay unset.
+            Assert.Contains(@"{""Name"":""DatabaseImpersonationDomain"",""Value"":""""}", site.Text("/FarmConfiguration/GetFarmKeyValue?webapp=11111111-0a4f-4e7b-8f13-2c5d6e7f8a90", out status));
         }
     }
 }
