@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Security;
 using Enterprise.Tests.Core008;
@@ -15,17 +17,22 @@ namespace Enterprise.Tests.Admin
     public class SvAdmListJobTests : IDisposable
     {
         const string Site = "http://localhost/sites/adminlists";
+        const string WebApp = "5a1e0000-0000-4000-8000-0000000000b1";
         const string Form = "<my:myFields xmlns:my='http://schemas.example/leave'><my:due>2010-03-04 2:05 PM</my:due>"
             + "<my:start>4 March 2010</my:start><my:note>soon</my:note></my:myFields>";
         readonly ZenteVexConfiguration configuration;
+        // Stands where the workflow database would be: it takes a connection and hangs up.
+        readonly TcpListener database = new TcpListener(IPAddress.Loopback, 0);
 
         public SvAdmListJobTests()
         {
+            database.Start();
             configuration = new ZenteVexConfiguration("<add key='LocalUrl' value='http://localhost' />"
+                + "<add key='SqlConnection' value='Data Source=127.0.0.1," + ((IPEndPoint)database.LocalEndpoint).Port + ";Initial Catalog=Workflow;User ID=sv;Password=sv;Connect Timeout=5' />"
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
             string farm = Path.Combine(configuration.Folder, "farm.xml");
             File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000b1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
+                "<Farm><WebApplication Id='" + WebApp + "' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
                 + "<Site Id='5a1e0000-0000-4000-8000-0000000000b2' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-0000000000b3' Name='' Title='Lists'>"
                 + "<User Id='1' LoginName='DEMO\\admin' Name='Admin' Email='admin@localhost' IsSiteAdmin='true' />"
                 + "<List Title='Leave' Url='Leave' Template='101'><Field Name='FormXml' DisplayName='FormXml' Type='Note' />"
@@ -39,6 +46,9 @@ namespace Enterprise.Tests.Admin
 
         public void Dispose()
         {
+            database.Stop();
+            // The operations load the web application's configuration by its id, cached apart from the default.
+            ZenteVex.SVCore.GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(WebApp).Invalidate();
             configuration.Dispose();
         }
 
@@ -89,6 +99,18 @@ namespace Enterprise.Tests.Admin
                 Assert.Null(web.Lists.TryGetList("Expenses"));
                 Assert.NotNull(web.Lists.TryGetList("Leave"));
             }
+        }
+    
+        [Fact]
+        public void SetConfigFindsTheListBeforeStoringTheValueInTheDatabase()
+        {
+            // A list the site does not hold stops the operation before the database.
+            Assert.Contains("List 'Missing' does not exist", SvAdm("-o", "setconfig", "-c", Site, "-url", Site, "-list", "Missing", "-name", "AutoCheckout", "-value", "true"));
+            Assert.False(database.Pending());
+
+            IAsyncResult accepted = database.BeginAcceptTcpClient(a => database.EndAcceptTcpClient(a).Close(), null);
+            Assert.Contains("SqlException", SvAdm("-o", "setconfig", "-c", Site, "-url", Site, "-list", "Leave", "-name", "AutoCheckout", "-value", "true"));
+            Assert.True(accepted.AsyncWaitHandle.WaitOne(5000));
         }
     }
 }
