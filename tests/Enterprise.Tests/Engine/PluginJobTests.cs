@@ -45,6 +45,8 @@ namespace Enterprise.Tests.Engine
                 + "</List>"
                 + "<List Title='Styles' Url='Styles' Template='101'><Item Id='1'>" + File64("total.xsl", Xsl) + "</Item></List>"
                 + "<List Title='Reports' Url='Reports' Template='101'><Folder Url='2024' /></List>"
+                + "<List Title='Lines' Url='Lists/Lines' Template='100'><Field Name='item' DisplayName='item' Type='Text' /><Field Name='qty' DisplayName='qty' Type='Text' />"
+                + "<Field Name='customer' DisplayName='customer' Type='Text' /><Item Id='1'><Value Name='item'>Pen</Value><Value Name='qty'>1</Value></Item></List>"
                 + "<List Title='Templates' Url='Templates' Template='101'><Item Id='1'>" + File64("letter.txt", "Dear NAME, your order NUMBER ships.") + "</Item></List>"
                 + "</Web></Site></WebApplication></Farm>");
             Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
@@ -164,6 +166,23 @@ namespace Enterprise.Tests.Engine
             using (SPSite site = new SPSite(Site))
             using (SPWeb web = site.OpenWeb())
                 Assert.Equal("second", Encoding.UTF8.GetString(web.GetFile("Reports/2024/q1.txt").OpenBinary()));
+        }
+    
+        [Fact]
+        public void ExportRepeatingGroupUpdatesTheRowsItsKeyFindsAndAddsTheOthers()
+        {
+            Assert.True(RaiseEvent("ExportRepeatingGroup", "site=.,list=Lines,repeatingelement=//my:line,keycolumn=item,merge=/my:myFields/my:customer"));
+
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPList lines = web.Lists["Lines"];
+                Assert.Equal(2, lines.Items.Count);
+                SPListItem pen = lines.GetItemById(1);
+                Assert.Equal(new object[] { "Pen", "2", "Acme" }, new[] { pen["item"], pen["qty"], pen["customer"] });
+                SPListItem ink = lines.GetItemById(2);
+                Assert.Equal(new object[] { "Ink \"blue\"", "3", "Acme" }, new[] { ink["item"], ink["qty"], ink["customer"] });
+            }
         }
     }
 }
