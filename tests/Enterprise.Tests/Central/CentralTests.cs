@@ -42,12 +42,14 @@ namespace Enterprise.Tests.Central
             BrineRioUrl = $"http://127.0.0.1:{port}/BrineRio";
             File.WriteAllText(farm, $@"<Farm><Web Url=""{Url}"" Title=""Central"">
   <List Title=""Shuttle Files"" Url=""ShuttleFiles"" BaseType=""DocumentLibrary""><ContentType>ShuttleFileDoc</ContentType>
-    <Field InternalName=""Title"" Type=""Text""/><Field InternalName=""Reviewer"" Type=""User""/></List>
+    <Field InternalName=""Title"" Type=""Text""/><Field InternalName=""Reviewer"" Type=""User""/>
+    <Field InternalName=""ShuttleFilePath"" Type=""Text""/><Field InternalName=""RunnerRequired"" Type=""Text""/></List>
   <List Title=""Run Logs"" Url=""Lists/RunLogs"" BaseType=""GenericList"" Hidden=""true""/>
   <List Title=""User Defaults"" Url=""Lists/UserDefaults"" BaseType=""GenericList"" Hidden=""true""/>
   <List Title=""SAP Servers"" Url=""Lists/SAPServers"" BaseType=""GenericList"" Hidden=""true""/>
   <List Title=""Server Runner Configuration"" Url=""Lists/ServerRunnerConfiguration"" BaseType=""GenericList"" Hidden=""true"">
-    <Item Id=""1""><Value Name=""ProductID"">1001</Value><Value Name=""SERVERRUNNERURL"">{BrineRioUrl}</Value></Item></List></Web></Farm>");
+    <Item Id=""1""><Value Name=""ProductID"">1001</Value><Value Name=""SERVERRUNNERURL"">{BrineRioUrl}</Value></Item>
+    <Item Id=""2""><Value Name=""ProductID"">1003</Value><Value Name=""SERVERRUNNERURL"">{BrineRioUrl}</Value></Item></List></Web></Farm>");
         }
 
         static void CopyFolder(string from, string to)
