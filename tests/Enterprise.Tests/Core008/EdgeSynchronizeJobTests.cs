@@ -29,6 +29,7 @@ namespace Enterprise.Tests.Core008
         readonly HttpListener edge = new HttpListener();
         readonly string edgeUrl;
         readonly List<XmlElement> calls = new List<XmlElement>();
+        bool holdsCopy;
 
         public EdgeSynchronizeJobTests()
         {
@@ -57,7 +58,7 @@ namespace Enterprise.Tests.Core008
             configuration.Dispose();
         }
 
-        /// <summary>An edge server that holds no copies: CopyFile answers false, AddFile true.</summary>
+        /// <summary>An edge server: CopyFile answers whether it holds a copy, AddFile true.</summary>
         void Serve()
         {
             try
@@ -70,7 +71,7 @@ namespace Enterprise.Tests.Core008
                     XmlElement call = (XmlElement)request.DocumentElement.FirstChild.FirstChild;
                     lock (calls) calls.Add(call);
                     byte[] answer = Encoding.UTF8.GetBytes("<?xml version='1.0' encoding='utf-8'?><soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body>"
-                        + "<" + call.LocalName + "Response xmlns='http://tempuri.org/'><" + call.LocalName + "Result>" + (call.LocalName == "AddFile" ? "true" : "false")
+                        + "<" + call.LocalName + "Response xmlns='http://tempuri.org/'><" + call.LocalName + "Result>" + (call.LocalName == "AddFile" || holdsCopy ? "true" : "false")
                         + "</" + call.LocalName + "Result></" + call.LocalName + "Response></soap:Body></soap:Envelope>");
                     context.Response.ContentType = "text/xml; charset=utf-8";
                     context.Response.OutputStream.Write(answer, 0, answer.Length);
@@ -82,6 +83,15 @@ namespace Enterprise.Tests.Core008
             catch (InvalidOperationException) { }
         }
 
+        ServiceExecutorReturn Synchronize(string theServer)
+        {
+            string xml = "<?xml version='1.0' encoding='utf-16'?><EdgeSynchronizeExecutor xmlns:xsd='http://www.w3.org/2001/XMLSchema' xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'>"
+                + "<Url>" + Site + "</Url><ReferenceId>" + LibraryId + ";1</ReferenceId><Server>" + theServer + "</Server></EdgeSynchronizeExecutor>";
+            IServiceExecutor executor = (IServiceExecutor)new XmlSerializer(typeof(EdgeSynchronizeExecutor)).Deserialize(new StringReader(xml));
+            return executor.Execute(new ServiceExecutorConfig(1, xml, null,
+                GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(), new SVConfigurationContext(Site)));
+        }
+
         [Fact]
         public void TheDocumentIsSentPackedWhenTheEdgeServerHasNoCopy()
         {
@@ -89,14 +99,8 @@ namespace Enterprise.Tests.Core008
             using (SPSite site = new SPSite(Site))
             using (SPWeb web = site.OpenWeb())
                 web.Lists["Manuals"].RootFolder.Files.Add("manual.txt", content);
-            string xml = "<?xml version='1.0' encoding='utf-16'?><EdgeSynchronizeExecutor xmlns:xsd='http://www.w3.org/2001/XMLSchema' xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'>"
-                + "<Url>" + Site + "</Url><ReferenceId>" + LibraryId + ";1</ReferenceId><Server>" + edgeUrl + "</Server></EdgeSynchronizeExecutor>";
-            IServiceExecutor executor = (IServiceExecutor)new XmlSerializer(typeof(EdgeSynchronizeExecutor)).Deserialize(new StringReader(xml));
 
-            ServiceExecutorReturn result = executor.Execute(new ServiceExecutorConfig(1, xml, null,
-                GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(), new SVConfigurationContext(Site)));
-
-            Assert.Equal(ServiceExecutorReturnResult.OK, result.Type);
+            Assert.Equal(ServiceExecutorReturnResult.OK, Synchronize(edgeUrl).Type);
             Assert.Equal(new[] { "CopyFile", "AddFile" }, calls.ConvertAll(c => c.LocalName).ToArray());
             string hash = Convert.ToBase64String(MD5.Create().ComputeHash(content));
             Assert.Equal(hash, calls[0]["theHash"].InnerText);
@@ -110,6 +114,23 @@ namespace Enterprise.Tests.Core008
                 Assert.Equal("Manual, edition 2", unpack.StandardOutput.ReadToEnd());
                 unpack.WaitForExit();
             }
+        }
+
+        [Fact]
+        public void OnlyTheHashGoesToAnEdgeServerWithACopyAndAnUnknownServerIsTriedLater()
+        {
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+                web.Lists["Manuals"].RootFolder.Files.Add("manual.txt", Encoding.ASCII.GetBytes("Manual, edition 3"));
+
+            holdsCopy = true;
+            Assert.Equal(ServiceExecutorReturnResult.OK, Synchronize(edgeUrl).Type);
+            Assert.Equal("CopyFile", Assert.Single(calls).LocalName);
+
+            // No credentials in the edge rules for this server: asked again later, nothing sent.
+            ServiceExecutorReturn unknown = Synchronize("http://127.0.0.1:1");
+            Assert.Equal(ServiceExecutorReturnResult.Reschedule, unknown.Type);
+            Assert.Single(calls);
         }
     }
 }
