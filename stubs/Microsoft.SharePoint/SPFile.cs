@@ -229,6 +229,13 @@ namespace Microsoft.SharePoint
                 name = rel.Substring(slash + 1);
             }
             if (target != folder) return target.Files.Add(name, file, overwrite);
+            if (folder.missing)
+            {
+                // A folder looked up before it was made: the file goes to the folder its URL names now.
+                SPFolder now = folder.web.GetFolder(folder.Url);
+                if (!now.Exists) throw new SPException("The folder " + folder.Url + " does not exist.");
+                return now.Files.Add(name, file, overwrite);
+            }
             SPFile old = Items.FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (old != null)
             {

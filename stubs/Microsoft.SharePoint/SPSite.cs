@@ -254,7 +254,8 @@ namespace Microsoft.SharePoint
         internal string WebRelative(string strUrl)
         {
             string rel = strUrl ?? "";
-            if (Uri.IsWellFormedUriString(rel, UriKind.Absolute)) rel = new Uri(rel).AbsolutePath;
+            // An absolute URL may hold unescaped characters (a space in a folder name).
+            if (Uri.TryCreate(rel, UriKind.Absolute, out Uri absolute) && absolute.Scheme.StartsWith("http")) rel = absolute.AbsolutePath;
             rel = Uri.UnescapeDataString(rel);
             if (rel.StartsWith("/"))
             {
@@ -294,7 +295,10 @@ namespace Microsoft.SharePoint
             if (rel.Length == 0) return rootFolder;
             SPList l = ListOfUrl(rel);
             SPFolder f = l == null ? null : l.FindFolder(rel);
-            return f ?? new SPFolder(this, null, null, rel) { missing = true };
+            if (f != null) return f;
+            // A folder not (yet) there still knows its name and parent by its URL.
+            int slash = rel.LastIndexOf('/');
+            return new SPFolder(this, null, slash < 0 ? rootFolder : GetFolder(rel.Substring(0, slash)), rel.Substring(slash + 1)) { missing = true };
         }
         public SPFolder GetFolder(Guid uniqueId)
         {

@@ -61,7 +61,7 @@ namespace Enterprise.Tests.Core008
         static void AssertReachedTheWorkflowDatabase(ServiceExecutorReturn theResult)
         {
             Assert.Equal(ServiceExecutorReturnResult.Error, theResult.Type);
-            Assert.Contains("System.Data.SqlClient.SqlConnection.Open", theResult.Error);
+            Assert.True(theResult.Error.Contains("System.Data.SqlClient.SqlConnection.Open"), theResult.Error);
         }
 
         [Fact]
@@ -152,6 +152,39 @@ namespace Enterprise.Tests.Core008
                 Assert.Equal("text of b.txt", Encoding.ASCII.GetString(copy.OpenBinary()));
                 Assert.Equal("Final b.txt", copy.Item["Status"]);
                 Assert.Equal(2, web.Lists["Archive"].RootFolder.Files.Count);
+            }
+        }
+
+        [Fact]
+        public void DocumentsTheFormReferencesAreCopiedIntoTheFolder()
+        {
+            string references = "";
+            using (SPSite site = new SPSite(Host + Web))
+            using (SPWeb web = site.OpenWeb())
+            {
+                foreach (string name in new[] { "quote.txt", "terms.txt" })
+                {
+                    SPListItem item = web.Lists["Drafts"].RootFolder.Files.Add(name, Encoding.ASCII.GetBytes("text of " + name)).Item;
+                    item["Status"] = "Sent";
+                    item.Update();
+                    references += "<my:Doc><my:List>5a1e0000-0000-4000-8000-000000000033</my:List><my:Item>" + item.UniqueId + "</my:Item></my:Doc>";
+                }
+            }
+            CopyReferencedDocumentsExecutor executor = new CopyReferencedDocumentsExecutor
+            {
+                Url = Host + Web, LocalListName = "Jobs", ReferenceId = ListId + ";1", ProcessId = 3, Tag = 2,
+                FormXml = "<my:Order xmlns:my='urn:orders'>" + references + "</my:Order>",
+                ListGuidXPath = "/my:Order/my:Doc/my:List", ItemGuidXPath = "/my:Order/my:Doc/my:Item", FolderUrl = Host + Web + "/Archive/2024/Order 7"
+            };
+
+            AssertReachedTheWorkflowDatabase(Run(executor));
+            using (SPSite site = new SPSite(Host + Web))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPFolder folder = web.GetFolder(Host + Web + "/Archive/2024/Order 7");
+                Assert.Equal(new[] { "quote.txt", "terms.txt" }, folder.Files.Cast<SPFile>().Select(f => f.Name).OrderBy(n => n).ToArray());
+                Assert.Equal("text of terms.txt", Encoding.ASCII.GetString(folder.Files["terms.txt"].OpenBinary()));
+                Assert.Equal("Sent", folder.Files["terms.txt"].Item["Status"]);
             }
         }
 
