@@ -76,7 +76,7 @@ namespace Microsoft.SharePoint
                     object v = Caml.Value(this, f.InternalName);
                     if (v != null) x.Add(new System.Xml.Linq.XAttribute("ows_" + f.InternalName, SPField.ValueToString(v)));
                 }
-                return x.ToString().Replace("<row", "<z:row");
+                return x.ToString().Replace("<row", "<z:row xmlns:z=\"#RowsetSchema\"");
             }
         }
         public SPListItemCollection ListItems { get { return list.Items; } }
