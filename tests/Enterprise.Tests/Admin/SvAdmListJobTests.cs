@@ -30,18 +30,15 @@ namespace Enterprise.Tests.Admin
             configuration = new ZenteVexConfiguration("<add key='LocalUrl' value='http://localhost' />"
                 + "<add key='SqlConnection' value='Data Source=127.0.0.1," + ((IPEndPoint)database.LocalEndpoint).Port + ";Initial Catalog=Workflow;User ID=sv;Password=sv;Connect Timeout=5' />"
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='" + WebApp + "' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Id='5a1e0000-0000-4000-8000-0000000000b2' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-0000000000b3' Name='' Title='Lists'>"
+            configuration.Farm(WebApp,
+                "<Site Id='5a1e0000-0000-4000-8000-0000000000b2' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-0000000000b3' Name='' Title='Lists'>"
                 + "<User Id='1' LoginName='DEMO\\admin' Name='Admin' Email='admin@localhost' IsSiteAdmin='true' />"
                 + "<List Title='Leave' Url='Leave' Template='101'><Field Name='FormXml' DisplayName='FormXml' Type='Note' />"
                 + "<Item Id='1'><Value Name='FormXml'>" + SecurityElement.Escape(Form) + "</Value></Item>"
                 + "<Item Id='2'><Value Name='FormXml'>" + SecurityElement.Escape("<my:myFields xmlns:my='http://schemas.example/leave'><my:note>later</my:note></my:myFields>") + "</Value></Item>"
                 + "</List>"
                 + "<List Title='Expenses' Url='Lists/Expenses' Template='100' />"
-                + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + "</Web></Site>");
         }
 
         public void Dispose()

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Microsoft.SharePoint;
 using Xunit;
@@ -22,14 +21,11 @@ namespace Enterprise.Tests.Core008
         {
             configuration = new ZenteVexConfiguration(
                 "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Url='" + Site + "'><Web Name='' Title='Projects'>"
+            configuration.Farm("5a1e0000-0000-4000-8000-0000000000c1",
+                "<Site Url='" + Site + "'><Web Name='' Title='Projects'>"
                 + "<Web Name='alpha' Title='Alpha'><Web Name='design' Title='Design' /></Web>"
                 + "<Web Name='beta' Title='Beta' />"
-                + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + "</Web></Site>");
         }
 
         public void Dispose()

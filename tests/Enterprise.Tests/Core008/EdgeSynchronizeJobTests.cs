@@ -40,13 +40,10 @@ namespace Enterprise.Tests.Core008
             configuration = new ZenteVexConfiguration("<add key='EdgeConfiguration' value='{folder}/edge.xml' />"
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
             File.WriteAllText(Path.Combine(configuration.Folder, "edge.xml"), "<Edge><Rules /><Hosts><Host Url='" + edgeUrl + "' Username='edge' Password='pw' Domain='DEMO' /></Hosts></Edge>");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Id='5a1e0000-0000-4000-8000-000000000080' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-000000000082' Name='' Title='Edge'>"
+            configuration.Farm("5a1e0000-0000-4000-8000-0000000000c1",
+                "<Site Id='5a1e0000-0000-4000-8000-000000000080' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-000000000082' Name='' Title='Edge'>"
                 + "<List Title='Manuals' Url='Manuals' Template='101' Id='" + LibraryId + "' />"
-                + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + "</Web></Site>");
             edge.Prefixes.Add(edgeUrl + "/Server/");
             edge.Start();
             new Thread(Serve) { IsBackground = true }.Start();

@@ -22,19 +22,14 @@ namespace Enterprise.Tests.Core008
 
         public ExecutorJobTests()
         {
-            configuration = new ZenteVexConfiguration(
-                "<add key='SqlConnection' value='Server=127.0.0.1,1;Database=WF;Integrated Security=false;User ID=wf;Password=wf;Connect Timeout=1' />"
-                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Id='5a1e0000-0000-4000-8000-000000000030' Url='" + Host + Web + "'><Web Id='5a1e0000-0000-4000-8000-000000000032' Name='' Title='Executors'>"
+            configuration = new ZenteVexConfiguration(ZenteVexConfiguration.UnreachableDatabase);
+            configuration.Farm("5a1e0000-0000-4000-8000-0000000000c1",
+                "<Site Id='5a1e0000-0000-4000-8000-000000000030' Url='" + Host + Web + "'><Web Id='5a1e0000-0000-4000-8000-000000000032' Name='' Title='Executors'>"
                 + "<User Id='7' LoginName='DEMO\\ann' Name='Ann' Email='ann@localhost' />"
                 + "<List Title='Jobs' Url='Lists/Jobs' Template='100' Id='" + ListId + "'><Field Name='Output' Type='Note' /><Field Name='ExitCode' Type='Text' /><Field Name='Due' Type='DateTime' /></List>"
                 + "<List Title='Drafts' Url='Drafts' Template='101' Id='5a1e0000-0000-4000-8000-000000000033'><Field Name='Status' Type='Text' /></List>"
                 + "<List Title='Archive' Url='Archive' Template='101' Id='5a1e0000-0000-4000-8000-000000000034'><Field Name='Status' Type='Text' /></List>"
-                + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + "</Web></Site>");
             using (SPSite site = new SPSite(Host + Web))
             using (SPWeb web = site.OpenWeb())
                 web.Lists["Jobs"].Items.Add().Update();

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Xml;
 using Microsoft.SharePoint;
@@ -25,13 +24,10 @@ namespace Enterprise.Tests.Core008
         {
             configuration = new ZenteVexConfiguration(
                 "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Id='5a1e0000-0000-4000-8000-000000000060' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-000000000062' Name='' Title='Data'>"
+            configuration.Farm("5a1e0000-0000-4000-8000-0000000000c1",
+                "<Site Id='5a1e0000-0000-4000-8000-000000000060' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-000000000062' Name='' Title='Data'>"
                 + "<List Title='Customers' Url='Lists/Customers' Template='100' Id='" + ListId + "'><Field Name='City' Type='Text' /></List>"
-                + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + "</Web></Site>");
             using (SPSite site = new SPSite(Site))
             using (SPWeb web = site.OpenWeb())
             {

@@ -24,16 +24,11 @@ namespace Enterprise.Tests.Core008
 
         public FormImportTests()
         {
-            configuration = new ZenteVexConfiguration(
-                "<add key='SqlConnection' value='Server=127.0.0.1,1;Database=WF;Integrated Security=false;User ID=wf;Password=wf;Connect Timeout=1' />"
-                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Id='5a1e0000-0000-4000-8000-000000000050' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-000000000052' Name='' Title='Forms'>"
+            configuration = new ZenteVexConfiguration(ZenteVexConfiguration.UnreachableDatabase);
+            configuration.Farm("5a1e0000-0000-4000-8000-0000000000c1",
+                "<Site Id='5a1e0000-0000-4000-8000-000000000050' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-000000000052' Name='' Title='Forms'>"
                 + "<List Title='Order' Url='Order' Template='32111' Id='5a1e0000-0000-4000-8000-000000000051' />"
-                + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + "</Web></Site>");
         }
 
         public void Dispose()

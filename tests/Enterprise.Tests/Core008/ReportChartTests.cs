@@ -23,14 +23,9 @@ namespace Enterprise.Tests.Core008
         public ReportChartTests()
         {
             configuration = new ZenteVexConfiguration("<add key='ReportXml' value='" + Templates + "' />"
-                + "<add key='SqlConnection' value='Server=127.0.0.1,1;Database=WF;Integrated Security=false;User ID=wf;Password=wf;Connect Timeout=1' />"
-                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Id='5a1e0000-0000-4000-8000-000000000070' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-000000000072' Name='' Title='Reports' /></Site>"
-                + "</WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + ZenteVexConfiguration.UnreachableDatabase);
+            configuration.Farm("5a1e0000-0000-4000-8000-0000000000c1",
+                "<Site Id='5a1e0000-0000-4000-8000-000000000070' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-000000000072' Name='' Title='Reports' /></Site>");
             // The site's settings are those of its web application, which an earlier test may have loaded from its own file.
             GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration("5a1e0000-0000-4000-8000-0000000000c1").Invalidate();
         }

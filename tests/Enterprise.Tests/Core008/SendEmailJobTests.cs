@@ -34,13 +34,10 @@ namespace Enterprise.Tests.Core008
         {
             configuration = new ZenteVexConfiguration("<add key='LocalUrl' value='" + Site + "' />"
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Id='5a1e0000-0000-4000-8000-000000000040' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-000000000042' Name='' Title='Mailing'>"
+            configuration.Farm("5a1e0000-0000-4000-8000-0000000000c1",
+                "<Site Id='5a1e0000-0000-4000-8000-000000000040' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-000000000042' Name='' Title='Mailing'>"
                 + "<List Title='Contracts' Url='Contracts' Template='101' Id='" + LibraryId + "' />"
-                + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + "</Web></Site>");
             server.Start();
             serving = new Thread(Serve) { IsBackground = true };
             serving.Start();

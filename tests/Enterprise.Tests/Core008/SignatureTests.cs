@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Text;
 using Microsoft.SharePoint;
 using Xunit;
@@ -24,13 +23,10 @@ namespace Enterprise.Tests.Core008
         {
             configuration = new ZenteVexConfiguration(
                 "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Url='" + Web + "'><Web Name='' Title='Sign'>"
+            configuration.Farm("5a1e0000-0000-4000-8000-0000000000c1",
+                "<Site Url='" + Web + "'><Web Name='' Title='Sign'>"
                 + "<List Title='Orders' Url='Lists/Orders' Template='100' Id='" + ListId + "'><Field Name='Amount' Type='Text' /></List>"
-                + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + "</Web></Site>");
         }
 
         public void Dispose()

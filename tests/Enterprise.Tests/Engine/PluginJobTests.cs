@@ -34,8 +34,7 @@ namespace Enterprise.Tests.Engine
             configuration = new ZenteVexConfiguration("<add key='PluginDirectory' value='" + AppDomain.CurrentDomain.BaseDirectory + "' />"
                 + "<add key='UseSharePointToken' value='false' />"
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
+            configuration.Farm(
                 "<Farm><WebApplication Name='SharePoint - 80' Url='http://localhost'>"
                 + "<Site Id='5a1e0000-0000-4000-8000-0000000000f2' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-0000000000f3' Name='' Title='Plugins'>"
                 + "<List Title='Orders' Url='Lists/Orders' Template='100' Id='" + ListId + "'>"
@@ -49,7 +48,6 @@ namespace Enterprise.Tests.Engine
                 + "<Field Name='customer' DisplayName='customer' Type='Text' /><Item Id='1'><Value Name='item'>Pen</Value><Value Name='qty'>1</Value></Item></List>"
                 + "<List Title='Templates' Url='Templates' Template='101'><Item Id='1'>" + File64("letter.txt", "Dear NAME, your order NUMBER ships.") + "</Item></List>"
                 + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
         }
 
         public void Dispose()

@@ -25,8 +25,7 @@ namespace Enterprise.Tests.Engine
         {
             configuration = new ZenteVexConfiguration("<add key='UseSharePointToken' value='false' />"
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
+            configuration.Farm(
                 "<Farm><Properties>"
                 + "<Property Key='UserProfile|DEMO\\anna|Manager' Value='DEMO\\bob' /><Property Key='UserProfile|DEMO\\anna|Department' Value='Sales' />"
                 + "<Property Key='UserProfile|DEMO\\carl|Manager' Value='DEMO\\nobody' />"
@@ -37,7 +36,6 @@ namespace Enterprise.Tests.Engine
                 + "<User Id='3' LoginName='DEMO\\bob' Name='Bob' Email='bob@localhost' />"
                 + "<User Id='4' LoginName='DEMO\\carl' Name='Carl' Email='carl@localhost' />"
                 + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
             retriever = Activator.CreateInstance(Assembly.LoadWithPartialName("SVPortalSupport").GetType("ZenteVex.SharePoint.Portal.Impl.UserProfileRetriever"), false);
         }
 

@@ -22,15 +22,10 @@ namespace Enterprise.Tests.Programs
         public void TheQueuedJobLoadsByNameAndReachesTheWorkflowDatabase()
         {
             const string Site = "http://localhost/sites/approvals";
-            using (ZenteVexConfiguration configuration = new ZenteVexConfiguration(
-                "<add key='SqlConnection' value='Server=127.0.0.1,1;Database=WF;Integrated Security=false;User ID=wf;Password=wf;Connect Timeout=1' />"
-                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />"))
+            using (ZenteVexConfiguration configuration = new ZenteVexConfiguration(ZenteVexConfiguration.UnreachableDatabase))
             {
-                string farm = Path.Combine(configuration.Folder, "farm.xml");
-                File.WriteAllText(farm,
-                    "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                    + "<Site Url='" + Site + "'><Web Name='' Title='Approvals' /></Site></WebApplication></Farm>");
-                Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                configuration.Farm("5a1e0000-0000-4000-8000-0000000000c1",
+                    "<Site Url='" + Site + "'><Web Name='' Title='Approvals' /></Site>");
 
                 string xml = "<?xml version='1.0' encoding='utf-16'?><AutoApproveExecutor xmlns:xsd='http://www.w3.org/2001/XMLSchema' xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'>"
                     + "<AssignmentId>7</AssignmentId><ProcessId>3</ProcessId><Type>1</Type><DefaultPeriod>2</DefaultPeriod><HostName>" + Site + "</HostName>"

@@ -23,18 +23,12 @@ namespace Enterprise.Tests.SharePoint008
 
         public DocumentLibraryListenerTests()
         {
-            // The workflow database: nothing listens on port 1 of this machine.
-            configuration = new ZenteVexConfiguration(
-                "<add key='SqlConnection' value='Server=127.0.0.1,1;Database=WF;Integrated Security=false;User ID=wf;Password=wf;Connect Timeout=1' />"
-                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c7' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Url='" + Site + "'><Web Name='' Title='Documents'>"
+            configuration = new ZenteVexConfiguration(ZenteVexConfiguration.UnreachableDatabase);
+            configuration.Farm("5a1e0000-0000-4000-8000-0000000000c7",
+                "<Site Url='" + Site + "'><Web Name='' Title='Documents'>"
                 + "<List Title='Contracts' Url='Contracts' Template='101'>"
                 + "<EventReceiver Type='ItemAdded' Assembly='ZenteVex' Class='ZenteVex.SharePoint.Impl.DocumentLibraryListener' /></List>"
-                + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + "</Web></Site>");
             listener = new TextWriterTraceListener(trace);
             Trace.Listeners.Add(listener);
         }

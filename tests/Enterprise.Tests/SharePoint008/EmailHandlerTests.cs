@@ -25,16 +25,13 @@ namespace Enterprise.Tests.SharePoint008
             configuration = new ZenteVexConfiguration(
                 "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
             const string Receiver = "<EventReceiver Type='EmailReceived' Assembly='ZenteVex' Class='ZenteVex.SharePoint.Impl.EmailHandler' />";
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000b1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Url='" + Site + "'><Web Name='' Title='Mail'>"
+            configuration.Farm("5a1e0000-0000-4000-8000-0000000000b1",
+                "<Site Url='" + Site + "'><Web Name='' Title='Mail'>"
                 + "<User Id='7' LoginName='DEMO\\anna' Name='Anna' Email='anna@localhost' IsSiteAdmin='true' />"
                 + "<List Title='Requests' Url='Lists/Requests' Template='100'><Field Name='Subject' DisplayName='Subject' Type='Text' />"
                 + "<Field Name='Body' DisplayName='Body' Type='Note' />" + Receiver + "</List>"
                 + "<List Title='Inbox' Url='Inbox' Template='101'>" + Receiver + "</List>"
-                + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + "</Web></Site>");
         }
 
         public void Dispose()

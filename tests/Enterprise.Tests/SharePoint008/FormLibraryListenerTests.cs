@@ -22,19 +22,13 @@ namespace Enterprise.Tests.SharePoint008
 
         public FormLibraryListenerTests()
         {
-            // The workflow database: nothing listens on port 1 of this machine.
-            configuration = new ZenteVexConfiguration(
-                "<add key='SqlConnection' value='Server=127.0.0.1,1;Database=WF;Integrated Security=false;User ID=wf;Password=wf;Connect Timeout=1' />"
-                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Url='" + Site + "'><Web Name='' Title='Forms'>"
+            configuration = new ZenteVexConfiguration(ZenteVexConfiguration.UnreachableDatabase);
+            configuration.Farm("5a1e0000-0000-4000-8000-0000000000c1",
+                "<Site Url='" + Site + "'><Web Name='' Title='Forms'>"
                 + "<User Id='1' LoginName='DEMO\\admin' Name='Admin' Email='admin@localhost' IsSiteAdmin='true' />"
                 + "<List Title='Requests' Url='Requests' Template='32111' Id='5a1e0000-0000-4000-8000-000000000011' />"
                 + "<List Title='Notes' Url='Lists/Notes' Template='100' Id='5a1e0000-0000-4000-8000-000000000012' />"
-                + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + "</Web></Site>");
             listener = new TextWriterTraceListener(trace);
             Trace.Listeners.Add(listener);
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Data.SqlClient;
-using System.IO;
 using System.Text;
 using Microsoft.SharePoint;
 using Xunit;
@@ -25,17 +24,11 @@ namespace Enterprise.Tests.SharePoint008
 
         public UploadValidatorTests()
         {
-            // The workflow database: nothing listens on port 1 of this machine.
-            configuration = new ZenteVexConfiguration(
-                "<add key='SqlConnection' value='Server=127.0.0.1,1;Database=WF;Integrated Security=false;User ID=wf;Password=wf;Connect Timeout=1' />"
-                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Id='" + SiteId + "' Url='" + Site + "'><Web Id='" + WebId + "' Name='' Title='Docs'>"
+            configuration = new ZenteVexConfiguration(ZenteVexConfiguration.UnreachableDatabase);
+            configuration.Farm("5a1e0000-0000-4000-8000-0000000000c1",
+                "<Site Id='" + SiteId + "' Url='" + Site + "'><Web Id='" + WebId + "' Name='' Title='Docs'>"
                 + "<List Title='Shared Documents' Url='Shared Documents' Template='101' Id='5a1e0000-0000-4000-8000-000000000031' />"
-                + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + "</Web></Site>");
         }
 
         public void Dispose()
