@@ -4,8 +4,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using Microsoft.SharePoint;
-using Microsoft.Win32;
 using Xunit;
+using Enterprise.Tests.Core008;
 using ZenteVex.SVCore;
 
 namespace Enterprise.Tests.Admin
@@ -18,42 +18,26 @@ namespace Enterprise.Tests.Admin
     public class SvAdmTests : IDisposable
     {
         const string Site = "http://localhost/sites/admin";
-        const string Version = "svadm-tests";
         const string WebApp = "5a1e0000-0000-4000-8000-0000000000ad";
-        readonly string folder = Path.Combine(Path.GetTempPath(), "svadm-tests-" + Guid.NewGuid().ToString("N"));
-        readonly object previousVersion;
+        readonly ZenteVexConfiguration configuration;
+        readonly string folder;
         // Stands where the workflow database would be: it takes a connection and hangs up.
         readonly TcpListener database = new TcpListener(IPAddress.Loopback, 0);
 
         public SvAdmTests()
         {
-            Directory.CreateDirectory(folder);
             database.Start();
-            string farm = Path.Combine(folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='" + WebApp + "' Name='SharePoint - 80' Url='http://localhost' Path='" + folder + "'>"
-                + "<Site Id='5a1e0000-0000-4000-8000-0000000000ae' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-0000000000af' Name='' Title='Admin'>"
+            // The web application's configuration file, in its folder and named in the registry, as installed.
+            configuration = new ZenteVexConfiguration("<add key='LocalUrl' value='http://localhost' />"
+                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />"
+                + "<add key='SqlConnection' value='Data Source=127.0.0.1," + ((IPEndPoint)database.LocalEndpoint).Port + ";Initial Catalog=Workflow;User ID=sv;Password=sv;Connect Timeout=5' />");
+            folder = configuration.Folder;
+            configuration.Farm(WebApp,
+                "<Site Id='5a1e0000-0000-4000-8000-0000000000ae' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-0000000000af' Name='' Title='Admin'>"
                 + "<User Id='1' LoginName='DEMO\\admin' Name='Admin' Email='admin@localhost' IsSiteAdmin='true' />"
                 + "<List Title='Shared Documents' Url='Shared Documents' Template='101'><Folder Url='2024' /></List>"
                 + "<List Title='Process Documents' Url='Process Documents' Template='32109'><Item Id='1'><Value Name='Title'>Plan</Value></Item></List>"
-                + "</Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
-
-            // The web application's configuration file, in its folder and named in the registry, as installed.
-            string config = Path.Combine(folder, "zentevex.config");
-            File.WriteAllText(config, "<configuration><appSettings>"
-                + "<add key='LocalUrl' value='http://localhost' />"
-                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />"
-                + "<add key='SqlConnection' value='Data Source=127.0.0.1," + ((IPEndPoint)database.LocalEndpoint).Port + ";Initial Catalog=Workflow;User ID=sv;Password=sv;Connect Timeout=5' />"
-                + "</appSettings></configuration>");
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
-            {
-                previousVersion = key.GetValue("CurrentVersion");
-                key.SetValue("CurrentVersion", Version);
-                using (RegistryKey version = key.CreateSubKey(Version))
-                    version.SetValue("ConfigFile0", config);
-            }
-            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
+                + "</Web></Site>");
         }
 
         public void Dispose()
@@ -61,16 +45,7 @@ namespace Enterprise.Tests.Admin
             database.Stop();
             // The operations load the web application's configuration by its id, cached apart from the default.
             GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(WebApp).Invalidate();
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
-            {
-                key.DeleteSubKeyTree(Version, false);
-                if (previousVersion != null)
-                    key.SetValue("CurrentVersion", previousVersion);
-                else
-                    key.DeleteValue("CurrentVersion", false);
-            }
-            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
-            Directory.Delete(folder, true);
+            configuration.Dispose();
         }
 
         /// <summary>svadm.exe with these arguments; what it writes to the console.</summary>

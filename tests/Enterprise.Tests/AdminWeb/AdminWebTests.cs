@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 using System.Net;
-using Microsoft.Win32;
 using Xunit;
+using Enterprise.Tests.Core008;
 
 namespace Enterprise.Tests.AdminWeb
 {
@@ -13,15 +13,13 @@ namespace Enterprise.Tests.AdminWeb
     /// </summary>
     public sealed class AdminSite : IDisposable
     {
-        const string Version = "adminweb-tests";
-        readonly object previousVersion;
-        readonly string folder = Path.Combine(Path.GetTempPath(), "adminweb-tests-" + Guid.NewGuid().ToString("N"));
+        // The product's configuration file, named in the registry as the installer does.
+        readonly ZenteVexConfiguration configuration = new ZenteVexConfiguration("<add key='UseSharePointToken' value='false' />");
         public readonly SiteHost Host;
 
         public AdminSite()
         {
-            Directory.CreateDirectory(folder);
-            string farm = Path.Combine(folder, "farm.xml");
+            string farm = Path.Combine(configuration.Folder, "farm.xml");
             File.WriteAllText(farm, @"<Farm>
   <Properties>
     <Property Key=""RaltaFenID"" Value=""7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90"" />
@@ -42,16 +40,6 @@ namespace Enterprise.Tests.AdminWeb
   </WebApplication>
   <WebApplication Id=""11111111-0a4f-4e7b-8f13-2c5d6e7f8a90"" Name=""SharePoint - 81"" Url=""http://localhost:81"" Path=""/tmp/wss/81"" />
 </Farm>");
-            // The product's configuration file, named in the registry as the installer does.
-            string config = Path.Combine(folder, "zentevex.config");
-            File.WriteAllText(config, "<configuration><appSettings><add key='UseSharePointToken' value='false' /></appSettings></configuration>");
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
-            {
-                previousVersion = key.GetValue("CurrentVersion");
-                key.SetValue("CurrentVersion", Version);
-                using (RegistryKey version = key.CreateSubKey(Version))
-                    version.SetValue("ConfigFile0", config);
-            }
             Host = SiteHost.AdminWeb(farm);
         }
 
@@ -68,15 +56,7 @@ namespace Enterprise.Tests.AdminWeb
         public void Dispose()
         {
             Host.Dispose();
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
-            {
-                key.DeleteSubKeyTree(Version, false);
-                if (previousVersion != null)
-                    key.SetValue("CurrentVersion", previousVersion);
-                else
-                    key.DeleteValue("CurrentVersion", false);
-            }
-            Directory.Delete(folder, true);
+            configuration.Dispose();
         }
     }
 

@@ -3,9 +3,8 @@ using System.IO;
 using System.Reflection;
 using System.Web;
 using Microsoft.SharePoint;
-using Microsoft.Win32;
 using Xunit;
-using ZenteVex.SVCore;
+using Enterprise.Tests.Core008;
 
 namespace Enterprise.Tests.Engine
 {
@@ -19,13 +18,14 @@ namespace Enterprise.Tests.Engine
     {
         const string Site = "http://localhost/sites/engine";
         const string ListId = "5a1e0000-0000-4000-8000-000000000001";
-        readonly string folder = Path.Combine(Path.GetTempPath(), "engine-tests-" + Guid.NewGuid().ToString("N"));
+        readonly ZenteVexConfiguration configuration;
 
         public PluginDispatchTests()
         {
-            Directory.CreateDirectory(folder);
-            string farm = Path.Combine(folder, "farm.xml");
-            File.WriteAllText(farm,
+            // The product's configuration file, named in the registry as the installer does.
+            configuration = new ZenteVexConfiguration("<add key='PluginDirectory' value='" + AppDomain.CurrentDomain.BaseDirectory + "' />"
+                + "<add key='UseSharePointToken' value='false' />");
+            configuration.Farm(
                 "<Farm><WebApplication Name='SharePoint - 80' Url='http://localhost'>"
                 + "<Site Url='" + Site + "'><Web Name='' Title='Engine'>"
                 + "<User Id='1' LoginName='DEMO\\admin' Name='Admin' Email='admin@localhost' IsSiteAdmin='true' />"
@@ -34,39 +34,11 @@ namespace Enterprise.Tests.Engine
                 + "<Item Id='1'><Value Name='Title'>First</Value><Value Name='Status'>Open</Value></Item>"
                 + "<Item Id='2'><Value Name='Title'>Second</Value><Value Name='Status'>Closed</Value></Item>"
                 + "</List></Web></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
-
-            // The product's configuration file, named in the registry as the installer does.
-            string config = Path.Combine(folder, "zentevex.config");
-            File.WriteAllText(config, "<configuration><appSettings>"
-                + "<add key='PluginDirectory' value='" + AppDomain.CurrentDomain.BaseDirectory + "' />"
-                + "<add key='UseSharePointToken' value='false' />"
-                + "</appSettings></configuration>");
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
-            {
-                previousVersion = key.GetValue("CurrentVersion");
-                key.SetValue("CurrentVersion", Version);
-                using (RegistryKey version = key.CreateSubKey(Version))
-                    version.SetValue("ConfigFile0", config);
-            }
-            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
         }
-
-        const string Version = "engine-tests";
-        readonly object previousVersion;
 
         public void Dispose()
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
-            {
-                key.DeleteSubKeyTree(Version, false);
-                if (previousVersion != null)
-                    key.SetValue("CurrentVersion", previousVersion);
-                else
-                    key.DeleteValue("CurrentVersion", false);
-            }
-            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
-            Directory.Delete(folder, true);
+            configuration.Dispose();
         }
 
         /// <summary>

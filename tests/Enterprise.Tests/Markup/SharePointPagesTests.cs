@@ -2,8 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using Microsoft.Win32;
 using Xunit;
+using Enterprise.Tests.Core008;
 
 namespace Enterprise.Tests.Markup
 {
@@ -110,36 +110,14 @@ namespace Enterprise.Tests.Markup
         [Fact]
         public void AdminMainPageListsTheSectionsAndModulesOfItsAdminXml()
         {
-            const string Version = "markup-tests";
             WithSite("", (host, dir) =>
             {
-                // The installer's registry entry names the web application's zentevex.config.
-                string config = Path.Combine(dir, "zentevex.config");
-                File.WriteAllText(config, "<configuration><appSettings /></configuration>");
-                object previousVersion;
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
-                {
-                    previousVersion = key.GetValue("CurrentVersion");
-                    key.SetValue("CurrentVersion", Version);
-                    using (RegistryKey version = key.CreateSubKey(Version))
-                        version.SetValue("ConfigFile0", config);
-                }
-                try
+                // The installer's registry entry names the product's zentevex.config.
+                using (new ZenteVexConfiguration(""))
                 {
                     string html = Text(host.Get("/_layouts/SVAdmin/main.aspx"));
                     Assert.Contains("Projects", html);
                     Assert.Contains("<a class=\"sv-linktext\" href=\"./phase_gate_list.aspx\">Phase Gates</a>", html);
-                }
-                finally
-                {
-                    using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
-                    {
-                        key.DeleteSubKeyTree(Version, false);
-                        if (previousVersion != null)
-                            key.SetValue("CurrentVersion", previousVersion);
-                        else
-                            key.DeleteValue("CurrentVersion", false);
-                    }
                 }
             });
         }

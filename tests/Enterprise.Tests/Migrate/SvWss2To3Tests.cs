@@ -5,7 +5,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
-using ZenteVex.SVCore;
+using Enterprise.Tests.Core008;
 
 namespace Enterprise.Tests.Migrate
 {
@@ -21,39 +21,21 @@ namespace Enterprise.Tests.Migrate
             Assembly.Load("svwss2to3").EntryPoint.Invoke(null, new object[] { args });
         }
 
-        const string Version = "svwss2to3-tests";
-
         [Fact]
         public void ArgumentsAndTheRegistrysConfigurationLeadToTheDatabaseOfItsLocalUrl()
         {
             TcpListener database = new TcpListener(IPAddress.Loopback, 0);
             database.Start();
             int port = ((IPEndPoint)database.LocalEndpoint).Port;
-            string folder = Path.Combine(Path.GetTempPath(), "svwss2to3-" + Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
-            string farm = Path.Combine(folder, "farm.xml");
-            File.WriteAllText(farm, "<Farm><WebApplication Name='SharePoint - 80' Url='http://localhost' Path='" + folder + "'>"
-                + "<Site Url='http://localhost/sites/wss'><Web Name='' Title='Wss' /></Site></WebApplication></Farm>");
-            string config = Path.Combine(folder, "zentevex.config");
             // The installer's SharePoint account: the program opens each site as that account.
-            File.WriteAllText(config, "<configuration><appSettings><add key=\"LocalUrl\" value=\"http://localhost/sites/wss\" />"
+            ZenteVexConfiguration configuration = new ZenteVexConfiguration("<add key=\"LocalUrl\" value=\"http://localhost/sites/wss\" />"
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />"
-                + "<add key=\"SqlConnection\" value=\"Data Source=127.0.0.1," + port + ";Initial Catalog=ZenteVex;User ID=sv;Password=sv;Connect Timeout=5\" />"
-                + "</appSettings></configuration>");
-            string previousFarm = Environment.GetEnvironmentVariable("SHAREPOINT_FARM");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
-            object previousVersion;
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
-            {
-                previousVersion = key.GetValue("CurrentVersion");
-                key.SetValue("CurrentVersion", Version);
-                using (RegistryKey version = key.CreateSubKey(Version))
-                {
-                    version.SetValue("ConfigFile", config);
-                    version.SetValue("ConfigFile0", config);
-                }
-            }
-            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
+                + "<add key=\"SqlConnection\" value=\"Data Source=127.0.0.1," + port + ";Initial Catalog=ZenteVex;User ID=sv;Password=sv;Connect Timeout=5\" />");
+            string config = Path.Combine(configuration.Folder, "zentevex.config");
+            configuration.Farm("<Farm><WebApplication Name='SharePoint - 80' Url='http://localhost' Path='{folder}'>"
+                + "<Site Url='http://localhost/sites/wss'><Web Name='' Title='Wss' /></Site></WebApplication></Farm>");
+            using (RegistryKey version = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex\" + ZenteVexConfiguration.Version))
+                version.SetValue("ConfigFile", config);
             TextWriter previousOut = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
@@ -76,18 +58,8 @@ namespace Enterprise.Tests.Migrate
             finally
             {
                 Console.SetOut(previousOut);
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
-                {
-                    key.DeleteSubKeyTree(Version, false);
-                    if (previousVersion != null)
-                        key.SetValue("CurrentVersion", previousVersion);
-                    else
-                        key.DeleteValue("CurrentVersion", false);
-                }
-                GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
-                Environment.SetEnvironmentVariable("SHAREPOINT_FARM", previousFarm);
+                configuration.Dispose();
                 database.Stop();
-                Directory.Delete(folder, true);
             }
         }
     }

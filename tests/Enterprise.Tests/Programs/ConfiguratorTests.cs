@@ -2,9 +2,9 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using SVConfigurator;
 using Xunit;
+using Enterprise.Tests.Core008;
 using ZenteVex.SVCore;
 
 namespace Enterprise.Tests.Programs
@@ -22,39 +22,20 @@ namespace Enterprise.Tests.Programs
             return (T)parent.Controls.Find(name, true)[0];
         }
 
-        const string Version = "configurator-tests";
-
         [Fact]
         public void LoadShowsTheServerAndSaveWritesAnAddedKeyToItsConfigurationFile()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "configurator-" + Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
-            string farm = Path.Combine(folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Name='SharePoint - 80' Url='http://localhost' Path='" + folder + "'>"
-                + "<Site Url='http://localhost/sites/cfg'><Web Name='' Title='Config'>"
-                + "<List Title='Orders' Url='Lists/Orders' Template='100' />"
-                + "<List Title='Hidden Cache' Url='Lists/Cache' Template='100' Hidden='true' />"
-                + "<Web Name='team' Title='Team'><List Title='Tasks' Url='Lists/Tasks' Template='107' /></Web>"
-                + "</Web></Site></WebApplication></Farm>");
-            string config = Path.Combine(folder, "zentevex.config");
-            File.WriteAllText(config, "<configuration><appSettings>"
-                + "<add key=\"LocalUrl\" value=\"http://localhost/sites/cfg\" /><add key=\"UseSharePointToken\" value=\"false\" />"
-                + "</appSettings></configuration>");
-            string previousFarm = Environment.GetEnvironmentVariable("SHAREPOINT_FARM");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
-            // The server's configuration file, named in the registry as the installer does.
-            object previousVersion;
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
+            using (ZenteVexConfiguration configuration = new ZenteVexConfiguration(
+                "<add key=\"LocalUrl\" value=\"http://localhost/sites/cfg\" /><add key=\"UseSharePointToken\" value=\"false\" />"))
             {
-                previousVersion = key.GetValue("CurrentVersion");
-                key.SetValue("CurrentVersion", Version);
-                using (RegistryKey version = key.CreateSubKey(Version))
-                    version.SetValue("ConfigFile0", config);
-            }
-            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
-            try
-            {
+                string folder = configuration.Folder, config = Path.Combine(folder, "zentevex.config");
+                configuration.Farm(
+                    "<Farm><WebApplication Name='SharePoint - 80' Url='http://localhost' Path='{folder}'>"
+                    + "<Site Url='http://localhost/sites/cfg'><Web Name='' Title='Config'>"
+                    + "<List Title='Orders' Url='Lists/Orders' Template='100' />"
+                    + "<List Title='Hidden Cache' Url='Lists/Cache' Template='100' Hidden='true' />"
+                    + "<Web Name='team' Title='Team'><List Title='Tasks' Url='Lists/Tasks' Template='107' /></Web>"
+                    + "</Web></Site></WebApplication></Farm>");
                 using (ConfigForm form = new ConfigForm(GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration()))
                 {
                     form.Show();
@@ -84,20 +65,6 @@ namespace Enterprise.Tests.Programs
                 IGlobalConfiguration saved = GlobalConfigurationImpl.LoadFromFile(config);
                 Assert.Equal(folder, saved.GetValue("TempDirectory"));
                 Assert.Equal("http://localhost/sites/cfg", saved.GetValue("LocalUrl"));
-            }
-            finally
-            {
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex"))
-                {
-                    key.DeleteSubKeyTree(Version, false);
-                    if (previousVersion != null)
-                        key.SetValue("CurrentVersion", previousVersion);
-                    else
-                        key.DeleteValue("CurrentVersion", false);
-                }
-                GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
-                Environment.SetEnvironmentVariable("SHAREPOINT_FARM", previousFarm);
-                Directory.Delete(folder, true);
             }
         }
     }
