@@ -1,12 +1,11 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Security;
 using Enterprise.Tests.Core008;
 using Microsoft.SharePoint;
 using Xunit;
+using static Enterprise.Tests.Admin.SvAdmTests;
 
 namespace Enterprise.Tests.Admin
 {
@@ -47,24 +46,6 @@ namespace Enterprise.Tests.Admin
             // The operations load the web application's configuration by its id, cached apart from the default.
             ZenteVex.SVCore.GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(WebApp).Invalidate();
             configuration.Dispose();
-        }
-
-        static string SvAdm(params string[] args)
-        {
-            TextWriter previous = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                Assembly.Load("svadm").GetType("svadm.SVAdmMain")
-                    .GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)
-                    .Invoke(null, new object[] { args });
-            }
-            finally
-            {
-                Console.SetOut(previous);
-            }
-            return output.ToString();
         }
 
         [Fact]

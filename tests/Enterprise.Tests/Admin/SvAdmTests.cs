@@ -49,7 +49,7 @@ namespace Enterprise.Tests.Admin
         }
 
         /// <summary>svadm.exe with these arguments; what it writes to the console.</summary>
-        static string SvAdm(params string[] args)
+        internal static string SvAdm(params string[] args)
         {
             TextWriter previous = Console.Out;
             StringWriter output = new StringWriter();
