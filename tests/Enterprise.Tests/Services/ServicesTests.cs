@@ -42,9 +42,7 @@ namespace Enterprise.Tests.Services
             // The workflow database is named but not here: a closed loopback port; the services open the workflow context as the SharePoint account.
             configuration = new ZenteVexConfiguration("<add key='SqlConnection' value='Data Source=127.0.0.1,1;Initial Catalog=WF;User ID=wf;Password=wf;Connect Timeout=2' />"
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            string farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm, Farm.Replace("{folder}", configuration.Folder).Replace("{account}", SecurityElement.Escape(Account)));
-            host = SiteHost.SharePoint(farm);
+            host = SiteHost.SharePoint(configuration.Farm(Farm.Replace("{account}", SecurityElement.Escape(Account))));
         }
 
         public void Dispose()

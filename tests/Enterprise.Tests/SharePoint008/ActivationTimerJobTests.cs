@@ -49,11 +49,8 @@ namespace Enterprise.Tests.SharePoint008
             Directory.CreateDirectory(Path.Combine(hive, "WorkflowRoot", "NlogFiles"));
             File.WriteAllText(Path.Combine(hive, "WorkflowRoot", "NlogFiles", "web.nlog"), "<nlog />");
             File.WriteAllText(Path.Combine(hive, "WorkflowRoot", "NlogFiles", "w3wp.exe.nlog"), "<nlog />");
-            string farm = Path.Combine(folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000e1' Name='SharePoint - 80' Url='http://localhost' Path='" + wwwRoot + "'>"
+            configuration.Farm("<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000e1' Name='SharePoint - 80' Url='http://localhost' Path='" + wwwRoot + "'>"
                 + "<Site Url='" + Site + "'><Web Name='' Title='Activation' /></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
         }
 
         public void Dispose()

@@ -30,8 +30,7 @@ namespace Enterprise.Tests.SharePoint008
                 "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
             folder = configuration.Folder;
             Directory.CreateDirectory(Path.Combine(folder, "hive", "WorkflowRoot", "wwwRoot"));
-            string farm = Path.Combine(folder, "farm.xml");
-            File.WriteAllText(farm,
+            configuration.Farm(
                 "<Farm><Properties><Property Key='RaltaFenConnectionString_" + WebApplicationId + "' Value='Data Source=127.0.0.1,1;Initial Catalog=ZenteVex' />"
                 + "<Property Key='RaltaFenID' Value='" + WebApplicationId + "' /></Properties>"
                 + "<FeatureDefinition Id='" + SVCoreUtility.WORKFLOWWEBAPPLICATIONFEATUREGUID + "' Name='RaltaFenParent' Scope='WebApplication' ReceiverAssembly='ZenteVex' ReceiverClass='ZenteVex.SharePoint.Features.RaltaFenParentFeatureEventReceiver' />"
@@ -42,7 +41,6 @@ namespace Enterprise.Tests.SharePoint008
                 + "<WebApplication Id='5a1e0000-0000-4000-8000-0000000000f2' Name='SharePoint Central Administration v4' Url='http://localhost:2010' Path='" + Path.Combine(folder, "2010") + "'>"
                 + "<Properties><Property Key='IsAdministrationWebApplication' Value='true' /></Properties>"
                 + "<Site Url='http://localhost:2010'><Web Name='' Title='Central Administration' /></Site></WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
         }
 
         public void Dispose()

@@ -29,16 +29,12 @@ namespace Enterprise.Tests.SharePoint008
             configuration = new ZenteVexConfiguration(
                 "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
             folder = configuration.Folder;
-            farm = Path.Combine(folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000a1' Name='SharePoint - 80' Url='http://localhost' Path='" + folder + "'>"
-                + "<Site Url='http://localhost/sites/library-source'><Web Name='' Title='Source'>"
+            farm = configuration.Farm("5a1e0000-0000-4000-8000-0000000000a1",
+                "<Site Url='http://localhost/sites/library-source'><Web Name='' Title='Source'>"
                 + "<List Title='Policies' Url='Policies' Template='101' Id='5a1e0000-0000-4000-8000-0000000000a2'>" + Department + "</List></Web></Site>"
                 + "<Site Url='http://localhost/sites/library-target'><Web Name='' Title='Target'><User Id='3' LoginName='DEMO\\anna' Name='Anna' />"
                 + "<List Title='Imported' Url='Imported' Template='101' Id='5a1e0000-0000-4000-8000-0000000000a3'>" + Department
-                + "<Item Id='4' UniqueId='5a1e0000-0000-4000-8000-0000000000a4'><File Name='terms.txt' CheckedOutBy='3'>dGVybXM=</File></Item></List></Web></Site>"
-                + "</WebApplication></Farm>");
-            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+                + "<Item Id='4' UniqueId='5a1e0000-0000-4000-8000-0000000000a4'><File Name='terms.txt' CheckedOutBy='3'>dGVybXM=</File></Item></List></Web></Site>");
         }
 
         public void Dispose()

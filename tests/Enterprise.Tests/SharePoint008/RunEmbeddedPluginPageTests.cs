@@ -24,16 +24,14 @@ namespace Enterprise.Tests.SharePoint008
             configuration = new ZenteVexConfiguration("<add key='PluginDirectory' value='" + SiteHost.RootBin + "' />"
                 + "<add key='UseSharePointToken' value='false' />"
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
-            farm = Path.Combine(configuration.Folder, "farm.xml");
-            File.WriteAllText(farm,
-                "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000e1' Name='SharePoint - 80' Url='http://localhost' Path='" + configuration.Folder + "'>"
-                + "<Site Url='" + Site + "'><Web Name='' Title='Embedded'>"
+            farm = configuration.Farm("5a1e0000-0000-4000-8000-0000000000e1",
+                "<Site Url='" + Site + "'><Web Name='' Title='Embedded'>"
                 + "<User Id='1' LoginName='DEMO\\admin' Name='Admin' Email='admin@localhost' IsSiteAdmin='true' />"
                 + "<List Title='Orders' Url='Lists/Orders' Template='100'>"
                 + "<Field Name='Status' DisplayName='Status' Type='Text' /><Field Name='Approved' DisplayName='Approved' Type='Text' />"
                 + "<Item Id='1'><Value Name='Title'>First</Value><Value Name='Status'>Open</Value></Item>"
                 + "<Item Id='2'><Value Name='Title'>Second</Value><Value Name='Status'>Closed</Value></Item>"
-                + "</List></Web></Site></WebApplication></Farm>");
+                + "</List></Web></Site>");
         }
 
         public void Dispose()
