@@ -1,4 +1,4 @@
-// Stand-in for the Central site's file service (WSFiles.asmx): document libraries, file metadata and the
+// Stand-in for the Central site's file service (WSFiles.asmx): document libraries and their files, file metadata and the
 // record of uploads and check-outs, read from and written to the site's web as the SharePoint client
 // object model stand-in holds it.
 using System;
@@ -7,6 +7,7 @@ using System.Data;
 using System.Linq;
 using System.Net;
 using System.Web.Services;
+using System.Xml;
 using Microsoft.SharePoint.Client;
 
 namespace CentralSite
@@ -37,6 +38,31 @@ namespace CentralSite
                     table.Rows.Add(list.Title, string.Join(";", list.ContentTypes.Select(c => c.Name)), list.Id);
             }
             return table;
+        }
+
+        /// <summary>The items directly in the library's folder, as the Lists service answers them: a z:row of ows_ values each.</summary>
+        [WebMethod]
+        public XmlNode GetFileList(string listName, string folderUrl, string siteUrl)
+        {
+            var document = new XmlDocument();
+            XmlElement data = document.CreateElement("rs", "data", "urn:schemas-microsoft-com:rowset");
+            document.AppendChild(document.CreateElement("listitems")).AppendChild(data);
+            string folder = ServerRelative(folderUrl).TrimEnd('/');
+            using (var ctx = new ClientContext(siteUrl))
+            {
+                foreach (ListItem item in WSServer.Items(ctx, ctx.Web.Lists.GetByTitle(listName)))
+                {
+                    string fileRef = (string)item["FileRef"];
+                    if (fileRef == null || !string.Equals(fileRef.Substring(0, fileRef.LastIndexOf('/') + 1), folder + "/", StringComparison.OrdinalIgnoreCase))
+                        continue;
+                    XmlElement row = document.CreateElement("z", "row", "#RowsetSchema");
+                    foreach (KeyValuePair<string, object> value in item.FieldValues)
+                        row.SetAttribute("ows_" + value.Key, Convert.ToString(value.Value));
+                    data.AppendChild(row);
+                }
+            }
+            data.SetAttribute("ItemCount", data.ChildNodes.Count.ToString());
+            return document.DocumentElement;
         }
 
         /// <summary>The file's metadata as Key/Value rows.</summary>

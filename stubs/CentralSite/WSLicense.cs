@@ -106,11 +106,21 @@ namespace CentralSite
             return new object[] { true, false };
         }
 
-        /// <summary>Alerts about the site: none.</summary>
+        /// <summary>[site exists, message]: whether the site's web answers.</summary>
         [WebMethod]
         public object[] SiteExists()
         {
-            return new object[0];
+            string siteUrl = SiteUrl(Context.Request);
+            try
+            {
+                using (var ctx = new ClientContext(siteUrl))
+                    ctx.ExecuteQuery();
+            }
+            catch (WebException)
+            {
+                return new object[] { false, "The site " + siteUrl + " does not exist." };
+            }
+            return new object[] { true, string.Empty };
         }
 
         [WebMethod]

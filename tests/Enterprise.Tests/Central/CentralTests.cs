@@ -86,6 +86,8 @@ namespace Enterprise.Tests.Central
 
             Assert.False(Connection.Instance.Open(connection, true));
             Assert.Equal(string.Empty, Connection.Instance.UserName ?? string.Empty);
+            // The licence status: connected, no seat checked out.
+            Assert.Equal(new object[] { true, false }, SignIn().IsLicenseCheckedOut(1001).ToArray());
         }
 
         CentralContext SignIn()
@@ -116,6 +118,13 @@ namespace Enterprise.Tests.Central
             Assert.Equal("Vendor master upload", metadata["Title"]);
             Assert.Equal("/ShuttleFiles/vendor.txr", metadata["FileRef"]);
             Assert.False(metadata.ContainsKey("Unknown"));
+
+            context.SaveDocument(site.Url + "/ShuttleFiles/customer.txr", local, new Dictionary<string, object>(), Guid.Empty, "Shuttle Files");
+            Assert.Equal(new[] { "/ShuttleFiles/vendor.txr", "/ShuttleFiles/customer.txr" },
+                context.GetItems("Shuttle Files", new Uri(site.Url + "/ShuttleFiles")).Select(item => item.Properties["ows_FileRef"]));
+            string download = local + ".download";
+            Assert.False(context.GetDocument(new Uri(documentUrl), download).WorkflowInProgress);
+            Assert.Equal("MM01 vendor master", File.ReadAllText(download));
         }
     
         [Fact]

@@ -66,21 +66,21 @@ namespace Talberen.Central.Client
         public ArrayList CheckConnection(string userName, int productId)
         {
             object[] results = this.Invoke("CheckConnection", new object[] { userName, productId });
-            return new ArrayList((object[])results[0]);
+            return (ArrayList)results[0];
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethod(Ns + "CheckConnectionAfterV104", RequestNamespace = Ns, ResponseNamespace = Ns, Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         public ArrayList CheckConnectionAfterV104(string userName, int productId)
         {
             object[] results = this.Invoke("CheckConnectionAfterV104", new object[] { userName, productId });
-            return new ArrayList((object[])results[0]);
+            return (ArrayList)results[0];
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethod(Ns + "SiteExists", RequestNamespace = Ns, ResponseNamespace = Ns, Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         public ArrayList SiteExists()
         {
             object[] results = this.Invoke("SiteExists", new object[0]);
-            return new ArrayList((object[])results[0]);
+            return (ArrayList)results[0];
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethod(Ns + "UrlOrFolderExist", RequestNamespace = Ns, ResponseNamespace = Ns, Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
