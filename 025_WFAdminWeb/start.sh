@@ -8,4 +8,6 @@ if [ -n "${SHAREPOINT_FARM:-}" ]; then export SHAREPOINT_FARM="$(realpath -m "$S
 cd "$(dirname "$0")"
 ln -sfn ../bin bin
 export SHAREPOINT_FARM="${SHAREPOINT_FARM:-$(realpath ../stubs/Microsoft.SharePoint/farm.xml)}"
+# The logon stand-in (libadvapi32.so, built by build.sh into bin/), found from the shadow-copied assemblies too.
+export LD_LIBRARY_PATH="$PWD/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 exec mono bin/WebHost.exe --port "${1:-8080}" --root .

@@ -97,6 +97,8 @@ namespace WebHost
     /// <summary>The ASP.NET application, living in its own application domain.</summary>
     public class Application : MarshalByRefObject
     {
+        public Application() { HttpApplication.RegisterModule(typeof(UserModule)); }
+
         public override object InitializeLifetimeService() { return null; }
 
         public Answer Process(string verb, string path, string served, string query, string[] headers, byte[] body)
@@ -108,6 +110,24 @@ namespace WebHost
             request.Answer.Body = output.ToArray();
             return request.Answer;
         }
+    }
+
+    /// <summary>As IIS with Windows authentication, a request runs as a user: the account WebHost runs as.</summary>
+    public class UserModule : IHttpModule
+    {
+        static readonly string Login = (string.IsNullOrEmpty(Environment.UserDomainName) ? "" : Environment.UserDomainName + "\\") + Environment.UserName;
+
+        public void Init(HttpApplication application)
+        {
+            application.AuthenticateRequest += (sender, e) =>
+            {
+                HttpContext context = ((HttpApplication)sender).Context;
+                if (context.User == null)
+                    context.User = new System.Security.Principal.GenericPrincipal(new System.Security.Principal.GenericIdentity(Login, "Negotiate"), new string[0]);
+            };
+        }
+
+        public void Dispose() { }
     }
 
     class WorkerRequest : SimpleWorkerRequest

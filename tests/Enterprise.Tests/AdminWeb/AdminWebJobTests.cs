@@ -41,6 +41,15 @@ namespace Enterprise.Tests.AdminWeb
         }
 
         [Fact]
+        public void FrontEndRefreshIsScheduledForTheWorkflowAdministrator()
+        {
+            // The request runs as the account WebHost runs as, the configuration's SharePoint account.
+            Assert.Equal(@"[""Schedule timer job message: Talberen Workflow Timer Job- Feature activation-WFE1, SharePoint - 80""]",
+                site.Text("/FrontEndConfiguration/ExecuteJob?servers=WFE1", out HttpStatusCode status));
+            Assert.Equal(HttpStatusCode.OK, status);
+        }
+
+        [Fact]
         public void AnUnknownOrAlreadyExtendedWebApplicationIsRefused()
         {
             HttpStatusCode status;

@@ -13,8 +13,10 @@ namespace Enterprise.Tests.AdminWeb
     /// </summary>
     public sealed class AdminSite : IDisposable
     {
-        // The product's configuration file, named in the registry as the installer does.
-        readonly ZenteVexConfiguration configuration = new ZenteVexConfiguration("<add key='UseSharePointToken' value='false' />");
+        // The product's configuration file, named in the registry as the installer does; its SharePoint account is the one WebHost runs as.
+        readonly ZenteVexConfiguration configuration = new ZenteVexConfiguration("<add key='UseSharePointToken' value='false' />"
+            + "<add key='SharePointImpersonationDomain' value='" + Environment.UserDomainName + "' /><add key='SharePointImpersonationUsername' value='"
+            + Environment.UserName + "' /><add key='SharePointImpersonationPassword' value='pw' />");
         public readonly SiteHost Host;
 
         public AdminSite()
@@ -30,6 +32,7 @@ namespace Enterprise.Tests.AdminWeb
     <Site Url=""http://localhost:2222""><Web Name="""" Title=""Central Administration"" /></Site>
   </WebApplication>
   <WebApplication Id=""7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90"" Name=""SharePoint - 80"" Url=""http://localhost"" Path=""/tmp/wss/80"">
+    <Feature Id=""b4fe549e-2a36-41fe-9de3-173e7d8edd0e"" />
     <Site Url=""http://localhost/sites/demo"">
       <Web Name="""" Title=""Demo"">
         <List Title=""Tasks"" Url=""Lists/Tasks"" Template=""107"" />
