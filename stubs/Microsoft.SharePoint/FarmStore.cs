@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Xml.Linq;
 using Microsoft.SharePoint.Administration;
 
@@ -49,6 +50,7 @@ namespace Microsoft.SharePoint
                     farm.Solutions.Cast<SPSolution>().Select(s => new XElement("Solution", new XAttribute("Name", s.Name), new XAttribute("Deployed", s.Deployed))),
                     farm.FeatureDefinitions.Items.Select(d => new XElement("FeatureDefinition", new XAttribute("Id", d.Id), new XAttribute("Name", d.DisplayName ?? ""),
                         new XAttribute("Scope", d.Scope), new XAttribute("ReceiverAssembly", d.ReceiverAssembly ?? ""), new XAttribute("ReceiverClass", d.ReceiverClass ?? ""))),
+                    farm.ListTemplatesList.Select(t => new XElement("ListTemplate", new XAttribute("Name", t.Name), new XAttribute("Type", (int)t.Type))),
                     farm.WebApplicationsList.Select(WebAppToXml));
                 string path = loadedPath;
                 string dir = Path.GetDirectoryName(path);
@@ -72,6 +74,8 @@ namespace Microsoft.SharePoint
                     Id = GuidOf(d, "Id"), DisplayName = (string)d.Attribute("Name"), ReceiverAssembly = (string)d.Attribute("ReceiverAssembly"), ReceiverClass = (string)d.Attribute("ReceiverClass"),
                     Scope = (SPFeatureScope)Enum.Parse(typeof(SPFeatureScope), (string)d.Attribute("Scope") ?? "Web")
                 });
+            foreach (XElement t in x.Elements("ListTemplate"))
+                f.ListTemplatesList.Add(new SPListTemplate { Name = (string)t.Attribute("Name"), Type = (SPListTemplateType)(int)t.Attribute("Type") });
             foreach (XElement wa in x.Elements("WebApplication"))
                 f.WebApplicationsList.Add(WebAppFromXml(wa, f));
             return f;
@@ -80,7 +84,10 @@ namespace Microsoft.SharePoint
         internal static Guid GuidOf(XElement x, string name)
         {
             string s = (string)x.Attribute(name);
-            return string.IsNullOrEmpty(s) ? Guid.NewGuid() : new Guid(s);
+            if (!string.IsNullOrEmpty(s)) return new Guid(s);
+            // Without one, the id of the element's place in the file: the same on every load (and in a copy of the file).
+            string place = string.Join("/", x.AncestorsAndSelf().Select(e => e.Name.LocalName + e.ElementsBeforeSelf().Count())) + "@" + name;
+            using (MD5 md5 = MD5.Create()) return new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(place)));
         }
 
         static XElement PropertiesToXml(IDictionary props)

@@ -238,7 +238,7 @@ namespace Microsoft.SharePoint
         public Guid Add(string title, string description, string url, SPListTemplateType templateType)
         {
             if (Find(title) != null) throw new SPException("A list, survey, discussion board, or document library with the specified title already exists in this Web site.");
-            string u = string.IsNullOrEmpty(url) ? ((templateType == SPListTemplateType.DocumentLibrary || templateType == SPListTemplateType.XMLForm) ? title.Replace(" ", "") : "Lists/" + title.Replace(" ", "")) : url;
+            string u = string.IsNullOrEmpty(url) ? ((templateType == SPListTemplateType.DocumentLibrary || templateType == SPListTemplateType.XMLForm) ? title : "Lists/" + title) : url;
             SPList l = SPList.Create(web, title, u, templateType, Guid.NewGuid());
             l.Description = description;
             Items.Add(l);
@@ -300,7 +300,8 @@ namespace Microsoft.SharePoint
     public class SPListTemplateCollection : IEnumerable
     {
         readonly List<SPListTemplate> items;
-        internal SPListTemplateCollection()
+        /// <summary>SharePoint's own templates and those that the farm declares (installed by solutions).</summary>
+        internal SPListTemplateCollection(IEnumerable<SPListTemplate> declared = null)
         {
             items = new List<SPListTemplate>
             {
@@ -309,6 +310,7 @@ namespace Microsoft.SharePoint
                 new SPListTemplate { Name = "Form Library", Type = SPListTemplateType.XMLForm, BaseType = SPBaseType.DocumentLibrary },
                 new SPListTemplate { Name = "Tasks", Type = SPListTemplateType.Tasks, BaseType = SPBaseType.GenericList },
             };
+            if (declared != null) items.AddRange(declared);
         }
         public int Count { get { return items.Count; } }
         public SPListTemplate this[int index] { get { return items[index]; } }

@@ -196,10 +196,10 @@ namespace Microsoft.SharePoint
         public string Url { get { return parent == null ? site.Url : parent.Url + "/" + Name; } }
 
         public SPRoleDefinitionCollection RoleDefinitions { get { return RoleDefinitionsOwn || parent == null ? roleDefinitions : parent.RoleDefinitions; } }
-        public SPUserCollection SiteUsers { get { return parent == null ? siteUsers : site.RootWeb.SiteUsers; } }
+        public SPUserCollection SiteUsers { get { return parent == null ? siteUsers : parent.SiteUsers; } }
         public SPUserCollection AllUsers { get { return SiteUsers; } }
         public SPUserCollection Users { get { return SiteUsers; } }
-        public SPGroupCollection SiteGroups { get { return parent == null ? siteGroups : site.RootWeb.SiteGroups; } }
+        public SPGroupCollection SiteGroups { get { return parent == null ? siteGroups : parent.SiteGroups; } }
         public SPGroupCollection Groups { get { return SiteGroups; } }
         public SPUser Author { get { return SiteUsers.Cast<SPUser>().FirstOrDefault(u => u.IsSiteAdmin); } }
         public SPFieldCollection Fields { get { return new SPFieldCollection(null); } }
@@ -321,7 +321,7 @@ namespace Microsoft.SharePoint
         }
         public SPFolderCollection Folders { get { return rootFolder.SubFolders; } }
         public SPFileCollection Files { get { return rootFolder.Files; } }
-        public SPListTemplateCollection ListTemplates { get { return new SPListTemplateCollection(); } }
+        public SPListTemplateCollection ListTemplates { get { return new SPListTemplateCollection(FarmStore.Farm.ListTemplatesList); } }
         public SPEventReceiverDefinitionCollection EventReceivers { get; } = new SPEventReceiverDefinitionCollection();
 
         public SPWebCollection GetSubwebsForCurrentUser() { return new SPWebCollection(Webs.Items.ToList(), this); }

@@ -6,6 +6,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml;
 
 namespace Microsoft.SharePoint.Administration
 {
@@ -35,6 +36,7 @@ namespace Microsoft.SharePoint.Administration
     public sealed class SPFarm : SPPersistedObject
     {
         internal List<SPWebApplication> WebApplicationsList = new List<SPWebApplication>();
+        internal List<SPListTemplate> ListTemplatesList = new List<SPListTemplate>();
         internal SPFarm() { Name = "SharePoint_Config"; }
         public static SPFarm Local { get { return FarmStore.Farm; } }
         public static SPFarm Open(string connectionString) { return FarmStore.Farm; }
@@ -117,8 +119,32 @@ namespace Microsoft.SharePoint.Administration
             get { return new SPWebApplicationCollection(FarmStore.Farm.WebApplicationsList.Where(w => w.IsAdministrationWebApplication == admin).ToList()); }
         }
         public Collection<SPWebConfigModification> WebConfigModifications { get; } = new Collection<SPWebConfigModification>();
-        /// <summary>Keeps the web.config changes with the farm; the stand-in writes no web.config.</summary>
-        public void ApplyWebConfigModifications() { FarmStore.Save(); }
+        /// <summary>Keeps the web.config changes with the farm and applies the service's and each web application's to the web.config in its folder (Path), in Sequence order.</summary>
+        public void ApplyWebConfigModifications()
+        {
+            FarmStore.Save();
+            foreach (SPWebApplication wa in WebApplications)
+            {
+                string file = Path.Combine(wa.GetIisSettingsWithFallback(SPUrlZone.Default).Path.FullName, "web.config");
+                if (!File.Exists(file)) continue;
+                XmlDocument doc = new XmlDocument();
+                doc.Load(file);
+                foreach (SPWebConfigModification m in WebConfigModifications.Concat(wa.WebConfigModifications).OrderBy(m => m.Sequence))
+                {
+                    XmlElement parent = (XmlElement)doc.SelectSingleNode(m.Path);
+                    if (parent == null) throw new SPException("Failed to apply a web.config modification to file \"" + file + "\". The specified node \"" + m.Path + "\" was not found in the web.config file.");
+                    if (m.Type == SPWebConfigModification.SPWebConfigModificationType.EnsureAttribute) parent.SetAttribute(m.Name, m.Value);
+                    else if (parent.SelectSingleNode(m.Name) == null)
+                    {
+                        // The new node takes the parent's default namespace, as in the file (assemblyBinding's).
+                        XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
+                        ns.AddNamespace("", parent.NamespaceURI);
+                        parent.AppendChild(doc.ReadNode(new XmlTextReader(m.Value, XmlNodeType.Element, new XmlParserContext(null, ns, null, XmlSpace.None))));
+                    }
+                }
+                doc.Save(file);
+            }
+        }
     }
 
     public class SPWebApplicationCollection : IEnumerable

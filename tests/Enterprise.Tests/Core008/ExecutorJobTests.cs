@@ -232,6 +232,10 @@ namespace Enterprise.Tests.Core008
             };
 
             AssertReachedTheWorkflowDatabase(Run(executor));
+            // As a later process reads it: the farm loaded anew from (a copy of) its file.
+            string farm = Environment.GetEnvironmentVariable("SHAREPOINT_FARM");
+            File.Copy(farm, farm + ".later");
+            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm + ".later");
             using (SPSite site = new SPSite(Host + Web))
             using (SPWeb web = site.OpenWeb("bids"))
             {

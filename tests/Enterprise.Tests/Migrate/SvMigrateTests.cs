@@ -9,7 +9,8 @@ namespace Enterprise.Tests.Migrate
 {
     /// <summary>
     /// svmigrate's backup through its own Main on the SharePoint stand-in: the site, its webs and their lists are
-    /// written to the backup file by GUID, under the host given with -w.
+    /// written to the backup file by GUID, under the host given with -w; a list without an Id in the farm file keeps
+    /// its GUID from load to load, so a second run writes the same backup.
     /// </summary>
     [Collection("SharePoint farm")]
     public class SvMigrateTests
@@ -23,7 +24,6 @@ namespace Enterprise.Tests.Migrate
         const string RootWeb = "5a1b2c3d-0000-4000-8000-000000000002";
         const string Forms = "5a1b2c3d-0000-4000-8000-000000000003";
         const string TeamWeb = "5a1b2c3d-0000-4000-8000-000000000004";
-        const string Tasks = "5a1b2c3d-0000-4000-8000-000000000005";
         const string Other = "5a1b2c3d-0000-4000-8000-000000000006";
 
         [Fact]
@@ -36,7 +36,7 @@ namespace Enterprise.Tests.Migrate
                 "<Farm><WebApplication Name='SharePoint - 80' Url='http://localhost' Path='" + folder + "'>"
                 + "<Site Id='" + Site + "' Url='http://localhost/sites/mig'><Web Id='" + RootWeb + "' Name='' Title='Migrate'>"
                 + "<List Id='" + Forms + "' Title='Forms' Url='Forms' Template='101' />"
-                + "<Web Id='" + TeamWeb + "' Name='team' Title='Team'><List Id='" + Tasks + "' Title='Tasks' Url='Lists/Tasks' Template='107' /></Web>"
+                + "<Web Id='" + TeamWeb + "' Name='team' Title='Team'><List Title='Tasks' Url='Lists/Tasks' Template='107' /></Web>"
                 + "</Web></Site>"
                 + "<Site Id='" + Other + "' Url='http://localhost/sites/other'><Web Name='' Title='Other' /></Site>"
                 + "</WebApplication></Farm>");
@@ -54,8 +54,15 @@ namespace Enterprise.Tests.Migrate
                 XElement[] webs = site.Element("WebInfos").Elements().ToArray();
                 Assert.Equal(new[] { RootWeb, TeamWeb }, webs.Select(w => (string)w.Element("Guid")));
                 Assert.Equal("http://127.0.0.1/sites/mig/team", (string)webs[1].Element("Url"));
-                Assert.Equal(new[] { Forms + " Forms", Tasks + " Tasks" }, webs.SelectMany(w => w.Element("ListInfos").Elements())
-                    .Select(l => (string)l.Element("Guid") + " " + (string)l.Element("Name")));
+                XElement[] lists = webs.SelectMany(w => w.Element("ListInfos").Elements()).ToArray();
+                Assert.Equal(new[] { "Forms", "Tasks" }, lists.Select(l => (string)l.Element("Name")));
+                Assert.Equal(Forms, (string)lists[0].Element("Guid"));
+
+                // Another load of the farm (from a copy of its file) gives the same GUIDs.
+                File.Copy(farm, farm + ".copy");
+                Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm + ".copy");
+                Main("-w", "http://127.0.0.1/sites/mig", "-f", backup + ".2");
+                Assert.Equal(File.ReadAllText(backup), File.ReadAllText(backup + ".2"));
             }
             finally
             {

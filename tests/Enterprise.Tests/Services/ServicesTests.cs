@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security;
 using System.Text;
+using System.Xml.Linq;
 using Enterprise.Tests.Core008;
 using Xunit;
 
@@ -19,11 +21,13 @@ namespace Enterprise.Tests.Services
         static readonly string Account = (string.IsNullOrEmpty(Environment.UserDomainName) ? "" : Environment.UserDomainName + "\\") + Environment.UserName;
 
         const string Farm = @"<Farm Id=""0f0e5b1c-8c3a-4c52-9d8e-6a2f4a1b7c01"">
+  <ListTemplate Name=""ZenteVex Process Controlled Form List"" Type=""32111"" />
   <WebApplication Id=""7d2b9c1e-0a4f-4e7b-8f13-2c5d6e7f8a90"" Name=""SharePoint - 80"" Url=""http://localhost"" Path=""{folder}"">
     <Site Id=""3c4d5e6f-7a8b-4c9d-8e0f-1a2b3c4d5e6f"" Url=""http://localhost/sites/demo"">
       <Web Name="""" Title=""Demo"">
         <User Id=""1"" LoginName=""{account}"" Name=""Admin"" Email=""admin@localhost"" IsSiteAdmin=""true"" />
         <User Id=""2"" LoginName=""DEMO\anna"" Name=""Anna"" Email=""anna@localhost"" />
+        <List Title=""Forms"" Url=""Forms"" Template=""101"" />
         <List Title=""Tasks"" Url=""Lists/Tasks"" Template=""107"">
           <Field Name=""Status"" DisplayName=""Status"" Type=""Text"" />
           <Item Id=""1""><Value Name=""Modified"">2026-01-05T10:00:00</Value><Value Name=""Title"">Review the offer</Value><Value Name=""Status"">Open</Value></Item>
@@ -41,7 +45,7 @@ namespace Enterprise.Tests.Services
         {
             // The workflow database is named but not here: a closed loopback port; the services open the workflow context as the SharePoint account.
             configuration = new ZenteVexConfiguration("<add key='SqlConnection' value='Data Source=127.0.0.1,1;Initial Catalog=WF;User ID=wf;Password=wf;Connect Timeout=2' />"
-                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
+                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' /><add key='TempDirectory' value='{folder}' />");
             host = SiteHost.SharePoint(configuration.Farm(Farm.Replace("{account}", SecurityElement.Escape(Account))));
         }
 
@@ -103,6 +107,26 @@ namespace Enterprise.Tests.Services
             string xml = Soap("WFServices.asmx", WFServices, "getAllUsers", "<theExclude>DEMO\\Anna</theExclude>");
             Assert.Contains("<LoginName>" + SecurityElement.Escape(Account) + "</LoginName>", xml);
             Assert.DoesNotContain("anna", xml, StringComparison.OrdinalIgnoreCase);
+        }
+
+        [Fact]
+        public void WFServicesKeepsAComposerSolutionInItsLibrary()
+        {
+            Assert.Contains("<submitComposerSolutionResult>1<", Soap("WFServices.asmx", WFServices, "submitComposerSolution",
+                "<libraryName>Composer Solutions</libraryName><solutionName>offer.xml</solutionName><solutionFile>PG9mZmVyIC8+</solutionFile>"));
+            Assert.Contains(">PG9mZmVyIC8+<", Soap("WFServices.asmx", WFServices, "retrieveComposerSolution",
+                "<libraryName>Composer Solutions</libraryName><solutionName>offer.xml</solutionName>"));
+        }
+
+        [Fact]
+        public void WFServicesPublishesANewFormIntoAListOfItsTemplate()
+        {
+            // Not a form template (no cabinet): the form's list is made, then expanding the form fails.
+            string xml = Soap("WFServices.asmx", WFServices, "publishForm", "<context></context><formName>Expense.xsn</formName><xsnFile>AAAA</xsnFile>"
+                + "<readOnly>false</readOnly><asyncPreProcess>false</asyncPreProcess>");
+            Assert.Contains("cabextract failed", xml);
+            Assert.Equal("32111", (string)XDocument.Load(Path.Combine(configuration.Folder, "farm.xml")).Descendants("List")
+                .Single(l => (string)l.Attribute("Title") == "Expense").Attribute("Template"));
         }
 
         [Fact]

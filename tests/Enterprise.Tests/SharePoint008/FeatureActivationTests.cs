@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.Win32;
@@ -14,7 +15,8 @@ namespace Enterprise.Tests.SharePoint008
     /// The product's feature receivers as SharePoint calls them when a feature is installed or activated:
     /// installing the web application feature registers the list features and runs the installation
     /// timer job on the default web application; activating it turns the site collection feature on in
-    /// every site collection, records its web.config changes and schedules the activation timer job; the
+    /// every site collection, puts its web.config changes into the web application's web.config and schedules
+    /// the activation timer job; the
     /// site collection feature refuses the central administration web application.
     /// </summary>
     [Collection("SharePoint farm")]
@@ -30,6 +32,11 @@ namespace Enterprise.Tests.SharePoint008
                 "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
             folder = configuration.Folder;
             Directory.CreateDirectory(Path.Combine(folder, "hive", "WorkflowRoot", "wwwRoot"));
+            // The web application's web.config, with the nodes that SharePoint's own holds.
+            Directory.CreateDirectory(Path.Combine(folder, "80"));
+            File.WriteAllText(Path.Combine(folder, "80", "web.config"), "<configuration><SharePoint><SafeMode CallStack='true' /><SafeControls /></SharePoint>"
+                + "<system.web><pages enableSessionState='false' /><compilation debug='true' /><customErrors mode='Off' /></system.web>"
+                + "<runtime><assemblyBinding xmlns='urn:schemas-microsoft-com:asm.v1' /></runtime></configuration>");
             configuration.Farm(
                 "<Farm><Properties><Property Key='RaltaFenConnectionString_" + WebApplicationId + "' Value='Data Source=127.0.0.1,1;Initial Catalog=ZenteVex' />"
                 + "<Property Key='RaltaFenID' Value='" + WebApplicationId + "' /></Properties>"
@@ -59,7 +66,14 @@ namespace Enterprise.Tests.SharePoint008
             foreach (string url in new[] { "http://localhost/sites/features-a", "http://localhost/sites/features-b" })
                 using (SPSite site = new SPSite(url))
                     Assert.NotNull(site.Features[siteFeature]);
-            Assert.Contains(webApp.WebConfigModifications, m => m.Path == "/configuration/SharePoint/SafeControls" && m.Value.Contains("Namespace=\"ZenteVex.SharePoint.WebPart\""));
+            XmlDocument config = new XmlDocument();
+            config.Load(Path.Combine(folder, "80", "web.config"));
+            Assert.Equal(9, config.SelectNodes("/configuration/SharePoint/SafeControls/SafeControl[starts-with(@Namespace, 'ZenteVex.SharePoint.')]").Count);
+            Assert.NotNull(config.SelectSingleNode("/configuration/system.web/securityPolicy/trustLevel[@name='WSS_ZenteVex']"));
+            Assert.Equal("true", config.SelectSingleNode("/configuration/system.web/pages/@enableSessionState").Value);
+            XmlNamespaceManager ns = new XmlNamespaceManager(config.NameTable);
+            ns.AddNamespace("asm", "urn:schemas-microsoft-com:asm.v1");
+            Assert.NotNull(config.SelectSingleNode("/configuration/runtime/asm:assemblyBinding/asm:dependentAssembly[asm:assemblyIdentity/@name='DalsaLin']", ns));
             SPJobDefinition job = webApp.JobDefinitions.Cast<SPJobDefinition>().Single();
             Assert.Equal("Talberen Workflow Timer Job- Feature activation(SharePoint - 80)", job.Name);
             Assert.IsType<SPOneTimeSchedule>(job.Schedule);
