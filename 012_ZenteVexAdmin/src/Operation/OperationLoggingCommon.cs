@@ -342,10 +342,10 @@ namespace ZenteVex.Admin.Operation
 
 
 			// Every target array is sized from the number of web roots.
-			string[] binDirectories = new string[webRoots.Length * 2];
+			string[] binDirectories = new string[webRoots.Length];
 			for(int i = 0; i < webRoots.Length; i++)
 			{
-				binDirectories[i*2] = location + "\\BIN";
+				binDirectories[i] = location + "\\BIN";
 			}
 
 			// Each web root gives two entries, the root and its bin, followed by three fixed

@@ -82,7 +82,7 @@ namespace ZenteVex.Admin.Operation
 					Hashtable replacementValues = GetReplacementValues(replacementFile);
 					// A relative path, so the working folder is created under the current
 					// directory.
-					workingPath  = System.Guid.NewGuid().ToString() + "\\";
+					workingPath  = System.Guid.NewGuid().ToString();
 					DirectoryInfo diResults = new DirectoryInfo(workingPath);
 					if (!diResults.Exists)
 					{
@@ -123,9 +123,9 @@ namespace ZenteVex.Admin.Operation
 
 					// The rebuilt cabinet gets the original form file name and replaces the form
 					// that is sent.
-					c.CompressFileList(files, workingPath + "\\" + fileInfoForm.Name, true, true, 0);
+					c.CompressFileList(files, Path.Combine(workingPath, fileInfoForm.Name), true, true, 0);
 
-					fileInfoForm = new System.IO.FileInfo(workingPath + "\\" + fileInfoForm.Name);
+					fileInfoForm = new System.IO.FileInfo(Path.Combine(workingPath, fileInfoForm.Name));
 
 				}
 				  

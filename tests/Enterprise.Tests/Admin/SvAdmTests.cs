@@ -1,9 +1,13 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading.Tasks;
+using System.Xml;
 using Microsoft.SharePoint;
+using Microsoft.Win32;
 using Xunit;
 using Enterprise.Tests.Core008;
 using ZenteVex.SVCore;
@@ -162,6 +166,76 @@ namespace Enterprise.Tests.Admin
                 "        2024-01-01 10:00:00.0003|7|Orders.Run|Reading",
                 "    2024-01-01 10:00:00.0004|7|Orders.Run|Exiting", ""),
                 SvAdm("-o", "indentlog", "-c", Site, "-path", log));
+        }
+
+        [Fact]
+        public void AddLoggingWritesTheLogConfigurationOfEachProcess()
+        {
+            // The folders of the product, IIS and SharePoint, as their installers name them in the registry.
+            string install = Path.Combine(folder, "install"), iis = Path.Combine(folder, "inetsrv"), hive = Path.Combine(folder, "15");
+            foreach (string d in new[] { Path.Combine(install, "admin"), iis, Path.Combine(folder, "bin"), Path.Combine(hive, "BIN"), Path.Combine(hive, "TEMPLATE", "LAYOUTS"), Path.Combine(hive, "ISAPI") })
+                Directory.CreateDirectory(d);
+            string[] keys = { @"Software\WFServer", @"SOFTWARE\Microsoft\InetStp", @"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\15.0" };
+            Registry.LocalMachine.CreateSubKey(keys[0]).SetValue("InstallDirectory", install);
+            Registry.LocalMachine.CreateSubKey(keys[1]).SetValue("InstallPath", iis);
+            Registry.LocalMachine.CreateSubKey(keys[2]).SetValue("Location", hive);
+            try
+            {
+                Assert.Equal("", SvAdm("-o", "addlogging", "-c", Site));
+                Assert.Contains(install + "\\logs\\zentevex.log", File.ReadAllText(Path.Combine(folder, "web.nlog")));
+                Assert.True(File.Exists(Path.Combine(hive, "BIN", "OWSTIMER.exe.nlog")));
+                Assert.True(File.Exists(Path.Combine(iis, "w3wp.exe.nlog")));
+            }
+            finally
+            {
+                foreach (string key in keys)
+                    Registry.LocalMachine.DeleteSubKeyTree(key, false);
+            }
+        }
+
+        [Fact]
+        public void PublishFormAppliesTheReplacementsAndSendsTheFormToTheSite()
+        {
+            // An InfoPath form (a cabinet) whose view names the old server, and the replacement file.
+            File.WriteAllText(Path.Combine(folder, "view1.xsl"), "<a href='http://oldserver/sites/admin' />");
+            Process.Start(new ProcessStartInfo("gcab", "-c Expense.xsn view1.xsl") { WorkingDirectory = folder, UseShellExecute = false }).WaitForExit();
+            string replacements = Path.Combine(folder, "replacements.xml");
+            File.WriteAllText(replacements, "<Replacements><Replacement><Find>oldserver</Find><Replace>newserver</Replace></Replacement></Replacements>");
+
+            // The site's WFServices, here an endpoint on this machine that takes the call.
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/sites/admin";
+            free.Stop();
+            var services = new HttpListener();
+            services.Prefixes.Add(url + "/_vti_bin/");
+            services.Start();
+            try
+            {
+                Task<HttpListenerContext> calling = services.GetContextAsync();
+                Task<string> run = Task.Run(() => SvAdm("-o", "publishform", "-c", Site, "-url", url, "-form", Path.Combine(folder, "Expense.xsn"), "-replacementfile", replacements));
+                // svadm ends first only when it sends nothing; its output says why.
+                Assert.True(Task.WaitAny(calling, run) == 0, run.IsCompleted ? run.Result : "");
+                HttpListenerContext call = calling.Result;
+                var request = new XmlDocument();
+                request.Load(call.Request.InputStream);
+                byte[] answer = System.Text.Encoding.UTF8.GetBytes("<soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body>"
+                    + "<publishFormResponse xmlns='http:/homeserver/WFServices/'><publishFormResult>1</publishFormResult></publishFormResponse></soap:Body></soap:Envelope>");
+                call.Response.ContentType = "text/xml; charset=utf-8";
+                call.Response.OutputStream.Write(answer, 0, answer.Length);
+                call.Response.Close();
+                Assert.Equal("", run.Result);
+
+                Assert.Equal("Expense.xsn", request.GetElementsByTagName("formName")[0].InnerText);
+                string sent = Path.Combine(folder, "sent.xsn");
+                File.WriteAllBytes(sent, Convert.FromBase64String(request.GetElementsByTagName("xsnFile")[0].InnerText));
+                using (Process unpack = Process.Start(new ProcessStartInfo("cabextract", "-q -p \"" + sent + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+                    Assert.Equal("<a href='http://newserver/sites/admin' />", unpack.StandardOutput.ReadToEnd());
+            }
+            finally
+            {
+                services.Stop();
+            }
         }
     }
 }
