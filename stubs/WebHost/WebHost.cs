@@ -27,6 +27,9 @@ namespace WebHost
                 else if (args[i] == "--root") root = Path.GetFullPath(args[i + 1]);
                 else if (args[i] == "--shared") shared = args[i + 1].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             }
+            // As IIS, a site's files are found whatever their case: System.Web compares paths without case under MONO_IOMAP
+            // case or all, and MapPath (below) finds the file.
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_IOMAP"))) Environment.SetEnvironmentVariable("MONO_IOMAP", "case");
             var app = (Application)ApplicationHost.CreateApplicationHost(typeof(Application), "/", root);
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -149,6 +152,18 @@ namespace WebHost
             return file.Length == 0 ? "/" : file.ToString();
         }
         public override string GetPathInfo() { return served.Substring(GetFilePath().Length == 1 ? served.Length : GetFilePath().Length); }
+        // IIS finds a site's files whatever their case (a view named by an action written in lower case, ...).
+        public override string MapPath(string virtualPath) { return IgnoringCase(base.MapPath(virtualPath)); }
+        static string IgnoringCase(string path)
+        {
+            string parent = Path.GetDirectoryName(path);
+            if (parent == null || File.Exists(path) || Directory.Exists(path)) return path;
+            parent = IgnoringCase(parent);
+            if (Directory.Exists(parent))
+                foreach (string entry in Directory.GetFileSystemEntries(parent))
+                    if (string.Equals(Path.GetFileName(entry), Path.GetFileName(path), StringComparison.OrdinalIgnoreCase)) return entry;
+            return Path.Combine(parent, Path.GetFileName(path));
+        }
         public override string GetKnownRequestHeader(int index)
         {
             string value;

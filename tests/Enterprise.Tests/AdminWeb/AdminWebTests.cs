@@ -75,6 +75,15 @@ namespace Enterprise.Tests.AdminWeb
         }
 
         [Fact]
+        public void LogViewerIsFoundThoughItsActionIsWrittenInLowerCase()
+        {
+            // The action is "index", the view Index.aspx: as IIS, the host finds it whatever the case.
+            string html = site.Text("/LogViewer/index", out HttpStatusCode status);
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Contains("<h2>Log Viewer</h2>", html);
+        }
+
+        [Fact]
         public void FarmBrowsingListsTheFarmsWebApplicationsSitesAndLists()
         {
             HttpStatusCode status;
