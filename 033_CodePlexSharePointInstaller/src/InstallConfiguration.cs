@@ -1,3 +1,8 @@
+// Added: part of the frame (Program, InstallerForm, InstallerControl, InstallConfiguration) that stands in for the
+// installer framework hosting the product's installer pages. That framework's system-check, target, installing and
+// finished pages are not in the first commit, so the wizard is the licence page and the two database pages and
+// deploys nothing: the product's deployment helpers (CompatibilityDeployer, MergeZentevexConfigImpl,
+// Helper.WaitForTimerJob) are not called.
 using System;
 using System.Configuration;
 using System.IO;
