@@ -33,7 +33,7 @@ namespace ZenteVex.SVCore
 
     public IGlobalConfiguration GetGlobalConfiguration (SVConfigurationContext theContext)
     {
-      return GetGlobalConfiguration (theContext.WebAppGuid.ToString ());
+      return GetGlobalConfiguration (theContext == null ? String.Empty : theContext.WebAppGuid.ToString ());
     }
 
     /// <summary>

@@ -108,16 +108,20 @@ namespace Enterprise.Tests.Markup
         }
 
         [Fact]
-        public void AdminMainPageListsTheSectionsAndModulesOfItsAdminXml()
+        public void AdminMainPageListsTheSectionsAndModulesOfItsAdminXmlAndThePhaseGatesReachTheDatabase()
         {
             WithSite("", (host, dir) =>
             {
                 // The installer's registry entry names the product's zentevex.config.
-                using (new ZenteVexConfiguration(""))
+                using (new ZenteVexConfiguration(ZenteVexConfiguration.UnreachableDatabase))
                 {
                     string html = Text(host.Get("/_layouts/SVAdmin/main.aspx"));
                     Assert.Contains("Projects", html);
                     Assert.Contains("<a class=\"sv-linktext\" href=\"./phase_gate_list.aspx\">Phase Gates</a>", html);
+
+                    // The phase gate list opens the workflow context of the default configuration.
+                    using (var response = host.Get("/_layouts/SVAdmin/phase_gate_list.aspx")) Assert.Equal(302, (int)response.StatusCode);
+                    Assert.Contains("SqlConnection.Open", Text(host.Get("/_layouts/errorreport.zentevex.aspx")));
                 }
             });
         }
