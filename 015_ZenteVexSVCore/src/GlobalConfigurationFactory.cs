@@ -9,7 +9,8 @@ namespace ZenteVex.SVCore
   /// Hands out the global configuration. A web application's configuration comes from the
   /// configuration file that the registry names for it (ConfigFile0, ConfigFile1, ... under the
   /// current version's key, one file in each web application's folder) and, without one, from that
-  /// web application's database. Each configuration is read once and kept until it is invalidated.
+  /// web application's database. Each configuration is read once and kept until it is invalidated
+  /// (one read from a file, until the file changes).
   /// </summary>
   public class GlobalConfigurationFactory
   {

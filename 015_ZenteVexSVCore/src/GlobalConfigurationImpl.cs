@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.IO;
 using System.Reflection;
 using System.Xml;
 using Microsoft.Win32;
@@ -20,6 +21,7 @@ namespace ZenteVex.SVCore
     private Hashtable values = new Hashtable (StringComparer.OrdinalIgnoreCase);
     private string path;
     private bool valid = true;
+    private DateTime written = DateTime.MinValue;
 
     /// <summary>
     /// thePath is the file for a file configuration, or the web application id.
@@ -39,6 +41,7 @@ namespace ZenteVex.SVCore
       GlobalConfigurationImpl theReturn = new GlobalConfigurationImpl (thePath);
 
       XmlDocument doc = new XmlDocument ();
+      theReturn.written = File.GetLastWriteTimeUtc (thePath);
       doc.Load (thePath);
 
       foreach (XmlElement add in doc.SelectNodes ("/configuration/appSettings/add"))
@@ -150,9 +153,12 @@ namespace ZenteVex.SVCore
       return theReturn;
     }
 
+    /// <summary>
+    /// A configuration read from a file is valid only while that file is unchanged.
+    /// </summary>
     public bool IsValid ()
     {
-      return valid;
+      return valid && (written == DateTime.MinValue || File.GetLastWriteTimeUtc (path) == written);
     }
 
     /// <summary>

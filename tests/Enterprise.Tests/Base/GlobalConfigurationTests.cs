@@ -34,10 +34,10 @@ namespace Enterprise.Tests.Base
             Assert.Equal("0.00:05:00", configuration.GetValue("ConfiguratorCacheTTL", "0.00:05:00"));
             Assert.Equal(path, configuration.GetPath());
 
-            // The file is read once; a change shows only after the configuration is invalidated.
-            WriteConfig(path, "http://127.0.0.1:8080/", protectedValue);
+            // The file is read once and kept while it is unchanged; a later change shows at once.
             Assert.Same(configuration, GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(path));
-            configuration.Invalidate();
+            WriteConfig(path, "http://127.0.0.1:8080/", protectedValue);
+            File.SetLastWriteTimeUtc(path, System.DateTime.UtcNow.AddSeconds(1));   // later than the file system's clock tick of the first write
             Assert.Equal("http://127.0.0.1:8080/", GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(path).GetValue("LocalUrl"));
             File.Delete(path);
         }

@@ -12,7 +12,7 @@ namespace Enterprise.Tests.Programs
     /// <summary>
     /// SVConfigurator on a server of the SharePoint stand-in (needs a display: build.sh runs the tests under Xvfb):
     /// Load reads the configuration file in the web application's folder and the site's lists and subsites, and a
-    /// key added to the global configuration is saved to that file.
+    /// key added to the global configuration is saved to that file and shown by the next Load.
     /// </summary>
     [Collection("SharePoint farm")]
     public class ConfiguratorTests
@@ -20,6 +20,16 @@ namespace Enterprise.Tests.Programs
         static T Find<T>(Control parent, string name) where T : Control
         {
             return (T)parent.Controls.Find(name, true)[0];
+        }
+
+        /// <summary>A new window, as Main opens it, with the site loaded.</summary>
+        static ConfigForm Loaded()
+        {
+            ConfigForm form = new ConfigForm(GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration());
+            form.Show();
+            Find<TextBox>(form, "siteURL").Text = "http://localhost/sites/cfg";
+            Find<Button>(form, "RetrieveSite").PerformClick();
+            return form;
         }
 
         [Fact]
@@ -36,11 +46,8 @@ namespace Enterprise.Tests.Programs
                     + "<List Title='Hidden Cache' Url='Lists/Cache' Template='100' Hidden='true' />"
                     + "<Web Name='team' Title='Team'><List Title='Tasks' Url='Lists/Tasks' Template='107' /></Web>"
                     + "</Web></Site></WebApplication></Farm>");
-                using (ConfigForm form = new ConfigForm(GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration()))
+                using (ConfigForm form = Loaded())
                 {
-                    form.Show();
-                    Find<TextBox>(form, "siteURL").Text = "http://localhost/sites/cfg";
-                    Find<Button>(form, "RetrieveSite").PerformClick();
                     Assert.Equal("", Find<StatusBar>(form, "statusBar1").Text);
 
                     TreeView tree = Find<TreeView>(form, "siteTree");
@@ -62,9 +69,15 @@ namespace Enterprise.Tests.Programs
                     Find<Button>(form, "addKey").PerformClick();
                     Find<Button>(form, "saveButt").PerformClick();
                 }
-                IGlobalConfiguration saved = GlobalConfigurationImpl.LoadFromFile(config);
-                Assert.Equal(folder, saved.GetValue("TempDirectory"));
-                Assert.Equal("http://localhost/sites/cfg", saved.GetValue("LocalUrl"));
+                Assert.Contains("TempDirectory", File.ReadAllText(config));
+                // Loaded again, the global node shows the saved file (in a new window: under Mono a second Load in the
+                // same window first selects the site node, whose settings are in the workflow database).
+                using (ConfigForm form = Loaded())
+                {
+                    object shown = Find<PropertyGrid>(form, "configProp").SelectedObject;
+                    Assert.Equal(folder, TypeDescriptor.GetProperties(shown)["TempDirectory"]?.GetValue(shown));
+                    Assert.Equal("http://localhost/sites/cfg", TypeDescriptor.GetProperties(shown)["LocalUrl"].GetValue(shown));
+                }
             }
         }
     }
