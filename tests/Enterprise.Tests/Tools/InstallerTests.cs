@@ -147,6 +147,7 @@ namespace Enterprise.Tests.Tools
             Assert.StartsWith("!~@/", stored);
             Assert.DoesNotContain("Password=pw", stored);
             Assert.Equal(cs, new ZenteVex.WFDatabaseConfigurator.SharepointFarmInteractions(webAppId).GetFarmProperty("RaltaFenConnectionString", true));
+            Assert.Equal(cs, RaltaFen.SQL.DBConnection.GetConnectionString(webAppId));
             Assert.Equal("", new ZenteVex.WFDatabaseConfigurator.SharepointFarmInteractions(Guid.NewGuid().ToString()).GetFarmProperty("RaltaFenConnectionString", true));
         }
     }

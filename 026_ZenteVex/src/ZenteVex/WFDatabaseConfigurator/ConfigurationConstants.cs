@@ -17,7 +17,8 @@ namespace ZenteVex.WFDatabaseConfigurator
         public const string CONNECTIONSTRING = "RaltaFenConnectionString";
 
         /// <summary>
-        /// Prefix and key are only declared here. Nothing in these files reads them.
+        /// The key is the one SharepointFarmInteractions encrypts with (as RaltaFen's DBConnection
+        /// reads them); the prefix is only declared here.
         /// </summary>
         public const string MAGICPREFIX = "!~@/";
         public const string ENCRYPTIONKEY = "ENCRYPTION_KEY_PLACEHOLDER";

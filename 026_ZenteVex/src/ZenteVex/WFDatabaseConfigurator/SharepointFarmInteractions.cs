@@ -13,7 +13,7 @@ namespace ZenteVex.WFDatabaseConfigurator
     public class SharepointFarmInteractions
     {
         private const string EncryptionPrefix = "!~@/";
-        private const string EncryptionKey = "<ENCRYPTION-KEY-PLACEHOLDER>";
+        private const string EncryptionKey = ConfigurationConstants.ENCRYPTIONKEY;
 
         string strWebApplicationIdentifier = string.Empty;
         private static SVLogger logger = SVLogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType.ToString());
