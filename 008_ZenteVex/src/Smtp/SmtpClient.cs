@@ -38,6 +38,10 @@ namespace ZenteVex.Smtp
 					AddAddresses(message.Bcc, theMail.Bcc);
 					message.Subject = theMail.Subject;
 					message.SubjectEncoding = theMail.BodyEncoding;
+					foreach (string header in theMail.Headers.Keys)
+					{
+						message.Headers.Add(header, (string)theMail.Headers[header]);
+					}
 
 					string body = theMail.Body == null ? "" : theMail.Body;
 					int separator = body.IndexOf(ALTERNATIVE_SEPARATOR);

@@ -131,9 +131,9 @@ namespace Enterprise.Tests.Core008
         [Fact]
         public void AnAlternativeBodyIsSentAsTextAndHtmlParts()
         {
-            // Through the product's own SMTP client, and through SharePoint's mail, which sends the HTML part alone.
+            // Through the product's own SMTP client (with the row's Reply-To), and through SharePoint's mail, which sends the HTML part alone.
             Assert.Equal(ServiceExecutorReturnResult.OK, RunRow("SendEmailExecutor",
-                "<Subject>Overdue</Subject><Body>Plain reminder&gt;&gt;&gt;&gt;&gt;Alternative Seperator&lt;&lt;&lt;&lt;&lt;&lt;b&gt;Rich reminder&lt;/b&gt;</Body>").Type);
+                "<ReplyTo>boss@localhost</ReplyTo><Subject>Overdue</Subject><Body>Plain reminder&gt;&gt;&gt;&gt;&gt;Alternative Seperator&lt;&lt;&lt;&lt;&lt;&lt;b&gt;Rich reminder&lt;/b&gt;</Body>").Type);
             Assert.Equal(ServiceExecutorReturnResult.OK, RunRow("SendEmailExecutorSharePointImpl",
                 "<Subject>Overdue</Subject><Body>Plain reminder&gt;&gt;&gt;&gt;&gt;Alternative Seperator&lt;&lt;&lt;&lt;&lt;&lt;b&gt;Rich reminder&lt;/b&gt;</Body>").Type);
 
@@ -141,6 +141,7 @@ namespace Enterprise.Tests.Core008
             MimeMessage own = Mail(mails[0]), sharePoint = Mail(mails[1]);
             Assert.Equal("Plain reminder", own.TextBody.Trim());
             Assert.Equal("<b>Rich reminder</b>", own.HtmlBody.Trim());
+            Assert.Equal("boss@localhost", own.ReplyTo.ToString());
             Assert.Null(sharePoint.TextBody);
             Assert.Equal("<b>Rich reminder</b>", sharePoint.HtmlBody.Trim());
         }
