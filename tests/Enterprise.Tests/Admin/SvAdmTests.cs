@@ -141,10 +141,13 @@ namespace Enterprise.Tests.Admin
         {
             string xml = Path.Combine(folder, "in.xml"), xsl = Path.Combine(folder, "t.xsl"), output = Path.Combine(folder, "out.txt");
             File.WriteAllText(xml, "<orders><order id='1'/><order id='2'/></orders>");
-            File.WriteAllText(xsl, "<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'><xsl:output method='text'/>"
-                + "<xsl:template match='/'>count=<xsl:value-of select='count(orders/order)'/></xsl:template></xsl:stylesheet>");
+            File.WriteAllText(xsl, "<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>"
+                + "<xsl:template match='/'><count><xsl:value-of select='count(orders/order)'/></count></xsl:template></xsl:stylesheet>");
             Assert.Equal("", SvAdm("-o", "xslt", "-c", Site, "-xsl", xsl, "-xml", xml, "-out", output));
-            Assert.Equal("count=2", File.ReadAllText(output));
+            // The output file loads back as XML: its declaration names the encoding it is written in.
+            System.Xml.XmlDocument written = new System.Xml.XmlDocument();
+            written.Load(output);
+            Assert.Equal("2", written.DocumentElement.InnerText);
         }
 
         [Fact]
