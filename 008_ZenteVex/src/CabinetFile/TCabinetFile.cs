@@ -81,7 +81,7 @@ namespace CabinetFile
             info.Arguments = "-q";
             foreach (string argument in theArguments)
             {
-                info.Arguments += " \"" + argument.Replace("\"", "\\\"") + "\"";
+                info.Arguments += " \"" + argument.Replace('\\', Path.DirectorySeparatorChar).Replace("\"", "\\\"") + "\"";
             }
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Security;
@@ -41,7 +42,7 @@ namespace Enterprise.Tests.Services
         {
             // The workflow database is named but not here: a closed loopback port; the services open the workflow context as the SharePoint account.
             configuration = new ZenteVexConfiguration("<add key='SqlConnection' value='Data Source=127.0.0.1,1;Initial Catalog=WF;User ID=wf;Password=wf;Connect Timeout=2' />"
-                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
+                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' /><add key='TempDirectory' value='{folder}' />");
             host = SiteHost.SharePoint(configuration.Farm(Farm.Replace("{account}", SecurityElement.Escape(Account))));
         }
 
@@ -103,6 +104,22 @@ namespace Enterprise.Tests.Services
             string xml = Soap("WFServices.asmx", WFServices, "getAllUsers", "<theExclude>DEMO\\Anna</theExclude>");
             Assert.Contains("<LoginName>" + SecurityElement.Escape(Account) + "</LoginName>", xml);
             Assert.DoesNotContain("anna", xml, StringComparison.OrdinalIgnoreCase);
+        }
+
+        [Fact]
+        public void WFServicesReadsAFormLibrarysTemplateIntoAnEmptyFormCache()
+        {
+            // The library's template Forms/<library>.xsn, a cabinet of the manifest and the form's data, added before the site's first request.
+            string dir = configuration.Folder, farm = Path.Combine(dir, "farm.xml");
+            File.WriteAllText(Path.Combine(dir, "manifest.xsf"), "<xsf:xDocumentClass xmlns:xsf=\"http://schemas.microsoft.com/office/infopath/2003/solutionDefinition\"><xsf:views><xsf:view name=\"Entry\" /></xsf:views></xsf:xDocumentClass>");
+            File.WriteAllText(Path.Combine(dir, "template.xml"), "<my:expense xmlns:my=\"urn:expense\"><my:amount>0</my:amount></my:expense>");
+            Process.Start(new ProcessStartInfo("gcab", "-c form.xsn manifest.xsf template.xml") { WorkingDirectory = dir, UseShellExecute = false }).WaitForExit();
+            File.WriteAllText(farm, File.ReadAllText(farm).Replace("</Web>", "<List Title=\"Expense Forms\" Url=\"Expense Forms\" Template=\"32111\" /><List Title=\"Forms\" Url=\"Forms\" Template=\"101\">"
+                + "<Item Id=\"1\"><File Name=\"Expense Forms.xsn\">" + Convert.ToBase64String(File.ReadAllBytes(Path.Combine(dir, "form.xsn"))) + "</File></Item></List></Web>"));
+
+            string xml = Soap("WFServices.asmx", WFServices, "getDocLibMetaData", "<docTitle>Expense Forms</docTitle>");
+            Assert.Contains("<View>Entry</View>", xml);
+            Assert.Contains("<Data>my:expense/my:amount</Data>", xml);
         }
 
         [Fact]
