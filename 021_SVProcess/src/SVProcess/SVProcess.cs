@@ -443,7 +443,6 @@ namespace SVProcess
         /// The running processes of the web's workflows, as the data source gives them, for the
         /// mobile metadata methods (GetProcessInfoXML, FillDataForRunningProcessesXMl).
         /// </summary>
-        [WebMethod]
         public string getRunningProcessData()
         {
             trace_logger.Entering();
