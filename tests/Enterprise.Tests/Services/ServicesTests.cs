@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -127,6 +128,22 @@ namespace Enterprise.Tests.Services
             Assert.Contains("cabextract failed", xml);
             Assert.Equal("32111", (string)XDocument.Load(Path.Combine(configuration.Folder, "farm.xml")).Descendants("List")
                 .Single(l => (string)l.Attribute("Title") == "Expense").Attribute("Template"));
+        }
+
+        [Fact]
+        public void WFServicesReadsAFormLibrarysTemplateIntoAnEmptyFormCache()
+        {
+            // The library's template Forms/<library>.xsn, a cabinet of the manifest and the form's data, added before the site's first request.
+            string dir = configuration.Folder, farm = Path.Combine(dir, "farm.xml");
+            File.WriteAllText(Path.Combine(dir, "manifest.xsf"), "<xsf:xDocumentClass xmlns:xsf=\"http://schemas.microsoft.com/office/infopath/2003/solutionDefinition\"><xsf:views><xsf:view name=\"Entry\" /></xsf:views></xsf:xDocumentClass>");
+            File.WriteAllText(Path.Combine(dir, "template.xml"), "<my:expense xmlns:my=\"urn:expense\"><my:amount>0</my:amount></my:expense>");
+            Process.Start(new ProcessStartInfo("gcab", "-c form.xsn manifest.xsf template.xml") { WorkingDirectory = dir, UseShellExecute = false }).WaitForExit();
+            File.WriteAllText(farm, File.ReadAllText(farm).Replace("<List Title=\"Forms\" Url=\"Forms\" Template=\"101\" />", "<List Title=\"Expense Forms\" Url=\"Expense Forms\" Template=\"32111\" /><List Title=\"Forms\" Url=\"Forms\" Template=\"101\">"
+                + "<Item Id=\"1\"><File Name=\"Expense Forms.xsn\">" + Convert.ToBase64String(File.ReadAllBytes(Path.Combine(dir, "form.xsn"))) + "</File></Item></List>"));
+
+            string xml = Soap("WFServices.asmx", WFServices, "getDocLibMetaData", "<docTitle>Expense Forms</docTitle>");
+            Assert.Contains("<View>Entry</View>", xml);
+            Assert.Contains("<Data>my:expense/my:amount</Data>", xml);
         }
 
         [Fact]
