@@ -1,7 +1,1 @@
-<%@ Page Language="C#" AutoEventWireup="false" Inherits="ZenteVex.SharePoint.Page.ViewAttachmentPage, ZenteVex" %>
-<html>
-<head><title>Attachment</title></head>
-<body>
-<%-- Streams the attachment named by Name. --%>
-</body>
-</html>
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="ZenteVex.SharePoint.Page.ViewAttachmentPage, ZenteVex" %><%-- The code writes the whole response: the attachment named by Path and Name. --%>

@@ -238,7 +238,7 @@ namespace Microsoft.SharePoint
         public SPList GetList(string strUrl)
         {
             string rel = strUrl;
-            if (Uri.IsWellFormedUriString(strUrl, UriKind.Absolute)) rel = new Uri(strUrl).AbsolutePath;
+            if (Uri.TryCreate(strUrl, UriKind.Absolute, out Uri absolute) && absolute.Scheme.StartsWith("http")) rel = absolute.AbsolutePath;
             rel = Uri.UnescapeDataString(rel);
             string path = rel.StartsWith("/") ? rel : ServerRelativeUrl.TrimEnd('/') + "/" + rel;
             foreach (SPWeb w in site.RootWeb.SelfAndDescendants())

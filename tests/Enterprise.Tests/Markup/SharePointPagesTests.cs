@@ -20,7 +20,7 @@ namespace Enterprise.Tests.Markup
   <WebApplication Id=""" + WebApplication + @""" Name=""SharePoint - 80"" Url=""http://localhost"" Path=""" + path + @""">
     <Site Id=""1c4d5e6f-7a8b-4c9d-8e0f-1a2b3c4d5e6f"" Url=""http://localhost""><Web Name="""" Title=""Root"" /></Site>
     <Site Id=""3c4d5e6f-7a8b-4c9d-8e0f-1a2b3c4d5e6f"" Url=""http://localhost/sites/demo"">
-      <Web Name="""" Title=""Demo"">
+      <Web Id=""4c4d5e6f-7a8b-4c9d-8e0f-1a2b3c4d5e6f"" Name="""" Title=""Demo"">
         <List Id=""11111111-2222-3333-4444-555555555555"" Title=""Expenses"" Url=""Expenses"" Template=""115"" />" + lists + @"
       </Web>
     </Site>
@@ -44,6 +44,27 @@ namespace Enterprise.Tests.Markup
             using (var host = SiteHost.SharePoint(farm))
                 test(host, dir);
             Directory.Delete(dir, true);
+        }
+
+        /// <summary>Runs the site with the product's configuration file named in the registry, in the web application's folder (the
+        /// workflow database where nothing listens, the report templates of 008's config), the account the site runs as a site
+        /// administrator and a library with a space in its name holding hello.txt.</summary>
+        static void WithConfiguredSite(Action<SiteHost> test)
+        {
+            string templates = Path.Combine(Path.GetDirectoryName(SiteHost.RootBin), "008_ZenteVex", "config", "ReportTemplates.xml");
+            string account = (string.IsNullOrEmpty(Environment.UserDomainName) ? "" : Environment.UserDomainName + "\\") + Environment.UserName;
+            using (var configuration = new ZenteVexConfiguration(ZenteVexConfiguration.UnreachableDatabase + "<add key='ReportXml' value='" + templates + "' />"))
+            using (var host = SiteHost.SharePoint(configuration.Farm(Farm("{folder}", "", "<User Id=\"9\" LoginName=\"" + System.Security.SecurityElement.Escape(account)
+                + "\" IsSiteAdmin=\"true\" /><List Title=\"Shared Documents\" Url=\"Shared Documents\" Template=\"101\"><Item Id=\"1\"><File Name=\"hello.txt\">SGVsbG8=</File></Item></List>"))))
+                test(host);
+        }
+
+        /// <summary>The error report that the page's redirect leads to.</summary>
+        static string ErrorReport(SiteHost host, string page)
+        {
+            using (var response = host.Get(page))
+                Assert.Equal("/_layouts/errorreport.zentevex.aspx", response.Headers["Location"]);
+            return Text(host.Get("/_layouts/errorreport.zentevex.aspx"));
         }
 
         [Fact]
@@ -119,6 +140,40 @@ namespace Enterprise.Tests.Markup
                     Assert.Contains("Projects", html);
                     Assert.Contains("<a class=\"sv-linktext\" href=\"./phase_gate_list.aspx\">Phase Gates</a>", html);
                 }
+            });
+        }
+
+        [Fact]
+        public void LibraryViewShowsTheToolbarOfTheLibraryOfItsPath()
+        {
+            // The request is on 127.0.0.1 and WebHost's port, the farm's web on http://localhost.
+            WithConfiguredSite(host => Assert.Contains("new_folder.zentevex.aspx?RootFolder=/sites/demo/Shared Documents",
+                Text(host.Get("/sites/demo/Shared%20Documents/Forms/AllItems.aspx"))));
+        }
+
+        [Fact]
+        public void ViewAttachmentAnswersTheFileAlone()
+        {
+            WithConfiguredSite(host => Assert.Equal("Hello",
+                Text(host.Get("/sites/demo/_layouts/view_attachment.zentevex.aspx?Path=/sites/demo/Shared%20Documents/hello.txt&Name=hello.txt"))));
+        }
+
+        [Fact]
+        public void ReportsPageOpensTheReportsOfTheCurrentWebInTheDatabase()
+        {
+            WithConfiguredSite(host => Assert.Contains("SqlConnection.Open", ErrorReport(host, "/sites/demo/_layouts/reports.zentevex.aspx")));
+        }
+
+        [Fact]
+        public void ComposerPrintFormOpensTheFormPageOnPrintFormsArguments()
+        {
+            WithConfiguredSite(host =>
+            {
+                // The arguments print_form.zentevex.aspx redirects a composer form with.
+                string report = ErrorReport(host, "/sites/demo/_layouts/composer_print_form.zentevex.aspx?SVFormReference=urn:form&SVLibraryName=Expenses"
+                    + "&ReferenceId=1&ListName=Expenses&FormMargin=false&FormSharePointHeader=false&SVReadOnly=1");
+                Assert.Contains("SqlConnection.Open", report);
+                Assert.Contains("ZenteVex.SharePoint.Page.FillOutFormPage.Page_PreInit", report);
             });
         }
     }

@@ -19,13 +19,14 @@ namespace Enterprise.Tests.SharePoint008
     {
         const string Site = "http://localhost/sites/mailin";
         readonly ZenteVexConfiguration configuration;
+        readonly string farm;
 
         public EmailHandlerTests()
         {
             configuration = new ZenteVexConfiguration(
                 "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
             const string Receiver = "<EventReceiver Type='EmailReceived' Assembly='ZenteVex' Class='ZenteVex.SharePoint.Impl.EmailHandler' />";
-            configuration.Farm("5a1e0000-0000-4000-8000-0000000000b1",
+            farm = configuration.Farm("5a1e0000-0000-4000-8000-0000000000b1",
                 "<Site Url='" + Site + "'><Web Name='' Title='Mail'>"
                 + "<User Id='7' LoginName='DEMO\\anna' Name='Anna' Email='anna@localhost' IsSiteAdmin='true' />"
                 + "<List Title='Requests' Url='Lists/Requests' Template='100'><Field Name='Subject' DisplayName='Subject' Type='Text' />"
@@ -55,10 +56,15 @@ namespace Enterprise.Tests.SharePoint008
             using (SPSite site = new SPSite(Site))
             using (SPWeb web = site.OpenWeb())
             {
-                Deliver(web.Lists["Requests"], "Leave", "<p>Two days</p>", "form.txt");
                 Deliver(web.Lists["Inbox"], "Scan", "<p>scan</p>", "scan.txt");
+                // The item last: no later save of the farm writes what it holds only in memory.
+                Deliver(web.Lists["Requests"], "Leave", "<p>Two days</p>", "form.txt");
             }
 
+            // The farm as saved: loaded again from a copy of its file.
+            string saved = Path.Combine(configuration.Folder, "saved.xml");
+            File.Copy(farm, saved);
+            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", saved);
             using (SPSite site = new SPSite(Site))
             using (SPWeb web = site.OpenWeb())
             {

@@ -667,6 +667,7 @@ namespace ZenteVex.SharePoint.Impl
                   theAttachment.ContentStream.Read(attachmentData, 0, (int)theAttachment.ContentStream.Length);
                   newItem.Attachments.Add(theAttachment.FileName, attachmentData);
                }
+               newItem.Update();
             }
          }
          else

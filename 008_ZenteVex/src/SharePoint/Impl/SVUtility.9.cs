@@ -152,19 +152,16 @@ namespace ZenteVex.SharePoint.Impl
         }
 
         /// <summary>
-        /// ParseDocumentLibraryFile for a full URL (its query left out) under the given web URL.
+        /// ParseDocumentLibraryFile for a full URL (its query left out) under the given web URL. The web's
+        /// part is taken off by path: the request may name the web's server by another host or port.
         /// </summary>
         public static string[] ParseDocumentLibraryFileFromFullUrl(string theFullUrl, string theWebUrl)
         {
-            string url = theFullUrl;
-            int query = url.IndexOf('?');
-            if (query != -1)
+            string url = new Uri(theFullUrl).AbsolutePath;
+            string webPath = new Uri(theWebUrl).AbsolutePath.TrimEnd('/');
+            if (url.StartsWith(webPath, StringComparison.OrdinalIgnoreCase))
             {
-                url = url.Substring(0, query);
-            }
-            if (url.StartsWith(theWebUrl, StringComparison.OrdinalIgnoreCase))
-            {
-                url = url.Substring(theWebUrl.Length);
+                url = url.Substring(webPath.Length);
             }
             return ParseDocumentLibraryFile(HttpUtility.UrlDecode(url));
         }
