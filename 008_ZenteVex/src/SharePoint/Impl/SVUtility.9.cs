@@ -872,15 +872,23 @@ namespace ZenteVex.SharePoint.Impl
         /// </summary>
         private static ArrayList GetFinishedProcessIds(WFContext theContext, int theArchivalStatus)
         {
-            ArrayList ids = new ArrayList();
             SqlCommand command = new SqlCommand("SELECT ID FROM WFPROCESS WHERE ArchivalStatus = @ArchivalStatus"
                 + " AND Status IN (@Completed, @Cancelled, @Approved, @Rejected) ORDER BY ID", theContext.getConn());
             command.Parameters.AddWithValue("@ArchivalStatus", theArchivalStatus);
-            command.Parameters.AddWithValue("@Completed", (int)WFProcessState.Completed);
-            command.Parameters.AddWithValue("@Cancelled", (int)WFProcessState.Cancelled);
-            command.Parameters.AddWithValue("@Approved", (int)WFProcessState.Approved);
-            command.Parameters.AddWithValue("@Rejected", (int)WFProcessState.Rejected);
-            using (SqlDataReader reader = command.ExecuteReader())
+            return ReadFinishedProcessIds(command);
+        }
+
+        /// <summary>
+        /// Runs a query of process ids whose @Completed, @Cancelled, @Approved and @Rejected name the finished states.
+        /// </summary>
+        private static ArrayList ReadFinishedProcessIds(SqlCommand theCommand)
+        {
+            ArrayList ids = new ArrayList();
+            theCommand.Parameters.AddWithValue("@Completed", (int)WFProcessState.Completed);
+            theCommand.Parameters.AddWithValue("@Cancelled", (int)WFProcessState.Cancelled);
+            theCommand.Parameters.AddWithValue("@Approved", (int)WFProcessState.Approved);
+            theCommand.Parameters.AddWithValue("@Rejected", (int)WFProcessState.Rejected);
+            using (SqlDataReader reader = theCommand.ExecuteReader())
             {
                 while (reader.Read())
                 {
@@ -982,17 +990,7 @@ namespace ZenteVex.SharePoint.Impl
                         + " AND CompletionDate < @PurgeBefore AND Status IN (@Completed, @Cancelled, @Approved, @Rejected) ORDER BY ID", context.getConn());
                     command.Parameters.AddWithValue("@ListGuid", listGuid + ";%");
                     command.Parameters.AddWithValue("@PurgeBefore", thePriorTo);
-                    command.Parameters.AddWithValue("@Completed", (int)WFProcessState.Completed);
-                    command.Parameters.AddWithValue("@Cancelled", (int)WFProcessState.Cancelled);
-                    command.Parameters.AddWithValue("@Approved", (int)WFProcessState.Approved);
-                    command.Parameters.AddWithValue("@Rejected", (int)WFProcessState.Rejected);
-                    using (SqlDataReader reader = command.ExecuteReader())
-                    {
-                        while (reader.Read())
-                        {
-                            purged.Add(Convert.ToInt64(reader[0]));
-                        }
-                    }
+                    purged.AddRange(ReadFinishedProcessIds(command));
                     WFProcessHelper.RemoveWorkflowDetails(configuration, listGuid, thePriorTo);
                 }
             }
