@@ -157,6 +157,10 @@ namespace Talberen.Central.Client
                         webProxy = new SiteConfigurationAdapter(winAuth);
                         this.CurrentUser = webProxy.Autheticate(productId);
                     }
+                    else
+                    {
+                        throw;
+                    }
                     log.Debug("CENTRAL: login after MessageSecurityException: success ‎b35e5616f7f5d0f7264ef83c1347797bf66f227e");
                 }
                                 
