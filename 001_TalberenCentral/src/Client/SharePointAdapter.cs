@@ -111,12 +111,12 @@ namespace Talberen.Central.Client
                 DataTable dtTasks = objWorkFlowDataSet.Tables["Tasks"];
                 DataTable dtWorkFlow = objWorkFlowDataSet.Tables["WorkFlow"];
                 string strWorkFlowStart = String.Empty;
-                // Only the first workflow row is read; with no rows the start value stays empty,
-                // which counts as in progress.
+                // Only the first workflow row is read; with no rows the file has no workflow in
+                // progress.
                 if (dtWorkFlow != null && dtWorkFlow.Rows.Count > 0)
                     strWorkFlowStart = dtWorkFlow.Rows[0]["WorkFlowStart"].ToString();
 
-                if (strWorkFlowStart.Equals(String.Empty))
+                if (dtWorkFlow != null && dtWorkFlow.Rows.Count > 0 && strWorkFlowStart.Equals(String.Empty))
                 {
                     blnReturnValue = true;
                 }
