@@ -126,18 +126,18 @@ namespace Talberen.Central.Components
 				objStrBldrRow.AppendLine("</eShuttle>" + McstrNewLine);
 
 
-				// A parse failure is caught below and turns into a null return rather than an
-				// exception, so callers of ViewUserProfile must handle a null document.
+				// A parse failure is caught below, logged and passed on to the caller as an
+				// exception.
 				xmlDocument.LoadXml(objStrBldrRow.ToString());
 				return xmlDocument;
 			}
 			catch (Exception ex)
 			{
                 objLog.Error("CENTRAL :" + ex.Message, ex);
-				xmlDocument = null;
+				throw new BubbleUiException(ex.Message, ex);
 			}
-			// This success message is logged only on the failure path, because the try block
-			// returns before reaching it.
+			// This success message is never reached, because the try block either returns or
+			// throws before it.
 			objLog.Debug("CENTRAL: Creating Xml From UserProfile : Success");
 
 			return xmlDocument;
