@@ -351,10 +351,9 @@ namespace Talberen.Central.Documents
 					strReviewer = "," + strReviewer.Substring(strReviewer.IndexOf("#") + 1) + ",";
 					strReviewer = RemoveEscSeqs(strReviewer);
 				}
-				// The reviewer check uses the connection user name, not the SharePoint Online name
-				// resolved above, so on SharePoint Online the creator and reviewer checks can use
-				// different names.
-				if (strReviewer.IndexOf(Talberen.Central.Components.Connection.Instance.UserName, System.StringComparison.OrdinalIgnoreCase) >= 0)
+				// The reviewer check uses the same name as the creator check, including the
+				// SharePoint Online name resolved above.
+				if (strReviewer.IndexOf(curentUser, System.StringComparison.OrdinalIgnoreCase) >= 0)
 				{
 					pobjUserRolesOnFile.ReviewerOfFile = true;
 					objLog.Debug("CENTRAL: user is reviewer of file");
@@ -476,7 +475,7 @@ namespace Talberen.Central.Documents
 					strReviewer = "," + strReviewer.Substring(strReviewer.IndexOf("#") + 1) + ",";
 					strReviewer = RemoveEscSeqs(strReviewer);
 				}
-				if (strReviewer.IndexOf(Talberen.Central.Components.Connection.Instance.UserName, System.StringComparison.OrdinalIgnoreCase) >= 0)
+				if (strReviewer.IndexOf(curentUser, System.StringComparison.OrdinalIgnoreCase) >= 0)
 				{
 					iRoles |= System.Convert.ToInt32(Document.EnuUserRolesOnFile.Reviewer);
 				}
