@@ -355,9 +355,8 @@ namespace Talberen.Central.Documents
                 // Version3 and later accept DataSourceName; older servers get neither.
                 if (License.Instance.ServerVersion >= ServerVersion.Version2)
                 {
-                    // This adds the System.String Type object as the value, not a text
-                    // description.
-                    hashList.Add("Description", typeof(System.String));
+                    // No description text is held by this document, so an empty value is sent.
+                    hashList.Add("Description", string.Empty);
                 }
                 if (License.Instance.ServerVersion >= ServerVersion.Version3)
                 {
@@ -417,6 +416,7 @@ namespace Talberen.Central.Documents
                 drFileMetaInfo["vti_title"] = this.Title;
                 drFileMetaInfo["LinkFileName"] = Path.GetFileName(FileName);
                 drFileMetaInfo["ApprovalDate"] = string.Empty;
+                drFileMetaInfo["Comments"] = this.Comments;
                 // The enum value is stored in a string column, so it is converted to text on
                 // assignment.
                 drFileMetaInfo["SystemUsageLevel"] = this.SystemUsageLevel;
