@@ -371,9 +371,8 @@ namespace Talberen.Central.Documents
                 hashList.Add("DataSourceName", this._dataSourceName);
                 if (License.Instance.ServerVersion >= ServerVersion.Version2)
                 {
-                    // This adds the System.String Type object as the value; the exported table
-                    // uses FileDescription instead.
-                    hashList.Add("Description", typeof(System.String));
+                    // This adds the file description, as the exported table does.
+                    hashList.Add("Description", this.FileDescription);
                 }
 
                 //upload file
