@@ -52,6 +52,7 @@ namespace Talberen.Central.Documents
                 _isCentralised = Convert.ToBoolean(Components.SitePrefrence.SiteSetting["CentralizedDataDictionaryAdmin"]);
 
                 string tmp = Talberen.Central.Components.Connection.Instance.SiteUrl;
+                tmp = tmp.Replace("https://", string.Empty);
                 tmp = tmp.Replace("http://", string.Empty);
                 tmp = tmp.Replace(":", "/");
                 _sitePath = tmp;
@@ -223,6 +224,7 @@ namespace Talberen.Central.Documents
             {
 
                 objLog.Error("CENTRAL :" + ex.Message, ex);
+                throw new BubbleUiException(ex.Message, ex);
             }
             finally
             {
