@@ -108,7 +108,8 @@ namespace Talberen.Central.Documents
 
             string strSourceFilePath, strDestFilePath, strInputDocName;
             // Each row is uploaded on its own. A failure is logged and the loop moves to the next
-            // file, so the upload can end partly done.
+            // file; the first failure is raised once every row has been tried.
+            Exception firstError = null;
             foreach (DataRow row in ServerFilePaths.Rows)
             {
                 strSourceFilePath = row["LocalPath"].ToString().Trim();
@@ -146,12 +147,21 @@ namespace Talberen.Central.Documents
                 catch (Exception ex)
                 {
                     objLog.Error("CENTRAL :" + ex.Message, ex);
+                    if (firstError == null)
+                    {
+                        firstError = ex;
+                    }
                 }
                 finally
                 {
                     objFile = null;
                     metaInfo = null;
                 }
+            }
+
+            if (firstError != null)
+            {
+                throw new BubbleUiException(firstError.Message, firstError);
             }
 
             objLog.Debug("CENTRAL: Upload Document Success");
