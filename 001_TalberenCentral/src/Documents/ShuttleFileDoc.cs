@@ -2017,7 +2017,7 @@ namespace Talberen.Central.Documents
                     // On non-production servers a data file stored on the server cannot be
                     // scheduled; it must first be saved locally. A local data file leaves
                     // blnCanSchedule at true.
-                    if (CommonFunctions.IsServerFile(pobjTxDataFileDoc.FileName))
+                    if (pobjTxDataFileDoc != null && CommonFunctions.IsServerFile(pobjTxDataFileDoc.FileName))
                     {
                         MessageBox.Show(Client.eShuttleResources.IDM_SaveDatafileLocally, Client.eShuttleResources.IDC_Error, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         blnCanSchedule = false;
