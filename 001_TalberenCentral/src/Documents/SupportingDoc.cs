@@ -148,6 +148,7 @@ namespace Talberen.Central.Documents
                 catch (Exception ex)
                 {
                     objLog.Error("CENTRAL :" + ex.Message, ex);
+                    throw;
                 }
                 finally
                 {
@@ -175,7 +176,7 @@ namespace Talberen.Central.Documents
                     filename = Path.GetFileName(item.Key);
                     // Files already on the server are left out, so the table lists only local
                     // files that still need uploading.
-                    if (CommonFunctions.IsServerFile(filename))
+                    if (CommonFunctions.IsServerFile(item.Key))
                     {
                         continue;
                     }
