@@ -412,6 +412,12 @@ namespace Talberen.Central.WebProxy {
             try {
                 objLog.Debug("CENTRAL: Saves user's default path settings to eSHUTTLE Started ");
 
+                if (productId == 1002) {
+                    productId = 1001;
+                } else if (productId == 1004) {
+                    productId = 1003;
+                }
+
                 using (Client.WSSiteConfiguration.WSSiteConfiguration objWSSiteConfiguration = new Client.WSSiteConfiguration.WSSiteConfiguration()) {
                     objWSSiteConfiguration.Credentials = this.mAuthentication.ClientCredentials;
                     objWSSiteConfiguration.Url = CommonFunctions.CombineUrl(this._siteUrl, WSUrl.ConfigService);
