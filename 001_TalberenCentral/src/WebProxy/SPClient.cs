@@ -109,7 +109,7 @@ namespace Talberen.Central.WebProxy
                     // is reported as a BubbleUiException.
                     CheckinType mType = GetCheckInType(checkinType);
 
-                    file.CheckIn(string.Empty, mType);
+                    file.CheckIn(comment, mType);
 
                     ctx.ExecuteQuery();
                 }
