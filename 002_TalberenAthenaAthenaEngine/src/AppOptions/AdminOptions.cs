@@ -369,16 +369,16 @@ namespace Talberen.Athena.AthenaEngine.AppOptions
     /// </summary>
     public void WriteXML()
     {
+      string strpassword = null;
       try
       {
-        string strpassword = this.mdtblAdminOptions.Rows[0][AdminOptionsTableFields.AdminPassword.ToString()].ToString();
+        strpassword = this.mdtblAdminOptions.Rows[0][AdminOptionsTableFields.AdminPassword.ToString()].ToString();
         if (strpassword.Length > 0)
         {
           this.mdtblAdminOptions.Rows[0][AdminOptionsTableFields.AdminPassword.ToString()] = EncryptionHandler.EncryptString(strpassword);
         }
         UnicodedXml.WriteUnicodedXml(this.mdtblAdminOptions, sAdminOptionsFilepath);
         Signatures.SigningXML(sAdminOptionsFilepath);
-        this.mdtblAdminOptions.Rows[0][AdminOptionsTableFields.AdminPassword.ToString()] = strpassword;//if access is got to GUI after xml file creation
       }
       catch(UnauthorizedAccessException ex)
       {
@@ -388,6 +388,14 @@ namespace Talberen.Athena.AthenaEngine.AppOptions
       catch (Exception ex)
       {
         log.Error("Error in writing XML : " , ex);
+        throw;
+      }
+      finally
+      {
+        if (strpassword != null)
+        {
+          this.mdtblAdminOptions.Rows[0][AdminOptionsTableFields.AdminPassword.ToString()] = strpassword;//if access is got to GUI after xml file creation
+        }
       }
     }
 
