@@ -560,12 +560,17 @@ namespace Talberen.Athena.AthenaEngine.AppOptions
                         else
                         {
                             var dtTempSource = mdsApplicationOptions.Tables[AppOptionsTables.SqlServerTable.ToString()];
-                            foreach (DataColumn dataColumn in mdtSqlServerOptions.Columns)
+                            foreach (DataRow sourceRow in dtTempSource.Rows)
                             {
-                                if (dtTempSource.Columns.Contains(dataColumn.ColumnName))
+                                DataRow newRow = mdtSqlServerOptions.NewRow();
+                                foreach (DataColumn dataColumn in mdtSqlServerOptions.Columns)
                                 {
-                                    mdtSqlServerOptions.Rows[0][dataColumn.ColumnName] = dtTempSource.Rows[0][dataColumn.ColumnName];
+                                    if (dtTempSource.Columns.Contains(dataColumn.ColumnName))
+                                    {
+                                        newRow[dataColumn.ColumnName] = sourceRow[dataColumn.ColumnName];
+                                    }
                                 }
+                                mdtSqlServerOptions.Rows.Add(newRow);
                             }
                             mdsApplicationOptions.Tables.Remove(AppOptionsTables.SqlServerTable.ToString());
                             mdsApplicationOptions.Tables.Add(mdtSqlServerOptions);
