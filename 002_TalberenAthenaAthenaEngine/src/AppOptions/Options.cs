@@ -864,7 +864,7 @@ namespace Talberen.Athena.AthenaEngine.AppOptions
                 {
                     if (!string.IsNullOrEmpty(mdtSAPDefaultsOptions.Rows[0][SAPDefaultsOptionsTableFields.NumberFormat.ToString()].ToString()))
                     {
-                        _numberFormat = NumberFormatTypes.None_Decimal;
+                        _numberFormat = (NumberFormatTypes)Enum.Parse(typeof(NumberFormatTypes), mdtSAPDefaultsOptions.Rows[0][SAPDefaultsOptionsTableFields.NumberFormat.ToString()].ToString());
                     }
                 }
                 return _numberFormat;
@@ -874,7 +874,7 @@ namespace Talberen.Athena.AthenaEngine.AppOptions
                 _numberFormat = value;
                 if (mdtSAPDefaultsOptions.Rows.Count != 0)
                 {
-                    mdtSAPDefaultsOptions.Rows[0][SAPDefaultsOptionsTableFields.NumberFormat.ToString()] = NumberFormatTypes.None_Decimal;
+                    mdtSAPDefaultsOptions.Rows[0][SAPDefaultsOptionsTableFields.NumberFormat.ToString()] = _numberFormat;
                 }
             }
         }
