@@ -100,11 +100,11 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
                         break;
                     case DateConstants.EndOfMonth:
                         // The month after the current one is built, rolling December into January
-                        // of next year; the result is the first of that month, e.g. in March 2024
-                        // this gives 20240401.
+                        // of next year; the result is the day before the first of that month, e.g.
+                        // in March 2024 this gives 20240331.
                         if (currentDate.Month == 12)
                         {
-                            toBeReturned = new DateTime(currentDate.Year + 1, 1, 1);
+                            toBeReturned = new DateTime(currentDate.Year + 1, 1, 1).AddDays(-1);
                             _strDay = toBeReturned.Day.ToString();
                             _strMonth = toBeReturned.Month.ToString();
                             SetDayAndMonth(ref _strDay, ref _strMonth);
@@ -112,7 +112,7 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
                         }
                         else
                         {
-                            toBeReturned = new DateTime(currentDate.Year, currentDate.Month + 1, 1);
+                            toBeReturned = new DateTime(currentDate.Year, currentDate.Month + 1, 1).AddDays(-1);
                             _strDay = toBeReturned.Day.ToString();
                             _strMonth = toBeReturned.Month.ToString();
                             SetDayAndMonth(ref _strDay, ref _strMonth);
@@ -173,8 +173,8 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
                         SetDayAndMonth(ref _strDay, ref _strMonth);
                         _strresult = toBeReturned.Year.ToString() + _strMonth + _strDay;
                         break;
-                    // This matches the zero-offset branch: the base date is the first of the
-                    // following month before the offset is applied.
+                    // This matches the zero-offset branch: the base date is the last day of the
+                    // current month before the offset is applied.
                     case DateConstants.EndOfMonth:
                         if (currentDate.Month == 12)
                         {
@@ -186,7 +186,7 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
                         {
                             toBeReturned = new DateTime(currentDate.Year, currentDate.Month + 1, 1);
                         }
-                        toBeReturned = SetDate(toBeReturned);
+                        toBeReturned = SetDate(toBeReturned.AddDays(-1));
                         _strDay = toBeReturned.Day.ToString();
                         _strMonth = toBeReturned.Month.ToString();
                         SetDayAndMonth(ref _strDay, ref _strMonth);
