@@ -72,7 +72,7 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
                 {                
                     // The culture is chosen from the separator position alone, so a string with an
                     // unrecognised layout yields null and an empty result.
-                    CultureInfo applicationOptionsViewsCulture = GetAppOptDateCulture(pstrFormattedValue);
+                    CultureInfo applicationOptionsViewsCulture = string.IsNullOrEmpty(pstrFormattedValue) ? null : GetAppOptDateCulture(pstrFormattedValue);
 
                     if (!string.IsNullOrEmpty(pstrFormattedValue))
                     {
@@ -109,6 +109,7 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
                 }
                 else
                 {
+                    CultureInfo previousCulture = Thread.CurrentThread.CurrentCulture;
                     try
                     {
                         //Changes made to fix the US Date overflow issue
@@ -117,9 +118,8 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
                         //End Changes
                         
                         string _strUserCultureStr = AppDefaultsOptions.GetLocale(ApplicationOptions.Instance.ApplicationDefault.DefaultLaunguage);
-                        // The thread culture is then set from the default language option, not
-                        // restored to its earlier value. If parsing throws, the OS culture is left
-                        // on the thread.
+                        // The thread culture is then set from the default language option; the
+                        // earlier culture is put back when this branch finishes.
                         Thread.CurrentThread.CurrentCulture = new CultureInfo(_strUserCultureStr);                        
                         string strDay = toBeReturned.Day.ToString();
                         string strMonth = toBeReturned.Month.ToString();
@@ -134,6 +134,10 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
                     {
                         _log.Error(string.Format("Error in converting formatted data {0} to raw format : ", pstrFormattedValue), ex);
                         return string.Empty;
+                    }
+                    finally
+                    {
+                        Thread.CurrentThread.CurrentCulture = previousCulture;
                     }
                     
                 }
