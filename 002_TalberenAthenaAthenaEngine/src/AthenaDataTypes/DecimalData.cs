@@ -236,7 +236,7 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
                 decimal _decParsedResult;
                 // Parsing uses en-US after conversion so raw text always has "." as decimal point;
                 // NumberStyles.Float allows sign and exponent but not grouping.
-                bool _blnParsed = Decimal.TryParse(ConvertFormattedToRaw(pstrDataToValidate), System.Globalization.NumberStyles.Float, StandardEnUsCulture, out _decParsedResult);
+                bool _blnParsed = Decimal.TryParse(ConvertFormattedToRaw(pstrDataToValidate), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowTrailingSign, StandardEnUsCulture, out _decParsedResult);
                 // On failure the result is "0", so callers must check the return value before
                 // using it.
                 pstrResult = _decParsedResult.ToString(StandardEnUsCulture);
