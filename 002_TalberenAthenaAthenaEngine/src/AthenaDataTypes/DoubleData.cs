@@ -145,8 +145,8 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
                 case DataValueType.UserDefined:
                 {
                         string strData = string.Empty;
-                    // On success the stored value is the text as typed, not the converted raw
-                    // form, because ValidateData hands back its input.
+                    // On success the stored value is the converted raw form that ValidateData
+                    // hands back.
                     if (this.ValidateData(pstrValueToSet, ref strData))
                     {
                         this.Value = strData;
@@ -178,11 +178,11 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
             Double Num;
             // The text is first brought to "." form and then parsed with the en-US culture, so the
             // parse does not depend on the OS culture. NumberStyles.Float allows a leading sign
-            // and an exponent, but no group separators and no trailing minus.
-            bool isNum = Double.TryParse(ConvertFormattedToRaw(pstrDataToValidate), System.Globalization.NumberStyles.Float
+            // and an exponent, AllowTrailingSign allows a trailing minus, but no group separators.
+            bool isNum = Double.TryParse(ConvertFormattedToRaw(pstrDataToValidate), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowTrailingSign
                    , StandardEnUsCulture, out Num);
 
-            pstrResult = pstrDataToValidate;
+            pstrResult = ConvertFormattedToRaw(pstrDataToValidate);
             return isNum;
         }
 
