@@ -115,11 +115,16 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
 
                 //In raw data the minus is at the end
                 string strRawDataValue = string.Empty;
-                // Raw values carry the sign at the end; it is split off so the digit grouping
-                // below counts only digits.
+                // Raw values carry the sign at the end or in front; it is split off so the digit
+                // grouping below counts only digits.
                 if (pstrRawDataValue.EndsWith("-"))
                 {
                     strRawDataValue = pstrRawDataValue.Substring(0, pstrRawDataValue.Length - 1);
+                    pblnMinusPresent = true;
+                }
+                else if (pstrRawDataValue.StartsWith("-"))
+                {
+                    strRawDataValue = pstrRawDataValue.Substring(1);
                     pblnMinusPresent = true;
                 }
                 else
@@ -218,7 +223,7 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
         {
             int num;
             //we need culture, because 23,456.0 gives error, with default culture
-            bool isNum = int.TryParse(ConvertFormattedToRaw(pstrDataToValidate), System.Globalization.NumberStyles.Integer
+            bool isNum = int.TryParse(ConvertFormattedToRaw(pstrDataToValidate), System.Globalization.NumberStyles.Integer | System.Globalization.NumberStyles.AllowTrailingSign
                 , StandardEnUsCulture, out num);
 
             // On success the result is the parsed number re-printed, so "007" is stored as "7". On
