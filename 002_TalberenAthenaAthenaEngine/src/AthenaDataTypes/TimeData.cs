@@ -52,6 +52,7 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
                     for (loopCnt = 0; loopCnt <= 2; loopCnt++)
                     {
                         // Each part is padded to two digits, so "9:5:7" becomes "090507".
+                        hhmmss[loopCnt] = hhmmss[loopCnt].Trim();
                         if (hhmmss[loopCnt].Length == 1)
                             hhmmss[loopCnt] = "0" + hhmmss[loopCnt];
                     }
