@@ -649,6 +649,10 @@ namespace Talberen.Athena.AthenaEngine
                             }
                         }
 
+                        // With no chunk size set, the whole total is fetched in one call.
+                        if (lintChunkValue <= 0)
+                            lintChunkValue = numberOfRecords;
+
                         int lintRecordsExtracted = 0;
                         DateTime dtmChunkStartTime = DateTime.Now;
                         // Each pass asks for lintChunkValue rows starting at lintRecordsExtracted.
