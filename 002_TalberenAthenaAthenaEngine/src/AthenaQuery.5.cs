@@ -297,10 +297,9 @@ namespace Talberen.Athena.AthenaEngine
                                     strAllValues = objFileList[j].GetRunnableValue(true, (AdminOptions.Instance.PaddingManagedByUser) ? item.DoPadding : true).Split(',');
 
                                     // Each file value is swapped for the values it expands to.
-                                    // This always removes the first entry of item.Values, not the
-                                    // file value at index j. So this only lines up when the file
-                                    // value is the first (or only) value of the condition.
-                                    item.Values.RemoveAt(0);
+                                    // The file value itself is removed from item.Values, and its
+                                    // expanded values are added at the end of the list.
+                                    item.Values.Remove(objFileList[j]);
                                     for (int k = 0; k < strAllValues.Length; k++)
                                     {
                                         BaseDataType objTempDatatype = BaseDataType.GetDataTypeObjectWithValue(new FieldInfo(_mobjQueryFieldList.ListOfFields[i].FieldType, _mobjQueryFieldList.ListOfFields[i].FieldSize), null);
