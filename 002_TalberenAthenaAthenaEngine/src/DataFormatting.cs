@@ -732,13 +732,14 @@ namespace Talberen.Athena.AthenaEngine
             // An Item in the Criteria is passed, Date is received within # #
             // Date can be in regional, raw or formatted date format
 
-            CultureInfo cultureInfo = GetDateValueCulture(pstrAppOptionsDate);
+            string strDate = pstrAppOptionsDate.Replace("'", string.Empty).Replace("#", string.Empty);
+            CultureInfo cultureInfo = GetDateValueCulture(strDate);
 
             if (string.IsNullOrEmpty(pstrAppOptionsDate) == false)
             {
                 if (cultureInfo != null)
                 {
-                    DateTime dtCurrentDate = Convert.ToDateTime(pstrAppOptionsDate, cultureInfo);
+                    DateTime dtCurrentDate = Convert.ToDateTime(strDate, cultureInfo);
 
                     string strDay = dtCurrentDate.Day.ToString();
                     string strMonth = dtCurrentDate.Month.ToString();
