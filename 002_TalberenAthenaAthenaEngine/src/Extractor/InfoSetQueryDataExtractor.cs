@@ -632,7 +632,10 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 
 			//Check for consistency PS9104:CS3010 - start
 			int intCount = 0;
-			DataRow[] dtrOutputFields = dtCriteriaTable.Select(InfosetCriteriaFields.Output.ToString() + " = 'True'");
+			DataRow[] dtrOutputFields = dtCriteriaTable.DefaultView.ToTable(true, new string[] {
+					InfosetCriteriaFields.Name.ToString(),
+					InfosetCriteriaFields.Output.ToString()
+				}).Select(InfosetCriteriaFields.Output.ToString() + " = 'True'");
 			string[] arrFields = new string[dtrOutputFields.Length];
 			List<string> lstFields = new List<string>();
 			BitArray blnMandatoryFlags = new BitArray(dtrOutputFields.Length);
@@ -927,18 +930,17 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                     {
                                         bIsCurrentUserValid = true;
                                         log.Debug(string.Format("User {0} belongs to user group {1}", pstrUserName, strOutputRow[1]));
-                                        log.Debug(string.Format("User group {0} added to the list", strOutputRow[1].Trim().Substring(0, 12).Trim()));
+                                        log.Debug(string.Format("User group {0} added to the list", strOutputRow[1].Trim().PadRight(12).Substring(0, 12).Trim()));
                                         // The group name is the first 12 characters of the second
-                                        // column. A second column shorter than 12 characters after
-                                        // trimming makes Substring throw.
-                                        blsListUserGroups.Add(strOutputRow[1].Trim().Substring(0, 12).Trim());
+                                        // column. A shorter second column is taken whole.
+                                        blsListUserGroups.Add(strOutputRow[1].Trim().PadRight(12).Substring(0, 12).Trim());
                                         continue;
                                     }
 
                                     if (!bIsCurrentUserValid)
                                     {
                                         log.Debug(string.Format("User group = {0} is not assigned to user = {1}",
-                                            strOutputRow[1].Trim().Substring(0, 12).Trim(), MobjSapConnector.UserName));
+                                            strOutputRow[1].Trim().PadRight(12).Substring(0, 12).Trim(), MobjSapConnector.UserName));
                                         continue;
                                     }
                                     else
@@ -956,8 +958,8 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                         log.Debug(string.Format("User = {0} and SAP user name = {1} belongs to user group {2}",
                                             pstrUserName, MobjSapConnector.UserName, strOutputRow[1]));
                                         log.Debug(string.Format("User group = {0} added to the list",
-                                            strOutputRow[1].Trim().Substring(0, 12).Trim()));
-                                        blsListUserGroups.Add(strOutputRow[1].Trim().Substring(0, 12).Trim());
+                                            strOutputRow[1].Trim().PadRight(12).Substring(0, 12).Trim()));
+                                        blsListUserGroups.Add(strOutputRow[1].Trim().PadRight(12).Substring(0, 12).Trim());
                                     }
                                 }
                             }
