@@ -240,7 +240,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
             string strSapWhereClauseString;
             strSapWhereClauseString = GetWhereClauseString(strSapQueryFullText);
             strSapWhereClauseString = strSapWhereClauseString.Replace(strSapTableName + "~", string.Empty);
-            string[] astrFieldsArray = GetFieldList(pobjQueryRunnableData.FieldList);
+            string[] astrFieldsArray = (pobjQueryRunnableData.FieldList != null && pobjQueryRunnableData.FieldList.ListOfFields != null) ? GetFieldList(pobjQueryRunnableData.FieldList) : GetFieldList(strSapQueryFullText);
             ArrayList alFieldsLimitedArrayList = GetFieldsArrayList(strSapTableName, astrFieldsArray);
             objQueryResultDetail.AstrFieldList = astrFieldsArray;
 
@@ -2093,6 +2093,8 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                     {
                         foreach (DataRow dr in drAuthFields)
                         {
+                            if (dataColumn.Contains(dr[AuthorizationTableColumns.FieldName.ToString()].ToString()))
+                                continue;
                             if (Array.IndexOf<string>(pastrFieldsArray, dr[AuthorizationTableColumns.FieldName.ToString()].ToString()) == -1)
                             {
                                 TableResult.Columns.Add(dr[AuthorizationTableColumns.FieldName.ToString()].ToString());
@@ -2116,6 +2118,8 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                             {
                                 foreach (DataRow drAux in drAuthFields)
                                 {
+                                    if (dataColumn.Contains(strTableName + "." + drAux[AuthorizationTableColumns.FieldName.ToString()].ToString()))
+                                        continue;
                                     if (Array.IndexOf<string>(pastrFieldsArray, drAux[AuthorizationTableColumns.FieldName.ToString()].ToString()) == -1)
                                     {
                                         TableResult.Columns.Add(strTableName + "." + drAux[AuthorizationTableColumns.FieldName.ToString()].ToString());
@@ -2130,7 +2134,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                         arlValideFieldsToCheck.Add(strTableName + "." + drAux[AuthorizationTableColumns.FieldName.ToString()].ToString());
 
                                     }
-                                    dataList.Add(dr[AuthorizationTableColumns.FieldName.ToString()].ToString(), dr[AuthorizationTableColumns.TableName.ToString()].ToString());
+                                    dataList[dr[AuthorizationTableColumns.FieldName.ToString()].ToString()] = dr[AuthorizationTableColumns.TableName.ToString()].ToString();
                                 }
                             }
                         }
