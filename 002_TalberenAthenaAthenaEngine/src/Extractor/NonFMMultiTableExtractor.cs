@@ -527,6 +527,8 @@ namespace Talberen.Athena.AthenaEngine.Extractor
             int leftTableInnerJoinNo = 0;
             int leftTableLeftJoinNo = 0;
             log.Debug("Extering extraction of joins in case left join exists");
+            mlstInnerJoin = new List<TableJoinInfo>();
+            mlstLeftJoin = new List<TableJoinInfo>();
 
             foreach (TableJoinInfo tableInfo in mlstJoinInfo)
             {
@@ -691,6 +693,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
         private void InitializeStructure(ExtractorInputDetail pobjQueryRunnableData)
         {
             noOfSinglyTableObtained = 0;
+            mintChunkIndex = 0;
             mintNoOfRecords = pobjQueryRunnableData.RowCount;
             mlstOutputFieldInfo = new List<OutputFieldInfo>();
             mlstTableInfo = new List<TableInfo>();
@@ -1096,7 +1099,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                             // CreateQueryForMultiLinkedTable takes them in that order, although
                             // its parameter names say the opposite.
                             CreateQueryForMultiLinkedTable(objTableInfo, (from e in mlstJoinInfo
-                                                                          where e.LeftTableName.Equals(objTableInfo.TableName)
+                                                                          where e.LeftTableName.Equals(strTableName)
                                                                           select e), (from e in mlstJoinInfo
                                                                                       where e.RightTableName.Equals(strTableName)
                                                                                       select e));
@@ -1360,10 +1363,10 @@ namespace Talberen.Athena.AthenaEngine.Extractor
             {
                 threadCollection[i].Join();
                 threadCollection.RemoveAt(i);
-                // The field collection is also held by the writer threads. It is cleared only
-                // after each thread has been joined.
-                pobjStringCollection.Clear();
             }
+            // The field collection is also held by the writer threads. It is cleared only
+            // after all of them have been joined.
+            pobjStringCollection.Clear();
 
             log.Debug("Query for multi linked table has been created and be sent to SAP for extraction purpose");
         }
@@ -1765,7 +1768,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                             iter = 0;
                                             intSum = 0;
                                             noOfDataRow = 0;
-                                            objSet.Tables.Clear();
+                                            objSet = new DataSet(pobjTableInfo.TableName);
                                             objDatatable = null;
 
                                             // The retry reads without the user's criteria. The row
@@ -1824,13 +1827,12 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                             noOfDataRow = objDatatable.Rows.Count;
 
                                             // The first chunk (rowSkip 0) is stored with table
-                                            // creation, and every later chunk is appended. On this
-                                            // retry path, the first chunk is also stored without
-                                            // table creation.
+                                            // creation, and every later chunk is appended. This
+                                            // also holds on this retry path.
                                             if (rowSkipped == 0)
                                             {
                                                 SqliteThreadOperation strthreadOperation = new SqliteThreadOperation();
-                                                strthreadOperation.MethodCalled = MethodTobeCalled.FillDBWithoutTableCreationParamCountFour;
+                                                strthreadOperation.MethodCalled = MethodTobeCalled.FillDBWithTableCreationParamCountFive;
                                                 strthreadOperation.NoofRecords = noOfDataRow;
                                                 strthreadOperation.FieldCollection = pobjStringCollection;
                                                 strthreadOperation.TableName = strTableName;
@@ -1838,7 +1840,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                                 SqliteThreadOperation queryResultInfo = strthreadOperation;
                                                 Thread pthread = new Thread(new ParameterizedThreadStart(DoOperationonSQLite));
                                                 pthread.Start(queryResultInfo);
-                                                threadCollection.Add(pthread);
+                                                lock (threadCollection) { threadCollection.Add(pthread); }
 
                                                 // A chunk shorter than the batch size means SAP has
                                                 // no more rows. An empty later chunk also ends the
@@ -1860,7 +1862,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                                 SqliteThreadOperation queryResultInfo = strthreadOperation;
                                                 Thread pthread = new Thread(new ParameterizedThreadStart(DoOperationonSQLite));
                                                 pthread.Start(queryResultInfo);
-                                                threadCollection.Add(pthread);
+                                                lock (threadCollection) { threadCollection.Add(pthread); }
 
                                                 if (noOfDataRow < intBatchSize)
                                                 {
@@ -1914,7 +1916,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                 // in threadCollection and joined before the stored data is used.
                                 Thread pthread = new Thread(new ParameterizedThreadStart(DoOperationonSQLite));
                                 pthread.Start(queryResultInfo);
-                                threadCollection.Add(pthread);
+                                lock (threadCollection) { threadCollection.Add(pthread); }
 
                                 if (noOfDataRow < intBatchSize)
                                 {
@@ -1932,7 +1934,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                 SqliteThreadOperation queryResultInfo = strthreadOperation;
                                 Thread pthread = new Thread(new ParameterizedThreadStart(DoOperationonSQLite));
                                 pthread.Start(queryResultInfo);
-                                threadCollection.Add(pthread);
+                                lock (threadCollection) { threadCollection.Add(pthread); }
 
                                 if (noOfDataRow < intBatchSize)
                                 {
@@ -1997,7 +1999,10 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                     SqliteThreadOperation queryResultInfo = strthreadOperation;
                                     Thread pthread = new Thread(new ParameterizedThreadStart(DoOperationonSQLite));
                                     pthread.Start(queryResultInfo);
-                                    threadCollection.Add(pthread);
+                                    lock (threadCollection)
+                                    {
+                                        threadCollection.Add(pthread);
+                                    }
 
                                     if (noOfDataRow < intBatchSize)
                                     {
@@ -2013,7 +2018,10 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                     SqliteThreadOperation queryResultInfo = strthreadOperation;
                                     Thread pthread = new Thread(new ParameterizedThreadStart(DoOperationonSQLite));
                                     pthread.Start(queryResultInfo);
-                                    threadCollection.Add(pthread);
+                                    lock (threadCollection)
+                                    {
+                                        threadCollection.Add(pthread);
+                                    }
 
                                     if (noOfDataRow < intBatchSize)
                                     {
@@ -2133,7 +2141,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                                 SqliteThreadOperation queryResultInfo = strthreadOperation;
                                                 Thread pthread = new Thread(new ParameterizedThreadStart(DoOperationonSQLite));
                                                 pthread.Start(queryResultInfo);
-                                                threadCollection.Add(pthread);
+                                                lock (threadCollection) { threadCollection.Add(pthread); }
 
                                                 if (noOfDataRow < intBatchSize)
                                                 {
@@ -2151,7 +2159,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                                 SqliteThreadOperation queryResultInfo = strthreadOperation;
                                                 Thread pthread = new Thread(new ParameterizedThreadStart(DoOperationonSQLite));
                                                 pthread.Start(queryResultInfo);
-                                                threadCollection.Add(pthread);
+                                                lock (threadCollection) { threadCollection.Add(pthread); }
 
                                                 if (noOfDataRow < intBatchSize)
                                                 {
@@ -2213,7 +2221,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                                     SqliteThreadOperation queryResultInfo = strthreadOperation;
                                                     Thread pthread = new Thread(new ParameterizedThreadStart(DoOperationonSQLite));
                                                     pthread.Start(queryResultInfo);
-                                                    threadCollection.Add(pthread);
+                                                    lock (threadCollection) { threadCollection.Add(pthread); }
 
                                                     if (noOfDataRow < intBatchSize)
                                                     {
@@ -2229,7 +2237,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                                     SqliteThreadOperation queryResultInfo = strthreadOperation;
                                                     Thread pthread = new Thread(new ParameterizedThreadStart(DoOperationonSQLite));
                                                     pthread.Start(queryResultInfo);
-                                                    threadCollection.Add(pthread);
+                                                    lock (threadCollection) { threadCollection.Add(pthread); }
 
                                                     if (noOfDataRow < intBatchSize)
                                                     {
