@@ -5348,16 +5348,15 @@ namespace Talberen.Athena.AthenaEngine.Extractor {
             public USERGROUPCATALOGTableWFM(int pintUnicodeFactor) {
                 this._table = new ERPConnect.RFCTable();
                 // Offsets follow from the lengths. With factor 1 the columns are NUM 0..11, BGCNAM
-                // 12..23, BGCDAT 24..31, BGUNAM 32..43, BGUDAT 44..51? No: BGUDAT starts at 40,
-                // after BGUNAM at 32 with length 8, then DEVC at 48 and UTEXT at 78, which gives a
-                // row of 108 characters.
+                // 12..23, BGCDAT 24..31, BGUNAM 32..43, BGUDAT 44..51, DEVC 52..81 and UTEXT
+                // 82..111, which gives a row of 112 characters.
                 this._table.Columns.Add("NUM", 12*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 0);
                 this._table.Columns.Add("BGCNAM", 12*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 12*pintUnicodeFactor);
                 this._table.Columns.Add("BGCDAT", 8*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 24*pintUnicodeFactor);
                 this._table.Columns.Add("BGUNAM", 12*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 32*pintUnicodeFactor);
-                this._table.Columns.Add("BGUDAT", 8*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 40*pintUnicodeFactor);
-                this._table.Columns.Add("DEVC", 30*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 48*pintUnicodeFactor);
-                this._table.Columns.Add("UTEXT", 30*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 78*pintUnicodeFactor);
+                this._table.Columns.Add("BGUDAT", 8*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 44*pintUnicodeFactor);
+                this._table.Columns.Add("DEVC", 30*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 52*pintUnicodeFactor);
+                this._table.Columns.Add("UTEXT", 30*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 82*pintUnicodeFactor);
             }
             
             /// <summary>
@@ -5511,7 +5510,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor {
             }
             
             /// <summary>
-            /// A 30-unit character column at offset 48 times the factor.
+            /// A 30-unit character column at offset 52 times the factor.
             /// </summary>
             public string DEVC {
                 get {
@@ -5546,9 +5545,9 @@ namespace Talberen.Athena.AthenaEngine.Extractor {
                 this._structure.Columns.Add("BGCNAM", 12*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 12*pintUnicodeFactor);
                 this._structure.Columns.Add("BGCDAT", 8*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 24*pintUnicodeFactor);
                 this._structure.Columns.Add("BGUNAM", 12*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 32*pintUnicodeFactor);
-                this._structure.Columns.Add("BGUDAT", 8*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 40*pintUnicodeFactor);
-                this._structure.Columns.Add("DEVC", 30*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 48*pintUnicodeFactor);
-                this._structure.Columns.Add("UTEXT", 30*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 78*pintUnicodeFactor);
+                this._structure.Columns.Add("BGUDAT", 8*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 44*pintUnicodeFactor);
+                this._structure.Columns.Add("DEVC", 30*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 52*pintUnicodeFactor);
+                this._structure.Columns.Add("UTEXT", 30*pintUnicodeFactor, 0, ERPConnect.RFCTYPE.RFCTYPE_CHAR, 82*pintUnicodeFactor);
             }
             
             /// <summary>
