@@ -479,8 +479,8 @@ namespace Talberen.Athena.AthenaEngine
             {
                 case CronTriggerType.Daily:
                     _triggerType = CronTriggerType.Daily;
-                    // The daily text starts from NextRunTimeInUTC.Day, so that value must be set
-                    // before this call. For example, day 14 with an interval of 2 gives "14/2 *
+                    // The daily text is aligned to NextRunTimeInUTC.Day, so that value must be set
+                    // before this call. For example, day 14 with an interval of 2 gives "2/2 *
                     // ?".
                     SetDailyCron(pstructTriggerInfo.IntInterval);
                     break;
@@ -557,7 +557,7 @@ namespace Talberen.Athena.AthenaEngine
         /// </summary>
         private void SetDailyCron(int dailyInterval)
         {
-            _cronString = this.NextRunTimeInUTC.Day + "/" + dailyInterval + " * ?";
+            _cronString = ((this.NextRunTimeInUTC.Day - 1) % dailyInterval + 1) + "/" + dailyInterval + " * ?";
         }
 
         private void SetWeeklyCron(DaysOfWeek[] days, int weeklyInterval)

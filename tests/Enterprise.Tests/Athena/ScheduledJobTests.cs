@@ -41,7 +41,7 @@ namespace Enterprise.Tests.Athena
             var months = new[] { MonthsOfTheYear.January, MonthsOfTheYear.July };
 
             job.SetCronTrigger(new Trigger { TriggerType = TriggerType.Daily, IntInterval = 3 });
-            Assert.Equal("14/3 * ?", job.CronString);
+            Assert.Equal("2/3 * ?", job.CronString);
             Assert.Equal(3, ReadBack(job).GetCronTriggerInfoStruct().IntInterval);
 
             job.SetCronTrigger(new Trigger { TriggerType = TriggerType.Monthly_Day, IntInterval = 15, MonthsOfYear = months });
