@@ -40,14 +40,14 @@ namespace Talberen.Athena.AthenaEngine.LogMngr
         }
 
         /// <summary>
-        /// Only the run log is loaded here; the unattended table is left without columns, so
-        /// WriteUnattendedLog depends on the run log path being used first.
+        /// Both the run log and the unattended log are loaded from the default log folder.
         /// </summary>
         public LogManager()
         {
             mdtblRunLogInfo = new DataTable("AthenaQueryLog");
             mdtblUnattendedLogInfo = new DataTable("UnattendedLog");
             PopulateRunLogInfoTable();
+            PopulateUnattendedLogInfoTable();
         }
 
         /// <summary>
@@ -147,7 +147,16 @@ namespace Talberen.Athena.AthenaEngine.LogMngr
                         mobjSentinelEventArgs = new SentinelEventArgs();
                         mobjSentinelEventArgs.LogTable = tblLogTable;
                         if (pobjRunLogInfoStruct.NumberOfRecords != -1)
-                            OnSentinelEvent(null, mobjSentinelEventArgs);
+                        {
+                            try
+                            {
+                                OnSentinelEvent(null, mobjSentinelEventArgs);
+                            }
+                            catch (Exception listenerEx)
+                            {
+                                log.Error("Error in a log listener", listenerEx);
+                            }
+                        }
                     }
 
                     // In the enterprise app the entry is sent on and the method returns before the
