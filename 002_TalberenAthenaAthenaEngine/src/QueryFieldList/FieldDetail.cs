@@ -520,7 +520,6 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
                         return string.Empty;
 
                     conditionWhereClause += GetRunnableInValue(pobjFieldCondition);
-                    conditionWhereClause = pobjFieldCondition.ConditionJoin != ConditionJoinType.None ? conditionWhereClause + " " + pobjFieldCondition.ConditionJoin.ToString().ToUpper() : conditionWhereClause;
                     break;
             }
 
