@@ -942,6 +942,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                         log.Error("Description : " + lintCounter.ToString() + " " + lstrConCatString);
                         log.Error("Exception message: " + pobjEx.Message);
                         log.Error(pobjEx.StackTrace);
+                        throw;
                     }
                 }
             }
