@@ -1637,14 +1637,16 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                 {
                     if (intWorkBookCount > 0)
                     {
+                        ReleaseComObject(ref oWorkBooks);
+                        ReleaseComObject(ref mobjExcelApp);
                         CreateXLObject();
+                        mblnAppAlreadyOpen = false;
+                        SetPropertyValue(mobjExcelApp, "DisplayAlerts", new object[] { false });
+                        oWorkBooks = GetPropertyValue<object>(mobjExcelApp, "Workbooks", null);
                     }
-                    else
-                    {
-                        aobjParameters = new object[1];
-                        aobjParameters[0] = ResultFileName;
-                        mobjWorkBook = InvokeXLMethod<object>(oWorkBooks, "Open", aobjParameters);
-                    }
+                    aobjParameters = new object[1];
+                    aobjParameters[0] = ResultFileName;
+                    mobjWorkBook = InvokeXLMethod<object>(oWorkBooks, "Open", aobjParameters);
                 }
                 ReleaseComObject(ref oWorkBooks);
             }
