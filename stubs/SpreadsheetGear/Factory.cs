@@ -85,6 +85,7 @@ namespace SpreadsheetGear
     public interface IInterior
     {
         Drawing.Color Color { get; set; }
+        int ColorIndex { get; set; }
         Pattern Pattern { get; set; }
     }
 
@@ -243,6 +244,13 @@ namespace SpreadsheetGear
         {
             get { return Drawing.Color.FromArgb(_range.Style.Fill.BackgroundColor.Color.ToArgb()); }
             set { _range.Style.Fill.BackgroundColor = XLColor.FromArgb(value.ToArgb()); }
+        }
+
+        // Excel's ColorIndex n is entry n + 7 of the workbook's indexed palette (ColorIndex 3 is red).
+        int IInterior.ColorIndex
+        {
+            get { return _range.Style.Fill.BackgroundColor.Indexed - 7; }
+            set { _range.Style.Fill.BackgroundColor = XLColor.FromIndex(value + 7); }
         }
 
         public Pattern Pattern

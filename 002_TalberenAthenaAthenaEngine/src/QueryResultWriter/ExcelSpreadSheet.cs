@@ -208,10 +208,9 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                                     }
                                     else
                                     {
-                                        // This branch sets the number format on every cell of the
-                                        // sheet, not only the written range, with en-US group and
-                                        // decimal separators.
-                                        mobjworkSheet.Cells.NumberFormat = "#" + objCulture_en_US.NumberFormat.NumberGroupSeparator + "##0" + objCulture_en_US.NumberFormat.NumberDecimalSeparator + "000";
+                                        // This branch sets the number format on the written range
+                                        // with en-US group and decimal separators.
+                                        data.NumberFormat = "#" + objCulture_en_US.NumberFormat.NumberGroupSeparator + "##0" + objCulture_en_US.NumberFormat.NumberDecimalSeparator + "000";
                                     }                                    
 
                                 }
@@ -635,7 +634,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                 {
                     int rowIndex = (int)Index; //cast object with true wrapped-int-type we have programmed
                     // Colors columns A up to the given column count on each listed row.
-                    mobjworkSheet.Cells["A" + rowIndex + ":" + ExcelWriter.GetColumnName(pintNumberOfColumns) + rowIndex].Interior.Color = SpreadsheetGear.Drawing.Color.FromArgb(3);
+                    mobjworkSheet.Cells["A" + rowIndex + ":" + ExcelWriter.GetColumnName(pintNumberOfColumns) + rowIndex].Interior.ColorIndex = 3;
                 }
 
                 SaveAsWorksheet(ResultFileName);
@@ -1047,6 +1046,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                 {
                     mobjWorkbookSet = Factory.GetWorkbookSet();
                     mobjWorkbook = mobjWorkbookSet.Workbooks.Add();
+                    mobjWorkbook.FullName = ResultFileName;
                 }
             }
             catch (Exception e)
