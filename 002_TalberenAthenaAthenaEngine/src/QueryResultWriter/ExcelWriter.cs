@@ -461,7 +461,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
             {
                 blnRetValue = true;
             }
-            else if (strAppExcelVersion.StartsWith("12") || strAppExcelVersion.StartsWith("14") || strAppExcelVersion.StartsWith("15"))
+            else if (strAppExcelVersion.StartsWith("12") || strAppExcelVersion.StartsWith("14") || strAppExcelVersion.StartsWith("15") || strAppExcelVersion.StartsWith("16"))
             {
                 //To check whether office 2007 or office 2010 is installed
                 if (strUpperFileName.EndsWith(".XLSX") && !strUpperFileName.EndsWith("\\.XLSX") && strUpperFileName.Length != 5)
