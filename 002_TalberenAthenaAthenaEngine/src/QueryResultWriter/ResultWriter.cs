@@ -493,10 +493,10 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                         }
 
                         // Select with a null filter returns all rows in sorted order;
-                        // CopyToDataTable then builds a new table, which throws if there are no
-                        // rows.
+                        // CopyToDataTable then builds a new table; with no rows an empty copy of
+                        // the schema is used.
                         DataRow[] dataRows = dtbResultData.Select(null, sortCol);
-                        dtbResultData = dataRows.CopyToDataTable<DataRow>();
+                        dtbResultData = dataRows.Length > 0 ? dataRows.CopyToDataTable<DataRow>() : dtbResultData.Clone();
                         // The copy loses the original table name, so it is set again here.
                         dtbResultData.TableName = "ResultData";
 
