@@ -515,7 +515,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                         // limited to that count.
                         if (this.mintListItemCount < batchSize)
                         {
-                            camlQuery.ViewXml = "<View><RowLimit>" + this.mintListItemCount + "</RowLimit></ViewRow>";
+                            camlQuery.ViewXml = "<View><RowLimit>" + this.mintListItemCount + "</RowLimit></View>";
                             this.DeleteListObject(list, camlQuery);
                         }
                         else
@@ -526,7 +526,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                             for (int itemCounter = batchSize; itemCounter < this.mintListItemCount; )
                             {
                                 camlQuery = CamlQuery.CreateAllItemsQuery();
-                                camlQuery.ViewXml = "<View><RowLimit>" + batchSize + "</RowLimit></ViewRow>";
+                                camlQuery.ViewXml = "<View><RowLimit>" + batchSize + "</RowLimit></View>";
                                 this.DeleteListObject(list, camlQuery);
                                 this.mintListItemCount = this.mintListItemCount - batchSize;
                             }
@@ -534,7 +534,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                             // the loop runs once and this step deletes the last 1000.
                             if (this.mintListItemCount > 0)
                             {
-                                camlQuery.ViewXml = "<View><RowLimit>" + this.mintListItemCount + "</RowLimit></ViewRow>";
+                                camlQuery.ViewXml = "<View><RowLimit>" + this.mintListItemCount + "</RowLimit></View>";
                                 this.DeleteListObject(list, camlQuery);
                                 this.mintListItemCount = this.mintListItemCount - this.mintListItemCount;
                             }
