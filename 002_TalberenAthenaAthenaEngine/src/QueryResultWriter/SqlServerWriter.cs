@@ -707,8 +707,8 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                 {
                     if (string.Compare(row["COLUMN_NAME"].ToString(), pstrLogColName, StringComparison.OrdinalIgnoreCase) == 0)
                     {
-                        short intLogColumnSize = 0;
-                        short.TryParse(row["CHARACTER_MAXIMUM_LENGTH"].ToString(), out intLogColumnSize);
+                        int intLogColumnSize = 0;
+                        int.TryParse(row["CHARACTER_MAXIMUM_LENGTH"].ToString(), out intLogColumnSize);
                         // A maximum length of -1 means a max-length column and is accepted, and
                         // other columns must hold at least 255 characters.
                         if (intLogColumnSize < 255 && intLogColumnSize != -1)
@@ -879,7 +879,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                 {
                     string strFieldName = dr[ResultSourceDetailColumns.FieldName.ToString()].ToString();
                     strFieldName = strFieldName.Replace('_', '.');
-                    DataRow[] rows = pdtMappedTable.Select(MapperDataFields.FieldName.ToString() + "='" + dr[ResultSourceDetailColumns.FieldName.ToString()].ToString() + "'");
+                    DataRow[] rows = pdtMappedTable.Select(MapperDataFields.FieldName.ToString() + "='" + strFieldName + "' OR " + MapperDataFields.FieldName.ToString() + "='" + dr[ResultSourceDetailColumns.FieldName.ToString()].ToString() + "'");
                     if (rows.Length == 0)
                     {
                         if (!dr[ResultSourceDetailColumns.FieldType.ToString()].ToString().Equals("BOOLEAN"))
