@@ -172,7 +172,7 @@ namespace Talberen.Athena.AthenaEngine.Recording
             {
                 function.Execute();
             }
-            catch { }
+            catch { throw; }
 
             // SUBRC is read from the Imports after the try block. It is cast directly to int, so
             // the import must hold a boxed int at that point.
