@@ -293,7 +293,7 @@ namespace Talberen.Athena.AthenaEngine.Recording
                 dobjProxyRecording.ABAP4_CALL_TRANSACTION(out intSubrc,
                                                 "N",
                                                 " ",
-                                                strTxnCode,
+                                                strTxnCode.ToUpperInvariant(),
                                                 "S",
                                                 dobjTable,
                                                 dobjTableCall,
