@@ -374,6 +374,10 @@ namespace Talberen.Athena.AthenaEngine.ShuttleQuery
             while (startWildcardCharIndex != -1)
             {
                 endWildcardCharIndex = pstrAthenaQuery.IndexOf(chrLikeOperatorSpecialCharacter, startWildcardCharIndex + 1);
+                if (endWildcardCharIndex == -1)
+                {
+                    break;
+                }
                 if (endWildcardCharIndex != -1)
                 {
                     strStart = pstrAthenaQuery.Substring(0, startWildcardCharIndex);
@@ -562,7 +566,7 @@ namespace Talberen.Athena.AthenaEngine.ShuttleQuery
                                 }
                                 else
                                 {
-                                    strDateTime = "'" + strValuesList[valueCount] + "'";
+                                    strDateTime = strValuesList[valueCount];
                                 }
                             }
                             strValuesList[valueCount] = "'" + strDateTime + "'";
@@ -889,6 +893,7 @@ namespace Talberen.Athena.AthenaEngine.ShuttleQuery
                                 {
                                     dtStart = new DateTime(dtCurrentDate.Year, dtCurrentDate.Month + 1, 1);
                                 }
+                                dtStart = dtStart.AddDays(-1);
                                 SetDayAndMonth(dtStart.Day.ToString(), dtStart.Month.ToString());
                                 strDateTime = dtStart.Year + strMonth + strDay;
                             }
@@ -958,6 +963,7 @@ namespace Talberen.Athena.AthenaEngine.ShuttleQuery
                                 {
                                     dtStart = new DateTime(dtCurrentDate.Year, dtCurrentDate.Month + 1, 1);
                                 }
+                                dtStart = dtStart.AddDays(-1);
                                 dtStart = SetDate(strOperator, dtStart, intValue);
                                 SetDayAndMonth(dtStart.Day.ToString(), dtStart.Month.ToString());
                                 strDateTime = dtStart.Year + strMonth + strDay;
