@@ -148,7 +148,7 @@ namespace Talberen.Athena.AthenaEngine.ShuttleQuery
             get
             {
                 // The stored text must be a valid JoinType name or number, or Enum.Parse throws.
-                if (MdtRunInfo.Rows.Count > 0 && MdtRunInfo.Columns.IndexOf(RunInfoFields.JoinType.ToString()) != -1)
+                if (MdtRunInfo.Rows.Count > 0 && MdtRunInfo.Columns.IndexOf(RunInfoFields.JoinType.ToString()) != -1 && !MdtRunInfo.Rows[0].IsNull(RunInfoFields.JoinType.ToString()))
                 {
                     _joinType = (JoinType)Enum.Parse(typeof(JoinType), MdtRunInfo.Rows[0][RunInfoFields.JoinType.ToString()].ToString());
                 }
@@ -173,7 +173,7 @@ namespace Talberen.Athena.AthenaEngine.ShuttleQuery
         {
             get
             {
-                if (MdtRunInfo.Rows.Count > 0 && MdtRunInfo.Columns.IndexOf(RunInfoFields.LeftTableFields.ToString()) != -1)
+                if (MdtRunInfo.Rows.Count > 0 && MdtRunInfo.Columns.IndexOf(RunInfoFields.LeftTableFields.ToString()) != -1 && !MdtRunInfo.Rows[0].IsNull(RunInfoFields.LeftTableFields.ToString()))
                 {
                     // The column holds the list object itself, so the caller and the table share
                     // one instance.
