@@ -353,8 +353,8 @@ namespace Talberen.Athena.AthenaEngine.WSQueryFieldList
                     case "BETWEEN":
                         return Operators.NotBetween;
                     case "IN":
-                        // IN maps to In even with the NOT flag set.
-                        return Operators.In;
+                        // NOT on "IN" becomes NotIn.
+                        return Operators.NotIn;
                     case "IS NULL":
                         return Operators.IsNotNull;
                     case "IS NOT NULL":
