@@ -172,13 +172,12 @@ namespace Talberen.Solution
     public void DeleteEntry(IDeploymentVariant theVariant)
     {
       variantsToEntries.Remove(theVariant.GetSignature());
-            for (int i = 0, iMax = variants.Count; i < iMax; i++)
+            for (int i = variants.Count - 1; i >= 0; i--)
             {
                 if (theVariant.GetSignature().Equals(variants[i]))
                 {
                     variants.RemoveAt(i);
                     entries.RemoveAt(i);
-                    break;
                 }
             }
     }
