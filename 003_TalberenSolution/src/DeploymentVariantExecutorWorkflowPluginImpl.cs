@@ -154,7 +154,7 @@ namespace Talberen.Solution
 							//updating the activity payload info
 							if (!isTemp)
 							{
-								var updateElement = doc.SelectSingleNode(path + "/Parameter[@Name='" + key + "']");
+								var updateElement = doc.SelectSingleNode(path + "/Parameter[@Name='" + plugInParam[0] + "']");
 								if (updateElement != null)
 								{
 									updateElement.Attributes["Value"].Value = theValue;
