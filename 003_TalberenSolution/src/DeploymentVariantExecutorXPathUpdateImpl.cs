@@ -106,8 +106,8 @@ namespace Talberen.Solution
 		        XmlNode srcnode = node.SelectSingleNode("descendant::param[@NAME='" + attribute + "']");
 		        if (srcnode != null)
 		        {
-			        // Written as given; doubled braces collapsed during the scan are not restored.
-			        srcnode.Attributes["VALUE"].Value = theValue;
+			        // Braces collapsed during the scan are doubled again so they stay literal.
+			        srcnode.Attributes["VALUE"].Value = theValue.Replace("{", "{{").Replace("}", "}}");
 
 			        // re-create the file
 			        string newXslFile = SolutionUtility.GetString(Doc, true);
