@@ -56,11 +56,10 @@ namespace Talberen.Solution
 				// each line: control name|class id|comma separated parameter names
 				string variantDefinitions = _formControlVariants.TrimEnd();
 				// TrimEnd drops only trailing whitespace, so a "\r\n" file leaves '\r' at the end
-				// of each line but the last, and that character becomes part of the final
-				// parameter name.
+				// of each line but the last; it is removed from each line before splitting.
 				foreach (string variantLine in variantDefinitions.Split('\n'))
 				{
-					string[] variantParts = variantLine.Split('|');
+					string[] variantParts = variantLine.TrimEnd('\r').Split('|');
 					// Lines with fewer than three parts, such as blank lines, are skipped
 					// silently.
 					if (variantParts.Length >= 3)
