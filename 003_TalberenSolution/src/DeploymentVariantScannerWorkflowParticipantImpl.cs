@@ -32,7 +32,7 @@ namespace Talberen.Solution
 
             foreach (string theResolver in tempResolver.Split('\n'))
             {
-                string[] resolver = theResolver.Split('|');
+                string[] resolver = theResolver.TrimEnd('\r').Split('|');
 
                 string roleResolution = resolver[0];
 
