@@ -97,7 +97,7 @@ namespace Talberen.Solution
 			string variantDefinitions = _pluginVariants.TrimEnd();
 			foreach (string variantLine in variantDefinitions.Split('\n'))
 			{
-				string[] variantParts = variantLine.Split('|');
+				string[] variantParts = variantLine.TrimEnd('\r').Split('|');
 				string pluginName = variantParts[0];
 				// A line without '|' uses the whole line as both plugin name and argument list.
 				string[] argNames = variantParts[variantParts.Length - 1].Split(',');
