@@ -41,9 +41,9 @@ namespace Talberen.Solution
         private DeploymentVariantExecutorWorkflowSwimlaneImpl CheckAttribute(string theAttributeName, string theSwimLaneName, XmlNode theNode, string thePath)
         {
             DeploymentVariantExecutorWorkflowSwimlaneImpl theRetVal = null;
-            // Throws if the participant lacks the Role or User attribute. Only a missing value or
-            // an empty string is skipped.
-            string attrValue = theNode.Attributes[theAttributeName].Value;
+            // A missing Role or User attribute, a missing value or an empty string is skipped.
+            XmlAttribute theAttribute = theNode.Attributes[theAttributeName];
+            string attrValue = theAttribute != null ? theAttribute.Value : null;
             if (!string.IsNullOrEmpty(attrValue))
             {
                 // The Detail resource fills the summary slot and the Summary resource fills the
