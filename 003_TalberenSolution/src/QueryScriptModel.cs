@@ -56,6 +56,10 @@ namespace Talberen.Solution
             bool isValidPath = ValidateScriptName(filePath);
             if (isValidPath)
             {
+                if (_queryScripts.IsDuplicateScript(System.IO.Path.GetFileName(filePath)))
+                {
+                    throw new Exception("Unable to add script. \n" + "Error: Duplicate Script name.");
+                }
                 string untitledFilePath = CopyFile(filePath);
                 ITalberenScript qs = _queryScripts.AddScript(untitledFilePath);
 				IsModelDirty = true;
