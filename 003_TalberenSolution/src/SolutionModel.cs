@@ -1678,9 +1678,10 @@ public class SolutionModel : System.IDisposable, ISolutionModel
 	/// <param name="theFilename">The filename.</param>
 	public void Save( Guid theDeploymentProfileGuid, string theFilename )
 	{
-		// The next save will fail on File.Copy if a temp directory with a solution.xml is left
-		// over from a save that failed.
+		// Any temp directory left over from a save that failed is cleared before the copy.
 		DirectoryInfo tempDirectory = GetTempDirectory();
+		tempDirectory.Delete( true );
+		tempDirectory = GetTempDirectory();
 
 		// Update the solution version
 		string solutionXmlPath = Path.Combine(solutionDirectory, SOLUTION_FILENAME);
