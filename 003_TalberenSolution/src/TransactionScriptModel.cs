@@ -72,10 +72,11 @@ namespace Talberen.Solution
             bool isValid = ValidateScriptName(filePath);
             if (isValid)
             {
-                // The file is copied into the scripts directory before the collection checks for
-                // duplicates, so a rejected duplicate still overwrites the stored copy of a script
-                // with the same file name.
-                string destinationPath = CopyFile(filePath);
+                // The file is copied into the scripts directory only when no script with the same
+                // file name is stored; a duplicate is left to the collection to reject.
+                string destinationPath = IsDuplicateScript(Path.GetFileName(filePath))
+                    ? Path.Combine(_transactionScriptsDirectory, Path.GetFileName(filePath))
+                    : CopyFile(filePath);
                 ITalberenScript script = _transactionScripts.AddScript(destinationPath);
                 this.IsModelDirty = true;
                 return script;
