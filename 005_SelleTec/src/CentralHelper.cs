@@ -469,7 +469,7 @@ namespace SelleTec
                 // This key must have the same "<SapServer>-<SapClient>" form as the keys in
                 // hstSAPServerUserInfo, or the lookup returns null and the user is reported as not
                 // found.
-                strSAPServerName = strSAPServerName + script.SapClient;
+                strSAPServerName = strSAPServerName + script.SapClient.Trim();
 
                 DataTable objSAPServerUsersTable = (DataTable)hstSAPServerUserInfo[strSAPServerName];
 
