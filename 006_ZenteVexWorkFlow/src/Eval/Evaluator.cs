@@ -227,18 +227,16 @@ namespace ZenteVex.WorkFlow.Eval
 							if (orderByArray[i].ToLower().EndsWith("desc"))
 							{
 								blnDescend = true;
-								// The cut runs up to the first "desc" anywhere in the lowercased
-								// entry, not the trailing one, so a field name that itself
-								// contains "desc" is cut short. For example "[describe] desc"
-								// becomes "[" and then an empty name.
-								orderByArray[i] = orderByArray[i].Substring(0, orderByArray[i].ToLower().IndexOf("desc"));
+								// The cut runs up to the trailing "desc" of the lowercased entry,
+								// so a field name that itself contains "desc" is kept whole.
+								orderByArray[i] = orderByArray[i].Substring(0, orderByArray[i].ToLower().LastIndexOf("desc"));
 								orderByArray[i] = orderByArray[i].Trim();
 							}
 							else if (orderByArray[i].ToLower().EndsWith("asc"))
 							{
-								// The cut is taken at the first "asc", which can sit inside the
-								// field name. For example "[taskcase] asc" is cut at "task".
-								orderByArray[i] = orderByArray[i].Substring(0, orderByArray[i].ToLower().IndexOf("asc"));
+								// The cut is taken at the trailing "asc", so an "asc" inside the
+								// field name is kept.
+								orderByArray[i] = orderByArray[i].Substring(0, orderByArray[i].ToLower().LastIndexOf("asc"));
 								orderByArray[i] = orderByArray[i].Trim();							
 							}
 				
@@ -253,10 +251,9 @@ namespace ZenteVex.WorkFlow.Eval
 						orderBy += "</OrderBy>";
 						logger.Debug("Order by XML: {0}", orderBy);
 				
-						// This cut is made at the first "order" anywhere in the input, not where
-						// the matched clause starts. A field or string that contains "order"
-						// earlier in the filter would cut the filter at that point.
-						int orderIndex = input.ToLower().IndexOf("order");
+						// This cut is made at the "order" that starts the matched clause, so a
+						// field or string that contains "order" earlier in the filter is kept.
+						int orderIndex = input.ToLower().LastIndexOf("order", match.Groups[1].Index);
 						input = input.Substring(0, orderIndex);
 						logger.Debug("Modified input: {0}", input);
 
@@ -551,7 +548,7 @@ namespace ZenteVex.WorkFlow.Eval
                     }
                     else
                     {
-					    retStr += "<Value Type='" + caml_type + "'>" + val.ToString() + "</Value>";
+					    retStr += "<Value Type='" + caml_type + "'>" + System.Security.SecurityElement.Escape(val.ToString()) + "</Value>";
                     }
 					break;
 				}
@@ -586,8 +583,8 @@ namespace ZenteVex.WorkFlow.Eval
 		#region Get the parameters
 		/// <summary>
 		/// Collects every string literal that starts with "@" from the tree, in left-to-right order
-		/// and including duplicates. The "@" is kept in each entry. An empty string literal throws
-		/// here.
+		/// and including duplicates. The "@" is kept in each entry. An empty string literal is
+		/// skipped.
 		/// </summary>
 		private void getParm(Expression exp, ArrayList parms)
 		{
@@ -602,7 +599,7 @@ namespace ZenteVex.WorkFlow.Eval
 				{
 					string val = ((LiteralString)exp).Val;
 
-					if (val.Substring(0,1) == "@")
+					if ((val.Length > 0) && (val.Substring(0,1) == "@"))
 					{
 						parms.Add(val);
 					} // END if
@@ -1272,11 +1269,11 @@ namespace ZenteVex.WorkFlow.Eval
 					AssertArgCount(exp, 1);
 					double retInfo = 0;
 					object argInfo = EvalExpression(exp.Args[0]);
-					// A boxed int or float cannot be unboxed straight to double, so only double
-					// arguments take this branch without an InvalidCastException.
+					// A boxed int or float cannot be unboxed straight to double, so the value is
+					// converted instead.
 					if ((argInfo is double) || (argInfo is float) || (argInfo is int))
 					{
-						retInfo = (double)argInfo;
+						retInfo = Convert.ToDouble(argInfo);
 					} // END if
 					else if (argInfo is string)
 					{
