@@ -279,9 +279,9 @@ public class Parser
 		Expression left = null;
 		if (token.Kind == TokenKind.NUMBER)
 		{
-			// Uses the current culture's number format, while the tokenizer only ever uses '.' as
+			// Uses the invariant number format, since the tokenizer only ever uses '.' as
 			// the decimal point.
-			double num = double.Parse(token.Str);
+			double num = double.Parse(token.Str, System.Globalization.CultureInfo.InvariantCulture);
 			left = new Literal(token.Line, token.Column, num);
 			Read();
 		}
