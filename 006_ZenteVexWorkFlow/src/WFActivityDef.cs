@@ -403,6 +403,13 @@ namespace ZenteVex.WorkFlow
 						+"VALUES"
 						+"(@Attribute, @ActivityID)";
 					
+					// Rows already stored for this step are removed first, so the list below
+					// replaces them rather than adding to them.
+					SqlCommand deleteCommand = new SqlCommand("delete from WFMANAGEDATTR where ActivityID=@ActivityID",conn);
+					deleteCommand.Transaction = context.getTransaction();
+					deleteCommand.Parameters.Add("@ActivityID",getId());
+					deleteCommand.ExecuteNonQuery();
+
 					// One command is prepared and reused, with only the parameter values changed
 					// for each attribute.
 					command = new SqlCommand(insert,conn);	
