@@ -2259,11 +2259,11 @@ namespace ZenteVex.WorkFlow
 						
 						if (context.getWorkflowListener() != null) 
 						{
-							// Uses this task's status for each pending event, so every event's
-							// assignment is reported when this task is Assigned.
+							// Uses each pending event's own assignment status, so only event
+							// assignments that are Assigned are reported.
 							foreach (WFEvent _event in context.getEvents()) {
 								WFAssignment theAssignment = _event.getAssignment();
-								if (this.getStatus() == WFAssignmentState.Assigned)
+								if (theAssignment != null && theAssignment.getStatus() == WFAssignmentState.Assigned)
 								{
 									context.getWorkflowListener().AssignmentStarted(context, theAssignment);
 								}
@@ -2395,10 +2395,9 @@ namespace ZenteVex.WorkFlow
 					getProcess().completeApprovalType(getInternalTag());
 					foreach (WFAssignment theAssignment in getProcess().GetAssignments())
 					{
-						if (theAssignment.isDirty())
+						if (theAssignment.isDirty() && context.getWorkflowListener() != null)
 						{
-							// Assumes a workflow listener is set when approvals complete; it is
-							// not checked for null here.
+							// Reported only when a workflow listener is set.
 							context.getWorkflowListener().AssignmentCompleted(context, theAssignment);
 						}
 					}
