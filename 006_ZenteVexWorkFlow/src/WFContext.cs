@@ -648,7 +648,16 @@ namespace ZenteVex.WorkFlow{
                         // the database credentials stored on this context are not merged into it.
                         _conn = new SqlConnection(getSqlConnection());
                     }
-                    _conn.Open();
+                    try
+                    {
+                        _conn.Open();
+                    }
+                    catch
+                    {
+                        _conn.Dispose();
+                        _conn = null;
+                        throw;
+                    }
 
                     // A fresh connection never carries a transaction; beginTransaction must be
                     // called before any command is enlisted.
