@@ -1033,6 +1033,9 @@ namespace ZenteVex.WorkFlow
                     body = getDefaultBody("ReminderMessage");
                 }
 
+                _mobileClientText = mergeMessage(body, assignment, performer, false);
+                _mobileClientText = _mobileClientText.Replace("<br>", "\r\n");
+
                 // We are sending out an HTML email not a SharePoint created email so
                 // I don't want to send any SharePoint UI stuff with it.
                 String mail = mailHeader(context.getStyles());
@@ -1081,9 +1084,8 @@ namespace ZenteVex.WorkFlow
 
                 string performerEmail = (performer == null ? "" : performer.Email);
 
-                // These are queued for remindDate with type 5; the reminder block does not reset
-                // the text copy, so addTextOnly uses whatever the assignment block or the approval
-                // links left there.
+                // These are queued for remindDate with type 5; the reminder block sets its own
+                // text copy, to which the approval links add their instructions.
                 notifyIfAssignment(context,
                         context.getPop3Server(),
                         performerEmail,
@@ -1383,7 +1385,7 @@ namespace ZenteVex.WorkFlow
                         logger.Info("Type is not String or DateTime.  Trying numeric.");
                         try
                         {
-                            sendDelay = Convert.ToInt32((string)varValue);
+                            sendDelay = Convert.ToInt32(varValue);
                         }
                         catch (Exception) { }
                     }
@@ -1503,7 +1505,7 @@ namespace ZenteVex.WorkFlow
 
             notify(context,
                    context.getPop3Server(),
-                   performer.Email,
+                   (performer == null ? "" : performer.Email),
                    CC,
                    BCC,
                    context.getNotifySender(),
@@ -1612,7 +1614,7 @@ namespace ZenteVex.WorkFlow
 
             notify(context,
                    context.getPop3Server(),
-                   originator.Email,
+                   (originator == null ? "" : originator.Email),
                    "",
                    "",
                    context.getNotifySender(),
@@ -1838,6 +1840,13 @@ namespace ZenteVex.WorkFlow
             }
             variable = body.Substring(start, end - start + 1);
             return variable;
+        }
+
+        private string ReplaceFirst(string body, string variable, string value, ref int searchFrom)
+        {
+            int at = body.IndexOf(variable, searchFrom, StringComparison.Ordinal);
+            searchFrom = at + value.Length;
+            return body.Substring(0, at) + value + body.Substring(at + variable.Length);
         }
 
         private string addProcessHistory(WFContext context, WFAssignment assignment,
@@ -2077,10 +2086,11 @@ namespace ZenteVex.WorkFlow
 
             string variable = null;
 
-            // getVariable returns the first bracketed token. Replace then removes every copy of
-            // it, substituting the value or an empty string, so each pass shrinks the set of
-            // tokens and the loop ends. An unclosed "[" stops the loop and stays in the text.
-            while ((variable = getVariable(body)) != null)
+            // getVariable returns the first bracketed token not yet merged. That occurrence is
+            // replaced with the value or an empty string and the search resumes after the
+            // inserted text, so the loop ends. An unclosed "[" stops the loop and stays in the text.
+            int searchFrom = 0;
+            while ((variable = getVariable(body.Substring(searchFrom))) != null)
             {
                 string cleanedVariable = variable;
 
@@ -2100,13 +2110,13 @@ namespace ZenteVex.WorkFlow
 
                 if (varValue != null)
                 {
-                    body = body.Replace(variable, wrapWithMarkup
+                    body = ReplaceFirst(body, variable, wrapWithMarkup
                         ? System.Web.HttpUtility.HtmlEncode(varValue.ToString())
-                        : varValue.ToString());
+                        : varValue.ToString(), ref searchFrom);
                 }
                 else
                 {
-                    body = body.Replace(variable, "");
+                    body = ReplaceFirst(body, variable, "", ref searchFrom);
                 }
             }
 
@@ -2284,7 +2294,8 @@ namespace ZenteVex.WorkFlow
             // Every remaining "[...]" is treated as a process variable. A pseudo-variable left
             // unreplaced here, such as "[$Activity.Name]" when hasPseudoVariable was false, is
             // looked up, fails, and is removed. Values are HTML-encoded only for the markup copy.
-            while ((variable = getVariable(body)) != null)
+            int searchFrom = 0;
+            while ((variable = getVariable(body.Substring(searchFrom))) != null)
             {
                 string cleanedVariable = variable;
 
@@ -2304,13 +2315,13 @@ namespace ZenteVex.WorkFlow
 
                 if (varValue != null)
                 {
-                    body = body.Replace(variable, wrapWithMarkup
+                    body = ReplaceFirst(body, variable, wrapWithMarkup
                         ? System.Web.HttpUtility.HtmlEncode(varValue.ToString())
-                        : varValue.ToString());
+                        : varValue.ToString(), ref searchFrom);
                 }
                 else
                 {
-                    body = body.Replace(variable, "");
+                    body = ReplaceFirst(body, variable, "", ref searchFrom);
                 }
             }
 
