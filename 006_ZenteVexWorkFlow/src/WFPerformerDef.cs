@@ -80,10 +80,9 @@ namespace ZenteVex.WorkFlow {
 			SqlConnection conn = context.getConn();
 			string sql;
 			  
-			// The Options column is not written here, so options set through setOptionsHashtable
-			// are not persisted by this insert.
-			sql = "insert into WFPERFORMERDEF (Name, Description, Type , Team, RoleID, UserID, ProcDefID, SelfIncluded, RoleResolution, RoleResolutionArguments) " +
-				" VALUES( @Name, @Description, @Type, @Team, @RoleID, @UserID, @ProcDefID, @SelfIncluded, @RoleResolution, @RoleResolutionArguments) ";
+			// The Options column holds the options set through setOptionsHashtable.
+			sql = "insert into WFPERFORMERDEF (Name, Description, Type , Team, RoleID, UserID, ProcDefID, SelfIncluded, RoleResolution, RoleResolutionArguments, Options) " +
+				" VALUES( @Name, @Description, @Type, @Team, @RoleID, @UserID, @ProcDefID, @SelfIncluded, @RoleResolution, @RoleResolutionArguments, @Options) ";
 			myCommand = new SqlCommand(sql, conn);
 
 			myCommand.Transaction = context.getTransaction();
@@ -120,6 +119,7 @@ namespace ZenteVex.WorkFlow {
             }
             myCommand.Parameters.Add("@RoleID", _role);
 			myCommand.Parameters.Add("@UserID", _user);
+			myCommand.Parameters.Add("@Options", _options);
 			// This throws a NullReferenceException when setProcessDef has not been called.
 			myCommand.Parameters.Add("@ProcDefID", _process.getId());
 			myCommand.ExecuteNonQuery();
