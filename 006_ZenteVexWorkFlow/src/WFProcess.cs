@@ -103,6 +103,7 @@ namespace ZenteVex.WorkFlow
 				if (v != null)
 				{
 					v.setValue(val);
+					variableCache.Remove(varName);
 				}
 				else
 				{
@@ -536,12 +537,12 @@ namespace ZenteVex.WorkFlow
 			string insertStmt = "insert into WFPROCESS (Name, CreationDate, DueDate, DefName, DefId, Originator, CompletionDate, Status, ReferenceId, ReferenceId2, MiscInfo, LastApprover, SeqNo, Signature, Salt, ParentProcessId, ParentNodeIntTag, InheritanceLabel, Inactive, IsForced, Note, TaskItemTitle, ItemXml, ArchivalStatus) " +
 					" VALUES( @Name, @CreationDate, @DueDate, @Defname, @DefId, @Originator, @CompletionDate, @Status, @ReferenceId, @ReferenceId2, @MiscInfo, @LastApprover, @SeqNo, @Signature, @Salt, @ParentProcessId, @ParentNodeIntTag, @InheritanceLabel, @Inactive, @IsForced,  @Note, @TaskItemTitle, @ItemXml, @ArchivalStatus) ";
 			// The update leaves out CreationDate's companions DefName, DefId, Originator,
-			// ReferenceId, LastApprover, Salt and InheritanceLabel, so those columns keep the
+			// ReferenceId and InheritanceLabel, so those columns keep the
 			// values written at insert time.
 			string updateStmt = "update WFPROCESS " +
 				"Set Name = @Name, CreationDate = @CreationDate,  DueDate = @DueDate, CompletionDate = @CompletionDate, " +
 				"Status = @Status, ReferenceId2 = @ReferenceId2, MiscInfo = @MiscInfo, " +
-				"SeqNo = @SeqNo, Signature = @Signature, Inactive = @Inactive, " +
+				"SeqNo = @SeqNo, Signature = @Signature, Salt = @Salt, LastApprover = @LastApprover, Inactive = @Inactive, " +
 				" IsForced = @IsForced, " +
 				"ParentProcessId = @ParentProcessId, ParentNodeIntTag= @ParentNodeIntTag, Note = @Note, TaskItemTitle = @TaskItemTitle, ItemXml = @ItemXml, ArchivalStatus = @ArchivalStatus " +
 				"Where ID=" + getId() + " AND TimeStamp = @TimeStamp";
@@ -1051,6 +1052,10 @@ namespace ZenteVex.WorkFlow
 				query = query + "d.Context='" + context.getContainer().Replace("'", "''") + "'";
 			}
 
+			if (query.EndsWith("where "))
+			{
+				query += "1=1";
+			}
 			query += " ORDER BY p.CreationDate DESC";
 			//Prepare to query the database
 			conn = context.getConn();
@@ -3131,8 +3136,12 @@ namespace ZenteVex.WorkFlow
 				// Don't complete assignment if the status is not Running
 				if (getStatus() != WFProcessState.Running)
 				{
-					// This return commits nothing, so a transaction opened here stays open on the
-					// context.
+					// A transaction opened here is committed before returning, as nothing was
+					// changed.
+					if (ownTransaction)
+					{
+						context.commitTransaction();
+					}
 					return;
 				}
 
