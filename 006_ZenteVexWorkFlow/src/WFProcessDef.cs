@@ -909,7 +909,7 @@ namespace ZenteVex.WorkFlow
 
                     if (context.getRemoveSharePointUsers())
                     {
-                        string theDesign = d.getDesign(context);
+                        string theDesign = myReader.GetString(myReader.GetOrdinal("Design"));
 
                         int startOfSPUsers = theDesign.IndexOf("<SharePointUsers ");
                         if (startOfSPUsers != -1)
@@ -1101,7 +1101,7 @@ namespace ZenteVex.WorkFlow
 
                     if (context.getRemoveSharePointUsers())
                     {
-                        string theDesign = d.getDesign(context);
+                        string theDesign = myReader.GetString(myReader.GetOrdinal("Design"));
 
                         int startOfSPUsers = theDesign.IndexOf("<SharePointUsers ");
                         if (startOfSPUsers != -1)
@@ -2960,7 +2960,7 @@ namespace ZenteVex.WorkFlow
             trace_logger.Entering();
 			if (logger.IsDebugEnabled)
 			{
-				logger.Debug("Design: {0}", _design);
+				logger.Debug("Design: {0}", _design == null ? null : HidePassword(_design));
 			}
 
             bool holdTransaction = (context.getTransaction() != null) ? false : true;
