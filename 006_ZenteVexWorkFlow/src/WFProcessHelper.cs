@@ -650,6 +650,12 @@ namespace ZenteVex.WorkFlow
                 logger.Info("Note:" + strNote);
                 WFProcessState enuState = pobjWorkflowProcess.getStatus();
                 logger.Info("Disposition:" + enuState);
+                WFProcessDef objProdDef = pobjWorkflowProcess.getDefinition();
+                if (objProdDef == null)
+                {
+                    logger.Info("Process definition is null. Trying second retrieval.");
+                    objProdDef = WFProcessDef.fetch(pobjContext, pobjWorkflowProcess.getDefinitionId(), pobjWorkflowProcess.svDT);
+                }
 
                 // Step 2:
                 // After getting the above details, create the XML.
@@ -657,7 +663,7 @@ namespace ZenteVex.WorkFlow
                 XmlElement objTalberenHistoryElement = objHistoryXml.CreateElement("TalberenHistory");
                 XmlElement objProcessDetailsElement = objHistoryXml.CreateElement("ProcessDetails");
                 objProcessDetailsElement.SetAttribute("ProcessName", strProcessName);
-                objProcessDetailsElement.SetAttribute("ProcessType", pobjWorkflowProcess.getDefinition().getProcessType().ToString());
+                objProcessDetailsElement.SetAttribute("ProcessType", objProdDef.getProcessType().ToString());
                 objProcessDetailsElement.SetAttribute("ProcessCreationDate", strCreationDate);
                 objProcessDetailsElement.SetAttribute("ProcessCompletionDate", strCompletionDate);
                 objProcessDetailsElement.SetAttribute("Note", strNote);
@@ -674,7 +680,7 @@ namespace ZenteVex.WorkFlow
                         string strActor = objWFAssignment.getActor();
                         logger.Info("Actor:" + strActor);
                         objAssignmentDetailsElement.SetAttribute("Assignee", strActor);
-                        string strTaskName = pobjWorkflowProcess.getDefinition().getActivityDef(objWFAssignment.getInternalTag()).getName();
+                        string strTaskName = objProdDef.getActivityDef(objWFAssignment.getInternalTag()).getName();
                         logger.Info("TaskName:"+strTaskName);
                         objAssignmentDetailsElement.SetAttribute("TaskName", strTaskName);
                         string strStatus = objWFAssignment.getStatus().ToString();
@@ -692,12 +698,6 @@ namespace ZenteVex.WorkFlow
 
                 // Step 4:
                 // Get WebGuid,ListGuid and ItemID from the process.
-                WFProcessDef objProdDef = pobjWorkflowProcess.getDefinition();
-                if (objProdDef == null)
-                {
-                    logger.Info("Process definition is null. Trying second retrieval.");
-                    objProdDef = WFProcessDef.fetch(pobjContext, pobjWorkflowProcess.getDefinitionId(), pobjWorkflowProcess.svDT);
-                }
                 Guid guidWebGuid = new Guid(objProdDef.getContext2());
                 Guid guidListGuid = new Guid(objProdDef.getContext());
                 string strReferenceId = pobjWorkflowProcess.getReferenceId();
