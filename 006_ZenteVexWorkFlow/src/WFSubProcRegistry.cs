@@ -136,6 +136,12 @@ namespace ZenteVex.WorkFlow
 			{
 			setCompleteDate(myReader.GetDateTime(ordinal));
 			}
+
+			ordinal = myReader.GetOrdinal("ReturnValue");
+			if (!myReader.IsDBNull(ordinal))
+			{
+			_returned = myReader.GetString(ordinal);
+			}
 		}
 
 		#endregion
