@@ -80,8 +80,10 @@ namespace ZenteVex.WorkFlow
                 // Elements are handled in document order as they stream past. A Process element
                 // must come before any Attribute, text, Activity or Transition element, because
                 // those cases use proDefTemp without a null check and would throw and roll back.
-                while (xmlReader.Read())
+                bool readerAdvanced = false;
+                while (readerAdvanced || xmlReader.Read())
                 {
+                    readerAdvanced = false;
                     // all nodes processed "in-stage"
                     if (xmlReader.NodeType == XmlNodeType.Element)
                     {
@@ -292,18 +294,23 @@ namespace ZenteVex.WorkFlow
                                 // ReadElementString consumes the element's text and its end tag,
                                 // so the full notification text is stored as one string.
                                 proDefTemp.setAssignText(xmlReader.ReadElementString());
+                                readerAdvanced = true;
                                 break;
                             case "ReminderText":
                                 proDefTemp.setReminderText(xmlReader.ReadElementString());
+                                readerAdvanced = true;
                                 break;
                             case "PastDueText":
                                 proDefTemp.setPastDueText(xmlReader.ReadElementString());
+                                readerAdvanced = true;
                                 break;
                             case "CancellationText":
                                 proDefTemp.setCancellationText(xmlReader.ReadElementString());
+                                readerAdvanced = true;
                                 break;
                             case "ExceptionText":
                                 proDefTemp.setExceptionText(xmlReader.ReadElementString());
+                                readerAdvanced = true;
                                 break;
                             case "Activity":
                                 actDef = new WFActivityDef();
