@@ -37,7 +37,8 @@ namespace ZenteVex.Util
 
 			foreach (string Str in Args)
 			{
-				Result = Spliter.Split(Str, 3);
+				Result = (LastParam != null && !Str.StartsWith("-") && !Str.StartsWith("/"))
+					? new string[] { Str } : Spliter.Split(Str, 3);
 				switch (Result.Length)
 				{
 					// Found a value (for the last parameter 
