@@ -40,24 +40,29 @@ namespace ZenteVex.PluginHelper
         public void saveFile(byte[] theContent, string fileName, string siteUrl, string folders)
         {
             Uri siteUri = new Uri(siteUrl);
-            // The collection is taken from a SiteWebPair that has already been disposed by the
-            // time the file is added below.
-            SPFileCollection files = getDestFileCollection(siteUrl, folders);
-            string fileUrl = files.Folder.Url + "/" + fileName;
-            try
+            // The collection is taken from a SiteWebPair that stays open until the file is added
+            // below.
+            using (SiteWebPair pair = SVCoreUtility.GetSiteWebPair(siteUrl))
             {
-                // This lookup only lets a failed indexer surface before the add. The file returned
-                // is never used.
-                SPFile existingFile = files[fileUrl];
+                SPWeb web = pair.Web;
+                // Needed because callers may write during a GET or without a form digest.
+                web.AllowUnsafeUpdates = true;
+                SPFileCollection files = web.GetFolder(folders).Files;
+                string fileUrl = files.Folder.Url + "/" + fileName;
+                try
+                {
+                    // This lookup only logs whether a file already exists at this URL. The file
+                    // returned is never used.
+                    SPFile existingFile = files[fileUrl];
+                }
+                catch (Exception ex)
+                {
+                    logger.Warn("Exception thrown (continuing): {0}", new object[] { ex.Message });
+                }
+                // The true argument overwrites any file already at this URL.
+                SPFile newFile = files.Add(fileUrl, theContent, true);
+                newFile.Item.Update();
             }
-            catch (Exception ex)
-            {
-                logger.Error("Exception thrown {0}", new object[] { ex.Message });
-                throw ex;
-            }
-            // The true argument overwrites any file already at this URL.
-            SPFile newFile = files.Add(fileUrl, theContent, true);
-            newFile.Item.Update();
         }
 
         private SPFileCollection getDestFileCollection(string site, string folders)
@@ -155,6 +160,10 @@ namespace ZenteVex.PluginHelper
                 catch (Exception)
                 {
                     logger.Error(fieldName + ": unknown column name");
+                    if (checkedOut)
+                    {
+                        theListItem.File.UndoCheckOut();
+                    }
                     throw new Exception(fieldName + ": " + rm.GetString("Plugin.PluginHelper.Utility.UnknownColumn"));
                 }
                 SPFieldType fieldType = field.Type;
@@ -209,6 +218,10 @@ namespace ZenteVex.PluginHelper
                 catch (Exception)
                 {
                     logger.Error(value + ": Invalid data for column - " + fieldName);
+                    if (checkedOut)
+                    {
+                        theListItem.File.UndoCheckOut();
+                    }
                     throw new Exception(value + ": " + String.Format(rm.GetString("Plugin.PluginHelper.Invalid data for column"), fieldName));
                 }
                 updated = true;
@@ -583,6 +596,12 @@ namespace ZenteVex.PluginHelper
                 // guard that access.
                 if (web != null)
                 {
+                    if (useAtSign)
+                    {
+                        result = result.Replace("@[$Site.Url]", web.Url);
+                        result = result.Replace("@[$Site.ServerRelativeUrl]", web.ServerRelativeUrl);
+                        result = result.Replace("@[$Site.Authority]", new Uri(web.Url).GetLeftPart(UriPartial.Authority));
+                    }
                     result = result.Replace("[$Site.Url]", web.Url);
                     result = result.Replace("[$Site.ServerRelativeUrl]", web.ServerRelativeUrl);
                     Uri webUri = new Uri(web.Url);
