@@ -140,7 +140,14 @@ namespace ZenteVex.PluginHelper
 				SPSite site = siteWebPair.Site;
 				SPWeb web = siteWebPair.Web;
 
-				SPGroup group = web.Groups[theRoleName];
+				SPGroup group = null;
+				try
+				{
+					group = web.Groups[theRoleName];
+				}
+				catch (SPException)
+				{
+				} // try
 				if (group != null)
 					AddUsers(group.Users, result);
 				else
