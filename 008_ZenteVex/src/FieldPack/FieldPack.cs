@@ -210,13 +210,13 @@ namespace ZenteVex.FieldPack {
                 command.Parameters.Add("@Name", this._name);
                 command.Parameters.Add("@MajorVersion", this._majorVersion);
                 command.Parameters.Add("@MinorVersion", this._minorVersion);
-                command.Parameters.Add("@Context", this._context);
+                command.Parameters.Add("@Context", this._context ?? string.Empty);
                 command.Parameters.Add("@Content", this._content);
                 command.Parameters.Add("@DataConnections", this._dataConnections);
                 command.Parameters.Add("@CreationDate", System.DateTime.Now);
-                command.Parameters.Add("@Description", this._description);
+                command.Parameters.Add("@Description", this._description ?? string.Empty);
                 command.Parameters.Add("@Author", this._author);
-                command.Parameters.Add("@Comment", this._comment);
+                command.Parameters.Add("@Comment", this._comment ?? string.Empty);
                 int rowsAffected = command.ExecuteNonQuery();
                 // The fields have already been moved to the new version numbers, even when the
                 // insert fails or the method throws.
@@ -256,8 +256,8 @@ namespace ZenteVex.FieldPack {
 
         public static List<string> queryFieldPackNames(WFContext wfContext, List<string> contextIds) {
 
-            // Runs without setting the context transaction, unlike the other queries, so it can
-            // fail while a transaction is open on the connection.
+            // Uses the context transaction when one is open on the connection, like the other
+            // queries.
             string s = "select distinct GUID from WSFieldPack where " + getContextClause(contextIds);
 
             List<string> res = new List<string>();
@@ -265,6 +265,10 @@ namespace ZenteVex.FieldPack {
             {
                 using (SqlCommand command = new SqlCommand(s, wfContext.getConn()))
                 {
+                    if (wfContext.getTransaction() != null)
+                    {
+                        command.Transaction = wfContext.getTransaction();
+                    }
                     addContextParameters(command, contextIds);
                     using (SqlDataReader myReader = command.ExecuteReader())
                     {
