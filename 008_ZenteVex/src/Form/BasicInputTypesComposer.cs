@@ -75,13 +75,13 @@ namespace ZenteVex.Form
                                 //ACTUAL TYPE OF PARAMETER
                                 Type t = pobjObjectType.GetElementType();
                                 // Nullable element types are unwrapped because
-                                // Array.CreateInstance and ConvertObject work with the underlying
-                                // type, e.g. int? becomes int.
+                                // ConvertObject works with the underlying type, e.g. int? becomes
+                                // int; the array keeps the declared element type.
                                 Type nt = Nullable.GetUnderlyingType(t);
                                 if (nt != null)
                                     t = nt;
                                 //CREATE ARRAY INSTANCE OF ACTUAL TYPE
-                                Array arrBasicTypes = Array.CreateInstance(t, x.Count);
+                                Array arrBasicTypes = Array.CreateInstance(pobjObjectType.GetElementType(), x.Count);
 
                                 //PUSH ARRAY ELEMENTS INTO THE ARRAY
 
