@@ -206,22 +206,23 @@ namespace ZenteVex.Form
                         HttpWebResponse lobjHttpWebResponse = (HttpWebResponse)lobjHttpWebRequest.GetResponse();
                         using (Stream lobjResponseStream = lobjHttpWebResponse.GetResponseStream())
                         {
-                            // The buffer is sized from the Content-Length header. The loop assumes
-                            // the body is exactly that long, because Read can return fewer bytes
-                            // than asked.
-                            int lintStreamLength = (int)lobjHttpWebResponse.ContentLength;
-                            byte[] lobjContent = new byte[lintStreamLength];
+                            // The body is read until the stream ends. When a Content-Length header
+                            // is present, the body must be exactly that long.
+                            MemoryStream lobjContent = new MemoryStream();
+                            byte[] lobjBuffer = new byte[8192];
                             int lintLength = 0;
-                            int lintPos = 0;
 
-                            while (lintStreamLength > 0)
+                            while ((lintLength = lobjResponseStream.Read(lobjBuffer, 0, lobjBuffer.Length)) > 0)
                             {
-                                lintLength = lobjResponseStream.Read(lobjContent, lintPos, lintStreamLength);
-                                lintPos += lintLength;
-                                lintStreamLength -= lintLength;
+                                lobjContent.Write(lobjBuffer, 0, lintLength);
                             }
 
-                            returner = lobjContent;
+                            if (lobjHttpWebResponse.ContentLength >= 0 && lobjContent.Length != lobjHttpWebResponse.ContentLength)
+                            {
+                                throw new IOException("Attachment body length does not match Content-Length.");
+                            }
+
+                            returner = lobjContent.ToArray();
 
                             break;
                         }
