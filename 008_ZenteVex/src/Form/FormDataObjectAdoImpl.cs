@@ -252,9 +252,8 @@ namespace ZenteVex.Form
             }
             finally
             {
-                // Close is called whenever the recordset object exists. If its Open failed, Close
-                // can throw and hide the original exception.
-                if (lobjRecordSet != null)
+                // Close is called only when the recordset object exists and is open.
+                if (lobjRecordSet != null && (lobjRecordSet.State & (int)ObjectStateEnum.adStateOpen) != 0)
                 {
 
                     lobjRecordSet.Close();
