@@ -219,7 +219,7 @@ namespace ZenteVex.Form
 			finally
 			{
                 // Close recordset and connection:
-                if (rs != null)
+                if (rs != null && (rs.State & (int)ADODB.ObjectStateEnum.adStateOpen) != 0)
 				    rs.Close();
 
                 if (cn != null)
