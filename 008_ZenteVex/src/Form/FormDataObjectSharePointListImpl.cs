@@ -271,13 +271,9 @@ namespace ZenteVex.Form
                                     nodePrototype = dataFieldsNode.FirstChild;
                                 }
 
-                                if (nodePrototype != null)
-                                {
-                                    // The template row is detached before the clones are appended,
-                                    // so the finished data fields contain only real list rows and
-                                    // no leftover template.
-                                    nodePrototype.ParentNode.RemoveChild(nodePrototype);
-                                }
+                                // Clones are first built in a fragment, so the data fields and the
+                                // template row stay as they were until every row has been read.
+                                XmlDocumentFragment rowsFragment = dataFieldsNode.OwnerDocument.CreateDocumentFragment();
 
                                 // Only the items and the row limit of the list's default view are
                                 // read, not every item in the list.
@@ -317,7 +313,7 @@ namespace ZenteVex.Form
                                             {
                                                 valueDocument = new XmlDocument();
                                                 valueDocument.LoadXml(value);
-                                                ProcessItem(nodePrototype, valueDocument.FirstChild, dataFieldsNode, theNamespaceManager);
+                                                ProcessItem(nodePrototype, valueDocument.FirstChild, rowsFragment, theNamespaceManager);
                                             }
                                         }
                                     }
@@ -328,8 +324,18 @@ namespace ZenteVex.Form
                                 }
                                 else
                                 {
-                                    ProcessListRow(theNamespaceManager, web, dataFieldsNode, nodePrototype, itemCollection);
+                                    ProcessListRow(theNamespaceManager, web, rowsFragment, nodePrototype, itemCollection);
                                 }
+
+                                if (nodePrototype != null)
+                                {
+                                    // The template row is detached before the clones are appended,
+                                    // so the finished data fields contain only real list rows and
+                                    // no leftover template.
+                                    nodePrototype.ParentNode.RemoveChild(nodePrototype);
+                                }
+
+                                dataFieldsNode.AppendChild(rowsFragment);
                             }
                         }
                     }
