@@ -1132,7 +1132,7 @@ namespace ZenteVex.Form
 
                         // Populate the display columns.
                         ArrayList displayRow = new ArrayList();
-                        for (int j = 0; j < displayColumns.Length; j++)
+                        for (int j = 0; displayColumns != null && j < displayColumns.Length; j++)
                         {
                             logger.Info("About to process a column.");
                             if (logger.IsDebugEnabled)
@@ -1246,7 +1246,7 @@ namespace ZenteVex.Form
 
                     // Create the display column names.
                     ArrayList displayColumnNames = new ArrayList();
-                    for (int j = 0; j < displayColumns.Length; j++)
+                    for (int j = 0; displayColumns != null && j < displayColumns.Length; j++)
                     {
                         if (!displayColumns[j].EndsWith("*"))
                         {
@@ -1269,7 +1269,11 @@ namespace ZenteVex.Form
                     // are reference types.
                     object[] objectReturnedArray = null;
                     // A single object is treated as a one-element array.
-                    if (!objectReturned.GetType().IsArray)
+                    if (objectReturned == null)
+                    {
+                        objectReturnedArray = new object[0];
+                    }
+                    else if (!objectReturned.GetType().IsArray)
                     {
                         // Build an array of the same type and put the object into the first position.
                         objectReturnedArray = new object[] { objectReturned };
@@ -1277,6 +1281,12 @@ namespace ZenteVex.Form
                     else
                     {
                         objectReturnedArray = (object[])objectReturned;
+                    }
+                    if (objectReturnedArray.Length == 0)
+                    {
+                        trace_logger.Exiting();
+                        return new LookupInfo(rows, displayRows, new string[0],
+                            fieldColumns, databaseColumns);
                     }
                     // Only the first element is checked for the SetFields columns. If none of them
                     // exist on it, the result is reported as not matching the method.
@@ -1311,6 +1321,10 @@ namespace ZenteVex.Form
                             // Populate the display columns.
                             for (int j = 0; j < displayColumns.Length; j++)
                             {
+                                if (displayColumns[j].EndsWith("*"))
+                                {
+                                    continue;
+                                }
                                 logger.Info("About to process column '{0}'.", displayColumns[j]);
 
                                 string columnValue = displayColumns[j];
@@ -1385,6 +1399,13 @@ namespace ZenteVex.Form
 
                             // Create the display column names.
                             ArrayList displayColumnNames = new ArrayList();
+                            for (int j = 0; j < displayColumns.Length; j++)
+                            {
+                                if (!displayColumns[j].EndsWith("*"))
+                                {
+                                    displayColumnNames.Add(displayColumns[j]);
+                                }
+                            }
                             // This is rebuilt for each element over the same growing lists, so the
                             // last one built holds every row.
                             retVal = new LookupInfo(rows,
