@@ -104,7 +104,7 @@ namespace ZenteVex.Form
 						// "my:ZenteVexWorkflowParticipantDataApprover". Group 2 is the optional
 						// prefix, "my:". Group 3 is the suffix, "Approver", which is used to build
 						// the attribute name.
-						string pattern = @"<(([\w]+:)?ZenteVexWorkflowParticipantData([\w])*)";
+						string pattern = @"<(([\w]+:)?ZenteVexWorkflowParticipantData([\w]*))";
 						Regex r = new Regex(pattern);
 						Match m = r.Match(theXml);
 						string attributePrefix = null;
@@ -790,20 +790,12 @@ namespace ZenteVex.Form
 												logger.Info("About to extract the string.");
 												using (Stream responseStream = response.GetResponseStream())
 												{
-													// The read loops until ContentLength bytes have
-													// arrived, and the body is decoded as ASCII.
-													int remaining = (int)response.ContentLength;
-													byte[] buffer = new byte[remaining];
-													int bytesRead = 0;
-													int offset = 0;
-													while (remaining > 0)
+													// The body is read to its end and decoded as
+													// UTF-8 unless a byte order mark says otherwise.
+													using (StreamReader reader = new StreamReader(responseStream, Encoding.UTF8, true))
 													{
-														bytesRead = responseStream.Read(buffer, offset, remaining);
-														offset += bytesRead;
-														remaining -= bytesRead;
+														externalXml = reader.ReadToEnd();
 													}
-													Encoding encoding = Encoding.ASCII;
-													externalXml = encoding.GetString(buffer);
 												}
 											}
 											else
