@@ -844,7 +844,7 @@ namespace ZenteVex.Form
 						
 						theSpanNode.AppendChild(theSelectNode);
 						
-						theDelegatorJavascript = "\r\n<script language=\"javascript\">\r\nfunction SVOnChangeDelegator(select)\r\n{\r\n  var theSelectedDelegator = select.options[select.options.selectedIndex].value;\r\n  if(theSelectedDelegator == \"" + theCurrentLoginName + "\")\r\n  {\r\n    if(SVValidatorsSave != null)\r\n    {\r\n      SVValidators = SVValidatorsSave;\r\n      SVValidatorsSave = null;\r\n    }\r\n  }\r\n  else\r\n  {\r\n    if(SVValidatorsSave == null)\r\n    {\r\n      SVValidatorsSave = SVValidators;\r\n      SVValidators = new Array();\r\n    }\r\n  }\r\n}\r\n</script>\r\n";
+						theDelegatorJavascript = "\r\n<script language=\"javascript\">\r\nfunction SVOnChangeDelegator(select)\r\n{\r\n  var theSelectedDelegator = select.options[select.options.selectedIndex].value;\r\n  if(theSelectedDelegator == \"" + Microsoft.SharePoint.Utilities.SPEncode.ScriptEncode(theCurrentLoginName ?? String.Empty) + "\")\r\n  {\r\n    if(SVValidatorsSave != null)\r\n    {\r\n      SVValidators = SVValidatorsSave;\r\n      SVValidatorsSave = null;\r\n    }\r\n  }\r\n  else\r\n  {\r\n    if(SVValidatorsSave == null)\r\n    {\r\n      SVValidatorsSave = SVValidators;\r\n      SVValidators = new Array();\r\n    }\r\n  }\r\n}\r\n</script>\r\n";
 					}
 				);
 				SVCoreUtility.RunWithElevatedPrivileges(theCodeToRunElevated0);
@@ -1277,7 +1277,7 @@ namespace ZenteVex.Form
 			String theMyPrefix = theFormZombie.MyPrefix + ":";
 			
 			// Replace the values of the fields hidden for the assignment with tokens.
-			if(theAssignmentId != null && theAssignmentId.Length > 0)
+			if(theAssignmentIdValue > 0)
 			{
 				WFActivityDef theActivityDef = null;
 				if(theTransactionContext != null && theTransactionContext.Assignment != null && theTransactionContext.Assignment.getProcess() != null && Convert.ToInt64(theAssignmentId) == theTransactionContext.Assignment.getId())
@@ -1419,7 +1419,7 @@ namespace ZenteVex.Form
 				theHtmlValue = SPEncode.HtmlEncode(theExternalFormXml);
 			}
 			theStringWriter.WriteLine("<input type=\"hidden\" name=\"" + theFormIdAttribute + "_externalformxml\" id=\"" + theFormIdAttribute + "_externalformxml\" value=\"" + theHtmlValue + "\">");
-			theStringWriter.WriteLine("<input type=\"hidden\" name=\"" + theFormIdAttribute + "_attachmentnodemap\" id=\"" + theFormIdAttribute + "_attachmentnodemap\" value=\"" + theNodeMap + "\">");
+			theStringWriter.WriteLine("<input type=\"hidden\" name=\"" + theFormIdAttribute + "_attachmentnodemap\" id=\"" + theFormIdAttribute + "_attachmentnodemap\" value=\"" + SPEncode.HtmlEncode(theNodeMap) + "\">");
 			foreach(String theAttachmentXslKey in theAttachmentXslMap.Keys)
 			{
 				if(HttpContext.Current != null)
