@@ -572,19 +572,22 @@ namespace ZenteVex.Form
 									xpath,
 									theNamespaceManager
 								);
-								repeatingSectionParentNode = repeatingSectionNode.ParentNode;
+								if(repeatingSectionNode != null)
+								{
+									repeatingSectionParentNode = repeatingSectionNode.ParentNode;
 
-								// Remove all of the child elements of the repeating section parent node.
-								while(repeatingSectionNode.PreviousSibling != null)
-								{
-									repeatingSectionNode.PreviousSibling.ParentNode.RemoveChild(repeatingSectionNode.PreviousSibling);
+									// Remove all of the child elements of the repeating section parent node.
+									while(repeatingSectionNode.PreviousSibling != null)
+									{
+										repeatingSectionNode.PreviousSibling.ParentNode.RemoveChild(repeatingSectionNode.PreviousSibling);
+									}
+									while(repeatingSectionNode.NextSibling != null)
+									{
+										repeatingSectionNode.NextSibling.ParentNode.RemoveChild(repeatingSectionNode.NextSibling);
+									}
+									// Remove the repeating section node (which now has no siblings).
+									repeatingSectionNode.ParentNode.RemoveChild(repeatingSectionNode);
 								}
-								while(repeatingSectionNode.NextSibling != null)
-								{
-									repeatingSectionNode.NextSibling.ParentNode.RemoveChild(repeatingSectionNode.NextSibling);
-								}
-								// Remove the repeating section node (which now has no siblings).
-								repeatingSectionNode.ParentNode.RemoveChild(repeatingSectionNode);
 							}
 					
 							logger.Info("About to iterate over the assignments.");
