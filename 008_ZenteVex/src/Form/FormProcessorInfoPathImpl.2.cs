@@ -1129,7 +1129,7 @@ function SVReplaceString(theSource, theReplace, theWith)
 									// theManifestFields is also marked with "ZenteVex:Processed"
 									// further down, so a count above one means earlier runs have
 									// already recorded manifest fields. Those recorded names are
-									// reused here instead of searching the manifest again.
+									// reused here before the manifest is searched again.
 									if(theManifestFields[s1] != null)
 									{
 										dependentFieldHash[(string) al1[i]] = 1;
@@ -1246,7 +1246,7 @@ function SVReplaceString(theSource, theReplace, theWith)
 							if(timer_logger.IsDebugEnabled) timer_logger.Debug("Point {1}: {0}", DateTime.Now.Subtract(s), "R");
 
 							// search manifest! Added for CR25
-							if(theManifestFields.Count == 0)
+							if(theManifestStr.Length > 0)
 							{
 								theManifestFields["ZenteVex:Processed"] = 1;
 
@@ -1343,6 +1343,11 @@ function SVReplaceString(theSource, theReplace, theWith)
                                         else
                                         {
                                             bool has100perc = false;
+                                            bool selfClosing = openingTag.EndsWith("/>");
+                                            if(selfClosing)
+                                            {
+                                                openingTag = openingTag.Substring(0, openingTag.Length - 2) + ">";
+                                            }
                                             if(openingTag.IndexOf("style=\"WIDTH: 100%\"") != -1)
                                             {
                                                 openingTag = openingTag.Replace("style=\"WIDTH: 100%\"", "");
@@ -1358,10 +1363,17 @@ function SVReplaceString(theSource, theReplace, theWith)
                                             // Skips to the first closing tag with the same name.
                                             // Controls of the same kind nested inside would end
                                             // the copy too early.
-                                            mtchidx = tmpXslContents.IndexOf("</" + tagname);
-                                            mtchidx = tmpXslContents.IndexOf(">", mtchidx);
-                                            alist.Add(tmpXslContents.Substring(0, mtchidx + 1));
-                                            tmpXslContents = tmpXslContents.Substring(mtchidx + 1);
+                                            if(selfClosing)
+                                            {
+                                                alist.Add("</" + tagname + ">");
+                                            }
+                                            else
+                                            {
+                                                mtchidx = tmpXslContents.IndexOf("</" + tagname);
+                                                mtchidx = tmpXslContents.IndexOf(">", mtchidx);
+                                                alist.Add(tmpXslContents.Substring(0, mtchidx + 1));
+                                                tmpXslContents = tmpXslContents.Substring(mtchidx + 1);
+                                            }
                                             alist.Add("\r\n<xsl:if test=\"string-length(" + bindingField + ")=0\">\r\n  <span class=\"sv-required-field-indicator\"><xsl:text>*</xsl:text></span>\r\n</xsl:if>\r\n");
                                         }
                                         // The next search starts only in the remaining text, so
