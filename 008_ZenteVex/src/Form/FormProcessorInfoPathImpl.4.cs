@@ -213,9 +213,9 @@ namespace ZenteVex.Form
 			foreach (XmlNode list_node in list)
 			{
 				// The first child of the list control is taken as the repeating template, and its
-				// first child's select attribute names the schema element whose maxOccurs limits
+				// select attribute names the schema element whose maxOccurs limits
 				// the list.
-				XmlNode new_element = list_node.FirstChild;
+				XmlNode new_element = list_node;
 
 				XmlElement listItems = view_document.CreateElement("ul");
 
