@@ -187,6 +187,14 @@ namespace ZenteVex.Form
 
 									index = xml.IndexOf(replaceString, startIndex);									
 								}
+								else
+								{
+									index = xml.IndexOf(replaceString, index);
+								}
+							}
+							else
+							{
+								index = xml.IndexOf(replaceString, index);
 							}
 						}
 					}
