@@ -99,7 +99,12 @@ namespace ZenteVex.Form {
                 int newId = 0;
                 int newIndex = 0;
 
-                foreach (XmlNode theObject in objects) {
+                ArrayList theObjectList = new ArrayList();
+                foreach (XmlNode theNode in objects) {
+                    theObjectList.Add(theNode);
+                }
+
+                foreach (XmlNode theObject in theObjectList) {
 
                     XmlNode theClone = theReplacementNode.CloneNode(true);
 
@@ -194,7 +199,9 @@ namespace ZenteVex.Form {
             String fromString = "from ";
 
             // find the from statement so we can get the table name
-            ADODB.Recordset theRecordset;
+            ADODB.Recordset theRecordset = null;
+
+            try {
 
             int fromIndex = theCommandText.ToLower().IndexOf(fromString);
             string tableName = theCommandText.Substring(fromIndex + fromString.Length);
@@ -210,7 +217,6 @@ namespace ZenteVex.Form {
             object[] schemaParameters = { null, null, tableName };
             theRecordset = theConnection.OpenSchema(ADODB.SchemaEnum.adSchemaColumns, schemaParameters, Missing.Value);
 
-            try {
                 //loop through the results
                 while (!theRecordset.EOF) {
                     if (FormUtility.StripBrackets(theRecordset.Fields["COLUMN_NAME"].Value.ToString().ToLower())
@@ -227,6 +233,9 @@ namespace ZenteVex.Form {
                 // close the recordset if we got it
                 if (theRecordset != null)
                     theRecordset.Close();
+
+                // close the connection
+                theConnection.Close();
             }
 
             return theDataType;
@@ -661,11 +670,11 @@ namespace ZenteVex.Form {
 
                     String theWidth = "640";
                     String theHeight = "480";
-                    String value = theParameters["WindowHeight"].ToString();
+                    String value = Convert.ToString(theParameters["WindowHeight"]);
                     if (value.Trim().Length != 0 && !value.Trim().Equals("0")) {
                         theHeight = value;
                     }
-                    value = theParameters["WindowWidth"].ToString();
+                    value = Convert.ToString(theParameters["WindowWidth"]);
                     if (value.Trim().Length != 0 && !value.Trim().Equals("0")) {
                         theWidth = value;
                     }
