@@ -637,9 +637,9 @@ public partial class FormProcessorInfoPathImpl : IFormProcessor
 		while (theNode != null)
 		{
 			// The starting node itself is never checked. If no xsd:element ancestor exists,
-			// reaching the document's parent (null) throws on .Name.
+			// null is returned.
 			theNode = theNode.ParentNode;
-			if (theNode.Name == "xsd:element")
+			if (theNode != null && theNode.Name == "xsd:element")
 			{
 				aName = theNode.Attributes["name"].Value;
 				break;
@@ -672,6 +672,10 @@ public partial class FormProcessorInfoPathImpl : IFormProcessor
 				{
 					aName = aXPathParentValue;
 					aXPathValue = thePrefix + ":" + aXPathParentValue + "/" + aXPathValue;
+				}
+				else
+				{
+					break;
 				}
 				aNode = theXmlDocument.SelectSingleNode("//xsd:element[@ref='" + thePrefix + ":" + aName + "']", theNamespaceManager);
 			}
