@@ -244,9 +244,8 @@ namespace ZenteVex.Form
 
                     // Find all repeating sections
                     XmlNamespaceManager repeatNamespaceMgr = FormUtility.LoadXmlNamespace(mainDoc);
-                    // With no prefix on the root, the query becomes "//:element..." and is not a
-                    // valid XPath.
-                    allNodes = mainDoc.SelectNodes("//" + prefix + ":element[@maxOccurs='unbounded']", repeatNamespaceMgr);
+                    // With no prefix on the root, elements are matched by local name instead.
+                    allNodes = mainDoc.SelectNodes("//" + (prefix.Length > 0 ? prefix + ":element" : "*[local-name()='element']") + "[@maxOccurs='unbounded']", repeatNamespaceMgr);
 
                     // Find the node in our main template and generate the XPath for this node
                     ArrayList rs = new ArrayList();
@@ -319,13 +318,15 @@ namespace ZenteVex.Form
                     }
 
                     System.String sampleData = SVUtility.ReadFile(directory + sampleDataFile);
-                    // The prefix and top-level name are read from the first "<" and the first ":"
-                    // in the raw text. An XML declaration or a comment ahead of the root would
-                    // make the wrong text be read.
+                    // The prefix and top-level name are read from the first element "<" and the
+                    // first ":" after it in the raw text; declarations and comments are skipped.
                     int nameBegin = sampleData.IndexOf("<");
+                    while (nameBegin != -1 && nameBegin + 1 < sampleData.Length
+                        && (sampleData[nameBegin + 1] == '?' || sampleData[nameBegin + 1] == '!'))
+                        nameBegin = sampleData.IndexOf("<", nameBegin + 1);
                     if (nameBegin != -1)
                     {
-                        int prefixEnd = sampleData.IndexOf(":");
+                        int prefixEnd = sampleData.IndexOf(":", nameBegin);
                         if (prefixEnd != -1)
                         {
                             myPrefix = sampleData.Substring(nameBegin + 1, prefixEnd - nameBegin - 1);
@@ -379,9 +380,9 @@ namespace ZenteVex.Form
                                 // which we'll use to order the calculated fields in the right, evaluation order
                                 System.String pref = f;
                                 // A reference must be followed by a character other than a word
-                                // character, "-" or "/". A name at the very end of the expression,
-                                // or one followed by "/", is not counted as a dependency.
-                                Match m = Regex.Match(pref, "(" + myPrefix + ":[\\w_\\-]+)[^\\w_\\-/]");
+                                // character, "-" or "/", or by the end of the expression. A name
+                                // followed by "/" is not counted as a dependency.
+                                Match m = Regex.Match(pref, "(" + myPrefix + ":[\\w_\\-]+)(?:[^\\w_\\-/]|$)");
                                 ArrayList theRefs = new ArrayList();
                                 for (; m.Success; m = m.NextMatch())
                                 {
