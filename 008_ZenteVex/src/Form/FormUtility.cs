@@ -1263,6 +1263,7 @@ namespace ZenteVex.Form
             string[] aReturn = new string[0];
             Hashtable aVariableToValuesHashtable = new Hashtable();
             int aMaxIndex = 1;
+            bool aInconsistent = false;
             int aBeginIndex = theString.IndexOf("@[");
             if (aBeginIndex != -1)
             {
@@ -1292,6 +1293,7 @@ namespace ZenteVex.Form
                             // the throw. A single value never counts against the check.
                             if (aValues.Length > 1 && aMaxIndex > 1 && aMaxIndex != aValues.Length)
                             {
+                                aInconsistent = true;
                                 throw new Exception(String.Format(rm.GetString("Form.FormUtility.MultipleRepeatingSectionReference"), theString));
                             }
                             // aMaxIndex starts at 1, so a string with no variables, or with only
@@ -1315,6 +1317,10 @@ namespace ZenteVex.Form
                     }
                     catch (Exception aException)
                     {
+                        if (aInconsistent)
+                        {
+                            throw;
+                        }
                         logger.Warn("Exception thrown (continuing): {0}", aException.ToString());
                     }
                     aBeginIndex = theString.IndexOf("@[", aEndIndex);
@@ -1377,6 +1383,7 @@ namespace ZenteVex.Form
             int aBeginIndex = theString.IndexOf("[");
             int aEndIndex = theString.IndexOf("]");
             int aMaxIndex = 1;
+            bool aInconsistent = false;
             while (aBeginIndex != -1 && aEndIndex != -1)
             {
                 // Here the substring keeps both brackets, so the key is "[name]" and the whole
@@ -1400,6 +1407,7 @@ namespace ZenteVex.Form
                         logger.Info("Getting variables returned a value.");
                         if (aValues.Length > 1 && aMaxIndex > 1 && aMaxIndex != aValues.Length)
                         {
+                            aInconsistent = true;
                             throw new Exception(String.Format(rm.GetString("Form.FormUtility.MultipleRepeatingSectionReference"), theString));
                         }
                         aMaxIndex = Math.Max(aMaxIndex, aValues.Length);
@@ -1438,6 +1446,10 @@ namespace ZenteVex.Form
                 }
                 catch (Exception aException)
                 {
+                    if (aInconsistent)
+                    {
+                        throw;
+                    }
                     logger.Warn("Exception thrown (continuing): {0}", aException.ToString());
                 }
                 // The next search starts at the previous "]", so a "[" nested inside an earlier
