@@ -219,7 +219,7 @@ namespace ZenteVex.Form
 					logger.Info("Got the node.");
 
 					logger.Info("About to get the inner text.");
-					ret = node.InnerText;
+					if (node != null) ret = node.InnerText;
 					logger.Info("Got the inner text.");
 				}
 			}
