@@ -131,7 +131,15 @@ namespace ZenteVex.Form
 				SPWeb web = pair.Web;
 
 				if (logger.IsDebugEnabled) logger.Debug("About to get the user: '{0}'", theLoginName);
-				SPUser user = web.AllUsers[theLoginName];
+				SPUser user = null;
+				try
+				{
+					user = web.AllUsers[theLoginName];
+				}
+				catch (SPException)
+				{
+					if (logger.IsDebugEnabled) logger.Debug("User not found: '{0}'", theLoginName);
+				}
 
 				if (user != null && user.RegionalSettings != null)
 				{
