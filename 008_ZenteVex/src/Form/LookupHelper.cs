@@ -1107,7 +1107,7 @@ namespace ZenteVex.Form
                         XmlNode currentNodeParent = currentNode.ParentNode;
                         while (currentNodeParent != null)
                         {
-                            theFormField = currentNodeParent.SelectSingleNode(".//my:" + aDict.Key.ToString(), namespaceMgr);
+                            theFormField = currentNodeParent.SelectSingleNode(".//my:" + (String.IsNullOrEmpty(Convert.ToString(aDict.Value)) ? aDict.Key.ToString() : aDict.Value.ToString()), namespaceMgr);
                             if (theFormField != null)
                             {
                                 theCredFieldCollection[aDict.Key.ToString()] = theFormField.InnerText;
