@@ -106,10 +106,10 @@ namespace ZenteVex.Form
 					if(tempField.Contains("."))
 					{
 						// "Order.Items.Qty" becomes "Order.Items", which matches loop "Items";
-						// because this is a suffix test, a loop named "s" would match it too.
+						// the match is on a whole path segment, so a loop named "s" does not match it.
 						tempField=field.Substring(0,field.LastIndexOf("."));
 					}
-					if(tempField.EndsWith(loop))
+					if(tempField == loop || tempField.EndsWith("." + loop))
 					{
 						listFields.Add(field);
 						if(logger.IsDebugEnabled) logger.Debug("Field {0} belongs to Loop:{1}",field,loop);
@@ -364,7 +364,7 @@ namespace ZenteVex.Form
 								Array tempArray = Array.CreateInstance(fieldType.GetElementType(), nodes.Count);
 								for (int i = 0; i < nodes.Count; i++)
 								{
-									tempArray.SetValue(nodes[i].InnerText, i);
+									tempArray.SetValue(SVCoreUtility.ConvertObject(nodes[i].InnerText, fieldType.GetElementType().Name), i);
 								}
 								loopA.SetObjectValue(data.WebServiceField, tempArray);
 							}
