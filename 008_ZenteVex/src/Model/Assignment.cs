@@ -618,8 +618,8 @@ namespace ZenteVex.Model{
             //
             logger.Info("About to process the variables.");
             string variable = null;
-            // Each pass replaces every occurrence of the current token, so the body shrinks until
-            // no bracket pair is left and the loop ends.
+            // Each pass replaces every occurrence of the current token with bracket-free text, so
+            // the bracket pairs run out and the loop ends.
             while((variable = GetVariable(theBody)) != null){
                                 
                 if(logger.IsDebugEnabled){
@@ -647,7 +647,7 @@ namespace ZenteVex.Model{
                 if(value != null){
                     // Field values are HTML-encoded because the result is embedded in an HTML
                     // mail.
-                    theBody = theBody.Replace(variable, WebUtility.HtmlEncode(value.ToString()));
+                    theBody = theBody.Replace(variable, WebUtility.HtmlEncode(value.ToString()).Replace("[", "&#91;").Replace("]", "&#93;"));
                 }else{
                     theBody = theBody.Replace(variable, "");
                 }
