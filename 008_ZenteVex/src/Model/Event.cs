@@ -199,7 +199,9 @@ namespace ZenteVex.Model
                         className = reader.GetString(index);
 
                     index = reader.GetOrdinal("Xml");
-                    string xml = reader.GetString(index);
+                    string xml = null;
+                    if (!reader.IsDBNull(index))
+                        xml = reader.GetString(index);
                     
                     index = reader.GetOrdinal("Error");
                     string error = null;
