@@ -555,6 +555,14 @@ namespace ZenteVex.Package
                     }
 
 
+                    Uri imgUri;
+                    if (!Uri.TryCreate(url, UriKind.Absolute, out imgUri) || !string.Equals(imgUri.Authority, urlUri.Authority, StringComparison.OrdinalIgnoreCase))
+                    {
+                        logger.Warn("Image is not on the site host (not embedded): {0}", url);
+                        aNode.Attributes["src"].Value = url;
+                        continue;
+                    }
+
                     HttpWebResponse hwResponse = GetWebResponse(url, userName, password, domain);
                     logger.Info("Got the Web response.");
 
@@ -596,21 +604,23 @@ namespace ZenteVex.Package
                         logger.Info("About to read the image stream.");
                         using (Stream stream = hwResponse.GetResponseStream())
                         {
-                            int ttl = (int)hwResponse.ContentLength;
-                            byte[] str = new byte[ttl];
-                            int rdl = 0, ofs = 0;
-                            while (ttl > 0)
+                            byte[] str;
+                            using (MemoryStream ms = new MemoryStream())
                             {
-                                rdl = stream.Read(str, ofs, ttl);
-                                ofs += rdl;
-                                ttl -= rdl;
+                                byte[] buf = new byte[8192];
+                                int rdl;
+                                while ((rdl = stream.Read(buf, 0, buf.Length)) > 0)
+                                {
+                                    ms.Write(buf, 0, rdl);
+                                }
+                                str = ms.ToArray();
                             }
 
                             String tempFile = System.IO.Path.GetTempFileName();
-                            String fileExtension = "";
-                            if (src.LastIndexOf(".") != -1)
+                            String fileExtension = Path.GetExtension(imgUri.AbsolutePath);
+                            if (fileExtension.IndexOfAny(Path.GetInvalidFileNameChars()) != -1)
                             {
-                                fileExtension = src.Substring(src.LastIndexOf("."));
+                                fileExtension = "";
                             }
 
                             File.Delete(tempFile);
