@@ -129,7 +129,7 @@ namespace ZenteVex.Package
             {
                 // Setting a new value deletes the old file from disk first, so a replaced file
                 // never outlives its reference.
-                if (mainFile != null && File.Exists(mainFile))
+                if (mainFile != null && mainFile != value && File.Exists(mainFile))
                 {
                     File.Delete(mainFile);
                 }
