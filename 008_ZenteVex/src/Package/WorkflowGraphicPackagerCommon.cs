@@ -248,9 +248,9 @@ namespace ZenteVex.Package
                             MemoryStream ms = new MemoryStream();
                             image.Save(ms, ImageFormat.Png);
                             ms.Close();
-                            // GetBuffer can return a buffer longer than the PNG data, with unused
+                            // ToArray returns only the PNG data, without the stream's unused
                             // trailing bytes.
-                            results = ms.GetBuffer();
+                            results = ms.ToArray();
                         }
                     }
                 }
