@@ -965,9 +965,15 @@ margin-top: {4}px;
 									writer.RenderBeginTag(HtmlTextWriterTag.Span); 
 									writer.RenderEndTag();
 
-									if (theNodesTooltipHashtable.Count > 0)
+									Hashtable theNodeKeys = new Hashtable(theNodesTooltipHashtable);
+									foreach (string theLightBoxKey in theNodesLightBoxHashtable.Keys)
 									{
-										foreach (string theCurrentKey in theNodesTooltipHashtable.Keys)
+										theNodeKeys[theLightBoxKey] = null;
+									}
+
+									if (theNodeKeys.Count > 0)
+									{
+										foreach (string theCurrentKey in theNodeKeys.Keys)
 										{
 									
 											// This id must equal the selector built for the node
@@ -978,8 +984,11 @@ margin-top: {4}px;
 											// The tooltip span id is built the same way as the
 											// hidden input id below; the two must stay in step for
 											// the hover script to find its text.
-											writer.AddAttribute("onmouseover", "SVFormShowTooltip(event, '" + SVUtility.MakeIdentifier("svtooltipspan_" + theCurrentKey + "_" + directive.Binding) + "')");
-											writer.AddAttribute("onmouseout", "SVFormHideTooltip()");
+											if (theNodesTooltipHashtable.ContainsKey(theCurrentKey))
+											{
+												writer.AddAttribute("onmouseover", "SVFormShowTooltip(event, '" + SVUtility.MakeIdentifier("svtooltipspan_" + theCurrentKey + "_" + directive.Binding) + "')");
+												writer.AddAttribute("onmouseout", "SVFormHideTooltip()");
+											}
 
 											if (directive.ShowHistoryInLightBox)
 											{
@@ -1190,7 +1199,7 @@ margin-top: {4}px;
 				sw.WriteLine("<script language=\"javascript\">");
 				sw.WriteLine("function SVLaunchGraphicalHistory_" + directive.Binding + "()");
 				sw.WriteLine("{");
-				sw.WriteLine("var w = window.open('graphical_history.zentevex.aspx?tempdir=" + theCachePath + "', 'ZenteVexGraphicalHistory', 'width=500,height=500,resizable=yes');");
+				sw.WriteLine("var w = window.open('graphical_history.zentevex.aspx?tempdir=" + HttpUtility.UrlEncode(theCachePath) + "', 'ZenteVexGraphicalHistory', 'width=500,height=500,resizable=yes');");
 				sw.WriteLine("}");
 				sw.WriteLine("</script>");
 				sw.Close();
