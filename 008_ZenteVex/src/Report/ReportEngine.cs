@@ -397,6 +397,8 @@ namespace ZenteVex.Report
 
             // The SELECT column order is relied on below: 0 is duration, 1 is start date, 2 is end
             // date, 3 is the group name where present.
+            try
+            {
             SqlCommand cmd = new SqlCommand(lsql, lContext.getConn());
             // Every parameter is added whatever the report type, so the same command code serves
             // all queries. Null is replaced by an empty string because a null value would leave
@@ -453,14 +455,20 @@ namespace ZenteVex.Report
                 lResultDataPoint.Add(dataPoint);
             }
 
-            // The connection is closed only on the normal paths shown. An exception in Fill or in
-            // the row casts leaves it open.
+            // The connection is closed on the normal paths shown, and also when Fill or a row
+            // cast throws.
             lContext.closeConnection();
             ChartDataPoint[] lChartDataPoint = new ChartDataPoint[lResultDataPoint.Count];
             lResultDataPoint.CopyTo(lChartDataPoint, 0);
             
             trace_logger.Exiting();
             return lChartDataPoint;
+            }
+            catch
+            {
+                lContext.closeConnection();
+                throw;
+            }
         }
 
         #endregion
