@@ -284,6 +284,11 @@ namespace ZenteVex.SVCache
 				item.Delete(theContext);
 			}
 
+			if (entries != null)
+			{
+				entries.Remove(theReferenceId);
+			}
+
 			// Local time ticks; the ticks passed to AddNode must use the same clock for the
 			// comparison to hold.
 			long[] longs = new Int64[1] {DateTime.Now.Ticks};
