@@ -287,11 +287,15 @@ namespace ZenteVex.Service
                         }
 
                         // assignmentId is non-zero here whenever the GUIDs were found. The
-                        // activity definition is looked up on targetProcess by the same Tag.
+                        // activity definition is looked up on the process named by ProcessId by
+                        // the same Tag.
                         if (assignmentId != 0)
                         {
+                            WFProcess schedulingProcess = WFProcess.fetch
+                                (context, this.ProcessId,
+                                    theConfig.ConfigurationContext.svDT);
                             WFActivityDef activityDef =
-                                targetProcess.getDefinition().getActivityDef
+                                schedulingProcess.getDefinition().getActivityDef
                                     (this.Tag);
 
                             // Plug-in synchronised activities are left open. Only the others are
@@ -304,7 +308,7 @@ namespace ZenteVex.Service
                                 context.setHost(this.HostName);
                                 context.setServerRelativeUrl
                                     (this.RelativeUrl);
-                                targetProcess.CompleteAssignment
+                                schedulingProcess.CompleteAssignment
                                     (context, 0, assignmentId, true, "", "");
                             }
                         }
