@@ -18,6 +18,8 @@ namespace ZenteVex.Service
 
 		private static object securityChangeLock = new object();
 
+		private ZenteVex.SVCore.SiteWebPair _destFilePair;
+
 		private string _destSite;
 		public string DestSite
 		{
@@ -163,6 +165,8 @@ namespace ZenteVex.Service
 							System.Threading.Monitor.Enter(ConvertDocExecutor.securityChangeLock, ref locked);
 							config.Properties["securityvalidation-enabled"] = bool.FalseString;
 							config.Properties.Update();
+							try
+							{
 							logger.Info("About to get the destination file collection.");
 							Microsoft.SharePoint.SPFileCollection destFileCollection = this.getDestFileCollection(this.DestSite, this.DestFolder);
 							logger.Info("Got the destination file collection.");
@@ -174,9 +178,12 @@ namespace ZenteVex.Service
                             }
 							newFile = destFileCollection.Add(theDestFilename, contents, true);
 							logger.Info("Added the file to the destination folder.");
-
+							}
+							finally
+							{
 							config.Properties["securityvalidation-enabled"] = bool.TrueString;
 							config.Properties.Update();
+							}
 						}
 						finally
 						{
@@ -244,8 +251,19 @@ namespace ZenteVex.Service
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				logger.Info("Conversion failed: " + ex.ToString());
+				serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.Error, "Conversion Error - " + ex.Message);
+				return serviceExecutorReturn;
+			}
+			finally
+			{
+				if (this._destFilePair != null)
+				{
+					this._destFilePair.Dispose();
+					this._destFilePair = null;
+				}
 			}
 			serviceExecutorReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
 			return serviceExecutorReturn;
@@ -255,7 +273,8 @@ namespace ZenteVex.Service
 		{
             trace_logger.Entering();
 			Microsoft.SharePoint.SPFileCollection retVal = null;
-			using (ZenteVex.SVCore.SiteWebPair webInfo = ZenteVex.SVCore.SVCoreUtility.GetSiteWebPair(site))
+			ZenteVex.SVCore.SiteWebPair webInfo = ZenteVex.SVCore.SVCoreUtility.GetSiteWebPair(site);
+			this._destFilePair = webInfo;
 			{
 				Microsoft.SharePoint.SPSite destination = webInfo.Site;
 				Microsoft.SharePoint.SPWeb web = webInfo.Web;
