@@ -313,7 +313,7 @@ namespace ZenteVex.Service
 
                 string expirationDate = DateTime.Now.ToString("s");
 
-                string camlQuery = "<Where><Leq><FieldRef Name=\"" + expirationField.InternalName + "\"/><Value Type=Date>" + expirationDate + "</Value></Leq></Where>";
+                string camlQuery = "<Where><Leq><FieldRef Name=\"" + expirationField.InternalName + "\"/><Value Type=\"Date\">" + expirationDate + "</Value></Leq></Where>";
 
                 string owner = "";
                 SPQuery query = new SPQuery();
@@ -326,7 +326,8 @@ namespace ZenteVex.Service
                     if (ownerField.Type == SPFieldType.User)
                     {
                         owner = (string)item[OwnerField];
-                        user = web.Users[owner];
+                        user = web.Users.GetByID(Int32.Parse(owner.Substring(0, owner.IndexOf(";"))));
+                        owner = user.LoginName;
                     }
                     else if (ownerField.Type == SPFieldType.UserMulti)
                     {
@@ -335,7 +336,14 @@ namespace ZenteVex.Service
                         user = web.Users.GetByID(Int32.Parse(userId));
                         owner = user.LoginName;
                     }
-                    LaunchProcess(user, site, web, list, item);
+                    try
+                    {
+                        LaunchProcess(user, site, web, list, item);
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Error("Failed to launch process for item '" + item.ID + "': " + e.Message);
+                    }
 
                 }
             }
