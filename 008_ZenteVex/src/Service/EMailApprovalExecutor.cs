@@ -417,7 +417,8 @@ namespace ZenteVex.Service {
           //
           using (ContextWrapper cw = SVUtility.GetContextWrapper(theConfig.ConfigurationContext)) {
             WFContext wfContext = cw.GetContext();
-            WFAssignment a = WFAssignment.fetch(wfContext, Int32.Parse(idstr), theConfig.ConfigurationContext.svDT);
+            long aid;
+            WFAssignment a = Int64.TryParse(idstr, out aid) ? WFAssignment.fetch(wfContext, aid, theConfig.ConfigurationContext.svDT) : null;
             WFProcess p = null;
             if (a != null) {
               p = WFProcess.fetch(wfContext, a.getProcessId(), theConfig.ConfigurationContext.svDT);
@@ -428,6 +429,9 @@ namespace ZenteVex.Service {
               if (p.getDefinition().getActivityDef(a.getInternalTag()).getType() == WFActivityType.Approval) {
                 if (command == "yes" ||
                   command == "approved" ||
+                  command == "approve" ||
+                  command == "complete" ||
+                  command == "completed" ||
                   command == "ja" ||
                   command == "genehmigt" || 
                   command == "sí" || 
