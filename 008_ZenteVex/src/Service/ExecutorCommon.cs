@@ -279,6 +279,7 @@ namespace ZenteVex.Service
                     catch (Exception exColCopy)
                     {
                         logger.Warn("There was a problem copying the field (continuing): {0}", new object[] { exColCopy.ToString() });
+                        theDestinationListItem = theDestinationListItem.ParentList.GetItemById(theDestinationListItem.ID);
                     }
                 }
             }
