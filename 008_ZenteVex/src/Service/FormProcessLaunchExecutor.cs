@@ -1570,6 +1570,7 @@ namespace ZenteVex.Service
                         theListItem = SVUtility.GetListItem(ReferenceId, theWeb);
                         theXmlText = ((String)theListItem["FormXml"]).ToString();
                         theXmlText = theForm.UpdateXml(theWeb.Url, theXmlText, theFormRef.GetStringIdentifier(), ReferenceId, Name, LoginName, Email, UserId, theViewName, 0, true, false, false, 0, theContext.GetConfigurationContext());
+                        theListItem["FormXml"] = theXmlText;
                         IConfigurationFactory theConfigurationFactory2 = (IConfigurationFactory)InstanceFactory.GetInstance().GetClassInstance(typeof(IConfigurationFactory));
                         SVConfigurationContext theSVConfigurationContext2 = new SVConfigurationContext(theWeb.Url);
                         IConfiguration theConfiguration2 = theConfigurationFactory2.GetConfiguration(theSVConfigurationContext2);
