@@ -205,7 +205,8 @@ namespace ZenteVex.Service
           if (logger.IsDebugEnabled) logger.Debug("SharePoint list items XML: {0}", xml);
 
           //Write the XSL to disk:
-          string xslFilename = Path.GetTempFileName() + ".xsl";
+          string tempFilename = Path.GetTempFileName();
+          string xslFilename = tempFilename + ".xsl";
           // The transform helper takes a file path rather than stylesheet text, so the XSL is
           // written to a temporary file and deleted after the transform.
           SVUtility.WriteFile(xslFilename, Xsl);
@@ -215,6 +216,7 @@ namespace ZenteVex.Service
 
           //Delete the XSL temp file:
           File.Delete(xslFilename);
+          File.Delete(tempFilename);
 
           //Send email:
           ContextWrapper contextWrapper = SVUtility.GetContextWrapper(theConfig.ConfigurationContext);
