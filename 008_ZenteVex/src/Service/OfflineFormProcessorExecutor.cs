@@ -562,6 +562,7 @@ namespace ZenteVex.Service
                 try
                 {
                     XmlDocument xmlDoc = new XmlDocument();
+                    xmlDoc.XmlResolver = null;
                     xmlDoc.LoadXml(xml);
                     XmlNamespaceManager nsmgr = SVCoreUtility.LoadXmlNamespace(xmlDoc);
 
