@@ -21,8 +21,12 @@ namespace System.Management.Automation.Runspaces
         }
     }
 
-    public class Runspace
+    public class Runspace : IDisposable
     {
+        public void Dispose()
+        {
+        }
+
         public void Open()
         {
         }

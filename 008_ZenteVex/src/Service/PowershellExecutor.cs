@@ -77,9 +77,10 @@ namespace ZenteVex.Service
                logger.Debug("Command: {0}", Cmd);
            }
 
+            Runspace runspace = null;
             try
             {
-                Runspace runspace = RunspaceFactory.CreateRunspace();
+                runspace = RunspaceFactory.CreateRunspace();
                 runspace.Open();
 
                 Pipeline pipeline = runspace.CreatePipeline();
@@ -112,7 +113,15 @@ namespace ZenteVex.Service
             }
             catch (Exception e)
             {
-                return e.Message;
+                logger.Error("Exception thrown: {0}", e.ToString());
+                throw;
+            }
+            finally
+            {
+                if (runspace != null)
+                {
+                    runspace.Dispose();
+                }
             }
         }
 

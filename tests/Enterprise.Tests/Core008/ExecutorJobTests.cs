@@ -90,17 +90,20 @@ namespace Enterprise.Tests.Core008
         }
 
         [Fact]
-        public void PowershellFailureTextIsWhatTheItemGets()
+        public void PowershellFailureFailsTheJobAndLeavesTheItem()
         {
-            // No PowerShell engine here: the script's failure is reported in the output column and the job goes on.
+            // No PowerShell engine here: the script cannot run, so the job fails before it writes the item or completes the task.
             PowershellExecutor executor = new PowershellExecutor
             {
                 HostName = Host, RelativeUrl = Web, ListName = "Jobs", ListId = ListId, ItemId = 1, ProcessId = 3, Tag = 2,
                 Arguments = "command=Get-Date,arguments=-Format yyyy,outputcolumn=Output"
             };
 
-            AssertReachedTheWorkflowDatabase(Run(executor));
-            Assert.Contains("Get-Date -Format yyyy", (string)Column("Output"));
+            ServiceExecutorReturn result = Run(executor);
+            Assert.Equal(ServiceExecutorReturnResult.Error, result.Type);
+            Assert.Contains("Get-Date -Format yyyy", result.Error);
+            Assert.DoesNotContain("SqlConnection.Open", result.Error);
+            Assert.Null(Column("Output"));
         }
 
         [Fact]
