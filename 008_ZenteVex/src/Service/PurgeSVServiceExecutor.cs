@@ -212,7 +212,7 @@ namespace ZenteVex.Service
                 {
                     WFContext wfContext = contextWrapper.GetContext();
                     PurgeSVServiceExecutor.logger.Info("About to create send email svservice entry.");
-                    if (string.IsNullOrEmpty(this.UsersToNotify.Trim()) == false)
+                    if (this.UsersToNotify != null && string.IsNullOrEmpty(this.UsersToNotify.Trim()) == false)
                     {
                         SVUtility.SendEmail(wfContext, this.UsersToNotify, "Purge Background job summary", string.Format("Result: {0}{1}Comments: {2}", retVal.Type == ServiceExecutorReturnResult.Error ? "Failure" : "Success", Environment.NewLine, strResult));
                     }
