@@ -72,7 +72,7 @@ namespace ZenteVex.Service
                     try
                     {
                         logger.Info("Attempting to use Assembly.Load().");
-                        assembly = Assembly.Load(assemblyName);
+                        assembly = Assembly.Load(System.IO.Path.GetFileNameWithoutExtension(assemblyName));
                     }
                     catch (Exception ex)
                     {
