@@ -80,7 +80,7 @@ namespace ZenteVex.SharePoint.Control
 			
 			// A View query value reuses the table cached under that key. With no value a new key
 			// is created, so the first load always queries all sites. If the cached entry is
-			// missing or has expired, the sites are queried again and stored under the same key.
+			// missing or has expired, the sites are queried again and stored under a new key.
 			string theCacheId = HttpContext.Current.Request["View"];
 			DataTable theDataTable = null;
 			if ((theCacheId != null) && (theCacheId.Length > 0))
@@ -105,6 +105,7 @@ namespace ZenteVex.SharePoint.Control
 					var ctx = theContextWrapper.GetContext();
 					var table = WFProcessHelper.QueryAllSites(ctx, "");
 					theDataTable = table;
+					theCacheId = Guid.NewGuid().ToString("b");
 					// The key is passed on as CacheId in the State node, so later requests can
 					// send it back through View.
 					HttpContext.Current.Cache[theCacheId] = theDataTable;
