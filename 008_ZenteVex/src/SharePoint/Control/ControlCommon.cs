@@ -452,7 +452,7 @@ namespace ZenteVex.SharePoint.Control
                 if (theDescriptor.ViewSelector)
                 {
                     xmlString.Write("onclick=\"MMU_Open(byid('" +
-                        menuId + "'), MMU_GetMenuFromClientId('" + guid + "'),event,true,'" + theDescriptor.TdId + "', 0); ");
+                        menuId + "'), MMU_GetMenuFromClientId('" + guid + "'),event,true,'" + theDescriptor.TdId + "', 0);\" ");
                 }
                 xmlString.Write("oncontextmenu=\"this.click(); return false;\" ");
                 xmlString.Write("menuTokenValues=\"MENUCLIENTID=");
