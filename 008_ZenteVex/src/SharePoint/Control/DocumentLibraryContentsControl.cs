@@ -102,7 +102,7 @@ namespace ZenteVex.SharePoint.Control
             string NewDocumentUrl = ((SPDocumentLibrary) list).DocumentTemplateUrl;
             NewDocumentUrl = web.Url + NewDocumentUrl;
 
-            string UploadInfoPathFormUrl = web.Url + fileInfo[0];
+            string UploadInfoPathFormUrl = web.Url + "/" + fileInfo[0];
 
             // Both URLs sit inside single-quoted JavaScript literals, so they are script-encoded
             // so that a quote in a library path cannot end the literal.
@@ -204,7 +204,7 @@ namespace ZenteVex.SharePoint.Control
             string ExportHailStormScriptStr = "javaScript:ExportHailStorm('documents','" + SPEncode.ScriptEncode(web.Url) + "','" + (list.ID.ToString("B")) + "','" + (web.ServerRelativeUrl.Substring(1)) + "','" + SPEncode.ScriptEncode(list.Title) + "','" + SPEncode.ScriptEncode(web.ServerRelativeUrl + "/" + fileInfo[0]) + "','','" + SPEncode.ScriptEncode(web.ServerRelativeUrl + "/" + fileInfo[0]) + "');";
             // The view ID comes from the view resolved from the current page URL, so the export
             // follows the view being displayed. CS=65001 requests UTF-8 output.
-            string ExportListScriptStr = "javascript:EnsureSSImporter();javaScript:ExportList('" + (SPEncode.ScriptEncode(web.ServerRelativeUrl + "/_vti_bin/owssvr.dll?CS=65001&Using=_layouts/query.iqy&List=" + SPEncode.UrlEncode(list.ID.ToString("B")) + "&View=" + SPEncode.UrlEncode(view.ID.ToString("B")) + "&RootFolder=" + SPEncode.UrlEncode(web.ServerRelativeUrl + "/" + fileInfo[0]) + "&CacheControl=1'"));
+            string ExportListScriptStr = "javascript:EnsureSSImporter();javaScript:ExportList('" + (SPEncode.ScriptEncode(web.ServerRelativeUrl + "/_vti_bin/owssvr.dll?CS=65001&Using=_layouts/query.iqy&List=" + SPEncode.UrlEncode(list.ID.ToString("B")) + "&View=" + SPEncode.UrlEncode(view.ID.ToString("B")) + "&RootFolder=" + SPEncode.UrlEncode(web.ServerRelativeUrl + "/" + fileInfo[0]) + "&CacheControl=1")) + "');";
             string ViewRssScriptStr = "window.location = '" + web.ServerRelativeUrl + layouts_root_path + "/listfeed.aspx?List=" + SPEncode.UrlEncode(list.ID.ToString("B")) + "';";
             string AlertMeScriptStr = "window.location = '" + web.ServerRelativeUrl + layouts_root_path + "/SubNew.aspx?List=" + SPEncode.UrlEncode(list.ID.ToString("B")) + "&amp;Source=" + SPEncode.UrlEncode(web.Url + "/" + fileInfo[0] + "/Forms/" + currentFileName) + "';";
 
