@@ -273,6 +273,10 @@ namespace ZenteVex.SharePoint.Control
             renderer.RenderEndTag(); // Tr
             renderer.RenderEndTag(); // Table
 
+            renderer.RenderEndTag(); // Td
+            renderer.RenderEndTag(); // Tr
+            renderer.RenderEndTag(); // Table
+
             #endregion
 
             // Closing the writers before reading the buffer ensures all content is flushed into
