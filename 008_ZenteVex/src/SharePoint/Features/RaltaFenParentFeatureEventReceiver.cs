@@ -719,7 +719,7 @@ namespace ZenteVex.SharePoint.Features
             logger.Info("Installing PCForm List feature now.");
             SPFeatureDefinitionCollection sitePCFormsListDefinitions = SPFarm.Local.FeatureDefinitions;
             sitePCFormsListDefinitions.Add("ZenteVexProcessControlledFormList\\Feature.xml", sitePCFormsListFeatureId, forceOverwrite);
-            sitePCFormsListDefinitions.Add("ZenteVexProcessControlledFormList\\Feature.xml", 14, siteCollectionFeatureId, forceOverwrite);
+            sitePCFormsListDefinitions.Add("ZenteVexProcessControlledFormList\\Feature.xml", 14, sitePCFormsListFeatureId, forceOverwrite);
 
             if (logger.IsDebugEnabled)
             {
@@ -735,7 +735,7 @@ namespace ZenteVex.SharePoint.Features
             logger.Info("Installing PCDOC Library feature now.");
             SPFeatureDefinitionCollection sitePCDocLibraryDefinitions = SPFarm.Local.FeatureDefinitions;
             sitePCDocLibraryDefinitions.Add("ZenteVexProcessControlledDocumentLibrary\\Feature.xml", sitePCDocLibraryFeatureId, forceOverwrite);
-            sitePCDocLibraryDefinitions.Add("ZenteVexProcessControlledDocumentLibrary\\Feature.xml", 14, siteCollectionFeatureId, forceOverwrite);
+            sitePCDocLibraryDefinitions.Add("ZenteVexProcessControlledDocumentLibrary\\Feature.xml", 14, sitePCDocLibraryFeatureId, forceOverwrite);
             if (logger.IsDebugEnabled)
             {
                 logger.Debug("PCDOC Library feature installed successfully.");
@@ -750,7 +750,7 @@ namespace ZenteVex.SharePoint.Features
             logger.Info("Installing Process Status List feature now.");
             SPFeatureDefinitionCollection siteProcessStatusListDefinitions = SPFarm.Local.FeatureDefinitions;
             siteProcessStatusListDefinitions.Add("ZenteVexProcessStatusList\\Feature.xml", siteProcessStatusListFeatureId, forceOverwrite);
-            siteProcessStatusListDefinitions.Add("ZenteVexProcessStatusList\\Feature.xml", 14, siteCollectionFeatureId, forceOverwrite);
+            siteProcessStatusListDefinitions.Add("ZenteVexProcessStatusList\\Feature.xml", 14, siteProcessStatusListFeatureId, forceOverwrite);
 
             if (logger.IsDebugEnabled)
             {
@@ -765,7 +765,7 @@ namespace ZenteVex.SharePoint.Features
             logger.Info("Installing Assignment Status List feature now.");
             SPFeatureDefinitionCollection siteAssignmentStatusListDefinitions = SPFarm.Local.FeatureDefinitions;
             siteAssignmentStatusListDefinitions.Add("ZenteVexAssignmentStatusList\\Feature.xml", siteAssignmentStatusListFeatureId, forceOverwrite);
-            siteAssignmentStatusListDefinitions.Add("ZenteVexAssignmentStatusList\\Feature.xml", 14, siteCollectionFeatureId, forceOverwrite);
+            siteAssignmentStatusListDefinitions.Add("ZenteVexAssignmentStatusList\\Feature.xml", 14, siteAssignmentStatusListFeatureId, forceOverwrite);
             if (logger.IsDebugEnabled)
             {
                 logger.Debug("Assignment Status List feature installed successfully.");
