@@ -174,6 +174,7 @@ namespace ZenteVex.SharePoint.Impl {
 				String query = "delete from SVPREUPLOAD where Context = @Context AND FileUrl = @File";
 				SqlConnection connection = theContext.getConn();
 				SqlCommand cmd = new SqlCommand(query, connection);
+				cmd.Transaction = theContext.getTransaction();
 				cmd.Parameters.Add("@Context", theWebGuid ?? "");
 				cmd.Parameters.Add("@File", theFileUrl ?? "");
 
