@@ -66,7 +66,7 @@ namespace ZenteVex.SharePoint.Impl
                     {
                         // Children without a Key attribute, or with an empty one, are skipped,
                         // which also passes over comment and text nodes whose Attributes is null.
-                        string key = n2.Attributes["Key"] != null ? n2.Attributes["Key"].Value : null;
+                        string key = n2.Attributes != null && n2.Attributes["Key"] != null ? n2.Attributes["Key"].Value : null;
                         if (key != null && key.Length > 0)
                         {
                             string value = n2.Attributes["Value"] != null ? n2.Attributes["Value"].Value : null;
@@ -89,7 +89,7 @@ namespace ZenteVex.SharePoint.Impl
                     XmlNodeList nl2 = n.ChildNodes;
                     foreach (XmlNode n2 in nl2)
                     {
-                        string key = n2.Attributes["Key"] != null ? n2.Attributes["Key"].Value : null;
+                        string key = n2.Attributes != null && n2.Attributes["Key"] != null ? n2.Attributes["Key"].Value : null;
                         if (key != null && key.Length > 0)
                         {
                             string value = n2.Attributes["Value"] != null ? n2.Attributes["Value"].Value : null;
