@@ -183,9 +183,11 @@ namespace ZenteVex.SharePoint.Impl
         //----------------------------------------------------------------------
         public void Uninitialize()
         {
-            // Only the pair from the public Initialize is disposed; the web opened from event
-            // properties is not held in pair.
-            if (pair != null) { pair.Dispose(); }
+            // The pair from the public Initialize owns its web; a web opened from event
+            // properties is not held in pair and is disposed on its own.
+            if (pair != null) { pair.Dispose(); } else if (web != null) { web.Dispose(); }
+            pair = null;
+            web = null;
         }
 
         //----------------------------------------------------------------------
