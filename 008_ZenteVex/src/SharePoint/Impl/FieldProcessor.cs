@@ -78,7 +78,10 @@ namespace ZenteVex.SharePoint.Impl
                 // ";#" separator. For example "a,b" becomes "a;#b".
                 if (theField.TypeAsString == "UserMulti")
                 {
-                    theNewValue = theNewValue.Replace(",", ";#");
+                    if (theNewValue != null)
+                    {
+                        theNewValue = theNewValue.Replace(",", ";#");
+                    }
                 }
                 else if (theField.TypeAsString == "Choice")
                 {
