@@ -76,7 +76,7 @@ namespace ZenteVex.SharePoint.Impl
                     theComparison = "=";
                     // Style 120 makes the first 10 characters yyyy-mm-dd, which matches the date
                     // format on the right so that equality holds for a whole day.
-                    theReturn = "(convert(varchar(10)," + name + ", 120) " + theComparison + " '" + match.ToString("yyyy-MM-dd") + "')";
+                    theReturn = "(convert(varchar(10)," + name + ", 120) " + theComparison + " '" + match.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "')";
                     break;
                 case "<=":
                     theComparison = "<=";
