@@ -246,7 +246,7 @@ namespace ZenteVex.SharePoint.Impl
                                                 {
                                                     // see if the field exists - if it doesn't, it
                                                     // generates an exception and doesn't set the value
-                                                    theListItem[fieldName].ToString();
+                                                    object theFieldValue = theListItem[fieldName];
                                                     needToUpdateExportedField = true;
                                                 }
                                                 catch (Exception)
