@@ -37,11 +37,17 @@ namespace ZenteVex.SharePoint.Impl
             trace_logger.Entering();
             base.ItemUpdated(properties);
             // Event firing is switched off around the cache work so that nothing this receiver
-            // does to the item raises further item events; it is switched back on only after
-            // ManageCache returns, so an exception in between leaves it off.
+            // does to the item raises further item events; it is switched back on in a finally
+            // block, so an exception in between does not leave it off.
             DisableEvents();
-            ManageCache("update", properties.WebUrl, GetList(properties), properties.ListItem, "");
-            EnableEvents();
+            try
+            {
+                ManageCache("update", properties.WebUrl, GetList(properties), properties.ListItem, "");
+            }
+            finally
+            {
+                EnableEvents();
+            }
             trace_logger.Exiting();
         }
 
@@ -50,8 +56,14 @@ namespace ZenteVex.SharePoint.Impl
             trace_logger.Entering();
             base.ItemAdded(properties);
             DisableEvents();
-            ManageCache("add", properties.WebUrl, GetList(properties), properties.ListItem, "");
-            EnableEvents();
+            try
+            {
+                ManageCache("add", properties.WebUrl, GetList(properties), properties.ListItem, "");
+            }
+            finally
+            {
+                EnableEvents();
+            }
             trace_logger.Exiting();
         }
 
@@ -63,8 +75,14 @@ namespace ZenteVex.SharePoint.Impl
             // Deleted items have no usable ListItem, so the cache key "listGuid;itemId" is built
             // here from the event ids instead of from the item.
             string referenceID = properties.ListId.ToString() + ";" + properties.ListItemId;
-            ManageCache("delete", properties.WebUrl, GetList(properties), properties.ListItem, referenceID);
-            EnableEvents();
+            try
+            {
+                ManageCache("delete", properties.WebUrl, GetList(properties), properties.ListItem, referenceID);
+            }
+            finally
+            {
+                EnableEvents();
+            }
             trace_logger.Exiting();
         }
 
