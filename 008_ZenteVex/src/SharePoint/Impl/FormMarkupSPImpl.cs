@@ -151,7 +151,7 @@ namespace ZenteVex.SharePoint.Impl
                     // Takes the path relative to the file's web, skipping the slash after the
                     // web's server-relative URL. For web "/sites/a" and path "/sites/a/Docs/x.doc"
                     // this leaves "Docs/x.doc".
-                    partialFileUrl = partialFileUrl.Substring(temp.ServerRelativeUrl.Length + 1);
+                    partialFileUrl = partialFileUrl.Substring(temp.ServerRelativeUrl.TrimEnd('/').Length + 1);
                     if (logger.IsDebugEnabled)
                     {
                         logger.Debug("AbsolutePath: {0}",SPEncode.UrlDecodeAsUrl(uri.AbsolutePath));
