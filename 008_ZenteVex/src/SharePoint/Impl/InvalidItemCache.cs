@@ -17,6 +17,7 @@ namespace ZenteVex.SharePoint.Impl {
     private Hashtable lists;
     private Hashtable items;
     private static Hashtable instances;
+    private static readonly object instancesLock = new object();
 
     private InvalidItemCache() {
       this.webs = Hashtable.Synchronized(new Hashtable());
@@ -25,19 +26,20 @@ namespace ZenteVex.SharePoint.Impl {
     }
 
     /// <summary>
-    /// The static instances table is created and filled without locking, unlike the per-instance
-    /// tables.
+    /// The static instances table is created and filled under a lock.
     /// </summary>
     public static InvalidItemCache GetInstance(String theUserName) {
-      if (instances == null) {
-        instances = new Hashtable();
-      }
+      lock (instancesLock) {
+        if (instances == null) {
+          instances = new Hashtable();
+        }
 
-      if (instances[theUserName] == null) {
-        instances.Add(theUserName, new InvalidItemCache());
-      }
+        if (instances[theUserName] == null) {
+          instances.Add(theUserName, new InvalidItemCache());
+        }
 
-      return (InvalidItemCache) instances[theUserName];
+        return (InvalidItemCache) instances[theUserName];
+      }
     }
 
     /// <summary>
