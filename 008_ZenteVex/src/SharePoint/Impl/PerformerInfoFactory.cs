@@ -339,8 +339,9 @@ namespace ZenteVex.SharePoint.Impl {
 
 									ArrayList masterUserList1 = new ArrayList();
 
-									foreach (ActorInfo userInfo in userHashtable.Values)
+									foreach (ActorInfo masterUserInfo in userHashtable.Values)
 									{
+										ActorInfo userInfo = new ActorInfo(masterUserInfo);
 										if (theCurrentUsers[userInfo.UserLoginName.ToLower()] != null)
 											userInfo.Selected = true;
 										masterUserList1.Add(userInfo);
