@@ -24,13 +24,14 @@ namespace System.DirectoryServices.AccountManagement
         public void Dispose() { }
     }
 
-    public abstract class Principal
+    public abstract class Principal : IDisposable
     {
         protected Principal(PrincipalContext context) { Context = context; }
         public PrincipalContext Context { get; private set; }
         public string Name { get; set; }
         public string DisplayName { get; set; }
         public string SamAccountName { get; set; }
+        public void Dispose() { }
     }
 
     public class UserPrincipal : Principal
@@ -43,7 +44,16 @@ namespace System.DirectoryServices.AccountManagement
     {
         private readonly List<Principal> members = new List<Principal>();
         public GroupPrincipal(PrincipalContext context) : base(context) { }
-        public IEnumerable<Principal> GetMembers(bool recursive) { return members; }
+        public PrincipalSearchResult<Principal> GetMembers(bool recursive) { return new PrincipalSearchResult<Principal>(members); }
+    }
+
+    public class PrincipalSearchResult<T> : IEnumerable<T>, IDisposable
+    {
+        private readonly IEnumerable<T> found;
+        internal PrincipalSearchResult(IEnumerable<T> found) { this.found = found; }
+        public IEnumerator<T> GetEnumerator() { return found.GetEnumerator(); }
+        Collections.IEnumerator Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
+        public void Dispose() { }
     }
 
     public class PrincipalSearcher : IDisposable

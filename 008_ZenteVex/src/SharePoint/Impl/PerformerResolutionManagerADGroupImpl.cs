@@ -400,21 +400,27 @@ namespace ZenteVex.SharePoint.Impl
                         ctx = new PrincipalContext(ContextType.Domain, domain);
                     }
 
-                    GroupPrincipal group = new PrincipalSearcher(new GroupPrincipal(ctx) { Name = groupName }).FindOne() as GroupPrincipal;
-
-                    if (group != null)
+                    using (GroupPrincipal queryFilter = new GroupPrincipal(ctx) { Name = groupName })
+                    using (PrincipalSearcher searcher = new PrincipalSearcher(queryFilter))
+                    using (GroupPrincipal group = searcher.FindOne() as GroupPrincipal)
                     {
-                        foreach (var p in group.GetMembers(SVUtility.IsAffirmative(recursive)))
+                        if (group != null)
                         {
-                            if (p is UserPrincipal)
+                            using (PrincipalSearchResult<Principal> found = group.GetMembers(SVUtility.IsAffirmative(recursive)))
                             {
-                                if (includeSelf || !checkCurrentUser(p as UserPrincipal, currentUserName, claimsAuth))
-                                    resultingMembers.Add(p as UserPrincipal);
+                                foreach (var p in found)
+                                {
+                                    if (p is UserPrincipal)
+                                    {
+                                        if (includeSelf || !checkCurrentUser(p as UserPrincipal, currentUserName, claimsAuth))
+                                            resultingMembers.Add(p as UserPrincipal);
+                                    }
+                                }
                             }
                         }
+                        else
+                            throw new Exception("AD Group not found! " + groupName);
                     }
-                    else
-                        throw new Exception("AD Group not found! " + groupName);
                     trace_logger.Exiting();
                     return resultingMembers;
                 }
