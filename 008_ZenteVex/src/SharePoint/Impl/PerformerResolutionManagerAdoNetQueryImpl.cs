@@ -209,7 +209,8 @@ namespace ZenteVex.SharePoint.Impl {
 								}
 							}
 						} catch (Exception e) {
-							logger.Error("Exception thrown (continuing): {0}", e.ToString());
+							logger.Error("Exception thrown: {0}", e.ToString());
+							throw;
 						} finally {
 							if (r != null)
 								r.Close();
