@@ -254,9 +254,8 @@ namespace ZenteVex.SharePoint.Impl
                 listGuid = new Guid(theReferenceId.Substring(0,36));
                 itemId = System.Convert.ToInt32(theReferenceId.Substring(37));
             }
-            // Always false at this point, so the '@' branch in the callbacks is never taken from
-            // here.
-            useAtSign = false;
+            // Set from the caller, so the '@' branch in the callbacks follows the requested mode.
+            useAtSign = theUseAtSign;
             string pattern;
             // XPath tokens must be replaced first: the general pattern below also matches "[/…]"
             // and would treat the path as a column name.
