@@ -132,7 +132,7 @@ namespace ZenteVex.SharePoint.Impl
 			return returnval;
 		}
 
-		private void InsertUser(PerformerResolutionManagerProcessContext theContext, String theLoginName)
+		private bool InsertUser(PerformerResolutionManagerProcessContext theContext, String theLoginName)
 		{
 			using (SiteWebPair pair = SVCoreUtility.GetSiteWebPair(theContext.SiteGuid, theContext.WebGuid))
 			{
@@ -161,6 +161,12 @@ namespace ZenteVex.SharePoint.Impl
 						user = (SPUser)usersList[theLoginName.ToUpper ()];
 					}
 
+					if (user == null)
+					{
+						logger.Error("Participant is not a member of any site group (skipping): {0}", theLoginName);
+						return false;
+					}
+
 					{
 						WFPerformer performerObj = new WFPerformer(theContext.Process.getId(), theContext.PerformerDef.getName(), 
 							user.LoginName, user.Email, user.Name, user.LoginName);
@@ -168,6 +174,7 @@ namespace ZenteVex.SharePoint.Impl
 					}
 				}
 			}
+			return true;
 		}
 
 		public bool Process(PerformerResolutionManagerProcessContext theContext)
@@ -232,21 +239,24 @@ namespace ZenteVex.SharePoint.Impl
 					if (cwppr.Directive == CustomWorkflowParticipantDirective.Continue)
 					{
 						String[] participants = cwppr.Participants;
+						// With no participant found in the site groups, the select-from-role fallback still runs.
+						bool inserted = true;
 						if (participants != null && participants.Length > 0)
 						{
 							if (theContext.PerformerDef.getType() == WFPerformerType.Person)
 							{
-								InsertUser(theContext, participants[0]);
+								inserted = InsertUser(theContext, participants[0]);
 							}
 							else if (theContext.PerformerDef.getType() == WFPerformerType.TeamFromRole)
 							{
+								inserted = false;
 								for (int j = 0; j < participants.Length; j ++)
 								{
-									InsertUser(theContext, participants[j]);
+									inserted |= InsertUser(theContext, participants[j]);
 								}
 							}
 						}
-						customPerformerResolutionProcessed = true;
+						customPerformerResolutionProcessed = inserted;
 					}
 				}
 				catch (Exception e)
