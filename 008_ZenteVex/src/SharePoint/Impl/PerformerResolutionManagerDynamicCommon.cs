@@ -172,7 +172,7 @@ namespace ZenteVex.SharePoint.Impl {
 
 			string spanId = "svdynamic_span_" + uniqueId.ToString() + "_" + processDef.getId();
 			markupWriter.WriteLine(@"
-								var e = new SVFormEventHandlerDynamicImpl(o, '" + spanId + "', '" + performerDef.getName() + "', " + processDef.getId() + @");
+								var e = new SVFormEventHandlerDynamicImpl(o, '" + spanId + "', '" + SPEncode.ScriptEncode(performerDef.getName()) + "', " + processDef.getId() + @");
 								SVAddFormEventHandler(e);");
 
 			markupWriter.Close();
