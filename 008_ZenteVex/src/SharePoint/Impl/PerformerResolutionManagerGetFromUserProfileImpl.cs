@@ -114,11 +114,11 @@ namespace ZenteVex.SharePoint.Impl
 					if (!userIdTable.Contains(hiddenId))
 					{
 						userIdTable.Add(hiddenId, null);
-						s.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + hiddenId + "\\\" name=\\\"" + hiddenId + "\\\" value=\\\"" + SPEncode.ScriptEncode((String)person[1]) + "\\\">\";");
+						s.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + hiddenId + "\\\" name=\\\"" + hiddenId + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((String)person[1])) + "\\\">\";");
 						hiddenId = "RecipientLoginName_" + loginNameHash + "_" + uniqueIdentifier + "_" + processDef.getId();
-						s.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + hiddenId + "\\\" name=\\\"" + hiddenId + "\\\" value=\\\"" + SPEncode.ScriptEncode((String)person[2]) + "\\\">\";");
+						s.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + hiddenId + "\\\" name=\\\"" + hiddenId + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((String)person[2])) + "\\\">\";");
 						hiddenId = "RecipientEmail_" + loginNameHash + "_" + uniqueIdentifier + "_" + processDef.getId();
-						s.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + hiddenId + "\\\" name=\\\"" + hiddenId + "\\\" value=\\\"" + SPEncode.ScriptEncode((String)person[3]) + "\\\">\";");
+						s.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + hiddenId + "\\\" name=\\\"" + hiddenId + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((String)person[3])) + "\\\">\";");
 					}
 					s.WriteLine(@"
 								html += ""<tr>"";
