@@ -175,7 +175,15 @@ namespace ZenteVex.SharePoint.Impl {
 					logger.Info("The login name contains '='.");
 
 					int foo = theLoginName.IndexOf(",");
-					string filter = theLoginName.Substring(0, foo);
+					while (foo > 0 && theLoginName[foo - 1] == '\\') {
+						foo = theLoginName.IndexOf(",", foo + 1);
+					}
+					if (foo == -1) {
+						foo = theLoginName.Length;
+					}
+					string rdn = theLoginName.Substring(0, foo);
+					int eq = rdn.IndexOf("=");
+					string filter = "(" + rdn.Substring(0, eq) + "=" + EscapeLdapFilterValue(rdn.Substring(eq + 1).Replace("\\,", ",")) + ")";
 					string[] results = DoLdapQuery(filter, userNameAttribute);
 
 					if (results != null && results.Length > 0)  {
@@ -474,10 +482,10 @@ namespace ZenteVex.SharePoint.Impl {
 								html += ""</td>"";
 								html += ""</tr>"";");
 
-						theReturnScriptBuffer.Close();
-						theReturn = theReturnScriptBuffer.ToString();
-
 					}
+
+					theReturnScriptBuffer.Close();
+					theReturn = theReturnScriptBuffer.ToString();
 
 
 				} else if (allowSelect) {
