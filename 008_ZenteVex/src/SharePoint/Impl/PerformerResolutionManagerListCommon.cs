@@ -573,11 +573,11 @@ namespace ZenteVex.SharePoint.Impl {
 										}
 										afterFirst = true;
 										if (theActorInfo.UserName != null) {
-											theWriter.Write(theActorInfo.UserName);
+											theWriter.Write(SPEncode.HtmlEncode(SPEncode.ScriptEncode(theActorInfo.UserName)));
 										} else if (theActorInfo.UserLoginName != null) {
-											theWriter.Write(theActorInfo.UserLoginName);
+											theWriter.Write(SPEncode.HtmlEncode(SPEncode.ScriptEncode(theActorInfo.UserLoginName)));
 										} else if (theActorInfo.UserEmail != null) {
-											theWriter.Write(theActorInfo.UserEmail);
+											theWriter.Write(SPEncode.HtmlEncode(SPEncode.ScriptEncode(theActorInfo.UserEmail)));
 										}
 									}
 									}
@@ -613,7 +613,7 @@ namespace ZenteVex.SharePoint.Impl {
 											theStringWriter.WriteLine("\"<select onchange=\\\"javascript:reassignSwimLane=" + theContext.ReassignSwimLane.ToString().ToLower() + ";javascript:OnChangeReassignment(this);\\\" name=\\\"ReassignmentActor\\\"><option value=\\\"\\\" selected>" + rm.GetString("SharePoint.Impl.PerformerResolutionManagerListCommon.None") + "</option>\";");
 											int index = theContext.CurrentIndex;
 											foreach (ActorInfo theActorInfo in thePerformerDefInfo.ActorInfos) {
-												theStringWriter.WriteLine("html += \"<option value=\\\""+ index +"\\\">"+ SPEncode.HtmlDecode(SPEncode.ScriptEncode(theActorInfo.UserName)) +"</option>\";");
+												theStringWriter.WriteLine("html += \"<option value=\\\""+ index +"\\\">"+ SPEncode.HtmlEncode(SPEncode.ScriptEncode(theActorInfo.UserName)) +"</option>\";");
 												index++;
 											}
 											theStringWriter.WriteLine("html += \"</select>\";");
@@ -662,7 +662,7 @@ namespace ZenteVex.SharePoint.Impl {
 											theStringWriter.WriteLine("\"<select name=\\\"AddToTeamActor\\\" multiple><option value=\\\"\\\" selected>" + rm.GetString("SharePoint.Impl.PerformerResolutionManagerListCommon.None") + "</option>\";");
 											int index = theContext.CurrentIndex;
 											foreach (ActorInfo theActorInfo in thePerformerDefInfo.ActorInfos) {
-												theStringWriter.WriteLine("html += \"<option value=\\\""+ index +"\\\">"+ SPEncode.HtmlDecode(SPEncode.ScriptEncode(theActorInfo.UserName)) +"</option>\";");
+												theStringWriter.WriteLine("html += \"<option value=\\\""+ index +"\\\">"+ SPEncode.HtmlEncode(SPEncode.ScriptEncode(theActorInfo.UserName)) +"</option>\";");
 												index++;
 											}
 											theStringWriter.WriteLine("html += \"</select>\";");
