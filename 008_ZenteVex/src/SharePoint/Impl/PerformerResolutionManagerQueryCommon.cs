@@ -443,7 +443,7 @@ namespace ZenteVex.SharePoint.Impl {
 					// This code is similar to SelectFromRoleImplementation, and it does the actual query. Use that code when changing this code.
 					IList theResultList = this.DoFilteredQuery( theTransactionContext, theSiteGuid, theWebGuid, theCurrentUserName, theContext.ReferenceId, theProcessedQuery, this.Arguments, null, theIncludeSelf );
 
-					if ( theResultList != null ) {
+					if ( theResultList != null && theResultList.Count > 0 ) {
 						logger.Info("DoQuery returned a non-empty list.  About to process the users.");
 
 						string uniqueKey = thePerformerDef.getUniqueIdentifier();
