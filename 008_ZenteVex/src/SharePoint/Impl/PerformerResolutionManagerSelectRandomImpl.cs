@@ -222,7 +222,7 @@ namespace ZenteVex.SharePoint.Impl
 										theRecipientFullName = SVUtility.SafeToString((string)theRoleUser[1]);
 										theRecipientEmail = SVUtility.SafeToString((string)theRoleUser[3]);
 										
-										performer = new ZenteVex.WorkFlow.WFPerformer(process.getId(), thePerformerName, theRecipientLoginName, theRecipientEmail, theRecipientFullName, theRecipientLoginName);
+										performer = new ZenteVex.WorkFlow.WFPerformer(process.getId(), thePerformer.getName(), theRecipientLoginName, theRecipientEmail, theRecipientFullName, theRecipientLoginName);
 										performer.store(context);
 										processed = true;
 									}
