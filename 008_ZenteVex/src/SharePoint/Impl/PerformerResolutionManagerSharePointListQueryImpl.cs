@@ -214,8 +214,13 @@ namespace ZenteVex.SharePoint.Impl
                                     SPFieldUserValueCollection colValue = (SPFieldUserValueCollection)item[theSourceColumn];
                                     foreach (SPFieldUserValue aValue in colValue)
                                     {
-                                        // The login name is read through aValue.User, which is
-                                        // dereferenced without a null check.
+                                        // The login name is read through aValue.User. Entries
+                                        // whose user cannot be resolved are skipped.
+                                        if (aValue.User == null)
+                                        {
+                                            logger.Info("The user is NULL.");
+                                            continue;
+                                        }
                                         string LoginName = aValue.User.LoginName;
                                         IList user = GetUser(LoginName, allUsers);
 
