@@ -197,7 +197,7 @@ namespace ZenteVex.SharePoint.Impl
 					String uniqueId = performerDef.getUniqueIdentifier();
 					// Process treats a posted Performer_ field as the sign that this swimlane's
 					// form was submitted. The name pattern must stay the same in both methods.
-					writer.WriteLine(@"html += ""<input type=\""hidden\"" name=\""Performer_" + uniqueId.ToString() + "_" + processDef.getId().ToString() + @"\"" value=\""" + performerDef.getName() + @"\"">"";");
+					writer.WriteLine(@"html += ""<input type=\""hidden\"" name=\""Performer_" + uniqueId.ToString() + "_" + processDef.getId().ToString() + @"\"" value=\""" + SPEncode.ScriptEncode(SPEncode.HtmlEncode(performerDef.getName())) + @"\"">"";");
 
 					writer.WriteLine("var users = new Array();");
 					// Need to create a list for processing on the Submit.
@@ -221,13 +221,13 @@ namespace ZenteVex.SharePoint.Impl
 						if (!userIdTable.Contains(fieldName))
 						{
 							userIdTable.Add(fieldName, null);
-							writer.WriteLine(@"html += ""<input type=\""hidden\"" id=\""" + fieldName + @"\"" name=\""" + fieldName + @"\"" value=\""" + SPEncode.ScriptEncode((String)userInfo[1]) + @"\"">"";");
+							writer.WriteLine(@"html += ""<input type=\""hidden\"" id=\""" + fieldName + @"\"" name=\""" + fieldName + @"\"" value=\""" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((String)userInfo[1])) + @"\"">"";");
 
 							fieldName = "RecipientLoginName_" + loginNameHash + "_" + uniqueId + "_" + processDef.getId().ToString();
-							writer.WriteLine(@"html += ""<input type=\""hidden\"" id=\""" + fieldName + @"\"" name=\""" + fieldName + @"\"" value=\""" + SPEncode.ScriptEncode((String)userInfo[2]) + @"\"">"";");
+							writer.WriteLine(@"html += ""<input type=\""hidden\"" id=\""" + fieldName + @"\"" name=\""" + fieldName + @"\"" value=\""" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((String)userInfo[2])) + @"\"">"";");
 
 							fieldName = "RecipientEmail_" + loginNameHash + "_" + uniqueId + "_" + processDef.getId().ToString();
-							writer.WriteLine(@"html += ""<input type=\""hidden\"" id=\""" + fieldName + @"\"" name=\""" + fieldName + @"\"" value=\""" + SPEncode.ScriptEncode((String)userInfo[3]) + @"\"">"";");
+							writer.WriteLine(@"html += ""<input type=\""hidden\"" id=\""" + fieldName + @"\"" name=\""" + fieldName + @"\"" value=\""" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((String)userInfo[3])) + @"\"">"";");
 						}
 						// Without the display group, every user gets a hidden RecipientId field,
 						// so all of them are posted and stored. With the group, SVCreateGroup
