@@ -1004,16 +1004,16 @@ namespace ZenteVex.SharePoint.Impl
 										string formXml = theContext.FormXml;
 										logger.Info("Got the Form XML.");
 
-										arguments = arguments.Replace("[$CurrentUser.LoginName]", theContext.CurrentUserName);
+										string args = arguments.Replace("[$CurrentUser.LoginName]", theContext.CurrentUserName);
 										if ((theContext.CurrentUserName != null) &&
 											(theContext.CurrentUserName.Length > 0) &&
 											(theContext.CurrentUserName.IndexOf("\\") != -1))
 										{
-											arguments = arguments.Replace("[$CurrentUser.UserName]",   theContext.CurrentUserName.Substring(theContext.CurrentUserName.IndexOf("\\") + 1));
-											arguments = arguments.Replace("[$CurrentUser.UserDomain]", theContext.CurrentUserName.Substring(0, theContext.CurrentUserName.IndexOf("\\")));
+											args = args.Replace("[$CurrentUser.UserName]",   theContext.CurrentUserName.Substring(theContext.CurrentUserName.IndexOf("\\") + 1));
+											args = args.Replace("[$CurrentUser.UserDomain]", theContext.CurrentUserName.Substring(0, theContext.CurrentUserName.IndexOf("\\")));
 										}
 
-										_arguments = arguments.Split(new char[] { ',' });
+										_arguments = args.Split(new char[] { ',' });
 										for(int n = 0; n < _arguments.Length; n++)
 										{
 											_arguments[n] = ProcessArgumentSubstitutions(_arguments[n], web, currentUser, wfpReferenceId, formXml, false, false);
@@ -1028,7 +1028,7 @@ namespace ZenteVex.SharePoint.Impl
                                     }
 
 
-                                    if (wfp != null)
+                                    if ((wfp != null) && ((loginNames == null) || (loginNames.Length > 0)))
                                     {
                                         logger.Info("The process is non-null.");
 
@@ -1252,16 +1252,16 @@ namespace ZenteVex.SharePoint.Impl
 								logger.Info("The 'poolarguments' attribute is non-null.");
 								if (logger.IsDebugEnabled) logger.Debug("Pool Arguments: {0}", poolArguments);
 
-								poolArguments = poolArguments.Replace("[$CurrentUser.LoginName]", theContext.CurrentUserName);
+								string poolArgs = poolArguments.Replace("[$CurrentUser.LoginName]", theContext.CurrentUserName);
 								if ((theContext.CurrentUserName != null) &&
 									(theContext.CurrentUserName.Length > 0) &&
 									(theContext.CurrentUserName.IndexOf("\\") != -1))
 								{
-									poolArguments = poolArguments.Replace("[$CurrentUser.UserName]",   theContext.CurrentUserName.Substring(theContext.CurrentUserName.IndexOf("\\") + 1));
-									poolArguments = poolArguments.Replace("[$CurrentUser.UserDomain]", theContext.CurrentUserName.Substring(0, theContext.CurrentUserName.IndexOf("\\")));
+									poolArgs = poolArgs.Replace("[$CurrentUser.UserName]",   theContext.CurrentUserName.Substring(theContext.CurrentUserName.IndexOf("\\") + 1));
+									poolArgs = poolArgs.Replace("[$CurrentUser.UserDomain]", theContext.CurrentUserName.Substring(0, theContext.CurrentUserName.IndexOf("\\")));
 								}
 
-                                string[] _poolArguments = poolArguments.Split(new char[] { ',' });
+                                string[] _poolArguments = poolArgs.Split(new char[] { ',' });
 								for(int n = 0; n < _poolArguments.Length; n++)
 								{
 	                                _poolArguments[n] = ProcessArgumentSubstitutions(_poolArguments[n], web, null, referenceId, curXML, false, false);
