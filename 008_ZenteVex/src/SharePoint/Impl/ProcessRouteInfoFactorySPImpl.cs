@@ -95,10 +95,11 @@ namespace ZenteVex.SharePoint.Impl
 			string fileUrl = request[ "FileUrl" ];
 
 			// The current user.
-			string currentUserName = request[ "CurrentUserName" ];
-			string currentUserId = request[ "CurrentUserId" ];
-			string currentUserLoginName = request[ "CurrentUserLoginName" ];
-			string currentUserEmail = request[ "CurrentUserEmail" ];
+			SPUser spCurrentUser = spWeb.CurrentUser;
+			string currentUserName = spCurrentUser.Name;
+			string currentUserId = spCurrentUser.ID.ToString();
+			string currentUserLoginName = spCurrentUser.LoginName;
+			string currentUserEmail = spCurrentUser.Email;
 
 			// The comments.
 			string comments = SVUtility.TruncateComments(request[ "SVComments" ]);
