@@ -573,15 +573,15 @@ namespace Talberen.Central.Utilities
                 DataTable dtTask = dtataSet.Tables["Tasks"];
                 DataTable dtWorkFlow = dtataSet.Tables["WorkFlow"];
                 String strWorkFlowStart = String.Empty;
-                // A missing WorkFlow table, no rows, or an empty or null WorkFlowStart in the
-                // first row all leave the start empty, and that returns true. Only the first
-                // workflow row is examined.
+                // An empty or null WorkFlowStart in the first row returns true. A missing
+                // WorkFlow table or no rows means the file has no workflow in progress. Only the
+                // first workflow row is examined.
                 if (dtWorkFlow != null)
                     if (dtWorkFlow.Rows.Count > 0)
                     {
                         strWorkFlowStart = dtWorkFlow.Rows[0]["WorkFlowStart"].ToString();
                     }
-                if (strWorkFlowStart.Equals(String.Empty))
+                if (dtWorkFlow != null && dtWorkFlow.Rows.Count > 0 && strWorkFlowStart.Equals(String.Empty))
                 {
                     blnReturnValue = true;
                 }
