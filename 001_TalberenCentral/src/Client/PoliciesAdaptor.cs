@@ -176,8 +176,8 @@ namespace Talberen.Central.Client
                 log.Debug("CENTRAL: Get User roles of current file Started. parameters pstrCreatedBy: " + pstrCreatedBy + ", pstrReviewer: " + pstrReviewer);
                 int currentFileUserRoles = Convert.ToInt32(Document.EnuUserRolesOnFile.None);
                 string currentUser = ((IAuthentication)mauthentication).UserName;
-                // On SP2010 the creator check uses the name reported by the SharePoint client. The
-                // reviewer check below always uses the authentication's user name.
+                // On SP2010 the creator and reviewer checks use the name reported by the
+                // SharePoint client.
                 if (spVersion == EnumSPVersion.SP2010)
                 {
                     currentUser = ((SPClient)spPoxy).GetCurrentUserName();
@@ -200,7 +200,7 @@ namespace Talberen.Central.Client
                     strReviewer = RemoveEscSeqs(strReviewer);
                 }
 
-                if (strReviewer.IndexOf(((IAuthentication)mauthentication).UserName, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (strReviewer.IndexOf(currentUser, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     currentFileUserRoles = currentFileUserRoles | Convert.ToInt32(Document.EnuUserRolesOnFile.Reviewer);
                 }
