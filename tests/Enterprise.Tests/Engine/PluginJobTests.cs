@@ -167,6 +167,16 @@ namespace Enterprise.Tests.Engine
         }
     
         [Fact]
+        public void PluginHelperSavesANewFileIntoTheLibraryFolder()
+        {
+            new ZenteVex.PluginHelper.PluginUtil(null).saveFile(Encoding.UTF8.GetBytes("q2"), "q2.txt", Site, "Reports/2024");
+
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+                Assert.Equal("q2", Encoding.UTF8.GetString(web.GetFile("Reports/2024/q2.txt").OpenBinary()));
+        }
+    
+        [Fact]
         public void ExportRepeatingGroupUpdatesTheRowsItsKeyFindsAndAddsTheOthers()
         {
             Assert.True(RaiseEvent("ExportRepeatingGroup", "site=.,list=Lines,repeatingelement=//my:line,keycolumn=item,merge=/my:myFields/my:customer"));
