@@ -439,7 +439,7 @@ namespace Talberen.Athena.AthenaEngine
         /// <summary>
         /// Returns true for a name ending in ".XLS" (any case) that has a file name before the
         /// extension. A bare ".XLS" or a name ending in "\.XLS" is rejected. ".XLSX" is accepted
-        /// only when the Office version starts with 12, 14 or 15.
+        /// only when the Office version starts with 12, 14, 15 or 16.
         /// </summary>
         public static bool CheckXLExtension(string pstrExcelFile)
         {
@@ -449,7 +449,7 @@ namespace Talberen.Athena.AthenaEngine
             {
                 returnValue = true;
             }
-            else if (MsOfficeStructure.Instance.Version.StartsWith("12") || MsOfficeStructure.Instance.Version.StartsWith("14") || MsOfficeStructure.Instance.Version.StartsWith("15"))
+            else if (MsOfficeStructure.Instance.Version.StartsWith("12") || MsOfficeStructure.Instance.Version.StartsWith("14") || MsOfficeStructure.Instance.Version.StartsWith("15") || MsOfficeStructure.Instance.Version.StartsWith("16"))
             {
                 if (pstrExcelFile.ToUpper().EndsWith(".XLSX") && !pstrExcelFile.ToUpper().EndsWith("\\.XLSX") && pstrExcelFile.Length != 5)
                 {

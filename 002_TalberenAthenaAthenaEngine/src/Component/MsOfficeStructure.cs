@@ -216,13 +216,13 @@ namespace Talberen.Athena.AthenaEngine.Component
 		}
 
 		/// <summary>
-		/// Any version not starting with 12, 14 or 15 gets the old limits, for example "9" or "11"
+		/// Any version not starting with 12, 14, 15 or 16 gets the old limits, for example "9" or "11"
 		/// gives 65536 rows and 256 columns, while "12.0" gives 1048576 rows and 16384 columns.
 		/// </summary>
 		public void SetExcelBehavior(string pstrVersion)
 		{
 			_version = pstrVersion;
-			if (_version.StartsWith("12") || _version.StartsWith("14") || _version.StartsWith("15"))
+			if (_version.StartsWith("12") || _version.StartsWith("14") || _version.StartsWith("15") || _version.StartsWith("16"))
 			{
 				_rowCount = 1048576L;
 				_columnCount = 16384L;

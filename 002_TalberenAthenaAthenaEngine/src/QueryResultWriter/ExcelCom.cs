@@ -755,7 +755,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
             {
                 // This check is added since VBA does not support default save format since it throws error when
                 // its .XLS then default for 2007 should be .XLSX. Default we keeping it as 56 which is excel 2003
-                if (MsOfficeStructure.Instance.Version.StartsWith("12") || MsOfficeStructure.Instance.Version.StartsWith("14") || MsOfficeStructure.Instance.Version.StartsWith("15"))
+                if (MsOfficeStructure.Instance.Version.StartsWith("12") || MsOfficeStructure.Instance.Version.StartsWith("14") || MsOfficeStructure.Instance.Version.StartsWith("15") || MsOfficeStructure.Instance.Version.StartsWith("16"))
                 {
                     // The file format passed to SaveAs follows the extension, with 56 as the
                     // default for any other extension.

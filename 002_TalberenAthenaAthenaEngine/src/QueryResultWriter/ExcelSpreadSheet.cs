@@ -689,7 +689,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                 if (string.IsNullOrEmpty(pstrFilename))
                 {
                     string lstrVersion = MsOfficeStructure.Instance.Version;
-                    if (lstrVersion.StartsWith("12") || lstrVersion.StartsWith("14") || lstrVersion.StartsWith("15"))
+                    if (lstrVersion.StartsWith("12") || lstrVersion.StartsWith("14") || lstrVersion.StartsWith("15") || lstrVersion.StartsWith("16"))
                     {
                         if (pintEndRow == 0)
                             pintEndRow = ExcelWriter.Xl2007RowCount; //using case when none is specified: read until excel did not find any row
