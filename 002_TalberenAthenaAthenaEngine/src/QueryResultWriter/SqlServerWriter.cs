@@ -1224,6 +1224,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                         log.Error("Description : " + rowIndex.ToString() + " " + strInputRowData);
                         log.Error("Exception message: " + ex.Message);
                         log.Error(ex.StackTrace);
+                        throw;
                     }
                 }
             }
