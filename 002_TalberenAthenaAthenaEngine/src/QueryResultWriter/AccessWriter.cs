@@ -1268,13 +1268,11 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                 if (!(Boolean)ldrDataRow[ResultSourceDetailColumns.IsNullable.ToString()])
                 {
                     string lstrFieldName = ldrDataRow[ResultSourceDetailColumns.FieldName.ToString()].ToString();
-                    // The underscore form is computed but not used. The lookup below matches the
-                    // mapper FieldName against the raw destination column name.
                     lstrFieldName = lstrFieldName.Replace('_', '.');
                    
-                    DataRow[] ldrFoundRows = pdtMappedTable.Select(MapperDataFields.FieldName.ToString() + "='" + ldrDataRow[ResultSourceDetailColumns.FieldName.ToString()].ToString() + "'");
+                    DataRow[] ldrFoundRows = pdtMappedTable.Select(MapperDataFields.FieldName.ToString() + "='" + lstrFieldName + "' OR " + MapperDataFields.FieldName.ToString() + "='" + ldrDataRow[ResultSourceDetailColumns.FieldName.ToString()].ToString() + "'");
                     // A required column passes if some mapper row's FieldName equals the column
-                    // name. Type 11 columns are left out, as the existing note says.
+                    // name or its dotted form. Type 11 columns are left out, as the existing note says.
                     if (ldrFoundRows.Length == 0 && 
                         ldrDataRow[ResultSourceDetailColumns.FieldType.ToString()].ToString()!="11")//dont check for identity column
                     {
