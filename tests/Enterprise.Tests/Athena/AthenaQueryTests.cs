@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using Talberen.Athena.AthenaEngine;
+using Talberen.Athena.AthenaEngine.AthenaDataTypes;
 using Talberen.Athena.AthenaEngine.DigitalSignature;
 using Talberen.Athena.AthenaEngine.QBVisualInfo;
 using Talberen.Athena.AthenaEngine.QueryFieldList;
@@ -222,6 +223,15 @@ namespace Enterprise.Tests.Athena
 
             Assert.Contains("REMARK", error.Message);
             Assert.False(File.Exists(xml));
+        }
+
+        [Fact]
+        public void EndOfMonthConstantIsTheLastDayOfTheCurrentMonth()
+        {
+            DateTime today = DateTime.Now.Date;
+            DateTime last = new DateTime(today.Year, today.Month, DateTime.DaysInMonth(today.Year, today.Month));
+            Assert.Equal(last.ToString("yyyyMMdd"), new DateConstantManipulator("EndOfMonth").ConvertConstExpToValue());
+            Assert.Equal(last.AddDays(-1).ToString("yyyyMMdd"), new DateConstantManipulator("EndOfMonth - 1").ConvertConstExpToValue());
         }
     }
 }
