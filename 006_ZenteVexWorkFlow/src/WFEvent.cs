@@ -1115,6 +1115,9 @@ namespace ZenteVex.WorkFlow
                     body = getDefaultBody("PastDueMessage");
                 }
 
+                _mobileClientText = mergeMessage(body, assignment, performer, false);
+                _mobileClientText = _mobileClientText.Replace("<br>", "\r\n");
+
                 // We are sending out an HTML email not a SharePoint created email so
                 // I don't want to send any SharePoint UI stuff with it.
                 String mail = mailHeader(context.getStyles());
