@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.Globalization;
+using System.Threading;
 using Xunit;
 using ZenteVex.WorkFlow.Eval;
 
@@ -53,6 +55,34 @@ namespace Enterprise.Tests.Engine
                 evaluator.GenerateCAML("[Status] == 'Open' && [Amount] > 5 order by [Title] desc", Fields()));
             Assert.Equal("<Where><IsNull><FieldRef Name='Status' /></IsNull></Where>",
                 evaluator.GenerateCAML("[Status] == ''", Fields()));
+        }
+
+        [Fact]
+        public void FilterTextAndSortFieldAreKeptWhole()
+        {
+            Evaluator evaluator = new Evaluator(null);
+
+            // "order" inside the text, "desc" inside the sort field and "&" in the value stay as written.
+            Assert.Equal(
+                "<Where><Eq><FieldRef Name='Status' /><Value Type='Text'>Border &amp; Co</Value></Eq></Where>"
+                + "<OrderBy><FieldRef Name='Description' Ascending='False'/></OrderBy>",
+                evaluator.GenerateCAML("[Status] == 'Border & Co' order by [Description] desc", Fields()));
+            Assert.Empty(evaluator.GetParameters("[Status] == ''"));
+        }
+
+        [Fact]
+        public void NumbersReadTheSameInEveryCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(3.0, new Evaluator(null).EvaluateExp("1.5 * 2"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
