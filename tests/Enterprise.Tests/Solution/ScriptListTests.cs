@@ -67,6 +67,25 @@ namespace Enterprise.Tests.Solution
         }
 
         [Fact]
+        public void ScriptAddedAgainUnderItsNameLeavesTheStoredCopy()
+        {
+            ISolutionModel model = NewSolution();
+            TransactionScriptModel transactions = model.GetTransactionScriptModel();
+            QueryScriptModel queries = model.GetQueryScriptModel();
+            transactions.AddScript(Script("vendor.txr"));
+            queries.AddScript(Script("companies.qsq"));
+            string other = TempDir();
+            Directory.CreateDirectory(other);
+            File.WriteAllText(Path.Combine(other, "vendor.txr"), "<changed/>");
+            File.WriteAllText(Path.Combine(other, "companies.qsq"), "<changed/>");
+
+            Assert.Contains("Duplicate Script name", Assert.Throws<Exception>(() => transactions.AddScript(Path.Combine(other, "vendor.txr"))).Message);
+            Assert.Contains("Duplicate Script name", Assert.Throws<Exception>(() => queries.AddScript(Path.Combine(other, "companies.qsq"))).Message);
+            Assert.Equal("<txr/>", File.ReadAllText(Path.Combine(transactions.TransactionScriptsDirectory, "vendor.txr")));
+            Assert.Equal("<qsq/>", File.ReadAllText(Path.Combine(queries.QueryScriptsDirectory, "companies.qsq")));
+        }
+
+        [Fact]
         public void ScriptListsKeepTheirFileNameAndProfileRules()
         {
             ISolutionModel model = NewSolution();
