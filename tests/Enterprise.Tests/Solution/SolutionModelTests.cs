@@ -72,6 +72,33 @@ namespace Enterprise.Tests.Solution
         }
 
         [Fact]
+        public void SaveAfterAFailedSaveSucceeds()
+        {
+            ISolutionModel model = NewSolution();
+            Assert.ThrowsAny<IOException>(() => model.Save(SolutionConstants.DEFAULT_DEPLOYMENT_PROFILE_GUID, Path.Combine(TempDir(), "missing", "Order.wssln")));
+
+            string file = Path.Combine(TempDir(), "Order.wssln");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            model.Save(SolutionConstants.DEFAULT_DEPLOYMENT_PROFILE_GUID, file);
+            Assert.True(File.Exists(file));
+        }
+
+        [Fact]
+        public void VariantGoneAgainAfterItCameBackLeavesTheProfileOnCommit()
+        {
+            ISolutionModel model = NewSolution();
+            IDeploymentVariant site = SiteVariant(model);
+            DeploymentProfile staging = (DeploymentProfile)model.GetDeploymentProfiles().Single(p => p.GetName() == "Staging");
+            model.LoadDeploymentProfile(staging.Id, model.GetDeploymentVariants());
+            staging.Load(new IDeploymentVariant[0]);
+            staging.Load(new[] { site });
+            staging.Load(new IDeploymentVariant[0]);
+
+            model.CommitDeploymentProfile(staging.Id);
+            Assert.DoesNotContain(site.GetSignature(), staging.Variants.Cast<string>());
+        }
+
+        [Fact]
         public void InfoPathFileIsPackedFromTheFormFiles()
         {
             ISolutionModel model = NewSolution();
