@@ -41,5 +41,20 @@ namespace Enterprise.Tests.Solution
             // Only the participant's site changes; its other arguments stay.
             Assert.Equal("\"Url=http://127.0.0.1/sites/prod\",\"Group=Approvers\"", Arguments(workflow));
         }
+
+        [Fact]
+        public void ParticipantSiteIsFoundWithWindowsLineEndsAndNoSwimlaneUser()
+        {
+            var model = (SolutionModel)SolutionFactory.Create(new SolutionVersion(1, 0, 0), Path.Combine(root, "sln"), new Hashtable { ["PublishUrl"] = "http://127.0.0.1/sites/dev" });
+            string workflow = model.GetLaunchableWorkflowPath();
+            XDocument process = XDocument.Load(workflow);
+            process.Root.Element("Process").Add(new XElement("Participant", new XAttribute("Name", "Approvers"), new XAttribute("RoleResolution", "SharePointGroup"),
+                new XAttribute("RoleResolutionArguments", "\"Url=http://127.0.0.1/sites/dev\",\"Group=Approvers\"")));
+            process.Save(workflow);
+            model.SetParticipantResolverVariantNames("SharePointGroup|Url\r\nSiteGroup|Url\r\n");
+            model.Update();
+
+            Assert.Equal("http://127.0.0.1/sites/dev", model.GetDeploymentVariants().Single(v => v is DeploymentVariantExecutorWorkflowParticipantImpl).GetDefaultValue());
+        }
     }
 }
