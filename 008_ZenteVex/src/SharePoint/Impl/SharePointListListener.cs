@@ -372,6 +372,7 @@ namespace ZenteVex.SharePoint.Impl {
 	  // Event firing is disabled so updates made while starting the process don't re-enter this
 	  // receiver.
 	  base.DisableEventFiring();
+	  try {
 
 	  // Get the old column values.
 	  SPListItem anItem = properties.ListItem;
@@ -386,7 +387,9 @@ namespace ZenteVex.SharePoint.Impl {
 	  // Remove it afterwards.
 	  MODIFIED_PROPERTIES.Remove(aReferenceId);
 
+	  } finally {
 	  base.EnableEventFiring();
+	  }
 	  
 	  trace_logger.Exiting();
       }
