@@ -35,7 +35,7 @@ namespace ZenteVex.SharePoint.Page
 			if (Request["RootFolder"] != null && Request["RootFolder"].Length > 0)
 			{
 			    // Request["RootFolder"] is of the form: /[list-name]/[sub-folders]
-				string theXPath = Request["RootFolder"].Substring(theWeb.ServerRelativeUrl.Length + 1) + '/' + Request["FileName"];
+				string theXPath = Request["RootFolder"].Substring(theWeb.ServerRelativeUrl.TrimEnd('/').Length + 1) + '/' + Request["FileName"];
 				f = theWeb.GetFile(theXPath);
 			}
 			else if (Request["ListName"] != null && Request["ListName"].Length > 0)

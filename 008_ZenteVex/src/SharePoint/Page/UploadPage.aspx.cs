@@ -74,7 +74,7 @@ namespace ZenteVex.SharePoint.Page
                     SPFile file = null;
                     if (this.Request["RootFolder"] != null && this.Request["RootFolder"].Length > 0)
                     {
-                        String fileUrl = this.Request["RootFolder"].Substring(specifiedWeb.ServerRelativeUrl.Length + 1) + "/" + this.Request["FileName"];
+                        String fileUrl = this.Request["RootFolder"].Substring(specifiedWeb.ServerRelativeUrl.TrimEnd('/').Length + 1) + "/" + this.Request["FileName"];
                         file = specifiedWeb.GetFile(fileUrl);
                     }
                     else if (this.Request["ListName"] != null && this.Request["ListName"].Length > 0)
@@ -491,7 +491,7 @@ namespace ZenteVex.SharePoint.Page
 					}
 					else
 					{
-						theRootFolder = theRootFolder.Substring(web.ServerRelativeUrl.Length + 1);
+						theRootFolder = theRootFolder.Substring(web.ServerRelativeUrl.TrimEnd('/').Length + 1);
 					}
 					sw.Write("<input type=\"hidden\" name=\"SVRootFolder\" id=\"SVRootFolder\" value=\"" + HttpUtility.HtmlAttributeEncode(theRootFolder) + "\">\n");
 				}
@@ -529,7 +529,7 @@ namespace ZenteVex.SharePoint.Page
                 }
                 else
                 {
-                    theRootFolder = theRootFolder.Substring(web.ServerRelativeUrl.Length + 1);
+                    theRootFolder = theRootFolder.Substring(web.ServerRelativeUrl.TrimEnd('/').Length + 1);
                 }
                 sw.Write("<input type=\"hidden\" name=\"SVRootFolder\" id=\"SVRootFolder\" value=\"" + HttpUtility.HtmlAttributeEncode(theRootFolder) + "\">\n");
             }
