@@ -477,10 +477,11 @@ namespace ZenteVex.SharePoint.Page
                         {
                             if ( logger.IsDebugEnabled ) logger.Debug( "Action = {0}", ZenteVex.SharePoint.Impl.SVUtility.SafeToString( Request[ "Action" ] ) );
 
-                            string wfUserName = Request[ "CurrentUserName" ];
-                            string wfUserId = Request[ "CurrentUserID" ];
-                            string wfLoginName = Request[ "CurrentUserLoginName" ];
-                            string wfUserEmail = Request[ "CurrentUserEmail" ];
+                            SPUser wfUser = SPControl.GetContextWeb( Context ).CurrentUser;
+                            string wfUserName = wfUser.Name;
+                            string wfUserId = wfUser.ID.ToString();
+                            string wfLoginName = wfUser.LoginName;
+                            string wfUserEmail = wfUser.Email;
                             string wfUserComments = ZenteVex.SharePoint.Impl.SVUtility.TruncateComments( Request[ "SVComments" ] );
                             string wfCheckinAction = Request[ "CheckinAction" ];
 
