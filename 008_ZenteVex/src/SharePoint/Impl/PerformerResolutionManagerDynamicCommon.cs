@@ -233,7 +233,7 @@ namespace ZenteVex.SharePoint.Impl {
 										actorName = SVUtility.SafeToString(actorName);
 										actorEmail = SVUtility.SafeToString(actorEmail);
 
-										WFPerformer actor = new WFPerformer( process.getId(), performerName, actorLoginName, actorEmail, actorName, actorLoginName );
+										WFPerformer actor = new WFPerformer( process.getId(), performerDef.getName(), actorLoginName, actorEmail, actorName, actorLoginName );
 										actor.store( context );
 									}
 								}

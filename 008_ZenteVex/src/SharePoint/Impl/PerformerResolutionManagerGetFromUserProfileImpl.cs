@@ -199,7 +199,7 @@ namespace ZenteVex.SharePoint.Impl
 								{
 									recipientName = SVUtility.SafeToString(recipientName);
 									recipientEmail = SVUtility.SafeToString(recipientEmail);
-									WFPerformer performerObj = new WFPerformer(process.getId(), performer, participantUsername, recipientEmail, recipientName, participantUsername);
+									WFPerformer performerObj = new WFPerformer(process.getId(), performerDef.getName(), participantUsername, recipientEmail, recipientName, participantUsername);
 									performerObj.store(context);
 									returnval = true;
 								}

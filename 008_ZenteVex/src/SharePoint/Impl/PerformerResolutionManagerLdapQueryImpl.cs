@@ -581,7 +581,7 @@ namespace ZenteVex.SharePoint.Impl {
 
 												theRecipientName = SVUtility.SafeToString(theRecipientName);
 												theRecipientEmail = SVUtility.SafeToString(theRecipientEmail);
-												WFPerformer theWFPerformer = new WFPerformer(theProcess.getId(), theHiddenFieldValue, theRecipientLoginName, theRecipientEmail, theRecipientName, theRecipientLoginName);
+												WFPerformer theWFPerformer = new WFPerformer(theProcess.getId(), theDef.getName(), theRecipientLoginName, theRecipientEmail, theRecipientName, theRecipientLoginName);
 												theWFPerformer.store(theContext2);
 												bool_contains = true;
 											}

@@ -824,7 +824,7 @@ namespace ZenteVex.SharePoint.Impl {
 											logger.Debug("Email: {0}", theEmail);
 											logger.Debug("Full Name: {0}", theFullName);
 										}
-										WFPerformer theWFPerformer = new WFPerformer(theProcess.getId(), thePerformer, theLoginName, theEmail, theFullName, theLoginName);
+										WFPerformer theWFPerformer = new WFPerformer(theProcess.getId(), theSwimLane.getName(), theLoginName, theEmail, theFullName, theLoginName);
 										theWFPerformer.store(theWFContext);
 									}
 								}

@@ -663,7 +663,7 @@ namespace ZenteVex.SharePoint.Impl {
 
 										// always create an actor
                                         logger.Info("About to store the actor.");
-										WFPerformer theNewActor = new WFPerformer(theProcess.getId(), thePerformer, theLoginName, theEmail, theFullName, theLoginName);
+										WFPerformer theNewActor = new WFPerformer(theProcess.getId(), thePerformerDef.getName(), theLoginName, theEmail, theFullName, theLoginName);
 										theNewActor.store(theEngineContext);
                                         logger.Info("Stored the actor.");
 										

@@ -1199,7 +1199,7 @@ namespace ZenteVex.SharePoint.Impl
                                         email = SVUtility.SafeToString(email);
 
                                         logger.Info("About to store the actor.");
-                                        WFPerformer pp = new WFPerformer(wfp.getId(), performer, login, email, fullName, login);
+                                        WFPerformer pp = new WFPerformer(wfp.getId(), swimlane.getName(), login, email, fullName, login);
                                         pp.store(wfc);
                                         logger.Info("Stored the actor.");
 
