@@ -137,7 +137,7 @@ namespace ZenteVex.SharePoint.Impl {
 
 			string uniqueId = performerDef.getUniqueIdentifier() ;
 
-			markupWriter.WriteLine("html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + uniqueId.ToString() + "_" + processDef.getId() + "\\\" value=\\\"" + performerDef.getName() + "\\\">\";");
+			markupWriter.WriteLine("html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + uniqueId.ToString() + "_" + processDef.getId() + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode(performerDef.getName())) + "\\\">\";");
 
 			markupWriter.WriteLine(@"
 							html += ""<tr>"";

@@ -105,7 +105,7 @@ namespace ZenteVex.SharePoint.Impl
 				{
 					logger.Info("GetPerson returned a non-empty list, so processing the first (and only) item.");
 					String uniqueIdentifier = performerDef.getUniqueIdentifier();
-					s.WriteLine("html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + uniqueIdentifier.ToString() + "_" + processDef.getId() + "\\\" value=\\\"" + performerDef.getName() + "\\\">\";");
+					s.WriteLine("html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + uniqueIdentifier.ToString() + "_" + processDef.getId() + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode(performerDef.getName())) + "\\\">\";");
 					s.WriteLine("var user = new Object();");
 					String loginNameHash = GetLoginNameHash((String)person[2]);
 					s.WriteLine("user.id = \"" + loginNameHash + "\";");

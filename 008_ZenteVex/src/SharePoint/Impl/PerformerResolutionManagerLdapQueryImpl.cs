@@ -418,7 +418,7 @@ namespace ZenteVex.SharePoint.Impl {
 					// startProcess function.
 
 					string uniqueIdentifier = theDef.getUniqueIdentifier();
-					theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + uniqueIdentifier + "_" + theProcessDef.getId() + "\\\" value=\\\"" + theDef.getName() + "\\\">\";");
+					theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + uniqueIdentifier + "_" + theProcessDef.getId() + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode(theDef.getName())) + "\\\">\";");
 
 					theReturnScriptBuffer.WriteLine("var users = new Array();");
 

@@ -108,7 +108,7 @@ namespace ZenteVex.SharePoint.Impl {
 				IList theActorList = (IList) theProperties[thePerformer.getName()];
 				// If the performer is not a role performer.
 				theStringWriter.WriteLine("var users = new Array();");
-				theStringWriter.WriteLine("html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + theIndex.ToString() + "_" + theProcessDef.getId() + "\\\" value=\\\"" + thePerformer.getName() + "\\\">\";");
+				theStringWriter.WriteLine("html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + theIndex.ToString() + "_" + theProcessDef.getId() + "\\\" value=\\\"" + SPEncode.HtmlEncode(SPEncode.ScriptEncode(thePerformer.getName())) + "\\\">\";");
 				if (addUserInfo) {
 					logger.Info("BRANCH: User information should be included.");
 

@@ -449,7 +449,7 @@ namespace ZenteVex.SharePoint.Impl {
 						string uniqueKey = thePerformerDef.getUniqueIdentifier();
 						
 						// hidden form value that indicates whether or not a group has been specified
-						theWriter.WriteLine( "html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + uniqueKey.ToString() + "_" + theProcessDef.getId().ToString() + "\\\" value=\\\"" + thePerformerDef.getName() + "\\\">\";" );
+						theWriter.WriteLine( "html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + uniqueKey.ToString() + "_" + theProcessDef.getId().ToString() + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode(thePerformerDef.getName())) + "\\\">\";" );
 					
 						// process the users
 						theWriter.WriteLine( "var users = new Array();" );

@@ -71,7 +71,7 @@ namespace ZenteVex.SharePoint.Impl
 					// This hidden field carries the swimlane name. Process treats its presence as
 					// proof that the form was shown, and only then reads the posted recipient
 					// fields.
-					theWriter.WriteLine("html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + theUniqueIdentifier.ToString() + "_" + theProcessDef.getId().ToString() + "\\\" value=\\\"" + thePerformer.getName() + "\\\">\";");
+					theWriter.WriteLine("html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + theUniqueIdentifier.ToString() + "_" + theProcessDef.getId().ToString() + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode(thePerformer.getName())) + "\\\">\";");
 					
 					bool includeSelf = SVUtility.IsAffirmative(theIncludeSelf);
 

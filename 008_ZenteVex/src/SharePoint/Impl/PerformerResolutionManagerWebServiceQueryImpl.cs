@@ -264,7 +264,7 @@ namespace ZenteVex.SharePoint.Impl
 
             // Write the performer identity - this must always be written
 
-            sw.WriteLine("html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + swimlaneUniqueId.ToString() + "_" + pd.getId().ToString() + "\\\" value=\\\"" + swimlane.getName() + "\\\">\";");
+            sw.WriteLine("html += \"<input type=\\\"hidden\\\" name=\\\"Performer_" + swimlaneUniqueId.ToString() + "_" + pd.getId().ToString() + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode(swimlane.getName())) + "\\\">\";");
 
 
 
