@@ -448,12 +448,12 @@ namespace ZenteVex.SharePoint.Impl {
 						string tmp = "RecipientFullName_" + foo3 + "_" + uniqueIdentifier + "_" + theProcessDef.getId();
 						if (!theUserIdTable.Contains(tmp))  {
 							theUserIdTable.Add(tmp, null);
-							theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + tmp + "\\\" name=\\\"" + tmp + "\\\" value=\\\"" + SPEncode.ScriptEncode((string) oUser[1]) + "\\\">\";");
+							theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + tmp + "\\\" name=\\\"" + tmp + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((string) oUser[1])) + "\\\">\";");
 							string foo1a = "RecipientLoginName_" + foo3 + "_" + uniqueIdentifier + "_" + theProcessDef.getId();
-							theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + foo1a + "\\\" name=\\\"" + foo1a + "\\\" value=\\\"" + SPEncode.ScriptEncode((string) oUser[2]) + "\\\">\";");
+							theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + foo1a + "\\\" name=\\\"" + foo1a + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((string) oUser[2])) + "\\\">\";");
 
 							string foo2a = "RecipientEmail_" + foo3 + "_" + uniqueIdentifier + "_" + theProcessDef.getId();
-							theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + foo2a + "\\\" name=\\\"" + foo2a + "\\\" value=\\\"" + SPEncode.ScriptEncode((string) oUser[3]) + "\\\">\";");
+							theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + foo2a + "\\\" name=\\\"" + foo2a + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((string) oUser[3])) + "\\\">\";");
 
 						}
 

@@ -468,13 +468,13 @@ namespace ZenteVex.SharePoint.Impl {
 							
 							if ( !theUserIdTable.Contains( theIdKeyName ) ) {
 								theUserIdTable.Add( theIdKeyName, null );							
-								theWriter.WriteLine( "html += \"<input type=\\\"hidden\\\" id=\\\"" + theIdKeyName + "\\\" name=\\\"" + theIdKeyName + "\\\" value=\\\"" + SPEncode.ScriptEncode( ( string )theData[ 1 ] ) + "\\\">\";" );
+								theWriter.WriteLine( "html += \"<input type=\\\"hidden\\\" id=\\\"" + theIdKeyName + "\\\" name=\\\"" + theIdKeyName + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode( ( string )theData[ 1 ] )) + "\\\">\";" );
 								
 								theIdKeyName = "RecipientLoginName_" + theLoginName + "_" + uniqueKey + "_" + theProcessDef.getId().ToString();
-								theWriter.WriteLine( "html += \"<input type=\\\"hidden\\\" id=\\\"" + theIdKeyName + "\\\" name=\\\"" + theIdKeyName + "\\\" value=\\\"" + SPEncode.ScriptEncode( ( string )theData[ 2 ] ) + "\\\">\";" );
+								theWriter.WriteLine( "html += \"<input type=\\\"hidden\\\" id=\\\"" + theIdKeyName + "\\\" name=\\\"" + theIdKeyName + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode( ( string )theData[ 2 ] )) + "\\\">\";" );
 								
 								theIdKeyName = "RecipientEmail_" + theLoginName + "_" + uniqueKey + "_" + theProcessDef.getId().ToString();
-								theWriter.WriteLine( "html += \"<input type=\\\"hidden\\\" id=\\\"" + theIdKeyName + "\\\" name=\\\"" + theIdKeyName + "\\\" value=\\\"" + SPEncode.ScriptEncode( ( string )theData[ 3 ] ) + "\\\">\";" );
+								theWriter.WriteLine( "html += \"<input type=\\\"hidden\\\" id=\\\"" + theIdKeyName + "\\\" name=\\\"" + theIdKeyName + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode( ( string )theData[ 3 ] )) + "\\\">\";" );
 							}
 
 							// handle the case where we want to automatically select the

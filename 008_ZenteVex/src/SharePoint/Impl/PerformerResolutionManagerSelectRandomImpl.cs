@@ -98,11 +98,11 @@ namespace ZenteVex.SharePoint.Impl
 						if (!theUserIdTable.Contains(theParameter))
 						{
 							theUserIdTable.Add(theParameter, null);
-							theWriter.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + theParameter + "\\\" name=\\\"" + theParameter + "\\\" value=\\\"" + SPEncode.ScriptEncode((string)theUser[1]) + "\\\">\";");
+							theWriter.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + theParameter + "\\\" name=\\\"" + theParameter + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((string)theUser[1])) + "\\\">\";");
 							theParameter = "RecipientLoginName_" + theLoginNameHash + "_" + theUniqueIdentifier + "_" + theProcessDef.getId();
-							theWriter.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + theParameter + "\\\" name=\\\"" + theParameter + "\\\" value=\\\"" + SPEncode.ScriptEncode((string)theUser[2]) + "\\\">\";");
+							theWriter.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + theParameter + "\\\" name=\\\"" + theParameter + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((string)theUser[2])) + "\\\">\";");
 							theParameter = "RecipientEmail_" + theLoginNameHash + "_" + theUniqueIdentifier + "_" + theProcessDef.getId();
-							theWriter.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + theParameter + "\\\" name=\\\"" + theParameter + "\\\" value=\\\"" + SPEncode.ScriptEncode((string)theUser[3]) + "\\\">\";");
+							theWriter.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + theParameter + "\\\" name=\\\"" + theParameter + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((string)theUser[3])) + "\\\">\";");
 						}
 						
 						theWriter.WriteLine(@"

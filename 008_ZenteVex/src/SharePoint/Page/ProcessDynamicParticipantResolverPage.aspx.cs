@@ -129,11 +129,11 @@ namespace ZenteVex.SharePoint.Page
               if (!userIds.Contains(id))
               {
                 userIds.Add(id, null);
-                writer.WriteLine("newHtml += \"<input type=\\\"hidden\\\" id=\\\"" + id + "\\\" name=\\\"" + id + "\\\" value=\\\"" + SPEncode.ScriptEncode(fullName) + "\\\">\";");
+                writer.WriteLine("newHtml += \"<input type=\\\"hidden\\\" id=\\\"" + id + "\\\" name=\\\"" + id + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode(fullName)) + "\\\">\";");
                 id = "RecipientLoginName_" + hash + "_" + t_uniqueIdentifier + "_" + t_processDefId;
-                writer.WriteLine("newHtml += \"<input type=\\\"hidden\\\" id=\\\"" + id + "\\\" name=\\\"" + id + "\\\" value=\\\"" + SPEncode.ScriptEncode(loginName) + "\\\">\";");
+                writer.WriteLine("newHtml += \"<input type=\\\"hidden\\\" id=\\\"" + id + "\\\" name=\\\"" + id + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode(loginName)) + "\\\">\";");
                 id = "RecipientEmail_" + hash + "_" + t_uniqueIdentifier + "_" + t_processDefId;
-                writer.WriteLine("newHtml += \"<input type=\\\"hidden\\\" id=\\\"" + id + "\\\" name=\\\"" + id + "\\\" value=\\\"" + SPEncode.ScriptEncode(email) + "\\\">\";");
+                writer.WriteLine("newHtml += \"<input type=\\\"hidden\\\" id=\\\"" + id + "\\\" name=\\\"" + id + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode(email)) + "\\\">\";");
               }
 
               writer.WriteLine("user = new Object();");
