@@ -235,7 +235,7 @@ namespace ZenteVex.Form
 							{
 								tempField=field.Substring(0,field.LastIndexOf("."));
 							}
-							if(tempField.EndsWith(objectName))
+							if(tempField == objectName || tempField.EndsWith("." + objectName))
 							{
 								listFields.Add(field);
 								if(logger.IsDebugEnabled) logger.Debug("Field {0} belongs to Type:{1}",field,objectName);
