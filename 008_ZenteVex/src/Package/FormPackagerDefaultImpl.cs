@@ -412,17 +412,16 @@ namespace ZenteVex.Package
 
                                             using (Stream stream = hwResponse.GetResponseStream())
                                             {
-                                                int ttl = (int)hwResponse.ContentLength;
-                                                byte[] str = new byte[ttl];
+                                                MemoryStream ms = new MemoryStream();
+                                                byte[] buf = new byte[8192];
 
-                                                int rdl = 0, ofs = 0;
+                                                int rdl;
 
-                                                while (ttl > 0)
+                                                while ((rdl = stream.Read(buf, 0, buf.Length)) > 0)
                                                 {
-                                                    rdl = stream.Read(str, ofs, ttl);
-                                                    ofs += rdl;
-                                                    ttl -= rdl;
+                                                    ms.Write(buf, 0, rdl);
                                                 }
+                                                byte[] str = ms.ToArray();
 
                                                 using (FileStream file = new FileStream(tempFilenameOnServer, FileMode.Create))
                                                 {
