@@ -1,12 +1,17 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Xml.Serialization;
 using Microsoft.SharePoint;
 using Xunit;
+using ZenteVex.Form;
 using ZenteVex.Service;
 using ZenteVex.SVCore;
+using ZenteVex.SVRemotable;
 
 namespace Enterprise.Tests.Core008
 {
@@ -246,6 +251,52 @@ namespace Enterprise.Tests.Core008
                 Assert.True(web.HasUniqueRoleAssignments);
                 SPRoleAssignment ann = web.RoleAssignments.Cast<SPRoleAssignment>().Single(a => a.Member.ID == 7);
                 Assert.Equal(new[] { "Contribute", "Read" }, ann.RoleDefinitionBindings.Cast<SPRoleDefinition>().Select(r => r.Name).OrderBy(n => n).ToArray());
+            }
+        }
+
+        [Fact]
+        public void FormAttachmentServedWithoutALengthIsReadWhole()
+        {
+            // The web update job sends a form's attachment as its web service input; the site's web
+            // server answers chunked, with no Content-Length.
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string host = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port, site = host + "/sites/attachments";
+            free.Stop();
+            // A farm file of its own, so that the farm is loaded anew.
+            string farm = Path.Combine(configuration.Folder, "attachments.xml");
+            File.WriteAllText(farm, "<Farm><WebApplication Id='5a1e0000-0000-4000-8000-0000000000c2' Name='SharePoint - Attachments' Url='" + host + "' Path='" + configuration.Folder + "'>"
+                + "<Site Id='5a1e0000-0000-4000-8000-000000000035' Url='" + site + "'><Web Id='5a1e0000-0000-4000-8000-000000000036' Name='' Title='Attachments'>"
+                + "<List Title='Orders' Url='Lists/Orders' Template='100' Id='5a1e0000-0000-4000-8000-000000000037'><Field Name='AttachmentXml' Type='Note' /></List>"
+                + "</Web></Site></WebApplication></Farm>");
+            Environment.SetEnvironmentVariable("SHAREPOINT_FARM", farm);
+            using (HttpListener server = new HttpListener())
+            using (SPSite spSite = new SPSite(site))
+            using (SPWeb web = spSite.OpenWeb())
+            {
+                server.Prefixes.Add(site + "/");
+                server.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        HttpListenerContext context = server.GetContext();
+                        byte[] body = Encoding.ASCII.GetBytes("order lines");
+                        context.Response.SendChunked = true;
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                    catch (HttpListenerException) { }
+                    catch (ObjectDisposedException) { }
+                }) { IsBackground = true }.Start();
+                SPListItem item = web.Lists["Orders"].Items.Add();
+                item.Attachments.Add("lines.txt", Encoding.ASCII.GetBytes("order lines"));
+                item["AttachmentXml"] = "<Attachments><Attachment Name='lines.txt' Index='0' Binding='my:Lines' /></Attachments>";
+                item.Update();
+                TalberenWebServiceData service = new TalberenWebServiceData("Orders", "", "", "", "", "", "", false, false, false, "", false, "Send", false, "", "");
+                service.InputMappingItems.Add(new TalberenMappingData("byte[]", "Lines", "lines", false, "Attachment"));
+
+                Assert.Equal("order lines", Encoding.ASCII.GetString(new FileContent(item, service).GetContent("Lines")));
             }
         }
     }
