@@ -88,5 +88,18 @@ namespace Enterprise.Tests.Core008
             Assert.Equal(new[] { "Acme|Oslo", "Globex|Lima" }, form.SelectNodes("//xd:DataConnection[@Name='Towns']//Customer", formNamespaces).Cast<XmlElement>()
                 .Select(r => r.GetAttribute("Name") + "|" + r.GetAttribute("Town")).ToArray());
         }
+
+        [Fact]
+        public void AQueryOverRepeatingSectionsOfDifferentLengthsIsRefused()
+        {
+            // A form's database query (run on a field change) names the fields of two repeating
+            // sections: two order lines, three shipments.
+            XmlDocument form = new XmlDocument();
+            form.LoadXml("<my:myFields xmlns:my='urn:orders'><my:Line>A</my:Line><my:Line>B</my:Line><my:Ship>1</my:Ship><my:Ship>2</my:Ship><my:Ship>3</my:Ship></my:myFields>");
+            string query = "insert into Orders (Line, Ship) values ('[/my:myFields/my:Line]', '[/my:myFields/my:Ship]')";
+
+            Exception failure = Assert.ThrowsAny<Exception>(() => FormUtility.ReplaceVariablesUsingRepeatingSections(query, new FormVariablesImpl(null, form), true));
+            Assert.Contains(query, failure.Message);
+        }
     }
 }
