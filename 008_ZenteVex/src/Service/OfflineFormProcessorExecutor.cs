@@ -1179,6 +1179,7 @@ namespace ZenteVex.Service
                 try
                 {
                     XmlDocument xmlDoc = new XmlDocument();
+                    xmlDoc.XmlResolver = null;
                     xmlDoc.LoadXml(strXML);
                     XmlNamespaceManager xnmXML = SVCoreUtility.LoadXmlNamespace(xmlDoc);
 
