@@ -34,6 +34,8 @@ namespace Enterprise.Tests.Core008
                 + "<List Title='Jobs' Url='Lists/Jobs' Template='100' Id='" + ListId + "'><Field Name='Output' Type='Note' /><Field Name='ExitCode' Type='Text' /><Field Name='Due' Type='DateTime' /></List>"
                 + "<List Title='Drafts' Url='Drafts' Template='101' Id='5a1e0000-0000-4000-8000-000000000033'><Field Name='Status' Type='Text' /></List>"
                 + "<List Title='Archive' Url='Archive' Template='101' Id='5a1e0000-0000-4000-8000-000000000034'><Field Name='Status' Type='Text' /></List>"
+                + "<List Title='Contracts' Url='Lists/Contracts' Template='100' Id='5a1e0000-0000-4000-8000-000000000035'><Field Name='Owner' Type='User' /><Field Name='Expires' Type='DateTime' />"
+                + "<Item Id='1'><Value Name='Owner'>7;#Ann</Value><Value Name='Expires'>2020-01-31T00:00:00</Value></Item></List>"
                 + "</Web></Site>");
             using (SPSite site = new SPSite(Host + Web))
             using (SPWeb web = site.OpenWeb())
@@ -227,6 +229,17 @@ namespace Enterprise.Tests.Core008
 
             // Neither the document nor its conversion: the job fails.
             Assert.Equal(ServiceExecutorReturnResult.Error, Run(executor).Type);
+        }
+
+        [Fact]
+        public void ExpiredItemsAreMonitoredAndTheJobComesBackTomorrow()
+        {
+            // The expired item's process launch reaches the workflow database (nothing listens there); the run still ends rescheduled.
+            DocumentMonitorExecutor executor = new DocumentMonitorExecutor(Host + Web, "Contracts", "Renewal", "Owner", "Expires", "Owner");
+
+            ServiceExecutorReturn result = Run(executor);
+            Assert.Equal(ServiceExecutorReturnResult.Reschedule, result.Type);
+            Assert.Equal(DateTime.Today.AddDays(1), result.RescheduleDateTime);
         }
 
         [Fact]
