@@ -232,6 +232,25 @@ namespace Enterprise.Tests.Core008
         }
 
         [Fact]
+        public void ConversionThatCannotBeFiledFailsTheJob()
+        {
+            using (SPSite site = new SPSite(Host + Web))
+            using (SPWeb web = site.OpenWeb())
+                web.Lists["Drafts"].RootFolder.Files.Add("offer.doc", Encoding.ASCII.GetBytes("offer"));
+            string source = Path.Combine(configuration.Folder, "offer.doc"), converted = Path.Combine(configuration.Folder, "offer.pdf");
+            File.WriteAllText(source, "offer");
+            File.WriteAllText(converted, "converted offer");
+            ConvertDocExecutor executor = new ConvertDocExecutor
+            {
+                HostName = Host, RelativeUrl = Web, ListId = "5a1e0000-0000-4000-8000-000000000033", ListName = "Drafts", ItemId = 1, ProcessId = 3,
+                DestSite = Host + "/sites/gone", DestFolder = "Archive", ConvertTo = "DefaultConv", SourceFile = source, DestFile = converted
+            };
+
+            Assert.Equal(ServiceExecutorReturnResult.Error, Run(executor).Type);
+            Assert.True(File.Exists(converted));
+        }
+
+        [Fact]
         public void ExpiredItemsAreMonitoredAndTheJobComesBackTomorrow()
         {
             // The expired item's process launch reaches the workflow database (nothing listens there); the run still ends rescheduled.
