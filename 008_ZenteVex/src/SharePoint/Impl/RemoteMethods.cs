@@ -15,6 +15,7 @@ namespace ZenteVex.SharePoint.Impl
     using System.Reflection;
     using System.Resources;
     using System.Runtime.Remoting.Lifetime;
+    using System.Security;
     using System.Xml;
 
     public class RemoteMethods : MarshalByRefObject, IRemoteMethods, IDisposable
@@ -660,7 +661,8 @@ namespace ZenteVex.SharePoint.Impl
                         XmlDocument document = new XmlDocument();
                         document.LoadXml(item.Xml);
                         XmlNode node = document.FirstChild;
-                        String attributeValue = node.Attributes[theAttribute].Value;
+                        XmlAttribute attribute = node.Attributes[theAttribute];
+                        String attributeValue = (attribute != null ? attribute.Value : null);
                         attributeValues.Add(theAttribute);
                         attributeValues.Add(attributeValue);
                     }
@@ -776,7 +778,10 @@ namespace ZenteVex.SharePoint.Impl
             XmlDocument document = new XmlDocument();
             document.LoadXml(theXml);
             String folder = document.DocumentElement.Attributes["ows_ServerUrl"].Value.Substring(theWeb.ServerRelativeUrl.Length);
-            folder = folder.Substring(1);
+            if (folder.StartsWith("/"))
+            {
+                folder = folder.Substring(1);
+            }
             int index = folder.LastIndexOf('/');
             if (index != -1)
             {
@@ -790,11 +795,11 @@ namespace ZenteVex.SharePoint.Impl
 
             theXml = theXml.Insert(index, " sv_ListId='" + list.ID.ToString() + "'");
             index = theXml.LastIndexOf(finalIndicator);
-            theXml = theXml.Insert(index, " sv_IconUrl='" + file.IconUrl + "'");
+            theXml = theXml.Insert(index, " sv_IconUrl='" + SecurityElement.Escape(file.IconUrl) + "'");
             index = theXml.LastIndexOf(finalIndicator);
-            theXml = theXml.Insert(index, " sv_ProgId='" + file.ProgID + "'");
+            theXml = theXml.Insert(index, " sv_ProgId='" + SecurityElement.Escape(file.ProgID) + "'");
             index = theXml.LastIndexOf(finalIndicator);
-            theXml = theXml.Insert(index, " sv_ItemFolder='" + folder + "'");
+            theXml = theXml.Insert(index, " sv_ItemFolder='" + SecurityElement.Escape(folder) + "'");
 
             theXml = "<Item><SchemaXml>" + theXml + "</SchemaXml>";
 
