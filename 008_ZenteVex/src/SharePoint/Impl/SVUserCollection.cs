@@ -392,6 +392,7 @@ namespace ZenteVex.SharePoint.Impl
 			if (logger.IsDebugEnabled) { logger.Debug("Stripped User Name: {0}",theUserName); }
 
 			bool isClaimsBased = false;
+			if (this.siteGuid != Guid.Empty)
 			SPSecurity.RunWithElevatedPrivileges(
 				delegate() {
 					using (SPSite site = new SPSite(this.siteGuid)) {
