@@ -687,8 +687,8 @@ namespace ZenteVex.SharePoint.Impl {
                     logger.Debug("Resolution Manager: {0}", thePerformerResolutionManager);
                 }
 
-                // theProcess.svDT is read here without a null check, so although a null process is
-                // tolerated above, it throws at this point.
+                // theProcess.svDT is read only when a process exists; with no process the default
+                // date-time value is passed instead.
                 PerformerResolutionManagerProcessContext thePerformerResolutionManagerProcessContext = 
                     new PerformerResolutionManagerProcessContext(
 					context,
@@ -701,7 +701,7 @@ namespace ZenteVex.SharePoint.Impl {
                     theFormXml,
                     theKeyValuePairCollection,
                     theIsBeginning,
-                    theProcess.svDT);
+                    null != theProcess ? theProcess.svDT : default(SVDateTime));
 
                 // A swimlane whose resolver reports failure is added to the result, so an empty
                 // list means every swimlane was resolved.
