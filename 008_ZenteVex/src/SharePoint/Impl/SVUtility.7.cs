@@ -513,7 +513,9 @@ namespace ZenteVex.SharePoint.Impl {
 						// same list do not reopen the site. listInfo caches lists that opened.
 						Hashtable nonExistantLists = new Hashtable();
 						Hashtable listInfo = new Hashtable();
+						List<SiteWebPair> openPairs = new List<SiteWebPair>();
 
+						try {
 						for (int index = 0; index < theDataTable.Rows.Count; index++) {
 							String referenceId = (string) theDataTable.Rows[index]["ReferenceId"];
 							String webGuid = (string) theDataTable.Rows[index]["Context"];
@@ -536,6 +538,10 @@ namespace ZenteVex.SharePoint.Impl {
 										spList = SPTeamWeb.Lists[new Guid(listGuid)];
 
 										listInfo[listGuid] = spList;
+										// The pair stays open while its cached list is used and is
+										// disposed after all rows are processed.
+										openPairs.Add(siteWebPair);
+										siteWebPair = null;
 									} finally {
 										if (siteWebPair != null) {
 											siteWebPair.Dispose();
@@ -567,6 +573,11 @@ namespace ZenteVex.SharePoint.Impl {
 								}
 							}
 						} // for each row
+						} finally {
+						foreach (SiteWebPair openPair in openPairs) {
+							openPair.Dispose();
+						}
+						}
 					};
 				} // if CodeToRunElevated is null
 				SVCoreUtility.RunWithElevatedPrivileges(code);
@@ -653,7 +664,7 @@ namespace ZenteVex.SharePoint.Impl {
 					theListItem.ParentList.ParentWeb.Url + _layouts + server_relative_url + "/approvereject.zentevex.aspx?ReferenceId=" +
 					theReferenceId + "&AssignmentId=" + theAssignmentId +
 					"&WebPath=" + SPEncode.UrlEncodeAsUrl(theListItem.ParentList.ParentWeb.Url) +
-					"&ListName=" + SPEncode.UrlEncode(theListItem.ParentList.Title) + "&FileName=" + SPEncode.UrlEncode(theListItem[listType].ToString());
+					"&ListName=" + SPEncode.UrlEncode(theListItem.ParentList.Title) + "&FileName=" + SPEncode.UrlEncode(Convert.ToString(theListItem[listType]));
 			}
 
 			trace_logger.Exiting();
