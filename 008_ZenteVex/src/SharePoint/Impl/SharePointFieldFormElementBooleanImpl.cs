@@ -165,8 +165,12 @@ namespace ZenteVex.SharePoint.Impl
 				logger.Debug( "Key: {0}", key );
 				logger.Debug( "Value: {0}", theValue );
 			}
-			// Browsers post nothing for an unchecked box, so a null value adds no pair and leaves
-			// the field unchanged rather than setting it to False.
+			// Browsers post nothing for an unchecked box, so a null value is treated as unchecked
+			// and sets the field to False.
+			if (theValue == null)
+			{
+				theValue = "False";
+			}
 			if (theValue != null)
 			{
 				// A checked box posts "on" unless it has a value attribute; "true" is also
