@@ -88,9 +88,8 @@ namespace ZenteVex.SharePoint.Impl
 
         /// <summary>
         /// A required choice passes if any one of three submitted keys is non-empty: the dropdown
-        /// select, the dropdown fill-in text, or the radio-button group. A fill-in text entered on
-        /// the radio layout is never checked on its own. It counts only through the radio key,
-        /// which is set once its button is chosen.
+        /// select, the dropdown fill-in text, or the radio-button group. When the radio layout's
+        /// fill-in button is chosen, its text box must also be non-empty.
         /// </summary>
         public string Validate(IKeyValuePairCollection theKeyValuePairs)
         {
@@ -111,6 +110,8 @@ namespace ZenteVex.SharePoint.Impl
                     if (val == null || val.Length == 0)
                     {
                         val = theKeyValuePairs.GetValue(fldName + "_RadioButtons");
+                        if (val == "FillInButton")
+                            val = theKeyValuePairs.GetValue(fldName + "_FillInValue");
                         if (val == null || val.Length == 0)
                         {
                             theError = String.Format(
