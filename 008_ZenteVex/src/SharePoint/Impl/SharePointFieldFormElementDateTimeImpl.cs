@@ -37,7 +37,7 @@ namespace ZenteVex.SharePoint.Impl
 
 			// Only the date text box is checked; hours and minutes always have a selection, so
 			// they cannot make the field invalid.
-			string theDate	= h.GetValue(Field.InternalName + "_DateTimeFieldDate");
+			string theDate	= h.GetValue("svform_" + Field.InternalName + "_DateTimeFieldDate");
 			if (this.Field.Required )
 			{
 				if (theDate == null || theDate.Length == 0 )
@@ -122,9 +122,8 @@ namespace ZenteVex.SharePoint.Impl
 					// Parse throws FormatException on unparseable text, which ends rendering of
 					// the form.
 					dateResult = DateTime.Parse((string)theValue);
-					// The SharePoint DateTimeField expects the value in UTC,
-					// so UTC is used here.
-					dateResult = dateResult.ToUniversalTime();
+					// The form shows and posts local time, so the parsed value
+					// is kept as local time here.
 				}
 				// MinValue marks "no date", so an empty string renders an empty box.
 				if (dateResult != DateTime.MinValue) 
