@@ -83,9 +83,9 @@ namespace ZenteVex.SharePoint.Impl
 			// list size.
 			foreach(SPListItem item in items)
 			{
-				// The shown column value may be null; ToString on it when writing options would
-				// then throw.
-				listNames.Add(item[theLookupFieldName]);
+				// The shown column value may be null; it is stored as an empty string so writing
+				// options can call ToString on it.
+				listNames.Add(Convert.ToString(item[theLookupFieldName]));
 				listIds.Add(item.ID);
 			}
 			{
