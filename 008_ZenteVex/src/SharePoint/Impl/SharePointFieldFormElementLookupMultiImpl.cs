@@ -59,7 +59,7 @@ namespace ZenteVex.SharePoint.Impl {
             }
 
             foreach (SPListItem item in theCol ) {
-                resultVal.Add(item[lookupFieldName]);
+                resultVal.Add(Convert.ToString(item[lookupFieldName]));
                 resultText.Add(item.ID);
             }
 
@@ -270,11 +270,11 @@ namespace ZenteVex.SharePoint.Impl {
             StringWriter sw001 = new StringWriter();
 
             //change to ";#" seperartor, start from id and val
-            for (int i = 0; i < id_val.Length; i += 2) {
+            for (int i = 0; i + 1 < id_val.Length; i += 2) {
                 sw001.Write(id_val[i]);
                 sw001.Write(";#");
                 sw001.Write(id_val[i + 1]);
-                if (i < id_val.Length - 2) {
+                if (i + 3 < id_val.Length) {
                     sw001.Write(";#");
                 }
             }
