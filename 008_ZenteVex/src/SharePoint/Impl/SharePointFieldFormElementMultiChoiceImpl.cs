@@ -67,7 +67,7 @@ namespace ZenteVex.SharePoint.Impl
                 else 
                 {
                     // Found exact match.
-                    requiredError = true;
+                    requiredError = false;
                 }
                 
                 if(requiredError)
