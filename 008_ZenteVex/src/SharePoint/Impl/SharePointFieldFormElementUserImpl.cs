@@ -149,7 +149,7 @@ namespace ZenteVex.SharePoint.Impl {
                     htmlWriter.AddAttribute(HtmlTextWriterAttribute.Value, user[0].ToString() + ";#" + user[1].ToString());
 
                     htmlWriter.RenderBeginTag(HtmlTextWriterTag.Option);
-                    htmlWriter.Write(user[1].ToString());
+                    htmlWriter.WriteEncodedText(user[1].ToString());
                     htmlWriter.RenderEndTag();
                 }
             }
