@@ -176,7 +176,8 @@ namespace ZenteVex.SharePoint.Impl {
 						
 						// A change between null and non-null counts as a change. Both null counts
 						// as unchanged.
-						if (theOldColumns[aFieldToConsider] == null &&
+						if (theOldColumns.ContainsKey(aFieldToConsider) &&
+						    theOldColumns[aFieldToConsider] == null &&
 						    properties.ListItem[aFieldToConsider] != null) {
 						    
 						    logger.Info("The old value is null and the new value is non-null.");
@@ -379,13 +380,16 @@ namespace ZenteVex.SharePoint.Impl {
 
 	  String aReferenceId = SVUtility.GetReferenceId(anItem);
 	  Hashtable anOldColumns = (Hashtable) MODIFIED_PROPERTIES[aReferenceId];
+	  try {
 
 	  // If ItemUpdating stored nothing for this reference id, anOldColumns is null and the process
 	  // launches with no column filter.
 	  this.StartProcess(properties, "AutoLaunchOnEdit", anOldColumns);
 	  
+	  } finally {
 	  // Remove it afterwards.
 	  MODIFIED_PROPERTIES.Remove(aReferenceId);
+	  }
 
 	  } finally {
 	  base.EnableEventFiring();
