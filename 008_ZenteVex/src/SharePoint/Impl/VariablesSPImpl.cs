@@ -261,6 +261,7 @@ namespace ZenteVex.SharePoint.Impl
 			object result = null;
 
 			SiteWebPair theSiteWebPair = null;
+			SiteWebPair theSiteWebPair2 = null;
 			SPSite theSite = null;
 			SPWeb theWeb = null;
 
@@ -311,9 +312,9 @@ namespace ZenteVex.SharePoint.Impl
 							SPListItem theItem = null;
 							SVCoreUtility.RunWithElevatedPrivileges(delegate()
 							{
-								// This second pair is never disposed here; only the outer pair is
-								// released in the finally block.
-								SiteWebPair theSiteWebPair2 = SVCoreUtility.GetSiteWebPair(siteGuid, webGuid);
+								// This second pair is released in the finally block along with the
+								// outer pair.
+								theSiteWebPair2 = SVCoreUtility.GetSiteWebPair(siteGuid, webGuid);
 								theItem = SVUtility.GetListItem(referenceID, theSiteWebPair2.Web);
 							});
 							// Failures reading the field, or casting it to a date field, are
@@ -363,6 +364,7 @@ namespace ZenteVex.SharePoint.Impl
 			{
 				// ----------
 				if (theSiteWebPair != null) theSiteWebPair.Dispose();
+				if (theSiteWebPair2 != null) theSiteWebPair2.Dispose();
 			}
 
 			// ----------
@@ -473,7 +475,7 @@ namespace ZenteVex.SharePoint.Impl
 				}
 
 				// Acquire the ModerationStatus
-				((SPItem)item["_ModerationStatus"]).ToString();
+				Convert.ToString(item["_ModerationStatus"]);
 
 				// Update must come before CheckIn so the new value is part of the checked-in
 				// version. The check-in comment records the name and value, for example "Set
