@@ -726,7 +726,7 @@ namespace ZenteVex.SharePoint.Impl
 	    {
 			int result = 0;
 			// Both arguments must implement IKeyedCollection, and the chosen column's value must
-			// be non-null and IComparable. The column enum's name is used as the key, so enum
+			// be null or IComparable; null sorts before any value. The column enum's name is used as the key, so enum
 			// names must match the keys stored in values.
 			IKeyedCollection oFirst = (IKeyedCollection) x;
 			IKeyedCollection oSecond = (IKeyedCollection) y;
@@ -736,7 +736,7 @@ namespace ZenteVex.SharePoint.Impl
 			// DateTime.MinValue for missing dates, so date columns always reach this path for
 			// these rows. If the row is neither an assignment nor a process row, result stays 0
 			// and the two rows count as equal.
-			if (fieldToCompareFirst.GetType().Equals(typeof(DateTime)) && fieldToCompareSecond.GetType().Equals(typeof(DateTime)))
+			if (fieldToCompareFirst != null && fieldToCompareSecond != null && fieldToCompareFirst.GetType().Equals(typeof(DateTime)) && fieldToCompareSecond.GetType().Equals(typeof(DateTime)))
 			{
 				if (oFirst is IWorkflowAssignmentDataRow)
 				{
@@ -749,7 +749,7 @@ namespace ZenteVex.SharePoint.Impl
 			}
 			else 
 			{
-				result = fieldToCompareFirst.CompareTo(fieldToCompareSecond);
+				result = Comparer.Default.Compare(fieldToCompareFirst, fieldToCompareSecond);
 			}					
 			// Descending order flips the sign of the result, so the MaxValue substitution for
 			// missing dates puts open tasks first in descending order.
