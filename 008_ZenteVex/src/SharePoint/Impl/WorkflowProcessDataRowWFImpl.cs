@@ -50,9 +50,8 @@ namespace ZenteVex.SharePoint.Impl
         private Hashtable listHashtable;
 
         /// <summary>
-        /// Only assigned by Initialize2, so CreationDate and DueDate dereference it and fail unless
-        /// the instance was built with a site URL and something has already triggered
-        /// initialization.
+        /// Only assigned by Initialize2; CreationDate and DueDate build a converter from the full
+        /// URL when it has not been set.
         /// </summary>
         private SVDateTime _svDT;
 
@@ -574,28 +573,35 @@ namespace ZenteVex.SharePoint.Impl
         {
             logger.Info("About to set the 'Inactive' flag on the process.");
 
-            object[] tmpArgs = (object[])o;
-            // Unboxing requires the ProcessId column to hold an Int64; any other column type
-            // throws InvalidCastException.
-            Int64 tmpProcessId = (Int64)tmpArgs[0];
-            String tmpFullUrl = (String)tmpArgs[1];
-            SVDateTime tmpSVDT = (SVDateTime)tmpArgs[2];
-
-            SVConfigurationContext svConfigContext =
-                new SVConfigurationContext(tmpFullUrl);
-
-            using (ContextWrapper cW = SVUtility.GetContextWrapper(svConfigContext))
+            try
             {
-                WFContext context = cW.GetContext();
+                object[] tmpArgs = (object[])o;
+                // Unboxing requires the ProcessId column to hold an Int64; any other column type
+                // throws InvalidCastException.
+                Int64 tmpProcessId = (Int64)tmpArgs[0];
+                String tmpFullUrl = (String)tmpArgs[1];
+                SVDateTime tmpSVDT = (SVDateTime)tmpArgs[2];
 
-                WFProcess tmpProcess = WFProcess.fetch(context, tmpProcessId, tmpSVDT);
+                SVConfigurationContext svConfigContext =
+                    new SVConfigurationContext(tmpFullUrl);
 
-                tmpProcess.setInactive(true);
+                using (ContextWrapper cW = SVUtility.GetContextWrapper(svConfigContext))
+                {
+                    WFContext context = cW.GetContext();
 
-                tmpProcess.store(context);
+                    WFProcess tmpProcess = WFProcess.fetch(context, tmpProcessId, tmpSVDT);
 
+                    tmpProcess.setInactive(true);
+
+                    tmpProcess.store(context);
+
+                }
+                logger.Info("Set the 'Inactive' flag on the process.");
             }
-            logger.Info("Set the 'Inactive' flag on the process.");
+            catch (Exception e)
+            {
+                logger.Error("Exception thrown: {0}", e.ToString());
+            }
         }
 
         #endregion
@@ -1074,11 +1080,11 @@ namespace ZenteVex.SharePoint.Impl
                 System.DateTime outValue = System.DateTime.MinValue;
 
                 // Same "no date" rule as initialization, but this path reads the row each time and
-                // relies on _svDT having been set beforehand.
+                // uses _svDT when set, else a converter built from the full URL.
                 if ((dataRow != null) && (dataRow["CreationDate"].GetType() == typeof(System.DateTime)) &&
                     ((System.DateTime)(dataRow["CreationDate"]) != System.DateTime.MinValue))
                 {
-                    outValue = _svDT.GetLocalizedTime((System.DateTime)(dataRow["CreationDate"]));
+                    outValue = (_svDT ?? new SVDateTime(fullUrl)).GetLocalizedTime((System.DateTime)(dataRow["CreationDate"]));
                 }
 
                 return outValue;
@@ -1102,7 +1108,7 @@ namespace ZenteVex.SharePoint.Impl
                 if ((dataRow != null) && (dataRow["DueDate"].GetType() == typeof(System.DateTime)) &&
                     ((System.DateTime)(dataRow["DueDate"]) != System.DateTime.MinValue))
                 {
-                    outValue = _svDT.GetLocalizedTime((System.DateTime)(dataRow["DueDate"]));
+                    outValue = (_svDT ?? new SVDateTime(fullUrl)).GetLocalizedTime((System.DateTime)(dataRow["DueDate"]));
                 }
 
                 return outValue;
