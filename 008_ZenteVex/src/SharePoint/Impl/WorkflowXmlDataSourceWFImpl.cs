@@ -293,7 +293,9 @@ namespace ZenteVex.SharePoint.Impl
 
             XmlNode childNode = GetActivityDefNode(
                 theActivityDef,
-                theAssignment.getProcess().getDefinition(), theContext, theXmlDocument,
+                (theAssignment.getProcess() != null ? theAssignment.getProcess()
+                    : WFProcess.fetch(theContext, theAssignment.getProcessId(), theAssignment.svDT)).getDefinition(),
+                theContext, theXmlDocument,
                 thePrefix, "Definition", theNamespaceUri);
             newNode.AppendChild(childNode);
 
