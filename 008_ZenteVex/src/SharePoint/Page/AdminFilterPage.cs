@@ -52,7 +52,7 @@ namespace ZenteVex.SharePoint.Page
                     // the HTML to the string.  
                     textWriter.AddAttribute(HtmlTextWriterAttribute.Id, "diidFilter" + fieldName);
                     textWriter.AddAttribute(HtmlTextWriterAttribute.Title, "Filter By " + fieldName);
-                    textWriter.AddAttribute(HtmlTextWriterAttribute.Onchange, "'FilterField(\"{0D2FCCD6-B0C3-4146-BA41-016CED6C11F8}\", \"" + fieldName + "\",this.options[this.selectedIndex].value, this.selectedIndex);");
+                    textWriter.AddAttribute(HtmlTextWriterAttribute.Onchange, "FilterField(\"{0D2FCCD6-B0C3-4146-BA41-016CED6C11F8}\", \"" + SPHttpUtility.EcmaScriptStringLiteralEncode(fieldName) + "\",this.options[this.selectedIndex].value, this.selectedIndex);");
                     textWriter.AddAttribute(HtmlTextWriterAttribute.Dir, String.Empty);
                     textWriter.RenderBeginTag(HtmlTextWriterTag.Select);
                     Hashtable ht = new Hashtable();
@@ -66,7 +66,7 @@ namespace ZenteVex.SharePoint.Page
                     }
                     ArrayList tmpAl = new ArrayList();
                     foreach(object val in ht.Keys) {
-                        tmpAl.Add(val);
+                        if(!(val is DBNull)) tmpAl.Add(val);
                     }
                     tmpAl.Sort();
                     textWriter.AddAttribute(HtmlTextWriterAttribute.Selected, "selected");
@@ -77,9 +77,10 @@ namespace ZenteVex.SharePoint.Page
                     foreach(object val in tmpAl) {
                         textWriter.AddAttribute(HtmlTextWriterAttribute.Value, val.ToString());
                         textWriter.RenderBeginTag(HtmlTextWriterTag.Option);
-                        textWriter.Write(val.ToString());
+                        textWriter.WriteEncodedText(val.ToString());
                         textWriter.RenderEndTag();
                     }
+                    textWriter.RenderEndTag();
                     textWriter.Close();
                 }
             }
