@@ -295,6 +295,12 @@ namespace ZenteVex.SharePoint.Page {
                                 using (SiteWebPair siteWebPair = SVCoreUtility.GetSiteWebPair(SVUtility.GetFullyQualifiedUrl(theContextPath))) {
                                     theWeb = siteWebPair.Web;
                                     theSite = siteWebPair.Site;
+                                    siteGuid = theSite.ID;
+                                    webGuid = theWeb.ID;
+                                    SPFile file = SVUtility.GetFile(theReferenceId, theWeb);
+                                    if (file != null && file.Exists) {
+                                        isCheckedOut = file.CheckedOutBy != null;
+                                    }
                                 }
                             }
                             catch (UnauthorizedAccessException badUserError) {
@@ -306,8 +312,6 @@ namespace ZenteVex.SharePoint.Page {
                         if (shouldContinue) {
                             continue;
                         }
-                        siteGuid = theSite.ID;
-                        webGuid = theWeb.ID;
 
                         // Rights are cached per user, site and web for this call. Many rows on one
                         // web then cost only one HasManageListsRights lookup. The key is a plain
@@ -333,10 +337,6 @@ namespace ZenteVex.SharePoint.Page {
                             continue;
                         }
 
-                        SPFile file = SVUtility.GetFile(theReferenceId, theWeb);
-                        if (file != null && file.Exists) {
-                            isCheckedOut = file.CheckedOutBy != null;
-                        }
                         theType = GetType(theRow);
                         theHost = theRow.Context;
                         theServerRelativeUrl = theRow.ProcessStatus;
@@ -357,8 +357,8 @@ namespace ZenteVex.SharePoint.Page {
 
                         DateTime now = DateTime.Now;
                         // A row without a due date has DateTime.MinValue, which gives a large
-                        // negative span. Such a row would count as overdue, but colouring applies
-                        // only to status code "2".
+                        // negative span. Such a row is given neither the overdue nor the warning
+                        // style. Colouring applies only to status code "2".
                         TimeSpan span = ((DateTime)dueDate).Subtract(now);
                         bool isOverdue = false;
                         if (Color) {
@@ -367,11 +367,11 @@ namespace ZenteVex.SharePoint.Page {
                                 // Past the due date the row is overdue. Within warnThreshold hours
                                 // of it the row gets the warning style. The style names can be
                                 // overridden in configuration.
-                                if (span.TotalMilliseconds < 0) {
+                                if (hasDueDate && span.TotalMilliseconds < 0) {
                                     style = config.GetValue("ProcessStyleOverdue", "sv-task-list-overdue");
                                     isOverdue = true;
                                 }
-                                else if (span.TotalHours < warnThreshold) {
+                                else if (hasDueDate && span.TotalHours < warnThreshold) {
                                     style = config.GetValue("ProcessStyleWarn", "sv-task-list-warn");
                                 }
                                 
@@ -810,6 +810,7 @@ namespace ZenteVex.SharePoint.Page {
 			}
             catch (UnauthorizedAccessException) {
                 logger.Warn("Caught SP access denied exception");
+                rows = new ArrayList();
                 }
 			catch (System.Exception er) {
 				logger.Warn("Exception thrown: {0}", er.ToString());
