@@ -424,10 +424,12 @@ namespace ZenteVex.SharePoint.Page
 
                 try
                 {
-                  HttpWebResponse theResponse = (HttpWebResponse)theRequest.GetResponse ();
-                  if (theResponse.StatusCode != HttpStatusCode.OK)
+                  using (HttpWebResponse theResponse = (HttpWebResponse)theRequest.GetResponse ())
                   {
-                    throw new System.Exception (rm.GetString ("SharePoint.Page.ApproveRejectPage.AuthenticationFailed"));
+                    if (theResponse.StatusCode != HttpStatusCode.OK)
+                    {
+                      throw new System.Exception (rm.GetString ("SharePoint.Page.ApproveRejectPage.AuthenticationFailed"));
+                    }
                   }
                 }
                 catch (System.Exception e)
