@@ -47,7 +47,10 @@ namespace ZenteVex.SharePoint.Page
 					handler.ProcessAssignment();
 
 					string newReferenceId = handler.ReferenceId;
-					theURL = theURL.Replace(originalReferenceId, newReferenceId);
+					if (theURL != null)
+					{
+						theURL = theURL.Replace(originalReferenceId, newReferenceId);
+					}
 
 					assignment.Status = (int)Model.AssignmentStatus.Completed;
 					assignment.CompletedDate = DateTime.Now;
@@ -55,9 +58,9 @@ namespace ZenteVex.SharePoint.Page
 				}
 			}
 
-			if (theURL != null && !IsLocalUrl(theURL))
+			if (theURL == null || !IsLocalUrl(theURL))
 			{
-				logger.Info("Redirect target is not on this host; returning to the site.");
+				logger.Info("Redirect target is missing or not on this host; returning to the site.");
 				theURL = SPControl.GetContextWeb(this.Context).Url;
 			}
 
