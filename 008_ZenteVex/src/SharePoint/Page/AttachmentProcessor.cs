@@ -418,10 +418,12 @@ namespace ZenteVex.SharePoint.Page
 				foreach (string theName in theNewFilesDatastore)
 				{
 					tempFilenames.Add((string)theFileNameToTempFilenameMap[theName]);
-					indexes.Add((string)theFileNameToIndexMap[theName]);
-					bindings.Add((string)theFileNameToBindingMap[theName]);
+					indexes.Add((string)(theFileNameToIndexMap[theName] ?? theFilePathToIndexMap[theName]));
+					bindings.Add((string)(theFileNameToBindingMap[theName] ?? theFilePathToBindingMap[theName]));
 				}
 				theFilenames = new ArrayList(remoteFactory.Loader.AddAttachments(theWeb.Site.ID, theWeb.ID, theReferenceId, theNewFilesDatastore, tempFilenames, true));
+				theIndexes = indexes;
+				theBindings = bindings;
 				if (timer_logger.IsDebugEnabled)
 				{
 					timer_logger.Debug("Point {1}: {0}", DateTime.Now.Subtract(timerNow), "Before UpdateAttachmentXml");
@@ -440,10 +442,12 @@ namespace ZenteVex.SharePoint.Page
 				foreach (string theName in theNewFilesNodatastore)
 				{
 					tempFilenames.Add((string)theFileNameToTempFilenameMap[theName]);
-					indexes.Add((string)theFileNameToIndexMap[theName]);
-					bindings.Add((string)theFileNameToBindingMap[theName]);
+					indexes.Add((string)(theFileNameToIndexMap[theName] ?? theFilePathToIndexMap[theName]));
+					bindings.Add((string)(theFileNameToBindingMap[theName] ?? theFilePathToBindingMap[theName]));
 				}
 				theFilenames = new ArrayList(remoteFactory.Loader.AddAttachments(theWeb.Site.ID, theWeb.ID, theReferenceId, theNewFilesNodatastore, tempFilenames, false));
+				theIndexes = indexes;
+				theBindings = bindings;
 				UpdateAttachmentXml(theAssignmentId);
 			}
 			trace_logger.Exiting();
