@@ -50,7 +50,7 @@ namespace ZenteVex.SharePoint.Page
             StringWriter writer = new StringWriter();
             writer.WriteLine("var entry = window.parent.SVCreateAdminEntry(\"" + SPEncode.ScriptEncode(tableId) + "\", \"" + SPEncode.ScriptEncode(url) + "\", "
                 + processId + ", " + processStatus + ", 1, \"\", \"\", \"\", " + isManageLists.ToString().ToLower() + ", " + isOriginator.ToString().ToLower()
-                + ", " + isCheckedOut.ToString().ToLower() + ", \"" + listName + "\", " + indexId + ", " + isCancelEnabled.ToString().ToLower() + ");");
+                + ", " + isCheckedOut.ToString().ToLower() + ", \"" + listName + "\", " + long.Parse(indexId) + ", " + isCancelEnabled.ToString().ToLower() + ");");
             string fileId = tableId;
             writer.WriteLine("entry.set_id(\"" + SPEncode.ScriptEncode(fileId) + "\")");
             writer.WriteLine("window.parent.SVOnMouseDown(null, window.parent.SVSavedEvent, \"" + SPEncode.ScriptEncode(tableId) + "\", \"" + SPEncode.ScriptEncode(fileId) + "\");");
