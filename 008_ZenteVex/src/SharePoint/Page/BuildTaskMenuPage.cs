@@ -94,9 +94,9 @@ namespace ZenteVex.SharePoint.Page
 									"\"" + taskType + "\", " +
 									"\"" + SPEncode.ScriptEncode(processName) + "\", " +
 									assignmentId + ", " +
-									"\"" + tableId + "\", " +
+									"\"" + SPEncode.ScriptEncode(tableId) + "\", " +
 									"\"" + SPEncode.ScriptEncode(url) + "\", " +
-									"\"" + listName + "\", " +
+									"\"" + SPEncode.ScriptEncode(listName) + "\", " +
 									"\"" + listGuid + "\", " +
 									indexId + ", " +
 									"\"" + displayFormUrl + "\", " +
@@ -107,7 +107,7 @@ namespace ZenteVex.SharePoint.Page
 
 							 writer.WriteLine(compJs);
 
-							 string eventId = tableId;
+							 string eventId = SPEncode.ScriptEncode(tableId);
 							 writer.WriteLine("entry.set_id(\"" + eventId + "\")");
 
 
