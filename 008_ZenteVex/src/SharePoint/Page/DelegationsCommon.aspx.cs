@@ -58,13 +58,13 @@ namespace ZenteVex.SharePoint.Page
       if (isAdmin)
       {
         sw.WriteLine("<td class=\"ms-vb2\">");
-        sw.WriteLine(wfd.getUserKey());
+        sw.WriteLine(HttpUtility.HtmlEncode(wfd.getUserKey()));
         sw.WriteLine("</td>");
         sw.WriteLine("<td class=\"ms-vb2\">");
         sw.WriteLine("<img border=\"0\" src=\"/_layouts/images/zentevex_delegation_arrow.png\">");
         sw.WriteLine("</td>");
         sw.WriteLine("<td class=\"ms-vb2\">");
-        sw.WriteLine(wfd.getDelegateLoginName());
+        sw.WriteLine(HttpUtility.HtmlEncode(wfd.getDelegateLoginName()));
         sw.WriteLine("</td>");
       }
       else
@@ -73,11 +73,11 @@ namespace ZenteVex.SharePoint.Page
         sw.WriteLine("<img border=\"0\" src=\"/_layouts/images/zentevex_delegation_arrow.png\">");
         sw.WriteLine("</td>");
         sw.WriteLine("<td class=\"ms-vb2\">");
-        sw.WriteLine(wfd.getDelegateLoginName());
+        sw.WriteLine(HttpUtility.HtmlEncode(wfd.getDelegateLoginName()));
         sw.WriteLine("</td>");
       }
       sw.WriteLine("<td class=\"ms-vb2\">");
-      sw.WriteLine(wfd.getDelegateFullName());
+      sw.WriteLine(HttpUtility.HtmlEncode(wfd.getDelegateFullName()));
       sw.WriteLine("</td>");
       sw.WriteLine("<td class=\"ms-vb2\">");
       string str = svDT.GetLocalizedTime(wfd.getFromDate(), "", "D");
@@ -91,10 +91,10 @@ namespace ZenteVex.SharePoint.Page
       sw.WriteLine(this.GetTypeString(wfd.getType()));
       sw.WriteLine("</td>");
       sw.WriteLine("<td class=\"ms-vb2\">");
-      sw.WriteLine(SVUtility.SafeToString(wfd.getKey()));
+      sw.WriteLine(HttpUtility.HtmlEncode(SVUtility.SafeToString(wfd.getKey())));
       sw.WriteLine("</td>");
       sw.WriteLine("<td class=\"ms-vb2\">");
-      sw.WriteLine(SVUtility.SafeToString(wfd.getValue()));
+      sw.WriteLine(HttpUtility.HtmlEncode(SVUtility.SafeToString(wfd.getValue())));
       sw.WriteLine("</td>");
       sw.WriteLine("<td class=\"ms-vb2\">");
       if (theIndex > 0)
@@ -177,7 +177,7 @@ namespace ZenteVex.SharePoint.Page
         }
         Uri url = new Uri(SPControl.GetContextWeb(Context).Url);
         Uri proper = new Uri(url.Scheme + "://" + url.Authority);
-        proper = new Uri(proper, SPControl.GetContextWeb(Context).ServerRelativeUrl + HttpContext.Current.Request.Url.PathAndQuery);
+        proper = new Uri(proper, HttpContext.Current.Request.Url.PathAndQuery);
         SVUtility.DoRedirect(proper.ToString());
       }
       trace_logger.Exiting();
