@@ -171,6 +171,23 @@ namespace ZenteVex.SharePoint.Page
 			trace_logger.Exiting();
 		}
 
+		private static string EscapeLikeValue(string theValue)
+		{
+			StringWriter escaped = new StringWriter();
+			foreach (char c in theValue)
+			{
+				if (c == '*' || c == '%' || c == '[' || c == ']')
+				{
+					escaped.Write("[" + c + "]");
+				}
+				else
+				{
+					escaped.Write(c);
+				}
+			}
+			return escaped.ToString();
+		}
+
 		private DataTable GetDataTable(
 			string theUrl
 			, string theDocumentLibrary
@@ -206,7 +223,7 @@ namespace ZenteVex.SharePoint.Page
 							}
 							sw.Write(theInternalColumnNames[i]);
 							sw.Write(" like '%");
-							sw.Write(theFilters[i].Replace("'", "''"));
+							sw.Write(EscapeLikeValue(theFilters[i]).Replace("'", "''"));
 							sw.Write("%'");
 
 							haveFilter = true;
@@ -464,7 +481,10 @@ namespace ZenteVex.SharePoint.Page
 						sortDirection = (sortDirection == "1" ? "asc" : "desc");
 					}
 
-					DataTable dataTable = GetDataTable(theUrl, documentLibrary, internalColumnNames, filters, sortColumn, sortDirection);
+					DataTable dataTable = null;
+					SVCoreUtility.RunWithElevatedPrivileges(delegate() {
+						dataTable = GetDataTable(theUrl, documentLibrary, internalColumnNames, filters, sortColumn, sortDirection);
+					});
 
 					if (dataTable != null)
 					{
