@@ -153,7 +153,7 @@ namespace ZenteVex.SharePoint.Page
 </table>
 ";
                 // Each row holds the same script, so the due-date toggle function is redefined per
-                // row. The last definition is the one that takes effect for clicks.
+                // row. Each row's edit link passes the id of its own due-date box.
                 const string ITEM_MARKUP = @"
   <tr %ROWCLASS%>
     <td class=""ms-vb2"">
@@ -174,14 +174,14 @@ namespace ZenteVex.SharePoint.Page
     <td class=""ms-vb2"">%ASSIGNMENTSTATUS%</td>
     <td class=""ms-vb2"" nowrap>
       <input disabled=""true"" maxLength=""24"" size=""18"" name=""duedate_%ITEMINDEX%"" id=""duedate_%ITEMINDEX%"" value=""%DUEDATE%"">	
-      <a href=""javascript:"" onclick=""SVEnableDueDateEditing();""><img src=""/_layouts/images/zentevex_edit_item.png"" border=""0"" width=""16"" height=""16""></a>
+      <a href=""javascript:"" onclick=""SVEnableDueDateEditing('duedate_%ITEMINDEX%');""><img src=""/_layouts/images/zentevex_edit_item.png"" border=""0"" width=""16"" height=""16""></a>
     </td>
     <td class=""ms-vb2"">%ASSIGNEDDATE%</td>
     <td class=""ms-vb2"">%COMPLETIONDATE%</td>
   </tr>
 <script language=""javascript"">
   SVCreateAdminEditProcessEntry(""%GUID%_%ITEMINDEX%"", ""%SITEURL%"", %ASSIGNMENTID%, %ASSIGNMENTSTATUSCODE%);
-  function SVEnableDueDateEditing() {var theDueDateTextBox = document.getElementById(""duedate_%ITEMINDEX%"");theDueDateTextBox.disabled = !theDueDateTextBox.disabled;}
+  function SVEnableDueDateEditing(theId) {var theDueDateTextBox = document.getElementById(theId);theDueDateTextBox.disabled = !theDueDateTextBox.disabled;}
 </script>
 ";
                 MARKUP = MARKUP.Replace("%EDITPROCESS.ITEM%", rm.GetString("EditProcess.Item"));
