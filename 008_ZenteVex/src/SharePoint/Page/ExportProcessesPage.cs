@@ -100,13 +100,13 @@ public class ExportProcessesPage : AdminCommon
 		  output.Write(HttpUtility.HtmlEncode((string)dataTable.Rows[i]["ProcessStatus"]));
 		  output.Write("</td>");
 		  output.Write("<td>");
-		  output.Write(HttpUtility.HtmlEncode((string)dataTable.Rows[i]["ContextPath"]));
+		  output.Write(HttpUtility.HtmlEncode(dataTable.Rows[i]["ContextPath"] as string));
 		  output.Write("</td>");
 		  output.Write("<td>");
 		  output.Write(HttpUtility.HtmlEncode((string)dataTable.Rows[i]["IsForced"]));
 		  output.Write("</td>");
 		  output.Write("<td>");
-		  output.Write(HttpUtility.HtmlEncode((string)dataTable.Rows[i]["Note"]));
+		  output.Write(HttpUtility.HtmlEncode(dataTable.Rows[i]["Note"] as string));
 		  output.Write("</td>");
 		  output.Write("</tr>");
 		}
