@@ -50,6 +50,7 @@ namespace ZenteVex.SharePoint.Page
 								break;
 							}
 							XmlDocument xmlDocument = new XmlDocument();
+							xmlDocument.XmlResolver = null;
 							xmlDocument.LoadXml(amk.ami.Request[text2]);
 							XmlNode xmlNode = xmlDocument.SelectSingleNode("/ExternalFormState/AttachmentUrlPrefix");
 							if (xmlNode == null)
@@ -172,6 +173,7 @@ namespace ZenteVex.SharePoint.Page
 								break;
 							}
 							XmlDocument xmlDocument = new XmlDocument();
+							xmlDocument.XmlResolver = null;
 							xmlDocument.LoadXml(pageScope.ami.Request[text2]);
 							XmlNode xmlNode = xmlDocument.SelectSingleNode("/ExternalFormState/AttachmentUrlPrefix");
 							if (xmlNode == null)
