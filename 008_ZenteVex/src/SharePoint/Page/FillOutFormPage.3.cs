@@ -667,15 +667,16 @@ namespace ZenteVex.SharePoint.Page
 											{
 												logger.Info("The swimlane behavior is set to replace participants.  About to disable existing participants.");
 
-												// Only the first participant listed for this
-												// swimlane is looked up and disabled.
+												// Each participant listed for this swimlane is
+												// looked up and disabled.
 												if (participantArray != null && participantArray.Length > 0)
 												{
 													logger.Info("Performers is non-null.");
 
 													if (logger.IsDebugEnabled) { logger.Debug("Performer Length: {0}", participantArray.Length); }
 
-													IPerformer thePerformer = (IPerformer)participantArray[0];
+													foreach (IPerformer thePerformer in participantArray)
+													{
 
 													if (logger.IsDebugEnabled) { logger.Debug("Performer Name: {0}", thePerformer.Name); }
 
@@ -691,6 +692,7 @@ namespace ZenteVex.SharePoint.Page
 														theOldPerformer.ProcId = 0;
 														theOldPerformer.Update(context);
 														logger.Info("The old swimlane was disabled.");
+													}
 													}
 												}
 											}
@@ -710,7 +712,7 @@ namespace ZenteVex.SharePoint.Page
 												{
 													SVUserCollection theUserCollection = SVUtility.GetUserCollection(theWeb);
 													ISVUser theUser = theUserCollection.GetByUserName(loginName);
-													loginName = theUser.LoginName;
+													if (theUser != null) { loginName = theUser.LoginName; }
 												}
 
 												if (logger.IsDebugEnabled)
