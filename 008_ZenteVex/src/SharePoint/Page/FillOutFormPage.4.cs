@@ -687,11 +687,11 @@ namespace ZenteVex.SharePoint.Page
                                             {
                                                 // An existing login name is rewritten with the
                                                 // stored casing and format of the site user. If no
-                                                // user is found, aUser is null and dereferencing it
-                                                // throws.
+                                                // user is found, the form value is kept as it is.
                                                 SVUserCollection aCollection2 = SVUtility.GetUserCollection(theWeb);
                                                 ISVUser aUser = aCollection2.GetByUserName(aLoginNamePath);
-                                                aLoginNamePath = aUser.LoginName;
+                                                if (aUser != null)
+                                                    aLoginNamePath = aUser.LoginName;
                                             }
 
 
