@@ -868,7 +868,9 @@ namespace ZenteVex.SharePoint.Page
                                 }
                                 else
                                 {
-                                    logger.Warn("Exception thrown (continuing): {0}", theSPException.ToString());
+                                    logger.Error("Exception thrown: {0}", theSPException.ToString());
+
+                                    throw theSPException;
                                 }
                             }
                             catch (Exception theException)
@@ -881,7 +883,9 @@ namespace ZenteVex.SharePoint.Page
                                 }
                                 else
                                 {
-                                    logger.Warn("Exception thrown (continuing): {0}", theException.ToString());
+                                    logger.Error("Exception thrown: {0}", theException.ToString());
+
+                                    throw theException;
                                 }
                             }
                             finally
