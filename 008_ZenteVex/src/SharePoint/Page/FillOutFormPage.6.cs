@@ -569,7 +569,7 @@ namespace ZenteVex.SharePoint.Page
 
                     redirect = theWeb.Url + Request.Url.LocalPath.Replace("fill_out_form.zentevex.aspx", redirect);
 
-                    lockingObject = new ZenteVex.Core.SynchronizationTable().GetLockObject(theReferenceId);
+                    lockingObject = syncTable.GetLockObject(theReferenceId);
                     bool lockTaken = false;
                     try {
                         Monitor.Enter(lockingObject, ref lockTaken);
