@@ -459,6 +459,10 @@ namespace ZenteVex.SharePoint.Page
                 logger.Error("Exception thrown: {0}", theException.ToString());
                 throw theException;
             }
+            finally
+            {
+                theTransactionContext.Dispose();
+            }
         }
 
         protected string GetPasswordXPathsJavascript()
