@@ -44,7 +44,7 @@ namespace ZenteVex.SharePoint.Page
       {
         writer.WriteLine("alert('" + SPEncode.ScriptEncode(exceptionMessage) + "');");
         writer.WriteLine("window.parent.SVFormSubmitted = false;");
-        writer.WriteLine("window.parent.SVInCustomButton = " + customButton + ";");
+        writer.WriteLine("window.parent.SVInCustomButton = " + ToScriptBool(customButton) + ";");
         writer.WriteLine("window.parent.EnableButtons();");
         writer.WriteLine("window.parent.SVInCustomButton = false;");
       }
@@ -61,19 +61,19 @@ namespace ZenteVex.SharePoint.Page
           {
             foreach (string errorFieldXPath in errorFieldXPaths)
             {
-              writer.WriteLine("window.parent.SVFormAddValidationError('" + errorFieldXPath + "')");
+              writer.WriteLine("window.parent.SVFormAddValidationError('" + SPEncode.ScriptEncode(errorFieldXPath) + "')");
             }
           }
 
           writer.WriteLine("alert('" + SPEncode.ScriptEncode(errorMessage) + "');");
           writer.WriteLine("window.parent.SVFormSubmitted = false;");
-          writer.WriteLine("window.parent.SVInCustomButton = " + customButton + ";");
+          writer.WriteLine("window.parent.SVInCustomButton = " + ToScriptBool(customButton) + ";");
           writer.WriteLine("window.parent.EnableButtons();");
           writer.WriteLine("window.parent.SVInCustomButton = false;");
         }
         else if (operation != null && operation.Length > 0)
         {
-          writer.WriteLine("window.parent.SVFormInternalSubmitForm('" + operation + "');");
+          writer.WriteLine("window.parent.SVFormInternalSubmitForm('" + SPEncode.ScriptEncode(operation) + "');");
         }
         else
         {
@@ -243,6 +243,12 @@ namespace ZenteVex.SharePoint.Page
       string fullBase = Path.GetFullPath(baseFolder + "/");
       string fullPath = Path.GetFullPath(path);
       return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static string ToScriptBool(string value)
+    {
+      bool parsed;
+      return (bool.TryParse(value, out parsed) && parsed) ? "true" : "false";
     }
 
     protected override void OnInit(EventArgs e)
