@@ -180,6 +180,8 @@ namespace ZenteVex.SharePoint.Page
                     listItem = file.Item;
                     list = listItem.ParentList;
                     referenceId = SVUtility.GetReferenceId(listItem);
+                    theReferenceId = referenceId;
+                    processIds = SVUtility.GetProcessIds(SPControl.GetContextWeb(Context), theReferenceId, this.configurationContext);
                     theListGuid = Request["list"];
                     logger.Info("Got file name and getting reference id.");
                 }
@@ -924,7 +926,7 @@ namespace ZenteVex.SharePoint.Page
                 {
                     IListDisplayNameMap map = (IListDisplayNameMap)InstanceFactory.GetInstance().GetClassInstance(typeof(IListDisplayNameMap));
                     string displayName = map.GetDisplayName((int)listItem.ParentList.BaseTemplate);
-                    docName = listItem[displayName].ToString();
+                    docName = SPEncode.HtmlEncode(listItem[displayName].ToString());
                 }
             }
             else
@@ -1009,7 +1011,7 @@ namespace ZenteVex.SharePoint.Page
                     writer.Write("<tr>");
 
                     writer.Write("<td class=\"ms-vb2\">");
-                    writer.Write(swimlaneName);
+                    writer.Write(SPEncode.HtmlEncode(swimlaneName));
                     writer.Write("</td>");
 
                     writer.Write("<td class=\"ms-vb2\">");
@@ -1017,7 +1019,7 @@ namespace ZenteVex.SharePoint.Page
                     foreach (string[] person in swimlanePeople)
                     {
                         if (needLine) writer.Write("<br>");
-                        writer.Write(person[0]);
+                        writer.Write(SPEncode.HtmlEncode(person[0]));
                         needLine = true;
                     }
                     writer.Write("</td>");
@@ -1027,7 +1029,7 @@ namespace ZenteVex.SharePoint.Page
                     foreach (string[] person in swimlanePeople)
                     {
                         if (needLine) writer.Write("<br>");
-                        writer.Write(person[1]);
+                        writer.Write(SPEncode.HtmlEncode(person[1]));
                         needLine = true;
                     }
                     writer.Write("</td>");
