@@ -61,12 +61,12 @@ namespace ZenteVex.SharePoint.Page
         if (display.ToLower() == "properties")
         {
           string displayFormUrl = SVUtility.GetDisplayForm(list);
-          processedURL = listWeb.ServerRelativeUrl + "/" + displayFormUrl + "?ID=" + item.ID.ToString();
+          processedURL = listWeb.ServerRelativeUrl.TrimEnd('/') + "/" + displayFormUrl + "?ID=" + item.ID.ToString();
         }
         else
         {
           SPFile file = item.File;
-          processedURL = listWeb.ServerRelativeUrl + "/" + file.Url;
+          processedURL = listWeb.ServerRelativeUrl.TrimEnd('/') + "/" + file.Url;
         }
       }
 
