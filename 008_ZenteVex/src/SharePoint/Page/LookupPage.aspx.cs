@@ -143,7 +143,7 @@ namespace ZenteVex.SharePoint.Page
                         for (int i = 0; i < columns.Length; i++)
                         {
                             theMarkup.Write("<td class=\"columnHeader\"><div class=\"columnHeaderText\">");
-                            theMarkup.Write(columns[i]);
+                            theMarkup.Write(SPEncode.HtmlEncode(columns[i]));
                             theMarkup.WriteLine("</div></td>");
                         }
                         theMarkup.WriteLine("</tr>");
@@ -165,7 +165,7 @@ namespace ZenteVex.SharePoint.Page
                                     " javascript:a.push(new sv_lookup_row(theFields, theValues[" + i + "]));" +
                                     " javascript:window.opener.SVFormSetLookupField(a, theFields, '" + formElementXPath + "', " + append.ToString().ToLower() + ");" +
                                     " javascript:window.close();\">");
-                                theMarkup.Write(theRow[ii]);
+                                theMarkup.Write(SPEncode.HtmlEncode(theRow[ii]));
                                 if (ii == 0)
                                 {
                                     theMarkup.Write("</a>");
@@ -279,6 +279,7 @@ namespace ZenteVex.SharePoint.Page
                             #region Retrieve lookup information
 
                             XmlDocument theXmlDocument = new XmlDocument();
+                            theXmlDocument.XmlResolver = null;
                             theXmlDocument.LoadXml(theXml);
                             FormUtility.LoadXmlNamespace(theXmlDocument);
 
