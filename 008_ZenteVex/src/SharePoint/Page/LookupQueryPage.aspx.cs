@@ -155,6 +155,7 @@ namespace ZenteVex.SharePoint.Page
                             #region Retrieve lookup information
 
                             XmlDocument theXmlDocument = new XmlDocument();
+                            theXmlDocument.XmlResolver = null;
                             theXmlDocument.LoadXml(theXml);
                             FormUtility.LoadXmlNamespace(theXmlDocument);
 
