@@ -39,9 +39,9 @@ namespace ZenteVex.SharePoint.Page
         private static SVLogger timer_logger = SVLogManager.GetLogger("Timer." + MethodBase.GetCurrentMethod().DeclaringType.ToString());
 
         /// <summary>
-        /// Builds the script from fields set in Page_Load, so fieldNames and rows must be non-null
-        /// by then; if ProcessLookup returned null or no data object was found, fieldNames is still
-        /// null and the first loop throws.
+        /// Builds the script from fields set in Page_Load; if ProcessLookup returned null or no
+        /// data object was found, fieldNames and rows are still null and empty arrays are
+        /// written.
         /// </summary>
         protected String GetJavascript()
         {
@@ -50,14 +50,14 @@ namespace ZenteVex.SharePoint.Page
 
 	        sw.WriteLine("var data = new Object();");
 	        sw.WriteLine("data.fieldNames = new Array();");
-            for (int i = 0, l = fieldNames.Length; i < l; i++)
+            for (int i = 0, l = (fieldNames == null ? 0 : fieldNames.Length); i < l; i++)
 	        {
 		        // Each value is script-encoded because it is placed inside a single-quoted
 		        // JavaScript literal.
 		        sw.WriteLine("data.fieldNames.push('" + SPEncode.ScriptEncode(fieldNames[i]) + "');");
 	        }
 	        sw.WriteLine("data.rows = new Array();");
-            for (int i = 0, l = rows.Count; i < l; i++)
+            for (int i = 0, l = (rows == null ? 0 : rows.Count); i < l; i++)
 	        {
                 String[] row = (String[])rows[i];
 
