@@ -430,13 +430,13 @@ namespace ZenteVex.SharePoint.Page
 
         /// <summary>
         /// Returns the source only if it resolves to http or https on the same host as this
-        /// request, otherwise the default. An empty or null source is returned as is.
+        /// request, otherwise the default. An empty or null source also gives the default.
         /// </summary>
         private String GetRedirectTarget(String theSource, String theDefault)
         {
             if (String.IsNullOrEmpty(theSource))
             {
-                return theSource;
+                return theDefault;
             }
 
             Uri theResolved;
