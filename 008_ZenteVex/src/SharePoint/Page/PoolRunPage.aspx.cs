@@ -60,7 +60,9 @@ namespace ZenteVex.SharePoint.Page
 				
 				swimLane = SVUtility.GetIdentifier(swimLane);
 				if (refreshSingle == "true") {
-					theBuffer.WriteLine("try { if(window.parent." + functionNames[0] + " != null) { window.parent." + functionNames[0] + "(); } } catch(e) { alert(e.message); }");
+					if (functionNames != null && functionNames.Length > 0) {
+						theBuffer.WriteLine("try { if(window.parent." + functionNames[0] + " != null) { window.parent." + functionNames[0] + "(); } } catch(e) { alert(e.message); }");
+					}
 				} else {
 					theBuffer.WriteLine("try { if(window.parent.SVFormLoadWorkflowParticipantsControl != null) { window.parent.SVFormLoadWorkflowParticipantsControl(" + processDefId + "); } } catch(e) { alert(e.message); }");
 				}
