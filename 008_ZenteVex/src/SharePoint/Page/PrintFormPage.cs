@@ -98,25 +98,26 @@ namespace ZenteVex.SharePoint.Page
                     if (lastProcessId > 0)
                     {
                         logger.Info("Process ID is valid.");
-                        logger.Info("About to check for privilege.");
+                    }
 
-                        if (!SVUtility.IsUserPrivilegedForProcess(theWeb, theWeb.CurrentUser.LoginName, lastProcessId))
+                    logger.Info("About to check for privilege.");
+
+                    if (lastProcessId <= 0 || !SVUtility.IsUserPrivilegedForProcess(theWeb, theWeb.CurrentUser.LoginName, lastProcessId))
+                    {
+                        logger.Info("User is not privileged.");
+
+                        try
                         {
-                            logger.Info("User is not privileged.");
+                            logger.Info("About to get the list item.");
 
-                            try
-                            {
-                                logger.Info("About to get the list item.");
+                            SVUtility.GetListItem(theReferenceId, theWeb);
 
-                                SVUtility.GetListItem(theReferenceId, theWeb);
-
-                                logger.Info("Got the list item.");
-                            }
-                            catch (Exception ex)
-                            {
-                                logger.Error("Exception thrown: {0}", ex.ToString());
-                                throw new Exception(rm.GetString("Common.AccessDenied"));
-                            }
+                            logger.Info("Got the list item.");
+                        }
+                        catch (Exception ex)
+                        {
+                            logger.Error("Exception thrown: {0}", ex.ToString());
+                            throw new Exception(rm.GetString("Common.AccessDenied"));
                         }
                     }
 
@@ -404,7 +405,7 @@ namespace ZenteVex.SharePoint.Page
 							mhtmlContents = mhtmlContents.Replace(htmlToTrim, String.Empty);
 
 							Response.ContentType = "text/html";
-							Response.AddHeader("Content-Length", mhtmlContents.Length.ToString());
+							Response.AddHeader("Content-Length", Response.ContentEncoding.GetByteCount(mhtmlContents).ToString());
 							Response.Write(mhtmlContents);
 							Response.Flush();
 
