@@ -138,8 +138,8 @@ namespace ZenteVex.SharePoint.Page
 
               writer.WriteLine("user = new Object();");
               writer.WriteLine("user.id = \"" + hash + "\";");
-              writer.WriteLine("user.name = \"" + fullName + "\";");
-              writer.WriteLine("user.loginName = \"" + loginName + "\";");
+              writer.WriteLine("user.name = \"" + SPEncode.ScriptEncode(fullName) + "\";");
+              writer.WriteLine("user.loginName = \"" + SPEncode.ScriptEncode(loginName) + "\";");
               writer.WriteLine("users.push(user);");
 
               if (isPredefined && performerDef.getType() == WFPerformerType.Person)
@@ -166,7 +166,7 @@ namespace ZenteVex.SharePoint.Page
               }
             }
 
-            writer.WriteLine("var e = window.parent.document.getElementById('" + span + "');");
+            writer.WriteLine("var e = window.parent.document.getElementById('" + SPEncode.ScriptEncode(span) + "');");
             writer.WriteLine("e.innerHTML = newHtml;");
           }
         }
