@@ -36,6 +36,13 @@ namespace ZenteVex.SharePoint.Page
 
         private SVConfigurationContext configurationContext;
 
+        private static string XPathLiteral(string value)
+        {
+            if (value.IndexOf('\'') < 0) return "'" + value + "'";
+            if (value.IndexOf('"') < 0) return "\"" + value + "\"";
+            return "concat('" + value.Replace("'", "',\"'\",'") + "')";
+        }
+
         private void Page_Load(object sender, System.EventArgs ev)
         {
             long theProcessId = Convert.ToInt64(Request["processId"]);
@@ -77,10 +84,10 @@ namespace ZenteVex.SharePoint.Page
                         string activityName = row.ActivityName;
                         //grab the fillnode element based off the activity name
                         //create one if it doesn't exist.
-                        XmlNode fillNode = designXmlDoc.SelectSingleNode("/HomeNet/Node/Activity[@Name='" + activityName + "']/parent::node()/FillColor");
+                        XmlNode fillNode = designXmlDoc.SelectSingleNode("/HomeNet/Node/Activity[@Name=" + XPathLiteral(activityName) + "]/parent::node()/FillColor");
                         if (fillNode == null)
                         {
-                            XmlNode mParentNode = designXmlDoc.SelectSingleNode("/HomeNet/Node/Activity[@Name='" + activityName + "']/parent::node()");
+                            XmlNode mParentNode = designXmlDoc.SelectSingleNode("/HomeNet/Node/Activity[@Name=" + XPathLiteral(activityName) + "]/parent::node()");
                             fillNode = designXmlDoc.CreateElement("FillColor");
                             mParentNode.AppendChild(fillNode);
                         }
