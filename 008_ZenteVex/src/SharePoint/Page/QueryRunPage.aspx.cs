@@ -135,7 +135,7 @@ namespace ZenteVex.SharePoint.Page
 					}
 
 					// Allow variables in the connection string.
-					if (theConnectionString.StartsWith("[%"))
+					if (theConnectionString != null && theConnectionString.StartsWith("[%"))
 					{
 						theConnectionString = SVUtility.ProcessArgumentSubstitutions(theConnectionString, null, false);
 					}
@@ -221,7 +221,7 @@ namespace ZenteVex.SharePoint.Page
 													
 													if (theReturn.Count > theStepResults.Length)
 													{
-														for (int m = 0; m < theReturn.Count - theStepResults.Length; m++)
+														for (int m = theStepResults.Length; m < theReturn.Count; m++)
 														{
 															StringWriter theString = (StringWriter) theReturn[m];
 															if (theString.ToString().Length > 0)
@@ -593,7 +593,7 @@ namespace ZenteVex.SharePoint.Page
 							}
 							else
 							{
-								theResultBuffer.Append(s);
+								theResultBuffer.Append(s + "\n");
 							}
 
 							break;
