@@ -402,7 +402,18 @@ namespace ZenteVex.SharePoint.Page
 			}
 			else
 			{
-				Response.Redirect(Request["Target"]);				
+				Uri redirectTarget;
+
+				if (Uri.TryCreate(Request.Url, Request["Target"], out redirectTarget)
+					&& String.Equals(redirectTarget.Host, Request.Url.Host, StringComparison.OrdinalIgnoreCase)
+					&& (redirectTarget.Scheme == Uri.UriSchemeHttp || redirectTarget.Scheme == Uri.UriSchemeHttps))
+				{
+					Response.Redirect(redirectTarget.AbsoluteUri);
+				}
+				else
+				{
+					Response.Redirect(theWeb.Url);
+				}
 			}
 
             trace_logger.Exiting();
