@@ -335,7 +335,7 @@ namespace ZenteVex.SharePoint.Page
                 {
                     try
                     {
-                        using (SPWeb webContext = SPControl.GetContextWeb(Context))
+                        SPWeb webContext = SPControl.GetContextWeb(Context);
                         {
                             ZenteVex.SVCore.SVConfigurationContext context = new ZenteVex.SVCore.SVConfigurationContext(webContext.Url);
                             ZenteVex.SharePoint.Impl.ContextWrapper cw = ZenteVex.SharePoint.Impl.SVUtility.GetContextWrapper(context);
@@ -372,6 +372,16 @@ namespace ZenteVex.SharePoint.Page
                     logger.Info("Form XML was updated.  About to write back to the SharePoint list.");
 
                     theFormXml = plugin.FormXml;
+                    if ( theReferenceId != null && theReferenceId.Length > 0 )
+                    {
+                        SPWeb userWeb = SPControl.GetContextWeb(Context);
+                        Impl.ReferenceId refId = new ZenteVex.SharePoint.Impl.ReferenceId(theReferenceId);
+                        SPListItem userItem = userWeb.Lists[new Guid(refId.GetListGuid())].GetItemById(Convert.ToInt32(refId.GetItemId()));
+                        if ( !userItem.DoesUserHavePermissions(SPBasePermissions.EditListItems) && !SVUtility.IsUserPrivilegedForProcess(userWeb, userWeb.CurrentUser.LoginName, SVUtility.GetLastProcessId(theReferenceId, m_oConfigurationContext)) )
+                        {
+                            throw new UnauthorizedAccessException("Access denied.");
+                        }
+                    }
                     Microsoft.SharePoint.SPSecurity.CodeToRunElevated securewriteback = new SPSecurity.CodeToRunElevated(
                         delegate 
                         {
