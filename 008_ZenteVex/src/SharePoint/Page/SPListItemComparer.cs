@@ -20,9 +20,9 @@ namespace ZenteVex.SharePoint.Page
             SPListItem item1 = (SPListItem)x;
             SPListItem item2 = (SPListItem)y;
             if (ascending)
-                return ((IComparable)item1[title]).CompareTo(item2[title]);
+                return Comparer.Default.Compare(item1[title], item2[title]);
             else
-                return -((IComparable)item1[title]).CompareTo(item2[title]);
+                return -Comparer.Default.Compare(item1[title], item2[title]);
         }
     }
 }
