@@ -25,6 +25,7 @@ namespace ZenteVex.SharePoint.Page
 	{
 		private Stream stream;
 		private StringWriter stringWriter;
+		private Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
 		private bool capture = true;
 		private static SVLogger logger = SVLogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType.ToString());
 		private static SVLogger trace_logger = SVLogManager.GetLogger("Trace." + MethodInfo.GetCurrentMethod().DeclaringType.ToString());
@@ -103,7 +104,9 @@ namespace ZenteVex.SharePoint.Page
 			trace_logger.Entering();
 			if(capture)
 			{
-				string buffAsString = Encoding.UTF8.GetString(buffer,offset,count);
+				char[] chars = new char[utf8Decoder.GetCharCount(buffer, offset, count)];
+				int charCount = utf8Decoder.GetChars(buffer, offset, count, chars, 0);
+				string buffAsString = new string(chars, 0, charCount);
 				stringWriter.Write(buffAsString);
 				if(logger.IsDebugEnabled)
 				{
