@@ -33,7 +33,7 @@ namespace ZenteVex.SharePoint.Page
 
             // A DBNull value passes this check, and its ToString also gives an empty string.
             if ((container.DataItem as DataRowView)[name] != null)
-                lbl.Text = (container.DataItem as DataRowView)[name].ToString();
+                lbl.Text = System.Web.HttpUtility.HtmlEncode((container.DataItem as DataRowView)[name].ToString());
             else
                 lbl.Text = "";
         }
