@@ -43,7 +43,7 @@ namespace ZenteVex.SharePoint.Page
 
             if (null != ((System.Data.DataRowView)(container.DataItem))[name])
             {
-                l.Text = ((System.Data.DataRowView)(container.DataItem))[name].ToString();
+                l.Text = SPEncode.HtmlEncode(((System.Data.DataRowView)(container.DataItem))[name].ToString());
             }
             else
             {
@@ -67,7 +67,7 @@ namespace ZenteVex.SharePoint.Page
             }
 
             l.NavigateUrl = "javascript:window.opener.SVSelectTemplate(" + ((System.Data.DataRowView)(container.DataItem))["ID"].ToString() + ", '" +
-            SPEncode.ScriptEncode(site) + "', '" + SPEncode.ScriptEncode(documentLibrary) + "', '" + SPEncode.ScriptEncode(title) + "', '" + SVUtility.SafeToString(nameTemplate)
+            SPEncode.ScriptEncode(site) + "', '" + SPEncode.ScriptEncode(documentLibrary) + "', '" + SPEncode.ScriptEncode(title) + "', '" + SPEncode.ScriptEncode(SVUtility.SafeToString(nameTemplate))
             + "');javascript:window.close();";
         }
     }
