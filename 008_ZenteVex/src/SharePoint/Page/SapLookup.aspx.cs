@@ -255,7 +255,10 @@ namespace ZenteVex.SharePoint.Page
                 if ( ((strException != null && strException.Length != 0)) == false )
                 {
                     GridView1.UseAccessibleHeader = false;
-                    GridView1.HeaderRow.TableSection = TableRowSection.TableHeader;
+                    if ( GridView1.HeaderRow != null )
+                    {
+                        GridView1.HeaderRow.TableSection = TableRowSection.TableHeader;
+                    }
                 }
             }
         }
