@@ -1007,6 +1007,7 @@ namespace ZenteVex.SharePoint.Page
 			
 			XmlNode oldNode;
 			string childResult;
+			List<XmlNode> matchedOldNodes = new List<XmlNode>();
 			foreach (XmlNode newNode_loopVariable in newChildren)
 			{
 				newNode = newNode_loopVariable;
@@ -1015,8 +1016,9 @@ namespace ZenteVex.SharePoint.Page
 					foreach (XmlNode oldNode_loopVariable in oldChildren)
 					{
 						oldNode = oldNode_loopVariable;
-						if (oldNode.NodeType == XmlNodeType.Element && oldNode.Name == newNode.Name)
+						if (oldNode.NodeType == XmlNodeType.Element && oldNode.Name == newNode.Name && !matchedOldNodes.Contains(oldNode))
 						{
+							matchedOldNodes.Add(oldNode);
 							childResult = this.GetChangedNodes(oldNode, newNode);
 							if (string.IsNullOrEmpty(childResult))
 							{
