@@ -370,7 +370,7 @@ namespace ZenteVex.SharePoint.Page
 
             theDependencyFieldsInput += "<root>";
             theDependencyFieldsInput = theDependencyFieldsInput +
-                "<servicename>" + this.ViewState[SERVICENAME].ToString() + "</servicename>";
+                "<servicename>" + Convert.ToString(this.ViewState[SERVICENAME]) + "</servicename>";
             theDependencyFieldsInput = theDependencyFieldsInput +
                 "<searchtype>" + this.ViewState[LOOKUPTYPE].ToString().ToLower() + "</searchtype>";
             theDependencyFieldsInput = theDependencyFieldsInput +
@@ -579,7 +579,7 @@ namespace ZenteVex.SharePoint.Page
 
             theSearchResultInput += "<root>";
             theSearchResultInput = theSearchResultInput +
-                "<servicename>" + this.ViewState[SERVICENAME].ToString() + "</servicename>";
+                "<servicename>" + Convert.ToString(this.ViewState[SERVICENAME]) + "</servicename>";
             theSearchResultInput = theSearchResultInput +
                 "<searchtype>" + this.ViewState[LOOKUPTYPE].ToString().ToLower() + "</searchtype>";
             theSearchResultInput = theSearchResultInput +
