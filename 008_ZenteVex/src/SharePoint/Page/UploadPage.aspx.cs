@@ -215,8 +215,18 @@ namespace ZenteVex.SharePoint.Page
         {
             trace_logger.Entering();
             int templateId = Convert.ToInt32(this.Request["SVTemplateId"]);
-            String templateSite = this.Request["SVTemplateSite"];
-            String templateDocumentLibrary = this.Request["SVTemplateDocumentLibrary"];
+            // The template is read from the template library configured for this list (as the
+            // templates page lists it), not from a site and library that the request names.
+            SPWeb theContextWeb = Microsoft.SharePoint.WebControls.SPControl.GetContextWeb(Context);
+            SPList theTargetList = theContextWeb.Lists[new Guid(this.Request["List"])];
+            ZenteVex.Core.IConfigurationFactory cf = (ZenteVex.Core.IConfigurationFactory)ZenteVex.Core.InstanceFactory.GetInstance().GetClassInstance(typeof(ZenteVex.Core.IConfigurationFactory));
+            ZenteVex.Core.IConfiguration c = cf.GetConfiguration(new ZenteVex.SVCore.SVConfigurationContext(theContextWeb.Url));
+            String templateSite = c.GetValue("TemplateDocumentUrl", "", theContextWeb.Site.ID, theContextWeb.ID, theTargetList.ID);
+            if (templateSite.Length == 0)
+            {
+                templateSite = theContextWeb.Url;
+            }
+            String templateDocumentLibrary = c.GetValue("TemplateDocumentLibrary", "", theContextWeb.Site.ID, theContextWeb.ID, theTargetList.ID);
             byte[] theFileContents = null;
             using (IDisposable sharePointImpersonator = ZenteVex.SharePoint.Impl.SVUtility.GetSharePointImpersonator())
             {
@@ -334,8 +344,8 @@ namespace ZenteVex.SharePoint.Page
                     logger.Info("Called OnSubmit().");
                 }
                 else {
-                    this.AddTemplate(leafName, theDocumentLibrary.Title);
-                    this.Response.Redirect(this.Request["Source"]);
+                    this.AddTemplate(leafName, System.Threading.Thread.CurrentThread.CurrentUICulture.LCID == 2052 ? theDocumentLibrary.RootFolder.Name : theDocumentLibrary.Title);
+                    this.Response.Redirect(this.IsLocalUrl(this.Request["Source"]) ? this.Request["Source"] : theWeb.Url);
                 }
             }
             catch(System.Threading.ThreadAbortException)
@@ -348,6 +358,22 @@ namespace ZenteVex.SharePoint.Page
                 throw x;
             }
             trace_logger.Exiting();
+        }
+
+        private bool IsLocalUrl(string url)
+        {
+            if (String.IsNullOrEmpty(url))
+            {
+                return false;
+            }
+            if (url.StartsWith("/"))
+            {
+                return !url.StartsWith("//") && !url.StartsWith("/\\");
+            }
+            Uri theUri;
+            return Uri.TryCreate(url, UriKind.Absolute, out theUri)
+                && (theUri.Scheme == Uri.UriSchemeHttp || theUri.Scheme == Uri.UriSchemeHttps)
+                && String.Equals(theUri.Host, this.Request.Url.Host, StringComparison.OrdinalIgnoreCase);
         }
 
         protected String GetUploadTimeout()
@@ -579,7 +605,7 @@ function SetAction()
 				{
 					theFullUrl = SPEncode.UrlDecodeAsUrl(theFullUrl.Substring(0, nextSlash));
 
-					SPList theList = web.Lists[theFullUrl];
+					SPList theList = web.GetList(web.ServerRelativeUrl.TrimEnd('/') + "/" + theFullUrl);
 
                     ZenteVex.Core.IConfigurationFactory cf = (ZenteVex.Core.IConfigurationFactory)ZenteVex.Core.InstanceFactory.GetInstance().GetClassInstance(typeof(ZenteVex.Core.IConfigurationFactory));
                     ZenteVex.SVCore.SVConfigurationContext svCC = new ZenteVex.SVCore.SVConfigurationContext(web.Url);
