@@ -178,6 +178,7 @@ namespace ZenteVex.SharePoint.Page {
 					var theName = Request["Name"];
 					var thePath = Request["Path"];
 
+					Response.ClearHeaders();
 					Response.AddHeader("content-disposition", "attachment; filename=" + theName);
 
 					byte[] theContents = null;
