@@ -781,6 +781,7 @@ namespace ZenteVex.SharePoint.SPTimerJob
                 {
                     logger.Error(ex.Message);
                     File.Move(backup, webConfigPath);
+                    throw;
                 }
 
                 // After a successful write, the copy that was set aside is deleted.
