@@ -344,16 +344,19 @@ namespace ZenteVex.SharePoint.SPTimerJob
             try
             {
                 logger.Info("About to create updated Web.config file.");
-                StreamWriter sw = File.CreateText(webConfigFile);
-                sw.Write(xmlText2);
-                sw.Flush();
-                sw.Close();
+                using (StreamWriter sw = File.CreateText(webConfigFile))
+                {
+                    sw.Write(xmlText2);
+                    sw.Flush();
+                    sw.Close();
+                }
                 logger.Info("Created updated Web.config file.");
             }
             catch (Exception ex)
             {
                 logger.Error(ex.Message);
                 //restore backup
+                File.Delete(webConfigFile);
                 File.Move(webconfigbackup, webConfigFile);
             }
             logger.Info("About to delete backup Web.config file.");
