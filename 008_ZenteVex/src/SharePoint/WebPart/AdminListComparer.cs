@@ -194,9 +194,9 @@ namespace ZenteVex.SharePoint.WebPart
                                 {
                                     Microsoft.SharePoint.SPSite site = pair.Site;
                                     Microsoft.SharePoint.SPWeb requestedWeb = pair.Web;
-                                    // The lookup uses the web passed to the constructor, not the
-                                    // web opened from the row's Context2/Context pair.
-                                    wli = SVUtility.GetListItem( refId, web );
+                                    // The lookup uses the web opened from the row's
+                                    // Context2/Context pair.
+                                    wli = SVUtility.GetListItem( refId, requestedWeb );
                                     // A null result is stored as well, but a null entry reads back
                                     // as null, so missing items are looked up again on each
                                     // comparison.
@@ -225,7 +225,7 @@ namespace ZenteVex.SharePoint.WebPart
                                 {
                                     Microsoft.SharePoint.SPSite site = pair.Site;
                                     Microsoft.SharePoint.SPWeb requestedWeb = pair.Web;
-                                    wli = SVUtility.GetListItem( refId, web );
+                                    wli = SVUtility.GetListItem( refId, requestedWeb );
                                     referenceIdToListItem[refId] = wli;
                                 }
                             }
