@@ -550,9 +550,9 @@ namespace ZenteVex.SharePoint.WebPart
 			siteString += "&ps=" + this.MaxDisplay;
 			siteString += "&gh=" + this.ScrollingListHeight;
 			siteString += "&ob=" + this.OverflowBehavior;
-			siteString += "&df=" + this.DueDateFormat;
+			siteString += "&df=" + this.Page.Server.UrlEncode(this.DueDateFormat);
 			siteString += "&sh=" + this.ShowHierarchy;
-			siteString += "&ft=" + this.Filter;
+			siteString += "&ft=" + this.Page.Server.UrlEncode(this.Filter);
 			siteString += "&wp=" + this.ID;
 
 			siteframeTag = siteframeTag.Replace("%SRC%", siteString);
@@ -1990,7 +1990,7 @@ namespace ZenteVex.SharePoint.WebPart
 									}
 								}
 
-								middleScriptWriter_HTML.Write("<a target=\"_blank\" onmousedown=\"javascript:SVOnAnchorDown();\" onmouseup=\"javascript:SVOnAnchorUp();\" onmouseout=\"javascript:SVOnAnchorOut();\" href=\"" + SPEncode.UrlEncodeAsUrl(theUrl) + "\">" + theSListItemTitle + "</a>");
+								middleScriptWriter_HTML.Write("<a target=\"_blank\" onmousedown=\"javascript:SVOnAnchorDown();\" onmouseup=\"javascript:SVOnAnchorUp();\" onmouseout=\"javascript:SVOnAnchorOut();\" href=\"" + SPEncode.UrlEncodeAsUrl(theUrl) + "\">" + HttpUtility.HtmlEncode(theSListItemTitle) + "</a>");
 								middleScriptWriter_HTML.RenderEndTag();
 
 								middleScriptWriter_HTML.Write("<td align=\"right\">");
@@ -2072,7 +2072,7 @@ namespace ZenteVex.SharePoint.WebPart
 
 											if (theNote.StartsWith("Error:"))
 											{
-												  theValue = "<span title=\"" + theNote + "\">Error</span>";
+												  theValue = "<span title=\"" + HttpUtility.HtmlEncode(theNote) + "\">Error</span>";
 											}
 										}
 										else
@@ -2122,7 +2122,7 @@ namespace ZenteVex.SharePoint.WebPart
 												}
 												else
 												{
-													theItemValue = SVUtility.StripId(theItemValue);
+													theItemValue = HttpUtility.HtmlEncode(SVUtility.StripId(theItemValue));
 												}
 											}
 											catch (Exception ex)
