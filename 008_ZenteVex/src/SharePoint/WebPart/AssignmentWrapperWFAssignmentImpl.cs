@@ -121,6 +121,9 @@ namespace ZenteVex.SharePoint.WebPart
 
         public bool isOverdue()
         {
+            if (this.getDueDate() == DateTime.MinValue) {
+                return false;
+            }
             DateTime timenow = DateTime.UtcNow;
             TimeSpan elapsed = this.getDueDate().Subtract(timenow);
             return (elapsed.TotalMilliseconds < 0);
@@ -137,6 +140,9 @@ namespace ZenteVex.SharePoint.WebPart
             
             if (string.Compare("hours", funits, true) != 0) {
                 finterval *= 24;
+            }
+            if (this.getDueDate() == DateTime.MinValue) {
+                return false;
             }
             DateTime timenow = DateTime.UtcNow;
             TimeSpan elapsed = this.getDueDate().Subtract(timenow);
@@ -176,7 +182,10 @@ namespace ZenteVex.SharePoint.WebPart
             }
 
             if (theTitle == null || theTitle.Length == 0) {
-                theTitle = (string)this.getListItem(null)["Title"];
+                SPListItem theItem = this.getListItem(null);
+                if (theItem != null) {
+                    theTitle = (string)theItem["Title"];
+                }
             }
 
             return theTitle;
