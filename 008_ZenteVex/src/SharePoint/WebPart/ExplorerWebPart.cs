@@ -419,7 +419,7 @@ namespace ZenteVex.SharePoint.WebPart
             Category("ZenteVex Settings"),
             ResourcesAttribute( "ExplorerWebPart.ShowExtensions", "ExplorerWebPart.Category", "ExplorerWebPart.ShowExtensionsDescription" ), 
             Browsable(true), 
-            DefaultValue( false )
+            DefaultValue( true )
         ]
         public bool ShowExtensions
         {
@@ -963,7 +963,7 @@ namespace ZenteVex.SharePoint.WebPart
                                 }
                                 
                                 // Populate the files
-                                if ( viewName != null && viewName.Length > 0 )
+                                if ( spView != null )
                                 {
                                     SPView scrollingView = libraryAsSPList.Views[ viewName ];
                                     query = new SPQuery( scrollingView );
@@ -982,6 +982,10 @@ namespace ZenteVex.SharePoint.WebPart
                                 foreach ( SPListItem spListItem in spListItemCollection )
                                 {
                                     SPFile file = spListItem.File;
+                                    if ( file == null )
+                                    {
+                                        continue;
+                                    }
 
                                     // only include the item if it meets the criteria!
                                     if ( ( file.Item.ModerationInformation.Status != SPModerationStatusType.Approved || IncludeApproved ) && ( file.Item.ModerationInformation.Status != SPModerationStatusType.Denied || IncludeRejected ) && ( file.Item.ModerationInformation.Status != SPModerationStatusType.Pending || IncludePending ) )
