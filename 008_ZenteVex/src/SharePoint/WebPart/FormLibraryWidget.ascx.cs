@@ -118,6 +118,7 @@ namespace ZenteVex.SharePoint.WebPart
 		private bool _showHierarchy;
 		protected SPWeb theWeb;
 		private Hashtable SPWebCache;
+		private ArrayList theSiteWebPairs = new ArrayList();
 		private bool UseAssignmentView2;
 		private string[] theColumnIndexes;
 		private SVConfigurationContext theConfigurationContext;
@@ -216,7 +217,8 @@ namespace ZenteVex.SharePoint.WebPart
             }
             else
             {
-				using (SiteWebPair theSiteWebPair = SVCoreUtility.GetSiteWebPair(_formSite))
+				SiteWebPair theSiteWebPair = SVCoreUtility.GetSiteWebPair(_formSite);
+				theSiteWebPairs.Add(theSiteWebPair);
 				{
 					theWeb = theSiteWebPair.Web;
 				}
@@ -383,6 +385,15 @@ namespace ZenteVex.SharePoint.WebPart
             Response.Cache.SetCacheability(HttpCacheability.Private);
 			
 			trace_logger.Exiting();
+		}
+
+		private void Page_Unload(object sender, EventArgs e)
+		{
+			foreach (SiteWebPair thePair in theSiteWebPairs)
+			{
+				thePair.Dispose();
+			}
+			theSiteWebPairs.Clear();
 		}
 
 		protected void Page_LoadComplete(object sender, EventArgs e)
@@ -1332,8 +1343,8 @@ namespace ZenteVex.SharePoint.WebPart
 		{
 			trace_logger.Entering();
 
-			string theSQL = "SELECT DISTINCT *  FROM (";
-			theSQL += " SELECT %TOPCLAUSE% ";
+			string theSQL = "SELECT DISTINCT %TOPCLAUSE% *  FROM (";
+			theSQL += " SELECT ";
 			theSQL += "Row_Number() Over (Partition by SVSPListItem.REFERENCEID Order by ";
 			theSQL += " CASE WHEN SVSPListItem.CREATIONDATE IS NULL THEN ";
 			theSQL += " DateAdd(s, Cast(Substring(SVSPListItem.REFERENCEID, CHARINDEX(';', SVSPListItem.REFERENCEID) + 1, LEN(SVSPListItem.REFERENCEID)) as Int), Current_Timestamp) ";
@@ -1581,6 +1592,7 @@ namespace ZenteVex.SharePoint.WebPart
 							{
 								if (IsValidColumn(theSortExpression))
 								{
+									theSQL = theSQL.Replace("FROM ( SELECT Row_Number()", "FROM ( SELECT TOP 100 PERCENT Row_Number()");
 									theSQL += " ORDER BY %SORTEXPRESSION% %SORTDIRECTION%";
 									theSQL = theSQL.Replace("%SORTEXPRESSION%", theSortExpression);
 									theSQL = theSQL.Replace("%SORTDIRECTION%", SVUtility.GetSqlSortDirection(GetViewState(FormLibraryWidget.FORMLIBRARY_SORTDIRECTION)));
@@ -1916,7 +1928,8 @@ namespace ZenteVex.SharePoint.WebPart
 							logger.Debug("SiteID: {0}", theSiteID);
 						}
 						Guid  theSiteGuid = new Guid(theSiteID);
-						using (SiteWebPair theSiteWebPair = SVCoreUtility.GetSiteWebPair(theSiteGuid, theWebGuid))
+						SiteWebPair theSiteWebPair = SVCoreUtility.GetSiteWebPair(theSiteGuid, theWebGuid);
+						theSiteWebPairs.Add(theSiteWebPair);
 						{
 							theSPWeb = theSiteWebPair.Web;
 							if (logger.IsDebugEnabled)
