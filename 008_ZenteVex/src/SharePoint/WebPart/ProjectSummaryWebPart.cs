@@ -183,7 +183,7 @@ namespace ZenteVex.SharePoint.WebPart
 
                 case SPFieldType.User: {
                         value = (string)o;
-                        int index = value.IndexOf(",");
+                        int index = value.IndexOf(";#");
                         if (index > -1) {
                             value = value.Substring(index + 2);
                         }
