@@ -241,12 +241,12 @@ namespace ZenteVex.SharePoint.WebPart
 				imageUrl = "/_layouts/images/zentevex_running_process.gif";
 				toolTip = rm.GetString("Common.Running");
 			}
-			else if ((theListItem.ModerationInformation.Status == SPModerationStatusType.Pending))
+			else if ((theListItem.ModerationInformation != null) && (theListItem.ModerationInformation.Status == SPModerationStatusType.Pending))
 			{
 				imageUrl = "/_layouts/images/zentevex_pending_item.gif";
 				toolTip = rm.GetString("Common.Pending");
 			}
-			else if ((theListItem.ModerationInformation.Status == SPModerationStatusType.Denied))
+			else if ((theListItem.ModerationInformation != null) && (theListItem.ModerationInformation.Status == SPModerationStatusType.Denied))
 			{
 				imageUrl = "/_layouts/images/zentevex_rejected_process.gif";
 				toolTip = rm.GetString("Common.Rejected");
