@@ -128,6 +128,7 @@ namespace ZenteVex.SharePoint.WebPart
         #region ValidateOnSharePoint
 
         private Hashtable objImpersonatedCache = new Hashtable();
+        private ArrayList objImpersonatedPairs = new ArrayList();
 
         #endregion
         
@@ -294,6 +295,16 @@ namespace ZenteVex.SharePoint.WebPart
         protected void Page_LoadComplete(object sender, EventArgs e)
         {
             LoadData();
+        }
+
+        protected void Page_Unload(object sender, EventArgs e)
+        {
+            foreach (SiteWebPair objPair in objImpersonatedPairs)
+            {
+                ((IDisposable)objPair).Dispose();
+            }
+            objImpersonatedPairs.Clear();
+            objImpersonatedCache.Clear();
         }
 
         protected void GridView1_RowCreated(object sender, GridViewRowEventArgs e)
@@ -621,7 +632,7 @@ namespace ZenteVex.SharePoint.WebPart
                     int theLength = dt.Rows.Count - _pageSize;
                     for (int index = 0; index < theLength; index++)
                     {
-                        dt.Rows[_pageSize + index].Delete();
+                        dt.DefaultView[_pageSize].Delete();
                     }
 
                     dt.AcceptChanges();
@@ -912,7 +923,8 @@ namespace ZenteVex.SharePoint.WebPart
 
                     SVCoreUtility.RunWithElevatedPrivileges(delegate()
                     {
-                        using (SiteWebPair objPair = SVCoreUtility.GetSiteWebPair(objSiteGuid, new Guid(strWebGuid)))
+                        SiteWebPair objPair = SVCoreUtility.GetSiteWebPair(objSiteGuid, new Guid(strWebGuid));
+                        objImpersonatedPairs.Add(objPair);
                         {
                             objReturn = objPair.Web;
                             if (logger.IsDebugEnabled)
@@ -1571,7 +1583,7 @@ namespace ZenteVex.SharePoint.WebPart
             string retVal = "<script language='javascript'>";
             retVal += "SVCreateTaskEntry";
             retVal += "(" + sq(SPEncode.ScriptEncode(RowField(Row, "ProcessDefName")));
-            retVal += "," + sq(RowField(Row, "AssignmentActor").Replace("'", "\\'"));
+            retVal += "," + sq(RowField(Row, "AssignmentActor").Replace("\\", "\\\\").Replace("'", "\\'"));
             retVal += "," + iq(RowFieldInt(Row, "AssignmentStatusCode"));
             retVal += "," + iq(RowFieldInt(Row, "AssignmentType"));
             retVal += "," + sq(SPEncode.ScriptEncode(RowField(Row, "ProcessName")));
