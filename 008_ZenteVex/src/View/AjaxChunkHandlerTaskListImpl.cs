@@ -526,7 +526,7 @@ namespace ZenteVex.View
                                         if (parts.Length > 1)
                                         {
                                             columnIndexes[columnIndex] = parts[0];
-                                            columnNames[columnIndex] = parts[1];
+                                            columnNames[columnIndex] = parts[0];
                                         }
                                         else
                                         {
@@ -636,8 +636,9 @@ namespace ZenteVex.View
                                             {
                                                 logger.Warn("Exception thrown (continuing): {0}", e.ToString());
                                                 // Without a form template the row is skipped. It is
-                                                // neither rendered nor deleted, so it stays in the
-                                                // table for the next call.
+                                                // not rendered but is deleted, so it is not tried
+                                                // again in the next call.
+                                                row.Delete();
                                                 continue;
                                             }
                                             string siteRelativeUrl = SVCoreUtility.GetLayoutsPath(listContainer.ParentWeb.Site.CompatibilityLevel);
@@ -666,11 +667,10 @@ namespace ZenteVex.View
                                         }
                                         else
                                         {
-                                            // HTMLDisplayName reads theFile.Url before the null
-                                            // check below, so an item with no file throws here and
-                                            // is handled by the outer catch.
+                                            // HTMLDisplayName falls back to the entry text when
+                                            // the item has no file.
                                             SPFile theFile = siteItem.File;
-                                            HTMLDisplayName = theFile.Url;
+                                            HTMLDisplayName = null != theFile ? theFile.Url : HTMLEntryText;
                                             if (null != theFile && theFile.Exists && theFile.InDocumentLibrary)
                                             {
                                                 logger.Info("Item is a file.");
@@ -694,12 +694,16 @@ namespace ZenteVex.View
                                                                     "&ListName=" + SPEncode.ScriptEncode(SPEncode.UrlEncodeAsUrl(listContainer.Title)) +
                                                                     "&FileName=" + SPEncode.ScriptEncode(SPEncode.UrlEncodeAsUrl(assignmentTitle)) + 
                                                                     "')";
-                                            string[] documentParts = SVUtility.ParseDocumentLibraryFile(theFile.Url);
-                                            HTMLLinkDisplayUrl = hostname + SVUtility.StripTrailingSlash(web.ServerRelativeUrl) + "/" + SVUtility.GetDisplayForm(listContainer) + "?ID=" + siteItem.ID + "&RootFolder=" +
-                                                                    SVUtility.StripTrailingSlash(web.ServerRelativeUrl) + "/" + documentParts[0] + (documentParts[3].Length > 0 ? "/" + documentParts[3] : "");
+                                            string rootFolderArgument = "";
+                                            if (null != theFile)
+                                            {
+                                                string[] documentParts = SVUtility.ParseDocumentLibraryFile(theFile.Url);
+                                                rootFolderArgument = "&RootFolder=" + SVUtility.StripTrailingSlash(web.ServerRelativeUrl) + "/" + documentParts[0] + (documentParts[3].Length > 0 ? "/" + documentParts[3] : "");
+                                            }
+                                            HTMLLinkDisplayUrl = hostname + SVUtility.StripTrailingSlash(web.ServerRelativeUrl) + "/" + SVUtility.GetDisplayForm(listContainer) + "?ID=" + siteItem.ID + rootFolderArgument;
                                             HTMLLinkDisplayUrl = SPEncode.UrlEncodeAsUrl(HTMLLinkDisplayUrl);
                                             HTMLLinkUrl = hostname + SVUtility.StripTrailingSlash(web.ServerRelativeUrl) + "/" + SVUtility.GetEditForm(listContainer) + "?ID=" +
-                                                                    siteItem.ID + "&RootFolder=" + SVUtility.StripTrailingSlash(web.ServerRelativeUrl) + "/" + documentParts[0] + (documentParts[3].Length > 0 ? "/" + documentParts[3] : "");
+                                                                    siteItem.ID + rootFolderArgument;
                                             HTMLLinkUrl = SPEncode.UrlEncodeAsUrl(HTMLLinkUrl);
                                         }
                                         // The navigate script wraps whatever completion URL the
@@ -906,7 +910,7 @@ namespace ZenteVex.View
                     dataTable.AcceptChanges();
                     int changes = dataTable.Rows.Count;
                     // moreItems is true while rows remain after this batch. Rows skipped by the
-                    // form template continue also count.
+                    // form template continue are deleted and do not count.
                     bool moreItems = !changes.Equals(0);
                     sb.AppendLine();
                     string taskListPageStatusVariable = "TaskListPageStatus_" + webPartId;
