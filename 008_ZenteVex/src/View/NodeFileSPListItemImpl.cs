@@ -287,7 +287,15 @@ namespace ZenteVex.View
 				attributes["IconUrl"] = "";
 			}
 			// Stored as the integer value of the moderation status enum.
-			attributes["ApprovalStatus"] = (int)listItem.ModerationInformation.Status; // the moderation Status is said to be unreliable (file.Level may be more stable)
+			if (listItem.ModerationInformation != null)
+			{
+				attributes["ApprovalStatus"] = (int)listItem.ModerationInformation.Status; // the moderation Status is said to be unreliable (file.Level may be more stable)
+			}
+			else
+			{
+				// Lists without content approval treat their items as approved.
+				attributes["ApprovalStatus"] = (int)ModerationStatusType.Approved;
+			}
 			if (listItem.File!=null)
 			{
 				attributes["Version"] = listItem.File.MajorVersion;
@@ -314,7 +322,7 @@ namespace ZenteVex.View
 			
 			// Only rejected items look up who started the last process; all other items report
 			// "false".
-			if (listItem.ModerationInformation.Status==ModerationStatusType.Denied)
+			if (listItem.ModerationInformation!=null && listItem.ModerationInformation.Status==ModerationStatusType.Denied)
 			{
 
 				// This section is just for informational purposes (because the site developer may want to know who rejected the item)
