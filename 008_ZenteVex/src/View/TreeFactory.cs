@@ -36,6 +36,23 @@ namespace ZenteVex.View
 			return counterValue;
 		}
 
+		private int CountNodes(NodeDirectoryImpl theNode)
+		{
+			int count = 0;
+			
+			foreach (INode child in theNode.Children)
+			{
+				count++;
+				
+				if (child.GetType() == typeof(NodeDirectoryImpl))
+				{
+					count += CountNodes((NodeDirectoryImpl) child);
+				}
+			}
+			
+			return count;
+		}
+
 		private NodeDirectoryImpl FindDirectory(NodeDirectoryImpl theRoot, IList theList)
 		{
 			NodeDirectoryImpl theReturn = null;
@@ -112,7 +129,14 @@ namespace ZenteVex.View
 					SPFolder folder = theFolder.SubFolders[ itemName ];
 					NodeDirectoryImpl newNode = new NodeDirectoryImpl( GetCounter(), folder.Name, theNode );
 					theNode.AddChild( newNode );
-					ProcessFolder(theDocumentLibrary, theView, folder, newNode, theUser, theManageLists, theDeleteItems, theMaxRetrieval, theRetrievalCount, out theOverflowFlag);
+					bool childOverflow;
+					ProcessFolder(theDocumentLibrary, theView, folder, newNode, theUser, theManageLists, theDeleteItems, theMaxRetrieval, theRetrievalCount, out childOverflow);
+					theRetrievalCount += CountNodes(newNode);
+					
+					if (childOverflow)
+					{
+						theOverflowFlag = true;
+					}
 				}
 			}
 
@@ -409,7 +433,9 @@ namespace ZenteVex.View
 				SVCoreUtility.RunWithElevatedPrivileges(
 					delegate ()
 					{
-						SPWeb web = SPControl.GetContextWeb(HttpContext.Current);
+						using (SPSite elevatedSite = new SPSite(theSite.Site.ID))
+						using (SPWeb web = elevatedSite.OpenWeb(theSite.ID))
+						{
 					
 						web.Lists.IncludeRootFolder = true;
 				
@@ -449,6 +475,7 @@ namespace ZenteVex.View
 							theReturn = new TreeTreeTableImpl(theName, theRootNode, theTableId, 
 								web.Url, theDocumentLibrary.RootFolder.Url, theDocumentLibraryId,
 								displayForm, editForm, theMaxDisplay, overflow, theDateFormat);
+						}
 						}
 					}
 				);
