@@ -160,7 +160,7 @@ namespace ZenteVex.View
 				ArrayList theList = new ArrayList(theDirectories);
 				theList.Reverse();
 
-				if(theDirectoryString.IndexOf(theRootFolder) == 0) 
+				if(theDirectoryString == theRootFolder || theDirectoryString.IndexOf(theRootFolder + "/") == 0) 
 				{
 					NodeDirectoryImpl theFoundNode = FindDirectory(theRoot, theRootFolder, theList, true);
 
