@@ -318,7 +318,7 @@ namespace ZenteVex.View
 				// which hides the "expand group" button. And also "List of all files...".
 				//
 				"<table width=\"100%\">" +
-				(GetCount() > maxDisplay || Overflow ? "<tr><td><a href=\"" + documentLibraryNameStr + "/Forms/AllItems.aspx\">" + resManager.GetString("Common.MoreItems") + "</a><br><img src=\"/_layouts/images/blank.gif\" height=\"10\" width=\"1\"></td></tr>" : "") +
+				(GetCount() > maxDisplay || Overflow ? "<tr><td><a href=\"" + httpRootStr + "/Forms/AllItems.aspx\">" + resManager.GetString("Common.MoreItems") + "</a><br><img src=\"/_layouts/images/blank.gif\" height=\"10\" width=\"1\"></td></tr>" : "") +
 					"\r\n\t\t\t\t\t\t\t<tr>" + 
 						"\r\n\t\t\t\t\t\t\t\t<td style=\"border-top: #2254b1 1px solid\">" +
 							"\r\n\t\t\t\t\t\t\t\t\t<a href=\"javascript:void(0);\" onclick=\"javascript:SVLaunchAbout();\">" +
