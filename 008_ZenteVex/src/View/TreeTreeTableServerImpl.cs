@@ -140,7 +140,7 @@ namespace ZenteVex.View
 			sw.WriteLine("var " + contents + " = new Array();");
 
 			System.Collections.IEnumerator enumerator = theNode.Children.GetEnumerator();
-			for (int i = 0; i < ((page - 1) * maxDisplay); i++)
+			for (int i = 0; theLevel == 0 && i < ((page - 1) * maxDisplay); i++)
 			{
 				enumerator.MoveNext();
 			}
@@ -159,7 +159,7 @@ namespace ZenteVex.View
 					if (timer_logger.IsDebugEnabled)
 						timer_logger.Debug("Point {1}: {0}", DateTime.Now.Subtract(start), "B-a");
 					
-					if (idx++ >= maxDisplay)
+					if (theLevel == 0 && idx++ >= maxDisplay)
 						break;
 					
 					INode n = (INode)enumerator.Current;
