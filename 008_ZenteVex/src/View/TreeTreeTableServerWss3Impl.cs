@@ -181,7 +181,7 @@ namespace ZenteVex.View
 
 			// Skip to the current page.
 			IEnumerator e = theNode.Children.GetEnumerator();
-			int toSkip = ( page - 1 ) * maxDisplay;
+			int toSkip = ( theLevel == 0 ) ? ( page - 1 ) * maxDisplay : 0;
 			for( int i = 0 ; i < toSkip ; i++ )
 			{
 				e.MoveNext();
