@@ -91,6 +91,8 @@ namespace ZenteVex.Plugin
 
 
 			SPListItem item = null;
+			string itemAttachmentsXML = null ;
+			string itemUrlPrefix = null ;
 
 			// Get our source information
 			using( ZenteVex.SVCore.SiteWebPair sw = ZenteVex.SVCore.SVCoreUtility.GetSiteWebPair( hostName + relativeURL ) )
@@ -98,9 +100,10 @@ namespace ZenteVex.Plugin
 				SPSite site = sw.Site ;
 				SPWeb web = sw.Web ;
 				SPList list = web.Lists[ listName ] ;
-				// The item is kept after its web is disposed, and its attachment URL prefix is
-				// read later.
+				// The item's attachment data and URL prefix are read while its web is open.
 				item = list.GetItemById( itemId ) ;
+				itemAttachmentsXML = ZenteVex.SVCore.SVCoreUtility.GetValidatedAttachmentXML( item ) ;
+				itemUrlPrefix = item.Attachments.UrlPrefix ;
 			}
 
 			// Process the parms
@@ -230,7 +233,7 @@ namespace ZenteVex.Plugin
 					{
 						if ( ( bindingId != null ) && ( bindingId.Length > 0 ) )
 						{
-							string attachmentsXML = ZenteVex.SVCore.SVCoreUtility.GetValidatedAttachmentXML( item ) ;
+							string attachmentsXML = itemAttachmentsXML ;
 							
 							XmlDocument xmlDoc = new XmlDocument();
 							xmlDoc.LoadXml( attachmentsXML ) ;
@@ -249,7 +252,7 @@ namespace ZenteVex.Plugin
 									if( node != null )
 									{
 										string attachmentUrl = null;
-										attachmentUrl = item.Attachments.UrlPrefix;
+										attachmentUrl = itemUrlPrefix;
 										oldValue += attachmentUrl + node.Attributes[ "Name" ].Value ;
 										// The replace runs over the whole accumulated string each
 										// time, so spaces in every URL become %20.
