@@ -193,6 +193,7 @@ namespace ZenteVex.Plugin
                     if (!String.IsNullOrEmpty(list_name))
                     {
                         SPWeb sourceWeb = null;
+                        SiteWebPair tmp_web = null;
 
                         if (site_url == null)
                         {
@@ -202,18 +203,24 @@ namespace ZenteVex.Plugin
                         {
                             // Only the Lists collection is read from this web before the pair is
                             // disposed, and only its root folder name is kept.
-                            using (SiteWebPair tmp_web = SVCoreUtility.GetSiteWebPair(site_url))
-                            {
-                                sourceWeb = tmp_web.Web;
-                            }
+                            tmp_web = SVCoreUtility.GetSiteWebPair(site_url);
+                            sourceWeb = tmp_web.Web;
                         }
 
-                        SPList dest_list = sourceWeb.Lists[list_name];
+                        try
+                        {
+                            SPList dest_list = sourceWeb.Lists[list_name];
 
-                        // The list title is swapped for the root folder name, the URL segment,
-                        // because GetFolder below needs a path. strDestinationListName keeps the
-                        // title for the later Lists lookup.
-                        list_name = dest_list.RootFolder.Name;
+                            // The list title is swapped for the root folder name, the URL segment,
+                            // because GetFolder below needs a path. strDestinationListName keeps the
+                            // title for the later Lists lookup.
+                            list_name = dest_list.RootFolder.Name;
+                        }
+                        finally
+                        {
+                            if (tmp_web != null)
+                                ((IDisposable)tmp_web).Dispose();
+                        }
                     }
 
                     // If no folder was specified and a destination list was, build dest folder from dest list name
