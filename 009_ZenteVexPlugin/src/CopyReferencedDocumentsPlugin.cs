@@ -163,13 +163,12 @@ namespace ZenteVex.Plugin
 
                         // If two shared documents lib exist in web, we may get an error when clicking on newly
                         // uploaded file as system is unable to validate security. File will have correct
-                        // security, but for some reason is not able to cross-reference the lib. We set SSC here 
-                        // to reset it after, so we don't leave that exploit behind us. This impact happen only
+                        // security, but for some reason is not able to cross-reference the lib. We allow unsafe
+                        // updates on the destination web only and reset it after. This impact happen only
                         // when debugging with logmanager
                         lock (securityChangeLock)
                         {
-                            vsc.Properties["securityvalidation-enabled"] = bool.FalseString;
-                            vsc.Properties.Update();
+                            outerWeb.AllowUnsafeUpdates = true;
 
                             try
                             {
@@ -200,8 +199,7 @@ namespace ZenteVex.Plugin
                             }
                             finally
                             {
-                                vsc.Properties["securityvalidation-enabled"] = bool.TrueString;
-                                vsc.Properties.Update();
+                                outerWeb.AllowUnsafeUpdates = false;
                             }
                         }
                     }
