@@ -289,6 +289,19 @@ namespace ZenteVex.Plugin
         private static SVLogger trace_logger = SVLogManager.GetLogger("Trace." + MethodBase.GetCurrentMethod().DeclaringType.ToString());
         private static SVLogger timer_logger = SVLogManager.GetLogger("Timer." + MethodBase.GetCurrentMethod().DeclaringType.ToString());
 
+        // Returns the user names held in a user column value; values in ID-and-name form are
+        // read as user values, and other values are split on ';'.
+        private static string[] GetUserNames(SPWeb theSourceSPWeb, string theValueString)
+        {
+            if (!theValueString.Contains(";#"))
+                return theValueString.Split(';');
+            SPFieldUserValueCollection theValues = new SPFieldUserValueCollection(theSourceSPWeb, theValueString);
+            string[] theNames = new string[theValues.Count];
+            for (int i = 0; i < theValues.Count; i++)
+                theNames[i] = theValues[i].User != null ? theValues[i].User.LoginName : theValues[i].LookupValue;
+            return theNames;
+        }
+
         /// <summary>
         /// Copies every editable destination column from the source item by title. It does not call
         /// Update on the destination item; the caller does that.
@@ -337,10 +350,10 @@ namespace ZenteVex.Plugin
 
                                 SPFieldUserValueCollection theSPFieldUserValueCollection = new SPFieldUserValueCollection();
 
-                                // A multi-user value is split on ';', and each trimmed piece is
-                                // passed to EnsureUser. A piece that cannot be resolved throws,
+                                // A multi-user value is split into user names, and each trimmed
+                                // name is passed to EnsureUser. A name that cannot be resolved throws,
                                 // and the catch below then skips the whole column.
-                                foreach (String theUserFieldValueString in theValueString.Split(';'))
+                                foreach (String theUserFieldValueString in GetUserNames(theSourceListItem.Web, theValueString))
                                 {
                                     SPUser theSPUser = theDestinationListItem.Web.EnsureUser(theUserFieldValueString.Trim());
                                     theSPFieldUserValueCollection.Add(new SPFieldUserValue(theDestinationListItem.Web, theSPUser.ID, theSPUser.LoginName));
@@ -352,7 +365,7 @@ namespace ZenteVex.Plugin
                             {
                                 logger.Info("Destination is type User.");
 
-                                SPUser theSPUser = theDestinationListItem.Web.EnsureUser(theSourceListItem[theSPField.Title].ToString());
+                                SPUser theSPUser = theDestinationListItem.Web.EnsureUser(theValueString.Contains(";#") ? GetUserNames(theSourceListItem.Web, theValueString)[0] : theValueString);
                                 SPFieldUserValue theSPFieldUserValue = new SPFieldUserValue(theDestinationListItem.Web, theSPUser.ID, theSPUser.LoginName);
                                 theDestinationListItem[theSPField.Title] = theSPFieldUserValue;
                             }
