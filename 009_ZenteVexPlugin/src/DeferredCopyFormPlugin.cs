@@ -86,9 +86,10 @@ namespace ZenteVex.Plugin
                         i1 = valuesXml.IndexOf(">", i);
                         valuesXml = valuesXml.Substring(i1 + 1).Trim();
                         endValueXml = "</ArrayOfAnyType>";
-                        // Assumes the serialized text ends exactly with the closing root tag, with
-                        // no trailing whitespace, after the Trim above.
-                        valuesXml = valuesXml.Substring(0, valuesXml.Length - endValueXml.Length);
+                        // Removes the closing root tag when the serialized text ends with it after
+                        // the Trim above; an empty array has a self-closing root and leaves "".
+                        if (valuesXml.EndsWith(endValueXml))
+                            valuesXml = valuesXml.Substring(0, valuesXml.Length - endValueXml.Length);
                     }
                     logger.Info("Created the arrays of keys and values.");
 
