@@ -157,6 +157,22 @@ namespace ZenteVex.Plugin
 				this.name = user.Name;
 				this.email = user.Email;
 			}
+			else
+			{
+				using (SiteWebPair pair = SVCoreUtility.GetSiteWebPair(hostName + relativeURL))
+				{
+					SPWeb parentWeb = pair.Web;
+					SPFolder theSPFolder = parentWeb.GetFolder(theFolder);
+					this.folderUrl = theSPFolder.ParentWeb.Url + "/" + theSPFolder.Url;
+					SPUser user = parentWeb.CurrentUser;
+					if (user != null)
+					{
+						this.loginName = user.LoginName;
+						this.name = user.Name;
+						this.email = user.Email;
+					}
+				}
+			}
 			if (newThread)
 			{
 				ThreadPool.QueueUserWorkItem(InsertItems, this);
