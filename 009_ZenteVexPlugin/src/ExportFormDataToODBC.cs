@@ -232,12 +232,14 @@ namespace ZenteVex.Plugin
 
         /// <summary>
         /// Maps the column's .NET type name to a parsed value. Parsing uses the current culture and
-        /// throws on bad text. A type name not listed here, for example "Byte" or "Single", yields
-        /// null. The "float" case never matches DataType.Name, which would be "Single".
+        /// throws on bad text. Empty text for a non-string type yields DBNull. A type name not
+        /// listed here, for example "Byte", yields null.
         /// </summary>
         private object convertValue(string valueStr, string toDataType)
         {
             object value = null;
+            if (toDataType != "String" && String.IsNullOrEmpty(valueStr))
+                return DBNull.Value;
             switch (toDataType)
             {
                 case "Int32":
@@ -260,7 +262,7 @@ namespace ZenteVex.Plugin
                     value = DateTime.Parse(valueStr);
                     break;
 
-                case "float":
+                case "Single":
                     value = float.Parse(valueStr);
                     break;
 
