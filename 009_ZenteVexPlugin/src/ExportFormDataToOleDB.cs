@@ -355,7 +355,7 @@ namespace ZenteVex.Plugin
 				case "DateTime":
 					retVal = DateTime.Parse(valueStr);
 					break;
-				case "float":
+				case "Single":
 					retVal = float.Parse(valueStr);
 					break;
 				case "String":
