@@ -142,9 +142,9 @@ namespace ZenteVex.Plugin
 
 				logger.Info("Got the SPField data type.");
 
-				// Only String and Note fields take joined values; for other types only the first
+				// Only Text and Note fields take joined values; for other types only the first
 				// node is used, so the conversion below gets a single value.
-				if (fieldType != "String" && fieldType != "Note")
+				if (fieldType != "Text" && fieldType != "Note")
 				{
 					bConcat = false;
 				}
