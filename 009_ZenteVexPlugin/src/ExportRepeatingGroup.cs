@@ -403,18 +403,19 @@ namespace ZenteVex.Plugin
                                         {
                                             string index = attachmentNode.Attributes["Index"].Value.ToString();
                                             string attachmentName = attachmentNode.Attributes["Name"].Value.ToString();
-                                            // An EndsWith match also accepts longer numbers with
-                                            // the same ending, such as "_13" when the row number
-                                            // is 3.
-                                            if (!index.EndsWith("_" + index1.ToString()))
+                                            // The whole part after the last underscore must equal
+                                            // the row number, so "_13" does not match row 3.
+                                            if (index.LastIndexOf('_') < 0 || index.Substring(index.LastIndexOf('_') + 1) != index1.ToString())
                                                 continue;
 
                                             logger.Info("About to copy a file.");
                                             if (logger.IsDebugEnabled)
                                                 logger.Debug("Copy file name='{0}' binding='{1}' index='{2}'.", attachmentName, columnBinding, index);
                                             // Files are read from the source item's attachment
-                                            // folder and added to the target item. Adding a name
-                                            // that already exists on an updated item fails.
+                                            // folder and added to the target item. A name that
+                                            // already exists on the target item is skipped.
+                                            if (newItem.Attachments.Cast<string>().Contains(attachmentName, StringComparer.OrdinalIgnoreCase))
+                                                continue;
                                             SPFile file = web.GetFile(item.Attachments.UrlPrefix + attachmentName);
                                             byte[] filebinary = file.OpenBinary();
                                             newItem.Attachments.Add(attachmentName, filebinary);
