@@ -175,7 +175,7 @@ namespace ZenteVex.Plugin
                                         // A null entry is written as an xsi:nil element, so the
                                         // ArrayOfString positions still match the source swimlane
                                         // positions.
-                                        theWriter.WriteElementString("xsi:nil", "true");
+                                        theWriter.WriteAttributeString("xsi", "nil", "http://www.w3.org/2001/XMLSchema-instance", "true");
                                     }
 
                                     theWriter.WriteEndElement();
@@ -639,7 +639,17 @@ namespace ZenteVex.Plugin
             // before the entry exists. Any exception on that thread is not seen by the workflow.
             if (newThread)
             {
-                System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(LaunchFormPlugin.InsertListItems), this);
+                System.Threading.ThreadPool.QueueUserWorkItem(delegate(Object theState)
+                {
+                    try
+                    {
+                        LaunchFormPlugin.InsertListItems(theState);
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Error("Exception thrown: {0}", e.ToString());
+                    }
+                }, this);
             }
             else
             {
