@@ -147,6 +147,9 @@ namespace ZenteVex.Plugin
 			string theMethod = (string)parameterMap["method"];
 			this.wsdl = theWsdl;
 			this.method = theMethod;
+			this.userName = (string)parameterMap["username"];
+			this.password = (string)parameterMap["password"];
+			this.domain = (string)parameterMap["domain"];
 			
 			XmlDocument theXmlDocument = this.GetXmlDocument();
 			// Map currency type to rate (currency conversion rate)
