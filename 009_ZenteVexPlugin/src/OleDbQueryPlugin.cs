@@ -101,7 +101,7 @@ namespace ZenteVex.Plugin
 			}
 
 			//added the split for semicolon for store procedure
-			string[] iSqlStatmentArray= theQuery.Split(';');
+			string[] iSqlStatmentArray= SplitStatements(theQuery);
 
 			// declare the execution variables
 			OleDbConnection theConnection = new OleDbConnection(theConnectionString);
@@ -141,6 +141,7 @@ namespace ZenteVex.Plugin
 					{
 						
 						/* Add the parameters */
+						theCommand.Parameters.Clear();
 						for(i=0; i<theParamName.Length; i++) 
 						{
 							theCommand.Parameters.Add(theParamName[i], PluginUtil.ConvertObject(theParamValue[i], theParamType[i]));
@@ -162,9 +163,8 @@ namespace ZenteVex.Plugin
 				{
 					for(j=0; j<iSqlStatmentArray.Length; j++)
 					{
-						//do the eSQL Escape stuff for the single quotes and
 						//remove any white space
-						string iSqlStatement = iSqlStatmentArray[j].Replace("'", "''");
+						string iSqlStatement = iSqlStatmentArray[j];
 						iSqlStatement = iSqlStatement.Trim();
 						if(iSqlStatement.Length>0)
 						{
@@ -192,6 +192,25 @@ namespace ZenteVex.Plugin
 			}
 			trace_logger.Exiting();
 			return true;
+		}
+
+		private static string[] SplitStatements(string query)
+		{
+			ArrayList statements = new ArrayList();
+			bool inQuote = false;
+			int start = 0;
+			for(int k=0; k<query.Length; k++)
+			{
+				if(query[k]=='\'')
+					inQuote = !inQuote;
+				else if(query[k]==';' && !inQuote)
+				{
+					statements.Add(query.Substring(start, k-start));
+					start = k+1;
+				}
+			}
+			statements.Add(query.Substring(start));
+			return (string[])statements.ToArray(typeof(string));
 		}
 	}
 }
