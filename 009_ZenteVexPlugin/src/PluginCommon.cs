@@ -618,7 +618,7 @@ namespace ZenteVex.Plugin
 				if (logger.IsDebugEnabled)
 					logger.Debug("Arguments after pseudo-variable replacement: {0}", new object[]{resultArgs});
 
-				useAtSign = false;
+				useAtSign = theUseAtSign;
 				// Process standard SharePoint environment pseudo-variables
 				if (HttpContext.Current != null)
 				{
@@ -631,18 +631,18 @@ namespace ZenteVex.Plugin
 						if (useAtSign)
 						{
 							resultArgs = resultArgs.Replace ("@[$CurrentUser.LoginName]",
-								user.LoginName);
+								EscapeSql (user.LoginName));
 							resultArgs = resultArgs.Replace ("@[$CurrentUser.Email]",
-								user.Email);
+								EscapeSql (user.Email));
 							resultArgs = resultArgs.Replace ("@[$CurrentUser.Name]",
-								user.Name);
+								EscapeSql (user.Name));
 							if (user.LoginName != null && user.LoginName.Length > 0
 							  && user.LoginName.IndexOf ("\\") != -1 )
 							{
 								resultArgs = resultArgs.Replace ("@[$CurrentUser.UserName]",
-									user.LoginName.Substring (user.LoginName.IndexOf ("\\")+1));
+									EscapeSql (user.LoginName.Substring (user.LoginName.IndexOf ("\\")+1)));
 								resultArgs = resultArgs.Replace ("@[$CurrentUser.UserDomain]",
-									user.LoginName.Substring (0, user.LoginName.IndexOf ("\\")));
+									EscapeSql (user.LoginName.Substring (0, user.LoginName.IndexOf ("\\"))));
 							}
 						}
 	
@@ -656,9 +656,9 @@ namespace ZenteVex.Plugin
 						  && user.LoginName.IndexOf ("\\") != -1 )
 						{
 							resultArgs = resultArgs.Replace ("[$CurrentUser.UserName]",
-								user.LoginName.Substring (user.LoginName.IndexOf ("\\")+1));
+								EscapeSql (user.LoginName.Substring (user.LoginName.IndexOf ("\\")+1)));
 							resultArgs = resultArgs.Replace ("[$CurrentUser.UserDomain]",
-								user.LoginName.Substring (0, user.LoginName.IndexOf ("\\")));
+								EscapeSql (user.LoginName.Substring (0, user.LoginName.IndexOf ("\\"))));
 						}
 					}
 	
