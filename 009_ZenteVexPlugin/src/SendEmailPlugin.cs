@@ -123,7 +123,7 @@ namespace ZenteVex.Plugin
 			{
 				// "arguments" lists field names, comma-separated, optionally in brackets; each
 				// becomes one positional query parameter in the same order.
-				string[] splitArguments = theArguments.Split(new char[] { ',' });
+				string[] splitArguments = (theArguments != null) ? theArguments.Split(new char[] { ',' }) : new string[0];
 				logger.Info("About to impersonate.");
 				SVCoreUtility.RunWithElevatedPrivileges(
 					delegate()
@@ -220,6 +220,13 @@ namespace ZenteVex.Plugin
 							{
 								logger.Error("Exception thrown: {0}", e2.ToString());
 								throw e2;
+							}
+							finally
+							{
+								if (dataSourceReader != null)
+									dataSourceReader.Close();
+								if (dataSourceConnection != null)
+									dataSourceConnection.Close();
 							}
 						}
 					}
