@@ -124,12 +124,17 @@ namespace ZenteVex.Plugin
 				if(logger.IsDebugEnabled) { logger.Debug("About to instantiate the site: {0}", hostName + relativeURL); }
 				// This pair is disposed when the block ends, so only the source list and item are
 				// kept from it; site and web are overwritten by the target pair below.
+				string sourceForm = null;
 				using (SiteWebPair siteWebPair = SVCoreUtility.GetSiteWebPair(hostName + relativeURL))
 				{
 					site = siteWebPair.Site;
 					web = siteWebPair.Web;
 					sourceList = web.Lists[listName];
 					sourceItem = sourceList.GetItemById(itemId);
+					if (SVCoreUtility.IsFormExList(sourceList))
+					{
+						sourceForm = (string)sourceItem["FormXml"];
+					}
 				}
 
 				if(logger.IsDebugEnabled) { logger.Debug("About to instantiate the site: {0}", theUrl); }
@@ -328,9 +333,13 @@ namespace ZenteVex.Plugin
 								theColumnValue = Regex.Replace(theValue, pattern, new MatchEvaluator(this.ReplaceRegExpExtractFunction));
 								newFieldHash.Add(theTarget, theColumnValue);
 							}
+							else
+							{
+								newFieldHash.Add(theTarget, theColumnValue);
+							}
 						}
-						else if( theValue.Substring(0,1) == "\"" && theValue.Substring(theValue.Length - 1, 1) == "\"" ||
-								 theValue.Substring(0,1) == "\'" && theValue.Substring(theValue.Length - 1, 1) == "\'")
+						else if( theValue.Length > 1 && (theValue.Substring(0,1) == "\"" && theValue.Substring(theValue.Length - 1, 1) == "\"" ||
+								 theValue.Substring(0,1) == "\'" && theValue.Substring(theValue.Length - 1, 1) == "\'"))
 						{
 							// Get first and last characters. If they both quotes, then strip them.
 							theValue = theValue.Substring(1, theValue.Length - 1);
@@ -342,12 +351,7 @@ namespace ZenteVex.Plugin
 						{
                             // Form XML is read only for form lists, so plain values can still use
                             // "[$" substitutions from the form.
-                            string strForm = null;
-                            if (SVCoreUtility.IsFormExList(sourceList))
-                            {
-                                SPListItem formItem = sourceList.GetItemById(itemId);
-                                strForm = (string)formItem["FormXml"];
-                            }
+                            string strForm = sourceForm;
                             theColumnValue = ProcessArgumentSubstitutions(theColumnValue, strForm);
 
 							if( isExpression )
