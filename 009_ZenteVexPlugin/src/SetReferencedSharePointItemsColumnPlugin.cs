@@ -106,7 +106,7 @@ namespace ZenteVex.Plugin
                     {
                         bool foundSite = false;
                         // Get the site id data
-                        if (sites != null && !string.IsNullOrEmpty(sites[i].InnerText))
+                        if (sites != null && i < sites.Count && !string.IsNullOrEmpty(sites[i].InnerText))
                         {
                             siteGuidList.Add(sites[i].InnerText);
                             foundSite = true;
@@ -119,7 +119,7 @@ namespace ZenteVex.Plugin
 
                         // Get the web id data
                         bool foundWeb = false;
-                        if (webs != null && !string.IsNullOrEmpty(webs[i].InnerText))
+                        if (webs != null && i < webs.Count && !string.IsNullOrEmpty(webs[i].InnerText))
                         {
                             webGuidList.Add(webs[i].InnerText);
                             foundWeb = true;
