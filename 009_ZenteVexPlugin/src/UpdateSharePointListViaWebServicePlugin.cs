@@ -9,6 +9,7 @@ using System.Globalization;
 using System.Resources;
 using System.Reflection;
 using System.Net;
+using System.Security;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -322,7 +323,7 @@ namespace ZenteVex.Plugin
                                     foreach (string parameter in parms)
                                     {
                                         par = parameter.Replace("@", "");
-                                        tCAML = tCAML.Replace(par, theSourceListItem[par.Replace("[", "").Replace("]", "")].ToString());
+                                        tCAML = tCAML.Replace(par, SecurityElement.Escape(theSourceListItem[par.Replace("[", "").Replace("]", "")].ToString()));
                                     }
                                     if (tCAML == null)
                                     {
@@ -406,10 +407,10 @@ namespace ZenteVex.Plugin
                             resultsNode = theListWebService.UpdateListItems(listName, newBatchXml);
                             if (logger.IsDebugEnabled)
                                 logger.Debug("Return XML: {0}", PluginUtil.GetString(resultsNode));
-                            nodeList = resultsNode.SelectNodes("//ErrorCode");
+                            nodeList = resultsNode.SelectNodes("//wss:ErrorCode", NameSpaceMgr);
                             foreach (XmlNode element in nodeList)
                             {
-                                result = int.Parse(element.InnerText, NumberStyles.AllowHexSpecifier);
+                                result = Convert.ToInt32(element.InnerText.Trim(), 16);
                                 if (result != 0)
                                 {
                                     throw new Exception(rm.GetString("Plugin.UpdateSharePointListPlugin.BatchUpdateFailed"));
@@ -492,7 +493,7 @@ namespace ZenteVex.Plugin
             trace_logger.Entering();
 
             XmlNode ListCollectionNode = lists.GetListCollection();
-            XmlElement ListNode = (XmlElement)ListCollectionNode.SelectSingleNode(string.Format("wss:List[@Title='{0}']", theFilter), NameSpaceMgr);
+            XmlElement ListNode = (XmlElement)ListCollectionNode.SelectSingleNode(string.Format("wss:List[@Title={0}]", XPathLiteral(theFilter)), NameSpaceMgr);
             if (ListNode == null)
             {
                 throw new Exception(string.Format(rm.GetString("Plugin.UpdateSharePointListPlugin.ListNotFound"), theFilter, site));
@@ -502,6 +503,13 @@ namespace ZenteVex.Plugin
             trace_logger.Exiting();
 
             return theList;
+        }
+
+        private static string XPathLiteral(string value)
+        {
+            if (value.IndexOf('\'') < 0) return "'" + value + "'";
+            if (value.IndexOf('"') < 0) return "\"" + value + "\"";
+            return "concat('" + value.Replace("'", "',\"'\",'") + "')";
         }
 
         private int[] getListItemIDs(SharePointLists.Lists theList, string lName, XmlNode ListInfoNode, string theCAML, StringBuilder fieldRefs, string theWebId)
