@@ -31,7 +31,14 @@ namespace ZenteVex.Plugin
         {
             WebServicePlugin theThis = (WebServicePlugin)o;
 
-            theThis.InvokeWebServiceCall( theThis.wsdl, theThis.method, theThis.inputType, theThis.inputFields, theThis.argumentArray, theThis.username, theThis.password, theThis.domain, theThis.tempDirectory );
+            try
+            {
+                theThis.InvokeWebServiceCall( theThis.wsdl, theThis.method, theThis.inputType, theThis.inputFields, theThis.argumentArray, theThis.username, theThis.password, theThis.domain, theThis.tempDirectory );
+            }
+            catch (Exception e)
+            {
+                logger.Error( "Background Web service invocation failed: {0}", e );
+            }
         }
 
         private object InvokeWebServiceCall( string theWsdl, string theMethod, string theInputType, string[] theInputFields, string[] theArguments, string theUsername, string thePassword, string theDomain, string theTempDirectory )
