@@ -510,10 +510,10 @@ namespace ZenteVex.Service
                 SqlCommand pobjCommand = new SqlCommand(pdbstrQuery, pobjSQLConnection);
                 int rows = pobjCommand.ExecuteNonQuery();
                 pobjPurgeActionOutput.NumberOfEntriesPurged += rows;
-                // Completion is judged against the count taken before the purge; rows that gain
-                // this status later can push the purged count past that total, and the loop then
-                // stops anyway.
-                if (pobjPurgeActionOutput.NumberOfEntriesPurged >= pobjPurgeActionOutput.TotalNumberOfEntriesToBePurged)
+                // Completion is judged against the count taken before the purge, or reached when a
+                // chunk deletes nothing; rows that gain this status later can push the purged count
+                // past that total, and the loop then stops anyway.
+                if (rows == 0 || pobjPurgeActionOutput.NumberOfEntriesPurged >= pobjPurgeActionOutput.TotalNumberOfEntriesToBePurged)
                 {
                     logger.Info("Purge Completed Successfully");
                     pobjPurgeActionOutput.PurgeCompleted = true;
