@@ -59,11 +59,12 @@ namespace ZenteVex.Service
 		/// </summary>
 		public void RollbackTransaction()
 		{	// RollbackTransaction
-			// The transaction is not cleared afterwards, so calling BeginTransaction again does
-			// not start a new one.
+			// The transaction is cleared afterwards, so calling BeginTransaction again starts a
+			// new one.
 			if (transaction != null)
 			{
 				transaction.Rollback();
+				transaction = null;
 			}
 		}	// RollbackTransaction
 
@@ -75,6 +76,7 @@ namespace ZenteVex.Service
 			if (transaction != null)
 			{
 				transaction.Commit();
+				transaction = null;
 			}
 		}	// CommitTransaction
 
