@@ -86,9 +86,9 @@ namespace ZenteVex.Service
                 fSite = fNode.InnerText;
             }
 
-            // A missing StartDate element is stored as DateTime.MinValue. DateTime.Parse follows
+            // A missing StartDate element is stored as the earliest SQL datetime value. DateTime.Parse follows
             // the current culture and throws on text it cannot read, which aborts the insert.
-            DateTime fStartDate = DateTime.MinValue;
+            DateTime fStartDate = System.Data.SqlTypes.SqlDateTime.MinValue.Value;
             fNode = fXmlDocument.SelectSingleNode("/PhaseGateCreateExecutor/StartDate");
             if (fNode != null)
             {
