@@ -629,14 +629,14 @@ namespace ZenteVex.Admin.Operation
                         logger.Info("BRANCH: End date was NOT greater than last date.  Some versions might be archived.");
                         logger.Info("About to find versions to archive.");
                         // Relies on SharePoint returning versions oldest first: the scan stops at
-                        // the first version created after the end date. lastVersion keeps the id
-                        // of the last version created before it.
+                        // the first version created after the end date. lastVersion keeps one more
+                        // than the id of the last version created before it.
                         for (int i = 0; i < file.Versions.Count;
                             i++)
                         {
                             if (file.Versions[i].Created <= this._endDate)
                             {
-                                lastVersion = file.Versions[i].ID;
+                                lastVersion = file.Versions[i].ID + 1;
                             }
                             else
                             {
@@ -768,6 +768,7 @@ namespace ZenteVex.Admin.Operation
                             destItem,
                             blnRequireCheckOut);
                         logger.Info("Set the field values from the version properties.");
+                        bool blnHistoryFailed = false;
                         if (this._workflowColumn != null && this._workflowColumn.Length > 0)
                         {
                             logger.Info("BRANCH: Workflow column is non-null.");
@@ -826,6 +827,7 @@ namespace ZenteVex.Admin.Operation
                             catch (Exception ex)
                             {
                                 logger.Warn("Exception thrown (continuing): {0}", ex.ToString());
+                                blnHistoryFailed = true;
                             }
 
                             logger.Info("About to delete unneeded versions on the destination.");
@@ -869,12 +871,12 @@ namespace ZenteVex.Admin.Operation
                         }
                         binaryFile = null;
                         destFile = null;
-                        if (!this.blnIsValidNonTalberenLibrary)
+                        if (!this.blnIsValidNonTalberenLibrary && !blnHistoryFailed)
                         {
                             successVersions.Add(version.ID.ToString());
                         }
                         // Check to see if the process is complete.
-                        if (theIsProcessCompleted)
+                        if (theIsProcessCompleted && !blnHistoryFailed)
                         {
                             logger.Info("BRANCH: Process is complete.");
                             logger.Info("About to add workflow deleter.");
@@ -978,9 +980,11 @@ namespace ZenteVex.Admin.Operation
                 }
 
                 logger.Info("About to append the history.");
-                // Written even when no workflow column was configured; with a null or empty column
-                // name this indexer throws and the exception propagates to the caller.
-                destFile.Item[this._workflowColumn] = masterHistory;
+                // Written only when a workflow column was configured.
+                if (this._workflowColumn != null && this._workflowColumn.Length > 0)
+                {
+                    destFile.Item[this._workflowColumn] = masterHistory;
+                }
 
                 logger.Info("About to update the item.");
                 destFile.Item.Update();
@@ -1114,9 +1118,8 @@ namespace ZenteVex.Admin.Operation
                     context.beginTransaction();
                     string container = context.getContainer();
 
-                    // The reference id here is built from the item's ToString rather than through
-                    // GetReferenceId, so it matches only where those produce the same text.
-                    string refId = theItem.ParentList.ID.ToString() + ";" + theItem.ToString();
+                    // The reference id is built through GetReferenceId, as elsewhere in this class.
+                    string refId = ZenteVex.SharePoint.Impl.SVUtility.GetReferenceId(theItem);
 
                     System.Data.DataTable dt =
                         WFProcessHelper.queryByReferenceId(context, refId, false);
