@@ -205,11 +205,7 @@ namespace ZenteVex.Admin.Operation
                         logger.Info("History archive file must be generated.");
                         // A console run writes the history file next to the executable; inside a
                         // web request the application root is used instead.
-                        string directory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-                        if (HttpContext.Current != null)
-                        {
-                            directory = HttpRuntime.AppDomainAppPath;
-                        }
+                        string directory = HttpContext.Current != null ? HttpRuntime.AppDomainAppPath : Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
 
                         strArchiveHistoryPath =
                             ArchiveOperationHelper.CreateArchiveHistoryFile(
@@ -323,9 +319,9 @@ namespace ZenteVex.Admin.Operation
 
                             }
 
-                            // Only completed items are queued; deletion is deferred until after
+                            // Only completed items with a written file are queued; deletion is deferred until after
                             // the loop so the collection being enumerated is not changed.
-                            if (blnIsProcessCompleted)
+                            if (blnIsProcessCompleted && (null != tempMHTFile) && (tempMHTFile.Length > 0))
                             {
                                 logger.Info("Adding item deleter.");
                                 itemsToDelete.Add(new ItemDeleterFormExImpl(sourceItem));
@@ -453,9 +449,9 @@ namespace ZenteVex.Admin.Operation
                     if (blnIsArchived)
                     {
                         logger.Info("Archiving done.");
-                        SPListItem theListItem = theSource.GetItemByUniqueId(strItemID);
                         try
                         {
+                            SPListItem theListItem = theSource.GetItemByUniqueId(strItemID);
                             Console.WriteLine(rm.GetString("svadm.Archive.ItemProcessingMessage") + theListItem.Title);
                             // Workflow data is removed before the item, because its reference id
                             // is read from the item.
