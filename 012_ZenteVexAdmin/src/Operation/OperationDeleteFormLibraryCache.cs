@@ -178,12 +178,12 @@ namespace ZenteVex.Admin.Operation
             logger.Debug("Username - {0}", theUserName);
 
             this.configurationContext = theConfigurationContext;            
-            // This constructor takes GUIDs for site collection, web and list. The raw web argument
-            // still goes into webURL, so SITE scope can use it as a URL when both GUIDs fail to
-            // parse.
+            // This constructor takes GUIDs for site collection, web and list. A raw web argument
+            // that is not a GUID goes into webURL; otherwise the site argument does, so the URL
+            // lookups can use it when the GUIDs fail to parse.
             this.userName = string.IsNullOrEmpty(theUserName) ? SELECT_ALL : theUserName;
             this.listName = !string.IsNullOrEmpty(theListGUID) ? theListGUID : SELECT_ALL;
-            this.webURL = theWebGUID;
+            this.webURL = (!string.IsNullOrEmpty(theWebGUID) && ReturnValidGUID(theWebGUID) == Guid.Empty) ? theWebGUID : theSiteURLOrGUID;
             
             this.theWebGUID = ReturnValidGUID(theWebGUID);
             this.theSiteGUID = ReturnValidGUID(theSiteURLOrGUID);
@@ -575,6 +575,9 @@ namespace ZenteVex.Admin.Operation
                 case SITE_SCOPE:
                     {
                         logger.Debug("Scope - Site(Web)");
+                        SiteWebPair siteScopePair = null;
+                        try
+                        {
                         // The URL lookup runs only when neither GUID was supplied. It fills in
                         // both the site and the web objects.
                         if (theWebGUID == Guid.Empty && theSiteGUID == Guid.Empty)
@@ -601,7 +604,7 @@ namespace ZenteVex.Admin.Operation
                             }
                             finally
                             {
-                                if (curSiteWebPair != null) curSiteWebPair.Dispose();
+                                siteScopePair = curSiteWebPair;
                             }
                         }
 
@@ -621,7 +624,7 @@ namespace ZenteVex.Admin.Operation
                             }
                             finally
                             {
-                                if (curSiteWebPair != null) curSiteWebPair.Dispose();
+                                siteScopePair = curSiteWebPair;
                             }                            
                         }
 
@@ -700,6 +703,11 @@ namespace ZenteVex.Admin.Operation
                                     logger.Debug("List IDs is null");
                                 }
                             }
+                        }
+                        }
+                        finally
+                        {
+                            if (siteScopePair != null) siteScopePair.Dispose();
                         }
                     }
                     break;
