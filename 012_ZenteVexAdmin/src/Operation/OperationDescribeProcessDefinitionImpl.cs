@@ -62,7 +62,7 @@ namespace ZenteVex.Admin.Operation
                 cmd.Parameters.AddWithValue("@procDefId", this.processDefinitionId);
 
                 // Columns are read by name, so table column order does not matter; a NULL in
-                // RoleID, UserID or Name throws.
+                // Name throws.
                 SqlDataReader reader = cmd.ExecuteReader();
 
                 while (reader.Read())
@@ -73,9 +73,9 @@ namespace ZenteVex.Admin.Operation
                     // Type is stored as a 16-bit integer and widened to int.
                     int type = reader.GetInt16(index);
                     index = reader.GetOrdinal("RoleID");
-                    string roleId = reader.GetString(index);
+                    string roleId = reader.IsDBNull(index) ? null : reader.GetString(index);
                     index = reader.GetOrdinal("UserID");
-                    string userId = reader.GetString(index);
+                    string userId = reader.IsDBNull(index) ? null : reader.GetString(index);
                     this.WriteXml(configXWriter, name, type, roleId, userId);
                 }
 
