@@ -4,6 +4,7 @@ namespace ZenteVex.Admin.Operation {
 	using System.Xml;
 	using System.Data;
 	using System.Data.SqlClient;
+	using System.Globalization;
 
 	using Microsoft.SharePoint;
 
@@ -141,9 +142,9 @@ namespace ZenteVex.Admin.Operation {
 				if (node.Name.ToLower() != "timestamp") {
 					String parameterName = "@p" + parameterIndex;
 					parameterIndex++;
-					// Any text that parses as a date is sent as a DateTime, so a string column
-					// holding date-like text is converted too.
-					if (DateTime.TryParse(node.InnerText, out d)) {
+					// Only text in the XML round-trip date form is sent as a DateTime; other
+					// values are sent as text.
+					if (DateTime.TryParseExact(node.InnerText, "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out d)) {
 						command.Parameters.AddWithValue(parameterName, d);
 					}
 					else {
