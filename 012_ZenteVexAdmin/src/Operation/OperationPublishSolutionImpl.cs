@@ -85,7 +85,7 @@ namespace ZenteVex.Admin.Operation
 
         /// <summary>
         /// Publishes a .wssln Forms solution through the web service, or a .wsslnc solution through
-        /// a deployer loaded by reflection; any other extension throws. Errors are printed, and the
+        /// a deployer loaded by reflection; any other extension throws. Errors are printed and rethrown, and the
         /// temp folder is always removed.
         /// </summary>
         public void Execute()
@@ -126,8 +126,8 @@ namespace ZenteVex.Admin.Operation
                             Object theCentralHelperInstance = null;
 
                             #region Pass One Code - Checks Central Permission and CentralHelper DLL
-                            // Errors in this block are printed and swallowed, so Execute returns
-                            // normally even if permission checks or publishing fail.
+                            // Errors in this block are printed and rethrown, so Execute fails
+                            // when permission checks or publishing fail.
                             try
                             {
                                 List<string> updateScriptErrors = new List<string>();
@@ -261,6 +261,7 @@ namespace ZenteVex.Admin.Operation
                                     catch (Exception ex)
                                     {
                                         Console.WriteLine(ex.ToString());
+                                        throw;
                                     }
                                     #endregion
                                 }
@@ -275,6 +276,7 @@ namespace ZenteVex.Admin.Operation
                             catch (Exception ex)
                             {
                                 Console.WriteLine(ex.ToString());
+                                throw;
                             }
                             #endregion
                         }
@@ -326,6 +328,7 @@ namespace ZenteVex.Admin.Operation
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                throw;
             }
             finally
             {
