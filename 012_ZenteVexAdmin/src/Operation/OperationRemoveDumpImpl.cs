@@ -96,7 +96,7 @@ namespace ZenteVex.Admin.Operation
             Process makecab = new Process();
             // Resolved through the PATH. WaitForExit blocks until the cabinet is written; the exit
             // code is not checked.
-            makecab.StartInfo = new ProcessStartInfo( "MAKECAB.EXE", "/F " + theDDFFile );
+            makecab.StartInfo = new ProcessStartInfo( "MAKECAB.EXE", "/F \"" + theDDFFile + "\"" );
             makecab.StartInfo.CreateNoWindow = false;
             makecab.StartInfo.UseShellExecute = false;
             makecab.Start();
