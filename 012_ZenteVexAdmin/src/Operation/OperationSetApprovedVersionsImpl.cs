@@ -108,6 +108,7 @@ namespace ZenteVex.Admin.Operation
             }
             catch ( Exception )
             {
+                throw;
             }
         }
 
