@@ -670,10 +670,9 @@ where SVProcessId = {0}
 
                         listItem["SVProcessStatus"] = rm.GetString((string)row["ProcessStatus"]);
                         listItem["SVWasForced"] = SVUtility.IsAffirmative((string)row["IsForced"]);
-                        // This cast fails on a database null note, unlike the database branch,
-                        // which maps null to an empty string. Such an exception leaves this loop
-                        // and ends the whole run.
-                        listItem["SVNote"] = SVUtility.SafeToString((string)row["Note"]);
+                        // A database null note is stored as an empty string, as in the database
+                        // branch.
+                        listItem["SVNote"] = SVUtility.SafeToString(row["Note"] == System.Convert.DBNull ? "" : (string)row["Note"]);
                         listItem["SVItemStatus"] = rm.GetString("svadm.OperationUpdateProcessStatusListImpl.ItemExists");
                         listItem["SVReferenceId"] = (string)row["ReferenceId"];
 
@@ -783,7 +782,14 @@ where SVProcessId = {0}
             {
                 foreach (SPWeb web in theWeb.Webs)
                 {
-                    InternalProcessSites(theContext, web);
+                    try
+                    {
+                        InternalProcessSites(theContext, web);
+                    }
+                    finally
+                    {
+                        web.Dispose();
+                    }
                 }
             }
         }
