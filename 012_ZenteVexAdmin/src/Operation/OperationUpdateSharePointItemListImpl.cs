@@ -353,9 +353,9 @@ namespace ZenteVex.Admin.Operation
             }
             finally
             {
-                // The connection is closed only when a config was given, since that is the only
-                // case where it was opened.
-                if (config != null)
+                // The connection is closed only when it was created, which needs a config that
+                // loaded and gave a connection string.
+                if (connection != null)
                 {
                     connection.Close();
                 }
