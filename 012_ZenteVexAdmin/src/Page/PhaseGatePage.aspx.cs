@@ -215,6 +215,18 @@ namespace ZenteVex.Admin.Page
             int swapSupportDisplay = supportDisplay1[theIndex1];
             supportDisplay1[theIndex1] = supportDisplay1[theIndex2];
             supportDisplay1[theIndex2] = swapSupportDisplay;
+            
+            String[][] supportFormMapKey1 = this.executor.SupportFormMapKeys[thePhaseIndex];
+
+            String[] swapSupportFormMapKey = supportFormMapKey1[theIndex1];
+            supportFormMapKey1[theIndex1] = supportFormMapKey1[theIndex2];
+            supportFormMapKey1[theIndex2] = swapSupportFormMapKey;
+            
+            String[][] supportFormMapValue1 = this.executor.SupportFormMapValues[thePhaseIndex];
+
+            String[] swapSupportFormMapValue = supportFormMapValue1[theIndex1];
+            supportFormMapValue1[theIndex1] = supportFormMapValue1[theIndex2];
+            supportFormMapValue1[theIndex2] = swapSupportFormMapValue;
         }
 
         private void RemoveSupport(int theIndex, int thePhaseIndex)
@@ -255,6 +267,16 @@ namespace ZenteVex.Admin.Page
             ids.AddRange(this.executor.SupportDisplays[thePhaseIndex]);
             ids.RemoveAt(theIndex);
             this.executor.SupportDisplays[thePhaseIndex] = (int[])ids.ToArray(typeof(int));
+
+            ids.Clear();
+            ids.AddRange(this.executor.SupportFormMapKeys[thePhaseIndex]);
+            ids.RemoveAt(theIndex);
+            this.executor.SupportFormMapKeys[thePhaseIndex] = (String[][])ids.ToArray(typeof(String[]));
+
+            ids.Clear();
+            ids.AddRange(this.executor.SupportFormMapValues[thePhaseIndex]);
+            ids.RemoveAt(theIndex);
+            this.executor.SupportFormMapValues[thePhaseIndex] = (String[][])ids.ToArray(typeof(String[]));
         }
 
         private void AddSupport(int theBeforeIndex, int thePhaseIndex)
