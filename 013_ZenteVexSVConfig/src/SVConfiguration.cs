@@ -299,9 +299,9 @@ namespace ZenteVex.SVConfig
                             // are cleared and its text is swapped, but it stays on the same
                             // connection and transaction.
                             sqlCm.Parameters.Clear();
-                            sqlCm.Parameters.Add("@SiteGUID", sGuid);
-                            sqlCm.Parameters.Add("@WebGUID", siteGuid);
-                            sqlCm.Parameters.Add("@ListGUID", lGuid);
+                            sqlCm.Parameters.Add("@SiteGUID", sGuid ?? "");
+                            sqlCm.Parameters.Add("@WebGUID", siteGuid ?? "");
+                            sqlCm.Parameters.Add("@ListGUID", lGuid ?? "");
                             sqlCm.Parameters.Add("@ParmName", keyattribute.Value.ToString());
                             sqlCm.Parameters.Add("@ParmValue", valueattribute.Value.ToString());
                             // Every saved row gets scope 0.
