@@ -640,7 +640,12 @@ namespace SVConfigurator
 
             // Requires a loaded _propXml that already holds the target section. The key is
             // appended without checking for an existing one of the same name.
-            XmlNode node = _propXml.SelectSingleNode("configuration/" + _selectedCat);
+            XmlNode node = _propXml == null ? null : _propXml.SelectSingleNode("configuration/" + _selectedCat);
+            if (node == null)
+            {
+                statusBar1.Text = "No configuration section to add the key to";
+                return;
+            }
             XmlElement configNode = _propXml.CreateElement("add");
             configNode.SetAttribute("key", keyBox.Text);
             configNode.SetAttribute("value", valueBox.Text);
@@ -707,11 +712,7 @@ namespace SVConfigurator
                     config = GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration(webAppId);    
                 }
 
-                // From here on, saves and loads use the configuration of the server just opened.
-                // The one from Main applies only until the first Load.
-                this.configuration = config;
-            
-				SVConfiguration configuration = new SVConfiguration(config);
+				SVConfiguration configuration = new SVConfiguration(this.configuration);
 
 				if (_isDirty)
 				{
@@ -722,6 +723,10 @@ namespace SVConfigurator
 					}
 				}
 				_isDirty = false;
+
+                // From here on, saves and loads use the configuration of the server just opened.
+                // The one from Main applies only until the first Load.
+                this.configuration = config;
             
 				/*  Reset Variables  */
 				_selectedKey = "";
@@ -817,6 +822,12 @@ namespace SVConfigurator
 
         private void configProp_SelectedGridItemChanged(object sender, SelectedGridItemChangedEventArgs e)
         {
+            if (e.NewSelection.PropertyDescriptor == null)
+            {
+                _selectedKey = "";
+                _selectedCat = "";
+                return;
+            }
             _selectedKey = e.NewSelection.Label;
             _selectedCat = e.NewSelection.PropertyDescriptor.Category;
 
