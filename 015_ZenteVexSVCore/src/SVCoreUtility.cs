@@ -2384,6 +2384,7 @@ namespace ZenteVex.SVCore {
                 while (true)
                 {
                     bool blnAttemptsAnalyzed = true;
+                    bool blnAnyAttemptsAnalyzed = false;
                     foreach (string strSomething in plstSomething)
                     {
                         string strTempField = strSomething;
@@ -2411,13 +2412,17 @@ namespace ZenteVex.SVCore {
                                 break;
                             }
                         }
+                        if (blnAttemptsAnalyzed)
+                        {
+                            blnAnyAttemptsAnalyzed = true;
+                        }
                         if (blnFieldFound)
                         {
                             strReturnval = strSomething;                            
                             break;
                         }
                     }
-                    if ((!string.IsNullOrEmpty(strReturnval)) || !blnAttemptsAnalyzed)
+                    if ((!string.IsNullOrEmpty(strReturnval)) || !blnAnyAttemptsAnalyzed)
                     {
                         break;
                     }
@@ -3205,6 +3210,7 @@ namespace ZenteVex.SVCore {
                             {
                                 logger.Info("Going to add IsOfflineHistoryReady field.");
                                 theSPList.Fields.Add("IsOfflineHistoryReady", SPFieldType.Boolean, false);
+                                theSPListItem = theSPList.GetItemById(pintItemID);
                             }
                             theSPListItem["IsOfflineHistoryReady"] = pblnStatus;
                             theSPListItem.SystemUpdate();
