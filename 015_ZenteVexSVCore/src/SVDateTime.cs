@@ -157,9 +157,9 @@ namespace ZenteVex.SVCore
 		private void LoadRegionalSettings()
 		{
 			trace_logger.Entering();
+			WindowsImpersonationContext imp = null;
 			try
 			{
-				WindowsImpersonationContext imp = null;
 				// Impersonate only when the captured identity differs from the current thread's
 				// identity.
 				if (_wi != null && _wi.Name.Equals(WindowsIdentity.GetCurrent().Name) == false)
@@ -189,15 +189,18 @@ namespace ZenteVex.SVCore
 					}					
 				}
 
-				// Undo runs only on the success path. Any exception is swallowed and the settings
-				// stay null.
+			}
+			catch
+			{
+				// Any exception is swallowed and the settings stay null.
+			}
+			finally
+			{
+				// Undo runs on every path.
 				if (imp != null)
 				{
 					imp.Undo();
 				}
-			}
-			catch
-			{
 			}
 			trace_logger.Exiting();
 		}
@@ -257,8 +260,8 @@ namespace ZenteVex.SVCore
 			if (UniversalTime.Equals(DateTime.MinValue) == false)
 			{				
 				logger.Info("BRANCH: Date is valid");
-				// Converts to the server's local time first, then adds the client offset on top of
-				// that.
+				// Converts to the server's local time first; when a client offset is available, the
+				// client time is derived from UTC instead.
 				result = UniversalTime.ToLocalTime();
 				if (UseUserRegionalSettings == true)
 				{
@@ -266,7 +269,7 @@ namespace ZenteVex.SVCore
 					TimeSpan ts = ClientOffset;
 					if (ts.Equals(TimeSpan.MinValue) == false)
 					{
-						result = result.Add(ts);
+						result = UniversalTime.Subtract(ts);
 						logger.Info("BRANCH: Added ClientOffset.");
 					}
 				}
