@@ -138,7 +138,7 @@ namespace ZenteVex.SVCore
 				if (caseInsensitive)
 				{
 					// The shift tables are built from the pattern as given, so case-insensitive
-					// matching still shifts by the case-sensitive tables.
+					// matching advances one position at a time instead of using them.
 					for (j = patternLength - 1; j >= 0 && Char.ToLower(m_pattern[j]) == Char.ToLower(theStringBuilder[j + i]); j--)
 					{
 					}
@@ -153,6 +153,11 @@ namespace ZenteVex.SVCore
 				{
 					result = i;
 					break;
+				}
+				if (caseInsensitive)
+				{
+					i++;
+					continue;
 				}
 				int bytesToAdvance = patternLength;
 				if (theStringBuilder[j + i] < m_badCharacterShift.Length)
