@@ -415,9 +415,10 @@ namespace ZenteVex.NameGen {
                 if (desc._type == tDescType.Year)
                 {
                     logger.Info("BRANCH: Year.");
+                    string yearValue = (desc._length < formattedYear.Length) ? formattedYear.Substring(formattedYear.Length - desc._length) : formattedYear;
                     // Any difference counts as a date change, including a stored value in another
                     // format, such as a seed year that was not 4 digits.
-                    if (desc._curValue != formattedYear)
+                    if (desc._curValue != yearValue)
                     {
                         logger.Info("BRANCH: Value != year.");
                         if (logger.IsDebugEnabled)
@@ -427,7 +428,7 @@ namespace ZenteVex.NameGen {
                         }
                         datechange = true;
                     }
-                    desc._curValue = formattedYear;
+                    desc._curValue = yearValue;
                         
                 }
                 if (desc._type == tDescType.Month)
@@ -922,7 +923,7 @@ namespace ZenteVex.NameGen {
                 {
                     try
                     {
-                        if (_sqlConn == null)
+                        if (_sqlConn == null || _sqlConn.State != ConnectionState.Open)
                         {
                             sqlConnPreexisted = false;
                             _sqlConn = new SqlConnection(globalConfiguration.GetValue("SqlConnection"));
