@@ -370,6 +370,7 @@ namespace SVProcess
                                     objProcess.AssignmentID = a.Attribute("id").Value;
                                     objProcess.AssignmentType = a.Element("Definition").Element("Type").Value;
                                     objProcess.AssignmentName = a.Element("Definition").Element("Name").Value;
+                                    items.Add(objProcess);
                                     break;
                                 }
                             }
@@ -1416,6 +1417,7 @@ namespace SVProcess
                         logger.Error("Exception thrown: {0}", exc.ToString());
                         if (context.getTransaction() != null)
                             context.rollBackTransaction();
+                        throw exc;
                     }
                 }
             }
@@ -1953,6 +1955,7 @@ namespace SVProcess
                         logger.Error("Exception thrown: {0}", exc.ToString());
                         if (context.getTransaction() != null)
                             context.rollBackTransaction();
+                        throw exc;
                     }
                 }
             }
@@ -2472,7 +2475,7 @@ namespace SVProcess
                                         {
                                             fieldInfo.FieldType = "MultiSelect";
                                             fieldInfo.PossibleValues = field.PossibleValues;
-                                            fieldInfo.FieldValue = root.Elements("field").First(x => x.Attribute("name").Value == field.FieldName).Value;
+                                            fieldInfo.FieldValue = root.Elements("field").Where(x => x.Attribute("name").Value == field.FieldName).Select(x => x.Value).FirstOrDefault();
                                             theList.Add(fieldInfo);
                                             XElement messageNode = new XElement("Fields",
                                                                                 new XElement("FieldName", fieldInfo.FieldName), new XElement("FieldType", fieldInfo.FieldType), new XElement("FieldValue", fieldInfo.FieldValue)
@@ -2482,7 +2485,7 @@ namespace SVProcess
                                         else
                                         {
                                             fieldInfo.FieldType = "Text";
-                                            fieldInfo.FieldValue = root.Elements("field").First(x => x.Attribute("name").Value == field.FieldName).Value;
+                                            fieldInfo.FieldValue = root.Elements("field").Where(x => x.Attribute("name").Value == field.FieldName).Select(x => x.Value).FirstOrDefault();
                                             theList.Add(fieldInfo);
                                             XElement messageNode = new XElement("Fields",
                                                                                new XElement("FieldName", fieldInfo.FieldName), new XElement("FieldType", fieldInfo.FieldType), new XElement("FieldValue", fieldInfo.FieldValue));
@@ -2752,6 +2755,10 @@ namespace SVProcess
                         }
                     });
                     }
+
+                    SPListItem userItem = SPControl.GetContextWeb(Context).Lists[listName].GetItemById(Convert.ToInt32(ReferenceId.Substring(ReferenceId.LastIndexOf(';') + 1)));
+                    if (!userItem.DoesUserHavePermissions(SPBasePermissions.ViewListItems))
+                        throw new UnauthorizedAccessException("User does not have permission to view this item.");
 
                     ZenteVex.SVCore.SVCoreUtility.RunWithElevatedPrivileges(elevatedCode);
                 }
