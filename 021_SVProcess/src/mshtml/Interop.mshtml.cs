@@ -13,6 +13,7 @@ namespace mshtml
     [ComImport()]
     [Guid("332C4425-26CB-11D0-B483-00C04FD90119")]
     [TypeIdentifier()]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IHTMLDocument2 : mshtml.IHTMLDocument
     {
         
@@ -27,6 +28,7 @@ namespace mshtml
     [ComImport()]
     [Guid("3050F1FF-98B5-11CF-BB82-00AA00BDCE0B")]
     [TypeIdentifier()]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IHTMLElement
     {
         
@@ -43,6 +45,7 @@ namespace mshtml
     [ComImport()]
     [Guid("3050F4A2-98B5-11CF-BB82-00AA00BDCE0B")]
     [TypeIdentifier()]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IHTMLStyle2
     {
         
