@@ -501,7 +501,7 @@ namespace ZenteVex.Service
 
 						foreach (Process p in processes)
 						{
-							if (p.ProcessName.ToLower() == "svservice")
+							if (p.ProcessName.ToLower() == "svservice" && p.Id != Process.GetCurrentProcess().Id)
 							{
 								runService = false;
 								break;
