@@ -122,7 +122,7 @@ namespace ZenteVex.Tools
 		}
 
 		/// <summary>
-		/// RootDirectory is only set through its property, and the command-prompt shortcut for a
+		/// RootDirectory is set from strRootDir here, and the command-prompt shortcut for a
 		/// .lnk destination builds its working directory and icon path from it.
 		/// </summary>
 		public InstallationStepCopyFileImpl(string theSourceFilename, string theDestinationFilename, bool theDeleteOnReboot,
@@ -136,6 +136,7 @@ namespace ZenteVex.Tools
 			this.skipIfExists = theSkipIfExists;
 			this.writeNewFile = theWriteNewFile;
 			this.bCreateShortcut = createShortcut;
+			this.rootDirectory = strRootDir;
 		}
 
 		public bool Skip
@@ -202,9 +203,14 @@ namespace ZenteVex.Tools
 			// does nothing.
 			if (!this.dryRun)
 			{
+				if (this.skip)
+				{
+					theLog.WriteLine("Skipped copy to file '" + this.destinationFilename + "'.");
+					return;
+				}
 				FileInfo sourceInfo = new FileInfo(this.sourceFilename);
-				// FileInfo reads the file state once, on first property access, and does not
-				// refresh after the copy below.
+				// FileInfo reads the file state once, on first property access, and is
+				// refreshed before the shortcut check below.
 				FileInfo destinationInfo = new FileInfo(this.destinationFilename);
 
 				theLog.WriteLine("Considering copy to file '" + this.destinationFilename + "'.");
@@ -279,6 +285,7 @@ namespace ZenteVex.Tools
 				}
 
 				// Attempt to create a shortcut to this file.
+				destinationInfo.Refresh();
 				if (this.CreateShortcut == true && destinationInfo.Exists == true)
 				{
 					theLog.WriteLine("Attempting to create a shortcut for " + this.DestinationFilename + ", if it exists.");
