@@ -69,7 +69,7 @@ namespace ZenteVex.Tools {
           if (pIdx == -1) {
             break;
           }
-          String s = file.Substring(0, pIdx);
+          String s = origFile.Substring(0, cnt + pIdx);
           cbIdx = s.LastIndexOf("<!--");
           ocIdx = s.LastIndexOf("-->");
           file = file.Substring(pIdx+1);
