@@ -171,6 +171,11 @@ namespace ZenteVex.Tools
 							theLog.WriteLine("Set " + names[i] + ".");
                         }
 
+						newVersionKey.SetValue("InstallDirectory", installDirectory);
+						theLog.WriteLine("Set InstallDirectory.");
+						newVersionKey.SetValue("ConfigFile", configFile);
+						theLog.WriteLine("Set ConfigFile.");
+
 
                         if (newVersionKey.GetValue("AdminPort") == null && step != null)
 						{
