@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Data.SqlClient;
+using System.Globalization;
 
 namespace ZenteVex.Tools {
 	public class InstallationStepUpdateReviewDateImpl : IInstallationStep {
@@ -43,9 +44,9 @@ namespace ZenteVex.Tools {
 						DateTime reviewDate = reader.GetDateTime( columnOrdinal );
 
 						string newSql = "update wfassignment set reviewdate = '";
-						// The date is embedded using the current culture's DateTime.ToString
-						// format, so the resulting literal depends on the installer's locale.
-						newSql += reviewDate.ToUniversalTime();
+						// The date is embedded in ISO 8601 form, so the resulting literal does
+						// not depend on the installer's locale or the server language.
+						newSql += reviewDate.ToUniversalTime().ToString( "yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture );
 						newSql += "' where id = ";
 						newSql += id;
 
