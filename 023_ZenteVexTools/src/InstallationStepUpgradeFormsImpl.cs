@@ -26,8 +26,9 @@ namespace ZenteVex.Tools {
 							// Each web, site and virtual server has its own catch, so one failure
 							// is logged and the scan goes on with the next.
 							for ( int i = 0; i < site.AllWebs.Count; i++ ) {
+								SPWeb web = null;
 								try {
-									SPWeb web = site.AllWebs[i];
+									web = site.AllWebs[i];
 									for ( int j = 0; j < web.Lists.Count; j++ ) {
 										SPList list = web.Lists[j];
 										if ( (int) list.BaseTemplate == FormListTemplate ) {
@@ -77,9 +78,9 @@ namespace ZenteVex.Tools {
 													SPListItem item = theList.Items[l];
 													try {
 														// Items whose SVVersion is empty or not an int make
-														// the cast throw. The catch then sets them to the
+														// the parse throw. The catch then sets them to the
 														// file's version, so existing int values are kept.
-														int versionTest = (int) item["SVVersion"];
+														int versionTest = int.Parse(Convert.ToString(item["SVVersion"]));
 													}
 													catch ( Exception ) {
 														item["SVVersion"] = version;
@@ -94,10 +95,18 @@ namespace ZenteVex.Tools {
 								catch ( Exception e )  {
 									theLog.WriteLine( e.ToString() );
 								}
+								finally {
+									if ( web != null ) {
+										web.Dispose();
+									}
+								}
 							}
 						}
 						catch ( Exception e )  {
 							theLog.WriteLine( e.ToString() );
+						}
+						finally {
+							site.Dispose();
 						}
 					}
 				}
