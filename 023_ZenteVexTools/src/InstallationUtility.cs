@@ -11,7 +11,7 @@ namespace ZenteVex.Tools
     public class InstallationUtility
     {
         // Special Folder for SHGetSpecialFoldersPath()
-        private const int CSIDL_COMMON_STARTMENU = 0x18;
+        private const int CSIDL_COMMON_STARTMENU = 0x16;
 
         // DllImport statements
         [DllImport("shell32.dll")]
