@@ -187,12 +187,12 @@ namespace ZenteVex.Tools
 
             try
             {
-                theConn = new SqlConnection();
+                theConn = new SqlConnection(_conn);
 
                 // Throws early if the connection string names no database.
                 string dbName = GetDataBaseName();
-                // Only queries containing "exec" or starting with "!!!" get a connection string;
-                // the "!!!" marker is removed before running.
+                // Every query runs with the connection string; a leading "!!!" marker is removed
+                // before running.
                 if (theQuery.IndexOf("exec") != -1)
                 {
                     theConn = new SqlConnection(_conn);
