@@ -75,9 +75,9 @@ namespace svwss2to3
 
             foreach (string referenceid in theReferenceIds)
             {
-                // Unlike the select, this update has no "< 512" guard, so every non-empty row of a
-                // selected referenceid is scaled, including rows that were already above 512.
-                command.CommandText = "update wfprocess set referenceid2 = referenceid2 * 512 where referenceid = @referenceid and referenceid2 is not null and len(referenceid2) > 0";
+                // Like the select, this update has a "< 512" guard, so only rows of a selected
+                // referenceid that are still below 512 are scaled.
+                command.CommandText = "update wfprocess set referenceid2 = referenceid2 * 512 where referenceid = @referenceid and referenceid2 is not null and len(referenceid2) > 0 and referenceid2 < 512";
                 command.Parameters.Clear();
                 command.Parameters.Add("@referenceid", referenceid);
 
@@ -157,9 +157,9 @@ namespace svwss2to3
             SqlConnection conn = theContext.getConn();
 
             // This runs in the same transaction as the WFProcess updates, so a failure here also
-            // undoes those updates. Rows are matched by referenceid only, so each id from the list
-            // is updated exactly once.
-            SqlCommand command = new SqlCommand("update svitemproperty set v = v * 512 where referenceid = @referenceid and type = 'ItemData' and v is not null and len(v) != 0");
+            // undoes those updates. Only rows whose value is still below 512 are scaled, so a rerun
+            // leaves converted values alone.
+            SqlCommand command = new SqlCommand("update svitemproperty set v = v * 512 where referenceid = @referenceid and type = 'ItemData' and v is not null and len(v) != 0 and v < 512");
 
             Console.WriteLine("INFO: About to set the connection...");
             // The connection and transaction must both be set before executing, and the
