@@ -267,6 +267,8 @@ namespace WFAdminWeb.Controllers
             #endregion
 
             logger.Info("url: {0}, name: {1}, def: {2}", url, name, def);
+            name = name ?? string.Empty;
+            def = def ?? string.Empty;
 
             // Get all plugin in DataTable format; Create IEnumberable for the DataTable.
             DataTable pluginTable = ServerConfigurationClient.GetAllPlugins(url);
