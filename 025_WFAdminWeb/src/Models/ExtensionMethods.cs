@@ -123,7 +123,7 @@ namespace WFAdminWeb.Models
         {
             var builder = new StringBuilder();
             int columnIndex = 0;
-            int allowedColumns = includeOnlyColumns.Length > 0 ? includeOnlyColumns.Length : table.Columns.Count;
+            int allowedColumns = includeOnlyColumns.Length > 0 ? table.Columns.Cast<DataColumn>().Count(c => includeOnlyColumns.Contains(c.ColumnName)) : table.Columns.Count;
 
             for (int col = 0; col < table.Columns.Count; col++)
             {
@@ -163,13 +163,13 @@ namespace WFAdminWeb.Models
         {
             var builder = new StringBuilder();
             int columnIndex = 0;
-            int allowedColumns = oColumnMap.Count > 0 ? oColumnMap.Count : table.Columns.Count;
+            int allowedColumns = oColumnMap.Count > 0 ? table.Columns.Cast<DataColumn>().Count(c => oColumnMap.ContainsKey(c.ColumnName)) : table.Columns.Count;
 
             for (int col = 0; col < table.Columns.Count; col++)
             {
                 if (oColumnMap.Count <= 0 || (oColumnMap.ContainsKey(table.Columns[col].ColumnName)))
                 {
-                    builder.Append(oColumnMap[table.Columns[col].ColumnName]);
+                    builder.Append(oColumnMap.Count > 0 ? oColumnMap[table.Columns[col].ColumnName] : table.Columns[col].ColumnName);
                     builder.Append(columnIndex++ == allowedColumns - 1 ? "\n" : ",");
                 }
             }
