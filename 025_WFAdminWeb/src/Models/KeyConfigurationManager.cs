@@ -493,7 +493,7 @@ namespace WFAdminWeb.Models
                                                 // filters used elsewhere for site-level and
                                                 // list-level tree options. Only the first match is
                                                 // updated.
-                                                var theXmlNodeList = (string.Compare(listguid, LIST, true) == 0)
+                                                var theXmlNodeList = (string.Compare(listguid, ALL, true) == 0)
                                                                     ? theKeyXMLDocument.SelectNodes("//option[@SiteGUID='" + siteguid + @"'][@WebGUID='" + webguid + "']")
                                                                     : theKeyXMLDocument.SelectNodes("//option[@SiteGUID='" + siteguid + @"'][@WebGUID='" + webguid + @"'][@ListGUID='" + listguid + "']");
                                                 if (theXmlNodeList != null && theXmlNodeList.Count > 0)
@@ -657,7 +657,7 @@ namespace WFAdminWeb.Models
                                                 logger.Debug("About to add the SITE/LIST LEVEL Key for the Value: {0}", thevalue);
                                                 #endregion
                                                 AddOrUpdateKey(server, siteguid, webguid, listguid, string.Empty, name, thevalue);
-                                                var theXmlNodeList = (string.Compare(listguid, LIST, true) == 0)
+                                                var theXmlNodeList = (string.Compare(listguid, ALL, true) == 0)
                                                                     ? theKeyXMLDocument.SelectNodes("//option[@SiteGUID='" + siteguid + @"'][@WebGUID='" + webguid + "']")
                                                                     : theKeyXMLDocument.SelectNodes("//option[@SiteGUID='" + siteguid + @"'][@WebGUID='" + webguid + @"'][@ListGUID='" + listguid + "']");
                                                 if (theXmlNodeList != null && theXmlNodeList.Count > 0)
@@ -1449,8 +1449,8 @@ namespace WFAdminWeb.Models
                                         string theKeyScope = string.Empty;
                                         string theKeyType = string.Empty;
                                         string theKeyName = theProcessingKeys[0]["ParmName"].ToString();
-                                        // Every assignment of the new key takes the value of the
-                                        // first matching row, not its own row's value.
+                                        // Every assignment of the new key takes the value of its
+                                        // own row.
                                         string theKeyValue = theProcessingKeys[0]["ParmValue"].ToString();
                                         XmlNode theKeyNode = theDoc.CreateElement("Key");
                                         XmlAttribute theAttribute = theDoc.CreateAttribute("Name");
@@ -1500,7 +1500,7 @@ namespace WFAdminWeb.Models
                                             theKeyAssignmentNode.Attributes.Append(theAttribute);
 
                                             theAttribute = theDoc.CreateAttribute("Value");
-                                            theAttribute.Value = theKeyValue;
+                                            theAttribute.Value = theRow["ParmValue"].ToString();
                                             theKeyAssignmentNode.Attributes.Append(theAttribute);
 
                                             theKeyNode.AppendChild(theKeyAssignmentNode);
