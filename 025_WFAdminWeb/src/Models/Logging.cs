@@ -149,18 +149,16 @@ namespace WFAdminWeb.Models
                             objMultiOperationWrapper.AddOperation("addlogging", theArguments);
                         });
 
-                        // Drops the last two items. When classes were given these are "-classes
-                        // <list>", not the "-t" pair, so the "-t core/timer/both" pair stays in
-                        // the list for the targets below.
-                        arrayProps.RemoveRange(arrayProps.Count - 2, 2);
+                        // Drops the "-t" pair and, when classes were given, the "-classes <list>"
+                        // pair, so the targets below start from the shared options only.
+                        arrayProps.RemoveRange(arrayProps.Count - ((loggingClasses != null && loggingClasses.Length > 0) ? 4 : 2), (loggingClasses != null && loggingClasses.Length > 0) ? 4 : 2);
                     }
 
                     // Execute for SVService
                     if (isSVService)
                     {
-                        // The "-t" pairs are appended and never removed, so when several targets
-                        // are chosen, later commands carry earlier "-t" pairs too. For example,
-                        // SVService plus SVAdm gives "... -t svservice -t svadm".
+                        // Each "-t" pair is removed after its command is queued, so every
+                        // command carries only its own target.
                         arrayProps.Add("-t");
                         arrayProps.Add("svservice");
                         logger.Info("About to add the logging on SVService.");
@@ -170,6 +168,7 @@ namespace WFAdminWeb.Models
                         {
                             objMultiOperationWrapper.AddOperation("addlogging", theArguments);
                         });
+                        arrayProps.RemoveRange(arrayProps.Count - 2, 2);
                     }
 
                     // Execute for SVAdm
@@ -184,6 +183,7 @@ namespace WFAdminWeb.Models
                         {
                             objMultiOperationWrapper.AddOperation("addlogging", theArguments);
                         });
+                        arrayProps.RemoveRange(arrayProps.Count - 2, 2);
                     }
 
                     // Execute for Central Admin
