@@ -317,13 +317,20 @@ namespace WFAdminWeb.Models
         logger.Debug("About to traverse the subsites in the site: {0}", theWeb.Url);
         foreach (SPWeb oSPInWeb in theWeb.Webs)
         {
-          // WebGUID here is the parent web's ID and not the child's own ID, unlike the node built
-          // for this web above.
-          theWebObject = new WFSPObject { ID = oSPInWeb.ID, Name = oSPInWeb.Name, Type = WFSPObjectType.Site, ServerRelativeURL = oSPInWeb.ServerRelativeUrl, Parent = theWeb.ID, SiteGUID = theWeb.Site.ID, WebGUID = theWeb.ID };
-          // Recursion reaches every depth, and each child's subtree again starts with a self entry
-          // for that child.
-          theWebObject.Children.AddRange(GetChildren(oSPInWeb));
-          theReturn.Add(theWebObject);
+          try
+          {
+            // WebGUID here is the parent web's ID and not the child's own ID, unlike the node built
+            // for this web above.
+            theWebObject = new WFSPObject { ID = oSPInWeb.ID, Name = oSPInWeb.Name, Type = WFSPObjectType.Site, ServerRelativeURL = oSPInWeb.ServerRelativeUrl, Parent = theWeb.ID, SiteGUID = theWeb.Site.ID, WebGUID = theWeb.ID };
+            // Recursion reaches every depth, and each child's subtree again starts with a self entry
+            // for that child.
+            theWebObject.Children.AddRange(GetChildren(oSPInWeb));
+            theReturn.Add(theWebObject);
+          }
+          finally
+          {
+            oSPInWeb.Dispose();
+          }
         }
         logger.Debug("Traversed the lists in the site: {0}", theWeb.Url);
 
@@ -407,10 +414,11 @@ namespace WFAdminWeb.Models
           try
           {
             // OpenWeb with no arguments opens the web that matches the site collection's URL,
-            // normally its root web. Neither the site nor the web is disposed.
-            var tempSite = theSite.OpenWeb();
-
-            ProcessWeb(tempSite, xNode);
+            // normally its root web. Both the site and the web are disposed once processed.
+            using (var tempSite = theSite.OpenWeb())
+            {
+              ProcessWeb(tempSite, xNode);
+            }
           }
           catch (UnauthorizedAccessException UAEx)
           {
@@ -418,6 +426,10 @@ namespace WFAdminWeb.Models
             {
               logger.Error("An error occured while Processing Site collection: {0}, Stacktrace: {1}", UAEx.Message, UAEx.StackTrace);
             }
+          }
+          finally
+          {
+            theSite.Dispose();
           }
         }
         
@@ -485,7 +497,14 @@ namespace WFAdminWeb.Models
 
         foreach(SPWeb oSubWeb in theWeb.Webs)
         {
-          ProcessWeb(oSubWeb, pNode);
+          try
+          {
+            ProcessWeb(oSubWeb, pNode);
+          }
+          finally
+          {
+            oSubWeb.Dispose();
+          }
         }
 
       }
