@@ -146,8 +146,8 @@ namespace ZenteVex.WFDatabaseConfigurator
 
         /// <summary>
         /// When "trusted_connection" is present, "integrated security" is not looked at. Only
-        /// "true" and "yes" count for the first, and only "sspi" for the second, in any case. For
-        /// example, "Integrated Security=True" returns false.
+        /// "true" and "yes" count for the first, and "true", "yes" or "sspi" for the second, in any
+        /// case. For example, "Integrated Security=True" returns true.
         /// </summary>
         public bool isWindowsAuthentication()
         {
@@ -166,7 +166,8 @@ namespace ZenteVex.WFDatabaseConfigurator
             }
             else if (_connParms.Contains("integrated security"))
             {
-                if (((string)_connParms["integrated security"]).ToLower() == "sspi")
+                string integratedSecurity = ((string)_connParms["integrated security"]).ToLower();
+                if (integratedSecurity == "sspi" || integratedSecurity == "true" || integratedSecurity == "yes")
                 {
                     windowsAuth = true;
                 }
