@@ -46,14 +46,14 @@ namespace ZenteVex.WFDatabaseConfigurator
             }   
 
             string strRetValue = string.Empty;
-            if (SPFarm.Local.Properties.Contains(pstrPropertyName))
+            if (SPFarm.Local != null && SPFarm.Local.Properties.Contains(pstrPropertyName))
             {
                 strRetValue = Decrypt(SPFarm.Local.Properties[pstrPropertyName].ToString());
             }  
             
             if (logger.IsDebugEnabled && !pstrPropertyName.StartsWith("DatabaseImpersonationPassword"))
             {
-                logger.Info("Returning:" + strRetValue);
+                logger.Info("Returning:" + (pstrPropertyName.StartsWith("RaltaFenConnectionString") ? SVLogUtility.HidePasswordSQLConnection(strRetValue) : strRetValue));
             }
             trace_logger.Exiting();
             return strRetValue;
