@@ -58,7 +58,7 @@ namespace ZenteVex.SVCore
 
         /// <summary>
         /// Loggers are cached per type name. The trace level read on the first uncached call
-        /// applies to every logger created afterwards. This Hashtable is written here without any
+        /// applies to every logger created afterwards. This Hashtable is written here under a
         /// lock.
         /// </summary>
         public static SVLogger GetLogger(String theType)
@@ -67,6 +67,8 @@ namespace ZenteVex.SVCore
             // checks on Entering.
             lastUpdate = DateTime.Now;
 
+            lock (loggersLock)
+            {
             if (loggers == null)
                 loggers = new Hashtable();
 
@@ -83,7 +85,7 @@ namespace ZenteVex.SVCore
                     // Convert.ToInt32 of a null setting returns 0, so a missing key fixes the
                     // level at 0, meaning tracing off.
                     theLevel = Convert.ToInt32(ConfigurationManager.AppSettings["SVTraceLevel"]);
-                    strSVTraceDirectory = ConfigurationManager.AppSettings["SVTracePath"];
+                    strSVTraceDirectory = ConfigurationManager.AppSettings["SVTracePath"] ?? String.Empty;
                 }
                 catch { }
             }
@@ -92,6 +94,7 @@ namespace ZenteVex.SVCore
             loggers.Add(theType, logger);
 
             return logger;
+            }
         }
 
         /// <summary>
@@ -105,6 +108,8 @@ namespace ZenteVex.SVCore
         }
         
         private static Hashtable loggers;
+
+        private static readonly object loggersLock = new object();
 
         public static void Consume(String className, String message)
         {
