@@ -16,20 +16,27 @@ namespace ZenteVex.SVCore
         {
             // Masking is positional. It starts 9 characters after "Password" (the word plus '=')
             // and stops one character before "database", for a layout like
-            // "Password=x;database=...". If "database" comes before "Password", the loop does
-            // nothing.
+            // "Password=x;database=...". If "database" comes before "Password", or is absent,
+            // masking stops at the next ';' after "Password", or at the end of the string.
             int iIndexPassword = connectionString.IndexOf("Password",
                 System.StringComparison.OrdinalIgnoreCase);
             int iIndexDatabase = connectionString.IndexOf("database",
                 System.StringComparison.OrdinalIgnoreCase);
-            if (iIndexPassword > -1 && iIndexDatabase > -1)
+            if (iIndexPassword > -1)
             {
                 System.Text.StringBuilder sbModifiedConnectionString =
                     new System.Text.StringBuilder(connectionString);
                 // If fewer than 9 characters remain after "Password", the loop start is past the
                 // end. It then does not run, because the end bound is lower still.
+                int iPasswordEnd = iIndexDatabase - 1;
+                if (iIndexDatabase < iIndexPassword)
+                {
+                    iPasswordEnd = connectionString.IndexOf(';', iIndexPassword);
+                    if (iPasswordEnd < 0)
+                        iPasswordEnd = connectionString.Length;
+                }
                 for (int iPasswordChar = iIndexPassword + 9;
-                    iPasswordChar < iIndexDatabase - 1; iPasswordChar++)
+                    iPasswordChar < iPasswordEnd; iPasswordChar++)
                 {
                     sbModifiedConnectionString[iPasswordChar] = '*';
                 }
@@ -62,11 +69,10 @@ namespace ZenteVex.SVCore
                     {
                         System.Text.StringBuilder sbModifiedConnectionString =
                             new System.Text.StringBuilder(stringToProcess);
-                        // The mask runs from just after the first tag to two characters before the
-                        // second. For "<p>" in "<p>abc</p>", this covers "ab" and leaves the
-                        // character before the second tag visible.
+                        // The mask runs from just after the first tag up to the start of the
+                        // second. For "<p>" in "<p>abc</p>", this covers "abc".
                         for (int iPasswordChar = iIndexPassword + whatTagNotToShow.Length;
-                            iPasswordChar < iIndexDatabase - 1; iPasswordChar++)
+                            iPasswordChar < iIndexDatabase; iPasswordChar++)
                         {
                             sbModifiedConnectionString[iPasswordChar] = '*';
                         }
@@ -104,7 +110,7 @@ namespace ZenteVex.SVCore
                      * Search backwards from the pwBeforeWhatString to find the
                      * passwordEqualString if it's there. */
                     int iIndexOfPWOccurrence = temp.LastIndexOf(passwordEqualString,
-                        iIndexOfBeforeWhatString);
+                        iIndexOfBeforeWhatString, System.StringComparison.OrdinalIgnoreCase);
 
                     // If we found both and if the end of the passwordEqualString
                     // is before the pwBeforeWhatString start, then they're
