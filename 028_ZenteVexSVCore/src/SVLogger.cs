@@ -191,7 +191,7 @@ namespace ZenteVex.SVCore
             // At trace level 2 or more the formatted text is traced; at level 1 only the raw
             // format string with its placeholders is traced. String.Format throws on a malformed
             // format string or too few args, before the trace is written.
-            if (debugEnabled)
+            if (traceEnabled && debugEnabled)
                 SVLogManager.Consume(className, String.Format(message, args));
             else
             if (traceEnabled)
@@ -258,7 +258,7 @@ namespace ZenteVex.SVCore
 
             // Same split as Info with arguments: level 2 or more traces the formatted text, level
             // 1 the unformatted template.
-            if (debugEnabled)
+            if (traceEnabled && debugEnabled)
                 SVLogManager.Consume(className, String.Format(message, args));
             else
             if (traceEnabled)
