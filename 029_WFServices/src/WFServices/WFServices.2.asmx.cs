@@ -211,7 +211,7 @@ namespace WFServices
 														logger.Debug("Assembly: {0}", receiverDefinition.Assembly);
 														logger.Debug("Class: {0}", receiverDefinition.Class);
 													}
-													if (receiverDefinition.Class == "ZenteVex.SharePoint.Impl.SharePointListListener")
+													if (receiverDefinition.Class == "ZenteVex.SharePoint.Impl.SharePointListListener" || receiverDefinition.Class == "ZenteVex.SharePoint.Impl.EmailHandler")
 													{
 														logger.Info("The class is the SharePointListListener.  About to compute exclusions.");
 														switch (receiverDefinition.Type)
