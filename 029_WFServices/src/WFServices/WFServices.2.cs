@@ -714,7 +714,7 @@ namespace WFServices
                     obj.majorVersion = result.getMajorVersion();
                     obj.minorVersion = result.getMinorVersion();
                     obj.author = result.getAuthor();
-                    obj.creationDate = result.getCreationDate().ToShortTimeString();
+                    obj.creationDate = result.getCreationDate().ToString("g");
                     obj.content = result.getContent();
                     obj.dataConnections = result.getDataConnections();
                     obj.comment = result.getComment();
@@ -789,6 +789,9 @@ namespace WFServices
             try
             {
                 SPControl.GetContextWeb(Context);
+
+                if (!HasPublishPermission())
+                    throw new WFException("FieldPacks - Insufficient access rights");
 
                 wfContext.setSqlConnection(sqlconnection);
 
