@@ -642,7 +642,10 @@ namespace WFServices
                 SPWeb web = SPControl.GetContextWeb(Context);
 
                 logger.Info("About to check that the Solution document library exists and create if not.");
-                createDocumentLibraryIfNotExists(web, libraryName);
+                if (HasPublishPermission())
+                {
+                    createDocumentLibraryIfNotExists(web, libraryName);
+                }
 
                 logger.Info("About to get the Solution document library.");
                 SPList library = web.Lists[libraryName];
