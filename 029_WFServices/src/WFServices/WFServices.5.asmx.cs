@@ -853,6 +853,10 @@ namespace WFServices
 		{
 			DataSet theDataSet = null;
 
+			SPUser caller = SPControl.GetContextWeb( Context ).CurrentUser;
+			string callerLogin = caller != null ? caller.LoginName : null;
+			bool canPublish = HasPublishPermission();
+
 			SVCoreUtility.RunWithElevatedPrivileges(
 			delegate()
 			{
@@ -861,6 +865,7 @@ namespace WFServices
 					throw new Exception( "Invalid argument." );
 				}
 
+				string requestedUser = theUser;
 				SPSite currentSite;
 				SPWeb currentWeb;
 				using (SPWeb context = SPControl.GetContextWeb(Context))
@@ -872,6 +877,10 @@ namespace WFServices
 
 						theUser = SVCoreUtility.GetClaimsEquivalent(theUser, currentSite.ID, currentWeb.ID);
 					}
+				}
+				if( !canPublish && String.Compare( requestedUser, callerLogin, true ) != 0 && String.Compare( theUser, callerLogin, true ) != 0 )
+				{
+					throw new WFException( "WFWorkflow - Insufficient access rights" );
 				}
 				string whereClause = "where HistoryFlag = 0 and (AssignmentStatusCode = 1 or AssignmentStatusCode = 2) and lower(AssignmentActor) = '" + theUser.ToLower().Replace( "'", "''" ) + "'";
 
