@@ -376,7 +376,14 @@ namespace WFServices
 				// Cached information is cleared only after the commit. It is keyed by the ID of
 				// the list whose title matches the definition's document title, and if no such
 				// list exists the cache is left alone.
-				SPList list = theWeb.Lists[def.getDocTitle()];
+				SPList list = null;
+				try
+				{
+					list = theWeb.Lists[def.getDocTitle()];
+				}
+				catch (ArgumentException)
+				{
+				}
 				if (list != null)
 				{
 					guid = list.ID.ToString();
@@ -1039,6 +1046,13 @@ namespace WFServices
 			{
 				logger.Error("Exception thrown 2: {0}", exc.ToString());
 				throw exc;
+			}
+			finally
+			{
+				if (dbContext.getConn() != null)
+				{
+					dbContext.closeConnection();
+				}
 			}
 
 			trace_logger.Exiting();
