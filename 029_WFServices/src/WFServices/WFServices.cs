@@ -631,13 +631,13 @@ namespace WFServices
 			}
 			catch (Exception ex)
 			{
-				// The failure is reported by mail before rethrowing, because on a thread-pool
-				// thread nobody else sees the exception.
+				// The failure is reported by mail and not rethrown, because on a thread-pool
+				// thread nobody else sees the exception and an unhandled one ends the process.
 				logger.Error("Exception thrown: {0}", ex.ToString());
 				subject = "Error on publishing  - Form Name:  '" + theFilename + "' on site '" + theWebUrl + " - " + dateProcessed;
 				SendEmailStatusofPreProcessFormInBackground(svConfigurationContext, theWebUrl, subject, ex.ToString(), to);
 
-				throw ex;
+				trace_logger.Exiting();
 			}
 
 		}
