@@ -1539,11 +1539,12 @@ namespace ZenteVex.SharePoint.Page
 
                                                             try
                                                             {
-                                                                HttpWebResponse theHttpWebResponse = (HttpWebResponse)theHttpWebRequest.GetResponse();
-
-                                                                if (theHttpWebResponse.StatusCode != HttpStatusCode.OK)
+                                                                using (HttpWebResponse theHttpWebResponse = (HttpWebResponse)theHttpWebRequest.GetResponse())
                                                                 {
-                                                                    throw new Exception(rm.GetString("Common.AuthenticationFailed"));
+                                                                    if (theHttpWebResponse.StatusCode != HttpStatusCode.OK)
+                                                                    {
+                                                                        throw new Exception(rm.GetString("Common.AuthenticationFailed"));
+                                                                    }
                                                                 }
                                                             }
                                                             catch (Exception theException)
