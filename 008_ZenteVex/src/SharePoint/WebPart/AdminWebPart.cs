@@ -1932,12 +1932,12 @@ namespace ZenteVex.SharePoint.WebPart
 									{
 										theProcessTimeStyle = config.GetValue("AssignmentStyleBlocked", "sv-task-list-blocked");
 									}
-									else if (theTimeSpan.TotalMilliseconds < 0)
+									else if (theCurrentTime != DateTime.MinValue && theTimeSpan.TotalMilliseconds < 0)
 									{
 										theProcessTimeStyle = config.GetValue("ProcessStyleOverdue", "sv-task-list-overdue");
 										hackVariable = true;
 									}
-									else if (theTimeSpan.TotalHours < theHoursBeforeAssignmentExpires)
+									else if (theCurrentTime != DateTime.MinValue && theTimeSpan.TotalHours < theHoursBeforeAssignmentExpires)
 									{
 										theProcessTimeStyle = config.GetValue("ProcessStyleWarn", "sv-task-list-warn");
 									}
