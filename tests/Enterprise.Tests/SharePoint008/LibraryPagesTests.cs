@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,6 +8,8 @@ using System.Text.RegularExpressions;
 using Microsoft.SharePoint;
 using Xunit;
 using Enterprise.Tests.Core008;
+using ZenteVex.Model;
+using ZenteVex.SharePoint.Impl;
 
 namespace Enterprise.Tests.SharePoint008
 {
@@ -34,7 +37,10 @@ namespace Enterprise.Tests.SharePoint008
                 + "<List Title='Policies' Url='Policies' Template='101' Id='5a1e0000-0000-4000-8000-0000000000a2'>" + Department + "</List></Web></Site>"
                 + "<Site Url='http://localhost/sites/library-target'><Web Name='' Title='Target'><User Id='3' LoginName='DEMO\\anna' Name='Anna' />"
                 + "<List Title='Imported' Url='Imported' Template='101' Id='5a1e0000-0000-4000-8000-0000000000a3'>" + Department
-                + "<Item Id='4' UniqueId='5a1e0000-0000-4000-8000-0000000000a4'><File Name='terms.txt' CheckedOutBy='3'>dGVybXM=</File></Item></List></Web></Site>");
+                + "<Item Id='4' UniqueId='5a1e0000-0000-4000-8000-0000000000a4'><File Name='terms.txt' CheckedOutBy='3'>dGVybXM=</File></Item></List>"
+                + "<List Title='Contracts' Url='Contracts' Template='101'><Field Name='Signed' DisplayName='Signed' Type='Boolean' />"
+                + "<Field Name='Due' DisplayName='Due' Type='DateTime' Required='TRUE' />"
+                + "<Field Name='Parties' DisplayName='Parties' Type='Lookup' List='5a1e0000-0000-4000-8000-0000000000a3' Mult='TRUE' /></List></Web></Site>");
         }
 
         public void Dispose()
@@ -125,6 +131,28 @@ namespace Enterprise.Tests.SharePoint008
                     Assert.Equal("/sites/library-target/Imported/terms.txt", document.Headers["Location"]);
                 using (HttpWebResponse properties = host.Get(Page + "&Display=Properties"))
                     Assert.Equal("/sites/library-target/Imported/Forms/DispForm.aspx?ID=4", properties.Headers["Location"]);
+            }
+        }
+
+        /// <summary>
+        /// The library's columns on the upload and check-in forms take what a browser posts: an
+        /// unchecked Yes/No box (posted as nothing) saves No, a multiple lookup left empty saves no
+        /// value, and a required date that is given passes.
+        /// </summary>
+        [Fact]
+        public void FormColumnsTakeWhatTheBrowserPosts()
+        {
+            using (SPSite site = new SPSite("http://localhost/sites/library-target"))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPFieldCollection fields = web.Lists["Contracts"].Fields;
+                var posted = new KeyValuePairCollectionHashtableImpl(new Hashtable {
+                    { "svform_Due_DateTimeFieldDate", "3/14/2024" }, { "svform_Parties_MultiLookupPicker", "" } });
+                ArrayList pairs = new ArrayList();
+                new SharePointFieldFormElementBooleanImpl(fields["Signed"]).Marshall(posted, pairs);
+                new SharePointFieldFormElementLookupMultiImpl(fields["Parties"]).Marshall(posted, pairs);
+                Assert.Equal(new[] { "Signed=False", "Parties=" }, pairs.Cast<SVKeyValuePair>().Select(p => p.Key + "=" + p.Value));
+                Assert.Null(new SharePointFieldFormElementDateTimeImpl(fields["Due"]).Validate(posted));
             }
         }
 
