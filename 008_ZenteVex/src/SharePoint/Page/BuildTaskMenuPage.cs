@@ -98,10 +98,10 @@ namespace ZenteVex.SharePoint.Page
 									"\"" + SPEncode.ScriptEncode(url) + "\", " +
 									"\"" + SPEncode.ScriptEncode(listName) + "\", " +
 									"\"" + listGuid + "\", " +
-									indexId + ", " +
+									long.Parse(indexId) + ", " +
 									"\"" + displayFormUrl + "\", " +
 									"\"" + editFormUrl + "\", " +
-									"\"" + referenceId + "\", " +
+									"\"" + SPEncode.ScriptEncode(referenceId) + "\", " +
 									"\"" + link + "\", " +
 									"\"" + completionLink + "\");";
 
