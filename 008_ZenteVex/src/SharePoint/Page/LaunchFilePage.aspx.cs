@@ -143,16 +143,16 @@ namespace ZenteVex.SharePoint.Page
           if (lastApproved == 0 || isUserPrivilegedForProcess || file.UIVersion == lastApproved)
           {
             logger.Info("Direct URL will be used.");
-            if (logger.IsDebugEnabled) logger.Debug("Redirecting to: {0}", theWeb.ServerRelativeUrl + "/" + file.Url);
+            if (logger.IsDebugEnabled) logger.Debug("Redirecting to: {0}", theWeb.ServerRelativeUrl.TrimEnd('/') + "/" + file.Url);
             trace_logger.Exiting();
-            Response.Redirect(theWeb.ServerRelativeUrl + "/" + file.Url);
+            Response.Redirect(theWeb.ServerRelativeUrl.TrimEnd('/') + "/" + file.Url);
           }
           else
           {
             logger.Info("Last version is not 0.");
-            if (logger.IsDebugEnabled) logger.Debug("Redirecting to: {0}", theWeb.ServerRelativeUrl + "/_vti_history/" + lastApproved + "/" + file.Url);
+            if (logger.IsDebugEnabled) logger.Debug("Redirecting to: {0}", theWeb.ServerRelativeUrl.TrimEnd('/') + "/_vti_history/" + lastApproved + "/" + file.Url);
             trace_logger.Exiting();
-            Response.Redirect(theWeb.ServerRelativeUrl + "/_vti_history/" + lastApproved + "/" + file.Url);
+            Response.Redirect(theWeb.ServerRelativeUrl.TrimEnd('/') + "/_vti_history/" + lastApproved + "/" + file.Url);
           }
         }
       }
