@@ -166,7 +166,7 @@ namespace ZenteVex.SharePoint.Page
                 {
                     logger.Info("Redirect URL will be used.");
 
-                    string redirectURL = theWeb.ServerRelativeUrl + "/" + file.Url;
+                    string redirectURL = theWeb.ServerRelativeUrl.TrimEnd('/') + "/" + file.Url;
 
                     if (logger.IsDebugEnabled) logger.Debug("Redirecting to: {0}", redirectURL);
 
