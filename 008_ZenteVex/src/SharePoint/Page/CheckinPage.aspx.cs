@@ -382,7 +382,7 @@ namespace ZenteVex.SharePoint.Page
 						if ( referenceId == null )
 						{
 							logger.Info( "Could not get the reference information for the file, probably because its moderation status is not 'Approved'.  Forwarding to error page." );
-							string redirect = thisWeb.ServerRelativeUrl + "/_layouts" + errorPage + "/error.zentevex.aspx?Source=" + SPEncode.UrlEncode( Request[ "Source" ] ) + "&Error="
+							string redirect = thisWeb.ServerRelativeUrl.TrimEnd( '/' ) + "/_layouts" + errorPage + "/error.zentevex.aspx?Source=" + SPEncode.UrlEncode( Request[ "Source" ] ) + "&Error="
 									+ SPEncode.UrlEncode( rm.GetString( "CheckinPage.CouldNotGetReferenceError" ) );
 							ZenteVex.SharePoint.Impl.SVUtility.DoRedirect( redirect );
 
@@ -390,7 +390,7 @@ namespace ZenteVex.SharePoint.Page
 						else if ( ZenteVex.SharePoint.Impl.SVUtility.IsProcessRunning( referenceId, this.configurationContext ) )
 						{
 							logger.Info( "Item already has a process running against it.  Forwarding to error page." );
-							string redirect = thisWeb.ServerRelativeUrl + "/_layouts" + errorPage + "/error.zentevex.aspx?Source=" + SPEncode.UrlEncode( Request[ "Source" ] ) + "&Error="
+							string redirect = thisWeb.ServerRelativeUrl.TrimEnd( '/' ) + "/_layouts" + errorPage + "/error.zentevex.aspx?Source=" + SPEncode.UrlEncode( Request[ "Source" ] ) + "&Error="
 									+ SPEncode.UrlEncode( rm.GetString( "CheckinPage.ProcessRunningError" ) );
 							ZenteVex.SharePoint.Impl.SVUtility.DoRedirect( redirect );
 						}

@@ -422,7 +422,7 @@ namespace ZenteVex.SharePoint.Page
                 logger.Debug("Exception thrown (returning error - continuing): {0}", ex.ToString());
 
                 string wsUrl = "";
-                string Source = SPEncode.UrlEncodeAsUrl(Microsoft.SharePoint.WebControls.SPControl.GetContextWeb(this.Context).ServerRelativeUrl + "/_layouts" + wsUrl +
+                string Source = SPEncode.UrlEncodeAsUrl(Microsoft.SharePoint.WebControls.SPControl.GetContextWeb(this.Context).ServerRelativeUrl.TrimEnd('/') + "/_layouts" + wsUrl +
                                 "/error.zentevex.aspx?Source=" + Request["Source"] + "&Error=" + ex.Message);
                 ZenteVex.SharePoint.Impl.SVUtility.DoRedirect(Source);
             } catch (System.Threading.ThreadAbortException ex) {
@@ -437,7 +437,7 @@ namespace ZenteVex.SharePoint.Page
 
                     /// Redirect.
                     string wsUrl = "";
-                    string Source = SPEncode.UrlEncodeAsUrl(Microsoft.SharePoint.WebControls.SPControl.GetContextWeb(this.Context).ServerRelativeUrl + "/_layouts" + wsUrl +
+                    string Source = SPEncode.UrlEncodeAsUrl(Microsoft.SharePoint.WebControls.SPControl.GetContextWeb(this.Context).ServerRelativeUrl.TrimEnd('/') + "/_layouts" + wsUrl +
                                     "/error.zentevex.aspx?Source=" + Request["Source"] + "&Error=" + ex.Message);
                     ZenteVex.SharePoint.Impl.SVUtility.DoRedirect(Source);
                 } else {

@@ -88,7 +88,7 @@ namespace ZenteVex.SharePoint.Page
 						String withHost = "";
 						if(! aUploadValidator.UploadValid)
 						{
-							String redirectUrl = SPEncode.UrlEncodeAsUrl(specifiedWeb.ServerRelativeUrl + "/_layouts" + withHost + "/error.zentevex.aspx?Source=" + this.Request["Source"] + "&Error=" + rm.GetString("UploadPage.ProcessRunningError"));
+							String redirectUrl = SPEncode.UrlEncodeAsUrl(specifiedWeb.ServerRelativeUrl.TrimEnd('/') + "/_layouts" + withHost + "/error.zentevex.aspx?Source=" + this.Request["Source"] + "&Error=" + rm.GetString("UploadPage.ProcessRunningError"));
 							ZenteVex.SharePoint.Impl.SVUtility.DoRedirect(redirectUrl);							
 						}
 					}
