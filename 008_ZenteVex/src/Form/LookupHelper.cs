@@ -91,6 +91,7 @@ namespace ZenteVex.Form
             result.Add("Binding", aLookup["FieldBinding"].ToString());
 
             XmlDocument xmlDoc = new XmlDocument();
+            xmlDoc.XmlResolver = null;
             xmlDoc.LoadXml(theXml);
 
             XmlNamespaceManager aNamespaceMan = FormUtility.LoadXmlNamespace(xmlDoc);
