@@ -21,6 +21,19 @@ namespace Enterprise.Tests.SharePoint008
         }
     }
 
+    /// <summary>The same check on a form whose fields are named by an attribute, so the field path holds quotes.</summary>
+    public class NamedTitleRequiredValidator : IFormValidator
+    {
+        public FormValidatorResult ValidateForm(string theXml)
+        {
+            XmlDocument form = new XmlDocument();
+            form.LoadXml(theXml);
+            return form.SelectSingleNode("/form/field[@name='title']").InnerText.Length == 0
+                ? new FormValidatorResult(FormValidatorStatus.Error, "A title is needed.", new[] { "/form/field[@name='title']" })
+                : new FormValidatorResult(FormValidatorStatus.OK, "");
+        }
+    }
+
     /// <summary>
     /// The form validation page as a form calls it before submitting: it runs the validator plug-ins
     /// named (assembly and class, loaded from the configured plug-in directory) on the form's XML and
@@ -75,6 +88,21 @@ namespace Enterprise.Tests.SharePoint008
                 // A plug-in path that leaves the plug-in directory is not loaded: nothing validates the form.
                 string outside = Validate(host, "../" + Assembly, "");
                 Assert.Contains("window.parent.SVFormInternalSubmitForm('Submit');", outside);
+            }
+        }
+
+        [Fact]
+        public void AFieldPathWithQuotesAndAFormWithoutTheCustomButtonFlagGiveWorkingScript()
+        {
+            using (SiteHost host = SiteHost.SharePoint(farm))
+            using (HttpWebResponse response = host.Post("/sites/validation/_layouts/form_validator.zentevex.aspx",
+                "SVAssembly", Assembly, "SVClass", typeof(NamedTitleRequiredValidator).FullName,
+                "SVXml", "<form><field name='title'></field></form>", "SVOperation", "Submit"))
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                string script = reader.ReadToEnd();
+                Assert.Contains(@"window.parent.SVFormAddValidationError('/form/field[@name=\'title\']')", script);
+                Assert.Contains("window.parent.SVInCustomButton = false;\nwindow.parent.EnableButtons();", script.Replace("\r\n", "\n"));
             }
         }
     }
