@@ -54,19 +54,19 @@ namespace ZenteVex.SharePoint.Page
 
             theOutput.WriteLine("var data = new Object();");
             theOutput.WriteLine("data.displayItems = new Array();");
-            for (int i = 0, x = displayItems.Count; i < x; i++)
+            for (int i = 0, x = (displayItems == null ? 0 : displayItems.Count); i < x; i++)
             {
                 theOutput.WriteLine("data.displayItems.push('" + SPEncode.ScriptEncode((String)displayItems[i]) + "');");
             }
 
             theOutput.WriteLine("data.fieldNames = new Array();");
-            for (int i = 0, x = fieldNames.Length; i < x; i++)
+            for (int i = 0, x = (fieldNames == null ? 0 : fieldNames.Length); i < x; i++)
             {
                 theOutput.WriteLine("data.fieldNames.push('" + SPEncode.ScriptEncode(fieldNames[i]) + "');");
             }
 
             theOutput.WriteLine("data.rows = new Array();");
-            for (int i = 0, x = rows.Count; i < x; i++)
+            for (int i = 0, x = (rows == null ? 0 : rows.Count); i < x; i++)
             {
                 String[] theValues = (String[])rows[i];
 
