@@ -570,6 +570,7 @@ namespace ZenteVex.SharePoint.Page
 			XmlNodeList theNewChildren = theNewNode.ChildNodes;
 
 			StringBuilder theResultBuffer = new StringBuilder();
+			ArrayList theMatchedOldChildren = new ArrayList();
 
 			// Look for changed/added nodes
 			foreach (XmlNode theNewChild in theNewChildren)
@@ -581,8 +582,9 @@ namespace ZenteVex.SharePoint.Page
 					// Find the matching child
 					foreach (XmlNode theOldChild in theOldChildren)
 					{
-						if (theOldChild.NodeType == XmlNodeType.Element && theOldChild.Name == theNewChild.Name)
+						if (theOldChild.NodeType == XmlNodeType.Element && theOldChild.Name == theNewChild.Name && !theMatchedOldChildren.Contains(theOldChild))
 						{
+							theMatchedOldChildren.Add(theOldChild);
 							s = GetChangedNodes(theOldChild, theNewChild);
 							if (String.IsNullOrEmpty(s))
 							{
