@@ -2016,6 +2016,7 @@ namespace ZenteVex.SharePoint.Page
             System.Xml.XmlNodeList newChildNodes = theNewNode.ChildNodes;
 
             System.Text.StringBuilder theStrBuilder = new System.Text.StringBuilder();
+            ArrayList matchedOldNodes = new ArrayList();
 
             // We will compare the child nodes (old and new) only if...
             foreach (XmlNode newNode in newChildNodes)
@@ -2025,8 +2026,9 @@ namespace ZenteVex.SharePoint.Page
                     foreach (XmlNode oldNode in oldChildNodes)
                     {
                         if ((oldNode.NodeType == XmlNodeType.Element) &&
-                            (oldNode.Name == newNode.Name))
+                            (oldNode.Name == newNode.Name) && !matchedOldNodes.Contains(oldNode))
                         {
+                            matchedOldNodes.Add(oldNode);
                             string childXml = GetChangedNodes(oldNode, newNode);
                             if (string.IsNullOrEmpty(childXml))
                             {
