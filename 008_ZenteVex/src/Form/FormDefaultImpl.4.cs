@@ -89,7 +89,7 @@ namespace ZenteVex.Form
 				  // The list item read is only a probe. Any failure, including a missing item, is
 				  // turned into the localized access-denied message, so the real reason appears
 				  // only in the log.
-				  if(theWorkflowProcessId > 0 && !SVUtility.IsUserPrivilegedForProcess(theTransactionContext, theCurrentSiteWeb0, theCurrentSiteWeb0.CurrentUser.LoginName, theWorkflowProcessId, theConfigurationContext))
+				  if(theWorkflowProcessId <= 0 || !SVUtility.IsUserPrivilegedForProcess(theTransactionContext, theCurrentSiteWeb0, theCurrentSiteWeb0.CurrentUser.LoginName, theWorkflowProcessId, theConfigurationContext))
 				  {
 					  logger.Info("BRANCH: User is not privileged.");
 
