@@ -124,7 +124,7 @@ namespace ZenteVex.SharePoint.Page
 			SPFile theFile = GetFile();
 			theFile.SaveBinary(f.InputStream);
 
-			SPUtility.Redirect(System.Web.HttpContext.Current.Request["Source"], SPRedirectFlags.UseSource|SPRedirectFlags.Trusted|SPRedirectFlags.DoNotEncodeUrl, Context);
+			SPUtility.Redirect(System.Web.HttpContext.Current.Request["Source"], SPRedirectFlags.UseSource|SPRedirectFlags.DoNotEncodeUrl, Context);
 			
 			trace_logger.Exiting();
 		}
