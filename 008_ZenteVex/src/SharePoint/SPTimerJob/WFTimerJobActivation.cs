@@ -772,14 +772,17 @@ namespace ZenteVex.SharePoint.SPTimerJob
                 }
                 try
                 {
-                    var writeStream = File.CreateText(webConfigPath);
-                    writeStream.Write(xmlString);
-                    writeStream.Flush();
-                    writeStream.Close();
+                    using (var writeStream = File.CreateText(webConfigPath))
+                    {
+                        writeStream.Write(xmlString);
+                        writeStream.Flush();
+                        writeStream.Close();
+                    }
                 }
                 catch (Exception ex)
                 {
                     logger.Error(ex.Message);
+                    File.Delete(webConfigPath);
                     File.Move(backup, webConfigPath);
                     throw;
                 }
