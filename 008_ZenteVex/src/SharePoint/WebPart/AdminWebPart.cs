@@ -1544,7 +1544,7 @@ namespace ZenteVex.SharePoint.WebPart
 										middleScriptWriter_HTML.AddAttribute(HtmlTextWriterAttribute.Target, "_blank");
 										middleScriptWriter_HTML.AddAttribute(HtmlTextWriterAttribute.Href, theHyperlink);
 										middleScriptWriter_HTML.RenderBeginTag(HtmlTextWriterTag.A);
-										middleScriptWriter_HTML.Write(theSListItemTitle);
+										middleScriptWriter_HTML.Write(HttpUtility.HtmlEncode(theSListItemTitle));
 										middleScriptWriter_HTML.RenderEndTag();
 										middleScriptWriter_HTML.RenderEndTag();
 
@@ -1634,7 +1634,7 @@ namespace ZenteVex.SharePoint.WebPart
 
 													if (theNote.StartsWith("Error:"))
 													{
-														  theValue = "<span title=\"" + theNote + "\">Error</span>";
+														  theValue = "<span title=\"" + HttpUtility.HtmlEncode(theNote) + "\">Error</span>";
 													}
 												}
 												else
@@ -1684,7 +1684,7 @@ namespace ZenteVex.SharePoint.WebPart
 														}
 														else
 														{
-															theItemValue = SVUtility.StripId(theItemValue);
+															theItemValue = HttpUtility.HtmlEncode(SVUtility.StripId(theItemValue));
 														}
 													}
 													catch (Exception ex)
