@@ -1503,7 +1503,7 @@ namespace ZenteVex.SharePoint.WebPart
                                 }
                                 else
                                 {
-                                    val = SVUtility.StripId(val);
+                                    val = HttpUtility.HtmlEncode(SVUtility.StripId(val));
                                 }
 
                                 theLabel.Text = val;
