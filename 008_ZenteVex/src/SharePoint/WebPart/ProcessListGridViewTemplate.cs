@@ -65,7 +65,7 @@ namespace ZenteVex.SharePoint.WebPart
 
             if (dataValue != System.DBNull.Value)
             {
-                dataLabel.Text = dataValue.ToString();
+                dataLabel.Text = HttpUtility.HtmlEncode(dataValue.ToString());
             }
         }
     }
