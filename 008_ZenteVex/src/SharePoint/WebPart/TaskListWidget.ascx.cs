@@ -1342,7 +1342,7 @@ namespace ZenteVex.SharePoint.WebPart
                                 }
                                 else
                                 {
-                                    st = SVUtility.StripId(st);
+                                    st = HttpUtility.HtmlEncode(SVUtility.StripId(st));
                                 }
 
                                 theLabel.Text = st;
