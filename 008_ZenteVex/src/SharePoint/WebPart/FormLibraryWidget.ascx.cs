@@ -2446,7 +2446,7 @@ namespace ZenteVex.SharePoint.WebPart
 								}
 								else
 								{
-									theFormattedValue	= SVUtility.StripId(theFormattedValue);
+									theFormattedValue	= HttpUtility.HtmlEncode(SVUtility.StripId(theFormattedValue));
 								}
 								theLabel.Text = theFormattedValue;
 							}
@@ -3331,7 +3331,7 @@ namespace ZenteVex.SharePoint.WebPart
 	            object dataValue = DataBinder.Eval(row.DataItem, _columnIndex);
 	            if (dataValue != DBNull.Value)
 	            {
-	                l.Text = dataValue.ToString();
+	                l.Text = HttpUtility.HtmlEncode(dataValue.ToString());
 	            }
 	        }
 
