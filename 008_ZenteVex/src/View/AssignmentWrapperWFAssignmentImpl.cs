@@ -48,8 +48,8 @@ namespace ZenteVex.View
 		
 		public DateTime getDueDate()
 		{
-			// A missing date becomes DateTime.MinValue, so an assignment with no due date counts
-			// as overdue and in warning.
+			// A missing date becomes DateTime.MinValue, which isOverdue and isWarning take as no
+			// due date.
 			DateTime theReturn = DateTime.MinValue;
 			if (row["DueDate"] is DateTime)
 			{
@@ -124,6 +124,10 @@ namespace ZenteVex.View
 
 		public bool isOverdue()
 		{
+			if (getDueDate() == DateTime.MinValue)
+			{
+				return false;
+			}
 			// Compared against UTC, so stored due dates are taken to be UTC.
 			DateTime now = DateTime.UtcNow;
 			TimeSpan diff = getDueDate().Subtract(now);
@@ -143,6 +147,10 @@ namespace ZenteVex.View
 			if (0 != String.Compare("hours", warningThresholdUnits, true))
 			{
 				warningThreshold *= 24;
+			}
+			if (getDueDate() == DateTime.MinValue)
+			{
+				return false;
 			}
 
 			DateTime now = DateTime.UtcNow;
@@ -207,7 +215,10 @@ namespace ZenteVex.View
 			{
 				// Falls back to the list item's own title, which needs an elevated lookup.
 				SPListItem listItem = getListItem(null);
-				title = (string)listItem["Title"];
+				if (listItem != null)
+				{
+					title = (string)listItem["Title"];
+				}
 			}
 			return title;
 		}
