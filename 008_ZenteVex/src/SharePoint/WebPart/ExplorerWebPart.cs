@@ -988,7 +988,8 @@ namespace ZenteVex.SharePoint.WebPart
                                     }
 
                                     // only include the item if it meets the criteria!
-                                    if ( ( file.Item.ModerationInformation.Status != SPModerationStatusType.Approved || IncludeApproved ) && ( file.Item.ModerationInformation.Status != SPModerationStatusType.Denied || IncludeRejected ) && ( file.Item.ModerationInformation.Status != SPModerationStatusType.Pending || IncludePending ) )
+                                    SPModerationStatusType status = ( file.Item.ModerationInformation != null ) ? file.Item.ModerationInformation.Status : SPModerationStatusType.Approved;
+                                    if ( ( status != SPModerationStatusType.Approved || IncludeApproved ) && ( status != SPModerationStatusType.Denied || IncludeRejected ) && ( status != SPModerationStatusType.Pending || IncludePending ) )
                                     {
                                         files.Add( file );
 
