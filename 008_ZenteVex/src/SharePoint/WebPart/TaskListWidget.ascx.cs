@@ -876,7 +876,8 @@ namespace ZenteVex.SharePoint.WebPart
                         logger.Debug("SiteID: {0}", siteGuid);
                     }
                     Guid theSiteGuid = new Guid(siteGuid);
-                    using (SiteWebPair thePair = SVCoreUtility.GetSiteWebPair(theSiteGuid, theWebGuid))
+                    SiteWebPair thePair = SVCoreUtility.GetSiteWebPair(theSiteGuid, theWebGuid);
+                    objImpersonatedPairs.Add(thePair);
                     {
                         theSPWeb = thePair.Web;
                         if (logger.IsDebugEnabled)
