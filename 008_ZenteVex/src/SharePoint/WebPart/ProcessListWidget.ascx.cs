@@ -66,6 +66,7 @@ namespace ZenteVex.SharePoint.WebPart
         private bool _showHierarchy;
         protected SPWeb theWeb = null;
         private Hashtable SPWebCache;
+        private ArrayList theSiteWebPairs = new ArrayList();
         private string[] theColumnIndexes;
         private SVConfigurationContext theConfigurationContext;
         private IConfiguration theConfiguration;
@@ -191,6 +192,15 @@ namespace ZenteVex.SharePoint.WebPart
             {
                 LoadData();
             }
+        }
+
+        protected void Page_Unload(object sender, EventArgs e)
+        {
+            foreach (SiteWebPair thePair in theSiteWebPairs)
+            {
+                thePair.Dispose();
+            }
+            theSiteWebPairs.Clear();
         }
 
         protected void GridView1_RowCreated(object sender, GridViewRowEventArgs e)
@@ -1105,7 +1115,8 @@ namespace ZenteVex.SharePoint.WebPart
 
                 Guid site = new Guid(theSiteGuid);
 
-                using (SiteWebPair siteWeb = SVCoreUtility.GetSiteWebPair(site, web))
+                SiteWebPair siteWeb = SVCoreUtility.GetSiteWebPair(site, web);
+                theSiteWebPairs.Add(siteWeb);
                 {
                     spWeb = siteWeb.Web;
 
