@@ -639,7 +639,7 @@ namespace ZenteVex.View
 					if(include && theMode == "flat") 
 					{
 						string fullPathInDocuments = rowNode.Attributes["sv_ItemFolder"].Value;
-						if(fullPathInDocuments.IndexOf(theRootFolder) != 0) 
+						if(fullPathInDocuments != theRootFolder && fullPathInDocuments.IndexOf(theRootFolder + "/") != 0) 
 						{
 							include = false;
 						}
@@ -885,7 +885,7 @@ namespace ZenteVex.View
 							{
 								fullPathInDocuments = fullPathInDocuments.Substring(urlIndex + url.Length);
 								fullPathInDocuments = fullPathInDocuments.Trim( new char[]{ '/' } );
-								if(fullPathInDocuments.IndexOf(theRootFolder) != 0)
+								if(fullPathInDocuments.IndexOf(theRootFolder + "/") != 0)
 								{
 									include = false;
 								}
