@@ -519,7 +519,7 @@ namespace ZenteVex.View
 				}
 				else if( overflowBehavior == OverflowBehaviorType.DetailView )
 				{
-					footerString += "<div align=\"right\"><a href=\"" + SPEncode.UrlEncode( documentLibraryName ) + "/Forms/AllItems.aspx\">" +
+					footerString += "<div align=\"right\"><a href=\"" + httpRootPlusRelative + "/Forms/AllItems.aspx\">" +
 								rManager.GetString("Common.MoreItems") + "</a></div>";
 				}
 			}
