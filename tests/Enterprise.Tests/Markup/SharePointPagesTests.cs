@@ -82,18 +82,19 @@ namespace Enterprise.Tests.Markup
         [Fact]
         public void ProjectSummaryWebPartOnAWebPartPageShowsTheFirstProjectItem()
         {
-            // The list with every field the web part's default columns and summary name.
+            // The list with every field the web part's default columns and summary name; a person field holds "id;#name".
             string fields = "";
             foreach (string name in "Description,Owner,Program Manager,Marketing Manager,Current Phase,TO Date,MP Date,RD Cost,Project Cost,Total Sales,Average ASP,Average GM,Net Present Value".Split(','))
-                fields += "<Field Name=\"" + name.Replace(" ", "") + "\" DisplayName=\"" + name + "\" Type=\"Text\" />";
+                fields += "<Field Name=\"" + name.Replace(" ", "") + "\" DisplayName=\"" + name + "\" Type=\"" + (name == "Program Manager" ? "User" : "Text") + "\" />";
             string list = "<List Title=\"Project Summary\" Url=\"Lists/Project Summary\" Template=\"100\">" + fields
-                + "<Item Id=\"1\"><Value Name=\"Title\">Apollo</Value><Value Name=\"Owner\">Anna</Value><Value Name=\"ProjectCost\">1200</Value></Item>"
+                + "<Item Id=\"1\"><Value Name=\"Title\">Apollo</Value><Value Name=\"Owner\">Anna</Value><Value Name=\"ProjectCost\">1200</Value><Value Name=\"ProgramManager\">7;#Doe, Jane</Value></Item>"
                 + "<Item Id=\"2\"><Value Name=\"Title\">Gemini</Value></Item></List>";
             WithSite("", (host, dir) =>
             {
                 string html = Text(host.Get("/sites/demo/SitePages/ProjectSummary.aspx"));
                 Assert.Contains("<td class='ms-formlabel'>Title</td><td class='ms-formbody'>Apollo</td>", html);
                 Assert.Contains("<td class='ms-formlabel'>Owner</td><td class='ms-formbody'>Anna</td>", html);
+                Assert.Contains("<td class='ms-formlabel'>Program Manager</td><td class='ms-formbody'>Doe, Jane</td>", html);
                 Assert.Contains("<td class='ms-formbody'  width=100 nowrap >1200</td>", html);
                 Assert.DoesNotContain("Gemini", html);
                 Assert.DoesNotContain("Error:", html);
