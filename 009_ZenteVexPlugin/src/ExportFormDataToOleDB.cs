@@ -333,11 +333,14 @@ namespace ZenteVex.Plugin
 
 		/// <summary>
 		/// Maps a schema type name to a parsed value; parsing uses the current culture, so dates
-		/// and decimals depend on the server's regional settings.
+		/// and decimals depend on the server's regional settings. Empty text for a non-string type
+		/// yields DBNull.
 		/// </summary>
 		private object convertValue(String valueStr, String toDataType)
 		{
 			object retVal = null;
+			if (toDataType != "String" && String.IsNullOrEmpty(valueStr))
+				return DBNull.Value;
 			switch (toDataType)
 			{
 				case "Int32":
