@@ -338,7 +338,17 @@ namespace ZenteVex.Plugin
             // With newThread the method returns true before the process is started. Failures
             // inside InsertListItems then do not reach the caller.
             if (newThread)
-                ThreadPool.QueueUserWorkItem(new WaitCallback(InsertListItems), this);
+                ThreadPool.QueueUserWorkItem(delegate(Object theState)
+                {
+                    try
+                    {
+                        InsertListItems(theState);
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Error("Exception thrown: {0}", e.ToString());
+                    }
+                }, this);
             else
                 InsertListItems(this);
 
