@@ -119,7 +119,7 @@ namespace ZenteVex.Plugin
                     {
                         bool usedDefaultGuid = false;
 
-                        if (theSiteGuidElements != null && !string.IsNullOrEmpty(theSiteGuidElements[iCounter].InnerText))
+                        if (theSiteGuidElements != null && iCounter < theSiteGuidElements.Count && !string.IsNullOrEmpty(theSiteGuidElements[iCounter].InnerText))
                         {
                             siteGuids.Add(theSiteGuidElements[iCounter].InnerText);
                             usedDefaultGuid = true;
@@ -132,7 +132,7 @@ namespace ZenteVex.Plugin
 
                         usedDefaultGuid = false;
 
-                        if (theWebGuidElements != null && !string.IsNullOrEmpty(theWebGuidElements[iCounter].InnerText))
+                        if (theWebGuidElements != null && iCounter < theWebGuidElements.Count && !string.IsNullOrEmpty(theWebGuidElements[iCounter].InnerText))
                         {
                             webGuids.Add(theWebGuidElements[iCounter].InnerText);
                             usedDefaultGuid = true;
