@@ -728,7 +728,7 @@ namespace ZenteVex.Service
            if (logger.IsDebugEnabled) logger.Debug("Arguments after pseudo-variable replacement: {0}", result);
 
            // Replace [%<name>%] with the value of the environment variable <name>:
-           useAtSign = false;
+           useAtSign = theUseAtSign;
            string pattern = @"\[\%([^\%]+)%\]";
            if (Regex.IsMatch(result, pattern))
            {
