@@ -37,15 +37,16 @@ namespace Enterprise.Tests.Engine
             configuration.Farm(
                 "<Farm><WebApplication Name='SharePoint - 80' Url='http://localhost'>"
                 + "<Site Id='5a1e0000-0000-4000-8000-0000000000f2' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-0000000000f3' Name='' Title='Plugins'>"
+                + "<User Id='1' LoginName='DEMO\\admin' Name='Admin' Email='admin@localhost' />"
                 + "<List Title='Orders' Url='Lists/Orders' Template='100' Id='" + ListId + "'>"
                 + "<Field Name='FormXml' DisplayName='FormXml' Type='Note' /><Field Name='Summary' DisplayName='Summary' Type='Note' />"
                 + "<Field Name='ExitCode' DisplayName='ExitCode' Type='Number' /><Field Name='Output' DisplayName='Output' Type='Note' />"
-                + "<Item Id='1'><Value Name='Title'>First</Value><Value Name='FormXml'>" + SecurityElement.Escape(Form) + "</Value></Item>"
+                + "<Field Name='Owner' DisplayName='Owner' Type='User' /><Item Id='1'><Value Name='Title'>First</Value><Value Name='Owner'>1;#Admin</Value><Value Name='FormXml'>" + SecurityElement.Escape(Form) + "</Value></Item>"
                 + "</List>"
                 + "<List Title='Styles' Url='Styles' Template='101'><Item Id='1'>" + File64("total.xsl", Xsl) + "</Item></List>"
                 + "<List Title='Reports' Url='Reports' Template='101'><Folder Url='2024' /></List>"
                 + "<List Title='Lines' Url='Lists/Lines' Template='100'><Field Name='item' DisplayName='item' Type='Text' /><Field Name='qty' DisplayName='qty' Type='Text' />"
-                + "<Field Name='customer' DisplayName='customer' Type='Text' /><Item Id='1'><Value Name='item'>Pen</Value><Value Name='qty'>1</Value></Item></List>"
+                + "<Field Name='customer' DisplayName='customer' Type='Text' /><Field Name='Owner' DisplayName='Owner' Type='User' /><Item Id='1'><Value Name='item'>Pen</Value><Value Name='qty'>1</Value></Item></List>"
                 + "<List Title='Templates' Url='Templates' Template='101'><Item Id='1'>" + File64("letter.txt", "Dear NAME, your order NUMBER ships.") + "</Item></List>"
                 + "</Web></Site></WebApplication></Farm>");
         }
@@ -191,6 +192,53 @@ namespace Enterprise.Tests.Engine
                 SPListItem ink = lines.GetItemById(2);
                 Assert.Equal(new object[] { "Ink \"blue\"", "3", "Acme" }, new[] { ink["item"], ink["qty"], ink["customer"] });
             }
+        }
+
+        [Fact]
+        public void SetColumnWritesADollarValueAndAnEmptyValue()
+        {
+            Assert.True(RaiseEvent("SetColumn", "Summary=$5.00"));
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+                Assert.Equal("$5.00", Order(web)["Summary"]);
+
+            Assert.True(RaiseEvent("SetColumn", "Summary="));
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+                Assert.Equal("", Order(web)["Summary"]);
+        }
+
+        [Fact]
+        public void SetReferencedSharePointItemsColumnTakesTheCurrentSiteForAReferenceWithoutOne()
+        {
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPListItem order = Order(web);
+                SPList lines = web.Lists["Lines"];
+                order["FormXml"] = "<my:refs xmlns:my='http://schemas.example/order'>"
+                    + "<my:ref><my:site>" + site.ID + "</my:site><my:list>" + ListId + "</my:list><my:item>" + order.UniqueId + "</my:item></my:ref>"
+                    + "<my:ref><my:list>" + lines.ID + "</my:list><my:item>" + lines.GetItemById(1).UniqueId + "</my:item></my:ref></my:refs>";
+                order.Update();
+            }
+            Assert.True(RaiseEvent("SetReferencedSharePointItemsColumn", "siteguidxpath=//my:site,listguidxpath=//my:list,itemguidxpath=//my:item,column=Title,value=Shipped"));
+
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+            {
+                Assert.Equal("Shipped", Order(web)["Title"]);
+                Assert.Equal("Shipped", web.Lists["Lines"].GetItemById(1)["Title"]);
+            }
+        }
+
+        [Fact]
+        public void UpdateSharePointListCopiesAUserColumnAsTheSameUser()
+        {
+            Assert.True(RaiseEvent("UpdateSharePointList", "operation=insert,site=" + Site + ",list=Lines"));
+
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+                Assert.Equal("1;#DEMO\\admin", web.Lists["Lines"].GetItemById(2)["Owner"].ToString());
         }
     }
 }
