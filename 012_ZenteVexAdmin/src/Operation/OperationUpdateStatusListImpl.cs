@@ -651,7 +651,14 @@ if (hyperlink.Length < 250)
             {
                 foreach (SPWeb web in theWeb.Webs)
                 {
-                    InternalProcessSites(theContext, web);
+                    try
+                    {
+                        InternalProcessSites(theContext, web);
+                    }
+                    finally
+                    {
+                        web.Dispose();
+                    }
                 }
             }
         }
