@@ -271,7 +271,14 @@ namespace ZenteVex.Admin.Operation
             {
                 foreach (SPWeb web in theWeb.Webs)
                 {
-                    InternalProcessSites(theContext, web);
+                    try
+                    {
+                        InternalProcessSites(theContext, web);
+                    }
+                    finally
+                    {
+                        web.Dispose();
+                    }
                 }
             }
         }
