@@ -102,7 +102,14 @@ namespace ZenteVex.Admin.Operation
                 {
                     foreach ( SPWeb web in theWeb.Webs )
                     {
-                        ProcessSites( theContext, web );
+                        try
+                        {
+                            ProcessSites( theContext, web );
+                        }
+                        finally
+                        {
+                            web.Dispose();
+                        }
                     }
                 }
             }
