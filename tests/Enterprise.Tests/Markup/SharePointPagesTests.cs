@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Xunit;
 using Enterprise.Tests.Core008;
 
@@ -145,6 +147,22 @@ namespace Enterprise.Tests.Markup
                     using (var response = host.Get("/_layouts/SVAdmin/phase_gate_list.aspx")) Assert.Equal(302, (int)response.StatusCode);
                     Assert.Contains("SqlConnection.Open", Text(host.Get("/_layouts/errorreport.zentevex.aspx")));
                 }
+            });
+        }
+
+        [Fact]
+        public void PhaseGateSupportItemsKeepTheirFormMapsWhenMovedOrRemoved()
+        {
+            WithSite("", (host, dir) =>
+            {
+                string[] phase = { "PhaseCount", "1", "SupportCount_0", "2", "PhaseIndex", "0", "Index", "0",
+                    "Support_Process_0_0", "a", "Support_Process_Filename_0_0", "a.xml", "Support_Form_Map_Key_0_0_0", "KeyA",
+                    "Support_Process_0_1", "b", "Support_Process_Filename_0_1", "b.xml", "Support_Form_Map_Key_0_1_0", "KeyB" };
+                string moved = Text(host.Post("/_layouts/SVAdmin/phase_gate.aspx", phase.Concat(new[] { "Operation", "movesupport", "Location", "down" }).ToArray()));
+                Assert.Matches(new Regex("b\\.xml.*KeyB.*a\\.xml.*KeyA", RegexOptions.Singleline), moved);
+                string removed = Text(host.Post("/_layouts/SVAdmin/phase_gate.aspx", phase.Concat(new[] { "Operation", "removesupport" }).ToArray()));
+                Assert.Matches(new Regex("b\\.xml.*KeyB", RegexOptions.Singleline), removed);
+                Assert.DoesNotContain("KeyA", removed);
             });
         }
 
