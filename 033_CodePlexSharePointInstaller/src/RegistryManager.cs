@@ -29,7 +29,7 @@ namespace CodePlex.SharePointInstaller
         /// <summary>
         /// Constant for <summary>CSIDL_COMMON_STARTMENU</summary>.
         /// </summary>
-        private const int CSIDL_COMMON_STARTMENU = 24;
+        private const int CSIDL_COMMON_STARTMENU = 22;
 
         /// <summary>
         /// Method to get special path
