@@ -99,7 +99,7 @@ namespace ZenteVex.Tools
 
         /// <summary>
         /// Windows authentication means Trusted_Connection of true or yes, or Integrated Security
-        /// of sspi. The Trusted_Connection key wins when both are present.
+        /// of sspi, true or yes. The Trusted_Connection key wins when both are present.
         /// </summary>
         private bool isWindowsAuthentication()
         {
@@ -112,7 +112,8 @@ namespace ZenteVex.Tools
             }
             else if (_connParms.Contains("integrated security"))
             {
-                if (((string)_connParms["integrated security"]).ToLower() == "sspi")
+                string integratedSecurity = ((string)_connParms["integrated security"]).ToLower();
+                if (integratedSecurity == "sspi" || integratedSecurity == "true" || integratedSecurity == "yes")
                     theReturn = true;
             }
             return theReturn;
