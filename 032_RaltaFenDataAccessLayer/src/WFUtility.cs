@@ -20,7 +20,7 @@ namespace RaltaFen.DataAccessLayer
 					rblnIsWindowsAuthentication = true;
 				}
 			}
-			else if( connectionParameters.Contains("integrated security") && ((string)connectionParameters["integrated security"]).ToLower() == "sspi" )
+			else if( connectionParameters.Contains("integrated security") && Array.IndexOf(new string[] { "sspi", "true", "yes" }, ((string)connectionParameters["integrated security"]).ToLower()) != -1 )
 			{
 				rblnIsWindowsAuthentication = true;
 			}
