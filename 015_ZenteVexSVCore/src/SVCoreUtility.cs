@@ -157,7 +157,7 @@ namespace ZenteVex.SVCore {
 
 			if (conn != null) {
 
-				if ((conn.ToLower().IndexOf("sspi") > -1) || 
+				if ((conn.ToLower().IndexOf("sspi") > -1) || (conn.ToLower().IndexOf("integrated security=true") > -1) ||
 						(conn.ToLower().IndexOf("trusted_connection=true") > -1) ||
 						(conn.ToLower().IndexOf("trusted_connection=yes") > -1)) {
 					impersonator = new SVCoreDatabaseImpersonatorWindowsImpl(theConfiguration).Impersonate();
