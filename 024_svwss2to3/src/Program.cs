@@ -34,8 +34,9 @@ namespace svwss2to3
 
             // Only the first capture group is used, so the tag text is rebuilt here. A non-numeric
             // or out-of-range value makes Convert.ToInt32 throw, which aborts the whole site's
-            // transaction in Process. Example: 3 becomes 1536.
-            theReturn = @"<VersionNumber>" + (Convert.ToInt32(x) * 512).ToString() + "</VersionNumber>";
+            // transaction in Process. Example: 3 becomes 1536; a value of 512 or more is kept.
+            int version = Convert.ToInt32(x);
+            theReturn = @"<VersionNumber>" + (version < 512 ? version * 512 : version).ToString() + "</VersionNumber>";
 
             return theReturn;
         }
@@ -119,8 +120,8 @@ namespace svwss2to3
                         string SVVersionMatchPattern = @"<VersionNumber>([^<]*)</VersionNumber>";
                         // Here we initialize the matchEvaluator with our function
                         MatchEvaluator matchEvaluator = new MatchEvaluator(ReplaceVersionNumber);
-                        // Every VersionNumber element in the text is multiplied, and none is
-                        // checked against 512 first, so running this twice scales miscinfo twice.
+                        // Every VersionNumber element below 512 is multiplied, so running this
+                        // twice leaves converted values alone.
                         miscinfo = Regex.Replace(miscinfo, SVVersionMatchPattern, matchEvaluator);
 
                         updateList[id] = miscinfo;
