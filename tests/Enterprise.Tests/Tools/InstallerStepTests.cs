@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
+using Microsoft.SharePoint;
 using Xunit;
+using Enterprise.Tests.Core008;
 using ZenteVex.Tools;
 
 namespace Enterprise.Tests.Tools
@@ -83,6 +85,31 @@ namespace Enterprise.Tests.Tools
             installer.Uninstall(log);
             Assert.Equal(Disco, File.ReadAllText(disco));
             Assert.Equal("<add key=\"Version\" value=\"5.0\" />", File.ReadAllText(web));
+        }
+
+        [Fact]
+        public void FormUpgradeKeepsTheVersionAnItemHoldsAndSetsItOnlyWhereEmpty()
+        {
+            using (ZenteVexConfiguration configuration = new ZenteVexConfiguration(""))
+            {
+                // A form library upgraded before: its SVVersion column is a text column.
+                configuration.Farm("5a1e0000-0000-4000-8000-0000000000d1", "<Site Url='http://localhost/sites/upgrade'><Web Name='' Title='Upgrade'>"
+                    + "<List Title='Requests' Url='Requests' Template='32111'><Field Name='SVDescription' Type='Text' /><Field Name='SVVersion' Type='Text' />"
+                    + "<Item Id='1'><Value Name='Title'>Kept</Value><Value Name='SVVersion'>1024</Value></Item>"
+                    + "<Item Id='2'><Value Name='Title'>Empty</Value></Item></List>"
+                    + "<List Title='Forms' Url='Forms' Template='101'><Item Id='1'><File Name='Requests.xsn'>AA==</File></Item></List></Web></Site>");
+
+                Script(new InstallationStepUpgradeFormsImpl()).Install(new StringWriter());
+
+                using (SPSite site = new SPSite("http://localhost/sites/upgrade"))
+                using (SPWeb web = site.OpenWeb())
+                {
+                    SPList list = web.Lists["Requests"];
+                    Assert.Equal("1024", Convert.ToString(list.GetItemById(1)["SVVersion"]));
+                    // The form template's version, 1.0.
+                    Assert.Equal("512", Convert.ToString(list.GetItemById(2)["SVVersion"]));
+                }
+            }
         }
     }
 }
