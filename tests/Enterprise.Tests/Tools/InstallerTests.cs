@@ -150,5 +150,30 @@ namespace Enterprise.Tests.Tools
             Assert.Equal(cs, RaltaFen.SQL.DBConnection.GetConnectionString(webAppId));
             Assert.Equal("", new ZenteVex.WFDatabaseConfigurator.SharepointFarmInteractions(Guid.NewGuid().ToString()).GetFarmProperty("RaltaFenConnectionString", true));
         }
+
+        [Fact]
+        public void StoredConnectionStringIsLoggedWithItsPasswordMasked()
+        {
+            var log = new NLog.Targets.MemoryTarget { Layout = "${message}" };
+            var logging = new NLog.Config.LoggingConfiguration();
+            logging.AddRuleForAllLevels(log);
+            NLog.Config.LoggingConfiguration previousLogging = NLog.LogManager.Configuration;
+            NLog.LogManager.Configuration = logging;
+            try
+            {
+                var farm = new ZenteVex.WFDatabaseConfigurator.SharepointFarmInteractions(Guid.NewGuid().ToString());
+                // The database named before the password, by either of its keys.
+                Assert.True(farm.SetFarmProperty("RaltaFenConnectionString", "Data Source=db01;Initial Catalog=zentevex;User ID=svdb;Password=secret", true));
+                Assert.True(farm.SetFarmProperty("RaltaFenConnectionString", "Server=db01;Database=zentevex;User ID=svdb;Password=secret;Connect Timeout=30", true));
+
+                Assert.Contains("PropertyValue:Data Source=db01;Initial Catalog=zentevex;User ID=svdb;Password=******", log.Logs);
+                Assert.Contains("PropertyValue:Server=db01;Database=zentevex;User ID=svdb;Password=******;Connect Timeout=30", log.Logs);
+                Assert.DoesNotContain(log.Logs, l => l.Contains("secret"));
+            }
+            finally
+            {
+                NLog.LogManager.Configuration = previousLogging;
+            }
+        }
     }
 }
