@@ -11,27 +11,22 @@ namespace Enterprise.Tests.SharePoint008
     /// <summary>A form validator plug-in, as a customer writes one: the form's title must not be empty.</summary>
     public class TitleRequiredValidator : IFormValidator
     {
+        protected virtual string TitlePath { get { return "/form/title"; } }
+
         public FormValidatorResult ValidateForm(string theXml)
         {
             XmlDocument form = new XmlDocument();
             form.LoadXml(theXml);
-            return form.SelectSingleNode("/form/title").InnerText.Length == 0
-                ? new FormValidatorResult(FormValidatorStatus.Error, "A title is needed.", new[] { "/form/title" })
+            return form.SelectSingleNode(TitlePath).InnerText.Length == 0
+                ? new FormValidatorResult(FormValidatorStatus.Error, "A title is needed.", new[] { TitlePath })
                 : new FormValidatorResult(FormValidatorStatus.OK, "");
         }
     }
 
     /// <summary>The same check on a form whose fields are named by an attribute, so the field path holds quotes.</summary>
-    public class NamedTitleRequiredValidator : IFormValidator
+    public class NamedTitleRequiredValidator : TitleRequiredValidator
     {
-        public FormValidatorResult ValidateForm(string theXml)
-        {
-            XmlDocument form = new XmlDocument();
-            form.LoadXml(theXml);
-            return form.SelectSingleNode("/form/field[@name='title']").InnerText.Length == 0
-                ? new FormValidatorResult(FormValidatorStatus.Error, "A title is needed.", new[] { "/form/field[@name='title']" })
-                : new FormValidatorResult(FormValidatorStatus.OK, "");
-        }
+        protected override string TitlePath { get { return "/form/field[@name='title']"; } }
     }
 
     /// <summary>
