@@ -197,7 +197,7 @@ namespace Talberen.Composer
                 sb.Insert(0, "http://");
             }
 
-            if (!source.EndsWith(WFSERVICES))
+            if (!source.EndsWith(WFSERVICES, StringComparison.OrdinalIgnoreCase))
             {
                 if (source.EndsWith("/"))
                 {
