@@ -450,9 +450,19 @@ namespace RaltaFen.DataAccessLayer
             arrParams[1].Value = pstrData;
 
             String strConnectionString = RaltaFen.SQL.DBConnection.GetConnectionString(strWebAppGuid);
-            // This call opens the connection with no impersonation branch, under whatever identity
-            // the calling thread has.
-            SqlHelper.ExecuteNonQuery(strConnectionString, true, CommandType.StoredProcedure, strSP, arrParams);
+            // With integrated security the call runs under the configured impersonation account.
+            if (WFUtility.IsWindowsAuthentication(strConnectionString))
+            {
+                using (DBImpersonator oDBImpersonator = new DBImpersonator(m_strUserName, m_strUserPassword, m_strUserDomain))
+                {
+                    oDBImpersonator.Impersonate();
+                    SqlHelper.ExecuteNonQuery(strConnectionString, true, CommandType.StoredProcedure, strSP, arrParams);
+                }
+            }
+            else
+            {
+                SqlHelper.ExecuteNonQuery(strConnectionString, true, CommandType.StoredProcedure, strSP, arrParams);
+            }
         }
         /// <summary>
         /// Stores new impersonation credentials and a new connection string for this web
@@ -864,7 +874,7 @@ namespace RaltaFen.DataAccessLayer
                 strValue = SqlHelper.ExecuteScalar(connectionString, CommandType.StoredProcedure, strSP, sqlGuid, sqlName);
             }
 
-            return strValue.ToString();
+            return strValue == null ? string.Empty : strValue.ToString();
         }
 
 
