@@ -155,12 +155,12 @@ namespace CodePlex.SharePointInstaller
 
                         // The unnumbered default pair is checked separately from the indexed ones,
                         // so a matching default entry is updated even when an indexed entry was
-                        // already replaced. If either default value is absent, the Equals call
-                        // below throws.
+                        // already replaced. If either default value is absent, the default pair
+                        // is skipped.
                         string strWIDefault = (string)oRegRegVersion.GetValue("WebIdentifier");
                         string strCFDefault = (string)oRegRegVersion.GetValue("ConfigFile");
 
-                        if (strCFDefault.Equals(pstrOldConfigFilePath) && strWIDefault.Equals(pstrWebIdentifier))
+                        if (strCFDefault != null && strWIDefault != null && strCFDefault.Equals(pstrOldConfigFilePath) && strWIDefault.Equals(pstrWebIdentifier))
                         {
                             logger.Info(@"Got Default Config Entry Replacing with new path");
                             oRegRegVersion.SetValue("ConfigFile", pstrNewConfigFilePath);
