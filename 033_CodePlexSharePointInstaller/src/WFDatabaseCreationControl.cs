@@ -240,9 +240,9 @@ namespace CodePlex.SharePointInstaller
                         logger.Info("Entered SQL User:{0} exists.", Form.CurrentWFConfigurtions.WFDBAccountUsername);
                         // pwdcompare returns 1 when the given password matches the stored hash, so
                         // the count is 1 for a correct password and 0 otherwise.
-                        strSQLQuery = " select count(1) from master.dbo.syslogins " +
-                            "where loginname = @LoginName " +
-                            "and pwdcompare(@Password, password) = 1;";
+                        strSQLQuery = " select count(1) from master.sys.sql_logins " +
+                            "where name = @LoginName " +
+                            "and pwdcompare(@Password, password_hash) = 1;";
                         
                         ///<summary>
                         ///Executing the sqlscript with username and password as parameters
