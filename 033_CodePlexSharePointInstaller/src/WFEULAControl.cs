@@ -41,14 +41,26 @@ namespace CodePlex.SharePointInstaller
             {
                 try
                 {
-                    // LoadFile(string) reads the file as rich text. Only IO failures, including a
-                    // missing file, are caught here.
+                    // LoadFile(string) reads the file as rich text. IO failures, including a
+                    // missing file, and a file that is not rich text are handled here.
                     richTextBoxEULA.LoadFile(eula);
                 }
                 catch (System.IO.IOException)
                 {
                     // The box then shows the message with the path appended.
                     richTextBoxEULA.Lines = new string[] { Resources.CommonUIStrings.WFEULAControlFileNotFound + eula };
+                }
+                catch (System.ArgumentException)
+                {
+                    // A file that is not rich text is shown as plain text.
+                    try
+                    {
+                        richTextBoxEULA.LoadFile(eula, RichTextBoxStreamType.PlainText);
+                    }
+                    catch (System.IO.IOException)
+                    {
+                        richTextBoxEULA.Lines = new string[] { Resources.CommonUIStrings.WFEULAControlFileNotFound + eula };
+                    }
                 }
             }
         }
