@@ -24,6 +24,12 @@ namespace Enterprise.Tests.TalberenTests
 </SolutionModel>";
 
         [Fact]
+        public void ASiteGivenAsItsServiceUrlKeepsTheServicePathOnce()
+        {
+            Assert.Equal("http://portal/sites/hr/_vti_bin/wfservices.asmx", WFUtility.ServicesUrl("http://portal/sites/hr/_vti_bin/WFServices.asmx"));
+        }
+
+        [Fact]
         public void ComposerFormIsPackagedIntoAnInfoPathForm()
         {
             string work = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
