@@ -934,8 +934,8 @@ namespace ZenteVex.WorkFlow
             if (Notify)
             {
                 // Send Assignments
-                string text = context.getEmailAssignmentSubject();
-                text = mergeMessage(text, assignment, performer, false);
+                string subject = context.getEmailAssignmentSubject();
+                subject = mergeMessage(subject, assignment, performer, false);
 
                 string body = process.getDefinition().getAssignText();
                 if (body == null || body.Length == 0)
@@ -995,7 +995,7 @@ namespace ZenteVex.WorkFlow
                         BCC,
                         context.getNotifySender(),
                         emailApprovalAddress,
-                        text,
+                        subject,
                         addTextOnly(mail),
                         includeItemUrl,
                         actDef.getFormView(),
@@ -1024,8 +1024,8 @@ namespace ZenteVex.WorkFlow
                 remindDate = _svDT.GetLocalizedTime(remindDate);
 
                 // Now, all the !@#$%^&*() parts of the email.
-                string text = context.getEmailReminderSubject();
-                text = mergeMessage(text, assignment, performer, false);
+                string subject = context.getEmailReminderSubject();
+                subject = mergeMessage(subject, assignment, performer, false);
 
                 string body = process.getDefinition().getReminderText();
                 if (body == null || body.Length == 0)
@@ -1092,7 +1092,7 @@ namespace ZenteVex.WorkFlow
                         globalCC,
                         BCC,
                         context.getNotifySender(),
-                        text,
+                        subject,
                         addTextOnly(mail),
                 remindDate,
                 assignment.getId(),
@@ -1106,8 +1106,8 @@ namespace ZenteVex.WorkFlow
                 pastDate = _svDT.GetLocalizedTime(pastDate);
 
                 // Now, all the !@#$%^&*() parts of the email.
-                string text = context.getEmailPastDueSubject();
-                text = mergeMessage(text, assignment, performer, false);
+                string subject = context.getEmailPastDueSubject();
+                subject = mergeMessage(subject, assignment, performer, false);
 
                 string body = process.getDefinition().getPastDueText();
                 if (body == null || body.Length == 0)
@@ -1172,7 +1172,7 @@ namespace ZenteVex.WorkFlow
                         globalCC,
                         BCC,
                         context.getNotifySender(),
-                        text,
+                        subject,
                         addTextOnly(mail),
                 pastDate,
                 assignment.getId(),
@@ -1193,7 +1193,7 @@ namespace ZenteVex.WorkFlow
             // Get the performers.
             object[] theObjects = process.getPerformers(context, "ProcessOwner");
 
-            string text = context.getEmailExceptionSubject();
+            string subject = context.getEmailExceptionSubject();
 
             string body = process.getDefinition().getExceptionText();
             if (body == null || body.Length == 0)
@@ -1207,7 +1207,7 @@ namespace ZenteVex.WorkFlow
             {
                 IPerformer p = (IPerformer)theObject;
 
-                String mergedText = mergeMessage(text,
+                String mergedText = mergeMessage(subject,
                            assignment, p, false);
 
                 String body2 = mailHeader(context.getStyles());
@@ -1254,7 +1254,7 @@ namespace ZenteVex.WorkFlow
             // Get the performers.
             object[] theObjects = process.getPerformers(context, "ProcessOwner");
 
-            string text = context.getEmailExceptionSubject();
+            string subject = context.getEmailExceptionSubject();
 
             // This event always uses the configured default NoPerformerMessage body.
             string body = null;
@@ -1271,7 +1271,7 @@ namespace ZenteVex.WorkFlow
             {
                 IPerformer p = (IPerformer)theObject;
 
-                String mergedText = mergeMessage(text,
+                String mergedText = mergeMessage(subject,
                            assignment, p, false);
 
                 String body2 = mailHeader(context.getStyles());
@@ -1408,7 +1408,7 @@ namespace ZenteVex.WorkFlow
 
             object[] theObjects = process.getPerformers(context, actDef.getPerformer());
 
-            String text = context.getEmailNotificationSubject();
+            String subject = context.getEmailNotificationSubject();
 
             String body = actDef.getNotification();
 
@@ -1416,7 +1416,7 @@ namespace ZenteVex.WorkFlow
             {
                 IPerformer p = (IPerformer)theObject;
 
-                String mergedText = mergeMessage(text,
+                String mergedText = mergeMessage(subject,
                            assignment, p, false);
 
                 String body2 = mailHeader(context.getStyles());
@@ -1477,8 +1477,8 @@ namespace ZenteVex.WorkFlow
             IPerformer performer = process.getPerformerByKey(context, actDef.getPerformer(), assignment.getActor());
 
             // Now, all the !@#$%^&*() parts of the email.
-            string text = context.getEmailReminderSubject();
-            text = mergeMessage(text, assignment, performer, false);
+            string subject = context.getEmailReminderSubject();
+            subject = mergeMessage(subject, assignment, performer, false);
 
             String body = process.getDefinition().getReminderText();
             if (body == null || body.Length == 0)
@@ -1513,7 +1513,7 @@ namespace ZenteVex.WorkFlow
                    BCC,
                    context.getNotifySender(),
                    "",
-                   text,
+                   subject,
                    addTextOnly(mail),
                    assignment.getId(),
                    actDef.getFormAttachmentFormat()
@@ -1529,8 +1529,8 @@ namespace ZenteVex.WorkFlow
             IPerformer performer = process.getPerformerByKey(context, actDef.getPerformer(), assignment.getActor());
 
             // Now, all the !@#$%^&*() parts of the email.
-            string text = context.getEmailPastDueSubject();
-            text = mergeMessage(text, assignment, performer, false);
+            string subject = context.getEmailPastDueSubject();
+            subject = mergeMessage(subject, assignment, performer, false);
 
             string body = process.getDefinition().getPastDueText();
             if (body == null || body.Length == 0)
@@ -1567,7 +1567,7 @@ namespace ZenteVex.WorkFlow
                    BCC,
                    context.getNotifySender(),
                    "",
-                   text,
+                   subject,
                    addTextOnly(mail),
                    assignment.getId(),
                    actDef.getFormAttachmentFormat()
@@ -1590,8 +1590,8 @@ namespace ZenteVex.WorkFlow
                 originator = (IPerformer)theObjects[0];
             }
 
-            string text = rm.GetString("WFEvent.ProcessCancelled");
-            text = string.Format(text, proc.getDefinition().getName());
+            string subject = rm.GetString("WFEvent.ProcessCancelled");
+            subject = string.Format(subject, proc.getDefinition().getName());
 
             string body = proc.getDefinition().getCancellationText();
             if (body == null || body.Length == 0)
@@ -1622,7 +1622,7 @@ namespace ZenteVex.WorkFlow
                    "",
                    context.getNotifySender(),
                    "",
-                   text,
+                   subject,
                    addTextOnly(mail),
                    0,
                    ""
@@ -1715,22 +1715,22 @@ namespace ZenteVex.WorkFlow
                 originator = (IPerformer)theObjects[0];
             }
 
-            string text = null;
+            string subject = null;
             string body = null;
 
             // Any type other than ForcedApproval is treated as a rejection.
             if (getType() == WFEventType.ForcedApproval)
             {
-                text = rm.GetString("WFEvent.ForcedApproval");
-                text = string.Format(text, proc.getDefinition().getName());
+                subject = rm.GetString("WFEvent.ForcedApproval");
+                subject = string.Format(subject, proc.getDefinition().getName());
 
                 body = getDefaultBody("ForcedApprovalMessage");
                 body = MergeMessage(body, proc, true);
             }
             else
             {
-                text = rm.GetString("WFEvent.ForcedRejection");
-                text = string.Format(text, proc.getDefinition().getName());
+                subject = rm.GetString("WFEvent.ForcedRejection");
+                subject = string.Format(subject, proc.getDefinition().getName());
 
                 body = getDefaultBody("ForceRejectionMessage");
                 body = MergeMessage(body, proc, true);
@@ -1754,7 +1754,7 @@ namespace ZenteVex.WorkFlow
 
             if (logger.IsDebugEnabled)
             {
-                logger.Debug("Subject: {0}", text);
+                logger.Debug("Subject: {0}", subject);
                 logger.Debug("Message: {0}", mail);
             }
 
@@ -1768,7 +1768,7 @@ namespace ZenteVex.WorkFlow
                    BCC,
                    context.getNotifySender(),
                    "",
-                   text,
+                   subject,
                    mail,
                    0,
                    ""
@@ -2419,69 +2419,69 @@ namespace ZenteVex.WorkFlow
             //get the email address from the global config
             emailApproverAddress = configuration.GetValue("EMailApprovalAddress");
 
-            foreach (WFEvent obj in events)
+            foreach (WFEvent wfEvent in events)
             {
                 // Set the global configuration
-                obj.SetConfiguration(configuration);
-                obj.SetConfigurationContext(configurationContext);
+                wfEvent.SetConfiguration(configuration);
+                wfEvent.SetConfigurationContext(configurationContext);
 
-                WFAssignment assignment = obj.getAssignment();
-                WFProcess process = obj.getProcess();
+                WFAssignment assignment = wfEvent.getAssignment();
+                WFProcess process = wfEvent.getProcess();
 
-                obj.setEmailApprover(emailApproverAddress);
+                wfEvent.setEmailApprover(emailApproverAddress);
 
-                switch (obj.getType())
+                switch (wfEvent.getType())
                 {
                     case WFEventType.Assignment:
 
                         // Only send the assignment email when the step asks for it.
                         WFActivityDef actDef = (WFActivityDef)assignment.getProcess().getDefinition().getActivityDef(assignment.getInternalTag());
 
-                        obj.assignmentEvent(
+                        wfEvent.assignmentEvent(
                                    context,
                                    assignment,
                                    ((assignment.getProcess().getDefinition().isAssignByEmail()) && actDef.getSendAssignmentEmail())
                                    );
                         // Auto-approval is queued after the assignment mail, on the same
                         // connection and transaction.
-                        obj.SetAutoApproval(context, assignment);
+                        wfEvent.SetAutoApproval(context, assignment);
                         break;
 
                     case WFEventType.Notify:
-                        obj.notificationEvent(context, assignment);
+                        wfEvent.notificationEvent(context, assignment);
                         break;
 
                     case WFEventType.Blocked:
-                        obj.blockedEvent(context, assignment);
+                        wfEvent.blockedEvent(context, assignment);
                         break;
 
                     case WFEventType.Reminder:
-                        obj.reminderEvent(context, assignment);
+                        wfEvent.reminderEvent(context, assignment);
                         break;
 
                     case WFEventType.PastDue:
-                        obj.pastDueEvent(context, assignment);
+                        wfEvent.pastDueEvent(context, assignment);
                         break;
 
                     case WFEventType.NoPerformer:
-                        obj.noPerformerEvent(context, assignment);
+                        wfEvent.noPerformerEvent(context, assignment);
                         break;
 
                     case WFEventType.DefaultCompletion:
-                        obj.defaultPeriodEvent(context, assignment);
+                        wfEvent.defaultPeriodEvent(context, assignment);
                         break;
 
                     case WFEventType.Cancellation:
-                        obj.cancelEvent(context, process);
+                        wfEvent.cancelEvent(context, process);
                         break;
 
                     case WFEventType.AssignmentCancellation:
-                        obj.AssignmentCancellationEvent(context, assignment);
+                        wfEvent.AssignmentCancellationEvent(context, assignment);
                         break;
 
                     case WFEventType.ForcedApproval:
                     case WFEventType.ForcedRejetion:
-                        obj.forceCompleteEvent(context, process);
+                        wfEvent.forceCompleteEvent(context, process);
                         break;
                 }
             }
