@@ -46,57 +46,57 @@ namespace ZenteVex.Plugin
 
             // Load the assembly.
             logger.Info("About to load Assembly.");
-            Assembly a;
+            Assembly pluginAssembly;
             
             // First try using the full name.  This will be the case when the 
             // 2nd and following levels of plugins are being used.
             try
             {
                 logger.Info("Attempting to use Assembly.Load().");
-                a = Assembly.Load(_assemblyName);
+                pluginAssembly = Assembly.Load(_assemblyName);
             }
             catch (Exception e)
             {
                 logger.Info("Exception thrown (continuing): {0}", e.ToString());
-                a = null;
+                pluginAssembly = null;
             }
 
             // If the assembly hasn't been loaded, try using a full path.  This will
             // be the case when the top level workflow runs.
-            if (a == null)
+            if (pluginAssembly == null)
             {
                 try
                 {
                     logger.Info("Attempting to use Assembly.LoadFrom() with a full path.");
-                    a = Assembly.LoadFrom(_pluginDir + "\\" + _assemblyName);
+                    pluginAssembly = Assembly.LoadFrom(_pluginDir + "\\" + _assemblyName);
                 }
                 catch (Exception e)
                 {
                     logger.Info("Exception thrown (continuing): {0}", e.ToString());
-                    a = null;
+                    pluginAssembly = null;
                 }
             }
 
-            if (a == null)
+            if (pluginAssembly == null)
             {
                 // If the assembly still hasn't been loaded, and the plugin is this
                 // assembly, then grab the executing assembly, generally
                 // for testing purposes.
                 logger.Info("Getting the executing assembly.");
-                a = Assembly.GetExecutingAssembly();
+                pluginAssembly = Assembly.GetExecutingAssembly();
             }
             logger.Info("Loaded Assembly.");
 
             if (isDebug) logger.Debug("Assembly Name: " + _assemblyName);
-            if (isDebug) logger.Debug("Assembly: " + a);
-            if (a == null)
+            if (isDebug) logger.Debug("Assembly: " + pluginAssembly);
+            if (pluginAssembly == null)
             {
                 if (isError) logger.Error("Returned Assembly was null.");
             }
 
             // Get the type from the assembly.
             logger.Info("About to get type.");
-            Type type = a.GetType(_className);
+            Type type = pluginAssembly.GetType(_className);
             logger.Info("Got type.");
             if (isDebug) logger.Debug("Classname: " + _className);
             if (isDebug) logger.Debug("Type: " + type);
@@ -107,10 +107,10 @@ namespace ZenteVex.Plugin
 
             // Create an instance of the class.
             logger.Info("About to create instance.");
-            IWFPluginAction obj = (IWFPluginAction)Activator.CreateInstance(type, false);
+            IWFPluginAction pluginAction = (IWFPluginAction)Activator.CreateInstance(type, false);
             logger.Info("Created instance.");
-            if (isDebug) logger.Debug("IWFPluginAction instantiated: " + obj);
-            if (obj == null)
+            if (isDebug) logger.Debug("IWFPluginAction instantiated: " + pluginAction);
+            if (pluginAction == null)
             {
                 if (isError) logger.Error("Created IWFPluginAction was null.");
             }
@@ -133,30 +133,30 @@ namespace ZenteVex.Plugin
             // Set all params
             logger.Info("About to call OnWorkFlowEvent().");
 
-            obj.relativeURL = (string)sourceArgs[0];
-            obj.webId = (string)sourceArgs[1];
-            obj.listName = (string)sourceArgs[2];
+            pluginAction.relativeURL = (string)sourceArgs[0];
+            pluginAction.webId = (string)sourceArgs[1];
+            pluginAction.listName = (string)sourceArgs[2];
 
-            obj.listId = _listId;
-            obj.itemId = (int)_itemId;
-            obj.hostName = (string)sourceArgs[4];
+            pluginAction.listId = _listId;
+            pluginAction.itemId = (int)_itemId;
+            pluginAction.hostName = (string)sourceArgs[4];
 
-            obj.processId = (long)assignArgs[0];
-            obj.assignmentId = (long)assignArgs[1];
-            obj.arguments = (string)assignArgs[2];
-            obj.assignmentHistory = (System.Data.DataTable)assignArgs[4];
-            obj.processHistory = (System.Data.DataTable)assignArgs[3];
-            obj.internalTag = (int)assignArgs[5];
+            pluginAction.processId = (long)assignArgs[0];
+            pluginAction.assignmentId = (long)assignArgs[1];
+            pluginAction.arguments = (string)assignArgs[2];
+            pluginAction.assignmentHistory = (System.Data.DataTable)assignArgs[4];
+            pluginAction.processHistory = (System.Data.DataTable)assignArgs[3];
+            pluginAction.internalTag = (int)assignArgs[5];
 
             bool retval;
             if (theXml != null) 
             {
-                retval = obj.OnWorkFlowEvent(theXml);
+                retval = pluginAction.OnWorkFlowEvent(theXml);
                 logger.Info("Called OnWorkFlowEvent(String).");
             }
             else 
             {
-                retval = obj.OnWorkFlowEvent();
+                retval = pluginAction.OnWorkFlowEvent();
                 logger.Info("Called OnWorkFlowEvent().");
             }
 
