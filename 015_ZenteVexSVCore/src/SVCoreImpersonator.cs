@@ -116,7 +116,7 @@ namespace ZenteVex.SVCore
       
       logger.Info ("Called LogonUser.");
 
-      int num;
+      int errorCode;
 
       if (!loggedOn && userHandle == IntPtr.Zero)
         {
@@ -124,10 +124,10 @@ namespace ZenteVex.SVCore
 
           // SetLastError on the import keeps the LogonUser error code available through
           // GetLastWin32Error.
-          num = Marshal.GetLastWin32Error ();
+          errorCode = Marshal.GetLastWin32Error ();
 
-          logger.Error ("Windows login did not succeed.  Error code: {0}", num);
-          throw new Exception (String.Format ("User login failed.  Error Number: {0}", num));
+          logger.Error ("Windows login did not succeed.  Error code: {0}", errorCode);
+          throw new Exception (String.Format ("User login failed.  Error Number: {0}", errorCode));
         }
 
       logger.Info ("About to create the WindowsIdentity.");

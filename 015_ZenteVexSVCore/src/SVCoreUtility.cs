@@ -376,16 +376,16 @@ namespace ZenteVex.SVCore {
 
 			try {
 
-				int num = (int)new FileInfo(theFilename).Length;
+				int bytesLeft = (int)new FileInfo(theFilename).Length;
 
-				buffer = new byte[num];
+				buffer = new byte[bytesLeft];
 				fs = System.IO.File.OpenRead(theFilename);
 
 				int offset = 0;
-				while (num > 0) {
-					int bytesRead = fs.Read(buffer, offset, num);
+				while (bytesLeft > 0) {
+					int bytesRead = fs.Read(buffer, offset, bytesLeft);
 					offset += bytesRead;
-					num -= bytesRead;
+					bytesLeft -= bytesRead;
 				}
 
 			} finally {
