@@ -698,7 +698,7 @@ namespace ZenteVex.Service
 							logger.Info("Wrote summary 2.");
 						}
 
-						System.Threading.Thread.Sleep((int) pollingTime);
+						System.Threading.Thread.Sleep(pollingTime);
 					}
 				}
 			}
