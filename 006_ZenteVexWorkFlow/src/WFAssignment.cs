@@ -135,8 +135,7 @@ namespace ZenteVex.WorkFlow
 			theStatement += "inner join WFPROCESS p on p.id = a.processid inner join WFPROCDEF d on d.id = p.defid where history = 0 and (a.status = 1 or a.status = 2) and p.Inactive = 0 and a.actor = @Actor";
 			Hashtable theArguments = new Hashtable();
 			theArguments["@Actor"] = theActor;
-			object[] objs = Query(context, theStatement, theArguments, svDT);
-			return objs;
+			return Query(context, theStatement, theArguments, svDT);
 		}
 
 		/// <summary>
@@ -154,8 +153,7 @@ namespace ZenteVex.WorkFlow
 			Hashtable theArguments = new Hashtable();
 			theArguments["@Context"] = context.getContainer() ?? "";
 			theArguments["@Actor"] = theActor;
-			object[] objs = Query(context, theStatement, theArguments, svDT);
-			return objs;
+			return Query(context, theStatement, theArguments, svDT);
 		}
 		
 		public static object[] QueryByReferenceIdAndActor(WFContext context, string referenceId, string theActor, SVDateTime svDT)
@@ -168,8 +166,7 @@ namespace ZenteVex.WorkFlow
 			theArguments["@ReferenceID"] = referenceId ?? "";
 			theArguments["@Context"] = context.getContainer() ?? "";
 			theArguments["@Actor"] = theActor;
-			object[] objs = Query(context, theStatement, theArguments, svDT);
-			return objs;
+			return Query(context, theStatement, theArguments, svDT);
 		}
 
 		/// <summary>
@@ -217,8 +214,7 @@ namespace ZenteVex.WorkFlow
 			string theStatement = "select * from WFASSIGNMENT a inner join WFPROCESS p on a.processid = p.id inner join WFPROCDEF d on d.id = p.defid where p.Inactive = 0 and context = @Context AND History=0 AND (a.Status=1 OR a.Status=2)";
 			Hashtable theArguments = new Hashtable();
 			theArguments["@Context"] = context.getContainer() ?? "";
-			object[] queryResult = Query(context, theStatement, theArguments, svDT);
-			return queryResult;
+			return Query(context, theStatement, theArguments, svDT);
 		}
 
 		/// <summary>

@@ -342,8 +342,7 @@ namespace ZenteVex.SVConfig
             }
 
             String strxpath = "/configuration/" + section + "/add";
-            XmlNodeList xnl = _configXMLDoc.SelectNodes(strxpath);
-            return xnl;
+            return _configXMLDoc.SelectNodes(strxpath);
         }
 
         public String getAttribute(String sKey)
