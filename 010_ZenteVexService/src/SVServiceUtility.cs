@@ -120,7 +120,7 @@ namespace ZenteVex.Service
             insertCommand.Parameters.Add("@StartDate", theStartDateTime);
             insertCommand.Parameters.Add("@Type", theType);
             // New jobs always start with status 1.
-            insertCommand.Parameters.Add("@Status", 1);
+            insertCommand.Parameters.Add("@Status", SVService.STATUS_PENDING);
             // The parameter is declared NText so that long XML is not inferred as a length-limited
             // nvarchar.
             insertCommand.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Xml", System.Data.SqlDbType.NText));
