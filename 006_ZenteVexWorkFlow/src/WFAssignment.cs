@@ -1870,10 +1870,10 @@ namespace ZenteVex.WorkFlow
 									theDel = delegates[j2];	
 									switch (theDel.getType())
 									{
-										case 0:
+										case (int)WFDelegationType.All:
 											logger.Info("Found a delegation that matches everything.");
 											break;
-										case 1:
+										case (int)WFDelegationType.NameStartsWith:
 											logger.Info("About to test if the process name starts with the value.");
 											String pattern = theDel.getValue();
 											if (pattern != null && pattern.Length > 0) {
@@ -1887,7 +1887,7 @@ namespace ZenteVex.WorkFlow
 												theDel = null;
 											}
 											break;
-										case 2:
+										case (int)WFDelegationType.NameEndsWith:
 											logger.Info("About to test if the process name ends with the value.");
 											pattern = theDel.getValue();
 											if (pattern != null && pattern.Length > 0) {
@@ -1901,7 +1901,7 @@ namespace ZenteVex.WorkFlow
 												theDel = null;
 											}
 											break;
-										case 3:
+										case (int)WFDelegationType.NameContains:
 											logger.Info("About to test if the process name contains the value.");
 											pattern = theDel.getValue();
 											if (pattern != null && pattern.Length > 0) {
@@ -1915,7 +1915,7 @@ namespace ZenteVex.WorkFlow
 												theDel = null;
 											}
 											break;
-										case 4:
+										case (int)WFDelegationType.ExtendedAttributesMatch:
 											logger.Info("About to test if the process extended attributes contains the key/value pair.");
 											pattern = theDel.getValue();
 											String key = theDel.getKey();
