@@ -709,8 +709,8 @@ namespace ZenteVex.WorkFlow
                 // Step 5:
                 // Set field in the archival status.
                 int intStatus = 2;
-                int strBaseTemplate = SVCoreUtility.GetListBaseTemplate(guidWebGuid, guidListGuid, guidItemUniqueId);
-                if (strBaseTemplate == SVConstants.SPLISTTYPE_FORMS)
+                int intBaseTemplate = SVCoreUtility.GetListBaseTemplate(guidWebGuid, guidListGuid, guidItemUniqueId);
+                if (intBaseTemplate == SVConstants.SPLISTTYPE_FORMS)
                 {
                     logger.Info("Its a formex workflow.");
                     intStatus = 1;
