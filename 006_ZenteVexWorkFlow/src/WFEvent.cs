@@ -191,7 +191,7 @@ namespace ZenteVex.WorkFlow
         {
             trace_logger.Entering();
 
-            WFActivityDef actDef = (WFActivityDef)assignment.getProcess().getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = assignment.getProcess().getDefinition().getActivityDef(assignment.getInternalTag());
 
             string PH_URL = context.getReferenceURL();
 
@@ -235,7 +235,7 @@ namespace ZenteVex.WorkFlow
         {
             trace_logger.Entering();
 
-            WFActivityDef actDef = (WFActivityDef)assignment.getProcess().getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = assignment.getProcess().getDefinition().getActivityDef(assignment.getInternalTag());
 
             string ITEM_URL = (context.getUrlCreator() != null ? context.getUrlCreator().GetItemUrl(context, assignment) : null);
 
@@ -278,7 +278,7 @@ namespace ZenteVex.WorkFlow
       private string GetAssignmentLink(WFAssignment assignment, WFContext context, ref bool spaceUsed) {
          trace_logger.Entering();
 
-         WFActivityDef actDef = (WFActivityDef)assignment.getProcess().getDefinition().getActivityDef(assignment.getInternalTag());
+         WFActivityDef actDef = assignment.getProcess().getDefinition().getActivityDef(assignment.getInternalTag());
 
          string POST_URL = (context.getUrlCreator() != null ? context.getUrlCreator().GetAssignmentCompletionUrl(context, assignment) : null);
          if (logger.IsDebugEnabled) logger.Debug("Reference URL: {0}", POST_URL);
@@ -319,7 +319,7 @@ namespace ZenteVex.WorkFlow
         {
             trace_logger.Entering();
 
-            WFActivityDef actDef = (WFActivityDef)assignment.getProcess().getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = assignment.getProcess().getDefinition().getActivityDef(assignment.getInternalTag());
 
             // With every link option off, only "<br>" is returned and no Reference header is
             // written.
@@ -928,7 +928,7 @@ namespace ZenteVex.WorkFlow
             WFProcess process = assignment.getProcess();
             string emailApprovalAddress = "";
             string includeItemUrl = "";
-            WFActivityDef actDef = (WFActivityDef)process.getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = process.getDefinition().getActivityDef(assignment.getInternalTag());
             IPerformer performer = process.getPerformerByKey(context, actDef.getPerformer(), assignment.getActor());
 
             if (Notify)
@@ -1188,7 +1188,7 @@ namespace ZenteVex.WorkFlow
             WFProcess process = assignment.getProcess();
             string cc;
             string bcc;
-            WFActivityDef actDef = (WFActivityDef)process.getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = process.getDefinition().getActivityDef(assignment.getInternalTag());
 
             // Get the performers.
             object[] theObjects = process.getPerformers(context, "ProcessOwner");
@@ -1249,7 +1249,7 @@ namespace ZenteVex.WorkFlow
             WFProcess process = assignment.getProcess();
             string cc;
             string bcc;
-            WFActivityDef actDef = (WFActivityDef)process.getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = process.getDefinition().getActivityDef(assignment.getInternalTag());
 
             // Get the performers.
             object[] theObjects = process.getPerformers(context, "ProcessOwner");
@@ -1313,7 +1313,7 @@ namespace ZenteVex.WorkFlow
             trace_logger.Entering();
 
             WFProcess process = assignment.getProcess();
-            WFActivityDef actDef = (WFActivityDef)process.getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = process.getDefinition().getActivityDef(assignment.getInternalTag());
             if (logger.IsDebugEnabled) logger.Debug("Activity Def: {0}", actDef.ToString());
             int sendDelay = actDef.getSendDelay();
             DateTime startDate = DateTime.Now;
@@ -1473,7 +1473,7 @@ namespace ZenteVex.WorkFlow
         private void reminderEvent(WFContext context, WFAssignment assignment)
         {
             WFProcess process = assignment.getProcess();
-            WFActivityDef actDef = (WFActivityDef)process.getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = process.getDefinition().getActivityDef(assignment.getInternalTag());
             IPerformer performer = process.getPerformerByKey(context, actDef.getPerformer(), assignment.getActor());
 
             // Now, all the !@#$%^&*() parts of the email.
@@ -1525,7 +1525,7 @@ namespace ZenteVex.WorkFlow
             trace_logger.Entering();
 
             WFProcess process = assignment.getProcess();
-            WFActivityDef actDef = (WFActivityDef)process.getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = process.getDefinition().getActivityDef(assignment.getInternalTag());
             IPerformer performer = process.getPerformerByKey(context, actDef.getPerformer(), assignment.getActor());
 
             // Now, all the !@#$%^&*() parts of the email.
@@ -1637,13 +1637,13 @@ namespace ZenteVex.WorkFlow
 
             if (logger.IsDebugEnabled) logger.Debug("Assignment: {0}", assignment);
 
-            WFActivityDef actDef = (WFActivityDef)assignment.getProcess().getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = assignment.getProcess().getDefinition().getActivityDef(assignment.getInternalTag());
 
             // Send Assignments
             if (actDef.getSendCancellationEmail())
             {
                 WFProcess process = assignment.getProcess();
-                WFActivityDef actDef1 = (WFActivityDef)process.getDefinition().getActivityDef(assignment.getInternalTag());
+                WFActivityDef actDef1 = process.getDefinition().getActivityDef(assignment.getInternalTag());
                 IPerformer performer = process.getPerformerByKey(context, actDef1.getPerformer(), assignment.getActor());
 
                 if (performer == null)
@@ -1780,7 +1780,7 @@ namespace ZenteVex.WorkFlow
         private void defaultPeriodEvent(WFContext context, WFAssignment assignment)
         {
             WFProcess process = assignment.getProcess();
-            WFActivityDef actDef = (WFActivityDef)process.getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = process.getDefinition().getActivityDef(assignment.getInternalTag());
 
             if (actDef.getSendDefaultApprovalEmail())
             {
@@ -1858,7 +1858,7 @@ namespace ZenteVex.WorkFlow
         {
             WFProcess process = assignment.getProcess();
 
-            WFActivityDef actDef = (WFActivityDef)process.getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = process.getDefinition().getActivityDef(assignment.getInternalTag());
 
             // With history off, a lone "<br>" is returned so the caller can still append it.
             if (!actDef.getHistoryOption())
@@ -1945,7 +1945,7 @@ namespace ZenteVex.WorkFlow
 
 
                         actDef =
-                            (WFActivityDef)proc.getDefinition().getActivityDef(assign.getInternalTag());
+                            proc.getDefinition().getActivityDef(assign.getInternalTag());
                         // Only approval and activity steps, and start steps with block ID -1, are
                         // listed in the history.
                         if (actDef.getType() == WFActivityType.Approval
@@ -2189,7 +2189,7 @@ namespace ZenteVex.WorkFlow
             }
 
             WFProcess process = assignment.getProcess();
-            WFActivityDef actDef = (WFActivityDef)process.getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = process.getDefinition().getActivityDef(assignment.getInternalTag());
 
             // This is tested once, before any replacement, so all the "[$...]" substitutions below
             // depend on the original source text.
@@ -2435,7 +2435,7 @@ namespace ZenteVex.WorkFlow
                     case WFEventType.Assignment:
 
                         // Only send the assignment email when the step asks for it.
-                        WFActivityDef actDef = (WFActivityDef)assignment.getProcess().getDefinition().getActivityDef(assignment.getInternalTag());
+                        WFActivityDef actDef = assignment.getProcess().getDefinition().getActivityDef(assignment.getInternalTag());
 
                         wfEvent.assignmentEvent(
                                    context,
@@ -2758,7 +2758,7 @@ namespace ZenteVex.WorkFlow
         {
             WFProcess process = assignment.getProcess();
 
-            WFActivityDef actDef = (WFActivityDef)process.getDefinition().getActivityDef(assignment.getInternalTag());
+            WFActivityDef actDef = process.getDefinition().getActivityDef(assignment.getInternalTag());
             // Auto-approval is queued only for a positive default period. It falls due that many
             // business days after the due date: a due date on Friday with a period of 2 gives
             // Tuesday when weekends are not business days.
