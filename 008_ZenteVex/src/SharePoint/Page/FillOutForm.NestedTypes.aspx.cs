@@ -11,7 +11,7 @@ namespace ZenteVex.SharePoint.Page
 {
 	public partial class FillOutFormPage : AssignmentPageCommon
 	{
-		private sealed partial class lf
+		private sealed partial class AttachmentCopier
 		{
 			public void CopyAttachments()
 			{
@@ -20,16 +20,16 @@ namespace ZenteVex.SharePoint.Page
 					if (theFiles[i].FileName != null && theFiles[i].FileName.Length > 0)
 					{
 						string fileName = new FileInfo(theFiles[i].FileName).Name;
-						string text = amk.theTempDirectory + "\\" + fileName;
+						string text = pageScope.theTempDirectory + "\\" + fileName;
 						theFiles[i].SaveAs(text);
 						theAttachmentFiles.Add(text);
 					}
 				}
 				logger.Info("About to copy existing attachments in the copy form case.");
-				if (amk.ami.Request["ReferenceId"] == null || amk.ami.Request["ReferenceId"].Length == 0)
+				if (pageScope.page.Request["ReferenceId"] == null || pageScope.page.Request["ReferenceId"].Length == 0)
 				{
 					logger.Info("About to process the external form state to get the attachment information.");
-					IEnumerator enumerator = amk.ami.Request.Params.Keys.GetEnumerator();
+					IEnumerator enumerator = pageScope.page.Request.Params.Keys.GetEnumerator();
 					try
 					{
 						while (enumerator.MoveNext())
@@ -45,13 +45,13 @@ namespace ZenteVex.SharePoint.Page
 								logger.Debug("Form state key: {0}", text2);
 							}
 							logger.Info("About to process the attachments.");
-							if (amk.ami.Request[text2] == null || amk.ami.Request[text2].Length <= 0)
+							if (pageScope.page.Request[text2] == null || pageScope.page.Request[text2].Length <= 0)
 							{
 								break;
 							}
 							XmlDocument xmlDocument = new XmlDocument();
 							xmlDocument.XmlResolver = null;
-							xmlDocument.LoadXml(amk.ami.Request[text2]);
+							xmlDocument.LoadXml(pageScope.page.Request[text2]);
 							XmlNode xmlNode = xmlDocument.SelectSingleNode("/ExternalFormState/AttachmentUrlPrefix");
 							if (xmlNode == null)
 							{
@@ -88,8 +88,8 @@ namespace ZenteVex.SharePoint.Page
 								hashtable2[value2] = num3 + 1;
 								theNewKeyValuePairs["SVExistingIndex_" + num3 + "_" + num2] = num3.ToString();
 								theNewKeyValuePairs["SVExistingBinding_" + num3 + "_" + num2] = value2;
-								string text3 = amk.theTempDirectory + "\\" + Path.GetFileName(item.Attributes["Name"].Value);
-								SPFile file = amk.theWeb.GetFile(value + item.Attributes["Name"].Value);
+								string text3 = pageScope.theTempDirectory + "\\" + Path.GetFileName(item.Attributes["Name"].Value);
+								SPFile file = pageScope.theWeb.GetFile(value + item.Attributes["Name"].Value);
 								byte[] buffer = file.OpenBinary();
 								SVUtility.WriteFileBinary(text3, buffer);
 								theAttachmentFiles.Add(text3);
@@ -118,18 +118,18 @@ namespace ZenteVex.SharePoint.Page
 
 		// The load's state that the attachment copiers share: the page, its temporary
 		// directory and its web.
-		private sealed class le
+		private sealed class PageScope
 		{
-			public FillOutFormPage ami;
+			public FillOutFormPage page;
 
 			public string theTempDirectory;
 
 			public SPWeb theWeb;
 		}
 
-		private sealed partial class lf
+		private sealed partial class AttachmentCopier
 		{
-			public le amk;
+			public PageScope pageScope;
 
 			public HttpFileCollection theFiles;
 
@@ -140,7 +140,7 @@ namespace ZenteVex.SharePoint.Page
 
 		private sealed class ExistingAttachmentCopier
 		{
-			public le pageScope;
+			public PageScope pageScope;
 
 			public Hashtable theNewKeyValuePairs;
 
@@ -149,10 +149,10 @@ namespace ZenteVex.SharePoint.Page
 			public void CopyExistingAttachments()
 			{
 				logger.Info("About to copy existing attachments in the copy form case.");
-				if (pageScope.ami.Request["ReferenceId"] == null || pageScope.ami.Request["ReferenceId"].Length == 0)
+				if (pageScope.page.Request["ReferenceId"] == null || pageScope.page.Request["ReferenceId"].Length == 0)
 				{
 					logger.Info("About to process the external form state to get the attachment information.");
-					IEnumerator enumerator = pageScope.ami.Request.Params.Keys.GetEnumerator();
+					IEnumerator enumerator = pageScope.page.Request.Params.Keys.GetEnumerator();
 					try
 					{
 						while (enumerator.MoveNext())
@@ -168,13 +168,13 @@ namespace ZenteVex.SharePoint.Page
 								logger.Debug("Form state key: {0}", text2);
 							}
 							logger.Info("About to process the attachments.");
-							if (pageScope.ami.Request[text2] == null || pageScope.ami.Request[text2].Length <= 0)
+							if (pageScope.page.Request[text2] == null || pageScope.page.Request[text2].Length <= 0)
 							{
 								break;
 							}
 							XmlDocument xmlDocument = new XmlDocument();
 							xmlDocument.XmlResolver = null;
-							xmlDocument.LoadXml(pageScope.ami.Request[text2]);
+							xmlDocument.LoadXml(pageScope.page.Request[text2]);
 							XmlNode xmlNode = xmlDocument.SelectSingleNode("/ExternalFormState/AttachmentUrlPrefix");
 							if (xmlNode == null)
 							{

@@ -278,7 +278,7 @@ namespace ZenteVex.SharePoint.Page
                                 postedFile.SaveAs(newFilename);
                                 theAttachmentFiles.Add(newFilename);
                             }
-                            new ExistingAttachmentCopier { pageScope = new le { ami = this, theTempDirectory = theTempDirectory, theWeb = theWeb }, theNewKeyValuePairs = newKeyValuePairs, theAttachmentFiles = theAttachmentFiles }.CopyExistingAttachments();
+                            new ExistingAttachmentCopier { pageScope = new PageScope { page = this, theTempDirectory = theTempDirectory, theWeb = theWeb }, theNewKeyValuePairs = newKeyValuePairs, theAttachmentFiles = theAttachmentFiles }.CopyExistingAttachments();
                         }
                     ));
                     this.attachmentFiles = theAttachmentFiles;
@@ -365,7 +365,7 @@ namespace ZenteVex.SharePoint.Page
                                 postedFile.SaveAs(newFilename);
                                 theAttachmentFiles.Add(newFilename);
                             }
-                            new ExistingAttachmentCopier { pageScope = new le { ami = this, theTempDirectory = theTempDirectory, theWeb = theWeb }, theNewKeyValuePairs = newKeyValuePairs, theAttachmentFiles = theAttachmentFiles }.CopyExistingAttachments();
+                            new ExistingAttachmentCopier { pageScope = new PageScope { page = this, theTempDirectory = theTempDirectory, theWeb = theWeb }, theNewKeyValuePairs = newKeyValuePairs, theAttachmentFiles = theAttachmentFiles }.CopyExistingAttachments();
                         }
                     ));
 
