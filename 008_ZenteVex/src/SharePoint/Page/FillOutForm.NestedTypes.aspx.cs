@@ -20,9 +20,9 @@ namespace ZenteVex.SharePoint.Page
 					if (theFiles[i].FileName != null && theFiles[i].FileName.Length > 0)
 					{
 						string fileName = new FileInfo(theFiles[i].FileName).Name;
-						string text = pageScope.theTempDirectory + "\\" + fileName;
-						theFiles[i].SaveAs(text);
-						theAttachmentFiles.Add(text);
+						string tempFilePath = pageScope.theTempDirectory + "\\" + fileName;
+						theFiles[i].SaveAs(tempFilePath);
+						theAttachmentFiles.Add(tempFilePath);
 					}
 				}
 				logger.Info("About to copy existing attachments in the copy form case.");
@@ -34,66 +34,66 @@ namespace ZenteVex.SharePoint.Page
 					{
 						while (enumerator.MoveNext())
 						{
-							string text2 = (string)enumerator.Current;
-							if (text2 == null || !text2.EndsWith("_externalformxml"))
+							string formStateKey = (string)enumerator.Current;
+							if (formStateKey == null || !formStateKey.EndsWith("_externalformxml"))
 							{
 								continue;
 							}
 							logger.Info("Found the external form state.");
 							if (logger.IsDebugEnabled)
 							{
-								logger.Debug("Form state key: {0}", text2);
+								logger.Debug("Form state key: {0}", formStateKey);
 							}
 							logger.Info("About to process the attachments.");
-							if (pageScope.page.Request[text2] == null || pageScope.page.Request[text2].Length <= 0)
+							if (pageScope.page.Request[formStateKey] == null || pageScope.page.Request[formStateKey].Length <= 0)
 							{
 								break;
 							}
 							XmlDocument xmlDocument = new XmlDocument();
 							xmlDocument.XmlResolver = null;
-							xmlDocument.LoadXml(pageScope.page.Request[text2]);
+							xmlDocument.LoadXml(pageScope.page.Request[formStateKey]);
 							XmlNode xmlNode = xmlDocument.SelectSingleNode("/ExternalFormState/AttachmentUrlPrefix");
 							if (xmlNode == null)
 							{
 								break;
 							}
-							string value = xmlNode.Attributes["url"].Value;
+							string urlPrefix = xmlNode.Attributes["url"].Value;
 							XmlNodeList xmlNodeList = xmlDocument.SelectNodes("/ExternalFormState/Attachments/Attachment");
 							if (xmlNodeList == null)
 							{
 								break;
 							}
-							int num = 0;
-							Hashtable hashtable = new Hashtable();
-							Hashtable hashtable2 = new Hashtable();
+							int bindingCount = 0;
+							Hashtable bindingIndexes = new Hashtable();
+							Hashtable bindingAttachmentCounts = new Hashtable();
 							foreach (XmlNode item in xmlNodeList)
 							{
-								int num2 = 0;
-								string value2 = item.Attributes["Binding"].Value;
-								if (hashtable[value2] != null)
+								int bindingIndex = 0;
+								string binding = item.Attributes["Binding"].Value;
+								if (bindingIndexes[binding] != null)
 								{
-									num2 = (int)hashtable[value2];
+									bindingIndex = (int)bindingIndexes[binding];
 								}
 								else
 								{
-									hashtable[value2] = num;
-									num2 = num;
-									num++;
+									bindingIndexes[binding] = bindingCount;
+									bindingIndex = bindingCount;
+									bindingCount++;
 								}
-								int num3 = 0;
-								if (hashtable2[value2] != null)
+								int attachmentIndex = 0;
+								if (bindingAttachmentCounts[binding] != null)
 								{
-									num3 = (int)hashtable2[value2];
+									attachmentIndex = (int)bindingAttachmentCounts[binding];
 								}
-								hashtable2[value2] = num3 + 1;
-								theNewKeyValuePairs["SVExistingIndex_" + num3 + "_" + num2] = num3.ToString();
-								theNewKeyValuePairs["SVExistingBinding_" + num3 + "_" + num2] = value2;
-								string text3 = pageScope.theTempDirectory + "\\" + Path.GetFileName(item.Attributes["Name"].Value);
-								SPFile file = pageScope.theWeb.GetFile(value + item.Attributes["Name"].Value);
+								bindingAttachmentCounts[binding] = attachmentIndex + 1;
+								theNewKeyValuePairs["SVExistingIndex_" + attachmentIndex + "_" + bindingIndex] = attachmentIndex.ToString();
+								theNewKeyValuePairs["SVExistingBinding_" + attachmentIndex + "_" + bindingIndex] = binding;
+								string attachmentPath = pageScope.theTempDirectory + "\\" + Path.GetFileName(item.Attributes["Name"].Value);
+								SPFile file = pageScope.theWeb.GetFile(urlPrefix + item.Attributes["Name"].Value);
 								byte[] buffer = file.OpenBinary();
-								SVUtility.WriteFileBinary(text3, buffer);
-								theAttachmentFiles.Add(text3);
-								theNewKeyValuePairs["SVExistingFilename_" + num3 + "_" + num2] = text3;
+								SVUtility.WriteFileBinary(attachmentPath, buffer);
+								theAttachmentFiles.Add(attachmentPath);
+								theNewKeyValuePairs["SVExistingFilename_" + attachmentIndex + "_" + bindingIndex] = attachmentPath;
 							}
 							if (!logger.IsDebugEnabled)
 							{
@@ -157,66 +157,66 @@ namespace ZenteVex.SharePoint.Page
 					{
 						while (enumerator.MoveNext())
 						{
-							string text2 = (string)enumerator.Current;
-							if (text2 == null || !text2.EndsWith("_externalformxml"))
+							string formStateKey = (string)enumerator.Current;
+							if (formStateKey == null || !formStateKey.EndsWith("_externalformxml"))
 							{
 								continue;
 							}
 							logger.Info("Found the external form state.");
 							if (logger.IsDebugEnabled)
 							{
-								logger.Debug("Form state key: {0}", text2);
+								logger.Debug("Form state key: {0}", formStateKey);
 							}
 							logger.Info("About to process the attachments.");
-							if (pageScope.page.Request[text2] == null || pageScope.page.Request[text2].Length <= 0)
+							if (pageScope.page.Request[formStateKey] == null || pageScope.page.Request[formStateKey].Length <= 0)
 							{
 								break;
 							}
 							XmlDocument xmlDocument = new XmlDocument();
 							xmlDocument.XmlResolver = null;
-							xmlDocument.LoadXml(pageScope.page.Request[text2]);
+							xmlDocument.LoadXml(pageScope.page.Request[formStateKey]);
 							XmlNode xmlNode = xmlDocument.SelectSingleNode("/ExternalFormState/AttachmentUrlPrefix");
 							if (xmlNode == null)
 							{
 								break;
 							}
-							string value = xmlNode.Attributes["url"].Value;
+							string urlPrefix = xmlNode.Attributes["url"].Value;
 							XmlNodeList xmlNodeList = xmlDocument.SelectNodes("/ExternalFormState/Attachments/Attachment");
 							if (xmlNodeList == null)
 							{
 								break;
 							}
-							int num = 0;
-							Hashtable hashtable = new Hashtable();
-							Hashtable hashtable2 = new Hashtable();
+							int bindingCount = 0;
+							Hashtable bindingIndexes = new Hashtable();
+							Hashtable bindingAttachmentCounts = new Hashtable();
 							foreach (XmlNode item in xmlNodeList)
 							{
-								int num2 = 0;
-								string value2 = item.Attributes["Binding"].Value;
-								if (hashtable[value2] != null)
+								int bindingIndex = 0;
+								string binding = item.Attributes["Binding"].Value;
+								if (bindingIndexes[binding] != null)
 								{
-									num2 = (int)hashtable[value2];
+									bindingIndex = (int)bindingIndexes[binding];
 								}
 								else
 								{
-									hashtable[value2] = num;
-									num2 = num;
-									num++;
+									bindingIndexes[binding] = bindingCount;
+									bindingIndex = bindingCount;
+									bindingCount++;
 								}
-								int num3 = 0;
-								if (hashtable2[value2] != null)
+								int attachmentIndex = 0;
+								if (bindingAttachmentCounts[binding] != null)
 								{
-									num3 = (int)hashtable2[value2];
+									attachmentIndex = (int)bindingAttachmentCounts[binding];
 								}
-								hashtable2[value2] = num3 + 1;
-								theNewKeyValuePairs["SVExistingIndex_" + num3 + "_" + num2] = num3.ToString();
-								theNewKeyValuePairs["SVExistingBinding_" + num3 + "_" + num2] = value2;
-								string text3 = pageScope.theTempDirectory + "\\" + Path.GetFileName(item.Attributes["Name"].Value);
-								SPFile file = pageScope.theWeb.GetFile(value + item.Attributes["Name"].Value);
+								bindingAttachmentCounts[binding] = attachmentIndex + 1;
+								theNewKeyValuePairs["SVExistingIndex_" + attachmentIndex + "_" + bindingIndex] = attachmentIndex.ToString();
+								theNewKeyValuePairs["SVExistingBinding_" + attachmentIndex + "_" + bindingIndex] = binding;
+								string attachmentPath = pageScope.theTempDirectory + "\\" + Path.GetFileName(item.Attributes["Name"].Value);
+								SPFile file = pageScope.theWeb.GetFile(urlPrefix + item.Attributes["Name"].Value);
 								byte[] buffer = file.OpenBinary();
-								SVUtility.WriteFileBinary(text3, buffer);
-								theAttachmentFiles.Add(text3);
-								theNewKeyValuePairs["SVExistingFilename_" + num3 + "_" + num2] = text3;
+								SVUtility.WriteFileBinary(attachmentPath, buffer);
+								theAttachmentFiles.Add(attachmentPath);
+								theNewKeyValuePairs["SVExistingFilename_" + attachmentIndex + "_" + bindingIndex] = attachmentPath;
 							}
 							if (!logger.IsDebugEnabled)
 							{
