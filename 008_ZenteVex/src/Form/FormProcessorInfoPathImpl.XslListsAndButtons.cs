@@ -337,7 +337,7 @@ namespace ZenteVex.Form
 
 			logger.Info("Going to create input element");
 
-			XmlElement objInputElement = (XmlElement)objViewXml.CreateElement("input");
+			XmlElement objInputElement = objViewXml.CreateElement("input");
 			objInputElement.SetAttribute("type", "text");
 			objInputElement.SetAttribute("class", "xdTextBox");
 			logger.Info("Created input element");

@@ -369,7 +369,7 @@ namespace ZenteVex.SharePoint.Page
                         }
                     ));
 
-                    KeyValuePairCollectionHashtableImpl keyValuePairs = (KeyValuePairCollectionHashtableImpl) new KeyValuePairCollectionHashtableImpl(new ZenteVex.SharePoint.Impl.KeyValuePairCollectionWebImpl(Request));
+                    KeyValuePairCollectionHashtableImpl keyValuePairs = new KeyValuePairCollectionHashtableImpl(new ZenteVex.SharePoint.Impl.KeyValuePairCollectionWebImpl(Request));
                     logger.Info("About to copy the new key/value pairs to the main key/value pair collection.");
                     foreach (string key in newKeyValuePairs.Keys) {
                         keyValuePairs.SetValue(key, (string) newKeyValuePairs[key]);
@@ -540,7 +540,7 @@ namespace ZenteVex.SharePoint.Page
             private void HandleAttachments() {
                 trace_logger.Entering();
 
-                ZenteVex.Core.IKeyValuePairCollection keyValuePairs = (ZenteVex.Core.IKeyValuePairCollection) new KeyValuePairCollectionHashtableImpl(new ZenteVex.SharePoint.Impl.KeyValuePairCollectionWebImpl(Request));
+                ZenteVex.Core.IKeyValuePairCollection keyValuePairs = new KeyValuePairCollectionHashtableImpl(new ZenteVex.SharePoint.Impl.KeyValuePairCollectionWebImpl(Request));
                 string theReferenceId = keyValuePairs.GetValue("ReferenceId");
                 string theFormXsn = keyValuePairs.GetValue("SVFormReference");
                 string theViewName = keyValuePairs.GetValue("SVFileUploadViewName");
