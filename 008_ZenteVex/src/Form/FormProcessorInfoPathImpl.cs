@@ -693,8 +693,7 @@ namespace ZenteVex.Form
 		{
 			// Group 1 holds the argument inside nz(...). Returning it unwrapped drops the nz call
 			// and keeps its expression.
-			string word = m.Groups[1].ToString();
-			return word;
+			return m.Groups[1].ToString();
 		}
 
 		/// <summary>
@@ -718,8 +717,7 @@ namespace ZenteVex.Form
 		/// <returns>The replacement value.</returns>
 		private string ReplaceGetNamedNodeProperty(Match m)
 		{
-			string word = m.Groups[1].ToString();
-			return word;
+			return m.Groups[1].ToString();
 		}
 
 		/// <summary>

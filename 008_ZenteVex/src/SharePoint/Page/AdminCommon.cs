@@ -135,8 +135,7 @@ function SVPageSubmit(page)
                 GetClassInstance(typeof(IConfigurationFactory));
             SVConfigurationContext cfg_context = new SVConfigurationContext(the_sp_web.Url);
             IConfiguration cfg = cfg_fac.GetConfiguration(cfg_context);
-            String cssText = cfg.GetValue("CustomCss", "");
-            return cssText;
+            return cfg.GetValue("CustomCss", "");
         }
         protected override void OnInit(EventArgs e) {
             trace_logger.Entering();
