@@ -80,12 +80,12 @@ namespace ZenteVex.SharePoint.Page
       sw.WriteLine(HttpUtility.HtmlEncode(wfd.getDelegateFullName()));
       sw.WriteLine("</td>");
       sw.WriteLine("<td class=\"ms-vb2\">");
-      string str = svDT.GetLocalizedTime(wfd.getFromDate(), "", "D");
-      sw.WriteLine(str);
+      string fromDate = svDT.GetLocalizedTime(wfd.getFromDate(), "", "D");
+      sw.WriteLine(fromDate);
       sw.WriteLine("</td>");
       sw.WriteLine("<td class=\"ms-vb2\">");
-      string str2 = svDT.GetLocalizedTime(wfd.getToDate(), "", "D");
-      sw.WriteLine(str2);
+      string toDate = svDT.GetLocalizedTime(wfd.getToDate(), "", "D");
+      sw.WriteLine(toDate);
       sw.WriteLine("</td>");
       sw.WriteLine("<td class=\"ms-vb2\">");
       sw.WriteLine(this.GetTypeString(wfd.getType()));
@@ -99,10 +99,10 @@ namespace ZenteVex.SharePoint.Page
       sw.WriteLine("<td class=\"ms-vb2\">");
       if (theIndex > 0)
       {
-        string text = rm.GetString("DelegationsUserPage.MoveUp");
+        string altText = rm.GetString("DelegationsUserPage.MoveUp");
         long upperId = theDelegations[theIndex - 1].getId();
         long lowerId = theDelegations[theIndex].getId();
-        sw.WriteLine("<a href=\"javascript:SVSwap(" + upperId + "," + lowerId + ");\"><img border=\"0\" alt=\"" + text + "\" src=\"/_layouts/images/zentevex_delegation_arrow_up.png\"></a>");
+        sw.WriteLine("<a href=\"javascript:SVSwap(" + upperId + "," + lowerId + ");\"><img border=\"0\" alt=\"" + altText + "\" src=\"/_layouts/images/zentevex_delegation_arrow_up.png\"></a>");
       }
       else
       {
@@ -111,10 +111,10 @@ namespace ZenteVex.SharePoint.Page
       sw.WriteLine("&nbsp;&nbsp;");
       if (theIndex < (theDelegations.Length - 1))
       {
-        string text = rm.GetString("DelegationsUserPage.MoveDown");
+        string altText = rm.GetString("DelegationsUserPage.MoveDown");
         long upperId = theDelegations[theIndex].getId();
         long lowerId = theDelegations[theIndex + 1].getId();
-        sw.WriteLine("<a href=\"javascript:SVSwap(" + upperId + "," + lowerId + ");\"><img border=\"0\" alt=\"" + text + "\" src=\"/_layouts/images/zentevex_delegation_arrow_down.png\"></a>");
+        sw.WriteLine("<a href=\"javascript:SVSwap(" + upperId + "," + lowerId + ");\"><img border=\"0\" alt=\"" + altText + "\" src=\"/_layouts/images/zentevex_delegation_arrow_down.png\"></a>");
       }
       else
       {
