@@ -635,7 +635,7 @@ namespace Talberen.Athena.AthenaEngine
 
                         // Chunk sizes above 250000 are cut to 250000 for the two named non-FM
                         // read-table modules.
-                        if (lintChunkValue > 250000)
+                        if (lintChunkValue > SapDataExtractor.NEW_MODULE_CHUNK_VALUE)
                         {
                             if (pobjSAPDataExtractor != null && pobjSAPDataExtractor.GetType().Equals(typeof(AthenaEngine.Extractor.NonFMDataExtractor)))
                             {
@@ -643,7 +643,7 @@ namespace Talberen.Athena.AthenaEngine
                                 {
                                     case ModuleName.YRFC_READ_TABLE:
                                     case ModuleName.BBP_RFC_READ_TABLE:
-                                        lintChunkValue = 250000;
+                                        lintChunkValue = SapDataExtractor.NEW_MODULE_CHUNK_VALUE;
                                         break;
                                 }
                             }

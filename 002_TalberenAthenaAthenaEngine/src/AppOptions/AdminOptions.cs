@@ -32,7 +32,7 @@ namespace Talberen.Athena.AthenaEngine.AppOptions
     int _noOfTablesInQB = 4;
     string _adminPassword = "queryshuttleadmin";
     int _maxNoOfRecords = 1000000;
-    int _queryTimeOut = 1200;
+    int _queryTimeOut = MintTimeOutDefault;
     bool _adaptiveQueryThrottling= true;
 
     internal AdminOptions(bool pblnIsWSObject)
