@@ -84,10 +84,10 @@ namespace Talberen.Central.Client
                 
                 // Ids are folded before saving: 1002 is stored as 1001 and 1004 as 1003, so both
                 // ids in each pair write the same defaults record. Any other id is saved as given.
-                if (productId == 1002)
-                    productId = 1001;
-                else if (productId == 1004)
-                    productId = 1003;
+                if (productId == ProductID.RunSHUTTLE)
+                    productId = ProductID.TransactionSHUTTLE;
+                else if (productId == ProductID.XSHUTTLE)
+                    productId = ProductID.QuerySHUTTLE;
 
                 SiteConfigurationAdapter adapter = new SiteConfigurationAdapter(this.Authentication);
                 adapter.SaveUserDefaults(Defaults, productId);

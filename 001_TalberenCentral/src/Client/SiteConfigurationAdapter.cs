@@ -313,7 +313,7 @@ namespace Talberen.Central.Client
             Preference objPreferences = new Preference();
             // Products 1001/1002 and 1003/1004 read different preference columns; any other id
             // returns default preferences.
-            if (productId == 1002 || productId == 1001)
+            if (productId == ProductID.RunSHUTTLE || productId == ProductID.TransactionSHUTTLE)
             {
                 // AllowRevisionOfFiles is read only from PublishUrl servers, where that column is
                 // expected to exist.
@@ -328,7 +328,7 @@ namespace Talberen.Central.Client
                 objPreferences.TrackNoDataReviewProcess = Convert.ToBoolean(dtConfiguredSettings["TrackNoDataReviewProcess"]);
                 objPreferences.AllowDesktopScheduling = Convert.ToBoolean(dtConfiguredSettings["ALLOWDESKTOPSCHEDULING"]);
             }
-            else if (productId == 1004 || productId == 1003)
+            else if (productId == ProductID.XSHUTTLE || productId == ProductID.QuerySHUTTLE)
             {
                 objPreferences.CentralizedDataDictionaryAdmin = Convert.ToBoolean(dtConfiguredSettings["CentralizedDataDictionaryAdmin"]);
                 objPreferences.EnableAdaptiveQueryThrottling = Convert.ToBoolean(dtConfiguredSettings["EnableAdaptiveQueryThrottling"]);

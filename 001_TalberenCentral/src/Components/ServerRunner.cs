@@ -207,18 +207,18 @@ namespace Talberen.Central.Components
                     {
                         // Convert.ToInt16 throws on a DBNull or non-numeric ProductID, so one bad
                         // row stops the whole lookup.
-                        if (Convert.ToInt16(dr["ProductID"]) == 1001)   //SapTransaction - Constant productID for 1001. 
+                        if (Convert.ToInt16(dr["ProductID"]) == ProductID.TransactionSHUTTLE)   //SapTransaction - Constant productID for 1001. 
                         {
                             strTransactionServiceUrl = dr["SERVERRUNNERURL"].ToString();
                         }
-                        else if (Convert.ToInt16(dr["ProductID"]) == 1003)  //SapQbserver - Constant productID for 1003. 
+                        else if (Convert.ToInt16(dr["ProductID"]) == ProductID.QuerySHUTTLE)  //SapQbserver - Constant productID for 1003. 
                         {
                             strQueryServiceUrl = dr["SERVERRUNNERURL"].ToString();
                         }
                     }
                 }
 
-                if (pobjScriptPublish.ProductID == 1001)
+                if (pobjScriptPublish.ProductID == ProductID.TransactionSHUTTLE)
                 {
                     if (!string.IsNullOrEmpty(strTransactionServiceUrl))
                     {
@@ -245,7 +245,7 @@ namespace Talberen.Central.Components
                         retString = objTalberenTxServerService.Publish(objScriptPublishParameters, pstrServiceType);
                     }
                 }
-                else if (pobjScriptPublish.ProductID == 1003)
+                else if (pobjScriptPublish.ProductID == ProductID.QuerySHUTTLE)
                 {
                     if (!string.IsNullOrEmpty(strQueryServiceUrl))
                     {
@@ -298,11 +298,11 @@ namespace Talberen.Central.Components
             {
                 foreach (DataRow dr in dtRunnerConfiguration.Rows)
                 {
-                    if (Convert.ToInt16(dr["ProductID"]) == 1001)   //SapTransaction - Constant productID for 1001.  
+                    if (Convert.ToInt16(dr["ProductID"]) == ProductID.TransactionSHUTTLE)   //SapTransaction - Constant productID for 1001.  
                     {
                         strTransactionServiceUrl = dr["SERVERRUNNERURL"].ToString();
                     }
-                    else if (Convert.ToInt16(dr["ProductID"]) == 1003)  //SapQbserver - Constant productID for 1003. 
+                    else if (Convert.ToInt16(dr["ProductID"]) == ProductID.QuerySHUTTLE)  //SapQbserver - Constant productID for 1003. 
                     {
                         strQueryServiceUrl = dr["SERVERRUNNERURL"].ToString();
                     }
@@ -405,11 +405,11 @@ namespace Talberen.Central.Components
             {
                 foreach (DataRow dr in dtRunnerConfiguration.Rows)
                 {
-                    if (Convert.ToInt16(dr["ProductID"]) == 1001)   //SAPTransaction - Constant productID for 1001.    
+                    if (Convert.ToInt16(dr["ProductID"]) == ProductID.TransactionSHUTTLE)   //SAPTransaction - Constant productID for 1001.    
                     {
                         strTransactionServiceUrl = dr["SERVERRUNNERURL"].ToString();
                     }
-                    else if (Convert.ToInt16(dr["ProductID"]) == 1003)  //SAPQuery - Constant productID for 1003. 
+                    else if (Convert.ToInt16(dr["ProductID"]) == ProductID.QuerySHUTTLE)  //SAPQuery - Constant productID for 1003. 
                     {
                         strQueryServiceUrl = dr["SERVERRUNNERURL"].ToString();
                     }
