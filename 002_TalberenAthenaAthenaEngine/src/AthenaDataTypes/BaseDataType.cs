@@ -266,7 +266,7 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
 		{
       if (this.ValueType == DataValueType.FileValue)
       {
-          if ((int)this.FileType == 0)
+          if (this.FileType == FileValueType.Excel)
           {
               // Append * for query xml mapping. 
               return this.Value + "*" + SheetName + "*" + ColName + "*" + StartRow.ToString() + "*" + EndRow.ToString();
@@ -294,7 +294,7 @@ namespace Talberen.Athena.AthenaEngine.AthenaDataTypes
           else
             return this.Value;
         case DataValueType.FileValue:
-          if ((int)this._fileType == 0)
+          if (this._fileType == FileValueType.Excel)
             return this.ReadExcelFileInputValues(pintFieldSize, pblnIsPaddingRequired, pblnAddQuotes);
           else
             return this.ReadTextFileInputValues(pintFieldSize, pblnIsPaddingRequired, pblnAddQuotes);
