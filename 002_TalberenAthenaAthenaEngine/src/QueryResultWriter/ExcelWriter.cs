@@ -1395,8 +1395,8 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                 String drive = GetDriveLetter(pstrFileName) + ":";
                 // The buffer length passed in has to match the capacity of the StringBuilder, so
                 // both are 10000 characters.
-                uint pathlength = (uint)10000;
-                StringBuilder path = new StringBuilder((int)10000);
+                uint pathlength = 10000;
+                StringBuilder path = new StringBuilder(10000);
                 int result = WNetGetConnection(drive, path, out pathlength);
                 log.Info("Error code for connection to drive file : " + result);
                 if (result == 0)
