@@ -2612,7 +2612,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
             }
         }
 
-        private void FilterAuthorisationData(DataTable dataTable, string pstrTableName, int p_2)
+        private void FilterAuthorisationData(DataTable dataTable, string pstrTableName, int pintNoOfRecords)
         {
             log.Debug("Filter Authorisation is applied");
             log.Debug(string.Format("Table is null = {0}", dataTable == null ? "True" : "False"));
