@@ -583,8 +583,7 @@ namespace Talberen.Central.Client
             try
             {
                 LoggingService proxy = new LoggingService((IWindowsAuthentication)this.Authentication);
-                DataSet ret = proxy.ReadLog(ProductId);
-                return ret;
+                return proxy.ReadLog(ProductId);
             }
             catch (Exception ex)
             {

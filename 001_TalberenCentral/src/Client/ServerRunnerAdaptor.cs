@@ -95,8 +95,7 @@ namespace Talberen.Central.Client
         {
 
             Talberen.Central.Components.ServerRunner ServerRunner = new Central.Components.ServerRunner(mauthentication);
-            MetaService objMetaService = ServerRunner.GetMetaServiceObject(product);
-            return objMetaService;
+            return ServerRunner.GetMetaServiceObject(product);
         }
         #endregion
 
@@ -105,8 +104,7 @@ namespace Talberen.Central.Client
         public TransactionService GetTransactionServiceObject()
         {
             Talberen.Central.Components.ServerRunner sr = new Central.Components.ServerRunner(mauthentication);
-            TransactionService objTransactionServices = sr.GetTransactionServiceObject();
-            return objTransactionServices;
+            return sr.GetTransactionServiceObject();
         }
 
         #endregion
@@ -117,8 +115,7 @@ namespace Talberen.Central.Client
         {
 
             Talberen.Central.Components.ServerRunner objerun = new Central.Components.ServerRunner(mauthentication);
-            QueryService objQueryServices = objerun.GetQueryServiceObject();
-            return objQueryServices;
+            return objerun.GetQueryServiceObject();
         }
 
         #endregion
