@@ -834,9 +834,9 @@ namespace Talberen.Athena.AthenaEngine
                         }
                         if (pobjQryResultDetail.IntRecordCount == 0)
                         {
-                            string lstrFilterString2 = pobjSAPDataExtractor.CreateFilterAuthString();
+                            string lstrFilterString = pobjSAPDataExtractor.CreateFilterAuthString();
                             noRecordsFetch = true;
-                            noRecordMessage = HandleNoRecordFoundError(pobjFMsapConnector.SystemName, lstrFilterString2);
+                            noRecordMessage = HandleNoRecordFoundError(pobjFMsapConnector.SystemName, lstrFilterString);
                             break;
                         }
                         numberOfRecords = pobjQryResultDetail.IntRecordCount;
@@ -992,7 +992,7 @@ namespace Talberen.Athena.AthenaEngine
                         }
                         lintNoOfRecExtracted = pobjQryResultDetail.IntRecordCount;
                         OnRunTaskStatus(RunTaskStatus.infowriting, AthenaEngineResource.IDS_WriteDataToOutput);
-                        bool lblnSubmitDataSuccessful1 = WriteDataAsyn(pobjQryResultDetail, pobjCorrectResultWriter, blnLastChunk);
+                        bool lblnSubmitInfosetDataSuccessful = WriteDataAsyn(pobjQryResultDetail, pobjCorrectResultWriter, blnLastChunk);
 
                         // When Excel row limits are exceeded, the rows left out are subtracted so
                         // the reported count matches what was written. The run log still records
@@ -1000,7 +1000,7 @@ namespace Talberen.Athena.AthenaEngine
                         if (pobjCorrectResultWriter is ExcelWriter && ((ExcelWriter)(pobjCorrectResultWriter)).ExcelRowLimitExceeded)
                             lintNoOfRecExtracted -= ((ExcelWriter)(pobjCorrectResultWriter)).WriteReportLimitExceededCount;
 
-                        if (lblnSubmitDataSuccessful1 == false)
+                        if (lblnSubmitInfosetDataSuccessful == false)
                         {
                             if (RunTaskStatusEvent != null)
                             {

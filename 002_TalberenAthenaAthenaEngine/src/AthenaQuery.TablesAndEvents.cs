@@ -135,10 +135,10 @@ namespace Talberen.Athena.AthenaEngine
             //BI 4.0 changes
             mdtHeader.Columns.Add(HeaderFields.QueryType.ToString(), typeof(string));
             //End of BI 4.0 changes
-            DataRow ldr = mdtHeader.NewRow();
+            DataRow ldrHeader = mdtHeader.NewRow();
             // This single row is the only header row; adding a second one would leave Rows[0]
             // holding only part of the values.
-            mdtHeader.Rows.Add(ldr);
+            mdtHeader.Rows.Add(ldrHeader);
 
             //Initial schema of Run Info
             mdtRunInfo.Columns.Add(RunInfoFields.IsSingleTableQuery.ToString(), typeof(bool));
@@ -151,15 +151,15 @@ namespace Talberen.Athena.AthenaEngine
             mdtRunInfo.Columns.Add(RunInfoFields.JoinType.ToString(), typeof(int));
             // RunInfo also keeps a single row, and its int column starts out as DBNull until it is
             // set, not as zero.
-            DataRow ldr2 = mdtRunInfo.NewRow();
-            mdtRunInfo.Rows.Add(ldr2);
+            DataRow ldrRunInfo = mdtRunInfo.NewRow();
+            mdtRunInfo.Rows.Add(ldrRunInfo);
             
             //Initial schema for VisualData
             mdtVisualData.Columns.Add(VisualDataFields.QueryTableInfo.ToString(), typeof(string));
             mdtVisualData.Columns.Add(VisualDataFields.TableList.ToString(), typeof(string));
             mdtVisualData.Columns.Add(VisualDataFields.SqlLayout.ToString(), typeof(string));
-            DataRow ldr3 = mdtVisualData.NewRow();
-            mdtVisualData.Rows.Add(ldr3);
+            DataRow ldrVisualData = mdtVisualData.NewRow();
+            mdtVisualData.Rows.Add(ldrVisualData);
 
             //Initial schema of MapperData
             MdtMapperData = new DataTable(ShuttleQueryTableName.MapperData.ToString());
