@@ -806,7 +806,7 @@ namespace Talberen.Athena.AthenaEngine
                         if (pobjOverwriteDataOption == DataOverwriteOptions.Yes)
                             pobjCorrectResultWriter = MobjResultWriter;
 
-                        DateTime dtmStartTime1 = DateTime.Now;
+                        DateTime dtmNonFMChunkStartTime = DateTime.Now;
                         string pstrSQLLiteFilePath = string.Empty;
                         if (pobjSAPDataExtractor is Extractor.NonFMMultiTableExtractor)
                         {
@@ -847,20 +847,20 @@ namespace Talberen.Athena.AthenaEngine
                         if (numberOfRecords >= lintOptimumChunkValue && lintChunkValue <= 0)
                             lintChunkValue = lintOptimumChunkValue;
 
-                        int lintNoOfRecExtracted4 = 0;
-                        while (lintNoOfRecExtracted4 < numberOfRecords)
+                        int lintChunkRowOffset = 0;
+                        while (lintChunkRowOffset < numberOfRecords)
                         {
                             OnRunTaskStatus(RunTaskStatus.infoextraction, AthenaEngineResource.IDS_ExtractDataiFromSAP);
-                            dtmStartTime1 = DateTime.Now;
-                            if (lintNoOfRecExtracted4 + lintChunkValue >= numberOfRecords)
+                            dtmNonFMChunkStartTime = DateTime.Now;
+                            if (lintChunkRowOffset + lintChunkValue >= numberOfRecords)
                             {
-                                lintChunkValue = numberOfRecords - lintNoOfRecExtracted4;
+                                lintChunkValue = numberOfRecords - lintChunkRowOffset;
                                 blnLastChunk = true;
                             }
 
                             if (_stopDataExtraction)
                             {
-                                if (lintNoOfRecExtracted4 == 0) //it can only happend in the first time
+                                if (lintChunkRowOffset == 0) //it can only happend in the first time
                                 {
                                     OnRunTaskStatus(RunTaskStatus.info, AthenaEngineResource.IDM_RunAborted);
                                     return false;
@@ -874,7 +874,7 @@ namespace Talberen.Athena.AthenaEngine
                             // Reads one chunk from data already gathered, starting at the offset.
                             // The loop follows the same stop, short-chunk and last-chunk rules as
                             // client chunking.
-                            pobjQryResultDetail = GetChunkDataAsyn(pobjSAPDataExtractor, lintChunkValue, lintNoOfRecExtracted4);
+                            pobjQryResultDetail = GetChunkDataAsyn(pobjSAPDataExtractor, lintChunkValue, lintChunkRowOffset);
                             OnRunTaskStatus(RunTaskStatus.infoextraction, AthenaEngineResource.IDS_ExtractDataiFromSAP);
                             if (pobjQryResultDetail != null)
                             {
@@ -882,7 +882,7 @@ namespace Talberen.Athena.AthenaEngine
                             }
                             else
                             {
-                                if (lintNoOfRecExtracted4 == 0)
+                                if (lintChunkRowOffset == 0)
                                 {
                                     OnRunTaskStatus(RunTaskStatus.info, AthenaEngineResource.IDM_RunAborted);
                                     return false;
@@ -900,9 +900,9 @@ namespace Talberen.Athena.AthenaEngine
                                     noRecordMessage = HandleNoRecordFoundError(pobjFMsapConnector.SystemName, filterString);
                                     break;
                                 }
-                                TimeSpan Timefornonfm = DateTime.Now.Subtract(dtmStartTime1);
+                                TimeSpan Timefornonfm = DateTime.Now.Subtract(dtmNonFMChunkStartTime);
                                 double firstChunckrunrtime = ParseTimeSpan(Timefornonfm).TotalSeconds;
-                                dtmStartTime1 = DateTime.Now;
+                                dtmNonFMChunkStartTime = DateTime.Now;
                             }
 
                             if (_stopDataExtraction)
@@ -923,7 +923,7 @@ namespace Talberen.Athena.AthenaEngine
 
                             if (lintNoOfChunk == 0)
                             {
-                                TimeSpan Timefornonfm = DateTime.Now.Subtract(dtmStartTime1);
+                                TimeSpan Timefornonfm = DateTime.Now.Subtract(dtmNonFMChunkStartTime);
                                 double firstChunckrunrtime = ParseTimeSpan(Timefornonfm).TotalSeconds;
                             }
 
@@ -942,7 +942,7 @@ namespace Talberen.Athena.AthenaEngine
 
                             if (blnLastChunk)
                             {
-                                pstrRunLogInfo = GetRunLogInfoStruct(pobjFMsapConnector, StartDate, lintNoOfRecExtracted4 + lintRecordCount);
+                                pstrRunLogInfo = GetRunLogInfoStruct(pobjFMsapConnector, StartDate, lintChunkRowOffset + lintRecordCount);
                                 PerformFinishingTasks(pstrRunLogInfo, pobjCorrectResultWriter, _linkQryRun);
                                 break;
                             }
@@ -950,7 +950,7 @@ namespace Talberen.Athena.AthenaEngine
                             lintNoOfChunk++;
                             pobjCorrectResultWriter.ChunkWritingSpecs.CurrentChunkIndex = lintNoOfChunk;
 
-                            lintNoOfRecExtracted4 += lintChunkValue;
+                            lintChunkRowOffset += lintChunkValue;
                         }
 
                         break;

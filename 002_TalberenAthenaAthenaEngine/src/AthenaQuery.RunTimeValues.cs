@@ -564,17 +564,17 @@ namespace Talberen.Athena.AthenaEngine
             StringWriter stringWriter = new StringWriter();
             this.Save(new XmlTextWriter(stringWriter));
 
-            AthenaQuery objAthenaQuery1 = new AthenaQuery(AppEdition.querySHUTTLE);
-            objAthenaQuery1.Open(new UnicodeEncoding().GetBytes(stringWriter.ToString()));
-            objAthenaQuery1.MobjFieldList.ChangeDescriptionsForWS();
-            objAthenaQuery1.MobjAdvanceRunInfo.WriteTraceOfRun = false;
-            objAthenaQuery1.MobjAdvanceRunInfo.IsResultSourceEmpty = false;
-            objAthenaQuery1.MobjAdvanceRunInfo.IsClearResultSource = false;
-            objAthenaQuery1.MobjAdvanceRunInfo.SaveAndClose = false;
-            objAthenaQuery1.MobjAdvanceRunInfo.CloseAfterRun = false;
+            AthenaQuery objAthenaQueryCopy = new AthenaQuery(AppEdition.querySHUTTLE);
+            objAthenaQueryCopy.Open(new UnicodeEncoding().GetBytes(stringWriter.ToString()));
+            objAthenaQueryCopy.MobjFieldList.ChangeDescriptionsForWS();
+            objAthenaQueryCopy.MobjAdvanceRunInfo.WriteTraceOfRun = false;
+            objAthenaQueryCopy.MobjAdvanceRunInfo.IsResultSourceEmpty = false;
+            objAthenaQueryCopy.MobjAdvanceRunInfo.IsClearResultSource = false;
+            objAthenaQueryCopy.MobjAdvanceRunInfo.SaveAndClose = false;
+            objAthenaQueryCopy.MobjAdvanceRunInfo.CloseAfterRun = false;
 
             stringWriter = new StringWriter();
-            objAthenaQuery1.SaveWithoutPreSaveOperations(new XmlTextWriter(stringWriter));
+            objAthenaQueryCopy.SaveWithoutPreSaveOperations(new XmlTextWriter(stringWriter));
 
             // The output is UTF-16, which is what Open expects.
             return new UnicodeEncoding().GetBytes(stringWriter.ToString());
