@@ -59,9 +59,9 @@ namespace Talberen.Athena.AthenaEngine
         /// <param name="pobjQueryResultDetail">Query result.</param>        
         /// <param name="pblnWriteTrace">Indicates whether to write log file.</param>
         /// <param name="pstrQueryID">Unique guid for the query.</param>
-        /// <param name="pstrChunkNumber">Chunk number of the extracted query. For example, for a query hitting 150000 records and the chunk value being 50000, the extracted data will be in 3 chunks - 1,2 and 3.</param>
+        /// <param name="pintChunkNumber">Chunk number of the extracted query. For example, for a query hitting 150000 records and the chunk value being 50000, the extracted data will be in 3 chunks - 1,2 and 3.</param>
         /// <param name="pblnDeleteChunk">chunk should be deleted or not</param>
-        private delegate string DlgGetChunkResult(ref QueryResultDetail pobjQueryResultDetail, bool pblnWriteTrace, string pstrQueryID, int pstrChunkNumber, bool pblnDeleteChunk, bool pblnUseEncoding);
+        private delegate string DlgGetChunkResult(ref QueryResultDetail pobjQueryResultDetail, bool pblnWriteTrace, string pstrQueryID, int pintChunkNumber, bool pblnDeleteChunk, bool pblnUseEncoding);
 
         /// <summary>
         /// Delegate for method AthenaQuery.GetNoOfRecords().
