@@ -1130,8 +1130,8 @@ namespace ZenteVex.Admin.Operation
                         int status = (int) row["ProcessStatusCode"];
                         switch (status)
                         {
-                            case 2:
-                            case 7:
+                            case (int) WFProcessState.Running:
+                            case (int) WFProcessState.Blocked:
                                 continue;
                         }
                         long processId = (long) row["ID"];
@@ -1361,7 +1361,7 @@ namespace ZenteVex.Admin.Operation
                     logger.Info("BRANCH: Row count is greater than 0.");
                     DataRow row = res.Rows[0];
                     int status = (int) row["ProcessStatusCode"];
-                    if ((status == 2) || (status == 7))
+                    if ((status == (int) WFProcessState.Running) || (status == (int) WFProcessState.Blocked))
                     {
                         logger.Info("BRANCH: Process status was either running or blocked.");
                         retVal = false;

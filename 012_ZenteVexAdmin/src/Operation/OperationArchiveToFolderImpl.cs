@@ -29,12 +29,6 @@ namespace ZenteVex.Admin.Operation
         /// </summary>
         private const int FormListTemplateId = 32111;
         private const int AlternateFormListTemplateId = 32109;
-        /// <summary>
-        /// Process status codes that mark a process as still running; any other code, or no process
-        /// at all, counts as completed.
-        /// </summary>
-        private const int ProcessStatusCodeTwo = 2;
-        private const int ProcessStatusCodeSeven = 7;
 
         private string _site;
         private string _list;
@@ -621,7 +615,7 @@ namespace ZenteVex.Admin.Operation
                 {
                     DataRow theProcess = processTable.Rows[0];
                     int status = (int)theProcess["ProcessStatusCode"];
-                    if (status == ProcessStatusCodeTwo || status == ProcessStatusCodeSeven)
+                    if (status == (int)WFProcessState.Running || status == (int)WFProcessState.Blocked)
                     {
                         processCompleted = false;
                     }
