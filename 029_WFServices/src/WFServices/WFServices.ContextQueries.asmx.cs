@@ -977,8 +977,7 @@ namespace WFServices
 			ReferenceId ref1 = new ReferenceId( theListGuid, theItemId );
 			string whereClause = "where HistoryFlag = 0 and (AssignmentStatusCode = 1 or AssignmentStatusCode = 2) and ReferenceId = '" + ref1.ToString().Replace( "'", "''" ) + "'";
 
-			DataSet theReturn = GetTaskListItemsCommon( whereClause );
-			return theReturn;
+			return GetTaskListItemsCommon( whereClause );
 		}
 	}
 }
