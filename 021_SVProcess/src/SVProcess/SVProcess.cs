@@ -1062,11 +1062,11 @@ namespace SVProcess
 
                                     if (theItem["_ModerationStatus"] != null && theItem["_ModerationStatus"].ToString() != currentStatus)
                                     {
-                                        if (Convert.ToInt32(currentStatus) == 0)
+                                        if (Convert.ToInt32(currentStatus) == (int)SPModerationStatusType.Approved)
                                         {
                                             theItem.ModerationInformation.Status = SPModerationStatusType.Approved;
                                         }
-                                        else if (Convert.ToInt32(currentStatus) == 1)
+                                        else if (Convert.ToInt32(currentStatus) == (int)SPModerationStatusType.Denied)
                                         {
                                             theItem.ModerationInformation.Status = SPModerationStatusType.Denied;
                                         }
