@@ -72,7 +72,7 @@ namespace WFServices
                 column.Unique = false;
                 theTable.Columns.Add(column);
 
-                returnDataset = (DataSet)theTable.DataSet;
+                returnDataset = theTable.DataSet;
                 if (returnDataset == null)
                 {
                     returnDataset = new DataSet();
