@@ -210,8 +210,8 @@ namespace Talberen.Solution
         {
             bool result = false;
             string extension = Path.GetExtension(filename);
-            string const1 = ".txr";
-            result = String.Equals(extension, const1, StringComparison.InvariantCultureIgnoreCase);
+            string reqdExtn = ".txr";
+            result = String.Equals(extension, reqdExtn, StringComparison.InvariantCultureIgnoreCase);
             return result;
         }
 
