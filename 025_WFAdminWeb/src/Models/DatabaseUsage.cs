@@ -22,9 +22,9 @@ namespace WFAdminWeb.Models
             if (webApp != null)
             {
                 
-                WFServerConfiguration sdf = new WFServerConfiguration(webApp.Id.ToString());
+                WFServerConfiguration configuration = new WFServerConfiguration(webApp.Id.ToString());
                 logger.Info("About to retrieve the  Data size for each WF DB tables with the category from DB.");
-                returnObj = sdf.GetDataUsageforTables();
+                returnObj = configuration.GetDataUsageforTables();
             }
             trace_logger.Exiting();
             return returnObj;
@@ -39,9 +39,9 @@ namespace WFAdminWeb.Models
             if (webApp != null)
             {
 
-                WFServerConfiguration sdf = new WFServerConfiguration(webApp.Id.ToString());
+                WFServerConfiguration configuration = new WFServerConfiguration(webApp.Id.ToString());
                 logger.Info("About to retrieve the  Count of Inactive processes and Obsolete Solution from DB.");
-                returnObj = sdf.GetInactiveAndObsoleteSolutionsCount();
+                returnObj = configuration.GetInactiveAndObsoleteSolutionsCount();
             }
             trace_logger.Exiting();
             return returnObj;
