@@ -76,15 +76,13 @@ namespace Talberen.Solution
 
         public INameTemplate GetNameTemplateByGuid(Guid guid)
         {
-            INameTemplate nametemplate = _nametemplates.Find(l => l.Id == guid);
-             return nametemplate;
+            return _nametemplates.Find(l => l.Id == guid);
         }
 
         public INameTemplate GetNameTemplateByName(string Name)
         {
             // Case-insensitive invariant match, so "Order" and "ORDER" count as the same name.
-            INameTemplate nametemplate = _nametemplates.Find(l => String.Compare(l.Name, Name, StringComparison.InvariantCultureIgnoreCase) == 0);
-            return nametemplate;
+            return _nametemplates.Find(l => String.Compare(l.Name, Name, StringComparison.InvariantCultureIgnoreCase) == 0);
         }
 
         /// <summary>
@@ -113,8 +111,7 @@ namespace Talberen.Solution
 
         public int GetNameTemplateCount()
         {
-            int cnt = NameTemplates.Count;
-            return cnt;
+            return NameTemplates.Count;
         }
     }
 }

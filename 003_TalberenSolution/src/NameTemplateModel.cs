@@ -33,14 +33,12 @@ namespace Talberen.Solution
         /// </summary>
         public INameTemplate AddNameTemplate(string Name, string Template, string SeedValue)
 		{
-			INameTemplate nametemplate = _nameTemplates.AddNameTemplate(Name, Template, SeedValue);
-            return nametemplate;
+			return _nameTemplates.AddNameTemplate(Name, Template, SeedValue);
         }
 
         public bool Delete(string nametemplateName)
         {
-          bool status= _nameTemplates.RemoveNameTemplate(nametemplateName);
-          return status;
+          return _nameTemplates.RemoveNameTemplate(nametemplateName);
         }
 
         public INameTemplate GetNameTemplateByName(string nametemplateName)
