@@ -141,14 +141,12 @@ namespace WFAdminWeb.Models
 
     public String SerializeXElementToJson(XElement oElement)
     {
-      var strJson = JsonConvert.SerializeObject(oElement);
-      return strJson;
+      return JsonConvert.SerializeObject(oElement);
     }
 
     public static String SerializeObjectToJson(Object oElement, params JsonConverter[] oConverters)
     {
-      var strJson = JsonConvert.SerializeObject(oElement, Newtonsoft.Json.Formatting.None, oConverters);
-      return strJson;
+      return JsonConvert.SerializeObject(oElement, Newtonsoft.Json.Formatting.None, oConverters);
     }
 
     /// <summary>
