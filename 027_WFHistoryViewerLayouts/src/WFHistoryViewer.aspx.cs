@@ -137,8 +137,7 @@ namespace WFHistoryViewer.Layouts
         /// </summary>
         private static string GetLayoutsPath()
         {
-            string layoutsPath = "/_layouts";
-            return layoutsPath;
+            return "/_layouts";
         }
 
         /// <summary>
