@@ -170,14 +170,14 @@ namespace WFAdminWeb.Models
                                      let _id = d["ID"]
                                      let jobType = d["Type"]
                                      let name = d["ClassName"]
-                                     let status0 = d["Status"]
+                                     let jobStatus = d["Status"]
                                      let statusString = d["StatusString"]
                                      let startDate = Convert.ToDateTime(d["StartDate"]).ToString(ConfigurationManager.AppSettings["DateTimeFormat"] ?? "yyyy-MM-dd HH:mm:ss")
                                      let completeDate =
                                      (d["CompletionDate"] == DBNull.Value) ?
                                      string.Empty :
                                      Convert.ToDateTime(d["CompletionDate"]).ToString(ConfigurationManager.AppSettings["DateTimeFormat"] ?? "yyyy-MM-dd HH:mm:ss")
-                                     select new { ID = _id, Type = jobType, ClassName = name, Status = status0, StatusString = statusString, StartDate = startDate, CompleteDate = completeDate, ReferenceKey = d["ReferenceKey"], Owner = d["Owner"]};
+                                     select new { ID = _id, Type = jobType, ClassName = name, Status = jobStatus, StatusString = statusString, StartDate = startDate, CompleteDate = completeDate, ReferenceKey = d["ReferenceKey"], Owner = d["Owner"]};
 
                         jobs = new { RecordCount = count, PageCount = pageCount, Entries = result };
                     }
