@@ -147,17 +147,17 @@ namespace WFAdminWeb.Models
                 // usable server for the job.
                 SPServer spServer = spServerCollection[name];
 
-                String name2 = WFTimerJobActivation.JobName + "-" + name;
-                logger.Info("About to schedule Timer job: " + name2);
+                String jobName = WFTimerJobActivation.JobName + "-" + name;
+                logger.Info("About to schedule Timer job: " + jobName);
                 // ContentDatabase lock type means the job runs once per content database of the
                 // web application.
-                WFTimerJobActivation WFTimerJobActivationInstance = new WFTimerJobActivation(name2, objWebApp, spServer, SPJobLockType.ContentDatabase);
+                WFTimerJobActivation WFTimerJobActivationInstance = new WFTimerJobActivation(jobName, objWebApp, spServer, SPJobLockType.ContentDatabase);
                 // A one-time schedule at the current time makes the job run as soon as the timer
                 // service picks it up.
                 WFTimerJobActivationInstance.Schedule = new SPOneTimeSchedule(DateTime.Now);
                 // Update persists the job; before this call nothing is scheduled.
                 WFTimerJobActivationInstance.Update();
-                configuranceResults.Add(string.Format(Resource.WFAdminWeb_Page_FrontEndConfiguration_ScheduleTimerJobMessage, name2, objWebApp.Name));
+                configuranceResults.Add(string.Format(Resource.WFAdminWeb_Page_FrontEndConfiguration_ScheduleTimerJobMessage, jobName, objWebApp.Name));
             }
             return configuranceResults;
         }
