@@ -136,12 +136,12 @@ namespace WFAdminWeb.Models
                 DataSet ds = WFAdminSQLHelper.ExecuteFill(app.Id.ToString(), "[ws_GetJobs]", System.Data.CommandType.StoredProcedure, prms.ToArray());
                 if (ds != null)
                 {
-                    DataTable dt0 = ds.Tables[0];
+                    DataTable recordCountTable = ds.Tables[0];
                     int count = 0;
                     int pageCount = 0;
-                    if (dt0 != null && dt0.Rows.Count > 0)
+                    if (recordCountTable != null && recordCountTable.Rows.Count > 0)
                     {
-                        count = Convert.ToInt32(dt0.Rows[0]["RecordCount"]);
+                        count = Convert.ToInt32(recordCountTable.Rows[0]["RecordCount"]);
                         int temp = 0;
                         // Ceiling division, e.g. 25 records at page size 10 gives 3 pages; page
                         // size 0 or less leaves the page count at 0.
@@ -160,13 +160,13 @@ namespace WFAdminWeb.Models
                     }
 
                     // Tables[1] throws if the procedure returned only one table.
-                    DataTable dt1 = ds.Tables[1];
-                    if (dt1 != null)
+                    DataTable jobTable = ds.Tables[1];
+                    if (jobTable != null)
                     {
                         // Dates use the DateTimeFormat app setting when present; a null
                         // CompletionDate becomes an empty string. The query is lazy and runs when
                         // the result is serialised.
-                        var result = from d in dt1.AsEnumerable()
+                        var result = from d in jobTable.AsEnumerable()
                                      let _id = d["ID"]
                                      let jobType = d["Type"]
                                      let name = d["ClassName"]
