@@ -391,10 +391,10 @@ namespace Talberen.Composer
                     foreach (XmlNode thisFieldPackNode in theFieldPacks)
                     {
                         var tempating = new Hashtable();
-                        tempating["guid"] = ((XmlElement)thisFieldPackNode).Attributes["guid"].Value;
-                        tempating["name"] = ((XmlElement)thisFieldPackNode).Attributes["name"].Value;
-                        tempating["majorVersion"] = ((XmlElement)thisFieldPackNode).Attributes["majorVersion"].Value;
-                        tempating["minorVersion"] = ((XmlElement)thisFieldPackNode).Attributes["minorVersion"].Value;
+                        tempating["guid"] = thisFieldPackNode.Attributes["guid"].Value;
+                        tempating["name"] = thisFieldPackNode.Attributes["name"].Value;
+                        tempating["majorVersion"] = thisFieldPackNode.Attributes["majorVersion"].Value;
+                        tempating["minorVersion"] = thisFieldPackNode.Attributes["minorVersion"].Value;
                         fieldPacks += Utils.ReplaceKeys(FIELD_PACK_TEMPLATE, tempating);
                     }
                 }
