@@ -18,7 +18,7 @@ namespace ZenteVex.SharePoint.Control
 		private static SVLogger logger = SVLogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType.ToString());
 		private static SVLogger trace_logger = SVLogManager.GetLogger("Trace." + MethodBase.GetCurrentMethod().DeclaringType.ToString());
 		private static SVLogger timer_logger = SVLogManager.GetLogger("Timer." + MethodBase.GetCurrentMethod().DeclaringType.ToString());
-		private static SPSecurity.CodeToRunElevated pa;
+		private static SPSecurity.CodeToRunElevated cachedWaitOnMutex;
 
 		protected override void RenderContents(HtmlTextWriter output)
 		{

@@ -53,7 +53,7 @@ namespace ZenteVex.SharePoint.WebPart
         private static Hashtable edgeServerErrors = Hashtable.Synchronized(new Hashtable());
         private static object documentLibraryLock = new object();
         private static System.Resources.ResourceManager rm = new System.Resources.ResourceManager("ZenteVex.ZenteVex", System.Reflection.Assembly.GetExecutingAssembly());
-        private static SPSecurity.CodeToRunElevated po;
+        private static SPSecurity.CodeToRunElevated cachedWaitOnMutex;
 
         static ExplorerWebPart()
         {
