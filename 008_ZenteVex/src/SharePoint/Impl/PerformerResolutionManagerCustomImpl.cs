@@ -124,8 +124,8 @@ namespace ZenteVex.SharePoint.Impl
 			}
 			if (!customPerformerResolutionProcessed)
 			{
-				PerformerResolutionManagerSelectFromRoleImpl delegate1 = new PerformerResolutionManagerSelectFromRoleImpl();
-				returnval = delegate1.GetMarkup(theContext);
+				PerformerResolutionManagerSelectFromRoleImpl selectFromRole = new PerformerResolutionManagerSelectFromRoleImpl();
+				returnval = selectFromRole.GetMarkup(theContext);
 			}
 
 			trace_logger.Exiting ();
@@ -266,8 +266,8 @@ namespace ZenteVex.SharePoint.Impl
 			}
 			if (!customPerformerResolutionProcessed)
 			{
-				PerformerResolutionManagerSelectFromRoleImpl delegate1 = new PerformerResolutionManagerSelectFromRoleImpl();
-				returnval = delegate1.Process(theContext);
+				PerformerResolutionManagerSelectFromRoleImpl selectFromRole = new PerformerResolutionManagerSelectFromRoleImpl();
+				returnval = selectFromRole.Process(theContext);
 			}
 
 			trace_logger.Exiting ();

@@ -137,8 +137,8 @@ namespace ZenteVex.SharePoint.Impl
 				else
 				{
 					logger.Info("GetPerson returned an empty list, so delegating to the select from role implementation.");
-					PerformerResolutionManagerSelectFromRoleImpl delegate1 = new PerformerResolutionManagerSelectFromRoleImpl();
-					returnval = delegate1.GetMarkup(theContext);
+					PerformerResolutionManagerSelectFromRoleImpl selectFromRole = new PerformerResolutionManagerSelectFromRoleImpl();
+					returnval = selectFromRole.GetMarkup(theContext);
 				}
 			}
 			catch (Exception e)
@@ -230,8 +230,8 @@ namespace ZenteVex.SharePoint.Impl
 				else
 				{
 					logger.Info("GetPerson returned an empty list, so delegating to the select from role implementation.");
-					PerformerResolutionManagerSelectFromRoleImpl delegate1 = new PerformerResolutionManagerSelectFromRoleImpl();
-					delegate1.Process(theContext);
+					PerformerResolutionManagerSelectFromRoleImpl selectFromRole = new PerformerResolutionManagerSelectFromRoleImpl();
+					selectFromRole.Process(theContext);
 				}
 			}
 
