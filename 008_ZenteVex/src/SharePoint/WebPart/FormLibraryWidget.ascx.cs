@@ -1132,27 +1132,27 @@ namespace ZenteVex.SharePoint.WebPart
                     if (GetViewState(FORMLIBRARY_RUNNINGFILTER).Length > 0)
                     {
                         logger.Info("Adding Running filter");
-                        theFilter += " (ProcessStatusCode IS NULL OR ProcessStatusCode<>" + 2 + ")";
+                        theFilter += " (ProcessStatusCode IS NULL OR ProcessStatusCode<>" + (int)WFProcessState.Running + ")";
                     }
                     if (GetViewState(FORMLIBRARY_COMPLETEDFILTER).Length > 0)
                     {
                         logger.Info("Adding Completed filter");
-                        theFilter += " AND (ProcessStatusCode IS NULL OR (ProcessStatusCode<>" + 3 + " AND ProcessStatusCode<>" + 5 + "))";
+                        theFilter += " AND (ProcessStatusCode IS NULL OR (ProcessStatusCode<>" + (int)WFProcessState.Completed + " AND ProcessStatusCode<>" + (int)WFProcessState.Approved + "))";
                     }
                     if (GetViewState(FORMLIBRARY_REJECTEDFILTER).Length > 0)
                     {
                         logger.Info("Adding Rejected filter");
-                        theFilter += " AND (ProcessStatusCode IS NULL OR (ProcessStatusCode<>" + 6 + " AND ProcessStatusCode<>" + 4 + "))";
+                        theFilter += " AND (ProcessStatusCode IS NULL OR (ProcessStatusCode<>" + (int)WFProcessState.Rejected + " AND ProcessStatusCode<>" + (int)WFProcessState.Cancelled + "))";
                     }
                     if (GetViewState(FORMLIBRARY_SAVEDFILTER).Length > 0)
                     {
                         logger.Info("Adding Saved filter");
                         theFilter += " AND (";
-                        theFilter += " ProcessStatusCode=" + 2;
-                        theFilter += " OR ProcessStatusCode=" + 3;
-                        theFilter += " OR ProcessStatusCode=" + 5;
-                        theFilter += " OR ProcessStatusCode=" + 6;
-                        theFilter += " OR ProcessStatusCode=" + 4;
+                        theFilter += " ProcessStatusCode=" + (int)WFProcessState.Running;
+                        theFilter += " OR ProcessStatusCode=" + (int)WFProcessState.Completed;
+                        theFilter += " OR ProcessStatusCode=" + (int)WFProcessState.Approved;
+                        theFilter += " OR ProcessStatusCode=" + (int)WFProcessState.Rejected;
+                        theFilter += " OR ProcessStatusCode=" + (int)WFProcessState.Cancelled;
                         theFilter += ")";
                     }
 
@@ -1375,27 +1375,27 @@ namespace ZenteVex.SharePoint.WebPart
 			if (GetViewState(FORMLIBRARY_RUNNINGFILTER).Length > 0)
 			{
 				logger.Info("Adding Running filter");
-                theSQL += " AND (ProcessStatusCode IS NULL OR ProcessStatusCode<>" + 2 + ")";
+                theSQL += " AND (ProcessStatusCode IS NULL OR ProcessStatusCode<>" + (int)WFProcessState.Running + ")";
 			}
 			if (GetViewState(FORMLIBRARY_COMPLETEDFILTER).Length > 0)
 			{
 				logger.Info("Adding Completed filter");
-                theSQL += " AND (ProcessStatusCode IS NULL OR (ProcessStatusCode<>" + 3 + " AND ProcessStatusCode<>" + 5 + "))";
+                theSQL += " AND (ProcessStatusCode IS NULL OR (ProcessStatusCode<>" + (int)WFProcessState.Completed + " AND ProcessStatusCode<>" + (int)WFProcessState.Approved + "))";
             }
 			if (GetViewState(FORMLIBRARY_REJECTEDFILTER).Length > 0)
 			{
 				logger.Info("Adding Rejected filter");
-                theSQL += " AND (ProcessStatusCode IS NULL OR (ProcessStatusCode<>" + 6 + " AND ProcessStatusCode<>" + 4 + "))";
+                theSQL += " AND (ProcessStatusCode IS NULL OR (ProcessStatusCode<>" + (int)WFProcessState.Rejected + " AND ProcessStatusCode<>" + (int)WFProcessState.Cancelled + "))";
             }
 			if (GetViewState(FORMLIBRARY_SAVEDFILTER).Length > 0)
 			{
 				logger.Info("Adding Saved filter");
 	                theSQL += " AND (";
-                theSQL += " ProcessStatusCode=" + 2;
-                theSQL += " OR ProcessStatusCode=" + 3;
-                theSQL += " OR ProcessStatusCode=" + 5;
-                theSQL += " OR ProcessStatusCode=" + 6;
-                theSQL += " OR ProcessStatusCode=" + 4;
+                theSQL += " ProcessStatusCode=" + (int)WFProcessState.Running;
+                theSQL += " OR ProcessStatusCode=" + (int)WFProcessState.Completed;
+                theSQL += " OR ProcessStatusCode=" + (int)WFProcessState.Approved;
+                theSQL += " OR ProcessStatusCode=" + (int)WFProcessState.Rejected;
+                theSQL += " OR ProcessStatusCode=" + (int)WFProcessState.Cancelled;
 				theSQL += ")";
 			}            
 
@@ -1608,30 +1608,30 @@ namespace ZenteVex.SharePoint.WebPart
 							if (GetViewState(FORMLIBRARY_RUNNINGFILTER).Length > 0)
 							{
 								logger.Info("Adding Running filter");
-								theSQL += " AND (ProcessStatusCode IS NULL OR ProcessStatusCode<>" + 2 + ")";
+								theSQL += " AND (ProcessStatusCode IS NULL OR ProcessStatusCode<>" + (int)WFProcessState.Running + ")";
 							}
 
 							if (GetViewState(FORMLIBRARY_COMPLETEDFILTER).Length > 0)
 							{
 								logger.Info("Adding Completed filter");
-								theSQL += " AND (ProcessStatusCode IS NULL OR (ProcessStatusCode<>" + 3 + " AND ProcessStatusCode<>" + 5 + "))";
+								theSQL += " AND (ProcessStatusCode IS NULL OR (ProcessStatusCode<>" + (int)WFProcessState.Completed + " AND ProcessStatusCode<>" + (int)WFProcessState.Approved + "))";
 							}
 				
 							if (GetViewState(FORMLIBRARY_REJECTEDFILTER).Length > 0)
 							{
 								logger.Info("Adding Rejected filter");
-								theSQL += " AND (ProcessStatusCode IS NULL OR (ProcessStatusCode<>" + 6 + " AND ProcessStatusCode<>" + 4 + "))";
+								theSQL += " AND (ProcessStatusCode IS NULL OR (ProcessStatusCode<>" + (int)WFProcessState.Rejected + " AND ProcessStatusCode<>" + (int)WFProcessState.Cancelled + "))";
 							}
 				
 							if (GetViewState(FORMLIBRARY_SAVEDFILTER).Length > 0)
 							{
 								logger.Info("Adding Saved filter");									
 									theSQL += " AND (";
-									theSQL += " ProcessStatusCode=" + 2;
-									theSQL += " OR ProcessStatusCode=" + 3;
-									theSQL += " OR ProcessStatusCode=" + 5;
-									theSQL += " OR ProcessStatusCode=" + 6;
-									theSQL += " OR ProcessStatusCode=" + 4;
+									theSQL += " ProcessStatusCode=" + (int)WFProcessState.Running;
+									theSQL += " OR ProcessStatusCode=" + (int)WFProcessState.Completed;
+									theSQL += " OR ProcessStatusCode=" + (int)WFProcessState.Approved;
+									theSQL += " OR ProcessStatusCode=" + (int)WFProcessState.Rejected;
+									theSQL += " OR ProcessStatusCode=" + (int)WFProcessState.Cancelled;
                                     theSQL += " OR ProcessStatusCode IS NULL ";
 									theSQL += ")";
 							}
@@ -2492,9 +2492,9 @@ namespace ZenteVex.SharePoint.WebPart
 			string theView          = "";
 			string theIconURL       = "";
             string theIconToolTip   = "";
-			bool isRunning = (theProcessStatusCode.Equals(2));
-			bool isComplete = (theProcessStatusCode.Equals(3)|| theProcessStatusCode.Equals(5));
-			bool isRejected = (theProcessStatusCode.Equals(6)|| theProcessStatusCode.Equals(4));
+			bool isRunning = (theProcessStatusCode.Equals((int)WFProcessState.Running));
+			bool isComplete = (theProcessStatusCode.Equals((int)WFProcessState.Completed)|| theProcessStatusCode.Equals((int)WFProcessState.Approved));
+			bool isRejected = (theProcessStatusCode.Equals((int)WFProcessState.Rejected)|| theProcessStatusCode.Equals((int)WFProcessState.Cancelled));
 			bool isSaved   = (!isRunning && !isComplete && !isRejected);
             bool isArchived = Row.Table.Columns.Contains("Archived") ? SVUtility.IsAffirmative(RowField(Row, "Archived")) : false;
 
@@ -2652,8 +2652,8 @@ namespace ZenteVex.SharePoint.WebPart
 				logger.Debug("theSiteGuid: {0}", theSiteGuid);
 				logger.Debug("theWebGuid: {0}", theWebGuid);
 			}
-			bool isRunning = (theProcessStatusCode.Equals(2));
-			bool isRejected = (theProcessStatusCode.Equals(6)|| theProcessStatusCode.Equals(4));
+			bool isRunning = (theProcessStatusCode.Equals((int)WFProcessState.Running));
+			bool isRejected = (theProcessStatusCode.Equals((int)WFProcessState.Rejected)|| theProcessStatusCode.Equals((int)WFProcessState.Cancelled));
 			bool resubmitEnabled = SVUtility.IsAffirmative(theConfiguration.GetValue("FormResubmitEnabled", "true", theSiteGuid, theWebGuid, theListGuid));
 			 // Ignore resubmit setting if user doesn't have rights to resubmit
 			 resubmitEnabled = resubmitEnabled && blnAllowFormLaunch;
