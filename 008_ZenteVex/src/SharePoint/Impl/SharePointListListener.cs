@@ -106,7 +106,7 @@ namespace ZenteVex.SharePoint.Impl {
 								       "(DocOrForm='" + 
 								       anItem.ParentList.Title.Replace("'", "''") + "'" + 
 								       " AND " + 
-								       "Status = " + 3 + 
+								       "Status = " + (int)WFDefinitionState.Released + 
 								       " AND " + 
 								       theAutoLaunchColumn + "=1)",
 								       null,
