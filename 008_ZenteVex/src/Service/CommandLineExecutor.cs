@@ -171,10 +171,9 @@ namespace ZenteVex.Service
 				{
 					WFContext context = theWrapper.GetContext();
 					object[] assignments = WFAssignment.QueryByProcessId(context, this.ProcessId, true, theConfig.ConfigurationContext.svDT);
-					object[] array = assignments;
-					for (int i = 0; i < array.Length; i++)
+					for (int i = 0; i < assignments.Length; i++)
 					{
-						WFAssignment theAssignment = (WFAssignment)array[i];
+						WFAssignment theAssignment = (WFAssignment)assignments[i];
 						if (theAssignment.getInternalTag() == this.Tag)
 						{
 							WFProcess theProcess = WFProcess.fetch(context, theAssignment.getProcessId(), theConfig.ConfigurationContext.svDT);
