@@ -564,7 +564,7 @@ namespace ZenteVex.View
 			for(int i = 0; i < theModerationTypes.Length; i++) 
 			{
 				theIntModerationTypes[i] = (int)theModerationTypes[i];
-				moderationStatusHashtable[(int)theModerationTypes[i]] = (int)1;
+				moderationStatusHashtable[(int)theModerationTypes[i]] = 1;
 			}
 
 			DateTime theRetrieveStart = DateTime.Now;

@@ -519,7 +519,7 @@ namespace ZenteVex.SharePoint.Impl
                 SPFile file = web.GetFile(theFileName);
                 if (file != null)
                 {
-                    retValue = (string)SVUtility.GetReferenceId(file);
+                    retValue = SVUtility.GetReferenceId(file);
                 }
             }
             return retValue;
