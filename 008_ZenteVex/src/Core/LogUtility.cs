@@ -195,8 +195,7 @@ namespace ZenteVex.Core
 				theDataTable.WriteXml( sw );
 			}
 			sw.Close();
-			string s = sw.ToString();
-			return s;
+			return sw.ToString();
 		}
 
 		public static string GetString( DataSet theDataSet )
@@ -207,8 +206,7 @@ namespace ZenteVex.Core
 				theDataSet.WriteXml( sw );
 			}
 			sw.Close();
-			string s = sw.ToString();
-			return s;
+			return sw.ToString();
 		}
 	}
 }

@@ -176,8 +176,7 @@ namespace ZenteVex.SharePoint.Impl
         public static Object ConvertObject(String theValue, String
             theType)
         {
-            Object result = SVCoreUtility.ConvertObject(theValue, theType);
-            return result;
+            return SVCoreUtility.ConvertObject(theValue, theType);
         }
 
         /// <summary>
