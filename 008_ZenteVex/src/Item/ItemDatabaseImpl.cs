@@ -107,8 +107,8 @@ namespace ZenteVex.Item
         cmd.Parameters.Add("@Value" + i.ToString(), theValues[i]);
       }
 
-      int num = cmd.ExecuteNonQuery();
-      if (num < 1)
+      int rowsAffected = cmd.ExecuteNonQuery();
+      if (rowsAffected < 1)
       {
         logger.Error("Could not insert into SVItemKey.");
         throw new Exception("Could not insert into SVItemKey.");

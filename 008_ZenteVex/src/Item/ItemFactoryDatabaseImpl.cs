@@ -50,8 +50,8 @@ namespace ZenteVex.Item
       SqlCommand cmd = new SqlCommand(s, theContext.getConn());
       cmd.Transaction = theContext.getTransaction();
       cmd.Parameters.Add("@ItemValue", theValue);
-      int num = cmd.ExecuteNonQuery();
-      if (num < 1)
+      int rowsAffected = cmd.ExecuteNonQuery();
+      if (rowsAffected < 1)
       {
         logger.Error("Could not insert into SVItemValue.");
         throw new Exception("Could not insert into SVItemValue.");
@@ -135,8 +135,8 @@ namespace ZenteVex.Item
       SqlCommand cmd = new SqlCommand(s, theContext.getConn());
       cmd.Transaction = theContext.getTransaction();
       cmd.Parameters.Add("@ItemValue", theValue);
-      int num = cmd.ExecuteNonQuery();
-      if (num < 1)
+      int rowsAffected = cmd.ExecuteNonQuery();
+      if (rowsAffected < 1)
       {
         logger.Error("Could not insert into SVItemValue.");
         throw new Exception("Could not insert into SVItemValue.");
@@ -211,8 +211,8 @@ namespace ZenteVex.Item
         cmd.Parameters.Add("@Value" + i.ToString(), theValues[i]);
       }
 
-      num = cmd.ExecuteNonQuery();
-      if (num < 1)
+      rowsAffected = cmd.ExecuteNonQuery();
+      if (rowsAffected < 1)
       {
         logger.Error("Could not insert into SVItemKey.");
         throw new Exception("Could not insert into SVItemKey.");
