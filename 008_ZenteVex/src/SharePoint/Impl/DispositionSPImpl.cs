@@ -329,7 +329,7 @@ namespace ZenteVex.SharePoint.Impl {
 			trace_logger.Entering();
 
 			String referenceId = theProcess.getReferenceId();
-			foreach (Event eventObj in Event.Query(theContext, referenceId, theType, 1)) {
+			foreach (Event eventObj in Event.Query(theContext, referenceId, theType, (int)EventStatus.Pending)) {
 				String savedData = eventObj.Xml;
 				
 				String className = eventObj.ClassName;
@@ -354,12 +354,12 @@ namespace ZenteVex.SharePoint.Impl {
 
 					// Status 2 marks a handler that ran and 3 one that failed, with the error text
 					// saved.
-					eventObj.Status = 2;
+					eventObj.Status = (int)EventStatus.Completed;
 					eventObj.Update(theContext);
 				}
 				catch (Exception ex) {
 					logger.Warn("Exception thrown (continuing): {0}", ex.ToString());
-					eventObj.Status = 3;
+					eventObj.Status = (int)EventStatus.Error;
 					eventObj.Error = ex.ToString();
 					eventObj.Update(theContext);
 				}
