@@ -385,7 +385,7 @@ namespace Talberen.Athena.AthenaEngine
                         if (MobjResultWriter == null)
                             throw new Exception(AthenaEngineResource.QR_IDM_NotMappedExcelFile);
 
-                        //Bug#30-38979: IN Clause Mapping: Update Exception Handling for IN Clause Use Scenario
+                        //IN Clause Mapping: Update Exception Handling for IN Clause Use Scenario
                         if (_mobjResultWriter is ExcelWriter)
                             item.Values[iListCount].Value = MobjResultWriter.ResultFileName;
                         else

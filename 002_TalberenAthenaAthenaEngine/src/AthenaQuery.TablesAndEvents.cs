@@ -229,7 +229,6 @@ namespace Talberen.Athena.AthenaEngine
 
 
         /// <summary>
-        /// IOW-711
         /// Extracts the seconds from the TimeSpan and rounds it
         /// Takes a TimeSpan as a parameter. 
         /// If the value of the Hours, Minutes and Seconds is 0 then it returns one second.

@@ -497,14 +497,14 @@ namespace Talberen.Athena.AthenaEngine
 					{
 						strDataValue = dr[intColumnCount].ToString();
 
-						if (isFloat)//Fix Done for UAT Bug 2016:When fltp type field data is composed to " 2,8147" its convertion is failing.So replacing 
+						if (isFloat)//When fltp type field data is composed to " 2,8147" its convertion is failing.So replacing 
 						{
 							strDataValue = strDataValue.Replace(",", ".");//only for infoset querys
 						}
 
 						// For INT2, PREC, ACCP and INT4 values, dots, commas and spaces are all
 						// removed, so "1.234,5" becomes "12345".
-						if (isCurrency) //Fix for ITS bug 107646:When the number contains elements like "345.4452232,2456e", double conversion fails.
+						if (isCurrency) //When the number contains elements like "345.4452232,2456e", double conversion fails.
 						{
 							strDataValue = strDataValue.Replace(".", string.Empty);//only for infoset querys
 							strDataValue = strDataValue.Replace(",", string.Empty);

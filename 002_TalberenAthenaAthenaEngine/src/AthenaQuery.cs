@@ -99,8 +99,8 @@ namespace Talberen.Athena.AthenaEngine
         /// These flags are static, so they are shared by every AthenaQuery instance in the process,
         /// including linked queries opened during a chain walk.
         /// </summary>
-        private static bool _queryDataChanged = false;//TFS 3709
-        private static bool _fieldListChanged = false;//TFS 3709
+        private static bool _queryDataChanged = false;
+        private static bool _fieldListChanged = false;
 
         private ShowRunningIconEventArgs mobjShowRunningIconEventArgs;
 
@@ -110,7 +110,7 @@ namespace Talberen.Athena.AthenaEngine
         /// not just this one.
         /// </summary>
         private static bool _stopDataExtraction = false;
-        // TFS 6692 All Multilink Shuttle Files should be closed after execution
+        // All Multilink Shuttle Files should be closed after execution
         // More time is required to close all shuttle files, so creating separate viarable for same
         private bool _isQueryProtected = false;
         private ServerRunnerDataForRun _mobjSrvrRunnerData;
@@ -139,7 +139,7 @@ namespace Talberen.Athena.AthenaEngine
         private FieldList _mobjQueryFieldList;
         private DataTable _mdtQueryNonOutputData = null;
         private WSInterface _mobjWSInterface;
-        private QBVisualInfo.VisualInfo _mobjVisualInfo = null;//TFS 3606
+        private QBVisualInfo.VisualInfo _mobjVisualInfo = null;
 
         AthenaEngineVersion _enumAthenaEnginerVer = AthenaEngineVersion.qs10000;
 
@@ -148,7 +148,6 @@ namespace Talberen.Athena.AthenaEngine
         private bool _linkQryRun;
         private bool _linkRunFail;
 
-        //TFS 8201:
         private bool _errorFromEngine;
         private static readonly ILog log = LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
         #endregion
@@ -165,7 +164,7 @@ namespace Talberen.Athena.AthenaEngine
             MobjAdvanceRunInfo = new AdvanceRunInfo(ref mdtAdvanceRunInfo); ;
             mobjShowRunningIconEventArgs = new ShowRunningIconEventArgs();
             _mobjQueryFieldList = new FieldList();
-            _mobjVisualInfo = new QBVisualInfo.VisualInfo();//TFS 3606
+            _mobjVisualInfo = new QBVisualInfo.VisualInfo();
             // Subscribes to a static connector event; the handler holds this instance, so it stays
             // reachable for as long as the subscription lives.
             SapConnector.SAPConnectionState += new ConnectionStateEventHandler(SapConnector_SAPConnectionState);
@@ -175,7 +174,7 @@ namespace Talberen.Athena.AthenaEngine
         }
         #endregion
 
-        //TFS 4492 : Modified the function to support remote call.
+        //Modified the function to support remote call.
 
         public static Dictionary<string, DataTable> GetRunTimeVariableTable(string pstrRunTimeVariableCmdLine)
         {
@@ -254,7 +253,7 @@ namespace Talberen.Athena.AthenaEngine
         /// <summary>
         /// Flag to check whether encoding needs to be used or not. Used only for ADO.NET Writer
         /// </summary>        
-        public bool UseEncoding { get; set; } //TFS 4781
+        public bool UseEncoding { get; set; }
 
         /// <summary>
         /// Holds the no. of records extraction in a run.
@@ -336,9 +335,7 @@ namespace Talberen.Athena.AthenaEngine
             }
         }
 
-        //TFS 3709
-        //TFS 3677 Made Public
-        public static bool QueryDataCanged//TFS 3709
+        public static bool QueryDataCanged
         {
             get
             {
@@ -349,8 +346,7 @@ namespace Talberen.Athena.AthenaEngine
                 _queryDataChanged = value;
             }
         }
-        //TFS 3677 Made Public
-        public static bool FieldListChanged//TFS 3709
+        public static bool FieldListChanged
         {
             get
             {
@@ -361,7 +357,6 @@ namespace Talberen.Athena.AthenaEngine
                 _fieldListChanged = value;
             }
         }
-        //TFS 3709
 
         /// <summary>
         /// Holds the Email Addresses
@@ -408,7 +403,6 @@ namespace Talberen.Athena.AthenaEngine
         }
 
         /// <summary>
-        /// TFS 6692 
         /// All Multilink Shuttle Files should be closed after execution
         /// </summary>
         public bool IsQueryProtected
@@ -448,7 +442,7 @@ namespace Talberen.Athena.AthenaEngine
             }
         }
 
-        //TFS:5033-5034 Instead of deleting the RunInfo, changing it to read only option
+        //Instead of deleting the RunInfo, changing it to read only option
         /// <summary>
         /// Property: MobjHeader
         /// Description: Helps to access the Header element of Shuttle Query.
@@ -629,7 +623,6 @@ namespace Talberen.Athena.AthenaEngine
             }
         }
 
-        //TFS 3606
         public QBVisualInfo.VisualInfo MobjVisualInfo
         {
             get
@@ -649,8 +642,8 @@ namespace Talberen.Athena.AthenaEngine
             // The shared change flags are saved here because opening each linked file below goes
             // through the normal open path, which may change them; the finally block puts the
             // caller's values back even if a link fails.
-            bool queryDataChanged = QueryDataCanged;//TFS 3709
-            bool fieldListChanged = FieldListChanged;//TFS 3709
+            bool queryDataChanged = QueryDataCanged;
+            bool fieldListChanged = FieldListChanged;
             AthenaQuery Link_AthenaObj = null;
 
             try
@@ -659,7 +652,7 @@ namespace Talberen.Athena.AthenaEngine
                 // means the links form a loop, and the walk stops with an error instead of running
                 // forever.
                 List<string> LoopLinkPath = new List<string>();
-                Link_AthenaObj = pobjAthenaQuery;//TFS 9750
+                Link_AthenaObj = pobjAthenaQuery;
 
                 //Get the Linked Access File and Compile All Statements
                 Boolean IsValidlinkPath;
@@ -685,7 +678,7 @@ namespace Talberen.Athena.AthenaEngine
                         Link_AthenaObj = new AthenaQuery(AppEdition.querySHUTTLE);
                         Link_AthenaObj.Open(linkPath);
 
-                        //TFS 10029 : While scheduling run with Runtime variables from Multilink query,
+                        //While scheduling run with Runtime variables from Multilink query,
                         //Its giving Unhandled error message with behind links are having RTV and Field values
                         if (Link_AthenaObj.MobjResultWriter != null && Link_AthenaObj.MobjResultWriter is SqlServerWriter)
                         throw new Exception(string.Format(AthenaEngineResource.IDM_CantSchdule_RunTimeVar_Sql, linkPath));
@@ -700,8 +693,8 @@ namespace Talberen.Athena.AthenaEngine
             }
             finally
             {
-                QueryDataCanged = queryDataChanged;//TFS 3709
-                FieldListChanged = fieldListChanged;//TFS 3709
+                QueryDataCanged = queryDataChanged;
+                FieldListChanged = fieldListChanged;
                 // Only the local reference is cleared; queries already added to the list stay
                 // reachable through it.
                 Link_AthenaObj = null;
@@ -715,12 +708,10 @@ namespace Talberen.Athena.AthenaEngine
         /// <param name="pstrQueryFilePath"></param>
         public bool Open(string pstrQueryFilePath)
         {
-            //TFS 6538
             if (!File.Exists(pstrQueryFilePath))
             {
                 throw new Talberen.Athena.AthenaEngine.ShuttleQuery.AthenaQueryException(string.Format(AthenaEngineResource.IDM_FileNotExist, pstrQueryFilePath));
             }
-            //TFS 6536
             #region Check Signature of .key file
             if (!Signatures.VerifySignXML(pstrQueryFilePath))
             {
@@ -778,7 +769,7 @@ namespace Talberen.Athena.AthenaEngine
             PerformPostReadXMLOperations();
             return true;
         }
-        private static bool ClearChunkCallSent { get; set; }//TFS 14594 : AllowMultipleValue on RFC Chunking Mode Fails
+        private static bool ClearChunkCallSent { get; set; }//AllowMultipleValue on RFC Chunking Mode Fails
 
     }
 }

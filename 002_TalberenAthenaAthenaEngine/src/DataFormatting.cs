@@ -855,7 +855,6 @@ namespace Talberen.Athena.AthenaEngine
         }
 
 
-        // Bug 6843 Fix
 
         /// <summary>
         /// Method to Get culture object for en-US using new object so that user/system culture not changed but it
@@ -874,7 +873,6 @@ namespace Talberen.Athena.AthenaEngine
             return cultureInfo;
         }
 
-        // Bug 6843 Fix End
 
         #endregion
 

@@ -60,7 +60,7 @@ namespace Talberen.Athena.AthenaEngine
         public bool ParentQryHasALF { get; set; }
 
         /// <summary>
-        /// Stores whether to write SAP Trace or not - IOW-746
+        /// Stores whether to write SAP Trace or not
         /// </summary>
         public bool WriteSapTrace { get; set; }
     }

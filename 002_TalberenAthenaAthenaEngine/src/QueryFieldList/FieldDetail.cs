@@ -289,7 +289,6 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
             set { _isOutputAllowed = value; }
         }
 
-        // Added for CR 273 Sprint 48 US1762
         public int MappedColumnNumber
         {
             get { return _mappedColumnNumber; }
