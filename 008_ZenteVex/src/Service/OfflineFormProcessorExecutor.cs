@@ -541,7 +541,7 @@ namespace ZenteVex.Service
             bool isAttachmentControlPresent = false;
             bool success2 = true;
 
-            #region Fix for Bug 5550196 - returning the result of the InfoPath form launch to the user.
+            #region returning the result of the InfoPath form launch to the user.
 
             long processId = 0;
             string webUrl = "";

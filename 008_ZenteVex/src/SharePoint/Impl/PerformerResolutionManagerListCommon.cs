@@ -145,10 +145,9 @@ namespace ZenteVex.SharePoint.Impl {
 									if (theSTempLowered == theLowered) {
 										logger.Info("BRANCH: Login name and SP user name are the same.");
 
-										// Found the user.  Add to the JavaScript.  Fixes #106.
+										// Found the user.  Add to the JavaScript.
 										groupUsed = true;
 										userAdded = true;
-										// Fixes #399.
 										theId = GetLoginNameHash(theUser.LoginName);
 										theFullName = theUser.Name;
 										theEmail = theUser.Email;
@@ -812,7 +811,7 @@ namespace ZenteVex.SharePoint.Impl {
 									if (theLoginName != null && theLoginName.Length > 0) {
 										logger.Info("Login Name is non-null.");
 
-										// Fix #48.  Prevent exception that occurs when theFullName is null and calls GetUserDisplayName().
+										// Prevent exception that occurs when theFullName is null and calls GetUserDisplayName().
 										theFullName = SVUtility.SafeToString(theFullName);
 										theEmail = SVUtility.SafeToString(theEmail);
 

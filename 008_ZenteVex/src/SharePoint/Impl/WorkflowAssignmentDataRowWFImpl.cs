@@ -68,7 +68,6 @@ namespace ZenteVex.SharePoint.Impl
 			values["AssignmentStatus"] = SVUtility.SafeToString(dataRow["AssignmentStatus"].ToString());
 			values["AssignmentDisposition"] = SVUtility.SafeToString(
 				dataRow["AssignmentDisposition"].ToString());
-			// for bug 6632
 			values["AssignmentStatusCode"] = dataRow["AssignmentStatusCode"].ToString();
 			values["AssignmentId"] = SVUtility.SafeToString(dataRow["AssignmentId"].ToString());
 			values["ActivityName"] = dataRow["ActivityName"].ToString();
@@ -223,7 +222,6 @@ namespace ZenteVex.SharePoint.Impl
 							values["FileName"] = SVCoreUtility.GetListItemValueString(item, "Title");
 							values["DirectoryName"] = "N/A";
 
-							// for Bug 6441
 							IListDisplayNameMap map = (IListDisplayNameMap)
 								InstanceFactory.GetInstance().GetClassInstance(typeof(IListDisplayNameMap));
 							// The field that holds the item's display name depends on the list's
