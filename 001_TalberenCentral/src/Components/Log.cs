@@ -83,7 +83,7 @@ namespace Talberen.Central.Components
                 }
                 else
                 {
-                    result = objLogFile.WriteLog_101(pdsetLogValues, 1002);
+                    result = objLogFile.WriteLog_101(pdsetLogValues, ProductID.RunSHUTTLE);
                 }
                 objLog.Debug("CENTRAL: Tx Write log: Success");
                 return result;
@@ -104,7 +104,7 @@ namespace Talberen.Central.Components
                 // A new LoggingService is created on each call, so nothing is cached between
                 // reads.
                 LoggingService objLogFile = new LoggingService(mAuthentication);
-                DataSet result = objLogFile.ReadLog(1001);
+                DataSet result = objLogFile.ReadLog(ProductID.TransactionSHUTTLE);
                 objLog.Debug("CENTRAL: Getting Tx Log Table: Success");
                 return result;
             }

@@ -27,7 +27,7 @@ namespace Talberen.Central.Components
             {
                 objLog.Debug("CENTRAL: Getting Qs Log Table Started");
                 LoggingService objLogService = new LoggingService(mAuthentication);
-                var logTable = objLogService.ReadLog(1003);
+                var logTable = objLogService.ReadLog(ProductID.QuerySHUTTLE);
                 objLog.Debug("CENTRAL: Getting Qs Log Table: Success");
                 return logTable;
             }
@@ -141,7 +141,7 @@ namespace Talberen.Central.Components
                     {
                         dstLog.Tables.Add(dtUnAttendedLog);
                     }
-                    objLogService.WriteLog_101(dstLog, 1004);
+                    objLogService.WriteLog_101(dstLog, ProductID.XSHUTTLE);
                 }
                 objLog.Debug("CENTRAL: Write Query Run log on Server for SQLSHUTTLE: Success");
             }

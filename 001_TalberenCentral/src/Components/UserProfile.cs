@@ -47,10 +47,10 @@ namespace Talberen.Central.Components
                 // Products 1002 and 1004 are folded into 1001 and 1003 before the service call, so
                 // the report sections below only ever branch on 1001 or 1003. Any other id reaches
                 // the service unchanged and gets only the common policy columns.
-                if (productId == 1002)
-                    productId = 1001;
-                else if (productId == 1004)
-                    productId = 1003;
+                if (productId == ProductID.RunSHUTTLE)
+                    productId = ProductID.TransactionSHUTTLE;
+                else if (productId == ProductID.XSHUTTLE)
+                    productId = ProductID.QuerySHUTTLE;
 				objWebService = new UserService(mAuthentication);
 				DataSet dsetUserProfile = objWebService.GetUserDetailBySite(productId);
 				xmlProfileDoc = CreateXmlFromUserProfile(dsetUserProfile, curentuser, productId);
@@ -166,13 +166,13 @@ namespace Talberen.Central.Components
 				objstrPolicies.Append("<SAPServer>" + eShuttleResources.IDS_SAPServers + "</SAPServer>" + McstrNewLine);
                 // The column captions must match the per-policy elements written in the row loop
                 // below, so the same product branches appear in both places.
-                if (productId == 1001)
+                if (productId == ProductID.TransactionSHUTTLE)
                 {
 					objstrPolicies.Append("<AllowedSAPObjects>" + eShuttleResources.IDS_AllowedSAPObjects + "</AllowedSAPObjects>" + McstrNewLine);
 					objstrPolicies.Append("<DisallowedSAPObjects>" + eShuttleResources.IDS_DisallowedSAPObjects + "</DisallowedSAPObjects>" + McstrNewLine);
                     objstrPolicies.Append("<ExecutionsPerJob>" + eShuttleResources.IDS_ExecutionsPerJob + "</ExecutionsPerJob>" + McstrNewLine);
                 }
-                else if (productId == 1003)
+                else if (productId == ProductID.QuerySHUTTLE)
                 {
 					objstrPolicies.Append("<AllowedSystemUsageLevels>" + eShuttleResources.IDS_AllowedSystemUsageLevels + "</AllowedSystemUsageLevels>" + McstrNewLine);
 					objstrPolicies.Append("<MaxRecordsExtractedPerRun>" + eShuttleResources.IDS_MaxRecordsExtractedPerRun + "</MaxRecordsExtractedPerRun>" + McstrNewLine);
@@ -192,7 +192,7 @@ namespace Talberen.Central.Components
 					objstrPolicies.Append("\t\t<Name>" + "  <![CDATA[" + rowPolicy["Name"].ToString() + "]]></Name> " + McstrNewLine);
 					objstrPolicies.Append("\t\t<Description>" + "  <![CDATA[" + rowPolicy["Description"].ToString() + "]]></Description> " + McstrNewLine);
 					objstrPolicies.Append("\t\t<SAPServer> " + " <![CDATA[" + rowPolicy["SAPServer"].ToString() + "]]></SAPServer>" + McstrNewLine);
-                    if (productId == 1001)
+                    if (productId == ProductID.TransactionSHUTTLE)
                     {
                         objLog.Debug("CENTRAL: ProductGroupID TxShuttle");
 						strTransactionPerJob = rowPolicy["TransactionPerJob"].ToString();
@@ -206,7 +206,7 @@ namespace Talberen.Central.Components
 						objstrPolicies.Append("\t\t<DisAllowSapObj> " + " <![CDATA[" + rowPolicy["DISALLOWTRANSACTION"].ToString() + "]]></DisAllowSapObj> " + McstrNewLine);
 						objstrPolicies.Append("\t\t<ExecutionsPerJob> " + " <![CDATA[" + strTransactionPerJob + "]]></ExecutionsPerJob> " + McstrNewLine);
                     }
-                    else if (productId == 1003)
+                    else if (productId == ProductID.QuerySHUTTLE)
                     {
                         // This is a bit mask. 1 adds Trial, 2 adds Test and 4 adds Production, so
                         // for example 5 lists Trial and Production. Bits above 4 are ignored.

@@ -62,10 +62,10 @@ namespace Talberen.Central.WebProxy {
                 // Product ids 1002 and 1004 are looked up as 1001 and 1003. Every other id goes to
                 // the service unchanged; for example, 1002 is sent as 1001 and 1005 is sent as
                 // 1005. GetUsersDefaultPaths repeats the same mapping, so keep the two in step.
-                if (productId == 1002) {
-                    productId = 1001;
-                } else if (productId == 1004) {
-                    productId = 1003;
+                if (productId == ProductID.RunSHUTTLE) {
+                    productId = ProductID.TransactionSHUTTLE;
+                } else if (productId == ProductID.XSHUTTLE) {
+                    productId = ProductID.QuerySHUTTLE;
                 }
 
                 using (Client.WSSiteConfiguration.WSSiteConfiguration objWSSiteConfiguration = new Client.WSSiteConfiguration.WSSiteConfiguration()) {
@@ -377,10 +377,10 @@ namespace Talberen.Central.WebProxy {
             try {
                 objLog.Debug("CENTRAL: Get Users Default Paths Started ");
 
-                if (productId == 1002) {
-                    productId = 1001;
-                } else if (productId == 1004) {
-                    productId = 1003;
+                if (productId == ProductID.RunSHUTTLE) {
+                    productId = ProductID.TransactionSHUTTLE;
+                } else if (productId == ProductID.XSHUTTLE) {
+                    productId = ProductID.QuerySHUTTLE;
                 }
 
                 DataSet dtsDefault = null;
@@ -412,10 +412,10 @@ namespace Talberen.Central.WebProxy {
             try {
                 objLog.Debug("CENTRAL: Saves user's default path settings to eSHUTTLE Started ");
 
-                if (productId == 1002) {
-                    productId = 1001;
-                } else if (productId == 1004) {
-                    productId = 1003;
+                if (productId == ProductID.RunSHUTTLE) {
+                    productId = ProductID.TransactionSHUTTLE;
+                } else if (productId == ProductID.XSHUTTLE) {
+                    productId = ProductID.QuerySHUTTLE;
                 }
 
                 using (Client.WSSiteConfiguration.WSSiteConfiguration objWSSiteConfiguration = new Client.WSSiteConfiguration.WSSiteConfiguration()) {
@@ -564,7 +564,7 @@ namespace Talberen.Central.WebProxy {
                                 dtbl.Columns.Add("ProductID");
                                 // Only the first row is tagged; any further rows keep a null
                                 // ProductID. An empty table throws here.
-                                dtbl.Rows[0]["ProductID"] = 1001.ToString();
+                                dtbl.Rows[0]["ProductID"] = ProductID.TransactionSHUTTLE.ToString();
 
                             }
                             
@@ -572,7 +572,7 @@ namespace Talberen.Central.WebProxy {
                             if (dtsReturn.Tables.Count > 0) {
                                 dtblQ = dtsReturn.Tables[0];
                                 dtblQ.Columns.Add("ProductID");
-                                dtblQ.Rows[0]["ProductID"] = 1003.ToString();
+                                dtblQ.Rows[0]["ProductID"] = ProductID.QuerySHUTTLE.ToString();
                                 // If the transaction reply had no tables, the tagged query table
                                 // is returned on its own.
                                 if (dtbl == null) {

@@ -93,10 +93,10 @@ namespace Talberen.Central.WebProxy
                 DataSet objDataSet = new DataSet();
 
                 // 1002 is read as 1001 and 1004 as 1003, so these pairs share one server log.
-                if (productId == 1002)
-                    productId = 1001;
-                else if (productId == 1004)
-                    productId = 1003;
+                if (productId == ProductID.RunSHUTTLE)
+                    productId = ProductID.TransactionSHUTTLE;
+                else if (productId == ProductID.XSHUTTLE)
+                    productId = ProductID.QuerySHUTTLE;
 
                 using (WSLogging objWsLogging = new WSLogging())
                 {
@@ -104,11 +104,11 @@ namespace Talberen.Central.WebProxy
                         objWsLogging.Credentials = this.mAuthentication.ClientCredentials;
                     objWsLogging.Url = _siteUrl.CombineUrl((WSUrl.LoggingService));
                     // For any other product ID no call is made, and an empty DataSet is returned.
-                    if (productId == 1001)
+                    if (productId == ProductID.TransactionSHUTTLE)
                         {
                             objDataSet = objWsLogging.ReadLogList(mAuthentication.ApplicationUrl.ToString(), mAuthentication.UserName, productId);
                         }
-                        else if (productId == 1003)
+                        else if (productId == ProductID.QuerySHUTTLE)
                         {
                             objDataSet = objWsLogging.ReadLogList_Qs(mAuthentication.ApplicationUrl.ToString(), mAuthentication.UserName);
                         }
