@@ -174,14 +174,14 @@ namespace ZenteVex.SharePoint.Impl {
 
 					logger.Info("The login name contains '='.");
 
-					int foo = theLoginName.IndexOf(",");
-					while (foo > 0 && theLoginName[foo - 1] == '\\') {
-						foo = theLoginName.IndexOf(",", foo + 1);
+					int commaIndex = theLoginName.IndexOf(",");
+					while (commaIndex > 0 && theLoginName[commaIndex - 1] == '\\') {
+						commaIndex = theLoginName.IndexOf(",", commaIndex + 1);
 					}
-					if (foo == -1) {
-						foo = theLoginName.Length;
+					if (commaIndex == -1) {
+						commaIndex = theLoginName.Length;
 					}
-					string rdn = theLoginName.Substring(0, foo);
+					string rdn = theLoginName.Substring(0, commaIndex);
 					int eq = rdn.IndexOf("=");
 					string filter = "(" + rdn.Substring(0, eq) + "=" + EscapeLdapFilterValue(rdn.Substring(eq + 1).Replace("\\,", ",")) + ")";
 					string[] results = DoLdapQuery(filter, userNameAttribute);
@@ -359,12 +359,12 @@ namespace ZenteVex.SharePoint.Impl {
 				 */
 
 				string username = null;
-				int foo;
+				int backslashIndex;
 				if (SVUtility.IsAffirmative(useCurrentUser)) {
 					username = theCurrentUser;
-					foo = username.IndexOf("\\");
-					if (foo != -1) {
-						username = username.Substring(foo + 1);
+					backslashIndex = username.IndexOf("\\");
+					if (backslashIndex != -1) {
+						username = username.Substring(backslashIndex + 1);
 					}
 				} else {
 					username = this.username;
@@ -432,34 +432,34 @@ namespace ZenteVex.SharePoint.Impl {
 							logger.Debug("Login Name: {0}", oUser[2]);
 						}
 
-						StringWriter foo1 = theReturnScriptBuffer;
-						foo1.WriteLine("var user = new Object();");
+						StringWriter userScriptBuffer = theReturnScriptBuffer;
+						userScriptBuffer.WriteLine("var user = new Object();");
 
-						string foo2 = (string) oUser[2];
-						string foo3 = GetLoginNameHash(foo2);
+						string loginName = (string) oUser[2];
+						string loginNameHash = GetLoginNameHash(loginName);
 
-						foo1.WriteLine("user.id = \"" + foo3 + "\";");
-						foo1.WriteLine("user.name = \"" + SPEncode.ScriptEncode(oUser[1].ToString()) + "\";");
+						userScriptBuffer.WriteLine("user.id = \"" + loginNameHash + "\";");
+						userScriptBuffer.WriteLine("user.name = \"" + SPEncode.ScriptEncode(oUser[1].ToString()) + "\";");
 
-						foo1.WriteLine("users.push(user);");
+						userScriptBuffer.WriteLine("users.push(user);");
 
 						// Need to create the recipient display names to send as workflow task parameters.
 
-						string tmp = "RecipientFullName_" + foo3 + "_" + uniqueIdentifier + "_" + theProcessDef.getId();
+						string tmp = "RecipientFullName_" + loginNameHash + "_" + uniqueIdentifier + "_" + theProcessDef.getId();
 						if (!theUserIdTable.Contains(tmp))  {
 							theUserIdTable.Add(tmp, null);
 							theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + tmp + "\\\" name=\\\"" + tmp + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((string) oUser[1])) + "\\\">\";");
-							string foo1a = "RecipientLoginName_" + foo3 + "_" + uniqueIdentifier + "_" + theProcessDef.getId();
-							theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + foo1a + "\\\" name=\\\"" + foo1a + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((string) oUser[2])) + "\\\">\";");
+							string loginNameKey = "RecipientLoginName_" + loginNameHash + "_" + uniqueIdentifier + "_" + theProcessDef.getId();
+							theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + loginNameKey + "\\\" name=\\\"" + loginNameKey + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((string) oUser[2])) + "\\\">\";");
 
-							string foo2a = "RecipientEmail_" + foo3 + "_" + uniqueIdentifier + "_" + theProcessDef.getId();
-							theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + foo2a + "\\\" name=\\\"" + foo2a + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((string) oUser[3])) + "\\\">\";");
+							string emailKey = "RecipientEmail_" + loginNameHash + "_" + uniqueIdentifier + "_" + theProcessDef.getId();
+							theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + emailKey + "\\\" name=\\\"" + emailKey + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode((string) oUser[3])) + "\\\">\";");
 
 						}
 
 						if (!display) {
 							tmp = "RecipientId_" + uniqueIdentifier + "_" + theProcessDef.getId();
-							theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + tmp + "\\\" name=\\\"" + tmp + "\\\" value=\\\"" + foo3 + "\\\">\";");
+							theReturnScriptBuffer.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + tmp + "\\\" name=\\\"" + tmp + "\\\" value=\\\"" + loginNameHash + "\\\">\";");
 						}
 
 
