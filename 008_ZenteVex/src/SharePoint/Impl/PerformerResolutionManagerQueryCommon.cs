@@ -457,23 +457,23 @@ namespace ZenteVex.SharePoint.Impl {
 							// start creating a new user object
 							theWriter.WriteLine( "var user = new Object();" );
 							
-							string theLoginName = GetLoginNameHash( ( string )theData[ 2 ] );
-							theWriter.WriteLine( "user.id = \"" + theLoginName + "\";" );
+							string theLoginNameHash = GetLoginNameHash( ( string )theData[ 2 ] );
+							theWriter.WriteLine( "user.id = \"" + theLoginNameHash + "\";" );
 							theWriter.WriteLine( "user.name = \"" + SPEncode.ScriptEncode( theData[ 1 ].ToString() ) + "\";" );
 							theWriter.WriteLine( "users.push(user);" );
 							
 							// add the addition data (we have to check to see if the user already exists
 							// first because there are potentially duplicate logins in our user result list)
-							string theIdKeyName = "RecipientFullName_" + theLoginName + "_" + uniqueKey + "_" + theProcessDef.getId().ToString();
+							string theIdKeyName = "RecipientFullName_" + theLoginNameHash + "_" + uniqueKey + "_" + theProcessDef.getId().ToString();
 							
 							if ( !theUserIdTable.Contains( theIdKeyName ) ) {
 								theUserIdTable.Add( theIdKeyName, null );							
 								theWriter.WriteLine( "html += \"<input type=\\\"hidden\\\" id=\\\"" + theIdKeyName + "\\\" name=\\\"" + theIdKeyName + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode( ( string )theData[ 1 ] )) + "\\\">\";" );
 								
-								theIdKeyName = "RecipientLoginName_" + theLoginName + "_" + uniqueKey + "_" + theProcessDef.getId().ToString();
+								theIdKeyName = "RecipientLoginName_" + theLoginNameHash + "_" + uniqueKey + "_" + theProcessDef.getId().ToString();
 								theWriter.WriteLine( "html += \"<input type=\\\"hidden\\\" id=\\\"" + theIdKeyName + "\\\" name=\\\"" + theIdKeyName + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode( ( string )theData[ 2 ] )) + "\\\">\";" );
 								
-								theIdKeyName = "RecipientEmail_" + theLoginName + "_" + uniqueKey + "_" + theProcessDef.getId().ToString();
+								theIdKeyName = "RecipientEmail_" + theLoginNameHash + "_" + uniqueKey + "_" + theProcessDef.getId().ToString();
 								theWriter.WriteLine( "html += \"<input type=\\\"hidden\\\" id=\\\"" + theIdKeyName + "\\\" name=\\\"" + theIdKeyName + "\\\" value=\\\"" + SPEncode.ScriptEncode(SPEncode.HtmlEncode( ( string )theData[ 3 ] )) + "\\\">\";" );
 							}
 
@@ -481,7 +481,7 @@ namespace ZenteVex.SharePoint.Impl {
 							// user if only one is in the results list
 							if ( !display ) {
 								theIdKeyName = "RecipientId_" + uniqueKey.ToString() + "_" + theProcessDef.getId().ToString();
-								theWriter.WriteLine( "html += \"<input type=\\\"hidden\\\" id=\\\"" + theIdKeyName + "\\\" name=\\\"" + theIdKeyName + "\\\" value=\\\"" + theLoginName + "\\\">\";" );
+								theWriter.WriteLine( "html += \"<input type=\\\"hidden\\\" id=\\\"" + theIdKeyName + "\\\" name=\\\"" + theIdKeyName + "\\\" value=\\\"" + theLoginNameHash + "\\\">\";" );
 							}
 
 							// multichoicegroups are not supported yet in the API

@@ -324,26 +324,26 @@ namespace ZenteVex.SharePoint.Impl
                 {
 				    sw.WriteLine( "user = new Object();" );
 
-				    string text = GetLoginNameHash((string)result[2]);
+				    string loginNameHash = GetLoginNameHash((string)result[2]);
 
-                    sw.WriteLine("user.id = \"" + text + "\";");
+                    sw.WriteLine("user.id = \"" + loginNameHash + "\";");
                     sw.WriteLine("user.name = \"" + SPEncode.ScriptEncode(result[1].ToString()) + "\";");
                     sw.WriteLine("user.loginName = \"" + SPEncode.ScriptEncode(result[2].ToString()) + "\";");
                     sw.WriteLine("users.push(user);");
 				    
 
 				    // Add the markup for involved people
-				    string key = "RecipientFullName_" + text + "_" + swimlaneUniqueId + "_" + pd.getId().ToString();
+				    string key = "RecipientFullName_" + loginNameHash + "_" + swimlaneUniqueId + "_" + pd.getId().ToString();
 
 				    if (userIdTable.Contains(key) == false)
 				    {
 					    userIdTable.Add(key, null);
                         sw.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + key + "\\\" name=\\\"" + key + "\\\" value=\\\"" + SPEncode.HtmlEncode(SPEncode.ScriptEncode((string) result[1])) + "\\\">\";");
 
-					    key = "RecipientLoginName_" + text + "_" + swimlaneUniqueId + "_" + pd.getId().ToString();
+					    key = "RecipientLoginName_" + loginNameHash + "_" + swimlaneUniqueId + "_" + pd.getId().ToString();
                         sw.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + key + "\\\" name=\\\"" + key + "\\\" value=\\\"" + SPEncode.HtmlEncode(SPEncode.ScriptEncode((string) result[2])) + "\\\">\";");
 					
-					    key = "RecipientEmail_" + text + "_" + swimlaneUniqueId + "_" + pd.getId().ToString();
+					    key = "RecipientEmail_" + loginNameHash + "_" + swimlaneUniqueId + "_" + pd.getId().ToString();
                         sw.WriteLine("html += \"<input type=\\\"hidden\\\" id=\\\"" + key + "\\\" name=\\\"" + key + "\\\" value=\\\"" + SPEncode.HtmlEncode(SPEncode.ScriptEncode((string) result[3])) + "\\\">\";");
                     }
 				    
