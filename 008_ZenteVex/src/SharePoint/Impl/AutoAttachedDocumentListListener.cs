@@ -161,9 +161,9 @@ namespace ZenteVex.SharePoint.Impl
                         IConfiguration theConfiguration = theConfigurationFactory.GetConfiguration(theCC);
 
                         SPList formList = list;
-                        string theDateTime = theConfiguration.GetValue("FormUpdateType", "always", web.Site.ID.ToString(), web.ID.ToString(), formList.ID.ToString());
+                        string theFormUpdateType = theConfiguration.GetValue("FormUpdateType", "always", web.Site.ID.ToString(), web.ID.ToString(), formList.ID.ToString());
                         string formMsxmlType = theConfiguration.GetValue("FormMsxmlType", "auto", web.Site.ID.ToString(), web.ID.ToString(), formList.ID.ToString());
-                        string thePropBinary = theConfiguration.GetValue("FormInternalDateFormat", "yyyy-MM-dd", web.Site.ID.ToString(), web.ID.ToString(), formList.ID.ToString());
+                        string theFormInternalDateFormat = theConfiguration.GetValue("FormInternalDateFormat", "yyyy-MM-dd", web.Site.ID.ToString(), web.ID.ToString(), formList.ID.ToString());
                         string thePropProcessOwner = theConfiguration.GetValue("ProcessOwner", "", web.Site.ID.ToString(), web.ID.ToString(), formList.ID.ToString());
 
                         FormGetMarkupReturn formInstance =
@@ -175,9 +175,9 @@ namespace ZenteVex.SharePoint.Impl
                               web.Url,
                               theViewName,
                               0,
-                              theDateTime,
+                              theFormUpdateType,
                               formMsxmlType,
-                              thePropBinary,
+                              theFormInternalDateFormat,
                               false,
                               false,
                               false,
