@@ -1461,7 +1461,7 @@ namespace ZenteVex.SharePoint.WebPart
 												theSListItemTitle = theListItem.Title;
 											}
 
-											if ((int)theListItem.ParentList.BaseTemplate == 32111)
+											if ((int)theListItem.ParentList.BaseTemplate == SVConstants.SPLISTTYPE_FORMS)
 											{
 												theHyperlink = thePreferredSiteString + SVUtility.StripTrailingSlash(theListItem.ParentList.ParentWeb.ServerRelativeUrl) + "/_layouts/fr.sv.aspx?rid=" + theReferenceId;
 											}
@@ -1841,7 +1841,7 @@ namespace ZenteVex.SharePoint.WebPart
 											if (theListItem != null)
 											{
 												logger.Info("List item is non-null.");
-												if ((int)theListItem.ParentList.BaseTemplate == 32111)
+												if ((int)theListItem.ParentList.BaseTemplate == SVConstants.SPLISTTYPE_FORMS)
 												{
 													theUrl = thePreferredSiteString + SVUtility.StripTrailingSlash(theListItem.ParentList.ParentWeb.ServerRelativeUrl) + "/_layouts/fr.sv.aspx?rid=" + theReferenceId;
 												}
