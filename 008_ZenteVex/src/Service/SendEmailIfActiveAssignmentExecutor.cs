@@ -88,10 +88,10 @@ namespace ZenteVex.Service
 								//Update the assignment's last cycle, as appropriate
 								switch(type)
 								{
-								case 5://Reminder
+								case (int)WFEventType.Reminder://Reminder
 									theWFAssignment.setReminderNotified(true);
 									break;
-								case 4://Late
+								case (int)WFEventType.PastDue://Late
 									theWFAssignment.setLateNotified(true);
 									break;
 								}

@@ -83,11 +83,11 @@ namespace ZenteVex.Service
                                     // failed notice is still marked as notified once stored.
                                     switch (type)
                                     {
-                                        case 5: // reminder
+                                        case (int)WFEventType.Reminder: // reminder
                                             assignment.setReminderNotified(true);
                                             break;
 
-                                        case 4: // overdue
+                                        case (int)WFEventType.PastDue: // overdue
                                             assignment.setLateNotified(true);
                                             break;
                                     }
