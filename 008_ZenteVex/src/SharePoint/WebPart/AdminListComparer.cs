@@ -44,14 +44,14 @@ namespace ZenteVex.SharePoint.WebPart
             // result at 0.
             switch( sortColumn )
             {
-                case 4:
+                case (int)SortColumnType.Site:
                     compareResult = ((string)row1["ContextPath"]).CompareTo( (string)row2["ContextPath"] );
                     break;
 
                 // Sorts by the activity names of each process joined with "<br>". This runs two
                 // assignment queries on every comparison, so sorting n rows can issue many
                 // queries.
-                case 5:
+                case (int)SortColumnType.TaskName:
                     {
                         // swfc is the same object as context, not a copy, so the container set
                         // below changes the shared context; it is put back after both queries.
@@ -91,21 +91,21 @@ namespace ZenteVex.SharePoint.WebPart
                         break;
                     }
 
-                case 3:
+                case (int)SortColumnType.DueDate:
                     compareResult = ((DateTime)row1["DueDate"]).CompareTo( (DateTime)row2["DueDate"] );
                     break;
 
                 // Compares age rather than creation time, so an older row sorts first in
                 // descending order. Both spans use the same now, so the result matches comparing
                 // the dates in reverse.
-                case 2:
+                case (int)SortColumnType.ProcessTime:
                     DateTime now = DateTime.Now;
                     TimeSpan t1 = now.Subtract( (DateTime)row1["CreationDate"] );
                     TimeSpan t2 = now.Subtract( (DateTime)row2["CreationDate"] );
                     compareResult = t1.CompareTo( t2 );
                     break;
 
-                case 1:
+                case (int)SortColumnType.Title:
                     // Null titles count as empty strings, which sort before any non-empty title in
                     // ascending order.
                     string taskTitle1 = "";
@@ -124,7 +124,7 @@ namespace ZenteVex.SharePoint.WebPart
 
                 // Same as the activity sort but joins the assignee display names with no
                 // separator, so "Ann"+"Bo" and "An"+"nBo" give the same key.
-                case 6:
+                case (int)SortColumnType.Assignee:
                     SVUserCollection users = SVUtility.GetUserCollection( web );
                     {
                         string saved = context.getContainer();

@@ -38,22 +38,22 @@ namespace ZenteVex.SharePoint.WebPart
             int compare = 0;
 
             switch (sortColumn) {
-                case 4: {
+                case (int)SortColumnType.Site: {
                         compare = a1.getSite().CompareTo(a2.getSite());
                         break;
                     }
 
-                case 5: {
+                case (int)SortColumnType.TaskName: {
                         compare = a1.getTaskName().CompareTo(a2.getTaskName());
                         break;
                     }
 
-                case 3: {
+                case (int)SortColumnType.DueDate: {
                         compare = a1.getDueDate().CompareTo(a2.getDueDate());
                         break;
                     }
 
-                case 2: {
+                case (int)SortColumnType.ProcessTime: {
                         DateTime timenow = DateTime.Now;
                         TimeSpan e1 = timenow.Subtract(a1.getProcessCreationDate());
                         TimeSpan e2 = timenow.Subtract(a2.getProcessCreationDate());
@@ -61,7 +61,7 @@ namespace ZenteVex.SharePoint.WebPart
                         break;
                     }
 
-                case 1: {
+                case (int)SortColumnType.Title: {
                         compare = a1.getTitle().CompareTo(a2.getTitle());
                         break;
                     }

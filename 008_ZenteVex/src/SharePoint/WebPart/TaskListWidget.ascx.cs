@@ -1696,22 +1696,22 @@ namespace ZenteVex.SharePoint.WebPart
             string strSortExpression = String.Empty;
             switch (_sortColumn)
             {
-                case 1: // Title
+                case (int)SortColumnType.Title: // Title
                     strSortExpression = "WFPROCESS.TaskItemTitle";
                     break;
-                case 2: // ProcessTime
+                case (int)SortColumnType.ProcessTime: // ProcessTime
                     strSortExpression = "WFPROCESS.CreationDate";
                     break;
-                case 3: // DueDate
+                case (int)SortColumnType.DueDate: // DueDate
                     strSortExpression = "WFASSIGNMENT.DueDate";
                     break;
-                case 4: // Site
+                case (int)SortColumnType.Site: // Site
                     strSortExpression = "WFPROCDEF.ContextPath";
                     break;
-                case 5: // Task Name
+                case (int)SortColumnType.TaskName: // Task Name
                     strSortExpression = "WFACTDEF.Name";
                     break;
-                case 6: // Actor
+                case (int)SortColumnType.Assignee: // Actor
                     strSortExpression = "WFASSIGNMENT.Actor";
                     break;
                 default: // None
