@@ -358,14 +358,14 @@ namespace ZenteVex.Service
             xtw.WriteEndDocument();
             xtw.Close();
 
-            string stuff = sw.ToString();
+            string xml = sw.ToString();
             DateTime dateTime = DateTime.Now;
 
             using (ContextWrapper context = SVUtility.GetContextWrapper(theConfig.ConfigurationContext))
             {
                 WFContext wfContext = context.GetContext();
                 SVServiceContext serviceContext = new SVServiceContext(wfContext.getConn(), wfContext.getTransaction());
-                SVServiceUtility.InsertServiceEntry(serviceContext, dateTime, "sendemail", stuff, SVCoreUtility.ZenteVexAssemblyName, "ZenteVex.Service."+element, 0);
+                SVServiceUtility.InsertServiceEntry(serviceContext, dateTime, "sendemail", xml, SVCoreUtility.ZenteVexAssemblyName, "ZenteVex.Service."+element, 0);
             }
 
             trace_logger.Exiting();
