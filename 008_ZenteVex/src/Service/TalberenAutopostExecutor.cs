@@ -969,8 +969,7 @@ namespace ZenteVex.Service
 		{
 			string oldAttempts = Attempts1 + GetAttempts(theXml) + Attempts2;
 			string newAttempts = Attempts1 + Attempts + Attempts2;
-			string newXml = theXml.Replace(oldAttempts,newAttempts);
-			return newXml;
+			return theXml.Replace(oldAttempts,newAttempts);
 		}		  
 
 	}

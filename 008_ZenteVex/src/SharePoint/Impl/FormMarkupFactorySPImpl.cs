@@ -16,14 +16,12 @@ namespace ZenteVex.SharePoint.Impl
 
         public IFormMarkup GetFormMarkup(string theType, string theFullFileUrl, string theReferenceId, bool theShowAssignments, SVConfigurationContext theConfigurationContext)
         {
-            IFormMarkup theReturn = new FormMarkupSPImpl(theType, theFullFileUrl, theReferenceId, theShowAssignments, theConfigurationContext);
-            return theReturn;
+            return new FormMarkupSPImpl(theType, theFullFileUrl, theReferenceId, theShowAssignments, theConfigurationContext);
         }
 
         public IFormMarkup GetApproveRejectFormMarkup(string theType, bool theShowFieldValues, AttachmentDescriptor theAttachmentDescriptor, bool theShowComments, bool theShowAssignments, bool theShowAttachments, SVConfigurationContext theConfigurationContext)
         {
-            IFormMarkup theReturn = new ApproveRejectFormMarkupSPImpl(theType, theShowFieldValues, theAttachmentDescriptor, theShowComments, theShowAssignments, theShowAttachments, theConfigurationContext);
-            return theReturn;
+            return new ApproveRejectFormMarkupSPImpl(theType, theShowFieldValues, theAttachmentDescriptor, theShowComments, theShowAssignments, theShowAttachments, theConfigurationContext);
         }
 
         #endregion

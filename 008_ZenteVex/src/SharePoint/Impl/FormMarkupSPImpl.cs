@@ -598,8 +598,7 @@ namespace ZenteVex.SharePoint.Impl
             get
             {
                 // Renders with a null transaction context.
-                MarkupInfo markup = GetMarkup(null);
-                return markup;
+                return GetMarkup(null);
             }
         }
     }

@@ -49,8 +49,7 @@ namespace ZenteVex.SharePoint.Impl
 		/// <returns></returns>
 		public string GetFormattedValue(string theKey)
 		{
-			string value = GetValue( theKey );
-			return value;
+			return GetValue( theKey );
 
 		}
 		public string[] GetKeys()

@@ -276,8 +276,7 @@ namespace ZenteVex.SharePoint.Impl
         protected ISVUser GetCurrentUser(SPWeb theWeb, string theLoginName)
         {
             SVUserCollection theUserCollection = SVUtility.GetUserCollection(theWeb, true);
-            ISVUser theCurrentUser = theUserCollection.GetByUserName(theLoginName);
-            return theCurrentUser;
+            return theUserCollection.GetByUserName(theLoginName);
         }
 
         protected string GetLoginNameHash(string theLoginName)
