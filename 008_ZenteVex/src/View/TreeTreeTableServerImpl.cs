@@ -399,7 +399,7 @@ namespace ZenteVex.View
 			
 			SPEncode.UrlEncodeAsUrl(SVUtility.StripTrailingSlash(httpRoot) + "/" + documentLibraryName);
 			
-			string text = sw.ToString();
+			string source = sw.ToString();
 			
 			if (timer_logger.IsDebugEnabled)
 				timer_logger.Debug("Point {1}: {0}", DateTime.Now.Subtract(timer), "D");
@@ -597,7 +597,7 @@ namespace ZenteVex.View
 					</span>
 	";
 			
-			markup = text + markup;
+			markup = source + markup;
 			
 			if (timer_logger.IsDebugEnabled)
 				timer_logger.Debug("Function Time: {0}", DateTime.Now.Subtract(timer));
@@ -662,7 +662,7 @@ namespace ZenteVex.View
 					
 				SPEncode.UrlEncodeAsUrl(SVUtility.StripTrailingSlash(httpRoot) + "/" + documentLibraryName);
 				
-				string text = sw.ToString();
+				string source = sw.ToString();
 				
 				if (timer_logger.IsDebugEnabled)
 					timer_logger.Debug("Point {1}: {0}", DateTime.Now.Subtract(timer), "D");
@@ -861,7 +861,7 @@ namespace ZenteVex.View
 					</span>
 	";
 				
-				markup = text + markup;
+				markup = source + markup;
 				
 				if (timer_logger.IsDebugEnabled)
 					timer_logger.Debug("Function Time: {0}", DateTime.Now.Subtract(timer));
