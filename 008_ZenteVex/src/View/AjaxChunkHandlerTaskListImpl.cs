@@ -607,15 +607,15 @@ namespace ZenteVex.View
                                         {
                                             logger.Info("BRANCH: Item is in a FormEx list.");
                                             int version = 0;
-                                            object obj = null;
+                                            object storedVersion = null;
                                             try
                                             {
-                                                obj = siteItem["SVVersion"];
-                                                if (null != obj)
+                                                storedVersion = siteItem["SVVersion"];
+                                                if (null != storedVersion)
                                                 {
                                                     // The unboxing cast throws if SVVersion is not
                                                     // stored as an int. The catch keeps version at 0.
-                                                    version = (int) obj;
+                                                    version = (int) storedVersion;
                                                 }
                                             }
                                             catch (Exception e)

@@ -386,15 +386,15 @@ namespace ZenteVex.SharePoint.Impl
             }
 
             // Retrieve our configuration from the InstanceFactory
-            object obj = InstanceFactory.GetInstance().GetClassInstance(typeof(IConfigurationFactory));
+            object configFactoryInstance = InstanceFactory.GetInstance().GetClassInstance(typeof(IConfigurationFactory));
             if (logger.IsDebugEnabled)
             {
                 // The configuration factory is resolved at runtime, so logging the assembly
                 // location shows which implementation was actually loaded.
-                logger.Debug("Created object: {0}, {1}", obj.GetType().Assembly.Location, obj.GetType().Assembly.FullName);
+                logger.Debug("Created object: {0}, {1}", configFactoryInstance.GetType().Assembly.Location, configFactoryInstance.GetType().Assembly.FullName);
             }
 
-            IConfigurationFactory configFactory = (IConfigurationFactory)obj;
+            IConfigurationFactory configFactory = (IConfigurationFactory)configFactoryInstance;
             SVConfigurationContext context = new SVConfigurationContext(theSiteGuid, theWebGuid);
             IConfiguration theConfiguration = configFactory.GetConfiguration(context);
 
@@ -845,13 +845,13 @@ namespace ZenteVex.SharePoint.Impl
             string theListGuidString = (theListGuid != Guid.Empty) ? theListGuid.ToString() : null;
 
                 // Retrieve our configuration from the InstanceFactory
-                object obj = InstanceFactory.GetInstance().GetClassInstance(typeof(IConfigurationFactory));
+                object configFactoryInstance = InstanceFactory.GetInstance().GetClassInstance(typeof(IConfigurationFactory));
                 if (logger.IsDebugEnabled)
                 {
-                    logger.Debug("Created object: {0}, {1}", obj.GetType().Assembly.Location, obj.GetType().Assembly.FullName);
+                    logger.Debug("Created object: {0}, {1}", configFactoryInstance.GetType().Assembly.Location, configFactoryInstance.GetType().Assembly.FullName);
                 }
 
-                IConfigurationFactory configFactory = (IConfigurationFactory)obj;
+                IConfigurationFactory configFactory = (IConfigurationFactory)configFactoryInstance;
                 // theConfigurationContext may be null when called with no URL.
                 IConfiguration theConfiguration = configFactory.GetConfiguration(theConfigurationContext);
 

@@ -75,10 +75,10 @@ namespace ZenteVex.SharePoint.Impl
             string url = theConfig.Url;
             string listName = theConfig.ListName;
 
-            using (SiteWebPair obj = SVCoreUtility.GetSiteWebPair(url))
+            using (SiteWebPair pair = SVCoreUtility.GetSiteWebPair(url))
             {
-                SPSite site = obj.Site;
-                SPWeb web = obj.Web;
+                SPSite site = pair.Site;
+                SPWeb web = pair.Web;
 
                 ArrayList tempArrayList = new ArrayList();
 
