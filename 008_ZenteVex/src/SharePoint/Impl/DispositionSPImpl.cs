@@ -199,7 +199,7 @@ namespace ZenteVex.SharePoint.Impl {
 										logger.Info("Item is a file.  About to approve or reject.");
 
 										// Approve.
-										if (theStatus == 0) {
+										if (theStatus == (int)SPModerationStatusType.Approved) {
 											logger.Info("About to approve.");
 											try {
 												// Approval failures are only logged, so the rest of
@@ -211,7 +211,7 @@ namespace ZenteVex.SharePoint.Impl {
 											}
 											logger.Info("Approved.");
 										}
-										else if (theStatus == 1) {
+										else if (theStatus == (int)SPModerationStatusType.Denied) {
 											logger.Info("About to reject.");
 											try {
 												listItem.File.Deny("");
@@ -376,7 +376,7 @@ namespace ZenteVex.SharePoint.Impl {
 				logger.Debug("Status: {0}", theProcessStatus);
 			}
 
-			this.SetStatus(theContext, process, container, referenceId, 0, theProcessStatus);
+			this.SetStatus(theContext, process, container, referenceId, (int)SPModerationStatusType.Approved, theProcessStatus);
 			
 			// Invalidate our cache.
 			this.InvalidateCache(theContext, referenceId);			
@@ -414,7 +414,7 @@ namespace ZenteVex.SharePoint.Impl {
 			}
 
 			// Rejection passes 1, so the file is denied.
-			this.SetStatus(theContext, process, container, referenceId, 1, WFProcessState.Rejected);
+			this.SetStatus(theContext, process, container, referenceId, (int)SPModerationStatusType.Denied, WFProcessState.Rejected);
 			
 			// Invalidate our cache.
 			this.InvalidateCache(theContext, referenceId);
@@ -454,7 +454,7 @@ namespace ZenteVex.SharePoint.Impl {
 				logger.Debug("Canceled: Container = '" + container + "', ReferenceId = '" + referenceId + "'");
 			}
 
-			this.SetStatus(theContext, process, container, referenceId, 1, WFProcessState.Cancelled);
+			this.SetStatus(theContext, process, container, referenceId, (int)SPModerationStatusType.Denied, WFProcessState.Cancelled);
 			
 			// Invalidate our cache.
 			this.InvalidateCache(theContext, referenceId);

@@ -605,11 +605,11 @@ namespace ZenteVex.SharePoint.Impl
                         logger.Info("Item is a file.");
                         switch (approvalStatus)
                         {
-                            case 0: logger.Info("About to approve.");
+                            case (int)SPModerationStatusType.Approved: logger.Info("About to approve.");
                                 item.File.Approve(""); break;
-                            case 1: logger.Info("About to deny."); ;
+                            case (int)SPModerationStatusType.Denied: logger.Info("About to deny."); ;
                                 item.File.Deny(""); break;
-                            case 2: logger.Info("About to set pending.");
+                            case (int)SPModerationStatusType.Pending: logger.Info("About to set pending.");
                                 item.File.CheckOut();
                                 item.File.CheckIn(""); break;
                         }
@@ -623,10 +623,10 @@ namespace ZenteVex.SharePoint.Impl
                             {
                                 switch (approvalStatus)
                                 {
-                                    case 0: logger.Info("About to approve.");
+                                    case (int)SPModerationStatusType.Approved: logger.Info("About to approve.");
                                         item.ModerationInformation.Status
                                             = SPModerationStatusType.Approved; break;
-                                    case 1: logger.Info("About to deny.");
+                                    case (int)SPModerationStatusType.Denied: logger.Info("About to deny.");
                                         item.ModerationInformation.Status
                                             = SPModerationStatusType.Denied; break;
                                 }
