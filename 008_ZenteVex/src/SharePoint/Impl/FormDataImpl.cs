@@ -412,7 +412,7 @@ namespace ZenteVex.SharePoint.Impl
             }
             finally
             {
-                // Fix 3062: Must dispose of the context in all cases
+                // Must dispose of the context in all cases
                 if (theContextWrapper != null)
                 {
                     theContextWrapper.Dispose();
@@ -491,7 +491,7 @@ namespace ZenteVex.SharePoint.Impl
             }
             finally
             {
-                // Fix 3062: Must dispose of the context in all cases
+                // Must dispose of the context in all cases
                 if (theContextWrapper != null)
                 {
                     theContextWrapper.Dispose();
@@ -585,7 +585,7 @@ namespace ZenteVex.SharePoint.Impl
             }
             finally
             {
-                // Fix 3062: Must dispose of the context in all cases
+                // Must dispose of the context in all cases
                 if (theContextWrapper != null)
                 {
                     theContextWrapper.Dispose();

@@ -180,7 +180,7 @@ namespace ZenteVex.SharePoint.Impl
             {
                 logger.Info("Using FileName");
                 //this hack is to strip out a full relative path - ie. "/2010_06/form.xsn" will 
-                //become "form.xsn" to work around a bug (sv-1132) in the checkout form server interface.
+                //become "form.xsn" to work around a bug in the checkout form server interface.
                 //Only applies to a form library which would have a relative path.
                 if (fileName != null && fileName.Length > 0)
                 {
