@@ -236,8 +236,8 @@ namespace ZenteVex.Package
 
                 foreach (XmlNode node in oOutlookXmlDocument.SelectNodes("//Attachment"))
                 {
-                    string binding = (string)node.Attributes["Binding"].Value;
-                    string index = (string)node.Attributes["Index"].Value;
+                    string binding = node.Attributes["Binding"].Value;
+                    string index = node.Attributes["Index"].Value;
                     originalIds += binding + "=" + index + ",";
                 }
 
@@ -249,7 +249,7 @@ namespace ZenteVex.Package
                     string id;
                     if (item.Attributes["id"] != null)
                     {
-                        id = (string)item.Attributes["id"].Value;
+                        id = item.Attributes["id"].Value;
 
                         if (logger.IsDebugEnabled)
                         {
@@ -267,7 +267,7 @@ namespace ZenteVex.Package
                                 logger.Debug("theAttachmentContainerKey: {0}", id);
                             }
 
-                            string binding = (string)item.Attributes["binding"].Value;
+                            string binding = item.Attributes["binding"].Value;
                             if (logger.IsDebugEnabled)
                             {
                                 logger.Debug("Binding: {0}", binding);

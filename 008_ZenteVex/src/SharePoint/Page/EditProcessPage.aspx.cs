@@ -667,8 +667,8 @@ namespace ZenteVex.SharePoint.Page
                                 }
                                 // Entries are keyed by their lowercased Description, so duplicates
                                 // collapse into one set member.
-                                actors_after.Add(((string)p.Description).ToLower());
-                                acrToPickerEntity[((string)p.Description).ToLower()] = p;
+                                actors_after.Add(p.Description.ToLower());
+                                acrToPickerEntity[p.Description.ToLower()] = p;
                             }
 
                             // Set arithmetic decides the changes. For example, before {a,b} and

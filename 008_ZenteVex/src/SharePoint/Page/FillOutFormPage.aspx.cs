@@ -452,7 +452,7 @@ namespace ZenteVex.SharePoint.Page
 				timer_logger.Debug("Point {1}: {0}", DateTime.Now.Subtract(started), "After GetFormSource()");
 				
 			// SVFormReference identifies the form that ThreadedGetForm fetches.
-			string formReferenceLocal = (string) keyValuePairs.GetValue( "SVFormReference" );
+			string formReferenceLocal = keyValuePairs.GetValue( "SVFormReference" );
 			formReference = formReferenceLocal;
 
 			if ( timer_logger.IsDebugEnabled )
@@ -481,7 +481,7 @@ namespace ZenteVex.SharePoint.Page
 
 			// A missing or empty AssignmentId becomes 0 and leads to the reference or new-item
 			// branches. A non-numeric value throws FormatException.
-			string aid = (string) keyValuePairs.GetValue( "AssignmentId" );
+			string aid = keyValuePairs.GetValue( "AssignmentId" );
 
 			long id = 0;
 			if ( aid != null && aid.Length > 0 )
@@ -680,7 +680,7 @@ namespace ZenteVex.SharePoint.Page
             // A super user's ViewName request value takes precedence over every view chosen above
             // and is used as given.
             if (SVUtility.IsSuperUser(theWeb.CurrentUser.LoginName) && keyValuePairs.GetValue("ViewName") != null)
-                viewName2 = (string)keyValuePairs.GetValue("ViewName");
+                viewName2 = keyValuePairs.GetValue("ViewName");
                 else
                     if(viewName2==null || viewName2.Length <=0) {
                         logger.Info("View name was null.  Setting to default.");

@@ -515,7 +515,7 @@ namespace ZenteVex.SharePoint.Page
                                     logger.Debug("Originator: {0}", originatorName);
                                 }
 
-                                ReferenceId rId = new ReferenceId((string)theReferenceId);
+                                ReferenceId rId = new ReferenceId(theReferenceId);
                                 bool bShowSwimLanes = SVUtility.IsAffirmative(
                                     configuration.GetValue("SwimLanesInHistory", "false",
                                     theContainingWeb.Site.ID.ToString()
