@@ -85,8 +85,7 @@ namespace ZenteVex.EdgeSupport {
 			// The shifts are done in int, so a first part of 128 or more gives a negative value
 			// after widening to long; rules and client addresses go through the same conversion,
 			// so masked comparisons still agree.
-			long address = (byte1 << 24) + (byte2 << 16) + (byte3 << 8) + byte4;
-			return address;
+			return (byte1 << 24) + (byte2 << 16) + (byte3 << 8) + byte4;
 		}
 
 		/// <summary>

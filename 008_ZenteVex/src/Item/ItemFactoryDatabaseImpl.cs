@@ -73,8 +73,7 @@ namespace ZenteVex.Item
         }
       }
 
-      long newId = (long)(decimal)o;
-      return newId;
+      return (long)(decimal)o;
     }
 
     /// <summary>
@@ -236,9 +235,7 @@ namespace ZenteVex.Item
 
       IItemKey key = new ItemKeyDatabaseImpl(idKey, theType, theKeys, theDates, theValues);
       
-      IItem item = new ItemDatabaseImpl(id, theValue, new IItemKey[] { key });
-
-      return item;
+      return new ItemDatabaseImpl(id, theValue, new IItemKey[] { key });
     }
 
     /// <summary>
