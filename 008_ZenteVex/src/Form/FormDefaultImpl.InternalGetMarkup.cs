@@ -68,20 +68,20 @@ namespace ZenteVex.Form
 				logger.Info("BRANCH: Reference ID is non-null.");
 			
 				#pragma warning disable 168
-				using(SiteWebPair theCurrentSiteWebPair0 = SVCoreUtility.GetSiteWebPair(theWebUrl))
+				using(SiteWebPair theCurrentSiteWebPair = SVCoreUtility.GetSiteWebPair(theWebUrl))
 				#pragma warning restore 168
 				{
-					SPWeb theCurrentSiteWeb0 = theCurrentSiteWebPair0.Web;
+					SPWeb theCurrentSiteWeb = theCurrentSiteWebPair.Web;
 					
 					// The layouts path depends on the site's compatibility level. It prefixes the
 					// related-form links and the svform.js script URL, so it must be set before
 					// those are built.
-					theLayoutsPath = SVCoreUtility.GetLayoutsPath(theCurrentSiteWeb0.Site.CompatibilityLevel);
-					theUserLoginName = theCurrentSiteWeb0.CurrentUser.LoginName;
+					theLayoutsPath = SVCoreUtility.GetLayoutsPath(theCurrentSiteWeb.Site.CompatibilityLevel);
+					theUserLoginName = theCurrentSiteWeb.CurrentUser.LoginName;
 				
 					// The URL is normalised to the web's own URL so the elevated block below and
 					// the later links resolve the same web.
-					theWebUrl = theCurrentSiteWeb0.Url;
+					theWebUrl = theCurrentSiteWeb.Url;
 	
 	        // If the current user is not privileged on the most recent process for this item, the user must at least be able
 	        // to see the item.
@@ -89,14 +89,14 @@ namespace ZenteVex.Form
 				  // The list item read is only a probe. Any failure, including a missing item, is
 				  // turned into the localized access-denied message, so the real reason appears
 				  // only in the log.
-				  if(theWorkflowProcessId <= 0 || !SVUtility.IsUserPrivilegedForProcess(theTransactionContext, theCurrentSiteWeb0, theCurrentSiteWeb0.CurrentUser.LoginName, theWorkflowProcessId, theConfigurationContext))
+				  if(theWorkflowProcessId <= 0 || !SVUtility.IsUserPrivilegedForProcess(theTransactionContext, theCurrentSiteWeb, theCurrentSiteWeb.CurrentUser.LoginName, theWorkflowProcessId, theConfigurationContext))
 				  {
 					  logger.Info("BRANCH: User is not privileged.");
 
 					  logger.Info("About to test SharePoint access.");
 					  try
 					  {
-						  SVUtility.GetListItem(theReferenceId, theCurrentSiteWeb0);
+						  SVUtility.GetListItem(theReferenceId, theCurrentSiteWeb);
 					  }
 					  catch(Exception ex)
 					  {
@@ -267,11 +267,11 @@ namespace ZenteVex.Form
 			logger.Info("About to get current environment.");
 			
 			#pragma warning disable 168
-			using(SiteWebPair theCurrentSiteWebPair0 = SVCoreUtility.GetSiteWebPair(theWebUrl))
+			using(SiteWebPair theCurrentSiteWebPair = SVCoreUtility.GetSiteWebPair(theWebUrl))
 			#pragma warning restore 168
 			{
-				theCurrentSite = theCurrentSiteWebPair0.Site;
-				theCurrentWeb = theCurrentSiteWebPair0.Web;
+				theCurrentSite = theCurrentSiteWebPair.Site;
+				theCurrentWeb = theCurrentSiteWebPair.Web;
 
 				theCurrentUserLoginName = theCurrentWeb.CurrentUser.LoginName;
 				theUserFullName = theCurrentWeb.CurrentUser.Name;
@@ -1209,25 +1209,25 @@ namespace ZenteVex.Form
 			// are not in this view would block a user who cannot fill them.
 			foreach(String theFormNonBlankField in theFormZombie.NonBlankFields)
 			{
-				String theFormNonBlankField0 = theFormNonBlankField;
+				String theFieldBinding = theFormNonBlankField;
 				
 				bool theFoundFlag = false;
 				
 				// Strip off the leading elements until a binding is found.
-				while(theFormNonBlankField0.Length > 0)
+				while(theFieldBinding.Length > 0)
 				{
 					bool theFinalFlag = false;
-					int theIndexOfSlash = theFormNonBlankField0.IndexOf("/");
+					int theIndexOfSlash = theFieldBinding.IndexOf("/");
 					if(theIndexOfSlash != -1)
 					{
-						theFormNonBlankField0 = theFormNonBlankField0.Substring(theIndexOfSlash + 1);
+						theFieldBinding = theFieldBinding.Substring(theIndexOfSlash + 1);
 					}
 					else
 					{
 						theFinalFlag = true;
 					}
 					
-					XmlNodeList theNodes = theXslDocument.SelectNodes("//*[@xd:binding='" + theFormNonBlankField0 + "']", theNamespaceManager);
+					XmlNodeList theNodes = theXslDocument.SelectNodes("//*[@xd:binding='" + theFieldBinding + "']", theNamespaceManager);
 					if(theNodes.Count > 0)
 					{
 						theFoundFlag = true;
@@ -1242,12 +1242,12 @@ namespace ZenteVex.Form
 				// Didn't find the specific xpath, now check for the last element.
 				if(!theFoundFlag)
 				{
-					theFormNonBlankField0 = theFormNonBlankField;
-					if(theFormNonBlankField0.LastIndexOf("/") != -1)
+					theFieldBinding = theFormNonBlankField;
+					if(theFieldBinding.LastIndexOf("/") != -1)
 					{
-						theFormNonBlankField0 = theFormNonBlankField0.Substring(theFormNonBlankField0.LastIndexOf("/") + 1);
+						theFieldBinding = theFieldBinding.Substring(theFieldBinding.LastIndexOf("/") + 1);
 					}
-					XmlNodeList theNodes = theXslDocument.SelectNodes("//*[substring(@xd:binding, string-length(@xd:binding) - string-length('" + theFormNonBlankField0 + "') + 1) = '" + theFormNonBlankField0 + "']", theNamespaceManager);
+					XmlNodeList theNodes = theXslDocument.SelectNodes("//*[substring(@xd:binding, string-length(@xd:binding) - string-length('" + theFieldBinding + "') + 1) = '" + theFieldBinding + "']", theNamespaceManager);
 					if(theNodes.Count > 0)
 					{
 						foreach(XmlNode theNode in theNodes)
@@ -1267,7 +1267,7 @@ namespace ZenteVex.Form
 				}
 			}
 
-			String theXsl0 = SVUtility.GetString(theXslDocument);
+			String theUpdatedXsl = SVUtility.GetString(theXslDocument);
 
 			// The values are joined with commas, so a field path containing a comma would be split
 			// on the client.
@@ -1295,7 +1295,7 @@ namespace ZenteVex.Form
 					// Auto
 					case WFHiddenFieldType.Auto:
 						// Retrieve an ArrayList of fields referenced in the XSL.
-						ArrayList theReferencedFields = GetReferencedFields(theFormZombie.MyPrefix, theXsl0);
+						ArrayList theReferencedFields = GetReferencedFields(theFormZombie.MyPrefix, theUpdatedXsl);
 						
 						// Add all fields.
 						Hashtable theWrittenFields = new Hashtable();
@@ -1394,11 +1394,11 @@ namespace ZenteVex.Form
 
 			if(HttpContext.Current != null)
 			{
-				theHtmlValue = HttpContext.Current.Server.HtmlEncode(theXsl0);
+				theHtmlValue = HttpContext.Current.Server.HtmlEncode(theUpdatedXsl);
 			}
 			else
 			{
-				theHtmlValue = SPEncode.HtmlEncode(theXsl0);
+				theHtmlValue = SPEncode.HtmlEncode(theUpdatedXsl);
 			}
 			theStringWriter.WriteLine("<input type=\"hidden\" name=\"" + theFormIdAttribute + "_xsl\" id=\"" + theFormIdAttribute + "_xsl\" value=\"" + theHtmlValue + "\">");
 			
@@ -1636,7 +1636,7 @@ namespace ZenteVex.Form
 			}
 			
 			trace_logger.Exiting();
-			return new FormGetMarkupReturn(theAdditionalMarkup, theFieldTokenMap, xmlText, theXsl0);
+			return new FormGetMarkupReturn(theAdditionalMarkup, theFieldTokenMap, xmlText, theUpdatedXsl);
 		}
 	}
 }
