@@ -487,7 +487,7 @@ namespace ZenteVex.SharePoint.Page
 			if ( aid != null && aid.Length > 0 )
 				id = Convert.ToInt64( aid );
 
-			string viewName2 = null;
+			string chosenViewName = null;
 
 			// View selection: an assignment ID gives the Assignment view, and a running process
 			// gives the Status view. A stopped process that was submitted before gives the Post
@@ -521,7 +521,7 @@ namespace ZenteVex.SharePoint.Page
 				    if ( timer_logger.IsDebugEnabled )
 						timer_logger.Debug("Point {1}: {0}", DateTime.Now.Subtract(started), "After GetActivityDef()");
 								
-					viewName2 = activityDef.getFormView();
+					chosenViewName = activityDef.getFormView();
 					// This replaces the default of 1 with the activity's own setting.
 					commentRequirement = (int)activityDef.getCommentRequirement();
 				}
@@ -539,9 +539,9 @@ namespace ZenteVex.SharePoint.Page
 					FormView fv = newForm.GetViewCollection().GetView( "ZenteVexProcessStatusView", loginName, 
 																				theWeb.Site.ID, theWeb.ID, false, keyValuePairs.GetValue("CurrentUserAgent") );
 					if ( fv != null )
-						viewName2 = fv.Viewname;
+						chosenViewName = fv.Viewname;
 					else
-						viewName2 = null;
+						chosenViewName = null;
 				}
 				else // Send them to the post process view or the pre
 				{
@@ -551,7 +551,7 @@ namespace ZenteVex.SharePoint.Page
 					// earlier.
 					if ( lastProcessData != null && lastProcessData.Length > 0 && lastProcessData[0] != 0 ) // They submitted a process but it is not running.
 					{
-					    // If neither the resubmit view nor the pre-process view exists, viewName2
+					    // If neither the resubmit view nor the pre-process view exists, chosenViewName
 					    // stays null and the default view is chosen further down.
 					    if(keyValuePairs.GetValue( "SVState" ) == "Resubmit")
                         {
@@ -559,13 +559,13 @@ namespace ZenteVex.SharePoint.Page
                             FormView fv = newForm.GetViewCollection().GetView( "ZenteVexResubmitView", loginName, 
                                                                                         theWeb.Site.ID, theWeb.ID, false, keyValuePairs.GetValue("CurrentUserAgent") );
                             if ( fv != null )
-                                viewName2 = fv.Viewname;
+                                chosenViewName = fv.Viewname;
                             else
                             {
                                 FormView pre_fv = newForm.GetViewCollection().GetView( "ZenteVexPreProcessView", loginName, 
                                                             theWeb.Site.ID, theWeb.ID, false, keyValuePairs.GetValue("CurrentUserAgent") );
                                 if ( pre_fv != null )
-                                    viewName2 = pre_fv.Viewname;
+                                    chosenViewName = pre_fv.Viewname;
                             }                            
                         }
                         else
@@ -577,15 +577,15 @@ namespace ZenteVex.SharePoint.Page
 						    FormView fv = newForm.GetViewCollection().GetView( "ZenteVexPostProcessView", loginName, 
 																				theWeb.Site.ID, theWeb.ID, false, keyValuePairs.GetValue("CurrentUserAgent") );
 						    if ( fv != null )
-							    viewName2 = fv.Viewname;
+							    chosenViewName = fv.Viewname;
 						    else
 						    {
 							    FormView pVwStatus = newForm.GetViewCollection().GetView( "ZenteVexProcessStatusView", loginName, 
 																						theWeb.Site.ID, theWeb.ID, false, keyValuePairs.GetValue("CurrentUserAgent") );
 							    if ( pVwStatus != null )
-								    viewName2 = pVwStatus.Viewname;
+								    chosenViewName = pVwStatus.Viewname;
 							    else
-								    viewName2 = null;
+								    chosenViewName = null;
 						    }
                         }
 					}
@@ -605,7 +605,7 @@ namespace ZenteVex.SharePoint.Page
 							fv = newForm.GetViewCollection().GetView( "ZenteVexPreProcessView", loginName,
 																			theWeb.Site.ID, theWeb.ID, false, keyValuePairs.GetValue("CurrentUserAgent") );
 						if ( fv != null )
-							viewName2 = fv.Viewname;	
+							chosenViewName = fv.Viewname;	
 					}
 				}
 			}
@@ -624,7 +624,7 @@ namespace ZenteVex.SharePoint.Page
 					fv = newForm.GetViewCollection().GetView( "ZenteVexPreProcessView", loginName,
 																	theWeb.Site.ID, theWeb.ID, false, keyValuePairs.GetValue("CurrentUserAgent") );
 				if ( fv != null )
-					viewName2 = fv.Viewname;				
+					chosenViewName = fv.Viewname;				
 			}
 
 			// Check if process/assignment is already completed.  Then the buttons shouldn't be displayed,
@@ -680,28 +680,28 @@ namespace ZenteVex.SharePoint.Page
             // A super user's ViewName request value takes precedence over every view chosen above
             // and is used as given.
             if (SVUtility.IsSuperUser(theWeb.CurrentUser.LoginName) && keyValuePairs.GetValue("ViewName") != null)
-                viewName2 = keyValuePairs.GetValue("ViewName");
+                chosenViewName = keyValuePairs.GetValue("ViewName");
                 else
-                    if(viewName2==null || viewName2.Length <=0) {
+                    if(chosenViewName==null || chosenViewName.Length <=0) {
                         logger.Info("View name was null.  Setting to default.");
-                        viewName2 = newForm.GetDefaultViewName();
+                        chosenViewName = newForm.GetDefaultViewName();
                         // The name taken from the returned view replaces the default view's name.
-                        FormView fv = newForm.GetViewCollection().GetView( viewName2, loginName, theWeb.Site.ID, theWeb.ID, true, keyValuePairs.GetValue("CurrentUserAgent") );
-                        viewName2=fv.Viewname;
+                        FormView fv = newForm.GetViewCollection().GetView( chosenViewName, loginName, theWeb.Site.ID, theWeb.ID, true, keyValuePairs.GetValue("CurrentUserAgent") );
+                        chosenViewName=fv.Viewname;
                     }else{
                         logger.Info("About to check form view existence.");
                         if ( logger.IsDebugEnabled )
-                            logger.Debug("Form View: {0}", viewName2);
+                            logger.Debug("Form View: {0}", chosenViewName);
                         FormView fv = null;
                         // Names ending in ".xsl" (in any case) are looked up directly by name,
                         // without the user, site, web and user agent arguments.
-                        if(viewName2.ToString().ToLower().EndsWith(".xsl"))
-                            fv = newForm.GetViewCollection().GetView(viewName2);
+                        if(chosenViewName.ToString().ToLower().EndsWith(".xsl"))
+                            fv = newForm.GetViewCollection().GetView(chosenViewName);
                         else
-                            fv = newForm.GetViewCollection().GetView( viewName2, loginName, theWeb.Site.ID, theWeb.ID, true, keyValuePairs.GetValue("CurrentUserAgent") );
-                        viewName2=fv.Viewname;
+                            fv = newForm.GetViewCollection().GetView( chosenViewName, loginName, theWeb.Site.ID, theWeb.ID, true, keyValuePairs.GetValue("CurrentUserAgent") );
+                        chosenViewName=fv.Viewname;
                     }
-			viewName = viewName2;
+			viewName = chosenViewName;
 
 			// The list is found by the form's name, so the name must match a list title on this
 			// web; otherwise the indexer throws ArgumentException.
