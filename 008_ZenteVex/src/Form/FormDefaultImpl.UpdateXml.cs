@@ -339,7 +339,7 @@ namespace ZenteVex.Form
 							}
 							// A control refreshes on every call unless its Autorefresh is exactly
 							// "0". A missing value therefore also means refresh.
-							bool refresh2 = (refresh || ((string)currentUserHashtable["Autorefresh"]) != "0");
+							bool refreshControl = (refresh || ((string)currentUserHashtable["Autorefresh"]) != "0");
 							string thePath = (string)currentUserHashtable["UserName"];
 
 							if (logger.IsDebugEnabled)
@@ -356,7 +356,7 @@ namespace ZenteVex.Form
 									logger.Info("Found the UserName node.");
 									if (logger.IsDebugEnabled)
 									{
-										logger.Debug("Refresh: {0}", refresh2);
+										logger.Debug("Refresh: {0}", refreshControl);
 										logger.Debug("Node.InnerText: {0}", thisNode.InnerText);
 										if (thisNode.InnerText != null)
 										{
@@ -364,7 +364,7 @@ namespace ZenteVex.Form
 										}
 									}
 
-									if (refresh2 || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
+									if (refreshControl || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
 									{
 										logger.Info("About to set the UserName value.");
 										if (logger.IsDebugEnabled)
@@ -396,7 +396,7 @@ namespace ZenteVex.Form
 										logger.Info("Found the LoginName node.");
 										if (logger.IsDebugEnabled)
 										{
-											logger.Debug("Refresh: {0}", refresh2);
+											logger.Debug("Refresh: {0}", refreshControl);
 											logger.Debug("Node.InnerText: {0}", thisNode.InnerText);
 											if (thisNode.InnerText != null)
 											{
@@ -404,7 +404,7 @@ namespace ZenteVex.Form
 											}
 										}
 
-										if (refresh2 || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
+										if (refreshControl || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
 										{
 											logger.Info("About to set the LoginName value.");
 											if (logger.IsDebugEnabled)
@@ -436,7 +436,7 @@ namespace ZenteVex.Form
 										logger.Info("Found the UserNameOnly node.");
 										if (logger.IsDebugEnabled)
 										{
-											logger.Debug("Refresh: {0}", refresh2);
+											logger.Debug("Refresh: {0}", refreshControl);
 											logger.Debug("Node.InnerText: {0}", thisNode.InnerText);
 											if (thisNode.InnerText != null)
 											{
@@ -444,7 +444,7 @@ namespace ZenteVex.Form
 											}
 										}
 
-										if (refresh2 || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
+										if (refreshControl || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
 										{
 											int idx = theLoginName.IndexOf("\\");
 											if (idx != -1)
@@ -481,7 +481,7 @@ namespace ZenteVex.Form
 										logger.Info("Found the UserId node.");
 										if (logger.IsDebugEnabled)
 										{
-											logger.Debug("Refresh: {0}", refresh2);
+											logger.Debug("Refresh: {0}", refreshControl);
 											logger.Debug("Node.InnerText: {0}", thisNode.InnerText);
 											if (thisNode.InnerText != null)
 											{
@@ -489,7 +489,7 @@ namespace ZenteVex.Form
 											}
 										}
 
-										if (refresh2 || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
+										if (refreshControl || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
 										{
 											thisNode.InnerText = theUserId.ToString();
 											updated = true;
@@ -517,7 +517,7 @@ namespace ZenteVex.Form
 										logger.Info("Found the CurrentDate node.");
 										if (logger.IsDebugEnabled)
 										{
-											logger.Debug("Refresh: {0}", refresh2);
+											logger.Debug("Refresh: {0}", refreshControl);
 											logger.Debug("Node.InnerText: {0}", thisNode.InnerText);
 											if (thisNode.InnerText != null)
 											{
@@ -525,7 +525,7 @@ namespace ZenteVex.Form
 											}
 										}
 
-										if (refresh2 || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
+										if (refreshControl || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
 										{
 											// This uses the date-time format rather than the date
 											// format, and a fresh clock reading rather than
@@ -562,7 +562,7 @@ namespace ZenteVex.Form
 										logger.Info("Found the EMail node.");
 										if (logger.IsDebugEnabled)
 										{
-											logger.Debug("Refresh: {0}", refresh2);
+											logger.Debug("Refresh: {0}", refreshControl);
 											logger.Debug("Node.InnerText: {0}", thisNode.InnerText);
 											if (thisNode.InnerText != null)
 											{
@@ -570,7 +570,7 @@ namespace ZenteVex.Form
 											}
 										}
 
-										if (refresh2 || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
+										if (refreshControl || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
 										{
 											logger.Info("About to set the EMail value.");
 											if (logger.IsDebugEnabled)
@@ -606,7 +606,7 @@ namespace ZenteVex.Form
 										logger.Info("Found the Task Name node.");
 										if (logger.IsDebugEnabled)
 										{
-											logger.Debug("Refresh: {0}", refresh2);
+											logger.Debug("Refresh: {0}", refreshControl);
 											logger.Debug("Node.InnerText: {0}", thisNode.InnerText);
 											if (thisNode.InnerText != null && logger.IsDebugEnabled)
 											{
@@ -614,7 +614,7 @@ namespace ZenteVex.Form
 											}
 										}
 
-										if (refresh2 || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
+										if (refreshControl || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
 										{
 											// Task name and description come from the activity
 											// definition, so they need a real assignment. With an
@@ -673,7 +673,7 @@ namespace ZenteVex.Form
 										logger.Info("Found the Task Description node.");
 										if (logger.IsDebugEnabled)
 										{
-											logger.Debug("Refresh: {0}", refresh2);
+											logger.Debug("Refresh: {0}", refreshControl);
 											logger.Debug("Node.InnerText: {0}", thisNode.InnerText);
 											if (thisNode.InnerText != null && logger.IsDebugEnabled)
 											{
@@ -681,7 +681,7 @@ namespace ZenteVex.Form
 											}
 										}
 
-										if (refresh2 || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
+										if (refreshControl || thisNode.InnerText == null || thisNode.InnerText.Length == 0)
 										{
 											// The description captured with the task name is
 											// reused. A second fetch happens only when the name
