@@ -622,7 +622,7 @@ namespace ZenteVex.SharePoint.Page {
 					case "All":
 						break;
 					case "Running":
-						theList.Add(new FilterIntImpl("ProcessStatusCode", 2));
+						theList.Add(new FilterIntImpl("ProcessStatusCode", (int)ZenteVex.WorkFlow.WFProcessState.Running));
 						break;
 					case "DueToday":
 						// The due-today filter is built from UTC now, while the overdue colouring
@@ -631,11 +631,11 @@ namespace ZenteVex.SharePoint.Page {
 						break;
 					case "Rejected":
 						ArrayList tmpValuesRejected = new ArrayList();
-						tmpValuesRejected.Add(new FilterIntImpl("ProcessStatusCode", 6));
-						tmpValuesRejected.Add(new FilterIntImpl("ProcessStatusCode", 4));
+						tmpValuesRejected.Add(new FilterIntImpl("ProcessStatusCode", (int)ZenteVex.WorkFlow.WFProcessState.Rejected));
+						tmpValuesRejected.Add(new FilterIntImpl("ProcessStatusCode", (int)ZenteVex.WorkFlow.WFProcessState.Cancelled));
 						// This compound filter combines status codes 6 and 4. Mode 2 is passed to
 						// FilterCompoundImpl as it stands.
-						theList.Add(new FilterCompoundImpl(tmpValuesRejected, (short)2));
+						theList.Add(new FilterCompoundImpl(tmpValuesRejected, FilterCompoundImpl.OR));
 						break;
 				}
 
@@ -703,7 +703,7 @@ namespace ZenteVex.SharePoint.Page {
                         relevantValues.Clear();
                         ArrayList tmpFilterValues = new ArrayList();
                         tmpFilterValues.Add(new FilterObjectImpl("Valid", false));
-                        tmpFilterValues.Add(new FilterIntImpl("ProcessStatusCode", 2));
+                        tmpFilterValues.Add(new FilterIntImpl("ProcessStatusCode", (int)ZenteVex.WorkFlow.WFProcessState.Running));
                         // Dangling processes are those with Valid set to false and process status
                         // code 2. They are wrapped so that GetType reports them as type 3.
                         tmpRouteInfoRelevantValues = workflowDataSource.QueryProcesses(SPControl.GetContextWeb(this.Context), ZenteVex.Model.WorkflowConstants.Column.None, ZenteVex.Model.WorkflowConstants.OrderDirection.Ascending, new FilterCompoundImpl(tmpFilterValues), this.configurationContext).GetList();

@@ -1001,8 +1001,8 @@ namespace ZenteVex.SharePoint.Page
                                                 logger.Info("BRANCH: No process definition was specified, so the first process definition associated with this library will be used.");
 
                                                 Hashtable theProcessDefinitionPropertyTable = new Hashtable();
-                                                theProcessDefinitionPropertyTable["@Status"] = 3;
-                                                theProcessDefinitionPropertyTable["@ProcessType"] = 0;
+                                                theProcessDefinitionPropertyTable["@Status"] = (int)WFDefinitionState.Released;
+                                                theProcessDefinitionPropertyTable["@ProcessType"] = (int)WFDefinitionType.Process;
                                                 theProcessDefinitionPropertyTable["@DocOrForm"] = theLibraryName;
 
                                                 Object[] theProcessDefinitions = WFProcessDef.Query(theContextX, theProcessDefinitionPropertyTable, this.configurationContext.svDT);

@@ -63,7 +63,7 @@ namespace ZenteVex.SharePoint.Page
 						String strRefId = SVUtility.GetReferenceId(Request["ListName"], Request["ID"]);
 						ArrayList filters = new ArrayList();
 						filters.Add(new FilterStringImpl("ReferenceId", strRefId));
-						filters.Add(new FilterIntImpl("ProcessStatusCode", 2));
+						filters.Add(new FilterIntImpl("ProcessStatusCode", (int)ZenteVex.WorkFlow.WFProcessState.Running));
 						IWorkflowFilter filter = new FilterCompoundImpl(filters);
 						IWorkflowProcessDataRowCollection runningProcesses =
 							wfds.QueryProcesses(

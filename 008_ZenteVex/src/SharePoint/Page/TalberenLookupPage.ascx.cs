@@ -271,7 +271,7 @@ namespace ZenteVex.SharePoint.Page
 					WFContext context = wrapper.GetContext();
 					
 					Hashtable colValues = new Hashtable();
-					colValues["@Status"] = 3.ToString();
+					colValues["@Status"] = ((int)WFDefinitionState.Released).ToString();
 					colValues["@DocOrForm"] = libraryName;
 				
 					object[] tmpList = WFProcessDef.Query(context, colValues, configContext.svDT);
