@@ -1377,7 +1377,7 @@ namespace ZenteVex.WorkFlow
 					else
 					{
 						history.Add(assignmentObj);
-						((WFAssignment)assignmentObj).setProcess(this);
+						assignmentObj.setProcess(this);
 					}
 					assignmentObj.setDirty(false);
 				}
@@ -1465,7 +1465,7 @@ namespace ZenteVex.WorkFlow
 						logger.Debug("Return: {0}", aProcess);
 					}
 					trace_logger.Exiting();
-					return (WFProcess)aProcess;
+					return aProcess;
 				}
 			}
 			catch (InvalidOperationException ex)

@@ -118,7 +118,7 @@ namespace ZenteVex.Plugin
                         string theAttachmentXML = SVCoreUtility.GetValidatedAttachmentXML(listItem);
                         XmlDocument theXmlDocument = new XmlDocument();
                         theXmlDocument.LoadXml(theAttachmentXML);
-                        XmlNode attachments = (XmlNode)theXmlDocument.SelectSingleNode("/Attachments");
+                        XmlNode attachments = theXmlDocument.SelectSingleNode("/Attachments");
                         if (attachments != null)
                         {
                             XmlNodeList nl = attachments.SelectNodes("Attachment");
