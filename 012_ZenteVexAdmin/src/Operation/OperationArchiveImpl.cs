@@ -299,7 +299,7 @@ namespace ZenteVex.Admin.Operation
                               // Template 32111 and libraries flagged non-standard have no
                               // per-version record, so the whole item and all its workflow data
                               // are removed at once.
-                              if (blnIsNonStandardLibrary || ((int)list.BaseTemplate == 32111))
+                              if (blnIsNonStandardLibrary || ((int)list.BaseTemplate == SVConstants.SPLISTTYPE_FORMS))
                               {
                                   logger.Info("Either formex or a non-zentevex document library.");
                                   if (this._deleteWorkflow)

@@ -50,7 +50,7 @@ namespace ZenteVex.Admin.Operation
                 foreach ( SPList list in theWeb.Lists )
                 {
                     // Only lists whose template number is 32109 are scanned.
-                    if ( (int) list.BaseTemplate == 32109 )
+                    if ( (int) list.BaseTemplate == SVConstants.SPLISTTYPE_DOCEX )
                     {
                         foreach ( SPListItem listItem in list.Items )
                         {
