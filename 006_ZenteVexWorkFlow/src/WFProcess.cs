@@ -2776,7 +2776,7 @@ namespace ZenteVex.WorkFlow
 				}
 				if (!ODset)
 				{
-					setDueDate(WFDateTime.addBusinessDays(getCreationDate(), (int)definition.getDuration(), context.GetConfigurationContext()));
+					setDueDate(WFDateTime.addBusinessDays(getCreationDate(), definition.getDuration(), context.GetConfigurationContext()));
 				}
 				setStatus(WFProcessState.Running);
 				// Store the originator's message as the Comments

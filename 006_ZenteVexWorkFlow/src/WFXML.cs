@@ -36,8 +36,8 @@ namespace ZenteVex.WorkFlow
             UTF8Encoding utf = null;
 
             utf = new UTF8Encoding();
-            byte[] xmlDoc = ((MemoryStream)stream).ToArray();
-            long size = (long)xmlDoc.LongLength;
+            byte[] xmlDoc = stream.ToArray();
+            long size = xmlDoc.LongLength;
             // The first two bytes are skipped and any leading characters before the first '<' are
             // dropped, so the stored design text starts at the markup. This string is what
             // setDesign saves, while the reader below parses the raw stream itself. A stream

@@ -123,7 +123,7 @@ namespace Talberen.Central.Components
                     // while a server file keeps its full name.
                     if (!CommonFunctions.IsServerFile(DocFile.FileName))
                     {
-                        objScriptPublishParameters.TxrScriptName = Path.GetFileName((string)DocFile.FileName);
+                        objScriptPublishParameters.TxrScriptName = Path.GetFileName(DocFile.FileName);
                     }
                     else
                     {
