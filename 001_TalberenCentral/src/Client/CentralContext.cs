@@ -238,8 +238,7 @@ namespace Talberen.Central.Client
             {
                 log.Debug("Entering.");
                 SharePointAdapter proxy = new SharePointAdapter(this.Authentication);
-                IFile list = proxy.GetDocument(documentUrl.ToString(), downloadPath, this.CurrentUser.MobjISPProxy);
-                return list;
+                return proxy.GetDocument(documentUrl.ToString(), downloadPath, this.CurrentUser.MobjISPProxy);
             }
             catch (Exception ex)
             {

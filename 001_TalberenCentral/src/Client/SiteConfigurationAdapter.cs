@@ -352,8 +352,7 @@ namespace Talberen.Central.Client
         /// <returns></returns>
         public IPreference GetQueryPreference()
         {
-            Preference objPreferences = new Preference();
-            return objPreferences;
+            return new Preference();
         }
 
         /// <summary>

@@ -71,8 +71,7 @@ namespace Talberen.Central.Components
         public DataTable GetUsersOfRoleHavingRoleAndCredential(string pstrServerId, string pstrClientId)
         {
             ServerRunner objServerRunner = new ServerRunner(mAthentication);
-            DataTable dtResult = objServerRunner.GetUsersOfRoleHavingCredential(pstrServerId, pstrClientId, "System Web Service Developer");
-            return dtResult;
+            return objServerRunner.GetUsersOfRoleHavingCredential(pstrServerId, pstrClientId, "System Web Service Developer");
         }
 
         /// <summary>

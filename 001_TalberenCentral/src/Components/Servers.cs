@@ -23,8 +23,7 @@ namespace Talberen.Central.Components
         /// </summary>
         public bool CheckSAPServerStatus(string pstrSapSystemId,string pstrClient)
         {
-            bool blnValue = true;
-            return blnValue;
+            return true;
         }
 
         /// <summary>

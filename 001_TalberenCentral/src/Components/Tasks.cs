@@ -19,8 +19,7 @@ namespace Talberen.Central.Components
         /// <returns>Returns Task list data table.</returns>
         public DataTable GetTaskList()
         {
-            DataTable dtblTasklist = GetTasksDataTable();
-            return dtblTasklist;
+            return GetTasksDataTable();
         }
 
         /// <summary>

@@ -457,8 +457,7 @@ namespace Talberen.Central.Utilities
                 // The text is encoded as UTF-8 before Base64, so non-ASCII names round-trip
                 // through Base64Decode. Example: "ab" gives "YWI=".
                 encData_byte = System.Text.Encoding.UTF8.GetBytes(data);
-                string encodedData = Convert.ToBase64String(encData_byte);
-                return encodedData;
+                return Convert.ToBase64String(encData_byte);
             }
             catch (Exception ex)
             {
@@ -486,8 +485,7 @@ namespace Talberen.Central.Utilities
                 int charCount = utf8Decode.GetCharCount(todecode_byte, 0, todecode_byte.Length);
                 char[] decoded_char = new char[charCount];
                 utf8Decode.GetChars(todecode_byte, 0, todecode_byte.Length, decoded_char, 0);
-                string result = new String(decoded_char);
-                return result;
+                return new String(decoded_char);
             }
             catch (Exception ex)
             {
