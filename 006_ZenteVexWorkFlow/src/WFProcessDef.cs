@@ -817,8 +817,7 @@ namespace ZenteVex.WorkFlow
             {
                 cmd.Transaction = theContext.getTransaction();
             }
-            int count = (int)cmd.ExecuteScalar();
-            return count;
+            return (int)cmd.ExecuteScalar();
         }
 
          /// <summary>

@@ -30,8 +30,7 @@ namespace ZenteVex.Plugin
         public static string removeBracket(string token)
         {
             string removeFirstBracket = token.Replace("[", "");
-            string removelastBracket = removeFirstBracket.Replace("]", "");
-            return removelastBracket;
+            return removeFirstBracket.Replace("]", "");
         }
         /// <summary>
         /// Moves the start date of a scheduled entry. Only rows still at Status 1 are changed; an

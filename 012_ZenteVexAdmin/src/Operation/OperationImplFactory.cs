@@ -2004,8 +2004,7 @@ namespace ZenteVex.Admin.Operation
             }
 
             // The config URL is used both as the SharePoint URL and as the config file argument.
-            IOperation opImpl = GetOperation(theOperation, theArgs, theConfigUrl, theConfigUrl, all, svDT);
-            return opImpl;
+            return GetOperation(theOperation, theArgs, theConfigUrl, theConfigUrl, all, svDT);
         }
 
         /// <summary>
@@ -2110,8 +2109,7 @@ namespace ZenteVex.Admin.Operation
             
 
             // This overload always uses local scope, so farm scope is false.
-            IOperation opImpl = GetOperation(theOperation, theArgs, localUrl, theConfigUrl, false, svDT);
-            return opImpl;
+            return GetOperation(theOperation, theArgs, localUrl, theConfigUrl, false, svDT);
         }
 
         /// <summary>
