@@ -145,7 +145,7 @@ namespace Talberen.Central.Documents
             // This local copy of FileDestination is not used; the upload below goes to
             // _fileDestination, which Open sets.
             string fileDestination = FileDestination;
-            string flag = "1";
+            string checkInType = "1";
             try
             {
                 objFileService = new FileService();
@@ -157,7 +157,7 @@ namespace Talberen.Central.Documents
 
                 //upload file
                 
-                objFileService.SaveDocument(_fileDestination, _filePath, hashList, false, flag, this.ParentLib.Id, this.ParentLib.Title);
+                objFileService.SaveDocument(_fileDestination, _filePath, hashList, false, checkInType, this.ParentLib.Id, this.ParentLib.Title);
             }
             catch (Exception Ex)
             {

@@ -325,7 +325,7 @@ namespace Talberen.Central.Documents
             FileService objFileService = null;
             Dictionary<string, object> hashList = null;
 
-            string flag = "1";
+            string checkInType = "1";
             try
             {
                 string fileDestination = FileDestination;
@@ -376,11 +376,11 @@ namespace Talberen.Central.Documents
                 }
 
                 //upload file
-                objFileService.SaveDocument(fileDestination, FileName, hashList, false, flag, this.ParentLib.Id, this.ParentLib.Title);
+                objFileService.SaveDocument(fileDestination, FileName, hashList, false, checkInType, this.ParentLib.Id, this.ParentLib.Title);
                 // Metadata is set again after saving and before check-in, so the checked-in
                 // version carries these fields.
                 objFileService.SetDocumentMetaInfo(fileDestination, hashList);
-                objFileService.CheckInDocument(fileDestination, @"nothing", flag);
+                objFileService.CheckInDocument(fileDestination, @"nothing", checkInType);
             }
             catch (Exception Ex)
             {

@@ -157,7 +157,7 @@ namespace Talberen.Central.Documents
             objLog.Debug("CENTRAL: Upload Document Started");
             FileService objFileService = null;
             Dictionary<string, object> hashList = null;
-            string flag = "1";
+            string checkInType = "1";
             try
             {
                 string fileDestination = FileDestination;
@@ -194,9 +194,9 @@ namespace Talberen.Central.Documents
                 hashList.Add("DataSourceName", this.DataSource);
 
                 //upload file
-                objFileService.SaveDocument(fileDestination, FileName, hashList, false, flag, this.ParentLib.Id, this.ParentLib.Title);
+                objFileService.SaveDocument(fileDestination, FileName, hashList, false, checkInType, this.ParentLib.Id, this.ParentLib.Title);
                 objFileService.SetDocumentMetaInfo(fileDestination, hashList);
-                objFileService.CheckInDocument(fileDestination, @"nothing", flag);
+                objFileService.CheckInDocument(fileDestination, @"nothing", checkInType);
             }
             catch (Exception Ex)
             {
