@@ -120,7 +120,7 @@ namespace Talberen.Central.Documents
             System.Collections.Generic.Dictionary<string, object> metaInfo = null;
 
             string pstrFileDestination = FileDestination;
-            string strFileExists = "1";
+            string strCheckInType = "1";
 
             try
             {
@@ -159,15 +159,15 @@ namespace Talberen.Central.Documents
                 metaInfo.Add("ContentType", "QueryTemplateDoc");
                 metaInfo.Add("ContentTypeId", "0x0101005925722AF397436E80A261E55958AAEE00169C53FACDEE48D5B7349F44564DDB7C");
 
-                // strFileExists stays "1" on both the new-file and the existing-file paths, and
+                // strCheckInType stays "1" on both the new-file and the existing-file paths, and
                 // the same flag goes to CheckInDocument.
-                fs.SaveDocument(FileDestination, FileName, metaInfo, false, strFileExists, ParentLib.Id, ParentLib.Title);
+                fs.SaveDocument(FileDestination, FileName, metaInfo, false, strCheckInType, ParentLib.Id, ParentLib.Title);
 
                 // The properties are written again after the content is saved, then the file is
                 // checked in, so the check-in carries the new metadata.
                 fs.SetDocumentMetaInfo(FileDestination, metaInfo);
 
-                fs.CheckInDocument(FileDestination, "nothing", strFileExists);
+                fs.CheckInDocument(FileDestination, "nothing", strCheckInType);
             }
             catch (Exception ex)
             {

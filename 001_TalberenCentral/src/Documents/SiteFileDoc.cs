@@ -160,7 +160,7 @@ namespace Talberen.Central.Documents
         public override void UploadDoc()
         {
             objLog.Debug("CENTRAL: Upload Document Started");
-            string strFileExists = "1";
+            string strCheckInType = "1";
             try
             {
                 FileService fs = new FileService();
@@ -183,9 +183,9 @@ namespace Talberen.Central.Documents
                 }
                 metaInfo.Add("ContentType", _docContentType);
 
-                fs.SaveDocument(FileDestination, FileName, metaInfo, false, strFileExists, ParentLib.Id, ParentLib.Title);
+                fs.SaveDocument(FileDestination, FileName, metaInfo, false, strCheckInType, ParentLib.Id, ParentLib.Title);
                 fs.SetDocumentMetaInfo(FileDestination, metaInfo);
-                fs.CheckInDocument(FileDestination, "nothing", strFileExists);
+                fs.CheckInDocument(FileDestination, "nothing", strCheckInType);
             }
             catch (Exception ex)
             {
