@@ -94,21 +94,21 @@ namespace ZenteVex.Plugin
                     {
                         using (SiteWebPair sitewebpair = SVCoreUtility.GetSiteWebPair(hostName + relativeURL))
                         {
-                            SPSite site1 = sitewebpair.Site;
-                            SPWeb web1 = sitewebpair.Web;
-                            web1.AllowUnsafeUpdates = true;
+                            SPSite elevatedSite = sitewebpair.Site;
+                            SPWeb elevatedWeb = sitewebpair.Web;
+                            elevatedWeb.AllowUnsafeUpdates = true;
                             // Brackets around the column name are removed before it is used as the
                             // field name.
                             string columnName = StripBrackets((string)htParams["serviceidcolumn"]);
 
-                            SPList list1 = web1.Lists[listName];
-                            SPListItem item1 = list1.GetItemById(itemId);
+                            SPList list = elevatedWeb.Lists[listName];
+                            SPListItem item = list.GetItemById(itemId);
 
                             // The id is written through a fresh elevated web, so it does not
                             // depend on the caller's rights to the item.
-                            item1[columnName] = theId;
+                            item[columnName] = theId;
 
-                            item1.Update();
+                            item.Update();
                         }
                     };
                     SVCoreUtility.RunWithElevatedPrivileges(WorkOnSite);
