@@ -1908,7 +1908,7 @@ namespace ZenteVex.WorkFlow
             rm.GetString("WFEvent.HistorySection") + " : <i>" + proc.getName() + "</i></TD></TR>" +
             "<TR><TD class=ms-notif-detail colSpan=4 height=1>&nbsp;</TD></TR>\r\n";
 
-            string dt = null;
+            string dateLabel = null;
 
             WFActivityDef actDef = null;
 
@@ -1930,16 +1930,16 @@ namespace ZenteVex.WorkFlow
                         switch (assign.getStatus())
                         {
                             case WFAssignmentState.Completed:
-                                dt = rm.GetString("WFEvent.CompletionDate");
+                                dateLabel = rm.GetString("WFEvent.CompletionDate");
                                 break;
                             case WFAssignmentState.Approved:
-                                dt = rm.GetString("WFEvent.Approved Date");
+                                dateLabel = rm.GetString("WFEvent.Approved Date");
                                 break;
                             case WFAssignmentState.Rejected:
-                                dt = rm.GetString("WFEvent.RejectionDate");
+                                dateLabel = rm.GetString("WFEvent.RejectionDate");
                                 break;
                             default:
-                                dt = rm.GetString("WFEvent.DispositionDate");
+                                dateLabel = rm.GetString("WFEvent.DispositionDate");
                                 break;
                         }
 
@@ -1959,7 +1959,7 @@ namespace ZenteVex.WorkFlow
 
                             if (performer != null)
                             {
-                                string dt1 = _svDT.GetLocalizedTime(assign.getAssignedDate(), "");
+                                string assignedDateLocal = _svDT.GetLocalizedTime(assign.getAssignedDate(), "");
 
                                 history +=
                                    "<TD vAlign=top class=ms-notif-detail height=1>" +
@@ -1971,23 +1971,23 @@ namespace ZenteVex.WorkFlow
 
                                 history +=
                                    "<TD vAlign=top class=ms-notif-detail height=1><b>" +
-                                   "Assigned Date: </b>" + dt1 + "</TD>\r\n";
+                                   "Assigned Date: </b>" + assignedDateLocal + "</TD>\r\n";
 
                                 // Year 1 means the completed date was never set; only the date
                                 // label is shown.
                                 if (assign.getCompletedDate().Year > 1)
                                 {
-                                    string dt2 = _svDT.GetLocalizedTime(assign.getCompletedDate(), "");
+                                    string completedDateLocal = _svDT.GetLocalizedTime(assign.getCompletedDate(), "");
 
                                     history +=
                                        "<TD vAlign=top class=ms-notif-detail height=1>" +
-                                       "<b>" + dt + "</b>" + dt2 + "</TD>\r\n";
+                                       "<b>" + dateLabel + "</b>" + completedDateLocal + "</TD>\r\n";
                                 }
                                 else
                                 {
                                     history +=
                                        "<TD vAlign=top class=ms-notif-detail height=1><b>" +
-                                       dt + " </b></TD>\r\n";
+                                       dateLabel + " </b></TD>\r\n";
                                 }
 
                                 history += "</TR>\r\n";
