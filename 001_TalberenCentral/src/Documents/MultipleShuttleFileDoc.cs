@@ -195,10 +195,10 @@ namespace Talberen.Central.Documents
                 // Extra columns are added only for newer server versions: RecordingMode from 4 and
                 // IsDocumentUploadType from 6. The row below must test the same conditions, or
                 // writing to a missing column throws.
-                if ((int)Talberen.Central.Components.License.Instance.ServerVersion >= 4)
+                if (Talberen.Central.Components.License.Instance.ServerVersion >= Talberen.Central.Client.Common.EnumServerVersion.V103)
                     metaInfoTable.Columns.Add("RecordingMode", Type.GetType("System.String"));
 
-                if ((int)Talberen.Central.Components.License.Instance.ServerVersion >= 6)
+                if (Talberen.Central.Components.License.Instance.ServerVersion >= Talberen.Central.Client.Common.EnumServerVersion.V104)
                     metaInfoTable.Columns.Add("IsDocumentUploadType", Type.GetType("System.Boolean"));
 
                 DataRow dr = metaInfoTable.NewRow();
@@ -209,10 +209,10 @@ namespace Talberen.Central.Documents
                 dr["MetaInfoFilePath"] = MetaInfoFilePath;
                 dr["ContentType"] = "MultipleShuttleDoc";
                 dr["Url"] = FileDestination;
-                if ((int)Talberen.Central.Components.License.Instance.ServerVersion >= 4)
+                if (Talberen.Central.Components.License.Instance.ServerVersion >= Talberen.Central.Client.Common.EnumServerVersion.V103)
                     dr["RecordingMode"] = RecordingMode;
 
-                if ((int)Talberen.Central.Components.License.Instance.ServerVersion >= 6)
+                if (Talberen.Central.Components.License.Instance.ServerVersion >= Talberen.Central.Client.Common.EnumServerVersion.V104)
                     dr["IsDocumentUploadType"] = IsDocumentUploadType;
 
                 metaInfoTable.Rows.Add(dr);
