@@ -12,10 +12,10 @@ namespace ZenteVex.Admin.Operation {
 	
 			theStatus = theStatus.ToLower();
 			if (theStatus == "error" || theStatus == "exception") {
-				status = 3; // Error
+				status = ZenteVex.Service.SVService.STATUS_ERROR; // Error
 			}
 			else if (theStatus == "complete" || theStatus == "completed" || theStatus == "finish" || theStatus == "finished") {
-				status = 2; // Finished
+				status = ZenteVex.Service.SVService.STATUS_COMPLETE; // Finished
 			}
 			else {
 				status = 1; // In Process
