@@ -513,18 +513,18 @@ namespace ZenteVex.Admin.Operation
             string file = null;
             if (results != null && results.MainFile != null && results.MainFile.Length > 0)
             {
-                string str = results.MainFile;
-                DirectoryInfo info = new DirectoryInfo(Path.GetTempPath());
+                string mainFile = results.MainFile;
+                DirectoryInfo tempDirectory = new DirectoryInfo(Path.GetTempPath());
                 // A new GUID-named folder per call keeps two items with the same title from
                 // overwriting each other's package.
-                DirectoryInfo info2 = info.CreateSubdirectory(Guid.NewGuid().ToString());
-                FileInfo info3 = new FileInfo(str);
+                DirectoryInfo packageDirectory = tempDirectory.CreateSubdirectory(Guid.NewGuid().ToString());
+                FileInfo mainFileInfo = new FileInfo(mainFile);
                 string title = item.Title;
                 // The title becomes a file name, so characters not allowed in paths are replaced
                 // first.
                 title = SVUtility.ReplaceIllegalCharacters(title);
-                file = info2.FullName + @"\" + title + "." + packager.GetDefaultExt();
-                info3.MoveTo(file);
+                file = packageDirectory.FullName + @"\" + title + "." + packager.GetDefaultExt();
+                mainFileInfo.MoveTo(file);
             }
             trace_logger.Exiting();
             return file;
