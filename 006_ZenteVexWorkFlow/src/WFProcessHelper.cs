@@ -149,7 +149,7 @@ namespace ZenteVex.WorkFlow
         /// </summary>
         private static DataTable Sort(DataTable dt)
         {
-            DataTable dt2 = dt;
+            DataTable sortedTable = dt;
 
             if (dt != null && dt.Rows != null && dt.Rows.Count > 0)
             {
@@ -171,15 +171,15 @@ namespace ZenteVex.WorkFlow
 
                if (shouldsort)
                {
-                    dt2 = dt.Clone();
+                    sortedTable = dt.Clone();
                     DataRow[] rows = dt.Select("", "CreationDate desc");
                     foreach (DataRow row in rows)
                     {
-                        dt2.ImportRow(row);
+                        sortedTable.ImportRow(row);
                     }
                }
             }
-            return dt2;
+            return sortedTable;
         }
 
         #region QueryAllSites
