@@ -2298,16 +2298,16 @@ namespace ZenteVex.WorkFlow
 					}
 					// Whole-number percentages of all assignments at the node, pending ones
 					// included. For example, 1 of 3 is 33.
-					int v1 = approvedVotes * 100 / assignments.Length;
-					int v2 = rejectedVotes * 100 / assignments.Length;
+					int approvedPercent = approvedVotes * 100 / assignments.Length;
+					int rejectedPercent = rejectedVotes * 100 / assignments.Length;
 					DateTime currDate = new DateTime();
 					currDate = DateTime.UtcNow;
 					if (
 						(activityDef.getApprovalType() == ApprovalType.SingleApproval && approvedVotes > 0) ||
 						(activityDef.getApprovalType() == ApprovalType.SingleRejection && rejectedVotes > 0) ||
 						(activityDef.getApprovalType() == ApprovalType.SingleDecision && (rejectedVotes > 0 || approvedVotes > 0)) ||
-						(activityDef.getApprovalType() == ApprovalType.ApprovedVote && v1 >= activityDef.getVoteCount()) ||
-						(activityDef.getApprovalType() == ApprovalType.RejectedVote && v2 >= activityDef.getVoteCount())
+						(activityDef.getApprovalType() == ApprovalType.ApprovedVote && approvedPercent >= activityDef.getVoteCount()) ||
+						(activityDef.getApprovalType() == ApprovalType.RejectedVote && rejectedPercent >= activityDef.getVoteCount())
 						)
 					{
 						// complete the rest of the assignments
