@@ -1210,19 +1210,19 @@ namespace ZenteVex.WorkFlow
                 String mergedText = mergeMessage(subject,
                            assignment, p, false);
 
-                String body2 = mailHeader(context.getStyles());
+                String mail = mailHeader(context.getStyles());
                 _mobileClientText = body;
                 _mobileClientText = mergeMessage(body, assignment, p, false);
                 _mobileClientText = _mobileClientText.Replace("<br>", "\r\n");
 
-                body2 += mergeMessage(body,
+                mail += mergeMessage(body,
                  assignment, p, true);
-                body2 += mailRef(assignment, context);
+                mail += mailRef(assignment, context);
 
-                body2 += addProcessHistory(context, assignment,
+                mail += addProcessHistory(context, assignment,
                   body);
 
-                body2 += mailEnd();
+                mail += mailEnd();
 
                 cc = mergeMessage(getAddressList(context, process.getDefinition(), context.getCc(), "CC"),
                     assignment, p, false);
@@ -1237,7 +1237,7 @@ namespace ZenteVex.WorkFlow
                         context.getNotifySender(),
                         "",
                         mergedText,
-                        addTextOnly(body2),
+                        addTextOnly(mail),
                         assignment.getId(),
                         actDef.getFormAttachmentFormat()
                         );
@@ -1274,19 +1274,19 @@ namespace ZenteVex.WorkFlow
                 String mergedText = mergeMessage(subject,
                            assignment, p, false);
 
-                String body2 = mailHeader(context.getStyles());
+                String mail = mailHeader(context.getStyles());
                 _mobileClientText = body;
                 _mobileClientText = mergeMessage(body, assignment, p, false);
                 _mobileClientText = _mobileClientText.Replace("<br>", "\r\n");
 
-                body2 += mergeMessage(body,
+                mail += mergeMessage(body,
                  assignment, p, true);
-                body2 += mailRef(context.getReferenceURL());
+                mail += mailRef(context.getReferenceURL());
 
-                body2 += addProcessHistory(context, assignment,
+                mail += addProcessHistory(context, assignment,
                    body);
 
-                body2 += mailEnd();
+                mail += mailEnd();
 
                 cc = mergeMessage(getAddressList(context, process.getDefinition(), context.getCc(), "CC"),
                     assignment, p, false);
@@ -1301,7 +1301,7 @@ namespace ZenteVex.WorkFlow
                         context.getNotifySender(),
                         "",
                         mergedText,
-                        addTextOnly(body2),
+                        addTextOnly(mail),
                         assignment.getId(),
                         actDef.getFormAttachmentFormat()
                         );
@@ -1419,18 +1419,18 @@ namespace ZenteVex.WorkFlow
                 String mergedText = mergeMessage(subject,
                            assignment, p, false);
 
-                String body2 = mailHeader(context.getStyles());
+                String mail = mailHeader(context.getStyles());
                 _mobileClientText = body;
                 _mobileClientText = mergeMessage(body, assignment, p, false);
                 _mobileClientText = _mobileClientText.Replace("<br>", "\r\n");
 
-                body2 += mergeMessage(body,
+                mail += mergeMessage(body,
                  assignment, p, true);
-                body2 += mailRef(assignment, context);
-                body2 += addProcessHistory(context, assignment,
+                mail += mailRef(assignment, context);
+                mail += addProcessHistory(context, assignment,
                   body);
 
-                body2 += mailEnd();
+                mail += mailEnd();
 
                 String includeItemUrl = "";
                 string includeItemFormView = null;
@@ -1457,7 +1457,7 @@ namespace ZenteVex.WorkFlow
                        context.getNotifySender(),
                        "",
                        mergedText,
-                       addTextOnly(body2),
+                       addTextOnly(mail),
                        startDate,
                        includeItemUrl,
                        includeItemFormView,
