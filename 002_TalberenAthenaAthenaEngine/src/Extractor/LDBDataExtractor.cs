@@ -149,7 +149,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 
                 InitializeTables();
                 mOptionCollection.AddRow().TEXT1 = "LDB";
-                DataTable objTableNames = ldbStructureTable.DefaultView.ToTable(true, ((object)LDBStructure.ReferenceTable).ToString());
+                DataTable objTableNames = ldbStructureTable.DefaultView.ToTable(true, LDBStructure.ReferenceTable.ToString());
               
                 SapDataExtractor.CreateMetaDataColumns(ref fieldMetaDataTable);
 
@@ -158,7 +158,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 
                 foreach (DataRow rowdt in objTableNames.Rows)
                 {
-                    refTableName = rowdt[((object)LDBStructure.ReferenceTable).ToString()].ToString();
+                    refTableName = rowdt[LDBStructure.ReferenceTable.ToString()].ToString();
 
                     if (!string.IsNullOrEmpty(refTableName))
                     {
@@ -171,12 +171,12 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                             string[] strSplitData = mobjDifferentDataTableCollection.GetRowData(0).Split(MstrSapResultSeprator.ToCharArray()[0]);
                             if (strSplitData.Length >= 8)
                             {
-                                DataRow[] drow = ldbStructureTable.Select(((object)LDBStructure.ReferenceTable).ToString() + " ='" + refTableName + "'");
+                                DataRow[] drow = ldbStructureTable.Select(LDBStructure.ReferenceTable.ToString() + " ='" + refTableName + "'");
                                 if (drow.Length > 0)
                                 {
                                     foreach (DataRow dr in drow)
                                     {
-                                        dr[((object)LDBStructure.TableDesc).ToString()] = strSplitData[7];
+                                        dr[LDBStructure.TableDesc.ToString()] = strSplitData[7];
                                     }
                                 }
                             }
@@ -326,12 +326,12 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                 foreach (DataRow dr in pdtblQueryCondition.Rows)
                 {
                     ProxyLDB.QWHEREStructure newrow = mWhereClauseTable.Rows.Add();
-                    newrow.SELNAME = dr[((object)LDBCriteriaFields.ParameterName).ToString()].ToString();
-                    newrow.KIND = dr[((object)LDBCriteriaFields.FieldType).ToString()].ToString();
-                    newrow.SIGN = dr[((object)LDBCriteriaFields.Sign).ToString()].ToString();
-                    newrow.OPTION1 = dr[((object)LDBCriteriaFields.Operator).ToString()].ToString();
-                    newrow.LOW = dr[((object)LDBCriteriaFields.Low).ToString()].ToString();
-                    newrow.HIGH = dr[((object)LDBCriteriaFields.High).ToString()].ToString();
+                    newrow.SELNAME = dr[LDBCriteriaFields.ParameterName.ToString()].ToString();
+                    newrow.KIND = dr[LDBCriteriaFields.FieldType.ToString()].ToString();
+                    newrow.SIGN = dr[LDBCriteriaFields.Sign.ToString()].ToString();
+                    newrow.OPTION1 = dr[LDBCriteriaFields.Operator.ToString()].ToString();
+                    newrow.LOW = dr[LDBCriteriaFields.Low.ToString()].ToString();
+                    newrow.HIGH = dr[LDBCriteriaFields.High.ToString()].ToString();
                 }
 
                 try
@@ -496,12 +496,12 @@ namespace Talberen.Athena.AthenaEngine.Extractor
             foreach (DataRow dr in pdtblQueryCondition.Rows)
             {
                 ProxyLDB.QWHEREStructure newrow = mWhereClauseTable.Rows.Add();
-                newrow.SELNAME = dr[((object)LDBCriteriaFields.ParameterName).ToString()].ToString();
-                newrow.KIND = dr[((object)LDBCriteriaFields.FieldType).ToString()].ToString();
-                newrow.SIGN = dr[((object)LDBCriteriaFields.Sign).ToString()].ToString();
-                newrow.OPTION1 = dr[((object)LDBCriteriaFields.Operator).ToString()].ToString();
-                newrow.LOW = dr[((object)LDBCriteriaFields.Low).ToString()].ToString();
-                newrow.HIGH = dr[((object)LDBCriteriaFields.High).ToString()].ToString();
+                newrow.SELNAME = dr[LDBCriteriaFields.ParameterName.ToString()].ToString();
+                newrow.KIND = dr[LDBCriteriaFields.FieldType.ToString()].ToString();
+                newrow.SIGN = dr[LDBCriteriaFields.Sign.ToString()].ToString();
+                newrow.OPTION1 = dr[LDBCriteriaFields.Operator.ToString()].ToString();
+                newrow.LOW = dr[LDBCriteriaFields.Low.ToString()].ToString();
+                newrow.HIGH = dr[LDBCriteriaFields.High.ToString()].ToString();
             }
 
             try

@@ -75,7 +75,7 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
 
             // The table holds one row and one string column with the whole FieldList XML, which
             // PopulateFieldList reads back from cell [0][0].
-            DataTable dtSaveQueryFields = new DataTable(((object)ShuttleQueryTableName.QueryFieldDetails).ToString());
+            DataTable dtSaveQueryFields = new DataTable(ShuttleQueryTableName.QueryFieldDetails.ToString());
             dtSaveQueryFields.Columns.Add("QueryFields", typeof(string));
             DataRow drRow = dtSaveQueryFields.NewRow();
             drRow[0] = sb.ToString();
@@ -179,11 +179,11 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
                     {
                         drNewCriteriaRow = dtCriteriaTable.NewRow();
 
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.Name).ToString()] = objFieldDetail.FieldName;
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.Size).ToString()] = objFieldDetail.FieldSize;
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.Type).ToString()] = objFieldDetail.FieldType;
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.SapType).ToString()] = objFieldDetail.FieldSapType;
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.Output).ToString()] = objFieldDetail.Output;
+                        drNewCriteriaRow[InfosetCriteriaFields.Name.ToString()] = objFieldDetail.FieldName;
+                        drNewCriteriaRow[InfosetCriteriaFields.Size.ToString()] = objFieldDetail.FieldSize;
+                        drNewCriteriaRow[InfosetCriteriaFields.Type.ToString()] = objFieldDetail.FieldType;
+                        drNewCriteriaRow[InfosetCriteriaFields.SapType.ToString()] = objFieldDetail.FieldSapType;
+                        drNewCriteriaRow[InfosetCriteriaFields.Output.ToString()] = objFieldDetail.Output;
                     }
 
                     if (objFieldDetail.Criteria && objFieldDetail.Conditions != null && objFieldDetail.Conditions.Count > 0)
@@ -210,28 +210,28 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
                                 {
                                     drNewCriteriaRow = dtCriteriaTable.NewRow();
 
-                                    drNewCriteriaRow[((object)InfosetCriteriaFields.Name).ToString()] = objFieldDetail.FieldName;
-                                    drNewCriteriaRow[((object)InfosetCriteriaFields.Size).ToString()] = objFieldDetail.FieldSize;
-                                    drNewCriteriaRow[((object)InfosetCriteriaFields.Type).ToString()] = objFieldDetail.FieldType;
-                                    drNewCriteriaRow[((object)InfosetCriteriaFields.SapType).ToString()] = objFieldDetail.FieldSapType;
-                                    drNewCriteriaRow[((object)InfosetCriteriaFields.Output).ToString()] = objFieldDetail.Output;
+                                    drNewCriteriaRow[InfosetCriteriaFields.Name.ToString()] = objFieldDetail.FieldName;
+                                    drNewCriteriaRow[InfosetCriteriaFields.Size.ToString()] = objFieldDetail.FieldSize;
+                                    drNewCriteriaRow[InfosetCriteriaFields.Type.ToString()] = objFieldDetail.FieldType;
+                                    drNewCriteriaRow[InfosetCriteriaFields.SapType.ToString()] = objFieldDetail.FieldSapType;
+                                    drNewCriteriaRow[InfosetCriteriaFields.Output.ToString()] = objFieldDetail.Output;
                                 }
 
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.Selection).ToString()] = objFieldDetail.Criteria;
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.NotOperator).ToString()] = objCondition.NotOperator;
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.Operator).ToString()] = objCondition.Operator;
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.Criteria).ToString()] = objFieldDetail.GetConditionWhereClauseForInfoSetQuery(objCondition);
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.Kind).ToString()] = objFieldDetail.ParameterType;
+                                drNewCriteriaRow[InfosetCriteriaFields.Selection.ToString()] = objFieldDetail.Criteria;
+                                drNewCriteriaRow[InfosetCriteriaFields.NotOperator.ToString()] = objCondition.NotOperator;
+                                drNewCriteriaRow[InfosetCriteriaFields.Operator.ToString()] = objCondition.Operator;
+                                drNewCriteriaRow[InfosetCriteriaFields.Criteria.ToString()] = objFieldDetail.GetConditionWhereClauseForInfoSetQuery(objCondition);
+                                drNewCriteriaRow[InfosetCriteriaFields.Kind.ToString()] = objFieldDetail.ParameterType;
                                 // True unless output is allowed and the row is not an infoset
                                 // selection row. That is, a plain output-capable field is marked
                                 // as not an existing selection.
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.IsExistingSelection).ToString()] = objFieldDetail.IsOutputAllowed && objFieldDetail.FieldDetailType.Equals(FieldDetailType.InfoSetQuerySelectionRow) == false ? false : true;
+                                drNewCriteriaRow[InfosetCriteriaFields.IsExistingSelection.ToString()] = objFieldDetail.IsOutputAllowed && objFieldDetail.FieldDetailType.Equals(FieldDetailType.InfoSetQuerySelectionRow) == false ? false : true;
 
                                 // A required field may stay empty only when one of its conditions
                                 // is joined with Or, since another branch can then supply the
                                 // value. An empty criteria string otherwise aborts the whole
                                 // build.
-                                if (objFieldDetail.Required && !blnOrWhereConditionJoin && string.IsNullOrEmpty(drNewCriteriaRow[((object)InfosetCriteriaFields.Criteria).ToString()].ToString()))
+                                if (objFieldDetail.Required && !blnOrWhereConditionJoin && string.IsNullOrEmpty(drNewCriteriaRow[InfosetCriteriaFields.Criteria.ToString()].ToString()))
                                 {
                                     //Throw a message to user if not have any value
                                     throw new Exception(AthenaEngineResource.IDM_FillRequiredField);
@@ -249,22 +249,22 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
 
                                 drNewCriteriaRow = dtCriteriaTable.NewRow();
 
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.Name).ToString()] = objFieldDetail.FieldName;
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.Size).ToString()] = objFieldDetail.FieldSize;
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.Type).ToString()] = objFieldDetail.FieldType;
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.SapType).ToString()] = objFieldDetail.FieldSapType;
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.Output).ToString()] = objFieldDetail.Output;
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.Selection).ToString()] = objFieldDetail.Criteria;
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.NotOperator).ToString()] = objCondition.NotOperator;
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.Operator).ToString()] = objCondition.Operator;
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.Criteria).ToString()] = objFieldDetail.GetConditionWhereClauseForInfoSetQuery(objCondition);
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.Kind).ToString()] = objFieldDetail.ParameterType;
-                                drNewCriteriaRow[((object)InfosetCriteriaFields.IsExistingSelection).ToString()] = objFieldDetail.IsOutputAllowed && objFieldDetail.FieldDetailType.Equals(FieldDetailType.InfoSetQuerySelectionRow) == false ? false : true;
+                                drNewCriteriaRow[InfosetCriteriaFields.Name.ToString()] = objFieldDetail.FieldName;
+                                drNewCriteriaRow[InfosetCriteriaFields.Size.ToString()] = objFieldDetail.FieldSize;
+                                drNewCriteriaRow[InfosetCriteriaFields.Type.ToString()] = objFieldDetail.FieldType;
+                                drNewCriteriaRow[InfosetCriteriaFields.SapType.ToString()] = objFieldDetail.FieldSapType;
+                                drNewCriteriaRow[InfosetCriteriaFields.Output.ToString()] = objFieldDetail.Output;
+                                drNewCriteriaRow[InfosetCriteriaFields.Selection.ToString()] = objFieldDetail.Criteria;
+                                drNewCriteriaRow[InfosetCriteriaFields.NotOperator.ToString()] = objCondition.NotOperator;
+                                drNewCriteriaRow[InfosetCriteriaFields.Operator.ToString()] = objCondition.Operator;
+                                drNewCriteriaRow[InfosetCriteriaFields.Criteria.ToString()] = objFieldDetail.GetConditionWhereClauseForInfoSetQuery(objCondition);
+                                drNewCriteriaRow[InfosetCriteriaFields.Kind.ToString()] = objFieldDetail.ParameterType;
+                                drNewCriteriaRow[InfosetCriteriaFields.IsExistingSelection.ToString()] = objFieldDetail.IsOutputAllowed && objFieldDetail.FieldDetailType.Equals(FieldDetailType.InfoSetQuerySelectionRow) == false ? false : true;
 
                                 // There is no Or-join exemption in this branch. A required
                                 // non-output field with any condition that yields an empty
                                 // criteria throws, even when the conditions are Or-joined.
-                                if (objFieldDetail.Required && string.IsNullOrEmpty(drNewCriteriaRow[((object)InfosetCriteriaFields.Criteria).ToString()].ToString()))
+                                if (objFieldDetail.Required && string.IsNullOrEmpty(drNewCriteriaRow[InfosetCriteriaFields.Criteria.ToString()].ToString()))
                                 {
                                     //Throw a message to user if not have any value
                                     throw new Exception(AthenaEngineResource.IDM_FillRequiredField);
@@ -276,9 +276,9 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
                     }
                     else if (drNewCriteriaRow != null)
                     {
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.Selection).ToString()] = objFieldDetail.Criteria;
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.Kind).ToString()] = objFieldDetail.ParameterType;
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.IsExistingSelection).ToString()] = objFieldDetail.IsOutputAllowed && objFieldDetail.FieldDetailType.Equals(FieldDetailType.InfoSetQuerySelectionRow) == false ? false : true;
+                        drNewCriteriaRow[InfosetCriteriaFields.Selection.ToString()] = objFieldDetail.Criteria;
+                        drNewCriteriaRow[InfosetCriteriaFields.Kind.ToString()] = objFieldDetail.ParameterType;
+                        drNewCriteriaRow[InfosetCriteriaFields.IsExistingSelection.ToString()] = objFieldDetail.IsOutputAllowed && objFieldDetail.FieldDetailType.Equals(FieldDetailType.InfoSetQuerySelectionRow) == false ? false : true;
 
                         dtCriteriaTable.Rows.Add(drNewCriteriaRow);
                     }
@@ -286,14 +286,14 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
                     {
                         drNewCriteriaRow = dtCriteriaTable.NewRow();
 
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.Name).ToString()] = objFieldDetail.FieldName;
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.Size).ToString()] = objFieldDetail.FieldSize;
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.Type).ToString()] = objFieldDetail.FieldType;
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.SapType).ToString()] = objFieldDetail.FieldSapType;
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.Output).ToString()] = false;
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.Selection).ToString()] = true;
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.Kind).ToString()] = objFieldDetail.ParameterType;
-                        drNewCriteriaRow[((object)InfosetCriteriaFields.IsExistingSelection).ToString()] = objFieldDetail.IsOutputAllowed && objFieldDetail.FieldDetailType.Equals(FieldDetailType.InfoSetQuerySelectionRow) == false ? false : true;
+                        drNewCriteriaRow[InfosetCriteriaFields.Name.ToString()] = objFieldDetail.FieldName;
+                        drNewCriteriaRow[InfosetCriteriaFields.Size.ToString()] = objFieldDetail.FieldSize;
+                        drNewCriteriaRow[InfosetCriteriaFields.Type.ToString()] = objFieldDetail.FieldType;
+                        drNewCriteriaRow[InfosetCriteriaFields.SapType.ToString()] = objFieldDetail.FieldSapType;
+                        drNewCriteriaRow[InfosetCriteriaFields.Output.ToString()] = false;
+                        drNewCriteriaRow[InfosetCriteriaFields.Selection.ToString()] = true;
+                        drNewCriteriaRow[InfosetCriteriaFields.Kind.ToString()] = objFieldDetail.ParameterType;
+                        drNewCriteriaRow[InfosetCriteriaFields.IsExistingSelection.ToString()] = objFieldDetail.IsOutputAllowed && objFieldDetail.FieldDetailType.Equals(FieldDetailType.InfoSetQuerySelectionRow) == false ? false : true;
 
                         dtCriteriaTable.Rows.Add(drNewCriteriaRow);
                     }
@@ -724,28 +724,28 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
                 // The mapper row's position becomes MappedColumnNumber, so the row order of the
                 // table defines column order. Rows with no matching field still advance the
                 // counter, leaving gaps.
-                objField = GetFieldDetailForExpression(drRow[((object)MapperDataFields.Expression).ToString()].ToString());
+                objField = GetFieldDetailForExpression(drRow[MapperDataFields.Expression.ToString()].ToString());
 
                 if (objField != null)
                 {
                     if (pblnSyncCompleteMapperData)
                     {
-                        objField.ExcelExpression = drRow[((object)MapperDataFields.ExcelExpression).ToString()].ToString();
-                        objField.FieldDescription = drRow[((object)MapperDataFields.FieldDesc).ToString()].ToString();
-                        objField.FieldName = drRow[((object)MapperDataFields.FieldName).ToString()].ToString();
-                        objField.FieldSapType = drRow[((object)MapperDataFields.FieldSapType).ToString()].ToString(); ;
-                        objField.FieldSize = Convert.ToInt32(drRow[((object)MapperDataFields.FieldSize).ToString()]);
-                        objField.FieldType = BaseDataType.ConvertToQsDataType(drRow[((object)MapperDataFields.FieldType).ToString()].ToString());
-                        objField.MappedToColumn = drRow[((object)MapperDataFields.MappedColumn).ToString()].ToString();
-                        objField.RowKey = drRow[((object)MapperDataFields.RowKey).ToString()].ToString();
-                        objField.EvaluatedColumn = drRow[((object)MapperDataFields.EvaluatedColumn).ToString()].ToString();
+                        objField.ExcelExpression = drRow[MapperDataFields.ExcelExpression.ToString()].ToString();
+                        objField.FieldDescription = drRow[MapperDataFields.FieldDesc.ToString()].ToString();
+                        objField.FieldName = drRow[MapperDataFields.FieldName.ToString()].ToString();
+                        objField.FieldSapType = drRow[MapperDataFields.FieldSapType.ToString()].ToString(); ;
+                        objField.FieldSize = Convert.ToInt32(drRow[MapperDataFields.FieldSize.ToString()]);
+                        objField.FieldType = BaseDataType.ConvertToQsDataType(drRow[MapperDataFields.FieldType.ToString()].ToString());
+                        objField.MappedToColumn = drRow[MapperDataFields.MappedColumn.ToString()].ToString();
+                        objField.RowKey = drRow[MapperDataFields.RowKey.ToString()].ToString();
+                        objField.EvaluatedColumn = drRow[MapperDataFields.EvaluatedColumn.ToString()].ToString();
                         // These direct casts require the mapper table to hold non-null bool and
                         // SortType values. A DBNull there throws.
-                        objField.ClearEvaluatedColumn = (bool)drRow[((object)MapperDataFields.ClearEvaluatedColumn).ToString()];
-                        objField.EvaluatedColumnDescription = drRow[((object)MapperDataFields.EvaluatedColumnDescription).ToString()].ToString();
+                        objField.ClearEvaluatedColumn = (bool)drRow[MapperDataFields.ClearEvaluatedColumn.ToString()];
+                        objField.EvaluatedColumnDescription = drRow[MapperDataFields.EvaluatedColumnDescription.ToString()].ToString();
                         objField.MappedColumnNumber = intCounter;
-                        objField.IsSortField = (bool)drRow[((object)MapperDataFields.Sorting).ToString()];
-                        objField.FieldSortType = (SortType)drRow[((object)MapperDataFields.SortType).ToString()];
+                        objField.IsSortField = (bool)drRow[MapperDataFields.Sorting.ToString()];
+                        objField.FieldSortType = (SortType)drRow[MapperDataFields.SortType.ToString()];
                     }
                     else
                     {
@@ -781,26 +781,26 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
             {
                 DataRow drNewRow = pdtMapperData.NewRow();
 
-                drNewRow[((object)MapperDataFields.FieldName).ToString()] = objFiedDetail.FieldName;
-                drNewRow[((object)MapperDataFields.Expression).ToString()] = objFiedDetail.TableDisplayName + "." + objFiedDetail.FieldName;
-                drNewRow[((object)MapperDataFields.ExpressionAlias).ToString()] = string.Empty;
-                drNewRow[((object)MapperDataFields.FieldDesc).ToString()] = objFiedDetail.FieldDescription;
-                drNewRow[((object)MapperDataFields.FieldType).ToString()] = objFiedDetail.FieldType.ToString();
-                drNewRow[((object)MapperDataFields.FieldSize).ToString()] = objFiedDetail.FieldSize;
-                drNewRow[((object)MapperDataFields.MappedColumn).ToString()] = objFiedDetail.MappedToColumn;
-                drNewRow[((object)MapperDataFields.FieldSapType).ToString()] = objFiedDetail.FieldSapType;
-                drNewRow[((object)MapperDataFields.ExcelExpression).ToString()] = objFiedDetail.ExcelExpression;
-                drNewRow[((object)MapperDataFields.RowKey).ToString()] = objFiedDetail.RowKey;
-                drNewRow[((object)MapperDataFields.EvaluatedColumn).ToString()] = objFiedDetail.EvaluatedColumn;
-                drNewRow[((object)MapperDataFields.ClearEvaluatedColumn).ToString()] = objFiedDetail.ClearEvaluatedColumn;
-                drNewRow[((object)MapperDataFields.EvaluatedColumnDescription).ToString()] = objFiedDetail.EvaluatedColumnDescription;
-                drNewRow[((object)MapperDataFields.Sorting).ToString()] = objFiedDetail.IsSortField;
-                drNewRow[((object)MapperDataFields.SortType).ToString()] = objFiedDetail.FieldSortType;
+                drNewRow[MapperDataFields.FieldName.ToString()] = objFiedDetail.FieldName;
+                drNewRow[MapperDataFields.Expression.ToString()] = objFiedDetail.TableDisplayName + "." + objFiedDetail.FieldName;
+                drNewRow[MapperDataFields.ExpressionAlias.ToString()] = string.Empty;
+                drNewRow[MapperDataFields.FieldDesc.ToString()] = objFiedDetail.FieldDescription;
+                drNewRow[MapperDataFields.FieldType.ToString()] = objFiedDetail.FieldType.ToString();
+                drNewRow[MapperDataFields.FieldSize.ToString()] = objFiedDetail.FieldSize;
+                drNewRow[MapperDataFields.MappedColumn.ToString()] = objFiedDetail.MappedToColumn;
+                drNewRow[MapperDataFields.FieldSapType.ToString()] = objFiedDetail.FieldSapType;
+                drNewRow[MapperDataFields.ExcelExpression.ToString()] = objFiedDetail.ExcelExpression;
+                drNewRow[MapperDataFields.RowKey.ToString()] = objFiedDetail.RowKey;
+                drNewRow[MapperDataFields.EvaluatedColumn.ToString()] = objFiedDetail.EvaluatedColumn;
+                drNewRow[MapperDataFields.ClearEvaluatedColumn.ToString()] = objFiedDetail.ClearEvaluatedColumn;
+                drNewRow[MapperDataFields.EvaluatedColumnDescription.ToString()] = objFiedDetail.EvaluatedColumnDescription;
+                drNewRow[MapperDataFields.Sorting.ToString()] = objFiedDetail.IsSortField;
+                drNewRow[MapperDataFields.SortType.ToString()] = objFiedDetail.FieldSortType;
 
                 DataView dvquerydetail = dtStored.DefaultView;
                 // Single quotes are doubled so expressions containing ' do not break the RowFilter
                 // literal.
-                dvquerydetail.RowFilter = ((object)MapperDataFields.Expression).ToString() + " = '" + (objFiedDetail.TableDisplayName + "." + objFiedDetail.FieldName).Replace("'", "''") + "'";
+                dvquerydetail.RowFilter = MapperDataFields.Expression.ToString() + " = '" + (objFiedDetail.TableDisplayName + "." + objFiedDetail.FieldName).Replace("'", "''") + "'";
 
                 DataRow drStored = null;
 
@@ -811,14 +811,14 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
                     // expression, the first stored row wins.
                     drStored = dvquerydetail.ToTable().Rows[0];
 
-                    drNewRow[((object)MapperDataFields.MappedColumn).ToString()] = drStored[((object)MapperDataFields.MappedColumn).ToString()];
-                    drNewRow[((object)MapperDataFields.ExcelExpression).ToString()] = drStored[((object)MapperDataFields.ExcelExpression).ToString()];
-                    drNewRow[((object)MapperDataFields.RowKey).ToString()] = drStored[((object)MapperDataFields.RowKey).ToString()];
-                    drNewRow[((object)MapperDataFields.EvaluatedColumn).ToString()] = drStored[((object)MapperDataFields.EvaluatedColumn).ToString()];
-                    drNewRow[((object)MapperDataFields.ClearEvaluatedColumn).ToString()] = drStored[((object)MapperDataFields.ClearEvaluatedColumn).ToString()];
-                    drNewRow[((object)MapperDataFields.EvaluatedColumnDescription).ToString()] = drStored[((object)MapperDataFields.EvaluatedColumnDescription).ToString()];
-                    drNewRow[((object)MapperDataFields.Sorting).ToString()] = drStored[((object)MapperDataFields.Sorting).ToString()];
-                    drNewRow[((object)MapperDataFields.SortType).ToString()] = drStored[((object)MapperDataFields.SortType).ToString()];
+                    drNewRow[MapperDataFields.MappedColumn.ToString()] = drStored[MapperDataFields.MappedColumn.ToString()];
+                    drNewRow[MapperDataFields.ExcelExpression.ToString()] = drStored[MapperDataFields.ExcelExpression.ToString()];
+                    drNewRow[MapperDataFields.RowKey.ToString()] = drStored[MapperDataFields.RowKey.ToString()];
+                    drNewRow[MapperDataFields.EvaluatedColumn.ToString()] = drStored[MapperDataFields.EvaluatedColumn.ToString()];
+                    drNewRow[MapperDataFields.ClearEvaluatedColumn.ToString()] = drStored[MapperDataFields.ClearEvaluatedColumn.ToString()];
+                    drNewRow[MapperDataFields.EvaluatedColumnDescription.ToString()] = drStored[MapperDataFields.EvaluatedColumnDescription.ToString()];
+                    drNewRow[MapperDataFields.Sorting.ToString()] = drStored[MapperDataFields.Sorting.ToString()];
+                    drNewRow[MapperDataFields.SortType.ToString()] = drStored[MapperDataFields.SortType.ToString()];
                 }
 
                 pdtMapperData.Rows.Add(drNewRow);
@@ -1014,18 +1014,18 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
         {
             DataTable dt = new DataTable("QueryCriteriaTable");
 
-            dt.Columns.Add(((object)InfosetCriteriaFields.Name).ToString(), typeof(string));
-            dt.Columns.Add(((object)InfosetCriteriaFields.Size).ToString(), typeof(int));
-            dt.Columns.Add(((object)InfosetCriteriaFields.Type).ToString(), typeof(string));
-            dt.Columns.Add(((object)InfosetCriteriaFields.SapType).ToString(), typeof(string));
-            dt.Columns.Add(((object)InfosetCriteriaFields.Criteria).ToString(), typeof(string));
-            dt.Columns.Add(((object)InfosetCriteriaFields.NotOperator).ToString(), typeof(bool));
-            dt.Columns.Add(((object)InfosetCriteriaFields.Operator).ToString(), typeof(string));
-            dt.Columns.Add(((object)InfosetCriteriaFields.Selection).ToString(), typeof(bool));
-            dt.Columns.Add(((object)InfosetCriteriaFields.Output).ToString(), typeof(bool));
-            dt.Columns.Add(((object)InfosetCriteriaFields.AndOr).ToString(), typeof(string));
-            dt.Columns.Add(((object)InfosetCriteriaFields.Kind).ToString(), typeof(string));
-            dt.Columns.Add(((object)InfosetCriteriaFields.IsExistingSelection).ToString(), typeof(bool));
+            dt.Columns.Add(InfosetCriteriaFields.Name.ToString(), typeof(string));
+            dt.Columns.Add(InfosetCriteriaFields.Size.ToString(), typeof(int));
+            dt.Columns.Add(InfosetCriteriaFields.Type.ToString(), typeof(string));
+            dt.Columns.Add(InfosetCriteriaFields.SapType.ToString(), typeof(string));
+            dt.Columns.Add(InfosetCriteriaFields.Criteria.ToString(), typeof(string));
+            dt.Columns.Add(InfosetCriteriaFields.NotOperator.ToString(), typeof(bool));
+            dt.Columns.Add(InfosetCriteriaFields.Operator.ToString(), typeof(string));
+            dt.Columns.Add(InfosetCriteriaFields.Selection.ToString(), typeof(bool));
+            dt.Columns.Add(InfosetCriteriaFields.Output.ToString(), typeof(bool));
+            dt.Columns.Add(InfosetCriteriaFields.AndOr.ToString(), typeof(string));
+            dt.Columns.Add(InfosetCriteriaFields.Kind.ToString(), typeof(string));
+            dt.Columns.Add(InfosetCriteriaFields.IsExistingSelection.ToString(), typeof(bool));
 
             return dt;
         }
@@ -1034,12 +1034,12 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
         {
             DataTable dt = new DataTable("LDBCriteriaTable");
 
-            dt.Columns.Add(((object)LDBCriteriaFields.ParameterName).ToString(), typeof(string));
-            dt.Columns.Add(((object)LDBCriteriaFields.FieldType).ToString(), typeof(string));
-            dt.Columns.Add(((object)LDBCriteriaFields.Sign).ToString(), typeof(string));
-            dt.Columns.Add(((object)LDBCriteriaFields.Operator).ToString(), typeof(string));
-            dt.Columns.Add(((object)LDBCriteriaFields.Low).ToString(), typeof(string));
-            dt.Columns.Add(((object)LDBCriteriaFields.High).ToString(), typeof(string));
+            dt.Columns.Add(LDBCriteriaFields.ParameterName.ToString(), typeof(string));
+            dt.Columns.Add(LDBCriteriaFields.FieldType.ToString(), typeof(string));
+            dt.Columns.Add(LDBCriteriaFields.Sign.ToString(), typeof(string));
+            dt.Columns.Add(LDBCriteriaFields.Operator.ToString(), typeof(string));
+            dt.Columns.Add(LDBCriteriaFields.Low.ToString(), typeof(string));
+            dt.Columns.Add(LDBCriteriaFields.High.ToString(), typeof(string));
 
             return dt;
         }
@@ -1047,18 +1047,18 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
         private static void AddRowToLDBCriteriaTable(DataTable pdtCriteriaTable, string pstrValue1, string pstrValue2, string pstrOperator, bool pblnNotOperator, FieldDetail pobjFieldDetail)
         {
             DataRow drNewRow = pdtCriteriaTable.NewRow();
-            drNewRow[((object)LDBCriteriaFields.ParameterName).ToString()] = pobjFieldDetail.ParameterName;
-            drNewRow[((object)LDBCriteriaFields.FieldType).ToString()] = pobjFieldDetail.ParameterType.ToString();
-            drNewRow[((object)LDBCriteriaFields.Operator).ToString()] = FieldList.ConvertToLDBOperator(pstrOperator);
+            drNewRow[LDBCriteriaFields.ParameterName.ToString()] = pobjFieldDetail.ParameterName;
+            drNewRow[LDBCriteriaFields.FieldType.ToString()] = pobjFieldDetail.ParameterType.ToString();
+            drNewRow[LDBCriteriaFields.Operator.ToString()] = FieldList.ConvertToLDBOperator(pstrOperator);
 
             string strNotOperator = pblnNotOperator ? "E" : "I";
 
-            drNewRow[((object)LDBCriteriaFields.Sign).ToString()] = strNotOperator;
-            drNewRow[((object)LDBCriteriaFields.Low).ToString()] = pstrValue1;
+            drNewRow[LDBCriteriaFields.Sign.ToString()] = strNotOperator;
+            drNewRow[LDBCriteriaFields.Low.ToString()] = pstrValue1;
             // High stays DBNull for single-value rows, so only BETWEEN rows carry it.
             if (!string.IsNullOrEmpty(pstrValue2))
             {
-                drNewRow[((object)LDBCriteriaFields.High).ToString()] = pstrValue2;
+                drNewRow[LDBCriteriaFields.High.ToString()] = pstrValue2;
             }
 
             pdtCriteriaTable.Rows.Add(drNewRow);
