@@ -454,8 +454,7 @@ namespace Talberen.Athena.AthenaEngine
         {
             // An empty EmailAddresses gives an array with one empty entry, not an empty array.
             // Whitespace around each address is kept, and empty entries from ",," are kept too.
-            string[] strEmailAddresses = this.EmailAddresses.Split(JobInfo.EMAIL_ADDRESS_SEPERATOR);
-            return strEmailAddresses;
+            return this.EmailAddresses.Split(JobInfo.EMAIL_ADDRESS_SEPERATOR);
         }
 
         public string ToXML()

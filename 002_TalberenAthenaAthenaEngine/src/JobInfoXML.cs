@@ -64,8 +64,7 @@ namespace Talberen.Athena.AthenaEngine
             // The password and connection strings are written as plain text, the same as every
             // other column.
             dtbl.WriteXml(sw, XmlWriteMode.WriteSchema);
-            string strJobInfoDSAsXml = sw.ToString();
-            return strJobInfoDSAsXml;
+            return sw.ToString();
         }
 
         /// <summary>

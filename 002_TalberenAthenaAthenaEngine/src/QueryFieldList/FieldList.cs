@@ -988,8 +988,7 @@ namespace Talberen.Athena.AthenaEngine.QueryFieldList
         #region Private Methods
         private IEnumerable<FieldCondition> HasOrConditionJoin(FieldDetail objFieldDetail)
         {
-            IEnumerable<FieldCondition> itrOrConditionJoins = objFieldDetail.Conditions.Where(orConditionJoin => orConditionJoin.ConditionJoin == ConditionJoinType.Or);
-            return itrOrConditionJoins;
+            return objFieldDetail.Conditions.Where(orConditionJoin => orConditionJoin.ConditionJoin == ConditionJoinType.Or);
         }
 
         private FieldDetail GetFieldDetailForExpression(string pstrFieldExpression)

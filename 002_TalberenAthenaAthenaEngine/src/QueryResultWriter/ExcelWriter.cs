@@ -977,8 +977,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
             }
             // Empty mapped-column cells are dropped from the result, so the array can be shorter
             // than the row count.
-            string[] arrResultColumns = strValue.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-            return arrResultColumns;
+            return strValue.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
         }
 
         #endregion
