@@ -1593,7 +1593,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
             }
             else
             {
-                return (int)pintChunkValue;
+                return pintChunkValue;
             }
         }
 
