@@ -645,12 +645,12 @@ namespace Talberen.Athena.AthenaEngine.ShuttleQuery
                         // filled in the order of the unique variable list.
                         MdtLatestVars = runTimeVariables.Clone();
 
-                        for (int str = 0; str < marrUniqueVars.Count; str++)
+                        for (int i = 0; i < marrUniqueVars.Count; i++)
                         {
                             // The key has the form "name field", which is the same shape as the
                             // VariableName + " " + FieldName concatenation it is compared with
                             // below.
-                            strTemp = RunInfo.GetComparisonString((string)marrUniqueVars[str]);
+                            strTemp = RunInfo.GetComparisonString((string)marrUniqueVars[i]);
                             foreach (DataRow row in runTimeVariables.Rows)
                             {
                                 if (strTemp == row[RunTimeVarInformation.VariableName.ToString()].ToString() + " " + row[RunTimeVarInformation.FieldName.ToString()].ToString())
@@ -675,7 +675,7 @@ namespace Talberen.Athena.AthenaEngine.ShuttleQuery
                             // as on the first call.
                             if (!found)
                             {
-                                strTempQry = (string)marrUniqueVars[str];
+                                strTempQry = (string)marrUniqueVars[i];
 
                                 indexOfOpen = strTempQry.IndexOf("{");
                                 indexOfClose = strTempQry.IndexOf("}");
