@@ -203,20 +203,20 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                         object oRangeObject = GetPropertyValue<object>(mobjworkSheet, "Range", aobjParameters);
                         // The target width is the field size clamped to the range 9 to 50. For
                         // example, a size of 4 gives 9, 30 gives 30 and 80 gives 50.
-                        double intMinFieldLength = 9;
-                        double intTempColWidth = intMinFieldLength;
+                        double dblMinFieldLength = 9;
+                        double dblTempColWidth = dblMinFieldLength;
 
-                        if (intFieldSize <= intMinFieldLength)
+                        if (intFieldSize <= dblMinFieldLength)
                         {
-                            intTempColWidth = intMinFieldLength;
+                            dblTempColWidth = dblMinFieldLength;
                         }
-                        else if (intFieldSize > intMinFieldLength && intFieldSize <= 50)
+                        else if (intFieldSize > dblMinFieldLength && intFieldSize <= 50)
                         {
-                            intTempColWidth = intFieldSize;
+                            dblTempColWidth = intFieldSize;
                         }
                         else if (intFieldSize > 50)
                         {
-                            intTempColWidth = 50;
+                            dblTempColWidth = 50;
                         }
 
                         aobjParameters[0] = strMappedColumn + ":" + strMappedColumn;
@@ -226,9 +226,9 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
 
                         // The column is widened only if it is narrower than or equal to the
                         // target. A wider column the user set is kept.
-                        if (dblColWidth <= intMinFieldLength || dblColWidth <= intTempColWidth)
+                        if (dblColWidth <= dblMinFieldLength || dblColWidth <= dblTempColWidth)
                         {
-                            SetPropertyValue(oColumnObject, "ColumnWidth", new object[] { intTempColWidth.ToString() });
+                            SetPropertyValue(oColumnObject, "ColumnWidth", new object[] { dblTempColWidth.ToString() });
                         }
                         ReleaseComObject(ref oColumnObject);
                         bool blnIsDateFormat = false;
@@ -371,7 +371,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                 string strEvaluatedColumn = string.Empty;
                 string strMappedColumn = string.Empty;
                 int intStartRow, intEndRow;
-                string intEColumnName = string.Empty;
+                string strEColumnName = string.Empty;
                 bool blnValidateRange;
                 foreach (DataRow oDataRow in oRow)
                 {
@@ -384,18 +384,18 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                         if (blnValidateRange)
                         {
                             int intEragetRow = 0;
-                            intEColumnName = GetColumnName(intEndRow);
+                            strEColumnName = GetColumnName(intEndRow);
                             // In append mode the formula range starts at StartRow and its end is
                             // computed from the append start row instead of the configured cell.
                             if (apendRowStart > 0)
                             {
                                 intEragetRow = GetFormulaEndRow(apendRowStart, pintNumberOfRecords);
-                                aobjParameters = new object[] { intEColumnName + StartRow + ":" + intEColumnName + intEragetRow, Missing.Value };
+                                aobjParameters = new object[] { strEColumnName + StartRow + ":" + strEColumnName + intEragetRow, Missing.Value };
                             }
                             else
                             {
                                 intEragetRow = GetFormulaEndRow(intStartRow, pintNumberOfRecords);
-                                aobjParameters = new object[] { strEvaluatedColumn + ":" + intEColumnName + intEragetRow, Missing.Value };
+                                aobjParameters = new object[] { strEvaluatedColumn + ":" + strEColumnName + intEragetRow, Missing.Value };
                             }
                             object oEvaluatedRange = GetPropertyValue<object>(mobjworkSheet, "Range", aobjParameters);
 
@@ -429,11 +429,11 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                                 // past row 3.
                                 if (apendRowStart > 3)
                                 {
-                                    WriteExcelExpHeaders(oDataRow[MapperDataFields.EvaluatedColumnDescription.ToString()].ToString(), intEColumnName + (apendRowStart - 1));
+                                    WriteExcelExpHeaders(oDataRow[MapperDataFields.EvaluatedColumnDescription.ToString()].ToString(), strEColumnName + (apendRowStart - 1));
                                 }
                                 else
                                 {
-                                    WriteExcelExpHeaders(oDataRow[MapperDataFields.EvaluatedColumnDescription.ToString()].ToString(), intEColumnName + (intStartRow - 1));
+                                    WriteExcelExpHeaders(oDataRow[MapperDataFields.EvaluatedColumnDescription.ToString()].ToString(), strEColumnName + (intStartRow - 1));
                                 }
                             }
                             ReleaseComObject(ref oEvaluatedRange);
@@ -441,11 +441,11 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                     }
                     else if (blnValidateRange)
                     {
-                        intEColumnName = GetColumnName(intEndRow);
+                        strEColumnName = GetColumnName(intEndRow);
 
                         if (intStartRow > 1)
                         {
-                            WriteExcelExpHeaders(oDataRow[MapperDataFields.EvaluatedColumnDescription.ToString()].ToString(), intEColumnName + (intStartRow - 1));
+                            WriteExcelExpHeaders(oDataRow[MapperDataFields.EvaluatedColumnDescription.ToString()].ToString(), strEColumnName + (intStartRow - 1));
                         }
                         strEvaluatedColumn = strEvaluatedColumn.Replace("$", string.Empty);
                         aobjParameters = new object[] { strEvaluatedColumn + ":" + strEvaluatedColumn, Missing.Value };
@@ -1450,10 +1450,10 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                 long lngCountEmpty = GetPropertyValue<int>(objEmptyRange, "Count", null);
 
                 // Counting the blank cells specified by countEmpty parameter
-                object intCountBlank = InvokeXLMethod<object>(objWorkSheetFunctions, "CountBlank", new object[] { objEmptyRange });
+                object objCountBlank = InvokeXLMethod<object>(objWorkSheetFunctions, "CountBlank", new object[] { objEmptyRange });
 
                 // Comparing the number of blank cells with the total number of cells in range
-                if (lngCountEmpty == Convert.ToInt64(intCountBlank))
+                if (lngCountEmpty == Convert.ToInt64(objCountBlank))
                 {
                     return true;
                 }
