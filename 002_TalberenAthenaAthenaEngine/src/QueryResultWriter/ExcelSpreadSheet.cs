@@ -1171,47 +1171,47 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
         /// Copies the first column of a typed two-dimensional array into an object array of pCount
         /// rows for one range assignment. Any type not listed leaves all cells null.
         /// </summary>
-        private object[,] GetObjectArrayForExcelSpreadSheet(object str, int pCount)
+        private object[,] GetObjectArrayForExcelSpreadSheet(object pobjData, int pCount)
         {
             object[,] arr = new object[pCount, 1];
 
-            // Determine the type of str
-            Type t = str.GetType();
+            // Determine the type of pobjData
+            Type t = pobjData.GetType();
 
-            // Depending on the type of str, treat the data
+            // Depending on the type of pobjData, treat the data
             // accordingly.
             switch (t.Name.ToUpper())
             {
                 case "STRING[,]":
-                    string[,] sArr = (string[,])str;
+                    string[,] sArr = (string[,])pobjData;
                     for (int i = 0; i < pCount; i++)
                     {
                         arr[i, 0] = sArr[i, 0];
                     }
                     break;
                 case "DOUBLE[,]":
-                    double[,] dArr = (double[,])str;
+                    double[,] dArr = (double[,])pobjData;
                     for (int i = 0; i < pCount; i++)
                     {
                         arr[i, 0] = dArr[i, 0];
                     }
                     break;
                 case "INT16[,]":
-                    Int16[,] i16Arr = (Int16[,])str;
+                    Int16[,] i16Arr = (Int16[,])pobjData;
                     for (int i = 0; i < pCount; i++)
                     {
                         arr[i, 0] = i16Arr[i, 0];
                     }
                     break;
                 case "INT32[,]":
-                    int[,] i32Arr = (int[,])str;
+                    int[,] i32Arr = (int[,])pobjData;
                     for (int i = 0; i < pCount; i++)
                     {
                         arr[i, 0] = i32Arr[i, 0];
                     }
                     break;
                 case "DATETIME[,]":
-                    DateTime[,] dtArr = (DateTime[,])str;
+                    DateTime[,] dtArr = (DateTime[,])pobjData;
                     for (int i = 0; i < pCount; i++)
                     {
                         arr[i, 0] = dtArr[i, 0];
