@@ -1471,11 +1471,11 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                 OpenConnection();
                 mobjDataTable = mobjConnection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, mobjArrRestriction);
                 short lshCount = 0;
-                foreach (DataRow ldtTables in mobjDataTable.Rows)
+                foreach (DataRow ldrTable in mobjDataTable.Rows)
                 {
                     // Column 3 of the Tables schema is TABLE_TYPE. Tables, links and pass-through
                     // tables are listed, and system tables and views are not.
-                    if (ldtTables.ItemArray[3].ToString() == "TABLE" || ldtTables.ItemArray[3].ToString() == "LINK" || ldtTables.ItemArray[3].ToString() == "PASS-THROUGH")
+                    if (ldrTable.ItemArray[3].ToString() == "TABLE" || ldrTable.ItemArray[3].ToString() == "LINK" || ldrTable.ItemArray[3].ToString() == "PASS-THROUGH")
                     {
                         lshCount++;
                     }
@@ -1484,12 +1484,12 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                 // The rows are counted first to size the array exactly, and then filled in a
                 // second pass.
                 mstrArrReturnValue = new string[lshCount];
-                foreach (DataRow ldtTables in mobjDataTable.Rows)
+                foreach (DataRow ldrTable in mobjDataTable.Rows)
                 {
                   
-                    if (ldtTables.ItemArray[3].ToString() == "TABLE" || ldtTables.ItemArray[3].ToString() == "LINK" || ldtTables.ItemArray[3].ToString() == "PASS-THROUGH")
+                    if (ldrTable.ItemArray[3].ToString() == "TABLE" || ldrTable.ItemArray[3].ToString() == "LINK" || ldrTable.ItemArray[3].ToString() == "PASS-THROUGH")
                     {
-                        mstrArrReturnValue[mintCounter] = ldtTables["TABLE_NAME"].ToString();
+                        mstrArrReturnValue[mintCounter] = ldrTable["TABLE_NAME"].ToString();
                         mintCounter++;
                        
                     }
@@ -1526,13 +1526,13 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                 // columns, so entries after the text columns stay null.
                 mstrArrReturnValue = new string[mobjDataTable.Rows.Count + 1];
                 mstrArrReturnValue[0] = " ";
-                foreach (DataRow ldtColumns in mobjDataTable.Rows)
+                foreach (DataRow ldrColumn in mobjDataTable.Rows)
                 {
                     // Only DATA_TYPE 130 columns are offered, the same type
                     // ValidateLogColumnTypeAndSize accepts.
-                    if ((int)ldtColumns["DATA_TYPE"] == 130)//only 255 or above text is supported.memo and bigger will not work
+                    if ((int)ldrColumn["DATA_TYPE"] == 130)//only 255 or above text is supported.memo and bigger will not work
                     {
-                        mstrArrReturnValue[mintCounter] = ldtColumns["COLUMN_NAME"].ToString();
+                        mstrArrReturnValue[mintCounter] = ldrColumn["COLUMN_NAME"].ToString();
                         mintCounter++;
                     }
                 }
