@@ -458,10 +458,10 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                 foreach (TableJoinInfo tableInfo in mlstJoinInfo)
                 {
                     //left data
-                    WhereClauseInfo tempData = mlstWhereClauseInfo.Find(where => where.TableName.Equals(tableInfo.LeftTableName));
-                    if (tempData != null)
+                    WhereClauseInfo leftWhereClause = mlstWhereClauseInfo.Find(where => where.TableName.Equals(tableInfo.LeftTableName));
+                    if (leftWhereClause != null)
                     {
-                        objtempTableInfo = mlstTableInfo.Find(t => t.TableName.Equals(tempData.TableName));
+                        objtempTableInfo = mlstTableInfo.Find(t => t.TableName.Equals(leftWhereClause.TableName));
                         if (objtempTableInfo != null && !mlstSinglyProcessTables.Contains(objtempTableInfo.TableName))
                         {
                             mlstSinglyProcessTables.Add(objtempTableInfo.TableName);
@@ -472,10 +472,10 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                         }
                     }
 
-                    WhereClauseInfo tempData1 = mlstWhereClauseInfo.Find(where => where.TableName.Equals(tableInfo.RightTableName));
-                    if (tempData1 != null)
+                    WhereClauseInfo rightWhereClause = mlstWhereClauseInfo.Find(where => where.TableName.Equals(tableInfo.RightTableName));
+                    if (rightWhereClause != null)
                     {
-                        objtempTableInfo = mlstTableInfo.Find(t => t.TableName.Equals(tempData1.TableName));
+                        objtempTableInfo = mlstTableInfo.Find(t => t.TableName.Equals(rightWhereClause.TableName));
                         if (objtempTableInfo != null && !mlstSinglyProcessTables.Contains(objtempTableInfo.TableName))
                         {
                             mlstSinglyProcessTables.Add(objtempTableInfo.TableName);
