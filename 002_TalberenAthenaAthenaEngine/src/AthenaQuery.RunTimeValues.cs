@@ -38,22 +38,22 @@ namespace Talberen.Athena.AthenaEngine
         {
             bool blnValueSet = true;
             DataRow[] dataRowArray;
-            string[] strArray1;
+            string[] strConditionSegments;
             int intCountOfValues;
             FieldCondition fieldConditionTemp;
-            string[] strArray2;
+            string[] strSegmentValues;
             string strData;
             BaseDataType objBaseDataType;
-            string strData2;
-            string strData3;
-            BaseDataType objBaseDataType2;
-            BaseDataType objBaseDataType3;
+            string strLowValue;
+            string strHighValue;
+            BaseDataType objLowDataType;
+            BaseDataType objHighDataType;
             bool blnRequiredError;
-            string[] strArray3;
-            bool blnTemp;
+            string[] strSpreadsheetParts;
+            bool blnFileValue;
             bool blnExcelFile;
             string strTemp;
-            bool isvalid;
+            bool blnUseResultFile;
 
             foreach (FieldDetail fd in objFieldDetail)
             {
@@ -66,7 +66,7 @@ namespace Talberen.Athena.AthenaEngine
                 if (dataRowArray.Length > 0)
                 {
                     //Fill runtime values for not-null results
-                    strArray1 = dataRowArray[0][RunTimeDataTableFields.VariableValue.ToString()].ToString().Split('#');
+                    strConditionSegments = dataRowArray[0][RunTimeDataTableFields.VariableValue.ToString()].ToString().Split('#');
                     intCountOfValues = 0;
                     foreach (FieldCondition fieldCondition in fd.Conditions)
                     {
@@ -79,11 +79,11 @@ namespace Talberen.Athena.AthenaEngine
                             fieldConditionTemp = new FieldCondition(new FieldInfo(fd.FieldType, fd.FieldSize));
                         }
 
-                        if ((strArray1.Length > intCountOfValues))
+                        if ((strConditionSegments.Length > intCountOfValues))
                         {
                             // Within a segment, '|' separates the values. Between needs exactly
                             // two of them, while In takes any number.
-                            strArray2 = (strArray1[intCountOfValues]).Split('|');
+                            strSegmentValues = (strConditionSegments[intCountOfValues]).Split('|');
 
                             if (fieldConditionTemp.Values == null)
                             {
@@ -99,11 +99,11 @@ namespace Talberen.Athena.AthenaEngine
                                 case ">=":
                                 case "Like":
                                 case "<>":
-                                    if (strArray2.Length <= 0)
+                                    if (strSegmentValues.Length <= 0)
                                     {
                                         break;
                                     }
-                                    strData = strArray2[0];
+                                    strData = strSegmentValues[0];
                                     if (fieldConditionTemp.Values.Count > 0)
                                     {
 
@@ -149,24 +149,24 @@ namespace Talberen.Athena.AthenaEngine
                                 case "Between":
                                     // Any other number of parts leaves the Between condition as it
                                     // was.
-                                    if (strArray2.Length != 2)
+                                    if (strSegmentValues.Length != 2)
                                     {
                                         break;
                                     }
-                                    strData2 = strArray2[0];
-                                    strData3 = strArray2[1];
+                                    strLowValue = strSegmentValues[0];
+                                    strHighValue = strSegmentValues[1];
 
                                     //If nothing saved in given cell
                                     if (fieldConditionTemp.Values.Count == 0)
                                     {
-                                        objBaseDataType2 = BaseDataType.GetDataTypeObjectWithValue(
+                                        objLowDataType = BaseDataType.GetDataTypeObjectWithValue(
                                                                 new FieldInfo(fd.FieldType, fd.FieldSize), null);
-                                        strData2 = objBaseDataType2.ConvertRawToFormatted(strData2);
-                                        blnValueSet = objBaseDataType2.SetValue(strData2, DataValueType.UserDefined);
+                                        strLowValue = objLowDataType.ConvertRawToFormatted(strLowValue);
+                                        blnValueSet = objLowDataType.SetValue(strLowValue, DataValueType.UserDefined);
 
                                         if (blnValueSet)
                                         {
-                                            fieldConditionTemp.Values.Add(objBaseDataType2);
+                                            fieldConditionTemp.Values.Add(objLowDataType);
                                         }
 
                                         if (!blnValueSet && fd.Required)
@@ -179,12 +179,12 @@ namespace Talberen.Athena.AthenaEngine
                                         if (fd.FieldType == QSDataTypes.Date && fieldConditionTemp.Values[0].ValueType == DataValueType.Constant)
                                         {
                                             //For metadata variables
-                                            blnValueSet = fieldConditionTemp.Values[0].SetValue(strData2, DataValueType.Constant);
+                                            blnValueSet = fieldConditionTemp.Values[0].SetValue(strLowValue, DataValueType.Constant);
                                         }
                                         else
                                         {
-                                            strData2 = fieldConditionTemp.Values[0].ConvertRawToFormatted(strData2);
-                                            blnValueSet = fieldConditionTemp.Values[0].SetValue(strData2,
+                                            strLowValue = fieldConditionTemp.Values[0].ConvertRawToFormatted(strLowValue);
+                                            blnValueSet = fieldConditionTemp.Values[0].SetValue(strLowValue,
                                                                         DataValueType.UserDefined);
                                         }
 
@@ -198,14 +198,14 @@ namespace Talberen.Athena.AthenaEngine
                                     // so it is appended. Otherwise slot 1 is updated in place.
                                     if (fieldConditionTemp.Values.Count == 1)
                                     {
-                                        objBaseDataType3 = BaseDataType.GetDataTypeObjectWithValue(
+                                        objHighDataType = BaseDataType.GetDataTypeObjectWithValue(
                                                                 new FieldInfo(fd.FieldType, fd.FieldSize), null);
-                                        strData3 = objBaseDataType3.ConvertRawToFormatted(strData3);
-                                        blnValueSet = objBaseDataType3.SetValue(strData3, DataValueType.UserDefined);
+                                        strHighValue = objHighDataType.ConvertRawToFormatted(strHighValue);
+                                        blnValueSet = objHighDataType.SetValue(strHighValue, DataValueType.UserDefined);
 
                                         if (blnValueSet)
                                         {
-                                            fieldConditionTemp.Values.Add(objBaseDataType3);
+                                            fieldConditionTemp.Values.Add(objHighDataType);
                                         }
 
                                         if (!blnValueSet && fd.Required)
@@ -218,12 +218,12 @@ namespace Talberen.Athena.AthenaEngine
                                         if (fd.FieldType == QSDataTypes.Date && fieldConditionTemp.Values[1].ValueType == DataValueType.Constant)
                                         {
                                             //For metadata variables
-                                            blnValueSet = fieldConditionTemp.Values[1].SetValue(strData3, DataValueType.Constant);
+                                            blnValueSet = fieldConditionTemp.Values[1].SetValue(strHighValue, DataValueType.Constant);
                                         }
                                         else
                                         {
-                                            strData3 = fieldConditionTemp.Values[1].ConvertRawToFormatted(strData3);
-                                            blnValueSet = fieldConditionTemp.Values[1].SetValue(strData3,
+                                            strHighValue = fieldConditionTemp.Values[1].ConvertRawToFormatted(strHighValue);
+                                            blnValueSet = fieldConditionTemp.Values[1].SetValue(strHighValue,
                                                                         DataValueType.UserDefined);
                                         }
 
@@ -235,22 +235,22 @@ namespace Talberen.Athena.AthenaEngine
                                     break;
 
                                 case "In":
-                                    strArray3 = null;
+                                    strSpreadsheetParts = null;
                                     fieldCondition.Clone(fd.FieldType, fd.FieldSize);
                                     // For In, the values are always replaced as a whole, never
                                     // merged with earlier ones.
                                     fieldConditionTemp.Values.Clear();
                                     blnRequiredError = false;
-                                    isvalid = false;
+                                    blnUseResultFile = false;
 
-                                    if (strArray2.Length > 0)
+                                    if (strSegmentValues.Length > 0)
                                     {
-                                        blnTemp = false;
+                                        blnFileValue = false;
                                         blnExcelFile = false;
 
-                                        if (strArray2.Length == 1)
+                                        if (strSegmentValues.Length == 1)
                                         {
-                                            strTemp = strArray2[0];
+                                            strTemp = strSegmentValues[0];
                                             // A single part containing '*' is read as a
                                             // spreadsheet reference in the form
                                             // path*sheet*column*startRow*endRow, with an optional
@@ -262,18 +262,18 @@ namespace Talberen.Athena.AthenaEngine
                                             // as one.
                                             if (strTemp.Contains("*"))
                                             {
-                                                strArray3 = strTemp.Split(Convert.ToChar("*"));
+                                                strSpreadsheetParts = strTemp.Split(Convert.ToChar("*"));
 
-                                                if (strArray3.Length == 6)
+                                                if (strSpreadsheetParts.Length == 6)
                                                 {
                                                     // A sixth part that does not parse as a boolean
                                                     // leaves the flag false.
-                                                    Boolean.TryParse(strArray3[5], out isvalid);
+                                                    Boolean.TryParse(strSpreadsheetParts[5], out blnUseResultFile);
                                                 }
 
-                                                if ((strArray3.Length == 5 && CheckXLExtension(strArray3[0])) || strArray3.Length == 6)
+                                                if ((strSpreadsheetParts.Length == 5 && CheckXLExtension(strSpreadsheetParts[0])) || strSpreadsheetParts.Length == 6)
                                                 {
-                                                    blnTemp = true;
+                                                    blnFileValue = true;
                                                     blnExcelFile = true;
                                                 }
                                             }
@@ -281,39 +281,39 @@ namespace Talberen.Athena.AthenaEngine
                                             // A ".txt" extension always makes the value a text
                                             // file, even after a spreadsheet match. The comparison
                                             // is case-sensitive.
-                                            if (Path.GetExtension(strArray2[0]) == ".txt")
+                                            if (Path.GetExtension(strSegmentValues[0]) == ".txt")
                                             {
-                                                blnTemp = true;
+                                                blnFileValue = true;
                                                 blnExcelFile = false;
                                             }
                                         }
 
                                         fieldConditionTemp.Values.Clear();
 
-                                        if (blnTemp)
+                                        if (blnFileValue)
                                         {
                                             objBaseDataType = BaseDataType.GetDataTypeObjectWithValue(
                                                                     new FieldInfo(fd.FieldType, fd.FieldSize), null);
                                             // The whole part is stored first as a file value. For
                                             // spreadsheets, Value is later overwritten with the
                                             // path alone.
-                                            blnValueSet = objBaseDataType.SetValue(strArray2[0],
+                                            blnValueSet = objBaseDataType.SetValue(strSegmentValues[0],
                                                                                     DataValueType.FileValue);
-                                            objBaseDataType.UseResultFileForInCriteria = isvalid;
+                                            objBaseDataType.UseResultFileForInCriteria = blnUseResultFile;
 
                                             if (blnValueSet)
                                             {
                                                 if (blnExcelFile)
                                                 {
                                                     objBaseDataType.FileType = FileValueType.Excel;
-                                                    objBaseDataType.SheetName = strArray3[1];
-                                                    objBaseDataType.ColName = strArray3[2];
+                                                    objBaseDataType.SheetName = strSpreadsheetParts[1];
+                                                    objBaseDataType.ColName = strSpreadsheetParts[2];
                                                     bool resultWhileStartRow = false;
                                                     int startRow = 0;
                                                     // The start and end rows must be integers. Otherwise
                                                     // the run fails with a syntax error, whether or not
                                                     // the field is required.
-                                                    resultWhileStartRow = Int32.TryParse(strArray3[3], out startRow);
+                                                    resultWhileStartRow = Int32.TryParse(strSpreadsheetParts[3], out startRow);
 
                                                     if (!resultWhileStartRow)
                                                     {
@@ -322,7 +322,7 @@ namespace Talberen.Athena.AthenaEngine
                                                     }
 
                                                     objBaseDataType.StartRow = startRow;
-                                                    resultWhileStartRow = Int32.TryParse(strArray3[4], out startRow);
+                                                    resultWhileStartRow = Int32.TryParse(strSpreadsheetParts[4], out startRow);
 
                                                     if (!resultWhileStartRow)
                                                     {
@@ -334,7 +334,7 @@ namespace Talberen.Athena.AthenaEngine
 
                                                     // Value keeps only the file path; the sheet, column
                                                     // and rows are held in their own properties.
-                                                    objBaseDataType.Value = strArray3[0];
+                                                    objBaseDataType.Value = strSpreadsheetParts[0];
                                                 }
                                                 else
                                                 {
@@ -353,7 +353,7 @@ namespace Talberen.Athena.AthenaEngine
                                         {
                                             // Otherwise each part is one literal value. Failed
                                             // parts are skipped and flagged.
-                                            foreach (string value in strArray2)
+                                            foreach (string value in strSegmentValues)
                                             {
                                                 objBaseDataType = BaseDataType.GetDataTypeObjectWithValue(
                                                         new FieldInfo(fd.FieldType, fd.FieldSize), null);
