@@ -1643,8 +1643,8 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 			}
 
 			int intStartIndex = 0;
-			int intTemp2 = 0;
-			int intTemp3 = 0;
+			int intValueLength = 0;
+			int intColumnIndex = 0;
 			int intInputCounter = 0;
 			string strInputRow = string.Empty;
 			string strInputColumData = string.Empty;
@@ -1689,22 +1689,22 @@ namespace Talberen.Athena.AthenaEngine.Extractor
 						// A value may not continue across lines. The column counter only advances
 						// after a value, so each record fills the columns in the order LISTDESC
 						// gave them.
-						intTemp2 = Convert.ToInt32(strLengthString);
+						intValueLength = Convert.ToInt32(strLengthString);
 						intStartIndex += 4;
-						strInputColumData = strInputRow.Substring(intStartIndex, intTemp2);
-						objRow[intTemp3] = strInputColumData;
-						intStartIndex = intStartIndex + intTemp2 + 1;
+						strInputColumData = strInputRow.Substring(intStartIndex, intValueLength);
+						objRow[intColumnIndex] = strInputColumData;
+						intStartIndex = intStartIndex + intValueLength + 1;
 
 						//When one record is completed
-						if (intTemp3 == dtblResult.Columns.Count - 1)
+						if (intColumnIndex == dtblResult.Columns.Count - 1)
 						{
 							dtblResult.Rows.Add(objRow);
 							objRow = new object[dtblResult.Columns.Count];
-							intTemp3 = 0;
+							intColumnIndex = 0;
 						}
 						else
 						{
-							intTemp3++;
+							intColumnIndex++;
 						}
 					}
 				}
