@@ -293,12 +293,12 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                         long ticks = dt.Ticks;
                         // The log column name is quoted with QuoteIdentifier, while the schema and
                         // table names are only put inside brackets.
-                        string strQuery1 = "Insert into [" + strTABLE_SCHEMA + "].[" + ResultDestination + "](" + QuoteIdentifier(LogCellOrColumn) + ") Values ('" + ticks.ToString() + "')";
+                        string strLogQuery = "Insert into [" + strTABLE_SCHEMA + "].[" + ResultDestination + "](" + QuoteIdentifier(LogCellOrColumn) + ") Values ('" + ticks.ToString() + "')";
                         if (mobjSqlConnection != null || mobjSqlConnection.State != ConnectionState.Open)
                         {
                             OpenConnection();
-                            SqlCommand myCommand1 = new SqlCommand(strQuery1, mobjSqlConnection);
-                            myCommand1.ExecuteNonQuery();
+                            SqlCommand logCommand = new SqlCommand(strLogQuery, mobjSqlConnection);
+                            logCommand.ExecuteNonQuery();
                         }
                         // This marker has to match the inserted value exactly, because the
                         // finishing update only matches on this string.
@@ -576,15 +576,15 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                     String strTABLE_SCHEMA = GetTABLE_SCHEMA();
 
                     // Both values are passed as parameters, so the run log text needs no escaping.
-                    string strQuery1 = "Update [" + strTABLE_SCHEMA + "].[" + ResultDestination + "] SET " + QuoteIdentifier(LogCellOrColumn) + " = @LogData WHERE " + QuoteIdentifier(LogCellOrColumn) + " = @LogCellData;";
+                    string strLogQuery = "Update [" + strTABLE_SCHEMA + "].[" + ResultDestination + "] SET " + QuoteIdentifier(LogCellOrColumn) + " = @LogData WHERE " + QuoteIdentifier(LogCellOrColumn) + " = @LogCellData;";
 
                     if (mobjSqlConnection != null || mobjSqlConnection.State != ConnectionState.Open)
                     {
                         OpenConnection();
-                        SqlCommand myCommand1 = new SqlCommand(strQuery1, mobjSqlConnection);
-                        myCommand1.Parameters.AddWithValue("@LogData", GetLogData(ref pRunLogInfoStruct));
-                        myCommand1.Parameters.AddWithValue("@LogCellData", mstrLogCellData);
-                        myCommand1.ExecuteNonQuery();
+                        SqlCommand logCommand = new SqlCommand(strLogQuery, mobjSqlConnection);
+                        logCommand.Parameters.AddWithValue("@LogData", GetLogData(ref pRunLogInfoStruct));
+                        logCommand.Parameters.AddWithValue("@LogCellData", mstrLogCellData);
+                        logCommand.ExecuteNonQuery();
                     }
 
                 }

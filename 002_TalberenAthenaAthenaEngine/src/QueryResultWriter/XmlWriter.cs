@@ -634,7 +634,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                     }
                 }
 
-                foreach (DataRow dr1 in pdtbMapperData.Rows)
+                foreach (DataRow drMapperRow in pdtbMapperData.Rows)
                 {
 
                     //Determine if TheData exists in Standard CLASS_SELECTION or Else
@@ -646,8 +646,8 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
                     // In Expression mode the expression names both the source and destination
                     // columns. In Description mode the destination uses the description, but the
                     // source is still read by expression.
-                    string strColDesc = penumUniqueProp.Equals(FieldUniqueProperty.Expression) ? dr1[MapperDataFields.Expression.ToString()].ToString() : dr1[MapperDataFields.FieldDesc.ToString()].ToString();
-                    string strResult = penumUniqueProp.Equals(FieldUniqueProperty.Expression) ? dtbTableData.Rows[iRowLoop][strColDesc].ToString() : dtbTableData.Rows[iRowLoop][dr1[MapperDataFields.Expression.ToString()].ToString()].ToString();
+                    string strColDesc = penumUniqueProp.Equals(FieldUniqueProperty.Expression) ? drMapperRow[MapperDataFields.Expression.ToString()].ToString() : drMapperRow[MapperDataFields.FieldDesc.ToString()].ToString();
+                    string strResult = penumUniqueProp.Equals(FieldUniqueProperty.Expression) ? dtbTableData.Rows[iRowLoop][strColDesc].ToString() : dtbTableData.Rows[iRowLoop][drMapperRow[MapperDataFields.Expression.ToString()].ToString()].ToString();
 
                     ResultDataFormat iDataType = marrColumnFormats[iInnerLoop++];
 
@@ -675,15 +675,15 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
 
                         case ResultDataFormat.Number:
                             //If strings are to be used in the ODBC connector only the commas are replaced
-                            if (dr1[MapperDataFields.FieldType.ToString()].ToString().Equals("Double"))
+                            if (drMapperRow[MapperDataFields.FieldType.ToString()].ToString().Equals("Double"))
                             {
                                 strResult = strResult.Replace(",", ".");
                             }
 
                             // For Int16 and Int32 fields, group separators and spaces are removed
                             // before formatting: "1.234" and "1 234" both become "1234".
-                            if ((dr1[MapperDataFields.FieldType.ToString()].ToString().Equals("Int16")) ||
-                                (dr1[MapperDataFields.FieldType.ToString()].ToString().Equals("Int32")))
+                            if ((drMapperRow[MapperDataFields.FieldType.ToString()].ToString().Equals("Int16")) ||
+                                (drMapperRow[MapperDataFields.FieldType.ToString()].ToString().Equals("Int32")))
                             {
                                 strResult = strResult.Replace(".", string.Empty);
                                 strResult = strResult.Replace(",", string.Empty);
