@@ -438,31 +438,31 @@ namespace Talberen.Athena.AthenaEngine.ShuttleQuery
         {
             string sapAthenaQuery = string.Empty;
             string value = string.Empty;
-            string value1 = string.Empty;
+            string restOfQuery = string.Empty;
 
             _chrSpecialCharacter = Convert.ToChar(_mintParserSpecialCharacter);
             char ch = Convert.ToChar(170);
-            int iIndex1 = -2;
-            int iIndex2 = -2;
+            int iOpenIndex = -2;
+            int iCloseIndex = -2;
 
-            iIndex1 = pstrAthenaQuery.IndexOf(_chrSpecialCharacter, 0);
-            if (iIndex1 != -1)
+            iOpenIndex = pstrAthenaQuery.IndexOf(_chrSpecialCharacter, 0);
+            if (iOpenIndex != -1)
             {
-                while (iIndex1 != -1)
+                while (iOpenIndex != -1)
                 {
-                    iIndex2 = pstrAthenaQuery.IndexOf(_chrSpecialCharacter, iIndex1 + 1);
-                    if (iIndex2 == -1)
+                    iCloseIndex = pstrAthenaQuery.IndexOf(_chrSpecialCharacter, iOpenIndex + 1);
+                    if (iCloseIndex == -1)
                     {
                         break;
                     }
 
-                    sapAthenaQuery = pstrAthenaQuery.Substring(0, iIndex1 - 1);
-                    value = pstrAthenaQuery.Substring(iIndex1 - 1, iIndex2 - iIndex1 + 3);
+                    sapAthenaQuery = pstrAthenaQuery.Substring(0, iOpenIndex - 1);
+                    value = pstrAthenaQuery.Substring(iOpenIndex - 1, iCloseIndex - iOpenIndex + 3);
                     pastrAllStringValues.Add(value);
                     value = "M" + pastrAllStringValues.Count.ToString() + Convert.ToString(ch);
-                    value1 = pstrAthenaQuery.Substring(iIndex2 + 2, pstrAthenaQuery.Length - iIndex2 - 2);
-                    pstrAthenaQuery = sapAthenaQuery + value + value1;
-                    iIndex1 = pstrAthenaQuery.IndexOf(_chrSpecialCharacter, 0);
+                    restOfQuery = pstrAthenaQuery.Substring(iCloseIndex + 2, pstrAthenaQuery.Length - iCloseIndex - 2);
+                    pstrAthenaQuery = sapAthenaQuery + value + restOfQuery;
+                    iOpenIndex = pstrAthenaQuery.IndexOf(_chrSpecialCharacter, 0);
                 }
             }
             return pstrAthenaQuery;
