@@ -1335,7 +1335,7 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                         int intFieldSize = Convert.ToInt32(dtblFieldsSizeTable.Rows[intCounter]["LENG"].ToString());
 
                         intTotalFieldsSize = intTotalFieldsSize + intFieldSize;
-                        if (intTotalFieldsSize == 512 && intFieldSize == 512)
+                        if (intTotalFieldsSize == cintMaxSapTableRecordSize && intFieldSize == cintMaxSapTableRecordSize)
                         {
                             if (intCounter < dtblFieldsSizeTable.Rows.Count - 1)
                             {
