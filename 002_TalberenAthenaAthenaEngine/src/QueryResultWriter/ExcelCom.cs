@@ -1827,8 +1827,8 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
             SetPropertyValue(oLogInterior, "ColorIndex", new object[] { 44 });
             SetPropertyValue(oLogInterior, "Pattern", new object[] { Int16.Parse("1") });
 
-            SetPropertyValue(oLogBorder, "LineStyle", new object[] { Int16.Parse("1") });
-            SetPropertyValue(oLogBorder, "Weight", new object[] { Int16.Parse("2") });
+            SetPropertyValue(oLogBorder, "LineStyle", new object[] { XlContinuousLineStyle });
+            SetPropertyValue(oLogBorder, "Weight", new object[] { XlThinWeight });
             SetPropertyValue(oLogBorder, "ColorIndex", new object[] { XlAutomaticColorIndex });
 
             SetPropertyValue(pobjRange, "RowHeight", new object[] { 85 });
