@@ -188,12 +188,12 @@ namespace Talberen.Athena.AthenaEngine
                         {
                             // need to retain the property value, when query data is changed, because getting exacount
                             //will change the query data value to true which may cause display the save dialog
-                            bool temp = _queryDataChanged;
+                            bool queryDataChanged = _queryDataChanged;
                             // Setting this property marks the query data as changed, so the flag
                             // is read before and restored after; otherwise counting records could
                             // make a save prompt appear.
                             MobjAdvanceRunInfo.AdaptiveQueryThrottling = true;
-                            _queryDataChanged = temp;
+                            _queryDataChanged = queryDataChanged;
                         }
                         returnValue = GetNoOfRecordAsyn(lobjSapExtractor);
                         break;

@@ -1121,9 +1121,9 @@ namespace Talberen.Athena.AthenaEngine
                         {
                             // Turning throttling on must not mark the query as changed, so the
                             // flag is saved and restored around it.
-                            bool temp = _queryDataChanged;
+                            bool queryDataChanged = _queryDataChanged;
                             MobjAdvanceRunInfo.AdaptiveQueryThrottling = true;
-                            _queryDataChanged = temp;
+                            _queryDataChanged = queryDataChanged;
                         }
 
                         lintNoOfRecExtracted = GetAndWriteQueryResultForMultiAsync(pobjSAPDataExtractor, MobjRunInfo, numberOfRecords, lintChunkValue, clientTimeout, Extractor.QueryResult.QueryRun, pstrQueryWFMID, pobjCorrectResultWriter, pobjFMsapConnector.SystemName, out pblnHasSpecialFields, string.Empty, out noRecordsFetch, out noRecordMessage);
