@@ -511,6 +511,7 @@ namespace WFAdminWeb.Controllers
         /// <param name="url">web application url</param>
         /// <param name="id">plugin id</param>
         /// <returns>true or false</returns>
+        [HttpPost]
         public JsonResult DeletePlugin(string url, int id)
         {
 
