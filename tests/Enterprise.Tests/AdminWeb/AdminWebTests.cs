@@ -140,5 +140,20 @@ namespace Enterprise.Tests.AdminWeb
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Equal("Error message: Empty license key message", site.Text("/License/Add?key=", out status));
         }
+
+        [Fact]
+        public void PluginIsDeletedByAPostOnly()
+        {
+            HttpStatusCode status;
+            site.Text("/ServerConfig/DeletePlugin?url=http://localhost&id=1", out status);
+            Assert.Equal(HttpStatusCode.NotFound, status);
+            // A post reaches the delete, which needs the database: it answers false.
+            using (HttpWebResponse response = site.Host.Post("/ServerConfig/DeletePlugin", "url", "http://localhost", "id", "1"))
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("false", reader.ReadToEnd());
+            }
+        }
     }
 }
