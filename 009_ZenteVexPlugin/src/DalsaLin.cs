@@ -620,9 +620,9 @@ namespace ZenteVex.Plugin
                                 }
 
                                 // Substitutions run on the CAML the evaluator built, not on the
-                                // raw query text, so substituted values end up inside the
-                                // generated CAML exactly as they are.
-                                theCamlString = ProcessArgumentSubstitutions(theCamlString);
+                                // raw query text, so substituted values are escaped as XML
+                                // before they go into the generated CAML.
+                                theCamlString = ProcessArgumentSubstitutions(theCamlString, null, false, false, true);
                                 logger.Info("Created the CAML.");
 
                                 if (logger.IsDebugEnabled)

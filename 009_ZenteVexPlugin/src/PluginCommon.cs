@@ -129,16 +129,22 @@ namespace ZenteVex.Plugin
 		/// <summary>Whether or not to escape SQL strings.</summary>
 		private bool escapeSql;
 
+		/// <summary>Whether or not to escape XML strings.</summary>
+		private bool escapeXml;
+
 		/// <summary>
-		/// Returns a SQL whose single quotes are doubled up.
+		/// Returns a SQL whose single quotes are doubled up, or an XML value whose
+		/// markup characters are escaped.
 		/// </summary>
-		/// <param name="theValue">The SQL value.</param>
+		/// <param name="theValue">The SQL or XML value.</param>
 		/// <returns>A SQL value with all single quotes replaced with  two single
-		/// quotes.</returns>
+		/// quotes, or an XML value with its markup characters escaped.</returns>
 		private string EscapeSql (string theValue)
 		{
 			if (escapeSql)
 				theValue = theValue.Replace ("'", "''");
+			if (escapeXml)
+				theValue = SecurityElement.Escape (theValue);
 			return theValue;
 		}
 
@@ -583,10 +589,11 @@ namespace ZenteVex.Plugin
 		/// rather than a "[", which may not be available due to using XML/HTML
 		/// entities.</param>
 		/// <param name="theEscapeSqlString">Whether or not to escape SQL strings.</param>
+		/// <param name="theEscapeXmlString">Whether or not to escape XML strings.</param>
 		/// <returns>A string after arguments substitutions have been
 		/// processed.</returns>
 		public string ProcessArgumentSubstitutions (string theArguments,
-		  string theXml, bool theUseAtSign, bool theEscapeSqlString)
+		  string theXml, bool theUseAtSign, bool theEscapeSqlString, bool theEscapeXmlString = false)
 		{
 			trace_logger.Entering();
 			if (logger.IsDebugEnabled)
@@ -599,6 +606,7 @@ namespace ZenteVex.Plugin
 			if (theArguments != null)
 			{
 				this.escapeSql = theEscapeSqlString;
+				this.escapeXml = theEscapeXmlString;
 
 				// Process pseudo-variables
 				if (theUseAtSign)
