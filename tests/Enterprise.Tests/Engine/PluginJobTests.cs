@@ -240,5 +240,29 @@ namespace Enterprise.Tests.Engine
             using (SPWeb web = site.OpenWeb())
                 Assert.Equal("1;#DEMO\\admin", web.Lists["Lines"].GetItemById(2)["Owner"].ToString());
         }
+
+        [Fact]
+        public void UpdateSharePointListDeletesTheItemWhoseTitleHoldsAnAmpersand()
+        {
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPListItem order = Order(web);
+                order["Title"] = "R&D";
+                order.Update();
+                SPListItem line = web.Lists["Lines"].Items.Add();
+                line["Title"] = "R&D";
+                line.Update();
+            }
+            Assert.True(RaiseEvent("UpdateSharePointList", "operation=delete,site=" + Site + ",list=Lines,query=[Title] == '[Title]'"));
+
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPList lines = web.Lists["Lines"];
+                Assert.Equal(1, lines.Items.Count);
+                Assert.Equal("Pen", lines.GetItemById(1)["item"]);
+            }
+        }
     }
 }
