@@ -42,12 +42,13 @@ namespace ZenteVex.Plugin
 		/// <code>type</code> can be "string","double","long" or "datetime".  The 
 		/// value retrieved from the xpath or the complete form xml are persisted to
 		/// some place based on the values of the arguments.  Evaluated arguments  
-		/// will NOT escape the query text.
+		/// have their single quotes doubled in the query text.
 		/// </summary>
 		/// <returns>Boolean indicating if this method has caught any exceptions.</returns>
 		public bool OnWorkFlowEvent()
 		{
 			Hashtable parameterMap = ParseArguments(ProcessArgumentSubstitutions(arguments));		      
+			parameterMap["query"] = ParseArguments(ProcessArgumentSubstitutions(arguments, null, false, true))["query"];
 			string returnValue=""; 
 			string xml="";
 			SVCoreUtility.RunWithElevatedPrivileges(
