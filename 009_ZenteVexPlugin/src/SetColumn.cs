@@ -180,7 +180,7 @@ namespace ZenteVex.Plugin
 						// A null result from GenerateCAML becomes an empty query, which applies no
 						// filter, so the first item of the list is taken.
 						if( strCAML == null ) { strCAML = ""; }
-						strCAML = ProcessArgumentSubstitutions(strCAML);
+						strCAML = ProcessArgumentSubstitutions(strCAML, null, false, false, true);
 
 						logger.Info("Created the CAML.");
 
