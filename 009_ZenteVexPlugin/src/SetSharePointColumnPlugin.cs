@@ -94,7 +94,7 @@ namespace ZenteVex.Plugin
                         theCAMLString = "";
                     }
 
-                    theCAMLString = ProcessArgumentSubstitutions(theCAMLString);
+                    theCAMLString = ProcessArgumentSubstitutions(theCAMLString, null, false, false, true);
 
                     logger.Info("Created the CAML.");
 
