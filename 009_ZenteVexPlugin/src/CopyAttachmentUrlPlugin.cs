@@ -196,7 +196,7 @@ namespace ZenteVex.Plugin
 						generatedCAML = "" ;
 					}
 					// Substitution runs on the generated CAML, after the evaluator has run.
-					generatedCAML = ProcessArgumentSubstitutions( generatedCAML, FormXml ) ;
+					generatedCAML = ProcessArgumentSubstitutions( generatedCAML, FormXml, false, false, true ) ;
 					logger.Info(  "Created the CAML." ) ;
 
 					if( logger.IsDebugEnabled )
