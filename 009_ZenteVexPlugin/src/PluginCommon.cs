@@ -1260,7 +1260,7 @@ namespace ZenteVex.Plugin
 			string returnCaml = evaluator.GenerateCAML (theQuery, types);
 			if (returnCaml == null)
 				returnCaml = "";
-			returnCaml = ProcessArgumentSubstitutions (returnCaml);
+			returnCaml = ProcessArgumentSubstitutions (returnCaml, null, false, false, true);
 			logger.Info("Created the CAML.");
 			if (logger.IsDebugEnabled)
 				logger.Debug("CAML: {0}", new object[]{returnCaml});
