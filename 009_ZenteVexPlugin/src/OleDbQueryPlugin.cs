@@ -60,6 +60,7 @@ namespace ZenteVex.Plugin
 			// Parse the arguments - <machineid> and <query>
 			string argumentsAsString=arguments;
 			Hashtable keysNotToBeEscaped = new Hashtable();
+			keysNotToBeEscaped["query"] = "query";
 			Hashtable parameterMap = base.ParseArguments(argumentsAsString, true, keysNotToBeEscaped);
 
 			// Find the connectionstring associated with the given ODBC machine (argument).
