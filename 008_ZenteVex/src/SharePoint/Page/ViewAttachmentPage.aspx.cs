@@ -123,6 +123,51 @@ namespace ZenteVex.SharePoint.Page {
 
 			trace_logger.Exiting();
 		}
+
+		/// <summary>
+		/// Whether the path names a file in the attachments folder of the process's item, as the
+		/// history markup links the attachments; a process id of 0 names no process.
+		/// </summary>
+		private bool IsAttachmentOfProcess (SPWeb theWeb, long theProcessId, string thePath) {
+			if (theProcessId <= 0 || string.IsNullOrEmpty(thePath)) {
+				return false;
+			}
+
+			var theConfigurationContext = new SVConfigurationContext(theWeb.Url);
+			string theReferenceId = null;
+
+			using (ContextWrapper theWrapper = SVUtility.GetContextWrapper(theConfigurationContext)) {
+				var theProcess = ZenteVex.WorkFlow.WFProcess.fetch(theWrapper.GetContext(), theProcessId, theConfigurationContext.svDT);
+
+				if (theProcess != null) {
+					theReferenceId = theProcess.getReferenceId();
+				}
+			}
+
+			string theFolder = null;
+
+			SVCoreUtility.RunWithElevatedPrivileges(delegate () {
+				using (SiteWebPair theSiteWebPair = SVCoreUtility.GetSiteWebPair(theWeb.Site.ID, theWeb.ID)) {
+					var theItem = SVUtility.GetListItem(theReferenceId, theSiteWebPair.Web);
+
+					if (theItem != null) {
+						theFolder = theItem.Attachments.UrlPrefix;
+					}
+				}
+			});
+
+			if (theFolder == null) {
+				return false;
+			}
+
+			// Compared as server-relative paths (the link's host is the request's), a query or
+			// fragment being part of the name.
+			var theWebUri = new Uri(theWeb.Url.TrimEnd('/') + "/");
+			theFolder = Uri.UnescapeDataString(new Uri(theWebUri, theFolder).AbsolutePath);
+			thePath = new Uri(theWebUri, thePath).GetComponents(UriComponents.PathAndQuery | UriComponents.Fragment, UriFormat.Unescaped);
+
+			return thePath.StartsWith(theFolder, StringComparison.OrdinalIgnoreCase) && thePath.IndexOf('/', theFolder.Length) == -1;
+		}
 		#endregion
 
 		#region WorkflowPageBase method(s)
@@ -146,7 +191,7 @@ namespace ZenteVex.SharePoint.Page {
 			}
 
 			hasPermissions = SVUtility.IsUserPrivilegedForProcess(theWeb, 
-				((SPUser)theWeb.CurrentUser).LoginName, procID);
+				((SPUser)theWeb.CurrentUser).LoginName, procID) && IsAttachmentOfProcess(theWeb, procID, Request["Path"]);
 
 			if (logger.IsDebugEnabled) {
 				logger.Debug("Should see: {0}", hasPermissions);
