@@ -118,7 +118,7 @@ namespace ZenteVex.SharePoint.Page
                                 {
                                     SPFile file = theWeb.GetFile(Request["FileName"]);
 
-                                    if (file != null)
+                                    if (file != null && string.Equals(SVUtility.GetReferenceId(file), theReferenceId, StringComparison.OrdinalIgnoreCase))
                                     {
                                         SPFileVersionCollection allVersions = file.Versions;
 
