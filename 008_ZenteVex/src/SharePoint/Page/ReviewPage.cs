@@ -258,7 +258,7 @@ namespace ZenteVex.SharePoint.Page
 
 					asgn = WFAssignment.fetch(ctx, Convert.ToInt64(assignmentId), cfgcntx.svDT);
 
-					if (asgn != null)
+					if (asgn != null && String.Equals(asgn.getActor(), theWeb.CurrentUser.LoginName, StringComparison.OrdinalIgnoreCase))
 					{
 						// Someone visited this review page...
 
