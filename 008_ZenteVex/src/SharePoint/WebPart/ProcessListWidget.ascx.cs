@@ -886,7 +886,7 @@ namespace ZenteVex.SharePoint.WebPart
             if (!TextBoxFilter.Text.Equals(""))
             {
                 logger.Info("Adding filter clause");
-                LabelFilterMessage.Text = string.Format(SVUtility.GetString("AdminWebPart.SearchingOn"), this.TextBoxFilter.Text);
+                LabelFilterMessage.Text = string.Format(SVUtility.GetString("AdminWebPart.SearchingOn"), HttpUtility.HtmlEncode(this.TextBoxFilter.Text));
                 filterClause = " AND (p.Name LIKE '%' + @Filter + '%'";
                 filterClause = (filterClause + " OR p.TaskItemTitle LIKE '%' + @Filter + '%'");
                 filterClause = (filterClause + " OR WFACTDEF.Name LIKE '%' + @Filter + '%')");
@@ -975,7 +975,7 @@ namespace ZenteVex.SharePoint.WebPart
             if (!TextBoxFilter.Text.Equals(""))
             {
                 logger.Info("Adding filter clause");
-                LabelFilterMessage.Text = string.Format(SVUtility.GetString("AdminWebPart.SearchingOn"), this.TextBoxFilter.Text);
+                LabelFilterMessage.Text = string.Format(SVUtility.GetString("AdminWebPart.SearchingOn"), HttpUtility.HtmlEncode(this.TextBoxFilter.Text));
 
                 filterClause = " AND (p.Name LIKE '%' + @Filter + '%'";
                 filterClause = (filterClause + " OR p.TaskItemTitle LIKE '%' + @Filter + '%'");
