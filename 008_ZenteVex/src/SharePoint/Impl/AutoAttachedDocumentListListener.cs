@@ -547,9 +547,9 @@ namespace ZenteVex.SharePoint.Impl
                }
                else
                {
+                  isValidAccount = false;
                   if (logger.IsDebugEnabled)
                   {
-                     isValidAccount = false;
                      logger.Info("User does not have permission to add");
                   }
                }
