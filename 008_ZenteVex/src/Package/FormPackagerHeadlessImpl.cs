@@ -8,6 +8,7 @@ using System.Drawing.Imaging;
 using System.Xml;
 using System.Reflection;
 using System.Resources;
+using System.Text.RegularExpressions;
 
 using Microsoft.SharePoint;
 
@@ -256,6 +257,10 @@ namespace ZenteVex.Package
             // early.
             string quoted_path = thePath == null ? null : thePath.Replace("\"", "%22");
 
+            // The account and password are quoted so spaces stay within one argument; in the
+            // password, backslashes before a quote or the end are doubled and quotes escaped.
+            string quoted_password = Regex.Replace(Regex.Replace(impersonation_password ?? "", @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1");
+
             // Render form to an image using phantomjs, then remove whitespace using ImageMagick
 
             lock (sync)
@@ -265,10 +270,10 @@ namespace ZenteVex.Package
                 p.StartInfo.UseShellExecute = false;
                 p.StartInfo.RedirectStandardOutput = true;
                 p.StartInfo.FileName = phantomjs_path;
-                p.StartInfo.Arguments = "rasterize.js " + "\"" + quoted_path + "\" " + "\"" +image_phantomjs + "\" " + impersonation_domain + @"\" + impersonation_username + " " + impersonation_password + " 1000 10000";
+                p.StartInfo.Arguments = "rasterize.js " + "\"" + quoted_path + "\" " + "\"" +image_phantomjs + "\" " + "\"" + impersonation_domain + @"\" + impersonation_username + "\" \"" + quoted_password + "\" 1000 10000";
 
                 // Same text as the arguments but with the password masked, so logs do not hold it.
-                logger.Debug("phantomjs Arguments: " + "rasterize.js " + "\"" + quoted_path + "\" " + "\"" + image_phantomjs + "\" " + impersonation_domain + @"\" + impersonation_username + " ******** 1000 10000");
+                logger.Debug("phantomjs Arguments: " + "rasterize.js " + "\"" + quoted_path + "\" " + "\"" + image_phantomjs + "\" " + "\"" + impersonation_domain + @"\" + impersonation_username + "\" \"********\" 1000 10000");
 
                 p.StartInfo.CreateNoWindow = true;
                 p.StartInfo.WorkingDirectory = install_directory_bin;
