@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -24,7 +25,7 @@ namespace Enterprise.Tests.Core008
     [Collection("SharePoint farm")]
     public class SendEmailJobTests : IDisposable
     {
-        const string Site = "http://localhost/sites/mailing", LibraryId = "5a1e0000-0000-4000-8000-000000000041";
+        const string Site = "http://localhost/sites/mailing", LibraryId = "5a1e0000-0000-4000-8000-000000000041", FormListId = "5a1e0000-0000-4000-8000-000000000043";
         readonly ZenteVexConfiguration configuration;
         readonly TcpListener server = new TcpListener(IPAddress.Loopback, 25);
         readonly List<string> mails = new List<string>();
@@ -37,6 +38,7 @@ namespace Enterprise.Tests.Core008
             configuration.Farm("5a1e0000-0000-4000-8000-0000000000c1",
                 "<Site Id='5a1e0000-0000-4000-8000-000000000040' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-000000000042' Name='' Title='Mailing'>"
                 + "<List Title='Contracts' Url='Contracts' Template='101' Id='" + LibraryId + "' />"
+                + "<List Title='Requests' Url='Requests' Template='32111' Id='" + FormListId + "' />"
                 + "</Web></Site>");
             server.Start();
             serving = new Thread(Serve) { IsBackground = true };
@@ -144,6 +146,35 @@ namespace Enterprise.Tests.Core008
             Assert.Equal("boss@localhost", own.ReplyTo.ToString());
             Assert.Null(sharePoint.TextBody);
             Assert.Equal("<b>Rich reminder</b>", sharePoint.HtmlBody.Trim());
+        }
+
+        [Fact]
+        public void AFormItemIsRenderedHeadlessWithTheAccountsPasswordAsOneArgument()
+        {
+            // The "hdl" format renders the form item by the installation's phantomjs.exe: here a script that keeps its arguments.
+            string bin = Path.Combine(configuration.Folder, "install", "bin");
+            Directory.CreateDirectory(bin);
+            foreach (string program in new[] { "phantomjs.exe", "convert.exe" })
+            {
+                File.WriteAllText(Path.Combine(bin, program), "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.args\"\n");
+                System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(bin, program) + "\"").WaitForExit();
+            }
+            using (Microsoft.Win32.RegistryKey version = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\ZenteVex\" + ZenteVexConfiguration.Version))
+                version.SetValue("InstallDirectory", Path.Combine(configuration.Folder, "install"));
+            File.WriteAllText(Path.Combine(configuration.Folder, "zentevex.config"), "<configuration><appSettings><add key='LocalUrl' value='" + Site + "' />"
+                + "<add key='TempDirectory' value='" + configuration.Folder + "' />"
+                + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='two words' /></appSettings></configuration>");
+            GlobalConfigurationFactory.GetInstance().GetGlobalConfiguration().Invalidate();
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+                web.Lists["Requests"].Items.Add().Update();
+
+            RunRow("SendEmailExecutor", "<Subject>Request</Subject><Body>The request.</Body><Format>hdl</Format>"
+                + "<Attachment>5a1e0000-0000-4000-8000-000000000040;5a1e0000-0000-4000-8000-000000000042;" + FormListId + ";1</Attachment>");
+
+            string[] arguments = File.ReadAllLines(Path.Combine(bin, "phantomjs.exe.args"));
+            Assert.Equal("rasterize.js", arguments[0]);
+            Assert.Equal(new[] { "two words", "1000", "10000" }, arguments.Skip(4).ToArray());
         }
     }
 }
