@@ -125,9 +125,14 @@ namespace ZenteVex.SharePoint.Impl
 						caml = "";
 					}
 					// Substitutions are applied to the generated CAML rather than to the filter
-					// text, so substituted values reach the query as they are and are not parsed
-					// by the evaluator.
-					caml = SVUtility.ProcessArgumentSubstitutions(caml, theFieldValues, false);
+					// text, so substituted values are not parsed by the evaluator; they are
+					// XML-escaped, as the evaluator escapes its own string values.
+					Hashtable escapedFieldValues = new Hashtable();
+					foreach (string key in theFieldValues.GetKeys())
+					{
+						escapedFieldValues[key] = System.Security.SecurityElement.Escape(theFieldValues.GetValue(key));
+					}
+					caml = SVUtility.ProcessArgumentSubstitutions(caml, new KeyValuePairCollectionHashtableImpl(escapedFieldValues), false);
 					logger.Info("Created the CAML.");
 					if (logger.IsDebugEnabled)
 					{
