@@ -611,6 +611,10 @@ namespace ZenteVex.SharePoint.Impl {
 						if ( theUserIdValues != null && theUserIdValues.Length > 0 && theProcess != null ) {
 							logger.Info("Values is non-null.");
 							
+							// the users the query offers, found as the step without a posted user finds them
+							string theOfferedIncludeSelf = ( theContext.Options[ "IncludeSelf" ] != null ) ? theContext.Options[ "IncludeSelf" ].ToString() : "true";
+							IList theOfferedUsers = this.DoFilteredQuery( null, theContext.SiteGuid, theContext.WebGuid, theContext.CurrentUserName, theProcess.getReferenceId(), Query, Arguments, theContext.FormXml, SVUtility.IsAffirmative( theOfferedIncludeSelf ) );
+							
 							foreach (string theValue in theUserIdValues)
 							{							
 								if (logger.IsDebugEnabled)
@@ -645,6 +649,19 @@ namespace ZenteVex.SharePoint.Impl {
 
 									if ( theUserEmailValues != null && theUserEmailValues.Length > 0 ) {
 										theEmail = theUserEmailValues[ 0 ];
+									}
+									
+									// when the query offers users, the posted id stands only for the one of them
+									// whose login name hash it is, and that user's own values are stored
+									if ( theOfferedUsers != null && theOfferedUsers.Count > 0 ) {
+										theLoginName = null;
+										foreach ( IList theOfferedUser in theOfferedUsers ) {
+											if ( GetLoginNameHash( ( string )theOfferedUser[ 2 ] ) == theUserId ) {
+												theFullName = ( string )theOfferedUser[ 1 ];
+												theLoginName = ( string )theOfferedUser[ 2 ];
+												theEmail = ( string )theOfferedUser[ 3 ];
+											}
+										}
 									}
 									
 									// add the user's slot if the data exists
