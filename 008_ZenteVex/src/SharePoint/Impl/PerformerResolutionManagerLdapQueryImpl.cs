@@ -552,6 +552,22 @@ namespace ZenteVex.SharePoint.Impl {
 						string[] theRecipientIdsNames = theHttpRequest.Form.GetValues("RecipientId_" + theUniqueIdentifier.ToString() + "_" + theProcessDefId);
 						if (theRecipientIdsNames != null && theRecipientIdsNames.Length > 0 && theProcess != null) {
 	
+							/*
+							 * The users that GetMarkup offers, found again as it finds them.
+							 */
+							System.Collections.ArrayList theOfferedUsers = new System.Collections.ArrayList();
+							string theOfferedUserName = SVUtility.IsAffirmative(useCurrentUser) ? theContext.CurrentUserName.Substring(theContext.CurrentUserName.IndexOf("\\") + 1) : this.username;
+							string[] theOfferedResults = (theOfferedUserName != null) ? DoLdapQuery("(" + this.userNameAttribute + "=" + EscapeLdapFilterValue(theOfferedUserName) + ")", attribute) : null;
+							for (int j = 0; theOfferedResults != null && j < theOfferedResults.Length; j++)  {
+								System.Collections.IList theOfferedUser = (theOfferedResults[j] != null) ? GetUser(theOfferedResults[j], theContext.SiteGuid, theContext.WebGuid) : null;
+								if (theOfferedUser != null) {
+									theOfferedUsers.Add(theOfferedUser);
+								}
+								if (theDef.getType() != WFPerformerType.TeamFromRole) {
+									break;
+								}
+							}
+
 								foreach (string theWorkingRecipientIdName in theRecipientIdsNames)  {
 									string theWorkingRecipientId = theWorkingRecipientIdName;
 									
@@ -574,6 +590,21 @@ namespace ZenteVex.SharePoint.Impl {
 											string[] tmpA1 = theHttpRequest.Form.GetValues("RecipientEmail_" + theWorkingRecipientId.ToString() + "_" + theUniqueIdentifier.ToString() + "_" + theProcessDefId);
 											if (tmpA1 != null && tmpA1.Length > 0) {
 												theRecipientEmail = tmpA1[0];
+											}
+
+											/*
+											 * When GetMarkup offers LDAP users, the posted id stands only for the
+											 * one of them whose login name hash it is, and that user's values are stored.
+											 */
+											if (theOfferedUsers.Count > 0) {
+												theRecipientLoginName = null;
+												foreach (System.Collections.IList theOfferedUser in theOfferedUsers) {
+													if (GetLoginNameHash((string) theOfferedUser[2]) == theWorkingRecipientId) {
+														theRecipientName = (string) theOfferedUser[1];
+														theRecipientLoginName = (string) theOfferedUser[2];
+														theRecipientEmail = (string) theOfferedUser[3];
+													}
+												}
 											}
 
 
