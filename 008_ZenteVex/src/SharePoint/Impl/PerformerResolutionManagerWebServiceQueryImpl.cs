@@ -1156,6 +1156,8 @@ namespace ZenteVex.SharePoint.Impl
                         if ((ids != null) && (ids.Length > 0)  && (wfp != null))
                         {
                             logger.Info("Values is non-null.");
+                            // The pool that GetMarkup offers, fetched again as it fetches it.
+                            IList pool = GetPool(new PerformerResolutionManagerGetPoolContext(null, wfc, wfp.getReferenceId(), theContext.FormXml, wfp, null, theContext.SiteGuid, theContext.WebGuid, theContext.CurrentUserName, true));
                             foreach (string id in ids)
                             {
                                 if (logger.IsDebugEnabled) logger.Debug("Considering value: {0}", id);
@@ -1184,6 +1186,22 @@ namespace ZenteVex.SharePoint.Impl
 									if ((ve != null) && (ve.Length > 0))
 									{
 										email = ve[0];
+                                    }
+
+                                    // The posted id stands only for the member of the pool whose login name
+                                    // hash it is, and that member's values are stored.
+                                    login = null;
+                                    if (pool != null)
+                                    {
+                                        foreach (IList member in pool)
+                                        {
+                                            if (GetLoginNameHash((string)member[2]) == recipient)
+                                            {
+                                                fullName = (string)member[1];
+                                                login    = (string)member[2];
+                                                email    = (string)member[3];
+                                            }
+                                        }
                                     }
 
                                     if ((login != null) && (login.Length > 0))
