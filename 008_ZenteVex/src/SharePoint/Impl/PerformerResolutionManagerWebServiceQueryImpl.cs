@@ -311,11 +311,11 @@ namespace ZenteVex.SharePoint.Impl
 
                     if (swimlane.getType() == WFPerformerType.TeamFromRole)
 				    {
-                        sw.WriteLine("SVAddValidator(SVValidators, new SVTeamValidator('" + swimlane.getName() + "', '" + "Team_RecipientId_" + swimlaneUniqueId.ToString() + "_" + pd.getId().ToString() + "'));");
+                        sw.WriteLine("SVAddValidator(SVValidators, new SVTeamValidator('" + SPEncode.ScriptEncode(swimlane.getName()) + "', '" + "Team_RecipientId_" + swimlaneUniqueId.ToString() + "_" + pd.getId().ToString() + "'));");
 				    }
 				    else if (swimlane.getType() == WFPerformerType.Person)
 				    {
-                        sw.WriteLine("SVAddValidator(SVValidators, new SVPersonValidator('" + swimlane.getName() + "', '" + "RecipientId_" + swimlaneUniqueId.ToString() + "_" + pd.getId().ToString() + "'));");
+                        sw.WriteLine("SVAddValidator(SVValidators, new SVPersonValidator('" + SPEncode.ScriptEncode(swimlane.getName()) + "', '" + "RecipientId_" + swimlaneUniqueId.ToString() + "_" + pd.getId().ToString() + "'));");
                     }
                 }
 
@@ -356,9 +356,9 @@ namespace ZenteVex.SharePoint.Impl
                 sw.WriteLine("html += \"<tr>\";");
                 sw.WriteLine("html += \"<td class=\\\"ms-authoringcontrols\\\" style=\\\"width: 20%\\\" align=\\\"right\\\">\";");
                 sw.WriteLine("html += \"<table cellspacing=\\\"5\\\" height=\\\"100%\\\"><tr><td align=\\\"center\\\" class=\\\"sv-swimlane-name\\\">\";");
-                sw.WriteLine("html += \"" + swimlane.getName() + "\";");
+                sw.WriteLine("html += \"" + SPEncode.ScriptEncode(swimlane.getName()) + "\";");
                 sw.WriteLine("html += \"</td></tr><tr class=\\\"sv-swimlane-description\\\"><td class=\\\"sv-swimlane-description\\\">\";");
-                sw.WriteLine("html += \"" + swimlane.getDescription() + "\";");
+                sw.WriteLine("html += \"" + SPEncode.ScriptEncode(swimlane.getDescription()) + "\";");
                 sw.WriteLine("html += \"</td></tr></table></td>\";");
                 sw.WriteLine("html += \"<td class=\\\"ms-authoringcontrols\\\" style=\\\"width: 80%\\\">\";");
 
