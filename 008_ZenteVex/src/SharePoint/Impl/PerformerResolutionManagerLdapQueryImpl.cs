@@ -471,7 +471,7 @@ namespace ZenteVex.SharePoint.Impl {
 						theReturnScriptBuffer.WriteLine(@"
 								html += ""<tr>"";
 								html += ""<td style=\""width: 20%\"" align=\""right\"" class=\""sv-swimlane-name\"">"";");
-						theReturnScriptBuffer.WriteLine("html += \"" + theDef.getName() + "\";");
+						theReturnScriptBuffer.WriteLine("html += \"" + SPEncode.ScriptEncode(theDef.getName()) + "\";");
 						theReturnScriptBuffer.WriteLine(@"
 								html += ""</td>"";
 								html += ""<td style=\""width: 80%\"">"";");
