@@ -37,6 +37,7 @@ namespace ZenteVex.SharePoint.Impl
         /// the replacements run, which makes one instance unsafe for concurrent calls.
         /// </summary>
         private bool sqlEscape;
+        private bool xmlEscape;
         private bool useAtSign;
 
         private string ReplaceXmlValue(Match m)
@@ -100,6 +101,10 @@ namespace ZenteVex.SharePoint.Impl
                     }
                     valueWriter.Close();
                     replacement = valueWriter.ToString();
+                    if (xmlEscape)
+                    {
+                        replacement = System.Security.SecurityElement.Escape(replacement);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -168,6 +173,10 @@ namespace ZenteVex.SharePoint.Impl
                             {
                                 theReturn = theReturn.Replace("'", "''");
                             }
+                            if (xmlEscape)
+                            {
+                                theReturn = System.Security.SecurityElement.Escape(theReturn);
+                            }
                         }
                     };
                     SVCoreUtility.RunWithElevatedPrivileges(elevatedAction);
@@ -187,7 +196,7 @@ namespace ZenteVex.SharePoint.Impl
             return theDelimiter + theReturn;
         }
 
-        protected String ProcessArgumentSubstitutions(String theArguments, SPWeb theWeb, ISVUser theUser, string theReferenceId, String theXml, Boolean theSqlEscape, Boolean theUseAtSign)
+        protected String ProcessArgumentSubstitutions(String theArguments, SPWeb theWeb, ISVUser theUser, string theReferenceId, String theXml, Boolean theSqlEscape, Boolean theUseAtSign, Boolean theXmlEscape = false)
         {
             trace_logger.Entering();
 
@@ -241,6 +250,7 @@ namespace ZenteVex.SharePoint.Impl
             }
 
             sqlEscape = theSqlEscape;
+            xmlEscape = theXmlEscape;
             xml = theXml;
             if (theWeb != null)
             {

@@ -178,7 +178,7 @@ namespace ZenteVex.SharePoint.Impl
                                 // The CAML is generated first and substitutions are applied
                                 // afterwards, because the placeholders are filled into the
                                 // finished CAML text.
-                                query.Query = ProcessArgumentSubstitutions(caml, theArgumentSite, null, theReferenceId, formXmlToUse, false, false);
+                                query.Query = ProcessArgumentSubstitutions(caml, theArgumentSite, null, theReferenceId, formXmlToUse, false, false, true);
                             }
                             else
                             {
