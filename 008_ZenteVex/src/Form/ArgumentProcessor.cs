@@ -23,6 +23,7 @@ namespace ZenteVex.Form
 		private XmlDocument xmlDocument;
 		private XmlNamespaceManager namespaceManager;
 		private XmlNode currentNode;
+		private bool xmlEscape;
 
 		public ArgumentProcessor(string theXml) : this(null, theXml)
 		{
@@ -48,13 +49,14 @@ namespace ZenteVex.Form
 		/// <summary>
 		/// theFormElementId is the XPath of the form element that relative references start from.
 		/// </summary>
-		public string ProcessArgumentSubstitutions(string theArguments, string theFormElementId)
+		public string ProcessArgumentSubstitutions(string theArguments, string theFormElementId, bool theXmlEscape = false)
 		{
 			if (theArguments == null)
 			{
 				return null;
 			}
 			currentNode = null;
+			xmlEscape = theXmlEscape;
 			if (xmlDocument != null && theFormElementId != null && theFormElementId.Length > 0)
 			{
 				currentNode = xmlDocument.SelectSingleNode(theFormElementId, namespaceManager);
@@ -109,7 +111,7 @@ namespace ZenteVex.Form
 				}
 				sw.Write(nodes[i].NodeType == XmlNodeType.Attribute ? nodes[i].Value : nodes[i].InnerText);
 			}
-			return sw.ToString();
+			return xmlEscape ? System.Security.SecurityElement.Escape(sw.ToString()) : sw.ToString();
 		}
 
 		private string ReplaceColumnValue(Match m)
@@ -117,7 +119,7 @@ namespace ZenteVex.Form
 			try
 			{
 				object value = listItem[m.Groups[1].Value];
-				return value != null ? value.ToString() : "";
+				return value == null ? "" : xmlEscape ? System.Security.SecurityElement.Escape(value.ToString()) : value.ToString();
 			}
 			catch (ArgumentException)
 			{

@@ -854,7 +854,7 @@ namespace ZenteVex.Form
                     ArgumentProcessor argumentProcessor = new ArgumentProcessor(theXml);
                     // Form values referenced in the clause are substituted after the CAML is
                     // generated, relative to the given form element.
-                    camlString = argumentProcessor.ProcessArgumentSubstitutions(camlString, theFormElementId);
+                    camlString = argumentProcessor.ProcessArgumentSubstitutions(camlString, theFormElementId, true);
 
                     camlString = SVUtility.SafeToString(camlString);
 
