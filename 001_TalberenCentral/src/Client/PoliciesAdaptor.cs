@@ -183,9 +183,9 @@ namespace Talberen.Central.Client
                     currentUser = ((SPClient)spPoxy).GetCurrentUserName();
                 }
 
-                // This is a case-insensitive substring match, so a name contained in a longer name
-                // also counts as the creator. A null pstrCreatedBy throws.
-                if (pstrCreatedBy.IndexOf(currentUser, StringComparison.OrdinalIgnoreCase) >= 0)
+                // The creator must be the current user's whole name, ignoring case. A null
+                // pstrCreatedBy throws.
+                if (pstrCreatedBy.Equals(currentUser, StringComparison.OrdinalIgnoreCase))
                 {
                     log.Debug("CENTRAL: current User creator of file.");
                     currentFileUserRoles = Convert.ToInt32(Document.EnuUserRolesOnFile.Creator);
