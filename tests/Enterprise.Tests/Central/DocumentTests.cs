@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using CentralContext = Talberen.Central.Client.CentralContext;
+using PoliciesAdaptor = Talberen.Central.Client.PoliciesAdaptor;
+using EnumSPVersion = Talberen.Central.Client.Common.EnumSPVersion;
+using EnuUserRolesOnFile = Talberen.Central.Documents.Document.EnuUserRolesOnFile;
 using WindowsAuthentication = Talberen.Central.Client.WindowsAuthentication;
 using Xunit;
 
@@ -42,6 +45,21 @@ namespace Enterprise.Tests.Central
             context.CheckInDocument(url);
             context.CheckOutDocument(url);
             context.CheckInDocument(url);
+        }
+
+        /// <summary>The roles on a file that the run policies pass to the server, for the signed-in user.</summary>
+        class FileRoles : PoliciesAdaptor
+        {
+            public FileRoles(WindowsAuthentication authentication) : base(authentication) { }
+            public int Of(string createdBy) => GetUserRolesListOnFile(createdBy, string.Empty, null, EnumSPVersion.V15);
+        }
+
+        [Fact]
+        public void CreatorRoleGoesOnlyToTheUserWhoseWholeNameIsTheAuthor()
+        {
+            var roles = new FileRoles(new WindowsAuthentication { UserName = "CENTRAL\\ann" });
+            Assert.Equal((int)EnuUserRolesOnFile.Creator, roles.Of("CENTRAL\\ann"));
+            Assert.Equal((int)EnuUserRolesOnFile.None, roles.Of("CENTRAL\\anne"));
         }
 
         [Fact]
