@@ -331,9 +331,9 @@ namespace Talberen.Central.Documents
 							Talberen.Central.WebProxy.SPClient ob = new Talberen.Central.WebProxy.SPClient(login);
 							curentUser = ob.GetCurrentUserName();
 						}
-				// This is a substring test, not an equality test, so a user name contained in a
-				// longer creator name also matches. A null creator string throws.
-				if (pstrCreatedBy.IndexOf(curentUser, System.StringComparison.OrdinalIgnoreCase) >= 0)
+				// The creator must be the user's whole name, ignoring case. A null creator string
+				// throws.
+				if (pstrCreatedBy.Equals(curentUser, System.StringComparison.OrdinalIgnoreCase))
 				{
 					pobjUserRolesOnFile.CreatorOfFile = true;
 				}
@@ -461,7 +461,7 @@ namespace Talberen.Central.Documents
 							Talberen.Central.WebProxy.SPClient ob = new Talberen.Central.WebProxy.SPClient(login);
 							curentUser = ob.GetCurrentUserName();
 						}
-				if (pstrCreatedBy.IndexOf(curentUser, System.StringComparison.OrdinalIgnoreCase) >= 0)
+				if (pstrCreatedBy.Equals(curentUser, System.StringComparison.OrdinalIgnoreCase))
 				{
 					objLog.Debug("CENTRAL: current User creator of file.");
 					// Creator replaces the value instead of ORing it in, which clears the None
