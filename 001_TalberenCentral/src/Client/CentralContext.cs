@@ -721,8 +721,8 @@ namespace Talberen.Central.Client
                             strCurrentUser = client.GetCurrentUserName();
                         }
                         // The author check is an exact match after escape-sequence conversion,
-                        // ignoring case. The creator and reviewer checks below use containment
-                        // instead.
+                        // ignoring case, as is the creator check below. The reviewer check below
+                        // uses containment instead.
                         bool isCurrentUserAuthor = Talberen.Central.Utilities.CommonFunctions.RemoveEscSeqs(authorForInput).Equals(strCurrentUser, StringComparison.InvariantCultureIgnoreCase);
                         if (runnerIsRequired || !isCurrentUserAuthor || runLaterScheduled)
                         {
@@ -765,8 +765,8 @@ namespace Talberen.Central.Client
 
 
         /// <summary>
-        /// Containment test, not equality. Any created-by text that contains the user name counts,
-        /// e.g. "DOMAIN\jdoe2" matches "jdoe". A null argument throws and is wrapped.
+        /// Equality test, ignoring case: the created-by text must be the whole user name, e.g.
+        /// "DOMAIN\jdoe2" does not match "DOMAIN\jdoe". A null argument throws and is wrapped.
         /// </summary>
         public bool IsCurentUserCreatorOfFile(string pstrCreatedBy)
         {
@@ -780,7 +780,7 @@ namespace Talberen.Central.Client
                     SPClient client = new SPClient((IWindowsAuthentication)this.Authentication);
                     strCurrentUser = client.GetCurrentUserName();
                 }
-                if (pstrCreatedBy.IndexOf(strCurrentUser, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (pstrCreatedBy.Equals(strCurrentUser, StringComparison.OrdinalIgnoreCase))
                 {
                     blnRetVal = true;
                 }
