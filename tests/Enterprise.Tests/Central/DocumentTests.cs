@@ -63,6 +63,13 @@ namespace Enterprise.Tests.Central
         }
 
         [Fact]
+        public void SignedInUserIsTheCreatorOnlyOfAFileWhoseAuthorIsTheirWholeName()
+        {
+            Assert.True(context.IsCurentUserCreatorOfFile("CENTRAL\\ann"));
+            Assert.False(context.IsCurentUserCreatorOfFile("CENTRAL\\anne"));
+        }
+
+        [Fact]
         public void NewVersionIsAllowedOnlyForAFileWhoseShuttleFileNeedsNoRunner()
         {
             Assert.False(context.FileExists(site.Url + "/ShuttleFiles/missing.xls", out bool versioning));
