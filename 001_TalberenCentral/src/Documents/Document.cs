@@ -216,15 +216,17 @@ namespace Talberen.Central.Documents
 				objFileService.CheckOutDocument(pstrDocUrl);
 				//added because of issue in xlsb file; it gets checkin automatically
 				string strFileExtension = System.IO.Path.GetExtension(pstrDocUrl);
-				// Every extension except .xls is polled until the server reports the file as
-				// checked out by the user. The loop has no delay or limit, so it blocks for as
-				// long as the server keeps answering false.
+				// Every extension except .xls is polled, once a second and at most ten times,
+				// until the server reports the file as checked out by the user.
 				if (!strFileExtension.Equals(".XLS", System.StringComparison.InvariantCultureIgnoreCase))
 				{
 					// An exception thrown while polling ends the loop through the catch below. The
 					// failure is only logged, and the caller is not told.
-					while (!blnIsFileCheckedOutByUser)
+					int intPolls = 0;
+					while (!blnIsFileCheckedOutByUser && intPolls++ < 10)
 					{
+						if (intPolls > 1)
+							System.Threading.Thread.Sleep(1000);
 						blnIsFileCheckedOutByUser = objFileService.IsFileCheckedOutByUser(pstrDocUrl);
 					}
 				}
