@@ -117,9 +117,9 @@ namespace Talberen.Central.Utilities
         }
 
         /// <summary>
-        /// Extracts the files of a zip archive
+        /// Extracts the files of a zip archive, each under its entry's file name
         /// </summary>
-        /// <param name="targetFile">output file</param>
+        /// <param name="targetFile">output folder</param>
         /// <param name="sourceFileName">zip archive</param>
         public static List<string>  UnzipDiskFile(string targetFile, string sourceFileName)
         {
@@ -131,7 +131,7 @@ namespace Talberen.Central.Utilities
                 if (item.IsFile && item.CanDecompress)
                 {
                     Stream zipFileStream = zipFile.GetInputStream(item);
-                    FileStream streamWriter = new FileStream(targetFile, FileMode.Create);
+                    FileStream streamWriter = new FileStream(Path.Combine(targetFile, Path.GetFileName(item.Name)), FileMode.Create);
                     // The streams stay open here because both are closed right after the copy.
                     CopyStream(zipFileStream, streamWriter, false);
                     lstFileName.Add(streamWriter.Name);
