@@ -336,7 +336,7 @@ namespace Talberen.Central.Components
         /// </summary>
         /// <param name="pobjRoleDefinition"></param>
         /// <returns></returns>
-        internal bool CheckRoleExistByName(RoleDefinition pobjRoleDefinition)
+        internal bool CheckRoleExistByName(string pobjRoleDefinition)
         {
 
             try
