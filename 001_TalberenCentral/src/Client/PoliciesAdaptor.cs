@@ -200,7 +200,7 @@ namespace Talberen.Central.Client
                     strReviewer = RemoveEscSeqs(strReviewer);
                 }
 
-                if (strReviewer.IndexOf(currentUser, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (strReviewer.IndexOf("," + currentUser + ",", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     currentFileUserRoles = currentFileUserRoles | Convert.ToInt32(Document.EnuUserRolesOnFile.Reviewer);
                 }
