@@ -52,6 +52,7 @@ namespace Enterprise.Tests.Central
         {
             public FileRoles(WindowsAuthentication authentication) : base(authentication) { }
             public int Of(string createdBy) => GetUserRolesListOnFile(createdBy, string.Empty, null, EnumSPVersion.V15);
+            public int OfReviewer(string reviewer) => GetUserRolesListOnFile(string.Empty, reviewer, null, EnumSPVersion.V15);
         }
 
         [Fact]
@@ -60,6 +61,14 @@ namespace Enterprise.Tests.Central
             var roles = new FileRoles(new WindowsAuthentication { UserName = "CENTRAL\\ann" });
             Assert.Equal((int)EnuUserRolesOnFile.Creator, roles.Of("CENTRAL\\ann"));
             Assert.Equal((int)EnuUserRolesOnFile.None, roles.Of("CENTRAL\\anne"));
+        }
+
+        [Fact]
+        public void ReviewerRoleGoesOnlyToTheUserWhoseWholeNameIsTheReviewer()
+        {
+            var roles = new FileRoles(new WindowsAuthentication { UserName = "CENTRAL\\ann" });
+            Assert.Equal((int)(EnuUserRolesOnFile.None | EnuUserRolesOnFile.Reviewer), roles.OfReviewer("12;#CENTRAL\\ann"));
+            Assert.Equal((int)EnuUserRolesOnFile.None, roles.OfReviewer("12;#CENTRAL\\anne"));
         }
 
         [Fact]
