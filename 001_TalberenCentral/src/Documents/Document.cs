@@ -355,7 +355,7 @@ namespace Talberen.Central.Documents
 				}
 				// The reviewer check uses the same name as the creator check, including the
 				// SharePoint Online name resolved above.
-				if (strReviewer.IndexOf(curentUser, System.StringComparison.OrdinalIgnoreCase) >= 0)
+				if (strReviewer.IndexOf("," + curentUser + ",", System.StringComparison.OrdinalIgnoreCase) >= 0)
 				{
 					pobjUserRolesOnFile.ReviewerOfFile = true;
 					objLog.Debug("CENTRAL: user is reviewer of file");
@@ -477,7 +477,7 @@ namespace Talberen.Central.Documents
 					strReviewer = "," + strReviewer.Substring(strReviewer.IndexOf("#") + 1) + ",";
 					strReviewer = RemoveEscSeqs(strReviewer);
 				}
-				if (strReviewer.IndexOf(curentUser, System.StringComparison.OrdinalIgnoreCase) >= 0)
+				if (strReviewer.IndexOf("," + curentUser + ",", System.StringComparison.OrdinalIgnoreCase) >= 0)
 				{
 					iRoles |= System.Convert.ToInt32(Document.EnuUserRolesOnFile.Reviewer);
 				}
