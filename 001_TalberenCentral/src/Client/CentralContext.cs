@@ -722,7 +722,7 @@ namespace Talberen.Central.Client
                         }
                         // The author check is an exact match after escape-sequence conversion,
                         // ignoring case, as is the creator check below. The reviewer check below
-                        // uses containment instead.
+                        // looks for the whole name in the reviewer list.
                         bool isCurrentUserAuthor = Talberen.Central.Utilities.CommonFunctions.RemoveEscSeqs(authorForInput).Equals(strCurrentUser, StringComparison.InvariantCultureIgnoreCase);
                         if (runnerIsRequired || !isCurrentUserAuthor || runLaterScheduled)
                         {
@@ -819,10 +819,9 @@ namespace Talberen.Central.Client
                     // holding the two characters "\t".
                     strReviewer = RemoveEscSeqs(strReviewer);
                 }
-                // The added commas are not part of the search term, so this is still a plain
-                // substring test. An empty user name matches any reviewer text, including empty
-                // text.
-                if (strReviewer.IndexOf(strCurrentUser, StringComparison.OrdinalIgnoreCase) >= 0)
+                // The user name is searched between the added commas, so only a whole name in
+                // the list matches.
+                if (strReviewer.IndexOf("," + strCurrentUser + ",", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     blnRetVal = true;
                 }
