@@ -79,6 +79,13 @@ namespace Enterprise.Tests.Central
         }
 
         [Fact]
+        public void SignedInUserIsTheReviewerOnlyOfAFileWhoseReviewerIsTheirWholeName()
+        {
+            Assert.True(context.IsCurentUserReviewerOfFile("12;#CENTRAL\\ann"));
+            Assert.False(context.IsCurentUserReviewerOfFile("12;#CENTRAL\\anne"));
+        }
+
+        [Fact]
         public void NewVersionIsAllowedOnlyForAFileWhoseShuttleFileNeedsNoRunner()
         {
             Assert.False(context.FileExists(site.Url + "/ShuttleFiles/missing.xls", out bool versioning));
