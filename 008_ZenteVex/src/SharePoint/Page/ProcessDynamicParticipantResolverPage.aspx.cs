@@ -105,11 +105,11 @@ namespace ZenteVex.SharePoint.Page
                 logger.Info("BRANCH: Allow None is false.");
                 if (performerDef.getType() == WFPerformerType.Person)
                 {
-                  writer.WriteLine("window.parent.SVAddValidator(window.parent.SVValidators, new window.parent.SVPersonValidator('" + swimLaneName + "', 'RecipientId_" + uniqueIdentifier + "_" + processDefId.ToString() + "'));");
+                  writer.WriteLine("window.parent.SVAddValidator(window.parent.SVValidators, new window.parent.SVPersonValidator('" + SPEncode.ScriptEncode(swimLaneName) + "', 'RecipientId_" + uniqueIdentifier + "_" + processDefId.ToString() + "'));");
                 }
                 else if (performerDef.getType() == WFPerformerType.TeamFromRole)
                 {
-                  writer.WriteLine("window.parent.SVAddValidator(window.parent.SVValidators, new window.parent.SVTeamValidator('" + swimLaneName + "', 'Team_RecipientId_" + uniqueIdentifier + "_" + processDefId.ToString() + "'));");
+                  writer.WriteLine("window.parent.SVAddValidator(window.parent.SVValidators, new window.parent.SVTeamValidator('" + SPEncode.ScriptEncode(swimLaneName) + "', 'Team_RecipientId_" + uniqueIdentifier + "_" + processDefId.ToString() + "'));");
                 }
               }
             }
