@@ -274,11 +274,11 @@ namespace ZenteVex.SharePoint.Impl {
 									if (thePerformer.getType() == WFPerformerType.TeamFromRole) {
 										logger.Info("BRANCH: The type is team.");
 
-										theStringWriter.WriteLine("SVAddValidator(SVValidators, new SVTeamValidator('" + thePerformer.getName() + "', '" + "Team_RecipientId_" + theIndex.ToString() + "_" + theProcessDef.getId() + "'));");
+										theStringWriter.WriteLine("SVAddValidator(SVValidators, new SVTeamValidator('" + SPEncode.ScriptEncode(thePerformer.getName()) + "', '" + "Team_RecipientId_" + theIndex.ToString() + "_" + theProcessDef.getId() + "'));");
 									} else if (thePerformer.getType() == WFPerformerType.PersonFromRole) {
 										logger.Info("BRANCH: The type is person.");
 
-										theStringWriter.WriteLine("SVAddValidator(SVValidators, new SVPersonValidator('" + thePerformer.getName() + "', '" + "RecipientId_" + theIndex.ToString() + "_" + theProcessDef.getId() + "'));");
+										theStringWriter.WriteLine("SVAddValidator(SVValidators, new SVPersonValidator('" + SPEncode.ScriptEncode(thePerformer.getName()) + "', '" + "RecipientId_" + theIndex.ToString() + "_" + theProcessDef.getId() + "'));");
 									}
 								}
 							}
