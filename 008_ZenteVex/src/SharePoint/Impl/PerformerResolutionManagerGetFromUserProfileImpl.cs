@@ -174,6 +174,8 @@ namespace ZenteVex.SharePoint.Impl
 					String[] recipientIdArray = request.Form.GetValues("RecipientId_" + uniqueIdentifier.ToString() + "_" + processDefId);
 					if (recipientIdArray != null && recipientIdArray.Length > 0 && process != null)
 					{
+						// The user that GetMarkup offers, found again as it finds that user.
+						IList offeredPerson = GetPerson(theContext.SiteGuid, theContext.WebGuid, theContext.CurrentUserName);
 						foreach (String everyElement in recipientIdArray)
 						{
 							String recipientId = everyElement;
@@ -194,6 +196,18 @@ namespace ZenteVex.SharePoint.Impl
 								if (recipientEmailArray != null && recipientEmailArray.Length > 0)
 								{
 									recipientEmail = recipientEmailArray[0];
+								}
+								// When GetMarkup offers the profile's user, the posted id stands only for
+								// that user, whose login name hash it is, and that user's values are stored.
+								if (offeredPerson != null)
+								{
+									participantUsername = null;
+									if (GetLoginNameHash((String)offeredPerson[2]) == recipientId)
+									{
+										recipientName = (String)offeredPerson[1];
+										participantUsername = (String)offeredPerson[2];
+										recipientEmail = (String)offeredPerson[3];
+									}
 								}
 								if (participantUsername != null && participantUsername.Length > 0)
 								{
