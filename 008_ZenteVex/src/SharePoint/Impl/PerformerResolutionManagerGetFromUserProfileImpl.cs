@@ -123,7 +123,7 @@ namespace ZenteVex.SharePoint.Impl
 					s.WriteLine(@"
 								html += ""<tr>"";
 								html += ""<td class=\""ms-authoringcontrols\"" style=\""width: 20%\"" align=\""right\"">"";");
-					s.WriteLine("html += \"" + performerDef.getName() + "\";");
+					s.WriteLine("html += \"" + SPEncode.ScriptEncode(performerDef.getName()) + "\";");
 					s.WriteLine(@"
 								html += ""</td>"";
 								html += ""<td style=\""width: 80%\"">"";");
