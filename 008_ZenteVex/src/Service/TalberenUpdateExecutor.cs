@@ -117,7 +117,7 @@ namespace ZenteVex.Service
 
                                     foreach (WFAssignment assignment in assignments)
                                     {
-                                        if (assignment.getStatus() != WFAssignmentState.Active)
+                                        if (assignment.getStatus() != WFAssignmentState.Completed)
                                         {
                                             deleteassignment = false;
                                             logger.Debug("An talberen update entry with WFAssignmentId={0} found for execution.", assignment.getId());
