@@ -65,7 +65,8 @@ namespace ZenteVex.Service
 		#endregion
 
 		/// <summary>
-		/// Missing credentials for Server, or any exception, reschedules the job one minute later.
+		/// Missing credentials for Server, a refused upload, or any exception, reschedules the job one
+		/// minute later.
 		/// </summary>
 		public virtual ServiceExecutorReturn Execute(ServiceExecutorConfig theConfig)
 		{
@@ -128,7 +129,8 @@ namespace ZenteVex.Service
 								theResult = theService.AddFile(theWeb.Url + "/" + theFile.Url, ReferenceId, theVersion, theConvert, theDataCopy, true);
 							}
 							
-							theReturn = new ServiceExecutorReturn(ServiceExecutorReturnResult.OK);
+							// An upload the server refuses is tried again one minute later.
+							theReturn = theResult ? new ServiceExecutorReturn(ServiceExecutorReturnResult.OK) : new ServiceExecutorReturn(DateTime.Now.AddMinutes(1));
 						}
 						else
 						{
