@@ -29,7 +29,7 @@ namespace Enterprise.Tests.Core008
         readonly HttpListener edge = new HttpListener();
         readonly string edgeUrl;
         readonly List<XmlElement> calls = new List<XmlElement>();
-        bool holdsCopy;
+        bool holdsCopy, refusesUpload;
 
         public EdgeSynchronizeJobTests()
         {
@@ -55,7 +55,7 @@ namespace Enterprise.Tests.Core008
             configuration.Dispose();
         }
 
-        /// <summary>An edge server: CopyFile answers whether it holds a copy, AddFile true.</summary>
+        /// <summary>An edge server: CopyFile answers whether it holds a copy, AddFile whether it takes the upload.</summary>
         void Serve()
         {
             try
@@ -68,7 +68,7 @@ namespace Enterprise.Tests.Core008
                     XmlElement call = (XmlElement)request.DocumentElement.FirstChild.FirstChild;
                     lock (calls) calls.Add(call);
                     byte[] answer = Encoding.UTF8.GetBytes("<?xml version='1.0' encoding='utf-8'?><soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body>"
-                        + "<" + call.LocalName + "Response xmlns='http://tempuri.org/'><" + call.LocalName + "Result>" + (call.LocalName == "AddFile" || holdsCopy ? "true" : "false")
+                        + "<" + call.LocalName + "Response xmlns='http://tempuri.org/'><" + call.LocalName + "Result>" + ((call.LocalName == "AddFile" ? !refusesUpload : holdsCopy) ? "true" : "false")
                         + "</" + call.LocalName + "Result></" + call.LocalName + "Response></soap:Body></soap:Envelope>");
                     context.Response.ContentType = "text/xml; charset=utf-8";
                     context.Response.OutputStream.Write(answer, 0, answer.Length);
@@ -128,6 +128,18 @@ namespace Enterprise.Tests.Core008
             ServiceExecutorReturn unknown = Synchronize("http://127.0.0.1:1");
             Assert.Equal(ServiceExecutorReturnResult.Reschedule, unknown.Type);
             Assert.Single(calls);
+        }
+
+        [Fact]
+        public void AnUploadTheEdgeServerRefusesIsTriedLater()
+        {
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+                web.Lists["Manuals"].RootFolder.Files.Add("manual.txt", Encoding.ASCII.GetBytes("Manual, edition 4"));
+
+            refusesUpload = true;
+            Assert.Equal(ServiceExecutorReturnResult.Reschedule, Synchronize(edgeUrl).Type);
+            Assert.Equal(new[] { "CopyFile", "AddFile" }, calls.ConvertAll(c => c.LocalName).ToArray());
         }
     }
 }
