@@ -696,6 +696,12 @@ namespace ZenteVex.Service
                                 smtp.SmtpServer = server;
                             }
 
+                            // The configured port and account are those of the mail server.
+                            if (smtpPort != 0)
+                            {
+                                smtp.SmtpPort = smtpPort;
+                            }
+
                             if (logger.IsDebugEnabled)
                             {
                                 logger.Debug("Smtp Server: {0}", smtp.SmtpServer);
@@ -704,7 +710,7 @@ namespace ZenteVex.Service
                             bool sent = false;
                             logger.Info("About to send the message.");
 
-                            if (!smtp.Send(mail, "", ""))
+                            if (!smtp.Send(mail, smtpUsername, smtpPassword))
                             {
                                 logger.Info("The send was not successful.");
                                 if (logger.IsDebugEnabled)
@@ -735,7 +741,7 @@ namespace ZenteVex.Service
                                         }
 
                                         // try to send it again on the primary server.
-                                        if (!smtp.Send(mail, "", ""))
+                                        if (!smtp.Send(mail, smtpUsername, smtpPassword))
                                         {
                                             logger.Info("Still failed to send the message.");
                                             // When the retry fails, an error result is returned

@@ -23,6 +23,14 @@ namespace ZenteVex.Smtp
 			set { smtpServer = value; }
 		}
 
+		private int smtpPort = 25;
+
+		public int SmtpPort
+		{
+			get { return smtpPort; }
+			set { smtpPort = value; }
+		}
+
 		/// <summary>
 		/// An empty user sends without authentication. False when the server refuses the mail.
 		/// </summary>
@@ -57,7 +65,7 @@ namespace ZenteVex.Smtp
 						message.Attachments.Add(new System.Net.Mail.Attachment(attachment.Filename));
 					}
 
-					using (System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient(smtpServer))
+					using (System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient(smtpServer, smtpPort))
 					{
 						if (theUser != null && theUser.Length > 0)
 						{
