@@ -799,6 +799,18 @@ namespace ZenteVex.Service
                                 System.Web.Mail.SmtpMail.SmtpServer = server;
                             }
 
+                            // The configured port and account are those of the mail server.
+                            if (smtpPort != 0)
+                            {
+                                mail.Fields["http://schemas.microsoft.com/cdo/configuration/smtpserverport"] = smtpPort;
+                            }
+                            if (!string.IsNullOrEmpty(smtpUsername))
+                            {
+                                mail.Fields["http://schemas.microsoft.com/cdo/configuration/smtpauthenticate"] = 1;
+                                mail.Fields["http://schemas.microsoft.com/cdo/configuration/sendusername"] = smtpUsername;
+                                mail.Fields["http://schemas.microsoft.com/cdo/configuration/sendpassword"] = smtpPassword;
+                            }
+
                             if (logger.IsDebugEnabled)
                             {
                                 logger.Debug("Smtp Server: {0}", System.Web.Mail.SmtpMail.SmtpServer);
