@@ -41,7 +41,7 @@ namespace Enterprise.Tests.Core008
                 + "<List Title='Requests' Url='Requests' Template='32111' Id='" + FormListId + "' />"
                 + "</Web></Site>");
             server.Start();
-            serving = new Thread(Serve) { IsBackground = true };
+            serving = new Thread(() => Serve(server, mails, null)) { IsBackground = true };
             serving.Start();
         }
 
@@ -52,14 +52,14 @@ namespace Enterprise.Tests.Core008
             configuration.Dispose();
         }
 
-        /// <summary>A mail server that takes every mail and keeps its text.</summary>
-        void Serve()
+        /// <summary>A mail server that takes every mail and keeps its text; with a list of logins, it offers AUTH LOGIN and keeps each user:password.</summary>
+        static void Serve(TcpListener theServer, List<string> theMails, List<string> theLogins)
         {
             try
             {
                 while (true)
                 {
-                    using (TcpClient client = server.AcceptTcpClient())
+                    using (TcpClient client = theServer.AcceptTcpClient())
                     using (NetworkStream stream = client.GetStream())
                     using (StreamReader reader = new StreamReader(stream, Encoding.ASCII))
                     using (StreamWriter writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" })
@@ -69,13 +69,23 @@ namespace Enterprise.Tests.Core008
                         while ((line = reader.ReadLine()) != null)
                         {
                             string verb = line.Split(' ')[0].ToUpperInvariant();
-                            if (verb == "DATA")
+                            if (theLogins != null && verb == "EHLO")
+                                writer.Write("250-localhost\r\n250 AUTH LOGIN\r\n");
+                            else if (theLogins != null && verb == "AUTH")
+                            {
+                                writer.WriteLine("334 VXNlcm5hbWU6");
+                                string user = Encoding.ASCII.GetString(Convert.FromBase64String(reader.ReadLine()));
+                                writer.WriteLine("334 UGFzc3dvcmQ6");
+                                lock (theLogins) theLogins.Add(user + ":" + Encoding.ASCII.GetString(Convert.FromBase64String(reader.ReadLine())));
+                                writer.WriteLine("235 welcome");
+                            }
+                            else if (verb == "DATA")
                             {
                                 writer.WriteLine("354 go on");
                                 StringBuilder mail = new StringBuilder();
                                 while ((line = reader.ReadLine()) != null && line != ".")
                                     mail.AppendLine(line);
-                                lock (mails) mails.Add(mail.ToString());
+                                lock (theMails) theMails.Add(mail.ToString());
                                 writer.WriteLine("250 kept");
                             }
                             else if (verb == "QUIT")
@@ -146,6 +156,31 @@ namespace Enterprise.Tests.Core008
             Assert.Equal("boss@localhost", own.ReplyTo.ToString());
             Assert.Null(sharePoint.TextBody);
             Assert.Equal("<b>Rich reminder</b>", sharePoint.HtmlBody.Trim());
+        }
+
+        [Fact]
+        public void TheConfiguredPortAndAccountReachTheMailServer()
+        {
+            // The row's port and account, through System.Web.Mail (under Mono it logs in only for a method other than basic: the port is what shows) and through the product's own SMTP client.
+            TcpListener other = new TcpListener(IPAddress.Loopback, 0);
+            other.Start();
+            List<string> received = new List<string>(), logins = new List<string>();
+            new Thread(() => Serve(other, received, logins)) { IsBackground = true }.Start();
+            try
+            {
+                string account = "<SmtpUsername>ann</SmtpUsername><SmtpPassword>secret</SmtpPassword><SmtpPort>" + ((IPEndPoint)other.LocalEndpoint).Port + "</SmtpPort>";
+                Assert.Equal(ServiceExecutorReturnResult.OK, RunRow("SendEmailExecutor", account + "<Subject>Plain</Subject><Body>Plain text.</Body>").Type);
+                Assert.Equal(ServiceExecutorReturnResult.OK, RunRow("SendEmailExecutor", account
+                    + "<Subject>Both</Subject><Body>Plain&gt;&gt;&gt;&gt;&gt;Alternative Seperator&lt;&lt;&lt;&lt;&lt;&lt;b&gt;Rich&lt;/b&gt;</Body>").Type);
+            }
+            finally
+            {
+                other.Stop();
+            }
+
+            Assert.Empty(mails);
+            Assert.Equal(new[] { "Plain", "Both" }, received.Select(m => Mail(m).Subject).ToArray());
+            Assert.Equal("ann:secret", logins.Last());
         }
 
         [Fact]
