@@ -10,7 +10,7 @@ using ZenteVex.SharePoint.Impl;
 namespace ZenteVex.Service
 {
     /// <summary>
-    /// Sends the base e-mail only while the assignment still exists and is ACTIVE or INACTIVE, then
+    /// Sends the base e-mail only while the assignment still exists and is Active or Pending, then
     /// records which notice went out.
     /// </summary>
     public class SendEmailIfActiveAssignmentExecutorSharePointImpl : SendEmailExecutorSharePointImpl
