@@ -172,7 +172,7 @@ namespace ZenteVex.WorkFlow {
                 // Do we need to sort?
                 bool needsSort = false;
                 for (int i = 1, c = dt.Rows.Count; i < c; ++i) {
-                    if (dt.Rows[i]["AssignedDate"] != null && dt.Rows[i-1]["AssignedDate"] != null && (DateTime)dt.Rows[i]["AssignedDate"] > (DateTime)dt.Rows[i-1]["AssignedDate"]) {
+                    if (dt.Rows[i]["AssignedDate"] != DBNull.Value && dt.Rows[i-1]["AssignedDate"] != DBNull.Value && (DateTime)dt.Rows[i]["AssignedDate"] > (DateTime)dt.Rows[i-1]["AssignedDate"]) {
                         logger.Info("BRANCH: Found AssignmentDates that are out of order.");
                         needsSort = true;
                         break;
