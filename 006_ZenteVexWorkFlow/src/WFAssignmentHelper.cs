@@ -332,13 +332,13 @@ namespace ZenteVex.WorkFlow {
             }
 
             if (isOpen) {
-                whereNeeded = true;
                 if (whereNeeded) {
                     myQuery = myQuery + " AND ";
                 }
                 myQuery = myQuery + " HistoryFlag = 0 AND (AssignmentStatusCode="
                         + ((int)WFAssignmentState.Assigned) + " OR AssignmentStatusCode="
                         + ((int)WFAssignmentState.Active) + ") ";
+                whereNeeded = true;
             }
 
             if (context.getContainer() != null && context.getContainer() != "%") {
