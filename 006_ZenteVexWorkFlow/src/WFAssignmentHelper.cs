@@ -512,7 +512,9 @@ namespace ZenteVex.WorkFlow {
             dataAdapter.Fill(ds);
 
             DataTable returnValue = LoadLocalizedStrings(ds.Tables[0]);
-            returnValue = Sort(returnValue);
+            if (order == null || order.Length == 0) {
+                returnValue = Sort(returnValue);
+            }
 
             trace_logger.Exiting();
 
