@@ -211,7 +211,10 @@ namespace ZenteVex.WorkFlow
             ds = new DataSet();
             da.Fill(ds);
             DataTable dt = LoadLocalizedStrings(ds.Tables[0]);
-            dt = Sort(dt);
+            if (order == null || order.Length == 0)
+            {
+                dt = Sort(dt);
+            }
 
             if (logger.IsDebugEnabled)
             {
@@ -250,7 +253,10 @@ namespace ZenteVex.WorkFlow
             ds = new DataSet();
             da.Fill(ds);
             DataTable dt = LoadLocalizedStrings(ds.Tables[0]);
-            dt = Sort(dt);
+            if (order == null || order.Length == 0)
+            {
+                dt = Sort(dt);
+            }
             if (logger.IsDebugEnabled)
             {
                 StringWriter sw = new StringWriter();
