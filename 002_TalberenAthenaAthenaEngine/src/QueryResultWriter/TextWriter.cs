@@ -534,7 +534,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
 
                 // remove the extra field delimeter at the end
                 if (strResult.Length > 0)
-                    strResult = strResult.Remove(strResult.Length - 1, 1);
+                    strResult = strResult.Remove(strResult.Length - FieldDelimeter.Length, FieldDelimeter.Length);
 
                 strFinalResult = strFinalResult.Append(strResult);
 
@@ -632,7 +632,7 @@ namespace Talberen.Athena.AthenaEngine.QueryResultWriter
 
                         // remove the extra field delimeter at the end
                         if (strResult.Length > 0)
-                            strResult = strResult.Remove(strResult.Length - 1, 1);
+                            strResult = strResult.Remove(strResult.Length - FieldDelimeter.Length, FieldDelimeter.Length);
 
                         strFinalResult = strFinalResult.Append(strResult);
 
