@@ -146,6 +146,16 @@ namespace Enterprise.Tests.Athena
         }
 
         [Fact]
+        public void TextRunSeparatesValuesWithAWholeLongerFieldDelimiter()
+        {
+            string text = Path.Combine(_folder, "customers-fr.txt");
+            AthenaQuery query = NewQuery("FR", ResultWriterType.Text, text);
+            ((Talberen.Athena.AthenaEngine.QueryResultWriter.TextWriter)query.MobjResultWriter).FieldDelimeter = "||";
+            Assert.True(query.Run(Connector()));
+            Assert.Equal(new[] { "KUNNR||NAME1", "0000001001||Lyon Textiles" }, File.ReadAllLines(text));
+        }
+
+        [Fact]
         public void JoinRunStagesBothTablesAndWritesTheMatchingPairs()
         {
             string xml = Path.Combine(_folder, "orders.xml");
