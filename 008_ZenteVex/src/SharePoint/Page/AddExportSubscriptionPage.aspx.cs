@@ -93,6 +93,7 @@ namespace ZenteVex.SharePoint.Page
             writer.WriteElementString("ParticipantUserName", partyname2);
             writer.WriteElementString("ParticipantType", partytype2);
             writer.WriteElementString("Status", statustype);
+            writer.WriteElementString("Date", datetype);
 			writer.WriteEndElement();
 			writer.WriteEndDocument();
 			writer.Close();				
