@@ -37,9 +37,8 @@ namespace ZenteVex.Plugin
 				logger.Debug( "Item Id: " + itemId);
 			}
 
-			// With no processname option, the arguments pass through unchanged, but the item id
-			// stays -1 and the list fields stay null, since they are set only when a process
-			// matches.
+			// With no processname option, the arguments and the current item, list and process
+			// pass through unchanged; they are replaced only when a process matches.
 			string newArguments = this.arguments;
 
 			SetColumn action = new SetColumn();
@@ -50,10 +49,10 @@ namespace ZenteVex.Plugin
 			// See if a process name was specified
 			string processname = opts.getParm( "processname" );
 			bool isProcessUsed = false;
-			int newItemId = -1;
-			string newListName = null;
-			string newListId = null;
-			long newProcessId = -1;
+			int newItemId = itemId;
+			string newListName = listName;
+			string newListId = listId;
+			long newProcessId = processId;
 			if( processname != null && processname.Length > 0 )
 			{
 				isProcessUsed = true;
