@@ -209,6 +209,15 @@ namespace Enterprise.Tests.Engine
         }
 
         [Fact]
+        public void SetColumnWithProcessInheritanceWithoutAProcessNameSetsTheCurrentItem()
+        {
+            Assert.True(RaiseEvent("SetColumnWithProcessInheritance", "Summary=Shipped"));
+            using (SPSite site = new SPSite(Site))
+            using (SPWeb web = site.OpenWeb())
+                Assert.Equal("Shipped", Order(web)["Summary"]);
+        }
+
+        [Fact]
         public void SetReferencedSharePointItemsColumnTakesTheCurrentSiteForAReferenceWithoutOne()
         {
             using (SPSite site = new SPSite(Site))
