@@ -63,6 +63,16 @@ namespace ZenteVex.Admin.Operation
 			while (sm.Find(theOldDomain, StringManipulator.FindType.CaseInsensitive, StringManipulator.PositionType.PositionAtStart)
 				.Position != -1)
 			{
+				// A match that runs on into a longer login name (CORP\bob in CORP\bobby) is another
+				// user's and is passed over.
+				int end = sm.Position + theOldDomain.Length;
+				string value = sm.Value;
+				if (!theOldDomain.EndsWith("\\") && end < value.Length
+					&& (Char.IsLetterOrDigit(value[end]) || value[end] == '.' || value[end] == '_' || value[end] == '-'))
+				{
+					sm.Position = end;
+					continue;
+				}
 				// If the new login contains the old one, a later Find could match inside text just
 				// written, depending on where StringManipulator leaves its position after Replace.
 				sm.Replace(theNewDomain, theOldDomain.Length);
