@@ -50,7 +50,7 @@ namespace ZenteVex.Tools
             if (System.String.Equals(culture.ToLower(), "fr", StringComparison.InvariantCulture))  // french
                 buildInUser = "builtin\\utilisateurs";
             else if (System.String.Equals(culture.ToLower(), "de", StringComparison.InvariantCulture))  // german
-                buildInUser = "benutzer";
+                buildInUser = "vordefiniert\\benutzer";
             else if (System.String.Equals(culture.ToLower(), "es", StringComparison.InvariantCulture))  // spanish
                 buildInUser = "builtin\\usuarios";
             
