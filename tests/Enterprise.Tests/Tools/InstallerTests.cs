@@ -127,6 +127,21 @@ namespace Enterprise.Tests.Tools
             Assert.True(File.Exists(source));
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void GermanBuiltinUsersGroupCarriesItsBuiltinDomain()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("vordefiniert\\benutzer", ZenteVex.Tools.InstallationUtility.GetBuiltinUsersString());
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
     }
 }
 
