@@ -338,10 +338,6 @@ namespace CodePlex.SharePointInstaller
     {
         public static void Deploy(SPSolution solution, Collection<SPWebApplication> applications, int minCompat, int maxCompat, ILog log)
         {
-            // This empties the caller's collection before it is passed to the deploy job, so
-            // whatever the caller put in it is discarded.
-            applications.Clear();
-
             // Takes the language pack registered under id 0 of the solution.
             SPSolutionLanguagePack languagePack = solution.GetLanguagePack(0u);
             SPCompatibilityRange range = new SPCompatibilityRange(minCompat, maxCompat);
