@@ -122,7 +122,6 @@ namespace ZenteVex.SharePoint.Impl
 						{
 							logger.Info("Item not found.  Retrieving then inserting into test cache.");
 							entry = new ListItemCacheEntry(theListId);
-							TEST_CACHE[theListId] = entry;
 							returnValue = GetAllXmls(
 								theSiteId,
 								theWebId,
@@ -130,6 +129,7 @@ namespace ZenteVex.SharePoint.Impl
 								theViewId
 							);
 							entry.Update(returnValue);
+							TEST_CACHE[theListId] = entry;
 							bBlog = true;
 							logger.Info("Inserted into test cache.");
 						}
@@ -142,7 +142,6 @@ namespace ZenteVex.SharePoint.Impl
 						{
 							logger.Info("Item not found.  Retrieving then inserting into cache.");
 							entry = new ListItemCacheEntry(theListId);
-							cache[theListId] = entry;
 							returnValue = GetAllXmls(
 								theSiteId,
 								theWebId,
@@ -150,6 +149,7 @@ namespace ZenteVex.SharePoint.Impl
 								theViewId
 							);
 							entry.Update(returnValue);
+							cache[theListId] = entry;
 							bBlog = true;
 							logger.Info("Inserted into cache.");
 						}
