@@ -405,12 +405,11 @@ namespace ZenteVex.SharePoint.Impl
 					logger.Debug("Full Name: {0}", SVUtility.SafeToString(realName));
 				}
 
-				// The field order here is id, login, email, name. This differs from the id, name,
-				// login, email order used by the other builders.
+				// The field order is id, name, login, email, as the other builders use.
 				list.Add(0);
+				list.Add(SVUtility.SafeToString(realName));
 				list.Add(loginName);
 				list.Add(SVUtility.SafeToString(email));
-				list.Add(SVUtility.SafeToString(realName));
 			}
 
 			trace_logger.Exiting();
