@@ -333,15 +333,15 @@ namespace ZenteVex.SharePoint.Impl {
 				String savedData = eventObj.Xml;
 				
 				String className = eventObj.ClassName;
-				// GetType returns null for a class name not in this assembly, and the serializer
-				// then throws. That exception happens outside the try, so it stops the remaining
-				// events.
-				Type t = Assembly.GetExecutingAssembly().GetType(className);
-				XmlSerializer xs = new XmlSerializer(t);
-				StringReader sr = new StringReader(savedData);
-				ZenteVex.Model.IEventHandler eventHandler = (ZenteVex.Model.IEventHandler) xs.Deserialize(sr);
-
 				try {
+					// GetType returns null for a class name not in this assembly, and the serializer
+					// then throws; like a failing handler, that marks this event failed and the
+					// remaining events still run.
+					Type t = Assembly.GetExecutingAssembly().GetType(className);
+					XmlSerializer xs = new XmlSerializer(t);
+					StringReader sr = new StringReader(savedData);
+					ZenteVex.Model.IEventHandler eventHandler = (ZenteVex.Model.IEventHandler) xs.Deserialize(sr);
+
 					if (theType == 1) {
 						eventHandler.ProcessApproved(theContext, theProcess);
 					}
