@@ -28,21 +28,10 @@ namespace ZenteVex.SharePoint.Impl
             string[] parts = SVUtility.ParseDocumentLibraryFile(theFile.Url);
             this.itemName = parts[1];
             this.directory = parts[3];
+            // The list's parent web belongs to whoever opened the list, so it is not disposed here.
             SPWeb web = theFile.Item.ParentList.ParentWeb;
-            try
-            {
-                // The item URL is absolute: the web URL plus the file's server-relative URL.
-                this.itemUrl = web.Url + "/" + theFile.Url;
-            }
-            finally
-            {
-                // The parent web is disposed right after the URL is built. The list title is read
-                // afterwards through the file's item, not through this web object.
-                if (web != null)
-                {
-                    web.Dispose();
-                }
-            }
+            // The item URL is absolute: the web URL plus the file's server-relative URL.
+            this.itemUrl = web.Url + "/" + theFile.Url;
 
             this.listName = theFile.Item.ParentList.Title;
             trace_logger.Exiting();
