@@ -171,8 +171,8 @@ namespace ZenteVex.Service
                                 catch (Exception ex)
                                 {
                                     completed = false;
-                                    // Undoes the database work of this run, including any tracking
-                                    // row written before the failure.
+                                    // No transaction is open on this context, so nothing is undone:
+                                    // a tracking row written before the failure stays.
                                     theContext.rollBackTransaction();
                                     
                                     logger.Error("Exception thrown - rolling back: {0}", ex.ToString());
