@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
 using Microsoft.SharePoint;
@@ -26,17 +23,15 @@ namespace Enterprise.Tests.Core008
     {
         const string Site = "http://localhost/sites/edgesync", LibraryId = "5a1e0000-0000-4000-8000-000000000081";
         readonly ZenteVexConfiguration configuration;
-        readonly HttpListener edge = new HttpListener();
+        readonly SoapService edge;
         readonly string edgeUrl;
         readonly List<XmlElement> calls = new List<XmlElement>();
         bool holdsCopy, refusesUpload;
 
         public EdgeSynchronizeJobTests()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            edgeUrl = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            edge = new SoapService("/Server/", Answer);
+            edgeUrl = edge.Url;
             configuration = new ZenteVexConfiguration("<add key='EdgeConfiguration' value='{folder}/edge.xml' />"
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
             File.WriteAllText(Path.Combine(configuration.Folder, "edge.xml"), "<Edge><Rules /><Hosts><Host Url='" + edgeUrl + "' Username='edge' Password='pw' Domain='DEMO' /></Hosts></Edge>");
@@ -44,40 +39,21 @@ namespace Enterprise.Tests.Core008
                 "<Site Id='5a1e0000-0000-4000-8000-000000000080' Url='" + Site + "'><Web Id='5a1e0000-0000-4000-8000-000000000082' Name='' Title='Edge'>"
                 + "<List Title='Manuals' Url='Manuals' Template='101' Id='" + LibraryId + "' />"
                 + "</Web></Site>");
-            edge.Prefixes.Add(edgeUrl + "/Server/");
-            edge.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
         }
 
         public void Dispose()
         {
-            edge.Close();
+            edge.Dispose();
             configuration.Dispose();
         }
 
         /// <summary>An edge server: CopyFile answers whether it holds a copy, AddFile whether it takes the upload.</summary>
-        void Serve()
+        string Answer(XmlDocument request)
         {
-            try
-            {
-                while (true)
-                {
-                    HttpListenerContext context = edge.GetContext();
-                    XmlDocument request = new XmlDocument();
-                    request.Load(context.Request.InputStream);
-                    XmlElement call = (XmlElement)request.DocumentElement.FirstChild.FirstChild;
-                    lock (calls) calls.Add(call);
-                    byte[] answer = Encoding.UTF8.GetBytes("<?xml version='1.0' encoding='utf-8'?><soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body>"
-                        + "<" + call.LocalName + "Response xmlns='http://tempuri.org/'><" + call.LocalName + "Result>" + ((call.LocalName == "AddFile" ? !refusesUpload : holdsCopy) ? "true" : "false")
-                        + "</" + call.LocalName + "Result></" + call.LocalName + "Response></soap:Body></soap:Envelope>");
-                    context.Response.ContentType = "text/xml; charset=utf-8";
-                    context.Response.OutputStream.Write(answer, 0, answer.Length);
-                    context.Response.Close();
-                }
-            }
-            catch (HttpListenerException) { }
-            catch (ObjectDisposedException) { }
-            catch (InvalidOperationException) { }
+            XmlElement call = (XmlElement)request.DocumentElement.FirstChild.FirstChild;
+            lock (calls) calls.Add(call);
+            return "<" + call.LocalName + "Response xmlns='http://tempuri.org/'><" + call.LocalName + "Result>" + ((call.LocalName == "AddFile" ? !refusesUpload : holdsCopy) ? "true" : "false")
+                + "</" + call.LocalName + "Result></" + call.LocalName + "Response>";
         }
 
         ServiceExecutorReturn Synchronize(string theServer)

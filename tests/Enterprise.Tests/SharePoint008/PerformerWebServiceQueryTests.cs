@@ -1,10 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using Xunit;
 using Enterprise.Tests.Core008;
 using ZenteVex.SharePoint.Impl;
@@ -21,15 +17,15 @@ namespace Enterprise.Tests.SharePoint008
     {
         const string Site = "http://localhost/sites/wsquery";
         readonly ZenteVexConfiguration configuration;
-        readonly HttpListener service = new HttpListener();
+        readonly SoapService service;
         readonly string wsdl;
 
         public PerformerWebServiceQueryTests()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/approvers/";
-            free.Stop();
+            // The service: GetApprover answers one user as name, login and email.
+            service = new SoapService("/approvers/", request =>
+                "<GetApproverResponse xmlns='urn:approvers'><GetApproverResult><string>Anna Berg</string><string>DEMO\\anna</string><string>anna@localhost</string></GetApproverResult></GetApproverResponse>");
+            string url = service.Url + "/approvers/";
             configuration = new ZenteVexConfiguration("<add key='TempDirectory' value='{folder}' />"
                 + "<add key='SharePointImpersonationUsername' value='admin' /><add key='SharePointImpersonationPassword' value='pw' />");
             configuration.Farm("5a1e0000-0000-4000-8000-0000000000f1",
@@ -49,36 +45,12 @@ namespace Enterprise.Tests.SharePoint008
                 + "<operation name='GetApprover'><soap:operation soapAction='urn:approvers/GetApprover' style='document' /><input><soap:body use='literal' /></input><output><soap:body use='literal' /></output></operation></binding>"
                 + "<service name='Approvers'><port name='ApproversSoap' binding='tns:ApproversSoap'><soap:address location='" + url + "' /></port></service>"
                 + "</definitions>");
-            service.Prefixes.Add(url);
-            service.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
         }
 
         public void Dispose()
         {
-            service.Close();
+            service.Dispose();
             configuration.Dispose();
-        }
-
-        /// <summary>The service: GetApprover answers one user as name, login and email.</summary>
-        void Serve()
-        {
-            try
-            {
-                while (true)
-                {
-                    HttpListenerContext context = service.GetContext();
-                    byte[] answer = Encoding.UTF8.GetBytes("<?xml version='1.0' encoding='utf-8'?><soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body>"
-                        + "<GetApproverResponse xmlns='urn:approvers'><GetApproverResult><string>Anna Berg</string><string>DEMO\\anna</string><string>anna@localhost</string></GetApproverResult></GetApproverResponse>"
-                        + "</soap:Body></soap:Envelope>");
-                    context.Response.ContentType = "text/xml; charset=utf-8";
-                    context.Response.OutputStream.Write(answer, 0, answer.Length);
-                    context.Response.Close();
-                }
-            }
-            catch (HttpListenerException) { }
-            catch (ObjectDisposedException) { }
-            catch (InvalidOperationException) { }
         }
 
         /// <summary>A user returned as name, login and email keeps each in its own place.</summary>
