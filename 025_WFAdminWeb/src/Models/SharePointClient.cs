@@ -70,8 +70,8 @@ namespace WFAdminWeb.Models
       logger.Info("Server URL is : {0}.", strServerUrl);
 
       List<SPWeb> oWebCol = null;
-      // The SPSite and SPWeb objects gathered here are never disposed, and they are returned still
-      // open to the caller.
+      // Each SPSite is disposed once its webs are gathered; the SPWeb objects are returned to the
+      // caller, which reads only what it needs from them.
       SVCoreUtility.RunWithElevatedPrivileges(() =>
       {
         SPWebApplication theWebApp = GetWebApplication(strServerUrl);
@@ -98,6 +98,10 @@ namespace WFAdminWeb.Models
                 logger.Error("An error occured: {0}.", UAEx.Message);
                 logger.Error("Stacktrace: {0}.", UAEx.StackTrace);
               }
+            }
+            finally
+            {
+              oSite.Dispose();
             }
           }
         }
