@@ -546,6 +546,10 @@ namespace WFAdminWeb.Models
               logger.Error("Stacktrace: {0}.", UAEx.StackTrace);
             }
           }
+          finally
+          {
+            oSite.Dispose();
+          }
         }
       }
       else
