@@ -1895,7 +1895,7 @@ namespace WFAdminWeb.Models
                                 theReturn = new XDocument(new XElement("Keys", theGlobalResult));
                                 break;
                             case 2:
-                                var theKeysWithoutAssignments = theXDocument.Root.Elements("Key").Where(ele => ele.Attribute("Type").Value == "Global" &&
+                                var theKeysWithoutAssignments = theXDocument.Root.Elements("Key").Where(ele => ele.Attribute("Scope").Value == "Global" &&
                                                             ele.Descendants("KeyAssignment").Count() == 0);
                                 theReturn = new XDocument(new XElement("Keys", theKeysWithoutAssignments));
                                 break;
@@ -1918,7 +1918,7 @@ namespace WFAdminWeb.Models
                                         }
                                     }
                                 }
-                                var theNewKeysWithoutAssignments = theXDocument.Root.Elements("Key").Where(ele => ele.Attribute("Type").Value == "Global" &&
+                                var theNewKeysWithoutAssignments = theXDocument.Root.Elements("Key").Where(ele => ele.Attribute("Scope").Value == "Global" &&
                                                                 ele.Descendants("KeyAssignment").Count() == 0);
                                 var result = theGlobalKeys.Union(theNewKeyWithGlobalAssignments).Union(theNewKeysWithoutAssignments);
                                 theReturn = new XDocument(new XElement("Keys", result));
