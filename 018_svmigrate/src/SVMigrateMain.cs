@@ -202,9 +202,11 @@ namespace svmigrate
 				}
 				catch(Exception e)
 				{
-					// The rollback swallows the exception without printing it, so a failed rename
-					// leaves the data unchanged and gives no message.
+					// The rollback leaves the data unchanged, and the error is printed and thrown
+					// on, so a failed rename does not end as a success.
 					if(trans != null) trans.Rollback();
+					Console.WriteLine(e.ToString());
+					throw e;
 				}
 				finally
 				{

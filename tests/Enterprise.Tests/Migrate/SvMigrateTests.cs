@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -68,6 +69,23 @@ namespace Enterprise.Tests.Migrate
             {
                 Environment.SetEnvironmentVariable("SHAREPOINT_FARM", previousFarm);
                 Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void DomainRenameThatFailsAtTheDatabaseEndsWithTheError()
+        {
+            string config = Path.Combine(Path.GetTempPath(), "svmigrate-" + Path.GetRandomFileName() + ".config");
+            File.WriteAllText(config, "<configuration><appSettings><add key='SqlConnection' value='Data Source=127.0.0.1,1;"
+                + "Initial Catalog=ZenteVex;User ID=sv;Password=pw;Connect Timeout=2' /></appSettings></configuration>");
+            try
+            {
+                Exception e = Assert.Throws<TargetInvocationException>(() => Main("-olddomain", "DEMO", "-newdomain", "NEW", "-c", config));
+                Assert.IsType<SqlException>(e.InnerException);
+            }
+            finally
+            {
+                File.Delete(config);
             }
         }
     }
