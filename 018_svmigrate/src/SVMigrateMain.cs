@@ -1063,7 +1063,7 @@ namespace svmigrate
 										// get distinct names 
 										while (dr.Read())
 										{
-											string name = dr.GetString(0);
+											string name = dr.IsDBNull(0) ? null : dr.GetString(0);
 											if (!string.IsNullOrEmpty(name))
 											{
 												existingUserNames.Add(name);
