@@ -309,7 +309,7 @@ namespace ZenteVex.Tools
 
 					// Drops the extension and adds ".lnk", e.g. "Setup.exe" gives "Setup.lnk"; a
 					// name with no dot makes LastIndexOf return -1 and Substring throw.
-					strShortcutPath = strShortcutPath + destinationInfo.Name.Substring(0, destinationInfo.Name.LastIndexOf(".")) + ".lnk";
+					strShortcutPath = System.IO.Path.Combine(strShortcutPath, destinationInfo.Name.Substring(0, destinationInfo.Name.LastIndexOf(".")) + ".lnk");
 
 					theLog.WriteLine("strShortcutPath: " + strShortcutPath);
 					theLog.WriteLine("DestinationFile extension: " + destinationInfo.Extension);
