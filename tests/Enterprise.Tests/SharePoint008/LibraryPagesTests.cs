@@ -104,6 +104,25 @@ namespace Enterprise.Tests.SharePoint008
         }
 
         [Fact]
+        public void ImportIntoAFolderThatHoldsOneOfItsFilesFailsInsteadOfSkippingTheRest()
+        {
+            using (SPSite site = new SPSite("http://localhost/sites/library-source"))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPFolder hr = web.Lists["Policies"].RootFolder.SubFolders.Add("HR");
+                hr.Files.Add("leave.txt", Encoding.UTF8.GetBytes("leave"));
+                hr.Files.Add("rules.txt", Encoding.UTF8.GetBytes("rules"));
+            }
+            using (SPSite site = new SPSite("http://localhost/sites/library-target"))
+            using (SPWeb web = site.OpenWeb())
+                web.Lists["Imported"].RootFolder.SubFolders.Add("HR").Files.Add("leave.txt", Encoding.UTF8.GetBytes("old"));
+
+            using (SiteHost host = SiteHost.SharePoint(farm))
+                Assert.NotEqual("/sites/library-target/Imported", PostBack(host, "/sites/library-target/_layouts/import_document_library.zentevex.aspx",
+                    "Authority", "http://localhost", "Path", "sites/library-source/Policies", "Target", "Imported", "Source", "/sites/library-target/Imported"));
+        }
+
+        [Fact]
         public void NewFolderIsMadeInTheRootFolderGivenOnlyOnOk()
         {
             const string Page = "/sites/library-target/_layouts/new_folder.zentevex.aspx";

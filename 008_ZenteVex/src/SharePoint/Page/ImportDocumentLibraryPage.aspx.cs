@@ -98,12 +98,12 @@ namespace ZenteVex.SharePoint.Page
                     try
                     {
                         theDestinationFolderCollection.Add(theName);
-                        this.ProcessFolder(theSourceDocumentLibrary, theSourceFolder.SubFolders[theName], theView, (theDestinationFolderCollection[theName].SubFolders));
                     }
                     catch (Exception e)
                     {
                         logger.Warn("Exception thrown (probably because the file '" + theName + "' already exists):\r\n" + e.ToString());
                     }
+                    this.ProcessFolder(theSourceDocumentLibrary, theSourceFolder.SubFolders[theName], theView, (theDestinationFolderCollection[theName].SubFolders));
 
                     #endregion
                 }
