@@ -167,10 +167,10 @@ namespace ZenteVex.SharePoint.Impl
 				});
 
 				SPWeb web = theWeb;
-                // A user passed to the constructor takes precedence; otherwise the web's current
-                // user is used. Since the web was opened under elevated privileges, the current
-                // user there may be the elevated account rather than the caller.
-                SPUser thisUser = user == null ? web.CurrentUser : user;
+                // A user passed to the constructor takes precedence; otherwise the current user of
+                // the request's web is used, since the web here was opened under elevated
+                // privileges and its current user is the elevated account rather than the caller.
+                SPUser thisUser = user == null ? (SPContext.Current != null ? SPContext.Current.Web.CurrentUser : web.CurrentUser) : user;
 
 				// Names are matched case-insensitively against the lowered literals, so
 				// "$Site.Url" and "$site.url" read the same value. Any name not listed is treated
@@ -546,7 +546,7 @@ namespace ZenteVex.SharePoint.Impl
 					});
 
 					SPWeb web = theWeb;
-                    SPUser thisUser = user == null ? web.CurrentUser : user;
+                    SPUser thisUser = user == null ? (SPContext.Current != null ? SPContext.Current.Web.CurrentUser : web.CurrentUser) : user;
 
 					object result = null;
 					switch (varName.ToLower())
@@ -678,7 +678,7 @@ namespace ZenteVex.SharePoint.Impl
 					});
 
 					SPWeb web = theWeb;
-			        SPUser thisUser = user == null ? web.CurrentUser : user;
+			        SPUser thisUser = user == null ? (SPContext.Current != null ? SPContext.Current.Web.CurrentUser : web.CurrentUser) : user;
 
 					switch (theVarName.ToLower())
 					{
@@ -776,7 +776,7 @@ namespace ZenteVex.SharePoint.Impl
 					});
 
 					SPWeb web = theWeb;
-					SPUser thisUser = user == null ? web.CurrentUser : user;
+					SPUser thisUser = user == null ? (SPContext.Current != null ? SPContext.Current.Web.CurrentUser : web.CurrentUser) : user;
 
 					switch (varName.ToLower())
 					{
