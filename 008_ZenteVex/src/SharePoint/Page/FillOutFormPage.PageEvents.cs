@@ -65,12 +65,13 @@ namespace ZenteVex.SharePoint.Page
                 /// <remarks>
                 /// Process the form.
                 /// </remarks>
-                formPage.ProcessFormLoad(formPage.keyValuePairCollection, formPage.IsPostBack, true, formPage.web, formPage.attachmentFiles);
+                formPage.ProcessFormLoad(formPage.keyValuePairCollection, formPage.IsPostBack, true, formPage.backgroundSiteWebPair.Web, formPage.attachmentFiles);
 
             } catch (System.Exception ex) {
                 logger.Error("Exception thrown: {0}", ex.ToString());
                 throw ex;
             } finally {
+                formPage.backgroundSiteWebPair.Dispose();
                 if (Directory.Exists(formPage.tempDirectory)) {
                     Directory.Delete(formPage.tempDirectory, true);
                 }
@@ -326,7 +327,9 @@ namespace ZenteVex.SharePoint.Page
 
                     /// Invoke background thread to load form.  The user will be presented with a success
                     /// page, so this must happen later (i.e., when getItem or getForm are called or via a
-                    /// get next task or a tasklist invalidation.
+                    /// get next task or a tasklist invalidation.  The request's web is disposed when the request
+                    /// ends, so the background thread works on a web of its own, opened here for the same user.
+                    this.backgroundSiteWebPair = SVCoreUtility.GetSiteWebPair(theWeb.Site.ID, theWeb.ID);
                     ThreadPool.QueueUserWorkItem(new WaitCallback(FillOutFormPage.BackgroundProcessFormLoad), this);
 
                     /// Perform the redirect.

@@ -67,6 +67,7 @@ namespace ZenteVex.SharePoint.Page
 		private string _className;
         private string _pluginDir;
         private string tempDirectory;
+        private SiteWebPair backgroundSiteWebPair;
         private int commentRequirement = 1; // Optional
         private bool formProcessingPage = false;
 
