@@ -1627,8 +1627,8 @@ namespace ZenteVex.SharePoint.WebPart
 
             string theFormattedText = "";
             theFormattedText = theFormattedText + "&nbsp;" +
-                                "<a target='_top' onclick='" +
-                                     URL + "' href='" + URL + @"'>";
+                                "<a target='_top' onclick=\"" +
+                                     URL + "\" href=\"" + URL + "\">";
 
             theFormattedText = theFormattedText + "<img alt='" + ALT + "' src='" + SRC + "' border='0' width='24px' height='24px'>";
             theFormattedText = theFormattedText + "</a>&nbsp;";
