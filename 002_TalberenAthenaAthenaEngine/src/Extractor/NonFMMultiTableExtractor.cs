@@ -403,8 +403,8 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                     }
 
                     // Only the FROM and JOIN part of the original query is reused, because
-                    // criteria were already applied while reading. "~" is the field separator in
-                    // the query text and is turned into "." for SQLite.
+                    // criteria were already applied to the stored rows. "~" is the field
+                    // separator in the query text and is turned into "." for SQLite.
                     totalNoOfRecords = mobjSQLiteEngine.GetQueryResultNoOfRecords(("SELECT COUNT(*)" + GetJoinQuery().Replace("~", ".")).Trim());
                 }
             }
@@ -1880,6 +1880,16 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                             rowSkipped = rowSkipped + noOfDataRow;
                                         }
 
+                                        // Once every chunk of this table is stored, the rows that do not
+                                        // meet the where clause are deleted from it.
+                                        if (!string.IsNullOrEmpty(pstrWhereClauseString))
+                                        {
+                                            Thread[] storingThreads;
+                                            lock (threadCollection) { storingThreads = threadCollection.ToArray(); }
+                                            foreach (Thread storingThread in storingThreads) { storingThread.Join(); }
+                                            mobjSQLiteEngine.CopyQueryResultInDB("DELETE FROM [" + GetTableNameString(pobjTableInfo) + "] WHERE NOT (" + pstrWhereClauseString + ")");
+                                        }
+
                                         // The retry loop has read the whole table, so the outer
                                         // loop must not run again with the old state.
                                         return;
@@ -2257,6 +2267,16 @@ namespace Talberen.Athena.AthenaEngine.Extractor
                                                 throw;
                                             }
                                         }
+                                    }
+
+                                    // Once every chunk of this table is stored, the rows that do not
+                                    // meet the where clause are deleted from it.
+                                    if (!string.IsNullOrEmpty(pstrWhereClauseString))
+                                    {
+                                        Thread[] storingThreads;
+                                        lock (threadCollection) { storingThreads = threadCollection.ToArray(); }
+                                        foreach (Thread storingThread in storingThreads) { storingThread.Join(); }
+                                        mobjSQLiteEngine.CopyQueryResultInDB("DELETE FROM [" + GetTableNameString(pobjTableInfo) + "] WHERE NOT (" + pstrWhereClauseString + ")");
                                     }
                                 }
                                 else

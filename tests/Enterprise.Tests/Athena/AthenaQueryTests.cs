@@ -186,6 +186,43 @@ namespace Enterprise.Tests.Athena
         }
 
         [Fact]
+        public void JoinRunKeepsTheCriteriaWhenSapRefusesTheFirstRead()
+        {
+            // The stand-in refuses a LIKE pattern with a wildcard inside it, so the read of KNA1
+            // is retried without its where clause.
+            string xml = Path.Combine(_folder, "orders-h.xml");
+            AthenaQuery query = NewQuery("DE", ResultWriterType.XML, xml);
+            query.MobjRunInfo.SqlQueryText = "SELECT KNA1~KUNNR, KNA1~NAME1, VBAK~VBELN FROM KNA1 INNER JOIN VBAK ON KNA1~KUNNR = VBAK~KUNNR";
+            query.MobjRunInfo.IsSingleTableQuery = false;
+            query.MobjRunInfo.TablesUsed = "KNA1,VBAK";
+            FieldDetail name = query.MobjFieldList.ListOfFields[1];
+            name.Criteria = true;
+            FieldCondition condition = name.AddNewCondition();
+            condition.Operator = "LIKE";
+            condition.SetValueInCondition("H*g", DataValueType.UserDefined, false);
+            FieldDetail order = Field("VBELN", 10, true);
+            order.TableActualName = order.TableDisplayName = "VBAK";
+            query.MobjFieldList.ListOfFields.Add(order);
+            query.MobjFieldList.PopulateMapperDataTable(query.MdtMapperData);
+            query.MobjVisualInfo.ListOfJoin = new System.Collections.Generic.List<TableJoinInfo>
+            {
+                new TableJoinInfo
+                {
+                    LeftTableName = "KNA1", LeftTableAliasName = "KNA1", LeftFieldName = "KUNNR", FullyQualifiedLeftFieldName = "KNA1.KUNNR", LeftFieldSize = 10,
+                    RightTableName = "VBAK", RightTableAliasName = "VBAK", RightFieldName = "KUNNR", FullyQualifiedRightFieldName = "VBAK.KUNNR", RightFieldSize = 10,
+                    JoinType = JoinTypeEngine.Inner, Operator = Operator.EQ
+                }
+            };
+
+            Assert.True(query.Run(Connector()));
+
+            DataSet written = new DataSet();
+            written.ReadXml(xml);
+            Assert.Equal(new[] { "Hansa Hamburg", "Hansa Hamburg" },
+                written.Tables[0].Rows.Cast<DataRow>().Select(r => (string)r["KNA1.NAME1"]).ToArray());
+        }
+
+        [Fact]
         public void SpreadsheetRunFillsTheMappedColumnsFromTheStartRow()
         {
             AthenaQuery query = NewQuery("DE", ResultWriterType.ExcelSpreadSheet, Path.Combine(_folder, "customers.xlsx"));
