@@ -177,6 +177,11 @@ namespace ZenteVex.View
 							int idxAux = rootFolder.IndexOf("/");
 							if (idxAux != -1)
 								path = rootFolder.Substring(idxAux + 1) + "/";
+							// A file of a subfolder also gets the folders between the root and it.
+							string subFolders = "";
+							for (INode folderNode = theNode; folderNode != root; folderNode = folderNode.Parent)
+								subFolders = folderNode.Name + "/" + subFolders;
+							path += subFolders;
 						}
 						else
 						{
