@@ -471,9 +471,8 @@ namespace ZenteVex.View
                             DataRow row = dataTable.Rows[rowIndex];
                             try
                             {
-                                // The count goes up before any work on the row. Rows that later
-                                // fail still use up a display slot, and they still shift the entry
-                                // offset.
+                                // The count goes up before any work on the row. A row that later
+                                // fails gives its display slot back.
                                 processedRows++;
 
                                 string HTMLEntryText = "";
@@ -639,6 +638,7 @@ namespace ZenteVex.View
                                                 // not rendered but is deleted, so it is not tried
                                                 // again in the next call.
                                                 row.Delete();
+                                                processedRows--;
                                                 continue;
                                             }
                                             string siteRelativeUrl = SVCoreUtility.GetLayoutsPath(listContainer.ParentWeb.Site.CompatibilityLevel);
@@ -899,9 +899,11 @@ namespace ZenteVex.View
                             }
                             catch (Exception e)
                             {
+                                logger.Warn("Exception thrown (continuing): {0}", e.ToString());
                                 // A row that fails is deleted too, so it is not tried again in the
                                 // next batch.
                                 row.Delete();
+                                processedRows--;
                             }
                         }
                     });
