@@ -198,7 +198,7 @@ namespace ZenteVex.View
 								{
 									logger.Info("Web Url is at the start.");
 									logger.Info("About to remove the Web Url.");
-									baseDir = baseDir.Substring(strippedDirPosn + webUrl.Length + 1);
+									baseDir = baseDir.Substring(strippedDirPosn + SVUtility.StripTrailingSlash(webUrl).Length + 1);
 									logger.Info("Removed the Web Url.");
 									if ( logger.IsDebugEnabled ) logger.Debug(@"New Server Url: {0}", baseDir);
 									

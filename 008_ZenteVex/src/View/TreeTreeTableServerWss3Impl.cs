@@ -240,7 +240,7 @@ namespace ZenteVex.View
                                 int loc = relativeContainerDirArgument.IndexOf(webUrl);
                                 if (loc == 0)
                                 {
-                                    relativeContainerDirArgument = relativeContainerDirArgument.Substring(loc + webUrl.Length + 1);
+                                    relativeContainerDirArgument = relativeContainerDirArgument.Substring(loc + SVUtility.StripTrailingSlash(webUrl).Length + 1);
                                     loc = relativeContainerDirArgument.IndexOf(documentLibraryName);
                                     if (loc == 0)
                                     {

@@ -39,5 +39,16 @@ namespace Enterprise.Tests.SharePoint008
 
             Assert.Contains("\"2010/Spring/offer.doc\"", markup);
         }
+
+        [Fact]
+        public void FlatModeOfARootSiteLinksAFileUnderItsFolder()
+        {
+            NodeDirectoryImpl root = new NodeDirectoryImpl(1, "Contracts", null);
+            root.AddChild(new NodeFileImpl(2, "offer.doc", root, new Hashtable { { "IndexId", 2 }, { "ServerUrl", "/Contracts/2010/offer.doc" } }));
+            TreeTreeTableServerImpl tree = new TreeTreeTableServerImpl("Contracts", root, "t1", Site, "Contracts", "{list}", "DispForm.aspx", "EditForm.aspx",
+                10, 1, null, 0, "Contracts", "flat", "/", false, null, null, null, null, "{list}", true, OverflowBehaviorType.AllPages, null);
+
+            Assert.Contains("\"2010/offer.doc\"", tree.GetMarkup(""));
+        }
     }
 }
