@@ -159,10 +159,19 @@ namespace Enterprise.Tests.Athena
         public void JoinRunStagesBothTablesAndWritesTheMatchingPairs()
         {
             string xml = Path.Combine(_folder, "orders.xml");
+            DataSet written = RunJoin(xml, name => { });
+            Assert.Equal(new[] { "0000004711", "0000004713" },
+                written.Tables[0].Rows.Cast<DataRow>().Select(r => (string)r["VBAK.VBELN"]).OrderBy(v => v).ToArray());
+        }
+
+        // A KNA1-VBAK join of the customers of Germany, run as the host runs it, and its written result.
+        private DataSet RunJoin(string xml, Action<FieldDetail> onName)
+        {
             AthenaQuery query = NewQuery("DE", ResultWriterType.XML, xml);
             query.MobjRunInfo.SqlQueryText = "SELECT KNA1~KUNNR, KNA1~NAME1, VBAK~VBELN FROM KNA1 INNER JOIN VBAK ON KNA1~KUNNR = VBAK~KUNNR";
             query.MobjRunInfo.IsSingleTableQuery = false;
             query.MobjRunInfo.TablesUsed = "KNA1,VBAK";
+            onName(query.MobjFieldList.ListOfFields[1]);
             FieldDetail order = Field("VBELN", 10, true);
             order.TableActualName = order.TableDisplayName = "VBAK";
             query.MobjFieldList.ListOfFields.Add(order);
@@ -181,8 +190,7 @@ namespace Enterprise.Tests.Athena
 
             DataSet written = new DataSet();
             written.ReadXml(xml);
-            Assert.Equal(new[] { "0000004711", "0000004713" },
-                written.Tables[0].Rows.Cast<DataRow>().Select(r => (string)r["VBAK.VBELN"]).OrderBy(v => v).ToArray());
+            return written;
         }
 
         [Fact]
@@ -191,33 +199,13 @@ namespace Enterprise.Tests.Athena
             // The stand-in refuses a LIKE pattern with a wildcard inside it, so the read of KNA1
             // is retried without its where clause.
             string xml = Path.Combine(_folder, "orders-h.xml");
-            AthenaQuery query = NewQuery("DE", ResultWriterType.XML, xml);
-            query.MobjRunInfo.SqlQueryText = "SELECT KNA1~KUNNR, KNA1~NAME1, VBAK~VBELN FROM KNA1 INNER JOIN VBAK ON KNA1~KUNNR = VBAK~KUNNR";
-            query.MobjRunInfo.IsSingleTableQuery = false;
-            query.MobjRunInfo.TablesUsed = "KNA1,VBAK";
-            FieldDetail name = query.MobjFieldList.ListOfFields[1];
-            name.Criteria = true;
-            FieldCondition condition = name.AddNewCondition();
-            condition.Operator = "LIKE";
-            condition.SetValueInCondition("H*g", DataValueType.UserDefined, false);
-            FieldDetail order = Field("VBELN", 10, true);
-            order.TableActualName = order.TableDisplayName = "VBAK";
-            query.MobjFieldList.ListOfFields.Add(order);
-            query.MobjFieldList.PopulateMapperDataTable(query.MdtMapperData);
-            query.MobjVisualInfo.ListOfJoin = new System.Collections.Generic.List<TableJoinInfo>
+            DataSet written = RunJoin(xml, name =>
             {
-                new TableJoinInfo
-                {
-                    LeftTableName = "KNA1", LeftTableAliasName = "KNA1", LeftFieldName = "KUNNR", FullyQualifiedLeftFieldName = "KNA1.KUNNR", LeftFieldSize = 10,
-                    RightTableName = "VBAK", RightTableAliasName = "VBAK", RightFieldName = "KUNNR", FullyQualifiedRightFieldName = "VBAK.KUNNR", RightFieldSize = 10,
-                    JoinType = JoinTypeEngine.Inner, Operator = Operator.EQ
-                }
-            };
-
-            Assert.True(query.Run(Connector()));
-
-            DataSet written = new DataSet();
-            written.ReadXml(xml);
+                name.Criteria = true;
+                FieldCondition condition = name.AddNewCondition();
+                condition.Operator = "LIKE";
+                condition.SetValueInCondition("H*g", DataValueType.UserDefined, false);
+            });
             Assert.Equal(new[] { "Hansa Hamburg", "Hansa Hamburg" },
                 written.Tables[0].Rows.Cast<DataRow>().Select(r => (string)r["KNA1.NAME1"]).ToArray());
         }
